@@ -1,0 +1,735 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using PS5Translator.Core.Updates;
+using PS5Translator.Windows.Services;
+
+namespace App.Composition
+{
+    public static partial class AppUpdater
+    {
+        private static readonly SemaphoreSlim stageGate = new SemaphoreSlim(1, 1);
+
+        private static readonly object syncRoot = new object();
+
+        private static StagedWindowsUpdate? stagedUpdate;
+
+        private static bool installerLaunched;
+
+        private static bool stagingInProgress;
+
+        /// <summary>
+        /// Returns the staged update only while its payload folder and target exe still exist on
+        /// disk. Otherwise the stale record is cleared.
+        /// </summary>
+        public static StagedWindowsUpdate? GetStagedUpdate()
+        {
+            string targetPath = null;
+            lock (syncRoot)
+            {
+                if (stagedUpdate != null && Directory.Exists(stagedUpdate.PayloadRootDir))
+                {
+                    targetPath = Path.Combine(stagedUpdate.PayloadRootDir, stagedUpdate.TargetExeName);
+                    if (File.Exists(targetPath))
+                    {
+                        return stagedUpdate;
+                    }
+                }
+                stagedUpdate = null;
+                return null;
+            }
+        }
+
+        public static string GetVersionString()
+        {
+            Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            if (version == null)
+            {
+                return "v0.2.0";
+            }
+            // Build is -1 when the version has only two parts. Clamping gives e.g. 1.4 -> "1.4.0".
+            // The computed string carries no "v" prefix.
+            return version.Major + "." + version.Minor + "." + Math.Max(0, version.Build);
+        }
+
+        public static async Task<AppUpdateApplyResult> ApplyUpdateAsync(HttpClient client, AppReleaseInfo release, IProgress<FileDownloadProgress>? progress = null, CancellationToken ct = default(CancellationToken))
+        {
+            var (success, error, staged) = await DownloadUpdateAsync(client, release, progress, ct).ConfigureAwait(continueOnCapturedContext: false);
+            if (!success || staged == null)
+            {
+                return new AppUpdateApplyResult(false, error);
+            }
+            return ApplyStagedUpdate(staged, restartNow: true);
+        }
+
+        /// <summary>
+        /// Null gives false. Otherwise only the install folder's writability is checked.
+        /// </summary>
+        public static bool IsStagedUpdateValid(StagedWindowsUpdate? update)
+        {
+            if (update == null)
+            {
+                return false;
+            }
+            return CanWriteToDirectory(update.InstallDir);
+        }
+
+        public static AppUpdateApplyResult ApplyStagedUpdate(StagedWindowsUpdate update, bool restartNow)
+        {
+            string targetExePath = Path.Combine(update!.InstallDir, update.TargetExeName);
+            // Only one apply may run per process. Every failure path below clears this flag so the
+            // user can retry. After a success it stays set, so later calls report that the
+            // installer has started and do nothing.
+            lock (syncRoot)
+            {
+                if (installerLaunched)
+                {
+                    return new AppUpdateApplyResult(true, "更新安装器已启动。");
+                }
+                installerLaunched = true;
+            }
+            bool flag = CanWriteToDirectory(update!.InstallDir);
+            string? error = null;
+            // The copy is tried only when the write probe succeeds. Otherwise error stays null and
+            // the helper script path below is used.
+            if (flag && TryCopyPayload(update, out error))
+            {
+                if (restartNow && File.Exists(targetExePath))
+                {
+                    DeleteBackupFile(targetExePath);
+                    try
+                    {
+                        Process.Start(new ProcessStartInfo
+                        {
+                            FileName = targetExePath,
+                            WorkingDirectory = update!.InstallDir,
+                            UseShellExecute = false
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        // Retries through the shell. If both starts fail, the payload is already
+                        // copied; only the flag is reset, and the first exception's message is
+                        // reported.
+                        try
+                        {
+                            Process.Start(new ProcessStartInfo
+                            {
+                                FileName = targetExePath,
+                                WorkingDirectory = update!.InstallDir,
+                                UseShellExecute = true
+                            });
+                        }
+                        catch
+                        {
+                            lock (syncRoot)
+                            {
+                                installerLaunched = false;
+                            }
+                            return new AppUpdateApplyResult(false, "无法启动新版程序：" + ex.Message);
+                        }
+                    }
+                }
+                // The work folder is removed only after the copy succeeded and any restart was
+                // launched.
+                DeleteDirectory(update!.CleanupWorkDir);
+                lock (syncRoot)
+                {
+                    stagedUpdate = null;
+                }
+                return new AppUpdateApplyResult(true, "已下载 v" + update.Version + "。");
+            }
+            bool needsElevation = !flag;
+            // Without a restart there is no helper run for an unwritable folder, so the call fails
+            // and the flag is reset.
+            if (!restartNow && needsElevation)
+            {
+                lock (syncRoot)
+                {
+                    installerLaunched = false;
+                }
+                return new AppUpdateApplyResult(false, "无法启动更新安装器。\n\n请重启或重新登录后再试。");
+            }
+            int num = Environment.ProcessId;
+            // The process id in the file name keeps concurrent instances from sharing one script.
+            string path = Path.Combine(Path.GetTempPath(), $"ps5t_full_update_helper_{num}.cmd");
+            // An empty exe path tells the script not to restart.
+            string contents = BuildHelperScript(num, update!.PayloadRootDir, update.InstallDir, restartNow ? targetExePath : string.Empty, update.CleanupWorkDir);
+            try
+            {
+                File.WriteAllText(path, contents, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+            }
+            catch (Exception ex3)
+            {
+                lock (syncRoot)
+                {
+                    installerLaunched = false;
+                }
+                // A copy error from TryCopyPayload takes precedence over the script-writing error.
+                return new AppUpdateApplyResult(false, error ?? "无法生成更新安装脚本：" + ex3.Message);
+            }
+            ProcessStartInfo processStartInfo = new ProcessStartInfo();
+            processStartInfo.FileName = "cmd.exe";
+            // When the /c string starts with a quote, cmd strips the first and last quote. The
+            // outer pair keeps the inner quoted path intact, e.g. "/c "C:\Temp\x.cmd"".
+            processStartInfo.Arguments = "\"/c \"" + path + "\"\"";
+            // Shell execution is required for the "runas" verb to take effect.
+            processStartInfo.UseShellExecute = true;
+            processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            ProcessStartInfo processStartInfo2 = processStartInfo;
+            if (needsElevation)
+            {
+                processStartInfo2.Verb = "runas";
+            }
+            try
+            {
+                Process.Start(processStartInfo2);
+            }
+            catch (Win32Exception ex4) when (ex4.NativeErrorCode == 1223)
+            {
+                lock (syncRoot)
+                {
+                    installerLaunched = false;
+                }
+                return new AppUpdateApplyResult(false, "已取消管理员授权，更新未安装。");
+            }
+            catch (Exception ex5)
+            {
+                lock (syncRoot)
+                {
+                    installerLaunched = false;
+                }
+                return new AppUpdateApplyResult(false, "无法启动更新安装器：" + ex5.Message);
+            }
+            // The work folder is not deleted here; its path is passed to the script instead.
+            lock (syncRoot)
+            {
+                stagedUpdate = null;
+            }
+            return new AppUpdateApplyResult(true, "已下载新版本 v" + update.Version + "。");
+        }
+
+        public static void DiscardStagedUpdate()
+        {
+            StagedWindowsUpdate update = GetStagedUpdate();
+            if (update != null)
+            {
+                ApplyStagedUpdate(update, restartNow: false);
+            }
+        }
+
+        internal static string QuoteForScript(string value)
+        {
+            // Example: "C:\a.old_\b" becomes "C:\a_old_\b".
+            return value.Replace(".old_", "_old_");
+        }
+
+        /// <summary>
+        /// Copies every staged file into the install folder. On any exception it deletes the files
+        /// it newly created, then restores the renamed originals, so the folder returns to its
+        /// earlier state as far as the deletes and moves succeed.
+        /// </summary>
+        internal static bool TryCopyPayload(StagedWindowsUpdate update, out string? error)
+        {
+            error = null;
+            if (!Directory.Exists(update!.PayloadRootDir))
+            {
+                error = "更新目录不存在。";
+                return false;
+            }
+            string text = Path.GetFullPath(update.PayloadRootDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string text2 = Path.GetFullPath(update.InstallDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            List<(string Target, string Backup)> list = new();
+            List<string> list2 = new();
+            try
+            {
+                string[] files = Directory.GetFiles(text, "*", SearchOption.AllDirectories);
+                if (files.Length == 0)
+                {
+                    error = "更新文件为空。";
+                    return false;
+                }
+                foreach (string text3 in files)
+                {
+                    string path = Path.GetRelativePath(text, text3);
+                    string text4 = Path.GetFullPath(Path.Combine(text2, path));
+                    // Skips entries that resolve outside the install folder, e.g. "C:\App" with
+                    // relative "..\x.dll" gives "C:\x.dll". The added separator also stops the
+                    // sibling "C:\AppOld" from matching.
+                    if (!text4.StartsWith(text2 + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+                    string directoryName = Path.GetDirectoryName(text4);
+                    if (!string.IsNullOrEmpty(directoryName))
+                    {
+                        Directory.CreateDirectory(directoryName);
+                    }
+                    // Files that did not exist before are tracked so rollback can delete them.
+                    if (!File.Exists(text4))
+                    {
+                        File.Copy(text3, text4, overwrite: true);
+                        DeleteBackupFile(text4);
+                        list2.Add(text4);
+                        continue;
+                    }
+                    bool flag = false;
+                    // Other files are first overwritten in place. If that fails, e.g. because the
+                    // file is locked, the code falls through to the rename-then-copy path.
+                    if (!text3.EndsWith("/PS5Translator.App.exe", StringComparison.OrdinalIgnoreCase) && !text3.EndsWith("/PS5Translator.GUI.exe", StringComparison.OrdinalIgnoreCase))
+                    {
+                        try
+                        {
+                            File.Copy(text3, text4, overwrite: true);
+                            DeleteBackupFile(text4);
+                            flag = true;
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    if (flag)
+                    {
+                        continue;
+                    }
+                    string text5 = GetBackupPath(text4);
+                    // The backup is recorded right after the move, so rollback can restore it even
+                    // if the following copy throws.
+                    File.Move(text4, text5);
+                    list.Add((text4, text5));
+                    File.Copy(text3, text4, overwrite: true);
+                    DeleteBackupFile(text4);
+                }
+                // Backups are removed only after every file is in place. Failures are ignored, so
+                // a backup of a file still in use stays behind for a later cleanup.
+                foreach (var item in list)
+                {
+                    string path2 = item.Backup;
+                    try
+                    {
+                        File.Delete(path2);
+                    }
+                    catch
+                    {
+                    }
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                foreach (string text6 in list2)
+                {
+                    try
+                    {
+                        if (File.Exists(text6))
+                        {
+                            File.Delete(text6);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+                // Restores in reverse order of renaming. An existing target is deleted first
+                // because File.Move does not overwrite.
+                for (int num = list.Count - 1; num >= 0; num--)
+                {
+                    var (target, backup) = list[num];
+                    try
+                    {
+                        if (File.Exists(backup))
+                        {
+                            if (File.Exists(target))
+                            {
+                                File.Delete(target);
+                            }
+                            File.Move(backup, target);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
+                return false;
+            }
+        }
+
+        private static string GetBackupPath(string targetPath)
+        {
+            string path = targetPath + ".old_";
+            if (!File.Exists(path))
+            {
+                return path;
+            }
+            try
+            {
+                File.Delete(path);
+                return path;
+            }
+            catch
+            {
+                return targetPath + "." + Environment.ProcessId + ".old_";
+            }
+        }
+
+        /// <summary>
+        /// The "*.old_*" pattern matches both backup name forms. All errors are swallowed.
+        /// </summary>
+        private static void DeleteBackupFiles(string directory)
+        {
+            if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory))
+            {
+                return;
+            }
+            try
+            {
+                string[] files = Directory.EnumerateFiles(directory, "*.old_*", SearchOption.AllDirectories).ToArray();
+                string[] array = files;
+                foreach (string text in array)
+                {
+                    try
+                    {
+                        File.Delete(text);
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private static void ExtractZip(string zipPath, string destinationDir)
+        {
+            // The trailing separator keeps a sibling such as "C:\dest2" from passing the prefix
+            // test.
+            string text = Path.GetFullPath(destinationDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            using ZipArchive zipArchive = ZipFile.OpenRead(zipPath);
+            foreach (ZipArchiveEntry entry in zipArchive.Entries)
+            {
+                // Entries with an empty Name are folder entries and carry no data.
+                if (string.IsNullOrEmpty(entry.Name))
+                {
+                    continue;
+                }
+                string text2 = Path.GetFullPath(Path.Combine(destinationDir, entry.FullName));
+                if (!text2.StartsWith(text, StringComparison.OrdinalIgnoreCase))
+                {
+                    // One entry resolving outside the destination aborts the whole extraction.
+                    throw new InvalidDataException("ZIP 条目路径越界：" + entry.FullName);
+                }
+                string directoryName = Path.GetDirectoryName(text2);
+                if (!string.IsNullOrEmpty(directoryName))
+                {
+                    Directory.CreateDirectory(directoryName);
+                }
+                entry.ExtractToFile(text2, overwrite: true);
+            }
+        }
+
+        /// <summary>
+        /// Failures are ignored. The staged update is then not reloadable, because LoadManifest
+        /// returns null when the file is missing.
+        /// </summary>
+        private static void WriteManifest(string workDir, string payloadDir, string targetExeName, string targetExeSha256, AppReleaseInfo release)
+        {
+            try
+            {
+                // Stored relative to workDir; LoadManifest resolves it against the same folder.
+                string value = Path.GetRelativePath(workDir, payloadDir);
+                PersistedStagedUpdateManifest obj = new PersistedStagedUpdateManifest
+                {
+                    Version = release.Version,
+                    TagName = release.TagName,
+                    ReleaseName = release.ReleaseName,
+                    ReleaseNotes = release.ReleaseNotes,
+                    HtmlUrl = release.HtmlUrl,
+                    PublishedAtUtc = release.PublishedAtUtc
+                };
+                obj.AssetSizeBytes = release.PreferredAsset?.SizeBytes ?? 0;
+                obj.ExpectedSha256 = release.ExpectedSha256;
+                obj.PayloadRelativeDir = value;
+                obj.TargetExeName = targetExeName;
+                obj.TargetExeSha256 = targetExeSha256;
+                PersistedStagedUpdateManifest persistedStagedUpdateManifest = obj;
+                persistedStagedUpdateManifest.ChangelogHistory = release.ChangelogHistory?.Select((AppReleaseChangelogItem item) => new PersistedChangelogEntry
+                {
+                    Version = item.Version,
+                    ReleaseName = item.ReleaseName,
+                    Notes = item.Notes,
+                    PublishedAtUtc = item.PublishedAtUtc
+                }).ToList();
+                string contents = JsonSerializer.Serialize(persistedStagedUpdateManifest, new JsonSerializerOptions
+                {
+                    WriteIndented = true
+                });
+                File.WriteAllText(Path.Combine(workDir, "staged-update.json"), contents, Encoding.UTF8);
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Returns null on any failure: missing or unreadable file, empty version, payload folder
+        /// outside workDir, missing exe hash, missing exe, or hash mismatch.
+        /// </summary>
+        private static StagedWindowsUpdate? LoadManifest(string workDir, string installDir, string defaultExeName)
+        {
+            try
+            {
+                string value = Path.Combine(workDir, "staged-update.json");
+                if (!File.Exists(value))
+                {
+                    return null;
+                }
+                PersistedStagedUpdateManifest? manifest = JsonSerializer.Deserialize<PersistedStagedUpdateManifest>(File.ReadAllText(value, Encoding.UTF8));
+                if (manifest == null || string.IsNullOrWhiteSpace(manifest.Version))
+                {
+                    return null;
+                }
+                string text = Path.GetFullPath(workDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string text2 = Path.GetFullPath(Path.Combine(text, manifest.PayloadRelativeDir));
+                if (!text2.Equals(text, StringComparison.OrdinalIgnoreCase) && !text2.StartsWith(text + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                {
+                    return null;
+                }
+                // GetFileName drops any folder part, so the exe is always looked up directly in
+                // the payload folder.
+                string text3 = (string.IsNullOrWhiteSpace(manifest.TargetExeName) ? defaultExeName : Path.GetFileName(manifest.TargetExeName));
+                if (string.IsNullOrWhiteSpace(manifest.TargetExeSha256))
+                {
+                    return null;
+                }
+                string path = Path.Combine(text2, text3);
+                if (!File.Exists(path))
+                {
+                    return null;
+                }
+                using FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                if (!string.Equals(Convert.ToHexString(SHA256.HashData(fileStream)).ToLowerInvariant(), manifest.TargetExeSha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    return null;
+                }
+                // An asset is rebuilt only when a positive size was saved.
+                GitHubReleaseAssetInfo? gitHubReleaseAssetInfo = ((manifest.AssetSizeBytes > 0) ? new GitHubReleaseAssetInfo(text3, manifest.HtmlUrl, manifest.AssetSizeBytes, manifest.PublishedAtUtc, manifest.ExpectedSha256) : null);
+                string version = manifest.Version;
+                string tagName = (string.IsNullOrWhiteSpace(manifest.TagName) ? ("v" + manifest.Version) : manifest.TagName);
+                string releaseName = (string.IsNullOrWhiteSpace(manifest.ReleaseName) ? ("v" + manifest.Version) : manifest.ReleaseName);
+                string notes = manifest.ReleaseNotes ?? string.Empty;
+                string htmlUrl = (string.IsNullOrWhiteSpace(manifest.HtmlUrl) ? "https://github.com/example-dev/PS5Translator-Returns/releases" : manifest.HtmlUrl);
+                // An unset date falls back to the load time.
+                DateTimeOffset publishedAtUtc = ((!(manifest.PublishedAtUtc == default(DateTimeOffset))) ? manifest.PublishedAtUtc : DateTimeOffset.UtcNow);
+                GitHubReleaseAssetInfo? preferredAsset = gitHubReleaseAssetInfo;
+                string expectedSha = manifest.ExpectedSha256;
+                IReadOnlyList<GitHubReleaseAssetInfo> downloadAssets = ((gitHubReleaseAssetInfo != null) ? [gitHubReleaseAssetInfo] : []);
+                List<PersistedChangelogEntry> changelogHistory = manifest.ChangelogHistory;
+                List<AppReleaseChangelogItem> changelogHistory2;
+                if (changelogHistory == null)
+                {
+                    changelogHistory2 = null;
+                }
+                else
+                {
+                    changelogHistory2 = changelogHistory.Select((PersistedChangelogEntry entry) => new AppReleaseChangelogItem(entry.Version, entry.ReleaseName, entry.Notes, entry.PublishedAtUtc)).ToList();
+                }
+                return new StagedWindowsUpdate(manifest.Version, text2, installDir, text3, workDir, new AppReleaseInfo(version, tagName, releaseName, notes, htmlUrl, publishedAtUtc, preferredAsset, expectedSha, downloadAssets, changelogHistory2));
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Deletes every sibling under the updates root except keepDir, compared by full path,
+        /// ignoring case and trailing separators.
+        /// </summary>
+        private static void DeleteOtherUpdateDirectories(string keepDir)
+        {
+            string text = GetUpdatesRoot();
+            if (!Directory.Exists(text))
+            {
+                return;
+            }
+            string text2 = Path.GetFullPath(keepDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            try
+            {
+                string[] directories = Directory.GetDirectories(text);
+                for (int i = 0; i < directories.Length; i++)
+                {
+                    string text3 = directories[i];
+                    if (string.Equals(Path.GetFullPath(text3).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), text2, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+                    DeleteDirectory(text3);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private static void DeleteDirectory(string directory)
+        {
+            try
+            {
+                if (Directory.Exists(directory))
+                {
+                    Directory.Delete(directory, recursive: true);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private static void DeleteBackupFile(string targetPath)
+        {
+            try
+            {
+                File.Delete(targetPath + ".old_");
+            }
+            catch
+            {
+            }
+        }
+
+        private static string GetInstallDirectory(out string exeName)
+        {
+            // ProcessPath can be null. The base directory is used then, and the exe name falls
+            // back to the default.
+            string text = Environment.ProcessPath ?? string.Empty;
+            string text2;
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                text2 = AppContext.BaseDirectory;
+            }
+            else
+            {
+                text2 = Path.GetDirectoryName(text) ?? AppContext.BaseDirectory;
+            }
+            // Trimming first normalizes e.g. "C:\App\" to "C:\App".
+            string result = Path.GetFullPath(text2.TrimEnd('\\', '/'));
+            exeName = (string.IsNullOrWhiteSpace(text) ? "PS5Translator.App.exe" : Path.GetFileName(text));
+            return result;
+        }
+
+        private static string GetUpdatesRoot()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PS5Translator", "updates");
+        }
+
+        /// <summary>
+        /// Prefers the per-user updates folder. If it cannot be created or written, a unique temp
+        /// folder is used, e.g. "PS5Translator-v1.2.3-" plus 32 hex digits.
+        /// </summary>
+        private static string CreateWorkDirectory(string version)
+        {
+            string path = Path.Combine(GetUpdatesRoot(), "v" + version);
+            try
+            {
+                Directory.CreateDirectory(path);
+                if (CanWriteToDirectory(path))
+                {
+                    return path;
+                }
+            }
+            catch
+            {
+            }
+            string value = Path.Combine(Path.GetTempPath(), $"PS5Translator-v{version}-{Guid.NewGuid():N}");
+            Directory.CreateDirectory(value);
+            return value;
+        }
+
+        /// <summary>
+        /// Search order: known names at the top level, then any matching exe anywhere below, then a
+        /// single top-level subfolder. If none match, extractDir and the given name are returned.
+        /// </summary>
+        private static string ResolvePayloadDirectory(string extractDir, string targetExeName, out string resolvedExeName)
+        {
+            resolvedExeName = targetExeName;
+            string? text = FindTargetExe(extractDir, targetExeName);
+            if (text != null)
+            {
+                resolvedExeName = Path.GetFileName(text);
+                return extractDir;
+            }
+            string? text2 = Directory.EnumerateFiles(extractDir, "PS5Translator*.exe", SearchOption.AllDirectories)
+                .FirstOrDefault((string file) =>
+                    string.Equals(Path.GetFileName(file), "PS5Translator.App.exe", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(Path.GetFileName(file), "PS5Translator-WPF.exe", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(Path.GetFileName(file), targetExeName, StringComparison.OrdinalIgnoreCase));
+            if (text2 != null)
+            {
+                resolvedExeName = Path.GetFileName(text2);
+                return Path.GetDirectoryName(text2) ?? extractDir;
+            }
+            string[] directories = Directory.GetDirectories(extractDir);
+            if (directories.Length == 1)
+            {
+                string? text3 = FindTargetExe(directories[0], targetExeName);
+                if (text3 != null)
+                {
+                    resolvedExeName = Path.GetFileName(text3);
+                    return directories[0];
+                }
+            }
+            return extractDir;
+        }
+
+        private static string? FindTargetExe(string directory, string targetExeName)
+        {
+            // Candidates are tried in order, so the given name wins over the defaults.
+            for (int i = 0; i < new string?[3] { targetExeName, "PS5Translator.App.exe", "PS5Translator-WPF.exe" }.Length; i++)
+            {
+                string? text = new string?[3] { targetExeName, "PS5Translator.App.exe", "PS5Translator-WPF.exe" }[i];
+                string text2 = Path.Combine(directory, text);
+                if (File.Exists(text2))
+                {
+                    return text2;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Writes and deletes a uniquely named probe file. Any exception, including a missing
+        /// folder, counts as not writable.
+        /// </summary>
+        private static bool CanWriteToDirectory(string directory)
+        {
+            try
+            {
+                string path = Path.Combine(directory, $".write_probe_{Guid.NewGuid():N}.tmp");
+                File.WriteAllText(path, "ok");
+                File.Delete(path);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static string BuildHelperScript(int processId, string payloadDir, string installDir, string targetExePath, string cleanupDir)
+        {
+            return $"@echo off\r\necho helper {processId} {QuoteForScript(payloadDir)} {QuoteForScript(installDir)} {QuoteForScript(targetExePath)} {QuoteForScript(cleanupDir)}\r\n";
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using C;
+using PS5Translator.Core.LanServer;
+
+namespace App.Composition;
+
+public sealed class CompositionRoot {
+    public readonly EventBus Connection;
+    public readonly global::b.D SharedState;
+    public readonly TvCompanionPanel ServerManager;
+    public readonly TvOverlayPresenter DeviceController;
+    public readonly TvCompanionController TvSession;
+
+    public CompositionRoot(EventBus lanBridge, c.DialogOwner lanRelayClient, System.Net.Http.HttpClient http, MainWindowCallbacks lanHostForAutoStart,
+        MainWindowControls lanLogTranslator) {
+        Connection = lanBridge;
+        SharedState = new global::b.D();
+        ServerManager = new TvCompanionPanel(lanBridge, SharedState, lanHostForAutoStart, lanLogTranslator);
+        // The lambda reads ActiveServer each time it is called, so the presenter reaches whichever
+        // server is running then, not one fixed at construction.
+        DeviceController = new TvOverlayPresenter(lanBridge, SharedState, lanHostForAutoStart, lanLogTranslator, () => ServerManager.ActiveServer);
+        TvSession = new TvCompanionController(lanBridge, lanRelayClient, http, SharedState, lanHostForAutoStart, lanLogTranslator, () => ServerManager.ActiveServer, () => ServerManager.StartServerIfNeeded());
+        // Callbacks are set after construction because the panel exists before the presenter and
+        // controller it calls into.
+        ServerManager.SetRefreshCallback(() => DeviceController.RefreshOverlay());
+        ServerManager.SetTvCallbacks(connectedTv => TvSession.OnDeviceConnected(connectedTv), () => TvSession.Refresh(), (baseUrl, sessionId, onLog, ct) => TvSession.ConnectAsync(baseUrl, sessionId, onLog, ct), () => TvSession.Shutdown());
+        ServerManager.remoteLayoutCallback = (scriptId, cookiesC2, backPercent, userClosed) => DeviceController.ApplyProfileOverrides(scriptId, cookiesC2, backPercent, userClosed);
+        // Runs only after every callback above is wired.
+        TvSession.Refresh();
+    }
+}

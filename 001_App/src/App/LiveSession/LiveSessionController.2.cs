@@ -1,0 +1,275 @@
+using App.Composition;
+using Microsoft.Win32;
+using PS5Translator.Core.Dictionary;
+using PS5Translator.Core.Modules.LiveSession;
+using PS5Translator.Windows.Modules.LiveSessionAndCapture;
+using PS5Translator.Windows.Services;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+namespace App.LiveSession;
+public sealed partial class LiveSessionController
+{
+	public void BrowseAndValidateDictionary()
+	{
+		OpenFileDialog dialog = new OpenFileDialog
+		{
+			Filter = "词库文件 (*.*)|*.*"
+		};
+		if (dialog.ShowDialog() != true)
+		{
+			return;
+		}
+		DictionaryValidationReport dictionaryValidationReport = DictionaryIntegrity.ValidateFile(dialog.FileName);
+		List<string> list = new List<string>
+		{
+			"当前选择：" + Path.GetFileName(dialog.FileName),
+			"格式状态：" + (dictionaryValidationReport.IsValid ? "通过" : "需要修正"),
+			$"有效词数：{dictionaryValidationReport.ValidEntries} / 有效行：{dictionaryValidationReport.TotalNonEmptyLines}",
+			$"精确同键歧义：{dictionaryValidationReport.AmbiguousExactKeys}"
+		};
+		// Only the first 30 errors are listed; the counts above still cover the whole file.
+		foreach (DictionaryValidationError item in dictionaryValidationReport.Errors.Take(30))
+		{
+			list.Add($"第 {item.LineNumber} 行：{item.Message}");
+		}
+		if (controls.LogSearchBox != null)
+		{
+			controls.LogSearchBox.Text = string.Join(Environment.NewLine, list);
+		}
+	}
+	public void RunDictionaryLookup()
+	{
+		// Only the lookup itself is timed. F0 rounds the time, so 0.4 ms shows as 0 ms.
+		Stopwatch stopwatch = Stopwatch.StartNew();
+		DictionaryLookupResult dictionaryLookupResult = services.Services.LookupForDiagnostics(controls.LogFilterBox?.Text ?? string.Empty);
+		stopwatch.Stop();
+		if (controls.LogSearchBox != null)
+		{
+			controls.LogSearchBox.Text = $"匹配状态：{dictionaryLookupResult.Status}；方式：{dictionaryLookupResult.Method}；耗时 {stopwatch.Elapsed.TotalMilliseconds:F0} ms；分数 {dictionaryLookupResult.Score:F0}\r\n原文：{dictionaryLookupResult.MatchedEn}\r\n译文：{dictionaryLookupResult.Translation}\r\n说明：{dictionaryLookupResult.Reason}";
+		}
+	}
+	public void ApplyAudioOptions()
+	{
+		bool playbackEnabled = controls.FallbackCheck?.IsChecked == true;
+		// The router stops even when there is no live audio session to update.
+		if (!playbackEnabled)
+		{
+			audioRouter?.Stop();
+		}
+		if (liveAudio == null)
+		{
+			return;
+		}
+		liveAudio.Options.EnableAudioPlayback = playbackEnabled;
+		// Status, overlay reset and save are skipped while UI settings are loading or when not
+		// signed in.
+		if (!recorder.IsLoadingUiSettings && services.IsSignedIn())
+		{
+			SetStatus(playbackEnabled ? "回放器音录制解码已开启" : (recorder.IsVoiceOnlyChecked ? "选音轨播放器安全模式（已开启）" : "正在收听"), LiveSessionStatusTone.Info);
+			recorder.ResetOverlayState();
+			recorder.SaveSettings();
+		}
+	}
+	public void SetPlaceholderVisual(bool isRunning)
+	{
+		// The pipeline state is updated before the control check, so it changes even when the
+		// header controls are absent.
+		frameSink.SetPipelineRunning(isRunning);
+		if (controls.TitleButton == null || controls.HeaderLabel == null || controls.TitleIcon == null)
+		{
+			return;
+		}
+		if (isRunning)
+		{
+			controls.HeaderLabel.Text = "停止";
+			// A missing resource leaves the current icon or style unchanged.
+			if (services.ResolveValue("RunningIconGeometry") is Geometry runningIcon)
+			{
+				controls.TitleIcon.Data = runningIcon;
+			}
+			if (services.ResolveValue("RunningButtonStyle") is Style runningStyle)
+			{
+				controls.TitleButton.Style = runningStyle;
+			}
+		}
+		else
+		{
+			controls.HeaderLabel.Text = "开始";
+			if (services.ResolveValue("IdleIconGeometry") is Geometry idleIcon)
+			{
+				controls.TitleIcon.Data = idleIcon;
+			}
+			if (services.ResolveValue("IdleButtonStyle") is Style idleStyle)
+			{
+				controls.TitleButton.Style = idleStyle;
+			}
+		}
+	}
+	private void ScheduleRefreshIfNeeded()
+	{
+		// Returns early only on the UI thread with the pin box explicitly unchecked; an
+		// indeterminate (null) pin box, or any call from another thread, still queues the upload
+		// on the thread pool.
+		if (services.UiDispatcher.CheckAccess() && controls.HistoryPinCheck?.IsChecked == false)
+		{
+			return;
+		}
+		_ = Task.Run(UploadSourceBatchAsync);
+	}
+	private bool HasActiveCapture()
+	{
+		if (pipeline != null && pipeline.IsRunning)
+		{
+			return true;
+		}
+		if (liveAudio != null && liveAudio.IsRunning)
+		{
+			return true;
+		}
+		return activeCapture != null;
+	}
+	private void ApplyAwakeLevel()
+	{
+		DisplayAwakeLevel level = AwakeLevelCalculator.Resolve(captureState, captureState is CaptureCardSource, HasActiveCapture(), keepAwakeSetting, captureProcessName);
+		awakeLevelSink.Apply(level);
+	}
+	private bool ShouldSkipPlayback()
+	{
+		// A capture card always skips playback. A frame source skips unless it is a headless TV
+		// companion or fatally disconnected. Any other state, including null, plays.
+		if (captureState is CaptureCardSource)
+		{
+			return true;
+		}
+		return captureState is FrameSource frameSource && !frameSource.IsHeadlessTvCompanion && !frameSource.IsFatalDisconnected;
+	}
+	private bool MatchesSelectedDevice(int sourceIndex)
+	{
+		bool isCaptureCard = captureState is CaptureCardSource;
+		string activeDeviceId = (captureState as CaptureCardSource)?.DeviceId;
+		string selectedDeviceId = (controls.EngineCombo?.SelectedItem as CaptureCardDeviceInfo)?.DeviceId;
+		return DeviceNameFormatter.MatchesDevice(sourceIndex, captureState, isCaptureCard, activeDeviceId, selectedDeviceId);
+	}
+	private bool IsGamePlayerVisibleFor(int sourceIndex)
+	{
+		return DeviceNameFormatter.IsPlayerVisible(sourceIndex, frameSink.IsGamePlayerVisible, captureState, captureState is CaptureCardSource);
+	}
+	private void ResetPlaceholders()
+	{
+		SetPlaceholderVisual(false);
+		controls.StatusDot?.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "StatusIdleBrush");
+		if (controls.TitleLabel != null)
+		{
+			controls.TitleLabel.Text = "未开始";
+		}
+	}
+	private void SyncSourceFromState()
+	{
+		if (captureState is FrameSource frameSource)
+		{
+			frameSink.ReattachSession(frameSource);
+			return;
+		}
+		if (captureState is CaptureCardSource captureCard)
+		{
+			frameSink.AttachCaptureCardSession(captureCard);
+		}
+	}
+	private void CloseOtherWindows(int sourceIndex)
+	{
+		// Only source 0 with a selected window acts on that window. Every other case activates all
+		// non-minimized, game-related windows.
+		if (sourceIndex == 0 && controls.SecondaryLanguageCombo?.SelectedItem is CapturableWindowInfo selected)
+		{
+			// A zero handle returns without refreshing the preview.
+			if (selected.Handle == IntPtr.Zero)
+			{
+				return;
+			}
+			// With auto-detect on, a visible window is minimized; a window that is already
+			// minimized is activated instead.
+			if (controls.AutoDetectCheck?.IsChecked == true && !AppStartup.IsWindowMinimized(selected.Handle))
+			{
+				AppStartup.MinimizeWindow(selected.Handle);
+			}
+			else
+			{
+				AppStartup.ActivateWindow(selected.Handle);
+			}
+			RefreshWindowPreview();
+			return;
+		}
+		foreach (CapturableWindowInfo window in WindowCaptureSource.ListCapturableWindows())
+		{
+			if (!window.IsMinimized && window.IsGameRelated)
+			{
+				AppStartup.ActivateWindow(window.Handle);
+			}
+		}
+	}
+	public Task<CaptureSourceBase> GetSelectedSourceAsync()
+	{
+		// A null combo falls back to index 0, while a combo with no selection passes -1.
+		return LoadSourceAsync(controls.PrimaryLanguageCombo?.SelectedIndex ?? 0, CancellationToken.None);
+	}
+	private void ReloadWindowsFor(CapturableWindowInfo window)
+	{
+		if (controls.SecondaryLanguageCombo != null)
+		{
+			// The flag stays raised while the list and selection are replaced, and the finally
+			// block clears it even if listing windows throws.
+			isRefreshingWindows = true;
+			try
+			{
+				IReadOnlyList<CapturableWindowInfo> monitors = WindowCaptureSource.ListMonitors();
+				IReadOnlyList<CapturableWindowInfo> windows = WindowCaptureSource.ListCapturableWindows();
+				List<CapturableWindowInfo> items = new List<CapturableWindowInfo>(monitors.Count + windows.Count);
+				items.AddRange(monitors);
+				items.AddRange(windows);
+				controls.SecondaryLanguageCombo.ItemsSource = items;
+				// Monitors come before windows. If no listed entry has the same handle, the passed
+				// window object itself is selected.
+				controls.SecondaryLanguageCombo.SelectedItem = items.FirstOrDefault(item => item.Handle == window.Handle) ?? window;
+			}
+			finally
+			{
+				isRefreshingWindows = false;
+			}
+		}
+		captureProcessName = window.ProcessName;
+		services.ConnectTv();
+		services.ProfileProvider()?.SetWindow(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
+		services.ReloadDictionaries();
+		RefreshWindowPreview();
+		pipeline?.Invalidate();
+		ApplyAwakeLevel();
+		ClearOverlayHold(true);
+		recorder.ApplyOverlayBounds();
+		SetStatus("已选择捕获窗口：" + window.Title, LiveSessionStatusTone.Success);
+	}
+	public void ApplySettings()
+	{
+		if (pipeline != null)
+		{
+			// Filters are assigned before ApplyFilters so that the new options are the ones
+			// applied.
+			pipeline.Options.Filters = BuildFilterOptions();
+			pipeline.ApplyFilters();
+		}
+		if (controls.VoiceCombo?.SelectedIndex == 3)
+		{
+			isApplyingFilters = false;
+		}
+		if (!recorder.IsLoadingUiSettings && services.IsSignedIn())
+		{
+			recorder.SaveSettings();
+		}
+	}
+}

@@ -1,0 +1,206 @@
+using App.Composition;
+using B;
+using C;
+using c;
+using PS5Translator.Windows.Modules.LiveSessionAndCapture;
+using PS5Translator.Windows.Views;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace App.LiveSession;
+
+public sealed partial class LiveSessionController
+{
+    private async Task ReportErrorAsync(string? message)
+    {
+        // This call waits, so an error report queues behind a running connect instead of being
+        // dropped.
+        await operationGate.WaitAsync();
+        try
+        {
+            // Skip the report if a capture is running or still held in state.
+            if (HasActiveCapture() || captureState != null)
+            {
+                return;
+            }
+
+            if (!string.IsNullOrWhiteSpace(message))
+            {
+                SetStatus(message!, LiveSessionStatusTone.Info);
+            }
+
+            await FinishAsync(message);
+        }
+        finally
+        {
+            operationGate.Release();
+        }
+    }
+
+    private async Task WaitForSetupAsync(int mode)
+    {
+        SetStatus(EmbeddedResourceStore.Lookup(2374, 71210, 34, -160156127), LiveSessionStatusTone.Info);
+        services.f.Invoke();
+        services.fse.D();
+        frameSink.B((string?)null);
+
+        var oldPipeline = pipeline;
+        // The field is cleared before awaiting so nothing later reaches the pipeline being
+        // disposed.
+        pipeline = null;
+
+        if (oldPipeline is not null)
+        {
+            try
+            {
+                // Disposal is capped at 1500 ms; if it runs longer, teardown goes on while it
+                // finishes. WhenAny never rethrows its fault, so the catch only sees a synchronous
+                // throw.
+                await Task.WhenAny(oldPipeline.DisposeAsync().AsTask(), Task.Delay(1500));
+            }
+            catch
+            {
+            }
+        }
+
+        ResetPlaceholders();
+        ClearOverlayHold(true);
+        ApplyAwakeLevel();
+        if (EntitlementKeys.C())
+        {
+            services.ftx.Invoke();
+        }
+
+        bus.A<SessionStatusEvent>(new SessionStatusEvent(false, mode, ResolveGameId()));
+
+        var eventBus = bus;
+        bool B = !PronounLabelResolver.B(ResolveGameId());
+        bool Aa = mode == 1 || mode == 3 || mode == 4;
+        eventBus.A<CaptureOptions>(new CaptureOptions(false, B, Aa));
+
+        recorder.b(false);
+        services.F.Invoke();
+
+        ScheduleRefreshIfNeeded();
+        SetStatus(EmbeddedResourceStore.Lookup(2375, 71244, 84, -647644521), LiveSessionStatusTone.Neutral);
+
+        SubtitleOverlayWindow? subtitle = recorder.ActiveSubtitleOverlay;
+        if (subtitle is not null)
+        {
+            subtitle.ClearSubtitle();
+        }
+    }
+
+    private async Task<(bool ShouldStop, string? ErrorMessage)> ConnectCaptureAsync()
+    {
+        // Non-blocking: if another start or stop holds the gate, return at once without queuing.
+        // This return sits outside the try, so the finally never releases a gate this call did not
+        // take.
+        if (!operationGate.Wait(0))
+        {
+            return (HasActiveCapture(), null);
+        }
+
+        if ((object?)controls.fpi != null)
+        {
+            controls.fpi!.IsEnabled = false;
+        }
+        frameSink.c(true);
+
+        try
+        {
+            try
+            {
+                int selectedMode = controls.fpz?.SelectedIndex ?? 0;
+                if (HasActiveCapture())
+                {
+                    // A negative keepAwakeSetting falls back to the selected mode.
+                    int stopMode = ((keepAwakeSetting >= 0) ? keepAwakeSetting : selectedMode);
+                    if (IsGamePlayerVisibleFor(stopMode))
+                    {
+                        await WaitForSetupAsync(stopMode);
+                    }
+                    else
+                    {
+                        await FinishAsync(null);
+                    }
+                    // With a capture running this call acts as a stop and never starts a new one.
+                    return (false, null);
+                }
+
+                if (!services.ftw.Invoke())
+                {
+                    return (false, EmbeddedResourceStore.Lookup(2376, 71328, 88, -1721882883));
+                }
+
+                bool? isChecked = controls.fqg?.IsChecked;
+                if (DeviceNameFormatter.A(selectedMode, (isChecked != null && !isChecked!.Value), services.ftc.Invoke()))
+                {
+                    services.c.Invoke();
+                }
+
+                var server = services.fsh.Invoke();
+                if (server != null && server.IsRunning)
+                {
+                    server.A(recorder.C(), default(CancellationToken));
+                }
+
+                if (selectedMode == 4)
+                {
+                    var readOnlyList = services.fsh.Invoke()?.a();
+                    if (readOnlyList != null && readOnlyList.Count > 0)
+                    {
+                        var target = readOnlyList[0];
+                        string saveResult = PlatformRules.A(target);
+                        SetStatus(saveResult, LiveSessionStatusTone.Warning);
+                        services.ftk.Invoke(target);
+                        return (false, saveResult);
+                    }
+                }
+
+                // Reached in mode 4 only when no target was listed above, since that branch
+                // returns.
+                if (selectedMode == 4)
+                {
+                    // 8787 is used when there is no server.
+                    int port = services.fsh.Invoke()?.Port ?? 8787;
+                    bus.A<LanInfoEvent>(new LanInfoEvent(ResolveGameId(), port));
+                }
+
+                if (DeviceNameFormatter.a(selectedMode) && !MatchesSelectedDevice(selectedMode))
+                {
+                    if (!frameSink.IsGamePlayerVisible)
+                    {
+                        frameSink.A((selectedMode == 1) ? GamePlayerMode.Fullscreen : GamePlayerMode.Windowed, false);
+                    }
+                    frameSink.D();
+                }
+
+                recorder.e();
+
+                if (selectedMode == 2)
+                {
+                    await StopAsync();
+                    return await TryRestoreAsync(selectedMode);
+                }
+
+                return await TryCaptureWindowAsync(selectedMode);
+            }
+            catch (Exception ex)
+            {
+                return await HandleFailureAsync(ex);
+            }
+        }
+        finally
+        {
+            // Runs on every path, including failures, so the control never stays disabled.
+            if ((object?)controls.fpi != null)
+            {
+                controls.fpi!.IsEnabled = true;
+            }
+            frameSink.c(false);
+            operationGate.Release();
+        }
+    }
+}

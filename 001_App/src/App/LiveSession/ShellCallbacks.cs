@@ -1,0 +1,62 @@
+using System.Net.Http;
+using System.Windows.Threading;
+using PS5Translator.Windows.Modules.Ps5Bridge;
+
+namespace App.LiveSession;
+
+/// <summary>
+/// Holds the callbacks the connection page uses to reach the main window.
+/// </summary>
+public sealed class ShellCallbacks
+{
+    /// <summary>
+    /// Every member is a readonly service or delegate, and none is checked for null. A missing
+    /// callback surfaces as a NullReferenceException at its first use.
+    /// </summary>
+    public readonly Dispatcher UiDispatcher;
+    public readonly HttpClient ApiClient;
+    public readonly Func<global::c.CaptureSourceBase> GetActiveFrameSource;
+    public readonly Func<int> GetCurrentIndex;
+    public readonly Func<bool> HasActiveSession;
+    public readonly Func<string, object> FindHostResource;
+    public readonly Action<string, Ps5ModuleStatusTone> ShowStatus;
+    public readonly Action<string> ShowMessage;
+    public readonly Action Refresh;
+    public readonly Action ReloadProfiles;
+    public readonly Func<string, string, bool> ConfirmOverwrite;
+    public readonly Func<string> ShowExportPairingSaveDialog;
+    public readonly Func<string> ShowImportPairingOpenDialog;
+    public readonly Func<global::B.StreamProfile> GetSelectedItem;
+    public readonly Action<global::B.StreamProfile, bool> SetItemSelected;
+    public readonly Func<Task> StartDiscoveryAsync;
+    /// <summary>
+    /// Returns an unnamed tuple, so callers rely on position: Item1 is the flag and Item2 the
+    /// message.
+    /// </summary>
+    public readonly Func<string, (bool, string)> CheckRemotePlayConflict;
+
+    /// <summary>
+    /// Delegates of matching shape, such as refresh and reloadProfiles or the two dialog Funcs, can
+    /// be swapped at the call site without a compile error.
+    /// </summary>
+    public ShellCallbacks(Dispatcher uiDispatcher, HttpClient apiClient, Func<global::c.CaptureSourceBase> getActiveFrameSource, Func<int> getCurrentIndex, Func<bool> hasActiveSession, Func<string, object> findHostResource, Action<string, Ps5ModuleStatusTone> showStatus, Action<string> showMessage, Action refresh, Action reloadProfiles, Func<string, string, bool> confirmOverwrite, Func<string> showExportPairingSaveDialog, Func<string> showImportPairingOpenDialog, Func<global::B.StreamProfile> getSelectedItem, Action<global::B.StreamProfile, bool> setItemSelected, Func<Task> startDiscoveryAsync, Func<string, (bool, string)> checkRemotePlayConflictWithMainPsn)
+    {
+        UiDispatcher = uiDispatcher;
+        ApiClient = apiClient;
+        GetActiveFrameSource = getActiveFrameSource;
+        GetCurrentIndex = getCurrentIndex;
+        HasActiveSession = hasActiveSession;
+        FindHostResource = findHostResource;
+        ShowStatus = showStatus;
+        ShowMessage = showMessage;
+        Refresh = refresh;
+        ReloadProfiles = reloadProfiles;
+        ConfirmOverwrite = confirmOverwrite;
+        ShowExportPairingSaveDialog = showExportPairingSaveDialog;
+        ShowImportPairingOpenDialog = showImportPairingOpenDialog;
+        GetSelectedItem = getSelectedItem;
+        SetItemSelected = setItemSelected;
+        StartDiscoveryAsync = startDiscoveryAsync;
+        CheckRemotePlayConflict = checkRemotePlayConflictWithMainPsn;
+    }
+}

@@ -1,0 +1,165 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using App.LiveSession;
+
+namespace PS5Translator.Windows.Views
+{
+    /// <summary>
+    /// MainWindow.xaml 的交互逻辑
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private void OnWindowDeactivated(object sender, EventArgs e)
+        {
+            CloseGameAutocompletePopups();
+            CancelHotkeyRecording(true);
+        }
+
+        private void OnPopupsCloseRequested(object sender, EventArgs e)
+        {
+            CloseGameAutocompletePopups();
+        }
+
+        private void SetStatusAndLog(string msg)
+        {
+            // Safe to call from any thread: posts to the UI thread without waiting.
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                SetStatus(msg, StatusTone.Neutral);
+                AppendSystemLog(msg);
+            }));
+        }
+
+        private void NotifyPronounGuideLearned(string gid)
+        {
+            Dispatcher.BeginInvoke(new Action(() => OnPronounGuideLearnedInBackground(gid)));
+        }
+
+        private string GetGeminiApiKey()
+        {
+            // Returns null when AiService is null.
+            return AiService?.Coordinator.CachedPrimaryGeminiKey;
+        }
+
+        private LanServer2 GetActiveLanServer()
+        {
+            return ActiveLanServer;
+        }
+
+        private Localizer GetLocalizer()
+        {
+            return Fetcher;
+        }
+
+        private void ShowStatusMessage(string msg)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                SetStatus(msg, StatusTone.Neutral);
+                AppendSystemLog(msg);
+            }));
+        }
+
+        private void OnDarkTitleBarRequested(object sender, EventArgs e)
+        {
+            EnableWindowsDarkTitleBar();
+        }
+
+        private void OnWindowStateChanged(object sender, EventArgs e)
+        {
+            UpdateWindowChromeState();
+            UpdateThemeBackdropAnimationState();
+        }
+
+        private void OnThemeDependencyChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            UpdateThemeBackdropAnimationState();
+        }
+
+        private void StartSubtitleRoiSelection()
+        {
+            Dispatcher.BeginInvoke(new Action(() => RunSelectSubtitleRoi()));
+        }
+
+        private void StartQuickRoiTranslate()
+        {
+            Dispatcher.BeginInvoke(new Action(() => RunQuickRoiTranslate()));
+        }
+
+        private void StartFullScreenMenuTranslate()
+        {
+            Dispatcher.BeginInvoke(new Action(() => RunFullScreenMenuTranslate()));
+        }
+
+        private void StartFullScreenMenuTranslateAgain()
+        {
+            Dispatcher.BeginInvoke(new Action(() => RunFullScreenMenuTranslate()));
+        }
+
+        private void ForwardStateToGamePlayer(ControllerStateEventArgs state)
+        {
+            // Forwards only while a non-headless frame source is active and the player view is
+            // visible; a null Catalog skips it.
+            if (Catalog?.PipelineAndLogs.ActiveFrameSource is FrameSource { IsHeadlessTvCompanion: false } frameSource && Catalog.RoiAndMenu.IsGamePlayerVisible)
+            {
+                frameSource.A(ref state, false);
+            }
+        }
+
+        /// <summary>
+        /// Steps run in this order, and each failure before the last is swallowed so the later
+        /// flushes still run. Only the final step can throw to the caller.
+        /// </summary>
+        private async Task RunStartupChecksAsync()
+        {
+            if (Catalog != null)
+            {
+                try
+                {
+                    // ConfigureAwait(false) means code after this may run off the UI thread, so
+                    // nothing below may touch UI elements.
+                    await Catalog.PipelineAndLogs.N().ConfigureAwait(false);
+                }
+                catch
+                {
+                }
+            }
+
+            if (AiService?.Coordinator.IsAiSettingsDirty == true)
+            {
+                try
+                {
+                    await SaveAiSettingsAsync().ConfigureAwait(false);
+                }
+                catch
+                {
+                }
+            }
+
+            // Sends the heartbeat unless shutting down for self-update with C() false; a null
+            // Profile counts as not updating.
+            if (Profile?.gej.IsShuttingDownForSelfUpdate != true
+                || EntitlementKeys.C())
+            {
+                try
+                {
+                    // Waits at most 1100 ms for the heartbeat; a slow or faulted heartbeat is
+                    // neither cancelled nor rethrown, so exit continues.
+                    await Task.WhenAny(
+                        SendUsageHeartbeatSafeAsync(false),
+                        Task.Delay(1100)
+                    ).ConfigureAwait(false);
+                }
+                catch
+                {
+                }
+            }
+
+            if (DownloadQueue != null)
+            {
+                await DownloadQueue.dwa.B().ConfigureAwait(false);
+            }
+        }
+    }
+}

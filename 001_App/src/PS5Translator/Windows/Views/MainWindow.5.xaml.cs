@@ -1,0 +1,385 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace PS5Translator.Windows.Views
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// Close is always cancelled because shutdown runs asynchronously. The process ends through
+        /// Environment.Exit, not through the normal close.
+        /// </summary>
+        private async void OnClosing(object sender, CancelEventArgs e)
+        {
+            // Any further close request while shutdown is running is cancelled and ignored.
+            if (isAutoUpdateModalOpen)
+            {
+                e.Cancel = true;
+                return;
+            }
+
+            isAutoUpdateModalOpen = true;
+            e.Cancel = true;
+            // True when the box is checked or not present (null); only an explicit unchecked state
+            // gives false. It is read before any window is hidden.
+            bool clearDataOnExit = ThemesTailCheckI?.IsChecked != false;
+            DetachRuntimeLeaseWatchdog();
+            Profile?.gei.gin();
+            Player?.Controller.c();
+            Catalog?.C();
+            try
+            {
+                if (Application.Current != null)
+                {
+                    // ToArray takes a snapshot, because closing a window removes it from
+                    // Application.Current.Windows during the loop.
+                    foreach (Window window in Application.Current.Windows.OfType<Window>().ToArray())
+                    {
+                        if (window != this)
+                        {
+                            // Hide and Close are guarded separately so that a failure in one still
+                            // lets the other run, and one window cannot stop the rest.
+                            try
+                            {
+                                window.Hide();
+                            }
+                            catch
+                            {
+                            }
+
+                            try
+                            {
+                                window.Close();
+                            }
+                            catch
+                            {
+                            }
+                        }
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            // Settings are saved while the window is still shown; everything after this runs with
+            // the window hidden.
+            SaveUiSettings();
+            try
+            {
+                Hide();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                // Each disposal has its own guard so that one failing service does not skip the
+                // disposals after it.
+                Converter.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                gameRegistry.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                // Waits at most 2200 ms. If the checks take longer, shutdown continues without
+                // them. A fault in the checks task is not observed here.
+                await Task.WhenAny(Task.Run(new Func<Task>(RunStartupChecksAsync)), Task.Delay(2200));
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                Catalog?.PipelineAndLogs.w();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                Validator.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                Updater?.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                Patcher.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                Scheduler.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                Resolver.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                ApiClient.Dispose();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                DownloadClient.Dispose();
+            }
+            catch
+            {
+            }
+
+            // The self-update path applies the deferred staged update, if there is one, instead of
+            // discarding it.
+            if (Profile?.gej.IsShuttingDownForSelfUpdate ?? false)
+            {
+                if (Profile.gej.DeferredStagedRestartUpdate != null)
+                {
+                    try
+                    {
+                        global::App.Composition.AppUpdater.ApplyStagedUpdate(Profile.gej.DeferredStagedRestartUpdate, true);
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                Environment.Exit(0);
+            }
+            else
+            {
+                if (clearDataOnExit)
+                {
+                    try
+                    {
+                        global::App.Composition.AppUpdater.DiscardStagedUpdate();
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                Environment.Exit(0);
+            }
+        }
+
+        /// <summary>
+        /// This is an async void handler, so exceptions after the first await are not returned to
+        /// the caller.
+        /// </summary>
+        private async void MainWindow_Loaded(object? sender, RoutedEventArgs? e)
+        {
+            ProgressText.Text = global::App.Composition.EmbeddedResourceStore.Lookup(207, 6557, 5, -1640691927) + global::C.DeviceNameFormatter.A(Resolver.Name);
+            RefreshNativeBridgeStatus();
+            Catalog?.PipelineAndLogs.a(past: true, effective: false);
+            if (Catalog != null)
+            {
+                await Catalog.PipelineAndLogs.B(false);
+            }
+
+            Catalog?.RoiAndMenu.E();
+            RefreshPiperInstallState();
+            RefreshVieNeuInstallState();
+            PopulateSpeakerVoiceCombo();
+            global::B.LicenseEvaluator.A((global::c.DialogOwner)ImageCache, null);
+            // The license is evaluated before the lease watchdog is attached and before presets
+            // load.
+            await global::B.LicenseEvaluator.A(global::B.EntitlementKeys.DefaultEd25519PublicKey, default(CancellationToken));
+            AttachRuntimeLeaseWatchdog();
+            LoadOrInitializePresets(!(Catalog?.a() ?? false));
+            RefreshTtsVoicePreviewButtons();
+            await LoadOrAutoImportPs5CredentialsAsync();
+            global::App.Composition.AppUpdater.a();
+            InitializeHelpAndAboutHeader();
+            UpdateContextualVisibility();
+            UpdateInlineSubtitlePreview();
+            ApplyTtsSettings();
+            ApplyPronounSettings();
+
+            // When locked, the entitlement sync is awaited. It may start a self-update shutdown,
+            // and then the rest of startup is skipped.
+            var entitlementState = global::B.LicenseEvaluator.A(default(DateTimeOffset?));
+            bool entitledRuntimeActive = entitlementState.IsUnlocked;
+            if (!entitledRuntimeActive)
+            {
+                await SyncRuntimeEntitlementAndEnforceGateAsync(showDialogWhenRevoked: true, suppressDialogDuringStartup: false);
+                if (Profile?.gej.IsShuttingDownForSelfUpdate ?? false)
+                {
+                    return;
+                }
+            }
+
+            await RefreshDictionaryCatalogAndLoadAsync(Catalog?.PipelineAndLogs.SelectedDictionaryPath, ensurePeriodicCheck: true);
+            await LoadSavedAiKeysAsync();
+            // Controller and hotkey handlers are attached only after dictionaries and saved AI
+            // keys have loaded.
+            Converter.OnSelectRoiPressed += StartSubtitleRoiSelection;
+            Converter.OnQuickRoiTranslatePressed += StartQuickRoiTranslate;
+            Converter.OnMenuTranslatePressed += StartFullScreenMenuTranslate;
+            Catalog?.Hotkeys.A(this);
+            gameRegistry.OnL3R3ComboPressed += StartFullScreenMenuTranslateAgain;
+            gameRegistry.OnControllerStateChanged += ForwardStateToGamePlayer;
+            gameRegistry.A(this);
+            // The LAN server counts as enabled when DownloadQueue is null.
+            bool flag2 = DownloadQueue?.dvz.LanServerEnabled ?? true;
+            if (flag2 || (Catalog?.DesktopOverlay.b() ?? false))
+            {
+                DownloadQueue?.dvz.A(true);
+                // A port that is not a positive integer falls back to 8787. For example, "0" or
+                // "abc" gives 8787, and "9000" gives 9000.
+                int num2 = ((!int.TryParse(ThemesToolbarNameBox.Text, out var result) || result <= 0) ? 8787 : result);
+                // A blank pairing value becomes null; any other value is trimmed.
+                string pairing = (string.IsNullOrWhiteSpace(ThemesToolbarValueBox.Text) ? null : ThemesToolbarValueBox.Text.Trim());
+                StartLanServer(num2, pairing);
+            }
+            else
+            {
+                RefreshLanClientCountText();
+            }
+
+            RefreshTvGameAlignUi();
+            SyncSseStateToLanServer();
+            if (entitledRuntimeActive)
+            {
+                // When already unlocked, the sync runs without being awaited and its dialog is
+                // suppressed.
+                SyncRuntimeEntitlementAndEnforceGateAsync(showDialogWhenRevoked: false, suppressDialogDuringStartup: true);
+            }
+
+            SendUsageHeartbeatSafeAsync(true);
+            if (ThemesTailCheckI?.IsChecked != false)
+            {
+                CheckForUpdatesSilentlyOnStartupAsync();
+            }
+
+            Catalog?.RoiAndMenu.A(bounded: false);
+            SyncDeltaPacksOnStartupAsync();
+            Catalog?.PipelineAndLogs.b();
+            ProbeActivePs5StatusAsync(true, false);
+            Profile?.gei.l();
+            RefreshLanClientCountText();
+            Catalog?.PipelineAndLogs.C();
+            ScheduleFirstRunOnboardingCheck();
+        }
+
+        private async void InitializeHelpAndAboutHeader()
+        {
+            if (Host != null)
+            {
+                await Host.eth.A();
+            }
+        }
+
+        private async void OnPreviewPaste(object sender, DataObjectPastingEventArgs e)
+        {
+            if (AiService != null)
+            {
+                await AiService.gwe.A(sender, e);
+            }
+        }
+
+        private async void CheckUpdates_ClickAsync()
+        {
+            if (Profile != null)
+            {
+                await Profile.gei.c();
+            }
+        }
+
+        private async void CheckForUpdatesSilentlyOnStartupAsync()
+        {
+            if (DownloadQueue != null)
+            {
+                await DownloadQueue.dwc.C();
+            }
+        }
+
+        private async Task<(bool, string)> UnlockAsync(string email, string key, uint flags = 0)
+        {
+            (bool Ok, string Message) result;
+            // With no Host, unlocking fails with a looked-up message instead of throwing.
+            if (Host == null)
+            {
+                result = (false, global::App.Composition.EmbeddedResourceStore.Lookup(206, 6518, 39, -864587021));
+            }
+            else
+            {
+                result = await Host.etg.A(email, key, flags);
+            }
+
+            return result;
+        }
+
+        private async void LockRuntimeIfNeededAsync()
+        {
+            if (Host != null)
+            {
+                await Host.etg.O();
+            }
+        }
+
+        private async void OpenSettingsAfterUnlockAsync()
+        {
+            if (PrimaryView != null)
+            {
+                await PrimaryView.eiv.C();
+            }
+        }
+
+        private async void SendUsageHeartbeatSafeAsync(bool isStartupPing = false)
+        {
+            if (Host != null)
+            {
+                await Host.etg.H();
+            }
+        }
+
+        private async void ShowLicenseDialogAsync()
+        {
+            if (Profile != null)
+            {
+                await Profile.gei.P();
+            }
+        }
+    }
+}
