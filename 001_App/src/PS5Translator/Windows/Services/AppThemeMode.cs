@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Windows;
-using PS5Translator.Core.Personalization;
 using WpfApp = System.Windows.Application;
 
 namespace PS5Translator.Windows.Services;

@@ -1,4 +1,3 @@
-using PS5Translator.Core.Personalization;
 using PS5Translator.Core.Translation;
 
 namespace PS5Translator.Windows.Services;

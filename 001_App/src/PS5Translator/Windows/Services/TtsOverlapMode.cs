@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using PS5Translator.Core.Monetization;
-using PS5Translator.Core.Personalization;
 using PS5Translator.Core.Translation;
 
 namespace PS5Translator.Windows.Services;

@@ -6,8 +6,6 @@ using System.Windows.Threading;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using PS5Translator.Core.LanServer;
-using PS5Translator.Core.Monetization;
-using PS5Translator.Core.Personalization;
 using PS5Translator.Core.Translation;
 using PS5Translator.Windows.Services;
 using WpfApp = System.Windows.Application;

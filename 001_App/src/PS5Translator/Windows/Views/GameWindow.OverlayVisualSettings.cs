@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using PS5Translator.Core.LanServer;
-using PS5Translator.Core.Personalization;
 using WpfApp = System.Windows.Application;
 
 namespace PS5Translator.Windows.Views;

@@ -1,8 +1,6 @@
 using System.Net.Http;
 using System.Windows;
 using PS5Translator.Core.LanServer;
-using PS5Translator.Core.Monetization;
-using PS5Translator.Core.Personalization;
 using PS5Translator.Windows.Services;
 
 namespace PS5Translator.Windows.Views;

@@ -1,7 +1,5 @@
 using System.Net.Http;
 using System.Windows;
-using PS5Translator.Core.Lighting;
-using PS5Translator.Core.Personalization;
 using PS5Translator.Core.Translation;
 using PS5Translator.Windows.Services;
 using WpfComboBox = System.Windows.Controls.ComboBox;

@@ -1,4 +1,3 @@
-using PS5Translator.Core.Personalization;
 using WpfApp = System.Windows.Application;
 using WpfColor = System.Windows.Media.Color;
 
