@@ -45,6 +45,12 @@ public static class GitHubUpdater
         HashHelper.LookupString(418, 8317, 13, -483149677)
     };
 
+    /// <summary>
+    /// Address of the releases list that CheckForUpdateAsync reads (GitHub's releases API for the
+    /// project). Settable so a run or a test can point it at another server.
+    /// </summary>
+    public static string ReleasesApiUrl { get; set; } = "https://api.github.com/repos/example-user/example-project/releases";
+
     public static void ClearCache()
     {
         lock (UpdateOrderingSync)
@@ -70,7 +76,7 @@ public static class GitHubUpdater
         try
         {
             using var request = CreateGitHubRequest(
-                "https://api.github.com/repos/example-user/example-project/releases",
+                ReleasesApiUrl,
                 normalizedSuffix);
             string? cachedEtag;
             string? cachedJson;
@@ -93,13 +99,13 @@ public static class GitHubUpdater
             if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
                 return new AppUpdateCheckResult(
-                    CheckSucceeded: true,
-                    UpdateAvailable: false,
+                    Success: true,
+                    HasUpdate: false,
                     CurrentVersion: normalizedSuffix,
                     LatestVersion: normalizedSuffix,
-                    LatestUrl: "https://github.com/example-user/example-project/releases",
+                    ReleaseUrl: "https://github.com/example-user/example-project/releases",
                     Message: $"Up to date ({normalizedSuffix}).",
-                    LatestRelease: null);
+                    Release: null);
             }
 
             string json;
@@ -113,13 +119,13 @@ public static class GitHubUpdater
                 if (!response.IsSuccessStatusCode)
                 {
                     return new AppUpdateCheckResult(
-                        CheckSucceeded: false,
-                        UpdateAvailable: false,
+                        Success: false,
+                        HasUpdate: false,
                         CurrentVersion: normalizedSuffix,
                         LatestVersion: null,
-                        LatestUrl: "https://github.com/example-user/example-project/releases",
+                        ReleaseUrl: "https://github.com/example-user/example-project/releases",
                         Message: $"GitHub check failed: HTTP {(int)response.StatusCode}",
-                        LatestRelease: null);
+                        Release: null);
                 }
 
                 json = await response.Content.ReadAsStringAsync(linkedCts.Token).ConfigureAwait(false);
@@ -144,13 +150,13 @@ public static class GitHubUpdater
             if (releaseInfo is null)
             {
                 return new AppUpdateCheckResult(
-                    CheckSucceeded: true,
-                    UpdateAvailable: false,
+                    Success: true,
+                    HasUpdate: false,
                     CurrentVersion: normalizedSuffix,
                     LatestVersion: normalizedSuffix,
-                    LatestUrl: "https://github.com/example-user/example-project/releases",
+                    ReleaseUrl: "https://github.com/example-user/example-project/releases",
                     Message: $"Up to date ({normalizedSuffix}).",
-                    LatestRelease: null);
+                    Release: null);
             }
 
             if (releaseInfo.PreferredAsset is not null && string.IsNullOrWhiteSpace(releaseInfo.ExpectedSha256))
@@ -190,45 +196,45 @@ public static class GitHubUpdater
             if (IsNewerVersion(releaseInfo.Version, normalizedSuffix))
             {
                 return new AppUpdateCheckResult(
-                    CheckSucceeded: true,
-                    UpdateAvailable: true,
+                    Success: true,
+                    HasUpdate: true,
                     CurrentVersion: normalizedSuffix,
                     LatestVersion: releaseInfo.Version,
-                    LatestUrl: releaseInfo.HtmlUrl,
+                    ReleaseUrl: releaseInfo.HtmlUrl,
                     Message: $"Update available: {releaseInfo.Version} (current {normalizedSuffix})",
-                    LatestRelease: releaseInfo);
+                    Release: releaseInfo);
             }
 
             return new AppUpdateCheckResult(
-                CheckSucceeded: true,
-                UpdateAvailable: false,
+                Success: true,
+                HasUpdate: false,
                 CurrentVersion: normalizedSuffix,
                 LatestVersion: releaseInfo.Version,
-                LatestUrl: releaseInfo.HtmlUrl,
+                ReleaseUrl: releaseInfo.HtmlUrl,
                 Message: $"Up to date ({normalizedSuffix}).",
-                LatestRelease: releaseInfo);
+                Release: releaseInfo);
         }
         catch (OperationCanceledException)
         {
             return new AppUpdateCheckResult(
-                CheckSucceeded: false,
-                UpdateAvailable: false,
+                Success: false,
+                HasUpdate: false,
                 CurrentVersion: normalizedSuffix,
                 LatestVersion: null,
-                LatestUrl: "https://github.com/example-user/example-project/releases",
+                ReleaseUrl: "https://github.com/example-user/example-project/releases",
                 Message: "GitHub check timed out or was cancelled.",
-                LatestRelease: null);
+                Release: null);
         }
         catch (Exception ex)
         {
             return new AppUpdateCheckResult(
-                CheckSucceeded: false,
-                UpdateAvailable: false,
+                Success: false,
+                HasUpdate: false,
                 CurrentVersion: normalizedSuffix,
                 LatestVersion: null,
-                LatestUrl: "https://github.com/example-user/example-project/releases",
+                ReleaseUrl: "https://github.com/example-user/example-project/releases",
                 Message: $"GitHub check error: {ex.Message}",
-                LatestRelease: null);
+                Release: null);
         }
     }
 
@@ -286,7 +292,7 @@ public static class GitHubUpdater
                 rawReleasePool.Add((parsedReleaseVersion,
                     new AppReleaseChangelogItem(
                         Version: versionToken,
-                        Name: releaseName,
+                        ReleaseName: releaseName,
                         Notes: releaseNotes,
                         PublishedAtUtc: publishedAtUtc)));
 
@@ -305,7 +311,7 @@ public static class GitHubUpdater
                 resolvedLatest = new AppReleaseInfo(
                     Version: versionToken,
                     TagName: tagName,
-                    Name: releaseName,
+                    ReleaseName: releaseName,
                     ReleaseNotes: releaseNotes,
                     HtmlUrl: htmlUrl,
                     PublishedAtUtc: publishedAtUtc,
@@ -440,7 +446,7 @@ public static class GitHubUpdater
 
     internal static HttpRequestMessage CreateGitHubRequest(string url, string version)
     {
-        return new HttpRequestMessage(HttpMethod.Get, url)
+        var request = new HttpRequestMessage(HttpMethod.Get, url)
         {
             Headers =
             {
@@ -449,10 +455,13 @@ public static class GitHubUpdater
                     new ProductInfoHeaderValue(
                         "PS5Translator",
                         string.IsNullOrWhiteSpace(version) ? "PS5Translator" : version)
-                },
-                Accept = { new MediaTypeWithQualityHeaderValue(GitHubAcceptMediaType) }
+                }
             }
         };
+        // Added without header validation, so a media type of any form is sent as given instead
+        // of failing the request.
+        request.Headers.TryAddWithoutValidation("Accept", GitHubAcceptMediaType);
+        return request;
     }
 
     internal static List<GitHubReleaseAssetInfo> ParseAssets(JsonElement root)
@@ -481,8 +490,8 @@ public static class GitHubUpdater
             result.Add(new GitHubReleaseAssetInfo(
                 Name: name,
                 DownloadUrl: url,
-                Size: size,
-                UpdatedAtUtc: updatedAtUtc,
+                SizeBytes: size,
+                UpdatedUtc: updatedAtUtc,
                 Sha256: string.IsNullOrEmpty(sha256) ? null : sha256));
         }
 
@@ -779,7 +788,7 @@ public static class GitHubUpdater
                 progress?.Report(new FileDownloadProgress(
                     BytesReceived: 0L,
                     TotalBytes: contentLength,
-                    Message: "Downloading update..."));
+                    StageMessage: "Downloading update..."));
                 int bytesRead;
 
                 while ((bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)
@@ -794,7 +803,7 @@ public static class GitHubUpdater
                         progress?.Report(new FileDownloadProgress(
                             BytesReceived: totalRead,
                             TotalBytes: contentLength,
-                            Message: "Downloading update..."));
+                            StageMessage: "Downloading update..."));
                     }
                 }
 
@@ -821,7 +830,7 @@ public static class GitHubUpdater
             progress?.Report(new FileDownloadProgress(
                 BytesReceived: new FileInfo(finalPath).Length,
                 TotalBytes: new FileInfo(finalPath).Length,
-                Message: "Download and hash verification complete."));
+                StageMessage: "Download and hash verification complete."));
         }
         catch
         {

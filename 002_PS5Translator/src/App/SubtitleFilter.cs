@@ -1347,7 +1347,7 @@ public static partial class SubtitleFilter
             return rows;
 
         var merged = new List<(string Text, PixelRect Bounds, List<OcrWord> Words)>(rows.Count - 1);
-        var text = speaker + "" + body.Text;
+        var text = speaker + ": " + body.Text;
         var bounds = UnionBounds(header.Bounds, body.Bounds);
         var words = new List<OcrWord>(header.Words.Count + body.Words.Count);
         words.AddRange(header.Words);

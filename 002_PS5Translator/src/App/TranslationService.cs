@@ -1504,6 +1504,12 @@ public sealed class TranslationService
         return localDictionary.EntryCount >= 500;
     }
 
+    /// <summary>
+    /// Offline-only documents (in-game letters and notes) are translated from local data only, so
+    /// they are allowed only when a dictionary for the game is loaded.
+    /// </summary>
+    public bool AllowsOfflineDocuments(string? gameId = null) => HasDictionaryForGame(gameId);
+
     public bool TryLookupDictionary(string sourceText, string gameId, out string translation, out string method, out string? matchedEn)
     {
         translation = string.Empty;

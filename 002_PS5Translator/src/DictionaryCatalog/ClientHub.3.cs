@@ -247,7 +247,7 @@ namespace DictionaryCatalog
 
         private Task StartSessionLoopAsync()
         {
-            return ServeAsync(cancelSource.Token);
+            return HeartbeatLoopAsync(cancelSource.Token);
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PS5Translator.Core;
+using LanServer = PS5Translator.Core.LanServer;
 
 #pragma warning disable CS1998
 #pragma warning disable CS0108

@@ -80,8 +80,8 @@ public sealed partial class ClientHub : IAsyncDisposable
             lock (syncLock)
             {
                 feedSnap = storedAnalyses.Values
-                    .Select(r => r.analysisRecord)
-                    .OrderByDescending(r => r.Index)
+                    .Select(r => r.Record)
+                    .OrderByDescending(r => r.Id)
                     .ToArray();
             }
             await SendTextResponseAsync(stream, "200 OK", JsonSerializer.Serialize(feedSnap, jsonOptions), message, cancellation);
@@ -153,7 +153,7 @@ public sealed partial class ClientHub : IAsyncDisposable
         if (request.Method.Equals(nameof(HttpMethod.Post), StringComparison.OrdinalIgnoreCase) &&
             request.Path.Equals("/api/tv-layout", StringComparison.OrdinalIgnoreCase))
         {
-            var (region, offset, scale, autoDetected) = ParseClientHello(request.Query, request.Body);
+            var (region, offset, scale, autoDetected) = ParseAndLogRequest(request.Query, request.Body);
             OnRemoteTvLayoutUpdated?.Invoke(region, offset, scale, autoDetected);
             await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", message, cancellation);
             return;
@@ -162,7 +162,7 @@ public sealed partial class ClientHub : IAsyncDisposable
         if (request.Method.Equals(nameof(HttpMethod.Post), StringComparison.OrdinalIgnoreCase) &&
             request.Path.Equals("/api/tv-diagnostic", StringComparison.OrdinalIgnoreCase))
         {
-            var msg = ParseAndLogRequest(request.Query, request.Body);
+            var msg = ParseAndLogRequest(request.Query, request.Body).Text;
             if (msg is not null)
                 OnTvDiagnostic?.Invoke(msg);
             await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", message, cancellation);

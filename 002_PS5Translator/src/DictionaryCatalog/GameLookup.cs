@@ -194,16 +194,7 @@ namespace DictionaryCatalog
                     BundledGameKnowledgeEntry current = enumerator.Current;
                     if (!string.IsNullOrWhiteSpace(current.GameId))
                     {
-                        yield return (PackSlug: current.GameId, Guide: new PronounGuideDocument
-                        {
-                            PackSlug = current.GameId,
-                            PackDescription = current.DisplayName,
-                            SessionEra = current.SessionEra,
-                            ContentTone = current.ContentTone,
-                            AmbiguityWarnings = (current.AmbiguityWarnings ?? new List<string>()),
-                            Characters = (current.Characters ?? new Dictionary<string, PS5Translator.Core.Pronouns.PronounCharacterProfile>()),
-                            CoreGlossary = (current.CoreGlossary ?? new List<GameGlossaryEntryDto>())
-                        });
+                        yield return (PackSlug: current.GameId, Guide: current.ToPronounGuideDocument());
                     }
                 }
             }

@@ -118,7 +118,8 @@ public sealed class GeminiLiveClient : IAsyncDisposable
 
         // The API key travels in the query string, so it is escaped. Status text built from server
         // or exception messages goes through SecretRedactor for the same reason.
-        var uri = new Uri($"{GeminiLiveEndpoint}?key={Uri.EscapeDataString(_apiKey)}");
+        var endpoint = string.IsNullOrWhiteSpace(_options.Endpoint) ? GeminiLiveEndpoint : _options.Endpoint.Trim();
+        var uri = new Uri($"{endpoint}?key={Uri.EscapeDataString(_apiKey)}");
         OnStatusMessage?.Invoke($"Connecting to {_options.Model}...");
         await _webSocket.ConnectAsync(uri, _cts.Token).ConfigureAwait(false);
 
@@ -481,7 +482,7 @@ public sealed class GeminiLiveClient : IAsyncDisposable
             {
                 // A turn's start time is set on its first input fragment. If an output fragment
                 // arrives while the output transcript is still empty, it resets the start time, so
-                // TotalMs is measured from the first translated text.
+                // LatencyMs is measured from the first translated text.
                 if (_inputTranscript.Length == 0 && _outputTranscript.Length == 0)
                     _currentTurnStartedAt = DateTimeOffset.UtcNow;
                 _inputTranscript.Append(inputPart);
@@ -518,13 +519,10 @@ public sealed class GeminiLiveClient : IAsyncDisposable
             _assistantTextSinceTurnStart = true;
             var broadcastPartial = SubtitleBroadcastMessage.Subtitle(
                 Interlocked.Increment(ref _subtitleGeneration),
-                translatedText: null,
-                sourceText: englishFinal,
-                englishText: assistantPart,
-                engineId: "gemini-live-audio",
-                latencyMs: null,
-                targetLanguage: null,
-                isCachedHit: false);
+                speaker: null,
+                en: englishFinal,
+                vi: assistantPart,
+                source: "gemini-live-audio");
             OnSubtitleReady?.Invoke(broadcastPartial);
             var subtitleBroadcaster = _subtitleBroadcaster;
             if (subtitleBroadcaster is not null && subtitleBroadcaster.IsRunning)
@@ -551,8 +549,7 @@ public sealed class GeminiLiveClient : IAsyncDisposable
                 "gemini-live-audio",
                 "Gemini Live (Native)",
                 _options.Model,
-                TotalMs: totalMs,
-                IsCachedHit: false));
+                LatencyMs: totalMs));
         }
 
         if (_assistantTextSinceTurnStart || !string.IsNullOrWhiteSpace(assistantPart))

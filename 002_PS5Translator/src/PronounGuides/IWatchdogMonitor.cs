@@ -15,7 +15,7 @@ internal interface IWatchdogMonitor
     void ResetHandle(nint p0);
     void ArmWatchdog(nint p0);
     void SetLabel(nint p0, string p1);
-    bool TryQuery(nint p0, out TimingSnapshot? p1, out string? p2);
+    bool TryQuery(nint p0, out TimingSnapshot p1, out string? p2);
     unsafe int ReadBlock(nint p0, ulong p1, byte* p2, nuint p3, out int p4, out int p5, out int p6, out ulong p7);
     int WatchdogPollDelayMs { get; }
     DateTimeOffset UtcNow { get; }

@@ -430,7 +430,7 @@ return 32767;
 /// </summary>
 public static short ApplyDeadzone(short value, short deadzone)
 {
-if (Math.Abs(value) >= deadzone)
+if (Math.Abs((int)value) >= deadzone)
 {
 return value;
 }

@@ -30,7 +30,7 @@ public sealed class LicenseUnlockClient
 
     private static readonly long ProcessStartTimestamp = Stopwatch.GetTimestamp();
 
-    public static readonly string SessionId = Guid.NewGuid().ToString(HashHelper.LookupString(431, 8696, 1, -1348806665)).Substring(0, 16);
+    public static readonly string SessionId = FormatSessionGuid(Guid.NewGuid(), HashHelper.LookupString(431, 8696, 1, -1348806665)).Substring(0, 16);
 
     private static readonly object ActivityLock = new object();
 
@@ -40,7 +40,7 @@ public sealed class LicenseUnlockClient
     /// </summary>
     private static readonly HashSet<object> ActiveOwners = new HashSet<object>(ReferenceEqualityComparer.Instance);
 
-    private static readonly ReadOnlyMemory<byte> DefaultPublicKeyBytes = Convert.FromHexString(HashHelper.LookupString(2173, 55297, 64, -1133893103));
+    private static readonly ReadOnlyMemory<byte> DefaultPublicKeyBytes = ParsePublicKeyHex(HashHelper.LookupString(2173, 55297, 64, -1133893103));
 
     public static readonly string PrimaryEndpoint = HashHelper.LookupString(2174, 55361, 33, -6299067);
 
@@ -535,7 +535,7 @@ public sealed class LicenseUnlockClient
             using HttpResponseMessage response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead, timeoutSource.Token).ConfigureAwait(false);
             // The Date header is passed on before the status check, so it is recorded even for
             // error responses.
-            DateHeaderSink.A(response.Headers.Date, deviceId);
+            DateHeaderSink.TryApplyObservedTime(response.Headers.Date, deviceId);
             if (!response.IsSuccessStatusCode)
             {
                 return null;
@@ -603,13 +603,16 @@ public sealed class LicenseUnlockClient
                 [HashHelper.LookupString(2217, 56653, 13, -426362903)] = activeSeconds
             };
             using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, endpoint);
-            request.Content = new StringContent(JsonSerializer.Serialize(jsonPayload),
-                Encoding.UTF8, HashHelper.LookupString(1606, 48646, 16, -1280811207));
-            request.Headers.UserAgent.Add(new ProductInfoHeaderValue(
-                HashHelper.LookupString(385, 8050, 9, -1671991805),
-                string.IsNullOrWhiteSpace(appSemanticVersion) ? HashHelper.LookupString(386, 8059, 5, -1717885581) : appSemanticVersion));
+            request.Content = new StringContent(JsonSerializer.Serialize(jsonPayload), Encoding.UTF8);
+            // Media type and product are set without header validation, so a value of any form is
+            // sent as given instead of failing the attempt.
+            request.Content.Headers.Remove("Content-Type");
+            request.Content.Headers.TryAddWithoutValidation("Content-Type", HashHelper.LookupString(1606, 48646, 16, -1280811207));
+            request.Headers.TryAddWithoutValidation("User-Agent",
+                HashHelper.LookupString(385, 8050, 9, -1671991805) + "/" +
+                (string.IsNullOrWhiteSpace(appSemanticVersion) ? HashHelper.LookupString(386, 8059, 5, -1717885581) : appSemanticVersion));
             using HttpResponseMessage response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead, timeoutSource.Token).ConfigureAwait(continueOnCapturedContext: false);
-            DateHeaderSink.A(response.Headers.Date, deviceId);
+            DateHeaderSink.TryApplyObservedTime(response.Headers.Date, deviceId);
             // The body is read before the status is checked because an upgrade-required response
             // carries its notice in the body.
             string responseBody = await response.Content.ReadAsStringAsync(timeoutSource.Token).ConfigureAwait(continueOnCapturedContext: false);
@@ -786,7 +789,7 @@ public sealed class LicenseUnlockClient
             // The manifest fetch uses the same per-request timeout as each endpoint attempt.
             timeoutSource.CancelAfter(endpointRequestTimeout);
             using HttpResponseMessage response = await httpClient.GetAsync(endpointListUrl, timeoutSource.Token).ConfigureAwait(continueOnCapturedContext: false);
-            DateHeaderSink.A(response.Headers.Date, deviceId);
+            DateHeaderSink.TryApplyObservedTime(response.Headers.Date, deviceId);
             if (!response.IsSuccessStatusCode)
             {
                 return Array.Empty<string>();
@@ -801,6 +804,38 @@ public sealed class LicenseUnlockClient
         catch
         {
             return Array.Empty<string>();
+        }
+    }
+
+    /// <summary>
+    /// The built-in public key from its hex text. Text that is not hex gives an empty key, which
+    /// verifies nothing, so every lease, notice and manifest is then refused.
+    /// </summary>
+    private static ReadOnlyMemory<byte> ParsePublicKeyHex(string hex)
+    {
+        try
+        {
+            return Convert.FromHexString(hex);
+        }
+        catch (FormatException)
+        {
+            return ReadOnlyMemory<byte>.Empty;
+        }
+    }
+
+    /// <summary>
+    /// The GUID in the given format, or in the default format when the format is not one Guid
+    /// accepts.
+    /// </summary>
+    private static string FormatSessionGuid(Guid guid, string format)
+    {
+        try
+        {
+            return guid.ToString(format);
+        }
+        catch (FormatException)
+        {
+            return guid.ToString();
         }
     }
 

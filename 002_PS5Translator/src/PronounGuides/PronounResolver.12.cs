@@ -100,20 +100,22 @@ public sealed partial class PronounResolver
                         };
                     }
 
-                    // Pair keys are "from>to", so the forward and reverse answers land under
-                    // opposite keys. Both get the same ISO 8601 round-trip timestamp.
+                    // Pair keys are "from", separator, "to" (the separator ResolvePronounSet looks
+                    // up with), so the forward and reverse answers land under opposite keys. Both
+                    // get the same ISO 8601 round-trip timestamp.
+                    var pairSeparator = Support.HashHelper.LookupString(2792, 72638, 2, -626296275);
                     if (context.Forward != null
-                        && (existingGuide == null || !existingGuide.Pairs.ContainsKey(speaker + ">" + listener)))
+                        && (existingGuide == null || !existingGuide.Pairs.ContainsKey(speaker + pairSeparator + listener)))
                     {
                         context.Forward.UpdatedUtc = updatedUtc;
-                        learnedGuide.Pairs[speaker + ">" + listener] = context.Forward;
+                        learnedGuide.Pairs[speaker + pairSeparator + listener] = context.Forward;
                     }
 
                     if (context.Reverse != null
-                        && (existingGuide == null || !existingGuide.Pairs.ContainsKey(listener + ">" + speaker)))
+                        && (existingGuide == null || !existingGuide.Pairs.ContainsKey(listener + pairSeparator + speaker)))
                     {
                         context.Reverse.UpdatedUtc = updatedUtc;
-                        learnedGuide.Pairs[listener + ">" + speaker] = context.Reverse;
+                        learnedGuide.Pairs[listener + pairSeparator + speaker] = context.Reverse;
                     }
 
                     // The snapshot is taken under the lock, and CacheGuide is called outside it.

@@ -302,7 +302,7 @@ namespace PronounGuides
 				// blank.
 				string reference = !string.IsNullOrWhiteSpace(pronounRule.Other) ? pronounRule.Other : (gender == VoiceGender.Male ? global::Support.HashHelper.LookupString(3023, 78782, 8, -887141157) : global::Support.HashHelper.LookupString(3022, 78773, 9, -503913471));
 				allyReferenceNote = global::Support.HashHelper.LookupString(3024, 78790, 78, -1142817305) + defaultListener + global::Support.HashHelper.LookupString(3025, 78868, 35, -589018969) + reference + global::Support.HashHelper.LookupString(3026, 78903, 27, -780165087);
-				string? alternateListener = FindAlternateListener(gameId, speaker, defaultListener, now);
+				string? alternateListener = FindAddressee(gameId, speaker, defaultListener, now);
 				if (!string.IsNullOrEmpty(alternateListener))
 				{
 					// The listener switch is returned even without a scene state. In that case no
@@ -337,7 +337,7 @@ namespace PronounGuides
 			}
 			if (HasNonPersonalReference(line))
 			{
-				string? target = FindAlternateListener(gameId, speaker, defaultListener, now);
+				string? target = FindAddressee(gameId, speaker, defaultListener, now);
 				if (!string.IsNullOrEmpty(target))
 				{
 					if (sceneStates.TryGetValue(gameId, out SceneState? targetState))

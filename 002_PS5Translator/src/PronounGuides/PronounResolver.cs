@@ -205,7 +205,7 @@ namespace PronounGuides
             }
             if (contextName != null && contextLines != null && backgroundCompleter != null)
             {
-                TrackTask(Task.Run(() => ResolveContextAsync(ns, contextName, contextLines, backgroundCompleter, gameTitle)));
+                TrackTask(Task.Run(() => ClassifyEntityAsync(contextName, ns, gameTitle, contextLines, backgroundCompleter)));
             }
             if (turnLines != null && !string.IsNullOrEmpty(addressee) && backgroundCompleter != null)
             {

@@ -212,7 +212,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             return;
 
         if (Options.EnableRealtimeMenuGuard &&
-            await menuDetector.IsMenuTextAsync(stableEvent.Text, frame, frameSource, outputSink, Options.OcrLanguageTag, timestamp, cancellationToken))
+            await menuDetector.ConfirmMenuAsync(stableEvent.Text, frame, frameSource, outputSink, Options.OcrLanguageTag, timestamp, cancellationToken))
         {
             await DrainAsync(cancellationToken);
             return;

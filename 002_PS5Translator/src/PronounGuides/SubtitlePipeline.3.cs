@@ -120,18 +120,18 @@ namespace PronounGuides
               // raised concurrently.
               if (Interlocked.Exchange(ref this.guardReleasedCount, 0) != 0)
               {
-                this.menuDetector.A();
+                this.menuDetector.ResetState();
                 this.ReleaseResources();
               }
               bool menuLocked = false;
               if (this.Options.EnableRealtimeMenuGuard && this.menuDetector.IsMenuLocked)
               {
-                MenuGuardTransition transition = await this.menuDetector.a(this.frameSource, now, token);
+                MenuGuardTransition transition = await this.menuDetector.EvaluateFrameAsync(this.frameSource, now, token);
                 if (transition == MenuGuardTransition.Close)
                   this.ReleaseResources();
                 if (this.menuDetector.IsMenuLocked)
                 {
-                  transition = await this.menuDetector.A((FrameSnapshot) null, this.frameSource, this.outputSink, this.Options.OcrLanguageTag, now, token);
+                  transition = await this.menuDetector.EvaluateLiveFrameAsync((FrameSnapshot) null, this.frameSource, this.outputSink, this.Options.OcrLanguageTag, now, token);
                   // A Close transition from either menu check releases resources.
                   if (transition == MenuGuardTransition.Close)
                     this.ReleaseResources();
@@ -226,7 +226,7 @@ namespace PronounGuides
       if (this.IsRunning)
         return;
       this.lastPacingMode = SubtitlePacingMode.Adaptive;
-      this.menuDetector.A();
+      this.menuDetector.ResetState();
       this.ResetSessionState();
       this.boxRevision = 0;
       this.paused = false;

@@ -60,7 +60,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         longSmoother.Reset();
         glossaryCache.Clear();
         pendingTexts.Clear();
-        menuDetector.Reset();
+        menuDetector.ResetState();
         RestartSession();
 
         var server = lanServer;

@@ -255,7 +255,7 @@ public sealed partial class SubtitlePipeline
             var ocrImage = isSmallFrame
                 ? TextImageProcessor.DoubleSize(frame.Pixels, frame.Width, frame.Height, frame.Stride)
                 : frame;
-            var ocrOutput = await outputSink.RecognizeAsync(
+            var ocrOutput = await outputSink.RecognizeText(
                 ocrImage.Pixels, ocrImage.Width, ocrImage.Height, ocrImage.Stride, Options.OcrLanguageTag, cancellationToken)
                 ?? OcrResult.Empty(outputSink.Name);
             // 0.9 stands in when OCR reports no confidence. Cache hits keep the initial 0.92.
@@ -274,7 +274,7 @@ public sealed partial class SubtitlePipeline
                     && outputSink is ICoverOverlay overlay && frame.Width >= 240)
                 {
                     overlay.SetVisible(true);
-                    var fullOutput = await outputSink.RecognizeAsync(
+                    var fullOutput = await outputSink.RecognizeText(
                         frame.Pixels, frame.Width, frame.Height, frame.Stride, Options.OcrLanguageTag, cancellationToken)
                         ?? OcrResult.Empty(outputSink.Name);
                     ProcessOcrFrame(fullOutput, frame, false);
@@ -288,7 +288,7 @@ public sealed partial class SubtitlePipeline
                 }
                 else if (!visionWasActive && IsSplitHeaderVisionActive && outputSink is ICoverOverlay)
                 {
-                    ocrOutput = await outputSink.RecognizeAsync(
+                    ocrOutput = await outputSink.RecognizeText(
                         frame.Pixels, frame.Width, frame.Height, frame.Stride, Options.OcrLanguageTag, cancellationToken)
                         ?? OcrResult.Empty(outputSink.Name);
                     isSmallFrame = false;

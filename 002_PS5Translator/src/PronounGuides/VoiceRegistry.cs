@@ -43,7 +43,7 @@ public static class VoiceRegistry
 
     /// <summary>
     /// Builds the lookup behind TryResolveVoiceName. Each voice adds up to three keys, all mapping
-    /// to its NativeVoiceName: the native name itself, the Id, and the VoiceNameFormatter.A form.
+    /// to its NativeVoiceName: the native name itself, the Id, and the VoiceNameFormatter.GetCompactDisplayName form.
     /// </summary>
     private static System.Collections.Generic.Dictionary<string, string> BuildAliasMap()
     {
@@ -62,7 +62,7 @@ public static class VoiceRegistry
             // This is written after the identity entry. If one voice's Id equals another voice's
             // native name, whichever write happens last decides the result.
             dictionary[voice.Id] = name;
-            string alt = global::App.VoiceNameFormatter.A(voice);
+            string alt = global::App.VoiceNameFormatter.GetCompactDisplayName(voice);
             // Blank or whitespace-only results are skipped so an empty key never points at a
             // voice.
             if (!string.IsNullOrWhiteSpace(alt))

@@ -11,6 +11,10 @@ namespace ScreenTranslation
 {
     public static class MagicPacket
     {
+        // Where the burst goes when set (a run or test can point it at 127.0.0.1); null, the
+        // default, sends to the broadcast addresses below.
+        public static IReadOnlyList<IPEndPoint> WakeTargets { get; set; }
+
         // Normalises a MAC string to uppercase hex pairs joined by separators.
         // Returns null if the input is null/empty or the MAC looks invalid
         // (all zeros or all FF, which Windows uses as placeholders).
@@ -95,9 +99,13 @@ namespace ScreenTranslation
             byte[] magic = BuildPacket(normalized);
 
             // Resolve which local adapter we should originate from.
-            (IPAddress localIp, IPAddress bcast) = ResolveLocalRoute(targetTvIp);
+            (IPAddress localIp, IPAddress bcast) = WakeTargets == null ? ResolveLocalRoute(targetTvIp) : (null, null);
 
             var targets = new List<IPEndPoint>(4);
+            if (WakeTargets != null)
+                targets.AddRange(WakeTargets);
+            else
+            {
             // Subnet-directed
             if (bcast != null && !bcast.Equals(IPAddress.Broadcast))
             {
@@ -107,6 +115,7 @@ namespace ScreenTranslation
             // Global broadcast
             targets.Add(new IPEndPoint(IPAddress.Broadcast, 9));
             targets.Add(new IPEndPoint(IPAddress.Broadcast, 7));
+            }
 
             try
             {

@@ -29,7 +29,7 @@ public sealed partial class SurfaceTracker : IDisposable
                 // buffers share one stride.
                 byte[] enhanced = new byte[targetWidth * 4 * targetHeight];
                 TextImageProcessor.NormalizeContrast((ReadOnlySpan<byte>) cropBuffer, targetWidth, targetHeight, targetWidth * 4, (Span<byte>) enhanced, 0.55f);
-                OcrResult rectifiedResult = await this.frameSource.RecognizeAsync((ReadOnlyMemory<byte>) enhanced, targetWidth, targetHeight, targetWidth * 4, HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(false);
+                OcrResult rectifiedResult = await this.frameSource.RecognizeText((ReadOnlyMemory<byte>) enhanced, targetWidth, targetHeight, targetWidth * 4, HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(false);
                 // Recognition ran on the contrast-enhanced copy, but blocks are built from the
                 // unenhanced warped pixels.
                 ScreenSurface surface = TextBlockBuilder.BuildRectifiedBlock(rectifiedResult.Lines, (ReadOnlySpan<byte>) cropBuffer, targetWidth, targetHeight, targetWidth * 4, detection.ScreenQuad, cropInfo, frameId);
@@ -65,7 +65,7 @@ public sealed partial class SurfaceTracker : IDisposable
             }
         }
 
-        OcrResult fullResult = await this.frameSource.RecognizeAsync((ReadOnlyMemory<byte>) frame.BgraPixels, frame.Width, frame.Height, frame.Stride, HashHelper.LookupString(3984, 100821, 15, -657748159), cancellationToken).ConfigureAwait(false);
+        OcrResult fullResult = await this.frameSource.RecognizeText((ReadOnlyMemory<byte>) frame.BgraPixels, frame.Width, frame.Height, frame.Stride, HashHelper.LookupString(3984, 100821, 15, -657748159), cancellationToken).ConfigureAwait(false);
         if (fullResult.Lines.Count == 0)
             return Array.Empty<ScreenSurface>();
         bool documentsEnabled = this.ProfileProvider().AllowsOfflineDocuments(this.SceneKeyProvider());
@@ -126,7 +126,7 @@ public sealed partial class SurfaceTracker : IDisposable
             }
         }
 
-        OcrResult result = await this.frameSource.RecognizeAsync((ReadOnlyMemory<byte>) scaled, scaledWidth, scaledHeight, scaledStride, HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(false);
+        OcrResult result = await this.frameSource.RecognizeText((ReadOnlyMemory<byte>) scaled, scaledWidth, scaledHeight, scaledStride, HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(false);
         string text = (result.FullText ?? string.Empty).Trim().ToUpperInvariant().Replace(HashHelper.LookupString(495, 10991, 1, -706265577), string.Empty);
         if (text.Length == 0)
             return null;
@@ -202,7 +202,7 @@ public sealed partial class SurfaceTracker : IDisposable
       long frameId,
       CancellationToken cancellationToken)
     {
-        OcrResult result = await this.frameSource.RecognizeAsync((ReadOnlyMemory<byte>) pixels, region.Width, region.Height, region.Width * 4, HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(false);
+        OcrResult result = await this.frameSource.RecognizeText((ReadOnlyMemory<byte>) pixels, region.Width, region.Height, region.Width * 4, HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(false);
         if (result.Lines.Count == 0)
             return null;
 

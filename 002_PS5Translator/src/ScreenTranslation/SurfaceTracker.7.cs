@@ -122,7 +122,7 @@ public sealed partial class SurfaceTracker
     {
         if (menu.IsFullScreenMenu)
         {
-            return await frameSource.Recognize(
+            return await frameSource.RecognizeText(
                     frame.BgraPixels, frame.Width, frame.Height, frame.Stride,
                     HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken)
                 .ConfigureAwait(false);
@@ -151,7 +151,7 @@ public sealed partial class SurfaceTracker
         var crop = TextImageProcessor.CropRegion(
             frame.BgraPixels, frame.Width, frame.Height, frame.Stride, cropRect);
 
-        var recognition = await frameSource.Recognize(
+        var recognition = await frameSource.RecognizeText(
                 crop.Pixels, crop.Width, crop.Height, crop.Stride,
                 HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken)
             .ConfigureAwait(false);
@@ -238,7 +238,7 @@ public sealed partial class SurfaceTracker
         TextImageProcessor.NormalizeContrast(
             aspectBuffer.AsSpan(0, length), width, height, stride,
             cachedJpegBytes.AsSpan(0, length), 0.55f);
-        var result = await frameSource.Recognize(
+        var result = await frameSource.RecognizeText(
                 cachedJpegBytes.AsMemory(0, length), width, height, stride,
                 HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken)
             .ConfigureAwait(false);

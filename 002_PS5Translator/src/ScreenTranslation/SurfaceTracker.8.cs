@@ -43,7 +43,7 @@ public sealed partial class SurfaceTracker : IDisposable
 
         OcrResult ocr;
         if (isCooldownActive)
-            ocr = await frameSource.RecognizeAsync(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, "B0_2", cancellationToken).ConfigureAwait(false);
+            ocr = await frameSource.RecognizeText(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, "B0_2", cancellationToken).ConfigureAwait(false);
         else
             ocr = await RecognizeTextAsync(frame, stability, cancellationToken).ConfigureAwait(false);
 
@@ -70,7 +70,7 @@ public sealed partial class SurfaceTracker : IDisposable
                 !(candidate != null && candidateCount >= 2) &&
                 SceneStabilityTracker.MeanLumaInRect(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, hashRegion) < 158d)
             {
-                OcrResult fullOcr = await frameSource.RecognizeAsync(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, "B0_2", cancellationToken).ConfigureAwait(false);
+                OcrResult fullOcr = await frameSource.RecognizeText(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, "B0_2", cancellationToken).ConfigureAwait(false);
                 if (fullOcr.Lines.Count > 0 && generation == Interlocked.Read(ref epochCounter))
                 {
                     ScreenSurface? retryCandidate = RecognizeLines(fullOcr.Lines, frame.BgraPixels, frame.Width, frame.Height, frame.Stride, generation, out int retryCount, out _);

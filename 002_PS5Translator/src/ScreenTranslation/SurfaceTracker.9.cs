@@ -108,7 +108,7 @@ public sealed partial class SurfaceTracker : IDisposable
             bool trackerDocumentLikely = ProfileProvider().b(SceneKeyProvider());
             bool trackerOverlayClassification = trackerDocumentLikely &&
                 AnalyzePixelsLight(request.BgraPixels, request.Width, request.Height, request.Stride).Detected;
-            OcrResult ocrResult = await frameSource.A((ReadOnlyMemory<byte>)request.BgraPixels, request.Width, request.Height, request.Stride, trackerOverlayClassification ? HashHelper.LookupString(3984, 100821, 15, -657748159) : HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            OcrResult ocrResult = await frameSource.RecognizeText((ReadOnlyMemory<byte>)request.BgraPixels, request.Width, request.Height, request.Stride, trackerOverlayClassification ? HashHelper.LookupString(3984, 100821, 15, -657748159) : HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             // No text, or a newer pass started during OCR, means this result is dropped.
             if (ocrResult.Lines.Count == 0 || requestId != Interlocked.Read(in epochCounter))
             {
@@ -125,7 +125,7 @@ public sealed partial class SurfaceTracker : IDisposable
                     (candidate == null || candidateCount < 2) &&
                     SceneStabilityTracker.MeanLumaInRect(request.BgraPixels, request.Width, request.Height, request.Stride, hashRegion) < 158d)
                 {
-                    OcrResult retryResult = await frameSource.A((ReadOnlyMemory<byte>)request.BgraPixels, request.Width, request.Height, request.Stride, HashHelper.LookupString(3984, 100821, 15, -657748159), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                    OcrResult retryResult = await frameSource.RecognizeText((ReadOnlyMemory<byte>)request.BgraPixels, request.Width, request.Height, request.Stride, HashHelper.LookupString(3984, 100821, 15, -657748159), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                     if (retryResult.Lines.Count > 0 && requestId == Interlocked.Read(in epochCounter))
                     {
                         ScreenSurface retryCandidate = RecognizeLines(retryResult.Lines, request.BgraPixels, request.Width, request.Height, request.Stride, requestId, out var retryCount, out _);

@@ -138,7 +138,7 @@ public sealed class TurboSpeechEngine : ITtsEngine, IDisposable
             {
                 engine.Shutdown();
                 onConnectionRetired?.Invoke();
-                tracker.Reset(preferTurbo: false);
+                tracker.Reset(clearDismissal: false);
                 subscriptionHub?.Publish(new FailureReason(diagnosticTag));
             }
         }
@@ -402,7 +402,7 @@ public sealed class TurboSpeechEngine : ITtsEngine, IDisposable
         {
             if (!isOpen)
             {
-                this.tracker.Reset(preferTurbo: false);
+                this.tracker.Reset(clearDismissal: false);
                 // The kv label is "cache8" only for backend preferences containing "turboquant",
                 // and empty otherwise.
                 string text3 = (profile.BackendPreference.Contains("turboquant", StringComparison.OrdinalIgnoreCase) ? "cache8" : string.Empty);

@@ -61,7 +61,7 @@ internal static partial class MainWindowBinder
 
         // Subscribed after all modules are bound, so the first progress event already finds
         // Translator set if a binder assigned it.
-        refreshState.Window.Localization.Subscribe<DownloadProgressEvent>(refreshState.OnDownloadProgress);
+        refreshState.Window.Localization.Publish<DownloadProgressEvent>(refreshState.OnDownloadProgress);
         BindStudioAndPresets(refreshState.Window, startupArgument);
         BindTvCompanion(refreshState.Window);
     }

@@ -1,5 +1,6 @@
 using System;
 using DictionaryCatalog;
+using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.Modules.LiveSession;
 using RemotePlay.Sessions;
 

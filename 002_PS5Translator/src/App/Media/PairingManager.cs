@@ -716,6 +716,6 @@ public sealed class PairingManager
         }
 
         BitrateMapper profile = directStreamProfile ?? BitrateMapper.Default;
-        return new Ps5SessionOptions(ip, credentials.GetRegistKeyBytes(), credentials.GetMorningKeyBytes(), profile.Width, profile.Height, profile.MaxFps, profile.EffectiveBitrateKbps, profile.A(credentials.IsPs5), true, false, credentials.IsPs5, pin, showHardwareStats, 4, 25, profile.AutoDowngrade, profile.EnableIdrOnFecFailure);
+        return new Ps5SessionOptions(ip, credentials.GetRegistKeyBytes(), credentials.GetMorningKeyBytes(), profile.Width, profile.Height, profile.MaxFps, profile.EffectiveBitrateKbps, profile.ResolveCodec(credentials.IsPs5), true, false, credentials.IsPs5, pin, showHardwareStats, 4, 25, profile.AutoDowngrade, profile.EnableIdrOnFecFailure);
     }
 }

@@ -124,7 +124,7 @@ public sealed class ChatCompletionProvider : ITranslationProvider
 
         // Records the Date header for every response and every provider, failed ones included,
         // before the status is checked.
-        DateHeaderSink.RecordGroqResponse(response.Headers.Date, null);
+        DateHeaderSink.TryApplyObservedTime(response.Headers.Date, null);
 
         if (!response.IsSuccessStatusCode)
         {
@@ -276,7 +276,7 @@ public sealed class ChatCompletionProvider : ITranslationProvider
 
         using var response = await _httpClient.SendAsync(request, cancellationToken);
 
-        DateHeaderSink.RecordGroqResponse(response.Headers.Date, null);
+        DateHeaderSink.TryApplyObservedTime(response.Headers.Date, null);
 
         // Reads the body before checking the status so that error messages and retry hints can use
         // it.

@@ -307,7 +307,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
             info = snapshot;
             // Reads at most 256 bytes starting at the snapshot's own copy, which stays pinned as a
             // local for this call.
-            detail = ConsoleDiscovery.ReadNullTerminatedUtf8(&snapshot.Samples.boe, 256);
+            detail = ConsoleDiscovery.ReadNullTerminatedUtf8(snapshot.Samples, 256);
             return true;
         }
         finally
@@ -641,7 +641,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
     /// </summary>
     public void SetQualityLevel(int quality)
     {
-        var level = BitrateMapper.d(quality);
+        var level = BitrateMapper.NormalizeSharpness(quality);
         // Kept even without a session so that AttachWindow can apply it later.
         _qualityLevel = level;
         _sync.EnterReadLock();
@@ -699,7 +699,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
     {
         // Combo detection runs before the headless check, so the menu combo still fires in
         // headless mode.
-        if (detectMenuCombo && _stateValidationTracker.A(in state))
+        if (detectMenuCombo && _stateValidationTracker.TryAccept(in state))
         {
             OnL3R3MenuComboPressed?.Invoke();
         }

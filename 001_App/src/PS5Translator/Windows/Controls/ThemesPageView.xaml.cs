@@ -54,7 +54,7 @@ public partial class ThemesPageView : UserControl
         m_cardsById.Clear();
         cardGrid.RowDefinitions.Clear();
 
-        var summaries = ThemeManager.Catalog.ListThemePacks();
+        var summaries = ThemeManager.Catalog.GetSummaries();
         // Ceiling of cards / 2, counting the built-in card. Three packs give 5 / 2 = 2 rows; two
         // packs give 4 / 2 = 2 rows; no packs give 1 row.
         var totalCards = 1 + summaries.Count + 1;
@@ -171,7 +171,7 @@ public partial class ThemesPageView : UserControl
         {
             // The preview image spans both columns, beneath the sidebar strip and the workspace
             // mock-up.
-            var bitmap = ThemeManager.LoadBitmapFromBytes(ThemeManager.Catalog.GetPreviewImageBytes(summary.Id), 560);
+            var bitmap = ThemeManager.LoadBitmapFromBytes(ThemeManager.Catalog.ReadPreviewBytes(summary.Id), 560);
             if (bitmap is not null)
             {
                 var imgView = new Image { Source = bitmap, Stretch = Stretch.UniformToFill, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
@@ -425,7 +425,7 @@ public partial class ThemesPageView : UserControl
     {
         try
         {
-            var summary = ThemeManager.Catalog.ImportThemePack(filePath);
+            var summary = ThemeManager.Catalog.ImportPack(filePath);
             // Rebuild before raising the selection. The new pack's card then exists in m_cardsById
             // when the theme change triggers SyncSelectionState.
             RebuildThemeCards();
@@ -450,7 +450,7 @@ public partial class ThemesPageView : UserControl
         var wasActive = string.Equals(ThemeManager.CurrentVisualThemeId, summary.Id, StringComparison.OrdinalIgnoreCase);
         // A false result changes nothing: the theme isn't switched, cards aren't rebuilt and no
         // status is reported.
-        if (ThemeManager.Catalog.DeleteExternalThemePack(summary.Id))
+        if (ThemeManager.Catalog.RemovePack(summary.Id))
         {
             if (wasActive) VisualThemeSelected?.Invoke("default");
             RebuildThemeCards();

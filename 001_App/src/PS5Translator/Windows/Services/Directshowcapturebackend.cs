@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
-using C;
+using App.Media;
 using PS5Translator.Core.Modules.LiveSession;
 
 namespace PS5Translator.Windows.Services;
@@ -157,7 +157,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
             .ToList();
     }
 
-    public void Start(string deviceId, string rawDisplayName, CaptureProfile profile, CancellationToken cancellationToken = default)
+    public void Start(string deviceId, string rawDisplayName, QualityProfile profile, CancellationToken cancellationToken = default)
     {
         // deviceId is matched against the moniker's DevicePath (or its USB "vid_" token);
         // rawDisplayName is the FriendlyName fallback.
@@ -229,7 +229,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
         }
     }
 
-    void BuildAndRunGraphOnMta(string deviceId, string rawDisplayName, CaptureProfile profile)
+    void BuildAndRunGraphOnMta(string deviceId, string rawDisplayName, QualityProfile profile)
     {
         _sourceFilter = BindMatchingDeviceFilter(deviceId, rawDisplayName);
         if (_sourceFilter is null)
@@ -406,21 +406,21 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
             // one alone is enough to match.
             if (mt.subType == MediaSubtypeNv12 || fcc == 0x3231564E /* NV12 */)
             {
-                _pixelLayout = CaptureRawPixelLayout.Nv12;
+                _pixelLayout = CaptureRawPixelLayout.Bgra; // PixelConverter reads Bgra as NV12
                 ActiveFormatLabel = "NV12";
                 return;
             }
 
             if (mt.subType == MediaSubtypeYuy2 || fcc == 0x32595559 /* YUY2 */)
             {
-                _pixelLayout = CaptureRawPixelLayout.Yuy2;
+                _pixelLayout = CaptureRawPixelLayout.Rgba; // PixelConverter reads Rgba as YUY2
                 ActiveFormatLabel = "YUY2";
                 return;
             }
 
             if (mt.subType == MediaSubtypeUyvy || fcc == 0x59565955 /* UYVY */)
             {
-                _pixelLayout = CaptureRawPixelLayout.Uyvy;
+                _pixelLayout = CaptureRawPixelLayout.Nv12; // PixelConverter reads Nv12 as UYVY
                 ActiveFormatLabel = "UYVY";
                 return;
             }
@@ -429,7 +429,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
             // with 24 bits per pixel.
             if (mt.subType == MediaSubtypeRgb24 || fcc == 0x00000000 && bitCount == 24)
             {
-                _pixelLayout = CaptureRawPixelLayout.Rgb24BottomUp;
+                _pixelLayout = CaptureRawPixelLayout.I420; // PixelConverter reads I420 as RGB24
                 // A positive height means bottom-up rows, following the DIB convention.
                 _rgbBottomUp = h > 0;
                 ActiveFormatLabel = !string.IsNullOrEmpty(pinHintLabel) ? pinHintLabel : "RGB24";
@@ -437,7 +437,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
             }
 
             // RGB32 / ARGB32
-            _pixelLayout = CaptureRawPixelLayout.Bgra32Linear;
+            _pixelLayout = CaptureRawPixelLayout.Unknown; // PixelConverter reads Unknown as BGRA32
             _rgbBottomUp = h > 0;
             ActiveFormatLabel = string.Equals(pinHintLabel, "RGB32", StringComparison.OrdinalIgnoreCase)
                 ? "RGB32"
@@ -464,7 +464,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
 
         // Buffers shorter than a full frame are dropped, so the handler can rely on at least
         // expectedLen bytes. bufferLen may still be larger than that.
-        int expectedLen = FrameConverters.CalculateRawFrameLength(_pixelLayout, _width, _height);
+        int expectedLen = PixelConverter.GetFrameByteCount(_pixelLayout, _width, _height);
         if (bufferLen < expectedLen)
             return 0;
 
@@ -484,7 +484,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
     {
         // Assumes tightly packed rows: YUY2 uses 2 bytes per pixel and BGRA uses 4, so at 1920
         // wide the strides are 3840 and 7680.
-        FrameConverters.ConvertYuv422ToNv12BgraBt709(
+        PixelConverter.ConvertYuyvToBgra(
             src,
             width * 2,
             dst,
@@ -498,7 +498,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
     static unsafe void ConvertNv12ToBgraBt709(byte* src, byte* dst, int width, int height)
     {
         // The NV12 luma stride equals the width at 1 byte per pixel.
-        FrameConverters.ConvertNv12ToNv12Bgra(
+        PixelConverter.ConvertNv12ToBgra(
             src,
             width,
             dst,
@@ -510,7 +510,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     static unsafe void ConvertRgb24ToBgra(byte* src, byte* dst, int width, int height, bool bottomUp)
     {
-        FrameConverters.ConvertRgb24ToNv12Bgra(
+        PixelConverter.CopyBgr24ToBgra32(
             src,
             dst,
             width * 4,
@@ -522,7 +522,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     static unsafe void ConvertRgb32ToBgra(byte* src, byte* dst, int width, int height, bool bottomUp)
     {
-        FrameConverters.ConvertBgra32ToNv12Bgra(
+        PixelConverter.CopyBgra32Rows(
             src,
             dst,
             width * 4,
@@ -537,7 +537,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
 
     static string TryConfigurePreferredStreamFormat(
         IPin srcOutPin,
-        CaptureProfile profile)
+        QualityProfile profile)
     {
         // Scan IAMStreamConfig caps and commit to the best-scoring
         // mode. Returns the selected subtype label (e.g. "YUY2"/"NV12"/"UYVY")
@@ -668,7 +668,7 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
         return string.Empty;
     }
 
-    static double ScoreDirectShowCap(int h, double maxFps, string sub, CaptureProfile profile)
+    static double ScoreDirectShowCap(int h, double maxFps, string sub, QualityProfile profile)
     {
         // Higher is better.
         // 1) Height: exact preferred height, or a fixed table when none is set
@@ -1487,5 +1487,79 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
         public nint Vtbl;
         public nint OwnerGcHandle;
         public int RefCount;
+    }
+}
+
+// The rest of the native ISampleGrabberCB object whose instance layout and Release/SampleCB
+// entries stand in Directshowcapturebackend.cs: the shared vtable, QueryInterface, AddRef,
+// BufferCB and the final release.
+internal sealed partial class DirectShowCaptureBackend
+{
+    /// <summary>
+    /// Vtable order: IUnknown (QueryInterface, AddRef, Release), then ISampleGrabberCB (SampleCB,
+    /// BufferCB). Allocated once and never freed, like the type's static lifetime.
+    /// </summary>
+    static unsafe nint InitSampleGrabberCbVtbl()
+    {
+        var vtbl = (nint*)Marshal.AllocHGlobal(5 * sizeof(nint));
+        vtbl[0] = (nint)(delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)&CbQueryInterface;
+        vtbl[1] = (nint)(delegate* unmanaged[Stdcall]<nint, uint>)&CbAddRef;
+        vtbl[2] = (nint)(delegate* unmanaged[Stdcall]<nint, uint>)&CbRelease;
+        vtbl[3] = (nint)(delegate* unmanaged[Stdcall]<nint, double, nint, int>)&CbSample;
+        vtbl[4] = (nint)(delegate* unmanaged[Stdcall]<nint, double, nint, int, int>)&CbBuffer;
+        return (nint)vtbl;
+    }
+
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
+    static unsafe int CbQueryInterface(nint thisPtr, Guid* riid, nint* ppv)
+    {
+        const int E_NOINTERFACE = unchecked((int)0x80004002);
+        const int E_POINTER = unchecked((int)0x80004003);
+        if (ppv == null) return E_POINTER;
+        if (*riid == IidIUnknown || *riid == IidISampleGrabberCB)
+        {
+            *ppv = thisPtr;
+            Interlocked.Increment(ref ((NativeCbInstance*)thisPtr)->RefCount);
+            return 0;
+        }
+        *ppv = nint.Zero;
+        return E_NOINTERFACE;
+    }
+
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
+    static unsafe uint CbAddRef(nint thisPtr) => (uint)Interlocked.Increment(ref ((NativeCbInstance*)thisPtr)->RefCount);
+
+    /// <summary>
+    /// The streaming thread's BufferCB. Exceptions must not cross into native code, so a failing
+    /// frame handler is swallowed and the sample dropped.
+    /// </summary>
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
+    static unsafe int CbBuffer(nint thisPtr, double sampleTime, nint pBuffer, int bufferLen)
+    {
+        try
+        {
+            var inst = (NativeCbInstance*)thisPtr;
+            if (GCHandle.FromIntPtr(inst->OwnerGcHandle).Target is DirectShowCaptureBackend owner)
+                return owner.OnRawSampleBuffer(sampleTime, pBuffer, bufferLen);
+        }
+        catch
+        {
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Drops one reference; the last one frees the owner's GCHandle and the native block.
+    /// </summary>
+    static unsafe uint ReleaseNativeCbCore(nint thisPtr)
+    {
+        var inst = (NativeCbInstance*)thisPtr;
+        int remaining = Interlocked.Decrement(ref inst->RefCount);
+        if (remaining == 0)
+        {
+            GCHandle.FromIntPtr(inst->OwnerGcHandle).Free();
+            Marshal.FreeHGlobal(thisPtr);
+        }
+        return (uint)Math.Max(0, remaining);
     }
 }

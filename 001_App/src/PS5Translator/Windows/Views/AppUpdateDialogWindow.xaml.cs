@@ -10,7 +10,10 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
+using App;
 using App.Composition;
+using DictionaryCatalog;
+using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.Security;
 using PS5Translator.Core.Updates;
 
@@ -26,7 +29,7 @@ namespace PS5Translator.Windows.Views
         private string targetReleaseUrl;
         private readonly bool isMandatoryLock;
         private readonly bool isChangelogOnly;
-        private readonly DialogOwner secretStore;
+        private readonly ITranslationClient secretStore;
 
         private AppReleaseInfo knownRelease;
         private bool isUpdateInProgress;
@@ -62,7 +65,7 @@ namespace PS5Translator.Windows.Views
             string currentVersion,
             AppReleaseInfo release,
             bool isMandatoryLock = false,
-            DialogOwner secretStore = null,
+            ITranslationClient secretStore = null,
             string lockReasonMessage = null,
             string targetVersionHint = null,
             string storeUrlHint = null,
@@ -395,7 +398,7 @@ namespace PS5Translator.Windows.Views
         public static (bool restartingForUpdate, PS5Translator.Windows.Services.StagedWindowsUpdate pendingApply, bool leaseUnlocked, bool requestedAppShutdown) ShowMandatoryLockDialog(
             Window owner,
             HttpClient httpClient,
-            DialogOwner secretStore,
+            ITranslationClient secretStore,
             string currentVersion,
             AppReleaseInfo knownRelease,
             PS5Translator.Core.Security.RuntimeEntitlementStatus status)
@@ -787,15 +790,65 @@ namespace PS5Translator.Windows.Views
                 stageMessageText.Text = string.Concat(
                     progress.StageMessage,
                     "  •  ",
-                    ByteSizeFormatter.FormatSize(progress.BytesReceived),
+                    DictionaryCatalogEntry.FormatBytes(progress.BytesReceived),
                     " / ",
-                    ByteSizeFormatter.FormatSize(progress.TotalBytes.Value));
+                    DictionaryCatalogEntry.FormatBytes(progress.TotalBytes.Value));
                 return;
             }
 
             progressBar.IsIndeterminate = true;
-            progressBytesText.Text = ByteSizeFormatter.FormatSize(progress.BytesReceived);
+            progressBytesText.Text = DictionaryCatalogEntry.FormatBytes(progress.BytesReceived);
             stageMessageText.Text = progress.StageMessage;
+        }
+
+        /// <summary>
+        /// Fills the texts, the changelog and the buttons for the dialog's mode: changelog only,
+        /// mandatory lock (with or without a known release) or an optional update. Called from the
+        /// constructor and again when a lock sync finds a release to offer.
+        /// </summary>
+        private void ApplyDialogPresentation(string lockReasonMessage, string targetVersionHint)
+        {
+            string version = knownRelease?.Version ?? targetVersionHint;
+            string versionLabel = string.IsNullOrWhiteSpace(version) ? string.Empty : " v" + version.TrimStart('v', 'V');
+
+            if (isChangelogOnly)
+            {
+                Title = titleText.Text = "Novidades" + versionLabel;
+                subtitleText.Text = "Versão atual: " + currentVersion;
+                detailText.Visibility = Visibility.Collapsed;
+                updateNowButton.Visibility = Visibility.Collapsed;
+                laterButton.Content = "Fechar";
+                statusText.Text = string.Empty;
+            }
+            else if (isMandatoryLock)
+            {
+                Title = titleText.Text = knownRelease != null ? "Atualização obrigatória" + versionLabel : "Versão bloqueada";
+                subtitleText.Text = "Versão atual: " + currentVersion;
+                detailText.Text = lockReasonMessage ?? string.Empty;
+                detailText.Visibility = string.IsNullOrWhiteSpace(lockReasonMessage) ? Visibility.Collapsed : Visibility.Visible;
+                laterButton.Content = "Fechar PS5 DubMyGames";
+                statusText.Text = knownRelease != null
+                    ? "Atualização obrigatória disponível."
+                    : "Esta versão do aplicativo foi bloqueada.";
+                statusDot.Fill = System.Windows.Media.Brushes.OrangeRed;
+            }
+            else
+            {
+                Title = titleText.Text = "Nova versão disponível" + versionLabel;
+                subtitleText.Text = "Versão atual: " + currentVersion;
+                detailText.Visibility = Visibility.Collapsed;
+                statusText.Text = "Uma nova versão está disponível para instalação.";
+            }
+
+            // The history cards are shown only for the changelog; an update shows its own notes.
+            if (knownRelease != null)
+            {
+                PopulateFormattedChangelog(knownRelease, lockReasonMessage ?? string.Empty, renderHistoryCardsWhenMultiple: isChangelogOnly);
+            }
+            else
+            {
+                PopulatePlainNotesMessage(lockReasonMessage ?? string.Empty);
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using Messaging;
 using System;
 using System.Net.Http;
 using System.Runtime.InteropServices;
@@ -402,6 +403,7 @@ namespace PS5Translator.Windows.Views
         internal TextBlock ThemesToolbarValueLabel;
         internal Button ThemesToolbarApplyButton;
         internal TextBox ThemesToolbarSearchBox;
+        internal TextBox ThemesToolbarUrlBox;
         internal Button ThemesToolbarClearButton;
         internal TextBox ThemesToolbarFilterBox;
         internal Border ThemesToolbarFilterBorder;

@@ -33,7 +33,7 @@ public partial class MenuOverlayWindow : Window
         // bounds set before the handle existed are applied here.
         SourceInitialized += (_, _) =>
         {
-            WindowEffects.ApplyNonInteractiveOverlayStyle(this);
+            WindowEffects.SetClickThrough(this, true);
             if (_hostPhysicalBounds is { Width: >= 200, Height: >= 120 } physicalBounds)
             {
                 WindowEffects.ApplyPhysicalBounds(this, physicalBounds, topmost: true, activate: false);
@@ -155,7 +155,7 @@ public partial class MenuOverlayWindow : Window
                 // Bounds are reapplied once visible, and click-through is set on every non-empty
                 // render.
                 ApplyHostBoundsCore();
-                WindowEffects.MakeWindowNonInteractive(this);
+                WindowEffects.SetClickThrough(this, true);
             }
             else
             {

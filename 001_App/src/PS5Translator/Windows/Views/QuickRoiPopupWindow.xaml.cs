@@ -43,7 +43,7 @@ namespace PS5Translator.Windows.Views
 
             SourceInitialized += (_, _) =>
             {
-                WindowEffects.Apply(this);
+                WindowEffects.EnableNativeNonActivating(this);
                 ApplyFrostedGlassBackdrop();
             };
 
@@ -199,7 +199,7 @@ namespace PS5Translator.Windows.Views
                 Top = physY / dpi.DpiScaleY;
 
                 PlayEntranceAnimation();
-                WindowEffects.ReinforceTopmost(this);
+                WindowEffects.BringToTopmost(this);
             });
         }
 

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using App.Composition;
+using ScreenTranslation;
 
 namespace PS5Translator.Windows.Views;
 
@@ -29,7 +30,7 @@ public partial class ScreenArOverlayWindow : Window
     private readonly TranslateTransform _frameTransform = new();
     private readonly TranslationOverlay _overlayState = new();
     private PS5Translator.Core.Abstractions.PixelRect? _hostBounds;
-    private OverlayUpdate? _latestUpdate;
+    private ScreenSnapshot? _latestUpdate;
     private bool _excludeFromCapture = true;
 
     public ScreenArOverlayWindow()
@@ -46,11 +47,11 @@ public partial class ScreenArOverlayWindow : Window
         OverlayCanvas.Children.Add(_fullFrameImage);
         SourceInitialized += (_, _) =>
         {
-            WindowEffects.ApplyCaptureExclusion(this);
+            WindowEffects.SetExcludeFromCapture(this, true);
             WindowEffects.EnableNativeNonActivating(this);
             WindowEffects.SetExcludeFromCapture(this, _excludeFromCapture);
             if (_hostBounds is { Width: >= 200, Height: >= 120 } initialBounds)
-                WindowEffects.ResizeToPhysicalBounds(this, initialBounds, true, false);
+                WindowEffects.ApplyPhysicalBounds(this, initialBounds, true, false);
         };
         DpiChanged += (_, _) =>
         {
@@ -89,14 +90,14 @@ public partial class ScreenArOverlayWindow : Window
         else if (!Dispatcher.HasShutdownStarted) Dispatcher.BeginInvoke(ApplyHostBoundsCore);
     }
 
-    public void RenderUpdate(OverlayUpdate update)
+    public void RenderUpdate(ScreenSnapshot update)
     {
         if (Dispatcher.HasShutdownStarted) return;
         if (Dispatcher.CheckAccess()) RenderUpdateOnUiThread(update);
         else Dispatcher.BeginInvoke(() => RenderUpdateOnUiThread(update));
     }
 
-    private void RenderUpdateOnUiThread(OverlayUpdate update)
+    private void RenderUpdateOnUiThread(ScreenSnapshot update)
     {
         // Computed before anything changes: fade in when the window is hidden or still fading out,
         // so an update arriving mid-fade-out reverses the fade instead of snapping to full
@@ -149,7 +150,7 @@ public partial class ScreenArOverlayWindow : Window
         // Native physical resizing is tried only while visible. WPF properties are then set in
         // DIPs: X 1920 at DpiScaleX 1.5 gives Left 1280. The 0.5 floor keeps a zero or tiny scale
         // from inflating the size.
-        if (_hostBounds is { Width: >= 200, Height: >= 120 } bounds && IsVisible && WindowEffects.ResizeToPhysicalBounds(this, bounds, true, false))
+        if (_hostBounds is { Width: >= 200, Height: >= 120 } bounds && IsVisible && WindowEffects.ApplyPhysicalBounds(this, bounds, true, false))
         {
             var currentDpi = VisualTreeHelper.GetDpi(this);
             Left = bounds.X / Math.Max(0.5, currentDpi.DpiScaleX);
@@ -178,7 +179,7 @@ public partial class ScreenArOverlayWindow : Window
         Height = SystemParameters.PrimaryScreenHeight;
     }
 
-    private void RenderUpdateCore(OverlayUpdate update, bool animateFadeIn)
+    private void RenderUpdateCore(ScreenSnapshot update, bool animateFadeIn)
     {
         // An update with no surfaces hides the overlay at once.
         if (update.Surfaces.Count == 0) { HideImmediate(); return; }
@@ -194,7 +195,7 @@ public partial class ScreenArOverlayWindow : Window
             ? hostBounds2.Height / Math.Max(0.5, dpi.DpiScaleY)
             : (ActualHeight > 10 ? ActualHeight : !double.IsNaN(Height) && Height > 10 ? Height : SystemParameters.PrimaryScreenHeight);
 
-        if (_overlayState.TryPrepareVectorCaptionRender(update.Surfaces, viewWidth, viewHeight, pixelsPerDip))
+        if (_overlayState.TryUpdateSurfacesHash(update.Surfaces, viewWidth, viewHeight, pixelsPerDip))
         {
             using var ctx = _bubbleCanvas.RenderOpen();
             _overlayState.DrawSurfaces(ctx, update.Surfaces, viewWidth, viewHeight, pixelsPerDip);
@@ -207,7 +208,7 @@ public partial class ScreenArOverlayWindow : Window
                 if (_latestUpdate is not null)
                     ShowAndFadeOverlay(animateFadeIn);
             })
-            || TranslationOverlay.HasDrawableSurfaces(update.Surfaces)
+            || TranslationOverlay.HasTranslatedSurface(update.Surfaces)
             || IsVisible)
         {
             ShowAndFadeOverlay(animateFadeIn);

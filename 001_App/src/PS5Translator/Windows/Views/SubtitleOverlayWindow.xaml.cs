@@ -10,7 +10,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using App.Composition;
 using App.LiveSession;
-using c;
+using App;
+using DictionaryCatalog;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.LanServer;
 using PS5Translator.Core.Text;
@@ -95,7 +96,7 @@ public partial class SubtitleOverlayWindow : Window
         HistoryShowVi: true,
         HistoryScaleStepPercent: 10,
         HistoryFadeStepPercent: 20,
-        CoverStyle: SourceCoverStyle.Solid,
+        CoverStyle: SourceCoverStyle.None,
         BottomMarginPx: 60,
         SpeakerColorMode: SpeakerColorMode.ByRole);
 
@@ -140,7 +141,7 @@ public partial class SubtitleOverlayWindow : Window
         {
             // Capture shielding and physical bounds need a window handle, which exists only from
             // this event on. Bounds set before the handle existed are applied here.
-            IsCaptureShieldActive = WindowEffects.TryEnableCaptureShield(this);
+            IsCaptureShieldActive = WindowEffects.SetExcludeFromCapture(this, true);
             if (_dragMode)
             {
                 WindowEffects.SetClickThrough(this, false);
@@ -148,7 +149,7 @@ public partial class SubtitleOverlayWindow : Window
             // The same 200 × 120 pixel minimum as SetHostPhysicalBounds applies here.
             if (_hostPhysicalBounds is { } right && right.Width >= 200 && right.Height >= 120)
             {
-                WindowEffects.TryApplyPhysicalBounds(this, right, !_dragMode, false);
+                WindowEffects.ApplyPhysicalBounds(this, right, !_dragMode, false);
             }
         };
         _hostTrackTimer = new DispatcherTimer
@@ -259,7 +260,7 @@ public partial class SubtitleOverlayWindow : Window
         {
             // The fallback converts physical pixels to DIPs with this window's DPI. For example,
             // 1920 px at scale 1.5 becomes 1280 DIP.
-            if (!WindowEffects.TryApplyPhysicalBounds(this, bounds, !_dragMode, false))
+            if (!WindowEffects.ApplyPhysicalBounds(this, bounds, !_dragMode, false))
             {
                 DpiScale dpi = VisualTreeHelper.GetDpi(this);
                 double dpiScaleX = dpi.DpiScaleX;
@@ -564,7 +565,7 @@ public partial class SubtitleOverlayWindow : Window
         _subtitleCleared = false;
         (double vw, double vh) = GetViewportSize();
         // The resolved box is stored and passed back in as the previous box on the next message.
-        _sourceBox = CoverLayoutMath.Resolve(_sourceBox, message.Box, vw, vh);
+        _sourceBox = CoverLayoutCalculator.PickStableBox(_sourceBox, message.Box, vw, vh);
         // The box is only replaced when the message carried one. A box-less message is shown as
         // received, while _sourceBox keeps the earlier box.
         SubtitleBroadcastMessage messageToTranslate = ((message.Box == null) ? message : (message with
@@ -898,10 +899,10 @@ public partial class SubtitleOverlayWindow : Window
         // The font size is clamped to 14–56. Secondary lines scale from it with their own
         // minimums. For example, 26 gives a speaker size of 16.12 and English at 14.56.
         double fontSize = Math.Clamp(_config.FontSize, 14.0, 56.0);
-        double stepNearScale = HistoryStepCalculator.NormalizeScaleStepPercent(_config.HistoryScaleStepPercent, 1);
-        double stepFarScale = HistoryStepCalculator.NormalizeScaleStepPercent(_config.HistoryScaleStepPercent, 2);
-        double stepNearOpacity = HistoryStepCalculator.NormalizeFadeStepPercent(_config.HistoryFadeStepPercent, 1);
-        double stepFarOpacity = HistoryStepCalculator.NormalizeFadeStepPercent(_config.HistoryFadeStepPercent, 2);
+        double stepNearScale = SubtitleScaling.GetFontScaleFactor(_config.HistoryScaleStepPercent, 1);
+        double stepFarScale = SubtitleScaling.GetFontScaleFactor(_config.HistoryScaleStepPercent, 2);
+        double stepNearOpacity = SubtitleScaling.GetLineScaleFactor(_config.HistoryFadeStepPercent, 1);
+        double stepFarOpacity = SubtitleScaling.GetLineScaleFactor(_config.HistoryFadeStepPercent, 2);
         viText.FontSize = fontSize;
         speakerText.FontSize = Math.Max(13.0, fontSize * 0.62);
         enText.FontSize = Math.Max(12.0, fontSize * 0.56);
@@ -1075,8 +1076,8 @@ public partial class SubtitleOverlayWindow : Window
             bool useHistoryLayout = !_subtitleCleared || _samplePreviewActive;
             if (useHistoryLayout)
             {
-                CoverVisualParams cover = CoverLayoutMath.Resolve(_config.BackgroundOpacity);
-                if (_config.CoverStyle == SourceCoverStyle.FrostedGlass)
+                CoverVisualParams cover = CoverLayoutCalculator.ComputeVisualParams(_config.BackgroundOpacity);
+                if (_config.CoverStyle == SourceCoverStyle.Blur)
                 {
                     coverBorder.Background = new SolidColorBrush(Color.FromArgb(14, 8, 10, 14));
                     coverBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(46, byte.MaxValue, byte.MaxValue, byte.MaxValue));
@@ -1173,7 +1174,7 @@ public partial class SubtitleOverlayWindow : Window
         (double vw, double vh) tuple = GetViewportSize();
         double vw = tuple.vw;
         double vh = tuple.vh;
-        double maxWidth = PositionMath.ComputeMaxSubtitleWidthPx(vw, vh, _config.MaxWidthPercent, 20.0);
+        double maxWidth = SubtitleLayout.ComputeTextBoxWidth(vw, vh, _config.MaxWidthPercent, 20.0);
         historyPanel.MaxWidth = maxWidth;
         if (_config.DisplayMode == OverlayDisplayMode.Expanded && !_dragMode)
         {
@@ -1209,7 +1210,7 @@ public partial class SubtitleOverlayWindow : Window
         (double vw, double vh) tuple = GetViewportSize();
         double vw = tuple.vw;
         double vh = tuple.vh;
-        double maxWidth = PositionMath.ComputeMaxSubtitleWidthPx(vw, vh, _config.MaxWidthPercent, 20.0);
+        double maxWidth = SubtitleLayout.ComputeTextBoxWidth(vw, vh, _config.MaxWidthPercent, 20.0);
         if (_config.DisplayMode == OverlayDisplayMode.Expanded && !_dragMode)
         {
             SubtitleNormBoxDto? src = ((!_subtitleCleared || _samplePreviewActive) ? ResolveActiveSourceBox() : null);
@@ -1238,7 +1239,7 @@ public partial class SubtitleOverlayWindow : Window
                 historyHeight = historyPanel.DesiredSize.Height;
             }
 
-            ExactCoverLayout layout = CoverLayoutMath.Resolve(vw, vh, _config.Roi, src, coverWidth, coverHeight, historyWidth, historyHeight, 8.0);
+            ExactCoverLayout layout = CoverLayoutCalculator.ComputeCoverLayout(vw, vh, _config.Roi, src, coverWidth, coverHeight, historyWidth, historyHeight, 8.0);
             // The cover is pinned to the computed rect, so the cover hides the source area even
             // when the text is smaller.
             coverBorder.Width = layout.CoverRect.Width;
@@ -1301,9 +1302,9 @@ public partial class SubtitleOverlayWindow : Window
         }
         else
         {
-            double lineHeight = PositionMath.EstimateLineHeightPx(_config.FontSize);
+            double lineHeight = SubtitleLayout.ComputeLineSpacing(_config.FontSize);
             left = _config.AnchorX * vw - measuredWidth / 2.0;
-            top = PositionMath.ComputeSubtitleTopFromAnchor(vh, _config.AnchorY, lineHeight, measuredHeight, 12.0);
+            top = SubtitleLayout.ComputeTopOffset(vh, _config.AnchorY, lineHeight, measuredHeight, 12.0);
             // The anchor X is the box centre. For example, AnchorX 0.5 at vw 1920 with a 400-wide
             // box gives left 760, clamped to keep 12 DIP margins.
             left = Math.Clamp(left, 12.0, Math.Max(12.0, vw - measuredWidth - 12.0));
@@ -1317,7 +1318,7 @@ public partial class SubtitleOverlayWindow : Window
         // PointToScreen throws InvalidOperationException when the visual has no
         // PresentationSource, so an unattached canvas just hides the backdrop.
         if (_config.DisplayMode != OverlayDisplayMode.Expanded ||
-            _config.CoverStyle != SourceCoverStyle.FrostedGlass ||
+            _config.CoverStyle != SourceCoverStyle.Blur ||
             _dragMode ||
             subtitleBox.Visibility != Visibility.Visible ||
             (_subtitleCleared && !_samplePreviewActive) || PresentationSource.FromVisual(rootCanvas) == null)
@@ -1335,7 +1336,7 @@ public partial class SubtitleOverlayWindow : Window
         // The backdrop is at least 16 × 14 pixels.
         int pixelWidth = Math.Max(16, (int)Math.Round(bottomRightScreen.X - topLeftScreen.X));
         int pixelHeight = Math.Max(14, (int)Math.Round(bottomRightScreen.Y - topLeftScreen.Y));
-        CoverVisualParams cover = CoverLayoutMath.Resolve(_config.BackgroundOpacity);
+        CoverVisualParams cover = CoverLayoutCalculator.ComputeVisualParams(_config.BackgroundOpacity);
         double dpiScaleX = VisualTreeHelper.GetDpi(this).DpiScaleX;
         IntPtr overlayHwnd = new WindowInteropHelper(this).Handle;
         // The backdrop window is created lazily on the first frosted-glass cover and reused
@@ -1437,11 +1438,11 @@ public partial class SubtitleOverlayWindow : Window
         double vh = tuple.vh;
         double left = Canvas.GetLeft(subtitleBox);
         double top = Canvas.GetTop(subtitleBox);
-        double lineHeight = PositionMath.EstimateLineHeightPx(_config.FontSize);
+        double lineHeight = SubtitleLayout.ComputeLineSpacing(_config.FontSize);
         // AnchorX is the box centre as a fraction of the width, clamped to 0.05–0.95. For example,
         // left 860 and width 200 at vw 1920 give 960 / 1920 = 0.5.
         double newAnchorX = Math.Clamp((left + subtitleBox.ActualWidth / 2.0) / vw, 0.05, 0.95);
-        double newAnchorY = PositionMath.ComputeSubtitleAnchorNormFromPlacement(vh, top, lineHeight, subtitleBox.ActualHeight);
+        double newAnchorY = SubtitleLayout.ComputeVerticalPosition(vh, top, lineHeight, subtitleBox.ActualHeight);
         // The local config is updated so later repositioning keeps the dropped spot before any
         // Configure call arrives.
         _config = _config with

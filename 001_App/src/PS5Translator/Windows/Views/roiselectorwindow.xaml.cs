@@ -76,7 +76,7 @@ public partial class RoiSelectorWindow : Window
         SourceInitialized += (_, _) =>
         {
             if (_targetBounds is { } target)
-                WindowEffects.Prepare(this, target, true, true);
+                WindowEffects.ApplyPhysicalBounds(this, target, true, true);
         };
         // The letterbox rectangle must follow every size or DPI change. Otherwise drag clamping
         // and the normalized output would use stale geometry.
@@ -127,7 +127,7 @@ public partial class RoiSelectorWindow : Window
         Loaded += (_, _) =>
         {
             if (_targetBounds is { } target)
-                WindowEffects.Prepare(this, target, true, true);
+                WindowEffects.ApplyPhysicalBounds(this, target, true, true);
             LayoutBackdropAndCurrentRoi();
         };
         KeyDown += (_, e) =>

@@ -87,7 +87,7 @@ namespace PS5Translator.Windows.Views
 
         private void PopulateHostIps()
         {
-            var inv = c.LanServer2.d();
+            var inv = DictionaryCatalog.ClientHub.DiscoverLanAddresses();
             // Preferred LAN address first, then any local address, then a fixed literal, so the
             // box is never left empty.
             var suggested = inv.PreferredLanIps.FirstOrDefault()

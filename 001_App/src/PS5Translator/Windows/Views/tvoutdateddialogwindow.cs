@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using DictionaryCatalog;
 using PS5Translator.Core.LanServer;
 
 namespace PS5Translator.Windows.Views
@@ -10,19 +11,19 @@ namespace PS5Translator.Windows.Views
     {
         public bool OpenTvInstallerAfterClose { get; private set; }
 
-        private readonly c.LanServer2? _lanServer;
+        private readonly ClientHub? _lanServer;
 
         /// <summary>
         /// Modal prompt for a TV running an outdated app. OpenTvInstallerAfterClose tells the
         /// caller whether to open the installer.
         /// </summary>
-        public TvOutdatedDialogWindow(ConnectedTvDeviceInfo device, c.LanServer2? lanServer = null)
+        public TvOutdatedDialogWindow(ConnectedTvDeviceInfo device, ClientHub? lanServer = null)
         {
             _lanServer = lanServer;
             InitializeComponent();
 
-            var raw = c.PlatformRules.B(device.Version);
-            var req = c.PlatformRules.B(device.RequiredMinVersion);
+            var raw = VersionHelper.FormatVersionTag(device.Version);
+            var req = VersionHelper.FormatVersionTag(device.RequiredMinVersion);
             TitleText.Text = "The version of the app on your TV for " + device.FriendlyOsName + " is outdated.";
             DeviceNameText.Text = device.FriendlyOsName;
             DeviceIpText.Text = string.IsNullOrWhiteSpace(device.Ip) ? string.Empty : device.Ip;
@@ -61,7 +62,7 @@ namespace PS5Translator.Windows.Views
         public static bool ShowPrompt(
             Window owner,
             ConnectedTvDeviceInfo device,
-            c.LanServer2? lanServer = null)
+            ClientHub? lanServer = null)
         {
             var dlg = new TvOutdatedDialogWindow(device, lanServer);
             AttachOwnerBounds(dlg, owner);

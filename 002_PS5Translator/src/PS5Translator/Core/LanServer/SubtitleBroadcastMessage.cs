@@ -12,7 +12,7 @@ public sealed record SubtitleOverlayBoxDto(
     [property: JsonPropertyName("bg")] string? Bg = null,
     [property: JsonPropertyName("fg")] string? Fg = null);
 
-/// <summary>Gói WebSocket gửi xuống LAN display (type: subtitle | clear).</summary>
+/// <summary>Gói WebSocket gửi xuống LAN display (type: subtitle | subtitle.clear).</summary>
 public sealed record SubtitleBroadcastMessage(
     [property: JsonPropertyName("type")] string Type,
     [property: JsonPropertyName("seq")] ulong Seq,
@@ -25,7 +25,7 @@ public sealed record SubtitleBroadcastMessage(
     [property: JsonPropertyName("skipped")] bool Skipped = false)
 {
     /// <summary>
-    /// Type is fixed to "subtitle" here and "clear" in Clear, the only two values these factories
+    /// Type is fixed to "subtitle" here and "subtitle.clear" in Clear, the only two values these factories
     /// produce.
     /// </summary>
     public static SubtitleBroadcastMessage Subtitle(
@@ -43,5 +43,5 @@ public sealed record SubtitleBroadcastMessage(
     /// Clear carries no text, an empty boxes array and no single box, and seq defaults to 0.
     /// </summary>
     public static SubtitleBroadcastMessage Clear(ulong seq = 0) =>
-        new("clear", seq, null, null, null, null, Array.Empty<SubtitleOverlayBoxDto>());
+        new("subtitle.clear", seq, null, null, null, null, Array.Empty<SubtitleOverlayBoxDto>());
 }

@@ -67,6 +67,17 @@ public sealed class GeminiLiveAudioOptions
     }
 
     /// <summary>
+    /// WebSocket address of the Gemini Live service; null or blank means the built-in address.
+    /// </summary>
+    public string? Endpoint
+    {
+        get { return _endpoint; }
+        set { _endpoint = value; }
+    }
+
+    private string? _endpoint;
+
+    /// <summary>
     /// These string defaults are looked up again for every new instance.
     /// </summary>
     private string _model = global::Support.HashHelper.LookupString(5083, 117131, 33, -248380551);

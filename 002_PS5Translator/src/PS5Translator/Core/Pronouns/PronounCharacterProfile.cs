@@ -37,4 +37,11 @@ public sealed class PronounCharacterProfile
     [JsonPropertyName("entity_check_count")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public int EntityCheckCount { get; set; }
+
+    /// <summary>
+    /// Set when the user edited the entry by hand. Omitted from output when false.
+    /// </summary>
+    [JsonPropertyName("edited_by_user")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public bool EditedByUser { get; set; }
 }

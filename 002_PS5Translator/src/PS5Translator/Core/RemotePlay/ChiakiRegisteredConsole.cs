@@ -28,14 +28,14 @@ public sealed record ChiakiRegisteredConsole(
         // A PIN of "0000" is passed on as null, like a blank one. The account id is always empty,
         // and a null key makes Convert.ToBase64String throw.
         return new Ps5PairingCredentials(
-            ConsoleAddress: hostIp,
-            RpNickname: string.IsNullOrWhiteSpace(HostName) ? (IsPs5 ? "PS5" : "PS4") : HostName,
-            RpAccountId: string.Empty,
-            RpRegistKeyBase64: Convert.ToBase64String(RegistKey),
-            RpKeyBase64: Convert.ToBase64String(MorningKey),
+            HostIp: hostIp,
+            HostName: string.IsNullOrWhiteSpace(HostName) ? (IsPs5 ? "PS5" : "PS4") : HostName,
+            PsnAccountIdBase64: string.Empty,
+            RegistKeyBase64: Convert.ToBase64String(RegistKey),
+            MorningKeyBase64: Convert.ToBase64String(MorningKey),
             IsPs5: IsPs5,
-            RpPin: string.IsNullOrWhiteSpace(ConsolePin) || ConsolePin == "0000" ? null : ConsolePin,
-            ConsoleId: ServerMacHex,
+            ConsolePin: string.IsNullOrWhiteSpace(ConsolePin) || ConsolePin == "0000" ? null : ConsolePin,
+            ServerMacHex: ServerMacHex,
             Source: Source);
     }
 }

@@ -1,5 +1,3 @@
-using PS5Translator.Core.StagedInstaller.Licensing;
-
 namespace PS5Translator.Core.Security;
 
 /// <summary>

@@ -32,6 +32,20 @@ namespace PS5Translator.Windows.Modules.TtsAndVoice
         private readonly string _badgeSymbol;
         private readonly string _qualityNote;
 
+        /// <summary>
+        /// One voice button of the picker; enabled unless the user switched the voice off.
+        /// </summary>
+        public VoicePreviewItemVm(PS5Translator.Core.Tts.TtsVoiceSpec voice, bool isEnabled)
+        {
+            _id = voice.Id;
+            _displayName = voice.DisplayName;
+            _compactDisplayName = global::App.VoiceNameFormatter.GetCompactDisplayName(voice);
+            _qualityBadge = voice.QualityBadge;
+            _badgeSymbol = voice.AccentBadge;
+            _qualityNote = voice.QualityNote;
+            _isEnabled = isEnabled;
+        }
+
         public string Id => _id;
         public string DisplayName => _displayName;
         public string CompactDisplayName => _compactDisplayName;

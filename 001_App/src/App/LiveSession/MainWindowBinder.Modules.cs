@@ -1,0 +1,168 @@
+using System;
+using System.IO;
+using App.Composition;
+using Messaging;
+using PS5Translator.Windows.Views;
+using static App.Composition.EmbeddedResourceStore;
+
+namespace App.LiveSession;
+
+/// <summary>
+/// The seven Bind* steps of InitializeWindow. Each builds one module from the window's services,
+/// its controls (grouped in the view classes the module takes) and the bridge class whose
+/// callbacks read the window at call time, and stores the module in the window field that its
+/// handlers call.
+/// </summary>
+internal static partial class MainWindowBinder
+{
+    /// <summary>API keys and provider settings: window.AiService (ApiKeysPage).</summary>
+    private static void BindApiKeysModule(MainWindow window)
+    {
+        var bridge = new GameIdentifierBridge { Window = window };
+        var context = new ApiKeysViewContext
+        {
+            GetGameIdentifier = bridge.GetGameIdentifier,
+            IsWindowLoaded = bridge.IsWindowLoaded,
+            IsLoadingSettings = bridge.IsLoadingSettings,
+            SetStatus = bridge.SetApiKeysStatus,
+        };
+        window.AiService = new ApiKeysPage(window.Localization, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
+    }
+
+    /// <summary>Screen-text overlay and game player: window.Player (App.Composition.ControllerHost).</summary>
+    private static void BindGamePlayerModule(MainWindow window)
+    {
+        var bindings = new GamePlayerBindings { Window = window };
+        var hub = new EventHub(
+            window.Dispatcher,
+            window.ApiClient,
+            bindings.LoadGameGlossary,
+            bindings.GetActiveFrameSource,
+            bindings.GetSelectedDictionaryIndex,
+            bindings.IsDesktopOverlayActive,
+            bindings.GetOverlayPixelRect,
+            bindings.GetVideoStageBoundsNullable,
+            bindings.GetCaptureHandle,
+            bindings.IsMenuTranslateBusy,
+            bindings.GetActiveSubtitleBox,
+            bindings.SetSubtitlesEnabled,
+            bindings.GetActiveLanServer,
+            bindings.ApplyScreenArMode,
+            bindings.ShowTransientNotice,
+            bindings.SetStatusMessage,
+            bindings.SetMenuTranslateState2,
+            bindings.AppendTranslationLog,
+            bindings.ShowTvStatus,
+            bindings.NotifyFullscreenChanged,
+            bindings.SubscribeGamePlayer);
+        window.Player = new global::App.Composition.ControllerHost(window.Localization, hub);
+    }
+
+    /// <summary>
+    /// Live session, overlays, hotkeys and the guided tour: window.Catalog (OverlayController),
+    /// which builds SubtitleOverlayController, LiveSessionController2, LiveSessionController,
+    /// HotkeyPanel and GuidedTourController in that order.
+    /// </summary>
+    private static void BindPs5Bridge(MainWindow window)
+    {
+        var bridge = new Ps5ModulesBridge { Window = window };
+        var context = CreateMainViewContext(window, bridge);
+        window.Catalog = new OverlayController(
+            window.Localization,
+            context,
+            CreateOverlayControls(window),
+            CreateOptionsPageView(window),
+            CreateChoicePanelView(window),
+            CreateScrollPanelView(window),
+            window.UpdateTtsContextualVisibility,
+            window.UpdateLanPinWatermark);
+    }
+
+    /// <summary>Speech and voices: window.Translator (ServiceContainer, which builds TtsAndVoicePanel).</summary>
+    private static void BindTtsAndVoice(MainWindow window)
+    {
+        var bridge = new SpeakerVoiceBridge { Window = window };
+        var moduleHost = new TtsModuleHost(
+            window.Dispatcher,
+            window.ApiClient,
+            window.Validator,
+            window.Notifier,
+            window.Locator,
+            window.GetSelectedSubtitleText,
+            window.IsTtsSpeaking,
+            window.IsTtsEnabled,
+            bridge.FindResource,
+            bridge.DesktopOverlayDetach,
+            window.StopTts,
+            bridge.RefreshSpeakerControls,
+            window.CloseTtsPopups,
+            window.ResetTtsSettings,
+            bridge.SetStatus);
+        window.Translator = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
+    }
+
+    /// <summary>
+    /// Dictionary catalog, game identification, PSN presence and self-update: window.Profile,
+    /// which holds CatalogPresenter and UpdateManager over one CatalogViewContext.
+    /// </summary>
+    private static void BindCatalogAndUpdates(MainWindow window)
+    {
+        var bridge = new UpdateDialogBridge { Window = window };
+        var context = CreateCatalogViewContext(window, bridge);
+        var view = CreateControlPanelView(window);
+        var presence = new PsnPresenceService(window.Localization, window.ApiClient, window.ConfigPath);
+        var catalog = new CatalogPresenter(window.Localization, new UserDictionaryPaths(window.ConfigPath), presence, context, view);
+        var updates = new UpdateManager(window.Localization, new UpdateSettings(window.ConfigPath), context, view, catalog.ShowPresenceRefreshAsync);
+        window.Profile = new PsnAndCatalogModule(catalog, updates);
+        window.StateChanged += bridge.OnWindowStateChanged;
+        window.Closed += bridge.OnWindowClosed;
+    }
+
+    /// <summary>Per-game studio, presets, themes and help links: window.PrimaryView (ModuleComposer).</summary>
+    private static void BindStudioAndPresets(MainWindow window, string startupArgument)
+    {
+        var bridge = new PipelineBridge { Window = window };
+        var callbacks = new MainViewCallbacks(
+            Lookup(2742, 87151, 23, -1166313635),
+            window.ConfigPath,
+            window.Fetcher,
+            window.Validator,
+            window.Notifier,
+            window.Locator,
+            bridge.GetActivePipeline,
+            bridge.GetDictionaryCatalog,
+            () => startupArgument,
+            bridge.GetSelectedDictionaryPath,
+            bridge.IsGamePlayerMinimized,
+            () => window.AiService?.IsAiSettingsDirty ?? false,
+            bridge.IsWindowLoaded,
+            window.IsTtsVoiceDisabled,
+            window.TryFindResource,
+            PersistedUiSettings.Load,
+            window.SaveUiSettings,
+            bridge.SyncSelection,
+            window.UpdateContextualVisibility,
+            window.RefreshDictionaryCatalogAndLoadAsync,
+            () => window.Catalog?.PipelineAndLogs.ResetLogs(),
+            () => window.Catalog?.PipelineAndLogs.ApplyGameDictionaryAsync(),
+            window.Close,
+            bridge.GetLatestReleaseUrl,
+            () => window.Profile?.Updates.CheckForUpdatesAsync(false, false, true),
+            () => window.Profile?.Updates.ApplyDeferredRelease(),
+            bridge.SetStatus,
+            bridge.Confirm);
+        window.PrimaryView = new ModuleComposer(window.Localization, callbacks, CreateMainView(window));
+    }
+
+    /// <summary>TV companion and LAN server: window.DownloadQueue (CompositionRoot).</summary>
+    private static void BindTvCompanion(MainWindow window)
+    {
+        var bridge = new TvDialogBridge { Window = window };
+        window.DownloadQueue = new CompositionRoot(
+            window.Localization,
+            window.ImageCache,
+            window.ApiClient,
+            CreateMainWindowCallbacks(window, bridge),
+            CreateMainWindowControls(window));
+    }
+}

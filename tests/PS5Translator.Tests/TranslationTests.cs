@@ -1,0 +1,271 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using App;
+using App.Dictionary;
+using App.Providers;
+using DictionaryCatalog;
+using Microsoft.Data.Sqlite;
+using PS5Translator.Core.Dictionary;
+using PS5Translator.Core.Translation;
+using Xunit;
+
+namespace PS5Translator.Tests;
+
+public sealed class TranslationTests : IDisposable
+{
+    private static readonly DateTimeOffset Now = new(2025, 1, 1, 12, 0, 0, TimeSpan.Zero);
+    private readonly string folder = Directory.CreateTempSubdirectory("ps5t-tr-").FullName;
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        try { Directory.Delete(folder, true); } catch { }
+    }
+
+    /// <summary>
+    /// A chat-completion server on 127.0.0.1 that answers each request with the next reply in the
+    /// list (status, extra header, body) and records the Authorization headers it saw.
+    /// </summary>
+    private sealed class ChatServer : IDisposable
+    {
+        private readonly HttpListener listener = new();
+        private readonly Queue<(int Status, string? RetryAfter, string Body)> replies;
+        public List<string> AuthHeaders { get; } = new();
+        public string Endpoint { get; }
+
+        public ChatServer(params (int Status, string? RetryAfter, string Body)[] replies)
+        {
+            this.replies = new Queue<(int, string?, string)>(replies);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            Endpoint = $"http://127.0.0.1:{port}/v1/chat/completions";
+            _ = Task.Run(ServeAsync);
+        }
+
+        public static string Reply(string content) =>
+            "{\"choices\":[{\"message\":{\"role\":\"assistant\",\"content\":" + System.Text.Json.JsonSerializer.Serialize(content) + "}}]}";
+
+        private async Task ServeAsync()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch { return; }
+                using (var reader = new StreamReader(context.Request.InputStream))
+                {
+                    await reader.ReadToEndAsync();
+                }
+
+                lock (AuthHeaders)
+                {
+                    AuthHeaders.Add(context.Request.Headers["Authorization"] ?? string.Empty);
+                }
+
+                var (status, retryAfter, body) = replies.Count > 0 ? replies.Dequeue() : (500, null, "{}");
+                context.Response.StatusCode = status;
+                if (retryAfter != null)
+                {
+                    context.Response.AddHeader("Retry-After", retryAfter);
+                }
+
+                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            listener.Close();
+        }
+    }
+
+    private static TranslationService CreateService(ChatServer server, IDictionaryIndex? dictionary = null, params string[] keys)
+    {
+        var ledger = new RetryAwareKeyRotator(new[]
+        {
+            KeyValuePair.Create(TranslationProviderNames.Groq, (IReadOnlyList<string>)keys),
+        });
+        var provider = new ChatCompletionProvider(new HttpClient(), TranslationProviderNames.Groq, server.Endpoint, new[] { "test-model" });
+        return new TranslationService(ledger, new[] { provider }, dictionary, null, clock: () => Now);
+    }
+
+    [Fact]
+    public async Task TranslateAsync_SendsLineToChatProviderAndReturnsItsTranslation()
+    {
+        using var server = new ChatServer((200, null, ChatServer.Reply("Mở cánh cửa phía bắc đi.")));
+        var service = CreateService(server, null, "key-one");
+
+        var result = await service.TranslateAsync(new TranslationRequest("Open the north door now."));
+
+        Assert.Equal("Mở cánh cửa phía bắc đi.", result.TranslatedText);
+        Assert.Equal("ai", result.SourceTier);
+        Assert.Equal(TranslationProviderNames.Groq, result.ProviderName);
+        Assert.Equal("test-model", result.ModelName);
+        Assert.Equal(new[] { "Bearer key-one" }, server.AuthHeaders);
+    }
+
+    [Fact]
+    public async Task TranslateBatchAsync_KeepsInputOrderFromOneProviderCall()
+    {
+        using var server = new ChatServer((200, null, ChatServer.Reply("[\"Bắt đầu\", \"Tiếp tục trò chơi\"]")));
+        var service = CreateService(server, null, "key-one");
+
+        var results = await service.TranslateBatchAsync(new[] { "Start", "Continue the game" });
+
+        Assert.Equal(new[] { "Bắt đầu", "Tiếp tục trò chơi" }, results.Select(r => r.TranslatedText));
+        Assert.All(results, r => Assert.Equal("ai", r.SourceTier));
+        Assert.Single(server.AuthHeaders);
+    }
+
+    [Fact]
+    public async Task TranslateAsync_RotatesToNextKeyAfterAuthError()
+    {
+        using var server = new ChatServer(
+            (401, null, "{\"error\":\"invalid key\"}"),
+            (200, null, ChatServer.Reply("Chúng ta phải đi ngay bây giờ.")));
+        var service = CreateService(server, null, "bad-key", "good-key");
+
+        var result = await service.TranslateAsync(new TranslationRequest("We have to leave right now."));
+
+        Assert.Equal("Chúng ta phải đi ngay bây giờ.", result.TranslatedText);
+        Assert.Equal(new[] { "Bearer bad-key", "Bearer good-key" }, server.AuthHeaders);
+    }
+
+    [Fact]
+    public async Task TranslateAsync_RateLimitedKeyIsParkedAndFailureIsReported()
+    {
+        using var server = new ChatServer((429, "30", "{\"error\":\"rate limit\"}"));
+        var service = CreateService(server, null, "only-key");
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => service.TranslateAsync(new TranslationRequest("Where did you hide the key?")));
+
+        Assert.Contains("retry in 30s", error.Message);
+        // The Retry-After cooldown parks the only key, so the server is asked once.
+        Assert.Single(server.AuthHeaders);
+    }
+
+    [Fact]
+    public void SqliteDictionaryWriter_BuildsPackFromEntries()
+    {
+        string path = Path.Combine(folder, "testgame.db");
+        var entries = new[]
+        {
+            new DictionaryEntry { En = "Open the door.", Vi = "Mở cửa ra." },
+            new DictionaryEntry { En = "open the door", Vi = "Hãy mở cửa." },
+            new DictionaryEntry { En = "Close the gate.", Vi = "Đóng cổng lại." },
+            new DictionaryEntry { En = "", Vi = "bỏ qua" },
+        };
+
+        var result = SqliteDictionaryWriter.BuildFromEntries(entries, path, "testgame");
+
+        Assert.Equal(Path.GetFullPath(path), result.OutputPath);
+        Assert.Equal(3, result.EntryCount);
+        Assert.Equal(2, result.UniqueKeyCount);
+        Assert.Equal(1, result.DuplicateKeyCount);
+        Assert.True(SqliteHelper.IsSqliteFile(path));
+    }
+
+    [Fact]
+    public void TryLookupDictionary_FindsLineInSqliteDictionary()
+    {
+        string path = Path.Combine(folder, "testgame.db");
+        CreateReaderDictionary(path, "testgame", ("Open the north door.", "Mở cửa phía bắc."));
+        using var dictionary = new SqliteDictionary(path, archiveCacheDirectory: folder);
+        using var server = new ChatServer();
+        var service = CreateService(server, dictionary, "unused-key");
+
+        bool found = service.TryLookupDictionary("Open the north door.", "testgame", out var translation, out _, out _);
+
+        Assert.True(found);
+        Assert.Equal("Mở cửa phía bắc.", translation);
+        Assert.Empty(server.AuthHeaders);
+    }
+
+    [Fact]
+    public void SealedPackNeedsEntitlement()
+    {
+        string path = Path.Combine(folder, "sealed.hpak");
+        byte[] meta = Encoding.UTF8.GetBytes("{\"v\":2,\"pack_tier\":0,\"game_id\":\"sealed\"}");
+        using (var stream = File.Create(path))
+        {
+            stream.Write("HPAK1\0\0\0"u8);
+            stream.Write(BitConverter.GetBytes(meta.Length));
+            stream.Write(meta);
+            stream.Write(new byte[8 + 32]);
+        }
+
+        Assert.Equal("sealed", HpakFile.ReadMetadata(path)?.GameId);
+        Assert.Throws<UnauthorizedAccessException>(() => new SqliteDictionary(path, archiveCacheDirectory: folder));
+    }
+
+    [Fact(Skip = "TranslationMemoryStore's schema SQL is a hidden string (HashHelper stand-in), so the store cannot open its database in this build.")]
+    public void TranslationMemoryStore_StoresAndReusesTranslation()
+    {
+        using var memory = new TranslationMemoryStore();
+        memory.StoreRecord("testgame", "Keep your voice down, they can hear us.", "Nói nhỏ thôi, họ nghe thấy đấy.", "groq:test-model", Now);
+
+        Assert.True(memory.TryGetRecord("testgame", "Keep your voice down, they can hear us.", out var record));
+        Assert.Equal("Nói nhỏ thôi, họ nghe thấy đấy.", record!.TargetText);
+    }
+
+    [Fact]
+    public void GameSessionTracker_IdentifiesConfirmedGame()
+    {
+        var tracker = new GameSessionTracker();
+
+        Assert.True(tracker.TryConfirmManualGame("Test Quest Saga", out var slug, out var title));
+        var identity = tracker.ResolveGameIdentity(null);
+
+        Assert.Equal(slug, identity.Slug);
+        Assert.Equal(title, identity.Title);
+    }
+
+    /// <summary>
+    /// A dictionary database in the layout SqliteDictionary reads (plain, unkeyed rows).
+    /// </summary>
+    private static void CreateReaderDictionary(string path, string gameId, params (string En, string Vi)[] rows)
+    {
+        using var connection = new SqliteConnection($"Data Source={path}");
+        connection.Open();
+        using (var schema = connection.CreateCommand())
+        {
+            schema.CommandText = """
+                CREATE TABLE translations (row_id INTEGER PRIMARY KEY, en_norm TEXT NOT NULL, en TEXT NOT NULL, vi TEXT NOT NULL,
+                                           distinct_count INTEGER, numbers_csv TEXT, negations_csv TEXT);
+                CREATE VIRTUAL TABLE translations_fts USING fts5(en_norm);
+                CREATE TABLE dictionary_metadata (key TEXT PRIMARY KEY, value TEXT);
+                """;
+            schema.ExecuteNonQuery();
+        }
+
+        long rowId = 1;
+        foreach (var (en, vi) in rows)
+        {
+            using var insert = connection.CreateCommand();
+            insert.CommandText = """
+                INSERT INTO translations (row_id, en_norm, en, vi, distinct_count) VALUES ($id, $norm, $en, $vi, 1);
+                INSERT INTO translations_fts (rowid, en_norm) VALUES ($id, $norm);
+                """;
+            insert.Parameters.AddWithValue("$id", rowId++);
+            insert.Parameters.AddWithValue("$norm", PS5Translator.Core.Caching.FuzzyLookupIndex.NormalizeKey(en));
+            insert.Parameters.AddWithValue("$en", en);
+            insert.Parameters.AddWithValue("$vi", vi);
+            insert.ExecuteNonQuery();
+        }
+
+        using var meta = connection.CreateCommand();
+        meta.CommandText = "INSERT INTO dictionary_metadata (key, value) VALUES ('dictionary_game_id', $game);";
+        meta.Parameters.AddWithValue("$game", gameId);
+        meta.ExecuteNonQuery();
+    }
+}
