@@ -240,9 +240,8 @@ public class PronounTests : IDisposable
     {
         (VoiceGender womanSelf, VoiceGender sirAddress) = GenderInference.GetBodyGenders("I'm a woman, sir.");
         (VoiceGender manSelf, VoiceGender ladyAddress) = GenderInference.GetBodyGenders("I am a man, lady.");
-        Assert.NotEqual(VoiceGender.Unknown, womanSelf);
-        Assert.NotEqual(womanSelf, manSelf);
-        Assert.NotEqual(sirAddress, ladyAddress);
+        Assert.Equal((VoiceGender.Female, VoiceGender.Male), (womanSelf, sirAddress));
+        Assert.Equal((VoiceGender.Male, VoiceGender.Female), (manSelf, ladyAddress));
         Assert.Equal((VoiceGender.Unknown, VoiceGender.Unknown), GenderInference.GetBodyGenders("Let's go."));
 
         var formatter = new VoiceNameFormatter();

@@ -323,7 +323,7 @@ public sealed class TtsAndUpdatesTests : IDisposable
         var active = RemotePlayUtilities.FindApplicableCampaign(feed.Campaigns, "windows", "1.5.0", dismissed);
         Assert.Equal("summer", active.Id); // highest applicable min version; "future" needs 9.0.0
 
-        dismissed = RemotePlayUtilities.MergeRecentItems(dismissed, new CampaignDismissal(active.Id, true).CampaignId, addItem: true);
+        dismissed = RemotePlayUtilities.MergeRecentItems(dismissed, active.Id, addItem: true);
         Assert.Equal("spring", RemotePlayUtilities.FindApplicableCampaign(feed.Campaigns, "windows", "1.5.0", dismissed).Id);
         dismissed = RemotePlayUtilities.MergeRecentItems(dismissed, " SPRING ", addItem: true);
         Assert.Null(RemotePlayUtilities.FindApplicableCampaign(feed.Campaigns, "windows", "1.5.0", dismissed));

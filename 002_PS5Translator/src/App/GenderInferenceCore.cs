@@ -56,12 +56,12 @@ public static partial class GenderInference
         {
             if (profile.Gender.Equals(HashHelper.LookupString(1291, 38895, 4, -34105443), StringComparison.OrdinalIgnoreCase))
             {
-                return VoiceGender.Female;
+                return VoiceGender.Male;
             }
 
             if (profile.Gender.Equals(HashHelper.LookupString(1307, 38958, 6, -1219989539), StringComparison.OrdinalIgnoreCase))
             {
-                return VoiceGender.Male;
+                return VoiceGender.Female;
             }
         }
 
@@ -79,12 +79,12 @@ public static partial class GenderInference
         // match.
         if (FemaleTitlesAndRoles.Contains(name) || FemaleGivenNames.Contains(name))
         {
-            return VoiceGender.Male;
+            return VoiceGender.Female;
         }
 
         if (MaleTitlesAndRoles.Contains(name) || MaleGivenNames.Contains(name))
         {
-            return VoiceGender.Female;
+            return VoiceGender.Male;
         }
 
         var fromName = InferFromTokens(name);
@@ -121,7 +121,7 @@ public static partial class GenderInference
             || firstToken.EndsWith(HashHelper.LookupString(1306, 38954, 4, -1620511579), StringComparison.Ordinal)
             || firstToken.EndsWith(HashHelper.LookupString(1308, 38964, 3, -1262953563), StringComparison.Ordinal))
         {
-            return VoiceGender.Male;
+            return VoiceGender.Female;
         }
 
         if (firstToken.EndsWith(HashHelper.LookupString(1292, 38899, 4, -1649023353), StringComparison.Ordinal)
@@ -132,7 +132,7 @@ public static partial class GenderInference
             || firstToken.EndsWith(HashHelper.LookupString(1302, 38937, 5, -1011612693), StringComparison.Ordinal)
             || firstToken.EndsWith(HashHelper.LookupString(227, 4946, 3, -1659508825), StringComparison.Ordinal))
         {
-            return VoiceGender.Female;
+            return VoiceGender.Male;
         }
 
         return VoiceGender.Unknown;
@@ -205,21 +205,21 @@ public static partial class GenderInference
         var first = VoiceGender.Unknown;
         if (FemaleSelfRegex().IsMatch(englishBody))
         {
-            first = VoiceGender.Male;
+            first = VoiceGender.Female;
         }
         else if (MaleSelfRegex().IsMatch(englishBody))
         {
-            first = VoiceGender.Female;
+            first = VoiceGender.Male;
         }
 
         var second = VoiceGender.Unknown;
         if (FemaleAddressRegex().IsMatch(englishBody))
         {
-            second = VoiceGender.Male;
+            second = VoiceGender.Female;
         }
         else if (MaleAddressRegex().IsMatch(englishBody))
         {
-            second = VoiceGender.Female;
+            second = VoiceGender.Male;
         }
 
         return (first, second);
@@ -237,12 +237,12 @@ public static partial class GenderInference
         {
             if (FemaleTitlesAndRoles.Contains(token))
             {
-                return VoiceGender.Male;
+                return VoiceGender.Female;
             }
 
             if (MaleTitlesAndRoles.Contains(token))
             {
-                return VoiceGender.Female;
+                return VoiceGender.Male;
             }
         }
 
@@ -250,12 +250,12 @@ public static partial class GenderInference
         {
             if (FemaleGivenNames.Contains(token))
             {
-                return VoiceGender.Male;
+                return VoiceGender.Female;
             }
 
             if (MaleGivenNames.Contains(token))
             {
-                return VoiceGender.Female;
+                return VoiceGender.Male;
             }
         }
 

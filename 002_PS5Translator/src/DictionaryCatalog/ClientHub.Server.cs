@@ -157,7 +157,8 @@ public sealed partial class ClientHub
             width, height, fullJpeg is { Length: > 0 }, items ?? Array.Empty<ScreenAnalysisItemDto>());
         lock (syncLock)
         {
-            storedAnalyses[id] = new StoredAnalysis(record, fullJpeg ?? Array.Empty<byte>(), thumbJpeg ?? Array.Empty<byte>());
+            // A missing thumbnail stays null, so the image route falls back to the full JPEG.
+            storedAnalyses[id] = new StoredAnalysis(record, fullJpeg, thumbJpeg);
             analysisIdQueue.Enqueue(id);
             while (analysisIdQueue.Count > MaxStoredAnalyses)
                 storedAnalyses.Remove(analysisIdQueue.Dequeue());

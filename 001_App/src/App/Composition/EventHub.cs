@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Threading;
-using Pipeline = global::c;
+using Pipeline = global::DictionaryCatalog;
 using global::PS5Translator.Core.Abstractions;
 using global::PS5Translator.Core.LanServer;
 using global::PS5Translator.Core.Modules.ScreenAr;
@@ -20,11 +20,11 @@ namespace App.Composition
         /// this.
         /// </summary>
         public readonly Dispatcher UiDispatcher;
-        public readonly Pipeline.OcrServiceBase Config;
+        public readonly Pipeline.IOcrEngine Config;
         public readonly string Label;
         public readonly Func<string> ReadText;
         public readonly Func<string, GameGlossary> LoadGlossary;
-        public readonly Func<Pipeline.CaptureSourceBase> ReadSnapshot;
+        public readonly Func<IFrameSource> ReadSnapshot;
         public readonly Func<int> ReadCount;
         public readonly Func<bool> IsReady;
         public readonly Func<PixelRect> ReadRect;
@@ -36,7 +36,7 @@ namespace App.Composition
         public readonly Func<bool> IsEnabled;
         public readonly Func<SubtitleNormBoxDto> ReadSubtitleBox;
         public readonly Action<bool> SetVisible;
-        public readonly Func<Pipeline.LanServer2> ReadState;
+        public readonly Func<Pipeline.ClientHub> ReadState;
         public readonly Action<ScreenArOperationMode> ApplyMode;
         public readonly Action<bool, bool> SetFlags;
         public readonly Action<string, bool> NotifyText;
@@ -46,5 +46,37 @@ namespace App.Composition
         public readonly Action<TranslationLogEntry> AppendLogEntry;
         public readonly Action<string> ReportStatus;
         public readonly Action RequestRefresh;
+
+        public EventHub(Dispatcher uiDispatcher, Pipeline.IOcrEngine config, string label, Func<string> readText, Func<string, GameGlossary> loadGlossary,
+            Func<IFrameSource> readSnapshot, Func<int> readCount, Func<bool> isReady, Func<PixelRect> readRect, Func<PixelRect?> readOptionalRect,
+            Func<IntPtr> readHandle, Func<bool> isEnabled, Func<SubtitleNormBoxDto> readSubtitleBox, Action<bool> setVisible, Func<Pipeline.ClientHub> readState,
+            Action<ScreenArOperationMode> applyMode, Action<bool, bool> setFlags, Action<string, bool> notifyText, Action<string> showMessage, Func<bool> isPaused,
+            Action<string> logMessage, Action<TranslationLogEntry> appendLogEntry, Action<string> reportStatus, Action requestRefresh)
+        {
+            UiDispatcher = uiDispatcher;
+            Config = config;
+            Label = label;
+            ReadText = readText;
+            LoadGlossary = loadGlossary;
+            ReadSnapshot = readSnapshot;
+            ReadCount = readCount;
+            IsReady = isReady;
+            ReadRect = readRect;
+            ReadOptionalRect = readOptionalRect;
+            ReadHandle = readHandle;
+            IsEnabled = isEnabled;
+            ReadSubtitleBox = readSubtitleBox;
+            SetVisible = setVisible;
+            ReadState = readState;
+            ApplyMode = applyMode;
+            SetFlags = setFlags;
+            NotifyText = notifyText;
+            ShowMessage = showMessage;
+            IsPaused = isPaused;
+            LogMessage = logMessage;
+            AppendLogEntry = appendLogEntry;
+            ReportStatus = reportStatus;
+            RequestRefresh = requestRefresh;
+        }
     }
 }

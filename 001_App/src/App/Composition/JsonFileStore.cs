@@ -3,7 +3,7 @@ namespace App.Composition {
 /// Stores each value encrypted for the current Windows user and Base64-encoded in a JSON object
 /// keyed by name; public calls run one at a time.
 /// </summary>
-public sealed class JsonFileStore : global::c.DialogOwner {
+public sealed class JsonFileStore : global::DictionaryCatalog.ITranslationClient {
     private readonly string filePath;
     /// <summary>
     /// Holds one permit so load, change and save never interleave within this instance; otherwise
@@ -66,6 +66,9 @@ public sealed class JsonFileStore : global::c.DialogOwner {
             gate.Release();
         }
     }
+    System.Threading.Tasks.Task global::DictionaryCatalog.ITranslationClient.Convert(string source, string target, System.Threading.CancellationToken cancellationToken) => SetAsync(source, target, cancellationToken);
+    System.Threading.Tasks.Task<string> global::DictionaryCatalog.ITranslationClient.Translate(string text, System.Threading.CancellationToken cancellationToken) => GetAsync(text, cancellationToken);
+    System.Threading.Tasks.Task global::DictionaryCatalog.ITranslationClient.Prepare(string text, System.Threading.CancellationToken cancellationToken) => RemoveAsync(text, cancellationToken);
     private async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, string>> LoadAllAsync(System.Threading.CancellationToken cancellationToken) {
         if (!System.IO.File.Exists(filePath)) {
             return new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Threading;

@@ -1,5 +1,4 @@
 using PS5Translator.Core.Abstractions;
-using PS5Translator.Core.OCR;
 using PS5Translator.Core.Text;
 using PS5Translator.Core.Translation;
 
