@@ -42,7 +42,7 @@ namespace App.Composition
 
         public string TurboGgufPath => Path.Combine(_installDirectory, SafeFileName(_manifest.Model.FileName));
 
-        public string TurboVoicesDirectory => Path.Combine(_installDirectory, EmbeddedResourceStore.Lookup(1544, 42460, 6, -1084232059));
+        public string TurboVoicesDirectory => Path.Combine(_installDirectory, "voices");
 
         public string SharedSeaG2pPath => Path.Combine(_installDirectory, SafeFileName(_manifest.G2p.FileName));
 
@@ -50,7 +50,7 @@ namespace App.Composition
 
         public static string GetDefaultInstallDirectory()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), EmbeddedResourceStore.Lookup(124, 3521, 13, -1200436743), EmbeddedResourceStore.Lookup(1543, 42448, 12, -2068213609));
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), EmbeddedResourceStore.Lookup(124, 3521, 13, -1200436743), "turbo");
         }
 
         /// <summary>Creates the install folders, so a later download or voice load finds them.</summary>
@@ -91,8 +91,8 @@ namespace App.Composition
                 return null;
             }
             string name = SafeFileName(voiceName);
-            string codes = Path.Combine(TurboVoicesDirectory, name + EmbeddedResourceStore.Lookup(1545, 42466, 6, -1347571241));
-            string embedding = Path.Combine(TurboVoicesDirectory, name + EmbeddedResourceStore.Lookup(1546, 42472, 4, -1743385861));
+            string codes = Path.Combine(TurboVoicesDirectory, name + ".codes");
+            string embedding = Path.Combine(TurboVoicesDirectory, name + ".emb");
             return File.Exists(codes) && File.Exists(embedding) ? new VoiceAssetPaths(codes, embedding) : null;
         }
 

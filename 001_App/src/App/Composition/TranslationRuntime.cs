@@ -8,11 +8,11 @@ namespace App.Composition
     /// Every member forwards to one RuntimeCoordinator. Event handlers are attached directly to the
     /// coordinator and stay attached as long as it does, unless they are removed.
     /// </summary>
-    public sealed class TranslationRuntime : global::c.IModelRuntime, IDisposable
+    public sealed class TranslationRuntime : global::DictionaryCatalog.ITtsEngine, IDisposable
     {
-        private readonly global::f.RuntimeCoordinator _coordinator;
+        private readonly global::Synthesis.TurboSpeechEngine _coordinator;
 
-        public event Action<global::c.HealthAlert>? OnHealthAlert
+        public event Action<global::DictionaryCatalog.RuntimeHealth>? OnHealthAlert
         {
             add => _coordinator.OnHealthAlert += value;
             remove => _coordinator.OnHealthAlert -= value;
@@ -24,11 +24,11 @@ namespace App.Composition
             remove => _coordinator.OnDiagnostic -= value;
         }
 
-        public TranslationRuntime(global::c.IModelInstaller installer, global::C.EventBus? eventBus = null)
+        public TranslationRuntime(global::DictionaryCatalog.ITurboEngine installer, global::Messaging.EventBus? eventBus = null)
         {
             // Options are passed as a method group rather than a built value, so the coordinator
             // decides when to call CreateDefaultOptions and how often.
-            _coordinator = new global::f.RuntimeCoordinator(installer, CreateDefaultOptions, null, null, null, eventBus);
+            _coordinator = new global::Synthesis.TurboSpeechEngine(installer, CreateDefaultOptions, null, null, null, eventBus);
         }
 
         public bool IsReady => _coordinator.IsReady;
@@ -41,12 +41,12 @@ namespace App.Composition
 
         public void Load()
         {
-            _coordinator.A();
+            _coordinator.Load();
         }
 
         public void Unload()
         {
-            _coordinator.a();
+            _coordinator.Unload();
         }
 
         /// <summary>
@@ -55,35 +55,45 @@ namespace App.Composition
         /// </summary>
         public void Load(bool includeTelemetry = false)
         {
-            _coordinator.A(includeTelemetry);
+            _coordinator.Load(includeTelemetry);
         }
 
         public void Reset()
         {
-            _coordinator.B();
+            _coordinator.Reset();
         }
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            return _coordinator.A(cancellationToken);
+            return _coordinator.WaitForReady(cancellationToken);
         }
 
         public void Release()
         {
-            _coordinator.b();
+            _coordinator.Cancel();
         }
 
-        public Task<global::c.TranscriptionResult> TranslateAudioAsync(string text, string speaker, double speed, Action<short[], int> onChunk, CancellationToken cancellationToken, long expectedRevision = 0L, Action? onTurnAcquired = null)
+        public Task<global::DictionaryCatalog.SynthesisResult> TranslateAudioAsync(string text, string speaker, double speed, Action<short[], int> onChunk, CancellationToken cancellationToken, long expectedRevision = 0L, Action? onTurnAcquired = null)
         {
-            return _coordinator.A(text, speaker, speed, onChunk, cancellationToken, expectedRevision, onTurnAcquired);
+            return _coordinator.SynthesizeStreaming(text, speaker, speed, onChunk, cancellationToken, expectedRevision, onTurnAcquired);
         }
 
         public Task<byte[]> SynthesizeSpeechAsync(string text, string speaker, double speed, bool useContextWindow, CancellationToken cancellationToken, double contextSkipSeconds = 1, long expectedRevision = 0L, Action? onTurnAcquired = null)
         {
-            return _coordinator.A(text, speaker, speed, useContextWindow, cancellationToken, contextSkipSeconds, expectedRevision, onTurnAcquired);
+            return _coordinator.Synthesize(text, speaker, speed, useContextWindow, cancellationToken, contextSkipSeconds, expectedRevision, onTurnAcquired);
         }
 
-        internal static global::B.RuntimeOptions CreateDefaultOptions()
+        void global::DictionaryCatalog.ITtsEngine.Cancel() => Release();
+
+        Task global::DictionaryCatalog.ITtsEngine.WaitForReady(CancellationToken cancellationToken) => StopAsync(cancellationToken);
+
+        Task<global::DictionaryCatalog.SynthesisResult> global::DictionaryCatalog.ITtsEngine.SynthesizeStreaming(string text, string voice, double speed, Action<short[], int> onChunk, CancellationToken cancellationToken, long requestId, Action? onTurnAcquired)
+            => TranslateAudioAsync(text, voice, speed, onChunk, cancellationToken, requestId, onTurnAcquired);
+
+        Task<byte[]> global::DictionaryCatalog.ITtsEngine.Synthesize(string text, string voice, double speed, bool normalize, CancellationToken cancellationToken, double volume, long requestId, Action? onTurnAcquired)
+            => SynthesizeSpeechAsync(text, voice, speed, normalize, cancellationToken, volume, requestId, onTurnAcquired);
+
+        internal static global::PronounGuides.RuntimeOptions CreateDefaultOptions()
         {
             // With 12 or more cores the count is 6. Otherwise it is half the cores, clamped to
             // 2..5. For example, 8 cores give 4, 11 cores give 5 and 2 cores give 2.
@@ -92,11 +102,11 @@ namespace App.Composition
             // 1024³). An unreported total of 0 fails it and takes the larger profile below.
             if (!(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes is > 0 and <= 10737418240L))
             {
-                return new global::B.RuntimeOptions(EmbeddedResourceStore.Lookup(204, 6510, 4, -909497593), threadCount, 25, true, true, EmbeddedResourceStore.Lookup(1583, 44087, 12, -313743881), null);
+                return new global::PronounGuides.RuntimeOptions(EmbeddedResourceStore.Lookup(204, 6510, 4, -909497593), threadCount, 25, true, true, EmbeddedResourceStore.Lookup(1583, 44087, 12, -313743881), null);
             }
             // For the smaller-memory case, threads are capped at 4 and 8 is passed where the
             // larger profile passes 25.
-            return new global::B.RuntimeOptions(EmbeddedResourceStore.Lookup(1582, 44074, 13, -266306277), Math.Min(threadCount, 4), 8, true, true, EmbeddedResourceStore.Lookup(1583, 44087, 12, -313743881), null);
+            return new global::PronounGuides.RuntimeOptions(EmbeddedResourceStore.Lookup(1582, 44074, 13, -266306277), Math.Min(threadCount, 4), 8, true, true, EmbeddedResourceStore.Lookup(1583, 44087, 12, -313743881), null);
         }
 
         public void Dispose()

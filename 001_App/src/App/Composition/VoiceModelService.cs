@@ -14,15 +14,15 @@ namespace App.Composition
         private readonly VoiceModelInstaller _installer;
         private readonly TranslationRuntime _runtime;
 
-        public VoiceModelService(string installDirectory, Func<string> findLegacyFallbackSeaG2pPath, global::C.EventBus eventBus)
+        public VoiceModelService(string installDirectory, Func<string> findLegacyFallbackSeaG2pPath, global::Messaging.EventBus eventBus)
         {
             this._installer = new VoiceModelInstaller(installDirectory, findLegacyFallbackSeaG2pPath, eventBus);
             this._runtime = new TranslationRuntime(this._installer, eventBus);
         }
 
-        public global::c.IModelInstaller Installer => this._installer;
+        public global::DictionaryCatalog.ITurboEngine Installer => this._installer;
 
-        public global::c.IModelRuntime Runtime => this._runtime;
+        public global::DictionaryCatalog.ITtsEngine Runtime => this._runtime;
 
         public Task<string> DownloadModelAsync(HttpClient client, IProgress<string>? progress = null, CancellationToken cancellationToken = default(CancellationToken))
         {
