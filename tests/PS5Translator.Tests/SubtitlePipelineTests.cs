@@ -1,5 +1,10 @@
 using App;
+using DictionaryCatalog;
+using PronounGuides;
 using PS5Translator.Core.Abstractions;
+using PS5Translator.Core.LanServer;
+using PS5Translator.Core.Pipeline;
+using PS5Translator.Core.Translation;
 using ScreenTranslation;
 using Support;
 using Xunit;
@@ -43,6 +48,94 @@ public class SubtitlePipelineTests
         }
 
         return MakeFrame(width, height, 10, strokes.ToArray());
+    }
+
+    // Serves the same picture as numbered frames, as a running capture source does.
+    private sealed class TestFrameSource(byte[] pixels, int width, int height) : IFrameSource
+    {
+        private ulong sequence;
+        public int Captures;
+        public string SourceName => "test-capture";
+        public bool IsRunning { get; private set; }
+        public Task StartAsync(CancellationToken ct = default) { IsRunning = true; return Task.CompletedTask; }
+        public ValueTask<FrameSnapshot?> CaptureFrameAsync(ulong frameId, CancellationToken ct = default) => CaptureFrameAsync(frameId, default, ct);
+        public ValueTask<FrameSnapshot?> CaptureFrameAsync(ulong frameId, NormalizedRect region, CancellationToken ct = default)
+        {
+            Interlocked.Increment(ref Captures);
+            return ValueTask.FromResult<FrameSnapshot?>(new FrameSnapshot(pixels, width, height, width * 4, ++sequence, DateTimeOffset.UtcNow, null, 0, 0));
+        }
+    }
+
+    // Reads back fixed lines for any image.
+    private sealed class TestOcr(params OcrLine[] lines) : IOcrEngine
+    {
+        public int Calls;
+        public string Name => "test-ocr";
+        public bool IsAvailable => true;
+        public Task<OcrResult> RecognizeText(ReadOnlyMemory<byte> bgraPixels, int width, int height, int stride, string language = "en-US", CancellationToken cancellationToken = default)
+        {
+            Interlocked.Increment(ref Calls);
+            return Task.FromResult(new OcrResult(string.Join("\n", lines.Select(l => l.Text)), lines, 0.95, Name));
+        }
+    }
+
+    // A keyless provider that answers from a table, as a local LLM would.
+    private sealed class TableProvider(Dictionary<string, string> table) : ITranslationProvider
+    {
+        public string ProviderId => "table";
+        public bool RequiresApiKey => false;
+        public IReadOnlyList<string> DefaultModelChain => new[] { "table-model" };
+        public Task<string> TranslateAsync(TranslationRequest request, string apiKey, string model, CancellationToken cancellationToken = default)
+            => Task.FromResult(table[request.SourceText]);
+        public Task<IReadOnlyList<string>> TranslateBatchAsync(IReadOnlyList<string> lines, GameGlossary glossary, string apiKey, string model, string? tonePrefix, CancellationToken cancellationToken = default)
+            => Task.FromResult<IReadOnlyList<string>>(lines.Select(l => table[l]).ToArray());
+    }
+
+    private static TranslationService Translator(Dictionary<string, string> table)
+        => new(new RetryAwareKeyRotator(), new ITranslationProvider[] { new TableProvider(table) });
+
+    private static OcrLine Line(string text, int x, int y, int w, int h) => new(text, new PixelRect(x, y, w, h), Array.Empty<OcrWord>());
+
+    // A 640x360 game frame with a subtitle line of white strokes in the default subtitle area.
+    private static byte[] MakeGameFrame() => MakeFrame(640, 360, 12, Enumerable.Range(0, 40).Select(i => (150 + i * 9, 296, 3, 16, (byte)250)).ToArray());
+
+    [Fact]
+    public async Task LiveSubtitles_StartReadsFramesTranslatesAndPublishes_ResetClears_StopEnds()
+    {
+        const string source = "We must leave the village before dawn.";
+        const string vietnamese = "Chúng ta phải rời làng trước bình minh.";
+        var frames = new TestFrameSource(MakeGameFrame(), 640, 360);
+        var ocr = new TestOcr(Line(source, 70, 16, 340, 22));
+        var pipeline = new SubtitlePipeline(frames, ocr, null, new LivePipelineOptions { PollIntervalMs = 5 }, Translator(new() { [source] = vietnamese }));
+        var shown = new TaskCompletionSource<SubtitleBroadcastMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var cleared = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var logged = new List<TranslationLogEntry>();
+        pipeline.OnSubtitleReady += m => { if (m.Type == "subtitle") shown.TrySetResult(m); else cleared.TrySetResult(); };
+        pipeline.OnTranslationLogged += e => { lock (logged) logged.Add(e); };
+
+        await pipeline.StartAsync(CancellationToken.None);
+        Assert.True(frames.IsRunning);
+        Assert.True(pipeline.IsRunning);
+        var dbg = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        pipeline.OnDiagnosticLogged += d => dbg.Enqueue("D:" + d);
+        pipeline.OnStatusMessage += d => dbg.Enqueue("S:" + d);
+        if (await Task.WhenAny(shown.Task, Task.Delay(3000)) != shown.Task) Assert.Fail($"DBG captures={frames.Captures} ocr={ocr.Calls} {string.Join(" | ", dbg)}");
+        var message = await shown.Task.WaitAsync(TimeSpan.FromSeconds(4));
+
+        Assert.Equal(source, message.En);
+        Assert.Equal(vietnamese, message.Vi);
+        Assert.Equal("ai", message.Source);
+        Assert.NotNull(message.Box);
+        Assert.Equal(vietnamese, Assert.Single(logged).TranslatedVi);
+
+        await pipeline.ResetAsync(CancellationToken.None);
+        await cleared.Task.WaitAsync(TimeSpan.FromSeconds(2));
+
+        await pipeline.StopAsync();
+        Assert.False(pipeline.IsRunning);
+        var captures = frames.Captures;
+        await Task.Delay(60);
+        Assert.Equal(captures, frames.Captures);
     }
 
     [Fact]

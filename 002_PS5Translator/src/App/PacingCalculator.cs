@@ -136,7 +136,7 @@ public static class PacingCalculator
     {
         // The voice factor is applied after speed is clamped, so the product can leave 0.75..1.8
         // until the final clamp.
-        double voiceFactor = VoiceNameFormatter.C(voiceIdOrPreset);
+        double voiceFactor = VoiceNameFormatter.GetTurboSpeedFactor(voiceIdOrPreset);
         double rate = Math.Clamp(speed, 0.75, 1.8) * voiceFactor;
         if (!reaction && recentPassiveUtteranceCount > 0)
         {

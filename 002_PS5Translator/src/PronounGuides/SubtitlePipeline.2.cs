@@ -247,9 +247,9 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             RegisterSpeaker(speaker);
         }
 
-        longSmoother.AddRange(new SingleItemList<string>(stableEvent.Text));
+        longSmoother.Remember(new SingleItemList<string>(stableEvent.Text));
         if (glossaryCache.TryGetValue(stableEvent.Text, out var variants))
-            longSmoother.AddRange(variants);
+            longSmoother.Remember(variants);
 
         // The cooldown is applied only when the clear delay is long enough to hold it.
         if ((Options.Filters?.SmartOcrCooldown ?? true) && Options.EmptySubtitleClearDelay >= TimeSpan.FromMilliseconds(350))
@@ -271,7 +271,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         if ((Options.Filters?.SkipTrivialLinesFromAiAndTts ?? false) &&
             SubtitleFilter.IsSpokenDialogue(stableEvent.Text, Options.KnownSpeakers))
         {
-            if (sessionServices.TryGetCachedTranslation(Options.GameId, stableEvent.Text, out var cached, Options.Glossary) && cached is not null)
+            if (sessionServices.TryTranslateCached(Options.GameId, stableEvent.Text, out var cached, Options.Glossary) && cached is not null)
             {
                 // The gate serialises output. nextSequence is raised to at least this event's id
                 // before the cached result is processed.
@@ -291,7 +291,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             {
                 // An uncached trivial line is recorded and logged with its own text as the result,
                 // and it is never sent for translation.
-                sessionServices.RecordTrivialLine(Options.GameId, stableEvent.Text);
+                sessionServices.RecordGameTitle(Options.GameId, stableEvent.Text);
                 translationLogged?.Invoke(new TranslationLogEntry(
                     DateTimeOffset.Now,
                     stableEvent.Text,

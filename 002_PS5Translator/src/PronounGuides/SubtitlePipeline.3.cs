@@ -28,10 +28,10 @@ namespace PronounGuides
       Interlocked.Exchange<FrameSnapshot>(ref this.lastFrame, (FrameSnapshot) null);
       this.glossaryCache.Clear();
       this.pendingTexts.Clear();
-      this.shortSmoother.A();
-      this.longSmoother.A();
-      this.pacer.A();
-      this.scoreSmoother.a();
+      this.shortSmoother.Reset();
+      this.longSmoother.Reset();
+      this.pacer.Reset();
+      this.scoreSmoother.Reset();
       this.activeBox = null;
       this.boxVisible = true;
       // The clear goes to local listeners first, so they are cleared even when the network hub is
@@ -61,7 +61,7 @@ namespace PronounGuides
       (string speaker, string line) = SubtitlePipeline.SplitSpeakerLine(translation.TranslatedText, sourceEvent.Text);
       if (this.IsSplitHeaderTextActive && !string.IsNullOrWhiteSpace(speaker))
         this.RegisterSpeaker(speaker);
-      SubtitleBroadcastMessage message = SubtitleBroadcastMessage.Subtitle(sourceEvent.SequenceId, speaker, sourceEvent.Text, line, translation.SourceTier, (string) null, sourceEvent.Box, isInterim);
+      SubtitleBroadcastMessage message = SubtitleBroadcastMessage.Subtitle(sourceEvent.SequenceId, speaker, sourceEvent.Text, line, translation.SourceTier, null, sourceEvent.Box, isInterim);
       this.subtitleVisible = true;
       // A published subtitle ends any pending stable hold, so pacing expiry does not fire for it.
       this.stableSince = new DateTimeOffset?();
@@ -107,7 +107,7 @@ namespace PronounGuides
           }
           else
           {
-            FrameSnapshot frame = await this.frameSource.A(this.lastSequence, this.Options.SubtitleRoi, token);
+            FrameSnapshot frame = await this.frameSource.CaptureFrameAsync(this.lastSequence, this.Options.SubtitleRoi, token);
             if (frame != null)
             {
               this.lastSequence = frame.SequenceId;
@@ -158,7 +158,7 @@ namespace PronounGuides
                 if (!this.IsTypewriterRpgActive)
                 {
                   StableSubtitleEvent stableEvent;
-                  if ((object) (stableEvent = this.renderer.A(now)) != null)
+                  if ((object) (stableEvent = this.renderer.EmitIfStable(now)) != null)
                   {
                     // The accumulated hold time is handed to this event and zeroed, so it is never
                     // counted twice.
@@ -176,7 +176,7 @@ namespace PronounGuides
               // A fresh timestamp, because the awaits above may have taken time.
               DateTimeOffset utcNow = DateTimeOffset.UtcNow;
               StableSubtitleEvent pacedEvent;
-              if ((object) (pacedEvent = this.pacer.A(utcNow)) != null)
+              if ((object) (pacedEvent = this.pacer.TryFlush(utcNow)) != null)
               {
                 SubtitlePipeline.PacingMeasurement timing = new SubtitlePipeline.PacingMeasurement(this.holdSeconds, 0.0, 0);
                 this.holdSeconds = 0.0;
@@ -239,7 +239,7 @@ namespace PronounGuides
         Action<string> statusHandler = this.onStatus;
         if (statusHandler != null)
           statusHandler(string.Concat(HashHelper.LookupString(3339, 83976, 18, -1525234559), this.frameSource.SourceName, HashHelper.LookupString(3340, 83994, 3, -922270835), this.outputSink.Name, HashHelper.LookupString(700, 21359, 1, -1195987909)));
-        await this.frameSource.A(cancellationToken);
+        await this.frameSource.StartAsync(cancellationToken);
       }
       SubtitlePipeline.ProcessClosure closure = new SubtitlePipeline.ProcessClosure();
       closure.owner = this;

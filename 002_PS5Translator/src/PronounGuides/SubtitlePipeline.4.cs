@@ -85,7 +85,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         ResetFrameState();
         renderer.Reset();
         pacer.Reset();
-        frameBuffer.Reset();
+        frameBuffer.Clear();
         holdSeconds = 0d;
         if (subtitleVisible)
         {

@@ -10,6 +10,7 @@ using PS5Translator.Core.Text;
 using PS5Translator.Core.Vision;
 using ScreenTranslation;
 using Support;
+using SubtitleFilter = App.SubtitleFilter;
 
 namespace PronounGuides;
 
@@ -332,7 +333,7 @@ public sealed partial class SubtitlePipeline
                         {
                             // In rolling mode only lines not yet seen are kept. If none remain,
                             // the image is cached as suppressed so repeats return early.
-                            var freshLines = shortSmoother.Smooth(lines);
+                            var freshLines = shortSmoother.FilterNew(lines);
                             if (freshLines.Count == 0)
                             {
                                 frameBuffer.Put(ink.Hash, SuppressedTextMarker, now);
@@ -409,7 +410,7 @@ public sealed partial class SubtitlePipeline
                         }
                         else
                         {
-                            var freshLines = shortSmoother.Smooth(lines);
+                            var freshLines = shortSmoother.FilterNew(lines);
                             if (freshLines.Count == 0)
                             {
                                 frameBuffer.Put(ink.Hash, SuppressedTextMarker, now);
@@ -492,7 +493,7 @@ public sealed partial class SubtitlePipeline
 
         // A null event means the text is not yet stable, so nothing is published.
         var stableEvent = IsTypewriterRpgActive
-            ? pacer.Observe(text, now, box, holdStartTime)
+            ? pacer.Process(text, now, box, holdStartTime)
             : renderer.Observe(text, confidence, now, box, isMultiFrame);
         if (stableEvent == null)
             return;

@@ -47,7 +47,7 @@ public sealed partial class SurfaceTracker : IDisposable
                     memHits++;
                     bl.Add(b.WithTranslation(memVi, "mem"));
                 }
-                else if (service.TryGlossary(b.SourceEn, label, sceneKey, glossary, ScreenTextTranslator.Translate, out var gTranslated, out var glossaryTier))
+                else if (service.TryTranslateDictionaryGameOnly(b.SourceEn, label, sceneKey, glossary, ScreenTextTranslator.Translate, out var gTranslated, out var glossaryTier))
                 {
                     var viFromGlossary = ScreenTextTranslator.FormatBlock(b.SourceEn, gTranslated, b.IsUppercase, b.BlockKind);
                     // Glossary and local-cache results are written back under the session key, so

@@ -269,7 +269,7 @@ public sealed partial class SurfaceTracker : IDisposable
             // token governs.
             CancellationToken token = useTimeout ? timeoutSource.Token : cancellationToken;
             Stopwatch timer = Stopwatch.StartNew();
-            IReadOnlyList<TranslationResult> results = await translator.TranslateBatchAsync(
+            IReadOnlyList<TranslationResult> results = await translator.TranslateDialogueBatchAsync(
                 sourceTexts,
                 isLabelFlags,
                 senderHint,

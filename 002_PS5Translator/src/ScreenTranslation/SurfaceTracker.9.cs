@@ -105,7 +105,7 @@ public sealed partial class SurfaceTracker : IDisposable
             var requestId = Interlocked.Increment(ref epochCounter);
             // The light screen analysis runs only when a document is likely, because the &&
             // short-circuits.
-            bool trackerDocumentLikely = ProfileProvider().b(SceneKeyProvider());
+            bool trackerDocumentLikely = ProfileProvider().AllowsOfflineDocuments(SceneKeyProvider());
             bool trackerOverlayClassification = trackerDocumentLikely &&
                 AnalyzePixelsLight(request.BgraPixels, request.Width, request.Height, request.Stride).Detected;
             OcrResult ocrResult = await frameSource.RecognizeText((ReadOnlyMemory<byte>)request.BgraPixels, request.Width, request.Height, request.Stride, trackerOverlayClassification ? HashHelper.LookupString(3984, 100821, 15, -657748159) : HashHelper.LookupString(3983, 100809, 12, -1085911113), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);

@@ -385,7 +385,10 @@ public sealed partial class SurfaceTracker
             frame.Height,
             frame.Stride,
             frame.SequenceId,
-            frame.CapturedAtUtc);
+            frame.CapturedAtUtc,
+            null,
+            0,
+            0);
     }
 
     public Task GetProcessingTask()

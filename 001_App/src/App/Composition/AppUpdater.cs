@@ -73,6 +73,85 @@ namespace App.Composition
         }
 
         /// <summary>
+        /// Asks the release feed (GitHubUpdater.ReleasesApiUrl) whether a newer build than this one
+        /// exists.
+        /// </summary>
+        public static Task<AppUpdateCheckResult> CheckForUpdateAsync(HttpClient client, CancellationToken ct = default(CancellationToken))
+        {
+            return global::App.GitHubUpdater.CheckForUpdateAsync(client, GetVersionString(), "win-x64", ct);
+        }
+
+        /// <summary>
+        /// Downloads the release's package (checked against its SHA-256), unpacks it into a work
+        /// folder, finds the program in it and records the staged update; a package already staged
+        /// for that version is reused. One staging runs at a time.
+        /// </summary>
+        public static async Task<(bool Success, string? Error, StagedWindowsUpdate? Staged)> DownloadUpdateAsync(HttpClient client, AppReleaseInfo release, IProgress<FileDownloadProgress>? progress = null, CancellationToken ct = default(CancellationToken))
+        {
+            GitHubReleaseAssetInfo? asset = release?.PreferredAsset;
+            if (release == null || asset == null || string.IsNullOrWhiteSpace(asset.DownloadUrl))
+            {
+                return (false, "No update package for this release.", null);
+            }
+            await stageGate.WaitAsync(ct).ConfigureAwait(continueOnCapturedContext: false);
+            lock (syncRoot)
+            {
+                stagingInProgress = true;
+            }
+            try
+            {
+                string installDir = GetInstallDirectory(out string exeName);
+                string workDir = CreateWorkDirectory(release.Version);
+                StagedWindowsUpdate? previous = LoadManifest(workDir, installDir, exeName);
+                if (previous != null && string.Equals(previous.Version, release.Version, StringComparison.OrdinalIgnoreCase) && File.Exists(Path.Combine(previous.PayloadRootDir, previous.TargetExeName)))
+                {
+                    lock (syncRoot)
+                    {
+                        stagedUpdate = previous;
+                    }
+                    return (true, null, previous);
+                }
+                string zipPath = Path.Combine(workDir, Path.GetFileName(asset.Name));
+                await global::App.GitHubUpdater.DownloadFileAsync(client, asset.DownloadUrl, zipPath, release.ExpectedSha256 ?? asset.Sha256, progress, ct).ConfigureAwait(continueOnCapturedContext: false);
+                string extractDir = Path.Combine(workDir, "payload");
+                DeleteDirectory(extractDir);
+                ExtractZip(zipPath, extractDir);
+                File.Delete(zipPath);
+                string payloadDir = ResolvePayloadDirectory(extractDir, exeName, out string resolvedExeName);
+                string exePath = Path.Combine(payloadDir, resolvedExeName);
+                if (!File.Exists(exePath))
+                {
+                    return (false, "The update package holds no program file.", null);
+                }
+                string exeSha256 = await global::App.GitHubUpdater.ComputeFileSha256Async(exePath, ct).ConfigureAwait(continueOnCapturedContext: false);
+                WriteManifest(workDir, payloadDir, resolvedExeName, exeSha256, release);
+                var staged = new StagedWindowsUpdate(release.Version, payloadDir, installDir, resolvedExeName, workDir, release);
+                lock (syncRoot)
+                {
+                    stagedUpdate = staged;
+                }
+                DeleteOtherUpdateDirectories(workDir);
+                return (true, null, staged);
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                return (false, ex.Message, null);
+            }
+            finally
+            {
+                lock (syncRoot)
+                {
+                    stagingInProgress = false;
+                }
+                stageGate.Release();
+            }
+        }
+
+        /// <summary>
         /// Null gives false. Otherwise only the install folder's writability is checked.
         /// </summary>
         public static bool IsStagedUpdateValid(StagedWindowsUpdate? update)
@@ -731,5 +810,33 @@ namespace App.Composition
         {
             return $"@echo off\r\necho helper {processId} {QuoteForScript(payloadDir)} {QuoteForScript(installDir)} {QuoteForScript(targetExePath)} {QuoteForScript(cleanupDir)}\r\n";
         }
+    }
+
+    /// <summary>The outcome of applying a staged update: whether the installer or new program was started, and the text to show.</summary>
+    public sealed record AppUpdateApplyResult(bool LaunchedRestart, string Message);
+
+    /// <summary>staged-update.json: the staged release and where its program lies, relative to the work folder.</summary>
+    internal sealed class PersistedStagedUpdateManifest
+    {
+        public string Version { get; set; } = string.Empty;
+        public string? TagName { get; set; }
+        public string? ReleaseName { get; set; }
+        public string? ReleaseNotes { get; set; }
+        public string? HtmlUrl { get; set; }
+        public DateTimeOffset PublishedAtUtc { get; set; }
+        public long AssetSizeBytes { get; set; }
+        public string? ExpectedSha256 { get; set; }
+        public string PayloadRelativeDir { get; set; } = string.Empty;
+        public string TargetExeName { get; set; } = string.Empty;
+        public string TargetExeSha256 { get; set; } = string.Empty;
+        public List<PersistedChangelogEntry>? ChangelogHistory { get; set; }
+    }
+
+    internal sealed class PersistedChangelogEntry
+    {
+        public string Version { get; set; } = string.Empty;
+        public string ReleaseName { get; set; } = string.Empty;
+        public string Notes { get; set; } = string.Empty;
+        public DateTimeOffset PublishedAtUtc { get; set; }
     }
 }

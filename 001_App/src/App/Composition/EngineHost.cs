@@ -20,10 +20,17 @@ namespace App.Composition
         };
 
         private readonly VoiceRuntimeInstaller _backend;
+        /// <summary>One turn at a time for starting, stopping and talking to the helper.</summary>
+        private readonly global::App.AsyncMutex _gate = new global::App.AsyncMutex();
         private Process? _proc;
         private int _nextId;
 
         private volatile bool _disposed;
+
+        public EngineHost(VoiceRuntimeInstaller backend)
+        {
+            _backend = backend ?? throw new ArgumentNullException(nameof(backend));
+        }
 
         public bool IsBusy => _gate.IsBusy;
 
@@ -58,7 +65,7 @@ namespace App.Composition
             if (_disposed || !_backend.IsInstalled)
                 return;
 
-            await _gate.EnterAsync(long.MaxValue, ct).ConfigureAwait(false);
+            await _gate.AcquireAsync(long.MaxValue, ct).ConfigureAwait(false);
             try
             {
                 await StartProcessAsync(ct).ConfigureAwait(false);
@@ -197,7 +204,7 @@ namespace App.Composition
 
             // The kill runs even if no turn is granted within 350 ms. Release happens only when
             // the turn was entered.
-            var entered = _gate.TryEnter(long.MinValue, 350);
+            var entered = _gate.TryAcquire(long.MinValue, 350);
             try
             {
                 KillProcess();
@@ -220,7 +227,7 @@ namespace App.Composition
             // without starting anything.
             _disposed = true;
 
-            var entered = _gate.TryEnter(long.MinValue, 500);
+            var entered = _gate.TryAcquire(long.MinValue, 500);
             try
             {
                 KillProcess();

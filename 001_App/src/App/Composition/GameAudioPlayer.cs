@@ -12,7 +12,7 @@ namespace App.Composition;
 /// Phát PCM 16-bit của âm thanh game ra thiết bị phát mặc định của Windows qua WASAPI;
 /// có fallback WaveOut tương thích nếu driver từ chối WASAPI.
 /// </summary>
-public sealed class GameAudioPlayer : AudioPlayerBase, IDisposable
+public sealed class GameAudioPlayer : global::DictionaryCatalog.IAudioSink, IDisposable
 {
     private readonly int _bufferMilliseconds;
     private readonly int _wasapiLatencyMilliseconds;
@@ -330,6 +330,10 @@ public sealed class GameAudioPlayer : AudioPlayerBase, IDisposable
             }
         }
     }
+
+    void global::DictionaryCatalog.IAudioSink.Write(ReadOnlySpan<byte> samples) => WriteSamples(samples);
+
+    void global::DictionaryCatalog.IAudioSink.Flush() => ClearAndStop();
 
     /// <summary>Xoá buffer game; với buffer dài thì dừng luôn output.</summary>
     public void ClearAndStop()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
@@ -8,7 +9,7 @@ using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using c;
+using DictionaryCatalog;
 
 namespace App.Composition;
 
@@ -18,7 +19,7 @@ namespace App.Composition;
 /// is excluded from the capture. Otherwise the whole endpoint mix is
 /// captured through the classic loopback path.
 /// </summary>
-public sealed partial class LoopbackRecorder : AudioSourceBase, IAsyncDisposable
+public sealed partial class LoopbackRecorder : IAudioSource, IAsyncDisposable
 {
     private static readonly Guid DevInterfaceAudioClientGuid =
         new Guid("1CB9AD4C-DBFA-4c32-B178-C2F568A703B2");
@@ -95,6 +96,14 @@ public sealed partial class LoopbackRecorder : AudioSourceBase, IAsyncDisposable
     {
         void GetActivateResult(out int activateResult,
             [MarshalAs(UnmanagedType.IUnknown)] out object activatedInterface);
+    }
+
+    /// <summary>Marks the completion handler as free-threaded, so Windows may call it from any thread.</summary>
+    [ComImport]
+    [Guid("94ea2b94-e9cc-49e0-c0ff-ee64ca8f5b90")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IAgileObject
+    {
     }
 
     private sealed class ActivationHandler : INativeActivateAudioInterfaceCompletionHandler, IAgileObject
@@ -281,7 +290,7 @@ public sealed partial class LoopbackRecorder : AudioSourceBase, IAsyncDisposable
                     {
                         // Resampling runs after the release, so the client's buffer is not held
                         // while the chunks are processed and delivered.
-                        var chunks = resampler.A(buffer.AsSpan(0, byteCount));
+                        var chunks = resampler.Resample(buffer.AsSpan(0, byteCount));
                         // The delegate is copied to a local so that an unsubscribe during delivery
                         // cannot null it mid-loop.
                         var handlers = OnPcm16Mono16kChunk;
@@ -324,7 +333,7 @@ public sealed partial class LoopbackRecorder : AudioSourceBase, IAsyncDisposable
             if (!_isRunning || _loopbackResampler is null) return;
             // Only resampling runs under the lock. Handlers are called outside it, so a slow
             // handler does not block StopAsync.
-            items = _loopbackResampler.A(e.Buffer.AsSpan(0, e.BytesRecorded));
+            items = _loopbackResampler.Resample(e.Buffer.AsSpan(0, e.BytesRecorded));
         }
 
         if (items.Count == 0) return;
@@ -369,7 +378,7 @@ public sealed partial class LoopbackRecorder : AudioSourceBase, IAsyncDisposable
         {
             loopbackCapture = _loopbackCapture;
             _loopbackCapture = null;
-            _loopbackResampler?.A();
+            _loopbackResampler?.Reset();
             _loopbackResampler = null;
             audioClient = _processAudioClient;
             _processAudioClient = null;
@@ -377,7 +386,7 @@ public sealed partial class LoopbackRecorder : AudioSourceBase, IAsyncDisposable
             _processCaptureClient = null;
             packetEvent = _packetEvent;
             _packetEvent = null;
-            _processResampler?.A();
+            _processResampler?.Reset();
             _processResampler = null;
             cancellation = _processCancellation;
             _processCancellation = null;

@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using c;
+using DictionaryCatalog;
 using PS5Translator.Core.Abstractions;
 
 namespace App.Composition;
@@ -13,7 +14,7 @@ namespace App.Composition;
 /// <summary>
 /// Managed binding for the bundled native OCR engine.
 /// </summary>
-public sealed partial class NativeOcrEngine : OcrServiceBase, IDisposable
+public sealed partial class NativeOcrEngine : IOcrEngine, IDisposable
 {
     /// <summary>
     /// The two files a directory must hold to count as an install: the native library (loaded at
@@ -383,6 +384,9 @@ public sealed partial class NativeOcrEngine : OcrServiceBase, IDisposable
         return Marshal.GetDelegateForFunctionPointer<T>(addr);
     }
 
+    Task<OcrResult> IOcrEngine.RecognizeText(ReadOnlyMemory<byte> bgraPixels, int width, int height, int stride, string language, CancellationToken cancellationToken)
+        => RecognizeAsync(bgraPixels, width, height, stride, language, cancellationToken);
+
     public Task<OcrResult> RecognizeAsync(
         ReadOnlyMemory<byte> bgraPixels,
         int width,
@@ -588,6 +592,9 @@ public sealed partial class NativeOcrEngine : OcrServiceBase, IDisposable
         }
     }
 
+    /// <summary>Frames wider or taller than this are halved before recognition.</summary>
+    private const int MaxNativeSide = 2560;
+
     private sealed partial class RecognizeRequest
     {
         public NativeOcrEngine owner = null!;
@@ -597,6 +604,70 @@ public sealed partial class NativeOcrEngine : OcrServiceBase, IDisposable
         public int height;
         public ReadOnlyMemory<byte> pixels;
         public int stride;
+
+        /// <summary>
+        /// One recognition on the native engine, under the engine's lock: the BGRA frame (halved
+        /// when large, with the boxes scaled back) goes in, one OCR line per native line comes out.
+        /// </summary>
+        public OcrResult Run()
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            byte[] bitmap;
+            int bitmapWidth = width;
+            int bitmapHeight = height;
+            int bitmapStride = stride;
+            float scale = 1f;
+            if (width > MaxNativeSide || height > MaxNativeSide)
+            {
+                bitmap = DownsampleHalf(pixels.Span, width, height, stride, out bitmapWidth, out bitmapHeight);
+                bitmapStride = bitmapWidth * 4;
+                scale = (float)width / bitmapWidth;
+            }
+            else
+            {
+                bitmap = pixels.ToArray();
+            }
+
+            lock (owner._gate)
+            {
+                if (owner._disposed || !owner._isAvailable || owner._recognize == null)
+                    return OcrResult.Empty(owner.Name);
+
+                GCHandle pin = GCHandle.Alloc(bitmap, GCHandleType.Pinned);
+                nint result = IntPtr.Zero;
+                try
+                {
+                    // The native image header: pixel type 3 (BGRA), columns, rows, reserved, row
+                    // stride in bytes and the pixel pointer.
+                    var image = new NativeBoxInfo
+                    {
+                        BoxX = 3,
+                        BoxY = bitmapWidth,
+                        BoxWidth = bitmapHeight,
+                        BoxHeight = 0,
+                        ResultCount = bitmapStride,
+                        ResultPointer = pin.AddrOfPinnedObject(),
+                    };
+                    if (owner._recognize(owner._initializedHandle, ref image, owner._optionsHandle, out result) != 0L || result == IntPtr.Zero)
+                        return OcrResult.Empty(owner.Name);
+
+                    List<OcrWord> lineWords = owner.ParseNativeResult(result, string.Empty, new PixelRect(0, 0, width, height), null, scale, width, height, out double averageLineScore);
+                    var lines = lineWords
+                        .Where(word => !string.IsNullOrWhiteSpace(word.Text))
+                        .Select(word => new OcrLine(word.Text, word.Bounds, new[] { word }, word.Confidence, word.Quad))
+                        .ToList();
+                    if (lines.Count == 0)
+                        return OcrResult.Empty(owner.Name);
+                    return new OcrResult(string.Join("\n", lines.Select(line => line.Text)), lines, averageLineScore, owner.Name);
+                }
+                finally
+                {
+                    if (result != IntPtr.Zero)
+                        owner._destroy?.Invoke(result);
+                    pin.Free();
+                }
+            }
+        }
     }
 
     /// <summary>

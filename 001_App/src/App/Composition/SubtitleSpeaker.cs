@@ -14,9 +14,9 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using App.LiveSession;
-using b;
-using B;
-using c;
+using DictionaryCatalog;
+using PronounGuides;
+using ScreenTranslation;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -35,8 +35,8 @@ public sealed partial class SubtitleSpeaker : IDisposable
     private readonly SocketSession _socketSession;
     private readonly EngineHost _engineHost;
     private readonly Func<string> _languageProvider;
-    private readonly Func<LanServer2> _lanServerProvider;
-    private readonly Func<Localizer> _localizerProvider;
+    private readonly Func<ClientHub> _lanServerProvider;
+    private readonly Func<PronounResolver> _localizerProvider;
     private readonly object _playbackLock;
     private readonly object _epochLock;
     private readonly object _quickEpochLock;
@@ -54,7 +54,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
     private readonly SemaphoreSlim _synthesisSlot;
     private readonly SemaphoreSlim _playbackSlot;
     private readonly CancellationTokenSource _disposeCts;
-    private IModelRuntime? _modelRuntime;
+    private ITtsEngine? _modelRuntime;
     private long _optionsGeneration;
     private long _lastPlaybackStartTicks;
     private long _lastActivityTicks;
@@ -94,14 +94,14 @@ public sealed partial class SubtitleSpeaker : IDisposable
 
     public event Action<string>? OnDiagnostic;
 
-    public event Action<HealthAlert>? OnTurboPerformanceAlert;
+    public event Action<RuntimeHealth>? OnTurboPerformanceAlert;
 
     public void ReleaseEngine()
     {
         _modelRuntime?.Release();
     }
 
-    public void AttachEngine(IModelRuntime runtime)
+    public void AttachEngine(ITtsEngine runtime)
     {
         _modelRuntime = runtime;
         runtime.OnDiagnostic += RaiseDiagnostic;
@@ -1119,7 +1119,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
         OnDiagnostic?.Invoke(message);
     }
 
-    private void RaiseHealthAlert(HealthAlert alert)
+    private void RaiseHealthAlert(RuntimeHealth alert)
     {
         OnTurboPerformanceAlert?.Invoke(alert);
     }

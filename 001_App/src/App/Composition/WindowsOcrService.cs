@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
@@ -10,13 +11,15 @@ using System.Collections.Concurrent;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.Vision;
 using OcrResult = PS5Translator.Core.Abstractions.OcrResult;
+using OcrLine = PS5Translator.Core.Abstractions.OcrLine;
+using OcrWord = PS5Translator.Core.Abstractions.OcrWord;
 
 namespace App.Composition;
 
 /// <summary>
 /// Text recognition backed by Windows.Media.Ocr.
 /// </summary>
-public sealed partial class WindowsOcrService : global::c.OcrServiceBase, App.LiveSession.IAvailabilityProvider
+public sealed partial class WindowsOcrService : global::DictionaryCatalog.IOcrEngine, App.LiveSession.IAvailabilityProvider
 {
     /// <summary>
     /// A null result is cached as well. A language for which neither recognizer can be created is
@@ -32,18 +35,115 @@ public sealed partial class WindowsOcrService : global::c.OcrServiceBase, App.Li
 
     public void SetActive(bool enabled)
     {
-        // Repeated calls with the same value do nothing, so dhs.A() runs only on a real change.
+        // Repeated calls with the same value do nothing, so AvailabilityChanged is raised only on a
+        // real change.
         if (_active != enabled)
         {
             _active = enabled;
-            dhs.A();
+            AvailabilityChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
     public bool GetActive()
         => _active;
 
-    public void NotifyChanged() => dhs.A();
+    public void NotifyChanged() => AvailabilityChanged?.Invoke(this, EventArgs.Empty);
+
+    public event EventHandler? AvailabilityChanged;
+
+    /// <summary>Recognizes the text of a BGRA frame (IOcrEngine's entry point).</summary>
+    public Task<OcrResult> RecognizeText(
+        ReadOnlyMemory<byte> bgraPixels,
+        int width,
+        int height,
+        int stride,
+        string language = "en-US",
+        CancellationToken cancellationToken = default)
+        => RecognizeAsync(bgraPixels, width, height, stride, language, false, cancellationToken);
+
+    /// <summary>
+    /// Runs one Windows OCR pass over the frame, one pass at a time. Small crops are first
+    /// enlarged 2x (each pixel doubled), which Windows OCR reads better; boxes are scaled back to
+    /// the frame. Separator runs ("-----") are dropped.
+    /// </summary>
+    private async Task<OcrResult> RecognizeAsync(
+        OcrEngine engine,
+        ReadOnlyMemory<byte> bgraPixels,
+        int width,
+        int height,
+        int stride,
+        bool upscale,
+        CancellationToken cancellationToken)
+    {
+        await _sourceFrameGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            byte[] packed = MaterialiseContiguousBgra(bgraPixels.Span, width, height, stride);
+            int inputWidth = width;
+            int inputHeight = height;
+            if (upscale && width * 2 <= OcrEngine.MaxImageDimension && height * 2 <= OcrEngine.MaxImageDimension)
+            {
+                packed = UpscaleDouble(packed, width, height);
+                inputWidth = width * 2;
+                inputHeight = height * 2;
+            }
+            double scale = (double)width / inputWidth;
+
+            using var bitmap = SoftwareBitmap.CreateCopyFromBuffer(
+                System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(packed),
+                BitmapPixelFormat.Bgra8, inputWidth, inputHeight, BitmapAlphaMode.Premultiplied);
+            var recognized = await engine.RecognizeAsync(bitmap).AsTask(cancellationToken).ConfigureAwait(false);
+
+            var lines = new List<OcrLine>();
+            foreach (var line in recognized.Lines)
+            {
+                string text = line.Text?.Trim() ?? string.Empty;
+                if (text.Length == 0 || IsSeparatorRun(text))
+                    continue;
+
+                var words = new List<OcrWord>();
+                foreach (var word in line.Words)
+                {
+                    var rect = word.BoundingRect;
+                    var bounds = ComputeCropRect(rect.X, rect.Y, rect.Width, rect.Height, 0, 0, 1, 0, scale, width, height, out var quad);
+                    words.Add(new OcrWord(word.Text, bounds, 1.0, quad));
+                }
+                if (words.Count == 0)
+                    continue;
+
+                int left = words.Min(w => w.Bounds.X);
+                int top = words.Min(w => w.Bounds.Y);
+                int right = words.Max(w => w.Bounds.Right);
+                int bottom = words.Max(w => w.Bounds.Bottom);
+                lines.Add(new OcrLine(text, new PixelRect(left, top, Math.Max(1, right - left), Math.Max(1, bottom - top)), words));
+            }
+
+            if (lines.Count == 0)
+                return OcrResult.Empty(Name);
+            return new OcrResult(string.Join("\n", lines.Select(l => l.Text)), lines, 1.0, Name);
+        }
+        finally
+        {
+            _sourceFrameGate.Release();
+        }
+    }
+
+    /// <summary>Doubles a packed BGRA image in both directions, each pixel becoming a 2x2 block.</summary>
+    private static byte[] UpscaleDouble(byte[] source, int width, int height)
+    {
+        int outputWidth = width * 2;
+        var output = new byte[outputWidth * height * 2 * 4];
+        for (int y = 0; y < height * 2; y++)
+        {
+            int sourceRow = (y >> 1) * width * 4;
+            int outputRow = y * outputWidth * 4;
+            for (int x = 0; x < outputWidth; x++)
+            {
+                Buffer.BlockCopy(source, sourceRow + ((x >> 1) << 2), output, outputRow + (x << 2), 4);
+            }
+        }
+        return output;
+    }
 
     private async Task<OcrResult> RecognizeAsync(
         ReadOnlyMemory<byte> bgraPixels,

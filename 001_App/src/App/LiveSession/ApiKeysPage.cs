@@ -10,8 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using App.Composition;
-using C;
-using c;
+using Messaging;
 using PS5Translator.Core.Translation;
 using PS5Translator.Windows.Modules.ApiKeysAndRouting;
 

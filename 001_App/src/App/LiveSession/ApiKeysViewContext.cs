@@ -1,48 +1,54 @@
 using System;
 using System.Net.Http;
 using System.Windows.Threading;
-using App.Localization;
-using App.Services;
+using App.Composition;
+using DictionaryCatalog;
+using PronounGuides;
+using App;
 using PS5Translator.Core.Translation;
 using PS5Translator.Windows.Modules.ApiKeysAndRouting;
+using PS5Translator.Windows.Services;
 using PS5Translator.Windows.Views;
 
 namespace App.LiveSession;
 
 /// <summary>
-/// Dependencies for the API key and routing views. All members are required and init-only, so each
-/// must be supplied up front and none can be swapped later.
+/// Dependencies for the API key and routing views. Every member is settable; the
+/// binder fills them, and one it leaves unset is null at its first use.
 /// </summary>
 public sealed class ApiKeysViewContext {
-    public required Dispatcher UiDispatcher { get; init; }
+    public Dispatcher UiDispatcher { get; set; }
 
-    public required HttpClient Http { get; init; }
+    public HttpClient Http { get; set; }
 
-    public required DialogOwner Session { get; init; }
+    public JsonFileStore Session { get; set; }
 
-    public required PreferenceStore Preferences { get; init; }
+    public PersistedUiSettings Preferences { get; set; }
 
-    public required SingleItemList ReadOnlyItems { get; init; }
+    public TranslationMemoryStore ReadOnlyItems { get; set; }
 
-    public required Localizer Storage { get; init; }
+    public PronounResolver Storage { get; set; }
 
-    public required Func<ProfileService> GetProfile { get; init; }
+    public Func<GameSessionTracker> GetProfile { get; set; }
 
     /// <summary>
     /// This is a delegate rather than a string, so the key is fetched on each call instead of being
     /// copied once.
     /// </summary>
-    public required Func<string> GetApiKey { get; init; }
+    public Func<string> GetApiKey { get; set; }
 
-    public required Func<string, GameGlossary> LoadGameGlossary { get; init; }
+    public Func<string, GameGlossary> LoadGameGlossary { get; set; }
 
-    public required Func<bool> HasApiKey { get; init; }
+    public Func<bool> HasApiKey { get; set; }
 
-    public required Func<bool> IsRoutingEnabled { get; init; }
+    public Func<bool> IsRoutingEnabled { get; set; }
 
-    public required Action RefreshApiKeys { get; init; }
+    public Action RefreshApiKeys { get; set; }
 
-    public required Action<string> SetRoutingHost { get; init; }
+    public Action<string> SetRoutingHost { get; set; }
 
-    public required Action<string, ApiKeysStatusTone> ShowStatus { get; init; }
+    public Action<string, ApiKeysStatusTone> ShowStatus { get; set; }
+
+    /// <summary>The key pool the stored keys are routed into (the live session leases from it).</summary>
+    public RetryAwareKeyRotator RoutingConfig { get; set; }
 }

@@ -5,7 +5,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using App.Composition;
-using App.Translation;
+using App;
+using PS5Translator.Core.Caching;
 using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.Security;
 using PS5Translator.Core.Updates;
@@ -15,94 +16,93 @@ using PS5Translator.Windows.Services;
 namespace App.LiveSession;
 
 /// <summary>
-/// Bundle of state and callbacks handed to the catalog and update views. Every member is required
-/// and init-only, so an object initializer that leaves one out does not compile, and nothing can be
-/// replaced after construction.
+/// Bundle of state and callbacks handed to the catalog and update views. Every member is settable;
+/// the binder fills them, and one it leaves unset is null at its first use.
 /// </summary>
 public sealed class CatalogViewContext {
-    public required Dispatcher UiDispatcher { get; init; }
+    public Dispatcher UiDispatcher { get; set; }
 
-    public required HttpClient Http { get; init; }
+    public HttpClient Http { get; set; }
 
-    public required JsonFileStore Updater { get; init; }
+    public JsonFileStore Updater { get; set; }
 
-    public required TranslationHub Translator { get; init; }
+    public CompositeDictionary Translator { get; set; }
 
-    public required SingleItemList ReadOnlyItems { get; init; }
+    public TranslationMemoryStore ReadOnlyItems { get; set; }
 
-    public required Func<IReadOnlyList<DictionaryCatalogEntry>> GetCatalogEntries { get; init; }
+    public Func<IReadOnlyList<DictionaryCatalogEntry>> GetCatalogEntries { get; set; }
 
     /// <summary>
     /// Fixed when the context is built. Unlike the Func members, it does not re-read anything
     /// afterwards.
     /// </summary>
-    public required string CatalogPath { get; init; }
+    public string CatalogPath { get; set; }
 
     /// <summary>
     /// This is a delegate, so it runs on every call and gives the value at that moment, not the
     /// value at construction.
     /// </summary>
-    public required Func<string> GetCurrentVersion { get; init; }
+    public Func<string> GetCurrentVersion { get; set; }
 
-    public required Func<string> GetLatestVersion { get; init; }
+    public Func<string> GetLatestVersion { get; set; }
 
-    public required Func<string> GetReleaseNotes { get; init; }
+    public Func<string> GetReleaseNotes { get; set; }
 
-    public required Func<bool> IsUpdateInstalling { get; init; }
+    public Func<bool> IsUpdateInstalling { get; set; }
 
-    public required Func<bool> CanCheckForUpdates { get; init; }
+    public Func<bool> CanCheckForUpdates { get; set; }
 
-    public required Func<bool> HasStagedUpdate { get; init; }
+    public Func<bool> HasStagedUpdate { get; set; }
 
-    public required Func<string> GetChannel { get; init; }
+    public Func<string> GetChannel { get; set; }
 
-    public required Func<object, Style> ResolveStyle { get; init; }
+    public Func<object, Style> ResolveStyle { get; set; }
 
-    public required Action<string, ModuleStatusTone> ShowModuleStatus { get; init; }
+    public Action<string, ModuleStatusTone> ShowModuleStatus { get; set; }
 
-    public required Action ReloadCatalog { get; init; }
+    public Action ReloadCatalog { get; set; }
 
-    public required Func<string, bool, Task> InstallDictionaryAsync { get; init; }
+    public Func<string, bool, Task> InstallDictionaryAsync { get; set; }
 
-    public required Func<DictionaryCatalogEntry, bool, Task> ToggleDictionaryAsync { get; init; }
+    public Func<DictionaryCatalogEntry, bool, Task> ToggleDictionaryAsync { get; set; }
 
-    public required Action<DictionaryCatalogEntry> SelectCatalogEntry { get; init; }
+    public Action<DictionaryCatalogEntry> SelectCatalogEntry { get; set; }
 
-    public required Func<Task> RefreshCatalogAsync { get; init; }
+    public Func<Task> RefreshCatalogAsync { get; set; }
 
-    public required Action OpenCatalogFolder { get; init; }
+    public Action OpenCatalogFolder { get; set; }
 
-    public required Action<bool> SetCatalogBusy { get; init; }
+    public Action<bool> SetCatalogBusy { get; set; }
 
-    public required Action CancelDownload { get; init; }
+    public Action CancelDownload { get; set; }
 
-    public required Action PauseDownload { get; init; }
+    public Action PauseDownload { get; set; }
 
-    public required Action<string> ShowCatalogMessage { get; init; }
+    public Action<string> ShowCatalogMessage { get; set; }
 
-    public required Action ClearCatalogSelection { get; init; }
+    public Action ClearCatalogSelection { get; set; }
 
-    public required Func<string, AppReleaseInfo, (bool HasLocalChange, StagedWindowsUpdate? StagedUpdate)> StageWindowsUpdate { get; init; }
+    public Func<string, AppReleaseInfo, (bool HasLocalChange, StagedWindowsUpdate? StagedUpdate)> StageWindowsUpdate { get; set; }
 
-    public required Action<string, AppReleaseInfo> ShowReleaseInfo { get; init; }
+    public Action<string, AppReleaseInfo> ShowReleaseInfo { get; set; }
 
     /// <summary>
     /// All four flags come back from one call, so a caller gets them as a set instead of querying
     /// each one separately.
     /// </summary>
-    public required Func<string, AppReleaseInfo, RuntimeEntitlementStatus, (bool CanInstall, StagedWindowsUpdate? StagedUpdate, bool ShowDownloadAction, bool ShowInstallAction)> VerifyRelease { get; init; }
+    public Func<string, AppReleaseInfo, RuntimeEntitlementStatus, (bool CanInstall, StagedWindowsUpdate? StagedUpdate, bool ShowDownloadAction, bool ShowInstallAction)> VerifyRelease { get; set; }
 
-    public required Func<string, string, string, bool> ValidateDownloadUrl { get; init; }
+    public Func<string, string, string, bool> ValidateDownloadUrl { get; set; }
 
-    public required Func<Window, int, Func<string, bool, Task<(bool, bool, string)>>, PsnModalResult> ShowPsnModal { get; init; }
+    public Func<Window, int, Func<string, bool, Task<(bool, bool, string)>>, PsnModalResult> ShowPsnModal { get; set; }
 
-    public required Func<string, bool> HasEntitlement { get; init; }
+    public Func<string, bool> HasEntitlement { get; set; }
 
-    public required Func<bool> IsSignedInToPsn { get; init; }
+    public Func<bool> IsSignedInToPsn { get; set; }
 
-    public required Func<bool> IsOnline { get; init; }
+    public Func<bool> IsOnline { get; set; }
 
-    public required Func<bool> IsLoading { get; init; }
+    public Func<bool> IsLoading { get; set; }
 
-    public required Func<Task> SyncEntitlementsAsync { get; init; }
+    public Func<Task> SyncEntitlementsAsync { get; set; }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using App.Campaigns;
 using App.Composition;
+using App.Media;
+using Messaging;
 
 namespace App.LiveSession
 {
@@ -23,19 +25,19 @@ namespace App.LiveSession
 
         private readonly EventBus _eventBus;
         private readonly OverlayDependencies _deps;
-        private readonly CrossSellApiClient _apiClient;
-        private Task<CrossSellCampaignsResponse>? _fetchTask;
+        private readonly ShowcaseFeedClient _apiClient;
+        private Task<ShowcaseFeed>? _fetchTask;
         private bool _overlayShown;
         private bool _overlayActive;
         private bool _activationInFlight;
         private List<string> _dismissedIds = new();
-        private CrossSellCampaignsResponse _response = CrossSellCampaignsResponse.Empty;
+        private ShowcaseFeed _response = ShowcaseFeed.Empty;
 
         public CampaignController(EventBus eventBus, OverlayDependencies deps)
         {
             _eventBus = eventBus;
             _deps = deps;
-            _apiClient = new CrossSellApiClient(deps.httpClient, deps.platform);
+            _apiClient = new ShowcaseFeedClient(deps.httpClient);
         }
 
         public void SetDismissedIds(IReadOnlyList<string>? ids)
@@ -69,7 +71,7 @@ namespace App.LiveSession
 
             // The cache is read before the fetch starts, so a slow or failed fetch still has a
             // fallback.
-            _response = CrossSellApiClient.LoadCachedResponse(_deps.region);
+            _response = ShowcaseFeedClient.LoadFromCache(GetCacheFilePath(_deps.region));
             _fetchTask = LoadCampaignsAsync();
         }
 
@@ -127,7 +129,7 @@ namespace App.LiveSession
             // This blocks overlapping requests while the fetch is awaited. It is cleared in
             // finally, so a throw cannot lock activation out.
             _activationInFlight = true;
-            CrossSellCampaignsResponse response;
+            ShowcaseFeed response;
             try
             {
                 // Unlike the automatic path, this is a fresh fetch with no timeout.
@@ -150,7 +152,7 @@ namespace App.LiveSession
             ShowOverlay(campaign, true);
         }
 
-        private async Task<CrossSellCampaignsResponse> LoadWithTimeoutAsync()
+        private async Task<ShowcaseFeed> LoadWithTimeoutAsync()
         {
             // This reuses the load started by EnsureLoaded, or starts and stores one. Once that
             // task completes, every later call gets the same result without refetching.
@@ -170,11 +172,11 @@ namespace App.LiveSession
             return _response;
         }
 
-        private async Task<CrossSellCampaignsResponse> LoadCampaignsAsync()
+        private async Task<ShowcaseFeed> LoadCampaignsAsync()
         {
             try
             {
-                var response = await _apiClient.GetCampaignsAsync(CampaignSurface, _deps.placementId, _deps.region, default).ConfigureAwait(false);
+                var response = await _apiClient.FetchAsync(_deps.platform, AppUpdater.GetVersionString(), GetCacheFilePath(_deps.region), default).ConfigureAwait(false);
                 // An empty result replaces the stored one only when the stored one is also empty,
                 // so a non-empty last good set is never overwritten by an empty one.
                 if (response.Campaigns.Count > 0 || _response.Campaigns.Count == 0)
@@ -189,6 +191,15 @@ namespace App.LiveSession
                 // Any failure returns the last good response.
                 return _response;
             }
+        }
+
+        /// <summary>The region's cached campaign feed, in the app's data folder.</summary>
+        private static string GetCacheFilePath(string region)
+        {
+            return Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                EmbeddedResourceStore.Lookup(124, 3521, 13, -1200436743),
+                "showcase_" + (string.IsNullOrWhiteSpace(region) ? "default" : region.Trim()) + ".json");
         }
 
         private void ShowOverlay(ShowcaseCampaign campaign, bool requested)

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using App.Composition;
+using DictionaryCatalog;
 using PS5Translator.Windows.Modules.LiveSessionAndCapture;
 
 namespace App.LiveSession
@@ -244,7 +245,7 @@ namespace App.LiveSession
             bool isMenuTab = IsMenuTabSelected();
             // All steps pass a margin of 4 instead of the default 6. Steps five and six set the
             // emphasized flag, which bolds the body and switches its brush.
-            return new ReadOnlyArrayWrapper<TourStep>(new[]
+            return new ArrayReadOnlyList<TourStep>(new[]
             {
                 new TourStep(
                     EmbeddedResourceStore.Lookup(2482, 75954, 40, -1824802335),

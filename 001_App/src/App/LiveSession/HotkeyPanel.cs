@@ -183,7 +183,7 @@ namespace App.LiveSession
             }
             else
             {
-                button.Content = HotkeyBinding.FormatSpecForDisplay(spec, allowDismissSwallowKey: false, isSettings: true, "");
+                button.Content = HotkeyBinding.FormatSpecForDisplay(spec, isMacOs: false, spaced: true, "");
                 button.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, hasConflict ? "ErrorFill" : "ControlStroke");
                 button.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "ControlFillPrimary");
                 button.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Accent");
@@ -222,7 +222,7 @@ namespace App.LiveSession
             {
                 return;
             }
-            string text = HotkeyBinding.FormatSpecForDisplay(spec, allowDismissSwallowKey: false, isSettings, "");
+            string text = HotkeyBinding.FormatSpecForDisplay(spec, isMacOs: false, spaced: isSettings, "");
             // A blank display text collapses the badge and leaves its old text in place.
             if (string.IsNullOrWhiteSpace(text))
             {
@@ -237,13 +237,13 @@ namespace App.LiveSession
         {
             if (textBlock != null)
             {
-                textBlock.Text = HotkeyBinding.FormatSpecForDisplay(spec, allowDismissSwallowKey: false, isSettings: true, "未设置");
+                textBlock.Text = HotkeyBinding.FormatSpecForDisplay(spec, isMacOs: false, spaced: true, "未设置");
             }
         }
 
         private static string FormatSpecLabel(string spec)
         {
-            return HotkeyBinding.FormatSpecForDisplay(spec, allowDismissSwallowKey: false, isSettings: true, "未设置");
+            return HotkeyBinding.FormatSpecForDisplay(spec, isMacOs: false, spaced: true, "未设置");
         }
 
         /// <summary>

@@ -4,206 +4,208 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using App.Capture;
 using App.Composition;
-using App.Localization;
-using App.Services;
-using App.Translation;
+using App;
+using App.Media;
+using DictionaryCatalog;
+using PronounGuides;
+using PS5Translator.Core.Caching;
 using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.LanServer;
 using PS5Translator.Core.Translation;
+using RemotePlay.Sessions;
 using PS5Translator.Windows.Modules.TvAndLanCompanion;
 using PS5Translator.Windows.Views;
 
 namespace App.LiveSession;
 
 /// <summary>
-/// Context for the main, TV and LAN views. Every member is required and init-only, so a missing one
-/// is a compile error and nothing can be reassigned after construction.
+/// Context for the main, TV and LAN views. Every member is settable; the binder fills
+/// them, and one it leaves unset is null at its first use.
 /// </summary>
 public sealed class MainViewContext {
-    public required Dispatcher UiDispatcher { get; init; }
+    public Dispatcher UiDispatcher { get; set; }
 
-    public required HttpClient Http { get; init; }
+    public HttpClient Http { get; set; }
 
-    public required NameResolver AppState { get; init; }
+    public IOcrEngine AppState { get; set; }
 
-    public required TranslationHub Services { get; init; }
+    public CompositeDictionary Services { get; set; }
 
-    public required Localizer Storage { get; init; }
+    public PronounResolver Storage { get; set; }
 
-    public required SingleItemList ReadOnlyItems { get; init; }
+    public TranslationMemoryStore ReadOnlyItems { get; set; }
 
-    public required CatalogService Catalog { get; init; }
+    public ConversionService Catalog { get; set; }
 
-    public required DownloadService Downloads { get; init; }
+    public GameRegistry Downloads { get; set; }
 
-    public required SubtitleSpeaker Paths { get; init; }
+    public SubtitleSpeaker Paths { get; set; }
 
     /// <summary>
     /// Endpoint, Locale and BuildChannel are captured once. GetCurrentLanguage runs on each call,
     /// so it can differ from Locale later on.
     /// </summary>
-    public required string Endpoint { get; init; }
+    public string Endpoint { get; set; }
 
-    public required string Locale { get; init; }
+    public string Locale { get; set; }
 
-    public required string BuildChannel { get; init; }
+    public string BuildChannel { get; set; }
 
     /// <summary>
     /// Each provider runs its delegate per call, so successive calls may hand back different
     /// instances.
     /// </summary>
-    public required Func<LanServer2> SessionProvider { get; init; }
+    public Func<ClientHub> SessionProvider { get; set; }
 
-    public required Func<ProfileService> ProfileProvider { get; init; }
+    public Func<GameSessionTracker> ProfileProvider { get; set; }
 
-    public required Func<ConfigService> ConfigProvider { get; init; }
+    public Func<DeltaSyncClient> ConfigProvider { get; set; }
 
-    public required Func<bool> IsSignedIn { get; init; }
+    public Func<bool> IsSignedIn { get; set; }
 
-    public required Func<bool> IsTvConnected { get; init; }
+    public Func<bool> IsTvConnected { get; set; }
 
     /// <summary>
     /// Progress is read as a double but written as an int, so a value that was read must be
     /// converted before it is passed to SetProgress.
     /// </summary>
-    public required Func<double> GetProgress { get; init; }
+    public Func<double> GetProgress { get; set; }
 
-    public required Func<string, object> ResolveValue { get; init; }
+    public Func<string, object> ResolveValue { get; set; }
 
-    public required Func<bool> IsRunning { get; init; }
+    public Func<bool> IsRunning { get; set; }
 
-    public required Func<string> GetCurrentLanguage { get; init; }
+    public Func<string> GetCurrentLanguage { get; set; }
 
-    public required Action RefreshDictionary { get; init; }
+    public Action RefreshDictionary { get; set; }
 
-    public required Func<string, GameGlossary> LoadGlossary { get; init; }
+    public Func<string, GameGlossary> LoadGlossary { get; set; }
 
-    public required Func<string, GameGlossary> LoadDefaultGlossary { get; init; }
+    public Func<string, GameGlossary> LoadDefaultGlossary { get; set; }
 
-    public required Action ClearCache { get; init; }
+    public Action ClearCache { get; set; }
 
-    public required Action<bool> SetBusy { get; init; }
+    public Action<bool> SetBusy { get; set; }
 
-    public required Action ShowSettings { get; init; }
+    public Action ShowSettings { get; set; }
 
-    public required Action<int> SetProgress { get; init; }
+    public Action<int> SetProgress { get; set; }
 
-    public required Func<int> GetSelectedIndex { get; init; }
+    public Func<int> GetSelectedIndex { get; set; }
 
-    public required Action<string> ShowMessage { get; init; }
+    public Action<string> ShowMessage { get; set; }
 
-    public required Func<string> GetInputText { get; init; }
+    public Func<string> GetInputText { get; set; }
 
-    public required Action<IReadOnlyList<string>> ShowLines { get; init; }
+    public Action<IReadOnlyList<string>> ShowLines { get; set; }
 
-    public required Func<List<string>> GetSelectedLines { get; init; }
+    public Func<List<string>> GetSelectedLines { get; set; }
 
-    public required Action OpenFolder { get; init; }
+    public Action OpenFolder { get; set; }
 
-    public required Func<string> GetFolderPath { get; init; }
+    public Func<string> GetFolderPath { get; set; }
 
-    public required Func<bool> CanPlay { get; init; }
+    public Func<bool> CanPlay { get; set; }
 
-    public required Action StopPlayback { get; init; }
+    public Action StopPlayback { get; set; }
 
-    public required Action<string> Navigate { get; init; }
+    public Action<string> Navigate { get; set; }
 
-    public required Func<string> GetPageName { get; init; }
+    public Func<string> GetPageName { get; set; }
 
     /// <summary>
     /// The tuple elements are unnamed, so their order is the only contract. It matches
     /// LoadTvLayouts, which means a loaded value can be deconstructed and passed straight back.
     /// </summary>
-    public required Action<bool, string, string, Dictionary<string, PerGameTvLayoutProfile>> SaveTvLayouts { get; init; }
+    public Action<bool, string, string, Dictionary<string, PerGameTvLayoutProfile>> SaveTvLayouts { get; set; }
 
-    public required Func<(bool, string, string, Dictionary<string, PerGameTvLayoutProfile>)> LoadTvLayouts { get; init; }
+    public Func<(bool, string, string, Dictionary<string, PerGameTvLayoutProfile>)> LoadTvLayouts { get; set; }
 
-    public required Func<string, PerGameTvLayoutProfile> GetTvLayoutForGame { get; init; }
+    public Func<string, PerGameTvLayoutProfile> GetTvLayoutForGame { get; set; }
 
-    public required Action RefreshLayout { get; init; }
+    public Action RefreshLayout { get; set; }
 
-    public required Action ResetLayout { get; init; }
+    public Action ResetLayout { get; set; }
 
-    public required Action ApplyLayout { get; init; }
+    public Action ApplyLayout { get; set; }
 
-    public required Action ExportLayout { get; init; }
+    public Action ExportLayout { get; set; }
 
-    public required Action ImportLayout { get; init; }
+    public Action ImportLayout { get; set; }
 
-    public required Action PreviewLayout { get; init; }
+    public Action PreviewLayout { get; set; }
 
-    public required Action<string, SubtitleNormBoxDto> UpdateSubtitleBox { get; init; }
+    public Action<string, SubtitleNormBoxDto> UpdateSubtitleBox { get; set; }
 
-    public required Action<ConnectedTvDeviceInfo> SelectTvDevice { get; init; }
+    public Action<ConnectedTvDeviceInfo> SelectTvDevice { get; set; }
 
-    public required Action DisconnectTv { get; init; }
+    public Action DisconnectTv { get; set; }
 
-    public required Action ConnectTv { get; init; }
+    public Action ConnectTv { get; set; }
 
-    public required Action<string> SendTvCommand { get; init; }
+    public Action<string> SendTvCommand { get; set; }
 
-    public required Func<string, IReadOnlyList<DictionaryCatalogEntry>, DictionaryCatalogEntry> FindDictionaryEntry { get; init; }
+    public Func<string, IReadOnlyList<DictionaryCatalogEntry>, DictionaryCatalogEntry> FindDictionaryEntry { get; set; }
 
-    public required Func<string> GetDictionaryFilter { get; init; }
+    public Func<string> GetDictionaryFilter { get; set; }
 
-    public required Action<string> SetDictionaryFilter { get; init; }
+    public Action<string> SetDictionaryFilter { get; set; }
 
-    public required Action<string> SetDictionaryPath { get; init; }
+    public Action<string> SetDictionaryPath { get; set; }
 
-    public required Action ReloadDictionaries { get; init; }
+    public Action ReloadDictionaries { get; set; }
 
-    public required Action SaveDictionaries { get; init; }
+    public Action SaveDictionaries { get; set; }
 
-    public required Func<HashSet<string>> GetEnabledTags { get; init; }
+    public Func<HashSet<string>> GetEnabledTags { get; set; }
 
-    public required Action<bool> SetAutoStart { get; init; }
+    public Action<bool> SetAutoStart { get; set; }
 
     /// <summary>
     /// The two bools are positional. Nothing in the types ties their order to the names in
     /// GetAudioOptions.
     /// </summary>
-    public required Action<bool, bool> SetAudioOptions { get; init; }
+    public Action<bool, bool> SetAudioOptions { get; set; }
 
-    public required Func<(bool DeferDetach, bool ReattachOnNewSession)> GetAudioOptions { get; init; }
+    public Func<(bool DeferDetach, bool ReattachOnNewSession)> GetAudioOptions { get; set; }
 
-    public required Action<string> SetLanguage { get; init; }
+    public Action<string> SetLanguage { get; set; }
 
-    public required Func<string> GetThemeName { get; init; }
+    public Func<string> GetThemeName { get; set; }
 
-    public required Func<bool> IsUpdateAvailable { get; init; }
+    public Func<bool> IsUpdateAvailable { get; set; }
 
-    public required Func<Task> CheckForUpdatesAsync { get; init; }
+    public Func<Task> CheckForUpdatesAsync { get; set; }
 
-    public required Action InstallUpdate { get; init; }
+    public Action InstallUpdate { get; set; }
 
-    public required Action RestartApp { get; init; }
+    public Action RestartApp { get; set; }
 
-    public required Func<bool, Task> SetPlaybackAsync { get; init; }
+    public Func<bool, Task> SetPlaybackAsync { get; set; }
 
     /// <summary>
     /// The token lets a caller abandon a running translation. The two leading bools are unnamed and
     /// positional.
     /// </summary>
-    public required Func<bool, bool, CancellationToken, Task<FrameSource>> RunTranslationAsync { get; init; }
+    public Func<bool, bool, CancellationToken, Task<RemotePlaySession>> RunTranslationAsync { get; set; }
 
-    public required Func<bool, bool> ToggleOption { get; init; }
+    public Func<bool, bool> ToggleOption { get; set; }
 
-    public required Func<bool> IsProcessing { get; init; }
+    public Func<bool> IsProcessing { get; set; }
 
     /// <summary>
     /// Both validators take four strings, so transposed arguments still compile.
     /// </summary>
-    public required Func<string, string, string, string, bool> ValidateCredentials { get; init; }
+    public Func<string, string, string, string, bool> ValidateCredentials { get; set; }
 
-    public required Func<string, string, string, string, bool> ValidateEndpoint { get; init; }
+    public Func<string, string, string, string, bool> ValidateEndpoint { get; set; }
 
-    public required Action OpenLogs { get; init; }
+    public Action OpenLogs { get; set; }
 
-    public required Action<IReadOnlyList<string>> ShowWarnings { get; init; }
+    public Action<IReadOnlyList<string>> ShowWarnings { get; set; }
 
-    public required Func<List<string>> GetWarnings { get; init; }
+    public Func<List<string>> GetWarnings { get; set; }
 
-    public required Func<Task> ClearHistoryAsync { get; init; }
+    public Func<Task> ClearHistoryAsync { get; set; }
 }

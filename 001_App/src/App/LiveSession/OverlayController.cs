@@ -84,7 +84,7 @@ namespace App.LiveSession
 			DesktopOverlay.A(RoiAndMenu.ApplyCaptureCardProfile);
 			DesktopOverlay.BindLiveSessionSwitch(() => new ValueTuple<bool, int?, bool, bool, bool>(RoiAndMenu.IsPlayerWindowOpen, RoiAndMenu.OpenPlayerSourceMode, RoiAndMenu.IsPlayerStreamActiveOrConnecting, PipelineAndLogs.IsAnyLiveStreamRunning, PipelineAndLogs.ActiveFrameSource?.IsRunning == true), ApplyOverlayPlan);
 			RoiAndMenu.BindHotkeySpecs(() => new ValueTuple<string, string, string>(Hotkeys.HotkeySelectRoiSpec, Hotkeys.HotkeyMenuTranslateSpec, Hotkeys.HotkeyQuickTranslateSpec));
-			Hotkeys.A(RoiAndMenu.ApplyHotkeyBadges);
+			Hotkeys.SetPersistCallback(RoiAndMenu.ApplyHotkeyBadges);
 		}
 
 		public void RefreshTtsVisibility()

@@ -1,5 +1,8 @@
+using System;
 using System.Net.Http;
+using System.Threading.Tasks;
 using System.Windows.Threading;
+using PS5Translator.Core.Abstractions;
 using PS5Translator.Windows.Modules.Ps5Bridge;
 
 namespace App.LiveSession;
@@ -15,7 +18,7 @@ public sealed class ShellCallbacks
     /// </summary>
     public readonly Dispatcher UiDispatcher;
     public readonly HttpClient ApiClient;
-    public readonly Func<global::c.CaptureSourceBase> GetActiveFrameSource;
+    public readonly Func<IFrameSource> GetActiveFrameSource;
     public readonly Func<int> GetCurrentIndex;
     public readonly Func<bool> HasActiveSession;
     public readonly Func<string, object> FindHostResource;
@@ -26,8 +29,8 @@ public sealed class ShellCallbacks
     public readonly Func<string, string, bool> ConfirmOverwrite;
     public readonly Func<string> ShowExportPairingSaveDialog;
     public readonly Func<string> ShowImportPairingOpenDialog;
-    public readonly Func<global::B.StreamProfile> GetSelectedItem;
-    public readonly Action<global::B.StreamProfile, bool> SetItemSelected;
+    public readonly Func<global::PronounGuides.BitrateMapper> GetSelectedItem;
+    public readonly Action<global::PronounGuides.BitrateMapper, bool> SetItemSelected;
     public readonly Func<Task> StartDiscoveryAsync;
     /// <summary>
     /// Returns an unnamed tuple, so callers rely on position: Item1 is the flag and Item2 the
@@ -39,7 +42,7 @@ public sealed class ShellCallbacks
     /// Delegates of matching shape, such as refresh and reloadProfiles or the two dialog Funcs, can
     /// be swapped at the call site without a compile error.
     /// </summary>
-    public ShellCallbacks(Dispatcher uiDispatcher, HttpClient apiClient, Func<global::c.CaptureSourceBase> getActiveFrameSource, Func<int> getCurrentIndex, Func<bool> hasActiveSession, Func<string, object> findHostResource, Action<string, Ps5ModuleStatusTone> showStatus, Action<string> showMessage, Action refresh, Action reloadProfiles, Func<string, string, bool> confirmOverwrite, Func<string> showExportPairingSaveDialog, Func<string> showImportPairingOpenDialog, Func<global::B.StreamProfile> getSelectedItem, Action<global::B.StreamProfile, bool> setItemSelected, Func<Task> startDiscoveryAsync, Func<string, (bool, string)> checkRemotePlayConflictWithMainPsn)
+    public ShellCallbacks(Dispatcher uiDispatcher, HttpClient apiClient, Func<IFrameSource> getActiveFrameSource, Func<int> getCurrentIndex, Func<bool> hasActiveSession, Func<string, object> findHostResource, Action<string, Ps5ModuleStatusTone> showStatus, Action<string> showMessage, Action refresh, Action reloadProfiles, Func<string, string, bool> confirmOverwrite, Func<string> showExportPairingSaveDialog, Func<string> showImportPairingOpenDialog, Func<global::PronounGuides.BitrateMapper> getSelectedItem, Action<global::PronounGuides.BitrateMapper, bool> setItemSelected, Func<Task> startDiscoveryAsync, Func<string, (bool, string)> checkRemotePlayConflictWithMainPsn)
     {
         UiDispatcher = uiDispatcher;
         ApiClient = apiClient;

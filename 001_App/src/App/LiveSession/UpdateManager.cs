@@ -12,15 +12,17 @@ using PS5Translator.Core.Modules.Catalog;
 using PS5Translator.Core.Security;
 using PS5Translator.Windows.Modules.CatalogAndUpdates;
 using App.Composition;
-using B;
-using C;
+using App;
+using App.Media;
+using Messaging;
+using PronounGuides;
 
 namespace App.LiveSession
 {
     public sealed partial class UpdateManager
     {
         private readonly EventBus eventBus;
-        private readonly UpdateSettings settings;
+        private readonly UpdateCheckState settings;
         private readonly CatalogViewContext context;
         private readonly ControlPanelView view;
         private readonly Func<bool, Task> refreshAsync;
@@ -41,8 +43,8 @@ namespace App.LiveSession
         public bool IsBackgroundUpdateDownloading => isDownloading;
         public bool IsMandatoryLockModalOpen => isLockModalOpen;
         public bool IsShuttingDownForSelfUpdate => isShuttingDown;
-        public UpdateManager(EventBus eventBus, UpdateSettings settings, CatalogViewContext context, ControlPanelView view, Func<bool, Task> refreshAsync) { this.eventBus = eventBus; this.settings = settings; this.context = context; this.view = view; this.refreshAsync = refreshAsync; }
-        public void RecordNotifiedVersion(string version) => settings.RecordNotifiedVersion(version);
+        public UpdateManager(EventBus eventBus, UpdateCheckState settings, CatalogViewContext context, ControlPanelView view, Func<bool, Task> refreshAsync) { this.eventBus = eventBus; this.settings = settings; this.context = context; this.view = view; this.refreshAsync = refreshAsync; }
+        public void RecordNotifiedVersion(string version) => settings.SetNotifiedVersion(version);
         public void StartMonitoring()
         {
             timerTicks = 0;
@@ -51,8 +53,8 @@ namespace App.LiveSession
             // attaching the handler twice. The same applies to the two static events below.
             updateTimer.Tick -= OnTimerTick;
             updateTimer.Tick += OnTimerTick;
-            LicenseEvaluator.EntitlementStateChanged -= OnEntitlementStateChanged;
-            LicenseEvaluator.EntitlementStateChanged += OnEntitlementStateChanged;
+            EntitlementManager.EntitlementStateChanged -= OnEntitlementStateChanged;
+            EntitlementManager.EntitlementStateChanged += OnEntitlementStateChanged;
             // PowerModeChanged is a static event, so this instance stays referenced until
             // StopMonitoring detaches the handler.
             SystemEvents.PowerModeChanged -= OnPowerModeChanged;
@@ -62,7 +64,7 @@ namespace App.LiveSession
         public void StopMonitoring()
         {
             if (updateTimer != null) { updateTimer.Stop(); updateTimer.Tick -= OnTimerTick; }
-            LicenseEvaluator.EntitlementStateChanged -= OnEntitlementStateChanged;
+            EntitlementManager.EntitlementStateChanged -= OnEntitlementStateChanged;
             SystemEvents.PowerModeChanged -= OnPowerModeChanged;
         }
         private void OnPowerModeChanged(object? sender, PowerModeChangedEventArgs e)
@@ -80,12 +82,12 @@ namespace App.LiveSession
             timerTicks++;
             if (timerTicks < 15)
             {
-                if (EntitlementKeys.IsHeartbeatDue()) _ = SubmitHeartbeatAsync(false);
+                if (LicenseUnlockClient.IsSyncDue()) _ = SubmitHeartbeatAsync(false);
                 return;
             }
             timerTicks = 0;
             await UnlockLicenseAsync(false, true);
-            if (settings.ShouldCheckOnTimer(DateTimeOffset.UtcNow, IsAutoInstallEnabled(), isDownloading))
+            if (settings.IsFourHourCheckDue(DateTimeOffset.UtcNow, IsAutoInstallEnabled(), isDownloading))
             {
                 _ = CheckForUpdatesAsync(true, false, true);
             }
@@ -99,7 +101,7 @@ namespace App.LiveSession
                 string latestVersion = context.GetLatestVersion();
                 // ConfigureAwait(false) lets ApplyHeartbeatHint run on a pool thread. That is why
                 // its UI follow-ups are posted through the dispatcher.
-                TelemetryVersionHint hint = await new EntitlementKeys(context.Http, null, null, null, null, null).FetchVersionHintAsync(version, latestVersion, default).ConfigureAwait(false);
+                TelemetryVersionHint hint = await new LicenseUnlockClient(context.Http, null, null, null, null, null).ReportTelemetryAsync(version, latestVersion, default).ConfigureAwait(false);
                 ApplyHeartbeatHint(hint, version, isEnabled);
             }
             catch { }
@@ -107,13 +109,13 @@ namespace App.LiveSession
         private void ApplyHeartbeatHint(TelemetryVersionHint hint, string version, bool isEnabled)
         {
             StagedWindowsUpdate? staged = AppUpdater.GetStagedUpdate();
-            HeartbeatFollowUpKind followUp = settings.DecideHeartbeatFollowUp(hint, version, staged?.Version, isEnabled, true, isDownloading, isShuttingDown);
-            if (followUp == HeartbeatFollowUpKind.RefreshEntitlement)
+            HeartbeatFollowUpKind followUp = settings.ResolveHeartbeatFollowUp(hint, version, staged?.Version, isEnabled, true, isDownloading, isShuttingDown);
+            if (followUp == HeartbeatFollowUpKind.Reconnect)
             {
                 context.UiDispatcher.BeginInvoke(new Func<Task>(SendHeartbeatAsync));
                 return;
             }
-            if (followUp == HeartbeatFollowUpKind.ShowFollowUp)
+            if (followUp == HeartbeatFollowUpKind.Retry)
             {
                 context.UiDispatcher.BeginInvoke(new Func<Task>(() => SendFollowUpAsync(hint)));
             }
@@ -132,23 +134,23 @@ namespace App.LiveSession
         private void OnEntitlementStateChanged() => context.UiDispatcher.BeginInvoke(new Func<Task>(HandleEntitlementChangedAsync));
         public bool CheckEntitlementOrPrompt()
         {
-            RuntimeEntitlementStatus status = LicenseEvaluator.CurrentStatus(null);
+            RuntimeEntitlementStatus status = EntitlementManager.GetEntitlementStatus(null);
             if (status.IsUnlocked) return true; _ = HandleEntitlementStatusAsync(status); return false;
         }
         public async Task UnlockLicenseAsync(bool forceRefresh, bool silent)
         {
             // The unlock state is captured before the refresh so PlanUnlock can tell whether the
             // status changed.
-            bool wasUnlocked = LicenseEvaluator.CurrentStatus(null).IsUnlocked;
+            bool wasUnlocked = EntitlementManager.GetEntitlementStatus(null).IsUnlocked;
             string version = AppUpdater.GetVersionString();
-            LicenseUnlockResult result = await new EntitlementKeys(context.Http, null, null, null, null, null).UnlockAsync((global::c.DialogOwner)context.Updater, version, default, forceRefresh);
+            LicenseUnlockResult result = await new LicenseUnlockClient(context.Http, null, null, null, null, null).UnlockWithRequestAsync(context.Updater, version, default, forceRefresh);
             // The status is read again because UnlockAsync may have changed it.
-            RuntimeEntitlementStatus status = LicenseEvaluator.CurrentStatus(null);
+            RuntimeEntitlementStatus status = EntitlementManager.GetEntitlementStatus(null);
             await ApplyUnlockOutcomeAsync(wasUnlocked, status, result, version, silent);
         }
         private async Task ApplyUnlockOutcomeAsync(bool wasUnlocked, RuntimeEntitlementStatus status, LicenseUnlockResult result, string version, bool silent)
         {
-            UnlockPlan outcome = settings.PlanUnlock(wasUnlocked, status, result, version, silent, IsAutoInstallEnabled(), isDownloading, AppUpdater.GetStagedUpdate() != null);
+            UnlockPolicy outcome = settings.BuildUnlockPolicy(wasUnlocked, status, result, version, silent, IsAutoInstallEnabled(), isDownloading, AppUpdater.GetStagedUpdate() != null);
             if (outcome.ReloadDictionariesAfterUnlock) { await context.InstallDictionaryAsync(context.GetCurrentVersion(), false); }
             // This is published for every outcome, including a mandatory lock. A null
             // LatestVersion is sent as an empty string.
@@ -181,7 +183,7 @@ namespace App.LiveSession
             if (pendingRelease != null) return;
             try
             {
-                UpdateCheckResult result = await AppUpdater.CheckForUpdateAsync(context.Http, default);
+                AppUpdateCheckResult result = await AppUpdater.CheckForUpdateAsync(context.Http, default);
                 if (result.HasUpdate && result.Release != null) { pendingRelease = result.Release; }
             }
             catch { }
@@ -192,7 +194,7 @@ namespace App.LiveSession
             // only if the licence is now unlocked. Item4 false clears the selection. Item4 true
             // defers a restart with Item2, which must then be non-null.
             if (!outcome.Item1) return;
-            if (outcome.Item3 && LicenseEvaluator.CurrentStatus(null).IsUnlocked)
+            if (outcome.Item3 && EntitlementManager.GetEntitlementStatus(null).IsUnlocked)
             {
                 context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2739, 87018, 55, -1049208485), ModuleStatusTone.Success);
                 await context.InstallDictionaryAsync(context.GetCurrentVersion(), false);
@@ -241,7 +243,7 @@ namespace App.LiveSession
             try
             {
                 string version = AppUpdater.GetVersionString();
-                UpdateCheckResult result = await AppUpdater.CheckForUpdateAsync(context.Http, default);
+                AppUpdateCheckResult result = await AppUpdater.CheckForUpdateAsync(context.Http, default);
                 if (result.Release != null) lastCheckedRelease = result.Release;
                 // When this check returns no release, the last release seen is shown instead.
                 AppReleaseInfo? release = lastCheckedRelease ?? result.Release;
@@ -258,7 +260,7 @@ namespace App.LiveSession
             SetCheckingState(true);
             try
             {
-                UpdateCheckResult result = await AppUpdater.CheckForUpdateAsync(context.Http, default);
+                AppUpdateCheckResult result = await AppUpdater.CheckForUpdateAsync(context.Http, default);
                 await HandleCheckResultAsync(result, silent, autoStage, promptWhenReady);
             }
             finally { SetCheckingState(false); }
@@ -276,7 +278,7 @@ namespace App.LiveSession
             view.FourthEllipse?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(14, 482, 11, -1430735729));
             if (view.NinthTextBlock != null) view.NinthTextBlock.Text = EmbeddedResourceStore.Lookup(2725, 86511, 50, -916146859);
         }
-        private async Task HandleCheckResultAsync(UpdateCheckResult result, bool silent, bool autoStage, bool promptWhenReady)
+        private async Task HandleCheckResultAsync(AppUpdateCheckResult result, bool silent, bool autoStage, bool promptWhenReady)
         {
             if (!result.Success)
             {
@@ -286,11 +288,11 @@ namespace App.LiveSession
             }
             // Only a successful check records its finish time. A failed check leaves the recorded
             // time as it was.
-            settings.MarkUpdateCheckFinished(DateTimeOffset.UtcNow, result.ReleaseUrl, EmbeddedResourceStore.Lookup(11, 360, 57, -1590264851));
+            settings.RecordCheck(DateTimeOffset.UtcNow, result.ReleaseUrl, EmbeddedResourceStore.Lookup(11, 360, 57, -1590264851));
             if (result.Release != null) lastCheckedRelease = result.Release;
             if (result.HasUpdate && result.Release != null)
             {
-                settings.SetLatestReleaseUrl(result.ReleaseUrl);
+                settings.SetReleaseUrl(result.ReleaseUrl);
                 view.FourthEllipse?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
                 await PresentReleaseAsync(result.Release, result.Message, autoStage, promptWhenReady);
                 return;
@@ -429,7 +431,7 @@ namespace App.LiveSession
             // ScheduleRelease. The interactive path marks the version as prompted and stages it
             // directly.
             if (!showErrors) { ScheduleRelease(installedRelease); return; }
-            settings.MarkVersionPrompted(installedRelease.Version);
+            settings.MarkPromptedVersion(installedRelease.Version);
             context.ReloadCatalog();
             StageRelease(installedRelease);
         }
@@ -448,11 +450,11 @@ namespace App.LiveSession
         {
             // Each version is prompted at most once. While scheduling is blocked, the latest
             // release is parked for ApplyDeferredRelease.
-            if (settings.WasVersionPrompted(release.Version)) return;
+            if (settings.IsPromptedVersion(release.Version)) return;
             if (!CanScheduleRelease()) { deferredRelease = release; return; }
             // The version is marked before staging, so a repeat call cannot prompt again even if
             // staging fails.
-            deferredRelease = null; settings.MarkVersionPrompted(release.Version);
+            deferredRelease = null; settings.MarkPromptedVersion(release.Version);
             context.ReloadCatalog();
             StageRelease(release);
         }
@@ -462,8 +464,8 @@ namespace App.LiveSession
             // The deferred release is cleared first, so a version that was already prompted is
             // dropped rather than retried.
             AppReleaseInfo release = deferredRelease; deferredRelease = null;
-            if (settings.WasVersionPrompted(release.Version)) return;
-            settings.MarkVersionPrompted(release.Version);
+            if (settings.IsPromptedVersion(release.Version)) return;
+            settings.MarkPromptedVersion(release.Version);
             context.ReloadCatalog();
             StageRelease(release);
         }
@@ -517,14 +519,14 @@ namespace App.LiveSession
         {
             // On resume the licence refresh is forced. The timer path passes false.
             await UnlockLicenseAsync(true, true);
-            if (settings.ShouldCheckOnResume(DateTimeOffset.UtcNow, IsAutoInstallEnabled(), isDownloading))
+            if (settings.IsTwoHourCheckDue(DateTimeOffset.UtcNow, IsAutoInstallEnabled(), isDownloading))
             {
                 await CheckForUpdatesAsync(true, false, true);
             }
         }
         private async Task HandleEntitlementChangedAsync()
         {
-            RuntimeEntitlementStatus status = LicenseEvaluator.CurrentStatus(null);
+            RuntimeEntitlementStatus status = EntitlementManager.GetEntitlementStatus(null);
             // Only a lapse starts the lock flow. Becoming unlocked needs nothing here.
             if (!status.IsUnlocked) { await HandleEntitlementStatusAsync(status); }
         }

@@ -5,9 +5,12 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using App;
 using App.Composition;
 using App.LiveSession;
 using Messaging;
+using PronounGuides;
+using PS5Translator.Core.Caching;
 
 namespace PS5Translator.Windows.Views
 {
@@ -30,10 +33,10 @@ namespace PS5Translator.Windows.Views
             ApiClient = new HttpClient();
             DownloadClient = new HttpClient();
             ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), EmbeddedResourceStore.Lookup(124, 3521, 13, -1200436743));
-            Resolver = new NameResolver();
-            Patcher = new PatchService();
-            Fetcher = new Localizer();
-            Scheduler = new SingleItemList();
+            Resolver = new NativeOcrEngine(null, deferInit: true);
+            Patcher = new CompositeDictionary();
+            Fetcher = new PronounResolver(Path.Combine(ConfigPath, "pronoun_guides"));
+            Scheduler = new TranslationMemoryStore(Path.Combine(ConfigPath, "translation_memory.db"));
             Converter = new ConversionService();
             gameRegistry = new GameRegistry();
             Database = new LocalDatabase();

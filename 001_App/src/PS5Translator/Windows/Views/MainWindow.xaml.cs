@@ -8,8 +8,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using App;
 using App.Composition;
 using App.LiveSession;
+using PronounGuides;
+using PS5Translator.Core.Caching;
 using PS5Translator.Windows.Controls;
 using WpfWindow = System.Windows.Window;
 
@@ -31,9 +34,10 @@ namespace PS5Translator.Windows.Views
         /// state. Readonly fields can only be set in a constructor or field initializer.
         /// </summary>
         internal readonly EventBus Localization;
-        internal PsnAndCatalogModule Profile;
+        internal CatalogPresenter Profile;
+        internal UpdateManager Updates;
         internal OverlayController Catalog;
-        internal ServiceHost AiService;
+        internal ApiKeysPage AiService;
         internal ServiceContainer Translator;
         internal VoiceModelService Updater;
         internal CompositionRoot DownloadQueue;
@@ -50,10 +54,10 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         internal global::App.Composition.ControllerHost Player;
         internal readonly JsonFileStore ImageCache;
-        internal readonly NameResolver Resolver;
-        internal readonly PatchService Patcher;
-        internal readonly Localizer Fetcher;
-        internal readonly SingleItemList Scheduler;
+        internal readonly NativeOcrEngine Resolver;
+        internal readonly CompositeDictionary Patcher;
+        internal readonly PronounResolver Fetcher;
+        internal readonly TranslationMemoryStore Scheduler;
         /// <summary>
         /// ApiClient and DownloadClient are two separate HttpClient instances held for the window's
         /// lifetime. HttpClient is meant to be reused across requests rather than created per call.

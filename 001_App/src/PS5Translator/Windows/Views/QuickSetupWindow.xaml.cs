@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using App.Composition;
 using App.LiveSession;
+using DictionaryCatalog;
 using PS5Translator.Core.RemotePlay;
 using PS5Translator.Core.Translation;
 using PS5Translator.Windows.Modules.ApiKeysAndRouting;
@@ -594,6 +595,19 @@ public partial class QuickSetupWindow : Window
                 StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Distinct(StringComparer.Ordinal)
             .ToArray();
+    }
+
+    // Keys are checked by the same validator as the API keys page, reached through the host.
+    private async Task<(bool, string)> VerifyGroqKeyLiveAsync(string key)
+    {
+        var result = await _host.ValidateApiKeyAsync("Groq", key);
+        return (result.IsValid, result.Message);
+    }
+
+    private async Task<(bool, string)> VerifyGeminiKeyLiveAsync(string key)
+    {
+        var result = await _host.ValidateApiKeyAsync("Gemini", key);
+        return (result.IsValid, result.Message);
     }
 
     private async void SaveVerifyGroq_Click(object sender, RoutedEventArgs e)

@@ -26,6 +26,16 @@ public sealed record HotkeyBinding(HotkeyModifiers Modifiers, string KeyToken)
 
     public static readonly HotkeyBinding ControlBinding = new(HotkeyModifiers.Alt, "D");
 
+    /// <summary>
+    /// The window's three default hotkey specs (select ROI, menu translate, quick ROI translate):
+    /// F1, F2 and F11.
+    /// </summary>
+    public const string DefaultScreenshotMenuSpec = "F1";
+
+    public const string DefaultMenuTranslateSpec = "F2";
+
+    public const string DefaultQuickTranslateSpec = "F11";
+
     private sealed record KeySpec(
         string CanonicalToken,
         string DisplayLabel,
