@@ -1,10 +1,14 @@
 using App;
+using App.Media;
 using DictionaryCatalog;
 using PronounGuides;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.LanServer;
+using PS5Translator.Core.Modules.ScreenAr;
 using PS5Translator.Core.Pipeline;
+using PS5Translator.Core.Text;
 using PS5Translator.Core.Translation;
+using PS5Translator.Core.Vision;
 using ScreenTranslation;
 using Support;
 using Xunit;
@@ -116,10 +120,6 @@ public class SubtitlePipelineTests
         await pipeline.StartAsync(CancellationToken.None);
         Assert.True(frames.IsRunning);
         Assert.True(pipeline.IsRunning);
-        var dbg = new System.Collections.Concurrent.ConcurrentQueue<string>();
-        pipeline.OnDiagnosticLogged += d => dbg.Enqueue("D:" + d);
-        pipeline.OnStatusMessage += d => dbg.Enqueue("S:" + d);
-        if (await Task.WhenAny(shown.Task, Task.Delay(3000)) != shown.Task) Assert.Fail($"DBG captures={frames.Captures} ocr={ocr.Calls} {string.Join(" | ", dbg)}");
         var message = await shown.Task.WaitAsync(TimeSpan.FromSeconds(4));
 
         Assert.Equal(source, message.En);
@@ -136,6 +136,147 @@ public class SubtitlePipelineTests
         var captures = frames.Captures;
         await Task.Delay(60);
         Assert.Equal(captures, frames.Captures);
+    }
+
+    [Fact]
+    public async Task LiveSubtitles_OcrFailuresAreReportedRedactedAndTheLoopKeepsPolling()
+    {
+        var frames = new TestFrameSource(MakeGameFrame(), 640, 360);
+        var pipeline = new SubtitlePipeline(frames, new FailingOcr(), null, new LivePipelineOptions { PollIntervalMs = 1, EnableRealtimeMenuGuard = false }, Translator(new()));
+        var diagnostics = new List<string>();
+        var status = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pipeline.OnDiagnosticLogged += d => { lock (diagnostics) diagnostics.Add(d); };
+        pipeline.OnStatusMessage += m => { if (m.Contains("OCR down")) status.TrySetResult(m); };
+
+        await pipeline.StartAsync(CancellationToken.None);
+        var message = await status.Task.WaitAsync(TimeSpan.FromSeconds(3));
+        await pipeline.StopAsync();
+
+        Assert.DoesNotContain("sk-live-1234567890abcdef", message);
+        lock (diagnostics) Assert.True(diagnostics.Count >= 3);
+        Assert.True(frames.Captures > 3);
+    }
+
+    private sealed class FailingOcr : IOcrEngine
+    {
+        public string Name => "failing-ocr";
+        public bool IsAvailable => true;
+        public Task<OcrResult> RecognizeText(ReadOnlyMemory<byte> bgraPixels, int width, int height, int stride, string language = "en-US", CancellationToken cancellationToken = default)
+            => throw new InvalidOperationException("OCR down, key sk-live-1234567890abcdef");
+    }
+
+    [Fact]
+    public void PacingOverride_ReportsEffectiveModeAndDismissReturnsToAdaptive()
+    {
+        var pipeline = new SubtitlePipeline(new TestFrameSource(MakeGameFrame(), 640, 360), new TestOcr(), null, null, Translator(new()));
+        var modes = new List<SubtitlePacingMode>();
+        pipeline.OnEffectivePacingModeChanged += modes.Add;
+        var notice = new TypewriterPacingState();
+
+        pipeline.SetPacingOverride(SubtitlePacingMode.Manual);
+        Assert.Null(notice.ApplyPacingMode(SubtitlePacingMode.Adaptive));
+        notice.DismissAndStop(pipeline);
+
+        Assert.Equal(new[] { SubtitlePacingMode.Manual, SubtitlePacingMode.Adaptive }, modes);
+        Assert.True(notice.IsDismissedInSession);
+        Assert.False(notice.IsActive);
+        Assert.Equal(SubtitlePacingMode.Adaptive, pipeline.EffectivePacingMode);
+    }
+
+    [Fact]
+    public async Task MenuGuard_LocksOnOcrConfirmedMenuScreenAndEvaluateFrameClosesItWhenTheScreenIsGone()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var screen = MakeFrame(320, 240, 20, (64, 48, 192, 144, 230), (80, 60, 150, 10, 30), (80, 90, 110, 10, 30), (80, 120, 160, 10, 30), (80, 150, 90, 10, 30), (200, 170, 40, 12, 60));
+        var menu = new FrameSnapshot(screen, 320, 240, 1280, 1, now, null, 0, 0);
+        var guard = new MenuGuard();
+        var ocr = new TestOcr(Line("Inventory", 20, 20, 120, 20), Line("Settings", 20, 60, 110, 20));
+
+        Assert.True(await guard.ConfirmMenuAsync("Inventory", menu, new TestFrameSource(screen, 320, 240), ocr, "en-US", now, CancellationToken.None));
+        Assert.True(guard.IsMenuLocked);
+
+        var gameplay = MakeFrame(320, 240, 20);
+        Assert.Equal(MenuGuardTransition.None, guard.EvaluateFrame(new FrameSnapshot(gameplay, 320, 240, 1280, 2, now, null, 0, 0), now.AddSeconds(1), true));
+        Assert.Equal(MenuGuardTransition.Close, guard.EvaluateFrame(new FrameSnapshot(gameplay, 320, 240, 1280, 3, now, null, 0, 0), now.AddSeconds(2), true));
+        Assert.False(guard.IsMenuLocked);
+        Assert.Equal(MenuGuardTransition.None, guard.EvaluateFrame(new FrameSnapshot(new byte[64], 320, 240, 1280, 4, now, null, 0, 0), now.AddSeconds(3), true));
+    }
+
+    [Fact]
+    public async Task MenuOverlayService_TranslatesMenuBoxesAndDismissesWhenTheScreenChanges()
+    {
+        var ocr = new TestOcr(Line("Continue", 64, 90, 128, 24), Line("Load Game", 64, 180, 160, 24));
+        var service = new MenuOverlayService(ocr, Translator(new() { ["Continue"] = "Tiếp tục", ["Load Game"] = "Tải màn chơi" }));
+        IReadOnlyList<MenuOverlayBox> raised = null;
+        var dismissed = false;
+        service.OnMenuBoxesUpdated += b => raised = b;
+        service.OnMenuDismissed += () => dismissed = true;
+        var menu = new FrameSnapshot(MakeFrame(640, 360, 30, (64, 90, 128, 24, 220), (64, 180, 160, 24, 220)), 640, 360, 2560, 1, DateTimeOffset.UtcNow, null, 0, 0);
+
+        var boxes = await service.TranslateFrameAsync(menu);
+
+        Assert.Equal(new[] { "Tiếp tục", "Tải màn chơi" }, boxes.Select(b => b.TranslatedVi));
+        Assert.Same(boxes, raised);
+        Assert.Equal(new NormalizedRect(0.1, 0.25, 0.2, 24 / 360d), boxes[0].NormalizedBounds);
+        Assert.True(service.IsMenuOverlayActive);
+        Assert.False(service.HasFrameChanged(menu));
+        Assert.True(service.HasFrameChanged(new FrameSnapshot(MakeFrame(640, 360, 230), 640, 360, 2560, 2, DateTimeOffset.UtcNow, null, 0, 0)));
+        Assert.True(dismissed);
+        Assert.False(service.IsMenuOverlayActive);
+    }
+
+    [Fact]
+    public async Task SurfaceTracker_ProcessFrameAsync_PublishesTranslatedScreenTextOnceTheSceneSettles()
+    {
+        const int width = 640, height = 360;
+        var blank = MakeFrame(width, height, 50);
+        var page = MakeFrame(width, height, 50, Enumerable.Range(0, 90).Select(i => (180 + i % 30 * 9, 130 + i / 30 * 40, 3, 16, (byte)245)).ToArray());
+        var ocr = new TestOcr(Line("The ancient gate opens only at night.", 180, 130, 270, 16), Line("Bring the lantern to the old shrine.", 180, 170, 270, 16));
+        var translator = Translator(new() { ["The ancient gate opens only at night."] = "Cổng cổ chỉ mở vào ban đêm.", ["Bring the lantern to the old shrine."] = "Mang đèn lồng đến ngôi đền cũ." });
+        var tracker = new SurfaceTracker(ocr, () => translator, () => "test-game", _ => null);
+        var snapshots = new List<ScreenSnapshot>();
+        tracker.OnSurfacesUpdated += s => { lock (snapshots) snapshots.Add(s); };
+        tracker.SetOperationMode(ScreenArOperationMode.Render);
+
+        for (ulong i = 1; i <= 14 && snapshots.Count == 0; i++)
+        {
+            await tracker.ProcessFrameAsync(new FrameSnapshot(i == 1 ? blank : page, width, height, width * 4, i, DateTimeOffset.UtcNow, null, 0, 0));
+            await tracker.GetProcessingTask();
+        }
+
+        var blocks = Assert.Single(snapshots).Surfaces.SelectMany(s => s.Blocks).ToList();
+        Assert.Equal(new[] { "Cổng cổ chỉ mở vào ban đêm.", "Mang đèn lồng đến ngôi đền cũ." }, blocks.Select(b => b.TranslatedVi));
+        Assert.True(tracker.HasLockedSurfaces);
+        Assert.Equal(1, ocr.Calls);
+    }
+
+    [Fact]
+    public void CleanAndStabilise_FilterKeepsContrastyDialogueAndStabilizerReleasesOnlyNewText()
+    {
+        var frame = new BgraImage(MakeFrame(486, 68, 12, Enumerable.Range(0, 40).Select(i => (74 + i * 9, 23, 3, 16, (byte)250)).Append((20, 48, 60, 12, (byte)20)).ToArray()), 486, 68, 486 * 4);
+        var ocr = new OcrResult("We must leave the village before dawn.\nfaint", new[]
+        {
+            Line("We must leave the village before dawn.", 70, 16, 370, 24),
+            Line("faint", 20, 48, 60, 12),
+        }, 0.9, "test-ocr");
+
+        var filtered = App.SubtitleFilter.FilterSubtitleOcr(ocr, frame, new PixelRect(76, 273, 486, 68), 640, 360, false, new SmartOcrFilterOptions());
+
+        Assert.Null(filtered.RejectionReason);
+        Assert.Equal("We must leave the village before dawn.", filtered.FilteredText);
+        Assert.InRange(filtered.Box.X, 0.22, 0.24);
+
+        ulong sequence = 0;
+        var stabilizer = new SubtitleStabilizer2(() => ++sequence);
+        var t0 = DateTimeOffset.UtcNow;
+        Assert.Null(stabilizer.Process("Hello there.", t0));
+        Assert.Null(stabilizer.Process("Hello there.", t0.AddMilliseconds(300)));
+        var first = stabilizer.Process("Hello there.", t0.AddMilliseconds(600));
+        Assert.Equal(("Hello there.", 1ul), (first?.Text, first?.SequenceId));
+        Assert.Null(stabilizer.Process("Hello there. Follow me now.", t0.AddMilliseconds(700)));
+        var tail = stabilizer.TryFlush(t0.AddMilliseconds(1400));
+        Assert.Equal("Follow me now.", tail?.Text);
+        Assert.Null(stabilizer.Process("", t0.AddMilliseconds(1500)));
     }
 
     [Fact]

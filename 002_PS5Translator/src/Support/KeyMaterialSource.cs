@@ -79,7 +79,8 @@ public static partial class KeyMaterialSource
 
     /// <summary>
     /// Splits the region's pixels at their mean luma; the smaller class is the text. Returns the
-    /// average colour of each class and the height of the rows holding text.
+    /// average colour of each class and their luma difference (the text contrast that
+    /// SmartOcrFilterOptions.MinContrastThreshold is compared with).
     /// </summary>
     public static bool TryMeasureText(
         ReadOnlySpan<byte> pixels,
@@ -89,11 +90,11 @@ public static partial class KeyMaterialSource
         PixelRect region,
         out RgbaColor background,
         out RgbaColor foreground,
-        out int textHeight)
+        out int textContrast)
     {
         background = default;
         foreground = default;
-        textHeight = 0;
+        textContrast = 0;
         var rowStride = stride > 0 ? stride : width * 4;
         var left = Math.Max(0, region.X);
         var top = Math.Max(0, region.Y);
@@ -129,8 +130,6 @@ public static partial class KeyMaterialSource
         long brightB = 0, brightG = 0, brightR = 0, darkB = 0, darkG = 0, darkR = 0;
         var brightCount = 0;
         var darkCount = 0;
-        var rowBright = new int[bottom - top];
-        var rowDark = new int[bottom - top];
         for (var y = top; y < bottom; y++)
         {
             for (var x = left; x < right; x++)
@@ -140,13 +139,11 @@ public static partial class KeyMaterialSource
                 {
                     brightB += pixels[offset]; brightG += pixels[offset + 1]; brightR += pixels[offset + 2];
                     brightCount++;
-                    rowBright[y - top]++;
                 }
                 else
                 {
                     darkB += pixels[offset]; darkG += pixels[offset + 1]; darkR += pixels[offset + 2];
                     darkCount++;
-                    rowDark[y - top]++;
                 }
             }
         }
@@ -162,11 +159,8 @@ public static partial class KeyMaterialSource
         foreground = brightIsText ? bright : dark;
         background = brightIsText ? dark : bright;
 
-        var textRows = brightIsText ? rowBright : rowDark;
-        var first = Array.FindIndex(textRows, count => count > 0);
-        var last = Array.FindLastIndex(textRows, count => count > 0);
-        textHeight = first < 0 ? 0 : last - first + 1;
-        return textHeight > 0;
+        textContrast = Math.Abs(((77 * bright.R + 150 * bright.G + 29 * bright.B) >> 8) - ((77 * dark.R + 150 * dark.G + 29 * dark.B) >> 8));
+        return textContrast > 0;
     }
 
     /// <summary>The black-on-white mask of bright text strokes (TextImageProcessor.ThresholdTextMask).</summary>

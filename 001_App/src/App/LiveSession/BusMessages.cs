@@ -7,3 +7,12 @@ public sealed record EntitlementChangedMessage(bool IsUnlocked, bool ForceUpdate
 
 /// <summary>An update installer was downloaded and staged.</summary>
 public sealed record UpdateReadyMessage(string Version, string ReleaseUrl, bool IsStaged);
+
+/// <summary>A campaign overlay was shown (requested by the user or shown automatically).</summary>
+public sealed record OverlayShownEvent(string CampaignId, bool Requested);
+
+/// <summary>The user triggered a campaign's call-to-action.</summary>
+public sealed record CtaTriggeredEvent(string CampaignId, string VideoId, string CtaAction);
+
+/// <summary>The user changed a campaign's "don't show again" choice.</summary>
+public sealed record DontShowAgainChangedEvent(string CampaignId, bool DontShowAgain);

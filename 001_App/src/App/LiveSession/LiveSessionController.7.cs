@@ -12,7 +12,11 @@ namespace App.LiveSession;
 
 public sealed partial class LiveSessionController
 {
-    private async Task ReportErrorAsync(string? message)
+    /// <summary>
+    /// Shows the message and finishes the session once no capture is running. The fatal-disconnect
+    /// report is ReportErrorAsync (LiveSessionController.5).
+    /// </summary>
+    private async Task ReportStatusAndFinishAsync(string? message)
     {
         // This call waits, so an error report queues behind a running connect instead of being
         // dropped.

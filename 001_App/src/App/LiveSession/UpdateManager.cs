@@ -120,6 +120,11 @@ namespace App.LiveSession
                 context.UiDispatcher.BeginInvoke(new Func<Task>(() => SendFollowUpAsync(hint)));
             }
         }
+        /// <summary>
+        /// The heartbeat announced a newer version: runs a visible update check that prompts when
+        /// the release is ready.
+        /// </summary>
+        private Task SendFollowUpAsync(TelemetryVersionHint hint) => CheckForUpdatesAsync(false, false, true);
         private async Task SendHeartbeatAsync()
         {
             // The state is checked again on the UI thread because it may have changed between

@@ -41,7 +41,7 @@ namespace PS5Translator.Windows.Views
             gameRegistry = new GameRegistry();
             Database = new LocalDatabase();
             Notifier = new DependencyInstaller();
-            Locator = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, EmbeddedResourceStore.Lookup(2743, 87174, 19, -46890615)), null, Localization);
+            Locator = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, "voice_runtime"), null, Localization);
             Validator = new SubtitleSpeaker();
             InitializeComponent();
             Loaded += MainWindow_Loaded;
@@ -79,109 +79,111 @@ namespace PS5Translator.Windows.Views
         private void AppearanceSubTab_Checked(object sender, RoutedEventArgs e) => UpdateContextualVisibility();
 
         // Game identification (manual search and the auto-detect prompt): CatalogPresenter.
-        private void ActiveGameHeader_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.RefreshIdentityPanel();
+        private void ActiveGameHeader_Click(object sender, RoutedEventArgs e) => Profile?.RefreshIdentityPanel();
 
-        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.RunCatalogUpdate(false);
+        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => Profile?.RunCatalogUpdate(false);
 
-        private void ClearManualGame_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.ResetGameSelection();
+        private void ClearManualGame_Click(object sender, RoutedEventArgs e) => Profile?.ResetGameSelection();
 
-        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.RunCatalogUpdate(true);
+        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => Profile?.RunCatalogUpdate(true);
 
-        private void RejectAutoGame_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.SetPromptDismissed(Profile.Catalog.PsnAutoSwitchEnabled, false);
+        private void RejectAutoGame_Click(object sender, RoutedEventArgs e) => Profile?.SetPromptDismissed(Profile.PsnAutoSwitchEnabled, false);
 
-        private void DismissGamePrompt_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.SetPromptDismissed(Profile.Catalog.PsnAutoSwitchEnabled, true);
+        private void DismissGamePrompt_Click(object sender, RoutedEventArgs e) => Profile?.SetPromptDismissed(Profile.PsnAutoSwitchEnabled, true);
 
         private void AutoStyleByGameCheck_Changed(object sender, RoutedEventArgs e) => PrimaryView?.Coordinator.ApplyActiveGame();
 
         private void ManualGameInputBox_TextChanged(object sender, TextChangedEventArgs e)
-            => Profile?.Catalog.RefreshAutocomplete((TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
+            => Profile?.RefreshAutocomplete((TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
 
         private void ManualGameInputBox_PreviewKeyDown(object sender, KeyEventArgs e)
-            => Profile?.Catalog.OnSearchKeyDown(e, (TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
+            => Profile?.OnSearchKeyDown(e, (TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
 
-        private void ManualGameInputBox_GotFocus(object sender, RoutedEventArgs e) => Profile?.Catalog.RefreshSearchFocus();
+        private void ManualGameInputBox_GotFocus(object sender, RoutedEventArgs e) => Profile?.RefreshSearchFocus();
 
-        private void ManualGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.Catalog.RefreshSearchFocus();
+        private void ManualGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.RefreshSearchFocus();
 
-        private void ManualGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => Profile?.Catalog.CloseSearchPopupsIfUnfocused();
+        private void ManualGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => Profile?.CloseSearchPopupsIfUnfocused();
 
-        private void ManualGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.Catalog.OnSuggestionMouseDown(e);
+        private void ManualGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.OnSuggestionMouseDown(e);
 
         private void PromptGameInputBox_TextChanged(object sender, TextChangedEventArgs e)
-            => Profile?.Catalog.RefreshAutocomplete((TextBox)sender, FilterPopup, FilterList);
+            => Profile?.RefreshAutocomplete((TextBox)sender, FilterPopup, FilterList);
 
         private void PromptGameInputBox_PreviewKeyDown(object sender, KeyEventArgs e)
-            => Profile?.Catalog.OnSearchKeyDown(e, (TextBox)sender, FilterPopup, FilterList);
+            => Profile?.OnSearchKeyDown(e, (TextBox)sender, FilterPopup, FilterList);
 
-        private void PromptGameInputBox_GotFocus(object sender, RoutedEventArgs e) => Profile?.Catalog.RefreshPromptFocus();
+        private void PromptGameInputBox_GotFocus(object sender, RoutedEventArgs e) => Profile?.RefreshPromptFocus();
 
-        private void PromptGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.Catalog.RefreshPromptFocus();
+        private void PromptGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.RefreshPromptFocus();
 
-        private void PromptGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => Profile?.Catalog.CloseSuggestionPopupsIfUnfocused();
+        private void PromptGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => Profile?.CloseSuggestionPopupsIfUnfocused();
 
-        private void PromptGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.Catalog.OnSuggestionMouseDown(e);
+        private void PromptGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.OnSuggestionMouseDown(e);
 
         // Dictionaries (local and remote packs): CatalogPresenter.
         private async void CheckRemoteDictionaries_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Catalog.LoadRemoteCatalogAsync(false);
+            if (Profile != null) await Profile.LoadRemoteCatalogAsync(false);
         }
 
         private async void OpenRemoteDictStoreFromPill_Click(object sender, RoutedEventArgs e)
         {
             SidebarConnectionRadio.IsChecked = true;
-            if (Profile != null) await Profile.Catalog.LoadRemoteCatalogAsync(true);
+            if (Profile != null) await Profile.LoadRemoteCatalogAsync(true);
         }
 
         private void JumpToDictionaryPsn_Click(object sender, RoutedEventArgs e) => SidebarConnectionRadio.IsChecked = true;
 
         private async void DeleteActiveDictionary_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Catalog.DeleteSelectedDictionaryAsync();
+            if (Profile != null) await Profile.DeleteSelectedDictionaryAsync();
         }
 
         private async void UnloadActiveDictionary_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Catalog.ClearSelectionAsync();
+            if (Profile != null) await Profile.ClearSelectionAsync();
         }
 
-        private void OpenUserDictionariesFolder_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.OpenDictionaryFolder();
+        private void OpenUserDictionariesFolder_Click(object sender, RoutedEventArgs e) => Profile?.OpenDictionaryFolder();
 
         private async void SyncDeltaPacks_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Catalog.RunDeltaSyncAsync();
+            if (Profile != null) await Profile.RunDeltaSyncAsync();
         }
 
-        private void ShareCommunitySource_Changed(object sender, RoutedEventArgs e) => Profile?.Catalog.OnCommunitySourcesToggled();
+        private void ShareCommunitySource_Changed(object sender, RoutedEventArgs e) => Profile?.OnCommunitySourcesToggled();
 
         // PSN presence: CatalogPresenter.
-        private void PsnPresenceAutoSwitch_Changed(object sender, RoutedEventArgs e) => Profile?.Catalog.OnPresenceToggleChanged(sender);
+        private void PsnPresenceAutoSwitch_Changed(object sender, RoutedEventArgs e) => Profile?.OnPresenceToggleChanged(sender);
 
-        private void PsnPresenceLogin_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.ShowPsnSignInModal();
+        private void PsnPresenceLogin_Click(object sender, RoutedEventArgs e) => Profile?.ShowPsnSignInModal();
 
         private async void PsnPresenceCheckNow_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Catalog.ReconnectPresenceAsync();
+            if (Profile != null) await Profile.ReconnectPresenceAsync();
         }
 
-        private void PsnPresenceLogout_Click(object sender, RoutedEventArgs e) => Profile?.Catalog.StopPsnPolling();
+        private void PsnPresenceLogout_Click(object sender, RoutedEventArgs e) => Profile?.StopPsnPolling();
 
         private async void PsnResetBoth_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Catalog.ResetRemotePlayAsync();
+            if (Profile != null) await Profile.ResetRemotePlayAsync();
         }
 
         // Self-update: UpdateManager.
         private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Updates.CheckForUpdatesAsync(false, false, true);
+            if (Updates != null) await Updates.CheckForUpdatesAsync(false, false, true);
         }
 
-        private async void OpenUpdateDialog_Click(object sender, RoutedEventArgs e)
+        // Opens the update dialog for the release being downloaded or staged.
+        private void OpenUpdateDialog_Click(object sender, RoutedEventArgs e) => Updates?.ReportStatus();
+
+        // Shows the release notes of the running version (or of the latest release seen).
+        private async void ViewCurrentChangelog_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.Updates.CheckForUpdateAndNotifyAsync();
+            if (Updates != null) await Updates.CheckForUpdateAndNotifyAsync();
         }
-
-        private void ViewCurrentChangelog_Click(object sender, RoutedEventArgs e) => Profile?.Updates.ReportStatus();
     }
 }
