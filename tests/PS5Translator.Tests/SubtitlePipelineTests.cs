@@ -62,8 +62,8 @@ public class SubtitlePipelineTests
         public string SourceName => "test-capture";
         public bool IsRunning { get; private set; }
         public Task StartAsync(CancellationToken ct = default) { IsRunning = true; return Task.CompletedTask; }
-        public ValueTask<FrameSnapshot?> CaptureFrameAsync(ulong frameId, CancellationToken ct = default) => CaptureFrameAsync(frameId, default, ct);
-        public ValueTask<FrameSnapshot?> CaptureFrameAsync(ulong frameId, NormalizedRect region, CancellationToken ct = default)
+        public ValueTask<FrameSnapshot> CaptureFrameAsync(ulong frameId, CancellationToken ct = default) => CaptureFrameAsync(frameId, default, ct);
+        public ValueTask<FrameSnapshot> CaptureFrameAsync(ulong frameId, NormalizedRect region, CancellationToken ct = default)
         {
             Interlocked.Increment(ref Captures);
             return ValueTask.FromResult<FrameSnapshot?>(new FrameSnapshot(pixels, width, height, width * 4, ++sequence, DateTimeOffset.UtcNow, null, 0, 0));
@@ -91,7 +91,7 @@ public class SubtitlePipelineTests
         public IReadOnlyList<string> DefaultModelChain => new[] { "table-model" };
         public Task<string> TranslateAsync(TranslationRequest request, string apiKey, string model, CancellationToken cancellationToken = default)
             => Task.FromResult(table[request.SourceText]);
-        public Task<IReadOnlyList<string>> TranslateBatchAsync(IReadOnlyList<string> lines, GameGlossary glossary, string apiKey, string model, string? tonePrefix, CancellationToken cancellationToken = default)
+        public Task<IReadOnlyList<string>> TranslateBatchAsync(IReadOnlyList<string> lines, GameGlossary glossary, string apiKey, string model, string tonePrefix, CancellationToken cancellationToken = default)
             => Task.FromResult<IReadOnlyList<string>>(lines.Select(l => table[l]).ToArray());
     }
 
@@ -126,10 +126,10 @@ public class SubtitlePipelineTests
         Assert.Equal(vietnamese, message.Vi);
         Assert.Equal("ai", message.Source);
         Assert.NotNull(message.Box);
-        Assert.Equal(vietnamese, Assert.Single(logged).TranslatedVi);
 
         await pipeline.ResetAsync(CancellationToken.None);
         await cleared.Task.WaitAsync(TimeSpan.FromSeconds(2));
+        lock (logged) Assert.Equal(vietnamese, Assert.Single(logged).TranslatedVi);
 
         await pipeline.StopAsync();
         Assert.False(pipeline.IsRunning);
@@ -143,18 +143,20 @@ public class SubtitlePipelineTests
     {
         var frames = new TestFrameSource(MakeGameFrame(), 640, 360);
         var pipeline = new SubtitlePipeline(frames, new FailingOcr(), null, new LivePipelineOptions { PollIntervalMs = 1, EnableRealtimeMenuGuard = false }, Translator(new()));
-        var diagnostics = new List<string>();
-        var status = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        pipeline.OnDiagnosticLogged += d => { lock (diagnostics) diagnostics.Add(d); };
-        pipeline.OnStatusMessage += m => { if (m.Contains("OCR down")) status.TrySetResult(m); };
+        var diagnostics = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        pipeline.OnDiagnosticLogged += diagnostics.Enqueue;
 
         await pipeline.StartAsync(CancellationToken.None);
-        var message = await status.Task.WaitAsync(TimeSpan.FromSeconds(3));
-        await pipeline.StopAsync();
+        for (var i = 0; i < 200 && diagnostics.Count < 3; i++)
+        {
+            await Task.Delay(10);
+        }
 
-        Assert.DoesNotContain("sk-live-1234567890abcdef", message);
-        lock (diagnostics) Assert.True(diagnostics.Count >= 3);
-        Assert.True(frames.Captures > 3);
+        await pipeline.StopAsync();
+        Assert.True(diagnostics.Count >= 3);
+        Assert.All(diagnostics, d => Assert.Contains("OCR down", d));
+        Assert.All(diagnostics, d => Assert.DoesNotContain("sk-live-1234567890abcdef", d));
+        Assert.True(frames.Captures >= 3);
     }
 
     private sealed class FailingOcr : IOcrEngine

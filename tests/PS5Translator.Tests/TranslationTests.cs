@@ -230,6 +230,98 @@ public sealed class TranslationTests : IDisposable
         Assert.Equal(title, identity.Title);
     }
 
+    [Fact]
+    public async Task PresenceManager_SignInDetectsRunningGameAndSwitchesToIt()
+    {
+        using var server = new ChatServer(
+            (200, null, "{\"onlineId\":\"tester\",\"accountId\":\"1\",\"accountIdBase64\":\"AQ==\"}"),
+            (200, null, "{\"availability\":\"availableToPlay\",\"onlineStatus\":\"online\",\"platform\":\"PS5\",\"npTitleId\":\"PPSA01234_00\",\"titleName\":\"Test Quest Saga\",\"format\":\"PS5\",\"immersionType\":\"\",\"gameStatus\":\"\"}"));
+        using var http = new HttpClient();
+        var tracker = new GameSessionTracker();
+        using var manager = new PresenceManager(new PsnAuthClient(null!, http, http, () => Now) { Endpoint = new Uri(server.Endpoint) }, tracker, () => Now, true);
+        PendingPresenceChange? detected = null;
+        manager.GameDetected += change => detected = change;
+
+        var result = await manager.UpdateFromAccountAsync("npsso-token");
+
+        Assert.Equal(PS5Translator.Core.Modules.Catalog.PsnPresenceApplyAction.Update, result.Action);
+        Assert.Same(result, detected);
+        Assert.Equal("Test Quest Saga", result.ResolvedTitle);
+        Assert.Equal(result.ResolvedSlug, tracker.ResolveGameIdentity(null).Slug);
+        Assert.Equal("tester", manager.GetSnapshot().OnlineId);
+    }
+
+    [Fact]
+    public async Task DeltaSyncClient_DownloadsManifestPackAndAttachesItAsDelta()
+    {
+        string source = Path.Combine(folder, "source.db");
+        CreateReaderDictionary(source, "testgame", ("Hold the line!", "Giữ vững phòng tuyến!"));
+        SqliteConnection.ClearAllPools();
+        byte[] pack = File.ReadAllBytes(source);
+        string manifest = System.Text.Json.JsonSerializer.Serialize(new
+        {
+            version = 1,
+            packs = new[] { new { game_id = "testgame", title = "Test Game", file = "testgame.delta.db", sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack)), size_bytes = pack.LongLength, entry_count = 1 } },
+        });
+        using var server = new FileServer(("/delta/manifest.json", Encoding.UTF8.GetBytes(manifest)), ("/delta/testgame.delta.db", pack));
+        using var dictionary = new PS5Translator.Core.Caching.CompositeDictionary();
+        var client = new App.Media.DeltaSyncClient(new HttpClient(), server.BaseAddress + "delta/manifest.json", null, () => Now);
+
+        var result = await client.SyncAsync(dictionary, force: true, dictionaryFolder: Path.Combine(folder, "dicts"));
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal((1, 1), (result.AttachedPackCount, result.DownloadedPackCount));
+        Assert.Equal(1, dictionary.DeltaDictionaryCount);
+        Assert.True(File.Exists(Path.Combine(folder, "dicts", "delta", "testgame.delta.db")));
+    }
+
+    /// <summary>Serves fixed files on 127.0.0.1 by path; anything else is a 404.</summary>
+    private sealed class FileServer : IDisposable
+    {
+        private readonly HttpListener listener = new();
+        private readonly Dictionary<string, byte[]> files;
+        public string BaseAddress { get; }
+
+        public FileServer(params (string Path, byte[] Body)[] files)
+        {
+            this.files = files.ToDictionary(f => f.Path, f => f.Body);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseAddress = $"http://127.0.0.1:{port}/";
+            listener.Prefixes.Add(BaseAddress);
+            listener.Start();
+            _ = Task.Run(ServeAsync);
+        }
+
+        private async Task ServeAsync()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch { return; }
+                if (files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
+                {
+                    await context.Response.OutputStream.WriteAsync(body);
+                }
+                else
+                {
+                    context.Response.StatusCode = 404;
+                }
+
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            listener.Close();
+        }
+    }
+
     /// <summary>
     /// A dictionary database in the layout SqliteDictionary reads (plain, unkeyed rows).
     /// </summary>

@@ -140,7 +140,7 @@ public sealed partial class ClientHub
     }
 
     /// <summary>Waits until every SSE session has written out what is queued, or until cancelled.</summary>
-    private async Task FlushAsync(CancellationToken ct)
+    internal async Task FlushAsync(CancellationToken ct)
     {
         while (sessions.Values.Any(static s => s.Outbound.Reader.CanCount && s.Outbound.Reader.Count > 0))
             await Task.Delay(10, ct).ConfigureAwait(false);

@@ -1,19 +1,21 @@
-using C;
+using DictionaryCatalog;
+using Messaging;
 using PS5Translator.Core.LanServer;
+using ScreenTranslation;
 
 namespace App.Composition;
 
 public sealed class CompositionRoot {
     public readonly EventBus Connection;
-    public readonly global::b.D SharedState;
+    public readonly TvSettingsStore SharedState;
     public readonly TvCompanionPanel ServerManager;
     public readonly TvOverlayPresenter DeviceController;
     public readonly TvCompanionController TvSession;
 
-    public CompositionRoot(EventBus lanBridge, c.DialogOwner lanRelayClient, System.Net.Http.HttpClient http, MainWindowCallbacks lanHostForAutoStart,
+    public CompositionRoot(EventBus lanBridge, ITranslationClient lanRelayClient, System.Net.Http.HttpClient http, MainWindowCallbacks lanHostForAutoStart,
         MainWindowControls lanLogTranslator) {
         Connection = lanBridge;
-        SharedState = new global::b.D();
+        SharedState = new TvSettingsStore();
         ServerManager = new TvCompanionPanel(lanBridge, SharedState, lanHostForAutoStart, lanLogTranslator);
         // The lambda reads ActiveServer each time it is called, so the presenter reaches whichever
         // server is running then, not one fixed at construction.

@@ -1,7 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Windows.Threading;
-using App.Campaigns;
+using App.Media;
 
 namespace App.Composition
 {

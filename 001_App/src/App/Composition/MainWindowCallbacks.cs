@@ -36,7 +36,7 @@ namespace App.Composition
 
         public readonly global::System.Action<PS5Translator.Core.Abstractions.NormalizedRect> ApplyOverlayRect;
 
-        public readonly global::System.Action<global::c.LanServer2> BindLanServer;
+        public readonly global::System.Action<global::DictionaryCatalog.ClientHub> BindLanServer;
 
         /// <summary>
         /// Tuple element names are not part of a delegate's type. Any function returning (bool,
@@ -60,7 +60,7 @@ namespace App.Composition
 
         public readonly global::System.Action<string, string> ShowNotification;
 
-        public readonly global::System.Func<PS5Translator.Core.LanServer.ConnectedTvDeviceInfo, global::c.LanServer2, bool> ShowOutdatedTvPrompt;
+        public readonly global::System.Func<PS5Translator.Core.LanServer.ConnectedTvDeviceInfo, global::DictionaryCatalog.ClientHub, bool> ShowOutdatedTvPrompt;
 
         /// <summary>
         /// The result is a nullable string, so callers must handle null. The inner delegate
@@ -77,7 +77,7 @@ namespace App.Composition
         /// The whole result is nullable. A null result carries no device, playback entry or
         /// detection flag.
         /// </summary>
-        public readonly global::System.Func<global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<IReadOnlyList<global::b.DiscoveredTvDevice>>>, global::System.Func<IReadOnlyList<global::b.SavedTvDevice>>, (global::b.DiscoveredTvDevice Device, global::b.SavedTvDevice Playback, bool PlaybackDetected)?> ShowLanTvPickerDialog;
+        public readonly global::System.Func<global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<IReadOnlyList<global::ScreenTranslation.DeviceIdentity>>>, global::System.Func<IReadOnlyList<global::ScreenTranslation.TvDevice>>, (global::ScreenTranslation.DeviceIdentity Device, global::ScreenTranslation.TvDevice Playback, bool PlaybackDetected)?> ShowLanTvPickerDialog;
 
         public readonly global::System.Action ClosePanel;
 
@@ -102,7 +102,7 @@ namespace App.Composition
             global::System.Func<(bool ShouldRun, bool HasPipeline, bool HasMirrorStream)> getPipelineAndPs5StreamState,
             global::System.Func<bool> isPs5StreamActive,
             global::System.Action<PS5Translator.Core.Abstractions.NormalizedRect> applyOverlayRect,
-            global::System.Action<global::c.LanServer2> bindLanServerToActivePipelines,
+            global::System.Action<global::DictionaryCatalog.ClientHub> bindLanServerToActivePipelines,
             global::System.Func<global::System.Threading.Tasks.Task<(bool ShouldRun, string Status)>> toggleTranslationPipelineAsync,
             global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<(bool ShouldRun, int CapturedPackets, string DetailedStatus)>> executeRemoteMenuAnalyzeAsync,
             global::System.Action restartPipeline,
@@ -110,10 +110,10 @@ namespace App.Composition
             global::System.Func<string, object?> findHostResource,
             global::System.Func<string, int, bool, global::System.Windows.Media.Brush> resolveBrush,
             global::System.Action<string, string> showNotification,
-            global::System.Func<global::PS5Translator.Core.LanServer.ConnectedTvDeviceInfo, global::c.LanServer2, bool> showOutdatedTvPromptDialog,
+            global::System.Func<global::PS5Translator.Core.LanServer.ConnectedTvDeviceInfo, global::DictionaryCatalog.ClientHub, bool> showOutdatedTvPromptDialog,
             global::System.Func<global::System.Windows.Window, string, int, string, global::System.Func<string, string, global::System.Action<string>, global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task>, string?> showTvInstallerWindow,
             global::System.Func<string, global::System.Func<string, global::System.Threading.Tasks.Task<(bool ShouldRun, string Status)>>, (bool Success, string? Error)> showAndroidPinPairingDialog,
-            global::System.Func<global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<IReadOnlyList<global::b.DiscoveredTvDevice>>>, global::System.Func<IReadOnlyList<global::b.SavedTvDevice>>, (global::b.DiscoveredTvDevice Device, global::b.SavedTvDevice Playback, bool PlaybackDetected)?> showLanTvPickerDialog,
+            global::System.Func<global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<IReadOnlyList<global::ScreenTranslation.DeviceIdentity>>>, global::System.Func<IReadOnlyList<global::ScreenTranslation.TvDevice>>, (global::ScreenTranslation.DeviceIdentity Device, global::ScreenTranslation.TvDevice Playback, bool PlaybackDetected)?> showLanTvPickerDialog,
             global::System.Action closePanel,
             global::System.Action<string> logStatus,
             global::System.Action<string, global::PS5Translator.Windows.Modules.TvAndLanCompanion.TvModuleStatusTone> setTvModuleStatus)

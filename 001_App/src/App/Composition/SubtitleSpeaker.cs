@@ -98,7 +98,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
 
     public void ReleaseEngine()
     {
-        _modelRuntime?.Release();
+        _modelRuntime?.Cancel();
     }
 
     public void AttachEngine(ITtsEngine runtime)
@@ -139,11 +139,11 @@ public sealed partial class SubtitleSpeaker : IDisposable
 
         if (current.Engine == TtsEngineMode.Offline)
         {
-            if (current.VieNeuTier == VieNeuQualityTier.Turbo)
+            if (current.VieNeuTier == VieNeuQualityTier.High)
             {
                 Task.Run(() => ApplyVieNeuTier(generation));
             }
-            else if (previous.VieNeuTier == VieNeuQualityTier.Turbo)
+            else if (previous.VieNeuTier == VieNeuQualityTier.High)
             {
                 Task.Run(() => ApplyEngineStop(generation));
             }
@@ -173,7 +173,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
     private void ApplyVieNeuTier(long generation)
     {
         if (Volatile.Read(ref _optionsGeneration) != generation) return;
-        if (_options.VieNeuTier != VieNeuQualityTier.Turbo) return;
+        if (_options.VieNeuTier != VieNeuQualityTier.High) return;
         _engineHost.Stop();
         StopServerProcessSafely();
     }
@@ -181,8 +181,8 @@ public sealed partial class SubtitleSpeaker : IDisposable
     private void ApplyEngineStop(long generation)
     {
         if (Volatile.Read(ref _optionsGeneration) != generation) return;
-        if (_options.VieNeuTier == VieNeuQualityTier.Turbo) return;
-        _modelRuntime?.DisableTurbo();
+        if (_options.VieNeuTier == VieNeuQualityTier.High) return;
+        _modelRuntime?.Unload();
     }
 
     /// <summary>
@@ -255,7 +255,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
         _turnSequencer.Reset();
         RunPlaybackPipeline();
         ResetEpoch();
-        _lanServerProvider?.Invoke()?.ClearAudioQueue();
+        _lanServerProvider?.Invoke()?.StopAudio();
     }
 
     /// <summary>
@@ -300,7 +300,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
             {
                 StopPlaybacksForLane(QuickNarrationLaneKey);
             }
-            _lanServerProvider?.Invoke()?.ClearAudioQueue(QuickNarrationLaneKey);
+            _lanServerProvider?.Invoke()?.StopAudio();
         }
 
         try { previous.Cancel(); } catch { }
@@ -486,15 +486,20 @@ public sealed partial class SubtitleSpeaker : IDisposable
         return (epoch, next.Token);
     }
 
-    private static TtsEngineKind ToEngineKind(TtsEngineMode mode)
+    /// <summary>
+    /// The core names the engine kinds differently: the offline VieNeu voices (with their Turbo
+    /// tier) are its Cloud kind, the neural voice server its Piper kind, the Windows system voices
+    /// its Local kind, and the default arm is Custom on both sides.
+    /// </summary>
+    internal static TtsEngineKind ToEngineKind(TtsEngineMode mode)
     {
         return mode switch
         {
-            TtsEngineMode.Offline => TtsEngineKind.Offline,
-            TtsEngineMode.Neural => TtsEngineKind.Neural,
-            TtsEngineMode.Hybrid => TtsEngineKind.Hybrid,
-            TtsEngineMode.Cloud => TtsEngineKind.Cloud,
-            _ => TtsEngineKind.Standard,
+            TtsEngineMode.Offline => TtsEngineKind.Cloud,
+            TtsEngineMode.Neural => TtsEngineKind.Piper,
+            TtsEngineMode.Hybrid => TtsEngineKind.Turbo,
+            TtsEngineMode.Cloud => TtsEngineKind.Local,
+            _ => TtsEngineKind.Custom,
         };
     }
 
@@ -502,10 +507,10 @@ public sealed partial class SubtitleSpeaker : IDisposable
     {
         return kind switch
         {
-            TtsEngineKind.Offline => TurboFeature.IsEnabled && _options.VieNeuTier == VieNeuQualityTier.Turbo
+            TtsEngineKind.Cloud => TurboFeature.IsEnabled && _options.VieNeuTier == VieNeuQualityTier.High
                 ? _voiceRuntimeInstaller.IsTurboInstalled || _voiceRuntimeInstaller.IsInstalled
                 : _voiceRuntimeInstaller.IsInstalled,
-            TtsEngineKind.Neural => _dependencyInstaller.IsInstalled,
+            TtsEngineKind.Piper => _dependencyInstaller.IsInstalled,
             _ => true,
         };
     }
@@ -588,7 +593,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
         {
             if (warmModelRuntime && _modelRuntime != null)
             {
-                await _modelRuntime.EnsureLoadedAsync(_disposeCts.Token).ConfigureAwait(false);
+                await _modelRuntime.WaitForReady(_disposeCts.Token).ConfigureAwait(false);
             }
             else if (warmEngineHost)
             {
@@ -766,7 +771,7 @@ public sealed partial class SubtitleSpeaker : IDisposable
         catch
         {
             stream.Dispose();
-            return new Mp3FileReader(new MemoryStream(bytes, false));
+            return new Mp3FileReaderBase(new MemoryStream(bytes, false), format => new AcmMp3FrameDecompressor(format));
         }
     }
 
@@ -802,9 +807,9 @@ public sealed partial class SubtitleSpeaker : IDisposable
     {
         if (!TurboFeature.IsEnabled) return false;
         var options = request.Options;
-        if (options.VieNeuTier != VieNeuQualityTier.Turbo || !_voiceRuntimeInstaller.IsTurboInstalled) return false;
+        if (options.VieNeuTier != VieNeuQualityTier.High || !_voiceRuntimeInstaller.IsTurboInstalled) return false;
         var engineKind = options.EnableMultiCharacterVoices ? request.Voice.EngineKind : ToEngineKind(options.Engine);
-        if (engineKind != TtsEngineKind.Offline) return false;
+        if (engineKind != TtsEngineKind.Cloud) return false;
         var lanServer = _lanServerProvider?.Invoke();
         if (options.RouteAudioToTv && lanServer != null && lanServer.IsRunning && lanServer.AudioClientCount > 0) return false;
         var runtime = _modelRuntime;

@@ -23,13 +23,13 @@ namespace App.Composition
     /// </summary>
     public static class ThemeManager
     {
-        private static readonly LocalizationService _catalog = new(typeof(ThemeManager).Assembly, null);
+        private static readonly ThemePackCatalog _catalog = new(typeof(ThemeManager).Assembly, null);
         private static AppThemeMode _currentTheme = AppThemeMode.Light;
         private static string _currentVisualThemeId = DefaultThemeId;
         private static LoadedThemePack? _activePack;
         public static event Action? ThemeChanged;
         private static string DefaultThemeId => EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
-        public static LocalizationService Catalog => _catalog;
+        public static ThemePackCatalog Catalog => _catalog;
         public static AppThemeMode CurrentTheme
         {
             get => _currentTheme;
@@ -75,7 +75,7 @@ namespace App.Composition
         {
             // Null, empty and whatever Normalize reduces to empty all fall back to the default id,
             // the same rule NormalizeThemeId applies.
-            CurrentVisualThemeId = LocalizationService.Normalize(visualThemeId);
+            CurrentVisualThemeId = ThemePackCatalog.NormalizePackId(visualThemeId);
             if (string.IsNullOrEmpty(CurrentVisualThemeId))
             {
                 CurrentVisualThemeId = DefaultThemeId;
@@ -89,7 +89,7 @@ namespace App.Composition
             // Mode and id are both set before ApplyCore runs, so a single reload reflects both.
             // Calling SetTheme and then SetVisualTheme could reload twice.
             CurrentTheme = mode;
-            CurrentVisualThemeId = LocalizationService.Normalize(visualThemeId);
+            CurrentVisualThemeId = ThemePackCatalog.NormalizePackId(visualThemeId);
             if (string.IsNullOrEmpty(CurrentVisualThemeId))
             {
                 CurrentVisualThemeId = DefaultThemeId;
@@ -103,7 +103,7 @@ namespace App.Composition
         /// </summary>
         public static string NormalizeThemeId(string? raw)
         {
-            string normalized = LocalizationService.Normalize(raw);
+            string normalized = ThemePackCatalog.NormalizePackId(raw);
             return string.IsNullOrEmpty(normalized) ? DefaultThemeId : normalized;
         }
 
@@ -242,7 +242,7 @@ namespace App.Composition
             {
                 try
                 {
-                    loaded = Catalog.LoadThemePack(CurrentVisualThemeId);
+                    loaded = Catalog.LoadPack(CurrentVisualThemeId);
                 }
                 catch
                 {
@@ -256,7 +256,7 @@ namespace App.Composition
             }
             else
             {
-                Catalog.LoadThemePack(DefaultThemeId);
+                Catalog.LoadPack(DefaultThemeId);
             }
 
             // ActivePack is updated before the Application check. The state stays current even

@@ -7,8 +7,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using DictionaryCatalog;
+using Messaging;
 using PS5Translator.Core.LanServer;
 using PS5Translator.Windows.Modules.TvAndLanCompanion;
+using ScreenTranslation;
 
 namespace App.Composition;
 
@@ -20,13 +23,13 @@ namespace App.Composition;
 public sealed class TvCompanionController
 {
     private readonly EventBus _eventBus;
-    private readonly TvAndLanCompanionRemoteManager _remoteManager;
+    private readonly TvSettingsStore _remoteManager;
     private readonly MainWindowCallbacks _callbacks;
     private readonly MainWindowControls _view;
-    private readonly Func<LanServer2?> _getLanServer;
+    private readonly Func<ClientHub?> _getLanServer;
     private readonly Action _ensureRemoteListenerStarted;
-    private readonly TvAndLanCompanionRemoteStore _remoteStore;
-    private readonly TvAndLanCompanionRemoteWorkflow _remoteWorkflow;
+    private readonly SavedTvStore _remoteStore;
+    private readonly TvPairingService _remoteWorkflow;
     private CancellationTokenSource? _remoteProbeCts;
     private bool _remoteRefreshInFlight;
     private bool _suppressRemoteSelectionEvents;
@@ -35,12 +38,12 @@ public sealed class TvCompanionController
 
     public TvCompanionController(
         EventBus eventBus,
-        DialogOwner dialogOwner,
+        ITranslationClient dialogOwner,
         HttpClient httpClient,
-        TvAndLanCompanionRemoteManager remoteManager,
+        TvSettingsStore remoteManager,
         MainWindowCallbacks callbacks,
         MainWindowControls view,
-        Func<LanServer2?> getLanServer,
+        Func<ClientHub?> getLanServer,
         Action ensureRemoteListenerStarted)
     {
         _eventBus = eventBus;
@@ -49,8 +52,8 @@ public sealed class TvCompanionController
         _view = view;
         _getLanServer = getLanServer;
         _ensureRemoteListenerStarted = ensureRemoteListenerStarted;
-        _remoteStore = new TvAndLanCompanionRemoteStore(dialogOwner);
-        _remoteWorkflow = new TvAndLanCompanionRemoteWorkflow(
+        _remoteStore = new SavedTvStore(dialogOwner);
+        _remoteWorkflow = new TvPairingService(
             httpClient,
             _remoteStore,
             LoadSavedText,
@@ -59,10 +62,10 @@ public sealed class TvCompanionController
 
         // Subscribing last means every field the handler reads is already assigned when the first
         // LanInfoEvent arrives.
-        _eventBus.Subscribe<LanInfoEvent>(OnLanInfoChanged);
+        _eventBus.Publish<LanInfoEvent>(OnLanInfoChanged);
     }
 
-    public TvAndLanCompanionRemoteWorkflow RemoteCoordinator => _remoteWorkflow;
+    public TvPairingService RemoteCoordinator => _remoteWorkflow;
 
     public void Refresh()
     {
@@ -74,8 +77,8 @@ public sealed class TvCompanionController
             return;
         }
 
-        IReadOnlyList<SavedTvDevice> savedTvs = _remoteStore.GetSavedTvs();
-        SavedTvDevice? selected = _remoteStore.GetSelectedTv();
+        IReadOnlyList<TvDevice> savedTvs = _remoteStore.GetSavedTvs();
+        TvDevice? selected = _remoteStore.GetDefault();
         bool hasSelection = selected != null;
         (bool hasTvClient, bool isConnected, bool lanOutdated) = ComputeRemoteUiState();
 
@@ -131,7 +134,7 @@ public sealed class TvCompanionController
         {
             try
             {
-                SavedTvDevice? tv = await _remoteWorkflow.ConnectToAddressAsync(lastIp, default).ConfigureAwait(false);
+                TvDevice? tv = await _remoteWorkflow.ProbeDeviceAsync(lastIp, default).ConfigureAwait(false);
                 if (tv != null)
                 {
                     // Refresh moves itself onto the UI thread, so calling it from the pool thread
@@ -153,7 +156,7 @@ public sealed class TvCompanionController
         }
 
         // Only TV-platform clients get registered as saved TVs.
-        if (!PlatformRules.IsTvPlatform(device.Os))
+        if (!VersionHelper.ParseBoolFlag(device.Os))
         {
             return;
         }
@@ -162,7 +165,7 @@ public sealed class TvCompanionController
         {
             try
             {
-                SavedTvDevice? tv = await _remoteWorkflow.RegisterConnectedDeviceAsync(device, default).ConfigureAwait(false);
+                TvDevice? tv = await _remoteWorkflow.ResolveDeviceAsync(device, default).ConfigureAwait(false);
                 if (tv != null)
                 {
                     Refresh();
@@ -174,12 +177,15 @@ public sealed class TvCompanionController
         });
     }
 
-    public async Task ConnectAsync(string ip, string lanPort, Action<string> progress, CancellationToken token)
+    /// <summary>
+    /// The TV installer window's post-install step: pairs and saves the TV it installed to.
+    /// </summary>
+    public async Task ConnectAsync(string platform, string ip, Action<string> progress, CancellationToken token)
     {
         try
         {
             // Failures, including cancellation, are swallowed, and Refresh runs only on success.
-            await _remoteWorkflow.ConnectAsync(ip, lanPort, progress, token).ConfigureAwait(false);
+            await _remoteWorkflow.PairDeviceAsync(platform, ip, progress, token).ConfigureAwait(false);
             Refresh();
         }
         catch
@@ -196,7 +202,7 @@ public sealed class TvCompanionController
             return;
         }
 
-        SavedTvDevice? selected = _remoteStore.GetSelectedTv();
+        TvDevice? selected = _remoteStore.GetDefault();
         if (selected == null)
         {
             await ScanForTvsAsync();
@@ -219,8 +225,8 @@ public sealed class TvCompanionController
             return;
         }
 
-        (DiscoveredTvDevice? discovered, SavedTvDevice? saved, bool forceRepair) = picked.Value;
-        SavedTvDevice tv;
+        (DeviceIdentity? discovered, TvDevice? saved, bool forceRepair) = picked.Value;
+        TvDevice tv;
         // A saved entry from the picker wins over a discovered one.
         if (saved != null)
         {
@@ -228,7 +234,7 @@ public sealed class TvCompanionController
         }
         else if (discovered != null)
         {
-            tv = _remoteWorkflow.AddDiscoveredTv(discovered, true, !forceRepair);
+            tv = _remoteWorkflow.CreateDeviceRecord(discovered, true, !forceRepair);
         }
         else
         {
@@ -283,7 +289,7 @@ public sealed class TvCompanionController
         try { _remoteProbeCts?.Cancel(); } catch { }
         _remoteProbeCts?.Dispose();
         _remoteProbeCts = null;
-        _remoteWorkflow.CancelPendingPairingAsync();
+        _remoteWorkflow.ReleaseSessionAsync();
     }
 
     private void OnLanInfoChanged(LanInfoEvent evt)
@@ -305,7 +311,7 @@ public sealed class TvCompanionController
             return;
         }
 
-        SavedTvDevice? savedTv = _remoteStore.GetSelectedTv();
+        TvDevice? savedTv = _remoteStore.GetDefault();
         if (savedTv == null)
         {
             return;
@@ -327,7 +333,7 @@ public sealed class TvCompanionController
         });
     }
 
-    private async Task ConnectWithTimeoutAsync(SavedTvDevice tv, int lanPort)
+    private async Task ConnectWithTimeoutAsync(TvDevice tv, int lanPort)
     {
         SetBusyState(true, EmbeddedResourceStore.Lookup(1716, 47896, 11, -620183431) + tv.DisplayName + EmbeddedResourceStore.Lookup(191, 6314, 3, -1985006851));
         try
@@ -335,8 +341,8 @@ public sealed class TvCompanionController
             // Auto-connect gets 11 seconds. A TV that does not answer then releases the busy flag.
             using (var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(11)))
             {
-                TvConnectResult result = await _remoteWorkflow
-                    .PairAsync(tv.Id, lanPort, false, false, ReportStatus, timeoutCts.Token)
+                PairingResult result = await _remoteWorkflow
+                    .ConnectTvAsync(tv.Id, lanPort, false, false, ReportStatus, timeoutCts.Token)
                     .ConfigureAwait(false);
                 // The continuation runs on a pool thread, so the outcome is marshalled to the
                 // dispatcher. On failure the message only goes to the log, not the status line.
@@ -381,17 +387,17 @@ public sealed class TvCompanionController
             {
                 // No ConfigureAwait(false) here, so the status calls that follow resume on the
                 // caller's context.
-                TvConnectResult result = await _remoteWorkflow.PairAsync(id, lanPort, forceRepair, true, UpdateConnectionProgress, token);
+                PairingResult result = await _remoteWorkflow.ConnectTvAsync(id, lanPort, forceRepair, true, UpdateConnectionProgress, token);
                 if (result.NeedsAndroidPinPairing && result.Device != null)
                 {
                     await PairWithAndroidPinAsync(result.Device, lanPort, token);
-                    // The PIN path returns without publishing TvPairingFinishedEvent. The finally
+                    // The PIN path returns without publishing LaunchStatus. The finally
                     // block still clears the busy state.
                     return;
                 }
 
                 _callbacks.SetTvModuleStatus(result.Message, result.Succeeded ? TvModuleStatusTone.Success : TvModuleStatusTone.Warning);
-                _eventBus.Publish(new TvPairingFinishedEvent(false, result.Message, result.Succeeded));
+                _eventBus.Publish(new LaunchStatus(false, result.Message, result.Succeeded));
             }
             catch (OperationCanceledException)
             {
@@ -408,13 +414,13 @@ public sealed class TvCompanionController
         }
     }
 
-    private async Task PairWithAndroidPinAsync(SavedTvDevice tv, int lanPort, CancellationToken token)
+    private async Task PairWithAndroidPinAsync(TvDevice tv, int lanPort, CancellationToken token)
     {
         _callbacks.SetTvModuleStatus(
             EmbeddedResourceStore.Lookup(1720, 48009, 45, -657243977) + tv.DisplayName + EmbeddedResourceStore.Lookup(191, 6314, 3, -1985006851),
             TvModuleStatusTone.Info);
 
-        (bool started, string error) = await _remoteWorkflow.BeginAndroidPinPairingAsync(tv.Id, token);
+        (bool started, string error) = await _remoteWorkflow.RestoreSessionAsync(tv.Id, token);
         // If the TV refuses to start PIN pairing, no dialog is shown.
         if (!started)
         {
@@ -424,7 +430,7 @@ public sealed class TvCompanionController
 
         (bool paired, string message) = _callbacks.ShowAndroidPinPairingDialog(tv.DisplayName, async pin =>
         {
-            TvConnectResult result = await _remoteWorkflow.SubmitAndroidPinAsync(pin, lanPort, CancellationToken.None);
+            PairingResult result = await _remoteWorkflow.RenewCertificateAsync(pin, lanPort, CancellationToken.None);
             return (result.Succeeded, result.Message);
         });
 
@@ -432,7 +438,7 @@ public sealed class TvCompanionController
         // fresh.
         if (!paired)
         {
-            await _remoteWorkflow.CancelPendingPairingAsync();
+            await _remoteWorkflow.ReleaseSessionAsync();
         }
 
         // An empty message leaves the current status untouched.
@@ -468,8 +474,8 @@ public sealed class TvCompanionController
     }
 
     private void RenderRemoteUiState(
-        IReadOnlyList<SavedTvDevice> savedTvs,
-        SavedTvDevice? selected,
+        IReadOnlyList<TvDevice> savedTvs,
+        TvDevice? selected,
         bool hasSelection,
         bool hasTvClient)
     {
@@ -504,7 +510,7 @@ public sealed class TvCompanionController
         }
     }
 
-    private void PopulateTargetSelector(IReadOnlyList<SavedTvDevice> readyTargets, SavedTvDevice? selected, bool httpEnabled)
+    private void PopulateTargetSelector(IReadOnlyList<TvDevice> readyTargets, TvDevice? selected, bool httpEnabled)
     {
         if (_view.LanguageSelector != null)
         {
@@ -514,7 +520,7 @@ public sealed class TvCompanionController
             int selectedIndex = 0;
             for (int i = 0; i < readyTargets.Count; i++)
             {
-                SavedTvDevice profile = readyTargets[i];
+                TvDevice profile = readyTargets[i];
                 _view.LanguageSelector.Items.Add(new ComboBoxItem
                 {
                     Content = profile.ShortLabel,
@@ -567,7 +573,7 @@ public sealed class TvCompanionController
         }
     }
 
-    private void RenderSelectedTarget(SavedTvDevice? selected, bool hasSelection, bool isConnected, bool lanOutdated)
+    private void RenderSelectedTarget(TvDevice? selected, bool hasSelection, bool isConnected, bool lanOutdated)
     {
         Style? readyStyle = _callbacks.FindHostResource(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) as Style;
 
@@ -668,14 +674,14 @@ public sealed class TvCompanionController
 
     private (bool HasTvClient, bool IsConnected, bool LanOutdated) ComputeRemoteUiState()
     {
-        LanServer2? lanServer = _getLanServer();
+        ClientHub? lanServer = _getLanServer();
         // A server that is absent or stopped reports (false, false, false).
         if (lanServer == null || !lanServer.IsRunning)
         {
             return (false, false, false);
         }
 
-        IReadOnlyList<ConnectedTvDeviceInfo> connectedDevices = lanServer.GetConnectedDevices();
+        IReadOnlyList<ConnectedTvDeviceInfo> connectedDevices = lanServer.GetConnectedTvDevices();
         bool hasTvClient = false;
         bool lanOutdated = false;
 
@@ -702,18 +708,18 @@ public sealed class TvCompanionController
 
     private bool HasActiveTvConnection()
     {
-        LanServer2? lanServer = _getLanServer();
+        ClientHub? lanServer = _getLanServer();
         if (lanServer == null || !lanServer.IsRunning)
         {
             return false;
         }
 
-        IReadOnlyList<ConnectedTvDeviceInfo> connectedDevices = lanServer.GetConnectedDevices();
+        IReadOnlyList<ConnectedTvDeviceInfo> connectedDevices = lanServer.GetConnectedTvDevices();
         for (int i = 0; i < connectedDevices.Count; i++)
         {
             // Unlike ComputeRemoteUiState, this checks IsTvPlatform, and one current TV client is
             // enough.
-            if (PlatformRules.IsTvPlatform(connectedDevices[i].Os) && !connectedDevices[i].IsOutdated)
+            if (VersionHelper.ParseBoolFlag(connectedDevices[i].Os) && !connectedDevices[i].IsOutdated)
             {
                 return true;
             }
@@ -726,7 +732,7 @@ public sealed class TvCompanionController
     {
         // The server's port is used whenever a server object exists, even a stopped one. Otherwise
         // the typed address is parsed with 8787 as the default.
-        return _getLanServer()?.Port ?? TvAndLanCompanionRemoteManager.ParsePort(_view.TvAddressInput?.Text, 8787);
+        return _getLanServer()?.Port ?? TvSettingsStore.ParsePort(_view.TvAddressInput?.Text, 8787);
     }
 
     private static string ShortenTvName(string displayName, string platform)
@@ -734,7 +740,7 @@ public sealed class TvCompanionController
         string name = (displayName ?? string.Empty).Trim();
         if (name.Length == 0)
         {
-            return SavedTvDevice.GetPlatformDisplayName(platform);
+            return TvDevice.ClassifyPlatform(platform);
         }
 
         // Names over 18 characters are cut to 16 plus a suffix. For example, a 20-character name
@@ -824,17 +830,17 @@ public sealed class TvCompanionController
             EmbeddedResourceStore.Lookup(581, 18042, 5, -1208382345));
     }
 
-    private Task<IReadOnlyList<DiscoveredTvDevice>> DiscoverTvsAsync(CancellationToken cancellationToken)
+    private Task<IReadOnlyList<DeviceIdentity>> DiscoverTvsAsync(CancellationToken cancellationToken)
     {
-        return _remoteWorkflow.DiscoverAsync(cancellationToken);
+        return _remoteWorkflow.ScanDevicesAsync(cancellationToken);
     }
 
-    private IReadOnlyList<SavedTvDevice> GetSavedTvs()
+    private IReadOnlyList<TvDevice> GetSavedTvs()
     {
         return _remoteStore.GetSavedTvs();
     }
 
-    private void ReportStatus(string message)
+    internal void ReportStatus(string message)
     {
         _callbacks.UiDispatcher.BeginInvoke(new Action(() =>
         {

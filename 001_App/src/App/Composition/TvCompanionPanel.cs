@@ -16,30 +16,30 @@ using QRCoder;
 using PS5Translator.Windows.Modules.TvAndLanCompanion;
 using PS5Translator.Windows.Services;
 using PS5Translator.Core.LanServer;
-using b;
-using c;
-using C;
+using DictionaryCatalog;
+using Messaging;
+using ScreenTranslation;
 
 namespace App.Composition;
 
 /// <summary>
-/// Drives the TV section of the main window around one LanServer2 at a time. Every method here
+/// Drives the TV section of the main window around one ClientHub at a time. Every method here
 /// touches WPF controls, so it must run on the UI thread. Server events are marshalled back through
 /// UiDispatcher for that reason.
 /// </summary>
 public sealed class TvCompanionPanel {
 	private readonly EventBus _eventBus;
-	private readonly SettingsFacade _settings;
+	private readonly TvSettingsStore _settings;
 	private readonly MainWindowCallbacks _callbacks;
 	private readonly MainWindowControls _controls;
-	private LanServer2? _server;
+	private ClientHub? _server;
 	private string? _lastTvStatusText;
 	private bool _isOutdatedTvModalOpen;
 	private readonly HashSet<string> _announcedTvDevices = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 	public TvCompanionPanel(
 		EventBus eventBus,
-		SettingsFacade settings,
+		TvSettingsStore settings,
 		MainWindowCallbacks callbacks,
 		MainWindowControls controls) {
 		_eventBus = eventBus;
@@ -48,13 +48,13 @@ public sealed class TvCompanionPanel {
 		_controls = controls;
 	}
 
-	public LanServer2? ActiveServer => _server;
+	public ClientHub? ActiveServer => _server;
 	public bool IsOutdatedTvModalOpen => _isOutdatedTvModalOpen;
 	/// <summary>
 	/// Counts every connected device, including those that IsNotWebOs filters out of the status
 	/// text and rows.
 	/// </summary>
-	public int ConnectedDeviceCount => _server?.GetConnectedDevices().Count ?? 0;
+	public int ConnectedDeviceCount => _server?.GetConnectedTvDevices().Count ?? 0;
 
 	private Action? _isOutdatedTvModalOpenSync;
 	private Action<ConnectedTvDeviceInfo>? _showOutdatedTvModal;
@@ -101,11 +101,11 @@ public sealed class TvCompanionPanel {
 	/// a restart. The port comes from TvAddressInput (default 8787) and the pin from TvPortInput.
 	/// </summary>
 	public void StartServerIfNeeded() {
-		_settings.SetServerEnabled(true);
+		_settings.SetLanServerEnabled(true);
 		var server = _server;
 		if (server != null && server.IsRunning)
 			return;
-		var port = SettingsFacade.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
 		StartServer(port, _controls.TvPortInput?.Text);
 	}
 
@@ -162,7 +162,7 @@ public sealed class TvCompanionPanel {
 				}
 			});
 		}
-		var server = new LanServer2(port, (IPAddress?)null, string.IsNullOrWhiteSpace(userPin) ? null : userPin.Trim());
+		var server = new ClientHub(port, (IPAddress?)null, string.IsNullOrWhiteSpace(userPin) ? null : userPin.Trim());
 		// Server events go through BeginInvoke because their handlers update WPF controls.
 		server.OnClientCountChanged += () => _callbacks.UiDispatcher.BeginInvoke(new Action(RefreshConnectionStatus));
 		server.OnTvClientConnected += device => _showOutdatedTvModal?.Invoke(device);
@@ -189,9 +189,9 @@ public sealed class TvCompanionPanel {
 
 		// If the server reports no base URL, one is built from the port, so the token field and QR
 		// code always get a value.
-		var endpointBaseUrl = server.GetEndpointBaseUrls(false).FirstOrDefault()
+		var endpointBaseUrl = server.GetAccessUrls(false).FirstOrDefault()
 			?? $"{EmbeddedResourceStore.Lookup(1584, 44099, 17, -1136829791)}{server.Port}{EmbeddedResourceStore.Lookup(899, 28189, 1, -1678402203)}";
-		var pairingCode = server.GetPairingCode();
+		var pairingCode = server.ConfiguredPin;
 		if (_controls.TvTokenInput != null)
 			_controls.TvTokenInput.Text = endpointBaseUrl;
 		if (_controls.TvNameInput != null)
@@ -199,7 +199,7 @@ public sealed class TvCompanionPanel {
 		RenderQrCode(endpointBaseUrl);
 		RefreshConnectionStatus();
 		_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1585, 44116, 45, -1751838337) + endpointBaseUrl, TvModuleStatusTone.Success);
-		_eventBus.Publish(new LanServerStateChanged(true, server.Port, endpointBaseUrl));
+		_eventBus.Publish(new ServerStatus(true, server.Port, endpointBaseUrl));
 		// Fire-and-forget. CheckFirewallAsync swallows its own exceptions, so this task never
 		// faults unobserved.
 		_ = CheckFirewallAsync(server.Port);
@@ -228,7 +228,7 @@ public sealed class TvCompanionPanel {
 		if (_controls.TvStatusText != null)
 			_controls.TvStatusText.Text = statusMessage;
 		_callbacks.SetTvModuleStatus(statusMessage + EmbeddedResourceStore.Lookup(332, 11123, 1, -235296251) + statusDetail, TvModuleStatusTone.Error);
-		_eventBus.Publish(new LanServerStateChanged(false, port, string.Empty));
+		_eventBus.Publish(new ServerStatus(false, port, string.Empty));
 		// Deferred through the dispatcher, so the notification appears after this status update
 		// finishes.
 		_callbacks.UiDispatcher.BeginInvoke(new Action(() => _callbacks.ShowNotification(statusMessage, statusDetail)));
@@ -244,7 +244,7 @@ public sealed class TvCompanionPanel {
 		RefreshConnectionStatus();
 		_controls.TvStatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
 		_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1594, 44443, 37, -94825785) + reason, TvModuleStatusTone.Error);
-		_eventBus.Publish(new LanServerStateChanged(false, port, string.Empty));
+		_eventBus.Publish(new ServerStatus(false, port, string.Empty));
 	}
 
 	/// <summary>
@@ -348,9 +348,9 @@ public sealed class TvCompanionPanel {
 			ShowServerStopped();
 			return;
 		}
-		var allDevices = server.GetConnectedDevices();
+		var allDevices = server.GetConnectedTvDevices();
 		var devices = allDevices.Where(IsNotWebOs).ToArray();
-		var outdatedDevices = server.GetOutdatedDevices();
+		var outdatedDevices = server.GetDistinctTvClients();
 		var hasOutdated = outdatedDevices.Count > 0;
 		// Announcements reset once no outdated device remains. A device that later reconnects
 		// outdated is then announced and prompted again.
@@ -394,7 +394,7 @@ public sealed class TvCompanionPanel {
 	/// outdatedDevices comes straight from the server and is not filtered, while devices is. With
 	/// no filtered device, the empty-state text wins even if an outdated device exists.
 	/// </summary>
-	private void ShowConnectedDevices(LanServer2 server, IReadOnlyList<ConnectedTvDeviceInfo> devices, IReadOnlyList<ConnectedTvDeviceInfo> outdatedDevices, bool hasOutdated) {
+	private void ShowConnectedDevices(ClientHub server, IReadOnlyList<ConnectedTvDeviceInfo> devices, IReadOnlyList<ConnectedTvDeviceInfo> outdatedDevices, bool hasOutdated) {
 		var deviceCount = devices.Count;
 		// Counts only current devices that want audio. Outdated devices are never counted as audio
 		// listeners.
@@ -406,7 +406,7 @@ public sealed class TvCompanionPanel {
 			: EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
 
 		if (deviceCount == 0) {
-			var endpointText = SettingsFacade.DescribeEndpoint(server);
+			var endpointText = TvSettingsStore.BuildBrowserUrl(server);
 			SetOutdatedTvInlineSegments(_controls.TvStatusText,
 				(EmbeddedResourceStore.Lookup(1617, 44970, 31, -1034202577), EmbeddedResourceStore.Lookup(70, 2028, 16, -1491788199), true),
 				(EmbeddedResourceStore.Lookup(1618, 45001, 1, -234523467) + endpointText + EmbeddedResourceStore.Lookup(81, 2224, 1, -1878029297), EmbeddedResourceStore.Lookup(55, 1912, 14, -638726575), true),
@@ -485,7 +485,7 @@ public sealed class TvCompanionPanel {
 			ShowPairingDetails(server, devices, hasOutdated);
 			return;
 		}
-		var port = SettingsFacade.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
 		ShowPairingUnavailable(port);
 	}
 
@@ -550,11 +550,11 @@ public sealed class TvCompanionPanel {
 	/// Rewrites the pairing code and URL on every refresh, so values typed into those fields are
 	/// overwritten.
 	/// </summary>
-	private void ShowPairingDetails(LanServer2 server, IReadOnlyList<ConnectedTvDeviceInfo> devices, bool hasOutdated) {
+	private void ShowPairingDetails(ClientHub server, IReadOnlyList<ConnectedTvDeviceInfo> devices, bool hasOutdated) {
 		var port = server.Port;
-		var endpointBaseUrl = server.GetEndpointBaseUrls(false).FirstOrDefault()
+		var endpointBaseUrl = server.GetAccessUrls(false).FirstOrDefault()
 			?? $"{EmbeddedResourceStore.Lookup(1584, 44099, 17, -1136829791)}{port}{EmbeddedResourceStore.Lookup(899, 28189, 1, -1678402203)}";
-		var pairingCode = server.GetPairingCode();
+		var pairingCode = server.ConfiguredPin;
 		if (_controls.TvPairButton != null)
 			_controls.TvPairButton.Visibility = Visibility.Collapsed;
 		if (_controls.TvModeRadio != null) {
@@ -609,7 +609,7 @@ public sealed class TvCompanionPanel {
 		if (_controls.TvTokenBorder != null)
 			_controls.TvTokenBorder.Opacity = 1;
 		if (_controls.TvPreviewLabel != null)
-			_controls.TvPreviewLabel.Text = SettingsFacade.BuildPreviewText(port, server.ConfiguredPin);
+			_controls.TvPreviewLabel.Text = TvSettingsStore.BuildPinInstruction(port, server.ConfiguredPin);
 		PopulateDeviceRows(_controls.TvHintPanel, _controls.TvHintBorder, devices);
 	}
 
@@ -720,7 +720,7 @@ public sealed class TvCompanionPanel {
 		var deviceKey = $"{device.Ip}{EmbeddedResourceStore.Lookup(1254, 35909, 1, -582461733)}{device.CanonicalTvPlatform}{EmbeddedResourceStore.Lookup(1254, 35909, 1, -582461733)}{device.Version}";
 		if (!_announcedTvDevices.Add(deviceKey))
 			return;
-		_callbacks.SetTvModuleStatus(PlatformRules.DescribeOutdatedDevice(device), TvModuleStatusTone.Warning);
+		_callbacks.SetTvModuleStatus(VersionHelper.DescribeDevice(device), TvModuleStatusTone.Warning);
 		if (!_callbacks.IsVoiceEnabled())
 			return;
 		if (!_callbacks.IsTvConnected())
@@ -751,14 +751,14 @@ public sealed class TvCompanionPanel {
 		// Starts the server first, so the installer gets the live port. The typed port is used
 		// only if the start failed.
 		StartServerIfNeeded();
-		var port = _server?.Port ?? SettingsFacade.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
 		// With no address given, the last remembered TV IP is used.
 		var targetIp = !string.IsNullOrWhiteSpace(address) ? address.Trim() : _settings.LastTvIp;
 		var installedIp = _callbacks.ShowTvInstallerWindow(owner, targetIp, port, platform, _performTvOtaUpdate);
 		// Only a non-empty result is remembered and closes the panel. A cancelled install leaves
 		// both untouched.
 		if (!string.IsNullOrWhiteSpace(installedIp)) {
-			_settings.RememberTvIp(installedIp);
+			_settings.SetLastTvIp(installedIp);
 			_callbacks.ClosePanel();
 		}
 		_requestRefreshTvDevices?.Invoke();
@@ -773,7 +773,7 @@ public sealed class TvCompanionPanel {
 		var server = _server;
 		if (server == null || !server.IsRunning)
 			return;
-		var port = SettingsFacade.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
 		var pin = (_controls.TvPortInput?.Text ?? string.Empty).Trim();
 		// Nothing restarts when both port and trimmed pin match the running server. Ordinal
 		// comparison makes a change in pin casing count as a change.
@@ -800,21 +800,21 @@ public sealed class TvCompanionPanel {
 	public async Task ShutdownServerAsync() {
 		var server = _server;
 		if (server != null && server.IsRunning) {
-			_settings.SetServerEnabled(false);
+			_settings.SetLanServerEnabled(false);
 			_server = null;
 			await server.StopAsync();
 			await server.DisposeAsync();
 			// Cleared before the refresh, so the stopped view is not shown in the error look.
 			_lastTvStatusText = null;
-			_eventBus.Publish(new LanServerStateChanged(false, server.Port, string.Empty));
+			_eventBus.Publish(new ServerStatus(false, server.Port, string.Empty));
 			_callbacks.BindLanServer(null);
 			_callbacks.ClosePanel();
 			RefreshConnectionStatus();
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1666, 46558, 38, -1940322387), TvModuleStatusTone.Neutral);
 			return;
 		}
-		_settings.SetServerEnabled(true);
-		var port = SettingsFacade.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		_settings.SetLanServerEnabled(true);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
 		_callbacks.ClosePanel();
 		StartServer(port, _controls.TvPortInput?.Text);
 	}
@@ -844,7 +844,7 @@ public sealed class TvCompanionPanel {
 	}
 
 	public async Task VerifyConnectionAsync() {
-		var port = _server?.Port ?? SettingsFacade.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
 		_callbacks.SetTvModuleStatus($"{EmbeddedResourceStore.Lookup(1659, 46110, 49, -364639019)}{port}{EmbeddedResourceStore.Lookup(191, 6314, 3, -1985006851)}", TvModuleStatusTone.Info);
 		var (succeeded, message) = await FirewallPortProbe.AddInboundRuleAsync(port, default);
 		_callbacks.SetTvModuleStatus(message, succeeded ? TvModuleStatusTone.Success : TvModuleStatusTone.Warning);
@@ -904,8 +904,8 @@ public sealed class TvCompanionPanel {
 		// When only outdated TVs are connected, nothing is sent. The first outdated device gets
 		// the update prompt instead.
 		if (server.HasOutdatedTvConnected && server.CompatibleClientCount == 0) {
-			var outdatedDevice = server.GetOutdatedDevices()[0];
-			_callbacks.SetTvModuleStatus(PlatformRules.DescribeOutdatedDevice(outdatedDevice), TvModuleStatusTone.Warning);
+			var outdatedDevice = server.GetDistinctTvClients()[0];
+			_callbacks.SetTvModuleStatus(VersionHelper.DescribeDevice(outdatedDevice), TvModuleStatusTone.Warning);
 			TryConnectTv(outdatedDevice);
 			return;
 		}
@@ -923,10 +923,10 @@ public sealed class TvCompanionPanel {
 		var sampleIndex = useAlternateSelectors
 			? (_controls.BufferSelector?.SelectedIndex ?? 1)
 			: (_controls.OverlayFontSelector?.SelectedIndex ?? 1);
-		var messages = _settings.BuildSampleMessages(sampleFlag, sampleIndex);
+		var messages = _settings.TakeSubtitleBatch(sampleFlag, sampleIndex);
 		// Messages go out in order with 35 ms between them and no pause after the last.
 		for (int index = 0; index < messages.Count; index++) {
-			await server.BroadcastAsync(messages[index], default);
+			await server.BroadcastSubtitle(messages[index], default);
 			if (index < messages.Count - 1)
 				await Task.Delay(35);
 		}

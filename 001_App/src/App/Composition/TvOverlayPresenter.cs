@@ -3,10 +3,14 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using App;
 using App.LiveSession;
+using DictionaryCatalog;
+using Messaging;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.LanServer;
 using PS5Translator.Windows.Modules.TvAndLanCompanion;
+using ScreenTranslation;
 using WpfColor = System.Windows.Media.Color;
 
 namespace App.Composition;
@@ -21,17 +25,17 @@ public sealed class TvOverlayPresenter
     /// null-checked where it is used, and a missing control falls back to a default.
     /// </summary>
     private readonly EventBus _eventBus;
-    private readonly TvAndLanCompanionSettingsDocument _settings;
+    private readonly TvSettingsStore _settings;
     private readonly MainWindowCallbacks _callbacks;
     private readonly MainWindowControls _controls;
-    private readonly Func<LanServer2?> _getActiveLanServer;
+    private readonly Func<ClientHub?> _getActiveLanServer;
 
     public TvOverlayPresenter(
         EventBus eventBus,
-        TvAndLanCompanionSettingsDocument settings,
+        TvSettingsStore settings,
         MainWindowCallbacks callbacks,
         MainWindowControls controls,
-        Func<LanServer2?> getActiveLanServer)
+        Func<ClientHub?> getActiveLanServer)
     {
         _eventBus = eventBus;
         _settings = settings;
@@ -41,7 +45,7 @@ public sealed class TvOverlayPresenter
     }
 
     public PerGameTvLayoutProfile LoadProfile(string gameId)
-        => _settings.ResolveProfile(gameId, _callbacks.GetSelectedLanguage());
+        => _settings.GetOrCreateLayoutProfile(gameId, _callbacks.GetSelectedLanguage());
 
     public SubtitleOverlayStyleDto BuildOverlayStyle()
     {
@@ -78,9 +82,9 @@ public sealed class TvOverlayPresenter
         var outlineStrength = Math.Clamp((_controls.OverlayFontSelector?.SelectedIndex ?? 1) + 1, 1, 3);
         // Slider values are rounded to whole steps before normalizing, so 10.4 and 9.6 both become
         // 10.
-        var liveCaptionFontSize = HistoryStepCalculator.NormalizeSizeStep((int)Math.Round(_controls.OverlayOpacitySlider?.Value ?? 10d));
-        var liveCaptionPaddingBottom = HistoryStepCalculator.NormalizeFadeStep((int)Math.Round(_controls.OverlayScaleSlider?.Value ?? 20d));
-        var liveCaptionSpeechWidth = PositionMath.NormalizeWidthPercent((int)Math.Round(_controls.PitchSlider?.Value ?? 60d));
+        var liveCaptionFontSize = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.OverlayOpacitySlider?.Value ?? 10d));
+        var liveCaptionPaddingBottom = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.OverlayScaleSlider?.Value ?? 20d));
+        var liveCaptionSpeechWidth = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.PitchSlider?.Value ?? 60d));
         var roi = _callbacks.GetOverlayRect();
 
         return SubtitleOverlayStyleDto.Create(
@@ -141,8 +145,8 @@ public sealed class TvOverlayPresenter
 
         var settings = BuildOverlayStyle();
         // The tasks are discarded, so this returns before the server has applied anything.
-        _ = server.UpdateOverlaySettingsAsync(settings, CancellationToken.None);
-        _ = server.UpdateStreamActiveAsync(_callbacks.IsPs5StreamActive(), CancellationToken.None);
+        _ = server.BroadcastOverlayStyle(settings, CancellationToken.None);
+        _ = server.SetSubtitleActive(_callbacks.IsPs5StreamActive(), CancellationToken.None);
     }
 
     public void PushTvState()
@@ -168,7 +172,7 @@ public sealed class TvOverlayPresenter
         // These control defaults match the ones UpdatePreviewLayout uses (65 opacity, 10/20 steps,
         // index 1 for quality, chunk size and buffer), so an absent control gives the same values
         // in the preview and on the TV.
-        var displaySettings = TvAndLanCompanionSettingsDocument.BuildDisplaySettings(
+        var displaySettings = TvSettingsStore.BuildDisplaySettings(
             profile,
             _controls.SampleRateSelector?.SelectedIndex ?? 0,
             _controls.ThemeSelector?.SelectedIndex ?? 0,
@@ -195,8 +199,8 @@ public sealed class TvOverlayPresenter
             windowingOverlayEnabled,
             displaySettings,
             isTvMode);
-        _ = server.BroadcastStateAsync(state, CancellationToken.None);
-        _ = server.UpdateStreamActiveAsync(streamActive, CancellationToken.None);
+        _ = server.BroadcastState(state, CancellationToken.None);
+        _ = server.SetSubtitleActive(streamActive, CancellationToken.None);
     }
 
     /// <summary>
@@ -208,7 +212,7 @@ public sealed class TvOverlayPresenter
     {
         var profile = LoadProfile(gameId);
         var dirty = false;
-        if (!ProfileEditor.ApplyNormBox(profile, normBox, ref dirty))
+        if (!TvLayoutAligner.AutoAlignFromSample(profile, normBox, out dirty))
         {
             return;
         }
@@ -221,7 +225,7 @@ public sealed class TvOverlayPresenter
 
         _callbacks.ClosePanel();
         PushTvState();
-        _eventBus.Publish(new TvLayoutChangedEvent(profile.GameId, profile.SubY, profile.FontScale));
+        _eventBus.Publish(new GameSubtitleStyle(profile.GameId, profile.SubY, profile.FontScale));
     }
 
     public void ApplyProfileOverrides(string gameId, int? subtitleMargin, double? fontScale, bool? autoAlign)
@@ -232,7 +236,7 @@ public sealed class TvOverlayPresenter
         var previousState = _callbacks.IsLanServerRunning();
         if (subtitleMargin.HasValue || fontScale.HasValue)
         {
-            ProfileEditor.ApplyLayoutValues(profile, subtitleMargin, fontScale);
+            TvLayoutAligner.ApplyManualOverride(profile, subtitleMargin, fontScale);
         }
 
         // The checkbox is only touched when a value is given and the control exists.
@@ -255,7 +259,7 @@ public sealed class TvOverlayPresenter
         UpdatePreviewLayout();
         _callbacks.ClosePanel();
         PushTvState();
-        _eventBus.Publish(new TvLayoutChangedEvent(profile.GameId, profile.SubY, profile.FontScale));
+        _eventBus.Publish(new GameSubtitleStyle(profile.GameId, profile.SubY, profile.FontScale));
     }
 
     /// <summary>
@@ -408,20 +412,21 @@ public sealed class TvOverlayPresenter
         var fontScale = _controls.ThemeIntensitySlider != null
             ? Math.Round(_controls.ThemeIntensitySlider.Value / 100d, 2)
             : profile.FontScale;
-        ProfileEditor.ApplyLayoutValues(profile, subY, fontScale);
+        TvLayoutAligner.ApplyManualOverride(profile, subY, fontScale);
         UpdateLabels();
         UpdatePreviewLayout();
         _callbacks.ClosePanel();
         PushTvState();
-        _eventBus.Publish(new TvLayoutChangedEvent(profile.GameId, profile.SubY, profile.FontScale));
+        _eventBus.Publish(new GameSubtitleStyle(profile.GameId, profile.SubY, profile.FontScale));
     }
 
     public void ReportProfileStatus()
     {
         var profile = LoadProfile(_callbacks.GetSelectedLanguage());
-        // Unlike SaveCurrentProfile, this persists the profile as it is, without reading the
-        // sliders first.
-        ProfileEditor.SaveProfile(profile);
+        // Unlike SaveCurrentProfile, this does not read the sliders: it puts the game's layout
+        // back to the defaults (SubY 70, scale 0.74, auto-align on again), and UpdateLabels then
+        // moves the sliders to those values.
+        TvLayoutAligner.ResetToDefaults(profile);
         UpdateLabels();
         UpdatePreviewLayout();
         _callbacks.ClosePanel();
@@ -501,7 +506,7 @@ public sealed class TvOverlayPresenter
         var cardWidth = _controls.OverlayBorder != null && _controls.OverlayBorder.ActualWidth > 160d
             ? _controls.OverlayBorder.ActualWidth
             : 940d;
-        var cardScale = PositionMath.GetCardScale(cardWidth, 1920d, 1080d);
+        var cardScale = SubtitleLayout.ComputeAspectScale(cardWidth, 1920d, 1080d);
         // Example: font scale 0.74 and card scale 0.5 give 46 × 0.74 × 0.5 = 17.02 px. The result
         // is always within 11..34.
         var fontPx = Math.Clamp(46d * fontScale * cardScale, 11d, 34d);
@@ -519,8 +524,8 @@ public sealed class TvOverlayPresenter
         var showBadge = _controls.NoiseFilterCheck?.IsChecked == true;
 
         UpdatePanelAvailability(stylePreset, isCompact, historyLines);
-        var sizeStep = HistoryStepCalculator.NormalizeSizeStep((int)Math.Round(_controls.FooterSlider?.Value ?? 10d));
-        var fadeStep = HistoryStepCalculator.NormalizeFadeStep((int)Math.Round(_controls.FooterValueSlider?.Value ?? 20d));
+        var sizeStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FooterSlider?.Value ?? 10d));
+        var fadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FooterValueSlider?.Value ?? 20d));
         if (_controls.FooterLabel != null)
         {
             _controls.FooterLabel.Text = FormatStepLabel(sizeStep);
@@ -620,19 +625,19 @@ public sealed class TvOverlayPresenter
 
         if (_controls.OverlayTitleText != null)
         {
-            _controls.OverlayTitleText.FontSize = Math.Max(9d, fontPx * HistoryStepCalculator.GetSizeFactor(sizeStep, 2));
+            _controls.OverlayTitleText.FontSize = Math.Max(9d, fontPx * SubtitleScaling.GetFontScaleFactor(sizeStep, 2));
             // The title needs two history lines and the subtitle needs one. Compact mode hides
             // both.
             _controls.OverlayTitleText.Visibility = !isCompact && historyLines >= 2 ? Visibility.Visible : Visibility.Collapsed;
-            _controls.OverlayTitleText.Opacity = HistoryStepCalculator.GetOpacity(fadeStep, 2);
+            _controls.OverlayTitleText.Opacity = SubtitleScaling.GetLineScaleFactor(fadeStep, 2);
             _controls.OverlayTitleText.StrokeThickness = 2.1 * strokeScale;
         }
 
         if (_controls.OverlaySubtitleText != null)
         {
-            _controls.OverlaySubtitleText.FontSize = Math.Max(9.5, fontPx * HistoryStepCalculator.GetSizeFactor(sizeStep, 1));
+            _controls.OverlaySubtitleText.FontSize = Math.Max(9.5, fontPx * SubtitleScaling.GetFontScaleFactor(sizeStep, 1));
             _controls.OverlaySubtitleText.Visibility = !isCompact && historyLines >= 1 ? Visibility.Visible : Visibility.Collapsed;
-            _controls.OverlaySubtitleText.Opacity = HistoryStepCalculator.GetOpacity(fadeStep, 1);
+            _controls.OverlaySubtitleText.Opacity = SubtitleScaling.GetLineScaleFactor(fadeStep, 1);
             _controls.OverlaySubtitleText.StrokeThickness = 2.4 * strokeScale;
         }
 

@@ -10,7 +10,11 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using App;
 using App.Composition;
+using App.Media;
+using DictionaryCatalog;
+using PronounGuides;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.LanServer;
 using PS5Translator.Core.Pipeline;
@@ -18,6 +22,7 @@ using PS5Translator.Core.Translation;
 using PS5Translator.Windows.Modules.LiveSessionAndCapture;
 using PS5Translator.Windows.Services;
 using PS5Translator.Windows.Views;
+using RemotePlay.Sessions;
 
 namespace App.LiveSession;
 
@@ -28,8 +33,8 @@ public sealed partial class LiveSessionController2
     private readonly SubtitleOverlayController _subtitleOverlay;
     private readonly Action<string, LiveSessionStatusTone> _statusSink;
 
-    private Func<CaptureSourceBase?>? _getActiveFrameSource;
-    private Func<Task<CaptureSourceBase?>>? _pipelineGetRealGameFrameOnlyAsync;
+    private Func<IFrameSource?>? _getActiveFrameSource;
+    private Func<Task<IFrameSource?>>? _pipelineGetRealGameFrameOnlyAsync;
     private Action<bool>? _applyRoiSelectionWindowChromeSuppressed;
     private Action<NormalizedRect>? _onQuickRoiRowSaveAfterDialog;
     private Func<bool>? _isPipelineBusyForQuickTranslate;
@@ -47,7 +52,7 @@ public sealed partial class LiveSessionController2
     private MenuOverlayWindow? _menuOverlayWin;
     private QuickRoiPopupWindow? _quickRoiPopup;
     private GamePlayerWindow? _gameplayerWindow;
-    private StreamSession? _playerStreamService;
+    private PcmAudioPlayer? _playerStreamService;
     private AudioInputCapture? _playerCaptureCardStream;
     private bool _suppressSelectionChanged;
     private bool _tearingDown;
@@ -59,7 +64,7 @@ public sealed partial class LiveSessionController2
     private int _captureCardAudioSession;
     private int _streamAudioSession;
     private volatile bool _playerIsVisible;
-    private MenuTranslator? _menuTranslator;
+    private MenuOverlayService? _menuTranslator;
     private DispatcherTimer? _menuOverlayTimer;
     private bool _menuOverlayBusy;
     private bool _menuOverlayTranslateBusy;
@@ -83,8 +88,8 @@ public sealed partial class LiveSessionController2
     }
 
     internal void BindCallbacks(
-        Func<CaptureSourceBase?> getActiveFrameSource,
-        Func<Task<CaptureSourceBase?>> pipelineGetRealGameFrameOnlyAsync,
+        Func<IFrameSource?> getActiveFrameSource,
+        Func<Task<IFrameSource?>> pipelineGetRealGameFrameOnlyAsync,
         Action<bool> applyRoiSelectionWindowChromeSuppressed,
         Action<NormalizedRect> onQuickRoiRowSaveAfterDialog,
         Func<bool> isPipelineBusyForQuickTranslate,
@@ -156,9 +161,9 @@ public sealed partial class LiveSessionController2
         _menuTranslator = null;
     }
 
-    public void PushMenuFrame(LanServer2 server)
+    public void PushMenuFrame(ClientHub server)
     {
-        _menuTranslator?.Attach(server);
+        _menuTranslator?.SetLanServer(server);
     }
 
     public void ShutdownSession()
@@ -248,7 +253,7 @@ public sealed partial class LiveSessionController2
         }
 
         var current = combo.SelectedIndex;
-        var target = DeviceNameFormatter.ResolveModeIndex(current, IsPlayerWindowOpen, OpenPlayerSourceMode);
+        var target = SubtitleHelpers.ResolveOverrideValue(current, IsPlayerWindowOpen, OpenPlayerSourceMode);
         // The resolved index is applied only if it differs and lies within the combo's items. The
         // change runs suppressed so no selection handler fires.
         if (target != current && target >= 0 && target < combo.Items.Count)
@@ -262,7 +267,7 @@ public sealed partial class LiveSessionController2
         _gameplayerWindow?.ShowConnectingState();
     }
 
-    public void AttachStreamSession(FrameSource source)
+    public void AttachStreamSession(RemotePlaySession source)
     {
         DisposeCaptureAudio();
         // A headless TV companion source is never attached to the player window, only the old
@@ -278,7 +283,7 @@ public sealed partial class LiveSessionController2
         }
     }
 
-    public void ReattachSession(FrameSource source)
+    public void ReattachSession(RemotePlaySession source)
     {
         // The stream session is dropped before the early return, so it goes even when no player
         // window exists.
@@ -336,7 +341,7 @@ public sealed partial class LiveSessionController2
 
         try { _menuOverlayWin?.Hide(); _menuOverlayWin?.Close(); _menuOverlayWin = null; } catch { }
 
-        try { _context.Paths.Hide(); } catch { }
+        try { _context.Paths.RunPlaybackPipeline(); } catch { }
 
         try { _quickRoiPopup?.Hide(); _quickRoiPopup?.Close(); _quickRoiPopup = null; } catch { }
 
@@ -365,7 +370,7 @@ public sealed partial class LiveSessionController2
 
         var primary = _context.Downloads.GetCurrentName();
         var detail = primary != null ? _context.Downloads.GetDetail(primary) : null;
-        ApplyHotkeyBadges(primary, detail, _roiHotkeySpec);
+        ApplyHotkeyBadges(primary, detail, _getPlayerHotkeySpecs?.Invoke().Roi);
     }
 
     public async Task PollInputsAsync()
@@ -396,7 +401,7 @@ public sealed partial class LiveSessionController2
 
     private async Task ShowNoticeAsync(string message, bool repeated)
     {
-        DiagnosticLog.Write(message);
+        _appendPlayerDiagLog?.Invoke(message);
         var status = repeated
             ? EmbeddedResourceStore.Lookup(2597, 82175, 119, -2134288001)
             : EmbeddedResourceStore.Lookup(2596, 82072, 103, -1694552773);
@@ -435,7 +440,7 @@ public sealed partial class LiveSessionController2
 
     public void SelectSubtitleRoi()
     {
-        if (DeviceNameFormatter.UsesPlayerRoi(_controls.PrimaryLanguageCombo?.SelectedIndex ?? 0))
+        if (SubtitleHelpers.IsTargetMode(_controls.PrimaryLanguageCombo?.SelectedIndex ?? 0))
         {
             _ = ApplyRoiSelectionAsync();
             return;
@@ -569,7 +574,7 @@ public sealed partial class LiveSessionController2
         }
 
         var bounds = physical.GetValueOrDefault();
-        if (!DeviceNameFormatter.IsInside(bounds, WindowCaptureSource.GetVirtualScreenBounds()))
+        if (!SubtitleHelpers.IsMostlyOverlapping(bounds, WindowCaptureSource.GetVirtualScreenBounds()))
         {
             return (null, null);
         }
@@ -586,9 +591,9 @@ public sealed partial class LiveSessionController2
         // A missing combo is treated as mode 4. A capture-card request is always mode 1.
         var mode = captureCard ? 1 : (_controls.PrimaryLanguageCombo?.SelectedIndex ?? 4);
         var activeSource = _getActiveFrameSource?.Invoke();
-        if (DeviceNameFormatter.ShouldBlockCapture(mode, _playerIsVisible, activeSource != null && activeSource.IsRunning))
+        if (SubtitleHelpers.ShouldSkipLine(mode, _playerIsVisible, activeSource != null && activeSource.IsRunning))
         {
-            var notice = DeviceNameFormatter.FormatUnavailableNotice(mode, EmbeddedResourceStore.Lookup(2592, 81834, 24, -1177364309));
+            var notice = SubtitleHelpers.WrapWithQuotes(mode, EmbeddedResourceStore.Lookup(2592, 81834, 24, -1177364309));
             _statusSink(notice, LiveSessionStatusTone.Warning);
             _gameplayerWindow?.ShowTransientStatusNotice(notice, noticeIsError: true);
             return null;
@@ -639,7 +644,7 @@ public sealed partial class LiveSessionController2
             return cardFrame;
         }
 
-        if (activeSource is FrameSource runningStream && runningStream.IsRunning)
+        if (activeSource is RemotePlaySession runningStream && runningStream.IsRunning)
         {
             var latest = await runningStream.CaptureFrameAsync(0, default);
             if (latest is null)
@@ -687,7 +692,7 @@ public sealed partial class LiveSessionController2
         PerGameTvLayoutProfile profile,
         string sourceLabel)
     {
-        var usesPlayerRoi = DeviceNameFormatter.UsesPlayerRoi(_controls.PrimaryLanguageCombo?.SelectedIndex ?? 0);
+        var usesPlayerRoi = SubtitleHelpers.IsTargetMode(_controls.PrimaryLanguageCombo?.SelectedIndex ?? 0);
 
         // A reset request wins over the dialog result. The default ROI is applied even if the
         // dialog was cancelled.
@@ -821,7 +826,7 @@ public sealed partial class LiveSessionController2
             }
 
             var ocrWatch = Stopwatch.StartNew();
-            var ocr = await _context.AppState.RecognizeAsync(
+            var ocr = await _context.AppState.RecognizeText(
                 frame.BgraPixels,
                 frame.Width,
                 frame.Height,
@@ -830,7 +835,7 @@ public sealed partial class LiveSessionController2
                 default);
             ocrWatch.Stop();
 
-            var sourceText = DeviceNameFormatter.ComposeOcrText(ocr.Lines, ocr.FullText);
+            var sourceText = SubtitleHelpers.JoinOcrLines(ocr.Lines, ocr.FullText);
             if (string.IsNullOrWhiteSpace(sourceText))
             {
                 _statusSink(EmbeddedResourceStore.Lookup(2603, 82669, 61, -1041497043), LiveSessionStatusTone.Warning);
@@ -908,7 +913,7 @@ public sealed partial class LiveSessionController2
 
     private void OnQuickRoiPopupDismissed()
     {
-        try { _context.Paths.Hide(); } catch { }
+        try { _context.Paths.RunPlaybackPipeline(); } catch { }
     }
 
     public void ApplyTranslateStateVisuals(bool translating, bool overlayVisible)
@@ -1003,7 +1008,7 @@ public sealed partial class LiveSessionController2
     public void HideAllOverlays(string? message = null)
     {
         _menuOverlayTimer?.Stop();
-        _menuTranslator?.Deactivate();
+        _menuTranslator?.Reset();
         _menuOverlayWin?.ClearAndHide();
         // While an analysis is still marked busy, the button keeps its translating look.
         if (!_menuOverlayBusy)
@@ -1054,7 +1059,7 @@ public sealed partial class LiveSessionController2
             {
                 FrameSnapshot? frame;
                 var source = _getActiveFrameSource?.Invoke();
-                var fromSource = (source is CaptureCardSource || source is FrameSource) && source.IsRunning;
+                var fromSource = (source is CaptureCardSource || source is RemotePlaySession) && source.IsRunning;
                 // A running card or stream is sampled directly instead of capturing the screen
                 // region.
                 if (fromSource)
@@ -1074,7 +1079,7 @@ public sealed partial class LiveSessionController2
                     frame = WindowCaptureSource.CaptureScreen(_subtitleOverlay.GetCaptureRegion(), 0);
                 }
 
-                if (frame is not null && translator.IsMenuOverlayActive && translator.DetectMenuClosed(frame, 14d))
+                if (frame is not null && translator.IsMenuOverlayActive && translator.HasFrameChanged(frame, 14d))
                 {
                     HideAllOverlays(EmbeddedResourceStore.Lookup(2598, 82294, 68, -2128710609));
                 }
@@ -1093,7 +1098,7 @@ public sealed partial class LiveSessionController2
     {
         if (_menuTranslator is null)
         {
-            _menuTranslator = new MenuTranslator(
+            _menuTranslator = new MenuOverlayService(
                 _context.AppState,
                 _context.GetTranslator(),
                 _context.Services,
@@ -1121,7 +1126,7 @@ public sealed partial class LiveSessionController2
     {
         _statusSink(EmbeddedResourceStore.Lookup(2619, 83154, 94, -1115350443), LiveSessionStatusTone.Info);
         var targetLanguage = _getQuickTranslateTargetLanguage?.Invoke() ?? EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
-        var boxes = await _menuTranslator!.TranslateMenuAsync(
+        var boxes = await _menuTranslator!.TranslateFrameAsync(
             frame,
             targetLanguage,
             _context.LoadDefaultGlossary(targetLanguage),
@@ -1249,7 +1254,7 @@ public sealed partial class LiveSessionController2
         _context.UiDispatcher.BeginInvoke(new Action(HideOverlaysAfterMenuDismissed));
     }
 
-    private void EnsureStreamAudio(FrameSource source)
+    private void EnsureStreamAudio(RemotePlaySession source)
     {
         if (source.IsHeadlessTvCompanion || !source.IsRunning)
         {
@@ -1278,7 +1283,7 @@ public sealed partial class LiveSessionController2
         StartStreamAudio(source);
     }
 
-    private void StartStreamAudio(FrameSource source)
+    private void StartStreamAudio(RemotePlaySession source)
     {
         try
         {
@@ -1288,7 +1293,7 @@ public sealed partial class LiveSessionController2
                 profile.RecommendedAudioLatencyMs,
                 EmbeddedResourceStore.Lookup(2554, 80573, 18, -1184530261));
             audioPlayer.OnDiagnostic += OnStreamAudioDiagnostic;
-            _playerStreamService = new StreamSession(
+            _playerStreamService = new PcmAudioPlayer(
                 source,
                 audioPlayer,
                 _subtitleOverlay.Ps5PlayerVolume,
@@ -1469,7 +1474,7 @@ public sealed partial class LiveSessionController2
         }
     }
 
-    public void ApplyCaptureCardProfile(CaptureProfile profile)
+    public void ApplyCaptureCardProfile(QualityProfile profile)
     {
         ArgumentNullException.ThrowIfNull(profile);
         // Setting combo indices from code raises selection changes. While this flag is set,
@@ -1530,7 +1535,7 @@ public sealed partial class LiveSessionController2
 
             if (_controls.HotkeyLabel != null)
             {
-                _controls.HotkeyLabel.Text = profile.Describe();
+                _controls.HotkeyLabel.Text = profile.ToDisplayLabel();
             }
 
             if (_controls.HotkeyButton != null)
@@ -1581,17 +1586,17 @@ public sealed partial class LiveSessionController2
             _ => 180
         };
 
-        var profile = new CaptureProfile(height, maxFps, pixelFormat, sharpness, audioDeviceId, bufferMs);
+        var profile = new QualityProfile(height, maxFps, pixelFormat, sharpness, audioDeviceId, bufferMs);
         ApplyCaptureCardSettings(profile, true);
     }
 
     public void ResetCaptureCardToDefaults()
     {
-        ApplyCaptureCardSettings(CaptureProfile.Default, true);
+        ApplyCaptureCardSettings(QualityProfile.Default, true);
         _statusSink(EmbeddedResourceStore.Lookup(2559, 80719, 110, -612315191), LiveSessionStatusTone.Info);
     }
 
-    public void ApplyCaptureCardSettings(CaptureProfile profile, bool persist)
+    public void ApplyCaptureCardSettings(QualityProfile profile, bool persist)
     {
         var previous = _subtitleOverlay.CaptureCardProfile;
         _subtitleOverlay.SetCaptureCardProfile(profile, persist);
@@ -1599,7 +1604,7 @@ public sealed partial class LiveSessionController2
 
         // Capture audio restarts only when the change needs it and a running card is shown in a
         // visible player. Other changes just update the reconnect hint.
-        if (previous.RequiresAudioRestart(profile) &&
+        if (previous.IsAudioChanged(profile) &&
             _getActiveFrameSource?.Invoke() is CaptureCardSource cardSource &&
             cardSource.IsRunning &&
             _gameplayerWindow is { IsVisible: true })
@@ -1659,7 +1664,7 @@ public sealed partial class LiveSessionController2
         }));
     }
 
-    private async Task RestartStreamAudioAsync(FrameSource source)
+    private async Task RestartStreamAudioAsync(RemotePlaySession source)
     {
         var session = _playerStreamService;
         _playerStreamService = null;
@@ -1698,7 +1703,7 @@ public sealed partial class LiveSessionController2
         }));
     }
 
-    private void UpdateCaptureCardReconnectHint(CaptureProfile profile)
+    private void UpdateCaptureCardReconnectHint(QualityProfile profile)
     {
         if (_gameplayerWindow is null || _gameplayerWindow.PlayerMode != GamePlayerMode.Fullscreen)
         {
@@ -1706,7 +1711,7 @@ public sealed partial class LiveSessionController2
         }
 
         var cardSource = _getActiveFrameSource?.Invoke() as CaptureCardSource;
-        var reconnectHint = cardSource != null && cardSource.IsRunning && profile.RequiresReconnect(cardSource.ConfiguredProfile);
+        var reconnectHint = cardSource != null && cardSource.IsRunning && profile.IsVideoModeChanged(cardSource.ConfiguredProfile);
         _gameplayerWindow.SetStreamReconnectHint(reconnectHint);
     }
 
@@ -1718,7 +1723,7 @@ public sealed partial class LiveSessionController2
             return false;
         }
 
-        var stream = source as FrameSource;
+        var stream = source as RemotePlaySession;
         // A capture card counts as healthy whenever it exists. Only a stream source can be ruled
         // out, by a fatal disconnect.
         return !(stream is not null && stream.IsFatalDisconnected);
@@ -1739,7 +1744,7 @@ public sealed partial class LiveSessionController2
         if (!(cardSource != null && cardSource.IsRunning) || _pipelineHandoffAsync == null)
         {
             _statusSink(
-                EmbeddedResourceStore.Lookup(2566, 80901, 36, -1933138083) + profile.Describe() +
+                EmbeddedResourceStore.Lookup(2566, 80901, 36, -1933138083) + profile.ToDisplayLabel() +
                 EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979),
                 LiveSessionStatusTone.Success);
             _gameplayerWindow?.SetStreamReconnectHint(false);
@@ -1752,7 +1757,7 @@ public sealed partial class LiveSessionController2
         var cts = new CancellationTokenSource();
         _playerStreamLoopCts = cts;
         _statusSink(
-            EmbeddedResourceStore.Lookup(2567, 80937, 49, -382479395) + profile.Describe() +
+            EmbeddedResourceStore.Lookup(2567, 80937, 49, -382479395) + profile.ToDisplayLabel() +
             EmbeddedResourceStore.Lookup(824, 26112, 4, -414513955),
             LiveSessionStatusTone.Info);
         _playerPreviewBootstrapActive = true;
@@ -1794,7 +1799,7 @@ public sealed partial class LiveSessionController2
         _gameplayerWindow?.SetPipelineTransitionBusy(busy);
     }
 
-    public void ApplyStreamProfile(StreamProfile profile, bool persist)
+    public void ApplyStreamProfile(BitrateMapper profile, bool persist)
     {
         var previous = _subtitleOverlay.Ps5StreamProfile;
         _subtitleOverlay.SetStreamProfile(profile, persist);
@@ -1804,7 +1809,7 @@ public sealed partial class LiveSessionController2
         // the reconnect hint.
         if (previous.AudioBufferMs != profile.AudioBufferMs &&
             _playerStreamService is { IsRunning: true } &&
-            _getActiveFrameSource?.Invoke() is FrameSource streamSource &&
+            _getActiveFrameSource?.Invoke() is RemotePlaySession streamSource &&
             streamSource.IsRunning &&
             !streamSource.IsHeadlessTvCompanion)
         {
@@ -1814,14 +1819,14 @@ public sealed partial class LiveSessionController2
         UpdateStreamReconnectHint(profile);
     }
 
-    private void UpdateStreamReconnectHint(StreamProfile profile)
+    private void UpdateStreamReconnectHint(BitrateMapper profile)
     {
         if (_gameplayerWindow is null)
         {
             return;
         }
 
-        var streamSource = _getActiveFrameSource?.Invoke() as FrameSource;
+        var streamSource = _getActiveFrameSource?.Invoke() as RemotePlaySession;
         var reconnectHint = streamSource is not null &&
                             streamSource.IsRunning &&
                             !streamSource.IsHeadlessTvCompanion &&
@@ -1829,11 +1834,11 @@ public sealed partial class LiveSessionController2
         _gameplayerWindow.SetStreamReconnectHint(reconnectHint);
     }
 
-    private static bool DiffersFromProfile(FrameSource source, StreamProfile profile)
+    private static bool DiffersFromProfile(RemotePlaySession source, BitrateMapper profile)
     {
         // Any mismatch between the running stream and the profile means a reconnect is needed to
         // apply it.
-        return source.ConfiguredCodec != profile.GetCodec(true) ||
+        return source.ConfiguredCodec != profile.ResolveCodec(true) ||
                source.ConfiguredBitrateKbps != profile.EffectiveBitrateKbps ||
                source.ConfiguredMaxFps != profile.MaxFps ||
                source.ConfiguredHeight != profile.Height ||
@@ -1850,7 +1855,7 @@ public sealed partial class LiveSessionController2
 
         var profile = _subtitleOverlay.Ps5StreamProfile;
         _subtitleOverlay.SetStreamProfile(profile, true);
-        var streamSource = _getActiveFrameSource?.Invoke() as FrameSource;
+        var streamSource = _getActiveFrameSource?.Invoke() as RemotePlaySession;
         if (!(streamSource is not null && streamSource.IsRunning && !streamSource.IsHeadlessTvCompanion) ||
             _pipelineHandoffAsync == null)
         {
@@ -1979,7 +1984,7 @@ public sealed partial class LiveSessionController2
                 () =>
                 {
                     AlignModeSelectionWithPlayer();
-                    RefreshFrameAsync();
+                    _ = RunFullScreenMenuTranslateAsync();
                 },
                 () =>
                 {
@@ -2037,7 +2042,7 @@ public sealed partial class LiveSessionController2
 
         var activeSource = _getActiveFrameSource?.Invoke();
         var selectedDeviceId = (_controls.EngineCombo?.SelectedItem as CaptureCardDeviceInfo)?.DeviceId;
-        var sameSource = DeviceNameFormatter.IsSameSource(
+        var sameSource = SubtitleHelpers.IsSessionUsable(
             sourceMode,
             activeSource,
             activeSource is CaptureCardSource,
@@ -2052,7 +2057,7 @@ public sealed partial class LiveSessionController2
             StartCaptureCardAudio(cardSource);
             UpdateCaptureCardReconnectHint(_subtitleOverlay.CaptureCardProfile);
         }
-        else if (sameSource && mode == GamePlayerMode.Windowed && activeSource is FrameSource streamSource)
+        else if (sameSource && mode == GamePlayerMode.Windowed && activeSource is RemotePlaySession streamSource)
         {
             _gameplayerWindow.AttachSession(streamSource);
             EnsureStreamAudio(streamSource);
@@ -2080,7 +2085,7 @@ public sealed partial class LiveSessionController2
         var selectedDeviceId = (_controls.EngineCombo?.SelectedItem as CaptureCardDeviceInfo)?.DeviceId;
         // When the active source already matches the player's mode and device, no new preview is
         // started. Only the busy state is cleared.
-        if (!DeviceNameFormatter.IsSameSource(
+        if (!SubtitleHelpers.IsSessionUsable(
                 sourceMode,
                 activeSource,
                 activeSource is CaptureCardSource,

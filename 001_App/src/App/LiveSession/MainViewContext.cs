@@ -208,4 +208,64 @@ public sealed class MainViewContext {
     public Func<List<string>> GetWarnings { get; set; }
 
     public Func<Task> ClearHistoryAsync { get; set; }
+
+    // Members the live-session controller uses (filled by the binder like the others).
+
+    /// <summary>The shared API-key pool; live audio leases a Gemini key from it.</summary>
+    public RetryAwareKeyRotator KeyPool { get; set; }
+
+    /// <summary>The Gemini key used when the pool has no lease to give.</summary>
+    public Func<string> GetDefaultApiKey { get; set; }
+
+    public Func<TranslationService> GetTranslationService { get; set; }
+
+    /// <summary>Label of the chosen source, used as the game-detection target when no window is chosen.</summary>
+    public Func<string> GetSourceLabel { get; set; }
+
+    /// <summary>Runs before a capture or live-audio session is built.</summary>
+    public Action PrepareSession { get; set; }
+
+    public Action SaveSelection { get; set; }
+
+    public Action<string> MarkGameActive { get; set; }
+
+    public Action ResetStatistics { get; set; }
+
+    /// <summary>Redraws the window's session-dependent parts after a start or a stop.</summary>
+    public Action RefreshUi { get; set; }
+
+    public Action UpdateCaptureButtons { get; set; }
+
+    /// <summary>Runs first when a session is torn down.</summary>
+    public Action OnSessionStopping { get; set; }
+
+    /// <summary>Sends the licence usage sync once a session ended (when LicenseUnlockClient.CanRefreshLease).</summary>
+    public Action RefreshEntitlements { get; set; }
+
+    /// <summary>False refuses a start (the check that the app may translate now).</summary>
+    public Func<bool> CanStartSession { get; set; }
+
+    /// <summary>Whether the desktop subtitle overlay should be opened for a start (with the overlay shown).</summary>
+    public Func<bool> IsOverlayWanted { get; set; }
+
+    public Action ShowDesktopOverlay { get; set; }
+
+    /// <summary>Shows the dialog for a TV whose companion app is too old.</summary>
+    public Action<ConnectedTvDeviceInfo> ShowOutdatedTv { get; set; }
+
+    /// <summary>Called with the game id before a dictionary selection is applied.</summary>
+    public Action<string> OnDictionarySelecting { get; set; }
+
+    /// <summary>False keeps the current dictionary (the selection is not applied).</summary>
+    public Func<bool> CanApplyDictionary { get; set; }
+
+    public Action OnDictionaryApplied { get; set; }
+
+    /// <summary>Receives picked files that are not dictionaries (e.g. a glossary or pronoun guide).</summary>
+    public Action<string> ImportOtherFile { get; set; }
+
+    /// <summary>Extra dictionary folders (kept in settings).</summary>
+    public DictionaryFolderSet DictionaryFolders { get; set; }
+
+    public Func<SettingsStore> SettingsProvider { get; set; }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using App.Composition;
+using App.Media;
 using Messaging;
+using PS5Translator.Windows.Services;
 using PS5Translator.Windows.Views;
 using static App.Composition.EmbeddedResourceStore;
 
@@ -19,12 +21,20 @@ internal static partial class MainWindowBinder
     private static void BindApiKeysModule(MainWindow window)
     {
         var bridge = new GameIdentifierBridge { Window = window };
+        // Runs first: the overlay that holds the saved UI settings does not exist yet, so the page
+        // starts from the defaults.
         var context = new ApiKeysViewContext
         {
-            GetGameIdentifier = bridge.GetGameIdentifier,
-            IsWindowLoaded = bridge.IsWindowLoaded,
-            IsLoadingSettings = bridge.IsLoadingSettings,
-            SetStatus = bridge.SetApiKeysStatus,
+            UiDispatcher = window.Dispatcher,
+            Http = window.ApiClient,
+            Session = window.ImageCache,
+            Preferences = new PersistedUiSettings(),
+            ReadOnlyItems = window.Scheduler,
+            Storage = window.Fetcher,
+            GetProfile = bridge.GetGameIdentifier,
+            GetApiKey = () => window.AiService?.FirstGeminiRawKey,
+            HasApiKey = () => window.AiService?.HasAnyCloudApiKey ?? false,
+            ShowStatus = bridge.SetApiKeysStatus,
         };
         window.AiService = new ApiKeysPage(window.Localization, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
     }
@@ -102,8 +112,8 @@ internal static partial class MainWindowBinder
     }
 
     /// <summary>
-    /// Dictionary catalog, game identification, PSN presence and self-update: window.Profile,
-    /// which holds CatalogPresenter and UpdateManager over one CatalogViewContext.
+    /// Dictionary catalog, game identification, PSN presence and self-update: window.Profile
+    /// (CatalogPresenter) and window.Updates (UpdateManager) over one CatalogViewContext.
     /// </summary>
     private static void BindCatalogAndUpdates(MainWindow window)
     {
@@ -111,9 +121,9 @@ internal static partial class MainWindowBinder
         var context = CreateCatalogViewContext(window, bridge);
         var view = CreateControlPanelView(window);
         var presence = new PsnPresenceService(window.Localization, window.ApiClient, window.ConfigPath);
-        var catalog = new CatalogPresenter(window.Localization, new UserDictionaryPaths(window.ConfigPath), presence, context, view);
-        var updates = new UpdateManager(window.Localization, new UpdateSettings(window.ConfigPath), context, view, catalog.ShowPresenceRefreshAsync);
-        window.Profile = new PsnAndCatalogModule(catalog, updates);
+        window.Profile = new CatalogPresenter(window.Localization, new UserDictionaryPaths(window.ConfigPath), presence, context, view);
+        // After an update check the presence indicator is redrawn (the argument is unused there).
+        window.Updates = new UpdateManager(window.Localization, new UpdateCheckState(null), context, view, _ => window.Profile.ShowPresenceIndicatorAsync());
         window.StateChanged += bridge.OnWindowStateChanged;
         window.Closed += bridge.OnWindowClosed;
     }
@@ -138,8 +148,8 @@ internal static partial class MainWindowBinder
             bridge.IsWindowLoaded,
             window.IsTtsVoiceDisabled,
             window.TryFindResource,
-            PersistedUiSettings.Load,
-            window.SaveUiSettings,
+            () => window.Catalog?.DesktopOverlay.BuildPersistedSettings() ?? new PersistedUiSettings(),
+            settings => SaveUiSettings(window, settings),
             bridge.SyncSelection,
             window.UpdateContextualVisibility,
             window.RefreshDictionaryCatalogAndLoadAsync,
@@ -147,8 +157,8 @@ internal static partial class MainWindowBinder
             () => window.Catalog?.PipelineAndLogs.ApplyGameDictionaryAsync(),
             window.Close,
             bridge.GetLatestReleaseUrl,
-            () => window.Profile?.Updates.CheckForUpdatesAsync(false, false, true),
-            () => window.Profile?.Updates.ApplyDeferredRelease(),
+            () => window.Updates?.CheckForUpdatesAsync(false, false, true),
+            () => window.Updates?.ApplyDeferredRelease(),
             bridge.SetStatus,
             bridge.Confirm);
         window.PrimaryView = new ModuleComposer(window.Localization, callbacks, CreateMainView(window));
@@ -164,5 +174,21 @@ internal static partial class MainWindowBinder
             window.ApiClient,
             CreateMainWindowCallbacks(window, bridge),
             CreateMainWindowControls(window));
+    }
+
+    /// <summary>
+    /// The studio's save of the UI settings: the overlay, which holds them, takes the given values
+    /// and writes them to disk.
+    /// </summary>
+    private static void SaveUiSettings(MainWindow window, PersistedUiSettings settings)
+    {
+        var overlay = window.Catalog?.DesktopOverlay;
+        if (overlay == null)
+        {
+            return;
+        }
+
+        overlay.ApplySettings(settings, () => { }, () => { });
+        overlay.SaveSettings();
     }
 }

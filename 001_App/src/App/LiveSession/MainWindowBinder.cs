@@ -8,11 +8,12 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using App.Composition;
-using b;
-using B;
-using c;
-using C;
-using e;
+using App.Media;
+using DictionaryCatalog;
+using Messaging;
+using PronounGuides;
+using RemotePlay.Sessions;
+using ScreenTranslation;
 using Microsoft.Win32;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.Dictionary;
@@ -24,6 +25,7 @@ using PS5Translator.Core.Translation;
 using PS5Translator.Core.Updates;
 using PS5Translator.Windows.Modules.ApiKeysAndRouting;
 using PS5Translator.Windows.Modules.CatalogAndUpdates;
+using PS5Translator.Windows.Modules.LiveSessionAndCapture;
 using PS5Translator.Windows.Modules.Ps5Bridge;
 using PS5Translator.Windows.Modules.StudioAndPresets;
 using PS5Translator.Windows.Modules.TtsAndVoice;
@@ -217,7 +219,7 @@ internal static partial class MainWindowBinder
             bridge.IsWindowLoaded,
             bridge.IsWindowVisible,
             SharedCallbacks.IsUnlocked,
-            window.SaveUiSettings,
+            () => window.Catalog?.DesktopOverlay.SaveSettings(),
             bridge.SetStatusText,
             bridge.ShowShowcase,
             bridge.OpenUrl);
@@ -541,7 +543,7 @@ internal static partial class MainWindowBinder
     {
         public MainWindow Window;
 
-        internal CaptureTarget GetGameIdentifier()
+        internal GameSessionTracker GetGameIdentifier()
         {
             return Window.Profile?.GameIdentifier;
         }
@@ -553,12 +555,12 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.IsLoadingUiSettings;
+            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal void SetApiKeysStatus(string message, ApiKeysStatusTone tone)
         {
-            Window.SetStatus(message, (MainWindow.StatusTone)tone);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
     }
 
@@ -582,7 +584,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatusText(string message, int tone)
         {
-            Window.SetStatus(message, (MainWindow.StatusTone)tone);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         internal OverlayDecision ShowShowcase(ShowcaseCampaign campaign, bool autoPlay, string source)
@@ -592,7 +594,7 @@ internal static partial class MainWindowBinder
 
         internal void OnShowcaseClosed()
         {
-            Window.PrimaryView?.Layout.Refresh();
+            Window.PrimaryView?.Controller.RefreshThemeVisuals();
         }
 
         internal void OpenUrl(string link)
@@ -610,7 +612,7 @@ internal static partial class MainWindowBinder
             return Window.LoadGameGlossarySafe(gameId);
         }
 
-        internal CaptureSourceBase GetActiveFrameSource()
+        internal IFrameSource GetActiveFrameSource()
         {
             return Window.Catalog?.PipelineAndLogs.ActiveFrameSource;
         }
@@ -655,7 +657,7 @@ internal static partial class MainWindowBinder
             Window.Catalog?.PipelineAndLogs.ActivePipeline?.SetSubtitlesEnabled(enabled);
         }
 
-        internal LanServer2 GetActiveLanServer()
+        internal ClientHub GetActiveLanServer()
         {
             return Window.ActiveLanServer;
         }
@@ -675,7 +677,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatusMessage(string message)
         {
-            Window.SetStatus(message, MainWindow.StatusTone.Info);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, LiveSessionStatusTone.Info);
         }
 
         /// <summary>
@@ -750,7 +752,7 @@ internal static partial class MainWindowBinder
 
         internal void RefreshLayout()
         {
-            Window.PrimaryView?.Layout.Refresh();
+            Window.PrimaryView?.Controller.RefreshThemeVisuals();
         }
 
         internal void OnPlayerLoaded(object sender, RoutedEventArgs args)
@@ -800,17 +802,17 @@ internal static partial class MainWindowBinder
     {
         public MainWindow Window;
 
-        internal LanServer2 GetActiveLanServer()
+        internal ClientHub GetActiveLanServer()
         {
             return Window.ActiveLanServer;
         }
 
-        internal CaptureTarget GetGameIdentifier()
+        internal GameSessionTracker GetGameIdentifier()
         {
             return Window.Profile?.GameIdentifier;
         }
 
-        internal DeltaSyncService GetDeltaSyncService()
+        internal DeltaSyncClient GetDeltaSyncService()
         {
             return Window.Profile?.DeltaSyncService;
         }
@@ -832,12 +834,12 @@ internal static partial class MainWindowBinder
 
         internal bool HasAnyCloudApiKey()
         {
-            return Window.AiService?.Keys.HasAnyCloudApiKey ?? false;
+            return Window.AiService?.HasAnyCloudApiKey ?? false;
         }
 
         internal string GetFirstGeminiKey()
         {
-            return Window.AiService?.Keys.FirstGeminiRawKey;
+            return Window.AiService?.FirstGeminiRawKey;
         }
 
         internal GameGlossary LoadGameGlossaryForTv(string gameId)
@@ -936,7 +938,7 @@ internal static partial class MainWindowBinder
             return Window.ProbeActivePs5StatusAsync(force, false);
         }
 
-        internal Task<FrameSource> CreateRemotePlayFrameSourceAsync(bool interactive, bool forceReconnect, CancellationToken token)
+        internal Task<RemotePlaySession> CreateRemotePlayFrameSourceAsync(bool interactive, bool forceReconnect, CancellationToken token)
         {
             return Window.CreatePs5RemotePlayFrameSourceAsync(interactive, forceReconnect, token);
         }
@@ -994,13 +996,13 @@ internal static partial class MainWindowBinder
 
     /// <summary>
     /// Dialog and status callbacks for the page coordinator. Tone enums are cast to
-    /// MainWindow.StatusTone by numeric value, so both enums must keep the same order.
+    /// LiveSessionStatusTone by numeric value, so both enums must keep the same order.
     /// </summary>
     private sealed class DialogBridge
     {
         public MainWindow Window;
 
-        internal CaptureSourceBase GetActiveFrameSource()
+        internal IFrameSource GetActiveFrameSource()
         {
             return Window.Catalog?.PipelineAndLogs.ActiveFrameSource;
         }
@@ -1022,7 +1024,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, Ps5ModuleStatusTone tone)
         {
-            Window.SetStatus(message, (MainWindow.StatusTone)tone);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         /// <summary>
@@ -1073,12 +1075,12 @@ internal static partial class MainWindowBinder
             return dialog.FileName;
         }
 
-        internal StreamProfile GetStreamProfile()
+        internal BitrateMapper GetStreamProfile()
         {
-            return Window.Catalog?.DesktopOverlay.Ps5StreamProfile ?? StreamProfile.Default;
+            return Window.Catalog?.DesktopOverlay.Ps5StreamProfile ?? BitrateMapper.Default;
         }
 
-        internal void ApplyStreamProfile(StreamProfile profile, bool persist)
+        internal void ApplyStreamProfile(BitrateMapper profile, bool persist)
         {
             Window.Catalog?.RoiAndMenu.ApplyStreamProfile(profile, persist);
         }
@@ -1100,7 +1102,7 @@ internal static partial class MainWindowBinder
             return (true, onlineId);
         }
 
-        internal void SaveStreamProfile(StreamProfile profile)
+        internal void SaveStreamProfile(BitrateMapper profile)
         {
             Window.Host?.Discovery.SaveProfile(profile);
         }
@@ -1130,7 +1132,7 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.IsLoadingUiSettings;
+            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal Style FindStyle(object key)
@@ -1140,7 +1142,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, ModuleStatusTone tone)
         {
-            Window.SetStatus(message, (MainWindow.StatusTone)tone);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         internal void ResetPipelineLogs()
@@ -1216,7 +1218,7 @@ internal static partial class MainWindowBinder
         /// </summary>
         internal async Task RunOnboardingAsync()
         {
-            Window.Catalog?.Onboarding.Start();
+            Window.Catalog?.Onboarding.ScheduleStartupCheck();
             if (Window.Host != null)
             {
                 await Window.Host.Discovery.RunSetupAsync();
@@ -1253,7 +1255,7 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.IsLoadingUiSettings;
+            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal void DesktopOverlayDetach()
@@ -1269,7 +1271,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, TtsModuleStatusTone tone)
         {
-            Window.SetStatus(message, (MainWindow.StatusTone)tone);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
     }
 
@@ -1293,7 +1295,7 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.IsLoadingUiSettings;
+            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal void SetOverlayVisible(bool visible)
@@ -1336,7 +1338,7 @@ internal static partial class MainWindowBinder
             Window.Catalog?.PipelineAndLogs.SetSubtitleRoi(region);
         }
 
-        internal void SetActiveSource(LanServer2 server)
+        internal void SetActiveSource(ClientHub server)
         {
             Window.Catalog?.SetActiveSource(server);
         }
@@ -1363,7 +1365,7 @@ internal static partial class MainWindowBinder
                 false);
         }
 
-        internal bool ShowOutdatedPrompt(ConnectedTvDeviceInfo device, LanServer2 server)
+        internal bool ShowOutdatedPrompt(ConnectedTvDeviceInfo device, ClientHub server)
         {
             return TvOutdatedDialogWindow.ShowPrompt(Window, device, server);
         }
@@ -1382,9 +1384,9 @@ internal static partial class MainWindowBinder
             return TvRemoteActionDialogWindow.ShowAndroidPinPairing(Window, deviceName, submitPinAsync);
         }
 
-        internal (DiscoveredTvDevice, SavedTvDevice, bool)? ShowLanTvPicker(
-            Func<CancellationToken, Task<IReadOnlyList<DiscoveredTvDevice>>> discover,
-            Func<IReadOnlyList<SavedTvDevice>> loadSaved)
+        internal (DeviceIdentity, TvDevice, bool)? ShowLanTvPicker(
+            Func<CancellationToken, Task<IReadOnlyList<DeviceIdentity>>> discover,
+            Func<IReadOnlyList<TvDevice>> loadSaved)
         {
             // A null selection from the picker becomes a null tuple, so callers tell cancel apart
             // by HasValue.
@@ -1399,7 +1401,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, TvModuleStatusTone tone)
         {
-            Window.SetStatus(message, (MainWindow.StatusTone)tone);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
     }
 
@@ -1432,7 +1434,7 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.IsLoadingUiSettings;
+            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         /// <summary>
@@ -1473,7 +1475,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, StudioModuleStatusTone tone)
         {
-            Window.SetStatus(message, (MainWindow.StatusTone)tone);
+            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         internal bool Confirm(string title, string message, string confirmText, string cancelText, string tip)

@@ -22,7 +22,7 @@ namespace App.LiveSession
 
 		private readonly Action updateLanPinWatermark;
 
-		private readonly global::C.DeviceNameFormatter coordinator;
+		private readonly global::App.Media.SubtitleHelpers coordinator;
 
 		private readonly SubtitleOverlayController desktopOverlay;
 
@@ -38,7 +38,7 @@ namespace App.LiveSession
 
 		private Action UpdateLanPinWatermark => updateLanPinWatermark;
 
-		public global::C.DeviceNameFormatter Coordinator => coordinator;
+		public global::App.Media.SubtitleHelpers Coordinator => coordinator;
 
 		public SubtitleOverlayController DesktopOverlay => desktopOverlay;
 
@@ -58,12 +58,12 @@ namespace App.LiveSession
 		/// instance when the delegate is created, so they would throw if run before that instance
 		/// exists.
 		/// </summary>
-		public OverlayController(global::C.EventBus eventBus, MainViewContext context, OverlayControls controls, OptionsPageView optionsPage, ChoicePanelView choicePanel, ScrollPanelView scrollPanel, Action updateTtsContextualVisibility, Action updateLanPinWatermark)
+		public OverlayController(global::Messaging.EventBus eventBus, MainViewContext context, OverlayControls controls, OptionsPageView optionsPage, ChoicePanelView choicePanel, ScrollPanelView scrollPanel, Action updateTtsContextualVisibility, Action updateLanPinWatermark)
 		{
 			StatusForwarder forwarder = new StatusForwarder();
 			this.updateTtsContextualVisibility = updateTtsContextualVisibility;
 			this.updateLanPinWatermark = updateLanPinWatermark;
-			coordinator = new global::C.DeviceNameFormatter();
+			coordinator = new global::App.Media.SubtitleHelpers();
 			forwarder.pipeline = null;
 			// Until the forwarder's pipeline is set, status messages are silently dropped. This
 			// includes any messages raised while the overlay and ROI controllers are being
@@ -81,7 +81,7 @@ namespace App.LiveSession
 			onboarding = new GuidedTourController(context, scrollPanel, GetLastPcSourceMode, RefreshTtsVisibility, DesktopOverlay.SaveSettings, status, Hotkeys.HandleRecordingKey, IsMenuAnalyzing, IsMenuOverlayVisible, CancelFullscreenTranslation, RoiAndMenu.HideAllOverlays);
 			RoiAndMenu.BindCallbacks(() => PipelineAndLogs.ActiveFrameSource, () => PipelineAndLogs.GetSelectedSourceAsync(), PipelineAndLogs.SetPipelineEnabled, PipelineAndLogs.SetSubtitleRoi, IsAnyLiveStreamRunning, () => PipelineAndLogs.StopAndReportAsync(), PipelineAndLogs.TryStartCaptureAsync, PipelineAndLogs.StartCaptureAsync, () => PipelineAndLogs.ConnectAsync(), () => PipelineAndLogs.ResolveGameId(), PipelineAndLogs.ResetAndRefreshWindows, PipelineAndLogs.AppendStatusMessage, PipelineAndLogs.AppendLogEntry);
 			DesktopOverlay.BindHandlers(() => PipelineAndLogs.ResolveGameId(), () => PipelineAndLogs.SelectedDictionaryPath, PipelineAndLogs.SetDictionaryPath, () => RoiAndMenu.IsMenuAnalyzing, RoiAndMenu.HideAllOverlays, PipelineAndLogs.SetPipelineEnabled, () => RoiAndMenu.ActiveGamePlayerWindow, () => RoiAndMenu.ActiveMenuOverlay, () => PipelineAndLogs.UpdateStatusIndicator(), () => PipelineAndLogs.ReadPacingSelection(), PipelineAndLogs.SetPacingSelection, () => PipelineAndLogs.StartSessionAsync(false), () => new ValueTuple<bool, bool, bool>(Onboarding.HasCompletedOnboardingSetup, Onboarding.HasCompletedAppTour, Onboarding.HideStartupFaqPopup), Onboarding.RestoreFlags, () => new ValueTuple<string, string, string>(Hotkeys.HotkeySelectRoiSpec, Hotkeys.HotkeyMenuTranslateSpec, Hotkeys.HotkeyQuickTranslateSpec), Hotkeys.ApplySpecs);
-			DesktopOverlay.A(RoiAndMenu.ApplyCaptureCardProfile);
+			DesktopOverlay.SetCaptureCardProfileChangedCallback(RoiAndMenu.ApplyCaptureCardProfile);
 			DesktopOverlay.BindLiveSessionSwitch(() => new ValueTuple<bool, int?, bool, bool, bool>(RoiAndMenu.IsPlayerWindowOpen, RoiAndMenu.OpenPlayerSourceMode, RoiAndMenu.IsPlayerStreamActiveOrConnecting, PipelineAndLogs.IsAnyLiveStreamRunning, PipelineAndLogs.ActiveFrameSource?.IsRunning == true), ApplyOverlayPlan);
 			RoiAndMenu.BindHotkeySpecs(() => new ValueTuple<string, string, string>(Hotkeys.HotkeySelectRoiSpec, Hotkeys.HotkeyMenuTranslateSpec, Hotkeys.HotkeyQuickTranslateSpec));
 			Hotkeys.SetPersistCallback(RoiAndMenu.ApplyHotkeyBadges);
@@ -106,13 +106,13 @@ namespace App.LiveSession
 		{
 			bool flag = PipelineAndLogs.IsAnyLiveStreamRunning;
 			bool flag2 = RoiAndMenu.IsMenuAnalyzing;
-			// The third flag is true only when the active source is a global::e.FrameSource and is
+			// The third flag is true only when the active source is a RemotePlaySession and is
 			// running. A running source of any other type reports false.
-			global::e.FrameSource source = PipelineAndLogs.ActiveFrameSource as global::e.FrameSource;
+			global::RemotePlay.Sessions.RemotePlaySession source = PipelineAndLogs.ActiveFrameSource as global::RemotePlay.Sessions.RemotePlaySession;
 			return new ValueTuple<bool, bool, bool>(flag, flag2, source != null && source.IsRunning);
 		}
 
-		public void SetActiveSource(global::c.LanServer2 source)
+		public void SetActiveSource(global::DictionaryCatalog.ClientHub source)
 		{
 			PipelineAndLogs.ApplyFrameSettings(source);
 		}
@@ -205,7 +205,7 @@ namespace App.LiveSession
 		/// passed to the formatter are mutually exclusive: a stop counts as a pipeline stop when a
 		/// pipeline existed, and as a live-source stop only when none did.
 		/// </summary>
-		private void ApplyOverlayPlan(global::C.O request, int lastPcSourceMode, bool hadActivePipeline, bool hadLiveSource)
+		private void ApplyOverlayPlan(global::App.Media.SessionResetFlags request, int lastPcSourceMode, bool hadActivePipeline, bool hadLiveSource)
 		{
 			if (request.DismissTransientOverlays)
 			{
@@ -219,7 +219,7 @@ namespace App.LiveSession
 			{
 				RoiAndMenu.ClosePlayerWindow();
 			}
-			string message = global::C.DeviceNameFormatter.a(lastPcSourceMode, request.ClosePlayerWindow, request.StopActiveSession && hadActivePipeline, request.StopActiveSession && !hadActivePipeline && hadLiveSource);
+			string message = global::App.Media.SubtitleHelpers.BuildPrefixedLabel(lastPcSourceMode, request.ClosePlayerWindow, request.StopActiveSession && hadActivePipeline, request.StopActiveSession && !hadActivePipeline && hadLiveSource);
 			// A blank message leaves the current status untouched.
 			if (!string.IsNullOrWhiteSpace(message))
 			{

@@ -56,19 +56,19 @@ namespace PS5Translator.Windows.Views;
 
 public partial class MainWindow : Window
 {
-    private void ApplyAndRefreshWindowsHotkeys(bool persist, bool announceConflict = false) => Catalog?.Hotkeys.AssignHotkeys(persist, announceConflict);
+    private void ApplyAndRefreshWindowsHotkeys(bool persist, bool announceConflict = false) => Catalog?.Hotkeys.RegisterAndReport(persist, announceConflict);
 
-    private void CancelHotkeyRecording(bool resumeHotkeys = true) => Catalog?.Hotkeys.CancelHotkeyRecording(resumeHotkeys);
+    private void CancelHotkeyRecording(bool resumeHotkeys = true) => Catalog?.Hotkeys.CancelRecording(resumeHotkeys);
 
     private void ModelsSubTab_Checked(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.NotifyModelsSubTabChecked();
 
-    private void HotkeyRecordBtn_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.BeginHotkeyRecording(sender);
+    private void HotkeyRecordBtn_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.OnRecordButtonClick(sender);
 
-    private void HotkeyClearBtn_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.ClearHotkeyBinding(sender);
+    private void HotkeyClearBtn_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.OnResetButtonClick(sender);
 
-    private void ResetHotkeys_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.ResetHotkeysToDefaults();
+    private void ResetHotkeys_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.ResetToDefaults();
 
-    private void ScheduleFirstRunOnboardingCheck() => Catalog?.Onboarding.ScheduleFirstRunCheck();
+    private void ScheduleFirstRunOnboardingCheck() => Catalog?.Onboarding.ScheduleStartupCheck();
 
     /// <summary>
     /// When Catalog is absent, Smart TV mode falls back to the radio button or combo index 4.
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
     }
 
     internal bool ShowPsnPresenceFromWizard(Window wizardOwner, bool showAsNudge)
-        => Profile?.RemoteCatalog.ShowPresenceFromWizard(wizardOwner, showAsNudge) ?? false;
+        => Profile?.ShowPresenceFromWizard(wizardOwner, showAsNudge) ?? false;
 
     internal int GetProviderKeyCount(string providerId) => AiService?.Coordinator.GetProviderKeyCount(providerId) ?? 0;
 
@@ -570,7 +570,7 @@ public partial class MainWindow : Window
     {
         // The remote catalog loads lazily, at most until the first load completes, and never while
         // a load is running. The call is not awaited.
-        if (Profile != null && !Profile.RemoteCatalog.HasLoadedRemoteCatalogOnce && !Profile.RemoteCatalog.IsRemoteCatalogLoading)
+        if (Profile != null && !Profile.HasLoadedRemoteCatalogOnce && !Profile.IsRemoteCatalogLoading)
         {
             RefreshRemoteDictionaryCatalogAsync(autoInstall: true);
         }
@@ -578,7 +578,7 @@ public partial class MainWindow : Window
     internal void TriggerBackgroundAutoUpdateFromStudio()
     {
         // No new background update starts while one is already downloading.
-        if (Profile != null && !Profile.Updates.IsBackgroundUpdateDownloading)
+        if (Updates != null && !Updates.IsBackgroundUpdateDownloading)
         {
             RunUpdateCheckAsync(isSilent: true, showUpToDateDialog: false, isBackgroundUpdate: true);
         }

@@ -2,6 +2,10 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using App.LiveSession;
+using DictionaryCatalog;
+using PronounGuides;
+using PS5Translator.Windows.Modules.LiveSessionAndCapture;
+using RemotePlay.Sessions;
 
 namespace PS5Translator.Windows.Views
 {
@@ -26,7 +30,7 @@ namespace PS5Translator.Windows.Views
             // Safe to call from any thread: posts to the UI thread without waiting.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                SetStatus(msg, StatusTone.Neutral);
+                Catalog?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
                 AppendSystemLog(msg);
             }));
         }
@@ -39,15 +43,15 @@ namespace PS5Translator.Windows.Views
         private string GetGeminiApiKey()
         {
             // Returns null when AiService is null.
-            return AiService?.Coordinator.CachedPrimaryGeminiKey;
+            return AiService?.CachedPrimaryGeminiKey;
         }
 
-        private LanServer2 GetActiveLanServer()
+        private ClientHub GetActiveLanServer()
         {
             return ActiveLanServer;
         }
 
-        private Localizer GetLocalizer()
+        private PronounResolver GetLocalizer()
         {
             return Fetcher;
         }
@@ -56,7 +60,7 @@ namespace PS5Translator.Windows.Views
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                SetStatus(msg, StatusTone.Neutral);
+                Catalog?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
                 AppendSystemLog(msg);
             }));
         }
@@ -97,13 +101,13 @@ namespace PS5Translator.Windows.Views
             Dispatcher.BeginInvoke(new Action(() => RunFullScreenMenuTranslate()));
         }
 
-        private void ForwardStateToGamePlayer(ControllerStateEventArgs state)
+        private void ForwardStateToGamePlayer(GamepadState state)
         {
             // Forwards only while a non-headless frame source is active and the player view is
             // visible; a null Catalog skips it.
-            if (Catalog?.PipelineAndLogs.ActiveFrameSource is FrameSource { IsHeadlessTvCompanion: false } frameSource && Catalog.RoiAndMenu.IsGamePlayerVisible)
+            if (Catalog?.PipelineAndLogs.ActiveFrameSource is RemotePlaySession { IsHeadlessTvCompanion: false } frameSource && Catalog.RoiAndMenu.IsGamePlayerVisible)
             {
-                frameSource.A(ref state, false);
+                frameSource.PublishState(in state, false);
             }
         }
 

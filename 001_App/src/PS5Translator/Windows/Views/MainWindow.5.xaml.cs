@@ -28,9 +28,9 @@ namespace PS5Translator.Windows.Views
             // gives false. It is read before any window is hidden.
             bool clearDataOnExit = ThemesTailCheckI?.IsChecked != false;
             DetachRuntimeLeaseWatchdog();
-            Profile?.gei.gin();
+            Updates?.StopMonitoring();
             Player?.Controller.c();
-            Catalog?.C();
+            Catalog?.StopAllSessions();
             try
             {
                 if (Application.Current != null)
@@ -68,7 +68,7 @@ namespace PS5Translator.Windows.Views
 
             // Settings are saved while the window is still shown; everything after this runs with
             // the window hidden.
-            SaveUiSettings();
+            Catalog?.DesktopOverlay.SaveSettings();
             try
             {
                 Hide();
@@ -171,13 +171,13 @@ namespace PS5Translator.Windows.Views
 
             // The self-update path applies the deferred staged update, if there is one, instead of
             // discarding it.
-            if (Profile?.gej.IsShuttingDownForSelfUpdate ?? false)
+            if (Updates?.IsShuttingDownForSelfUpdate ?? false)
             {
-                if (Profile.gej.DeferredStagedRestartUpdate != null)
+                if (Updates.DeferredStagedRestartUpdate != null)
                 {
                     try
                     {
-                        global::App.Composition.AppUpdater.ApplyStagedUpdate(Profile.gej.DeferredStagedRestartUpdate, true);
+                        global::App.Composition.AppUpdater.ApplyStagedUpdate(Updates.DeferredStagedRestartUpdate, true);
                     }
                     catch
                     {
@@ -243,7 +243,7 @@ namespace PS5Translator.Windows.Views
             if (!entitledRuntimeActive)
             {
                 await SyncRuntimeEntitlementAndEnforceGateAsync(showDialogWhenRevoked: true, suppressDialogDuringStartup: false);
-                if (Profile?.gej.IsShuttingDownForSelfUpdate ?? false)
+                if (Updates?.IsShuttingDownForSelfUpdate ?? false)
                 {
                     return;
                 }
@@ -296,18 +296,10 @@ namespace PS5Translator.Windows.Views
             SyncDeltaPacksOnStartupAsync();
             Catalog?.PipelineAndLogs.b();
             ProbeActivePs5StatusAsync(true, false);
-            Profile?.gei.l();
+            Updates?.StartMonitoring();
             RefreshLanClientCountText();
             Catalog?.PipelineAndLogs.C();
             ScheduleFirstRunOnboardingCheck();
-        }
-
-        private async void InitializeHelpAndAboutHeader()
-        {
-            if (Host != null)
-            {
-                await Host.eth.A();
-            }
         }
 
         private async void OnPreviewPaste(object sender, DataObjectPastingEventArgs e)
@@ -320,9 +312,9 @@ namespace PS5Translator.Windows.Views
 
         private async void CheckUpdates_ClickAsync()
         {
-            if (Profile != null)
+            if (Updates != null)
             {
-                await Profile.gei.c();
+                await Updates.CheckForUpdatesAsync(false, false, true);
             }
         }
 
@@ -376,9 +368,9 @@ namespace PS5Translator.Windows.Views
 
         private async void ShowLicenseDialogAsync()
         {
-            if (Profile != null)
+            if (Updates != null)
             {
-                await Profile.gei.P();
+                await Updates.UnlockLicenseAsync(true, false);
             }
         }
     }

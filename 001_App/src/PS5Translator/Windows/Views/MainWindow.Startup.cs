@@ -71,7 +71,7 @@ namespace PS5Translator.Windows.Views
             DragMove();
         }
 
-        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e) => PrimaryView?.Layout.Refresh();
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e) => PrimaryView?.Controller.RefreshThemeVisuals();
 
         // Navigation: the pages follow the checked radio.
         private void Nav_Checked(object sender, RoutedEventArgs e) => UpdateContextualVisibility();

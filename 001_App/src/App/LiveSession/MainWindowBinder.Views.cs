@@ -1,0 +1,201 @@
+using App.Composition;
+using PS5Translator.Windows.Views;
+
+namespace App.LiveSession;
+
+/// <summary>
+/// The control groups that the Bind* steps hand to their modules. Each view class takes the
+/// window's elements by type; the view markup is plain, so the elements are taken in the window's
+/// declaration order, each group preferring elements that no other group of the binder holds.
+/// </summary>
+internal static partial class MainWindowBinder
+{
+    private static MainView CreateMainView(MainWindow window)
+    {
+        return new MainView(
+            window.RootBorder, window.MainGrid, window.CoverImage, window.OverlayCanvas, window.PreviewImage,
+            window.PreviewGrid, window.ThumbnailImage, window.CloseButton, window.CloseIcon, window.TitleText,
+            window.RetryButton, window.LanguageMenuItem, window.LanguageCombo, window.LanguagePanel, window.SearchBox,
+            window.RegionRadioJp, window.ThemesPreviewImage, window.ThemesIconImage, window.ThemesBackgroundImage,
+            window.ThemesEffectImage, window.ThemesToolbarImage, window.ThemesToolbarFilterImage, window.RegionRadioUs,
+            window.RegionRadioAll, window.ThemesToolbarPopupRadioC, window.ThemesToolbarPopupRadioD,
+            window.ThemesToolbarPopupRadioE, window.EmptyStatePanel, window.ThemesEffectContentPanel,
+            window.ProgressLabel, window.ThemesWeightCombo, window.SearchButton, window.FilterBox, window.ErrorText,
+            window.DownloadText, window.ThemesEffectListPanel, window.ErrorDot, window.QueueText,
+            window.ThemesEffectDetailCombo, window.ThemesEffectDetailPanel, window.HistoryText, window.DownloadBorder,
+            window.HistoryTitle, window.HistoryDate, window.ThemesEffectFooterPanel, window.ThemesToolbarSearchBox,
+            window.NotifyText, window.FilterList, window.ThemesToolbarItemsPanel, window.NotifyTitle,
+            window.ThemesToolbarUrlBox, window.FilterLabel, window.ThemesToolbarPopupFooterCombo,
+            window.ThemesToolbarPopupFooterComboB, window.ThemesToolbarPopupFooterComboD,
+            window.ThemesToolbarFilterBox, window.ResultText, window.ThemesToolbarPopupFooterBox,
+            window.ThemesEffectNameText, window.ThemesToolbarPopupFooterItems, window.ThemesToolbarFooterPanel,
+            window.ThemesToolbarPopupFooterFieldC, window.ThemesEffectInfoText, window.ThemesToolbarPopupList,
+            window.ThemesEffectTagText, window.ThemesToolbarPopupFooterComboE, window.ThemesEffectStateText,
+            window.ThemesEffectFooterText, window.StatusRun, window.FilterEnabledCheck,
+            window.ThemesToolbarPopupFooterFieldD, window.ThemesToolbarPopupFooterFieldE);
+    }
+
+    private static VoiceSettingsView CreateVoiceSettingsView(MainWindow window)
+    {
+        return new VoiceSettingsView(
+            window.ThemesToolbarPopupFooterComboF, window.ThemesEffectLockCheck, window.ThemesToolbarPopupEnabledCheck,
+            window.FilterEnabledCheck, window.ThemesToolbarPopupFooterComboG, window.ThemesToolbarStatusPanel,
+            window.ThemesToolbarTagPanel, window.ThemesEffectFooterLabel, window.ThemesFooterText,
+            window.ThemesTailSliderC, window.ThemesToolbarLabel, window.ThemesTailSliderE,
+            window.ThemesToolbarPopupFooterComboH, window.ThemesToolbarPopupFooterComboI, window.ThemesAnimateCheck,
+            window.ThemesBoldCheck, window.ThemesEffectEnabledCheck, window.ThemesToolbarPopupFooterComboK,
+            window.ThemesToolbarSubLabel, window.ThemesEffectSlider, window.ThemesToolbarTitle, window.RootBorder,
+            window.ThemesToolbarPopupFooterRadioA, window.ThemesToolbarPopupFooterRadioB, window.InstallButton,
+            window.FavoriteIcon, window.ThemesToolbarValueLabel, window.UpdateButton, window.HistoryDot,
+            window.ThemesToolbarFilterText, window.RemoveButton, window.ThemesToolbarIcon,
+            window.ThemesToolbarStatusText, window.BackButton, window.NotifyDot, window.ThemesToolbarTagText,
+            window.QueueBorder, window.ThemesToolbarPopupText, window.HistoryDeleteButton, window.ThemesTailIconC,
+            window.ThemesToolbarPopupLabel, window.HistoryOpenButton, window.ThemesEffectDot,
+            window.ThemesToolbarPopupStatusText, window.ThemesToolbarPopupAccentText, window.TagWrapPanel,
+            window.ThemesToolbarPopupFooterItemsB);
+    }
+
+    private static MainWindowControls CreateMainWindowControls(MainWindow window)
+    {
+        return new MainWindowControls(
+            window.HistoryGrid, window.ThemesFooterDot, window.ThemesToolbarPopupFooterText, window.ThemesTailComboM,
+            window.ThemesToolbarPopupFooterFieldF, window.FavoriteButton, window.FavoriteAddButton,
+            window.ThemesToolbarPopupFooterLabel, window.FavoriteRemoveButton, window.ThemesToolbarPopupFooterCaption,
+            window.FilterApplyButton, window.HistoryBorder, window.FavoriteBorder, window.ThemesEffectGrid,
+            window.ThemesToolbarPopupPanel, window.ThemesToolbarPopupListPanel, window.LanguageCombo,
+            window.ThemesToolbarPopupFooterPanel, window.ThemesToolbarPopupFooterHint, window.FilterEnabledCheck,
+            window.FilterResetButton, window.ThemesToolbarPopupFooterNote, window.ThemesFooterGrid,
+            window.ThemesToolbarDot, window.ThemesToolbarPopupFooterMessage, window.FilterCloseButton,
+            window.ThemesToolbarPopupFooterLabelB, window.NotifyBorder, window.ThemesToolbarPopupFooterStack,
+            window.ThemesToolbarPopupFooterRadioC, window.ResultOpenButton, window.ThemesToolbarSortDot,
+            window.ThemesToolbarPopupFooterTextB, window.ThemesToolbarPopupFooterLabelC, window.ResultBorder,
+            window.ThemesToolbarPopupFooterRow, window.ResultCopyButton, window.ThemesApplyButton,
+            window.ThemesTailIconD, window.ThemesToolbarPopupFooterTextC, window.ThemesToolbarPopupFooterFieldG,
+            window.ThemesToolbarPopupFooterFieldH, window.ThemesToolbarPopupFooterLabelD, window.ThemesResetButton,
+            window.ThemesToolbarPopupFooterFieldI, window.ThemesExportButton, window.ThemesToolbarPopupFooterFieldJ,
+            window.ThemesEffectStateBorder, window.ThemesToolbarHeaderImage, window.ThemesToolbarPopupFooterTextD,
+            window.PlayModeCombo, window.ThemesEffectSlider, window.ThemesToolbarSlider,
+            window.ThemesToolbarOpacitySlider, window.ThemesAccentCombo, window.ThemesFontCombo,
+            window.ThemesAnimateCheck, window.ThemesBoldCheck, window.ThemesSizeCombo, window.ThemesWeightCombo,
+            window.ThemesSpacingCombo, window.ThemesToolbarPopupFooterSliderA, window.ThemesToolbarPopupFooterSliderB,
+            window.ThemesEffectContentBorder, window.ThemesEffectFrameBorder, window.ThemesTailOutlineA,
+            window.ThemesTailOutlineB, window.ThemesTailOutlineC, window.ThemesTailOutlineD, window.ThemesTailOutlineE,
+            window.ThemesAlignCombo, window.ThemesToolbarPopupFooterSliderC, window.ThemesToolbarPopupFooterLabelE,
+            window.ThemesToolbarPopupFooterStackC, window.ThemesTailSliderA, window.ThemesToolbarPopupFooterTextE,
+            window.ThemesShadowCombo, window.ThemesOutlineCombo, window.ThemesColorCombo,
+            window.ThemesEffectEnabledCheck, window.ThemesModeCombo, window.ThemesToolbarPopupFooterLabelF,
+            window.ThemesToolbarPopupFooterTextF, window.ThemesTailSliderB, window.ThemesToolbarPopupFooterLabelG,
+            window.StatusText2, window.ThemesEffectCombo, window.ThemesToolbarPopupFooterStackD,
+            window.ThemesTailSliderC, window.ThemesToolbarPopupFooterLabelH, window.ThemesTailSliderD,
+            window.ThemesToolbarPopupFooterTextH, window.ThemesEffectTypeCombo, window.ThemesToolbarPopupFooterLabelI,
+            window.ThemesTailSliderE);
+    }
+
+    private static ControlPanelView CreateControlPanelView(MainWindow window)
+    {
+        return new ControlPanelView(
+            window.ThemesToolbarPopupFooterRadioD, window.ThemesToolbarPopupFooterRadioE,
+            window.ThemesToolbarPopupFooterStackE, window.ThemesToolbarPopupFooterTextI,
+            window.ThemesToolbarPopupFooterList, window.ThemesConfirmButton, window.ThemesToolbarPopupDot,
+            window.ThemesToolbarPopupFooterLabelJ, window.ThemesResetColorButton, window.ThemesToolbarPopupFooterTextJ,
+            window.LanguageCombo, window.ThemesCopyButton, window.ThemesEffectAddButton,
+            window.ThemesToolbarPopupFooterLabelK, window.ThemesToolbarPopupStatusDot,
+            window.ThemesToolbarPopupFooterTextK, window.ThemesToolbarPopupFooterLabelL,
+            window.ThemesEffectRemoveButton, window.ThemesToolbarPopupAccentDot, window.ThemesToolbarPopupFooterTextL,
+            window.ThemesEffectMoveUpButton, window.ThemesEffectMoveDownButton, window.ThemesEffectToggleButton,
+            window.ThemesToolbarPopupFooterLabelM, window.ThemesToolbarPopupFooterDot, window.ThemesTailTextH,
+            window.FilterEnabledCheck, window.ThemesToolbarPopupFooterStackF, window.ThemesToolbarPopupFooterStackG,
+            window.ThemesToolbarPopupFooterFieldK, window.ThemesTailTextJ, window.FilterPopup,
+            window.ThemesToolbarPopupFooterListB, window.ThemesAnimateCheck, window.ThemesTailTextK,
+            window.ThemesToolbarPopupFooterStackH, window.ThemesToolbarPopupFooterDotB, window.ThemesTailTextL,
+            window.ThemesEffectFooterButton, window.ThemesToolbarItemBorder, window.ThemesFooterButtonA,
+            window.ThemesFooterButtonB, window.ThemesToolbarPopupFooterDotC, window.ThemesTailTextM,
+            window.ThemesTailTextP, window.ThemesToolbarFilterBorder, window.FilterWrapPanel, window.ThemesTailWrap,
+            window.ThemesToolbarPopupFooterFieldL, window.ThemesTailTextU, window.ThemesToolbarPopup,
+            window.ThemesToolbarPopupFooterListC, window.ThemesFooterButtonC, window.ThemesBoldCheck,
+            window.ThemesToolbarButton, window.ThemesToolbarPopupFooterDotD, window.ThemesTailTextV,
+            window.ThemesEffectEnabledCheck, window.ThemesToolbarPopupFooterDotE, window.ThemesTailTextW,
+            window.ThemesToolbarAddButton, window.ThemesToolbarEditButton, window.ThemesToolbarApplyButton,
+            window.ThemesToolbarClearButton, window.ThemesEffectInvertCheck, window.ThemesTailDotA,
+            window.ThemesTailTextX, window.ThemesToolbarResetButton, window.ThemesToolbarSortButton,
+            window.ThemesToolbarPopupButton);
+    }
+
+    private static ChoicePanelView CreateChoicePanelView(MainWindow window)
+    {
+        return new ChoicePanelView(
+            window.ThemesToolbarPopupFooterBorder, window.ThemesTailTextY, window.ThemesToolbarPopupFooterBorderB,
+            window.ThemesTailTextZ, window.ThemesToolbarPopupFooterBorderC, window.ThemesTailTextAa,
+            window.ThemesToolbarPopupFooterRadioF, window.ThemesToolbarPopupFooterRadioG, window.ThemesTailRadioA,
+            window.ThemesTailRadioB, window.SidebarConnectionRadio, window.ThemesToolbarPopupFooterStackI,
+            window.ThemesToolbarPopupFooterBorderD, window.ThemesToolbarPopupFooterBorderE,
+            window.ThemesToolbarPopupFooterBorderF, window.ThemesToolbarPopupFooterBorderG,
+            window.ThemesToolbarPopupFooterStackJ, window.ThemesToolbarPopupOkButton,
+            window.ThemesToolbarPopupCancelButton, window.ThemesTailTextAb, window.ThemesToolbarPopupSaveButton,
+            window.ThemesToolbarPopupLoadButton, window.ThemesTailTextAc, window.ThemesToolbarPopupAddButton,
+            window.ThemesToolbarPopupRemoveButton, window.ThemesTailTextAd, window.ThemesTailTextAe,
+            window.ThemesTailTextAf, window.ThemesTailTextAg);
+    }
+
+    private static ScrollPanelView CreateScrollPanelView(MainWindow window)
+    {
+        return new ScrollPanelView(
+            window.SidebarConnectionRadio, window.ThemeRadioDark, window.JumpAppearanceButton, window.JumpTtsButton,
+            window.JumpModelsButton, window.ThemesToolbarPopupFooterButton, window.ThemesToolbarPopupFooterSubmit,
+            window.ThemesToolbarPopupFooterCancel, window.ThemesScroller, window.ThemesToolbarScroller,
+            window.ThemesToolbarPopupFooterScroller, window.ThemesToolbarPopupFooterScrollerB,
+            window.ThemesTailScroller, window.LanguageCombo, window.RegionRadioJp, window.RegionRadioUs,
+            window.ThemesToolbarHeaderGrid, window.ThemesTailIconE, window.ThemesToolbarPopupFooterBorderH,
+            window.ThemesToolbarPopupFooterBorderI, window.ThemesTailTextAh, window.ThemesTailPanelE,
+            window.ThemesTailIconF, window.ThemesTailTextAi, window.ThemesTailTextAj, window.ThemesTailTextAk,
+            window.ThemesToolbarPopupFooterButtonB, window.ThemesTailTextAl, window.ThemesTailIconG);
+    }
+
+    private static ProviderSettingsControls CreateProviderSettingsControls(MainWindow window)
+    {
+        return new ProviderSettingsControls
+        {
+            KeyInputBox = window.ThemesTailBoxB,
+            SecondaryKeyInputBox = window.ThemesTailBoxC,
+            TertiaryKeyInputBox = window.SearchBox,
+            AddKeyButton = window.ThemesToolbarPopupFooterButtonC,
+            SecondaryAddKeyButton = window.ThemesToolbarPopupFooterButtonD,
+            TertiaryAddKeyButton = window.ThemesToolbarPopupFooterButtonE,
+            KeyListItems = window.ThemesToolbarPopupFooterItemsC,
+            SecondaryKeyListItems = window.ThemesToolbarPopupFooterItemsD,
+            TertiaryKeyListItems = window.ThemesTailItems,
+            KeyListBorder = window.ThemesTailBorderA,
+            SecondaryKeyListBorder = window.ThemesTailBorderB,
+            TertiaryKeyListBorder = window.ThemesTailBorderC,
+            StatusIndicator = window.ThemesTailDotB,
+            SecondaryStatusIndicator = window.ThemesTailDotC,
+            TertiaryStatusIndicator = window.ThemesTailDotD,
+            StatusText = window.ThemesTailTextAm,
+            SecondaryStatusText = window.ThemesTailTextAn,
+            TertiaryStatusText = window.ThemesTailTextAo,
+            KeyHintText = window.TitleText,
+            SecondaryKeyHintText = window.StatusText,
+            TertiaryKeyHintText = window.ProgressText,
+            KeyCountText = window.ProgressLabel,
+            TertiaryLabelText = window.ErrorText,
+            FooterText = window.SearchHint,
+            FooterHintText = window.SearchResultText,
+            RoutePrimaryRadio = window.SidebarConnectionRadio,
+            RouteFallbackRadio = window.ThemeRadioDark,
+            RouteDisabledRadio = window.JumpAppearanceButton,
+            StrategyComboBox = window.LanguageCombo,
+            ModelComboBox = window.PlayModeCombo,
+            RegionComboBox = window.ThemesAccentCombo,
+            RouteComboBox = window.ThemesFontCombo,
+            TertiaryComboBox = window.ThemesSizeCombo,
+            ProviderComboBox = window.ThemesWeightCombo,
+            ProxyUrlBox = window.FilterBox,
+            ProxyPortBox = window.Ps5IpTextBox,
+            AutoRotateCheckBox = window.FilterEnabledCheck,
+            RetryCheckBox = window.ThemesAnimateCheck,
+            ShowKeysCheckBox = window.ThemesBoldCheck,
+            MaskKeysCheckBox = window.ThemesEffectEnabledCheck,
+            OptionsPanel = window.ThemesTailPanelF,
+        };
+    }
+}
