@@ -208,16 +208,6 @@ public sealed class TranslationTests : IDisposable
         Assert.Throws<UnauthorizedAccessException>(() => new SqliteDictionary(path, archiveCacheDirectory: folder));
     }
 
-    [Fact(Skip = "TranslationMemoryStore's schema SQL is a hidden string (HashHelper stand-in), so the store cannot open its database in this build.")]
-    public void TranslationMemoryStore_StoresAndReusesTranslation()
-    {
-        using var memory = new TranslationMemoryStore();
-        memory.StoreRecord("testgame", "Keep your voice down, they can hear us.", "Nói nhỏ thôi, họ nghe thấy đấy.", "groq:test-model", Now);
-
-        Assert.True(memory.TryGetRecord("testgame", "Keep your voice down, they can hear us.", out var record));
-        Assert.Equal("Nói nhỏ thôi, họ nghe thấy đấy.", record!.TargetText);
-    }
-
     [Fact]
     public void GameSessionTracker_IdentifiesConfirmedGame()
     {
@@ -273,6 +263,39 @@ public sealed class TranslationTests : IDisposable
         Assert.Equal((1, 1), (result.AttachedPackCount, result.DownloadedPackCount));
         Assert.Equal(1, dictionary.DeltaDictionaryCount);
         Assert.True(File.Exists(Path.Combine(folder, "dicts", "delta", "testgame.delta.db")));
+    }
+
+    [Fact]
+    public async Task RemoteDictionaryService_FetchesCatalogAndInstallsPack()
+    {
+        byte[] pack = Encoding.UTF8.GetBytes("pack bytes");
+        string sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pack));
+        string catalog = "{\"packs\":[{\"game_id\":\"testgame\",\"title\":\"Test Game\",\"file\":\"testgame.db\",\"url\":\"packs/testgame.db\",\"version\":\"2\",\"size_bytes\":10,\"sha256\":\"" + sha + "\"}]}";
+        using var server = new FileServer(("/store/catalog.json", Encoding.UTF8.GetBytes(catalog)), ("/store/packs/testgame.db", pack));
+        using var http = new HttpClient();
+
+        var fetched = await RemoteDictionaryService.FetchCatalogAsync(http, server.BaseAddress + "store/catalog.json");
+        var record = await RemoteDictionaryService.DownloadPackAsync(http, fetched.Packs.Single(), folder);
+        var comparison = RemoteDictionaryService.ComparePacks(fetched.Packs, null, RemoteDictionaryService.LoadInstalledPacks(folder)).Single();
+
+        Assert.True(fetched.Success, fetched.Message);
+        Assert.Equal(pack, File.ReadAllBytes(record.FilePath));
+        Assert.Equal(DictionaryPackAvailabilityStatus.Unavailable, comparison.Status);
+    }
+
+    [Fact]
+    public async Task DeltaSyncClient_RejectsPackWithWrongHashAndKeepsNoFile()
+    {
+        string manifest = "{\"packs\":[{\"game_id\":\"testgame\",\"file\":\"testgame.delta.db\",\"sha256\":\"00\"}]}";
+        using var server = new FileServer(("/manifest.json", Encoding.UTF8.GetBytes(manifest)), ("/testgame.delta.db", new byte[] { 1, 2, 3 }));
+        using var dictionary = new PS5Translator.Core.Caching.CompositeDictionary();
+        var client = new App.Media.DeltaSyncClient(new HttpClient(), server.BaseAddress + "manifest.json", folder, () => Now);
+
+        var result = await client.SyncAsync(dictionary, force: true);
+
+        Assert.False(result.Success);
+        Assert.Equal(0, result.AttachedPackCount);
+        Assert.Empty(Directory.GetFiles(folder, "testgame.delta.db*"));
     }
 
     /// <summary>Serves fixed files on 127.0.0.1 by path; anything else is a 404.</summary>

@@ -15,17 +15,16 @@ using Microsoft.Win32;
 using PS5Translator.Windows.Services;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.Modules.LiveSession;
-using B;
-using C;
-using c;
+using App.LiveSession;
+using App.Media;
 
 namespace App.Composition;
 
-public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposable
+public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
 {
     private readonly string _deviceId;
     private readonly string _rawDeviceName;
-    private readonly CaptureProfile _profile;
+    private readonly QualityProfile _profile;
     private MediaCapture? _mediaCapture;
     private MediaFrameReader? _frameReader;
     private readonly object _frameSyncLock = new();
@@ -44,11 +43,11 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
     private ulong _lastSnapshotSignature;
     private PixelRect _lastSnapshotRect;
 
-    public CaptureCardSource(string deviceId, string rawDeviceName = "HDMI Capture Card", CaptureProfile? profile = null)
+    public CaptureCardSource(string deviceId, string rawDeviceName = "HDMI Capture Card", QualityProfile? profile = null)
     {
         _deviceId = deviceId;
         _rawDeviceName = rawDeviceName;
-        _profile = profile ?? CaptureProfile.Default;
+        _profile = profile ?? QualityProfile.Default;
         _sourceName = rawDeviceName;
         SourceName = rawDeviceName;
     }
@@ -61,7 +60,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
 
     public string DeviceId => _deviceId;
     public string RawDeviceName => _rawDeviceName;
-    public CaptureProfile ConfiguredProfile => _profile;
+    public QualityProfile ConfiguredProfile => _profile;
     public string ActiveFormatLabel { get; private set; } = "格式待确认";
     public int ActiveWidth { get; private set; }
     public int ActiveHeight { get; private set; }
@@ -101,7 +100,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
 
     private static int ScoreDeviceName(string deviceName)
     {
-        return CaptureProfile.A(deviceName, false);
+        return QualityProfile.ScoreDeviceName(deviceName, false);
     }
 
     public void ResizeNativeView(int width, int height)
@@ -232,7 +231,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
             {
                 var slot = _writeSlot;
                 // Four slots rotate 0, 1, 2, 3, 0. A published frame's array is rewritten four
-                // frames later, so readers copy out under FrameConverters rather than holding on
+                // frames later, so readers copy out through PixelConverter rather than holding on
                 // to Data.
                 _writeSlot = (_writeSlot + 1) & 3;
                 if (_bgraSlots[slot].Length < byteCount)
@@ -250,7 +249,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
                 width,
                 height,
                 stride,
-                CaptureRawPixelLayout.Bgra8,
+                CaptureRawPixelLayout.Unknown,
                 sequence);
             lock (_writerLock)
             {
@@ -266,7 +265,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
             {
                 fixed (byte* native = data)
                 {
-                    DeliverNativeFrame(CaptureRawPixelLayout.Bgra8, native, stride, width, height, sequence);
+                    DeliverNativeFrame(CaptureRawPixelLayout.Unknown, native, stride, width, height, sequence);
                 }
             }
             else
@@ -287,11 +286,11 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
         // Bgr24 bottom-up and forced bottom-up Bgra8 both go through converters that write Bgra8,
         // so the stored frame is labelled Bgra8. Every other layout is copied byte for byte and
         // keeps its own layout.
-        var effectiveLayout = layout == CaptureRawPixelLayout.Bgr24BottomUp || (layout == CaptureRawPixelLayout.Bgra8 && forceBottomUp)
-            ? CaptureRawPixelLayout.Bgra8
+        var effectiveLayout = layout == CaptureRawPixelLayout.I420 || (layout == CaptureRawPixelLayout.Unknown && forceBottomUp)
+            ? CaptureRawPixelLayout.Unknown
             : layout;
-        var stride = FrameConverters.A(effectiveLayout, width);
-        var packedByteCount = FrameConverters.A(effectiveLayout, width, height);
+        var stride = PixelConverter.GetRowStride(effectiveLayout, width);
+        var packedByteCount = PixelConverter.GetFrameByteCount(effectiveLayout, width, height);
         // A non-positive size drops the frame before any slot is taken or the sequence advances.
         if (packedByteCount <= 0)
         {
@@ -314,13 +313,13 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
         var source = (byte*)pixels;
         fixed (byte* target = data)
         {
-            if (layout == CaptureRawPixelLayout.Bgr24BottomUp)
+            if (layout == CaptureRawPixelLayout.I420)
             {
-                FrameConverters.A(source, target, stride, width, height, forceBottomUp);
+                PixelConverter.CopyBgr24ToBgra32(source, target, stride, width, height, forceBottomUp);
             }
-            else if (layout == CaptureRawPixelLayout.Bgra8)
+            else if (layout == CaptureRawPixelLayout.Unknown)
             {
-                FrameConverters.a(source, target, stride, width, height, forceBottomUp);
+                PixelConverter.CopyBgra32Rows(source, target, stride, width, height, forceBottomUp);
             }
             else
             {
@@ -683,7 +682,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
 
     private static async Task ApplyBestFormatAsync(
         MediaFrameSource source,
-        CaptureProfile profile,
+        QualityProfile profile,
         CancellationToken cancellationToken)
     {
         try
@@ -725,7 +724,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
     /// Example with preferred height 1080, MaxFps 60 and mode 0. A 1080p60 YUY2 format scores 2000
     /// + 1600 + 600 + 260 = 4460. A 720p60 NV12 format scores -180 + 1100 + 600 + 260 = 1780.
     /// </summary>
-    private static double Scoring(MediaFrameFormat f, CaptureProfile p)
+    private static double Scoring(MediaFrameFormat f, QualityProfile p)
     {
         var height = (int)f.VideoFormat!.Height;
         var fps = FrameRate(f);
@@ -788,7 +787,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
         if (s.Contains("MJPG") || s.Contains("MJPEG") || s.Contains("JPEG")) return "MJPEG";
         if (s.Contains(MediaEncodingSubtypes.Nv12)) return MediaEncodingSubtypes.Nv12;
         if (s.Contains(MediaEncodingSubtypes.Yuy2)) return MediaEncodingSubtypes.Yuy2;
-        if (s.Contains(MediaEncodingSubtypes.I420)) return MediaEncodingSubtypes.I420;
+        if (s.Contains("I420")) return "I420";
         return s.Length > 8 ? s[..8] : s;
     }
 
@@ -871,7 +870,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
 
         fixed (byte* src = frame.Data)
         {
-            FrameConverters.A(frame.Layout, src, frame.RawStride, destination, stride, width, height);
+            PixelConverter.CopyFrame(frame.Layout, src, frame.RawStride, destination, stride, width, height);
         }
 
         return 1;
@@ -913,7 +912,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
         fixed (byte* src = frame.Data)
         fixed (byte* dst = buffer)
         {
-            FrameConverters.A(frame.Layout, src, frame.RawStride, dst, packedStride, frame.Width, frame.Height);
+            PixelConverter.CopyFrame(frame.Layout, src, frame.RawStride, dst, packedStride, frame.Width, frame.Height);
         }
 
         width = frame.Width;
@@ -932,6 +931,46 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
         }
 
         return ValueTask.FromResult(ToFrameSnapshot(frame));
+    }
+
+    /// <summary>
+    /// IFrameSource: the newest full frame after frameId (a sequence id; 0 takes any frame), or
+    /// null when no newer frame has arrived.
+    /// </summary>
+    public ValueTask<FrameSnapshot?> CaptureFrameAsync(ulong frameId, CancellationToken ct = default)
+    {
+        return CaptureSnapshotAsync(frameId, ct);
+    }
+
+    /// <summary>
+    /// IFrameSource: the region of the newest frame after frameId, cropped and converted here;
+    /// null also when the region is unchanged since the last region snapshot.
+    /// </summary>
+    public ValueTask<FrameSnapshot?> CaptureFrameAsync(ulong frameId, NormalizedRect region, CancellationToken ct = default)
+    {
+        return CaptureCaptionRoiSnapshotAsync(frameId, region, ct);
+    }
+
+    /// <summary>
+    /// Copies a captured frame out of its ring slot as packed BGRA, so the snapshot stays valid
+    /// after the slot is rewritten. Null or unusable frames give null.
+    /// </summary>
+    private static unsafe FrameSnapshot? ToFrameSnapshot(CapturedFrame? frame)
+    {
+        if (frame == null || frame.Width <= 0 || frame.Height <= 0 || frame.Data.Length < frame.ByteCount)
+        {
+            return null;
+        }
+
+        var stride = frame.Width * 4;
+        var pixels = new byte[stride * frame.Height];
+        fixed (byte* src = frame.Data)
+        fixed (byte* dst = pixels)
+        {
+            PixelConverter.CopyFrame(frame.Layout, src, frame.RawStride, dst, stride, frame.Width, frame.Height);
+        }
+
+        return new FrameSnapshot(pixels, frame.Width, frame.Height, stride, frame.SequenceId, DateTimeOffset.UtcNow, null, frame.Width, frame.Height);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
@@ -974,7 +1013,7 @@ public sealed partial class CaptureCardSource : CaptureSourceBase, IAsyncDisposa
                 fixed (byte* src = frame.Data)
                 fixed (byte* dst = output)
                 {
-                    FrameConverters.A(
+                    PixelConverter.ConvertRegion(
                         frame.Layout,
                         src,
                         frame.RawStride,

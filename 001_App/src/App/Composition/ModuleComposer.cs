@@ -2,18 +2,18 @@ namespace App.Composition
 {
     public sealed class ModuleComposer
     {
-        public readonly global::C.EventBus Context;
+        public readonly global::Messaging.EventBus Context;
 
-        public readonly global::b.EventBus Events;
+        public readonly global::ScreenTranslation.GlossaryResolver Events;
 
         public readonly StudioModuleController Coordinator;
 
         public readonly StudioController Controller;
 
-        public ModuleComposer(global::C.EventBus bus, MainViewCallbacks callbacks, MainView view)
+        public ModuleComposer(global::Messaging.EventBus bus, MainViewCallbacks callbacks, MainView view)
         {
             Context = bus;
-            Events = new global::b.EventBus();
+            Events = new global::ScreenTranslation.GlossaryResolver();
             Coordinator = new StudioModuleController(bus, Events, callbacks, view);
             // Coordinator must be built first because its RefreshPairThemes method is handed to
             // Controller.

@@ -20,13 +20,14 @@ using System.Windows.Media.Imaging;
 using PS5Translator.Core.Themes;
 using PS5Translator.Windows.Modules.StudioAndPresets;
 using PS5Translator.Windows.Services;
+using ScreenTranslation;
 using Path = System.Windows.Shapes.Path;
 
 namespace App.Composition;
 
 public sealed class StudioController
 {
-    private readonly global::C.EventBus eventBus;
+    private readonly global::Messaging.EventBus eventBus;
 
     private readonly MainViewCallbacks callbacks;
 
@@ -55,7 +56,7 @@ public sealed class StudioController
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
-    public StudioController(global::C.EventBus eventBus, MainViewCallbacks callbacks, MainView view, System.Action onThemeRefreshed)
+    public StudioController(global::Messaging.EventBus eventBus, MainViewCallbacks callbacks, MainView view, System.Action onThemeRefreshed)
     {
         this.eventBus = eventBus;
         this.callbacks = callbacks;
@@ -233,7 +234,7 @@ public sealed class StudioController
             return;
         }
         callbacks.ShowStudioStatus.Invoke(EmbeddedResourceStore.Lookup(1944, 56259, 24, -1798187191) + settingsPresetEntry.Name + EmbeddedResourceStore.Lookup(1879, 54045, 2, -1380614645), StudioModuleStatusTone.Success);
-        eventBus.A<CaptureCardSource.PresetArgs>(new CaptureCardSource.PresetArgs(settingsPresetEntry.Id, settingsPresetEntry.Name));
+        eventBus.Publish<StylePreset>(new StylePreset(settingsPresetEntry.Id, settingsPresetEntry.Name));
     }
 
     public void BeginNewPreset()
@@ -245,7 +246,7 @@ public sealed class StudioController
             // the fixed default id. Otherwise it is a fixed prefix plus Count + 1, so three
             // presets give 4. Names are not checked for uniqueness.
             string text2 = ((!string.IsNullOrWhiteSpace(text) && !string.Equals(text, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039), StringComparison.OrdinalIgnoreCase))
-                ? global::c.NameFormatter.A(text, null, null) + EmbeddedResourceStore.Lookup(1876, 53991, 23, -921361059)
+                ? global::DictionaryCatalog.DictionaryCatalogLoader.ResolveTitle(text, null, null) + EmbeddedResourceStore.Lookup(1876, 53991, 23, -921361059)
                 : $"{EmbeddedResourceStore.Lookup(1877, 54014, 7, -879773727)}{presetStore.Presets.Count + 1}");
             view.SearchTextBox.Text = text2;
             view.LanguagePanel.Visibility = Visibility.Visible;
@@ -418,7 +419,7 @@ public sealed class StudioController
 
     public void OpenLinkFromTag(object sender)
     {
-        string text = CaptureCardSource.EventBus.b((sender as FrameworkElement)?.Tag as string);
+        string text = GlossaryResolver.MapSpeakerRole((sender as FrameworkElement)?.Tag as string);
         if (!string.IsNullOrWhiteSpace(text))
         {
             LaunchUrl(text);
@@ -427,7 +428,7 @@ public sealed class StudioController
 
     public void OpenLinkFromSender(object sender)
     {
-        string text = CaptureCardSource.EventBus.C(GetLinkText(sender));
+        string text = GlossaryResolver.ParseLanguageTag(GetLinkText(sender));
         if (!string.IsNullOrWhiteSpace(text))
         {
             LaunchUrl(text);
@@ -441,12 +442,12 @@ public sealed class StudioController
     public void OpenLink(object sender)
     {
         string text = GetLinkText(sender);
-        string text2 = CaptureCardSource.EventBus.C(text);
+        string text2 = GlossaryResolver.ParseLanguageTag(text);
         if (string.IsNullOrWhiteSpace(text2))
         {
             return;
         }
-        string text3 = CaptureCardSource.EventBus.c(text);
+        string text3 = GlossaryResolver.GetLinkLabel(text);
         if (Clipboard2.SetText(text2))
         {
             callbacks.ShowStudioStatus.Invoke(EmbeddedResourceStore.Lookup(1900, 54647, 15, -1655446817) + text3 + EmbeddedResourceStore.Lookup(565, 17778, 2, -1619680093) + text2, StudioModuleStatusTone.Success);
@@ -542,11 +543,11 @@ public sealed class StudioController
         {
             return;
         }
-        AppThemeMode mode = (ThemeManager.IsLight ? AppThemeMode.Dark : AppThemeMode.Light);
+        AppThemeMode mode = (ThemeManager.IsLight ? AppThemeMode.Light : AppThemeMode.Dark);
         callbacks.ShowStudioStatus.Invoke(mode == AppThemeMode.Dark ? EmbeddedResourceStore.Lookup(1909, 54982, 48, -1293111475) : EmbeddedResourceStore.Lookup(1908, 54934, 48, -1167237109), StudioModuleStatusTone.Info);
         // The event carries the theme id and surface from before SetTheme, because both are read
         // before the switch.
-        eventBus.A<CaptureCardSource.ThemeChangedArgs>(new CaptureCardSource.ThemeChangedArgs(ThemeManager.CurrentVisualThemeId, ThemeManager.UsesLightSurface));
+        eventBus.Publish<ThemeInfo>(new ThemeInfo(ThemeManager.CurrentVisualThemeId, ThemeManager.UsesLightSurface));
         ThemeManager.SetTheme(mode);
         RefreshThemeVisuals();
         callbacks.ShowAbout.Invoke();
@@ -554,7 +555,7 @@ public sealed class StudioController
 
     public void ApplyThemeById(string themeId)
     {
-        eventBus.A<CaptureCardSource.ThemeChangedArgs>(new CaptureCardSource.ThemeChangedArgs(ThemeManager.CurrentVisualThemeId, ThemeManager.UsesLightSurface));
+        eventBus.Publish<ThemeInfo>(new ThemeInfo(ThemeManager.CurrentVisualThemeId, ThemeManager.UsesLightSurface));
         ThemeManager.SetVisualTheme(themeId);
         RefreshThemeVisuals();
         callbacks.ShowAbout.Invoke();

@@ -8,18 +8,21 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using DictionaryCatalog;
+using PronounGuides;
 using PS5Translator.Core.Pronouns;
 using PS5Translator.Core.Translation;
 using PS5Translator.Core.Tts;
 using PS5Translator.Windows.Modules.StudioAndPresets;
+using ScreenTranslation;
 
 namespace App.Composition;
 
 /// <summary>游戏专属 / 预设页：称呼对照表 + 说话人 + 术语表 + 风格提示词。</summary>
 public sealed partial class StudioModuleController
 {
-    private readonly EventBus _eventBus;
-    private readonly ModuleUpdateService _moduleUpdate;
+    private readonly global::Messaging.EventBus _eventBus;
+    private readonly GlossaryResolver _moduleUpdate;
     private readonly MainViewCallbacks _host;
     private readonly MainView _ui;
     /// <summary>
@@ -34,7 +37,7 @@ public sealed partial class StudioModuleController
     private bool _suppressStyleEvents;
     private PerGameStudioConfig _studioConfig = new();
     private string _editingGameId = EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
-    private GuideDocument? _guide;
+    private GameGuide? _guide;
     private PerGameStudioConfig? _editingConfig;
     /// <summary>
     /// Each table flag becomes true once that table's baseline was built from _guide or
@@ -65,8 +68,8 @@ public sealed partial class StudioModuleController
     private bool _guideDirty;
 
     public StudioModuleController(
-        EventBus eventBus,
-        ModuleUpdateService moduleUpdate,
+        global::Messaging.EventBus eventBus,
+        GlossaryResolver moduleUpdate,
         MainViewCallbacks host,
         MainView ui)
     {
@@ -75,7 +78,7 @@ public sealed partial class StudioModuleController
         _host = host;
         _ui = ui;
         // Static event subscription; the handler posts its work to the dispatcher.
-        LicenseEvaluator.EntitlementStateChanged += OnEntitlementStateChanged;
+        EntitlementManager.EntitlementStateChanged += OnEntitlementStateChanged;
     }
 
     /// <summary>
@@ -83,11 +86,11 @@ public sealed partial class StudioModuleController
     /// ApplyActiveGame refresh that cache.
     /// </summary>
     public GameGlossary ResolveGlossary(string gameId)
-        => _moduleUpdate.ReadGameGlossary(_host.DisplayName, gameId, _host.ProjectPathProvider(), _studioConfig);
+        => _moduleUpdate.GetGlossary(_host.DisplayName, gameId, _host.ProjectPathProvider(), _studioConfig);
 
     public GameGlossary LoadGlossary(string gameId)
     {
-        _studioConfig = PronounStore.ReadStudioJson(_host.DisplayName, gameId);
+        _studioConfig = GameDataFiles.LoadStudioConfig(_host.DisplayName, gameId);
         return _studioConfig.ToGameGlossary();
     }
 
@@ -102,13 +105,13 @@ public sealed partial class StudioModuleController
             return;
 
         var gameId = _host.ProjectPathProvider();
-        _studioConfig = PronounStore.ReadStudioJson(_host.DisplayName, gameId);
+        _studioConfig = GameDataFiles.LoadStudioConfig(_host.DisplayName, gameId);
         var pipeline = _host.ActivePipelineProvider();
         if (pipeline != null)
         {
             pipeline.Options.GameId = gameId;
             pipeline.Options.Glossary = _studioConfig.ToGameGlossary();
-            pipeline.Options.KnownSpeakers = _host.Workspace.GetKnownSpeakers(gameId);
+            pipeline.Options.KnownSpeakers = _host.Workspace.GetCharacterNames(gameId);
         }
 
         _host.ClearCache();
@@ -129,17 +132,17 @@ public sealed partial class StudioModuleController
     /// </summary>
     public void SwitchGame(string gameId)
     {
-        var gid = PronounStore.SanitizeGameId(gameId);
+        var gid = GameDataFiles.NormalizeGameId(gameId);
         var pipeline = _host.ActivePipelineProvider();
         if (pipeline != null && string.Equals(_host.ProjectPathProvider(), gid, StringComparison.OrdinalIgnoreCase))
-            pipeline.Options.KnownSpeakers = _host.Workspace.GetKnownSpeakers(gid);
+            pipeline.Options.KnownSpeakers = _host.Workspace.GetCharacterNames(gid);
 
         if (!_host.IsProcessing())
             return;
         if (!string.Equals(_editingGameId, gid, StringComparison.OrdinalIgnoreCase))
             return;
 
-        _guide = _host.Workspace.LoadGuide(gid);
+        _guide = _host.Workspace.GetGuideSnapshot(gid);
         MergeGuide(_guide);
         RefreshSummary();
         UpdatePairHeader();
@@ -150,7 +153,7 @@ public sealed partial class StudioModuleController
     /// rows, so unsaved edits survive a reload. A table that was never built is left alone, because
     /// it loads the guide when first shown.
     /// </summary>
-    private void MergeGuide(GuideDocument guide)
+    private void MergeGuide(GameGuide guide)
     {
         if (_pairsTableMode)
         {
@@ -171,7 +174,7 @@ public sealed partial class StudioModuleController
                     Self = pair.Self ?? string.Empty,
                     Other = pair.Other ?? string.Empty,
                     SelfPlural = pair.SelfPlural ?? string.Empty,
-                    ToneIndex = ModuleUpdateService.ToneIndexFromName(pair.Tone),
+                    ToneIndex = GlossaryResolver.ParseKindCode(pair.Tone),
                     SourceKind = pair.Source,
                 });
                 added = true;
@@ -226,15 +229,15 @@ public sealed partial class StudioModuleController
         if (_ui.TargetComboBox == null)
             return;
 
-        var dictIds = _moduleUpdate.ListDictionaryGameIds(
+        var dictIds = _moduleUpdate.CollectGameIds(
             _host.ProjectPathProvider(),
-            _host.Workspace.ListGameIds(),
+            _host.Workspace.GetKnownCharacterNames(),
             _host.DictionaryCatalogProvider());
         var items = new List<GameRulesComboItemVm>(dictIds.Count);
         foreach (var id in dictIds)
         {
-            var label = _moduleUpdate.DictGameLabel(id);
-            items.Add(new GameRulesComboItemVm(id, label, _host.Workspace.HasTagRuleDoc(id), false));
+            var label = _moduleUpdate.ResolveSourceName(id);
+            items.Add(new GameRulesComboItemVm(id, label, _host.Workspace.IsStaticGuideLoaded(id), false));
         }
 
         var currentId = preferCurrentGame
@@ -345,16 +348,16 @@ public sealed partial class StudioModuleController
     public void LoadGame(string gameId)
     {
         FlushPendingStyle();
-        var gid = PronounStore.SanitizeGameId(gameId);
+        var gid = GameDataFiles.NormalizeGameId(gameId);
         _styleGameId = gid;
-        var config = PronounStore.ReadStudioJson(_host.DisplayName, gid);
+        var config = GameDataFiles.LoadStudioConfig(_host.DisplayName, gid);
         EnsurePresetItems();
         SetStyleText(config.StyleInstruction ?? string.Empty);
         if (_ui.OptionLabel != null)
         {
             var label = PronounLabelResolver.IsDefaultGame(gid)
                 ? EmbeddedResourceStore.Lookup(1792, 51323, 32, -1157216549)
-                : PronounLabelResolver.GetLabel(gid) ?? NameFormatter.Format(gid, null, null);
+                : PronounLabelResolver.GetDisplayName(gid) ?? DictionaryCatalogLoader.ResolveTitle(gid, null, null);
             _ui.OptionLabel.Text = EmbeddedResourceStore.Lookup(1793, 51355, 15, -1005930889) + label;
         }
 
@@ -388,11 +391,11 @@ public sealed partial class StudioModuleController
         // same text again.
         _styleSaveDebounceTimer?.Stop();
         _styleDirty = false;
-        var gid = PronounStore.SanitizeGameId(gameId);
+        var gid = GameDataFiles.NormalizeGameId(gameId);
         var style = text?.Trim() ?? string.Empty;
-        var config = PronounStore.ReadStudioJson(_host.DisplayName, gid);
+        var config = GameDataFiles.LoadStudioConfig(_host.DisplayName, gid);
         config.StyleInstruction = style;
-        PronounStore.WriteStudioJson(_host.DisplayName, config);
+        GameDataFiles.SaveStudioConfig(_host.DisplayName, config);
         // Keeps the in-memory editing config in step when the style belongs to the game being
         // edited.
         if (_editingConfig != null && string.Equals(_editingGameId, gid, StringComparison.OrdinalIgnoreCase))
@@ -446,7 +449,7 @@ public sealed partial class StudioModuleController
         _guideDirty = false;
         var guide = BuildSaveData().Item1;
         _host.Workspace.SaveGuide(_editingGameId, guide);
-        _guide = _host.Workspace.LoadGuide(_editingGameId);
+        _guide = _host.Workspace.GetGuideSnapshot(_editingGameId);
         RefreshSummary();
         if (string.Equals(_editingGameId, _host.ProjectPathProvider(), StringComparison.OrdinalIgnoreCase))
             ApplyActiveGame();
@@ -460,7 +463,7 @@ public sealed partial class StudioModuleController
     public void RefreshForGame(string gameId, bool showPairs)
     {
         FlushGuideSave();
-        _editingGameId = PronounStore.SanitizeGameId(gameId);
+        _editingGameId = GameDataFiles.NormalizeGameId(gameId);
         _pairsTableMode = false;
         _charsTableMode = false;
         _glossaryTableMode = false;
@@ -475,8 +478,8 @@ public sealed partial class StudioModuleController
             || string.Equals(_editingGameId, _host.ProjectPathProvider(), StringComparison.OrdinalIgnoreCase))
             LoadGame(_host.ProjectPathProvider());
 
-        _guide = _host.Workspace.LoadGuide(_editingGameId);
-        _editingConfig = PronounStore.ReadStudioJson(_host.DisplayName, _editingGameId);
+        _guide = _host.Workspace.GetGuideSnapshot(_editingGameId);
+        _editingConfig = GameDataFiles.LoadStudioConfig(_host.DisplayName, _editingGameId);
         if (_ui.DetailTextBox != null)
             _ui.DetailTextBox.Text = string.Empty;
         if (_ui.NoteTextBox != null)
@@ -525,17 +528,17 @@ public sealed partial class StudioModuleController
 
     /// <summary>
     /// Index 0 is a placeholder with an empty Tag, meaning no preset. Presets follow from index 1
-    /// in PromptPresets.All order.
+    /// in PresetCatalog.All order.
     /// </summary>
     private static void FillPresetItems(ComboBox combo)
     {
         combo.Items.Clear();
         combo.Items.Add(new ComboBoxItem
         {
-            Content = $"{EmbeddedResourceStore.Lookup(1794, 51370, 49, -1064226337)}{PromptPresets.All.Count}{EmbeddedResourceStore.Lookup(1795, 51419, 55, -317270451)}",
+            Content = $"{EmbeddedResourceStore.Lookup(1794, 51370, 49, -1064226337)}{PresetCatalog.All.Count}{EmbeddedResourceStore.Lookup(1795, 51419, 55, -317270451)}",
             Tag = string.Empty,
         });
-        foreach (var preset in PromptPresets.All)
+        foreach (var preset in PresetCatalog.All)
         {
             combo.Items.Add(new ComboBoxItem
             {
@@ -554,7 +557,7 @@ public sealed partial class StudioModuleController
     /// </summary>
     private void UpdatePresetState()
     {
-        var state = _moduleUpdate.MatchPromptPreset(_ui.PathTextBox?.Text);
+        var state = _moduleUpdate.CreateTextInfo(_ui.PathTextBox?.Text);
         if (_ui.PathLabel != null)
             _ui.PathLabel.Visibility = state.HasText ? Visibility.Collapsed : Visibility.Visible;
         if (_ui.BrowseButton != null)
@@ -622,12 +625,12 @@ public sealed partial class StudioModuleController
         if (item.Tag is not string presetId || string.IsNullOrWhiteSpace(presetId))
             return;
 
-        var preset = PromptPresets.Find(presetId);
+        var preset = PresetCatalog.FindPreset(presetId);
         if (preset == null || string.IsNullOrWhiteSpace(preset.Prompt))
             return;
 
         SetStyleText(preset.Prompt);
-        var gid = PronounStore.SanitizeGameId(_host.ProjectPathProvider());
+        var gid = GameDataFiles.NormalizeGameId(_host.ProjectPathProvider());
         _styleGameId = gid;
         SaveStyle(gid, preset.Prompt);
         UpdatePresetState();
@@ -645,7 +648,7 @@ public sealed partial class StudioModuleController
         if (_suppressStyleEvents || !_host.IsProcessing())
             return;
 
-        _styleGameId = PronounStore.SanitizeGameId(_host.ProjectPathProvider());
+        _styleGameId = GameDataFiles.NormalizeGameId(_host.ProjectPathProvider());
         _styleDirty = true;
         if (_styleSaveDebounceTimer == null)
         {
@@ -664,7 +667,7 @@ public sealed partial class StudioModuleController
             return;
 
         SetStyleText(string.Empty);
-        var gid = PronounStore.SanitizeGameId(_host.ProjectPathProvider());
+        var gid = GameDataFiles.NormalizeGameId(_host.ProjectPathProvider());
         _styleGameId = gid;
         SaveStyle(gid, string.Empty);
         UpdatePresetState();
@@ -683,15 +686,15 @@ public sealed partial class StudioModuleController
         var pairCount = _pairsTableMode ? _pairBaseline.Count : _guide?.Pairs.Count ?? 0;
         var charCount = _charsTableMode ? _charBaseline.Count : _guide?.Characters.Count ?? 0;
         var glossaryCount = _glossaryTableMode ? _glossaryBaseline.Count : _editingConfig?.Glossary.Count ?? 0;
-        var summary = _moduleUpdate.BuildStudioSummary(_guide, pairCount, charCount, glossaryCount);
+        var summary = _moduleUpdate.BuildStatusText(_guide, pairCount, charCount, glossaryCount);
         _ui.StatusText.Text = summary.BadgeSummaryText;
         _ui.StatusEllipse.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, summary.DotResourceKey);
         if (_ui.ThirdRadioButton != null)
-            _ui.ThirdRadioButton.Content = summary.PairsTabTitle;
+            _ui.ThirdRadioButton.Content = summary.PairText;
         if (_ui.FourthRadioButton != null)
-            _ui.FourthRadioButton.Content = summary.SpeakersTabTitle;
+            _ui.FourthRadioButton.Content = summary.CharacterText;
         if (_ui.FifthRadioButton != null)
-            _ui.FifthRadioButton.Content = summary.GlossaryTabTitle;
+            _ui.FifthRadioButton.Content = summary.GlossaryText;
         if (_ui.TargetLabel != null)
             _ui.TargetLabel.Text = $"{pairCount}{EmbeddedResourceStore.Lookup(1800, 51632, 16, -1565033281)}";
         if (_ui.CountText != null)
@@ -705,7 +708,7 @@ public sealed partial class StudioModuleController
         var count = _pairsTableMode ? _pairBaseline.Count : _guide?.Pairs.Count ?? 0;
         var gameName = string.Equals(_editingGameId, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039), StringComparison.OrdinalIgnoreCase)
             ? EmbeddedResourceStore.Lookup(1802, 51660, 19, -1916333193)
-            : NameFormatter.Format(_editingGameId, null, null);
+            : DictionaryCatalogLoader.ResolveTitle(_editingGameId, null, null);
 
         if (_ui.DetailTitle != null)
         {
@@ -740,7 +743,7 @@ public sealed partial class StudioModuleController
                         Self = pair.Self ?? string.Empty,
                         Other = pair.Other ?? string.Empty,
                         SelfPlural = pair.SelfPlural ?? string.Empty,
-                        ToneIndex = ModuleUpdateService.ToneIndexFromName(pair.Tone),
+                        ToneIndex = GlossaryResolver.ParseKindCode(pair.Tone),
                         SourceKind = pair.Source,
                     };
                     // The save hook is attached after the initial values are set, so loading rows
@@ -1092,7 +1095,7 @@ public sealed partial class StudioModuleController
         }
 
         if (_ui.FormatComboBox != null)
-            _ui.FormatComboBox.SelectedIndex = ModuleUpdateService.ToneIndexFromName(chip.DefaultTone);
+            _ui.FormatComboBox.SelectedIndex = GlossaryResolver.ParseKindCode(chip.DefaultTone);
         if (_ui.EncodingComboBox != null)
         {
             _ui.EncodingComboBox.SelectedValue = chip.VoiceId ?? string.Empty;
@@ -1123,7 +1126,7 @@ public sealed partial class StudioModuleController
             2 => EmbeddedResourceStore.Lookup(1028, 31457, 6, -73073931),
             _ => EmbeddedResourceStore.Lookup(1824, 52032, 7, -221982399),
         };
-        var tone = ModuleUpdateService.ToneNameFromIndex(_ui.FormatComboBox?.SelectedIndex ?? 0);
+        var tone = GlossaryResolver.KindToCode(_ui.FormatComboBox?.SelectedIndex ?? 0);
         var voiceId = _ui.EncodingComboBox?.SelectedValue as string;
         if (string.IsNullOrWhiteSpace(voiceId))
             voiceId = null;
@@ -1264,7 +1267,7 @@ public sealed partial class StudioModuleController
     /// </summary>
     private void MergeGlossary(string text)
     {
-        var entries = PronounStore.ParseGlossary(text);
+        var entries = GameDataFiles.ParseGlossaryCsv(text);
         var updated = 0;
         foreach (var entry in entries)
         {
@@ -1310,7 +1313,7 @@ public sealed partial class StudioModuleController
 
         try
         {
-            var json = PronounStore.SerializeGlossary(_glossaryBaseline
+            var json = GameDataFiles.FormatGlossaryCsv(_glossaryBaseline
                 .Where(r => !string.IsNullOrWhiteSpace(r.Source))
                 .Select(r => new GameGlossaryEntryDto
                 {
@@ -1370,7 +1373,7 @@ public sealed partial class StudioModuleController
                 Self = string.IsNullOrWhiteSpace(row.Self) ? null : row.Self.Trim(),
                 Other = string.IsNullOrWhiteSpace(row.Other) ? null : row.Other.Trim(),
                 SelfPlural = string.IsNullOrWhiteSpace(row.SelfPlural) ? null : row.SelfPlural.Trim(),
-                Tone = ModuleUpdateService.ToneNameFromIndex(row.ToneIndex),
+                Tone = GlossaryResolver.KindToCode(row.ToneIndex),
                 UpdatedUtc = DateTimeOffset.UtcNow.ToString(EmbeddedResourceStore.Lookup(990, 30303, 1, -898133371)),
             };
         }
@@ -1378,7 +1381,7 @@ public sealed partial class StudioModuleController
         // The style text is flushed to disk and then read back, so the saved config takes its
         // style from the file rather than from _editingConfig.
         FlushPendingStyle();
-        var stored = PronounStore.ReadStudioJson(_host.DisplayName, _editingGameId);
+        var stored = GameDataFiles.LoadStudioConfig(_host.DisplayName, _editingGameId);
         var config = new PerGameStudioConfig
         {
             SchemaVersion = 1,
@@ -1411,7 +1414,7 @@ public sealed partial class StudioModuleController
         var showPairs = _pairsTableMode && _ui.DetailPanel?.Visibility == Visibility.Visible;
         var (guide, config) = BuildSaveData();
         _host.Workspace.SaveGuide(_editingGameId, guide);
-        PronounStore.WriteStudioJson(_host.DisplayName, config);
+        GameDataFiles.SaveStudioConfig(_host.DisplayName, config);
         if (string.Equals(_editingGameId, _host.ProjectPathProvider(), StringComparison.OrdinalIgnoreCase))
             ApplyActiveGame();
 
@@ -1419,7 +1422,7 @@ public sealed partial class StudioModuleController
         // dropped by BuildSaveData disappear from view.
         RefreshForGame(_editingGameId, showPairs);
         // The published counts come from the built data, after blank rows were removed.
-        _eventBus.Publish(new SaveSummary(_editingGameId, guide.Pairs.Count, guide.Characters.Count, config.Glossary.Count));
+        _eventBus.Publish(new GlossarySummary(_editingGameId, guide.Pairs.Count, guide.Characters.Count, config.Glossary.Count));
         _host.ShowStudioStatus(
             $"{EmbeddedResourceStore.Lookup(1853, 53098, 50, -698762615)}{_editingGameId}{EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653)}{guide.Pairs.Count}{EmbeddedResourceStore.Lookup(1854, 53148, 8, -1340408587)}{guide.Characters.Count}{EmbeddedResourceStore.Lookup(1855, 53156, 14, -1713563821)}{config.Glossary.Count}{EmbeddedResourceStore.Lookup(1856, 53170, 16, -1533212135)}",
             StudioModuleStatusTone.Success);
@@ -1443,7 +1446,7 @@ public sealed partial class StudioModuleController
 
         try
         {
-            var json = PronounStore.SerializeGuide(_editingGameId, guide, config);
+            var json = GameDataFiles.SerializeRulesBundle(_editingGameId, guide, config);
             File.WriteAllText(dialog.FileName, json, new UTF8Encoding(false));
             _host.ShowStudioStatus(
                 $"{EmbeddedResourceStore.Lookup(1860, 53293, 38, -1067000393)}{Path.GetFileName(dialog.FileName)}{EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653)}{guide.Pairs.Count}{EmbeddedResourceStore.Lookup(1854, 53148, 8, -1340408587)}{guide.Characters.Count}{EmbeddedResourceStore.Lookup(1855, 53156, 14, -1713563821)}{config.Glossary.Count}{EmbeddedResourceStore.Lookup(1856, 53170, 16, -1533212135)}",
@@ -1482,11 +1485,11 @@ public sealed partial class StudioModuleController
     /// </summary>
     private void ApplyImportedGuide(string text, string fileName)
     {
-        var (guide, config) = PronounStore.ParseGuide(text, _editingGameId);
+        var (guide, config) = GameDataFiles.ParseRulesBundle(text, _editingGameId);
         if (guide != null)
             _host.Workspace.SaveGuide(_editingGameId, guide);
         if (config != null)
-            PronounStore.WriteStudioJson(_host.DisplayName, config);
+            GameDataFiles.SaveStudioConfig(_host.DisplayName, config);
 
         var showPairs = _ui.DetailPanel?.Visibility == Visibility.Visible;
         RefreshForGame(_editingGameId, showPairs);
@@ -1509,7 +1512,7 @@ public sealed partial class StudioModuleController
     {
         var gameName = string.Equals(_editingGameId, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039), StringComparison.OrdinalIgnoreCase)
             ? EmbeddedResourceStore.Lookup(1866, 53537, 37, -321905787)
-            : NameFormatter.Format(_editingGameId, null, null);
+            : DictionaryCatalogLoader.ResolveTitle(_editingGameId, null, null);
         if (!_host.ConfirmDangerousAction(
                 EmbeddedResourceStore.Lookup(1867, 53574, 25, -891571291),
                 EmbeddedResourceStore.Lookup(1868, 53599, 86, -1332783799) + gameName + EmbeddedResourceStore.Lookup(1869, 53685, 56, -785124667),
@@ -1520,7 +1523,7 @@ public sealed partial class StudioModuleController
 
         _guideSaveDebounceTimer?.Stop();
         _guideDirty = false;
-        var deleted = _host.Workspace.DeleteGuide(_editingGameId);
+        var deleted = _host.Workspace.RemoveGuide(_editingGameId);
         // Removes the studio config file, which holds the glossary and style text.
         DeleteStudioConfigFile(_editingGameId);
         RefreshForGame(_editingGameId, _ui.ThirdRadioButton?.IsChecked == true);
@@ -1536,7 +1539,7 @@ public sealed partial class StudioModuleController
     {
         try
         {
-            var path = PronounStore.GetStudioJsonPath(_host.DisplayName, gameId);
+            var path = GameDataFiles.BuildGlossaryPath(_host.DisplayName, gameId);
             if (File.Exists(path))
                 File.Delete(path);
         }
@@ -1566,4 +1569,42 @@ public sealed partial class StudioModuleController
     private void OnGuideSaveTimerTick(object? sender, EventArgs e) => FlushGuideSave();
 
     private void OnStyleSaveTimerTick(object? sender, EventArgs e) => FlushPendingStyle();
+
+    /// <summary>
+    /// Fills the speaker voice combo: first the automatic choice (empty id, which SaveSpeaker
+    /// stores as no voice), then every catalogue voice grouped by engine. The current choice is
+    /// kept when it is still listed; otherwise the first item is selected.
+    /// </summary>
+    public void PopulateSpeakerVoiceCombo()
+    {
+        if (_ui.EncodingComboBox == null)
+            return;
+
+        var selectedVoiceId = _ui.EncodingComboBox.SelectedValue as string;
+        var options = new List<SpeakerVoiceOptionItemVm> { new(string.Empty, "Auto") };
+        foreach (var group in VoiceNameFormatter.GetAllVoices().GroupBy(v => v.EngineKind))
+            AppendVoiceOptions(options, group.Key.ToString(), group.ToList());
+
+        _ui.EncodingComboBox.SelectedValuePath = nameof(SpeakerVoiceOptionItemVm.VoiceId);
+        _ui.EncodingComboBox.ItemsSource = options;
+        _ui.EncodingComboBox.SelectedValue = selectedVoiceId ?? string.Empty;
+        if (_ui.EncodingComboBox.SelectedIndex < 0)
+            _ui.EncodingComboBox.SelectedIndex = 0;
+    }
+
+    /// <summary>
+    /// Speaks the preview line as the named speaker through the subtitle speaker, even while
+    /// reading is off. A voice the user disabled is not previewed; a warning is shown instead.
+    /// </summary>
+    private void PreviewVoice(string name, string gender, string? voiceId)
+    {
+        if (!string.IsNullOrWhiteSpace(voiceId) && _host.IsTtsVoiceDisabled(voiceId))
+        {
+            _host.ShowStudioStatus((VoiceNameFormatter.FindVoice(voiceId)?.DisplayName ?? voiceId) + EmbeddedResourceStore.Lookup(1823, 52019, 13, -890128525), StudioModuleStatusTone.Warning);
+            return;
+        }
+
+        var speaker = string.IsNullOrWhiteSpace(name) ? null : name.Trim();
+        _host.Context.Speak(TtsOptionMapper.GetPreviewVoiceId(true), true, speaker, true, false);
+    }
 }

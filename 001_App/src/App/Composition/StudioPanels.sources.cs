@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using B;
+using PronounGuides;
 
 namespace App.Composition
 {
@@ -342,11 +342,11 @@ namespace App.Composition
         public MainViewCallbacks(
             string displayName,
             string dataPath,
-            Localizer workspace,
+            PronounResolver workspace,
             SubtitleSpeaker context,
             DependencyInstaller services,
             VoiceRuntimeInstaller locator,
-            Func<PipelineInstance?> getActivePipeline,
+            Func<SubtitlePipeline?> getActivePipeline,
             Func<System.Collections.Generic.IReadOnlyList<PS5Translator.Core.Dictionary.DictionaryCatalogEntry>> dictionaryCatalogProvider,
             Func<string> projectPathProvider,
             Func<string> getSelectedDictionaryPath,
@@ -406,7 +406,7 @@ namespace App.Composition
 
         public readonly string DataPath;
 
-        public readonly Localizer Workspace;
+        public readonly PronounResolver Workspace;
 
         public readonly SubtitleSpeaker Context;
 
@@ -417,7 +417,7 @@ namespace App.Composition
         /// <summary>
         /// The return type allows null, so callers must check the result before using it.
         /// </summary>
-        public readonly Func<PipelineInstance?> ActivePipelineProvider;
+        public readonly Func<SubtitlePipeline?> ActivePipelineProvider;
 
         public readonly Func<System.Collections.Generic.IReadOnlyList<PS5Translator.Core.Dictionary.DictionaryCatalogEntry>> DictionaryCatalogProvider;
 

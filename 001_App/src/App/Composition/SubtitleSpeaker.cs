@@ -71,8 +71,201 @@ public sealed partial class SubtitleSpeaker : IDisposable
     private int _serverSampleRate;
     private bool _disposed;
     private int _quickNarrationActive;
+    private readonly TurnSequencer _turnSequencer = new TurnSequencer();
+    private readonly VoiceNameFormatter _voiceResolver = new VoiceNameFormatter();
+    private long _requestSequence;
+    private Process? _serverOutputProcess;
+    private Channel<byte[]>? _serverOutput;
+
+    /// <summary>
+    /// Lines of one voice share a lane; this is the lane when every line uses one voice. It is the
+    /// LAN server's default audio channel, so TV clients see the same channel name.
+    /// </summary>
+    private const string MainLaneKey = "__single__";
+    /// <summary>At most this many lines wait across the lanes; older ones are shed first.</summary>
+    private const int MaxQueuedLines = 3;
+    private const int MaxConcurrentPlaybacks = 3;
+    /// <summary>The Turbo runtime streams 48 kHz mono.</summary>
+    private const int TurboSampleRate = 48000;
+    /// <summary>The next turn may start this long before the current clip ends.</summary>
+    private const int TurnOverlapLeadMs = 250;
 
     private static string QuickNarrationLaneKey => EmbeddedResourceStore.Lookup(1030, 31474, 19, -284995253);
+
+    /// <summary>
+    /// The installers tell which engines are present; the providers are read at each use: the
+    /// language of the system voice, the LAN server that may take the audio for TV clients, and
+    /// the pronoun resolver that names speakers for per-character voices.
+    /// </summary>
+    public SubtitleSpeaker(HttpClient httpClient, DependencyInstaller dependencyInstaller, VoiceRuntimeInstaller voiceRuntimeInstaller, Func<string> languageProvider, Func<ClientHub> lanServerProvider, Func<PronounResolver> localizerProvider)
+    {
+        _httpClient = httpClient;
+        _dependencyInstaller = dependencyInstaller ?? throw new ArgumentNullException(nameof(dependencyInstaller));
+        _voiceRuntimeInstaller = voiceRuntimeInstaller ?? throw new ArgumentNullException(nameof(voiceRuntimeInstaller));
+        _socketSession = new SocketSession();
+        _engineHost = new EngineHost(voiceRuntimeInstaller);
+        _languageProvider = languageProvider;
+        _lanServerProvider = lanServerProvider;
+        _localizerProvider = localizerProvider;
+        _playbackLock = new object();
+        _epochLock = new object();
+        _quickEpochLock = new object();
+        _disposeCts = new CancellationTokenSource();
+        _epochCts = CancellationTokenSource.CreateLinkedTokenSource(_disposeCts.Token);
+        _quickEpochCts = CancellationTokenSource.CreateLinkedTokenSource(_disposeCts.Token);
+        _options = new SubtitleTtsOptions();
+        _activePlaybacks = new List<PlaybackHandle>();
+        _lanes = new ConcurrentDictionary<string, SynthLane>(StringComparer.OrdinalIgnoreCase);
+        _synthesisSlot = new SemaphoreSlim(1, 1);
+        _playbackSlot = new SemaphoreSlim(MaxConcurrentPlaybacks, MaxConcurrentPlaybacks);
+        _serverProcessGate = new SemaphoreSlim(1, 1);
+        _serverSpeedRatio = -1d;
+        _serverSampleRate = VoiceConfigReader.DefaultSampleRate;
+        // The idle check runs once a minute; CheckIdle itself waits for 10 idle minutes.
+        _idleTimer = new Timer(OnIdleTimer, null, 60000, 60000);
+    }
+
+    /// <summary>
+    /// Queues one line. interrupt drops what is queued and playing first; force speaks even while
+    /// reading is off (the panel's preview); quickNarration reads the line on its own lane,
+    /// sentence by sentence, replacing any narration in progress. Nothing is spoken for a blank
+    /// line or after Dispose.
+    /// </summary>
+    public void Speak(string text, bool interrupt, string? speaker = null, bool force = false, bool quickNarration = false)
+    {
+        if (_disposed || string.IsNullOrWhiteSpace(text)) return;
+        var options = _options;
+        if (!options.Enabled && !force) return;
+        MarkActivity();
+
+        string spokenText = text.Trim();
+        if (options.SpeakSpeakerName && !string.IsNullOrWhiteSpace(speaker))
+        {
+            spokenText = speaker.Trim() + ": " + spokenText;
+        }
+
+        var engineKind = ToEngineKind(options.Engine);
+        TtsVoiceSpec? voice;
+        try
+        {
+            voice = _voiceResolver.ResolveVoice(options.ActiveGameId, speaker ?? string.Empty, engineKind, options.EnableMultiCharacterVoices,
+                _localizerProvider?.Invoke(), options.GeminiVoiceName, options.DisabledVoiceIds, null, IsEngineInstalled, options.VieNeuTier);
+        }
+        catch (Exception ex)
+        {
+            RaiseDiagnostic("TTS: no voice for the line: " + ex.Message);
+            return;
+        }
+        if (voice == null)
+        {
+            if (!_voiceMissingReported)
+            {
+                _voiceMissingReported = true;
+                RaiseDiagnostic("TTS: no voice is available for the selected engine.");
+            }
+            return;
+        }
+
+        ScheduleWarmup(options);
+        if (quickNarration)
+        {
+            SpeakQuickNarration(spokenText, voice, options);
+            return;
+        }
+
+        bool flush = interrupt || options.OverlapMode == TtsOverlapMode.Interrupt;
+        // Skip drops the new line while something is still queued or audible.
+        if (!flush && options.OverlapMode == TtsOverlapMode.Skip
+            && (Volatile.Read(ref _queuedCount) > 0 || DateTimeOffset.UtcNow.UtcTicks < Interlocked.Read(ref _playbackBusyUntilTicks)))
+        {
+            return;
+        }
+
+        int epoch;
+        CancellationToken epochToken;
+        if (flush)
+        {
+            _turnSequencer.Reset();
+            (epoch, epochToken) = ResetEpoch();
+        }
+        else
+        {
+            lock (_epochLock)
+            {
+                epoch = _epoch;
+                epochToken = _epochCts.Token;
+            }
+        }
+
+        string laneKey = options.EnableMultiCharacterVoices ? voice.Id : MainLaneKey;
+        var lane = GetLane(laneKey);
+        var (waitBeforePlay, nextCue) = _turnSequencer.Next();
+        var enqueuedUtc = DateTimeOffset.UtcNow;
+        var ticket = new TurnTicket(this, lane, enqueuedUtc);
+        var request = new SynthesisRequest(spokenText, voice, laneKey, options, flush, epoch, enqueuedUtc, epochToken, ticket,
+            waitBeforePlay, nextCue, false, false, Interlocked.Increment(ref _requestSequence));
+        EnqueueRequest(lane, request);
+        if (options.OverlapMode == TtsOverlapMode.Queue)
+        {
+            TrimQueuedClips(MaxQueuedLines);
+        }
+    }
+
+    /// <summary>
+    /// The quick lane is reset first, so a new narration replaces the old one. The first sentence
+    /// flushes other audio; the rest follow through RunSynthesisLoopAsync, which waits for room.
+    /// </summary>
+    private void SpeakQuickNarration(string text, TtsVoiceSpec voice, SubtitleTtsOptions options)
+    {
+        RunPlaybackPipeline();
+        int epoch;
+        CancellationToken token;
+        lock (_quickEpochLock)
+        {
+            epoch = _quickEpoch;
+            token = _quickEpochCts.Token;
+        }
+        Interlocked.Exchange(ref _quickNarrationActive, 1);
+        var lane = GetLane(QuickNarrationLaneKey);
+        var sentences = SplitSentences(text);
+        var enqueuedUtc = DateTimeOffset.UtcNow;
+        var ticket = new TurnTicket(this, lane, enqueuedUtc);
+        EnqueueRequest(lane, new SynthesisRequest(sentences[0], voice, QuickNarrationLaneKey, options, true, epoch, enqueuedUtc, token, ticket,
+            IsPinnedVoice: true, IsQuickNarration: true, SequenceNumber: Interlocked.Increment(ref _requestSequence)));
+        if (sentences.Count > 1)
+        {
+            _ = RunSynthesisLoopAsync(lane, sentences, 1, voice, options, epoch, token);
+        }
+    }
+
+    /// <summary>
+    /// Splits after '.', '!', '?', '…' and line breaks, keeping the marks. A text with no break is
+    /// one sentence.
+    /// </summary>
+    private static List<string> SplitSentences(string text)
+    {
+        var sentences = new List<string>();
+        int start = 0;
+        for (int i = 0; i < text.Length; i++)
+        {
+            char c = text[i];
+            if (c is '.' or '!' or '?' or '…' or '\n')
+            {
+                string part = text.Substring(start, i - start + 1).Trim();
+                if (part.Length > 0) sentences.Add(part);
+                start = i + 1;
+            }
+        }
+        string rest = text.Substring(start).Trim();
+        if (rest.Length > 0) sentences.Add(rest);
+        if (sentences.Count == 0) sentences.Add(text.Trim());
+        return sentences;
+    }
+
+    private void MarkActivity()
+    {
+        Volatile.Write(ref _lastActivityTicks, Environment.TickCount64);
+    }
 
     public SubtitleTtsOptions Options
     {
@@ -816,6 +1009,609 @@ public sealed partial class SubtitleSpeaker : IDisposable
         return runtime != null && runtime.IsReady;
     }
 
+    /// <summary>
+    /// Runs after an engine or tier change outside Offline. Engines the new choice does not use
+    /// are stopped, and the new one is warmed when reading is on.
+    /// </summary>
+    private void ApplyEngineSwitch(long generation)
+    {
+        if (_disposed || Volatile.Read(ref _optionsGeneration) != generation) return;
+        var options = _options;
+        var kind = ToEngineKind(options.Engine);
+        if (kind != TtsEngineKind.Piper) StopServerProcessSafely();
+        if (kind != TtsEngineKind.Cloud)
+        {
+            _engineHost.Stop();
+            var runtime = _modelRuntime;
+            if (runtime != null && runtime.IsLoaded) runtime.Unload();
+        }
+        if (options.Enabled) ScheduleWarmup(options);
+    }
+
+    /// <summary>
+    /// Loads the Turbo model, or starts the voice server, ahead of the first line. Only one warmup
+    /// is scheduled at a time; nothing is scheduled when the chosen engine is not installed.
+    /// </summary>
+    private void ScheduleWarmup(SubtitleTtsOptions options)
+    {
+        if (_disposed) return;
+        var kind = ToEngineKind(options.Engine);
+        bool warmTurbo = kind == TtsEngineKind.Cloud && options.VieNeuTier == VieNeuQualityTier.High && TurboFeature.IsEnabled
+            && _voiceRuntimeInstaller.IsTurboInstalled && _modelRuntime != null && !_modelRuntime.IsLoaded;
+        bool startServer = kind == TtsEngineKind.Piper && _dependencyInstaller.IsInstalled && _serverProcess == null;
+        if (!warmTurbo && !startServer) return;
+        if (Interlocked.CompareExchange(ref _warmupScheduled, 1, 0) != 0) return;
+        _ = Task.Run(() => EnsureWarmupAsync(warmTurbo, false, startServer));
+    }
+
+    /// <summary>
+    /// One pump per lane. A request that was shed or belongs to an old epoch is dropped; otherwise
+    /// it is synthesized and handed to the lane's playback loop. A streamed clip is handed over at
+    /// pre-roll, and the pump waits for its synthesis to end before taking the next request.
+    /// Every path that drops a request completes its ticket and releases its overlap cue.
+    /// </summary>
+    private async Task RunSynthesisPumpAsync(SynthLane lane, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await foreach (var request in lane.SynthChannel.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+            {
+                if (request.Ticket.IsCompleted) continue;
+                if (!IsCurrentEpoch(request.IsQuickNarration, request.Epoch) || request.EpochToken.IsCancellationRequested)
+                {
+                    DropRequest(request);
+                    continue;
+                }
+
+                Volatile.Write(ref lane.LastActivityTicks, Environment.TickCount64);
+                Interlocked.Increment(ref _activeSynthesisCount);
+                try
+                {
+                    if (request.WaitBeforeSynthTask != null)
+                    {
+                        await request.WaitBeforeSynthTask.WaitAsync(request.EpochToken).ConfigureAwait(false);
+                    }
+                    var clip = await SynthesizeClipAsync(lane, request).ConfigureAwait(false);
+                    request.NextTurnSynthCue?.TrySetResult(true);
+                    if (clip == null)
+                    {
+                        DropRequest(request);
+                        continue;
+                    }
+                    if (request.Ticket.IsCompleted || !IsCurrentEpoch(request.IsQuickNarration, request.Epoch))
+                    {
+                        clip.StreamingSession?.AbortStream();
+                        DropRequest(request);
+                        continue;
+                    }
+                    await lane.PlayChannel.Writer.WriteAsync(clip, request.EpochToken).ConfigureAwait(false);
+                    if (clip.StreamingSession != null)
+                    {
+                        await clip.StreamingSession.SynthFinished.Task.ConfigureAwait(false);
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    DropRequest(request);
+                }
+                catch (Exception ex)
+                {
+                    DropRequest(request);
+                    RaiseDiagnostic("TTS: synthesis failed: " + ex.Message);
+                }
+                finally
+                {
+                    request.NextTurnSynthCue?.TrySetResult(true);
+                    Interlocked.Decrement(ref _activeSynthesisCount);
+                    MarkActivity();
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (ChannelClosedException)
+        {
+        }
+    }
+
+    private static void DropRequest(SynthesisRequest request)
+    {
+        request.Ticket.TryComplete();
+        request.NextTurnOverlapCue?.TrySetResult(true);
+    }
+
+    /// <summary>
+    /// Engine order: the Turbo runtime for the offline voices on the Turbo tier (streamed when
+    /// CanStreamTurbo allows), the voice server for the neural voices, and the Windows system
+    /// voice for everything else and whenever the chosen engine gives no audio. Returns null when
+    /// no engine produced audio.
+    /// </summary>
+    private async Task<PreparedAudioClip?> SynthesizeClipAsync(SynthLane lane, SynthesisRequest request)
+    {
+        var options = request.Options;
+        var token = request.EpochToken;
+        var kind = options.EnableMultiCharacterVoices ? request.Voice.EngineKind : ToEngineKind(options.Engine);
+        double speed = Math.Clamp(options.SpeechRate, 0.5, 2.5);
+        // With lines waiting, the next ones are read faster by the catch-up percentage.
+        if (options.AutoSpeedUpLongLines && Volatile.Read(ref lane.QueuedCount) > 1)
+        {
+            speed *= 1d + Math.Clamp(options.QueueCatchUpPercent, 0, 100) / 100d;
+        }
+
+        var runtime = _modelRuntime;
+        if (kind == TtsEngineKind.Cloud && options.VieNeuTier == VieNeuQualityTier.High && TurboFeature.IsEnabled
+            && runtime != null && _voiceRuntimeInstaller.IsTurboInstalled)
+        {
+            string voiceName = VoiceNameFormatter.ResolveTurboVoiceName(request.Voice.Id);
+            double turboSpeed = speed * VoiceNameFormatter.GetTurboSpeedFactor(voiceName);
+            if (CanStreamTurbo(request))
+            {
+                var session = new StreamingPcmSession(TurboSampleRate, turboSpeed);
+                _ = StreamTurboAsync(runtime, session, request.Text, voiceName, turboSpeed, request.SequenceNumber, token);
+                if (await session.PreRollReady.Task.WaitAsync(token).ConfigureAwait(false))
+                {
+                    return CreateClip(request, Array.Empty<byte>(), "audio/pcm", EstimateDurationSeconds(request.Text, turboSpeed), session);
+                }
+                session.AbortStream();
+                if (!_streamingFallbackReported)
+                {
+                    _streamingFallbackReported = true;
+                    RaiseDiagnostic("TTS: Turbo streaming gave no audio; whole lines are synthesized instead.");
+                }
+            }
+            byte[]? turboWav = await RunWithSynthesisSlotAsync(
+                () => runtime.Synthesize(request.Text, voiceName, turboSpeed, true, token, 1d, request.SequenceNumber), token).ConfigureAwait(false);
+            if (turboWav is { Length: > 44 })
+            {
+                return CreateClip(request, turboWav, "audio/wav", WaveDurationSeconds(turboWav, request.Text, turboSpeed), null);
+            }
+        }
+
+        if (kind == TtsEngineKind.Piper && _dependencyInstaller.IsInstalled)
+        {
+            byte[]? serverWav = await RunWithSynthesisSlotAsync(() => SynthesizeWithServerAsync(request.Text, token), token).ConfigureAwait(false);
+            if (serverWav != null)
+            {
+                return CreateClip(request, serverWav, "audio/wav", WaveDurationSeconds(serverWav, request.Text, speed), null);
+            }
+        }
+
+        if (!IsEngineInstalled(kind) && !_engineMissingReported)
+        {
+            _engineMissingReported = true;
+            RaiseDiagnostic("TTS: the selected voice engine is not installed; the Windows voice reads the lines.");
+        }
+        byte[]? systemWav = await RunWithSynthesisSlotAsync(() => SynthesizeWithSystemVoiceAsync(request.Text, speed, request.Voice, token), token).ConfigureAwait(false);
+        return systemWav == null ? null : CreateClip(request, systemWav, "audio/wav", WaveDurationSeconds(systemWav, request.Text, speed), null);
+    }
+
+    private static PreparedAudioClip CreateClip(SynthesisRequest request, byte[] bytes, string mimeType, double estimatedDurationSeconds, StreamingPcmSession? session)
+    {
+        return new PreparedAudioClip(bytes, mimeType, request.Text, request.LaneKey, estimatedDurationSeconds, request.Options, request.ForceFlushBeforeClip,
+            request.Epoch, request.EnqueuedUtc, request.EpochToken, request.Ticket, request.WaitBeforePlayTask, request.NextTurnOverlapCue,
+            request.IsQuickNarration, session);
+    }
+
+    /// <summary>
+    /// Streams one line into the session. Aborting the session cancels the engine's synthesis;
+    /// the session is completed whatever the outcome, so its waiters always resume.
+    /// </summary>
+    private async Task StreamTurboAsync(ITtsEngine runtime, StreamingPcmSession session, string text, string voiceName, double speed, long sequence, CancellationToken cancellationToken)
+    {
+        bool ok = false;
+        double duration = 0d;
+        session.RegisterAbortCallback(runtime.Cancel);
+        try
+        {
+            var result = await RunWithSynthesisSlotAsync(
+                () => runtime.SynthesizeStreaming(text, voiceName, speed, (pcm, _) => session.AddPcm(pcm), cancellationToken, sequence), cancellationToken).ConfigureAwait(false);
+            ok = result.Ok;
+            duration = result.DurationSeconds;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            RaiseDiagnostic("TTS: Turbo synthesis failed: " + ex.Message);
+        }
+        finally
+        {
+            session.ClearAbortCallback();
+            session.CompleteStream(ok, duration);
+        }
+    }
+
+    /// <summary>
+    /// The voice server reads one line of text on stdin and answers with raw 16-bit mono PCM on
+    /// stdout at the config's sample rate; the answer ends when the output pauses. Returns null
+    /// when the server cannot start or says nothing.
+    /// </summary>
+    private async Task<byte[]?> SynthesizeWithServerAsync(string text, CancellationToken cancellationToken)
+    {
+        await _serverProcessGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var process = EnsureServerProcess();
+            if (process == null) return null;
+            var output = GetServerOutput(process);
+            while (output.Reader.TryRead(out _))
+            {
+            }
+            await process.StandardInput.WriteLineAsync(text.Replace('\r', ' ').Replace('\n', ' ').AsMemory(), cancellationToken).ConfigureAwait(false);
+            await process.StandardInput.FlushAsync(cancellationToken).ConfigureAwait(false);
+
+            using var pcm = new MemoryStream();
+            // The first audio may take a while (model load); after that a 400 ms pause ends the line.
+            int waitMs = 20000;
+            while (true)
+            {
+                using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                wait.CancelAfter(waitMs);
+                bool more;
+                try
+                {
+                    more = await output.Reader.WaitToReadAsync(wait.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
+                if (!more) break;
+                while (output.Reader.TryRead(out var chunk))
+                {
+                    pcm.Write(chunk, 0, chunk.Length);
+                }
+                waitMs = 400;
+            }
+            // An odd trailing byte would split a sample, so it is dropped.
+            int length = (int)(pcm.Length & ~1L);
+            return length == 0 ? null : BuildWaveFile(pcm.GetBuffer().AsSpan(0, length).ToArray(), _serverSampleRate, 1);
+        }
+        finally
+        {
+            try { _serverProcessGate.Release(); } catch (ObjectDisposedException) { }
+        }
+    }
+
+    /// <summary>
+    /// One reader per server process copies its stdout into a channel (and drains stderr), so a
+    /// line's wait can time out without leaving a read pending on the pipe. Called under
+    /// _serverProcessGate.
+    /// </summary>
+    private Channel<byte[]> GetServerOutput(Process process)
+    {
+        if (_serverOutput != null && ReferenceEquals(_serverOutputProcess, process))
+        {
+            return _serverOutput;
+        }
+        var channel = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = true });
+        _serverOutput = channel;
+        _serverOutputProcess = process;
+        _ = Task.Run(async () =>
+        {
+            var buffer = new byte[8192];
+            try
+            {
+                var stdout = process.StandardOutput.BaseStream;
+                int read;
+                while ((read = await stdout.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+                {
+                    channel.Writer.TryWrite(buffer.AsSpan(0, read).ToArray());
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                channel.Writer.TryComplete();
+            }
+        });
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (await process.StandardError.ReadLineAsync().ConfigureAwait(false) != null)
+                {
+                }
+            }
+            catch
+            {
+            }
+        });
+        return channel;
+    }
+
+    /// <summary>
+    /// The Windows voice of the provided language (the whole list when none matches), the one of
+    /// the line's gender first. The voice's Hz offset becomes a relative pitch around 1.
+    /// </summary>
+    private async Task<byte[]?> SynthesizeWithSystemVoiceAsync(string text, double speed, TtsVoiceSpec voice, CancellationToken cancellationToken)
+    {
+        try
+        {
+            using var synthesizer = new SpeechSynthesizer();
+            string language = _languageProvider?.Invoke() ?? string.Empty;
+            var voices = SpeechSynthesizer.AllVoices
+                .Where(v => language.Length == 0 || v.Language.StartsWith(language, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            var wantedGender = voice.Gender == PS5Translator.Core.Tts.VoiceGender.Male
+                ? Windows.Media.SpeechSynthesis.VoiceGender.Male
+                : Windows.Media.SpeechSynthesis.VoiceGender.Female;
+            var systemVoice = voices.FirstOrDefault(v => v.Gender == wantedGender) ?? voices.FirstOrDefault();
+            if (systemVoice != null)
+            {
+                synthesizer.Voice = systemVoice;
+            }
+            synthesizer.Options.SpeakingRate = Math.Clamp(speed, 0.5, 6d);
+            synthesizer.Options.AudioPitch = Math.Clamp(voice.PitchFactor + voice.PitchHzOffset / 100d, 0d, 2d);
+            using var stream = await synthesizer.SynthesizeTextToStreamAsync(text).AsTask(cancellationToken).ConfigureAwait(false);
+            using var input = stream.AsStreamForRead();
+            using var wav = new MemoryStream();
+            await input.CopyToAsync(wav, cancellationToken).ConfigureAwait(false);
+            return wav.Length > 44 ? wav.ToArray() : null;
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            RaiseDiagnostic("TTS: the Windows voice failed: " + ex.Message);
+            return null;
+        }
+    }
+
+    /// <summary>Roughly 14 characters a second at speed 1, never under 0.6 s.</summary>
+    private static double EstimateDurationSeconds(string text, double speed)
+    {
+        return Math.Max(0.6, text.Length / (14d * Math.Max(0.1, speed)));
+    }
+
+    /// <summary>
+    /// Data length over the byte rate of a canonical WAV header; an unreadable header falls back
+    /// to the text estimate.
+    /// </summary>
+    private static double WaveDurationSeconds(byte[] wav, string text, double speed)
+    {
+        if (wav.Length > 44 && wav[0] == (byte)'R' && wav[1] == (byte)'I' && wav[2] == (byte)'F' && wav[3] == (byte)'F')
+        {
+            int byteRate = BitConverter.ToInt32(wav, 28);
+            if (byteRate > 0) return (wav.Length - 44) / (double)byteRate;
+        }
+        return EstimateDurationSeconds(text, speed);
+    }
+
+    /// <summary>
+    /// One loop per lane plays its clips in order. Each clip waits for the previous turn's cue,
+    /// then plays under a shed guard that TrimQueuedClips and resets can trip. With TV routing on
+    /// and audio clients connected, a whole clip goes to the LAN server instead of the speakers.
+    /// </summary>
+    private async Task RunPlaybackLoopAsync(SynthLane lane, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await foreach (var clip in lane.PlayChannel.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+            {
+                if (clip.Ticket.IsCompleted || !IsCurrentEpoch(clip.IsQuickNarration, clip.Epoch) || clip.EpochToken.IsCancellationRequested)
+                {
+                    clip.StreamingSession?.AbortStream();
+                    clip.Ticket.TryComplete();
+                    clip.NextTurnOverlapCue?.TrySetResult(true);
+                    continue;
+                }
+
+                var shed = new ClipShedGuard(clip);
+                Volatile.Write(ref lane.CurrentShed, shed);
+                try
+                {
+                    using var stop = CancellationTokenSource.CreateLinkedTokenSource(clip.EpochToken, shed.ShedToken);
+                    if (clip.WaitBeforePlayTask != null)
+                    {
+                        await clip.WaitBeforePlayTask.WaitAsync(stop.Token).ConfigureAwait(false);
+                    }
+                    Volatile.Write(ref lane.LastActivityTicks, Environment.TickCount64);
+                    await PlayClipAsync(lane, clip, stop.Token, shed.ShedToken).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    RaiseDiagnostic("TTS: playback failed: " + ex.Message);
+                }
+                finally
+                {
+                    Interlocked.CompareExchange(ref lane.CurrentShed, null, shed);
+                    // A stream still being synthesized is stopped; a finished one is left alone so its
+                    // abort callback cannot cancel the engine's next line.
+                    if (clip.StreamingSession != null && !clip.StreamingSession.SynthFinished.Task.IsCompleted)
+                    {
+                        clip.StreamingSession.AbortStream();
+                    }
+                    clip.Ticket.TryComplete();
+                    clip.NextTurnOverlapCue?.TrySetResult(true);
+                    shed.Dispose();
+                    MarkActivity();
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (ChannelClosedException)
+        {
+        }
+    }
+
+    private async Task PlayClipAsync(SynthLane lane, PreparedAudioClip clip, CancellationToken stopToken, CancellationToken shedToken)
+    {
+        float volume = (float)Math.Clamp(clip.Options.Volume, 0d, 2d);
+        var lanServer = _lanServerProvider?.Invoke();
+        if (clip.StreamingSession == null && clip.Bytes.Length > 0 && clip.Options.RouteAudioToTv
+            && lanServer != null && lanServer.IsRunning && lanServer.AudioClientCount > 0)
+        {
+            await lanServer.EnqueueAudioClip(clip.Bytes, clip.MimeType, clip.Text, clip.ForceFlushBeforeClip, lane.Key, stopToken).ConfigureAwait(false);
+            OnClipStarted(clip);
+            await Task.Delay(TimeSpan.FromSeconds(Math.Max(0.2, clip.EstimatedDurationSeconds)), stopToken).ConfigureAwait(false);
+            return;
+        }
+
+        Func<bool> onSlotAcquired = () => !clip.Ticket.IsCompleted && IsCurrentEpoch(clip.IsQuickNarration, clip.Epoch);
+        Action onPlaybackStarted = () => OnClipStarted(clip);
+        if (clip.StreamingSession != null)
+        {
+            var session = clip.StreamingSession;
+            await PlayProviderAsync(lane.Key, () => (new SoftKneeVolumeSampleProvider(session.Buffer.ToSampleProvider(), volume), null), volume,
+                clip.ForceFlushBeforeClip, clip.EstimatedDurationSeconds, onSlotAcquired, onPlaybackStarted, clip.EpochToken, shedToken).ConfigureAwait(false);
+        }
+        else if (clip.MimeType.EndsWith("wav", StringComparison.OrdinalIgnoreCase))
+        {
+            await PlayWaveAudioAsync(lane.Key, clip.Bytes, volume, clip.ForceFlushBeforeClip, clip.EstimatedDurationSeconds, onSlotAcquired, onPlaybackStarted, clip.EpochToken, shedToken).ConfigureAwait(false);
+        }
+        else
+        {
+            await PlayCompressedAudioAsync(lane.Key, clip.Bytes, volume, clip.ForceFlushBeforeClip, clip.EstimatedDurationSeconds, onSlotAcquired, onPlaybackStarted, clip.EpochToken, shedToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Marks the start, keeps the busy window open for the clip, and lets the next turn begin a
+    /// little before this clip ends.
+    /// </summary>
+    private void OnClipStarted(PreparedAudioClip clip)
+    {
+        Interlocked.Exchange(ref _lastPlaybackStartTicks, Environment.TickCount64);
+        ExtendPlaybackBusyWindow(clip.EstimatedDurationSeconds);
+        if (clip.NextTurnOverlapCue != null && clip.StreamingSession == null)
+        {
+            _ = SignalCueAfterDelayAsync(clip.NextTurnOverlapCue, (int)(clip.EstimatedDurationSeconds * 1000d) - TurnOverlapLeadMs, clip.EpochToken);
+        }
+    }
+
+    private Task PlayStreamAsync(string laneKey, Func<WaveStream> streamFactory, float volume, bool forceFlush, double estimatedDurationSeconds, Func<bool> onSlotAcquired, Action onPlaybackStarted, CancellationToken cancellationToken, CancellationToken shedToken)
+    {
+        return PlayProviderAsync(laneKey, () =>
+        {
+            var stream = OpenValidatedStream(streamFactory);
+            return (CreateVolumeProvider(stream, volume), stream);
+        }, volume, forceFlush, estimatedDurationSeconds, onSlotAcquired, onPlaybackStarted, cancellationToken, shedToken);
+    }
+
+    /// <summary>
+    /// Takes a playback slot, opens the source, starts a player (WASAPI, else WaveOut) and waits
+    /// until it stops, is cancelled or shed, or runs far past its estimate. The handle and the
+    /// source are released on every path; a stale clip (onSlotAcquired false) plays nothing.
+    /// </summary>
+    private async Task PlayProviderAsync(string laneKey, Func<(SoftKneeVolumeSampleProvider Provider, IDisposable? Source)> open, float volume, bool forceFlush, double estimatedDurationSeconds, Func<bool> onSlotAcquired, Action onPlaybackStarted, CancellationToken cancellationToken, CancellationToken shedToken)
+    {
+        await _playbackSlot.WaitAsync(cancellationToken).ConfigureAwait(false);
+        IDisposable? source = null;
+        PlaybackHandle? handle = null;
+        try
+        {
+            if (!onSlotAcquired() || shedToken.IsCancellationRequested) return;
+            var opened = open();
+            source = opened.Source;
+            var (created, done) = CreatePlayer(laneKey, opened.Provider, volume, out string? fallbackReason);
+            if (fallbackReason != null && !_wasapiFallbackReported)
+            {
+                _wasapiFallbackReported = true;
+                RaiseDiagnostic("TTS: WASAPI output unavailable, using WaveOut: " + fallbackReason);
+            }
+            if (created == null || done == null) return;
+
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, shedToken);
+            if (!TryStartPlayback(created, forceFlush, stop.Token, out _, out Exception? playError))
+            {
+                if (playError != null) throw playError;
+                return;
+            }
+            handle = created;
+            onPlaybackStarted();
+            using (stop.Token.Register(() => done.TrySetResult(false)))
+            {
+                var limit = TimeSpan.FromSeconds(Math.Clamp(estimatedDurationSeconds * 3d + 10d, 10d, 600d));
+                try
+                {
+                    await done.Task.WaitAsync(limit).ConfigureAwait(false);
+                }
+                catch (TimeoutException)
+                {
+                }
+            }
+        }
+        finally
+        {
+            if (handle != null)
+            {
+                lock (_playbackLock)
+                {
+                    if (_activePlaybacks.Remove(handle)) ReleasePlayback(handle);
+                }
+            }
+            try { source?.Dispose(); } catch { }
+            try { _playbackSlot.Release(); } catch (ObjectDisposedException) { }
+        }
+    }
+
+    /// <summary>
+    /// WASAPI shared mode plays the device mix format: the clip is resampled to its rate and
+    /// mapped to its channel count (a mono clip goes to both front channels).
+    /// </summary>
+    private static ISampleProvider ConvertToMixFormat(SoftKneeVolumeSampleProvider provider, WaveFormat mixFormat)
+    {
+        ISampleProvider output = provider;
+        if (output.WaveFormat.SampleRate != mixFormat.SampleRate)
+        {
+            output = new WdlResamplingSampleProvider(output, mixFormat.SampleRate);
+        }
+        int channels = output.WaveFormat.Channels;
+        if (channels != mixFormat.Channels)
+        {
+            output = CreateChannelMap(output, mixFormat.Channels, channels >= 2 ? 1 : 0);
+        }
+        return output;
+    }
+
+    /// <summary>
+    /// WaveOut takes the clip as is, or resampled when a rate is given; more than two channels
+    /// are folded to the front pair.
+    /// </summary>
+    private static ISampleProvider ConvertForWaveOut(SoftKneeVolumeSampleProvider provider, int? sampleRate)
+    {
+        ISampleProvider output = provider;
+        if (sampleRate.HasValue && output.WaveFormat.SampleRate != sampleRate.Value)
+        {
+            output = new WdlResamplingSampleProvider(output, sampleRate.Value);
+        }
+        if (output.WaveFormat.Channels > 2)
+        {
+            output = CreateChannelMap(output, 2, 1);
+        }
+        return output;
+    }
+
+    private static bool TryGetRenderEndpointId(out string? endpointId, out string? error)
+    {
+        endpointId = null;
+        error = null;
+        try
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            endpointId = device.ID;
+            return !string.IsNullOrEmpty(endpointId);
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return false;
+        }
+    }
+
     private static SoftKneeVolumeSampleProvider CreateVolumeProvider(WaveStream stream, float volume)
     {
         return new SoftKneeVolumeSampleProvider(stream.ToSampleProvider(), volume);
@@ -1147,6 +1943,41 @@ public sealed partial class SubtitleSpeaker : IDisposable
     private Task StartPlaybackLoop(SynthLane lane)
     {
         return RunPlaybackLoopAsync(lane, _disposeCts.Token);
+    }
+
+    private sealed class TurnSequencer
+    {
+        private readonly object _sync = new object();
+        private TaskCompletionSource<bool>? _lastCue;
+
+        /// <summary>
+        /// Each turn waits for the cue of the turn before it (none for the first) and gets the cue
+        /// the next turn will wait for.
+        /// </summary>
+        public (Task? WaitBeforePlay, TaskCompletionSource<bool> NextCue) Next()
+        {
+            var cue = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            lock (_sync)
+            {
+                Task? wait = _lastCue?.Task;
+                _lastCue = cue;
+                return (wait, cue);
+            }
+        }
+
+        /// <summary>
+        /// Releases the last turn's cue, so a new turn does not wait on turns being dropped.
+        /// </summary>
+        public void Reset()
+        {
+            TaskCompletionSource<bool>? cue;
+            lock (_sync)
+            {
+                cue = _lastCue;
+                _lastCue = null;
+            }
+            cue?.TrySetResult(true);
+        }
     }
 
     private sealed class TurnTicket

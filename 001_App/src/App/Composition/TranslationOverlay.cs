@@ -10,6 +10,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.Modules.ScreenAr;
+using ScreenTranslation;
 using static App.Composition.CaptureCardSource;
 
 namespace App.Composition;
@@ -185,7 +186,7 @@ public sealed class TranslationOverlay
     {
         for (int i = 0; i < surfaces.Count; i++)
         {
-            if (surfaces[i].Kind != ScreenArSurfaceKind.OcrChip)
+            if (surfaces[i].Kind != ScreenArSurfaceKind.Curved)
             {
                 return true;
             }
@@ -214,7 +215,7 @@ public sealed class TranslationOverlay
         for (int i = 0; i < surfaces.Count; i++)
         {
             ScreenSurface surface = surfaces[i];
-            if (surface.Kind != ScreenArSurfaceKind.OcrChip)
+            if (surface.Kind != ScreenArSurfaceKind.Curved)
             {
                 DrawTranslatedBlocks(dc, surface.Blocks, width, height, pixelsPerDip, surface.IsOfflineDocument);
             }
@@ -241,7 +242,7 @@ public sealed class TranslationOverlay
     {
         for (int i = 0; i < surfaces.Count; i++)
         {
-            if (surfaces[i].Kind == ScreenArSurfaceKind.OcrChip)
+            if (surfaces[i].Kind == ScreenArSurfaceKind.Curved)
             {
                 return surfaces[i];
             }
@@ -343,12 +344,12 @@ public sealed class TranslationOverlay
         int stride = pixelWidth * 4;
         int length = stride * pixelHeight;
         byte[] pixels = new byte[length];
-        WarpRenderer.A(sourcePixels.AsSpan(0, sourceLength), sourceWidth, sourceHeight, sourceStride, pixels.AsSpan(0, length), pixelWidth, pixelHeight, stride, warp);
+        ScreenArTextAnalyzer.WarpBilinear(sourcePixels.AsSpan(0, sourceLength), sourceWidth, sourceHeight, sourceStride, pixels.AsSpan(0, length), pixelWidth, pixelHeight, stride, warp);
         Commit(surface.EpochId, contentHash, pixels, pixelWidth, pixelHeight, stride, blockLeft, blockTop, blockWidth, blockHeight, offsetX, offsetY, scale, image, transform);
         return true;
     }
 
-    private byte[] RenderSource(IReadOnlyList<ScreenBlock> blocks, int width, int height, out int stride, out int length)
+    private byte[] RenderSource(IReadOnlyList<ScreenTextBlock> blocks, int width, int height, out int stride, out int length)
     {
         DrawingVisual drawingVisual = new DrawingVisual();
         using (DrawingContext dc = drawingVisual.RenderOpen())
@@ -366,7 +367,7 @@ public sealed class TranslationOverlay
         return pixels;
     }
 
-    private static bool TryComputeWarp(NormalizedQuad quad, double width, double height, double left, double top, double scale, int sourceWidth, int sourceHeight, out WarpMatrix warp)
+    private static bool TryComputeWarp(NormalizedQuad quad, double width, double height, double left, double top, double scale, int sourceWidth, int sourceHeight, out Homography warp)
     {
         // Corners are moved into the image's local origin and converted to device pixels, so the
         // warp maps source pixels directly onto the bitmap's pixel grid.
@@ -378,14 +379,14 @@ public sealed class TranslationOverlay
         double y2 = (quad.Y2 * height - top) * scale;
         double x3 = (quad.X3 * width - left) * scale;
         double y3 = (quad.Y3 * height - top) * scale;
-        if (!WarpMath.A(sourceWidth, sourceHeight, x0, y0, x1, y1, x2, y2, x3, y3, out var matrix))
+        if (!BubbleLayout.TryComputeHomographyCoarse(sourceWidth, sourceHeight, x0, y0, x1, y1, x2, y2, x3, y3, out var matrix))
         {
             // On failure the identity matrix is returned only to satisfy the out parameter;
             // Present collapses the image instead of drawing.
-            warp = WarpMatrix.Identity;
+            warp = Homography.Identity;
             return false;
         }
-        return matrix.A(out warp);
+        return matrix.TryInvert(out warp);
     }
 
     private void Commit(long epochId, int contentHash, byte[] pixels, int pixelWidth, int pixelHeight, int stride, double left, double top, double width, double height, double offsetX, double offsetY, double scale, Image image, TranslateTransform transform)
@@ -429,7 +430,7 @@ public sealed class TranslationOverlay
         for (int i = 0; i < surfaces.Count; i++)
         {
             ScreenSurface surface = surfaces[i];
-            if (surface.Kind == ScreenArSurfaceKind.OcrChip)
+            if (surface.Kind == ScreenArSurfaceKind.Curved)
             {
                 continue;
             }
@@ -437,8 +438,8 @@ public sealed class TranslationOverlay
             hashCode.Add(surface.Blocks.Count);
             for (int j = 0; j < surface.Blocks.Count; j++)
             {
-                ScreenBlock block = surface.Blocks[j];
-                if (block.A())
+                ScreenTextBlock block = surface.Blocks[j];
+                if (block.HasRenderableText())
                 {
                     hashCode.Add(block.TranslatedVi);
                     hashCode.Add(block.TrailingEmoji);
@@ -462,7 +463,7 @@ public sealed class TranslationOverlay
     /// Only text and source tier are hashed. Placement comes from PlaneQuad and the sway offset on
     /// every call.
     /// </summary>
-    private static int ComputeContentHash(IReadOnlyList<ScreenBlock> blocks)
+    private static int ComputeContentHash(IReadOnlyList<ScreenTextBlock> blocks)
     {
         HashCode hashCode = default(HashCode);
         for (int i = 0; i < blocks.Count; i++)
@@ -473,7 +474,7 @@ public sealed class TranslationOverlay
         return hashCode.ToHashCode();
     }
 
-    public static void DrawTranslatedBlocks(DrawingContext dc, IReadOnlyList<ScreenBlock> blocks, double width, double height, double pixelsPerDip, bool isOfflineDocument = false)
+    public static void DrawTranslatedBlocks(DrawingContext dc, IReadOnlyList<ScreenTextBlock> blocks, double width, double height, double pixelsPerDip, bool isOfflineDocument = false)
     {
         // All UiCode blocks share one font size, the smallest that fits any of them, so they
         // render uniformly. Zero means there are none, and each block falls back to its own
@@ -481,8 +482,8 @@ public sealed class TranslationOverlay
         double uiCodeFontSize = ComputeUiCodeFontSize(blocks, width, height, pixelsPerDip);
         for (int i = 0; i < blocks.Count; i++)
         {
-            ScreenBlock block = blocks[i];
-            if (!block.A())
+            ScreenTextBlock block = blocks[i];
+            if (!block.HasRenderableText())
             {
                 continue;
             }
@@ -491,8 +492,8 @@ public sealed class TranslationOverlay
             bool hasErase = !block.EraseBounds.IsEmpty && block.EraseBounds.Width > 0.0005 && block.EraseBounds.Height > 0.0005;
             Rect eraseRect = hasErase ? new Rect(block.EraseBounds.X * width, block.EraseBounds.Y * height, Math.Max(4.0, block.EraseBounds.Width * width), Math.Max(4.0, block.EraseBounds.Height * height)) : Rect.Empty;
             Rect textRect = new Rect(block.Bounds.X * width, block.Bounds.Y * height, Math.Max(4.0, block.Bounds.Width * width), Math.Max(4.0, block.Bounds.Height * height));
-            bool isUiCode = block.BlockKind == ScreenArBlockKind.UiCode;
-            bool softBackdrop = isUiCode || (isOfflineDocument && block.BlockKind == ScreenArBlockKind.Paragraph);
+            bool isUiCode = block.BlockKind == ScreenArBlockKind.Shape;
+            bool softBackdrop = isUiCode || (isOfflineDocument && block.BlockKind == ScreenArBlockKind.Container);
             // The backdrop is drawn before the text so it covers the original glyphs. UiCode and
             // offline paragraphs get a slightly translucent, rounder backdrop.
             if (hasErase)
@@ -505,7 +506,7 @@ public sealed class TranslationOverlay
             SolidColorBrush foreground = new SolidColorBrush(Color.FromArgb(255, block.Backdrop.Foreground.R, block.Backdrop.Foreground.G, block.Backdrop.Foreground.B));
             foreground.Freeze();
             string text = ((!string.IsNullOrEmpty(block.TrailingEmoji)) ? (block.TranslatedVi + " " + block.TrailingEmoji) : block.TranslatedVi);
-            bool multiLine = block.BlockKind == ScreenArBlockKind.Dialogue || block.BlockKind == ScreenArBlockKind.Narration || isUiCode || block.MaxLines > 1;
+            bool multiLine = block.BlockKind == ScreenArBlockKind.Label || block.BlockKind == ScreenArBlockKind.Button || isUiCode || block.MaxLines > 1;
             Typeface typeface = (block.IsBold ? BoldTypeface : (isUiCode ? RegularTypeface : SemiBoldTypeface));
             TextAlignment textAlign = ToTextAlignment(block.TextAlign);
             double paddingX = (isUiCode ? 4.0 : 2.0);
@@ -514,7 +515,7 @@ public sealed class TranslationOverlay
             double maxHeight = Math.Max(8.0, textRect.Height - paddingY * 2.0);
             // Sfx blocks and blocks starting in the bottom 12 percent of the frame may shrink to
             // half their base size in FitText.
-            bool isSmallPrint = block.BlockKind == ScreenArBlockKind.Sfx || block.Bounds.Y >= 0.88;
+            bool isSmallPrint = block.BlockKind == ScreenArBlockKind.Image || block.Bounds.Y >= 0.88;
             double lineHeightFactor = (isUiCode ? 1.3 : 1.26);
             FormattedText formattedText;
             if (isUiCode && uiCodeFontSize > 0.0)
@@ -546,7 +547,7 @@ public sealed class TranslationOverlay
         }
     }
 
-    private static double ComputeUiCodeFontSize(IReadOnlyList<ScreenBlock> blocks, double width, double height, double pixelsPerDip)
+    private static double ComputeUiCodeFontSize(IReadOnlyList<ScreenTextBlock> blocks, double width, double height, double pixelsPerDip)
     {
         // For example, on a 1080-DIP frame the range is 15.98 down to 10.58.
         double maxFontSize = Math.Clamp(height * 0.0148, 11.5, 21.0);
@@ -555,8 +556,8 @@ public sealed class TranslationOverlay
         bool found = false;
         for (int i = 0; i < blocks.Count; i++)
         {
-            ScreenBlock block = blocks[i];
-            if (block.BlockKind != ScreenArBlockKind.UiCode || !block.A())
+            ScreenTextBlock block = blocks[i];
+            if (block.BlockKind != ScreenArBlockKind.Shape || !block.HasRenderableText())
             {
                 continue;
             }
@@ -595,7 +596,7 @@ public sealed class TranslationOverlay
         return fontSize;
     }
 
-    private static LinearGradientBrush CreateBackdropBrush(BlockBackdrop backdrop, Rect rect, byte alpha = byte.MaxValue)
+    private static LinearGradientBrush CreateBackdropBrush(BackdropSample backdrop, Rect rect, byte alpha = byte.MaxValue)
     {
         LinearGradientBrush linearGradientBrush;
         // Wide backdrops (more than 2.2:1) get a left-to-right gradient; others get a diagonal
@@ -813,7 +814,7 @@ public sealed class TranslationOverlay
         public int sourceWidth;
         public int sourceHeight;
         public int sourceStride;
-        public WarpMatrix warp;
+        public Homography warp;
         public Dispatcher dispatcher;
         public long epochId;
         public int contentHash;
@@ -849,7 +850,7 @@ public sealed class TranslationOverlay
                 {
                     owner.warpBuffer = new byte[length];
                 }
-                WarpRenderer.A(sourcePixels.AsSpan(0, sourceLength), sourceWidth, sourceHeight, sourceStride, owner.warpBuffer.AsSpan(0, length), pixelWidth, pixelHeight, stride, warp);
+                ScreenArTextAnalyzer.WarpBilinear(sourcePixels.AsSpan(0, sourceLength), sourceWidth, sourceHeight, sourceStride, owner.warpBuffer.AsSpan(0, length), pixelWidth, pixelHeight, stride, warp);
                 if (Volatile.Read(ref owner.warpGeneration) != epoch)
                 {
                     return;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -16,9 +17,9 @@ namespace App.Composition
 {
     public sealed partial class TtsAndVoicePanel
     {
-        private readonly global::C.EventBus eventBus;
+        private readonly global::Messaging.EventBus eventBus;
 
-        private readonly global::b.TtsOptionMapper optionMapper;
+        private readonly TtsOptionMapper optionMapper;
 
         private readonly TtsModuleHost host;
 
@@ -57,27 +58,93 @@ namespace App.Composition
         private int lastEngineIndex = -1;
 
         /// <summary>
+        /// The panel listens to the speaker's Turbo health alerts for as long as both live.
+        /// </summary>
+        public TtsAndVoicePanel(global::Messaging.EventBus eventBus, TtsOptionMapper optionMapper, TtsModuleHost host, VoiceSettingsView view)
+        {
+            this.eventBus = eventBus;
+            this.optionMapper = optionMapper;
+            this.host = host;
+            this.view = view;
+            host.Voices.OnTurboPerformanceAlert += HandleHealthAlert;
+        }
+
+        /// <summary>
+        /// The TV-routing switch of the options (SaveOptions' RouteAudioToTv slot); a null IsChecked
+        /// counts as off.
+        /// </summary>
+        private bool IsSystemFallbackEnabled()
+        {
+            return view.AutoPlayCheckBox?.IsChecked == true;
+        }
+
+        /// <summary>
+        /// Lists the voices of the engine and tier the controls show, grouped by region (accent)
+        /// and gender, and records that engine and tier for RefreshEngineVisibility. Toggle events
+        /// raised while the list is rebuilt are ignored.
+        /// </summary>
+        public void RebuildVoiceList()
+        {
+            int engineTag = GetSelectedEngineIndex();
+            VieNeuQualityTier tier = GetQualityTier();
+            lastEngineIndex = engineTag;
+            lastQualityTier = tier;
+            if (view.TagList == null)
+            {
+                return;
+            }
+            TtsEngineMode mode = engineTag switch
+            {
+                1 => TtsEngineMode.Neural,
+                2 => TtsEngineMode.Hybrid,
+                3 => TtsEngineMode.Cloud,
+                5 => TtsEngineMode.Offline,
+                _ => TtsEngineMode.Standard,
+            };
+            IReadOnlyList<TtsVoiceSpec> voices = global::App.VoiceNameFormatter.GetVoices(SubtitleSpeaker.ToEngineKind(mode), tier);
+            List<global::ScreenTranslation.RegionVoiceGroup> regions = new List<global::ScreenTranslation.RegionVoiceGroup>();
+            foreach (IGrouping<string, TtsVoiceSpec> region in voices.GroupBy(voice => voice.AccentBadge ?? string.Empty, StringComparer.OrdinalIgnoreCase))
+            {
+                regions.Add(new global::ScreenTranslation.RegionVoiceGroup(
+                    region.Key,
+                    region.Key,
+                    region.Where(voice => voice.Gender == VoiceGender.Male).ToList(),
+                    region.Where(voice => voice.Gender == VoiceGender.Female).ToList(),
+                    region.Where(voice => voice.Gender == VoiceGender.Unknown).ToList()));
+            }
+            suppressVoiceToggle = true;
+            try
+            {
+                view.TagList.ItemsSource = BuildRegionGroups(regions);
+            }
+            finally
+            {
+                suppressVoiceToggle = false;
+            }
+        }
+
+        /// <summary>
         /// The tier is never stored. It is read back from the radios, and Turbo requires both the
         /// feature switch and a checked FemaleVoiceRadio. A null radio or a null IsChecked gives
         /// Normal.
         /// </summary>
         public VieNeuQualityTier GetQualityTier()
         {
-            if (global::c.TurboFeature.IsEnabled && (view.FemaleVoiceRadio?.IsChecked).GetValueOrDefault())
+            if (TurboFeature.IsEnabled && (view.FemaleVoiceRadio?.IsChecked).GetValueOrDefault())
             {
-                return VieNeuQualityTier.Turbo;
+                return VieNeuQualityTier.High;
             }
-            return VieNeuQualityTier.Normal;
+            return VieNeuQualityTier.Standard;
         }
 
         public string GetQualityTierName()
         {
-            return global::b.TtsOptionMapper.ToTierKey(GetQualityTier());
+            return TtsOptionMapper.ToTierKey(GetQualityTier());
         }
 
         public void SetQualityTier(string modeValue)
         {
-            VieNeuQualityTier vieNeuQualityTier = global::b.TtsOptionMapper.ParseTier(modeValue);
+            VieNeuQualityTier vieNeuQualityTier = TtsOptionMapper.ParseTier(modeValue);
             // While this flag is set, OnEngineChanged returns at once, so the radio changes below
             // don't run a second save and refresh. The finally block clears the flag even if
             // setting a radio throws.
@@ -86,11 +153,11 @@ namespace App.Composition
             {
                 if (view.FemaleVoiceRadio != null)
                 {
-                    view.FemaleVoiceRadio.IsChecked = vieNeuQualityTier == VieNeuQualityTier.Turbo;
+                    view.FemaleVoiceRadio.IsChecked = vieNeuQualityTier == VieNeuQualityTier.High;
                 }
                 if (view.MaleVoiceRadio != null)
                 {
-                    view.MaleVoiceRadio.IsChecked = vieNeuQualityTier != VieNeuQualityTier.Turbo;
+                    view.MaleVoiceRadio.IsChecked = vieNeuQualityTier != VieNeuQualityTier.High;
                 }
             }
             finally
@@ -112,7 +179,7 @@ namespace App.Composition
             // The tier is read once, before the refresh calls below, and the event, message and
             // tone all use that value.
             VieNeuQualityTier vieNeuQualityTier = GetQualityTier();
-            if (vieNeuQualityTier == VieNeuQualityTier.Normal && view.StatusBorder != null)
+            if (vieNeuQualityTier == VieNeuQualityTier.Standard && view.StatusBorder != null)
             {
                 view.StatusBorder.Visibility = Visibility.Collapsed;
             }
@@ -124,17 +191,17 @@ namespace App.Composition
             RebuildVoiceList();
             host.OnReset();
             host.OnRefresh();
-            eventBus.Publish(new global::b.QualityTierChangedEvent(global::b.TtsOptionMapper.ToTierKey(vieNeuQualityTier), vieNeuQualityTier == VieNeuQualityTier.Turbo));
+            eventBus.Publish(new global::ScreenTranslation.QualityTier(TtsOptionMapper.ToTierKey(vieNeuQualityTier), vieNeuQualityTier == VieNeuQualityTier.High));
             string status = BuildTierStatus(vieNeuQualityTier, host.Player.IsTurboInstalled, host.Player.IsInstalled);
             // A warning is shown when the data for the chosen tier is missing. Otherwise the tone
             // is informational.
-            TtsModuleStatusTone tone = ((vieNeuQualityTier == VieNeuQualityTier.Turbo && !host.Player.IsTurboInstalled) || (vieNeuQualityTier == VieNeuQualityTier.Normal && !host.Player.IsInstalled)) ? TtsModuleStatusTone.Warning : TtsModuleStatusTone.Info;
+            TtsModuleStatusTone tone = ((vieNeuQualityTier == VieNeuQualityTier.High && !host.Player.IsTurboInstalled) || (vieNeuQualityTier == VieNeuQualityTier.Standard && !host.Player.IsInstalled)) ? TtsModuleStatusTone.Warning : TtsModuleStatusTone.Info;
             host.StatusChanged(status, tone);
         }
 
         private static string BuildTierStatus(VieNeuQualityTier modeValue, bool turboInstalled, bool normalInstalled)
         {
-            if (modeValue == VieNeuQualityTier.Turbo)
+            if (modeValue == VieNeuQualityTier.High)
             {
                 if (!turboInstalled)
                 {
@@ -149,7 +216,7 @@ namespace App.Composition
             return EmbeddedResourceStore.Lookup(1724, 48389, 108, -1332265903);
         }
 
-        private void HandleHealthAlert(global::c.HealthAlert result)
+        private void HandleHealthAlert(global::DictionaryCatalog.RuntimeHealth result)
         {
             if (!result.ShouldAlertUser)
             {
@@ -157,17 +224,17 @@ namespace App.Composition
             }
             bool releaseNativeMemory = result.ShouldReleaseNativeMemory;
             // A blank AlertMessage falls back to the default text for the native-memory case.
-            string message = string.IsNullOrWhiteSpace(result.AlertMessage) ? global::c.HealthAlert.DefaultMessage(releaseNativeMemory) : result.AlertMessage;
+            string message = string.IsNullOrWhiteSpace(result.AlertMessage) ? global::DictionaryCatalog.RuntimeHealth.DefaultMessage(releaseNativeMemory) : result.AlertMessage;
             // Controls may only be touched on the UI thread, so the alert is posted to the
             // dispatcher instead of being shown here.
             host.UiDispatcher.BeginInvoke(new Action(() => ShowTurboHealthAlert(result, message, releaseNativeMemory)));
         }
 
-        private void ShowTurboHealthAlert(global::c.HealthAlert result, string installerMessage, bool installerError)
+        private void ShowTurboHealthAlert(global::DictionaryCatalog.RuntimeHealth result, string installerMessage, bool installerError)
         {
             // The tier is checked again when the queued call runs, because the user may have left
             // Turbo after the alert was raised. Outside Turbo the alert is dropped.
-            if (GetQualityTier() != VieNeuQualityTier.Turbo)
+            if (GetQualityTier() != VieNeuQualityTier.High)
             {
                 return;
             }
@@ -176,7 +243,7 @@ namespace App.Composition
                 view.StatusBorder.Visibility = Visibility.Visible;
             }
             // installerError receives the native-memory flag that HandleHealthAlert passed in.
-            eventBus.Publish(new global::b.TurboHealthEvent(result.ReasonCode, installerMessage, result.AverageRtf, installerError));
+            eventBus.Publish(new global::ScreenTranslation.SynthesisDiagnostic(result.ReasonCode, installerMessage, result.AverageRtf, installerError));
             if (view.StatusLabel != null)
             {
                 view.StatusLabel.Text = installerMessage;
@@ -193,7 +260,7 @@ namespace App.Composition
             host.OnRefresh();
             // The event carries turbo = false, and the same key then drives SetQualityTier, so the
             // radios move to Normal.
-            eventBus.Publish(new global::b.QualityTierChangedEvent(EmbeddedResourceStore.Lookup(193, 6354, 4, -1818877825), false));
+            eventBus.Publish(new global::ScreenTranslation.QualityTier(EmbeddedResourceStore.Lookup(193, 6354, 4, -1818877825), false));
             SetQualityTier(EmbeddedResourceStore.Lookup(193, 6354, 4, -1818877825));
             SelectEngineIndex(5);
             SaveOptions();
@@ -228,7 +295,7 @@ namespace App.Composition
 
         public List<string> GetDisabledVoiceIds()
         {
-            return global::b.TtsOptionMapper.SortVoiceIds(disabledVoiceIds);
+            return TtsOptionMapper.SortVoiceIds(disabledVoiceIds);
         }
 
         public void LoadDisabledVoiceIds(IReadOnlyList<string> persistedDisabledIds)
@@ -236,7 +303,7 @@ namespace App.Composition
             // The whole set is replaced. Ids that TtsOptionMapper does not know are dropped, so
             // stale persisted entries do not survive a load.
             disabledVoiceIds.Clear();
-            foreach (string item in global::b.TtsOptionMapper.FilterKnownVoiceIds(persistedDisabledIds))
+            foreach (string item in TtsOptionMapper.FilterKnownVoiceIds(persistedDisabledIds))
             {
                 disabledVoiceIds.Add(item);
             }
@@ -251,7 +318,7 @@ namespace App.Composition
             // is not an integer gives 0.
             if (view.LanguageComboBox?.SelectedItem is ComboBoxItem comboBoxItem && int.TryParse(comboBoxItem.Tag?.ToString(), out int value))
             {
-                return global::b.TtsOptionMapper.NormalizeEngineTag(value);
+                return TtsOptionMapper.NormalizeEngineTag(value);
             }
             return 0;
         }
@@ -266,7 +333,7 @@ namespace App.Composition
             {
                 return;
             }
-            int num = global::b.TtsOptionMapper.NormalizeEngineTag(tag);
+            int num = TtsOptionMapper.NormalizeEngineTag(tag);
             for (int i = 0; i < view.LanguageComboBox.Items.Count; i++)
             {
                 if (view.LanguageComboBox.Items[i] is ComboBoxItem comboBoxItem && int.TryParse(comboBoxItem.Tag?.ToString(), out int result) && result == num)
@@ -302,12 +369,12 @@ namespace App.Composition
             }
         }
 
-        private List<VoiceRegionGroupItemVm> BuildRegionGroups(IReadOnlyList<global::b.VoiceRegionCatalogGroup> catalogRegions)
+        private List<VoiceRegionGroupItemVm> BuildRegionGroups(IReadOnlyList<global::ScreenTranslation.RegionVoiceGroup> catalogRegions)
         {
             List<VoiceRegionGroupItemVm> list = new List<VoiceRegionGroupItemVm>(catalogRegions.Count);
             for (int i = 0; i < catalogRegions.Count; i++)
             {
-                global::b.VoiceRegionCatalogGroup j = catalogRegions[i];
+                global::ScreenTranslation.RegionVoiceGroup j = catalogRegions[i];
                 // The gender captions are shown when the region has a title or has both male and
                 // female voices. A region with no title and only one kind of voice gets empty
                 // captions.
@@ -315,7 +382,7 @@ namespace App.Composition
                 List<VoiceGenderRowItemVm> list2 = new List<VoiceGenderRowItemVm>(3);
                 if (j.MaleVoices.Count > 0)
                 {
-                    list2.Add(new VoiceGenderRowItemVm(flag ? EmbeddedResourceStore.Lookup(1727, 48697, 3, -1804889751) : string.Empty, BuildVoiceItems(j.MaleVoices), separatorTop: false));
+                    list2.Add(new VoiceGenderRowItemVm(flag ? EmbeddedResourceStore.Lookup(1727, 48697, 3, -1804889751) : string.Empty, BuildVoiceItems(j.MaleVoices), showTopDivider: false));
                 }
                 if (j.FemaleVoices.Count > 0)
                 {
@@ -363,7 +430,7 @@ namespace App.Composition
             TtsEngineMode engine;
             // Tags map 1 Neural, 2 Hybrid, 3 Cloud and 5 Offline. Tag 4 and any other value fall
             // to Standard.
-            switch (global::b.TtsOptionMapper.NormalizeEngineTag(GetSelectedEngineIndex()))
+            switch (TtsOptionMapper.NormalizeEngineTag(GetSelectedEngineIndex()))
             {
             case 1:
                 engine = TtsEngineMode.Neural;
@@ -469,7 +536,7 @@ namespace App.Composition
                 // reverse when not installed.
                 if (host.Player.IsInstalled)
                 {
-                    view.HintLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.Normal) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
+                    view.HintLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.Standard) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
                     view.HintLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
                     view.StopIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
                     view.PlayButton.Visibility = Visibility.Collapsed;
@@ -509,7 +576,7 @@ namespace App.Composition
             VieNeuQualityTier vieNeuQualityTier = GetQualityTier();
             if (host.Player.IsTurboInstalled)
             {
-                view.TestLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.Turbo) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
+                view.TestLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.High) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
                 view.TestLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
                 view.TestIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
                 view.PreviewButton.Visibility = Visibility.Collapsed;
@@ -554,7 +621,7 @@ namespace App.Composition
             {
                 view.PreviewIcon.Data = data;
             }
-            if (global::c.TurboFeature.IsEnabled)
+            if (TurboFeature.IsEnabled)
             {
                 if (view.VolumeValueText != null)
                 {
@@ -571,7 +638,7 @@ namespace App.Composition
         {
             // The guard flag is set before the first await, so a second click during the download
             // returns here.
-            if (!global::c.TurboFeature.IsEnabled || installingTurbo)
+            if (!TurboFeature.IsEnabled || installingTurbo)
             {
                 return;
             }
@@ -624,7 +691,7 @@ namespace App.Composition
             SaveOptions();
             host.StatusChanged(EmbeddedResourceStore.Lookup(1770, 50402, 59, -452670969), TtsModuleStatusTone.Success);
             // CancellationToken.None means the download cannot be cancelled from this panel.
-            await host.Player.DownloadTurboAsync(ReadOnlyArrayWrapper.LargeDownloadClient, progress, CancellationToken.None);
+            await host.Player.DownloadTurboAsync(HttpClientFactory.LargeDownloadClient, progress, CancellationToken.None);
             // The tier and the engine are applied again after the download, since the installed
             // state has changed. The two events are published only when the download succeeds.
             SetQualityTier(EmbeddedResourceStore.Lookup(1768, 50382, 8, -2092353581));
@@ -633,8 +700,8 @@ namespace App.Composition
             RebuildVoiceList();
             host.OnReset();
             host.OnRefresh();
-            eventBus.Publish(new global::b.AssetInstalledEvent(EmbeddedResourceStore.Lookup(1769, 50390, 12, -1794042035), host.Player.TurboDirectory));
-            eventBus.Publish(new global::b.QualityTierChangedEvent(EmbeddedResourceStore.Lookup(1768, 50382, 8, -2092353581), true));
+            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(1769, 50390, 12, -1794042035), host.Player.TurboDirectory));
+            eventBus.Publish(new global::ScreenTranslation.QualityTier(EmbeddedResourceStore.Lookup(1768, 50382, 8, -2092353581), true));
         }
 
         private void ShowTurboError(string message)
@@ -670,7 +737,7 @@ namespace App.Composition
                 await Task.Run(RemoveVoiceDataCore);
                 // If Normal voice data was removed while Turbo data is present, the selection
                 // moves to Turbo.
-                if (GetQualityTier() == VieNeuQualityTier.Normal && host.Player.IsTurboInstalled)
+                if (GetQualityTier() == VieNeuQualityTier.Standard && host.Player.IsTurboInstalled)
                 {
                     SetQualityTier(EmbeddedResourceStore.Lookup(1768, 50382, 8, -2092353581));
                 }
@@ -710,7 +777,7 @@ namespace App.Composition
             {
                 // The repair deletes the Turbo data, so the radios are moved off Turbo before it
                 // runs.
-                if (GetQualityTier() == VieNeuQualityTier.Turbo)
+                if (GetQualityTier() == VieNeuQualityTier.High)
                 {
                     SetQualityTier(EmbeddedResourceStore.Lookup(193, 6354, 4, -1818877825));
                 }
@@ -801,7 +868,7 @@ namespace App.Composition
             host.OnReset();
             host.OnRefresh();
             // A null ActiveInstallDirectory is sent as an empty string.
-            eventBus.Publish(new global::b.AssetInstalledEvent(EmbeddedResourceStore.Lookup(1171, 33907, 6, -1016927233), host.Player.ActiveInstallDirectory ?? string.Empty));
+            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(1171, 33907, 6, -1016927233), host.Player.ActiveInstallDirectory ?? string.Empty));
         }
 
         private void ShowVoiceError(string message)
@@ -937,7 +1004,7 @@ namespace App.Composition
             host.StatusChanged(EmbeddedResourceStore.Lookup(1766, 50280, 44, -199886297), TtsModuleStatusTone.Success);
             await host.Settings.InstallAsync(host.Http, progress, CancellationToken.None);
             RefreshVoiceDataStatus();
-            eventBus.Publish(new global::b.AssetInstalledEvent(EmbeddedResourceStore.Lookup(991, 30304, 5, -1469279031), host.Settings.InstallDirectory));
+            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(991, 30304, 5, -1469279031), host.Settings.InstallDirectory));
         }
 
         private void ShowEngineError(string message)
@@ -988,7 +1055,7 @@ namespace App.Composition
             voicePreviewItemVm.IsEnabled = enabled;
             voicePreviewItemVm.NotifyChanged();
             host.OnReset();
-            eventBus.Publish(new global::b.VoiceToggledEvent(voicePreviewItemVm.Id, enabled));
+            eventBus.Publish(new global::ScreenTranslation.VoiceChoice(voicePreviewItemVm.Id, enabled));
             SaveOptions();
             host.OnRefresh();
             host.StatusChanged(enabled ? (EmbeddedResourceStore.Lookup(1758, 49926, 25, -1401489505) + voicePreviewItemVm.DisplayName + EmbeddedResourceStore.Lookup(266, 8646, 1, -1987535527)) : (EmbeddedResourceStore.Lookup(1756, 49822, 19, -1332565385) + voicePreviewItemVm.DisplayName + EmbeddedResourceStore.Lookup(1757, 49841, 85, -1165923287)), TtsModuleStatusTone.Info);
@@ -1017,12 +1084,12 @@ namespace App.Composition
             }
             // Offline on the Turbo tier also needs the Turbo data. The preview does not start
             // until all checks pass.
-            if (engine == TtsEngineMode.Offline && GetQualityTier() == VieNeuQualityTier.Turbo && !host.Player.IsTurboInstalled)
+            if (engine == TtsEngineMode.Offline && GetQualityTier() == VieNeuQualityTier.High && !host.Player.IsTurboInstalled)
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1759, 49951, 83, -742170673), TtsModuleStatusTone.Warning);
                 return;
             }
-            string voiceId = global::b.TtsOptionMapper.GetPreviewVoiceId(flag);
+            string voiceId = TtsOptionMapper.GetPreviewVoiceId(flag);
             host.Voices.Speak(voiceId, true, null, true, false);
             host.StatusChanged($"{EmbeddedResourceStore.Lookup(1761, 50112, 19, -1300936611)}{(flag ? EmbeddedResourceStore.Lookup(1763, 50145, 28, -1087673035) : EmbeddedResourceStore.Lookup(1762, 50131, 14, -2136293885))}{EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653)}{(view.LanguageComboBox?.SelectedItem as ComboBoxItem)?.Content}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", TtsModuleStatusTone.Info);
         }

@@ -12,10 +12,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using App.Composition;
-using B;
-using C;
-using c;
-using h;
+using App.Dictionary;
+using App.Media;
+using DictionaryCatalog;
+using Messaging;
+using PronounGuides;
 using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.Modules.Catalog;
 using PS5Translator.Core.RemotePlay;
@@ -32,8 +33,8 @@ namespace App.LiveSession
     public sealed class CatalogPresenter
     {
         private readonly EventBus _eventBus;
-        private readonly UserDictionaryPaths _dictionaries;
-        private readonly PsnPresenceService _presence;
+        private readonly GameSyncCoordinator _dictionaries;
+        private readonly PresenceManager _presence;
         private readonly CatalogViewContext _context;
         private readonly ControlPanelView _view;
 
@@ -64,8 +65,8 @@ namespace App.LiveSession
 
         public CatalogPresenter(
             EventBus eventBus,
-            UserDictionaryPaths dictionaries,
-            PsnPresenceService presence,
+            GameSyncCoordinator dictionaries,
+            PresenceManager presence,
             CatalogViewContext context,
             ControlPanelView view)
         {
@@ -79,13 +80,13 @@ namespace App.LiveSession
             // the presenter is built off the UI thread, RefreshPsnState does nothing and the
             // initial defaults stay.
             RefreshPsnState();
-            _presence.BindGameLookup(IsCoveredGameId, () => _currentGameId);
-            _presence.BindAccount(_context.HasEntitlement, () => _isSignedInToPsn);
-            _presence.SetPlayStationMode(_context.IsOnline());
+            _presence.SetOfflineCallbacks(IsCoveredGameId, () => _currentGameId);
+            _presence.SetRemotePlayChecks(_context.HasEntitlement, () => _isSignedInToPsn);
+            _presence.SetForeground(_context.IsOnline());
             _presence.SnapshotChanged += OnPresenceSnapshotChanged;
             _presence.GameDetected += OnGameDetected;
-            _eventBus.Subscribe<SessionModeChanged>(OnSessionModeChanged);
-            _eventBus.Subscribe<PresenceRefreshRequested>(OnPresenceRefreshRequested);
+            _eventBus.Publish<SessionModeChanged>(OnSessionModeChanged);
+            _eventBus.Publish<PresenceRefreshRequested>(OnPresenceRefreshRequested);
         }
 
         /// <summary>
@@ -110,6 +111,9 @@ namespace App.LiveSession
 
         public bool PsnAutoSwitchEnabled => _presence.AutoSwitchEnabled;
 
+        /// <summary>The PSN presence service, for the window's Remote Play checks.</summary>
+        public PresenceManager Presence => _presence;
+
         public bool PsnPromptDismissedForever => _psnPromptDismissedForever;
 
         public void UpdatePlayButtonState()
@@ -118,7 +122,7 @@ namespace App.LiveSession
             // Delete is offered only for a real entry whose file exists on disk right now. The
             // None option and stale paths never qualify.
             bool canDelete = entry != null
-                && entry.Kind != DictionaryFileKind.None
+                && entry.Kind != DictionaryFileKind.Unknown
                 && !string.IsNullOrWhiteSpace(entry.FilePath)
                 && File.Exists(entry.FilePath);
             if (_view.ThirdButton != null)
@@ -133,17 +137,17 @@ namespace App.LiveSession
 
         public void ReloadCatalog()
         {
-            _dictionaries.Rescan();
+            _dictionaries.ResetSyncedSlugs();
         }
 
         public void RemoveGameEntry(string gameId)
         {
-            _dictionaries.RemoveGame(gameId);
+            _dictionaries.RecordSyncedSlug(gameId);
         }
 
         public async Task ClearSelectionAsync()
         {
-            _dictionaries.RemoveGame(_context.GetLatestVersion());
+            _dictionaries.RecordSyncedSlug(_context.GetLatestVersion());
             _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
             await _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, true);
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2724, 86407, 104, -969337683), ModuleStatusTone.Info);
@@ -189,7 +193,7 @@ namespace App.LiveSession
         {
             try
             {
-                string folder = UserDictionaryPaths.GetDictionaryFolder();
+                string folder = GameSyncCoordinator.GetStorageDirectory();
                 // The folder is created first so the shell is never asked to open a missing path.
                 // Any failure is shown as a warning instead of being thrown.
                 Directory.CreateDirectory(folder);
@@ -219,7 +223,7 @@ namespace App.LiveSession
             SetCatalogLoadingVisual(true);
             try
             {
-                var result = await ByteSizeFormatter.FetchCatalogAsync(_context.Http, null, default);
+                var result = await RemoteDictionaryService.FetchCatalogAsync(_context.Http, null, default);
                 ApplyCatalogFetchResult(result, silent);
             }
             finally
@@ -275,8 +279,8 @@ namespace App.LiveSession
             // install or delete recompute local status without a new fetch. Before the first
             // successful fetch the rows are empty, and so is the result.
             IReadOnlyList<RemoteDictionaryPack> remotePacks = freshRemotePacks ?? _remotePacks.Select(row => row.Remote).ToList();
-            var installed = ByteSizeFormatter.LoadInstalledPacks(UserDictionaryPaths.GetDictionaryFolder());
-            var comparisons = ByteSizeFormatter.ComparePacks(remotePacks, _context.GetCatalogEntries(), installed);
+            var installed = RemoteDictionaryService.LoadInstalledPacks(GameSyncCoordinator.GetStorageDirectory());
+            var comparisons = RemoteDictionaryService.ComparePacks(remotePacks, _context.GetCatalogEntries(), installed);
             _remotePacks.Clear();
             for (int i = 0; i < comparisons.Count; i++)
             {
@@ -285,10 +289,10 @@ namespace App.LiveSession
             // Must run after the rows are rebuilt, because BuildInstalledSlugSet reads
             // _remotePacks. The set holds every non-blank GameId of the current rows.
             _catalogCoveredGameIds = BuildInstalledSlugSet();
-            ApplyCatalogView(_dictionaries.BuildCatalogView(comparisons));
+            ApplyCatalogView(_dictionaries.SummarizePacks(comparisons));
         }
 
-        private void ApplyCatalogView(RemoteCatalogViewState state)
+        private void ApplyCatalogView(DictionaryPackSummary state)
         {
             // The same observable collection is bound only once. Later Clear and Add calls reach
             // the list through change notifications, so rebinding it each time is not needed.
@@ -335,7 +339,7 @@ namespace App.LiveSession
 
             row.IsDownloading = true;
             row.DownloadProgressLabel = EmbeddedResourceStore.Lookup(2715, 86002, 14, -1311049189);
-            string folder = UserDictionaryPaths.GetDictionaryFolder();
+            string folder = GameSyncCoordinator.GetStorageDirectory();
             string previousPath = _context.GetCurrentVersion();
             // Worked out before the download starts, because afterwards the current path may no
             // longer name the old file. It is true when the active file has the pack's file name
@@ -361,7 +365,7 @@ namespace App.LiveSession
                         // dictionary it had.
                         ReleaseActiveDictionary();
                     }
-                    var record = await ByteSizeFormatter.DownloadPackAsync(_context.Http, row.Remote, folder, progress, default);
+                    var record = await RemoteDictionaryService.DownloadPackAsync(_context.Http, row.Remote, folder, progress, default);
                     await CompletePackInstallAsync(row, record, replacesActive, hadNoPrevious, previousPath);
                 }
                 catch (Exception ex)
@@ -391,7 +395,7 @@ namespace App.LiveSession
             // format.
             if (!total.HasValue || total.GetValueOrDefault() <= 0L)
             {
-                label = EmbeddedResourceStore.Lookup(2707, 85867, 11, -1283838069) + ByteSizeFormatter.Format(progress.BytesReceived);
+                label = EmbeddedResourceStore.Lookup(2707, 85867, 11, -1283838069) + DictionaryCatalogEntry.FormatBytes(progress.BytesReceived);
             }
             else
             {
@@ -407,8 +411,8 @@ namespace App.LiveSession
             // Rescans first so the new file is in the catalog before a path is chosen and
             // installed. RefreshPackRows(null) then reuses the remote list already held, so the
             // row shows as installed without another fetch.
-            _dictionaries.Rescan();
-            string pathToSelect = UserDictionaryPaths.ResolveSelectionPath(replacesActive, hadNoPrevious, previousSelectedPath, record.FilePath);
+            _dictionaries.ResetSyncedSlugs();
+            string pathToSelect = GameSyncCoordinator.PickSelectedPath(replacesActive, hadNoPrevious, previousSelectedPath, record.FilePath);
             await _context.InstallDictionaryAsync(pathToSelect, false);
             RefreshPackRows(null);
             _eventBus.Publish(new DictionaryPackInstalledEvent(row.GameId, row.DisplayName, record.FilePath, row.Remote.Version));
@@ -420,7 +424,7 @@ namespace App.LiveSession
         public async Task DeleteSelectedDictionaryAsync()
         {
             var entry = _view.FirstComboBox?.SelectedItem as DictionaryCatalogEntry;
-            if (entry == null || entry.Kind == DictionaryFileKind.None || string.IsNullOrWhiteSpace(entry.FilePath))
+            if (entry == null || entry.Kind == DictionaryFileKind.Unknown || string.IsNullOrWhiteSpace(entry.FilePath))
             {
                 return;
             }
@@ -467,10 +471,10 @@ namespace App.LiveSession
                 ReleaseActiveDictionary();
             }
 
-            string folder = UserDictionaryPaths.GetDictionaryFolder();
+            string folder = GameSyncCoordinator.GetStorageDirectory();
             // The delete runs on a pool thread. The await returns to the caller's context for
             // FinishDeleteAsync.
-            var result = await Task.Run(() => ByteSizeFormatter.DeletePack(filePath, folder, null));
+            var result = await Task.Run(() => RemoteDictionaryService.DeletePack(filePath, folder, null));
             await FinishDeleteAsync(displayName, filePath, currentPath, wasActive, result);
         }
 
@@ -493,14 +497,14 @@ namespace App.LiveSession
             long totalSize = fileSize + companionSize;
             if (companionSize <= 0L)
             {
-                return ByteSizeFormatter.Format(fileSize);
+                return DictionaryCatalogEntry.FormatBytes(fileSize);
             }
 
-            return ByteSizeFormatter.Format(totalSize)
+            return DictionaryCatalogEntry.FormatBytes(totalSize)
                 + EmbeddedResourceStore.Lookup(2651, 83887, 8, -1296829971)
-                + ByteSizeFormatter.Format(fileSize)
+                + DictionaryCatalogEntry.FormatBytes(fileSize)
                 + EmbeddedResourceStore.Lookup(2649, 83853, 14, -1526720031)
-                + ByteSizeFormatter.Format(companionSize)
+                + DictionaryCatalogEntry.FormatBytes(companionSize)
                 + EmbeddedResourceStore.Lookup(2650, 83867, 20, -1738937227);
         }
 
@@ -536,8 +540,8 @@ namespace App.LiveSession
 
         private void ReleaseActiveDictionary()
         {
-            _context.Translator.ReleaseDictionary();
-            DictionaryCache.Clear();
+            _context.Translator.ClearAll();
+            SqliteDictionary.ClearConnectionPools();
         }
 
         public HashSet<string> BuildInstalledSlugSet()
@@ -556,7 +560,7 @@ namespace App.LiveSession
 
         public void NotifyIfInstalled(string slug)
         {
-            if (_dictionaries.RegisterGame(slug))
+            if (_dictionaries.TrySetLayoutSlug(slug))
             {
                 _context.OpenCatalogFolder();
             }
@@ -570,35 +574,35 @@ namespace App.LiveSession
         public void ApplyGameIdentification()
         {
             string currentGameId = _context.GetReleaseNotes();
-            var identity = _dictionaries.GameIdentifier.Resolve(currentGameId);
+            var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(currentGameId);
             // Runs before any branch so an idle search box never shows a stale query next to the
             // newly resolved game.
             ClearSearchIfIdle();
             bool busy = false;
-            if (!PronounLabelResolver.IsUnknown(identity.Item1))
+            if (!KnownGameCatalog.IsIgnoredTitle(identity.Item1))
             {
-                bool registered = _dictionaries.RegisterGame(identity.Item1);
+                bool registered = _dictionaries.TrySetLayoutSlug(identity.Item1);
                 if (registered)
                 {
                     _context.OpenCatalogFolder();
                 }
-                _context.GetSettings().RememberGame(identity.Item1, identity.Item2, identity.Item3);
+                _dictionaries.GameIdentifier.RestoreRecentSlugs(identity.Item1, identity.Item2);
                 // Runs when the current game id is the overridden dictionary game and the resolved
                 // game differs. The override is replaced by the resolved game, using either its
                 // installed entry or no dictionary.
-                if (!PronounLabelResolver.IsUnknown(currentGameId)
+                if (!KnownGameCatalog.IsIgnoredTitle(currentGameId)
                     && string.Equals(currentGameId, _dictionaries.GameIdentifier.OverriddenDictionaryGameId, StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(currentGameId, identity.Item1, StringComparison.OrdinalIgnoreCase))
                 {
                     string title = identity.Item2 ?? identity.Item1;
-                    string previousTitle = PronounLabelResolver.GetDisplayName(currentGameId) ?? currentGameId;
-                    _dictionaries.UpdateGame(identity.Item1, identity.Item3, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039));
-                    var entry = _dictionaries.FindEntry(identity.Item1, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039), _context.GetCatalogEntries(), null);
+                    string previousTitle = KnownGameCatalog.ResolveTitle(currentGameId) ?? currentGameId;
+                    _dictionaries.TryRecordAutoSync(identity.Item1, identity.Item3, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039));
+                    var entry = _dictionaries.ResolveInstalledDictionary(identity.Item1, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039), _context.GetCatalogEntries(), null);
                     // The override is cleared here only once an entry with a file is found.
                     // Otherwise it is cleared after switching to None.
                     if (entry != null && !string.IsNullOrWhiteSpace(entry.FilePath))
                     {
-                        _dictionaries.GameIdentifier.ClearOverride();
+                        _dictionaries.GameIdentifier.ClearOverriddenDictionaryGameId();
                         string entryGameId = !string.IsNullOrWhiteSpace(entry.GameId) ? entry.GameId : identity.Item1;
                         var preset = ResolvePreset(entryGameId, title);
                         _context.SelectCatalogEntry(entry);
@@ -612,7 +616,7 @@ namespace App.LiveSession
                     ResolvePreset(identity.Item1, title);
                     _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
                     _ = _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, true);
-                    _dictionaries.GameIdentifier.ClearOverride();
+                    _dictionaries.GameIdentifier.ClearOverriddenDictionaryGameId();
                     busy = true;
                     _eventBus.Publish(new GameSelectedEvent(identity.Item1, title, identity.Item3 ?? string.Empty, registered));
                     _context.ShowModuleStatus(
@@ -624,7 +628,7 @@ namespace App.LiveSession
                     _eventBus.Publish(new GameSelectedEvent(identity.Item1, identity.Item2 ?? identity.Item1, identity.Item3 ?? string.Empty, registered));
                     // The installed entry is looked for only when UpdateGame returns true.
                     // Otherwise the event is the only effect.
-                    if (_dictionaries.UpdateGame(identity.Item1, identity.Item3, currentGameId))
+                    if (_dictionaries.TryRecordAutoSync(identity.Item1, identity.Item3, currentGameId))
                     {
                         if (TrySelectInstalledEntry(identity.Item1, identity.Item2 ?? identity.Item1))
                         {
@@ -643,7 +647,7 @@ namespace App.LiveSession
             else
             {
                 // An unknown identity clears the game and leaves busy false.
-                _dictionaries.ClearGame(identity.Item1);
+                _dictionaries.ClearAutoSyncedSlug(identity.Item1);
             }
 
             _context.SetCatalogBusy(busy);
@@ -668,7 +672,7 @@ namespace App.LiveSession
 
         private bool TrySelectInstalledEntry(string slug, string title)
         {
-            var entry = _dictionaries.FindEntry(slug, _context.GetReleaseNotes(), _context.GetCatalogEntries(), null);
+            var entry = _dictionaries.ResolveInstalledDictionary(slug, _context.GetReleaseNotes(), _context.GetCatalogEntries(), null);
             if (entry == null || string.IsNullOrWhiteSpace(entry.FilePath))
             {
                 return false;
@@ -689,9 +693,9 @@ namespace App.LiveSession
         public void RefreshIdentityPanel()
         {
             string gameId = _context.GetReleaseNotes();
-            bool hasGame = !PronounLabelResolver.IsUnknown(gameId);
+            bool hasGame = !KnownGameCatalog.IsIgnoredTitle(gameId);
             _currentGameId = gameId ?? EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
-            var identity = _dictionaries.GameIdentifier.Resolve(gameId);
+            var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(gameId);
             if (_view.SecondStackPanel != null)
             {
                 _view.SecondStackPanel.Visibility = hasGame ? Visibility.Collapsed : Visibility.Visible;
@@ -707,7 +711,7 @@ namespace App.LiveSession
 
         private void UpdateGameStatus(string gameId, bool hasGame)
         {
-            var status = _dictionaries.BuildGameStatus(gameId, hasGame, _context.GetChannel());
+            var status = _dictionaries.BuildSyncStatusBanner(gameId, hasGame, _context.GetChannel());
             if (_view.SecondEllipse == null || _view.FifthTextBlock == null)
             {
                 return;
@@ -721,10 +725,10 @@ namespace App.LiveSession
 
         private void UpdateManualGameCard(string slug, string title, string source)
         {
-            bool hasGame = !PronounLabelResolver.IsUnknown(slug) && !string.IsNullOrWhiteSpace(title);
-            bool isAutomatic = hasGame && GameIdentitySources.IsAutomatic(source);
+            bool hasGame = !KnownGameCatalog.IsIgnoredTitle(slug) && !string.IsNullOrWhiteSpace(title);
+            bool isAutomatic = hasGame && GameSessionTracker.IsPlaceholderSlug(source);
             bool isSpecialSource = string.Equals(source, EmbeddedResourceStore.Lookup(2661, 84176, 15, -1980095363), StringComparison.OrdinalIgnoreCase);
-            bool isFromPsn = GameIdentitySources.IsFromPsn(source);
+            bool isFromPsn = GameSessionTracker.IsUnresolvedSlug(source);
             _view.FifthEllipse?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
             if (_view.FourthStackPanel != null)
             {
@@ -845,7 +849,7 @@ namespace App.LiveSession
             var prompt = !hasGame ? pending : null;
             if (!hasGame
                 && prompt == null
-                && GameIdentitySources.IsAutomatic(source)
+                && GameSessionTracker.IsPlaceholderSlug(source)
                 && !string.IsNullOrWhiteSpace(title)
                 && !_dictionaries.GameIdentifier.IsAutoBannerDismissedForCurrentGame)
             {
@@ -1152,11 +1156,11 @@ namespace App.LiveSession
                 return;
             }
 
-            var matches = _dictionaries.SearchGames(searchBox.Text, _context.GetCatalogEntries(), BuildInstalledSlugSet());
-            var items = new List<GameAcItemVm>(matches.Count);
+            var matches = _dictionaries.BuildGameSuggestions(searchBox.Text, _context.GetCatalogEntries(), BuildInstalledSlugSet());
+            var items = new List<GameSuggestion>(matches.Count);
             for (int i = 0; i < matches.Count; i++)
             {
-                items.Add(new GameAcItemVm(matches[i].Slug, matches[i].Title, matches[i].MetaBadge));
+                items.Add(new GameSuggestion(matches[i].Slug, matches[i].Title, matches[i].MetaBadge));
             }
             // SelectedIndex is reset after the items change, so Enter with nothing chosen by
             // arrows falls back to the typed text in OnSearchKeyDown. The popup opens only when
@@ -1211,12 +1215,12 @@ namespace App.LiveSession
             _context.ReloadCatalog();
         }
 
-        private DictionaryPreset ResolvePreset(string gameId, string title)
+        private PronounChoice ResolvePreset(string gameId, string title)
         {
             var checkBox = _view.SecondCheckBox;
             // Counts as on only when the checkbox exists and is checked; a null state is off here.
             bool useRemotePlay = checkBox != null && checkBox.IsChecked.GetValueOrDefault();
-            return _dictionaries.ResolvePreset(useRemotePlay, _context.CatalogPath, gameId, title);
+            return _dictionaries.ResolvePerGameStyle(useRemotePlay, _context.CatalogPath, gameId, title);
         }
 
         public void SelectGame(string query)
@@ -1225,32 +1229,32 @@ namespace App.LiveSession
             string title = null;
             // A query that does not resolve resets the manual selection and clears both search
             // boxes before the warning.
-            if (!_dictionaries.GameIdentifier.TryResolveManual(query, ref slug, ref title))
+            if (!_dictionaries.GameIdentifier.TryConfirmManualGame(query, out slug, out title))
             {
-                _dictionaries.GameIdentifier.ResetManualSelection();
+                _dictionaries.GameIdentifier.ResetSession();
                 SetSearchText(true, string.Empty, true);
                 _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2693, 85370, 73, -941406367), ModuleStatusTone.Warning);
                 return;
             }
 
-            _presence.ClearAutoSwitch();
+            _presence.ClearAll();
             CloseGamePopups();
             string currentGameId = _context.GetReleaseNotes();
             // The override is cleared only when a game is known and it differs from the chosen
             // slug.
-            if (!PronounLabelResolver.IsUnknown(currentGameId) && !string.Equals(currentGameId, slug, StringComparison.OrdinalIgnoreCase))
+            if (!KnownGameCatalog.IsIgnoredTitle(currentGameId) && !string.Equals(currentGameId, slug, StringComparison.OrdinalIgnoreCase))
             {
-                _dictionaries.GameIdentifier.ClearOverride();
+                _dictionaries.GameIdentifier.ClearOverriddenDictionaryGameId();
             }
             SetSearchText(true, title, true);
             _eventBus.Publish(new GameSelectedEvent(slug, title, EmbeddedResourceStore.Lookup(2694, 85443, 14, -1625620165), false));
 
-            var entry = NameFormatter.FindBySlug(_context.GetCatalogEntries(), slug);
+            var entry = DictionaryCatalogLoader.FindEntry(_context.GetCatalogEntries(), slug);
             // An entry counts only when its file exists now. Otherwise the dictionary is switched
             // off and the catalog is marked busy and reloaded.
             if (entry != null && !string.IsNullOrWhiteSpace(entry.FilePath) && File.Exists(entry.FilePath))
             {
-                _presence.ClearAutoSwitch();
+                _presence.ClearAll();
                 string entryGameId = !string.IsNullOrWhiteSpace(entry.GameId) ? entry.GameId : slug;
                 var entryPreset = ResolvePreset(entryGameId, title);
                 _context.SelectCatalogEntry(entry);
@@ -1296,7 +1300,7 @@ namespace App.LiveSession
             }
         }
 
-        private async Task ApplyEntryAsync(DictionaryCatalogEntry entry, string title, DictionaryPreset appliedPreset = null)
+        private async Task ApplyEntryAsync(DictionaryCatalogEntry entry, string title, PronounChoice appliedPreset = null)
         {
             string presetLabel = appliedPreset != null
                 ? EmbeddedResourceStore.Lookup(2692, 85352, 18, -221598015) + appliedPreset.Label
@@ -1391,13 +1395,13 @@ namespace App.LiveSession
             }
 
             string query = _view.FirstTextBox?.Text?.Trim() ?? string.Empty;
-            var identity = _dictionaries.GameIdentifier.Resolve(_context.GetReleaseNotes());
+            var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(_context.GetReleaseNotes());
             // Queries shorter than two characters are ignored, and the resolved game decides
             // instead. For example, "a" falls back to the current identity's slug, which must
             // itself be known. A known game hides the checkbox.
             bool isKnown = query.Length >= 2
-                ? UserDictionaryPaths.IsKnownGame(query)
-                : !PronounLabelResolver.IsUnknown(identity.Item1) && UserDictionaryPaths.IsKnownGame(identity.Item1);
+                ? GameSyncCoordinator.AppState(query)
+                : !KnownGameCatalog.IsIgnoredTitle(identity.Item1) && GameSyncCoordinator.AppState(identity.Item1);
             _view.SecondCheckBox.Visibility = isKnown ? Visibility.Collapsed : Visibility.Visible;
         }
 
@@ -1415,11 +1419,11 @@ namespace App.LiveSession
             if (query.Length < 2)
             {
                 var candidates = prompt?.Candidates;
-                isKnown = candidates != null && candidates.Count > 0 && UserDictionaryPaths.IsKnownGame(prompt.Candidates[0].Slug);
+                isKnown = candidates != null && candidates.Count > 0 && GameSyncCoordinator.AppState(prompt.Candidates[0].Slug);
             }
             else
             {
-                isKnown = UserDictionaryPaths.IsKnownGame(query);
+                isKnown = GameSyncCoordinator.AppState(query);
             }
             _view.ThirdCheckBox.Visibility = isKnown ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -1479,7 +1483,7 @@ namespace App.LiveSession
                     : VisualTreeHelper.GetParent(source);
             }
 
-            if (source is ListBoxItem item && item.DataContext is GameAcItemVm suggestion)
+            if (source is ListBoxItem item && item.DataContext is GameSuggestion suggestion)
             {
                 // Marked handled before selecting so the ListBox does not also act on the press.
                 e.Handled = true;
@@ -1531,7 +1535,7 @@ namespace App.LiveSession
             e.Handled = true;
             // Enter takes the highlighted suggestion when the popup is open and one is selected.
             // Otherwise the raw text is resolved.
-            if (popup.IsOpen && list.SelectedItem is GameAcItemVm suggestion)
+            if (popup.IsOpen && list.SelectedItem is GameSuggestion suggestion)
             {
                 SelectGame(suggestion.Slug);
                 return;
@@ -1571,7 +1575,7 @@ namespace App.LiveSession
             string previousPath = null;
             // Undoing the last auto switch takes priority over rejecting the match. The previous
             // path it yields is reselected without waiting.
-            if (_presence.TryUndoLastAutoSwitch(ref previousPath))
+            if (_presence.TryUndoTitleMatch(out previousPath))
             {
                 _ = SelectByPathAsync(previousPath);
                 _context.SetCatalogBusy(true);
@@ -1582,7 +1586,7 @@ namespace App.LiveSession
             IReadOnlyList<BundledGameKnowledgeEntry> alternatives = null;
             // When there is nothing to reject, the panel is only refreshed and an info message
             // shown.
-            if (!_dictionaries.GameIdentifier.TryRejectCurrentMatch(ref nextSlug, ref alternatives))
+            if (!_dictionaries.GameIdentifier.TryRejectAutoGame(out nextSlug, out alternatives))
             {
                 RefreshIdentityPanel();
                 _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2700, 85613, 82, -252274199), ModuleStatusTone.Info);
@@ -1593,7 +1597,7 @@ namespace App.LiveSession
             _context.SetCatalogBusy(false);
             // Uses the display name if there is one, then the slug, then the looked-up text when
             // nextSlug is null.
-            string title = PronounLabelResolver.GetDisplayName(nextSlug) ?? nextSlug ?? EmbeddedResourceStore.Lookup(2697, 85527, 4, -1216642235);
+            string title = KnownGameCatalog.ResolveTitle(nextSlug) ?? nextSlug ?? EmbeddedResourceStore.Lookup(2697, 85527, 4, -1216642235);
             _context.ShowModuleStatus(
                 EmbeddedResourceStore.Lookup(2698, 85531, 30, -1732384543) + title + EmbeddedResourceStore.Lookup(2699, 85561, 52, -1262454865),
                 ModuleStatusTone.Info);
@@ -1629,14 +1633,14 @@ namespace App.LiveSession
         {
             // An automatically identified game is rejected through RunCatalogUpdate; a manual one
             // is cleared here.
-            if (GameIdentitySources.IsAutomatic(_dictionaries.GameIdentifier.Resolve(_context.GetReleaseNotes()).Item3))
+            if (GameSessionTracker.IsPlaceholderSlug(_dictionaries.GameIdentifier.ResolveGameIdentity(_context.GetReleaseNotes()).Item3))
             {
                 RunCatalogUpdate(false);
                 return;
             }
 
-            _presence.ClearAutoSwitch();
-            _dictionaries.GameIdentifier.ResetManualSelection();
+            _presence.ClearAll();
+            _dictionaries.GameIdentifier.ResetSession();
             SetSearchText(true, string.Empty, false);
             _context.SetCatalogBusy(false);
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2701, 85695, 38, -1351950603), ModuleStatusTone.Info);
@@ -1651,7 +1655,7 @@ namespace App.LiveSession
             // the auto banner; otherwise dismiss the pending prompt.
             if (_presence.GetSnapshot().CanUndoLastAutoSwitch)
             {
-                _presence.KeepAutoSwitch();
+                _presence.ClearPendingState();
                 RefreshIdentityPanel();
                 return;
             }
@@ -1659,16 +1663,16 @@ namespace App.LiveSession
             var pending = _dictionaries.GameIdentifier.PendingPrompt;
             if (pending != null && pending.Reason == EmbeddedResourceStore.Lookup(2670, 84398, 20, -1723493437))
             {
-                _presence.DeclineSuggestion();
-                _dictionaries.GameIdentifier.DismissPendingPrompt();
+                _presence.ClearActiveKey();
+                _dictionaries.GameIdentifier.DismissPrompt();
                 RefreshIdentityPanel();
                 return;
             }
 
             if (_dictionaries.GameIdentifier.PendingPrompt == null)
             {
-                var identity = _dictionaries.GameIdentifier.Resolve(_context.GetReleaseNotes());
-                if (GameIdentitySources.IsAutomatic(identity.Item3))
+                var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(_context.GetReleaseNotes());
+                if (GameSessionTracker.IsPlaceholderSlug(identity.Item3))
                 {
                     _dictionaries.GameIdentifier.DismissAutoBanner();
                     RefreshIdentityPanel();
@@ -1676,14 +1680,14 @@ namespace App.LiveSession
                 }
             }
 
-            _dictionaries.GameIdentifier.DismissPendingPrompt();
+            _dictionaries.GameIdentifier.DismissPrompt();
             RefreshIdentityPanel();
         }
 
         public void SetPromptDismissed(bool presenceEnabled, bool dismissedForever)
         {
             _psnPromptDismissedForever = dismissedForever;
-            _presence.SetPresenceEnabled(presenceEnabled);
+            _presence.SetAutoSwitchEnabled(presenceEnabled);
             // Suppresses OnRemotePlayToggled while the checkbox is set from code. The presence
             // setting is applied directly above.
             _suppressAutoSwitchToggle = true;
@@ -1706,7 +1710,7 @@ namespace App.LiveSession
             // touched on the UI thread.
             try
             {
-                var snapshot = await _presence.ReloadSnapshotAsync(default);
+                var snapshot = await _presence.RefreshSnapshotAsync(default);
                 _context.UiDispatcher.BeginInvoke(new Action(() => ApplyPresenceSnapshot(snapshot)));
             }
             catch
@@ -1716,14 +1720,14 @@ namespace App.LiveSession
 
         public void StopPsnPolling()
         {
-            _presence.StopPolling();
+            _presence.CancelRefresh();
         }
 
         public void ReloadAndRefresh()
         {
             RefreshPsnState();
-            _presence.SetPlayStationMode(_context.IsOnline());
-            _presence.Refresh();
+            _presence.SetForeground(_context.IsOnline());
+            _presence.StartRefreshLoop();
         }
 
         public void SetPsnAutoSwitch(bool enabled)
@@ -1733,7 +1737,7 @@ namespace App.LiveSession
 
         public void CancelPendingOperations()
         {
-            _presence.CancelPending(default);
+            _ = _presence.GetCachedPresenceAsync(default);
         }
 
         public void CheckRemotePlayToggle()
@@ -1776,7 +1780,7 @@ namespace App.LiveSession
                 return;
             }
 
-            var snapshot = await _presence.SyncAccountAsync(default);
+            var snapshot = await _presence.ResetPresenceAsync(default);
             ApplyPresenceSnapshot(_presence.GetSnapshot());
             RefreshIdentityPanel();
             await _context.SyncEntitlementsAsync();
@@ -1801,7 +1805,7 @@ namespace App.LiveSession
             {
                 // Refreshes the game id first so the connect call gets the current one.
                 RefreshPsnState();
-                var result = await _presence.ConnectAsync(true, IsCoveredGameId, _currentGameId, default);
+                var result = await _presence.FetchPresenceAsync(true, IsCoveredGameId, _currentGameId, default);
                 ApplyPresenceSnapshot(result.Snapshot);
                 // Message priority: a resolved title first, then a reauth warning, otherwise the
                 // plain status.
@@ -1832,7 +1836,7 @@ namespace App.LiveSession
 
         public async Task ReconnectPresenceAsync()
         {
-            var snapshot = await _presence.SyncAccountAsync(default);
+            var snapshot = await _presence.ResetPresenceAsync(default);
             ApplyPresenceSnapshot(snapshot);
             RefreshIdentityPanel();
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2719, 86181, 61, -2059859157), ModuleStatusTone.Info);
@@ -1852,7 +1856,7 @@ namespace App.LiveSession
                 return;
             }
 
-            _presence.SetPresenceEnabled(enabled);
+            _presence.SetAutoSwitchEnabled(enabled);
             _context.ReloadCatalog();
         }
 
@@ -1866,7 +1870,7 @@ namespace App.LiveSession
             try
             {
                 RefreshPsnState();
-                var result = await _presence.SignInAsync(credential, IsCoveredGameId, _currentGameId, allowSharedAccount, default);
+                var result = await _presence.UpdateFromAccountAsync(credential, IsCoveredGameId, _currentGameId, allowSharedAccount, default);
                 string account = !string.IsNullOrWhiteSpace(result.Snapshot.OnlineId)
                     ? EmbeddedResourceStore.Lookup(282, 9152, 1, -658347481) + result.Snapshot.OnlineId
                     : EmbeddedResourceStore.Lookup(1260, 35948, 11, -1990009351);
@@ -1889,10 +1893,10 @@ namespace App.LiveSession
             }
         }
 
-        private void ApplyPresenceSnapshot(PsnPresenceSnapshot snapshot)
+        private void ApplyPresenceSnapshot(PresenceSnapshot snapshot)
         {
-            // Reconnecting counts as active, the same as Connected.
-            bool isActive = snapshot.ConnectionState == PsnPresenceConnectionState.Connected
+            // Reconnecting counts as active, the same as a connected (polling) snapshot.
+            bool isActive = snapshot.IsConnected
                 || snapshot.ConnectionState == PsnPresenceConnectionState.Reconnecting;
             if (_view.FifteenthButton != null)
             {
@@ -1954,27 +1958,27 @@ namespace App.LiveSession
                 snapshot.StatusText));
         }
 
-        private async Task ApplySignInResultAsync(PsnPresenceResult result)
+        private async Task ApplySignInResultAsync(PendingPresenceChange result)
         {
             // Handles GameDetected. A SwitchGame result without a slug is ignored.
-            if (result.Action == PsnPresenceApplyAction.SwitchGame)
+            if (result.Action == PsnPresenceApplyAction.Update)
             {
                 if (string.IsNullOrWhiteSpace(result.ResolvedSlug))
                 {
                     return;
                 }
 
-                DictionaryPreset appliedPreset = null;
+                PronounChoice appliedPreset = null;
                 string currentGameId = _context.GetReleaseNotes();
                 // The dictionary changes only when a game is known and differs from the detected
                 // slug. The status message, event and busy flag below still follow for every
                 // SwitchGame result with a slug.
-                if (!PronounLabelResolver.IsUnknown(currentGameId) && !string.Equals(currentGameId, result.ResolvedSlug, StringComparison.OrdinalIgnoreCase))
+                if (!KnownGameCatalog.IsIgnoredTitle(currentGameId) && !string.Equals(currentGameId, result.ResolvedSlug, StringComparison.OrdinalIgnoreCase))
                 {
-                    _dictionaries.GameIdentifier.ClearOverride();
+                    _dictionaries.GameIdentifier.ClearOverriddenDictionaryGameId();
                     NotifyIfInstalled(result.ResolvedSlug);
                     appliedPreset = ResolvePreset(result.ResolvedSlug, result.ResolvedTitle);
-                    var entry = NameFormatter.FindBySlug(_context.GetCatalogEntries(), result.ResolvedSlug);
+                    var entry = DictionaryCatalogLoader.FindEntry(_context.GetCatalogEntries(), result.ResolvedSlug);
                     bool hasFile = entry != null && !string.IsNullOrWhiteSpace(entry.FilePath);
                     string currentPath = null;
                     if (hasFile)
@@ -1982,7 +1986,7 @@ namespace App.LiveSession
                         currentPath = _context.GetCurrentVersion();
                         // The presence service is given the path that was active before the
                         // switch.
-                        _presence.NotifyDictionaryPath(currentPath);
+                        _presence.SetUndoDictionaryPath(currentPath);
                     }
 
                     if (hasFile && File.Exists(entry.FilePath))
@@ -2022,7 +2026,7 @@ namespace App.LiveSession
                 return;
             }
 
-            if (result.Action == PsnPresenceApplyAction.RefreshStatus)
+            if (result.Action == PsnPresenceApplyAction.Clear)
             {
                 RefreshIdentityPanel();
             }
@@ -2044,7 +2048,7 @@ namespace App.LiveSession
                 }
             }
 
-            if (!PronounLabelResolver.IsUnknown(_context.GetReleaseNotes()))
+            if (!KnownGameCatalog.IsIgnoredTitle(_context.GetReleaseNotes()))
             {
                 _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
                 await _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, false);
@@ -2055,13 +2059,13 @@ namespace App.LiveSession
         {
             // Presence state is updated before any early return, so the service always tracks the
             // session.
-            _presence.SetSessionRunning(e.IsRunning);
-            _presence.SetPlayStationMode(e.IsPlayStationMode);
+            _presence.SetFastPolling(e.IsRunning);
+            _presence.SetForeground(e.IsPlayStationMode);
             if (e.IsPlayStationMode)
             {
                 RefreshPsnState();
                 // The connect runs in the background and is not awaited.
-                _ = _presence.ConnectAsync(false, IsCoveredGameId, _currentGameId, default);
+                _ = _presence.FetchPresenceAsync(false, IsCoveredGameId, _currentGameId, default);
             }
             if (!e.IsRunning)
             {
@@ -2110,7 +2114,7 @@ namespace App.LiveSession
             // dispatcher.
             try
             {
-                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.Translator, null, null, false, default, UserDictionaryPaths.GetDictionaryFolder());
+                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.Translator, null, null, false, default, GameSyncCoordinator.GetStorageDirectory());
                 _context.UiDispatcher.BeginInvoke(new Action(() => ReportDeltaSyncResult(result)));
             }
             catch
@@ -2151,12 +2155,12 @@ namespace App.LiveSession
                 bool harvestSources = checkBox == null || checkBox.IsChecked != false;
                 // Pending sources are uploaded first, but only when harvesting is on and at least
                 // one source is pending. A missing or indeterminate checkbox counts as on.
-                if (harvestSources && _context.ReadOnlyItems.CountPending(null) > 0)
+                if (harvestSources && _context.ReadOnlyItems.CountQueued(null) > 0)
                 {
                     await _dictionaries.DeltaSyncService.UploadSourcesAsync(_context.ReadOnlyItems, null, 1, true, default);
                 }
 
-                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.Translator, null, null, true, default, UserDictionaryPaths.GetDictionaryFolder());
+                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.Translator, null, null, true, default, GameSyncCoordinator.GetStorageDirectory());
                 if (_view.SixteenthTextBlock != null)
                 {
                     _view.SixteenthTextBlock.Text = result.Message;
@@ -2183,21 +2187,21 @@ namespace App.LiveSession
             return _catalogCoveredGameIds.Contains(gameId);
         }
 
-        private void OnPresenceSnapshotChanged(PsnPresenceSnapshot snapshot)
+        private void OnPresenceSnapshotChanged(PresenceSnapshot snapshot)
         {
             // Presence events can arrive off the UI thread, so both are marshalled through
             // BeginInvoke before any control is touched.
             _context.UiDispatcher.BeginInvoke(new Action(() => ApplyPresenceSnapshot(snapshot)));
         }
 
-        private void OnGameDetected(PsnPresenceResult result)
+        private void OnGameDetected(PendingPresenceChange result)
         {
             _context.UiDispatcher.BeginInvoke(new Func<Task>(() => ApplySignInResultAsync(result)));
         }
 
         private void OnPresenceRefreshRequested(PresenceRefreshRequested e)
         {
-            _presence.Refresh();
+            _presence.StartRefreshLoop();
         }
 
         private void ShowSignInPrompt()

@@ -26,6 +26,8 @@ public sealed class CatalogViewContext {
 
     public JsonFileStore Updater { get; set; }
 
+    public Func<TranslationService> GetSettings { get; set; }
+
     public CompositeDictionary Translator { get; set; }
 
     public TranslationMemoryStore ReadOnlyItems { get; set; }

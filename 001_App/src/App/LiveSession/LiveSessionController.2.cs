@@ -1,6 +1,10 @@
 using App.Composition;
 using Microsoft.Win32;
+using App.Media;
+using DictionaryCatalog;
+using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.Dictionary;
+using RemotePlay.Sessions;
 using PS5Translator.Core.Modules.LiveSession;
 using PS5Translator.Windows.Modules.LiveSessionAndCapture;
 using PS5Translator.Windows.Services;
@@ -26,7 +30,7 @@ public sealed partial class LiveSessionController
 		{
 			return;
 		}
-		DictionaryValidationReport dictionaryValidationReport = DictionaryIntegrity.ValidateFile(dialog.FileName);
+		DictionaryValidationReport dictionaryValidationReport = DictionaryFile.LoadReport(dialog.FileName);
 		List<string> list = new List<string>
 		{
 			"当前选择：" + Path.GetFileName(dialog.FileName),
@@ -48,7 +52,7 @@ public sealed partial class LiveSessionController
 	{
 		// Only the lookup itself is timed. F0 rounds the time, so 0.4 ms shows as 0 ms.
 		Stopwatch stopwatch = Stopwatch.StartNew();
-		DictionaryLookupResult dictionaryLookupResult = services.Services.LookupForDiagnostics(controls.LogFilterBox?.Text ?? string.Empty);
+		DictionaryLookupResult dictionaryLookupResult = services.Services.Lookup(controls.LogFilterBox?.Text ?? string.Empty);
 		stopwatch.Stop();
 		if (controls.LogSearchBox != null)
 		{
@@ -61,7 +65,7 @@ public sealed partial class LiveSessionController
 		// The router stops even when there is no live audio session to update.
 		if (!playbackEnabled)
 		{
-			audioRouter?.Stop();
+			audioRouter?.ClearAndStop();
 		}
 		if (liveAudio == null)
 		{
@@ -137,8 +141,8 @@ public sealed partial class LiveSessionController
 	}
 	private void ApplyAwakeLevel()
 	{
-		DisplayAwakeLevel level = AwakeLevelCalculator.Resolve(captureState, captureState is CaptureCardSource, HasActiveCapture(), keepAwakeSetting, captureProcessName);
-		awakeLevelSink.Apply(level);
+		DisplayAwakeLevel level = DisplayAwakeController.ResolveLevelForSession(captureState, captureState is CaptureCardSource, HasActiveCapture(), keepAwakeSetting, captureProcessName);
+		awakeLevelSink.SetLevel(level);
 	}
 	private bool ShouldSkipPlayback()
 	{
@@ -148,18 +152,18 @@ public sealed partial class LiveSessionController
 		{
 			return true;
 		}
-		return captureState is FrameSource frameSource && !frameSource.IsHeadlessTvCompanion && !frameSource.IsFatalDisconnected;
+		return captureState is RemotePlaySession frameSource && !frameSource.IsHeadlessTvCompanion && !frameSource.IsFatalDisconnected;
 	}
 	private bool MatchesSelectedDevice(int sourceIndex)
 	{
 		bool isCaptureCard = captureState is CaptureCardSource;
 		string activeDeviceId = (captureState as CaptureCardSource)?.DeviceId;
 		string selectedDeviceId = (controls.EngineCombo?.SelectedItem as CaptureCardDeviceInfo)?.DeviceId;
-		return DeviceNameFormatter.MatchesDevice(sourceIndex, captureState, isCaptureCard, activeDeviceId, selectedDeviceId);
+		return SubtitleHelpers.IsSessionUsable(sourceIndex, captureState, isCaptureCard, activeDeviceId, selectedDeviceId);
 	}
 	private bool IsGamePlayerVisibleFor(int sourceIndex)
 	{
-		return DeviceNameFormatter.IsPlayerVisible(sourceIndex, frameSink.IsGamePlayerVisible, captureState, captureState is CaptureCardSource);
+		return SubtitleHelpers.IsPlaybackActive(sourceIndex, frameSink.IsGamePlayerVisible, captureState, captureState is CaptureCardSource);
 	}
 	private void ResetPlaceholders()
 	{
@@ -172,7 +176,7 @@ public sealed partial class LiveSessionController
 	}
 	private void SyncSourceFromState()
 	{
-		if (captureState is FrameSource frameSource)
+		if (captureState is RemotePlaySession frameSource)
 		{
 			frameSink.ReattachSession(frameSource);
 			return;
@@ -214,7 +218,7 @@ public sealed partial class LiveSessionController
 			}
 		}
 	}
-	public Task<CaptureSourceBase> GetSelectedSourceAsync()
+	public Task<IFrameSource> GetSelectedSourceAsync()
 	{
 		// A null combo falls back to index 0, while a combo with no selection passes -1.
 		return LoadSourceAsync(controls.PrimaryLanguageCombo?.SelectedIndex ?? 0, CancellationToken.None);
@@ -245,10 +249,10 @@ public sealed partial class LiveSessionController
 		}
 		captureProcessName = window.ProcessName;
 		services.ConnectTv();
-		services.ProfileProvider()?.SetWindow(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
+		services.ProfileProvider()?.ApplyKnownGame(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
 		services.ReloadDictionaries();
 		RefreshWindowPreview();
-		pipeline?.Invalidate();
+		pipeline?.StopSession();
 		ApplyAwakeLevel();
 		ClearOverlayHold(true);
 		recorder.ApplyOverlayBounds();
@@ -261,7 +265,7 @@ public sealed partial class LiveSessionController
 			// Filters are assigned before ApplyFilters so that the new options are the ones
 			// applied.
 			pipeline.Options.Filters = BuildFilterOptions();
-			pipeline.ApplyFilters();
+			pipeline.StopSession();
 		}
 		if (controls.VoiceCombo?.SelectedIndex == 3)
 		{

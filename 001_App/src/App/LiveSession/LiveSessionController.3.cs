@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using App.Composition;
-using C;
+using App.Media;
 using PS5Translator.Core.Pipeline;
 using PS5Translator.Core.Text;
 using PS5Translator.Windows.Modules.LiveSessionAndCapture;
@@ -17,7 +17,7 @@ public sealed partial class LiveSessionController
     public void StopSession()
     {
         // The flag is cleared only by ClearOverlayHold(true); until then ApplyPacingMode will not
-        // show the log border, even in Fast mode.
+        // show the log border, even in Manual mode.
         isApplyingFilters = true;
         if (controls.LogBorder != null)
         {
@@ -32,7 +32,7 @@ public sealed partial class LiveSessionController
         var activePipeline = pipeline;
         if (activePipeline != null)
         {
-            activePipeline.SetPacingMode(SubtitlePacingMode.Normal);
+            activePipeline.SetPacingOverride(SubtitlePacingMode.Adaptive);
         }
         SetStatus(EmbeddedResourceStore.Lookup(2289, 67418, 79, -1125085827), LiveSessionStatusTone.Info);
     }
@@ -48,7 +48,7 @@ public sealed partial class LiveSessionController
 
     private void ApplyPacingMode(SubtitlePacingMode mode)
     {
-        (string logText, string hintText, string notice) = DeviceNameFormatter.GetPacingTexts();
+        (string logText, string hintText, string notice) = SubtitleHelpers.GetDefaultLabels();
         if (controls.LogLabel != null)
         {
             controls.LogLabel.Text = logText;
@@ -58,7 +58,7 @@ public sealed partial class LiveSessionController
             controls.LogHintLabel.Text = hintText;
         }
         bus.Publish(new SubtitlePacingChanged(mode, ResolveGameId()));
-        if (mode != SubtitlePacingMode.Fast)
+        if (mode != SubtitlePacingMode.Manual)
         {
             if (controls.LogBorder != null)
             {
@@ -66,8 +66,8 @@ public sealed partial class LiveSessionController
             }
             return;
         }
-        // Any mode other than Fast has already collapsed the border and returned, so the notice
-        // below appears only for Fast.
+        // Any mode other than Manual has already collapsed the border and returned, so the notice
+        // below appears only for Manual.
         if (!isApplyingFilters && controls.LogBorder != null)
         {
             controls.LogBorder.Visibility = Visibility.Visible;
@@ -171,7 +171,7 @@ public sealed partial class LiveSessionController
         {
             controls.ApiBorder.Visibility = apiEnabled ? Visibility.Visible : Visibility.Collapsed;
         }
-        (string voiceText, string brushKey) = DeviceNameFormatter.GetPacingIndicator(ReadPacingSelection());
+        (string voiceText, string brushKey) = SubtitleHelpers.GetHintPair(ReadPacingSelection());
         if (controls.VoiceLabel != null)
         {
             controls.VoiceLabel.Text = voiceText;
@@ -203,7 +203,7 @@ public sealed partial class LiveSessionController
         bool dictionary = controls.DictionaryCheck?.IsChecked != false;
         bool debug = controls.DebugCheck?.IsChecked != false;
         bool experimental = controls.ExperimentalCheck?.IsChecked != false;
-        return DeviceNameFormatter.CreateFilterOptions(voiceIndex, apiEnabled, pacing, volume, speed, notify, log, dictionary, debug, experimental);
+        return SubtitleHelpers.BuildOcrFilterOptions(voiceIndex, apiEnabled, pacing, volume, speed, notify, log, dictionary, debug, experimental);
     }
 
     public void AppendLogEntry(TranslationLogEntry entry)
@@ -228,7 +228,7 @@ public sealed partial class LiveSessionController
             ? entry.ProviderName
             : entry.ProviderName + EmbeddedResourceStore.Lookup(80, 2221, 3, -664392947) + entry.ModelName;
         (string tierText, string background, string foreground) = ThemeManager.GetBadgeColors(entry.SourceTier);
-        string latency = DeviceNameFormatter.FormatLatency(entry);
+        string latency = SubtitleHelpers.FormatLogSummary(entry);
         // The key slot appears in the badge only when it has visible text.
         string badge = !string.IsNullOrWhiteSpace(entry.KeySlotLabel)
             ? $"{provider}{separator}{entry.KeySlotLabel}{separator}{latency}"
@@ -279,7 +279,7 @@ public sealed partial class LiveSessionController
                     string message = EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)
                         + sourceName
                         + EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)
-                        + DeviceNameFormatter.FormatStateName(services.AppState.Name)
+                        + SubtitleHelpers.GetDisplayLabel(services.AppState.Name)
                         + EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979);
                     SetStatus(message, LiveSessionStatusTone.Success);
                 }
@@ -297,15 +297,15 @@ public sealed partial class LiveSessionController
                 string text = string.IsNullOrWhiteSpace(entry.Speaker)
                     ? entry.SourceEn
                     : entry.Speaker + EmbeddedResourceStore.Lookup(565, 17778, 2, -1619680093) + entry.SourceEn;
-                forwarder.Translator = services.TranslatorProvider();
-                target.NotifyScan(GetGameIdOrDefault(), text, forwarder.Translate, services.GetEnabledTags(), null, default);
+                forwarder.Translator = services.GetTranslationService();
+                target.ObserveSampleAsync(GetGameIdOrDefault(), text, forwarder.Translate, services.GetEnabledTags(), null, default);
             }
         }
     }
 
     public void AppendStatusMessage(string message)
     {
-        string text = DeviceNameFormatter.SanitizeMessage(message);
+        string text = SubtitleHelpers.NormalizeSubtitleText(message);
         string tierKey = EmbeddedResourceStore.Lookup(1110, 33503, 6, -166378321);
         (string tierText, string background, string foreground) = ThemeManager.GetBadgeColors(tierKey);
         string timeFormat = EmbeddedResourceStore.Lookup(596, 18580, 8, -443228777);
@@ -332,7 +332,7 @@ public sealed partial class LiveSessionController
     /// </summary>
     public void AppendMessage(string message)
     {
-        string text = DeviceNameFormatter.SanitizeMessage(message);
+        string text = SubtitleHelpers.NormalizeSubtitleText(message);
         WriteToLog(EmbeddedResourceStore.Lookup(595, 18579, 1, -340542787)
             + DateTime.Now.ToString(EmbeddedResourceStore.Lookup(596, 18580, 8, -443228777))
             + EmbeddedResourceStore.Lookup(2302, 67657, 9, -907237165)
@@ -342,7 +342,7 @@ public sealed partial class LiveSessionController
 
     private void WriteToLog(string line)
     {
-        frameBuffer.AppendLine(line);
+        frameBuffer.WriteLine(line);
     }
 
     public void ReleaseResources()
@@ -416,7 +416,7 @@ public sealed partial class LiveSessionController
         {
             // Flushing first makes the folder's files include lines still held in the buffer; a
             // failure in the flush or the launch lands in the catch.
-            frameBuffer.Flush(null);
+            frameBuffer.Flush();
             Process.Start(new ProcessStartInfo(
                 EmbeddedResourceStore.Lookup(2305, 67789, 12, -290705495),
                 EmbeddedResourceStore.Lookup(2306, 67801, 9, -1536385291) + services.Endpoint + EmbeddedResourceStore.Lookup(653, 20536, 1, -236936535))
@@ -447,7 +447,7 @@ public sealed partial class LiveSessionController
 
     public void StartSession()
     {
-        int pendingCount = services.ReadOnlyItems.CountItems(null);
+        int pendingCount = services.ReadOnlyItems.CountEntries(null);
         // Zero or fewer pending items ends the call with an info status and no prompt.
         if (pendingCount <= 0)
         {
@@ -468,8 +468,8 @@ public sealed partial class LiveSessionController
             return;
         }
         // The translator is reset before the items are removed.
-        services.TranslatorProvider().Reset();
-        int removedCount = services.ReadOnlyItems.RemoveItems(null);
+        services.GetTranslationService().ResetState();
+        int removedCount = services.ReadOnlyItems.ClearEntries(null);
         SetStatus(EmbeddedResourceStore.Lookup(2314, 68227, 10, -1477348091)
             + removedCount.ToString(countFormat)
             + EmbeddedResourceStore.Lookup(2315, 68237, 86, -839470021), LiveSessionStatusTone.Success);

@@ -1,5 +1,7 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using App.Composition;
 using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.LanServer;
@@ -72,11 +74,11 @@ public sealed partial class LiveSessionController
             var deltaSync = services.ConfigProvider();
             // Uploads only when there are pending items and a provider exists. A null provider
             // means nothing is sent.
-            if (services.ReadOnlyItems.C(null) > 0 && deltaSync is not null)
+            if (services.ReadOnlyItems.CountQueued(null) > 0 && deltaSync is not null)
             {
                 // Nothing after this await needs the UI thread, so the continuation may resume on
                 // any thread.
-                await deltaSync.A(services.ReadOnlyItems, null, 1, false, default).ConfigureAwait(false);
+                await deltaSync.UploadSourcesAsync(services.ReadOnlyItems, null, 1, false, default).ConfigureAwait(false);
             }
         }
         catch
@@ -101,7 +103,7 @@ public sealed partial class LiveSessionController
     {
         services.UiDispatcher.BeginInvoke(() =>
         {
-            if (!recorder.c())
+            if (!recorder.IsDesktopOverlayHidden())
             {
                 recorder.ActiveSubtitleOverlay?.ShowSubtitle(message);
             }
@@ -126,7 +128,7 @@ public sealed partial class LiveSessionController
     {
         services.UiDispatcher.BeginInvoke(() =>
         {
-            if (!recorder.c())
+            if (!recorder.IsDesktopOverlayHidden())
             {
                 recorder.ActiveSubtitleOverlay?.ShowSubtitle(message);
             }
@@ -143,7 +145,7 @@ public sealed partial class LiveSessionController
         // Lines flagged to skip AI and TTS are not spoken, but they are still logged.
         if (!entry.SkippedAiAndTts)
         {
-            services.Paths.A(entry.TranslatedVi, false, entry.Speaker, false, false);
+            services.Paths.Speak(entry.TranslatedVi, false, entry.Speaker, false, false);
         }
 
         services.UiDispatcher.BeginInvoke(() => AppendLogEntry(entry));
@@ -167,7 +169,7 @@ public sealed partial class LiveSessionController
     private async Task ApplyCatalogEntryAsync(DictionaryCatalogEntry entry, bool force)
     {
         // A "None" entry or a blank path clears the session instead of loading anything.
-        if (entry.Kind == DictionaryFileKind.None || string.IsNullOrWhiteSpace(entry.FilePath))
+        if (entry.Kind == DictionaryFileKind.Unknown || string.IsNullOrWhiteSpace(entry.FilePath))
         {
             ClearSessionState(force);
             return;
@@ -203,7 +205,7 @@ public sealed partial class LiveSessionController
             controls.SubtitleLabel.Text = entry.DisplayName;
         }
 
-        services.ProfileProvider()?.B();
+        services.ProfileProvider()?.BeginProvisionalWindow();
         // Measures only the load, and the time is passed on in milliseconds. It is stopped only
         // when the result is applied.
         var stopwatch = Stopwatch.StartNew();
@@ -218,14 +220,14 @@ public sealed partial class LiveSessionController
             // context, and it touches controls.
             await Task.Run(() =>
             {
-                if (entry.Kind == DictionaryFileKind.Glossary)
+                if (entry.Kind == DictionaryFileKind.Secondary)
                 {
-                    services.Services.A();
-                    entryCount = services.Services.a(filePath);
+                    services.Services.ClearAll();
+                    entryCount = services.Services.MemoryMatchCount(filePath);
                     return;
                 }
 
-                var result = services.Services.A(filePath, null);
+                var result = services.Services.OpenSqlite(filePath, null);
                 // A blank game id from the loader falls back to the catalog's id. A glossary load
                 // never changes it.
                 gameId = string.IsNullOrWhiteSpace(result.GameId) ? entry.GameId : result.GameId;

@@ -6,22 +6,27 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using App.Composition;
+using App.Media;
+using DictionaryCatalog;
+using PronounGuides;
+using PS5Translator.Core.Abstractions;
+using RemotePlay.Sessions;
 
 namespace App.LiveSession
 {
     public sealed partial class LiveSessionController
     {
-        private async Task<global::c.CaptureSourceBase> LoadSourceAsync(int mode, CancellationToken cancellationToken)
+        private async Task<IFrameSource> LoadSourceAsync(int mode, CancellationToken cancellationToken)
         {
-            global::c.CaptureSourceBase result;
+            IFrameSource result;
             if (mode == 1)
             {
-                PS5Translator.Windows.Services.CaptureCardDeviceInfo captureCardDeviceInfo = ((this.controls.fqd != null) ? (((Selector)this.controls.fqd).SelectedItem as PS5Translator.Windows.Services.CaptureCardDeviceInfo) : null);
+                PS5Translator.Windows.Services.CaptureCardDeviceInfo captureCardDeviceInfo = ((this.controls.EngineCombo != null) ? (((Selector)this.controls.EngineCombo).SelectedItem as PS5Translator.Windows.Services.CaptureCardDeviceInfo) : null);
                 // With no device selected, the first enumerated capture card is used, and it fails
                 // only when none exist.
                 if (captureCardDeviceInfo == null)
                 {
-                    IReadOnlyList<PS5Translator.Windows.Services.CaptureCardDeviceInfo> readOnlyList = await CaptureCardSource.A();
+                    IReadOnlyList<PS5Translator.Windows.Services.CaptureCardDeviceInfo> readOnlyList = await CaptureCardSource.EnumerateDevicesAsync();
                     if (readOnlyList.Count == 0)
                     {
                         throw new InvalidOperationException(EmbeddedResourceStore.Lookup(2343, 69795, 52, -335411385));
@@ -33,11 +38,11 @@ namespace App.LiveSession
             else if (mode == 3 || mode == 4)
             {
                 bool flag = true;
-                result = await this.services.fua(mode == 4, flag, cancellationToken);
+                result = await this.services.RunTranslationAsync(mode == 4, flag, cancellationToken);
             }
             else
             {
-                PS5Translator.Windows.Services.CapturableWindowInfo capturableWindowInfo = ((this.controls.fqa != null) ? (((Selector)this.controls.fqa).SelectedItem as PS5Translator.Windows.Services.CapturableWindowInfo) : null);
+                PS5Translator.Windows.Services.CapturableWindowInfo capturableWindowInfo = ((this.controls.SecondaryLanguageCombo != null) ? (((Selector)this.controls.SecondaryLanguageCombo).SelectedItem as PS5Translator.Windows.Services.CapturableWindowInfo) : null);
                 PS5Translator.Windows.Services.CapturableWindowInfo capturableWindowInfo2 = capturableWindowInfo;
                 // With no window selected, this falls back to a zero handle, default bounds,
                 // monitor 0 and an empty process name.
@@ -57,10 +62,10 @@ namespace App.LiveSession
             return result;
         }
 
-        private static async Task DisposeSessionAsync(global::c.CaptureSourceBase source)
+        private static async Task DisposeSessionAsync(IFrameSource source)
         {
             // FrameSource gets 4000 ms to dispose, every other source 1500 ms.
-            int timeoutMs = source is global::e.FrameSource ? 4000 : 1500;
+            int timeoutMs = source is RemotePlaySession ? 4000 : 1500;
             try
             {
                 // WhenAny caps the wait without cancelling the dispose, and it does not rethrow a
@@ -74,10 +79,10 @@ namespace App.LiveSession
 
         private async Task StopCaptureAsync()
         {
-            global::c.CaptureSourceBase source = this.captureState;
+            IFrameSource source = this.captureState;
             if (source != null)
             {
-                this.frameSink.a();
+                this.frameSink.ShutdownSession();
                 // Cleared before the await so ApplyAwakeLevel sees no active capture and a second
                 // stop call finds nothing to dispose twice.
                 this.captureState = null;
@@ -86,43 +91,43 @@ namespace App.LiveSession
             }
         }
 
-        private async Task ApplySelectedDictionaryAsync()
+        internal async Task ApplySelectedDictionaryAsync()
         {
             if (this.isStarting)
             {
                 return;
             }
-            PS5Translator.Core.Dictionary.DictionaryCatalogEntry entry = ((this.controls.fre != null) ? (((Selector)this.controls.fre).SelectedItem as PS5Translator.Core.Dictionary.DictionaryCatalogEntry) : null);
-            // Runs even when nothing is selected. G below is skipped only for an Unknown kind or
-            // when fsk returns false.
-            this.services.ftl(this.ResolveGameId());
+            PS5Translator.Core.Dictionary.DictionaryCatalogEntry entry = ((this.controls.HistoryFilterCombo != null) ? (((Selector)this.controls.HistoryFilterCombo).SelectedItem as PS5Translator.Core.Dictionary.DictionaryCatalogEntry) : null);
+            // Runs even when nothing is selected. OnDictionaryApplied below is skipped only for an
+            // Unknown kind or when CanApplyDictionary returns false.
+            this.services.OnDictionarySelecting(this.ResolveGameId());
             if (entry != null)
             {
                 if (entry.Kind == PS5Translator.Core.Dictionary.DictionaryFileKind.Unknown)
                 {
                     return;
                 }
-                if (!this.services.fsk())
+                if (!this.services.CanApplyDictionary())
                 {
                     return;
                 }
                 await this.ApplyCatalogEntryAsync(entry, true);
             }
-            this.services.G();
+            this.services.OnDictionaryApplied();
         }
 
         private async Task ReportErrorAsync(string message)
         {
-            global::e.FrameSource fatalConnection = this.captureState as global::e.FrameSource;
-            // Only a FrameSource reporting a fatal disconnect triggers the wind-down; any other
+            RemotePlaySession fatalConnection = this.captureState as RemotePlaySession;
+            // Only a RemotePlaySession reporting a fatal disconnect triggers the wind-down; any other
             // error leaves the session running.
             if (fatalConnection == null || !fatalConnection.IsFatalDisconnected)
             {
                 return;
             }
-            this.services.f();
-            this.services.fse.D();
-            this.frameSink.A(message);
+            this.services.OnSessionStopping();
+            this.services.Paths.ResetSynthesis();
+            this.frameSink.HandleFatalDisconnect(message);
             // The field is cleared before awaiting so that a re-entrant call finds no pipeline and
             // a pipeline created during the wait is left untouched.
             var activePipeline = this.pipeline;
@@ -145,32 +150,32 @@ namespace App.LiveSession
             {
                 return;
             }
-            this.recorder.b(false);
-            this.services.fty();
+            this.recorder.UpdateIndicators(false);
+            this.services.UpdateCaptureButtons();
             this.ApplyAwakeLevel();
-            if (global::B.EntitlementKeys.C())
+            if (LicenseUnlockClient.CanRefreshLease())
             {
-                this.services.ftx();
+                this.services.RefreshEntitlements();
             }
             this.recorder.ActiveSubtitleOverlay?.ClearSubtitle();
             this.SetPlaceholderVisual(false);
             this.ClearOverlayHold(true);
-            Ellipse indicator = this.controls.A;
+            Ellipse indicator = this.controls.StatusDot;
             if (indicator != null)
             {
                 indicator.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
             }
-            if (this.controls.fph != null)
+            if (this.controls.TitleLabel != null)
             {
-                this.controls.fph.Text = EmbeddedResourceStore.Lookup(2349, 69954, 21, -1567192871);
+                this.controls.TitleLabel.Text = EmbeddedResourceStore.Lookup(2349, 69954, 21, -1567192871);
             }
-            bool showPronouns = !global::c.PronounLabelResolver.B(this.ResolveGameId());
-            int selectedMode = ((this.controls.fpz != null) ? ((Selector)this.controls.fpz).SelectedIndex : 0);
+            bool showPronouns = !PronounLabelResolver.IsGenericGame(this.ResolveGameId());
+            int selectedMode = ((this.controls.PrimaryLanguageCombo != null) ? ((Selector)this.controls.PrimaryLanguageCombo).SelectedIndex : 0);
             // Modes 1, 3 and 4 are the non-window sources built in LoadSourceAsync.
-            this.bus.A(new global::C.k(false, showPronouns, selectedMode is 1 or 3 or 4));
+            this.bus.Publish(new SessionModeChanged(false, showPronouns, selectedMode is 1 or 3 or 4));
             this.ScheduleRefreshIfNeeded();
-            this.bus.A(new global::C.P(false, (this.controls.fpz != null) ? ((Selector)this.controls.fpz).SelectedIndex : 0, this.ResolveGameId()));
-            this.services.F();
+            this.bus.Publish(new SessionStatusEvent(false, (this.controls.PrimaryLanguageCombo != null) ? ((Selector)this.controls.PrimaryLanguageCombo).SelectedIndex : 0, this.ResolveGameId()));
+            this.services.RefreshUi();
             if (!string.IsNullOrWhiteSpace(message))
             {
                 this.SetStatus(message, PS5Translator.Windows.Modules.LiveSessionAndCapture.LiveSessionStatusTone.Warning);
@@ -191,15 +196,15 @@ namespace App.LiveSession
             int skipped = 0;
             foreach (string file in dialog.FileNames)
             {
-                // Matched case-insensitively; any other file is handed to frz and counted as
-                // skipped.
+                // Matched case-insensitively; any other file is handed to ImportOtherFile and
+                // counted as skipped.
                 if (file.EndsWith(EmbeddedResourceStore.Lookup(2352, 70013, 14, -412557785), StringComparison.OrdinalIgnoreCase))
                 {
                     paths.Add(System.IO.Path.GetFullPath(file));
                 }
                 else
                 {
-                    this.services.frz.B(file);
+                    this.services.ImportOtherFile(file);
                     skipped++;
                 }
             }
@@ -207,9 +212,9 @@ namespace App.LiveSession
             // is dropped silently.
             if (paths.Count == 0)
             {
-                if (skipped > 0 && this.controls.frm != null)
+                if (skipped > 0 && this.controls.HistoryHintLabel != null)
                 {
-                    this.controls.frm.Text = EmbeddedResourceStore.Lookup(2350, 69975, 11, -268525849) + skipped + EmbeddedResourceStore.Lookup(2351, 69986, 27, -1198879005);
+                    this.controls.HistoryHintLabel.Text = EmbeddedResourceStore.Lookup(2350, 69975, 11, -268525849) + skipped + EmbeddedResourceStore.Lookup(2351, 69986, 27, -1198879005);
                 }
                 return;
             }

@@ -13,15 +13,11 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using App.Composition;
-using PS5Translator.Core.Config;
 using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.LiveAudio;
-using PS5Translator.Core.Models;
-using PS5Translator.Core.Protocol;
 using PS5Translator.Core.Security;
+using DictionaryCatalog;
 using PS5Translator.Windows.Modules.LiveSessionAndCapture;
-using PS5Translator.Windows.Protocol;
-using PS5Translator.Windows.Resources;
 using PS5Translator.Windows.Services;
 
 namespace App.LiveSession;
@@ -98,7 +94,7 @@ public sealed partial class LiveSessionController
 						DictionaryCatalogEntry dictionaryCatalogEntry = Enumerable.FirstOrDefault(owner.catalogEntries, pathFilter.MatchesFilePath);
 						if (dictionaryCatalogEntry == null)
 						{
-							dictionaryCatalogEntry = NameFormatter.CreateEntry(pathFilter.FilePath, null);
+							dictionaryCatalogEntry = DictionaryCatalogLoader.ReadEntry(pathFilter.FilePath, null);
 						}
 						currentEntry = dictionaryCatalogEntry;
 						step = -878225016;
@@ -131,30 +127,30 @@ public sealed partial class LiveSessionController
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653));
 						message.AppendFormatted(owner.ResolveGameId());
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2262, 66812, 6, -1748804767));
-						message.AppendFormatted(owner.services.Dictionary.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
+						message.AppendFormatted(owner.services.Services.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2263, 66818, 7, -244856033));
-						message.AppendFormatted(owner.services.Dictionary.UniqueKeyCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
+						message.AppendFormatted(owner.services.Services.UniqueKeyCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2354, 70429, 8, -1961170967));
-						message.AppendFormatted(owner.services.Dictionary.SqliteDictionaryCount);
+						message.AppendFormatted(owner.services.Services.SqliteDictionaryCount);
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2355, 70437, 22, -592344641));
 						label.Text = message.ToStringAndClear();
 						step = -1137808970;
 						continue;
 					}
 					case 10:
-						// A key that is a dictionary file is loaded on its own and its entry count
-						// is added. Any other key goes to LoadFolder, and its return value is
-						// added.
-						if (NameFormatter.IsDictionaryFile(path))
+						// A key that is a dictionary database is opened and its entry count is
+						// added. Any other key is loaded as a text dictionary into memory, and the
+						// count it returns is added.
+						if (DictionaryCatalogLoader.HasCatalogExtension(path))
 						{
-							fileEntryCount = owner.services.Dictionary.LoadFile(path, null).EntryCount;
+							fileEntryCount = owner.services.Services.OpenSqlite(path, null).EntryCount;
 							step = -2143981122;
 							continue;
 						}
 						step = 1814565917;
 						continue;
 					case 11:
-						loadedCount += owner.services.Dictionary.LoadFolder(path);
+						loadedCount += owner.services.Services.MemoryMatchCount(path);
 						step = -1346884197;
 						continue;
 					case 12:
@@ -184,7 +180,7 @@ public sealed partial class LiveSessionController
 							TextBox searchBox = owner.controls.LogSearchBox;
 							message = new DefaultInterpolatedStringHandler(47, 3);
 							message.AppendLiteral(EmbeddedResourceStore.Lookup(2356, 70459, 24, -548262469));
-							message.AppendFormatted(owner.services.Dictionary.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
+							message.AppendFormatted(owner.services.Services.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
 							message.AppendLiteral(EmbeddedResourceStore.Lookup(2357, 70483, 16, -561601033));
 							// Reports the number of keys passed in, including the applied one,
 							// beside the dictionary's total entry count.
@@ -443,7 +439,7 @@ public sealed partial class LiveSessionController
 							// skips this step.
 							if (owner.controls.PrimaryLanguageCombo != null && owner.controls.PrimaryLanguageCombo.SelectedIndex != selectionState.Index)
 							{
-								owner.recorder.Enqueue(selectionState.ApplySelectedIndex);
+								owner.recorder.RunSuppressed(selectionState.ApplySelectedIndex);
 							}
 							stopAwaiter = owner.StopAndReportAsync().GetAwaiter();
 							if (!stopAwaiter.IsCompleted)
@@ -469,7 +465,7 @@ public sealed partial class LiveSessionController
 						TaskAwaiter<(bool Success, string Error)> startAwaiter;
 						if (state != 4)
 						{
-							owner.frameSink.Reset();
+							owner.frameSink.ResetOverlays();
 							startAwaiter = owner.TryStartCaptureAsync(selectionState.Index, CancellationToken).GetAwaiter();
 							if (!startAwaiter.IsCompleted)
 							{
@@ -597,7 +593,7 @@ public sealed partial class LiveSessionController
 									step = 1077299378;
 									continue;
 								case 3:
-									listAwaiter = CaptureCardSource.GetDevicesAsync().GetAwaiter();
+									listAwaiter = CaptureCardSource.EnumerateDevicesAsync().GetAwaiter();
 									if (!listAwaiter.IsCompleted)
 									{
 										step = 1596342276;
@@ -657,7 +653,7 @@ public sealed partial class LiveSessionController
 									step = 1500556857;
 									continue;
 								case 15:
-									stopAwaiter = owner.frameSink.StopAsync().GetAwaiter();
+									stopAwaiter = owner.frameSink.RefreshAudioInputsAsync().GetAwaiter();
 									step = -240014987;
 									continue;
 								case 16:
@@ -794,7 +790,7 @@ public sealed partial class LiveSessionController
 						finished = true;
 						continue;
 					case 7:
-						dictionaryCatalogEntry = owner.services.CatalogEntryResolver(savedSelection.Item1, owner.catalogEntries);
+						dictionaryCatalogEntry = owner.services.FindDictionaryEntry(savedSelection.Item1, owner.catalogEntries);
 						step = -135133426;
 						continue;
 					case 8:

@@ -1,7 +1,8 @@
 using App.Composition;
-using B;
-using C;
-using c;
+using System.Linq;
+using App.Media;
+using DictionaryCatalog;
+using PronounGuides;
 using PS5Translator.Windows.Modules.LiveSessionAndCapture;
 using PS5Translator.Windows.Views;
 using System;
@@ -16,7 +17,7 @@ public sealed partial class LiveSessionController
     /// Shows the message and finishes the session once no capture is running. The fatal-disconnect
     /// report is ReportErrorAsync (LiveSessionController.5).
     /// </summary>
-    private async Task ReportStatusAndFinishAsync(string? message)
+    internal async Task ReportStatusAndFinishAsync(string? message)
     {
         // This call waits, so an error report queues behind a running connect instead of being
         // dropped.
@@ -45,9 +46,9 @@ public sealed partial class LiveSessionController
     private async Task WaitForSetupAsync(int mode)
     {
         SetStatus(EmbeddedResourceStore.Lookup(2374, 71210, 34, -160156127), LiveSessionStatusTone.Info);
-        services.f.Invoke();
-        services.fse.D();
-        frameSink.B((string?)null);
+        services.OnSessionStopping();
+        services.Paths.ResetSynthesis();
+        frameSink.HideAllOverlays(null);
 
         var oldPipeline = pipeline;
         // The field is cleared before awaiting so nothing later reaches the pipeline being
@@ -71,20 +72,20 @@ public sealed partial class LiveSessionController
         ResetPlaceholders();
         ClearOverlayHold(true);
         ApplyAwakeLevel();
-        if (EntitlementKeys.C())
+        if (LicenseUnlockClient.CanRefreshLease())
         {
-            services.ftx.Invoke();
+            services.RefreshEntitlements();
         }
 
-        bus.A<SessionStatusEvent>(new SessionStatusEvent(false, mode, ResolveGameId()));
+        bus.Publish(new SessionStatusEvent(false, mode, ResolveGameId()));
 
         var eventBus = bus;
-        bool B = !PronounLabelResolver.B(ResolveGameId());
+        bool B = !PronounLabelResolver.IsGenericGame(ResolveGameId());
         bool Aa = mode == 1 || mode == 3 || mode == 4;
-        eventBus.A<CaptureOptions>(new CaptureOptions(false, B, Aa));
+        eventBus.Publish(new SessionModeChanged(false, B, Aa));
 
-        recorder.b(false);
-        services.F.Invoke();
+        recorder.UpdateIndicators(false);
+        services.RefreshUi();
 
         ScheduleRefreshIfNeeded();
         SetStatus(EmbeddedResourceStore.Lookup(2375, 71244, 84, -647644521), LiveSessionStatusTone.Neutral);
@@ -106,17 +107,17 @@ public sealed partial class LiveSessionController
             return (HasActiveCapture(), null);
         }
 
-        if ((object?)controls.fpi != null)
+        if ((object?)controls.TitleButton != null)
         {
-            controls.fpi!.IsEnabled = false;
+            controls.TitleButton!.IsEnabled = false;
         }
-        frameSink.c(true);
+        frameSink.SetPipelineBusy(true);
 
         try
         {
             try
             {
-                int selectedMode = controls.fpz?.SelectedIndex ?? 0;
+                int selectedMode = controls.PrimaryLanguageCombo?.SelectedIndex ?? 0;
                 if (HasActiveCapture())
                 {
                     // A negative keepAwakeSetting falls back to the selected mode.
@@ -133,32 +134,32 @@ public sealed partial class LiveSessionController
                     return (false, null);
                 }
 
-                if (!services.ftw.Invoke())
+                if (!services.CanStartSession())
                 {
                     return (false, EmbeddedResourceStore.Lookup(2376, 71328, 88, -1721882883));
                 }
 
-                bool? isChecked = controls.fqg?.IsChecked;
-                if (DeviceNameFormatter.A(selectedMode, (isChecked != null && !isChecked!.Value), services.ftc.Invoke()))
+                bool? isChecked = controls.ShadowCheck?.IsChecked;
+                if (SubtitleHelpers.ShouldSkipLine(selectedMode, (isChecked != null && !isChecked!.Value), services.IsOverlaySuppressed()))
                 {
-                    services.c.Invoke();
+                    services.ShowDesktopOverlay();
                 }
 
-                var server = services.fsh.Invoke();
+                var server = services.SessionProvider();
                 if (server != null && server.IsRunning)
                 {
-                    server.A(recorder.C(), default(CancellationToken));
+                    server.SetSubtitleActive(recorder.IsVoiceOnlyChecked, default(CancellationToken));
                 }
 
                 if (selectedMode == 4)
                 {
-                    var readOnlyList = services.fsh.Invoke()?.a();
+                    var readOnlyList = services.SessionProvider()?.GetConnectedTvDevices().Where(device => device.IsOutdated).ToList();
                     if (readOnlyList != null && readOnlyList.Count > 0)
                     {
                         var target = readOnlyList[0];
-                        string saveResult = PlatformRules.A(target);
+                        string saveResult = VersionHelper.DescribeDevice(target);
                         SetStatus(saveResult, LiveSessionStatusTone.Warning);
-                        services.ftk.Invoke(target);
+                        services.ShowOutdatedTv(target);
                         return (false, saveResult);
                     }
                 }
@@ -168,20 +169,20 @@ public sealed partial class LiveSessionController
                 if (selectedMode == 4)
                 {
                     // 8787 is used when there is no server.
-                    int port = services.fsh.Invoke()?.Port ?? 8787;
-                    bus.A<LanInfoEvent>(new LanInfoEvent(ResolveGameId(), port));
+                    int port = services.SessionProvider()?.Port ?? 8787;
+                    bus.Publish(new LanInfoEvent(ResolveGameId(), port));
                 }
 
-                if (DeviceNameFormatter.a(selectedMode) && !MatchesSelectedDevice(selectedMode))
+                if (SubtitleHelpers.IsTargetMode(selectedMode) && !MatchesSelectedDevice(selectedMode))
                 {
                     if (!frameSink.IsGamePlayerVisible)
                     {
-                        frameSink.A((selectedMode == 1) ? GamePlayerMode.Fullscreen : GamePlayerMode.Windowed, false);
+                        frameSink.ShowGamePlayer((selectedMode == 1) ? GamePlayerMode.Fullscreen : GamePlayerMode.Windowed, false);
                     }
-                    frameSink.D();
+                    frameSink.ShowConnectingState2();
                 }
 
-                recorder.e();
+                recorder.ApplySourceSelection();
 
                 if (selectedMode == 2)
                 {
@@ -199,11 +200,11 @@ public sealed partial class LiveSessionController
         finally
         {
             // Runs on every path, including failures, so the control never stays disabled.
-            if ((object?)controls.fpi != null)
+            if ((object?)controls.TitleButton != null)
             {
-                controls.fpi!.IsEnabled = true;
+                controls.TitleButton!.IsEnabled = true;
             }
-            frameSink.c(false);
+            frameSink.SetPipelineBusy(false);
             operationGate.Release();
         }
     }

@@ -7,9 +7,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Shapes;
 using App.Composition;
-using B;
-using C;
-using c;
+using App.Media;
+using DictionaryCatalog;
+using Messaging;
+using PronounGuides;
+using PS5Translator.Core.Abstractions;
+using PS5Translator.Core.LanServer;
+using RemotePlay.Sessions;
 using PS5Translator.Core.LiveAudio;
 using PS5Translator.Core.Pipeline;
 using PS5Translator.Core.Translation;
@@ -33,14 +37,14 @@ public sealed partial class LiveSessionController
 				TaskAwaiter startAwaiter;
 				if (z != 0)
 				{
-					string text = e.controls.ModelBox?.Text ?? string.Empty;
+					string text = e.controls.FontCombo?.Text ?? string.Empty;
 					// An empty or whitespace-only model box falls back to a stored value;
 					// otherwise the text is trimmed.
 					string text2 = (string.IsNullOrWhiteSpace(text) ? EmbeddedResourceStore.Lookup(2363, 70709, 33, -152408457) : text.Trim());
-					KeyModelLease lease;
-					// The leased key is used only when TryLease succeeds and returns a non-null
+					KeyLease lease;
+					// The leased key is used only when TryAcquireLease succeeds and returns a non-null
 					// lease; otherwise the default key is used.
-					string text3 = ((e.services.KeyPool.TryLease(EmbeddedResourceStore.Lookup(226, 7491, 6, -1738251919), text2, out lease, default(DateTimeOffset?)) && lease != null) ? lease.ApiKey : e.services.GetDefaultApiKey());
+					string text3 = ((e.services.KeyPool.TryAcquireLease(EmbeddedResourceStore.Lookup(226, 7491, 6, -1738251919), new[] { text2 }, out lease, DateTimeOffset.UtcNow) && lease != null) ? lease.ApiKey : e.services.GetDefaultApiKey());
 					if (string.IsNullOrWhiteSpace(text3))
 					{
 						// Thrown before any recorder, player or pipeline is created, so a missing
@@ -54,14 +58,14 @@ public sealed partial class LiveSessionController
 					GeminiLiveAudioOptions geminiLiveAudioOptions = new GeminiLiveAudioOptions
 					{
 						Model = text2,
-						EnableAudioPlayback = (e.controls.PlaybackCheckBox?.IsChecked ?? false)
+						EnableAudioPlayback = (e.controls.FallbackCheck?.IsChecked ?? false)
 					};
 					audioOptions = geminiLiveAudioOptions;
 					e.services.PrepareSession();
 					// Audio sessions never target a window, only the source label.
-					e.services.GetCaptureTarget()?.SetTarget(null, e.services.GetSourceLabel());
+					e.services.ProfileProvider()?.ApplyKnownGame(null, e.services.GetSourceLabel());
 					apiKey = e.ResolveGameId();
-					e.liveAudio = new LiveAudioPipeline(e.activeCapture, text3, geminiLiveAudioOptions, e.services.GetTranslationService(), e.services.SubtitleServer, apiKey, e.audioRouter);
+					e.liveAudio = new GeminiLiveClient(e.activeCapture, text3, geminiLiveAudioOptions, e.services.SessionProvider(), e.services.ReadOnlyItems, apiKey, e.audioRouter);
 					// Subscribed before StartAsync so startup status and subtitles reach the UI.
 					e.liveAudio.OnSubtitleReady += e.ShowSubtitleOnUi;
 					e.liveAudio.OnTranslationLogged += e.DispatchLogEntry;
@@ -83,16 +87,16 @@ public sealed partial class LiveSessionController
 				}
 				startAwaiter.GetResult();
 				e.SetPlaceholderVisual(true);
-				e.controls.LiveIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-				if (e.controls.ModeText != null)
+				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
+				if (e.controls.TitleLabel != null)
 				{
 					// The mode text depends on whether audio playback was enabled in the options
 					// built above.
-					e.controls.ModeText.Text = audioOptions.EnableAudioPlayback ? EmbeddedResourceStore.Lookup(2366, 70828, 29, -1277180133) : EmbeddedResourceStore.Lookup(2365, 70803, 25, -1866737271);
+					e.controls.TitleLabel.Text = audioOptions.EnableAudioPlayback ? EmbeddedResourceStore.Lookup(2366, 70828, 29, -1277180133) : EmbeddedResourceStore.Lookup(2365, 70803, 25, -1866737271);
 				}
 				e.services.RefreshUi();
 				e.bus.Publish(new SessionStatusEvent(true, Index, apiKey));
-				e.bus.Publish(new CaptureOptions(true, !PronounLabelResolver.IsGenericGame(apiKey), Index == 1 || Index == 3 || Index == 4));
+				e.bus.Publish(new SessionModeChanged(true, !PronounLabelResolver.IsGenericGame(apiKey), Index == 1 || Index == 3 || Index == 4));
 				// Success is always (true, null); failures surface as an exception, not as a false
 				// result.
 				result = (true, null);
@@ -133,11 +137,11 @@ public sealed partial class LiveSessionController
 
 		private ComboSelectionContext pendingSetup;
 
-		private CaptureSourceBase pendingResult;
+		private IFrameSource pendingResult;
 
 		private TaskAwaiter awaiter;
 
-		private TaskAwaiter<CaptureSourceBase> resultAwaiter;
+		private TaskAwaiter<IFrameSource> resultAwaiter;
 
 		private string gameId;
 
@@ -163,7 +167,7 @@ public sealed partial class LiveSessionController
 
 		private TaskAwaiter awaiter;
 
-		private TaskAwaiter<CaptureSourceBase> resultAwaiter;
+		private TaskAwaiter<IFrameSource> resultAwaiter;
 
 		void IAsyncStateMachine.MoveNext()
 		{
@@ -176,11 +180,11 @@ public sealed partial class LiveSessionController
 				if (z != 2)
 				{
 					bool reuseSource = false;
-					TaskAwaiter<CaptureSourceBase> sourceAwaiter = default(TaskAwaiter<CaptureSourceBase>);
+					TaskAwaiter<IFrameSource> sourceAwaiter = default(TaskAwaiter<IFrameSource>);
 					if (z == 1)
 					{
 						sourceAwaiter = resultAwaiter;
-						resultAwaiter = default(TaskAwaiter<CaptureSourceBase>);
+						resultAwaiter = default(TaskAwaiter<IFrameSource>);
 						State = -1;
 					}
 					else
@@ -227,24 +231,24 @@ public sealed partial class LiveSessionController
 					if (!reuseSource)
 					{
 						e.captureState = sourceAwaiter.GetResult();
-						// Only a FrameSource that is not a headless TV companion feeds the frame
+						// Only a RemotePlaySession that is not a headless TV companion feeds the frame
 						// sink.
-						if (e.captureState is global::e.FrameSource frameSource && !frameSource.IsHeadlessTvCompanion)
+						if (e.captureState is RemotePlaySession frameSource && !frameSource.IsHeadlessTvCompanion)
 						{
-							e.frameSink.Attach(frameSource);
+							e.frameSink.AttachStreamSession(frameSource);
 						}
 					}
 					e.services.PrepareSession();
 					// A window target is used only in Mode 0 with a non-zero handle; otherwise the
 					// source label is the target.
-					CapturableWindowInfo window = (Mode == 0) ? e.controls.WindowList?.SelectedItem as CapturableWindowInfo : null;
+					CapturableWindowInfo window = (Mode == 0) ? e.controls.SecondaryLanguageCombo?.SelectedItem as CapturableWindowInfo : null;
 					if (window != null && window.Handle != IntPtr.Zero)
 					{
-						e.services.GetCaptureTarget()?.SetTarget(window.ProcessName, window.Title);
+						e.services.ProfileProvider()?.ApplyKnownGame(window.ProcessName, window.Title);
 					}
 					else
 					{
-						e.services.GetCaptureTarget()?.SetTarget(null, e.services.GetSourceLabel());
+						e.services.ProfileProvider()?.ApplyKnownGame(null, e.services.GetSourceLabel());
 					}
 					e.services.SaveSelection();
 					e.services.UpdateCaptureButtons();
@@ -255,15 +259,15 @@ public sealed partial class LiveSessionController
 					LivePipelineOptions options = new LivePipelineOptions
 					{
 						GameId = gameId,
-						SubtitleRoi = DeviceNameFormatter.IsCaptureCard(Mode) ? e.services.GetGameProfile(gameId).GetEffectiveRoi() : e.recorder.SubtitleRoi,
-						EnableRollingSubtitleMode = (e.controls.RollingSubtitleCheckBox?.IsChecked ?? false),
+						SubtitleRoi = SubtitleHelpers.IsTargetModeWide(Mode) ? e.services.GetTvLayoutForGame(gameId).GetEffectiveRoi() : e.recorder.SubtitleRoi,
+						EnableRollingSubtitleMode = (e.controls.OutlineCheck?.IsChecked ?? false),
 						Filters = e.BuildFilterOptions(),
 						Glossary = glossary,
-						KnownSpeakers = (IReadOnlyCollection<string>)e.services.SpeakerRegistry.GetSpeakers(gameId)
+						KnownSpeakers = (IReadOnlyCollection<string>)e.services.Storage.GetCharacterNames(gameId)
 					};
 					e.services.MarkGameActive(gameId);
 					e.ClearOverlayHold(true);
-					e.pipeline = new CaptureSessionConfig(e.captureState, (OcrServiceBase)e.services.OcrService, e.services.GetTextNormalizer(), options, e.services.GetTranslationService());
+					e.pipeline = new SubtitlePipeline(e.captureState, e.services.AppState, e.services.SessionProvider(), options, e.services.GetTranslationService());
 					// Handlers are attached before StartAsync so events raised during startup are
 					// not lost.
 					e.pipeline.OnSubtitleReady += e.DispatchSubtitleOverlay;
@@ -294,22 +298,22 @@ public sealed partial class LiveSessionController
 				stepAwaiter.GetResult();
 				e.SyncSourceFromState();
 				e.ApplyAwakeLevel();
-				e.recorder.ApplyOverlayLayout();
+				e.recorder.RefreshIfRunning();
 				e.SetPlaceholderVisual(true);
-				e.controls.LiveIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-				if (e.controls.ModeText != null)
+				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
+				if (e.controls.TitleLabel != null)
 				{
-					e.controls.ModeText.Text = EmbeddedResourceStore.Lookup(2369, 70961, 26, -1361159549);
+					e.controls.TitleLabel.Text = EmbeddedResourceStore.Lookup(2369, 70961, 26, -1361159549);
 				}
 				e.services.RefreshUi();
-				e.SetStatus($"{EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)}{e.captureState.SourceName}{EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)}{DeviceNameFormatter.Format(e.services.OcrService.Name)}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", LiveSessionStatusTone.Success);
+				e.SetStatus($"{EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)}{e.captureState.SourceName}{EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)}{SubtitleHelpers.GetDisplayLabel(e.services.AppState.Name)}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", LiveSessionStatusTone.Success);
 				e.bus.Publish(new SessionStatusEvent(true, Mode, gameId));
 				EventBus bus = e.bus;
 				bool visibility = !PronounLabelResolver.IsGenericGame(gameId);
 				// True only for Mode 1, 3 or 4; the same rule is applied on audio start and on
 				// stop.
 				bool hideover = Mode == 1 || Mode == 3 || Mode == 4;
-				bus.Publish(new CaptureOptions(true, visibility, hideover));
+				bus.Publish(new SessionModeChanged(true, visibility, hideover));
 				result = (true, null);
 			}
 			catch (Exception exception)
@@ -356,15 +360,15 @@ public sealed partial class LiveSessionController
 			{
 				TaskAwaiter<Task> awaiter;
 				ValueTask valueTask;
-				CaptureSessionConfig cur = null;
+				SubtitlePipeline cur = null;
 				// Each component is taken from its field and the field is nulled before disposal.
 				// A later stop or start then never sees a half-disposed instance, and nothing is
 				// disposed twice.
 				if (z < 0)
 				{
 					e.services.OnSessionStopping();
-					e.frameSink.Clear();
-					e.services.Broadcaster.ClearAll();
+					e.frameSink.HideAllOverlays(null);
+					e.services.Paths.ResetSynthesis();
 					cur = e.pipeline;
 					e.pipeline = null;
 				}
@@ -402,7 +406,7 @@ public sealed partial class LiveSessionController
 					{
 					}
 				}
-				LiveAudioPipeline curr = null;
+				GeminiLiveClient curr = null;
 				if (z < 0)
 				{
 					curr = e.liveAudio;
@@ -436,7 +440,7 @@ public sealed partial class LiveSessionController
 					{
 					}
 				}
-				AudioSourceBase ctxt = null;
+				IAudioSource ctxt = null;
 				if (z < 0)
 				{
 					ctxt = e.activeCapture;
@@ -470,11 +474,11 @@ public sealed partial class LiveSessionController
 					{
 					}
 				}
-				CaptureSourceBase hlsl = null;
+				IFrameSource hlsl = null;
 				int timeout = 1500;
 				if (z < 0)
 				{
-					AudioPlayerBase player = e.audioRouter;
+					GameAudioPlayer player = e.audioRouter;
 					e.audioRouter = null;
 					if (player != null)
 					{
@@ -495,9 +499,9 @@ public sealed partial class LiveSessionController
 					e.ApplyAwakeLevel();
 					if (hlsl != null)
 					{
-						// A FrameSource gets 4000 ms to dispose; any other source, or none, keeps
+						// A RemotePlaySession gets 4000 ms to dispose; any other source, or none, keeps
 						// the 1500 ms default.
-						timeout = (hlsl is global::e.FrameSource) ? 4000 : 1500;
+						timeout = (hlsl is RemotePlaySession) ? 4000 : 1500;
 					}
 				}
 				if (z == 3 || (z < 0 && hlsl != null))
@@ -674,9 +678,9 @@ public sealed partial class LiveSessionController
 				if (z != 0)
 				{
 					e.SetStatus(EmbeddedResourceStore.Lookup(2372, 71153, 30, -216739485), LiveSessionStatusTone.Info);
-					e.frameSink.Clear();
-					// InitializeAsync completes before any indicator or overlay is reset.
-					stepAwaiter = e.InitializeAsync().GetAwaiter();
+					e.frameSink.HideAllOverlays(null);
+					// StopAsync completes before any indicator or overlay is reset.
+					stepAwaiter = e.StopAsync().GetAwaiter();
 					if (!stepAwaiter.IsCompleted)
 					{
 						State = 0;
@@ -692,30 +696,30 @@ public sealed partial class LiveSessionController
 					State = -1;
 				}
 				stepAwaiter.GetResult();
-				if (EntitlementKeys.HasPendingRefresh())
+				if (LicenseUnlockClient.CanRefreshLease())
 				{
 					e.services.RefreshEntitlements();
 				}
 				e.recorder.ActiveSubtitleOverlay?.ClearSubtitle();
-				e.controls.LiveIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(267, 8647, 15, -1681169539));
-				if (e.controls.ModeText != null)
+				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(267, 8647, 15, -1681169539));
+				if (e.controls.TitleLabel != null)
 				{
-					e.controls.ModeText.Text = EmbeddedResourceStore.Lookup(2346, 69894, 11, -911673193);
+					e.controls.TitleLabel.Text = EmbeddedResourceStore.Lookup(2346, 69894, 11, -911673193);
 				}
 				e.SetPlaceholderVisual(false);
 				e.ClearOverlayHold(true);
-				e.recorder.SetCaptureActive(false);
+				e.recorder.UpdateIndicators(false);
 				e.services.RefreshUi();
 				// A null statusText falls back to a stored default message.
 				e.SetStatus(statusText ?? EmbeddedResourceStore.Lookup(2373, 71183, 27, -251756627), LiveSessionStatusTone.Neutral);
 				// A missing source combo publishes index 0.
-				e.bus.Publish(new SessionStatusEvent(false, e.controls.SourceCombo?.SelectedIndex ?? 0, e.ResolveGameId()));
+				e.bus.Publish(new SessionStatusEvent(false, e.controls.PrimaryLanguageCombo?.SelectedIndex ?? 0, e.ResolveGameId()));
 				EventBus bus = e.bus;
 				bool isLive = !PronounLabelResolver.IsGenericGame(e.ResolveGameId());
-				int num = e.controls.SourceCombo?.SelectedIndex ?? 0;
+				int num = e.controls.PrimaryLanguageCombo?.SelectedIndex ?? 0;
 				// The same 1, 3 or 4 rule as on start, now keyed on the combo's current index.
 				bool hide = num == 1 || num == 3 || num == 4;
-				bus.Publish(new CaptureOptions(false, isLive, hide));
+				bus.Publish(new SessionModeChanged(false, isLive, hide));
 			}
 			catch (Exception exception)
 			{

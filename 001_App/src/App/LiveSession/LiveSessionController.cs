@@ -10,9 +10,10 @@ using System.Windows.Documents;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using App.Composition;
-using B;
-using C;
-using c;
+using App.Media;
+using DictionaryCatalog;
+using Messaging;
+using PronounGuides;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.Modules.LiveSession;
@@ -28,15 +29,15 @@ public sealed partial class LiveSessionController
     private readonly OverlayControls controls;
     private readonly SubtitleOverlayController recorder;
     private readonly LiveSessionController2 frameSink;
-    private readonly FrameBuffer frameBuffer;
+    private readonly RollingFileLogger frameBuffer;
     private readonly DisplayAwakeKeeper resources;
-    private readonly AwakeLevelCalculator awakeLevelSink;
+    private readonly DisplayAwakeController awakeLevelSink;
 
-    private CaptureSessionConfig? pipeline;
-    private LiveAudioPipeline? liveAudio;
-    private AudioSourceBase? activeCapture;
-    private AudioPlayerBase? audioRouter;
-    private CaptureSourceBase? captureState;
+    private SubtitlePipeline? pipeline;
+    private GeminiLiveClient? liveAudio;
+    private IAudioSource? activeCapture;
+    private GameAudioPlayer? audioRouter;
+    private IFrameSource? captureState;
 
     private DispatcherTimer? windowPollTimer;
     private DispatcherTimer? rotationTimer;
@@ -71,15 +72,15 @@ public sealed partial class LiveSessionController
         this.recorder = recorder;
         this.frameSink = frameSink;
 
-        frameBuffer = new FrameBuffer(services.Endpoint, 2097152L, 20000, 16384);
+        frameBuffer = new RollingFileLogger(services.Endpoint, 2097152L, 20000, 16384);
         resources = new DisplayAwakeKeeper(services.UiDispatcher);
-        awakeLevelSink = new AwakeLevelCalculator(resources.Apply);
+        awakeLevelSink = new DisplayAwakeController(resources.Apply);
         if (controls.HistoryList is not null)
         {
             controls.HistoryList.ItemsSource = liveLogItems;
         }
 
-        bus.Subscribe<FatalDisconnectMessage>(OnSessionEnded);
+        bus.Publish<FatalDisconnectMessage>(OnSessionEnded);
         StartBackgroundTask();
     }
 
@@ -90,9 +91,9 @@ public sealed partial class LiveSessionController
         Task.Run(PredicateCache.Instance.ClearTempFilesAsync);
     }
 
-    public CaptureSessionConfig? ActivePipeline => pipeline;
-    public LiveAudioPipeline? ActiveLiveAudio => liveAudio;
-    public CaptureSourceBase? ActiveFrameSource => captureState;
+    public SubtitlePipeline? ActivePipeline => pipeline;
+    public GeminiLiveClient? ActiveLiveAudio => liveAudio;
+    public IFrameSource? ActiveFrameSource => captureState;
     public List<DictionaryCatalogEntry> DictionaryCatalog => catalogEntries;
     public string? SelectedDictionaryPath => dictionaryPath;
     public void SetDictionaryPath(string path) => dictionaryPath = path;
@@ -107,7 +108,7 @@ public sealed partial class LiveSessionController
         }
     }
 
-    public void RefreshPipeline() => pipeline?.Refresh();
+    public void RefreshPipeline() => pipeline?.StopSession();
     public void SetPipelineEnabled(bool enabled) => pipeline?.SetEnabled(enabled);
 
     public void SetSubtitleRoi(NormalizedRect rect)
@@ -118,7 +119,7 @@ public sealed partial class LiveSessionController
         }
 
         pipeline.Options.SubtitleRoi = rect;
-        pipeline.Refresh();
+        pipeline.StopSession();
     }
 
     public void SetSubtitleRoiIfSelected(NormalizedRect rect)
@@ -127,17 +128,17 @@ public sealed partial class LiveSessionController
         {
             // Unlike SetSubtitleRoi, this stores the region without calling Refresh. It does so
             // only in live subtitle mode, and a missing combo counts as index 0.
-            if (DeviceNameFormatter.IsLiveSubtitleMode(controls.PrimaryLanguageCombo?.SelectedIndex ?? 0))
+            if (SubtitleHelpers.IsTargetModeWide(controls.PrimaryLanguageCombo?.SelectedIndex ?? 0))
             {
                 pipeline.Options.SubtitleRoi = rect;
             }
         }
     }
 
-    public void ApplyFrameSettings(LanServer2 settings)
+    public void ApplyFrameSettings(ClientHub settings)
     {
-        pipeline?.ApplyFrameSettings(settings);
-        liveAudio?.ApplyFrameSettings(settings);
+        pipeline?.SetSubtitleBroadcaster(settings);
+        liveAudio?.SetSubtitleBroadcaster(settings);
         frameSink.PushMenuFrame(settings);
     }
 
@@ -145,7 +146,7 @@ public sealed partial class LiveSessionController
     {
         rotationTimer?.Stop();
         windowPollTimer?.Stop();
-        awakeLevelSink.Reset();
+        awakeLevelSink.ResetLevel();
     }
 
     public void StartWindowPollTimer()
@@ -164,7 +165,7 @@ public sealed partial class LiveSessionController
             return;
         }
 
-        var msg = DeviceNameFormatter.ToDisplayText(text);
+        var msg = SubtitleHelpers.NormalizeSubtitleText(text);
         // Only a neutral tone is inferred from the text prefix. An explicit tone from the caller
         // always wins.
         if (tone == LiveSessionStatusTone.Neutral)

@@ -245,8 +245,8 @@ public sealed class MainViewContext {
     /// <summary>False refuses a start (the check that the app may translate now).</summary>
     public Func<bool> CanStartSession { get; set; }
 
-    /// <summary>Whether the desktop subtitle overlay should be opened for a start (with the overlay shown).</summary>
-    public Func<bool> IsOverlayWanted { get; set; }
+    /// <summary>True when the desktop overlay is not to be opened for a player source start.</summary>
+    public Func<bool> IsOverlaySuppressed { get; set; }
 
     public Action ShowDesktopOverlay { get; set; }
 

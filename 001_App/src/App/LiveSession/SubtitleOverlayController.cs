@@ -10,9 +10,9 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using App.Composition;
-using B;
-using C;
-using c;
+using App.Media;
+using DictionaryCatalog;
+using PronounGuides;
 using PS5Translator.Core.Abstractions;
 using PS5Translator.Core.LanServer;
 using PS5Translator.Core.Text;
@@ -48,8 +48,8 @@ public sealed partial class SubtitleOverlayController
     private int _suppressSpeakerColorEvents;
     private bool _lastVoiceOnlyActive;
     private bool _ps5PlayerMuted;
-    private Action<StreamProfile>? _streamProfileChanged;
-    private Action<CaptureProfile>? _captureCardProfileChanged;
+    private Action<BitrateMapper>? _streamProfileChanged;
+    private Action<QualityProfile>? _captureCardProfileChanged;
     private DispatcherTimer? _uiSettingsSaveTimer;
     private Func<string>? _getResolvedDictionaryPath;
     private Func<string?>? _getSelectedDictionaryPath;
@@ -68,7 +68,7 @@ public sealed partial class SubtitleOverlayController
     private Func<(string selectRoi, string menu, string quick)>? _getHotkeySpecs;
     private Action<string, string, string>? _loadHotkeySpecs;
     private Func<(bool sessionActive, int? sessionSource, bool streamActive, bool playerOpen, bool captureActive)>? _getLiveSessionSwitchState;
-    private Action<SourceSwitchPlan, int, bool, bool>? _applyLiveSessionSwitch;
+    private Action<SessionResetFlags, int, bool, bool>? _applyLiveSessionSwitch;
     /// <summary>
     /// Fractions of the frame: this box spans x 0.12–0.88 and y 0.76–0.95.
     /// </summary>
@@ -96,8 +96,8 @@ public sealed partial class SubtitleOverlayController
     /// </summary>
     private int _lastSourceMode = -1;
     private double _ps5PlayerVolume = 1d;
-    private StreamProfile _streamProfile = StreamProfile.Default;
-    private CaptureProfile _captureCardProfile = CaptureProfile.Default;
+    private BitrateMapper _streamProfile = BitrateMapper.Default;
+    private QualityProfile _captureCardProfile = QualityProfile.Default;
 
     public SubtitleOverlayController(
         MainViewContext host,
@@ -152,7 +152,7 @@ public sealed partial class SubtitleOverlayController
 
     internal void BindLiveSessionSwitch(
         Func<(bool sessionActive, int? sessionSource, bool streamActive, bool playerOpen, bool captureActive)>? getLiveSessionSwitchState,
-        Action<SourceSwitchPlan, int, bool, bool>? applyLiveSessionSwitch)
+        Action<SessionResetFlags, int, bool, bool>? applyLiveSessionSwitch)
     {
         _getLiveSessionSwitchState = getLiveSessionSwitchState;
         _applyLiveSessionSwitch = applyLiveSessionSwitch;
@@ -225,7 +225,7 @@ public sealed partial class SubtitleOverlayController
         // Only an explicit unchecked state counts as hiding; a missing control or indeterminate
         // state does not.
         var hideOnCapture = _controls.SecondaryCheck?.IsChecked == false;
-        return DeviceNameFormatter.IsPcCaptureMode(modeIdx, hideOnCapture, _host.GetFolderPath());
+        return SubtitleHelpers.IsNamedMatch(modeIdx, hideOnCapture, _host.GetFolderPath());
     }
 
     public bool IsVoiceOnlyChecked => _controls.FourthFlagCheck?.IsChecked == true;
@@ -236,7 +236,7 @@ public sealed partial class SubtitleOverlayController
         var ttsChecked = _controls.ThirdFlagCheck?.IsChecked == true;
         var isPcBranch = (_controls.PrimaryCombo?.SelectedIndex ?? 0) == 2;
         var showLanHideOption = _controls.FifthFlagCheck?.IsChecked == true;
-        return DeviceNameFormatter.ShouldHideSubtitlesInVoiceOnlyMode(
+        return SubtitleHelpers.ShouldPromptAction(
             voiceOnlyChecked,
             ttsChecked,
             isPcBranch,
@@ -254,7 +254,7 @@ public sealed partial class SubtitleOverlayController
         var ttsChecked = _controls.ThirdFlagCheck?.IsChecked == true;
         var showLanHideOption = _controls.FifthFlagCheck?.IsChecked == true;
 
-        return DeviceNameFormatter.ShouldShowSubtitleLayer(
+        return SubtitleHelpers.ShouldUseFallback(
             modeIdx,
             hideOnCapture,
             voiceOnlyChecked,
@@ -434,7 +434,7 @@ public sealed partial class SubtitleOverlayController
         if (_suppressSpeakerColorEvents == 0 && _getLiveSessionSwitchState != null && previousMode != sourceMode)
         {
             var (sessionActive, sessionSource, streamActive, playerOpen, captureActive) = _getLiveSessionSwitchState();
-            var plan = DeviceNameFormatter.BuildSourceSwitchPlan(
+            var plan = SubtitleHelpers.BuildFlagSet(
                 previousMode,
                 sourceMode,
                 sessionActive,
@@ -446,7 +446,7 @@ public sealed partial class SubtitleOverlayController
             // is applied or saved.
             if (plan.RequiresUserConfirmation)
             {
-                var (title, message, confirmText) = DeviceNameFormatter.GetSourceSwitchConfirmation(sourceMode, plan.ClosePlayerWindow, playerOpen);
+                var (title, message, confirmText) = SubtitleHelpers.BuildLabelTuple(sourceMode, plan.ClosePlayerWindow, playerOpen);
                 if (!_host.ValidateEndpoint(title, message, confirmText, EmbeddedResourceStore.Lookup(2383, 71957, 13, -855070905)))
                 {
                     RevertSourceSelection(previousMode);
@@ -791,7 +791,7 @@ public sealed partial class SubtitleOverlayController
         // Every combo maps its own index 1 to the non-default option; a missing control or any
         // other index gives the first option.
         var displayMode = _controls.DirectionCombo?.SelectedIndex == 1 ? OverlayDisplayMode.Expanded : OverlayDisplayMode.Compact;
-        var coverStyle = _controls.WeightCombo?.SelectedIndex == 1 ? SourceCoverStyle.Solid : SourceCoverStyle.Blur;
+        var coverStyle = _controls.WeightCombo?.SelectedIndex == 1 ? SourceCoverStyle.None : SourceCoverStyle.Blur;
         var fontCombo = _controls.FontCombo;
         // A missing or unselected style combo gives style 0.
         var visualStyle = (OverlayVisualStyle)(fontCombo != null && fontCombo.SelectedIndex >= 0 ? fontCombo.SelectedIndex : 0);
@@ -814,9 +814,9 @@ public sealed partial class SubtitleOverlayController
         // The slider works in percent, while the overlay takes a 0–1 fraction.
         var opacity = (_controls.ThirdSlider?.Value ?? 65d) / 100d;
         var showEnglish = _controls.FirstFlagCheck?.IsChecked == true;
-        var historyScaleStep = HistoryStepCalculator.SnapScaleStep((int)Math.Round(_controls.FourthSlider?.Value ?? 10d));
-        var historyFadeStep = HistoryStepCalculator.SnapFadeStep((int)Math.Round(_controls.FifthSlider?.Value ?? 20d));
-        var maxWidthPercent = PositionMath.ClampDesktopOverlayMaxWidthPercent((int)Math.Round(_controls.SecondSlider?.Value ?? 60d));
+        var historyScaleStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FourthSlider?.Value ?? 10d));
+        var historyFadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FifthSlider?.Value ?? 20d));
+        var maxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.SecondSlider?.Value ?? 60d));
         var roi = GetEffectiveRoi2();
 
         _activeSubtitleOverlay.Configure(new SubtitleOverlayConfig(
@@ -985,13 +985,13 @@ public sealed partial class SubtitleOverlayController
         if (_controls.FourthOutlinedText == null || _controls.FifthOutlinedText == null) return;
 
         var fontSize = _controls.FirstSlider?.Value ?? 26d;
-        var maxWidthPercent = PositionMath.ClampDesktopOverlayMaxWidthPercent((int)Math.Round(_controls.SecondSlider?.Value ?? 60d));
+        var maxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.SecondSlider?.Value ?? 60d));
         var previewWidth = _controls.ActionBorderTwo is { ActualWidth: > 160 } previewBorder
             ? previewBorder.ActualWidth
             : 940d;
         var (screenWidth, screenHeight) = GetOverlayReferenceScreenSize();
-        var previewScale = PositionMath.GetPreviewScale(previewWidth, screenWidth, screenHeight);
-        var maxWidthFactor = PositionMath.GetMaxWidthFactor(screenWidth, screenHeight, maxWidthPercent, 20d);
+        var previewScale = SubtitleLayout.ComputeAspectScale(previewWidth, screenWidth, screenHeight);
+        var maxWidthFactor = SubtitleLayout.ComputeTextBoxWidth(screenWidth, screenHeight, maxWidthPercent, 20d);
         // The width cap is the scaled screen factor, limited to the preview width minus 24. The
         // 180 floor is applied last, so a preview narrower than 204 can still get a 180-wide
         // panel. With the default 940 width the cap is at most 916.
@@ -1010,8 +1010,8 @@ public sealed partial class SubtitleOverlayController
         var showEnglish = _controls.FirstFlagCheck?.IsChecked == true;
         var inlineSpeaker = _controls.AlignmentCombo?.SelectedIndex == 1;
         var scrollMode = _controls.ExtraCombo?.SelectedIndex ?? 1;
-        var historyScaleStep = HistoryStepCalculator.SnapScaleStep((int)Math.Round(_controls.FourthSlider?.Value ?? 10d));
-        var historyFadeStep = HistoryStepCalculator.SnapFadeStep((int)Math.Round(_controls.FifthSlider?.Value ?? 20d));
+        var historyScaleStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FourthSlider?.Value ?? 10d));
+        var historyFadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FifthSlider?.Value ?? 20d));
 
         UpdatePreviewText(inlineSpeaker, scrollMode, previewFontSize, previewMaxWidth, strokeScale, showEnglish, historyScaleStep, historyFadeStep);
         ApplyPreviewVisuals(visualStyleIndex, speakerColorIndex, isCoverMode, opacity, strokeScale, previewFontSize, previewScale);
@@ -1056,19 +1056,19 @@ public sealed partial class SubtitleOverlayController
 
         if (_controls.SecondOutlinedText != null)
         {
-            _controls.SecondOutlinedText.FontSize = Math.Max(9.5, fontSize * HistoryStepCalculator.GetHistoryScale(historyScaleStep, 1));
+            _controls.SecondOutlinedText.FontSize = Math.Max(9.5, fontSize * SubtitleScaling.GetFontScaleFactor(historyScaleStep, 1));
             // The two history lines mirror the scroll mode: index 0 shows none, 1 shows one
             // previous line, and 2 shows two.
             _controls.SecondOutlinedText.Visibility = scrollMode >= 1 ? Visibility.Visible : Visibility.Collapsed;
-            _controls.SecondOutlinedText.Opacity = HistoryStepCalculator.GetHistoryOpacity(historyFadeStep, 1);
+            _controls.SecondOutlinedText.Opacity = SubtitleScaling.GetLineScaleFactor(historyFadeStep, 1);
             _controls.SecondOutlinedText.StrokeThickness = 2.4 * strokeScale;
         }
 
         if (_controls.FirstOutlinedText != null)
         {
-            _controls.FirstOutlinedText.FontSize = Math.Max(9d, fontSize * HistoryStepCalculator.GetHistoryScale(historyScaleStep, 2));
+            _controls.FirstOutlinedText.FontSize = Math.Max(9d, fontSize * SubtitleScaling.GetFontScaleFactor(historyScaleStep, 2));
             _controls.FirstOutlinedText.Visibility = scrollMode >= 2 ? Visibility.Visible : Visibility.Collapsed;
-            _controls.FirstOutlinedText.Opacity = HistoryStepCalculator.GetHistoryOpacity(historyFadeStep, 2);
+            _controls.FirstOutlinedText.Opacity = SubtitleScaling.GetLineScaleFactor(historyFadeStep, 2);
             _controls.FirstOutlinedText.StrokeThickness = 2.1 * strokeScale;
         }
     }
@@ -1276,7 +1276,7 @@ public sealed partial class SubtitleOverlayController
     {
         // The opacity argument is the 0–1 slider fraction, since the caller has already divided by
         // 100.
-        var cover = CoverLayoutMath.FromIntensity(opacity);
+        var cover = CoverLayoutCalculator.ComputeVisualParams(opacity);
         _controls.OutlinedBorder.Padding = new Thickness(18, 8, 18, 8);
         _controls.OutlinedBorder.CornerRadius = new CornerRadius(8);
 
@@ -1571,12 +1571,12 @@ public sealed partial class SubtitleOverlayController
 
         if (_controls.FourthSliderValue != null && _controls.FourthSlider != null)
         {
-            _controls.FourthSliderValue.Text = DeviceNameFormatter.FormatStepPercent((int)Math.Round(_controls.FourthSlider.Value));
+            _controls.FourthSliderValue.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FourthSlider.Value));
         }
 
         if (_controls.FifthSliderLabel != null && _controls.FifthSlider != null)
         {
-            _controls.FifthSliderLabel.Text = DeviceNameFormatter.FormatStepPercent((int)Math.Round(_controls.FifthSlider.Value));
+            _controls.FifthSliderLabel.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FifthSlider.Value));
         }
 
         // This keeps the per-mode store in step with every slider move.
@@ -2000,7 +2000,7 @@ public sealed partial class SubtitleOverlayController
                 if (previousSourceMode >= 0 && previousSourceMode != sourceMode && _getLiveSessionSwitchState != null)
                 {
                     var (sessionActive, sessionSource, streamActive, playerOpen, captureActive) = _getLiveSessionSwitchState();
-                    var plan = DeviceNameFormatter.BuildSourceSwitchPlan(
+                    var plan = SubtitleHelpers.BuildFlagSet(
                         previousSourceMode,
                         sourceMode,
                         sessionActive,
@@ -2088,12 +2088,12 @@ public sealed partial class SubtitleOverlayController
 
         if (_controls.FourthSlider != null)
         {
-            _controls.FourthSlider.Value = HistoryStepCalculator.SnapScaleStep(settings.HistoryScaleStepPercent);
+            _controls.FourthSlider.Value = SubtitleScaling.ClampFontStepPercent(settings.HistoryScaleStepPercent);
         }
 
         if (_controls.FifthSlider != null)
         {
-            _controls.FifthSlider.Value = HistoryStepCalculator.SnapFadeStep(settings.HistoryFadeStepPercent);
+            _controls.FifthSlider.Value = SubtitleScaling.ClampLineStepPercent(settings.HistoryFadeStepPercent);
         }
 
         if (_controls.FirstSlider != null)
@@ -2103,7 +2103,7 @@ public sealed partial class SubtitleOverlayController
 
         if (_controls.SecondSlider != null)
         {
-            _controls.SecondSlider.Value = PositionMath.ClampDesktopOverlayMaxWidthPercent(settings.OverlayMaxWidthPercent);
+            _controls.SecondSlider.Value = SubtitleLayout.ClampFontSize(settings.OverlayMaxWidthPercent);
         }
 
         if (_controls.FirstFlagCheck != null)
@@ -2143,7 +2143,7 @@ public sealed partial class SubtitleOverlayController
         // Ps5StreamFecIdr says. BuildPersistedSettings always writes the flag as true, so the
         // stored value is honoured from the next save onward.
         var enableIdrOnFecFailure = settings.Ps5StreamFecIdrMigratedV2 && settings.Ps5StreamFecIdr;
-        _streamProfile = new StreamProfile(
+        _streamProfile = new BitrateMapper(
             settings.Ps5StreamHeight,
             settings.Ps5StreamFps,
             settings.Ps5StreamBitrateKbps,
@@ -2157,7 +2157,7 @@ public sealed partial class SubtitleOverlayController
         _getGamePlayerWindow?.Invoke()?.SyncStreamSettingsControls(_streamProfile);
         _getGamePlayerWindow?.Invoke()?.SyncAudioControls(_ps5PlayerVolume, _ps5PlayerMuted);
 
-        _captureCardProfile = new CaptureProfile(
+        _captureCardProfile = new QualityProfile(
             settings.CaptureCardHeight,
             settings.CaptureCardFps,
             settings.CaptureCardFormatMode,
@@ -2190,12 +2190,12 @@ public sealed partial class SubtitleOverlayController
 
         if (_controls.FourthSliderValue != null && _controls.FourthSlider != null)
         {
-            _controls.FourthSliderValue.Text = DeviceNameFormatter.FormatStepPercent((int)Math.Round(_controls.FourthSlider.Value));
+            _controls.FourthSliderValue.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FourthSlider.Value));
         }
 
         if (_controls.FifthSliderLabel != null && _controls.FifthSlider != null)
         {
-            _controls.FifthSliderLabel.Text = DeviceNameFormatter.FormatStepPercent((int)Math.Round(_controls.FifthSlider.Value));
+            _controls.FifthSliderLabel.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FifthSlider.Value));
         }
 
         if (_controls.SixthSliderValue != null && _controls.SixthSlider != null)
@@ -2231,12 +2231,12 @@ public sealed partial class SubtitleOverlayController
 
         if (_controls.TwelfthSliderValue != null && _controls.TwelfthSlider != null)
         {
-            _controls.TwelfthSliderValue.Text = DeviceNameFormatter.FormatStepPercent((int)Math.Round(_controls.TwelfthSlider.Value));
+            _controls.TwelfthSliderValue.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.TwelfthSlider.Value));
         }
 
         if (_controls.ThirteenthSliderLabel != null && _controls.ThirteenthSlider != null)
         {
-            _controls.ThirteenthSliderLabel.Text = DeviceNameFormatter.FormatStepPercent((int)Math.Round(_controls.ThirteenthSlider.Value));
+            _controls.ThirteenthSliderLabel.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.ThirteenthSlider.Value));
         }
 
         if (_controls.FourteenthSliderValue != null && _controls.FourteenthSlider != null)
@@ -2285,10 +2285,10 @@ public sealed partial class SubtitleOverlayController
             SpeakerLayout = Math.Max(0, _controls.AlignmentCombo?.SelectedIndex ?? 0),
             SpeakerColorIndex = Math.Clamp(_controls.WrapCombo?.SelectedIndex ?? 1, 0, 2),
             SubtitleScrollMode = Math.Clamp(_controls.ExtraCombo?.SelectedIndex ?? 1, 0, 2),
-            HistoryScaleStepPercent = HistoryStepCalculator.SnapScaleStep((int)Math.Round(_controls.FourthSlider?.Value ?? 10d)),
-            HistoryFadeStepPercent = HistoryStepCalculator.SnapFadeStep((int)Math.Round(_controls.FifthSlider?.Value ?? 20d)),
+            HistoryScaleStepPercent = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FourthSlider?.Value ?? 10d)),
+            HistoryFadeStepPercent = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FifthSlider?.Value ?? 20d)),
             FontSize = _controls.FirstSlider?.Value ?? 26d,
-            OverlayMaxWidthPercent = PositionMath.ClampDesktopOverlayMaxWidthPercent((int)Math.Round(_controls.SecondSlider?.Value ?? 60d)),
+            OverlayMaxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.SecondSlider?.Value ?? 60d)),
             BgOpacity = _subtitleBgOpacity,
             ShowEnglish = _controls.FirstFlagCheck?.IsChecked == true,
             RollingSub = _controls.SecondFlagCheck?.IsChecked == true,
@@ -2362,8 +2362,8 @@ public sealed partial class SubtitleOverlayController
             TvSubWidthIndex = Math.Max(0, _controls.OctonaryCombo?.SelectedIndex ?? 0),
             TvShowPrev = (_controls.NonaryCombo?.SelectedIndex ?? 1) >= 1,
             TvScrollModeIndex = Math.Clamp(_controls.NonaryCombo?.SelectedIndex ?? 1, 0, 2),
-            TvHistoryScaleStepPercent = HistoryStepCalculator.SnapScaleStep((int)Math.Round(_controls.TwelfthSlider?.Value ?? 10d)),
-            TvHistoryFadeStepPercent = HistoryStepCalculator.SnapFadeStep((int)Math.Round(_controls.ThirteenthSlider?.Value ?? 20d)),
+            TvHistoryScaleStepPercent = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.TwelfthSlider?.Value ?? 10d)),
+            TvHistoryFadeStepPercent = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.ThirteenthSlider?.Value ?? 20d)),
             TvHoldPrev = true,
             TvShowSource = _controls.FifteenthFlagCheck?.IsChecked == true,
             TvSpeakerColorIndex = Math.Max(0, _controls.DecimalCombo?.SelectedIndex ?? 1),
@@ -2407,11 +2407,11 @@ public sealed partial class SubtitleOverlayController
 
     public bool Ps5PlayerMuted => _ps5PlayerMuted;
 
-    public StreamProfile Ps5StreamProfile => _streamProfile;
+    public BitrateMapper Ps5StreamProfile => _streamProfile;
 
-    public CaptureProfile CaptureCardProfile => _captureCardProfile;
+    public QualityProfile CaptureCardProfile => _captureCardProfile;
 
-    public void SetStreamProfileChangedCallback(Action<StreamProfile>? callback)
+    public void SetStreamProfileChangedCallback(Action<BitrateMapper>? callback)
     {
         _streamProfileChanged = callback;
         // A new subscriber is called at once with the current profile, so it starts in sync
@@ -2419,13 +2419,13 @@ public sealed partial class SubtitleOverlayController
         callback?.Invoke(_streamProfile);
     }
 
-    public void SetCaptureCardProfileChangedCallback(Action<CaptureProfile>? callback)
+    public void SetCaptureCardProfileChangedCallback(Action<QualityProfile>? callback)
     {
         _captureCardProfileChanged = callback;
         callback?.Invoke(_captureCardProfile);
     }
 
-    public void SetStreamProfile(StreamProfile profile, bool save)
+    public void SetStreamProfile(BitrateMapper profile, bool save)
     {
         ArgumentNullException.ThrowIfNull(profile, EmbeddedResourceStore.Lookup(2120, 60482, 7, -101157153));
         _streamProfile = profile;
@@ -2437,7 +2437,7 @@ public sealed partial class SubtitleOverlayController
         }
     }
 
-    public void SetCaptureCardProfile(CaptureProfile profile, bool save)
+    public void SetCaptureCardProfile(QualityProfile profile, bool save)
     {
         ArgumentNullException.ThrowIfNull(profile, EmbeddedResourceStore.Lookup(2120, 60482, 7, -101157153));
         _captureCardProfile = profile;

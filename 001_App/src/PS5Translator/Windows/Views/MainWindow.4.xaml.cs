@@ -16,13 +16,13 @@ namespace PS5Translator.Windows.Views
     {
         private void OnWindowDeactivated(object sender, EventArgs e)
         {
-            CloseGameAutocompletePopups();
+            Profile?.CloseGamePopups();
             CancelHotkeyRecording(true);
         }
 
         private void OnPopupsCloseRequested(object sender, EventArgs e)
         {
-            CloseGameAutocompletePopups();
+            Profile?.CloseGamePopups();
         }
 
         private void SetStatusAndLog(string msg)
@@ -31,7 +31,7 @@ namespace PS5Translator.Windows.Views
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 Catalog?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
-                AppendSystemLog(msg);
+                Catalog?.PipelineAndLogs.AppendStatusMessage(msg);
             }));
         }
 
@@ -48,7 +48,7 @@ namespace PS5Translator.Windows.Views
 
         private ClientHub GetActiveLanServer()
         {
-            return ActiveLanServer;
+            return DownloadQueue?.ServerManager.ActiveServer;
         }
 
         private PronounResolver GetLocalizer()
@@ -61,7 +61,7 @@ namespace PS5Translator.Windows.Views
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 Catalog?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
-                AppendSystemLog(msg);
+                Catalog?.PipelineAndLogs.AppendStatusMessage(msg);
             }));
         }
 
@@ -83,22 +83,22 @@ namespace PS5Translator.Windows.Views
 
         private void StartSubtitleRoiSelection()
         {
-            Dispatcher.BeginInvoke(new Action(() => RunSelectSubtitleRoi()));
+            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.SelectSubtitleRoi()));
         }
 
         private void StartQuickRoiTranslate()
         {
-            Dispatcher.BeginInvoke(new Action(() => RunQuickRoiTranslate()));
+            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.RunOcrTranslationAsync()));
         }
 
         private void StartFullScreenMenuTranslate()
         {
-            Dispatcher.BeginInvoke(new Action(() => RunFullScreenMenuTranslate()));
+            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync()));
         }
 
         private void StartFullScreenMenuTranslateAgain()
         {
-            Dispatcher.BeginInvoke(new Action(() => RunFullScreenMenuTranslate()));
+            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync()));
         }
 
         private void ForwardStateToGamePlayer(GamepadState state)
@@ -123,28 +123,28 @@ namespace PS5Translator.Windows.Views
                 {
                     // ConfigureAwait(false) means code after this may run off the UI thread, so
                     // nothing below may touch UI elements.
-                    await Catalog.PipelineAndLogs.N().ConfigureAwait(false);
+                    await Catalog.PipelineAndLogs.StopAsync().ConfigureAwait(false);
                 }
                 catch
                 {
                 }
             }
 
-            if (AiService?.Coordinator.IsAiSettingsDirty == true)
+            if (AiService?.IsAiSettingsDirty == true)
             {
                 try
                 {
-                    await SaveAiSettingsAsync().ConfigureAwait(false);
+                    await AiService.ApplyAllSettingsAsync().ConfigureAwait(false);
                 }
                 catch
                 {
                 }
             }
 
-            // Sends the heartbeat unless shutting down for self-update with C() false; a null
-            // Profile counts as not updating.
-            if (Profile?.gej.IsShuttingDownForSelfUpdate != true
-                || EntitlementKeys.C())
+            // Sends the heartbeat unless shutting down for self-update while no sync is due; a null
+            // Updates counts as not updating.
+            if (Updates?.IsShuttingDownForSelfUpdate != true
+                || LicenseUnlockClient.IsSyncDue())
             {
                 try
                 {
@@ -162,7 +162,7 @@ namespace PS5Translator.Windows.Views
 
             if (DownloadQueue != null)
             {
-                await DownloadQueue.dwa.B().ConfigureAwait(false);
+                await DownloadQueue.ServerManager.StopServerAsync().ConfigureAwait(false);
             }
         }
     }

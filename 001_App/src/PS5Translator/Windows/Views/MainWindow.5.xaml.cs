@@ -27,7 +27,7 @@ namespace PS5Translator.Windows.Views
             // True when the box is checked or not present (null); only an explicit unchecked state
             // gives false. It is read before any window is hidden.
             bool clearDataOnExit = ThemesTailCheckI?.IsChecked != false;
-            DetachRuntimeLeaseWatchdog();
+            Updates?.StopMonitoring();
             Updates?.StopMonitoring();
             Player?.Controller.c();
             Catalog?.StopAllSessions();
@@ -107,7 +107,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                Catalog?.PipelineAndLogs.w();
+                Catalog?.PipelineAndLogs.ReleaseResources();
             }
             catch
             {
@@ -209,40 +209,40 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         private async void MainWindow_Loaded(object? sender, RoutedEventArgs? e)
         {
-            ProgressText.Text = global::App.Composition.EmbeddedResourceStore.Lookup(207, 6557, 5, -1640691927) + global::C.DeviceNameFormatter.A(Resolver.Name);
+            ProgressText.Text = global::App.Composition.EmbeddedResourceStore.Lookup(207, 6557, 5, -1640691927) + global::App.Media.SubtitleHelpers.GetDisplayLabel(Resolver.Name);
             RefreshNativeBridgeStatus();
-            Catalog?.PipelineAndLogs.a(past: true, effective: false);
+            Catalog?.PipelineAndLogs.RefreshWindowList(true, false);
             if (Catalog != null)
             {
-                await Catalog.PipelineAndLogs.B(false);
+                await Catalog.PipelineAndLogs.StartSessionAsync(false);
             }
 
-            Catalog?.RoiAndMenu.E();
-            RefreshPiperInstallState();
-            RefreshVieNeuInstallState();
+            Catalog?.RoiAndMenu.RefreshDeviceInfo();
+            Translator?.Pipeline.RefreshVoiceDataStatus();
+            Translator?.Pipeline.RefreshQualityState();
             PopulateSpeakerVoiceCombo();
-            global::B.LicenseEvaluator.A((global::c.DialogOwner)ImageCache, null);
+            global::App.EntitlementManager.Activate(ImageCache, null);
             // The license is evaluated before the lease watchdog is attached and before presets
             // load.
-            await global::B.LicenseEvaluator.A(global::B.EntitlementKeys.DefaultEd25519PublicKey, default(CancellationToken));
-            AttachRuntimeLeaseWatchdog();
-            LoadOrInitializePresets(!(Catalog?.a() ?? false));
-            RefreshTtsVoicePreviewButtons();
+            await global::App.EntitlementManager.ApplyLeaseBytesAsync(global::PronounGuides.LicenseUnlockClient.DefaultEd25519PublicKey, default(CancellationToken));
+            Updates?.StartMonitoring();
+            LoadOrInitializePresets(!(Catalog?.ApplyWatermarkState() ?? false));
+            Translator?.Pipeline.RebuildVoiceList();
             await LoadOrAutoImportPs5CredentialsAsync();
             global::App.Composition.AppUpdater.a();
             InitializeHelpAndAboutHeader();
             UpdateContextualVisibility();
-            UpdateInlineSubtitlePreview();
-            ApplyTtsSettings();
+            Catalog?.DesktopOverlay.ApplyPreviewLayout();
+            Translator?.Pipeline.SaveOptions();
             ApplyPronounSettings();
 
             // When locked, the entitlement sync is awaited. It may start a self-update shutdown,
             // and then the rest of startup is skipped.
-            var entitlementState = global::B.LicenseEvaluator.A(default(DateTimeOffset?));
+            var entitlementState = global::App.EntitlementManager.GetEntitlementStatus(default(DateTimeOffset?));
             bool entitledRuntimeActive = entitlementState.IsUnlocked;
             if (!entitledRuntimeActive)
             {
-                await SyncRuntimeEntitlementAndEnforceGateAsync(showDialogWhenRevoked: true, suppressDialogDuringStartup: false);
+                if (Updates != null) await Updates.UnlockLicenseAsync(false, silent: false);
                 if (Updates?.IsShuttingDownForSelfUpdate ?? false)
                 {
                     return;
@@ -250,40 +250,40 @@ namespace PS5Translator.Windows.Views
             }
 
             await RefreshDictionaryCatalogAndLoadAsync(Catalog?.PipelineAndLogs.SelectedDictionaryPath, ensurePeriodicCheck: true);
-            await LoadSavedAiKeysAsync();
+            if (AiService != null) await AiService.InitializeAsync();
             // Controller and hotkey handlers are attached only after dictionaries and saved AI
             // keys have loaded.
             Converter.OnSelectRoiPressed += StartSubtitleRoiSelection;
             Converter.OnQuickRoiTranslatePressed += StartQuickRoiTranslate;
             Converter.OnMenuTranslatePressed += StartFullScreenMenuTranslate;
-            Catalog?.Hotkeys.A(this);
+            Catalog?.Hotkeys.RegisterHotkeys(this);
             gameRegistry.OnL3R3ComboPressed += StartFullScreenMenuTranslateAgain;
             gameRegistry.OnControllerStateChanged += ForwardStateToGamePlayer;
             gameRegistry.A(this);
             // The LAN server counts as enabled when DownloadQueue is null.
-            bool flag2 = DownloadQueue?.dvz.LanServerEnabled ?? true;
-            if (flag2 || (Catalog?.DesktopOverlay.b() ?? false))
+            bool flag2 = DownloadQueue?.SharedState.LanServerEnabled ?? true;
+            if (flag2 || (Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? false))
             {
-                DownloadQueue?.dvz.A(true);
+                DownloadQueue?.SharedState.SetLanServerEnabled(true);
                 // A port that is not a positive integer falls back to 8787. For example, "0" or
                 // "abc" gives 8787, and "9000" gives 9000.
                 int num2 = ((!int.TryParse(ThemesToolbarNameBox.Text, out var result) || result <= 0) ? 8787 : result);
                 // A blank pairing value becomes null; any other value is trimmed.
                 string pairing = (string.IsNullOrWhiteSpace(ThemesToolbarValueBox.Text) ? null : ThemesToolbarValueBox.Text.Trim());
-                StartLanServer(num2, pairing);
+                DownloadQueue?.ServerManager.StartServer(num2, pairing);
             }
             else
             {
-                RefreshLanClientCountText();
+                DownloadQueue?.ServerManager.RefreshConnectionStatus();
             }
 
-            RefreshTvGameAlignUi();
-            SyncSseStateToLanServer();
+            DownloadQueue?.DeviceController.UpdateLabels();
+            DownloadQueue?.DeviceController.RefreshOverlay();
             if (entitledRuntimeActive)
             {
                 // When already unlocked, the sync runs without being awaited and its dialog is
                 // suppressed.
-                SyncRuntimeEntitlementAndEnforceGateAsync(showDialogWhenRevoked: false, suppressDialogDuringStartup: true);
+                Updates?.UnlockLicenseAsync(false, silent: true);
             }
 
             SendUsageHeartbeatSafeAsync(true);
@@ -292,13 +292,13 @@ namespace PS5Translator.Windows.Views
                 CheckForUpdatesSilentlyOnStartupAsync();
             }
 
-            Catalog?.RoiAndMenu.A(bounded: false);
-            SyncDeltaPacksOnStartupAsync();
-            Catalog?.PipelineAndLogs.b();
+            Catalog?.RoiAndMenu.PollInputsAsync();
+            Profile?.SyncDeltaQuietlyAsync();
+            Catalog?.PipelineAndLogs.StartWindowPollTimer();
             ProbeActivePs5StatusAsync(true, false);
             Updates?.StartMonitoring();
-            RefreshLanClientCountText();
-            Catalog?.PipelineAndLogs.C();
+            DownloadQueue?.ServerManager.RefreshConnectionStatus();
+            Catalog?.PipelineAndLogs.StartRotationTimer();
             ScheduleFirstRunOnboardingCheck();
         }
 
@@ -306,7 +306,7 @@ namespace PS5Translator.Windows.Views
         {
             if (AiService != null)
             {
-                await AiService.gwe.A(sender, e);
+                await AiService.OnPasteAsync(sender, e);
             }
         }
 
@@ -322,7 +322,7 @@ namespace PS5Translator.Windows.Views
         {
             if (DownloadQueue != null)
             {
-                await DownloadQueue.dwc.C();
+                await Updates.RunStartupUpdateCycleAsync();
             }
         }
 

@@ -74,20 +74,20 @@ namespace PS5Translator.Windows.Modules.TtsAndVoice
                 // The theme and the resources are read on every get, so raising BadgeBrush again
                 // after a theme switch picks up the current surface.
                 var isLightSurface = global::App.Composition.ThemeManager.UsesLightSurface;
-                // Rose uses the amber resource key and Rose2 the rose key. KeenEar uses the
+                // Basic uses the amber resource key and Good the rose key. Premium uses the
                 // success key with a blue fallback. Any other value gets Transparent.
                 return QualityBadge switch
                 {
-                    PS5Translator.Core.Tts.VoiceQualityBadge.Rose
+                    PS5Translator.Core.Tts.VoiceQualityBadge.Basic
                         => System.Windows.Application.Current?.TryFindResource("AccentAmberBrush") as System.Windows.Media.Brush
                            ?? (isLightSurface ? BadgeLightAmberBrush : BadgeDarkAmberBrush),
-                    PS5Translator.Core.Tts.VoiceQualityBadge.Rose2
+                    PS5Translator.Core.Tts.VoiceQualityBadge.Good
                         => System.Windows.Application.Current?.TryFindResource("AccentRoseBrush") as System.Windows.Media.Brush
                            ?? (isLightSurface ? BadgeLightRoseBrush : BadgeDarkRoseBrush),
-                    PS5Translator.Core.Tts.VoiceQualityBadge.Steady
+                    PS5Translator.Core.Tts.VoiceQualityBadge.Great
                         => System.Windows.Application.Current?.TryFindResource("AccentGreenBrush") as System.Windows.Media.Brush
                            ?? (isLightSurface ? BadgeLightGreenBrush : BadgeDarkGreenBrush),
-                    PS5Translator.Core.Tts.VoiceQualityBadge.KeenEar
+                    PS5Translator.Core.Tts.VoiceQualityBadge.Premium
                         => System.Windows.Application.Current?.TryFindResource("AccentSuccessBrush") as System.Windows.Media.Brush
                            ?? (isLightSurface ? BadgeLightBlueBrush : BadgeDarkBlueBrush),
                     _ => System.Windows.Media.Brushes.Transparent
