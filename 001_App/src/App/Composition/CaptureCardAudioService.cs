@@ -23,6 +23,13 @@ namespace App.Composition
             "鼠标宏", "采集卡"
         };
 
+        /// <summary>
+        /// Device id prefix that DirectShowCaptureBackend.EnumerateVideoDevices gives a device
+        /// with no device path: a software (virtual) filter, such as an audio loopback capturer,
+        /// that MediaCapture cannot open.
+        /// </summary>
+        public const string VirtualDevicePrefix = "DirectShow · ";
+
         private readonly object gate = new();
         private MMDevice? device;
         private MMDevice? captureOutputDevice;
@@ -97,7 +104,7 @@ namespace App.Composition
 
         private static int ComputeScore(string name, string? videoDeviceName)
         {
-            return global::C.CaptureProfile.ComputeMatchScore(name, videoDeviceName);
+            return global::App.Media.QualityProfile.ScoreNameTokens(name, videoDeviceName);
         }
 
         /// <summary>

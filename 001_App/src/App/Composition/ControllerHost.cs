@@ -8,7 +8,7 @@ namespace App.Composition
     {
         private readonly PipelineController controller;
         public PipelineController Controller { get { return controller; } }
-        public ControllerHost(global::C.EventBus eventBus, EventHub hub) { controller = new PipelineController(eventBus, hub); }
+        public ControllerHost(global::Messaging.EventBus eventBus, EventHub hub) { controller = new PipelineController(eventBus, hub); }
         /// <summary>
         /// The host owns the controller it creates, so disposing the host disposes that controller.
         /// </summary>

@@ -46,12 +46,17 @@ namespace App.Composition
         public readonly Action<TranslationLogEntry> AppendLogEntry;
         public readonly Action<string> ReportStatus;
         public readonly Action RequestRefresh;
+        /// <summary>
+        /// The translation service the screen-text tracker translates with (read on every use).
+        /// </summary>
+        public readonly Func<global::App.TranslationService> ReadTranslator;
 
         public EventHub(Dispatcher uiDispatcher, Pipeline.IOcrEngine config, string label, Func<string> readText, Func<string, GameGlossary> loadGlossary,
             Func<IFrameSource> readSnapshot, Func<int> readCount, Func<bool> isReady, Func<PixelRect> readRect, Func<PixelRect?> readOptionalRect,
             Func<IntPtr> readHandle, Func<bool> isEnabled, Func<SubtitleNormBoxDto> readSubtitleBox, Action<bool> setVisible, Func<Pipeline.ClientHub> readState,
             Action<ScreenArOperationMode> applyMode, Action<bool, bool> setFlags, Action<string, bool> notifyText, Action<string> showMessage, Func<bool> isPaused,
-            Action<string> logMessage, Action<TranslationLogEntry> appendLogEntry, Action<string> reportStatus, Action requestRefresh)
+            Action<string> logMessage, Action<TranslationLogEntry> appendLogEntry, Action<string> reportStatus, Action requestRefresh,
+            Func<global::App.TranslationService> readTranslator)
         {
             UiDispatcher = uiDispatcher;
             Config = config;
@@ -77,6 +82,7 @@ namespace App.Composition
             AppendLogEntry = appendLogEntry;
             ReportStatus = reportStatus;
             RequestRefresh = requestRefresh;
+            ReadTranslator = readTranslator;
         }
     }
 }

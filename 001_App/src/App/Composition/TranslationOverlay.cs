@@ -474,6 +474,9 @@ public sealed class TranslationOverlay
         return hashCode.ToHashCode();
     }
 
+    // The core's kinds as drawn here: Shape = UI code (short items of a row), Container = document
+    // paragraph, Label = dialogue (in-game messages), Button = narration (merged paragraphs),
+    // Image = sound effect; a Curved surface is the OCR chip drawn through its plane homography.
     public static void DrawTranslatedBlocks(DrawingContext dc, IReadOnlyList<ScreenTextBlock> blocks, double width, double height, double pixelsPerDip, bool isOfflineDocument = false)
     {
         // All UiCode blocks share one font size, the smallest that fits any of them, so they

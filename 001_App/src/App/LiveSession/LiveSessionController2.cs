@@ -844,7 +844,7 @@ public sealed partial class LiveSessionController2
 
             // This fallback is used when no target-language callback is bound.
             var targetLanguage = _getQuickTranslateTargetLanguage?.Invoke() ?? EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
-            var translation = await _context.GetTranslator().TranslateAsync(
+            var translation = await _context.GetTranslationService().TranslateAsync(
                 new TranslationRequest(
                     sourceText,
                     targetLanguage,
@@ -887,7 +887,7 @@ public sealed partial class LiveSessionController2
             _context.OpenFolder();
             if (!string.IsNullOrWhiteSpace(translation.TranslatedText))
             {
-                _context.Paths.Show(translation.TranslatedText);
+                _context.Paths.Speak(translation.TranslatedText, false, null, false, true);
             }
         }
         catch (Exception ex)
@@ -1100,7 +1100,7 @@ public sealed partial class LiveSessionController2
         {
             _menuTranslator = new MenuOverlayService(
                 _context.AppState,
-                _context.GetTranslator(),
+                _context.GetTranslationService(),
                 _context.Services,
                 _context.SessionProvider());
         }

@@ -54,16 +54,16 @@ internal static partial class MainWindowBinder
         BindTtsAndVoice(refreshState.Window);
         CreatePageCoordinator(refreshState.Window);
         BindCatalogAndUpdates(refreshState.Window);
-        // VoiceModelService is only built when DebugTrace is enabled. Otherwise window.Updater,
+        // VoiceModelService is only built when the Turbo feature is enabled. Otherwise window.Updater,
         // the locator's installer and the validator runtime are not set by this method.
-        if (DebugTrace.IsEnabled)
+        if (TurboFeature.IsEnabled)
         {
             CreateVoiceModelService(refreshState.Window);
         }
 
         // Subscribed after all modules are bound, so the first progress event already finds
         // Translator set if a binder assigned it.
-        refreshState.Window.Localization.Publish<DownloadProgressEvent>(refreshState.OnDownloadProgress);
+        refreshState.Window.Localization.Publish<InstallCheck>(refreshState.OnDownloadProgress);
         BindStudioAndPresets(refreshState.Window, startupArgument);
         BindTvCompanion(refreshState.Window);
     }
@@ -73,7 +73,7 @@ internal static partial class MainWindowBinder
         var service = new VoiceModelService(window.Locator.InstallDirectory, window.Locator.GetModelPath, window.Localization);
         window.Updater = service;
         window.Locator.RegisterInstaller(service.Installer, service.DownloadModelAsync);
-        window.Validator.AttachRuntime(service.Runtime);
+        window.Validator.AttachEngine(service.Runtime);
     }
 
     private static OverlayControls CreateOverlayControls(MainWindow window)
@@ -180,9 +180,9 @@ internal static partial class MainWindowBinder
             bridge.IsWindowLoaded,
             bridge.FindResource,
             bridge.SetStatus,
-            window.AppendSystemLog,
-            window.SyncSseStateToLanServer,
-            window.RunFullScreenMenuTranslate,
+            message => window.Catalog?.PipelineAndLogs.AppendStatusMessage(message),
+            () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
+            () => window.Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync(),
             bridge.ConfirmPairing,
             bridge.PickSaveFilePath,
             bridge.PickOpenFilePath,
@@ -511,12 +511,12 @@ internal static partial class MainWindowBinder
         /// </summary>
         internal static bool IsUnlocked()
         {
-            return LicenseEvaluator.Evaluate(null).IsUnlocked;
+            return EntitlementManager.GetEntitlementStatus(null).IsUnlocked;
         }
 
         internal static bool IsUnlockedAlt()
         {
-            return LicenseEvaluator.Evaluate(null).IsUnlocked;
+            return EntitlementManager.GetEntitlementStatus(null).IsUnlocked;
         }
     }
 
@@ -528,14 +528,14 @@ internal static partial class MainWindowBinder
     {
         public MainWindow Window;
 
-        internal void OnDownloadProgress(DownloadProgressEvent progress)
+        internal void OnDownloadProgress(InstallCheck progress)
         {
             Window.Dispatcher.BeginInvoke(new Action(RefreshModules));
         }
 
         internal void RefreshModules()
         {
-            Window.Translator?.Modules.Refresh();
+            Window.Translator?.Pipeline.RefreshQualityState();
         }
     }
 
@@ -545,7 +545,7 @@ internal static partial class MainWindowBinder
 
         internal GameSessionTracker GetGameIdentifier()
         {
-            return Window.Profile?.GameIdentifier;
+            return Window.Profile?.Dictionaries.GameIdentifier;
         }
 
         internal bool IsWindowLoaded()
@@ -659,7 +659,7 @@ internal static partial class MainWindowBinder
 
         internal ClientHub GetActiveLanServer()
         {
-            return Window.ActiveLanServer;
+            return Window.DownloadQueue?.ServerManager.ActiveServer;
         }
 
         internal void ApplyScreenArMode(ScreenArOperationMode mode)
@@ -701,12 +701,12 @@ internal static partial class MainWindowBinder
 
         internal void ShowTvStatus(string message)
         {
-            Window.Validator.ShowStatus(message);
+            Window.DownloadQueue?.TvSession.ReportStatus(message);
         }
 
         internal void NotifyFullscreenChanged()
         {
-            Window.Validator.NotifyFullscreenChanged();
+            Window.Player?.Controller.HandleFullscreenTransition();
         }
 
         /// <summary>
@@ -804,17 +804,17 @@ internal static partial class MainWindowBinder
 
         internal ClientHub GetActiveLanServer()
         {
-            return Window.ActiveLanServer;
+            return Window.DownloadQueue?.ServerManager.ActiveServer;
         }
 
         internal GameSessionTracker GetGameIdentifier()
         {
-            return Window.Profile?.GameIdentifier;
+            return Window.Profile?.Dictionaries.GameIdentifier;
         }
 
         internal DeltaSyncClient GetDeltaSyncService()
         {
-            return Window.Profile?.DeltaSyncService;
+            return Window.Profile?.Dictionaries.DeltaSyncService;
         }
 
         internal bool IsWindowLoaded()
@@ -851,22 +851,21 @@ internal static partial class MainWindowBinder
 
         internal void SetHiddenModuleIds(IReadOnlyList<string> ids)
         {
-            Window.Translator?.Modules.SetHiddenIds(ids);
+            Window.Translator?.Pipeline.LoadDisabledVoiceIds(ids);
         }
 
         internal List<string> GetHiddenModuleIds()
         {
-            return Window.Translator?.Modules.GetHiddenIds() ?? new List<string>();
+            return Window.Translator?.Pipeline.GetDisabledVoiceIds() ?? new List<string>();
         }
 
         /// <summary>
-        /// Apply and Save both run only when DownloadQueue exists. Without it, the settings are
-        /// dropped.
+        /// Applied only when DownloadQueue exists. Without it, the settings are dropped. The TV
+        /// settings are in memory; the window's own settings file keeps them.
         /// </summary>
         internal void SaveLanSettings(bool enabled, string lastTvIp, string ackVersion, Dictionary<string, PerGameTvLayoutProfile> layouts)
         {
-            Window.DownloadQueue?.LanSettings.Apply(enabled, lastTvIp, ackVersion, layouts);
-            Window.DownloadQueue?.SettingsStore.Save();
+            Window.DownloadQueue?.SharedState.ApplySettings(enabled, lastTvIp, ackVersion, layouts);
         }
 
         internal (bool, string, string, Dictionary<string, PerGameTvLayoutProfile>) LoadLanSettings()
@@ -878,54 +877,54 @@ internal static partial class MainWindowBinder
                 return (true, string.Empty, null, new Dictionary<string, PerGameTvLayoutProfile>(StringComparer.OrdinalIgnoreCase));
             }
 
-            var lan = Window.DownloadQueue.LanSettings;
-            return (lan.LanServerEnabled, lan.LastTvIp, lan.TvReinstallNoticeAckVersion, lan.GetLayouts());
+            var lan = Window.DownloadQueue.SharedState;
+            return (lan.LanServerEnabled, lan.LastTvIp, lan.TvReinstallNoticeAckVersion, lan.GetLayoutProfiles());
         }
 
         internal void ReloadDictionaries()
         {
-            Window.Profile?.Dictionaries.Reload();
+            Window.Profile?.ReloadCatalog();
         }
 
         internal void ResetPsnState()
         {
-            Window.Profile?.Presence.Reset();
+            Window.Profile?.Presence.ClearAll();
         }
 
         internal void SetPsnAccount(string accountId)
         {
-            Window.Profile?.Presence.SetAccount(accountId);
+            _ = Window.Profile?.Presence.UpdateFromAccountAsync(accountId);
         }
 
         internal DictionaryCatalogEntry FindDictionaryEntry(string gameId, IReadOnlyList<DictionaryCatalogEntry> catalog)
         {
-            return Window.Profile?.Dictionaries.FindEntry(gameId, Lookup(202, 6478, 7, -1809615039), catalog, null);
+            return Window.Profile?.Dictionaries.ResolveInstalledDictionary(gameId, Lookup(202, 6478, 7, -1809615039), catalog, null);
         }
 
         internal void SelectDictionary(string path)
         {
-            Window.Profile?.Dictionaries.Select(path);
+            Window.Profile?.ReloadAndRefresh();
         }
 
         internal void SetLanServerState(bool autoSwitch, bool dismissedForever)
         {
-            Window.Profile?.Presence.SetPreferences(autoSwitch, dismissedForever);
+            Window.Profile?.SetPromptDismissed(autoSwitch, dismissedForever);
         }
 
         internal (bool, bool) GetPsnPreferences()
         {
             // Without a profile, auto-switch defaults to on and the prompt to not dismissed.
-            return (Window.Profile?.Presence.PsnAutoSwitchEnabled ?? true, Window.Profile?.Presence.PsnPromptDismissedForever ?? false);
+            return (Window.Profile?.PsnAutoSwitchEnabled ?? true, Window.Profile?.PsnPromptDismissedForever ?? false);
         }
 
         internal void MarkVersionNotified(string version)
         {
-            Window.Profile?.Updates.MarkNotified(version);
+            Window.Updates?.RecordNotifiedVersion(version);
         }
 
         internal string GetLastNotifiedVersion()
         {
-            return Window.Profile?.Updates.LastNotifiedAppVersion;
+            return Window.Updates?.LastNotifiedAppVersion;
         }
 
         internal Task SendUsageHeartbeat()
@@ -990,7 +989,7 @@ internal static partial class MainWindowBinder
 
         internal void ReportControllerState()
         {
-            Window.Translator?.Modules.ReportControllerState();
+            Window.Translator?.Pipeline.RefreshEngineVisibility();
         }
     }
 
@@ -1009,7 +1008,7 @@ internal static partial class MainWindowBinder
 
         internal int GetConnectedDeviceCount()
         {
-            return Window.DownloadQueue?.LanStatus.ConnectedDeviceCount ?? 0;
+            return Window.DownloadQueue?.ServerManager.ConnectedDeviceCount ?? 0;
         }
 
         internal bool IsWindowLoaded()
@@ -1147,7 +1146,7 @@ internal static partial class MainWindowBinder
 
         internal void ResetPipelineLogs()
         {
-            Window.Catalog?.PipelineAndLogs.ResetLogs();
+            Window.Catalog?.PipelineAndLogs.ClearLog();
         }
 
         internal void SyncOverviewStyle()
@@ -1235,12 +1234,12 @@ internal static partial class MainWindowBinder
         /// </summary>
         internal void OnWindowStateChanged(object sender, EventArgs args)
         {
-            Window.Profile?.Presence.SetMinimized(Window.WindowState == WindowState.Minimized);
+            Window.Profile?.Presence.SetForeground(Window.WindowState != WindowState.Minimized);
         }
 
         internal void OnWindowClosed(object sender, EventArgs args)
         {
-            Window.Profile?.Presence.Shutdown();
+            Window.Profile?.Presence.CancelRefresh();
         }
     }
 
@@ -1309,9 +1308,9 @@ internal static partial class MainWindowBinder
         /// </summary>
         internal bool IsShutdownPending()
         {
-            if (!(Window.Profile?.Updates.IsMandatoryLockModalOpen ?? false))
+            if (!(Window.Updates?.IsMandatoryLockModalOpen ?? false))
             {
-                return Window.Profile?.Updates.IsShuttingDownForSelfUpdate ?? false;
+                return Window.Updates?.IsShuttingDownForSelfUpdate ?? false;
             }
 
             return true;
@@ -1345,7 +1344,7 @@ internal static partial class MainWindowBinder
 
         internal Task<(bool, int, string)> TranslateMenuAsync(CancellationToken token)
         {
-            return Window.ExecuteFullScreenMenuTranslateAsync(false, token);
+            return ExecuteMenuTranslateAsync(Window, token);
         }
 
         internal void ClearRoiSelection()
@@ -1412,7 +1411,7 @@ internal static partial class MainWindowBinder
     {
         public MainWindow Window;
 
-        internal CaptureSessionConfig GetActivePipeline()
+        internal SubtitlePipeline GetActivePipeline()
         {
             return Window.Catalog?.PipelineAndLogs.ActivePipeline;
         }
@@ -1465,7 +1464,7 @@ internal static partial class MainWindowBinder
 
         internal string GetLatestReleaseUrl()
         {
-            return Window.Profile?.Updates.LatestReleaseUrl;
+            return Window.Updates?.LatestReleaseUrl;
         }
 
         internal void SyncSelection()

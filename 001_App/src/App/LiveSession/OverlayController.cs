@@ -121,7 +121,7 @@ namespace App.LiveSession
 		{
 			// Initialisation is awaited first, so the overlay and popup cleanup below runs only
 			// after it completes. If it throws, none of that cleanup runs.
-			await PipelineAndLogs.InitializeAsync();
+			await PipelineAndLogs.StopAsync();
 			PipelineAndLogs.SetPlaceholderVisual(false);
 			QuickRoiPopupWindow activeQuickPopup = RoiAndMenu.ActiveQuickPopup;
 			if (activeQuickPopup != null)
@@ -228,7 +228,7 @@ namespace App.LiveSession
 			// This runs for every stop request, even when the message is null or blank.
 			if (request.StopActiveSession)
 			{
-				PipelineAndLogs.SetStatusAsync(message);
+				PipelineAndLogs.ReportStatusAndFinishAsync(message);
 			}
 		}
 	}

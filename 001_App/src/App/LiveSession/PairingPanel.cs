@@ -10,22 +10,26 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using App.Composition;
+using App.Media;
+using Messaging;
+using PronounGuides;
 using PS5Translator.Core.RemotePlay;
 using PS5Translator.Windows.Modules.Ps5Bridge;
+using RemotePlay.Sessions;
 using static App.Composition.EmbeddedResourceStore;
 
 namespace App.LiveSession;
 
 /// <summary>
 /// Drives the connection page: the console cards and pickers, the pairing and sign-in forms, vault
-/// import and export, and the stream-quality controls. Pairing state lives in the RemoteSession,
+/// import and export, and the stream-quality controls. Pairing state lives in the PairingManager,
 /// and this class keeps only UI flags. Any control in ConnectionPageControls may be null, so every
 /// access is guarded and a missing control just skips its part.
 /// </summary>
 public sealed class PairingPanel
 {
     private readonly EventBus _eventBus;
-    private readonly RemoteSession _session;
+    private readonly PairingManager _session;
     private readonly ShellCallbacks _shell;
     private readonly ConnectionPageControls _controls;
     /// <summary>
@@ -62,7 +66,7 @@ public sealed class PairingPanel
     /// </summary>
     private bool _suppressSelectionEvents;
 
-    public PairingPanel(EventBus eventBus, RemoteSession session, ShellCallbacks shell, ConnectionPageControls controls)
+    public PairingPanel(EventBus eventBus, PairingManager session, ShellCallbacks shell, ConnectionPageControls controls)
     {
         _eventBus = eventBus;
         _session = session;
@@ -72,12 +76,12 @@ public sealed class PairingPanel
 
     public string ResolveInputHost()
     {
-        return _session.ResolveHost(_controls.HostAddressBox?.Text);
+        return _session.ResolveHostIp(_controls.HostAddressBox?.Text);
     }
 
     public Ps5PairingCredentials ResolveCredentials(string host = null, DiscoveredPsConsole console = null)
     {
-        return _session.ResolveCredentials(host, _controls.HostAddressBox?.Text, console);
+        return _session.FindCredentials(host, _controls.HostAddressBox?.Text, console);
     }
 
     public void ClearPendingFlag()
@@ -93,7 +97,7 @@ public sealed class PairingPanel
     public void ApplyPairingResult(string host, DiscoveredPsConsole console = null, bool fillFields = false)
     {
         Ps5PairingCredentials pending = null;
-        var credentials = _session.ResolveCredentials(host, _controls.HostAddressBox?.Text, console, ref pending);
+        var credentials = _session.ResolveCredentials(host, _controls.HostAddressBox?.Text, console, out pending);
         if (pending != null)
         {
             // Fire-and-forget. StoreCredentialsAsync swallows its own exceptions, so the discarded
@@ -126,7 +130,7 @@ public sealed class PairingPanel
     {
         try
         {
-            await _session.GetCredentialStore().StoreAsync(credentials, default);
+            await _session.GetOrCreateStore().SaveCredentialsAsync(credentials, default);
         }
         catch
         {
@@ -139,7 +143,7 @@ public sealed class PairingPanel
     /// </summary>
     public void RefreshStatusView()
     {
-        bool available = RemotePlayDiscovery.TryCheckAvailability(out string reason);
+        bool available = RemotePlayDiscovery.IsRuntimeAvailable(out string reason);
         if (_controls.ManualPanel != null)
         {
             _controls.ManualPanel.Visibility = available ? Visibility.Collapsed : Visibility.Visible;
@@ -202,7 +206,7 @@ public sealed class PairingPanel
     /// </summary>
     private (List<Ps5ComboItemVm>, List<Ps5ComboItemVm>) BuildComboItems()
     {
-        var saved = _session.GetSavedCredentials();
+        var saved = _session.GetCredentialsNotDiscovered();
         var discovered = _session.DiscoveredConsoles;
         int total = discovered.Count + saved.Count;
         // Capacity total + 1 leaves room for the header row.
@@ -239,7 +243,7 @@ public sealed class PairingPanel
         for (int i = 0; i < discovered.Count; i++)
         {
             var console = discovered[i];
-            var credentials = PsnOAuthService.MatchCredentials(_session.PairedVault, console.HostAddr, console, null);
+            var credentials = PairingVaultService.ResolveCredentials(_session.PairedVault, console.HostAddr, console, null);
             // A console counts as paired only when a matching vault entry exists and its keys are
             // valid. An entry with bad keys is labelled as unpaired.
             bool paired = credentials != null && credentials.HasValidKeys;
@@ -355,7 +359,7 @@ public sealed class PairingPanel
 
         _controls.HostPanel.Children.Clear();
         string currentHost = ResolveInputHost();
-        var saved = _session.GetSavedCredentials();
+        var saved = _session.GetCredentialsNotDiscovered();
         var discovered = _session.DiscoveredConsoles;
         if (discovered.Count == 0 && saved.Count == 0)
         {
@@ -366,7 +370,7 @@ public sealed class PairingPanel
         for (int i = 0; i < discovered.Count; i++)
         {
             var console = discovered[i];
-            var credentials = PsnOAuthService.MatchCredentials(_session.PairedVault, console.HostAddr, console, null);
+            var credentials = PairingVaultService.ResolveCredentials(_session.PairedVault, console.HostAddr, console, null);
             bool paired = credentials != null && credentials.HasValidKeys;
             // A card is marked selected only when the host text is non-blank and equals the card's
             // trimmed address, ignoring case.
@@ -634,7 +638,7 @@ public sealed class PairingPanel
         // label.
         string name = credentials?.HostName ?? console?.HostName ?? Lookup(320, 10637, 3, -320640609);
         _shell.ShowStatus($"{Lookup(2056, 58785, 24, -1691505403)}{name}{Lookup(79, 2219, 2, -1620639653)}{host}{Lookup(590, 18179, 2, -331990979)}", Ps5ModuleStatusTone.Success);
-        _eventBus.Publish(new HostSelectedEvent(host, name, true));
+        _eventBus.Publish(new ConsoleInfo(host, name, true));
     }
 
     /// <summary>
@@ -702,7 +706,7 @@ public sealed class PairingPanel
             return;
         }
 
-        await _session.SaveCredentialsForHostAsync(credentials, host, default);
+        await _session.LoadVaultForAccountAsync(credentials, host, default);
         AfterCredentialsSaved(display, host);
     }
 
@@ -730,7 +734,7 @@ public sealed class PairingPanel
         string suffix = count <= 0
             ? Lookup(266, 8646, 1, -1987535527)
             : $"{Lookup(2061, 58972, 24, -1057522183)}{active?.HostName ?? Lookup(2062, 58996, 15, -1595893095)}{Lookup(2063, 59011, 7, -1719835943)}{count}{Lookup(2064, 59018, 7, -1847075287)}";
-        _eventBus.Publish(new VaultChangedEvent(count, active?.HostName ?? string.Empty, active?.HostIp ?? string.Empty));
+        _eventBus.Publish(new PairingInfo(count, active?.HostName ?? string.Empty, active?.HostIp ?? string.Empty));
         _shell.ShowStatus(Lookup(2060, 58956, 16, -476227753) + display + suffix, Ps5ModuleStatusTone.Info);
     }
 
@@ -743,7 +747,7 @@ public sealed class PairingPanel
     {
         try
         {
-            var credentials = await _session.LoadActiveCredentialsAsync(default);
+            var credentials = await _session.ResolveActiveCredentialsAsync(default);
             if (credentials != null)
             {
                 ApplyCredentials(credentials);
@@ -777,7 +781,7 @@ public sealed class PairingPanel
             _controls.HostPortBox.Text = credentials.ConsolePin ?? string.Empty;
         }
 
-        string accountId = _session.GetAccountIdFor(credentials);
+        string accountId = _session.GetAccountIdOrDefault(credentials);
         if (!string.IsNullOrWhiteSpace(accountId) && _controls.ImportPathBox != null && string.IsNullOrWhiteSpace(_controls.ImportPathBox.Text))
         {
             _controls.ImportPathBox.Text = accountId;
@@ -799,11 +803,11 @@ public sealed class PairingPanel
     /// </summary>
     public void RefreshAll()
     {
-        bool available = RemotePlayDiscovery.TryCheckAvailability(out _);
+        bool available = RemotePlayDiscovery.IsRuntimeAvailable(out _);
         string host = ResolveInputHost();
-        var console = _session.FindDiscovered(host);
+        var console = _session.FindDiscoveredConsole(host);
         var credentials = ResolveCredentials(host, console);
-        bool hasSavedPairing = _session.HasSavedPairing();
+        bool hasSavedPairing = _session.HasAnyValidKeys();
         bool paired = credentials != null && credentials.HasValidKeys;
         // A mismatch means a host is typed and has no valid pairing, but some other pairing is
         // saved.
@@ -873,7 +877,7 @@ public sealed class PairingPanel
             return (Lookup(2067, 59048, 73, -1786953025), Lookup(215, 7002, 12, -1645574057), Lookup(2068, 59121, 29, -1719788971), Lookup(215, 7002, 12, -1645574057));
         }
 
-        var frameSource = _shell.GetActiveFrameSource() as FrameSource;
+        var frameSource = _shell.GetActiveFrameSource() as RemotePlaySession;
         if (frameSource != null && frameSource.IsFatalDisconnected)
         {
             // The frame source's own disconnect message wins. A fixed message naming the host is
@@ -1092,7 +1096,7 @@ public sealed class PairingPanel
         bool hasAccount = !string.IsNullOrWhiteSpace(accountId);
         if (!hasAccount)
         {
-            string stored = _session.GetStoredAccountId();
+            string stored = _session.GetFirstAccountId();
             if (!string.IsNullOrWhiteSpace(stored) && _controls.ImportPathBox != null)
             {
                 _controls.ImportPathBox.Text = stored;
@@ -1101,7 +1105,7 @@ public sealed class PairingPanel
             }
         }
 
-        _session.SetAccountId(accountId);
+        _session.SetTypedIp(accountId);
         _controls.PairingDot?.SetResourceReference(Shape.FillProperty, hasAccount ? Lookup(27, 825, 12, -1435930291) : Lookup(215, 7002, 12, -1645574057));
         bool showCredentials = !hasAccount || _editMode;
         if (_controls.PairingHintText != null)
@@ -1192,9 +1196,9 @@ public sealed class PairingPanel
             _controls.RegionPanel.Visibility = neither ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        if (_controls.TertiaryModePanel != null)
+        if (_controls.Step3Progress != null)
         {
-            _controls.TertiaryModePanel.Visibility = tertiary ? Visibility.Visible : Visibility.Collapsed;
+            _controls.Step3Progress.Visibility = tertiary ? Visibility.Visible : Visibility.Collapsed;
         }
 
         if (_controls.OptionsPanel != null)
@@ -1208,7 +1212,7 @@ public sealed class PairingPanel
     /// ignores the change events. The finally clears the flag even if filling throws. A null
     /// profile throws ArgumentNullException.
     /// </summary>
-    public void ApplyStreamSettings(StreamProfile profile)
+    public void ApplyStreamSettings(BitrateMapper profile)
     {
         ArgumentNullException.ThrowIfNull(profile, Lookup(2120, 60482, 7, -101157153));
         _applyingStreamSettings = true;
@@ -1222,7 +1226,7 @@ public sealed class PairingPanel
         }
     }
 
-    private void ApplyStreamSettingsCore(StreamProfile profile)
+    private void ApplyStreamSettingsCore(BitrateMapper profile)
     {
         bool isPs5 = _session.ActiveCredentials?.IsPs5 ?? true;
         if (_controls.AudioDeviceLabel != null)
@@ -1304,14 +1308,14 @@ public sealed class PairingPanel
     /// <summary>
     /// The button reads as live only for a running frame source that is not IsHeadlessTvCompanion.
     /// </summary>
-    private void UpdateRefreshButton(StreamProfile profile)
+    private void UpdateRefreshButton(BitrateMapper profile)
     {
         if (_controls.AudioRefreshButton == null)
         {
             return;
         }
 
-        var frameSource = _shell.GetActiveFrameSource() as FrameSource;
+        var frameSource = _shell.GetActiveFrameSource() as RemotePlaySession;
         bool live = frameSource != null && frameSource.IsRunning && !frameSource.IsHeadlessTvCompanion;
         _controls.AudioRefreshButton.Content = live ? Lookup(169, 5415, 30, -2012111113) : Lookup(168, 5399, 16, -840515721);
         _controls.AudioRefreshButton.ToolTip = live
@@ -1324,7 +1328,7 @@ public sealed class PairingPanel
     /// slider value of 20, buffer index 1 (180) and sharpness 1. A picker with nothing selected
     /// reports -1. Quality -1 gives 1080, buffer -1 gives 180, and sharpness -1 clamps to 0.
     /// </summary>
-    private StreamProfile ReadStreamSettings()
+    private BitrateMapper ReadStreamSettings()
     {
         int qualityIndex = _controls.QualityComboBox?.SelectedIndex ?? 0;
         int height = qualityIndex == 1 ? 720 : qualityIndex == 2 ? 540 : 1080;
@@ -1353,7 +1357,7 @@ public sealed class PairingPanel
         bool autoDowngrade = _controls.AudioCheckBox?.IsChecked.GetValueOrDefault() ?? false;
         bool enableIdr = _controls.MicCheckBox?.IsChecked.GetValueOrDefault() ?? false;
         int sharpness = Math.Clamp(_controls.AudioDeviceComboBox?.SelectedIndex ?? 1, 0, 2);
-        return new StreamProfile(height, maxFps, bitrate, codec, audioBufferMs, autoDowngrade, enableIdr, sharpness);
+        return new BitrateMapper(height, maxFps, bitrate, codec, audioBufferMs, autoDowngrade, enableIdr, sharpness);
     }
 
     /// <summary>
@@ -1382,13 +1386,13 @@ public sealed class PairingPanel
         }
 
         var current = _shell.GetSelectedItem();
-        var updated = new StreamProfile(current.Height, current.MaxFps, bitrateKbps, current.CodecCode, current.AudioBufferMs, current.AutoDowngrade, current.EnableIdrOnFecFailure, current.SharpnessLevel);
+        var updated = new BitrateMapper(current.Height, current.MaxFps, bitrateKbps, current.CodecCode, current.AudioBufferMs, current.AutoDowngrade, current.EnableIdrOnFecFailure, current.SharpnessLevel);
         _shell.SetItemSelected(updated, true);
     }
 
     public void ResetStreamSettings()
     {
-        _shell.SetItemSelected(StreamProfile.Default, true);
+        _shell.SetItemSelected(BitrateMapper.Default, true);
         _shell.ShowStatus(Lookup(2124, 60647, 97, -1477704443), Ps5ModuleStatusTone.Info);
     }
 
@@ -1580,7 +1584,7 @@ public sealed class PairingPanel
 
         int consoleIndex = _controls.ConsoleComboBox?.SelectedIndex ?? 0;
         bool consoleMode = consoleIndex == 3 || consoleIndex == 4;
-        bool hasSavedPairing = _session.HasSavedPairing();
+        bool hasSavedPairing = _session.HasAnyValidKeys();
         int currentIndex = _shell.GetCurrentIndex();
         bool visible = consoleMode | hasSavedPairing || currentIndex > 0;
         _controls.RootPanel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
@@ -1606,7 +1610,7 @@ public sealed class PairingPanel
             return;
         }
 
-        bool hasSavedPairing = _session.HasSavedPairing();
+        bool hasSavedPairing = _session.HasAnyValidKeys();
         if (_controls.ConnectStatusText != null)
         {
             _controls.ConnectStatusText.Text = expanded
@@ -1676,10 +1680,10 @@ public sealed class PairingPanel
 
         if (pin.Length == 4)
         {
-            var frameSource = _shell.GetActiveFrameSource() as FrameSource;
+            var frameSource = _shell.GetActiveFrameSource() as RemotePlaySession;
             if (frameSource != null)
             {
-                frameSource.SubmitPin(pin);
+                frameSource.SetConsolePin(pin);
             }
         }
     }
@@ -1729,7 +1733,7 @@ public sealed class PairingPanel
         {
             try
             {
-                var account = await PsnOAuthService.SignInAsync(code, _shell.ApiClient, default);
+                var account = await PsnOAuthService.ExchangeRedirectForAccountAsync(code, _shell.ApiClient, default);
                 ApplySignInResult(account);
             }
             catch (Exception ex)
@@ -1763,7 +1767,7 @@ public sealed class PairingPanel
             _controls.ImportPathBox.Text = account.AccountIdBase64;
         }
 
-        _session.SetAccountId(account.AccountIdBase64);
+        _session.SetTypedIp(account.AccountIdBase64);
         if (_controls.PinBox != null)
         {
             _controls.PinBox.Text = string.Empty;
@@ -1771,7 +1775,7 @@ public sealed class PairingPanel
 
         _editMode = false;
         RefreshHostStatus();
-        _eventBus.Publish(new VaultChangedEvent(_session.PairedVault.Count, _session.ActiveCredentials?.HostName ?? string.Empty, _session.ActiveCredentials?.HostIp ?? string.Empty));
+        _eventBus.Publish(new PairingInfo(_session.PairedVault.Count, _session.ActiveCredentials?.HostName ?? string.Empty, _session.ActiveCredentials?.HostIp ?? string.Empty));
         _controls.ImportFileBox?.Focus();
 
         string accountLabel = !string.IsNullOrWhiteSpace(account.OnlineId)
@@ -1805,7 +1809,7 @@ public sealed class PairingPanel
         }
 
         RefreshAll();
-        _eventBus.Publish(new VaultChangedEvent(0, string.Empty, string.Empty));
+        _eventBus.Publish(new PairingInfo(0, string.Empty, string.Empty));
     }
 
     /// <summary>
@@ -1824,7 +1828,7 @@ public sealed class PairingPanel
             return;
         }
 
-        if (!RemotePlayDiscovery.TryCheckAvailability(out string reason))
+        if (!RemotePlayDiscovery.IsRuntimeAvailable(out string reason))
         {
             _shell.ShowStatus(string.Concat(Lookup(2180, 63095, 30, -1880778277), reason), Ps5ModuleStatusTone.Warning);
             return;
@@ -1838,7 +1842,7 @@ public sealed class PairingPanel
         _shell.ShowStatus(string.Concat(Lookup(337, 11343, 34, -327481019), host, Lookup(2179, 63070, 25, -566365237)), Ps5ModuleStatusTone.Info);
         try
         {
-            var result = await Task.Run(() => RemoteSession.Register(host, accountId, pin));
+            var result = await Task.Run(() => RemotePlayDiscovery.Register(host, accountId, pin));
             if (!result.Succeeded || result.Credentials == null)
             {
                 _shell.ShowStatus(string.Concat(Lookup(2181, 63125, 30, -613972767), result.ErrorMessage), Ps5ModuleStatusTone.Error);
@@ -1896,7 +1900,7 @@ public sealed class PairingPanel
     {
         _connectPanelPinned = false;
         _autoProbeOverridden = false;
-        await _session.AddCredentialsAsync(credentials, default);
+        await _session.ActivateCredentialsAsync(credentials, default);
         if (_controls.ImportFileBox != null)
         {
             _controls.ImportFileBox.Text = string.Empty;
@@ -1910,7 +1914,7 @@ public sealed class PairingPanel
             ? string.Empty
             : $"{Lookup(2154, 62043, 19, -2047074333)}{count}{Lookup(2149, 61875, 10, -1577140025)}";
         _shell.ShowStatus($"{Lookup(2155, 62062, 36, -764495483)}{credentials.HostName}{Lookup(79, 2219, 2, -1620639653)}{credentials.HostIp}{Lookup(81, 2224, 1, -1878029297)}{suffix}{Lookup(2156, 62098, 63, -416349971)}", Ps5ModuleStatusTone.Success);
-        _eventBus.Publish(new VaultChangedEvent(count, credentials.HostName ?? Lookup(320, 10637, 3, -320640609), credentials.HostIp ?? string.Empty));
+        _eventBus.Publish(new PairingInfo(count, credentials.HostName ?? Lookup(320, 10637, 3, -320640609), credentials.HostIp ?? string.Empty));
     }
 
     /// <summary>
@@ -1921,23 +1925,23 @@ public sealed class PairingPanel
     /// </summary>
     public async Task<(bool, string)> RegisterConsoleAsync(string host, string accountId, uint pin)
     {
-        if (!RemotePlayDiscovery.TryCheckAvailability(out string reason))
+        if (!RemotePlayDiscovery.IsRuntimeAvailable(out string reason))
         {
             return (false, string.Concat(Lookup(2177, 63031, 37, -1294734657), reason));
         }
 
-        var result = await Task.Run(() => RemoteSession.Register(host, accountId, pin));
+        var result = await Task.Run(() => RemotePlayDiscovery.Register(host, accountId, pin));
         if (!result.Succeeded || result.Credentials == null)
         {
             return (false, string.Concat(Lookup(2174, 62903, 26, -1760623777), result.ErrorMessage, Lookup(2175, 62929, 71, -1779848135)));
         }
 
         _connectPanelPinned = false;
-        await _session.AddCredentialsAsync(result.Credentials, default);
+        await _session.ActivateCredentialsAsync(result.Credentials, default);
         ApplyCredentials(result.Credentials);
         RefreshComboBoxes();
         string message = $"{Lookup(2176, 63000, 31, -1387332019)}{result.Credentials.HostName}{Lookup(79, 2219, 2, -1620639653)}{result.Credentials.HostIp}{Lookup(2178, 63068, 2, -1618878751)}";
-        _eventBus.Publish(new VaultChangedEvent(_session.PairedVault.Count, result.Credentials.HostName ?? Lookup(320, 10637, 3, -320640609), result.Credentials.HostIp ?? string.Empty));
+        _eventBus.Publish(new PairingInfo(_session.PairedVault.Count, result.Credentials.HostName ?? Lookup(320, 10637, 3, -320640609), result.Credentials.HostIp ?? string.Empty));
         _shell.ShowStatus($"{Lookup(2173, 62898, 5, -1796634595)}{char.ToLowerInvariant(message[0])}{message.Substring(1, message.Length - 1)}", Ps5ModuleStatusTone.Success);
         return (true, message);
     }
@@ -1970,10 +1974,10 @@ public sealed class PairingPanel
         }
 
         var active = credentials[0];
-        await _session.ReplaceVaultAsync(credentials, active, default);
+        await _session.SaveVaultAsync(credentials, active, default);
         ApplyCredentials(active);
         RefreshComboBoxes();
-        _eventBus.Publish(new VaultChangedEvent(_session.PairedVault.Count, active.HostName ?? Lookup(320, 10637, 3, -320640609), active.HostIp ?? string.Empty));
+        _eventBus.Publish(new PairingInfo(_session.PairedVault.Count, active.HostName ?? Lookup(320, 10637, 3, -320640609), active.HostIp ?? string.Empty));
         string message;
         if (credentials.Count <= 1)
         {
@@ -2049,10 +2053,10 @@ public sealed class PairingPanel
 
         var active = credentials[0];
         _connectPanelPinned = false;
-        await _session.ReplaceVaultAsync(credentials, active, default);
+        await _session.SaveVaultAsync(credentials, active, default);
         ApplyCredentials(active);
         RefreshComboBoxes();
-        _eventBus.Publish(new VaultChangedEvent(_session.PairedVault.Count, active.HostName ?? Lookup(320, 10637, 3, -320640609), active.HostIp ?? string.Empty));
+        _eventBus.Publish(new PairingInfo(_session.PairedVault.Count, active.HostName ?? Lookup(320, 10637, 3, -320640609), active.HostIp ?? string.Empty));
         string message;
         if (credentials.Count <= 1)
         {
@@ -2075,13 +2079,13 @@ public sealed class PairingPanel
     {
         try
         {
-            await _session.ReloadVaultAsync(default);
+            await _session.LoadVaultAsync(default);
         }
         catch
         {
         }
 
-        var export = _session.BuildExport(_controls.HostAddressBox?.Text, _controls.HostPortBox?.Text);
+        var export = _session.BuildVaultSelection(_controls.HostAddressBox?.Text, _controls.HostPortBox?.Text);
         if (export == null)
         {
             _shell.ShowStatus(Lookup(2148, 61754, 121, -740289297), Ps5ModuleStatusTone.Warning);
@@ -2152,8 +2156,8 @@ public sealed class PairingPanel
             return;
         }
 
-        var active = RemoteSession.PickActive(imported, _controls.HostAddressBox?.Text);
-        await _session.ReplaceVaultAsync(imported, active, default);
+        var active = PairingManager.SelectCredentialByIp(imported, _controls.HostAddressBox?.Text);
+        await _session.SaveVaultAsync(imported, active, default);
         ApplyCredentials(active);
         RefreshComboBoxes();
         _shell.Refresh();
@@ -2169,6 +2173,6 @@ public sealed class PairingPanel
         }
 
         _shell.ShowStatus(message, Ps5ModuleStatusTone.Success);
-        _eventBus.Publish(new VaultChangedEvent(count, active.HostName ?? Lookup(320, 10637, 3, -320640609), active.HostIp ?? string.Empty));
+        _eventBus.Publish(new PairingInfo(count, active.HostName ?? Lookup(320, 10637, 3, -320640609), active.HostIp ?? string.Empty));
     }
 }

@@ -9,11 +9,11 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Shapes;
 using App.Composition;
-using B;
-using C;
-using e;
+using App.Media;
+using Messaging;
 using PS5Translator.Core.RemotePlay;
 using PS5Translator.Windows.Modules.Ps5Bridge;
+using RemotePlay.Sessions;
 
 namespace App.LiveSession;
 
@@ -25,7 +25,7 @@ public sealed class RemotePlayController
 {
 	private readonly EventBus eventBus;
 
-	private readonly RemoteSession session;
+	private readonly PairingManager session;
 
 	private readonly PairingPanel panel;
 
@@ -35,7 +35,7 @@ public sealed class RemotePlayController
 
 	private bool autoWakeRunning;
 
-	public RemotePlayController(EventBus adbClient, RemoteSession pairingService, PairingPanel runtimeService, ShellCallbacks environment, ConnectionPageControls uiAccess)
+	public RemotePlayController(EventBus adbClient, PairingManager pairingService, PairingPanel runtimeService, ShellCallbacks environment, ConnectionPageControls uiAccess)
 	{
 		eventBus = adbClient;
 		session = pairingService;
@@ -72,7 +72,7 @@ public sealed class RemotePlayController
 		{
 			return;
 		}
-		FrameSource activeSource = shell.GetActiveFrameSource() as FrameSource;
+		RemotePlaySession activeSource = shell.GetActiveFrameSource() as RemotePlaySession;
 		// Never auto-wakes while a stream is already running.
 		if (activeSource != null && activeSource.IsRunning)
 		{
@@ -81,7 +81,7 @@ public sealed class RemotePlayController
 		string host = panel.ResolveInputHost();
 		int consoleIndex = controls.ConsoleComboBox?.SelectedIndex ?? 0;
 		// When the session refuses to start, only the panel is refreshed and no discovery runs.
-		if (!session.TryBeginAutoWake(DateTimeOffset.UtcNow, forceNewPairing, host, consoleIndex))
+		if (!session.ShouldProbe(DateTimeOffset.UtcNow, forceNewPairing, host, consoleIndex))
 		{
 			panel.RefreshAll();
 			return;
@@ -108,7 +108,7 @@ public sealed class RemotePlayController
 
 	private async Task ApplyDiscoveredAsync(string forcedHost, bool forceRebootstrap)
 	{
-		List<string> probeHosts = session.BuildProbeHosts(forcedHost);
+		List<string> probeHosts = session.GetCandidateIps(forcedHost);
 		IReadOnlyList<DiscoveredPsConsole> list = await RemotePlayDiscovery.DiscoverAsync(1100, probeHosts, default(CancellationToken));
 		ApplyDiscoveredConsoles(forcedHost, list, forceRebootstrap);
 	}
@@ -119,10 +119,10 @@ public sealed class RemotePlayController
 		// them.
 		for (int i = 0; i < list.Count; i++)
 		{
-			panel.ApplyPairingResult(list[i].HostAddr, list[i], toRecent: false);
+			panel.ApplyPairingResult(list[i].HostAddr, list[i], fillFields: false);
 		}
 		string hostToSelect = forcedHost;
-		DiscoveredPsConsole discoveredPsConsole = session.SelectConsole(forcedHost, list, out bool preserveSelection);
+		DiscoveredPsConsole discoveredPsConsole = session.UpdateDiscoveredConsoles(forcedHost, list, out bool preserveSelection);
 		// The host box changes only when the selected console has a non-blank address that differs
 		// from the requested host, compared case-insensitively.
 		if (discoveredPsConsole != null && !string.IsNullOrWhiteSpace(discoveredPsConsole.HostAddr) && !string.Equals(forcedHost, discoveredPsConsole.HostAddr, StringComparison.OrdinalIgnoreCase))
@@ -131,7 +131,7 @@ public sealed class RemotePlayController
 			panel.SetHostText(hostToSelect);
 		}
 		// Runs even when no console was selected, passing null for the chosen host.
-		panel.ApplyPairingResult(hostToSelect, discoveredPsConsole, toRecent: false);
+		panel.ApplyPairingResult(hostToSelect, discoveredPsConsole, fillFields: false);
 		// Non-short-circuit OR over two plain bools, so it behaves like || and refreshes the combo
 		// boxes when either flag is set.
 		if (preserveSelection | forceRebootstrap)
@@ -140,7 +140,7 @@ public sealed class RemotePlayController
 		}
 		if (discoveredPsConsole != null)
 		{
-			eventBus.Publish(new ConsoleStatusMessage(discoveredPsConsole.HostAddr, discoveredPsConsole.State, discoveredPsConsole.RunningAppName ?? string.Empty));
+			eventBus.Publish(new ConsoleStatus(discoveredPsConsole.HostAddr, discoveredPsConsole.State, discoveredPsConsole.RunningAppName ?? string.Empty));
 		}
 		panel.RefreshAll();
 		// forceRebootstrap is the sendPinFirst flag from AutoWakeAsync, so only the call from
@@ -187,7 +187,7 @@ public sealed class RemotePlayController
 			try
 			{
 				string forcedHost = controls.HostAddressBox?.Text?.Trim() ?? string.Empty;
-				List<string> probeHosts = session.BuildProbeHosts(forcedHost);
+				List<string> probeHosts = session.GetCandidateIps(forcedHost);
 				IReadOnlyList<DiscoveredPsConsole> approvedConsoles = await RemotePlayDiscovery.DiscoverAsync(2000, probeHosts, default(CancellationToken));
 				ApplyApprovedConsoles(approvedConsoles, forcedHost);
 			}
@@ -207,7 +207,7 @@ public sealed class RemotePlayController
 
 	private void ApplyApprovedConsoles(IReadOnlyList<DiscoveredPsConsole> approvedConsoles, string forcedHost)
 	{
-		session.SetApprovedConsoles(approvedConsoles);
+		session.SetDiscoveredConsoles(approvedConsoles);
 		// Returns before the success path, which reads approvedConsoles[0].
 		if (approvedConsoles.Count == 0)
 		{
@@ -217,7 +217,7 @@ public sealed class RemotePlayController
 		}
 		for (int i = 0; i < approvedConsoles.Count; i++)
 		{
-			panel.ApplyPairingResult(approvedConsoles[i].HostAddr, approvedConsoles[i], toRecent: false);
+			panel.ApplyPairingResult(approvedConsoles[i].HostAddr, approvedConsoles[i], fillFields: false);
 		}
 		// A host the user already typed is kept; the first discovered console fills the box only
 		// when it is blank.
@@ -227,7 +227,7 @@ public sealed class RemotePlayController
 		}
 		// Re-applies whatever host is now in the box, either the typed one or the first
 		// discovered.
-		panel.ApplyPairingResult(panel.ResolveInputHost(), null, toRecent: false);
+		panel.ApplyPairingResult(panel.ResolveInputHost(), null, fillFields: false);
 		panel.RefreshComboBoxes();
 		panel.RefreshAll();
 		// With more than one console every name and address is listed; with exactly one its
@@ -249,7 +249,7 @@ public sealed class RemotePlayController
 			shell.ShowStatus(EmbeddedResourceStore.Lookup(2238, 66119, 82, -1353904665), Ps5ModuleStatusTone.Warning);
 			return;
 		}
-		Ps5PairingCredentials credentials = panel.FindStoredCredentials(host, null);
+		Ps5PairingCredentials credentials = panel.ResolveCredentials(host, null);
 		// Registration needs stored credentials with valid keys for this host; nothing is sent
 		// otherwise.
 		if (credentials == null || !credentials.HasValidKeys)
@@ -289,12 +289,12 @@ public sealed class RemotePlayController
 				// Account refresh failures are ignored so the checklist is still built and shown.
 				try
 				{
-					await session.RefreshAccountAsync(default(CancellationToken));
+					await session.RefreshVaultAsync(default(CancellationToken));
 				}
 				catch
 				{
 				}
-				Ps5PairingCredentials credentials = panel.FindStoredCredentials(host, null);
+				Ps5PairingCredentials credentials = panel.ResolveCredentials(host, null);
 				bool approved = credentials != null && credentials.HasValidKeys;
 				ComboEntryText pairingLine = BuildPairingRow(host, credentials, approved);
 				(bool canContinue, bool pairingReady, ComboEntryText probeLine) = await PairHostAsync(host, credentials, approved);
@@ -380,7 +380,7 @@ public sealed class RemotePlayController
 		}
 		// Credentials matched against the probed console replace those passed in and mark the host
 		// as paired.
-		Ps5PairingCredentials stored = panel.FindStoredCredentials(host, console);
+		Ps5PairingCredentials stored = panel.ResolveCredentials(host, console);
 		if (stored != null && stored.HasValidKeys)
 		{
 			creds = stored;
@@ -471,7 +471,7 @@ public sealed class RemotePlayController
 		}
 	}
 
-	public async Task<FrameSource> ConnectAsync(bool allowSdkProbe, bool closeExistingSession = true, CancellationToken cancellationToken = default(CancellationToken))
+	public async Task<RemotePlaySession> ConnectAsync(bool allowSdkProbe, bool closeExistingSession = true, CancellationToken cancellationToken = default(CancellationToken))
 	{
 		if (!RemotePlayDiscovery.IsRuntimeAvailable(out string error))
 		{
@@ -479,8 +479,8 @@ public sealed class RemotePlayController
 		}
 		// Steps run in order: runtime, account sign-in, target host, pairing. Each throws
 		// InvalidOperationException on failure, so no session is built from partial state.
-		await session.RefreshAccountAsync(cancellationToken);
-		if (!session.IsSignedIn())
+		await session.RefreshVaultAsync(cancellationToken);
+		if (!session.HasAnyValidKeys())
 		{
 			panel.SetStatusIcon(true);
 			throw new InvalidOperationException(EmbeddedResourceStore.Lookup(2205, 64279, 163, -1653845331));
@@ -491,17 +491,17 @@ public sealed class RemotePlayController
 		// is typed.
 		session.SetActiveCredentials(credentials);
 		// The selected item is passed only when SDK probing is off; otherwise null is passed.
-		Ps5SessionOptions options = RemoteSession.BuildSessionOptions(host, credentials, controls.HostPortBox?.Text, allowSdkProbe, closeExistingSession, allowSdkProbe ? null : shell.GetSelectedItem());
+		Ps5SessionOptions options = PairingManager.CreateSessionOptions(host, credentials, controls.HostPortBox?.Text, allowSdkProbe, closeExistingSession, allowSdkProbe ? null : shell.GetSelectedItem());
 		// The second argument is closeExistingSession, which AttachClient receives as its
 		// allowSdkProbe parameter. So the fatal-disconnect handler is attached only when an
 		// existing session is being closed.
-		return AttachClient(new FrameSource(options), closeExistingSession);
+		return AttachClient(new RemotePlaySession(options), closeExistingSession);
 	}
 
 	private async Task<(string Host, Ps5PairingCredentials Creds)> ResolveTargetAsync(CancellationToken cancellationToken)
 	{
 		string host = controls.HostAddressBox?.Text?.Trim() ?? string.Empty;
-		Ps5PairingCredentials credentials = panel.FindStoredCredentials(host, null);
+		Ps5PairingCredentials credentials = panel.ResolveCredentials(host, null);
 		// With no host typed, stored credentials for the blank host come first, then the active
 		// credentials, then the first paired entry.
 		if (string.IsNullOrWhiteSpace(host))
@@ -520,7 +520,7 @@ public sealed class RemotePlayController
 			bool preferPs5 = credentials?.IsPs5 ?? true;
 			// Preference: a console matching a paired entry, then one of the preferred family (PS5
 			// when there are no credentials), then any console.
-			DiscoveredPsConsole console = consoles.FirstOrDefault((DiscoveredPsConsole item) => PsnOAuthService.MatchCredentials(session.PairedVault, item.HostAddr, item, null) != null) ?? consoles.FirstOrDefault((DiscoveredPsConsole item) => item.IsPs5 == preferPs5) ?? consoles.FirstOrDefault();
+			DiscoveredPsConsole console = consoles.FirstOrDefault((DiscoveredPsConsole item) => PairingVaultService.ResolveCredentials(session.PairedVault, item.HostAddr, item, null) != null) ?? consoles.FirstOrDefault((DiscoveredPsConsole item) => item.IsPs5 == preferPs5) ?? consoles.FirstOrDefault();
 			if (console != null && !string.IsNullOrWhiteSpace(console.HostAddr))
 			{
 				host = console.HostAddr;
@@ -530,7 +530,7 @@ public sealed class RemotePlayController
 				}
 				// Keeps the earlier credentials when the discovered console matches nothing in the
 				// vault.
-				credentials = PsnOAuthService.MatchCredentials(session.PairedVault, host, console, null) ?? credentials;
+				credentials = PairingVaultService.ResolveCredentials(session.PairedVault, host, console, null) ?? credentials;
 				if (credentials != null)
 				{
 					// The credentials record the newly found address, and the console's name when
@@ -543,7 +543,7 @@ public sealed class RemotePlayController
 					};
 					try
 					{
-						await session.SaveCredentialsAsync(credentials, cancellationToken);
+						await session.ActivateCredentialsAsync(credentials, cancellationToken);
 					}
 					catch
 					{
@@ -571,7 +571,7 @@ public sealed class RemotePlayController
 			{
 				throw new InvalidOperationException(EmbeddedResourceStore.Lookup(2108, 60104, 5, -2080006089) + console.HostName + EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653) + host + EmbeddedResourceStore.Lookup(2225, 65383, 149, -967009585));
 			}
-			Ps5PairingCredentials stored = panel.FindStoredCredentials(host, console);
+			Ps5PairingCredentials stored = panel.ResolveCredentials(host, console);
 			if (stored != null && stored.HasValidKeys)
 			{
 				creds = stored;
@@ -587,7 +587,7 @@ public sealed class RemotePlayController
 					};
 					try
 					{
-						await session.SaveCredentialsAsync(creds, cancellationToken);
+						await session.ActivateCredentialsAsync(creds, cancellationToken);
 					}
 					catch
 					{
@@ -621,7 +621,7 @@ public sealed class RemotePlayController
 		return creds;
 	}
 
-	private FrameSource AttachClient(FrameSource client, bool allowSdkProbe)
+	private RemotePlaySession AttachClient(RemotePlaySession client, bool allowSdkProbe)
 	{
 		// Handlers post to the UI dispatcher, so they can touch WPF controls whichever thread
 		// raises the event.

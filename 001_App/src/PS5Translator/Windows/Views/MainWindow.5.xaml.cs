@@ -229,12 +229,12 @@ namespace PS5Translator.Windows.Views
             LoadOrInitializePresets(!(Catalog?.ApplyWatermarkState() ?? false));
             Translator?.Pipeline.RebuildVoiceList();
             await LoadOrAutoImportPs5CredentialsAsync();
-            global::App.Composition.AppUpdater.a();
+            global::App.Composition.AppUpdater.DeleteLeftoverBackups();
             InitializeHelpAndAboutHeader();
             UpdateContextualVisibility();
             Catalog?.DesktopOverlay.ApplyPreviewLayout();
             Translator?.Pipeline.SaveOptions();
-            ApplyPronounSettings();
+            AiService?.ApplyToggleSettings();
 
             // When locked, the entitlement sync is awaited. It may start a self-update shutdown,
             // and then the rest of startup is skipped.
@@ -320,7 +320,7 @@ namespace PS5Translator.Windows.Views
 
         private async void CheckForUpdatesSilentlyOnStartupAsync()
         {
-            if (DownloadQueue != null)
+            if (Updates != null)
             {
                 await Updates.RunStartupUpdateCycleAsync();
             }
@@ -329,14 +329,15 @@ namespace PS5Translator.Windows.Views
         private async Task<(bool, string)> UnlockAsync(string email, string key, uint flags = 0)
         {
             (bool Ok, string Message) result;
-            // With no Host, unlocking fails with a looked-up message instead of throwing.
-            if (Host == null)
+            // With no Updates, unlocking fails with a looked-up message instead of throwing.
+            if (Updates == null)
             {
                 result = (false, global::App.Composition.EmbeddedResourceStore.Lookup(206, 6518, 39, -864587021));
             }
             else
             {
-                result = await Host.etg.A(email, key, flags);
+                await Updates.UnlockLicenseAsync(true, false);
+                result = (global::App.EntitlementManager.GetEntitlementStatus(null).IsUnlocked, string.Empty);
             }
 
             return result;
@@ -344,9 +345,9 @@ namespace PS5Translator.Windows.Views
 
         private async void LockRuntimeIfNeededAsync()
         {
-            if (Host != null)
+            if (Updates != null)
             {
-                await Host.etg.O();
+                await Updates.HandleEntitlementStatusAsync(global::App.EntitlementManager.GetEntitlementStatus(null));
             }
         }
 
@@ -354,15 +355,15 @@ namespace PS5Translator.Windows.Views
         {
             if (PrimaryView != null)
             {
-                await PrimaryView.eiv.C();
+                await PrimaryView.Controller.ApplyPresetAsync();
             }
         }
 
-        private async void SendUsageHeartbeatSafeAsync(bool isStartupPing = false)
+        internal async Task SendUsageHeartbeatSafeAsync(bool isStartupPing = false)
         {
-            if (Host != null)
+            if (Updates != null)
             {
-                await Host.etg.H();
+                await Updates.SubmitHeartbeatAsync();
             }
         }
 

@@ -1,3 +1,7 @@
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Interop;
+
 namespace PS5Translator.Windows.Views
 {
     /// <summary>
@@ -24,5 +28,44 @@ namespace PS5Translator.Windows.Views
 
         /// <summary>The LAN PIN box's placeholder shows while the box is empty.</summary>
         internal void UpdateLanPinWatermark() => DownloadQueue?.ServerManager.UpdateHelpTextVisibility();
+
+        /// <summary>
+        /// The dictionary list is scanned again and the given dictionary (or the one already
+        /// chosen) is loaded; with ensurePeriodicCheck the remote pack catalogue is checked too.
+        /// </summary>
+        internal async Task RefreshDictionaryCatalogAndLoadAsync(string path, bool ensurePeriodicCheck)
+        {
+            if (Catalog != null)
+            {
+                if (!string.IsNullOrEmpty(path))
+                {
+                    Catalog.PipelineAndLogs.SetDictionaryPath(path);
+                }
+                await Catalog.PipelineAndLogs.LoadDictionaryAsync();
+            }
+            if (ensurePeriodicCheck && Profile != null)
+            {
+                await Profile.LoadRemoteCatalogAsync(true);
+            }
+        }
+
+        /// <summary>Asks the window manager for the dark title bar (attribute 20, immersive dark mode).</summary>
+        private void EnableWindowsDarkTitleBar()
+        {
+            int enabled = 1;
+            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 20, ref enabled, sizeof(int));
+        }
+
+        /// <summary>
+        /// A maximized borderless window overhangs the screen by its resize border, so the root
+        /// border is inset while maximized.
+        /// </summary>
+        private void UpdateWindowChromeState()
+        {
+            if (RootBorder != null)
+            {
+                RootBorder.Margin = WindowState == WindowState.Maximized ? new Thickness(7) : new Thickness(0);
+            }
+        }
     }
 }

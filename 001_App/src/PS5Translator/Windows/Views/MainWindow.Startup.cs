@@ -39,10 +39,10 @@ namespace PS5Translator.Windows.Views
             Scheduler = new TranslationMemoryStore(Path.Combine(ConfigPath, "translation_memory.db"));
             Converter = new ConversionService();
             gameRegistry = new GameRegistry();
-            Database = new LocalDatabase();
+            Database = new SettingsStore(Path.Combine(ConfigPath, "dictionary_settings.json"));
             Notifier = new DependencyInstaller();
             Locator = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, "voice_runtime"), null, Localization);
-            Validator = new SubtitleSpeaker();
+            Validator = new SubtitleSpeaker(ApiClient, Notifier, Locator, GetGeminiApiKey, GetActiveLanServer, GetLocalizer);
             InitializeComponent();
             Loaded += MainWindow_Loaded;
             Closing += OnClosing;

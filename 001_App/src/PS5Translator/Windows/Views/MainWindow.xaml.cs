@@ -71,7 +71,7 @@ namespace PS5Translator.Windows.Views
         /// cannot reach the game registry through the window.
         /// </summary>
         private readonly GameRegistry gameRegistry;
-        internal readonly LocalDatabase Database;
+        internal readonly SettingsStore Database;
         internal readonly DependencyInstaller Notifier;
         internal readonly VoiceRuntimeInstaller Locator;
         internal readonly SubtitleSpeaker Validator;

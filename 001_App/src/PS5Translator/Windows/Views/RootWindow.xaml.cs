@@ -22,7 +22,7 @@ public partial class MainWindow : Window
 		// ignored.
 		if (sender is FrameworkElement element && element.DataContext is RemoteDictPackRowVm row)
 		{
-			await Profile.RemoteDictionaries.DeleteAsync(row);
+			await Profile.DeletePackFileAsync(row);
 		}
 	}
 
@@ -32,7 +32,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Host.Ps5Link.DiagnoseAsync();
+		await Host.Pairing.RefreshDiscoveryAsync();
 	}
 
 	private async void OnDiscoverPs5LanClick(object sender, RoutedEventArgs e)
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Host.Ps5Link.DiscoverAsync();
+		await Host.Discovery.DiscoverConsolesAsync();
 	}
 
 	private async void OnDownloadRemoteDictClick(object sender, RoutedEventArgs e)
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
 		}
 		if (sender is FrameworkElement element && element.DataContext is RemoteDictPackRowVm row)
 		{
-			await Profile.RemoteDictionaries.DownloadAsync(row);
+			await Profile.DownloadPackAsync(row);
 		}
 	}
 
@@ -62,25 +62,25 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Host.Chiaki.LaunchAsync();
+		await Host.Pairing.RunConnectFlowAsync();
 	}
 
 	private async void OnChiakiStopClick(object sender, RoutedEventArgs e)
 	{
-		if (Host == null)
+		if (Catalog == null)
 		{
 			return;
 		}
-		await Host.Chiaki.StopAsync();
+		await Catalog.PipelineAndLogs.StopAsync();
 	}
 
 	private async void OnResumeDownloadsClick(object sender, RoutedEventArgs e)
 	{
-		if (DownloadQueue == null)
+		if (Updates == null)
 		{
 			return;
 		}
-		await DownloadQueue.Downloads.ResumeAsync();
+		await Updates.CheckForUpdatesAsync(true, true);
 	}
 
 	/// <summary>
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Catalog.PipelineAndLogs.ApplyGameDictionaryAsync();
+		await Catalog.PipelineAndLogs.ApplySelectedDictionaryAsync();
 	}
 
 	private async Task<(bool, string, string?)> ImportChiakiConfigAsync(string key)
@@ -104,25 +104,25 @@ public partial class MainWindow : Window
 			// so callers handle a missing Host like any failed import.
 			return (false, global::App.Composition.EmbeddedResourceStore.Lookup(206, 6518, 39, -864587021), null);
 		}
-		return await Host.Chiaki.ImportConfigAsync(key);
+		return await Host.Discovery.RegisterFirstAsync(key);
 	}
 
 	private async void OnChiakiReconnectClick(object sender, RoutedEventArgs e)
 	{
-		if (Host == null)
+		if (Catalog == null)
 		{
 			return;
 		}
-		await Host.Chiaki.ReconnectAsync();
+		await Catalog.RoiAndMenu.ReconnectStreamAsync();
 	}
 
 	private async void OnChiakiResetClick(object sender, RoutedEventArgs e)
 	{
-		if (Host == null)
+		if (Catalog == null)
 		{
 			return;
 		}
-		await Host.Chiaki.ResetAsync();
+		await Catalog.RoiAndMenu.RestartStreamAsync();
 	}
 
 	private async void OnTranslatorStartClick(object sender, RoutedEventArgs e)
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Translator.Engine.StartAsync();
+		await Translator.Pipeline.LoadEngineAsync();
 	}
 
 	private async void OnTranslatorStopClick(object sender, RoutedEventArgs e)
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Translator.Engine.StopAsync();
+		await Task.Run(Validator.StopServerProcessSafely);
 	}
 
 	private async void OnTranslatorRestartClick(object sender, RoutedEventArgs e)
@@ -149,25 +149,23 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Translator.Engine.RestartAsync();
+		await Task.Run(Validator.StopServerProcessSafely);
+		await Translator.Pipeline.LoadEngineAsync();
 	}
 
 	private async void OnPauseDownloadsClick(object sender, RoutedEventArgs e)
 	{
-		if (DownloadQueue == null)
+		if (Updates == null)
 		{
 			return;
 		}
-		await DownloadQueue.Downloads.PauseAsync();
+		Updates.StopMonitoring();
+		await Task.CompletedTask;
 	}
 
 	private async void OnCleanupDownloadsClick(object sender, RoutedEventArgs e)
 	{
-		if (DownloadQueue == null)
-		{
-			return;
-		}
-		await DownloadQueue.Cleanup.RunAsync();
+		await Task.Run(global::App.Composition.AppUpdater.DiscardStagedUpdate);
 	}
 
 	private async void OnLoadDictionaryClick(object sender, RoutedEventArgs e)
