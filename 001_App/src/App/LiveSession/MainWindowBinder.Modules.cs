@@ -45,7 +45,9 @@ internal static partial class MainWindowBinder
         var bindings = new GamePlayerBindings { Window = window };
         var hub = new EventHub(
             window.Dispatcher,
-            window.ApiClient,
+            new WindowsOcrService(),
+            string.Empty,
+            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
             bindings.LoadGameGlossary,
             bindings.GetActiveFrameSource,
             bindings.GetSelectedDictionaryIndex,
@@ -58,13 +60,15 @@ internal static partial class MainWindowBinder
             bindings.SetSubtitlesEnabled,
             bindings.GetActiveLanServer,
             bindings.ApplyScreenArMode,
+            bindings.SetMenuTranslateState2,
             bindings.ShowTransientNotice,
             bindings.SetStatusMessage,
-            bindings.SetMenuTranslateState2,
+            bindings.IsMenuTranslateBusy,
+            message => window.Catalog?.PipelineAndLogs.AppendMessage(message),
             bindings.AppendTranslationLog,
             bindings.ShowTvStatus,
             bindings.NotifyFullscreenChanged,
-            bindings.SubscribeGamePlayer);
+            window.GetTranslationService);
         window.Player = new global::App.Composition.ControllerHost(window.Localization, hub);
     }
 
@@ -98,15 +102,15 @@ internal static partial class MainWindowBinder
             window.Validator,
             window.Notifier,
             window.Locator,
-            window.GetSelectedSubtitleText,
-            window.IsTtsSpeaking,
-            window.IsTtsEnabled,
-            bridge.FindResource,
+            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            bridge.IsWindowLoaded,
+            bridge.IsLoadingSettings,
+            window.TryFindResource,
             bridge.DesktopOverlayDetach,
-            window.StopTts,
+            window.Validator.ResetSynthesis,
             bridge.RefreshSpeakerControls,
-            window.CloseTtsPopups,
-            window.ResetTtsSettings,
+            () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            window.Validator.HandleEngineReset,
             bridge.SetStatus);
         window.Translator = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
     }
@@ -120,8 +124,9 @@ internal static partial class MainWindowBinder
         var bridge = new UpdateDialogBridge { Window = window };
         var context = CreateCatalogViewContext(window, bridge);
         var view = CreateControlPanelView(window);
-        var presence = new PsnPresenceService(window.Localization, window.ApiClient, window.ConfigPath);
-        window.Profile = new CatalogPresenter(window.Localization, new UserDictionaryPaths(window.ConfigPath), presence, context, view);
+        var dictionaries = new GameSyncCoordinator(window.ApiClient);
+        var presence = new PresenceManager(window.ImageCache, dictionaries.GameIdentifier, window.ApiClient, window.ApiClient);
+        window.Profile = new CatalogPresenter(window.Localization, dictionaries, presence, context, view);
         // After an update check the presence indicator is redrawn (the argument is unused there).
         window.Updates = new UpdateManager(window.Localization, new UpdateCheckState(null), context, view, _ => window.Profile.ShowPresenceIndicatorAsync());
         window.StateChanged += bridge.OnWindowStateChanged;
@@ -146,15 +151,15 @@ internal static partial class MainWindowBinder
             bridge.IsGamePlayerMinimized,
             () => window.AiService?.IsAiSettingsDirty ?? false,
             bridge.IsWindowLoaded,
-            window.IsTtsVoiceDisabled,
+            voiceId => window.Translator?.Pipeline.IsDisabledVoice(voiceId) ?? false,
             window.TryFindResource,
             () => window.Catalog?.DesktopOverlay.BuildPersistedSettings() ?? new PersistedUiSettings(),
             settings => SaveUiSettings(window, settings),
             bridge.SyncSelection,
             window.UpdateContextualVisibility,
             window.RefreshDictionaryCatalogAndLoadAsync,
-            () => window.Catalog?.PipelineAndLogs.ResetLogs(),
-            () => window.Catalog?.PipelineAndLogs.ApplyGameDictionaryAsync(),
+            () => window.Catalog?.PipelineAndLogs.ClearLog(),
+            () => window.Catalog?.PipelineAndLogs.ApplySelectedDictionaryAsync(),
             window.Close,
             bridge.GetLatestReleaseUrl,
             () => window.Updates?.CheckForUpdatesAsync(false, false, true),

@@ -706,7 +706,7 @@ internal static partial class MainWindowBinder
 
         internal void NotifyFullscreenChanged()
         {
-            Window.Player?.Controller.HandleFullscreenTransition();
+            Window.Catalog?.DesktopOverlay.RefreshIfRunning();
         }
 
         /// <summary>
@@ -1259,7 +1259,7 @@ internal static partial class MainWindowBinder
 
         internal void DesktopOverlayDetach()
         {
-            Window.Catalog?.DesktopOverlay.Detach();
+            Window.Catalog?.DesktopOverlay.RefreshIfRunning();
         }
 
         internal void RefreshSpeakerControls()

@@ -49,6 +49,22 @@ namespace PS5Translator.Windows.Views
             }
         }
 
+        /// <summary>
+        /// The API-key pool the translator and live audio share (the keys page fills it). The
+        /// translator is built on first use from the pool, the dictionaries, the translation
+        /// memory and the pronoun resolver; no LLM provider is registered here (none is built
+        /// by any module yet), so it translates offline.
+        /// </summary>
+        internal global::App.RetryAwareKeyRotator KeyPool { get; } = new global::App.RetryAwareKeyRotator();
+
+        private global::App.TranslationService translationService;
+
+        internal global::App.TranslationService GetTranslationService()
+            => translationService ??= new global::App.TranslationService(KeyPool, System.Array.Empty<global::App.ITranslationProvider>(), Patcher, Scheduler, pronounResolver: Fetcher);
+
+        /// <summary>The gamepad service, for the live-session context (the field stays private).</summary>
+        internal global::App.LiveSession.GameRegistry GetGameRegistry() => gameRegistry;
+
         /// <summary>Asks the window manager for the dark title bar (attribute 20, immersive dark mode).</summary>
         private void EnableWindowsDarkTitleBar()
         {
