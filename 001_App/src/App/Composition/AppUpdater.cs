@@ -465,6 +465,9 @@ namespace App.Composition
         /// <summary>
         /// The "*.old_*" pattern matches both backup name forms. All errors are swallowed.
         /// </summary>
+        /// <summary>Removes the backups an applied update left in the install folder.</summary>
+        public static void DeleteLeftoverBackups() => DeleteBackupFiles(GetInstallDirectory(out _));
+
         private static void DeleteBackupFiles(string directory)
         {
             if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory))

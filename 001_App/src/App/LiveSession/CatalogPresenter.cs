@@ -114,6 +114,8 @@ namespace App.LiveSession
         /// <summary>The PSN presence service, for the window's Remote Play checks.</summary>
         public PresenceManager Presence => _presence;
 
+        public GameSyncCoordinator Dictionaries => _dictionaries;
+
         public bool PsnPromptDismissedForever => _psnPromptDismissedForever;
 
         public void UpdatePlayButtonState()

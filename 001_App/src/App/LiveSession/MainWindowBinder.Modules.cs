@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
+using PS5Translator.Core.LanServer;
+using PS5Translator.Windows.Modules.TvAndLanCompanion;
 using App.Composition;
 using App.Media;
+using DictionaryCatalog;
 using Messaging;
 using PS5Translator.Windows.Services;
 using PS5Translator.Windows.Views;
@@ -195,5 +199,170 @@ internal static partial class MainWindowBinder
 
         overlay.ApplySettings(settings, () => { }, () => { });
         overlay.SaveSettings();
+    }
+    /// <summary>
+    /// The live-session context (OverlayController and the controllers it builds): the window's
+    /// services, and callbacks that read the window at call time through the bridge. Members no
+    /// controller reads stay unset.
+    /// </summary>
+    private static MainViewContext CreateMainViewContext(MainWindow window, Ps5ModulesBridge bridge)
+    {
+        return new MainViewContext
+        {
+            UiDispatcher = window.Dispatcher,
+            Http = window.ApiClient,
+            AppState = window.Resolver,
+            Services = window.Patcher,
+            Storage = window.Fetcher,
+            ReadOnlyItems = window.Scheduler,
+            Catalog = window.Converter,
+            Downloads = window.GetGameRegistry(),
+            Paths = window.Validator,
+            Endpoint = Path.Combine(window.ConfigPath, "logs", "session.log"),
+            Locale = Path.Combine(window.ConfigPath, "ui_settings.json"),
+            SessionProvider = bridge.GetActiveLanServer,
+            ProfileProvider = bridge.GetGameIdentifier,
+            ConfigProvider = bridge.GetDeltaSyncService,
+            IsSignedIn = bridge.IsWindowLoaded,
+            IsTvConnected = bridge.IsWindowVisible,
+            GetProgress = bridge.GetWindowHeight,
+            ResolveValue = window.TryFindResource,
+            IsRunning = bridge.HasAnyCloudApiKey,
+            GetCurrentLanguage = bridge.GetFirstGeminiKey,
+            LoadGlossary = window.LoadGameGlossarySafe,
+            LoadDefaultGlossary = bridge.LoadGameGlossaryForTv,
+            ShowLines = bridge.SetHiddenModuleIds,
+            GetSelectedLines = bridge.GetHiddenModuleIds,
+            GetSelectedIndex = () => window.Translator?.Pipeline.GetSelectedEngineIndex() ?? 0,
+            GetInputText = () => window.Translator?.Pipeline.GetQualityTierName(),
+            GetPageName = () => window.AiService?.GetSidecarProviderPreference(),
+            SaveTvLayouts = bridge.SaveLanSettings,
+            LoadTvLayouts = bridge.LoadLanSettings,
+            GetTvLayoutForGame = gameId => window.DownloadQueue?.DeviceController.LoadProfile(gameId) ?? new PerGameTvLayoutProfile(),
+            ImportLayout = () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
+            PreviewLayout = () => window.Catalog?.DesktopOverlay.ApplyPreviewLayout(),
+            ApplyLayout = () => window.Translator?.Pipeline.SaveOptions(),
+            ExportLayout = () => window.AiService?.ApplyToggleSettings(),
+            ShowSettings = window.UpdateContextualVisibility,
+            OpenFolder = window.UpdateContextualVisibility,
+            RefreshLayout = () => window.DownloadQueue?.DeviceController.UpdateLabels(),
+            RestartApp = window.UpdateContextualVisibility,
+            ResetLayout = () => window.DownloadQueue?.DeviceController.UpdateLabels(),
+            UpdateSubtitleBox = (gameId, box) => window.DownloadQueue?.DeviceController.ApplyNormBox(gameId, box),
+            ConnectTv = () => window.DownloadQueue?.TvSession.ReconnectLastAsync(),
+            FindDictionaryEntry = bridge.FindDictionaryEntry,
+            SetDictionaryPath = bridge.SelectDictionary,
+            ReloadDictionaries = bridge.ReloadDictionaries,
+            SetAudioOptions = bridge.SetLanServerState,
+            GetAudioOptions = bridge.GetPsnPreferences,
+            SetLanguage = bridge.MarkVersionNotified,
+            GetThemeName = bridge.GetLastNotifiedVersion,
+            CheckForUpdatesAsync = bridge.SendUsageHeartbeat,
+            SetPlaybackAsync = bridge.ProbeTvStatus,
+            RunTranslationAsync = bridge.CreateRemotePlayFrameSourceAsync,
+            ToggleOption = bridge.ShowStartupFaq,
+            IsProcessing = bridge.ShowQuickSetup,
+            ValidateCredentials = bridge.ConfirmDangerous,
+            ValidateEndpoint = bridge.Confirm,
+            OpenLogs = bridge.HandleFullscreenTransition,
+            ShowWarnings = bridge.SetDismissedShowcaseIds,
+            GetWarnings = bridge.GetDismissedShowcaseIds,
+            ClearHistoryAsync = bridge.RunShowcaseLoopAsync,
+            KeyPool = window.KeyPool,
+            GetDefaultApiKey = bridge.GetFirstGeminiKey,
+            GetTranslationService = window.GetTranslationService,
+            DictionaryFolders = new DictionaryFolderSet(),
+            SettingsProvider = () => window.Database,
+        };
+    }
+
+    /// <summary>The catalogue and update context (CatalogPresenter and UpdateManager share it).</summary>
+    private static CatalogViewContext CreateCatalogViewContext(MainWindow window, UpdateDialogBridge bridge)
+    {
+        return new CatalogViewContext
+        {
+            UiDispatcher = window.Dispatcher,
+            Http = window.ApiClient,
+            Updater = window.ImageCache,
+            GetSettings = window.GetTranslationService,
+            Translator = window.Patcher,
+            ReadOnlyItems = window.Scheduler,
+            GetCatalogEntries = bridge.GetDictionaryCatalog,
+            CatalogPath = window.ConfigPath,
+            GetCurrentVersion = bridge.GetSelectedDictionaryPath,
+            GetLatestVersion = AppUpdater.GetVersionString,
+            IsUpdateInstalling = bridge.IsWindowLoaded,
+            CanCheckForUpdates = bridge.IsLoadingSettings,
+            ResolveStyle = bridge.FindStyle,
+            ShowModuleStatus = bridge.SetStatus,
+            ReloadCatalog = bridge.ResetPipelineLogs,
+            InstallDictionaryAsync = window.RefreshDictionaryCatalogAndLoadAsync,
+            ShowReleaseInfo = bridge.ShowChangelogDialog,
+            ShowPsnModal = bridge.ShowPsnLogin,
+            HasEntitlement = bridge.OpenFrame,
+            IsSignedInToPsn = bridge.IsWindowLoaded,
+            IsOnline = () => window.IsActive,
+            SyncEntitlementsAsync = bridge.RunOnboardingAsync,
+        };
+    }
+
+    /// <summary>The TV companion callbacks, in the order MainWindowCallbacks takes them.</summary>
+    private static MainWindowCallbacks CreateMainWindowCallbacks(MainWindow window, TvDialogBridge bridge)
+    {
+        return new MainWindowCallbacks(
+            window.Dispatcher,
+            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            bridge.IsWindowLoaded,
+            bridge.IsWindowVisible,
+            bridge.IsLoadingSettings,
+            bridge.SetOverlayVisible,
+            bridge.IsShutdownPending,
+            bridge.GetOverlayStyle,
+            () => window.Catalog?.DesktopOverlay.SubtitleRoi ?? default,
+            bridge.GetOverlayToggles,
+            bridge.IsOverlayEnabled,
+            bridge.SetSubtitleRoi,
+            bridge.SetActiveSource,
+            () => ToggleTranslationAsync(window),
+            bridge.TranslateMenuAsync,
+            bridge.ClearRoiSelection,
+            () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
+            window.TryFindResource,
+            SharedCallbacks.ResolveSpeakerBrush,
+            bridge.ShowInfo,
+            bridge.ShowOutdatedPrompt,
+            bridge.ShowInstaller,
+            bridge.ShowAndroidPinPairing,
+            bridge.ShowLanTvPicker,
+            () => window.DownloadQueue?.TvSession.Refresh(),
+            message => window.Catalog?.PipelineAndLogs.AppendStatusMessage(message),
+            bridge.SetStatus);
+    }
+
+    /// <summary>A TV remote's start/stop: stops a running session, or starts one.</summary>
+    private static async Task<(bool, string)> ToggleTranslationAsync(MainWindow window)
+    {
+        var live = window.Catalog?.PipelineAndLogs;
+        if (live == null)
+        {
+            return (false, string.Empty);
+        }
+        if (live.IsAnyLiveStreamRunning)
+        {
+            return await live.StopAndReportAsync();
+        }
+        live.StartSession();
+        return (true, null);
+    }
+
+    /// <summary>One menu translation of the whole screen (the TV remote's analyze request).</summary>
+    private static Task<(bool, int, string)> ExecuteMenuTranslateAsync(MainWindow window, System.Threading.CancellationToken token)
+    {
+        var roiAndMenu = window.Catalog?.RoiAndMenu;
+        if (roiAndMenu == null)
+        {
+            return Task.FromResult((false, 0, string.Empty));
+        }
+        return roiAndMenu.ExecuteFullScreenMenuTranslateAsync(false, token);
     }
 }

@@ -101,7 +101,7 @@ internal static partial class MainWindowBinder
             window.ThemesToolbarPopupRadioB, window.ThemesToolbarPopupFooterCheck, window.ThemesToolbarPopupFooterTitle,
             window.ThemesToolbarPopupFooterIcon, window.ThemesToolbarPopupFooterStackB, window.ThemesToolbarPopupFooterFieldA,
             window.ThemesToolbarPopupFooterFieldB, window.ThemesToolbarPopupFooterComboC, window.FilterBorder,
-            window.FilterCountText, window.FilterHintText, window.ThemesSizeCombo, window.ThemesStyleCombo,
+            window.FilterCountText, window.FilterHintText, window.ThemesSizeCombo, window.ThemesWeightCombo,
             window.ThemesSpacingCombo, window.ThemesAlignCombo, window.ThemesShadowCombo, window.ThemesOutlineCombo,
             window.ThemesLabelText, window.ThemesImportButton);
     }
@@ -200,7 +200,7 @@ internal static partial class MainWindowBinder
             return;
         }
 
-        catalog.DesktopOverlay.SetProfileSaver(bridge.SaveStreamProfile);
+        catalog.DesktopOverlay.SetStreamProfileChangedCallback(bridge.SaveStreamProfile);
     }
 
     private static void CreateFeatureTour(MainWindow window)
@@ -252,7 +252,7 @@ internal static partial class MainWindowBinder
             }
         }
 
-        return window.Catalog?.DesktopOverlay.GetOverlayBounds();
+        return window.Catalog?.DesktopOverlay.GetCaptureRegion();
     }
 
     /// <summary>
@@ -487,7 +487,7 @@ internal static partial class MainWindowBinder
 
         if (destination.Equals(Lookup(2755, 87324, 10, -576135349), StringComparison.OrdinalIgnoreCase))
         {
-            window.JumpNetworkButton.IsChecked = true;
+            window.RegionRadioUs.IsChecked = true;
             return;
         }
 
@@ -624,12 +624,12 @@ internal static partial class MainWindowBinder
 
         internal bool IsDesktopOverlayActive()
         {
-            return Window.Catalog?.DesktopOverlay.IsActive() ?? false;
+            return Window.Catalog?.DesktopOverlay.ActiveSubtitleOverlay?.IsVisible ?? false;
         }
 
         internal PixelRect GetOverlayPixelRect()
         {
-            return Window.Catalog?.DesktopOverlay.GetOverlayBounds() ?? WindowCaptureSource.GetPrimaryScreenBounds();
+            return Window.Catalog?.DesktopOverlay.GetCaptureRegion() ?? WindowCaptureSource.GetPrimaryScreenBounds();
         }
 
         internal PixelRect? GetVideoStageBoundsNullable()
@@ -844,9 +844,8 @@ internal static partial class MainWindowBinder
 
         internal GameGlossary LoadGameGlossaryForTv(string gameId)
         {
-            // Prefers a glossary already held by the primary view. Otherwise it loads one from
-            // ConfigPath, which also happens when PrimaryView is null.
-            return Window.PrimaryView?.Glossaries.Find(gameId) ?? GlossaryStore.Load(Window.ConfigPath, gameId).ToGameGlossary();
+            // The studio loads the game's glossary; without the primary view the glossary is empty.
+            return Window.PrimaryView?.Coordinator.LoadGlossary(gameId) ?? GameGlossary.Empty(gameId);
         }
 
         internal void SetHiddenModuleIds(IReadOnlyList<string> ids)
@@ -1086,7 +1085,7 @@ internal static partial class MainWindowBinder
 
         internal Task RunRoiMenuTask()
         {
-            return Window.Catalog?.RoiAndMenu.RunRoiMenuTaskAsync() ?? Task.CompletedTask;
+            return Window.Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync() ?? Task.CompletedTask;
         }
 
         internal (bool, string) ResolveSmartTvAccount(string accountId)
@@ -1103,7 +1102,7 @@ internal static partial class MainWindowBinder
 
         internal void SaveStreamProfile(BitrateMapper profile)
         {
-            Window.Host?.Discovery.SaveProfile(profile);
+            Window.Host?.Discovery.ApplyStreamSettings(profile);
         }
     }
 
@@ -1151,7 +1150,7 @@ internal static partial class MainWindowBinder
 
         internal void SyncOverviewStyle()
         {
-            Window.SyncOverviewStyleEditorToGame(Window.GetActiveGameId());
+            Window.SyncOverviewStyleEditorToGame(Window.Catalog?.PipelineAndLogs.ResolveGameId());
         }
 
         internal (bool, StagedWindowsUpdate) ShowUpdateDialog(string currentVersion, AppReleaseInfo release)
@@ -1197,7 +1196,7 @@ internal static partial class MainWindowBinder
 
         internal bool OpenFrame(string target)
         {
-            return Window.Host?.FrameHost.Open(target) ?? false;
+            return Window.Host?.FrameHost.HasPairedAccount(target) ?? false;
         }
 
         internal bool ConfirmReset()
@@ -1220,13 +1219,13 @@ internal static partial class MainWindowBinder
             Window.Catalog?.Onboarding.ScheduleStartupCheck();
             if (Window.Host != null)
             {
-                await Window.Host.Discovery.RunSetupAsync();
+                await Window.Host.Discovery.DiscoverConsolesAsync();
             }
         }
 
         internal void NotifyGameIdentifierChanged()
         {
-            Window.Dispatcher.BeginInvoke(new Action(Window.HandleGameIdentifierStateChanged));
+            Window.Dispatcher.BeginInvoke(new Action(() => Window.Profile?.ApplyGameIdentification()));
         }
 
         /// <summary>
@@ -1299,7 +1298,14 @@ internal static partial class MainWindowBinder
 
         internal void SetOverlayVisible(bool visible)
         {
-            Window.Catalog?.DesktopOverlay.SetVisible(visible);
+            if (visible)
+            {
+                Window.Catalog?.DesktopOverlay.EnsureOverlayShown();
+            }
+            else
+            {
+                Window.Catalog?.DesktopOverlay.HideOverlayWindow();
+            }
         }
 
         /// <summary>
@@ -1319,7 +1325,7 @@ internal static partial class MainWindowBinder
         internal (double, double, bool, int) GetOverlayStyle()
         {
             // Fallback style tuple used when there is no catalog.
-            return Window.Catalog?.DesktopOverlay.GetStyle() ?? (0.5, 0.84, false, 12);
+            return Window.Catalog?.DesktopOverlay.GetOverlayAppearanceSettings() ?? (0.5, 0.84, false, 12);
         }
 
         internal (bool, bool, bool) GetOverlayToggles()
@@ -1329,7 +1335,7 @@ internal static partial class MainWindowBinder
 
         internal bool IsOverlayEnabled()
         {
-            return Window.Catalog?.DesktopOverlay.IsEnabled() ?? false;
+            return !(Window.Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? true);
         }
 
         internal void SetSubtitleRoi(NormalizedRect region)
@@ -1349,7 +1355,7 @@ internal static partial class MainWindowBinder
 
         internal void ClearRoiSelection()
         {
-            Window.Catalog?.RoiAndMenu.SelectRoi(null);
+            Window.Catalog?.RoiAndMenu.HideAllOverlays(null);
         }
 
         internal void ShowInfo(string message, string detail)

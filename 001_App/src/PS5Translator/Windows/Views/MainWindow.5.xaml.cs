@@ -29,7 +29,7 @@ namespace PS5Translator.Windows.Views
             bool clearDataOnExit = ThemesTailCheckI?.IsChecked != false;
             Updates?.StopMonitoring();
             Updates?.StopMonitoring();
-            Player?.Controller.c();
+            Player?.Controller.Stop();
             Catalog?.StopAllSessions();
             try
             {

@@ -60,7 +60,12 @@ namespace PS5Translator.Windows.Views
         private global::App.TranslationService translationService;
 
         internal global::App.TranslationService GetTranslationService()
-            => translationService ??= new global::App.TranslationService(KeyPool, System.Array.Empty<global::App.ITranslationProvider>(), Patcher, Scheduler, pronounResolver: Fetcher);
+            => translationService ??= new global::App.TranslationService(
+                KeyPool,
+                new global::App.ITranslationProvider[] { global::App.Providers.ChatCompletionProvider.CreateOpenAi(ApiClient), global::App.Providers.ChatCompletionProvider.CreateAzureOpenAi(ApiClient) },
+                Patcher,
+                Scheduler,
+                pronounResolver: Fetcher);
 
         /// <summary>The gamepad service, for the live-session context (the field stays private).</summary>
         internal global::App.LiveSession.GameRegistry GetGameRegistry() => gameRegistry;
