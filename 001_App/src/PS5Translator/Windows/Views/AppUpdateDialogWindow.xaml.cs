@@ -16,6 +16,7 @@ using DictionaryCatalog;
 using PS5Translator.Core.Dictionary;
 using PS5Translator.Core.Security;
 using PS5Translator.Core.Updates;
+using PronounGuides;
 
 namespace PS5Translator.Windows.Views
 {
@@ -536,8 +537,8 @@ namespace PS5Translator.Windows.Views
                 if (isMandatoryLock && knownRelease == null && secretStore != null)
                 {
                     stageMessageText.Text = "Sincronizando estado operacional legítimo do app remoto...";
-                    var remote = new EntitlementKeys(httpClient);
-                    var unlockResult = await remote.SyncWithServerAsync(secretStore, currentVersion, currentCts.Token, true);
+                    var remote = new LicenseUnlockClient(httpClient);
+                    var unlockResult = await remote.UnlockWithRequestAsync(secretStore, currentVersion, currentCts.Token, true);
 
                     if (!string.IsNullOrWhiteSpace(unlockResult.StoreUrl))
                     {
@@ -559,7 +560,7 @@ namespace PS5Translator.Windows.Views
                         // Se o sistema informou desbloqueio positivo na sincronia, liberamos o app imediatamente.
                         if (unlockResult.Success)
                         {
-                            var state = LicenseEvaluator.GetCurrentState();
+                            var state = EntitlementManager.GetEntitlementStatus(null);
                             // Closes only when the sync succeeded and the local license state
                             // reports unlocked. The shell then reads LeaseSynchronizedUnlock and
                             // skips its own lease check.

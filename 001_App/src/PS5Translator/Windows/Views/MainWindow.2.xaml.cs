@@ -37,7 +37,7 @@ public partial class MainWindow : Window
 
     private void CancelHotkeyRecording(bool resumeHotkeys = true) => Catalog?.Hotkeys.CancelRecording(resumeHotkeys);
 
-    private void ModelsSubTab_Checked(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.NotifyModelsSubTabChecked();
+    private void ModelsSubTab_Checked(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.RefreshSectionVisibility();
 
     private void HotkeyRecordBtn_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.OnRecordButtonClick(sender);
 
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// When Catalog is absent, Smart TV mode falls back to the radio button or combo index 4.
     /// </summary>
-    internal bool IsSmartTvModeSelected() => Catalog?.Onboarding.IsSmartTvModeSelected() ?? (SmartTvRadio?.IsChecked==true || PlayModeCombo?.SelectedIndex==4);
+    internal bool IsSmartTvModeSelected() => Catalog?.Onboarding.IsMenuTabSelected() ?? (SmartTvRadio?.IsChecked==true || PlayModeCombo?.SelectedIndex==4);
 
     internal bool IsPs5ModeSelected()
     {
@@ -60,22 +60,22 @@ public partial class MainWindow : Window
         return PlayModeCombo?.SelectedIndex is 1 or 3;
     }
 
-    internal void ApplyPlayModeFromWizard(bool isPs5Flow, bool displayOnSmartTv = true) => Catalog?.Onboarding.ApplyPlayModeFromWizard(isPs5Flow, displayOnSmartTv);
+    internal void ApplyPlayModeFromWizard(bool isPs5Flow, bool displayOnSmartTv = true) => Catalog?.Onboarding.OpenTourSection(isPs5Flow, displayOnSmartTv);
 
-    internal bool IsPsnPresenceConnected() => Profile?.Presence.GetPsnPresence().IsConnected ?? false;
+    internal bool IsPsnPresenceConnected() => Profile?.Presence.GetSnapshot().IsConnected ?? false;
 
-    internal string GetPsnPresenceOnlineId() => Profile?.Presence.GetPsnPresence().OnlineId ?? string.Empty;
+    internal string GetPsnPresenceOnlineId() => Profile?.Presence.GetSnapshot().OnlineId ?? string.Empty;
 
     internal bool IsRemotePlayAccountSameAsMainPsn(string accountIdBase64, out string mainOnlineId)
     {
         // The out value must be assigned even when Profile is null and the call is skipped, so it
         // starts as empty and keeps that value in that case.
         mainOnlineId = string.Empty;
-        return Profile?.Presence.IsRemotePlayAccountSameAsMainPsn(accountIdBase64, out mainOnlineId) ?? false;
+        return Profile?.Presence.TryGetOnlineId(accountIdBase64, out mainOnlineId) ?? false;
     }
 
     internal bool ShowPsnPresenceFromWizard(Window wizardOwner, bool showAsNudge)
-        => Profile?.ShowPresenceFromWizard(wizardOwner, showAsNudge) ?? false;
+        => Profile?.ShowPsnModal(wizardOwner, showAsNudge) ?? false;
 
     internal int GetProviderKeyCount(string providerId) => AiService?.Coordinator.GetProviderKeyCount(providerId) ?? 0;
 
@@ -187,20 +187,20 @@ public partial class MainWindow : Window
     }
 
 #region Tour, Help & About
-    private void OpenStartupFaq_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.OpenStartupFaq();
+    private void OpenStartupFaq_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.ToggleHideStartupFaq();
 
     private void OpenFeatureShowcase_Click(object sender, RoutedEventArgs e)
         => FeatureTour?.Controller.OpenFeatureShowcase();
 
-    private void OpenQuickSetup_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.OpenQuickSetup();
+    private void OpenQuickSetup_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.CompleteSetup();
 
-    private void StartAppTour_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.StartAppTourFromController(0);
+    private void StartAppTour_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.StartTour(0);
 
-    private void TourPrev_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.TourPreviousClicked();
+    private void TourPrev_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.PreviousStep();
 
-    private void TourNext_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.TourNextClicked();
+    private void TourNext_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.NextStep();
 
-    private void TourSkip_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.TourSkipClicked();
+    private void TourSkip_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.CompleteTour();
 
     /// <summary>
     /// Marking the click handled stops clicks on the tour scrim from reaching the controls beneath
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void TourScrim_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => e.Handled = true;
 
-    private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e) => Catalog?.Onboarding.HandleWindowPreviewKeyDown(e);
+    private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e) => Catalog?.Onboarding.HandleTourKey(e);
     private static void SetRichTextSegments(TextBlock target, params (string Text, string Colour, bool Bold)[] segments)
         => global::App.LiveSession.InlineSegmentWriter.WriteSegments(target, segments);
 
@@ -566,33 +566,33 @@ public partial class MainWindow : Window
     }
     private void LoadOrInitializePresets(bool applyActivePresetIfUiSettingsMissing = false)
     {
-        PrimaryView?.Controller.LoadOrInitializePresets(applyActivePresetIfUiSettingsMissing);
+        PrimaryView?.Controller.InitializePresets(applyActivePresetIfUiSettingsMissing);
     }
     internal GameGlossary LoadGameGlossarySafe(string gameId)
     {
         // When the view is absent, an empty glossary for the same game id is returned so callers
         // never receive null.
-        return PrimaryView?.Coordinator.LoadGameGlossarySafe(gameId) ?? GameGlossary.Empty(gameId);
+        return PrimaryView?.Coordinator.ResolveGlossary(gameId) ?? GameGlossary.Empty(gameId);
     }
     internal void RefreshActiveGameStudioRuntime()
     {
-        PrimaryView?.Coordinator.RefreshActiveGameStudioRuntimeFromController();
+        PrimaryView?.Coordinator.ApplyActiveGame();
     }
     private void OnPronounGuideLearnedInBackground(string gid)
     {
-        PrimaryView?.Coordinator.OnPronounGuideLearnedInBackground(gid);
+        PrimaryView?.Coordinator.SwitchGame(gid);
     }
     internal void RefreshGameRulesPageCatalog(bool syncToActiveGame)
     {
-        PrimaryView?.Coordinator.RefreshGameRulesPageCatalog(syncToActiveGame);
+        PrimaryView?.Coordinator.RebuildGameRules(syncToActiveGame);
     }
     internal void SyncOverviewStyleEditorToGame(string gameId)
     {
-        PrimaryView?.Coordinator.SyncOverviewStyleEditorToGame(gameId);
+        PrimaryView?.Coordinator.LoadGame(gameId);
     }
     internal void RefreshSpeakerChipLabels()
     {
-        PrimaryView?.Coordinator.RefreshSpeakerChipLabels();
+        PrimaryView?.Coordinator.RefreshSpeakerChips();
     }
     internal void PopulateSpeakerVoiceCombo()
     {
@@ -600,152 +600,152 @@ public partial class MainWindow : Window
     }
     private void InitializeHelpAndAboutHeader()
     {
-        PrimaryView?.Controller.InitializeHelpAndAboutHeader();
+        PrimaryView?.Controller.UpdateSystemInfoLabels();
     }
     private void EnsureAboutLicensesLoaded()
     {
-        PrimaryView?.Controller.EnsureAboutLicensesLoaded();
+        PrimaryView?.Controller.LoadFooterTexts();
     }
     internal void OpenExternalUrl(string url)
     {
-        PrimaryView?.Controller.OpenExternalUrl(url);
+        PrimaryView?.Controller.LaunchUrl(url);
     }
     internal void UpdateThemeToggleUi()
     {
-        PrimaryView?.Controller.UpdateThemeToggleUi();
+        PrimaryView?.Controller.RefreshThemeVisuals();
     }
     private void UpdateThemeBackdropAnimationState()
     {
-        PrimaryView?.Controller.UpdateThemeBackdropAnimationState();
+        PrimaryView?.Controller.UpdateBackdropAnimation();
     }
     private void PageThemes_VisualThemeSelected(string visualThemeId)
     {
-        PrimaryView?.Controller.VisualThemeSelected(visualThemeId);
+        PrimaryView?.Controller.ApplyThemeById(visualThemeId);
     }
     private void PageThemes_ThemePackStatusReported(string message, bool isError)
     {
-        PrimaryView?.Controller.ThemePackStatusReported(message, isError);
+        PrimaryView?.Controller.ShowStatus(message, isError);
     }
     private void PresetMoreMenu_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenMoreMenu();
+        => PrimaryView?.Controller.UpdateContextMenuState();
 
     private async void PresetCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (PrimaryView != null) await PrimaryView.Controller.PresetComboSelectionChanged();
+        if (PrimaryView != null) await PrimaryView.Controller.ApplyPresetAsync();
     }
     private void OpenNewPresetBox_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenNewPresetBox();
+        => PrimaryView?.Controller.BeginNewPreset();
 
     private void CancelNewPreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.CancelNewPreset();
+        => PrimaryView?.Controller.HideNewPresetBox();
 
     private void NewPresetNameBox_KeyDown(object sender, KeyEventArgs e)
-        => PrimaryView?.Controller.NewPresetNameKeyDown(e);
+        => PrimaryView?.Controller.HandleNameBoxKeyDown(e);
 
     private void ConfirmSaveNewPreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.ConfirmSaveNewPreset();
+        => PrimaryView?.Controller.CommitNewPreset();
 
     private void OverwritePreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OverwritePreset();
+        => PrimaryView?.Controller.OverwriteSelectedPreset();
 
     private void DeletePreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.DeletePreset();
+        => PrimaryView?.Controller.DeleteSelectedPreset();
 
     private void OpenGameRulesPage_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.OpenGameRulesPage();
+        PrimaryView?.Coordinator.SelectDefaultTabs();
     }
     private void RulesGameCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnRulesGameComboSelectionChanged();
+        PrimaryView?.Coordinator.ApplySelectedGameRule();
     }
     private void GameRulesSubTab_Checked(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnGameRulesSubTabChecked();
+        PrimaryView?.Coordinator.UpdatePanelVisibility();
     }
     private void RulesStylePresetCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnRulesStylePresetComboSelectionChanged();
+        PrimaryView?.Coordinator.OnPresetChanged();
     }
     private void RulesStylePromptBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnRulesStylePromptBoxTextChanged();
+        PrimaryView?.Coordinator.OnStyleEdited();
     }
     private void RulesStylePromptBox_LostFocus(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnRulesStylePromptBoxLostFocus();
+        PrimaryView?.Coordinator.FlushPendingStyle();
     }
     private void ClearStylePrompt_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ClearStylePromptPreset();
+        PrimaryView?.Coordinator.ResetStyle();
     }
     private void LoadPronounPairsTable_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.LoadPronounPairsTable();
+        PrimaryView?.Coordinator.ShowPairEditor();
     }
     private void CollapsePronounPairsTable_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.CollapsePronounPairsTable();
+        PrimaryView?.Coordinator.UpdateEditorVisibility();
     }
     private void PronounPairFilterBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnPronounPairFilterTextChanged();
+        PrimaryView?.Coordinator.RefreshPairFilter();
     }
     private void SpeakerFilterBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnSpeakerFilterTextChanged();
+        PrimaryView?.Coordinator.RefreshSpeakerFilter();
     }
     private void GlossaryFilterBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnGlossaryFilterTextChanged();
+        PrimaryView?.Coordinator.RefreshGlossaryFilter();
     }
     private void SpeakerNameInputBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnSpeakerNameInputChanged();
+        PrimaryView?.Coordinator.UpdateSpeakerHint();
     }
     private void SpeakerAliasesInputBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnSpeakerAliasesInputChanged();
+        PrimaryView?.Coordinator.UpdateGlossaryHint();
     }
     private void AddPronounPair_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.AddPronounPair();
+        PrimaryView?.Coordinator.AddPairRow();
     }
     private void AddBidirectionalPronounPair_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.AddBidirectionalPronounPair();
+        PrimaryView?.Coordinator.AddDefaultPairs();
     }
     private void RemovePronounPairRow_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.RemovePronounPairRow(sender);
+        PrimaryView?.Coordinator.RemovePairRow(sender);
     }
     private void ClearLearnedPairs_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ClearLearnedPairs();
+        PrimaryView?.Coordinator.RemoveDefaultPairs();
     }
     private void PreviewSelectedSpeakerVoice_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.PreviewSelectedSpeakerVoice();
+        PrimaryView?.Coordinator.RefreshVoiceOptions();
     }
     private void PreviewSpeakerChipVoice_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.PreviewSpeakerChipVoice(sender);
+        PrimaryView?.Coordinator.PreviewSpeakerVoice(sender);
     }
     private void SelectSpeakerChip_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.SelectSpeakerChip(sender);
+        PrimaryView?.Coordinator.EditSpeaker(sender);
     }
     private void AddOrUpdateSpeaker_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.AddOrUpdateSpeaker();
+        PrimaryView?.Coordinator.SaveSpeaker();
     }
     private void RemoveSpeakerChip_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.RemoveSpeakerChip(sender);
+        PrimaryView?.Coordinator.DeleteSpeaker(sender);
     }
     private void ClearLearnedSpeakers_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ClearLearnedSpeakers();
+        PrimaryView?.Coordinator.RemoveDefaultSpeakers();
     }
     private void AddGlossaryRow_Click(object sender, RoutedEventArgs e)
     {
@@ -761,60 +761,60 @@ public partial class MainWindow : Window
     }
     private void ImportGlossaryCsv_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ImportGlossaryCsv();
+        PrimaryView?.Coordinator.ImportGlossary();
     }
     private void ExportGlossaryCsv_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ExportGlossaryCsv();
+        PrimaryView?.Coordinator.ExportGlossary();
     }
     private void SaveGameRules_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.SaveGameRules();
+        PrimaryView?.Coordinator.SaveStudio();
     }
     private void ExportGameRulesBundle_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ExportGameRulesBundle();
+        PrimaryView?.Coordinator.ExportGuide();
     }
     private void ImportGameRulesBundle_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ImportGameRulesBundle();
+        PrimaryView?.Coordinator.ImportGuide();
     }
     private void ResetGameRulesToTemplate_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ResetGameRulesToTemplate();
+        PrimaryView?.Coordinator.ResetGameGuide();
     }
     private void AutoUpdateCheck_Changed(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.AutoUpdateCheckChanged();
+        => PrimaryView?.Controller.ApplyOptionalSettings();
 
     private void OpenReleasePage_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenReleasePage();
+        => PrimaryView?.Controller.OpenHelpLink();
 
     private void OpenOfficialWebsite_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenOfficialWebsite();
+        => PrimaryView?.Controller.OpenDocsLink();
 
     private void OpenWebGuides_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenWebGuides();
+        => PrimaryView?.Controller.OpenSupportLink();
 
     private void OpenCommunityLink_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenCommunityLink(sender);
+        => PrimaryView?.Controller.OpenLinkFromSender(sender);
 
     private void CopyCommunityLink_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.CopyCommunityLink(sender);
+        => PrimaryView?.Controller.OpenLink(sender);
 
     private void OpenContactEmail_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenContactEmail();
+        => PrimaryView?.Controller.OpenReleaseNotesLink();
 
     private void CopyContactEmail_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.CopyContactEmail();
+        => PrimaryView?.Controller.CheckToolAvailability();
 
     private void OpenProjectGithub_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenProjectGithub();
+        => PrimaryView?.Controller.OpenLicenseLink();
 
     private void OpenAiProviderPortal_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenAiProviderPortal(sender);
+        => PrimaryView?.Controller.OpenLinkFromTag(sender);
 
     private void ToggleTheme_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.ToggleTheme();
+        => PrimaryView?.Controller.ToggleThemeMode();
 #endregion
 #region VieNeu TTS Tiers
     /// <summary>
