@@ -820,7 +820,7 @@ public sealed partial class ApiKeysPage
     }
 
     /// <summary>Checks one key of a provider before it is added to the list.</summary>
-    private Task<ApiKeyValidationResult> ValidateKeyAsync(string providerId, string key)
+    internal Task<ApiKeyValidationResult> ValidateKeyAsync(string providerId, string key)
         => _keyTools.ValidateKeyAsync(providerId, key);
 
     /// <summary>Caches the first Gemini key for readers off the UI thread.</summary>

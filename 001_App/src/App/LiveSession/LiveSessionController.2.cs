@@ -186,7 +186,7 @@ public sealed partial class LiveSessionController
 			frameSink.AttachCaptureCardSession(captureCard);
 		}
 	}
-	private void CloseOtherWindows(int sourceIndex)
+	internal void CloseOtherWindows(int sourceIndex)
 	{
 		// Only source 0 with a selected window acts on that window. Every other case activates all
 		// non-minimized, game-related windows.

@@ -1930,7 +1930,7 @@ public sealed partial class SubtitleOverlayController
             {
                 var settings = JsonSerializer.Deserialize<PersistedUiSettings>(
                     System.IO.File.ReadAllText(_host.Locale, Encoding.UTF8),
-                    StorageHelpers.JsonOptions);
+                    JsonOptions);
                 if (settings != null)
                 {
                     ApplySettings(settings, onApplied, onRestoreExtras);
@@ -2488,7 +2488,7 @@ public sealed partial class SubtitleOverlayController
             var settings = BuildPersistedSettings();
             // The file is written atomically; any serialisation or I/O error is swallowed and the
             // previous file stays in place.
-            StorageHelpers.WriteFileAtomically(_host.Locale, JsonSerializer.Serialize(settings, StorageHelpers.JsonOptions));
+            StorageHelpers.WriteFileAtomically(_host.Locale, JsonSerializer.Serialize(settings, JsonOptions));
         }
         catch
         {

@@ -77,16 +77,16 @@ public partial class MainWindow : Window
     internal bool ShowPsnPresenceFromWizard(Window wizardOwner, bool showAsNudge)
         => Profile?.ShowPsnModal(wizardOwner, showAsNudge) ?? false;
 
-    internal int GetProviderKeyCount(string providerId) => AiService?.Coordinator.GetProviderKeyCount(providerId) ?? 0;
+    internal int GetProviderKeyCount(string providerId) => AiService?.CountKeys(providerId) ?? 0;
 
     internal System.Collections.ObjectModel.ObservableCollection<PS5Translator.Windows.Modules.ApiKeysAndRouting.ApiKeyItemVm> GetWizardKeyItems(string providerId)
-        => AiService!.Coordinator.GetWizardKeyItems(providerId);
+        => AiService!.GetKeysForProvider(providerId);
 
     internal Task<int> RemoveApiKeyFromWizardAsync(PS5Translator.Windows.Modules.ApiKeysAndRouting.ApiKeyItemVm item)
-        => AiService is null ? Task.FromResult(0) : AiService.Coordinator.RemoveApiKeyFromWizardAsync(item);
+        => AiService is null ? Task.FromResult(0) : AiService.DeleteKeyAsync(item);
 
-    internal Task<(int Added, int Duplicates)> AddAndSaveApiKeysFromWizardAsync(string providerId, string rawText)
-        => AiService is null ? Task.FromResult((0, 0)) : AiService.Coordinator.AddAndSaveApiKeysFromWizardAsync(providerId, rawText);
+    internal Task<(int Added, int Total)> AddAndSaveApiKeysFromWizardAsync(string providerId, string rawText)
+        => AiService is null ? Task.FromResult((0, 0)) : AiService.AddAndCountKeysAsync(providerId, rawText);
 
     internal string GetCurrentPs5Ip() => Ps5IpTextBox?.Text.Trim() ?? string.Empty;
 
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         // The summary is built from the IP text as typed, which can be null when the box does not
         // exist.
         if (Host != null)
-            return Host.FrameHost.TryGetPairedPs5Summary(Ps5IpTextBox?.Text, out summary);
+            return Host.FrameHost.TryGetDisplayLabel(Ps5IpTextBox?.Text, out summary);
 
         summary = string.Empty;
         return false;
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
     {
         // A blank or missing config path returns a failure tuple instead of throwing. The status
         // line includes the path even when it is blank.
-        string cfgPath = Ps5RemotePlayConfigReader.ResolveChiakiConfigPath();
+        string cfgPath = global::App.LiveSession.ChiakiConfigReader.ConfigPath;
         if (string.IsNullOrWhiteSpace(cfgPath) || !File.Exists(cfgPath))
         {
             return (false, "Không thấy file cấu hình Chiaki.", $"❌ Không thấy file cấu hình Chiaki tại {cfgPath}");
@@ -132,23 +132,23 @@ public partial class MainWindow : Window
         {
             // Any failure while reading, parsing, selecting, encoding or saving lands in the catch
             // below. The UI refresh and dirty flag are skipped in that case.
-            byte[] rawBytes = await File.ReadAllBytesAsync(cfgPath);
-            var candidates = JsonConfigReader.ParseChiakiConfig(rawBytes);
-            Ps5Credentials creds = JsonConfigReader.SelectBestCredentialForIp(candidates, preferredIp);
-            byte[] pairedJson = Ps5JsonCredentialCodec.Encode(creds);
+            // The pairing module reads the config, selects the entry for the preferred IP and
+            // saves it as the active pairing; a failed import lands in the catch below.
+            var (imported, importMessage, _) = await ImportChiakiConfigAsync(preferredIp);
+            if (!imported) throw new InvalidOperationException(importMessage);
+            Ps5PairingCredentials creds = Host!.FrameHost.ActiveCredentials!;
 
             // The credentials are saved before the summary refresh and native bridge status, so
             // both read the newly stored pairing.
-            await Ps5ConfigStore.SaveAsync(pairedJson);
             UpdatePs5PairingSummaryUi();
-            _stateManager.MarkDirty();
+            Catalog?.DesktopOverlay.SaveSettings();
             RefreshNativeBridgeStatus();
 
             // When the selected credential has no IP, a placeholder is shown in place of the host.
-            string hostPart = string.IsNullOrWhiteSpace(creds.Ps5Ip) ? "(máy đã pair trong config)" : creds.Ps5Ip;
-            // An empty PsnAccountId array is reported as the 8-byte account still missing. Any
+            string hostPart = string.IsNullOrWhiteSpace(creds.HostIp) ? "(máy đã pair trong config)" : creds.HostIp;
+            // An empty PsnAccountId is reported as the 8-byte account still missing. Any
             // non-empty value counts as present.
-            string accountState = creds.PsnAccountId.Length > 0 ? "PSN account 8-byte đã có" : "PSN account 8-byte còn trống";
+            string accountState = creds.PsnAccountIdBase64?.Length > 0 ? "PSN account 8-byte đã có" : "PSN account 8-byte còn trống";
             return (true, $"Đã import config Chiaki → {hostPart}, {accountState}.",
                 $"✅ Đã nạp model pairing Chiaki native + permanent credential từ {cfgPath}");
         }
@@ -162,35 +162,33 @@ public partial class MainWindow : Window
     {
         if (string.IsNullOrWhiteSpace(hostIp))
             return (false, "Chọn IP PS5 đã tìm thấy trước nhé.");
-        // The model hint is passed only when the chosen IP appeared in the last LAN discovery,
-        // compared case-insensitively. A manually typed IP gets a null hint, and when several
-        // results share the IP the first one is used.
-        bool ipFromLan = _lastLanDiscoverResults.Any(d => string.Equals(d.IP, hostIp, StringComparison.OrdinalIgnoreCase));
-        string? discoveredPs5ModelHint = ipFromLan
-            ? _lastLanDiscoverResults.FirstOrDefault(d => string.Equals(d.IP, hostIp, StringComparison.OrdinalIgnoreCase))?.SummaryOrModel
-            : null;
-        var outcome = await _ps5WatcherRuntime.PairWithManualPinAsync(
+        if (Host == null)
+            return (false, "SettingsController not initialized");
+        // The pairing module registers with the console's PIN and stores the new pairing as the
+        // active one; a refused pairing comes back as (false, message).
+        var outcome = await Host.Discovery.RegisterConsoleAsync(
             hostIp,
             accountB64,
-            Math.Clamp((int)pin, 0, 99999999),
-            discoveredPs5ModelHint: discoveredPs5ModelHint);
+            (uint)Math.Clamp((int)pin, 0, 99999999));
+        if (!outcome.Item1)
+            return (false, outcome.Item2);
         UpdatePs5PairingSummaryUi();
-        _stateManager.MarkDirty();
+        Catalog?.DesktopOverlay.SaveSettings();
         RefreshNativeBridgeStatus();
-        string line = $"✅ Pair PS5 thành công cho {outcome.Credentials.Ps5Ip}";
+        string line = $"✅ Pair PS5 thành công cho {Host.FrameHost.ActiveCredentials?.HostIp}";
         return (true, line);
     }
 
     internal void OpenTvInstallerFromWizard(Window ownerWindow)
     {
-        OpenTvInstallerDialog(ownerWindow, null, null);
+        DownloadQueue?.ServerManager.ConnectToTv(null, null, ownerWindow);
     }
 
 #region Tour, Help & About
     private void OpenStartupFaq_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.ToggleHideStartupFaq();
 
     private void OpenFeatureShowcase_Click(object sender, RoutedEventArgs e)
-        => FeatureTour?.Controller.OpenFeatureShowcase();
+        => _ = FeatureTour?.Controller.TryActivateAsync();
 
     private void OpenQuickSetup_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.CompleteSetup();
 
@@ -212,29 +210,29 @@ public partial class MainWindow : Window
     private static void SetRichTextSegments(TextBlock target, params (string Text, string Colour, bool Bold)[] segments)
         => global::App.LiveSession.InlineSegmentWriter.WriteSegments(target, segments);
 
-    private void RefreshNativeBridgeStatus() => Host?.Discovery.RefreshNativeBridgeStatus();
+    private void RefreshNativeBridgeStatus() => Host?.Discovery.RefreshStatusView();
 
-    private Task LoadOrAutoImportPs5CredentialsAsync() => Host?.Discovery.LoadOrAutoImportPs5CredentialsAsync() ?? Task.CompletedTask;
+    private Task LoadOrAutoImportPs5CredentialsAsync() => Host?.Discovery.RefreshVaultAsync() ?? Task.CompletedTask;
 
-    private string GetEffectivePs5TargetIp() => Host?.Discovery.GetEffectivePs5TargetIp() ?? string.Empty;
+    private string GetEffectivePs5TargetIp() => Host?.Discovery.ResolveInputHost() ?? string.Empty;
 
     private DiscoveredPsConsole? ResolveKnownConsoleForIp(string ip)
-        => Host?.FrameHost.ResolveKnownConsoleForIp(ip);
+        => Host?.FrameHost.FindDiscoveredConsole(ip);
 
     internal Task ProbeActivePs5StatusAsync(bool force = false, bool announceToStatusBar = false)
-        => Host?.Pairing.ProbeActiveStatusAsync(force, announceToStatusBar) ?? Task.CompletedTask;
+        => Host?.Pairing.AutoWakeAsync(force, announceToStatusBar) ?? Task.CompletedTask;
 
-    internal void UpdatePs5PairingSummaryUi() => Host?.Discovery.UpdatePairingSummaryUi();
+    internal void UpdatePs5PairingSummaryUi() => Host?.Discovery.RefreshAll();
 
-    internal void RefreshSidebarConnectionVisibility() => Host?.Discovery.RefreshSidebarConnectionVisibility();
+    internal void RefreshSidebarConnectionVisibility() => Host?.Discovery.UpdateButtonVisibility();
 
-    internal Task<global::e.FrameSource> CreatePs5RemotePlayFrameSourceAsync(bool headlessTvCompanion, bool autoReconnect = true, CancellationToken ct = default)
+    internal Task<global::RemotePlay.Sessions.RemotePlaySession> CreatePs5RemotePlayFrameSourceAsync(bool headlessTvCompanion, bool autoReconnect = true, CancellationToken ct = default)
     {
         // When Host is missing, a faulted task is returned rather than throwing synchronously, so
         // callers see the error only when they await.
         if (Host == null)
-            return Task.FromException<global::e.FrameSource>(new InvalidOperationException("SettingsController not initialized"));
-        return Host.Pairing.CreateRemotePlayFrameSourceAsync(headlessTvCompanion, autoReconnect, ct);
+            return Task.FromException<global::RemotePlay.Sessions.RemotePlaySession>(new InvalidOperationException("SettingsController not initialized"));
+        return Host.Pairing.ConnectAsync(headlessTvCompanion, autoReconnect, ct);
     }
 
     private void SidebarConnectionPanel_MouseLeftButtonUp(object? sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -247,23 +245,23 @@ public partial class MainWindow : Window
         await ProbeActivePs5StatusAsync(force: true, announceToStatusBar: true);
     }
 
-    private void Ps5WizardSubTab_Checked(object sender, RoutedEventArgs e) => Host?.Discovery.NotifyWizardSubTabChecked();
+    private void Ps5WizardSubTab_Checked(object sender, RoutedEventArgs e) => Host?.Discovery.ApplyToggleSelections();
 
-    private void TogglePsnStepBody_Click(object sender, RoutedEventArgs e) => Host?.Discovery.TogglePsnStepBody();
+    private void TogglePsnStepBody_Click(object sender, RoutedEventArgs e) => Host?.Discovery.UpdateSecondaryPanel();
 
-    private void Ps5PairIpMirrorBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.MirrorPairIpToWatcher();
+    private void Ps5PairIpMirrorBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.PushHostToField();
 
-    private void Ps5HeaderQuickCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => Host?.Discovery.OnHeaderQuickComboSelectionChanged();
+    private void Ps5HeaderQuickCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => Host?.Discovery.OnComboSelectionChanged();
 
-    private void TogglePs5Wizard_Click(object sender, RoutedEventArgs e) => Host?.Discovery.TogglePs5Wizard();
+    private void TogglePs5Wizard_Click(object sender, RoutedEventArgs e) => Host?.Discovery.ToggleStatusPanel();
 
-    private void ToggleManualPsnId_Click(object sender, RoutedEventArgs e) => Host?.Discovery.ToggleManualPsnIdEditor();
+    private void ToggleManualPsnId_Click(object sender, RoutedEventArgs e) => Host?.Discovery.ToggleEditMode();
 
     private async void ImportChiakiConfig_Click(object sender, RoutedEventArgs e)
     {
         // Nothing is imported unless the user confirms, and the import targets the effective PS5
         // IP.
-        if (!await AppModal.ConfirmAsync(this, "Import Chiaki config",
+        if (!ConfirmDialogWindow.ShowConfirm(this, "Import Chiaki config",
                 "Nạp nguyên model pairing của Chiaki native (host, regist_key, rp_key, PSN online...) để Auto Play hiểu như cơ chế cũ?",
                 "Đồng ý import", "Không"))
         {
@@ -277,47 +275,21 @@ public partial class MainWindow : Window
     {
         // Each pairing action first passes the access check and returns silently when it is
         // refused.
-        if (!EnsurePs5PairingAccessGranted(true)) return;
-        await DiscoverPs5AndRefreshAsync();
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
+        await (Host?.Discovery.DiscoverConsolesAsync() ?? Task.CompletedTask);
     }
 
-    private void Ps5DiscoveredCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => Host?.Discovery.OnLanComboSelectionChanged();
+    private void Ps5DiscoveredCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => Host?.Discovery.OnPairedListSelectionChanged();
 
-    private void Ps5IpBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.OnPs5IpBoxTextChanged();
+    private void Ps5IpBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.OnHostTextChanged();
 
     private async void ExportPs5Pairing_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsurePs5PairingAccessGranted(true)) return;
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
         try
         {
-            var creds = await Ps5ConfigStore.LoadRequiredAsync();
-            Ps5CredentialService.ValidatePairedCredentials(creds);
-            var dlg = new SaveFileDialog { Filter = "PS5 config (*.bin)|*.bin|All files|*.*", FileName = "ps5_host.bin" };
-            if (dlg.ShowDialog(this) != true) return;
-            // This check runs after the user has picked a file but before anything is written, so
-            // a failure leaves the chosen file untouched and shows the error box.
-            Ps5CredentialsMissingGuard.AssertSufficientForRemotePlay(creds);
-            string jsonUtf8 = JsonConfigReader.SerializePs5HostCredentials(creds);
-
-            // Encryption is offered only when a local AES key exists. Without one, the export is
-            // always written as plain JSON.
-            byte[]? aesKey = AesKeyStore.Load();
-            if (aesKey != null && MessageBox.Show(this,
-                    "Bạn có muốn mã hoá file export không? (Chỉ mở được lại trên chính máy này)",
-                    "Mã hoá file", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-            {
-                byte[] plain = Encoding.UTF8.GetBytes(jsonUtf8);
-                byte[] cipher = AesGcmEnvelopeCrypto.Encrypt(aesKey, plain);
-                await File.WriteAllBytesAsync(dlg.FileName, cipher);
-                MessageBox.Show(this, $"Đã export (mã hoá AES-GCM) {Path.GetFileName(dlg.FileName)}", "Export OK", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            else
-            {
-                // WriteAllTextAsync without an encoding argument writes UTF-8 without a BOM. The
-                // encrypted branch encodes the same JSON as UTF-8 before encrypting.
-                await File.WriteAllTextAsync(dlg.FileName, jsonUtf8);
-                MessageBox.Show(this, $"Đã export {Path.GetFileName(dlg.FileName)}", "Export OK", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
+            // The pairing module writes the paired consoles (the vault) to the file the user picks.
+            await (Host?.Discovery.SaveVaultFileAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -327,30 +299,11 @@ public partial class MainWindow : Window
 
     private async void ImportPs5Pairing_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsurePs5PairingAccessGranted(true)) return;
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
         try
         {
-            var dlg = new OpenFileDialog { Filter = "PS5 config (*.bin)|*.bin|All files|*.*" };
-            if (dlg.ShowDialog(this) != true) return;
-            byte[] data = await File.ReadAllBytesAsync(dlg.FileName);
-
-            Ps5Credentials creds;
-            // An encrypted envelope is decrypted in place, so the plaintext bytes are both parsed
-            // and saved. Decryption needs a key already stored on this machine, otherwise the
-            // import stops with an error.
-            if (AesGcmEnvelopeCrypto.LooksEncrypted(data))
-            {
-                byte[]? key = AesKeyStore.Load();
-                if (key == null) throw new InvalidOperationException("File mã hoá AES nhưng máy này chưa có AES key. Hãy pair/connect trước.");
-                data = AesGcmEnvelopeCrypto.Decrypt(key, data);
-            }
-
-            // The file is parsed before it is saved, so one that fails to parse throws before the
-            // stored config is overwritten.
-            creds = JsonConfigReader.ParseHostCredentials(data);
-            await Ps5ConfigStore.SaveAsync(data);
-            UpdatePs5PairingSummaryUi();
-            MessageBox.Show(this, $"Đã import config cho {creds.Ps5Ip}. Giờ bấm Connect để chạy.", "Import OK", MessageBoxButton.OK, MessageBoxImage.Information);
+            // The pairing module reads the chosen vault file and replaces the stored pairings.
+            await (Host?.Discovery.ReadVaultJsonAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -360,100 +313,67 @@ public partial class MainWindow : Window
 
     private async void DiagnosePs5_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsurePs5PairingAccessGranted(true)) return;
-        await RunPs5DiagnosticAsync();
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
+        await (Host?.Pairing.RefreshDiscoveryAsync() ?? Task.CompletedTask);
     }
 
-    private void ClosePs5Diagnostic_Click(object sender, RoutedEventArgs e) => Host?.Pairing.CloseDiagnostic();
+    private void ClosePs5Diagnostic_Click(object sender, RoutedEventArgs e) => Host?.Pairing.HideStatusRows();
 
     private async void WakePs5_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsurePs5PairingAccessGranted(true)) return;
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
         // An empty IP box stops the wake before any library setup or network call.
         if (string.IsNullOrWhiteSpace(Ps5IpTextBox.Text))
         {
-            Ps5Log("Nhập IP PS5 trước khi Wake.");
+            Catalog?.PipelineAndLogs.SetStatus("Nhập IP PS5 trước khi Wake.");
             return;
         }
-        // This is called before the handshake so the Chiaki libraries are in place when it runs.
-        EnsureChiakiLibraries();
-        string ip = Ps5IpTextBox.Text.Trim();
-        var wake = await Ps5RemotePlayBoot.HandshakeAsync(ip, default, 3000);
-        Ps5Log(wake.Ok
-            ? $"✅ Wake/ready OK. State={wake.State}, ctrl={wake.CtrlPort}, video={wake.VideoPort}"
-            : wake.Detail);
-        if (wake.Ok)
-        {
-            Ps5RemoteStatusDetailText = $"Wake/ready OK: Chiaki native state={wake.State}.";
-            // In PSN Link mode the primary text shows the online ID built from the PSN Link
-            // account; in other modes it shows the IP.
-            Ps5RemoteStatusPrimaryText = FormatPs5RemoteConnectionMode() == Ps5RemoteConnectionMode.PsnLink
-                ? $"PSN Link -> {PsnLinkClient.BuildOnlineId(GetPsnLinkAccountIdBase64())}"
-                : $"Wake/ready xong -> {ip}";
-            RefreshStatusChrome();
-            // A forced probe follows only a successful wake. A failed wake just updates the status
-            // text.
-            await ProbeActivePs5StatusAsync(force: true, announceToStatusBar: true);
-        }
-        else
-        {
-            Ps5RemoteStatusDetailText = wake.Detail;
-            Ps5RemoteStatusPrimaryText = FormatPs5RemoteConnectionMode() == Ps5RemoteConnectionMode.PsnLink
-                ? $"PSN Link pending: {PsnLinkClient.BuildOnlineId(GetPsnLinkAccountIdBase64())}"
-                : $"Wake/ready lỗi -> {ip}";
-            RefreshStatusChrome();
-        }
+        // The remote play module wakes the console paired for the typed IP and reports the
+        // result on the status line; a forced probe then reads the console's new state.
+        if (Host == null) return;
+        await Host.Pairing.RegisterConsoleAsync();
+        await ProbeActivePs5StatusAsync(force: true, announceToStatusBar: true);
     }
 
-    private void OpenSonyOAuth_Click(object sender, RoutedEventArgs e) => Host?.Discovery.OpenSonyOAuth();
+    private void OpenSonyOAuth_Click(object sender, RoutedEventArgs e) => Host?.Discovery.OpenExternalLink();
 
     private async void ExchangeSonyOAuth_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsurePs5PairingAccessGranted(true)) return;
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
         try
         {
-            string psnPairInput = OAuthRedirectUrlParser.SanitizeSonyPastedInput(PsnRedirectTextBox.Text);
-            // The exchange goes ahead only when the pasted input resolves to a code usable with
-            // the stored PKCE verifier. Otherwise the hint explains why and no field changes.
-            var exchange = OAuthRedirectUrlParser.ResolvePkceExchangeInput(psnPairInput, _psnOAuthCodeVerifier);
-            if (!exchange.CanDirectlyExchange)
-            {
-                PsnRedirectHintText.Text = exchange.Message;
-                Log($"[PSN OAuth] Khong exchange bang refresh token: {exchange.Message}");
-                return;
-            }
+            string psnPairInput = PsnRedirectTextBox.Text.Trim();
 
             PsnRedirectHintText.Text = "Đang đổi OAuth code bằng PKCE...";
-            Log($"[PSN OAuth] {exchange.Message} → đổi code lấy tokens…");
-            // The exchange needs the stored pairing config. If none exists, this throws and is
-            // reported by the catch below.
-            byte[] cfg = await Ps5ConfigStore.LoadRequiredAsync(default);
-            var (numId, b64, json) = await PsnSonyOAuth.ExchangeCodeForIdsAsync(exchange.Code, _psnOAuthCodeVerifier, cfg);
+            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] → đổi code lấy tokens…");
+            // The PSN sign-in service exchanges the pasted redirect for the account ids. A failed
+            // exchange throws and is reported by the catch below.
+            var (numId, b64, _) = await global::App.LiveSession.PsnOAuthService.ExchangeRedirectForAccountAsync(psnPairInput, ApiClient);
             PsnNumericIdTextBox.Text = numId.ToString();
             PsnAccountIdTextBox.Text = b64;
             UpdatePs5PairingSummaryUi();
             PsnRedirectHintText.Text = "✅ Tokens ready — account_id đã điền";
             // Only the first 24 characters of the account id are logged. Shorter ids, such as a
             // 12-character one, are logged in full.
-            Log($"[PSN OAuth] thành công → num_id {numId}, account_id b64 {b64[..Math.Min(24, b64.Length)]}…");
+            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] thành công → num_id {numId}, account_id b64 {b64[..Math.Min(24, b64.Length)]}…");
         }
         catch (Exception ex)
         {
-            Log($"[PSN OAuth] thất bại: {ex.Message}");
-            Ps5Log($"PSN OAuth thất bại: {ex.Message}");
+            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] thất bại: {ex.Message}");
+            Catalog?.PipelineAndLogs.SetStatus($"PSN OAuth thất bại: {ex.Message}");
         }
     }
 
     private async void PairPs5Pin_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsurePs5PairingAccessGranted(true)) return;
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
         string hostIp = GetEffectivePs5TargetIp();
-        string accountB64 = EffectivePairingAccountB64();
+        string accountB64 = GetCurrentPsnAccountIdBase64();
 
         // Empty or non-numeric text gives PIN 0. Parsed values are clamped to 0..99999999 before
         // the cast, so the uint is never built from a negative int. For example, "-5" gives 0 and
         // "123456789" gives 99999999.
-        uint pin = (uint)(int.TryParse(Ps5ConsolePinBox.Text.Trim(), out int parsed) ? Math.Clamp(parsed, 0, 99999999) : 0);
+        uint pin = (uint)(int.TryParse(ThemesRgbBox.Text.Trim(), out int parsed) ? Math.Clamp(parsed, 0, 99999999) : 0);
 
         Ps5LastPairStatusText = "Đang pair...";
         // The header refresh is not awaited, so pairing carries on while the header redraws.
@@ -466,9 +386,9 @@ public partial class MainWindow : Window
         {
             Ps5LastPairStatusText = "Chưa có credential pair — kiểm tra register_host.bin Chiaki";
             _ = RefreshPs5WizardHeaderAsync();
-            Log($"[PS5 pair] {iStatus}");
-            Ps5Log(iStatus);
-            _stateManager.MarkDirty();
+            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PS5 pair] {iStatus}");
+            Catalog?.PipelineAndLogs.SetStatus(iStatus);
+            Catalog?.DesktopOverlay.SaveSettings();
             RefreshNativeBridgeStatus();
             return;
         }
@@ -477,55 +397,55 @@ public partial class MainWindow : Window
         // On failure the status line itself is shown in the header.
         Ps5LastPairStatusText = pOk ? "Pair OK" : pStatusLine;
         _ = RefreshPs5WizardHeaderAsync();
-        Log(pStatusLine);
-        Ps5Log(pStatusLine);
+        Catalog?.PipelineAndLogs.AppendStatusMessage(pStatusLine);
+        Catalog?.PipelineAndLogs.SetStatus(pStatusLine);
     }
 
-    private void Ps5ConsolePinBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.HandleConsolePinChanged();
+    private void Ps5ConsolePinBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.OnPinTextChanged();
 
-    private void PsnOAuthRedirectBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.SanitizeOAuthInput(PsnRedirectTextBox, PsnRedirectHintText, isRefreshTokenInput: false);
+    private void PsnOAuthRedirectBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.UpdatePlaceholder(PsnRedirectTextBox, PsnRedirectHintText, refreshStatus: false);
 
-    private void PsnNumericIdBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.SanitizeOAuthInput(PsnNumericIdTextBox, PsnNumericIdHintText, isRefreshTokenInput: false);
+    private void PsnNumericIdBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.UpdatePlaceholder(PsnNumericIdTextBox, PsnNumericIdHintText, refreshStatus: false);
 
-    private void PsnAccountIdBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.SanitizeOAuthInput(PsnAccountIdTextBox, PsnAccountIdHintText, isRefreshTokenInput: true);
+    private void PsnAccountIdBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.UpdatePlaceholder(PsnAccountIdTextBox, PsnAccountIdHintText, refreshStatus: true);
 
-    private void Ps5PairPinBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.SanitizeOAuthInput(Ps5PairPinTextBox, Ps5PairPinHintText, isRefreshTokenInput: false);
+    private void Ps5PairPinBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.UpdatePlaceholder(Ps5PairPinTextBox, Ps5PairPinHintText, refreshStatus: false);
 
-    private void Ps5StreamSetting_Changed(object sender, RoutedEventArgs e) => Host?.Discovery.OnStreamSettingChanged(true);
+    private void Ps5StreamSetting_Changed(object sender, RoutedEventArgs e) => Host?.Discovery.SaveStreamSettings(true);
 
     /// <summary>
     /// Live slider moves pass false and drag completion passes true, so the final value of a drag
     /// is handled like a toggle change.
     /// </summary>
     private void Ps5StreamBitrateSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
-        => Host?.Discovery.OnStreamSettingChanged(false);
+        => Host?.Discovery.SaveStreamSettings(false);
 
     private void Ps5StreamBitrateSlider_DragCompleted(object sender, RoutedEventArgs e)
-        => Host?.Discovery.OnStreamSettingChanged(true);
+        => Host?.Discovery.SaveStreamSettings(true);
 
     private void Ps5StreamBitratePreset_Click(object sender, RoutedEventArgs e)
     {
         // Preset buttons carry their bitrate in Tag. A Tag that does not parse as an int is
         // ignored.
         if (sender is FrameworkElement element && int.TryParse(element.Tag?.ToString(), out int kbps))
-            Host?.Discovery.OnBitratePresetClick(kbps);
+            Host?.Discovery.SetBitrate(kbps);
     }
 
-    private void Ps5StreamReset_Click(object sender, RoutedEventArgs e) => Host?.Discovery.ResetAllStreamSettingsToDefaults();
+    private void Ps5StreamReset_Click(object sender, RoutedEventArgs e) => Host?.Discovery.ResetStreamSettings();
 
     private async void Ps5StreamApplyReconnect_Click(object sender, RoutedEventArgs e)
     {
-        if (!EnsurePs5PairingAccessGranted(true)) return;
+        if (Updates?.CheckEntitlementOrPrompt() != true) return;
         // Stream settings take effect only in a new Chiaki session. Confirming closes the current
         // session and wakes the PS5 again, while declining leaves everything as it is.
-        if (!await AppModal.ConfirmAsync(this, "Áp dụng & reconnect",
+        if (!ConfirmDialogWindow.ShowConfirm(this, "Áp dụng & reconnect",
                 "Chiaki native chỉ nhận stream settings khi mở phiên mới. Session hiện tại sẽ đóng và PS5 được đánh thức lại. Tiếp tục?",
                 "Reconnect", "Giữ nguyên"))
         {
             return;
         }
 
-        await ReconnectPs5AfterSettingsChangeAsync();
+        await (Catalog?.RoiAndMenu.RestartStreamAsync() ?? Task.CompletedTask);
     }
 #endregion
 #region Current Delegation Methods
@@ -535,13 +455,13 @@ public partial class MainWindow : Window
         // overlay and SSE state are pushed to the LAN server last.
         ApplyAndRefreshWindowsHotkeys(false);
         UpdateContextualVisibility();
-        UpdateInlineSubtitlePreview();
-        ApplyOverlaySettings();
-        ApplyTtsSettings();
-        RefreshVieNeuInstallState();
-        ApplyPronounSettings();
-        SyncOverlayStyleToLanServer();
-        SyncSseStateToLanServer();
+        Catalog?.DesktopOverlay.ApplyPreviewLayout();
+        Catalog?.DesktopOverlay.RefreshOverlay(true);
+        Translator?.Pipeline.SaveOptions();
+        Translator?.Pipeline.RefreshQualityState();
+        AiService?.ApplyToggleSettings();
+        DownloadQueue?.DeviceController.PushOverlayStyle();
+        DownloadQueue?.DeviceController.RefreshOverlay();
     }
     internal void TriggerRemoteCatalogLazyLoadFromStudio()
     {
@@ -549,7 +469,7 @@ public partial class MainWindow : Window
         // a load is running. The call is not awaited.
         if (Profile != null && !Profile.HasLoadedRemoteCatalogOnce && !Profile.IsRemoteCatalogLoading)
         {
-            RefreshRemoteDictionaryCatalogAsync(autoInstall: true);
+            _ = Profile.LoadRemoteCatalogAsync(true);
         }
     }
     internal void TriggerBackgroundAutoUpdateFromStudio()
@@ -557,12 +477,12 @@ public partial class MainWindow : Window
         // No new background update starts while one is already downloading.
         if (Updates != null && !Updates.IsBackgroundUpdateDownloading)
         {
-            RunUpdateCheckAsync(isSilent: true, showUpToDateDialog: false, isBackgroundUpdate: true);
+            _ = Updates.CheckForUpdatesAsync(true, true);
         }
     }
     internal void RefreshLiveLogsThemeFromHost()
     {
-        Catalog?.PipelineAndLogs.RefreshLiveLogsThemeFromController();
+        Catalog?.PipelineAndLogs.RefreshBrushes();
     }
     private void LoadOrInitializePresets(bool applyActivePresetIfUiSettingsMissing = false)
     {
@@ -820,14 +740,14 @@ public partial class MainWindow : Window
     /// <summary>
     /// Without a Translator, the tier key falls back to "medium".
     /// </summary>
-    internal string GetSelectedVieNeuQualityTierKey() => Translator?.Pipeline.GetSelectedQualityTierKey() ?? "medium";
-    internal void SelectVieNeuQualityTier(string? rawTier) => Translator?.Pipeline.SelectQualityTier(rawTier);
+    internal string GetSelectedVieNeuQualityTierKey() => Translator?.Pipeline.GetQualityTierName() ?? "medium";
+    internal void SelectVieNeuQualityTier(string? rawTier) => Translator?.Pipeline.SetQualityTier(rawTier);
 
-    private void VieNeuTier_Changed(object sender, RoutedEventArgs e) => Translator?.Pipeline.OnTierSelectionChanged();
+    private void VieNeuTier_Changed(object sender, RoutedEventArgs e) => Translator?.Pipeline.OnEngineChanged();
 
     private async void UninstallVieNeuNano_Click(object sender, RoutedEventArgs e)
     {
-        if (!await AppModal.ConfirmAsync(this, "Gỡ VieNeu Nano",
+        if (!ConfirmDialogWindow.ShowConfirm(this, "Gỡ VieNeu Nano",
                 "Gỡ bỏ bản VieNeu Nano? Các Voice Clone đã lưu sẽ tự động gợi ý cài lại bản tương ứng (Low/Fast/Medium) khi cần.",
                 "Gỡ bỏ", "Thoát"))
         {
@@ -836,31 +756,23 @@ public partial class MainWindow : Window
 
         try
         {
-            string dest = VieNeuBrand.LocalNanoDir;
-            string python = Path.Combine(VieNeuBrand.NanoOnnxDir, ".venv", "Scripts", "python.exe");
-            // The server is stopped before its folder is deleted, because the python it runs lives
-            // inside that folder.
-            await StopVieNeuServerIfOwnedAsync(python, dest);
-            if (Directory.Exists(dest))
-            {
-                // Deletion runs on a worker thread so the UI stays responsive.
-                await Task.Run(() => ShellUtils.NukeDirectory(dest));
-            }
-            await RefreshVieNeuInstallStateAsync();
+            // The speech module stops the engine and synthesis before it deletes the Nano voice
+            // data on a worker thread, then refreshes the tier and voice list.
+            await (Translator?.Pipeline.RemoveVoiceDataAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
-            VieNeuStatusText.Text = $"Gỡ lỗi: {ex.Message}";
-            Log($"[VieNeu] {ex}");
+            Catalog?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
+            Catalog?.PipelineAndLogs.AppendStatusMessage($"[VieNeu] {ex}");
         }
     }
 
     private async void InstallVieNeuTurbo_Click(object sender, RoutedEventArgs e)
-        => await InstallOrSwitchVieNeuAsync(VieNeuBrand.SpeedTurboKey);
+        => await (Translator?.Pipeline.InstallTurboAsync() ?? Task.CompletedTask);
 
     private async void UninstallVieNeuTurbo_Click(object sender, RoutedEventArgs e)
     {
-        if (!await AppModal.ConfirmAsync(this, "Gỡ VieNeu Turbo",
+        if (!ConfirmDialogWindow.ShowConfirm(this, "Gỡ VieNeu Turbo",
                 "Gỡ bỏ bản VieNeu Turbo? Các Voice clone lưu từ Turbo sẽ được gợi ý tự động cài lại bản Fast tương thích khi cần.",
                 "Gỡ bỏ", "Thoát"))
         {
@@ -869,21 +781,19 @@ public partial class MainWindow : Window
 
         try
         {
-            string python = Path.Combine(VieNeuBrand.TurboDir, ".venv", "Scripts", "python.exe");
-            await StopVieNeuServerIfOwnedAsync(python, VieNeuBrand.TurboDir);
-            await Task.Run(() => ShellUtils.NukeDirectory(VieNeuBrand.TurboDir));
-            await RefreshVieNeuInstallStateAsync();
+            // The speech module moves off the Turbo tier, stops the engine and deletes the Turbo data.
+            await (Translator?.Pipeline.RepairInstallAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
-            VieNeuStatusText.Text = $"Gỡ lỗi: {ex.Message}";
-            Log($"[VieNeu] {ex}");
+            Catalog?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
+            Catalog?.PipelineAndLogs.AppendStatusMessage($"[VieNeu] {ex}");
         }
     }
 
     private async void UninstallPiper_Click(object sender, RoutedEventArgs e)
     {
-        if (!await AppModal.ConfirmAsync(this, "Gỡ Piper TTS",
+        if (!ConfirmDialogWindow.ShowConfirm(this, "Gỡ Piper TTS",
                 "Gỡ bỏ Piper TTS? Chọn một official voice khác hoặc cấu hình RK3588/Android nếu cần dùng engine khác.",
                 "Gỡ bỏ", "Thoát"))
         {
@@ -892,39 +802,33 @@ public partial class MainWindow : Window
 
         try
         {
-            await Task.Run(() => ShellUtils.NukeDirectory(VieNeuBrand.PiperLocalDir));
-            await RefreshVieNeuInstallStateAsync();
+            // The speech module stops the engine and its server process, then uninstalls Piper.
+            await (Translator?.Pipeline.LoadEngineAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
-            VieNeuStatusText.Text = $"Gỡ lỗi: {ex.Message}";
-            Log($"[Piper] {ex}");
+            Catalog?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
+            Catalog?.PipelineAndLogs.AppendStatusMessage($"[Piper] {ex}");
         }
     }
 
     private async void AcceptTurboSwitchNano_Click(object sender, RoutedEventArgs e)
     {
-        if (!await AppModal.ConfirmAsync(this, "Chuyển sang bản nhẹ?",
+        if (!ConfirmDialogWindow.ShowConfirm(this, "Chuyển sang bản nhẹ?",
                 "Chuyển cấu hình runtime từ Turbo sang Nano? Các Voice clone từ Turbo sẽ tự động fallback hoặc yêu cầu tạo lại.",
                 "Chuyển sang bản nhẹ", "Giữ Turbo"))
         {
             return;
         }
 
-        // The auto-dismiss timer is cancelled before the alert is hidden so it cannot act on the
-        // alert later.
-        _turboAutoDismissCts?.Cancel();
-        VieNeuTurboIncompatibleAlert.Visibility = Visibility.Collapsed;
-        // Switching only resets the configured version to the default. Nothing is uninstalled
-        // here.
-        App.AppSettings.VieNeuVersion = VieNeuBrand.DefaultVersion;
-        UpdateVieNeuSelectionVisuals();
-        VieNeuStatusText.Text = "✅ Đã chuyển cấu hình runtime sang bản nhẹ (Nano).";
-        await RefreshVieNeuInstallStateAsync();
+        // The speech module hides the Turbo alert and switches the runtime back to the Nano
+        // tier. Nothing is uninstalled here; missing Nano voices are installed.
+        await (Translator?.Pipeline.EnsureInstalledAsync() ?? Task.CompletedTask);
+        Catalog?.PipelineAndLogs.SetStatus("✅ Đã chuyển cấu hình runtime sang bản nhẹ (Nano).");
     }
 
     private void DismissTurboAlert_Click(object sender, RoutedEventArgs e)
-        => Translator?.Pipeline.DismissTurboAlert();
+        => Translator?.Pipeline.ResetInstallState();
 
     internal Task StopAllPipelinesAndClearOverlaysForLockAsync()
         => Catalog?.ResetTransientUiAsync() ?? Task.CompletedTask;
@@ -933,18 +837,18 @@ public partial class MainWindow : Window
     {
         // The pipeline game and ROI are synced first so the studio runtime refresh sees the new
         // game.
-        SyncActivePipelineGameAndRoi();
+        Catalog?.PipelineAndLogs.RefreshPipeline();
         RefreshActiveGameStudioRuntime();
         // With the style editor and TTS applied, the TV align UI always refreshes and the method
         // returns early. Otherwise the TV align UI refreshes only once the window is loaded.
         if (applyStyleEditorAndTts)
         {
-            SyncOverviewStyleEditorToGame(GetActiveGameId());
-            ApplyTtsSettings();
-            RefreshTvGameAlignUi();
+            SyncOverviewStyleEditorToGame(Catalog?.PipelineAndLogs.ResolveGameId());
+            Translator?.Pipeline.SaveOptions();
+            DownloadQueue?.DeviceController.UpdateLabels();
             return;
         }
-        if (IsLoaded) RefreshTvGameAlignUi();
+        if (IsLoaded) DownloadQueue?.DeviceController.UpdateLabels();
     }
 
     internal bool CanShellPresentAutoUpdateModal()
