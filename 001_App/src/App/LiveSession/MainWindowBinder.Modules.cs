@@ -298,6 +298,8 @@ internal static partial class MainWindowBinder
             ReloadCatalog = bridge.ResetPipelineLogs,
             InstallDictionaryAsync = window.RefreshDictionaryCatalogAndLoadAsync,
             ShowReleaseInfo = bridge.ShowChangelogDialog,
+            StageWindowsUpdate = bridge.ShowUpdateDialog,
+            VerifyRelease = bridge.ShowMandatoryLockDialog,
             ShowPsnModal = bridge.ShowPsnLogin,
             HasEntitlement = bridge.OpenFrame,
             IsSignedInToPsn = bridge.IsWindowLoaded,
