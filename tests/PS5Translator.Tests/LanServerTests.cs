@@ -22,6 +22,7 @@ public class LanServerTests
     private static string PinQueryKey => HashHelper.LookupString(5253, 120170, 3, -1050002533);
     private static string DiagnosticTextKey => HashHelper.LookupString(713, 21696, 7, -912238447);
     private static string AndroidOs => HashHelper.LookupString(3626, 94094, 7, -1443291769);
+    private static string StateEvent => HashHelper.LookupString(1081, 34168, 5, -1503329567);
 
     private static ClientHub StartHub(string pin = null)
     {
@@ -92,8 +93,9 @@ public class LanServerTests
         var stream = client.GetStream();
         await stream.WriteAsync(Encoding.ASCII.GetBytes($"GET {SsePath} HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
 
+        // The hub registers the session before it queues the opening state event.
         var seen = new StringBuilder();
-        for (var i = 0; i < 200 && hub.SseClientCount == 0; i++) await Task.Delay(10);
+        await ReadUntilAsync(stream, seen, $"event: {StateEvent}\n");
         Assert.Equal(1, hub.SseClientCount);
 
         await hub.BroadcastSubtitle(SubtitleBroadcastMessage.Subtitle(1, "Ann", "Hello", "Xin chao", "google"));
@@ -175,22 +177,24 @@ public class LanServerTests
         Assert.EndsWith(":" + hub.Port, url);
     }
 
-    // The secret store the saved TVs live in (set, get, remove by key), kept in memory.
+    // The secret store the saved TVs live in (set, get, remove by key), kept in memory. The store
+    // saves in the background; Saved completes on the first write.
     private sealed class MemorySecrets : ITranslationClient
     {
         private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _values = new();
-        public Task Convert(string source, string target, CancellationToken cancellationToken = default) { _values[source] = target; return Task.CompletedTask; }
+        private readonly TaskCompletionSource _saved = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Task Saved => _saved.Task;
+        public Task Convert(string source, string target, CancellationToken cancellationToken = default) { _values[source] = target; _saved.TrySetResult(); return Task.CompletedTask; }
         public Task<string> Translate(string text, CancellationToken cancellationToken = default) => Task.FromResult(_values.TryGetValue(text, out var v) ? v : null);
         public Task Prepare(string text, CancellationToken cancellationToken = default) { _values.TryRemove(text, out _); return Task.CompletedTask; }
     }
 
     [Fact]
-    public async Task TvPairingService_SavesPairedTvAndReportsUnreachableTv()
+    public async Task TvPairingService_SavesConnectedTvAndReportsItUnreachable()
     {
         var secrets = new MemorySecrets();
         var vault = new SavedTvStore(secrets);
         var service = new TvPairingService(new HttpClient(), vault);
-        Assert.Null(await service.ProbeDeviceAsync(string.Empty));
 
         // An Android TV's companion page connected from 127.0.0.1: it is saved once, and a second
         // connection updates the same record.
@@ -201,27 +205,39 @@ public class LanServerTests
         Assert.Equal(("127.0.0.1", 2), (tv.LastIp, tv.HdmiPort));
         tv = vault.GetDefault();
         // Saved TVs outlive the store: a new one reads them back from the secret store.
-        for (var i = 0; i < 200 && new SavedTvStore(secrets).GetDefault()?.HdmiPort != 2; i++) await Task.Delay(10);
+        await secrets.Saved.WaitAsync(TimeSpan.FromSeconds(4));
         Assert.Equal(tv.Id, new SavedTvStore(secrets).GetDefault()?.Id);
-        // With a TV saved, probing returns it without touching the network.
-        Assert.Same(tv, await service.ProbeDeviceAsync("tv.invalid"));
 
         var result = await service.ConnectTvAsync(tv.Id, 0);
         Assert.False(result.Succeeded);
         Assert.Same(tv, result.Device);
+    }
 
-        // The pairing tunnel (a stand-in here) does not open: no session, so a code cannot be sent.
-        Assert.False((await service.RestoreSessionAsync(tv.Id)).Item1);
-        Assert.True((await service.RenewCertificateAsync("1234", 8787)).NeedsAndroidPinPairing);
-
+    [Fact]
+    public async Task TvPairingService_UnknownTvNoSessionAndScanOfConfiguredHostsOnly()
+    {
+        var vault = new SavedTvStore(new MemorySecrets());
+        var service = new TvPairingService(new HttpClient(), vault);
+        Assert.Null(await service.ProbeDeviceAsync(string.Empty));
         var missing = await service.ConnectTvAsync("no-such-tv", 8787);
         Assert.False(missing.Succeeded);
         Assert.Null(missing.Device);
 
-        DeviceDiscovery.ScanHosts = new[] { "127.0.0.1" };
+        var tv = await service.ResolveDeviceAsync(new ConnectedTvDeviceInfo("127.0.0.1", AndroidOs, "1.0.0", DateTimeOffset.UtcNow));
+        // With a TV saved, probing returns it without touching the network.
+        Assert.Same(tv, await service.ProbeDeviceAsync("tv.invalid"));
+        // The pairing tunnel does not open: no session is kept, so a code cannot be sent.
+        Assert.False((await service.RestoreSessionAsync(tv.Id)).Item1);
+        Assert.True((await service.RenewCertificateAsync("1234", 8787)).NeedsAndroidPinPairing);
+
+        // The scan probes only the configured hosts and lists at most one TV per address (what
+        // answers on 127.0.0.1 depends on the machine).
+        DeviceDiscovery.ScanHosts = new[] { "127.0.0.1", " 127.0.0.1 " };
         try
         {
-            Assert.Empty(await service.ScanDevicesAsync());
+            var found = await service.ScanDevicesAsync();
+            Assert.True(found.Count <= 1);
+            Assert.All(found, d => Assert.Equal("127.0.0.1", d.Ip));
         }
         finally
         {

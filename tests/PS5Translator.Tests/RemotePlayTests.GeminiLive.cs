@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using DictionaryCatalog;
@@ -34,13 +33,7 @@ public partial class RemotePlayTests
     /// <summary>Starts an HttpListener on 127.0.0.1 (free port) that accepts one WebSocket and runs the given script on it.</summary>
     private static (string Endpoint, Task Server, HttpListener Listener) StartLiveServer(Func<WebSocket, Task> script)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        var listener = Loopback.StartHttpListener(out var port);
         var server = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();

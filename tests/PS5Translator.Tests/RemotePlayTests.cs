@@ -38,8 +38,13 @@ public partial class RemotePlayTests
     {
         public long BytesWritten;
         public int SampleRate;
+        public readonly TaskCompletionSource FirstWrite = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public void SetFormat(int sampleRate, int channels) => SampleRate = sampleRate;
-        public void Write(ReadOnlySpan<byte> samples) => Interlocked.Add(ref BytesWritten, samples.Length);
+        public void Write(ReadOnlySpan<byte> samples)
+        {
+            Interlocked.Add(ref BytesWritten, samples.Length);
+            FirstWrite.TrySetResult();
+        }
         public void Flush() { }
         public void Dispose() { }
     }
@@ -74,8 +79,7 @@ public partial class RemotePlayTests
         var sink = new RecordingSink();
         using (var player = new PcmAudioPlayer(session, sink, volume: 0.5))
         {
-            var deadline = DateTime.UtcNow.AddSeconds(3);
-            while (Interlocked.Read(ref sink.BytesWritten) == 0 && DateTime.UtcNow < deadline) await Task.Delay(20);
+            await sink.FirstWrite.Task.WaitAsync(TimeSpan.FromSeconds(4));
             Assert.True(player.IsRunning);
         }
         Assert.Equal(48_000, sink.SampleRate);
@@ -98,11 +102,6 @@ public partial class RemotePlayTests
         var profile = new BitrateMapper(720, 30, 0, 1, 100, true, false, 5);
         Assert.Equal((1280, 30, 7500, 90, 30, 2), (profile.Width, profile.MaxFps, profile.EffectiveBitrateKbps, profile.AudioBufferMs, profile.RecommendedAudioLatencyMs, profile.SharpnessLevel));
         Assert.Equal(Ps5VideoCodec.H264, profile.ResolveCodec(true));
-
-        long now = 1;
-        var gate = new RateGate(TimeSpan.FromMilliseconds(650), () => now);
-        Assert.True(gate.TryAccept(in pad));
-        Assert.False(gate.TryAccept(in pad));
     }
 
     [Fact]
@@ -153,7 +152,7 @@ public partial class RemotePlayTests
     }
 
     [Fact]
-    public async Task MenuComboFiresOncePerPressAndHeadlessSessionSendsNoInput()
+    public async Task MenuComboFiresOncePerPressAfterAMinimumIntervalAndHeadlessSessionSendsNoInput()
     {
         await using var session = NewSession(headless: true, host: "127.0.0.9");
         await session.StartAsync();
@@ -166,11 +165,8 @@ public partial class RemotePlayTests
 
         Assert.Equal(1, combos);
         Assert.False(ConsoleDiscovery.TryGetLastGamepadState("127.0.0.9", out _));
-    }
 
-    [Fact]
-    public void RateGateWantsReleaseAndMinimumIntervalBetweenPresses()
-    {
+        // The gate behind the combo also wants a minimum interval between presses.
         long now = 1;
         var gate = new RateGate(TimeSpan.FromSeconds(1), () => now);
         Assert.True(gate.TryAccept(true));

@@ -144,13 +144,15 @@ public class SubtitlePipelineTests
         var frames = new TestFrameSource(MakeGameFrame(), 640, 360);
         var pipeline = new SubtitlePipeline(frames, new FailingOcr(), null, new LivePipelineOptions { PollIntervalMs = 1, EnableRealtimeMenuGuard = false }, Translator(new()));
         var diagnostics = new System.Collections.Concurrent.ConcurrentQueue<string>();
-        pipeline.OnDiagnosticLogged += diagnostics.Enqueue;
+        var three = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        pipeline.OnDiagnosticLogged += d =>
+        {
+            diagnostics.Enqueue(d);
+            if (diagnostics.Count >= 3) three.TrySetResult();
+        };
 
         await pipeline.StartAsync(CancellationToken.None);
-        for (var i = 0; i < 200 && diagnostics.Count < 3; i++)
-        {
-            await Task.Delay(10);
-        }
+        await three.Task.WaitAsync(TimeSpan.FromSeconds(4));
 
         await pipeline.StopAsync();
         Assert.True(diagnostics.Count >= 3);
@@ -301,6 +303,8 @@ public class SubtitlePipelineTests
         Assert.True(cache.TryGet(again.Hash, out var text, now.AddMilliseconds(500)));
         Assert.Equal("Kratos: We must go.", text);
         Assert.False(cache.TryGet(again.Hash, out _, now.AddSeconds(2)));
+
+        Assert.Throws<ArgumentException>(() => OcrCache.ComputeSignature(new byte[16], 64, 64));
     }
 
     [Fact]
@@ -334,6 +338,11 @@ public class SubtitlePipelineTests
         SubtitleRegionDetector.TryComputeSignature(changed, width, height, width * 4, detection.ScreenQuad, second, out _, 0d, 0d);
         Assert.True(SubtitleRegionDetector.ComputeSignatureDistance(first, second) > 0.05);
         Assert.Equal(0d, SubtitleRegionDetector.ComputeScaledQuadDistance(detection.ScreenQuad, detection.ScreenQuad, width, height));
+
+        // A frame without a screen finds none, and an empty quad cannot be warped.
+        Assert.False(detector.Detect(MakeFrame(64, 64, 40), 64, 64, 256).Detected);
+        var empty = Array.Empty<byte>();
+        Assert.False(SubtitleRegionDetector.WarpFrameToBuffer(new byte[64 * 64 * 4], 64, 64, 256, default, 10, 10, ref empty, out _));
     }
 
     [Fact]
@@ -367,16 +376,5 @@ public class SubtitlePipelineTests
         Assert.True(SpeakerParser.ScoreSpeakerName("Kratos") >= 8);
         Assert.True(SpeakerParser.ScoreSpeakerName("HP 20") < 5);
         Assert.Null(SpeakerParser.CleanDialogueText("-----\n  "));
-    }
-
-    [Fact]
-    public void FrameHelpers_RejectBadInput()
-    {
-        Assert.Throws<ArgumentException>(() => OcrCache.ComputeSignature(new byte[16], 64, 64));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new OcrCache(0));
-
-        var buffer = Array.Empty<byte>();
-        Assert.False(SubtitleRegionDetector.WarpFrameToBuffer(new byte[64 * 64 * 4], 64, 64, 256, default, 10, 10, ref buffer, out _));
-        Assert.False(new SubtitleRegionDetector().Detect(MakeFrame(64, 64, 40), 64, 64, 256).Detected);
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using App;
 using App.Dictionary;
@@ -29,7 +28,7 @@ public sealed class TranslationTests : IDisposable
     /// </summary>
     private sealed class ChatServer : IDisposable
     {
-        private readonly HttpListener listener = new();
+        private readonly HttpListener listener;
         private readonly Queue<(int Status, string? RetryAfter, string Body)> replies;
         public List<string> AuthHeaders { get; } = new();
         public string Endpoint { get; }
@@ -37,12 +36,7 @@ public sealed class TranslationTests : IDisposable
         public ChatServer(params (int Status, string? RetryAfter, string Body)[] replies)
         {
             this.replies = new Queue<(int, string?, string)>(replies);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
+            listener = Loopback.StartHttpListener(out int port);
             Endpoint = $"http://127.0.0.1:{port}/v1/chat/completions";
             _ = Task.Run(ServeAsync);
         }
@@ -127,31 +121,31 @@ public sealed class TranslationTests : IDisposable
     }
 
     [Fact]
-    public async Task TranslateAsync_RotatesToNextKeyAfterAuthError()
+    public async Task TranslateAsync_AuthErrorRotatesToNextKeyAndRateLimitParksTheKey()
     {
-        using var server = new ChatServer(
+        using (var server = new ChatServer(
             (401, null, "{\"error\":\"invalid key\"}"),
-            (200, null, ChatServer.Reply("Chúng ta phải đi ngay bây giờ.")));
-        var service = CreateService(server, null, "bad-key", "good-key");
+            (200, null, ChatServer.Reply("Chúng ta phải đi ngay bây giờ."))))
+        {
+            var service = CreateService(server, null, "bad-key", "good-key");
 
-        var result = await service.TranslateAsync(new TranslationRequest("We have to leave right now."));
+            var result = await service.TranslateAsync(new TranslationRequest("We have to leave right now."));
 
-        Assert.Equal("Chúng ta phải đi ngay bây giờ.", result.TranslatedText);
-        Assert.Equal(new[] { "Bearer bad-key", "Bearer good-key" }, server.AuthHeaders);
-    }
+            Assert.Equal("Chúng ta phải đi ngay bây giờ.", result.TranslatedText);
+            Assert.Equal(new[] { "Bearer bad-key", "Bearer good-key" }, server.AuthHeaders);
+        }
 
-    [Fact]
-    public async Task TranslateAsync_RateLimitedKeyIsParkedAndFailureIsReported()
-    {
-        using var server = new ChatServer((429, "30", "{\"error\":\"rate limit\"}"));
-        var service = CreateService(server, null, "only-key");
+        using (var server = new ChatServer((429, "30", "{\"error\":\"rate limit\"}")))
+        {
+            var service = CreateService(server, null, "only-key");
 
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => service.TranslateAsync(new TranslationRequest("Where did you hide the key?")));
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(
+                () => service.TranslateAsync(new TranslationRequest("Where did you hide the key?")));
 
-        Assert.Contains("retry in 30s", error.Message);
-        // The Retry-After cooldown parks the only key, so the server is asked once.
-        Assert.Single(server.AuthHeaders);
+            Assert.Contains("retry in 30s", error.Message);
+            // The Retry-After cooldown parks the only key, so the server is asked once.
+            Assert.Single(server.AuthHeaders);
+        }
     }
 
     [Fact]
@@ -301,20 +295,15 @@ public sealed class TranslationTests : IDisposable
     /// <summary>Serves fixed files on 127.0.0.1 by path; anything else is a 404.</summary>
     private sealed class FileServer : IDisposable
     {
-        private readonly HttpListener listener = new();
+        private readonly HttpListener listener;
         private readonly Dictionary<string, byte[]> files;
         public string BaseAddress { get; }
 
         public FileServer(params (string Path, byte[] Body)[] files)
         {
             this.files = files.ToDictionary(f => f.Path, f => f.Body);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            listener = Loopback.StartHttpListener(out int port);
             BaseAddress = $"http://127.0.0.1:{port}/";
-            listener.Prefixes.Add(BaseAddress);
-            listener.Start();
             _ = Task.Run(ServeAsync);
         }
 

@@ -71,7 +71,7 @@ namespace App.LiveSession
 
             // The cache is read before the fetch starts, so a slow or failed fetch still has a
             // fallback.
-            _response = ShowcaseFeedClient.LoadFromCache(GetCacheFilePath(_deps.region));
+            _response = ShowcaseFeedClient.LoadFromCache(_deps.region);
             _fetchTask = LoadCampaignsAsync();
         }
 
@@ -176,7 +176,7 @@ namespace App.LiveSession
         {
             try
             {
-                var response = await _apiClient.FetchAsync(_deps.platform, AppUpdater.GetVersionString(), GetCacheFilePath(_deps.region), default).ConfigureAwait(false);
+                var response = await _apiClient.FetchAsync(_deps.platform, AppUpdater.GetVersionString(), _deps.region, default).ConfigureAwait(false);
                 // An empty result replaces the stored one only when the stored one is also empty,
                 // so a non-empty last good set is never overwritten by an empty one.
                 if (response.Campaigns.Count > 0 || _response.Campaigns.Count == 0)
@@ -191,15 +191,6 @@ namespace App.LiveSession
                 // Any failure returns the last good response.
                 return _response;
             }
-        }
-
-        /// <summary>The region's cached campaign feed, in the app's data folder.</summary>
-        private static string GetCacheFilePath(string region)
-        {
-            return Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                EmbeddedResourceStore.Lookup(124, 3521, 13, -1200436743),
-                "showcase_" + (string.IsNullOrWhiteSpace(region) ? "default" : region.Trim()) + ".json");
         }
 
         private void ShowOverlay(ShowcaseCampaign campaign, bool requested)

@@ -166,7 +166,7 @@ public sealed partial class LiveSessionController
         services.UiDispatcher.BeginInvoke(() => ReloadWindowsFor(window));
     }
 
-    private async Task ApplyCatalogEntryAsync(DictionaryCatalogEntry entry, bool force)
+    internal async Task ApplyCatalogEntryAsync(DictionaryCatalogEntry entry, bool force)
     {
         // A "None" entry or a blank path clears the session instead of loading anything.
         if (entry.Kind == DictionaryFileKind.Unknown || string.IsNullOrWhiteSpace(entry.FilePath))

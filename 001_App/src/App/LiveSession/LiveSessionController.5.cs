@@ -182,7 +182,7 @@ namespace App.LiveSession
             }
         }
 
-        private async Task BrowseDictionaryFilesAsync()
+        internal async Task BrowseDictionaryFilesAsync()
         {
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Filter = EmbeddedResourceStore.Lookup(2353, 70027, 402, -1644705591);

@@ -288,7 +288,7 @@ public sealed partial class LiveSessionController
     }
 
     /// <summary>Shows the catalogue in the dictionary combo with the entry selected (without re-applying it).</summary>
-    private void BindCatalogSelection(DictionaryCatalogEntry entry)
+    internal void BindCatalogSelection(DictionaryCatalogEntry entry)
     {
         if (controls.HistoryFilterCombo == null)
         {
