@@ -33,7 +33,11 @@ namespace App.Composition
         /// <summary>Where the Normal tier's package is fetched from (a zip); set from the settings.</summary>
         public string? PackageUrl { get; set; }
 
-        public string InstallDirectory => _installDirectory;
+        /// <summary>
+        /// The Turbo model's folder (under the runtime's folder): the binder builds the Turbo installer
+        /// (VoiceModelService) on it, so the registered installer and the default one share it.
+        /// </summary>
+        public string InstallDirectory => _defaultTurbo.TurboDirectory;
 
         /// <summary>The install folder while the helper program is there, else null.</summary>
         public string? ActiveInstallDirectory => IsInstalled ? _installDirectory : null;

@@ -39,6 +39,9 @@ public sealed partial class LiveSessionController2
     private Action<NormalizedRect>? _onQuickRoiRowSaveAfterDialog;
     private Func<bool>? _isPipelineBusyForQuickTranslate;
     private Func<Task>? _pipelineStartAsync;
+
+    /// <summary>Hands each new player window to the screen-text module (set by the binder).</summary>
+    internal Action<GamePlayerWindow>? GamePlayerCreated { get; set; }
     private Func<int, CancellationToken, Task<(bool Success, string ErrorMessage)>>?
         _pipelineStartPlayerPreviewOnlyAsync;
     private Func<int, CancellationToken, Task>? _pipelineHandoffAsync;
@@ -2005,6 +2008,7 @@ public sealed partial class LiveSessionController2
             // the window event instead of reading IsVisible there.
             _gameplayerWindow.IsVisibleChanged += (_, _) => _playerIsVisible = _gameplayerWindow?.IsVisible ?? false;
             _gameplayerWindow.Closed += OnGamePlayerClosed;
+            GamePlayerCreated?.Invoke(_gameplayerWindow);
         }
 
         _gameplayerWindow.SyncAudioControls(_subtitleOverlay.Ps5PlayerVolume, _subtitleOverlay.Ps5PlayerMuted);

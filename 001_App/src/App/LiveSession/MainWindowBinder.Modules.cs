@@ -37,8 +37,11 @@ internal static partial class MainWindowBinder
             Storage = window.Fetcher,
             GetProfile = bridge.GetGameIdentifier,
             GetApiKey = () => window.AiService?.FirstGeminiRawKey,
-            HasApiKey = () => window.AiService?.HasAnyCloudApiKey ?? false,
+            HasApiKey = bridge.IsWindowLoaded,
+            IsRoutingEnabled = bridge.IsLoadingSettings,
+            RefreshApiKeys = () => window.Catalog?.DesktopOverlay.SaveSettings(),
             ShowStatus = bridge.SetApiKeysStatus,
+            RoutingConfig = window.KeyPool,
         };
         window.AiService = new ApiKeysPage(window.Localization, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
     }
@@ -94,6 +97,9 @@ internal static partial class MainWindowBinder
             CreateScrollPanelView(window),
             window.UpdateTtsContextualVisibility,
             window.UpdateLanPinWatermark);
+        window.Catalog.DesktopOverlay.SetAudioOutputMode = mode => bridge.AudioOutputMode = mode;
+        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => window.ThemesToolbarPopupEnabledCheck.IsChecked = route;
+        window.Catalog.RoiAndMenu.GamePlayerCreated = new GamePlayerBindings { Window = window }.SubscribeGamePlayer;
     }
 
     /// <summary>Speech and voices: window.Translator (ServiceContainer, which builds TtsAndVoicePanel).</summary>
@@ -117,6 +123,7 @@ internal static partial class MainWindowBinder
             window.Validator.HandleEngineReset,
             bridge.SetStatus);
         window.Translator = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
+        window.Validator.OnDiagnostic += message => window.Catalog?.PipelineAndLogs.AppendMessage(message);
     }
 
     /// <summary>
@@ -142,17 +149,17 @@ internal static partial class MainWindowBinder
     {
         var bridge = new PipelineBridge { Window = window };
         var callbacks = new MainViewCallbacks(
-            Lookup(2742, 87151, 23, -1166313635),
-            window.ConfigPath,
+            Path.Combine(window.ConfigPath, Lookup(2742, 87151, 23, -1166313635)),
+            Path.Combine(window.ConfigPath, "settings_presets.json"),
             window.Fetcher,
             window.Validator,
             window.Notifier,
             window.Locator,
             bridge.GetActivePipeline,
             bridge.GetDictionaryCatalog,
-            () => startupArgument,
+            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
             bridge.GetSelectedDictionaryPath,
-            bridge.IsGamePlayerMinimized,
+            bridge.IsWindowLoaded,
             () => window.AiService?.IsAiSettingsDirty ?? false,
             bridge.IsWindowLoaded,
             voiceId => window.Translator?.Pipeline.IsDisabledVoice(voiceId) ?? false,
@@ -234,7 +241,12 @@ internal static partial class MainWindowBinder
             ShowLines = bridge.SetHiddenModuleIds,
             GetSelectedLines = bridge.GetHiddenModuleIds,
             GetSelectedIndex = () => window.Translator?.Pipeline.GetSelectedEngineIndex() ?? 0,
+            SetProgress = index => window.Translator?.Pipeline.SelectEngineIndex(index),
             GetInputText = () => window.Translator?.Pipeline.GetQualityTierName(),
+            ShowMessage = window.SelectVieNeuQualityTier,
+            GetFolderPath = () => bridge.AudioOutputMode,
+            CanPlay = () => window.ThemesToolbarPopupEnabledCheck?.IsChecked == true,
+            Navigate = providerId => window.AiService?.SelectProviderItem(providerId),
             GetPageName = () => window.AiService?.GetSidecarProviderPreference(),
             SaveTvLayouts = bridge.SaveLanSettings,
             LoadTvLayouts = bridge.LoadLanSettings,
@@ -273,6 +285,26 @@ internal static partial class MainWindowBinder
             GetTranslationService = window.GetTranslationService,
             DictionaryFolders = new DictionaryFolderSet(),
             SettingsProvider = () => window.Database,
+            GetEnabledTags = () => window.Profile?.BuildInstalledSlugSet(),
+            IsUpdateAvailable = SharedCallbacks.IsUnlockedAlt,
+            InstallUpdate = () => window.Updates?.ApplyDeferredRelease(),
+            GetSourceLabel = () => window.Catalog?.PipelineAndLogs.ActiveFrameSource?.SourceName ?? string.Empty,
+            PrepareSession = () => window.AiService?.ApplyToggleSettings(),
+            SaveSelection = () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            MarkGameActive = _ => window.RefreshActiveGameStudioRuntime(),
+            ResetStatistics = () => window.Catalog?.PipelineAndLogs.ClearLog(),
+            RefreshUi = window.UpdateContextualVisibility,
+            UpdateCaptureButtons = () => window.Catalog?.RoiAndMenu.RefreshDeviceInfo(),
+            OnSessionStopping = () => window.Catalog?.RoiAndMenu.CancelFullscreenTranslation(null),
+            RefreshEntitlements = () => _ = window.SendUsageHeartbeatSafeAsync(),
+            CanStartSession = () => window.Updates?.CheckEntitlementOrPrompt() ?? false,
+            IsOverlaySuppressed = () => window.Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? false,
+            ShowDesktopOverlay = () => window.Catalog?.DesktopOverlay.EnsureOverlayShown(),
+            ShowOutdatedTv = device => window.DownloadQueue?.ServerManager.TryConnectTv(device),
+            OnDictionarySelecting = window.SyncOverviewStyleEditorToGame,
+            CanApplyDictionary = bridge.IsWindowLoaded,
+            OnDictionaryApplied = () => window.SyncHostAfterGameContextChanged(false),
+            ImportOtherFile = file => window.Catalog?.PipelineAndLogs.AppendStatusMessage(file),
         };
     }
 
@@ -305,6 +337,20 @@ internal static partial class MainWindowBinder
             IsSignedInToPsn = bridge.IsWindowLoaded,
             IsOnline = () => window.IsActive,
             SyncEntitlementsAsync = bridge.RunOnboardingAsync,
+            GetReleaseNotes = () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            GetChannel = () => window.Catalog?.PipelineAndLogs.ActiveFrameSource?.SourceName,
+            HasStagedUpdate = window.CanShellPresentAutoUpdateModal,
+            RefreshCatalogAsync = window.StopAllPipelinesAndClearOverlaysForLockAsync,
+            ClearCatalogSelection = window.UpdateContextualVisibility,
+            ShowCatalogMessage = window.OpenExternalUrl,
+            SelectCatalogEntry = entry => window.Catalog?.PipelineAndLogs.BindCatalogSelection(entry),
+            ToggleDictionaryAsync = (entry, force) => window.Catalog?.PipelineAndLogs.ApplyCatalogEntryAsync(entry, force) ?? Task.CompletedTask,
+            ValidateDownloadUrl = bridge.ConfirmVersionChange,
+            IsLoading = bridge.ConfirmReset,
+            OpenCatalogFolder = bridge.SyncOverviewStyle,
+            SetCatalogBusy = window.SyncHostAfterGameContextChanged,
+            CancelDownload = window.RefreshActiveGameStudioRuntime,
+            PauseDownload = bridge.NotifyGameIdentifierChanged,
         };
     }
 
@@ -349,12 +395,7 @@ internal static partial class MainWindowBinder
         {
             return (false, string.Empty);
         }
-        if (live.IsAnyLiveStreamRunning)
-        {
-            return await live.StopAndReportAsync();
-        }
-        live.StartSession();
-        return (true, null);
+        return await live.StopAndReportAsync();
     }
 
     /// <summary>One menu translation of the whole screen (the TV remote's analyze request).</summary>

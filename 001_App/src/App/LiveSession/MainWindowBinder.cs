@@ -188,7 +188,7 @@ internal static partial class MainWindowBinder
             bridge.PickOpenFilePath,
             bridge.GetStreamProfile,
             bridge.ApplyStreamProfile,
-            bridge.RunRoiMenuTask,
+            () => window.Host?.Pairing.RefreshDiscoveryAsync() ?? Task.CompletedTask,
             bridge.ResolveSmartTvAccount);
         window.Host = new PageCoordinator(window.Localization, window.ImageCache, callbacks, controls);
 
@@ -801,6 +801,9 @@ internal static partial class MainWindowBinder
     private sealed class Ps5ModulesBridge
     {
         public MainWindow Window;
+
+        /// <summary>The saved speech output mode (PersistedUiSettings.TtsAudioOutputMode); no control shows it.</summary>
+        internal string AudioOutputMode = new PersistedUiSettings().TtsAudioOutputMode;
 
         internal ClientHub GetActiveLanServer()
         {

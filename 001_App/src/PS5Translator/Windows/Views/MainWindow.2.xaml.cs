@@ -314,7 +314,7 @@ public partial class MainWindow : Window
     private async void DiagnosePs5_Click(object sender, RoutedEventArgs e)
     {
         if (Updates?.CheckEntitlementOrPrompt() != true) return;
-        await (Host?.Pairing.RefreshDiscoveryAsync() ?? Task.CompletedTask);
+        await (Host?.Pairing.RunConnectFlowAsync() ?? Task.CompletedTask);
     }
 
     private void ClosePs5Diagnostic_Click(object sender, RoutedEventArgs e) => Host?.Pairing.HideStatusRows();

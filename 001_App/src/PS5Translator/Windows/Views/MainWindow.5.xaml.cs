@@ -271,6 +271,7 @@ namespace PS5Translator.Windows.Views
                 // A blank pairing value becomes null; any other value is trimmed.
                 string pairing = (string.IsNullOrWhiteSpace(ThemesToolbarValueBox.Text) ? null : ThemesToolbarValueBox.Text.Trim());
                 DownloadQueue?.ServerManager.StartServer(num2, pairing);
+                DownloadQueue?.TvSession.StartDiscovery();
             }
             else
             {

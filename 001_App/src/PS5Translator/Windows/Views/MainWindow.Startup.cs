@@ -35,7 +35,7 @@ namespace PS5Translator.Windows.Views
             ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), EmbeddedResourceStore.Lookup(124, 3521, 13, -1200436743));
             Resolver = new NativeOcrEngine(null, deferInit: true);
             Patcher = new CompositeDictionary();
-            Fetcher = new PronounResolver(Path.Combine(ConfigPath, "pronoun_guides"));
+            Fetcher = new PronounResolver(Path.Combine(ConfigPath, "pronoun_guides"), SetStatusAndLog, NotifyPronounGuideLearned);
             Scheduler = new TranslationMemoryStore(Path.Combine(ConfigPath, "translation_memory.db"));
             Converter = new ConversionService();
             gameRegistry = new GameRegistry();
@@ -48,8 +48,13 @@ namespace PS5Translator.Windows.Views
             Closing += OnClosing;
             Deactivated += OnWindowDeactivated;
             StateChanged += OnWindowStateChanged;
+            LocationChanged += OnPopupsCloseRequested;
+            IsVisibleChanged += OnThemeDependencyChanged;
             SourceInitialized += OnDarkTitleBarRequested;
-            DataObject.AddPastingHandler(this, OnPreviewPaste);
+            ThemesPage.VisualThemeSelected += PageThemes_VisualThemeSelected;
+            ThemesPage.ThemePackStatusReported += PageThemes_ThemePackStatusReported;
+            // The key boxes' paste: the module reads the box from the sender.
+            DataObject.AddPastingHandler(this, (sender, e) => OnPreviewPaste(e.Source, e));
             MainWindowBinder.InitializeWindow(this, startupArgument);
         }
 
