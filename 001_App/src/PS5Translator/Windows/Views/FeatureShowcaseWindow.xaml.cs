@@ -67,7 +67,7 @@ namespace PS5Translator.Windows.Views
         public static OverlayDecision ShowOverOwner(Window owner, ShowcaseCampaign campaign, bool initialDontShowAgain, string platform, Action onClosed)
         {
             var dlg = new FeatureShowcaseWindow(campaign, initialDontShowAgain);
-            AttachOwnerBounds(dlg, owner);
+            TvOutdatedDialogWindow.AttachOwnerBounds(dlg, owner, 640, 480);
 
             _openCount++;
             try
@@ -81,39 +81,6 @@ namespace PS5Translator.Windows.Views
             }
 
             return new OverlayDecision(dlg.DontShowAgain, dlg._triggeredVideoId, dlg._triggeredCtaAction);
-        }
-
-        private static void AttachOwnerBounds(FeatureShowcaseWindow dlg, Window? owner)
-        {
-            // With no owner, an unloaded owner or an owner of 100 px or less, the card is centred
-            // on screen at a fixed 640×480.
-            if (owner == null || !owner.IsLoaded || owner.ActualWidth <= 100 || owner.ActualHeight <= 100)
-            {
-                dlg.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                dlg.Width = 640;
-                dlg.Height = 480;
-                return;
-            }
-
-            // Otherwise the window covers the owner exactly, so the translucent backdrop dims it.
-            dlg.Owner = owner;
-            dlg.WindowStartupLocation = WindowStartupLocation.Manual;
-            try
-            {
-                // PointToScreen returns device pixels; dividing by the DPI scale gives WPF units.
-                var topLeft = owner.PointToScreen(new Point(0, 0));
-                var dpi = VisualTreeHelper.GetDpi(owner);
-                dlg.Left = topLeft.X / dpi.DpiScaleX;
-                dlg.Top = topLeft.Y / dpi.DpiScaleY;
-                dlg.Width = owner.ActualWidth;
-                dlg.Height = owner.ActualHeight;
-            }
-            catch
-            {
-                dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                dlg.Width = 640;
-                dlg.Height = 480;
-            }
         }
 
         private FrameworkElement BuildVideoRow(ShowcaseVideo video)

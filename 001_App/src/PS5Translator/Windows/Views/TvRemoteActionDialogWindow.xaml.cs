@@ -97,7 +97,7 @@ namespace PS5Translator.Windows.Views
         public static (bool, string) ShowAndroidPinPairing(Window owner, string deviceName, Func<string, Task<(bool, string)>> submitPinAsync)
         {
             var dlg = new TvRemoteActionDialogWindow(deviceName, submitPinAsync);
-            AttachOwnerBounds(dlg, owner);
+            TvOutdatedDialogWindow.AttachOwnerBounds(dlg, owner, 520, 420);
             dlg.ShowDialog();
             return dlg._pinResult;
         }
@@ -112,42 +112,9 @@ namespace PS5Translator.Windows.Views
             Func<IReadOnlyList<TvDevice>> loadSaved)
         {
             var dlg = new TvRemoteActionDialogWindow(discover, loadSaved);
-            AttachOwnerBounds(dlg, owner);
+            TvOutdatedDialogWindow.AttachOwnerBounds(dlg, owner, 520, 420);
             dlg.ShowDialog();
             return dlg._selection;
-        }
-
-        private static void AttachOwnerBounds(TvRemoteActionDialogWindow dlg, Window? owner)
-        {
-            // With no owner, an unloaded owner or an owner of 100 px or less, the dialog is
-            // centred on screen at a fixed 520×420.
-            if (owner == null || !owner.IsLoaded || owner.ActualWidth <= 100 || owner.ActualHeight <= 100)
-            {
-                dlg.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                dlg.Width = 520;
-                dlg.Height = 420;
-                return;
-            }
-
-            // Otherwise the dialog covers the owner exactly, so the translucent backdrop dims it.
-            dlg.Owner = owner;
-            dlg.WindowStartupLocation = WindowStartupLocation.Manual;
-            try
-            {
-                // PointToScreen returns device pixels; dividing by the DPI scale gives WPF units.
-                var topLeft = owner.PointToScreen(new Point(0, 0));
-                var dpi = VisualTreeHelper.GetDpi(owner);
-                dlg.Left = topLeft.X / dpi.DpiScaleX;
-                dlg.Top = topLeft.Y / dpi.DpiScaleY;
-                dlg.Width = owner.ActualWidth;
-                dlg.Height = owner.ActualHeight;
-            }
-            catch
-            {
-                dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                dlg.Width = 520;
-                dlg.Height = 420;
-            }
         }
 
         // ---------------- PIN pairing ----------------

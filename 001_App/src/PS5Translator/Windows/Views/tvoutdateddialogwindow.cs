@@ -70,15 +70,15 @@ namespace PS5Translator.Windows.Views
             return dlg.OpenTvInstallerAfterClose;
         }
 
-        private static void AttachOwnerBounds(TvOutdatedDialogWindow dlg, Window? owner)
+        internal static void AttachOwnerBounds(Window dlg, Window? owner, double fallbackWidth = 520, double fallbackHeight = 320)
         {
             // With no owner, an unloaded owner or an owner of 100 px or less, the dialog is
-            // centred on screen at a fixed 520×320.
+            // centred on screen at a fixed fallback size (520×320 unless given).
             if (owner == null || !owner.IsLoaded || owner.ActualWidth <= 100 || owner.ActualHeight <= 100)
             {
                 dlg.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                dlg.Width = 520;
-                dlg.Height = 320;
+                dlg.Width = fallbackWidth;
+                dlg.Height = fallbackHeight;
                 return;
             }
 
@@ -100,8 +100,8 @@ namespace PS5Translator.Windows.Views
             catch
             {
                 dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                dlg.Width = 520;
-                dlg.Height = 320;
+                dlg.Width = fallbackWidth;
+                dlg.Height = fallbackHeight;
             }
         }
 
