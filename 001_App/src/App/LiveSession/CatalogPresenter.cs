@@ -139,17 +139,17 @@ namespace App.LiveSession
 
         public void ReloadCatalog()
         {
-            _dictionaries.ResetSyncedSlugs();
+            _ = _context.InstallDictionaryAsync(null, false);
         }
 
         public void RemoveGameEntry(string gameId)
         {
-            _dictionaries.RecordSyncedSlug(gameId);
+            _dictionaries.ResetSyncedSlugs();
         }
 
         public async Task ClearSelectionAsync()
         {
-            _dictionaries.RecordSyncedSlug(_context.GetLatestVersion());
+            _dictionaries.ResetSyncedSlugs();
             _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
             await _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, true);
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2724, 86407, 104, -969337683), ModuleStatusTone.Info);
@@ -413,7 +413,7 @@ namespace App.LiveSession
             // Rescans first so the new file is in the catalog before a path is chosen and
             // installed. RefreshPackRows(null) then reuses the remote list already held, so the
             // row shows as installed without another fetch.
-            _dictionaries.ResetSyncedSlugs();
+            await _context.InstallDictionaryAsync(null, false);
             string pathToSelect = GameSyncCoordinator.PickSelectedPath(replacesActive, hadNoPrevious, previousSelectedPath, record.FilePath);
             await _context.InstallDictionaryAsync(pathToSelect, false);
             RefreshPackRows(null);

@@ -86,15 +86,15 @@ namespace PS5Translator.Windows.Views
         // Game identification (manual search and the auto-detect prompt): CatalogPresenter.
         private void ActiveGameHeader_Click(object sender, RoutedEventArgs e) => Profile?.RefreshIdentityPanel();
 
-        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => Profile?.RunCatalogUpdate(false);
+        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(ThemesToolbarTagBox.Text);
 
         private void ClearManualGame_Click(object sender, RoutedEventArgs e) => Profile?.ResetGameSelection();
 
-        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => Profile?.RunCatalogUpdate(true);
+        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(FilterBox.Text);
 
-        private void RejectAutoGame_Click(object sender, RoutedEventArgs e) => Profile?.SetPromptDismissed(Profile.PsnAutoSwitchEnabled, false);
+        private void RejectAutoGame_Click(object sender, RoutedEventArgs e) => Profile?.RunCatalogUpdate(true);
 
-        private void DismissGamePrompt_Click(object sender, RoutedEventArgs e) => Profile?.SetPromptDismissed(Profile.PsnAutoSwitchEnabled, true);
+        private void DismissGamePrompt_Click(object sender, RoutedEventArgs e) => Profile?.ReevaluatePrompt();
 
         private void AutoStyleByGameCheck_Changed(object sender, RoutedEventArgs e) => PrimaryView?.Coordinator.ApplyActiveGame();
 
@@ -166,7 +166,7 @@ namespace PS5Translator.Windows.Views
 
         private async void PsnPresenceCheckNow_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.ReconnectPresenceAsync();
+            if (Profile != null) await Profile.ConnectPresenceAsync();
         }
 
         private void PsnPresenceLogout_Click(object sender, RoutedEventArgs e) => Profile?.StopPsnPolling();
