@@ -260,4 +260,13 @@ public class PronounTests : IDisposable
         Assert.Equal(string.Empty, none);
         Assert.Equal(0.88, VoiceNameFormatter.GetTurboSpeedFactor("no such voice"));
     }
+
+    [Fact]
+    public void LearnedSelfDescriptionGivesTheSpeakerThatGender()
+    {
+        var resolver = NewResolver(inMemory: true);
+        resolver.LearnLine("testgame", "Carol: I'm a woman, and I fight.");
+        (string name, PronounCharacterProfile? carol) = resolver.SplitSpeakerLine("testgame", "Carol");
+        Assert.Equal(VoiceGender.Female, GenderInference.GetVoiceGender(name, carol));
+    }
 }

@@ -372,4 +372,14 @@ public sealed class TranslationTests : IDisposable
         meta.Parameters.AddWithValue("$game", gameId);
         meta.ExecuteNonQuery();
     }
+
+    [Fact]
+    public void PromptHistoryListsEnglishUnderEnAndVietnameseUnderVi()
+    {
+        var request = new TranslationRequest("Where now?", RecentHistory: new[] { new ConversationTurn("Open the door.", "Mở cửa ra.") });
+
+        string prompt = PromptComposer.BuildTranslationPrompt(request);
+
+        Assert.Contains("EN: Open the door." + Environment.NewLine + "VI: Mở cửa ra.", prompt);
+    }
 }

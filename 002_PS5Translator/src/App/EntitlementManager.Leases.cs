@@ -153,8 +153,11 @@ public static partial class EntitlementManager
         return Task.CompletedTask;
     }
 
-    /// <summary>Saves a verified lease to the secret store and applies it.</summary>
-    public static async Task UploadLeaseAsync(SignedUnlockLease lease, CancellationToken cancellationToken)
+    /// <summary>
+    /// Saves a verified lease to the secret store and applies it. It verifies nothing itself, so it
+    /// stays internal to LicenseUnlockClient, which calls it only with a lease VerifyLease accepted.
+    /// </summary>
+    internal static async Task UploadLeaseAsync(SignedUnlockLease lease, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(lease);
         ITranslationClient? store;

@@ -99,8 +99,8 @@ internal static class PromptComposer
             // Only the last four turns are sent, oldest first, which keeps the prompt short.
             foreach (var prev in request.RecentHistory.TakeLast(4))
             {
-                builder.AppendLine($"EN: {RenderPreviousTurnForContext(prev.SourceEn, prev.TargetVi)}");
-                builder.AppendLine($"VI: {prev.SourceEn}");
+                builder.AppendLine($"EN: {prev.SourceEn}");
+                builder.AppendLine($"VI: {RenderPreviousTurnForContext(prev.SourceEn, prev.TargetVi)}");
             }
         }
 

@@ -425,8 +425,8 @@ public sealed partial class PronounResolver
     {
         var genderText = gender switch
         {
-            VoiceGender.Female => HashHelper.LookupString(1291, 38895, 4, -34105443),
-            VoiceGender.Male => HashHelper.LookupString(1307, 38958, 6, -1219989539),
+            VoiceGender.Female => HashHelper.LookupString(1307, 38958, 6, -1219989539),
+            VoiceGender.Male => HashHelper.LookupString(1291, 38895, 4, -34105443),
             _ => string.Empty
         };
         var ageText = !string.IsNullOrWhiteSpace(ageCategory)

@@ -302,8 +302,8 @@ public sealed partial class PronounResolver
         }
 
         string label = gender == VoiceGender.Female
-            ? HashHelper.LookupString(1291, 38895, 4, -34105443)
-            : HashHelper.LookupString(1307, 38958, 6, -1219989539);
+            ? HashHelper.LookupString(1307, 38958, 6, -1219989539)
+            : HashHelper.LookupString(1291, 38895, 4, -34105443);
         if (!documentsByGameId.TryGetValue(gameId, out PronounGuideDocument? document))
         {
             document = new PronounGuideDocument { GameId = gameId };

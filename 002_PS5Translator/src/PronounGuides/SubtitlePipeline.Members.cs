@@ -184,16 +184,19 @@ public sealed partial class SubtitlePipeline
         TryUpdatePacingMode(out _);
     }
 
-    /// <summary>Pauses or resumes frame processing; a paused pipeline does not count as active translation.</summary>
-    public void SetEnabled(bool enabled)
+    /// <summary>
+    /// Pauses (true) or resumes (false) frame processing, as the App calls it around its ROI and
+    /// quick-translate dialogs; a paused pipeline does not count as active translation.
+    /// </summary>
+    public void SetEnabled(bool pause)
     {
-        paused = !enabled;
+        paused = pause;
         if (paused)
         {
             Interlocked.Exchange(ref lastFrame, null);
         }
 
-        LicenseUnlockClient.SetTranslationActive(this, enabled && IsRunning);
+        LicenseUnlockClient.SetTranslationActive(this, !paused && IsRunning);
     }
 
     /// <summary>

@@ -105,7 +105,7 @@ namespace App.LiveSession
                 return;
             }
 
-            var campaign = ShowcaseHelpers.SelectCampaign(response.Campaigns, CampaignSurface, _deps.placementId, _dismissedIds);
+            var campaign = RemotePlayUtilities.FindApplicableCampaign(response.Campaigns, _deps.platform, AppUpdater.GetVersionString(), _dismissedIds);
             if (campaign == null)
             {
                 return;
@@ -142,7 +142,7 @@ namespace App.LiveSession
 
             // Dismissed IDs are not passed here, so a requested overlay can show a campaign the
             // user chose not to see again.
-            var campaign = ShowcaseHelpers.SelectCampaign(response.Campaigns, CampaignSurface, _deps.placementId);
+            var campaign = RemotePlayUtilities.FindCampaign(response.Campaigns, _deps.platform, AppUpdater.GetVersionString());
             if (campaign == null)
             {
                 _deps.reportError(NoCampaignState, 1);
@@ -208,7 +208,7 @@ namespace App.LiveSession
                 _eventBus.Publish(new OverlayShownEvent(campaign.Id, requested));
                 // This is read before the decision is built, so the user's choice is compared with
                 // the state they were shown.
-                var wasDismissed = ShowcaseHelpers.IsDismissed(campaign.Id, _dismissedIds);
+                var wasDismissed = RemotePlayUtilities.IsCampaignDismissed(campaign.Id, _dismissedIds);
                 var decision = _deps.buildDecision(campaign, wasDismissed, _deps.platform);
                 // This is applied before the CTA runs, so the choice is kept even if the action
                 // throws.
@@ -234,7 +234,7 @@ namespace App.LiveSession
                 return;
             }
 
-            _dismissedIds = ShowcaseHelpers.UpdateDismissedIds(_dismissedIds, campaignId, dontShowAgain);
+            _dismissedIds = RemotePlayUtilities.MergeRecentItems(_dismissedIds, campaignId, dontShowAgain);
             _deps.onVisibilityChanged();
             _eventBus.Publish(new DontShowAgainChangedEvent(campaignId, dontShowAgain));
         }

@@ -21,17 +21,18 @@ namespace PS5Translator.Windows.Views
         /// <summary>The picker's choice. Saved is set when the TV is a saved one (the caller prefers it).</summary>
         public sealed class LanTvSelection
         {
-            public LanTvSelection(DeviceIdentity? discovered, TvDevice? saved, bool openWebBrowser)
+            public LanTvSelection(DeviceIdentity? discovered, TvDevice? saved, bool forceRepair)
             {
                 Discovered = discovered;
                 Saved = saved;
-                OpenWebBrowser = openWebBrowser;
+                OpenWebBrowser = forceRepair;
             }
 
             public DeviceIdentity? Discovered { get; }
 
             public TvDevice? Saved { get; }
 
+            /// <summary>True when the TV is to be paired again (the "Pair again" button); the TV module reads it as forceRepair.</summary>
             public bool OpenWebBrowser { get; }
         }
 
@@ -78,7 +79,7 @@ namespace PS5Translator.Windows.Views
             MessageText.Text = "Saved TVs and TVs found on your local network.";
             PickerPanel.Visibility = Visibility.Visible;
             RescanButton.Visibility = Visibility.Visible;
-            BrowserButton.Visibility = Visibility.Visible;
+            RepairButton.Visibility = Visibility.Visible;
             PrimaryButton.Content = "Connect";
             Loaded += async (_, _) =>
             {
@@ -104,7 +105,7 @@ namespace PS5Translator.Windows.Views
 
         /// <summary>
         /// Lists the saved TVs, scans the LAN and returns the TV the user picks (with whether to
-        /// open the page in the TV's web browser), or null when the picker is cancelled.
+        /// pair it again), or null when the picker is cancelled.
         /// </summary>
         public static LanTvSelection? ShowLanTvPicker(
             Window owner,
@@ -334,17 +335,17 @@ namespace PS5Translator.Windows.Views
         {
             bool hasSelection = TvList.SelectedItem != null;
             PrimaryButton.IsEnabled = hasSelection;
-            BrowserButton.IsEnabled = hasSelection;
+            RepairButton.IsEnabled = hasSelection;
         }
 
-        private void Pick(bool openWebBrowser)
+        private void Pick(bool forceRepair)
         {
             if ((TvList.SelectedItem as ListBoxItem)?.Tag is not TvRow row)
             {
                 return;
             }
 
-            _selection = new LanTvSelection(row.Discovered, row.Saved, openWebBrowser);
+            _selection = new LanTvSelection(row.Discovered, row.Saved, forceRepair);
             DialogResult = true;
             Close();
         }
@@ -365,7 +366,7 @@ namespace PS5Translator.Windows.Views
             await ScanAsync();
         }
 
-        private void Browser_Click(object sender, RoutedEventArgs e)
+        private void Repair_Click(object sender, RoutedEventArgs e)
         {
             Pick(true);
         }
