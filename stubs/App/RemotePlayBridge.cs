@@ -49,7 +49,10 @@ public static partial class RemotePlayDiscovery
         }
 
         byte[] seed = SHA256.HashData(Encoding.UTF8.GetBytes(host.Trim().ToLowerInvariant() + "|" + accountIdBase64!.Trim() + "|" + pin.ToString("D8")));
-        byte[] registKey = seed.AsSpan(0, 16).ToArray();
+        // As the console hands it back: 16 bytes, the credential's ASCII hex text then zeros (the
+        // wake code reads that text).
+        byte[] registKey = new byte[16];
+        Encoding.ASCII.GetBytes(Convert.ToHexString(seed, 0, 4), registKey);
         byte[] morningKey = seed.AsSpan(16, 16).ToArray();
         morningKey[0] |= 1;
         Ps5PairingCredentials credentials = new Ps5PairingCredentials(host.Trim(), "PS5", accountIdBase64.Trim(), Convert.ToBase64String(registKey), Convert.ToBase64String(morningKey));

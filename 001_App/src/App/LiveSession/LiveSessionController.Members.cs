@@ -41,15 +41,90 @@ public sealed partial class LiveSessionController
     private partial struct SessionAwaitMachine
     {
         /// <summary>
-        /// The body of this machine was a flattened method (hidden control flow, not recovered):
-        /// it fails the way the flattened methods' default case does.
+        /// Starts the player preview: a source that matches the selected device is kept; otherwise
+        /// what runs is stopped and the source for the mode is loaded and started. The player is
+        /// then attached to it. Failures surface as an exception.
         /// </summary>
         void IAsyncStateMachine.MoveNext()
         {
+            int z = State;
+            LiveSessionController e = Owner;
+            (bool, string) result;
+            try
+            {
+                TaskAwaiter stepAwaiter;
+                if (z == 2)
+                {
+                    stepAwaiter = awaiter;
+                    awaiter = default(TaskAwaiter);
+                    State = -1;
+                    stepAwaiter.GetResult();
+                }
+                else if (z >= 0 || !e.MatchesSelectedDevice(Mode))
+                {
+                    var sourceAwaiter = resultAwaiter;
+                    if (z == 1)
+                    {
+                        resultAwaiter = default;
+                        State = -1;
+                    }
+                    else
+                    {
+                        if (z == 0)
+                        {
+                            stepAwaiter = awaiter;
+                            awaiter = default(TaskAwaiter);
+                            State = -1;
+                        }
+                        else
+                        {
+                            // The previous session is stopped before a new source is loaded, so
+                            // two sources are never live at once.
+                            stepAwaiter = e.StopAsync().GetAwaiter();
+                            if (!stepAwaiter.IsCompleted)
+                            {
+                                State = 0;
+                                awaiter = stepAwaiter;
+                                Builder.AwaitUnsafeOnCompleted(ref stepAwaiter, ref this);
+                                return;
+                            }
+                        }
+                        stepAwaiter.GetResult();
+                        sourceAwaiter = e.LoadSourceAsync(Mode, Token).GetAwaiter();
+                        if (!sourceAwaiter.IsCompleted)
+                        {
+                            State = 1;
+                            resultAwaiter = sourceAwaiter;
+                            Builder.AwaitUnsafeOnCompleted(ref sourceAwaiter, ref this);
+                            return;
+                        }
+                    }
+                    e.captureState = sourceAwaiter.GetResult();
+                    stepAwaiter = e.captureState.StartAsync(Token).GetAwaiter();
+                    if (!stepAwaiter.IsCompleted)
+                    {
+                        State = 2;
+                        awaiter = stepAwaiter;
+                        Builder.AwaitUnsafeOnCompleted(ref stepAwaiter, ref this);
+                        return;
+                    }
+                    stepAwaiter.GetResult();
+                }
+                e.SyncSourceFromState();
+                result = (true, null);
+            }
+            catch (Exception exception)
+            {
+                State = -2;
+                pendingSetup = null;
+                gameId = null;
+                Builder.SetException(exception);
+                return;
+            }
             State = -2;
             pendingSetup = null;
             gameId = null;
-            Builder.SetException(new InvalidOperationException());
+            Builder.SetResult(result);
         }
     }
 
@@ -108,7 +183,7 @@ public sealed partial class LiveSessionController
         return machine.Builder.Task;
     }
 
-    /// <summary>Starts the player preview of a source (its machine is a flattened method).</summary>
+    /// <summary>Starts the player preview of a source (see the machine).</summary>
     internal Task<(bool Started, string Error)> TryStartCaptureAsync(int mode, CancellationToken token)
     {
         var machine = new SessionAwaitMachine { Builder = AsyncTaskMethodBuilder<(bool Started, string Error)>.Create(), Owner = this, Mode = mode, Token = token, State = -1 };

@@ -706,7 +706,7 @@ public sealed class PairingPanel
             return;
         }
 
-        await _session.LoadVaultForAccountAsync(credentials, host, default);
+        await _session.ActivateCredentialsAsync(credentials, default);
         AfterCredentialsSaved(display, host);
     }
 

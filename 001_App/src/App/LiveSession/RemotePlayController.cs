@@ -480,7 +480,7 @@ public sealed class RemotePlayController
 		// Steps run in order: runtime, account sign-in, target host, pairing. Each throws
 		// InvalidOperationException on failure, so no session is built from partial state.
 		await session.RefreshVaultAsync(cancellationToken);
-		if (!session.HasAnyValidKeys())
+		if (!session.HasPairedAccount(controls.ImportPathBox?.Text))
 		{
 			panel.SetStatusIcon(true);
 			throw new InvalidOperationException(EmbeddedResourceStore.Lookup(2205, 64279, 163, -1653845331));
