@@ -24,12 +24,12 @@ internal static partial class MainWindowBinder
             window.DownloadText, window.ThemesEffectListPanel, window.ErrorDot, window.QueueText,
             window.ThemesEffectDetailCombo, window.ThemesEffectDetailPanel, window.HistoryText, window.DownloadBorder,
             window.HistoryTitle, window.HistoryDate, window.ThemesEffectFooterPanel, window.ThemesToolbarSearchBox,
-            window.NotifyText, window.FilterList, window.ThemesToolbarItemsPanel, window.NotifyTitle,
+            window.NotifyText, window.ThemesToolbarPopupFooterListB, window.ThemesToolbarItemsPanel, window.NotifyTitle,
             window.ThemesToolbarUrlBox, window.FilterLabel, window.ThemesToolbarPopupFooterCombo,
             window.ThemesToolbarPopupFooterComboB, window.ThemesToolbarPopupFooterComboD,
             window.ThemesToolbarFilterBox, window.ResultText, window.ThemesToolbarPopupFooterBox,
             window.ThemesEffectNameText, window.ThemesToolbarPopupFooterItems, window.ThemesToolbarFooterPanel,
-            window.ThemesToolbarPopupFooterFieldC, window.ThemesEffectInfoText, window.ThemesToolbarPopupList,
+            window.ThemesToolbarPopupFooterFieldC, window.ThemesEffectInfoText, window.ThemesToolbarPopupFooterListC,
             window.ThemesEffectTagText, window.ThemesToolbarPopupFooterComboE, window.ThemesEffectStateText,
             window.ThemesEffectFooterText, window.StatusRun, window.FilterEnabledCheck,
             window.ThemesToolbarPopupFooterFieldD, window.ThemesToolbarPopupFooterFieldE);
@@ -124,16 +124,16 @@ internal static partial class MainWindowBinder
     private static ChoicePanelView CreateChoicePanelView(MainWindow window)
     {
         return new ChoicePanelView(
-            window.ThemesToolbarPopupFooterBorder, window.ThemesTailTextY, window.ThemesToolbarPopupFooterBorderB,
-            window.ThemesTailTextZ, window.ThemesToolbarPopupFooterBorderC, window.ThemesTailTextAa,
-            window.ThemesToolbarPopupFooterRadioF, window.ThemesToolbarPopupFooterRadioG, window.ThemesTailRadioA,
-            window.ThemesTailRadioB, window.SidebarConnectionRadio, window.ThemesToolbarPopupFooterStackI,
-            window.ThemesToolbarPopupFooterBorderD, window.ThemesToolbarPopupFooterBorderE,
-            window.ThemesToolbarPopupFooterBorderF, window.ThemesToolbarPopupFooterBorderG,
-            window.ThemesToolbarPopupFooterStackJ, window.ThemesToolbarPopupOkButton,
-            window.ThemesToolbarPopupCancelButton, window.ThemesTailTextAb, window.ThemesToolbarPopupSaveButton,
-            window.ThemesToolbarPopupLoadButton, window.ThemesTailTextAc, window.ThemesToolbarPopupAddButton,
-            window.ThemesToolbarPopupRemoveButton, window.ThemesTailTextAd, window.ThemesTailTextAe,
+            window.DownloadBorder, window.DownloadText, window.QueueBorder,
+            window.QueueText, window.HistoryBorder, window.HistoryText,
+            window.ThemesToolbarPopupFooterRadioA, window.ThemesToolbarPopupFooterRadioB, window.ThemesToolbarPopupFooterRadioC,
+            window.ThemesToolbarPopupFooterRadioD, window.ThemesToolbarPopupFooterRadioE, window.ThemesToolbarPopupFooterStackH,
+            window.ThemesToolbarPopupFooterBorderC, window.ThemesToolbarPopupFooterBorderE,
+            window.ThemesToolbarPopupFooterBorderG, window.ThemesToolbarPopupFooterBorderI,
+            window.ThemesToolbarPopupFooterStackI, window.ThemesToolbarPopupFooterButtonG,
+            window.ThemesToolbarPopupFooterButtonH, window.ThemesToolbarPopupFooterLabelL, window.ThemesToolbarPopupFooterButtonI,
+            window.ThemesToolbarPopupFooterButtonJ, window.ThemesToolbarPopupFooterTextL, window.ThemesToolbarPopupFooterButtonK,
+            window.ThemesToolbarPopupFooterButtonL, window.ThemesToolbarPopupFooterLabelM, window.ThemesTailTextAe,
             window.ThemesTailTextAf, window.ThemesTailTextAg);
     }
 
@@ -144,11 +144,11 @@ internal static partial class MainWindowBinder
             window.JumpModelsButton, window.ThemesToolbarPopupFooterButton, window.ThemesToolbarPopupFooterSubmit,
             window.ThemesToolbarPopupFooterCancel, window.ThemesScroller, window.ThemesToolbarScroller,
             window.ThemesToolbarPopupFooterScroller, window.ThemesToolbarPopupFooterScrollerB,
-            window.ThemesTailScroller, window.LanguageCombo, window.RegionRadioJp, window.RegionRadioUs,
-            window.ThemesToolbarHeaderGrid, window.ThemesTailIconE, window.ThemesToolbarPopupFooterBorderH,
-            window.ThemesToolbarPopupFooterBorderI, window.ThemesTailTextAh, window.ThemesTailPanelE,
-            window.ThemesTailIconF, window.ThemesTailTextAi, window.ThemesTailTextAj, window.ThemesTailTextAk,
-            window.ThemesToolbarPopupFooterButtonB, window.ThemesTailTextAl, window.ThemesTailIconG);
+            window.ThemesTailScroller, window.PlayModeCombo, window.RegionRadioJp, window.SmartTvRadio,
+            window.ThemesTailGrid, window.ThemesTailIconF, window.ThemesTailBorderC,
+            window.ThemesTailBorderD, window.ThemesTailTextAk, window.ThemesTailPanelL,
+            window.ThemesTailIconG, window.ThemesTailTextAl, window.ThemesTailTextAm, window.ThemesTailTextAn,
+            window.ThemesTailButtonQ, window.ThemesTailTextAo, window.ThemesTailIconH);
     }
 
     private static ProviderSettingsControls CreateProviderSettingsControls(MainWindow window)
