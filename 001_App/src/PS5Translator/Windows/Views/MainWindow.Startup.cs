@@ -96,7 +96,7 @@ namespace PS5Translator.Windows.Views
 
         private void DismissGamePrompt_Click(object sender, RoutedEventArgs e) => Profile?.ReevaluatePrompt();
 
-        private void AutoStyleByGameCheck_Changed(object sender, RoutedEventArgs e) => PrimaryView?.Coordinator.ApplyActiveGame();
+        private void AutoStyleByGameCheck_Changed(object sender, RoutedEventArgs e) => Profile?.OnPresenceToggleChanged(sender);
 
         private void ManualGameInputBox_TextChanged(object sender, TextChangedEventArgs e)
             => Profile?.RefreshAutocomplete((TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
@@ -160,7 +160,7 @@ namespace PS5Translator.Windows.Views
         private void ShareCommunitySource_Changed(object sender, RoutedEventArgs e) => Profile?.OnCommunitySourcesToggled();
 
         // PSN presence: CatalogPresenter.
-        private void PsnPresenceAutoSwitch_Changed(object sender, RoutedEventArgs e) => Profile?.OnPresenceToggleChanged(sender);
+        private void PsnPresenceAutoSwitch_Changed(object sender, RoutedEventArgs e) => Profile?.OnRemotePlayToggled();
 
         private void PsnPresenceLogin_Click(object sender, RoutedEventArgs e) => Profile?.ShowPsnSignInModal();
 
@@ -169,11 +169,14 @@ namespace PS5Translator.Windows.Views
             if (Profile != null) await Profile.ConnectPresenceAsync();
         }
 
-        private void PsnPresenceLogout_Click(object sender, RoutedEventArgs e) => Profile?.StopPsnPolling();
+        private async void PsnPresenceLogout_Click(object sender, RoutedEventArgs e)
+        {
+            if (Profile != null) await Profile.ReconnectPresenceAsync();
+        }
 
         private async void PsnResetBoth_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.ResetRemotePlayAsync();
+            if (Profile != null) await Profile.SyncPsnAccountAsync();
         }
 
         // Self-update: UpdateManager.
