@@ -23,6 +23,10 @@ public class LanServerTests
     private static string DiagnosticTextKey => HashHelper.LookupString(713, 21696, 7, -912238447);
     private static string AndroidOs => HashHelper.LookupString(3626, 94094, 7, -1443291769);
     private static string StateEvent => HashHelper.LookupString(1081, 34168, 5, -1503329567);
+    private static string SamsungOs => HashHelper.LookupString(3629, 94119, 5, -2110347799);
+    // The built-in page the hub serves when no page is embedded, and the status of a refused PIN.
+    private static string BuiltInPage => HashHelper.LookupString(5264, 120287, 56, -1140394681);
+    private static string PinRefused => HashHelper.LookupString(5293, 120599, 13, -1361870701);
 
     private static ClientHub StartHub(string pin = null)
     {
@@ -32,7 +36,10 @@ public class LanServerTests
     }
 
     // One raw HTTP/1.1 exchange on 127.0.0.1; returns everything the server sent before closing.
-    private static async Task<string> HttpAsync(int port, string method, string target, string body = null)
+    private static async Task<string> HttpAsync(int port, string method, string target, string body = null) =>
+        Encoding.UTF8.GetString(await HttpBytesAsync(port, method, target, body));
+
+    private static async Task<byte[]> HttpBytesAsync(int port, string method, string target, string body = null)
     {
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, port);
@@ -44,7 +51,21 @@ public class LanServerTests
         using var ms = new MemoryStream();
         using var cts = new CancellationTokenSource(4000);
         await stream.CopyToAsync(ms, cts.Token);
-        return Encoding.UTF8.GetString(ms.ToArray());
+        return ms.ToArray();
+    }
+
+    // The status of a response (its status line between the version and the line end) and its body
+    // (the bytes after the header's closing line), as SendResponseAsync writes them.
+    private static string Status(string response)
+    {
+        var start = HashHelper.LookupString(5354, 122028, 9, -945721095).Length;
+        return response[start..response.IndexOf(HashHelper.LookupString(778, 23316, 2, -1256814443), start, StringComparison.Ordinal)];
+    }
+
+    private static byte[] Body(byte[] response)
+    {
+        var end = Encoding.ASCII.GetBytes(HashHelper.LookupString(805, 25353, 21, -301405375));
+        return response[(response.AsSpan().IndexOf(end) + end.Length)..];
     }
 
     private static async Task<string> ReadUntilAsync(NetworkStream stream, StringBuilder seen, string marker)
@@ -67,17 +88,17 @@ public class LanServerTests
         Assert.True(hub.IsRunning);
         Assert.NotEqual(0, hub.Port);
 
-        var page = await HttpAsync(hub.Port, "GET", "/");
-        Assert.Contains("200 OK", page);
-        Assert.Contains("text/html", page);
+        var page = await HttpBytesAsync(hub.Port, "GET", "/");
+        Assert.Equal("200 OK", Status(Encoding.UTF8.GetString(page)));
+        Assert.Equal(BuiltInPage, Encoding.UTF8.GetString(Body(page)));
 
         var state = await HttpAsync(hub.Port, "GET", "/state.json");
         Assert.Contains("\"app\":\"PS5 Translator\"", state);
         Assert.Contains("\"transport\":\"http\"", state);
 
-        var id = await hub.EnqueueAudioClip(new byte[] { 1, 2, 3 }, "audio/mpeg", "xin chào", false);
-        var clip = await HttpAsync(hub.Port, "GET", $"/stream/audio/{id}.mp3");
-        Assert.Contains("audio/mpeg", clip);
+        var mp3 = new byte[] { 0xFF, 0xFB, 0x90, 0x00, 0x80, 0x0D, 0x0A };
+        var id = await hub.EnqueueAudioClip(mp3, "audio/mpeg", "xin chào", false);
+        Assert.Equal(mp3, Body(await HttpBytesAsync(hub.Port, "GET", $"/stream/audio/{id}.mp3")));
         Assert.Contains("Audio clip not found", await HttpAsync(hub.Port, "GET", $"/stream/audio/{id + 99}.mp3"));
 
         await hub.StopAsync();
@@ -109,7 +130,7 @@ public class LanServerTests
     }
 
     [Fact]
-    public async Task ClientHub_PinGate_RejectsWrongPinWith403()
+    public async Task ClientHub_PinGate_RefusesMissingOrWrongPin()
     {
         await using var hub = StartHub("4321");
 
@@ -117,9 +138,8 @@ public class LanServerTests
         var wrong = await HttpAsync(hub.Port, "GET", $"/state.json?{PinQueryKey}=1111");
         var right = await HttpAsync(hub.Port, "GET", $"/state.json?{PinQueryKey}=4321");
 
-        Assert.Contains("Invalid or missing PIN.", missing);
-        Assert.Contains("Invalid or missing PIN.", wrong);
-        Assert.DoesNotContain("PS5 Translator", wrong);
+        Assert.Equal((PinRefused, PinRefused, "200 OK"), (Status(missing), Status(wrong), Status(right)));
+        Assert.EndsWith("Invalid or missing PIN.", wrong);
         Assert.Contains("\"app\":\"PS5 Translator\"", right);
     }
 
@@ -214,7 +234,7 @@ public class LanServerTests
     }
 
     [Fact]
-    public async Task TvPairingService_UnknownTvNoSessionAndScanOfConfiguredHostsOnly()
+    public async Task TvPairingService_UnknownTvAndNoSession()
     {
         var vault = new SavedTvStore(new MemorySecrets());
         var service = new TvPairingService(new HttpClient(), vault);
@@ -229,15 +249,35 @@ public class LanServerTests
         // The pairing tunnel does not open: no session is kept, so a code cannot be sent.
         Assert.False((await service.RestoreSessionAsync(tv.Id)).Item1);
         Assert.True((await service.RenewCertificateAsync("1234", 8787)).NeedsAndroidPinPairing);
+    }
 
-        // The scan probes only the configured hosts and lists at most one TV per address (what
-        // answers on 127.0.0.1 depends on the machine).
+    [Fact]
+    public async Task TvPairingService_ScanFindsSamsungTvOnConfiguredHost()
+    {
+        // A Samsung TV answers its device description on its REST port (8001, fixed by the code).
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:8001/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch { return; }
+                var json = context.Request.Url!.AbsolutePath == "/api/v2/" ? "{\"device\":{\"name\":\"Living Room TV\",\"wifiMac\":\"a4-30-7a-01-02-03\",\"id\":\"uuid:tv-1\"}}" : "{}";
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json));
+                context.Response.Close();
+            }
+        });
+        var service = new TvPairingService(new HttpClient(), new SavedTvStore(new MemorySecrets()));
+
+        // The scan probes only the configured hosts and lists one TV per address.
         DeviceDiscovery.ScanHosts = new[] { "127.0.0.1", " 127.0.0.1 " };
         try
         {
-            var found = await service.ScanDevicesAsync();
-            Assert.True(found.Count <= 1);
-            Assert.All(found, d => Assert.Equal("127.0.0.1", d.Ip));
+            var tv = Assert.Single(await service.ScanDevicesAsync());
+            Assert.Equal(("127.0.0.1", SamsungOs, "Living Room TV", "A4:30:7A:01:02:03", "uuid:tv-1"), (tv.Ip, tv.Platform, tv.FriendlyName, tv.MacAddress, tv.HardwareUid));
         }
         finally
         {

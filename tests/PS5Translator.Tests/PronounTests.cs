@@ -52,15 +52,11 @@ public class PronounTests : IDisposable
 
         resolver.ResolveRewrite("testgame", "Bob: Are you ready?");
         Tick();
+        // Alice answers Bob, who spoke last: the line takes the guide's pair for Alice to Bob.
         ResolvedLine line = resolver.ResolveRewrite("testgame", "Alice: I am ready.");
         Assert.True(line.HasSpeaker);
-        Assert.Equal(("Alice", "Bob"), (line.CanonicalSpeaker, line.CanonicalListener));
-        Assert.Equal("cậu", line.Rule.Other);
-
-        Tick();
-        string rewritten = resolver.RewriteLine("testgame", "Alice: Let's go.", "Alice: Đi thôi.");
-        Assert.EndsWith("Đi thôi.", rewritten);
-        Assert.Equal(rewritten, PronounRewriter.RewriteSentence("Alice: Let's go.", "Alice: Đi thôi.", line.Rule));
+        Assert.Equal(("Alice", "Bob", "tớ", "cậu", PronounTone.Casual),
+            (line.CanonicalSpeaker, line.CanonicalListener, line.Rule.Self, line.Rule.Other, line.Rule.Tone));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using App.Media;
 using DictionaryCatalog;
 using PronounGuides;
 using PS5Translator.Core.Abstractions;
+using PS5Translator.Core.Input;
 using PS5Translator.Core.Modules.LiveSession;
 using PS5Translator.Core.RemotePlay;
 using RemotePlay.Sessions;
@@ -176,6 +177,20 @@ public partial class RemotePlayTests
         gate.TryAccept(false);
         now += System.Diagnostics.Stopwatch.Frequency;
         Assert.True(gate.TryAccept(true));
+    }
+
+    [Fact]
+    public void HotkeySpecsParseModifiersRefuseABareLetterAndKeepAClearedSpec()
+    {
+        Assert.True(HotkeyBinding.TryParse(" ctrl + shift + keya ", out var binding, out _));
+        Assert.Equal("Control+Shift+A", binding!.ToCanonicalString());
+
+        Assert.False(HotkeyBinding.TryParse("A", out binding, out var error));
+        Assert.Null(binding);
+        Assert.Contains("requires at least one modifier", error);
+
+        // A cleared hotkey stays cleared; a spec never saved or not parseable takes the default.
+        Assert.Equal(("", "F2", "F2"), (HotkeyBinding.NormalizePersistedSpec(" ", "F2"), HotkeyBinding.NormalizePersistedSpec(null, "F2"), HotkeyBinding.NormalizePersistedSpec("Ctrl+Nope", "F2")));
     }
 
     [Fact]

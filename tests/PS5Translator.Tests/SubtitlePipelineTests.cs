@@ -170,6 +170,25 @@ public class SubtitlePipelineTests
     }
 
     [Fact]
+    public void LiveLog_IgnoresEmptyLinesAndRotationKeepsTheNewestLine()
+    {
+        var dir = Directory.CreateTempSubdirectory("ps5t-log-").FullName;
+        var path = Path.Combine(dir, "live.log");
+        var old = new string('a', 1020) + Environment.NewLine;
+        using (var log = new RollingFileLogger(path, maxBytes: 1024, flushThresholdChars: 1))
+        {
+            log.WriteLine("");
+            Assert.False(File.Exists(path));
+            log.WriteLine(old.TrimEnd());
+            log.WriteLine("newest line");
+        }
+
+        Assert.Equal("newest line" + Environment.NewLine, File.ReadAllText(path));
+        Assert.Equal(old, File.ReadAllText(Directory.GetFiles(dir).Single(f => f != path)));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public void PacingOverride_ReportsEffectiveModeAndDismissReturnsToAdaptive()
     {
         var pipeline = new SubtitlePipeline(new TestFrameSource(MakeGameFrame(), 640, 360), new TestOcr(), null, null, Translator(new()));

@@ -24,13 +24,16 @@ public sealed class TranslationTests : IDisposable
 
     /// <summary>
     /// A chat-completion server on 127.0.0.1 that answers each request with the next reply in the
-    /// list (status, extra header, body) and records the Authorization headers it saw.
+    /// list (status, extra header, body) and records the Authorization headers it saw. A null body
+    /// answers from the text received: the translations (Lines) of the known lines the user message
+    /// holds, in their order, one as a string and several as a JSON array; none is a 400.
     /// </summary>
     private sealed class ChatServer : IDisposable
     {
         private readonly HttpListener listener;
         private readonly Queue<(int Status, string? RetryAfter, string Body)> replies;
         public List<string> AuthHeaders { get; } = new();
+        public Dictionary<string, string> Lines { get; } = new();
         public string Endpoint { get; }
 
         public ChatServer(params (int Status, string? RetryAfter, string Body)[] replies)
@@ -51,9 +54,10 @@ public sealed class TranslationTests : IDisposable
                 HttpListenerContext context;
                 try { context = await listener.GetContextAsync(); }
                 catch { return; }
+                string received;
                 using (var reader = new StreamReader(context.Request.InputStream))
                 {
-                    await reader.ReadToEndAsync();
+                    received = await reader.ReadToEndAsync();
                 }
 
                 lock (AuthHeaders)
@@ -62,6 +66,14 @@ public sealed class TranslationTests : IDisposable
                 }
 
                 var (status, retryAfter, body) = replies.Count > 0 ? replies.Dequeue() : (500, null, "{}");
+                if (body == null)
+                {
+                    string user = System.Text.Json.Nodes.JsonNode.Parse(received)!["messages"]!.AsArray().Last()!["content"]!.GetValue<string>();
+                    var found = Lines.Where(l => user.Contains(l.Key)).OrderBy(l => user.IndexOf(l.Key)).Select(l => l.Value).ToList();
+                    status = found.Count == 0 ? 400 : status;
+                    body = Reply(found.Count == 1 ? found[0] : System.Text.Json.JsonSerializer.Serialize(found));
+                }
+
                 context.Response.StatusCode = status;
                 if (retryAfter != null)
                 {
@@ -95,7 +107,7 @@ public sealed class TranslationTests : IDisposable
     [Fact]
     public async Task TranslateAsync_SendsLineToChatProviderAndReturnsItsTranslation()
     {
-        using var server = new ChatServer((200, null, ChatServer.Reply("Mở cánh cửa phía bắc đi.")));
+        using var server = new ChatServer((200, null, null)) { Lines = { ["Open the north door now."] = "Mở cánh cửa phía bắc đi." } };
         var service = CreateService(server, null, "key-one");
 
         var result = await service.TranslateAsync(new TranslationRequest("Open the north door now."));
@@ -110,7 +122,7 @@ public sealed class TranslationTests : IDisposable
     [Fact]
     public async Task TranslateBatchAsync_KeepsInputOrderFromOneProviderCall()
     {
-        using var server = new ChatServer((200, null, ChatServer.Reply("[\"Bắt đầu\", \"Tiếp tục trò chơi\"]")));
+        using var server = new ChatServer((200, null, null)) { Lines = { ["Continue the game"] = "Tiếp tục trò chơi", ["Start"] = "Bắt đầu" } };
         var service = CreateService(server, null, "key-one");
 
         var results = await service.TranslateBatchAsync(new[] { "Start", "Continue the game" });
@@ -125,7 +137,7 @@ public sealed class TranslationTests : IDisposable
     {
         using (var server = new ChatServer(
             (401, null, "{\"error\":\"invalid key\"}"),
-            (200, null, ChatServer.Reply("Chúng ta phải đi ngay bây giờ."))))
+            (200, null, null)) { Lines = { ["We have to leave right now."] = "Chúng ta phải đi ngay bây giờ." } })
         {
             var service = CreateService(server, null, "bad-key", "good-key");
 
@@ -183,6 +195,63 @@ public sealed class TranslationTests : IDisposable
         Assert.True(found);
         Assert.Equal("Mở cửa phía bắc.", translation);
         Assert.Empty(server.AuthHeaders);
+    }
+
+    [Fact]
+    public async Task TranslateAsync_AnswersDictionaryHitWithoutProviderRequest()
+    {
+        string path = Path.Combine(folder, "testgame.db");
+        CreateReaderDictionary(path, "testgame", ("Open the north door.", "Mở cửa phía bắc."));
+        using var dictionary = new PS5Translator.Core.Caching.CompositeDictionary();
+        dictionary.OpenSqlite(path, folder);
+        using var server = new ChatServer((200, null, null)) { Lines = { ["Open the north door."] = "Hãy mở cửa bắc." } };
+        var service = CreateService(server, dictionary, "unused-key");
+
+        var result = await service.TranslateAsync(new TranslationRequest("Open the north door.", "testgame"));
+
+        Assert.Equal(("Mở cửa phía bắc.", "dictionary"), (result.TranslatedText, result.SourceTier));
+        Assert.Empty(server.AuthHeaders);
+    }
+
+    [Fact]
+    public void DictionaryFile_LoadReport_CountsValidLinesAndReportsBadOnes()
+    {
+        string path = Path.Combine(folder, "glossary.jsonl");
+        File.WriteAllLines(path, new[]
+        {
+            "{\"en\":\"Save\",\"vi\":\"Lưu\"}",
+            "{\"en\":\"Save\",\"vi\":\"Ghi\"}",
+            "{\"en\":\"Load\",",
+            "",
+            "{\"en\":\"Quit\"}",
+        });
+
+        var report = DictionaryFile.LoadReport(path);
+
+        Assert.False(report.IsValid);
+        Assert.Equal((4, 2, 1), (report.TotalNonEmptyLines, report.ValidEntries, report.AmbiguousExactKeys));
+        Assert.Equal(new[] { 3, 5 }, report.Errors.Select(e => e.LineNumber));
+        Assert.Equal("Missing required field 'vi'.", report.Errors[1].Message);
+    }
+
+    [Fact]
+    public void CompositeDictionary_LooksUpLoadedGlossary_FoundAmbiguousOrNotFound()
+    {
+        string path = Path.Combine(folder, "glossary.jsonl");
+        File.WriteAllLines(path, new[]
+        {
+            "{\"en\":\"Open the gate.\",\"vi\":\"Mở cổng.\"}",
+            "{\"en\":\"Save\",\"vi\":\"Lưu\"}",
+            "{\"en\":\"Save\",\"vi\":\"Ghi\"}",
+        });
+        using var dictionary = new PS5Translator.Core.Caching.CompositeDictionary();
+
+        Assert.Equal(3, dictionary.MemoryMatchCount(path));
+
+        var found = dictionary.Lookup("open the gate");
+        Assert.Equal((DictionaryLookupStatus.Found, "Mở cổng."), (found.Status, found.Translation));
+        Assert.Equal(DictionaryLookupStatus.Ambiguous, dictionary.Lookup("Save").Status);
+        Assert.Equal(DictionaryLookupStatus.NotFound, dictionary.Lookup("Close the window.").Status);
     }
 
     [Fact]
