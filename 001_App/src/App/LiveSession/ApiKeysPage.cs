@@ -89,6 +89,9 @@ public sealed partial class ApiKeysPage
             _controls.KeyListItems.ItemsSource = _primaryKeys;
         if (_controls.TertiaryKeyListItems != null)
             _controls.TertiaryKeyListItems.ItemsSource = _tertiaryKeys;
+        // A stored key list change is routed into the key pool at once, so a new key is used
+        // without a restart.
+        _eventBus.Publish<ApiKeyCountChanged>(_ => LaunchRouting());
     }
 
     public string CachedPrimaryGeminiKey => _cachedPrimaryGeminiKey;

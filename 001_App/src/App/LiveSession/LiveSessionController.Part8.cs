@@ -37,7 +37,7 @@ public sealed partial class LiveSessionController
 				TaskAwaiter startAwaiter;
 				if (z != 0)
 				{
-					string text = e.controls.FontCombo?.Text ?? string.Empty;
+					string text = e.controls.ModelBox?.Text ?? string.Empty;
 					// An empty or whitespace-only model box falls back to a stored value;
 					// otherwise the text is trimmed.
 					string text2 = (string.IsNullOrWhiteSpace(text) ? EmbeddedResourceStore.Lookup(2363, 70709, 33, -152408457) : text.Trim());

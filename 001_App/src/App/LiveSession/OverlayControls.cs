@@ -84,7 +84,7 @@ namespace App.LiveSession
 
 		public readonly CheckBox FallbackCheck;
 
-		public readonly ComboBox FontCombo;
+		public readonly ComboBox ModelBox;
 
 		public readonly CheckBox ShadowCheck;
 
@@ -209,7 +209,7 @@ namespace App.LiveSession
 		/// Parameters from logBorder onward default to null, so callers may leave them out, and
 		/// readers of those fields must allow for null.
 		/// </summary>
-		public OverlayControls(Ellipse statusDot, TextBlock titleLabel, Button titleButton, Path titleIcon, TextBlock headerLabel, Button headerButton, Button closeButton, Path closeIcon, TextBlock footerLabel, TextBlock subtitleLabel, TextBlock modeLabel, Ellipse modeDot, TextBlock modeHintLabel, Border modeBorder, TextBlock sourceLabel, TextBlock sourceHintLabel, Button sourceButton, TextBlock languageLabel, RadioButton modeRadioOne, RadioButton modeRadioTwo, RadioButton modeRadioThree, RadioButton modeRadioFour, RadioButton modeRadioFive, RadioButton modeRadioSix, Border panelOneBorder, Border panelTwoBorder, Border panelThreeBorder, ComboBox primaryLanguageCombo, ComboBox secondaryLanguageCombo, Button swapLanguagesButton, CheckBox autoDetectCheck, ComboBox engineCombo, CheckBox fallbackCheck, ComboBox fontCombo, CheckBox shadowCheck, CheckBox outlineCheck, Button resetStyleButton, Path resetStyleIcon, TextBlock shortcutLabel, TextBlock shortcutHintLabel, Button shortcutButton, TextBlock apiKeyLabel, TextBox apiKeyBox, TextBox apiEndpointBox, CheckBox apiEnabledCheck, Border apiBorder, RadioButton speakOnRadio, RadioButton speakOffRadio, RadioButton speakAutoRadio, Ellipse speakDot, TextBlock voiceLabel, ComboBox voiceCombo, Slider volumeSlider, TextBlock volumeLabel, Slider speedSlider, TextBlock speedLabel, CheckBox notifyCheck, CheckBox logCheck, CheckBox dictionaryCheck, CheckBox debugCheck, CheckBox experimentalCheck, TextBlock historyLabel, ListBox historyList, StackPanel historyPanel, ComboBox historyFilterCombo, TextBlock historyHintLabel, TextBox historySearchBox, RadioButton sortAscRadio, RadioButton sortDescRadio, CheckBox historyPinCheck, TextBlock pinLabel, Path pinIcon, StackPanel logPanel, TextBox logFilterBox, TextBox logSearchBox, ComboBox logLevelCombo, Border logBorder = null, TextBlock logLabel = null, TextBlock logHintLabel = null, ComboBox hotkeyOneCombo = null, ComboBox hotkeyTwoCombo = null, ComboBox hotkeyThreeCombo = null, ComboBox hotkeyFourCombo = null, ComboBox hotkeyFiveCombo = null, ComboBox hotkeySixCombo = null, TextBlock hotkeyLabel = null, Button hotkeyButton = null)
+		public OverlayControls(Ellipse statusDot, TextBlock titleLabel, Button titleButton, Path titleIcon, TextBlock headerLabel, Button headerButton, Button closeButton, Path closeIcon, TextBlock footerLabel, TextBlock subtitleLabel, TextBlock modeLabel, Ellipse modeDot, TextBlock modeHintLabel, Border modeBorder, TextBlock sourceLabel, TextBlock sourceHintLabel, Button sourceButton, TextBlock languageLabel, RadioButton modeRadioOne, RadioButton modeRadioTwo, RadioButton modeRadioThree, RadioButton modeRadioFour, RadioButton modeRadioFive, RadioButton modeRadioSix, Border panelOneBorder, Border panelTwoBorder, Border panelThreeBorder, ComboBox primaryLanguageCombo, ComboBox secondaryLanguageCombo, Button swapLanguagesButton, CheckBox autoDetectCheck, ComboBox engineCombo, CheckBox fallbackCheck, ComboBox modelBox, CheckBox shadowCheck, CheckBox outlineCheck, Button resetStyleButton, Path resetStyleIcon, TextBlock shortcutLabel, TextBlock shortcutHintLabel, Button shortcutButton, TextBlock apiKeyLabel, TextBox apiKeyBox, TextBox apiEndpointBox, CheckBox apiEnabledCheck, Border apiBorder, RadioButton speakOnRadio, RadioButton speakOffRadio, RadioButton speakAutoRadio, Ellipse speakDot, TextBlock voiceLabel, ComboBox voiceCombo, Slider volumeSlider, TextBlock volumeLabel, Slider speedSlider, TextBlock speedLabel, CheckBox notifyCheck, CheckBox logCheck, CheckBox dictionaryCheck, CheckBox debugCheck, CheckBox experimentalCheck, TextBlock historyLabel, ListBox historyList, StackPanel historyPanel, ComboBox historyFilterCombo, TextBlock historyHintLabel, TextBox historySearchBox, RadioButton sortAscRadio, RadioButton sortDescRadio, CheckBox historyPinCheck, TextBlock pinLabel, Path pinIcon, StackPanel logPanel, TextBox logFilterBox, TextBox logSearchBox, ComboBox logLevelCombo, Border logBorder = null, TextBlock logLabel = null, TextBlock logHintLabel = null, ComboBox hotkeyOneCombo = null, ComboBox hotkeyTwoCombo = null, ComboBox hotkeyThreeCombo = null, ComboBox hotkeyFourCombo = null, ComboBox hotkeyFiveCombo = null, ComboBox hotkeySixCombo = null, TextBlock hotkeyLabel = null, Button hotkeyButton = null)
 		{
 			StatusDot = statusDot;
 			TitleLabel = titleLabel;
@@ -244,7 +244,7 @@ namespace App.LiveSession
 			AutoDetectCheck = autoDetectCheck;
 			EngineCombo = engineCombo;
 			FallbackCheck = fallbackCheck;
-			FontCombo = fontCombo;
+			ModelBox = modelBox;
 			ShadowCheck = shadowCheck;
 			OutlineCheck = outlineCheck;
 			ResetStyleButton = resetStyleButton;
