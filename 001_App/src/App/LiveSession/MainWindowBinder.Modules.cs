@@ -98,7 +98,7 @@ internal static partial class MainWindowBinder
             window.UpdateTtsContextualVisibility,
             window.UpdateLanPinWatermark);
         window.Catalog.DesktopOverlay.SetAudioOutputMode = mode => bridge.AudioOutputMode = mode;
-        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => window.ThemesToolbarPopupEnabledCheck.IsChecked = route;
+        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => CreateVoiceSettingsView(window).AutoPlayCheckBox.IsChecked = route;
         window.Catalog.RoiAndMenu.GamePlayerCreated = new GamePlayerBindings { Window = window }.SubscribeGamePlayer;
     }
 
@@ -245,7 +245,7 @@ internal static partial class MainWindowBinder
             GetInputText = () => window.Translator?.Pipeline.GetQualityTierName(),
             ShowMessage = window.SelectVieNeuQualityTier,
             GetFolderPath = () => bridge.AudioOutputMode,
-            CanPlay = () => window.ThemesToolbarPopupEnabledCheck?.IsChecked == true,
+            CanPlay = () => CreateVoiceSettingsView(window).AutoPlayCheckBox?.IsChecked == true,
             Navigate = providerId => window.AiService?.SelectProviderItem(providerId),
             GetPageName = () => window.AiService?.GetSidecarProviderPreference(),
             SaveTvLayouts = bridge.SaveLanSettings,
@@ -334,7 +334,7 @@ internal static partial class MainWindowBinder
             VerifyRelease = bridge.ShowMandatoryLockDialog,
             ShowPsnModal = bridge.ShowPsnLogin,
             HasEntitlement = bridge.OpenFrame,
-            IsSignedInToPsn = bridge.IsWindowLoaded,
+            IsSignedInToPsn = () => window.Catalog?.PipelineAndLogs.ActiveFrameSource is global::RemotePlay.Sessions.RemotePlaySession,
             IsOnline = window.IsPs5ModeSelected,
             SyncEntitlementsAsync = bridge.RunOnboardingAsync,
             GetReleaseNotes = () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
