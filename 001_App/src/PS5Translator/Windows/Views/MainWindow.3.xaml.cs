@@ -510,17 +510,10 @@ public partial class MainWindow : Window
 
     private async void AddApiKeyBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key != System.Windows.Input.Key.Enter || sender is not System.Windows.Controls.TextBox textBox)
-        {
-            return;
-        }
-
-        e.Handled = true;
-        // Enter is marked handled so the box does not also act on the key itself; the typed text
-        // is submitted for the provider named by the box's tag.
+        // Enter in a key box submits its text for the provider named by the box's tag.
         if (AiService != null)
         {
-            await AiService.SaveKeyAsync(textBox.Tag as string ?? string.Empty, textBox.Text, true);
+            await AiService.OnKeyDownAsync(sender, e);
         }
     }
 
