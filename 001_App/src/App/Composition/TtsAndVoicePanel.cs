@@ -70,12 +70,12 @@ namespace App.Composition
         }
 
         /// <summary>
-        /// The TV-routing switch of the options (SaveOptions' RouteAudioToTv slot); a null IsChecked
-        /// counts as off.
+        /// The TV-routing choice of the options (SaveOptions' RouteAudioToTv slot): the route combo
+        /// (TtsRouteTv_Changed) on any entry but the first; no selection counts as off.
         /// </summary>
         private bool IsSystemFallbackEnabled()
         {
-            return view.AutoPlayCheckBox?.IsChecked == true;
+            return view.DeviceComboBox?.SelectedIndex > 0;
         }
 
         /// <summary>

@@ -98,7 +98,7 @@ internal static partial class MainWindowBinder
             window.UpdateTtsContextualVisibility,
             window.UpdateLanPinWatermark);
         window.Catalog.DesktopOverlay.SetAudioOutputMode = mode => bridge.AudioOutputMode = mode;
-        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => CreateVoiceSettingsView(window).AutoPlayCheckBox.IsChecked = route;
+        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => CreateVoiceSettingsView(window).DeviceComboBox.SelectedIndex = route ? 1 : 0;
         window.Catalog.RoiAndMenu.GamePlayerCreated = new GamePlayerBindings { Window = window }.SubscribeGamePlayer;
     }
 
@@ -245,7 +245,7 @@ internal static partial class MainWindowBinder
             GetInputText = () => window.Translator?.Pipeline.GetQualityTierName(),
             ShowMessage = window.SelectVieNeuQualityTier,
             GetFolderPath = () => bridge.AudioOutputMode,
-            CanPlay = () => CreateVoiceSettingsView(window).AutoPlayCheckBox?.IsChecked == true,
+            CanPlay = () => CreateVoiceSettingsView(window).DeviceComboBox?.SelectedIndex > 0,
             Navigate = providerId => window.AiService?.SelectProviderItem(providerId),
             GetPageName = () => window.AiService?.GetSidecarProviderPreference(),
             SaveTvLayouts = bridge.SaveLanSettings,

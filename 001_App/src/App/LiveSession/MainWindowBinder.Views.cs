@@ -40,21 +40,18 @@ internal static partial class MainWindowBinder
     private static VoiceSettingsView CreateVoiceSettingsView(MainWindow window)
     {
         return new VoiceSettingsView(
-            window.ThemesToolbarPopupFooterComboF, window.ThemesEffectLockCheck, window.ThemesToolbarPopupEnabledCheck,
-            window.FilterEnabledCheck, window.ThemesToolbarPopupFooterComboG, window.ThemesToolbarStatusPanel,
-            window.ThemesToolbarTagPanel, window.ThemesEffectFooterLabel, window.ThemesFooterText,
-            window.ThemesTailSliderC, window.ThemesToolbarLabel, window.ThemesTailSliderE,
-            window.ThemesToolbarPopupFooterComboH, window.ThemesToolbarPopupFooterComboI, window.ThemesAnimateCheck,
-            window.ThemesBoldCheck, window.ThemesEffectEnabledCheck, window.ThemesToolbarPopupFooterComboK,
-            window.ThemesToolbarSubLabel, window.ThemesEffectSlider, window.ThemesToolbarTitle, window.RootBorder,
-            window.ThemesToolbarPopupFooterRadioA, window.ThemesToolbarPopupFooterRadioB, window.InstallButton,
-            window.FavoriteIcon, window.ThemesToolbarValueLabel, window.UpdateButton, window.HistoryDot,
-            window.ThemesToolbarFilterText, window.RemoveButton, window.ThemesToolbarIcon,
-            window.ThemesToolbarStatusText, window.BackButton, window.NotifyDot, window.ThemesToolbarTagText,
-            window.QueueBorder, window.ThemesToolbarPopupText, window.HistoryDeleteButton, window.ThemesTailIconC,
-            window.ThemesToolbarPopupLabel, window.HistoryOpenButton, window.ThemesEffectDot,
-            window.ThemesToolbarPopupStatusText, window.ThemesToolbarPopupAccentText, window.TagWrapPanel,
-            window.ThemesToolbarPopupFooterItemsB);
+            window.PlayModeCombo, window.ThemesTailCheckD, window.ThemesTailCheckE, window.ThemesBoldCheck,
+            window.ThemesTailComboM, window.ThemesTailPanelH, window.ThemesTailPanelJ, window.ThemesTailTextP,
+            window.ThemesTailTextQ, window.ThemesTailSliderH, window.ThemesTailTextR, window.ThemesTailSliderI,
+            window.ThemesTailComboN, window.ThemesTailComboO, window.ThemesTailCheckF, window.ThemesTailCheckG,
+            window.ThemesTailCheckH, window.ThemesTailComboP, window.ThemesTailTextT, window.ThemesTailSliderK,
+            window.ThemesTailTextU, window.ThemesTailPanelK, window.ThemesTailRadioA, window.ThemesTailRadioB,
+            window.ThemesTailButtonD, window.ThemesTailIconC, window.ThemesTailTextV, window.ThemesTailButtonE,
+            window.ThemesTailDotA, window.ThemesTailTextAb, window.ThemesTailButtonF, window.ThemesTailIconD,
+            window.ThemesTailTextX, window.ThemesTailButtonG, window.ThemesTailDotB, window.ThemesTailTextY,
+            window.ResultBorder, window.ResultText, window.ThemesTailButtonH, window.ThemesTailIconE,
+            window.ThemesTailTextZ, window.ThemesTailButtonI, window.ThemesTailDotC, window.ThemesTailTextAa,
+            window.ThemesTailTextW, window.ThemesTailWrap, window.ThemesTailItems);
     }
 
     private static MainWindowControls CreateMainWindowControls(MainWindow window)

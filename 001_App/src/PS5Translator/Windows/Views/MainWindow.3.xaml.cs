@@ -590,11 +590,12 @@ public partial class MainWindow : Window
 
     private void TtsRouteTv_Changed(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.UpdateCheckboxStates();
+        Translator?.Pipeline.RefreshSliderLabels();
     }
 
     private void VoiceOnlyHideSubtitles_Changed(object sender, RoutedEventArgs e)
     {
+        Translator?.Pipeline.UpdateCheckboxStates();
         Catalog?.DesktopOverlay.ResetOverlayState();
     }
 
