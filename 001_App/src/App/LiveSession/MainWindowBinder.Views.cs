@@ -4,9 +4,9 @@ using PS5Translator.Windows.Views;
 namespace App.LiveSession;
 
 /// <summary>
-/// The control groups that the Bind* steps hand to their modules. Each view class takes the
-/// window's elements by type; the view markup is plain, so the elements are taken in the window's
-/// declaration order, each group preferring elements that no other group of the binder holds.
+/// The control groups that the Bind* steps hand to their modules. Each view takes the controls
+/// that carry its module's handlers in MainWindow.Generated.cs (Connect); a control with no
+/// handler is the one that sits beside them there (by connection id).
 /// </summary>
 internal static partial class MainWindowBinder
 {
@@ -17,7 +17,7 @@ internal static partial class MainWindowBinder
             window.PreviewGrid, window.ThumbnailImage, window.CloseButton, window.CloseIcon, window.TitleText,
             window.RetryButton, window.LanguageMenuItem, window.LanguageCombo, window.LanguagePanel, window.SearchBox,
             window.ThemeRadioDark, window.ThemesPreviewImage, window.ThemesIconImage, window.ThemesBackgroundImage,
-            window.ThemesEffectImage, window.ThemesToolbarImage, window.ThemesToolbarFilterImage, window.ThemesToolbarPopupRadioA,
+            window.ThemesEffectImage, window.ThemesToolbarImage, window.ThemesToolbarHeaderImage, window.ThemesToolbarPopupRadioA,
             window.ThemesToolbarPopupRadioB, window.ThemesToolbarPopupRadioC, window.ThemesToolbarPopupRadioD,
             window.ThemesToolbarPopupRadioE, window.ThemesToolbarPopupListPanel, window.ThemesToolbarPopupFooterStack,
             window.ThemesToolbarPopupFooterCaption, window.ThemesToolbarPopupFooterCombo, window.ThemesToolbarPopupFooterSubmit,
@@ -32,8 +32,8 @@ internal static partial class MainWindowBinder
             window.ThemesToolbarPopupFooterLabelE, window.ThemesToolbarPopupFooterFieldF, window.ThemesToolbarPopupFooterTextE,
             window.ThemesToolbarPopupFooterItems, window.ThemesToolbarPopupFooterStackG, window.ThemesToolbarPopupFooterFieldG,
             window.ThemesToolbarPopupFooterLabelF, window.ThemesToolbarPopupFooterListC, window.ThemesToolbarPopupFooterTextF,
-            window.ThemesToolbarPopupFooterComboE, window.ThemesEffectStateText,
-            window.ThemesEffectFooterText, window.StatusRun, window.ThemesTailCheckI,
+            window.ThemesToolbarPopupFooterComboE, window.ThemesTailTextAd,
+            window.ThemesTailTextAi, window.StatusRun, window.ThemesTailCheckI,
             window.ThemesTailBoxB, window.ThemesTailBoxC);
     }
 
@@ -57,8 +57,8 @@ internal static partial class MainWindowBinder
     private static MainWindowControls CreateMainWindowControls(MainWindow window)
     {
         return new MainWindowControls(
-            window.HistoryGrid, window.ThemesFooterDot, window.ThemesToolbarPopupFooterText, window.ThemesTailComboM,
-            window.ThemesToolbarPopupFooterFieldF, window.ThemesEffectAddButton, window.ThemesEffectRemoveButton,
+            window.ErrorGrid, window.ErrorDot, window.ErrorText, window.PlayModeCombo,
+            window.Ps5IpTextBox, window.ThemesEffectAddButton, window.ThemesEffectRemoveButton,
             window.ThemesEffectNameText, window.ThemesEffectMoveUpButton, window.ThemesEffectInfoText,
             window.ThemesEffectMoveDownButton, window.ThemesEffectStateBorder, window.ThemesEffectFrameBorder, window.ThemesEffectGrid,
             window.ThemesEffectListPanel, window.ThemesEffectDetailPanel, window.ThemesEffectDetailCombo,
@@ -73,21 +73,21 @@ internal static partial class MainWindowBinder
             window.ThemesToolbarValueBox, window.ThemesToolbarValueLabel, window.ThemesToolbarApplyButton,
             window.ThemesToolbarSearchBox, window.ThemesToolbarClearButton, window.ThemesToolbarUrlBox,
             window.ThemesToolbarFilterBorder, window.ThemesToolbarFilterImage, window.ThemesToolbarFilterText,
-            window.PlayModeCombo, window.ThemesEffectSlider, window.ThemesToolbarSlider,
-            window.ThemesToolbarOpacitySlider, window.ThemesAccentCombo, window.ThemesFontCombo,
-            window.ThemesAnimateCheck, window.ThemesBoldCheck, window.ThemesSizeCombo, window.ThemesWeightCombo,
-            window.ThemesSpacingCombo, window.ThemesToolbarPopupFooterSliderA, window.ThemesToolbarPopupFooterSliderB,
-            window.ThemesEffectContentBorder, window.ThemesEffectFrameBorder, window.ThemesTailOutlineA,
+            window.ThemesToolbarPopupFooterComboL, window.ThemesToolbarPopupFooterSliderA, window.ThemesToolbarPopupFooterSliderB,
+            window.ThemesToolbarPopupFooterSliderC, window.ThemesTailComboA, window.ThemesTailComboB,
+            window.ThemesAnimateCheck, window.ThemesTailCheckA, window.ThemesTailComboC, window.ThemesTailComboD,
+            window.ThemesTailComboE, window.ThemesTailSliderA, window.ThemesTailSliderB,
+            window.ThemesTailBorderA, window.ThemesTailBorderB, window.ThemesTailOutlineA,
             window.ThemesTailOutlineB, window.ThemesTailOutlineC, window.ThemesTailOutlineD, window.ThemesTailOutlineE,
-            window.ThemesAlignCombo, window.ThemesToolbarPopupFooterSliderC, window.ThemesToolbarPopupFooterLabelE,
-            window.ThemesToolbarPopupFooterStackC, window.ThemesTailSliderA, window.ThemesToolbarPopupFooterTextE,
-            window.ThemesShadowCombo, window.ThemesOutlineCombo, window.ThemesColorCombo,
-            window.ThemesEffectEnabledCheck, window.ThemesModeCombo, window.ThemesToolbarPopupFooterLabelF,
-            window.ThemesToolbarPopupFooterTextF, window.ThemesTailSliderB, window.ThemesToolbarPopupFooterLabelG,
-            window.StatusText2, window.ThemesEffectCombo, window.ThemesToolbarPopupFooterStackD,
-            window.ThemesTailSliderC, window.ThemesToolbarPopupFooterLabelH, window.ThemesTailSliderD,
-            window.ThemesToolbarPopupFooterTextH, window.ThemesEffectTypeCombo, window.ThemesToolbarPopupFooterLabelI,
-            window.ThemesTailSliderE);
+            window.ThemesTailComboF, window.ThemesTailSliderC, window.ThemesTailTextH,
+            window.ThemesTailPanelF, window.ThemesTailSliderD, window.ThemesTailTextI,
+            window.ThemesTailComboG, window.ThemesTailComboH, window.ThemesTailComboI,
+            window.ThemesTailCheckC, window.ThemesTailComboJ, window.ThemesTailTextJ,
+            window.ThemesTailTextK, window.ThemesTailSliderE, window.ThemesTailTextL,
+            window.ThemesTailTextM, window.ThemesTailComboK, window.ThemesTailPanelG,
+            window.ThemesTailSliderF, window.ThemesTailTextN, window.ThemesTailSliderG,
+            window.ThemesTailTextO, window.ThemesTailComboL, window.ThemesTailTextS,
+            window.ThemesTailSliderJ);
     }
 
     private static ControlPanelView CreateControlPanelView(MainWindow window)
