@@ -93,13 +93,13 @@ internal static partial class MainWindowBinder
     private static ControlPanelView CreateControlPanelView(MainWindow window)
     {
         return new ControlPanelView(
-            window.SidebarConnectionRadio, window.ThemesToolbarPopupRadioB,
+            window.SidebarConnectionRadio, window.ThemesToolbarPopupRadioA,
             window.ThemesToolbarPopupFooterPanel, window.ThemesToolbarPopupFooterText,
             window.ThemesToolbarPopupFooterList, window.ThemesToolbarPopupAddButton, window.ThemesToolbarPopupAccentDot,
             window.ThemesToolbarPopupAccentText, window.HistoryOpenButton, window.HistoryDate,
             window.ThemesToolbarSortCombo, window.ThemesToolbarSortButton, window.ThemesToolbarPopupRemoveButton,
             window.ThemesToolbarSortText, window.ThemesToolbarSortDot,
-            window.ThemesToolbarStatusText, window.ThemesToolbarPopupFooterLabelL,
+            window.ThemesToolbarStatusText, window.FavoriteText,
             window.HistoryDeleteButton, window.HistoryDot, window.HistoryTitle,
             window.ThemesTailButtonN, window.ThemesTailButtonO, window.ThemesTailButtonP,
             window.ThemesTailTextAh, window.ThemesTailDotD, window.ThemesTailTextAj,

@@ -154,7 +154,7 @@ internal static partial class MainWindowBinder
     {
         var bridge = new DialogBridge { Window = window };
         var controls = new ConnectionPageControls(
-            window.ActionPanel, window.ProgressGrid, window.ProgressDot, window.ProgressText, window.ErrorGrid,
+            window.ActionPanel, window.ProgressGrid, window.ProgressDot, window.ProgressLabel, window.ErrorGrid,
             window.SidebarConnectionRadio, window.PlayModeCombo, window.ThemesColorCombo, window.ThemesCloseButton,
             window.ThemesTitleText, window.ThemesTitleIcon, window.ThemesDot, window.ThemesCountText,
             window.ThemesFooterPanel, window.ThemesHeaderPanel, window.ThemesStatusDot, window.ThemesVersionText,
