@@ -303,7 +303,11 @@ namespace App.Composition
             StagedWindowsUpdate update = GetStagedUpdate();
             if (update != null)
             {
-                ApplyStagedUpdate(update, restartNow: false);
+                DeleteDirectory(update.CleanupWorkDir);
+                lock (syncRoot)
+                {
+                    stagedUpdate = null;
+                }
             }
         }
 
@@ -387,7 +391,6 @@ namespace App.Composition
                     File.Move(text4, text5);
                     list.Add((text4, text5));
                     File.Copy(text3, text4, overwrite: true);
-                    DeleteBackupFile(text4);
                 }
                 // Backups are removed only after every file is in place. Failures are ignored, so
                 // a backup of a file still in use stays behind for a later cleanup.
