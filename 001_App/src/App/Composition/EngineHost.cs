@@ -69,6 +69,8 @@ namespace App.Composition
             try
             {
                 await StartProcessAsync(ct).ConfigureAwait(false);
+                if (_disposed)
+                    KillProcess();
             }
             finally
             {
