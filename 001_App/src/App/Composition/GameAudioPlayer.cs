@@ -221,9 +221,9 @@ public sealed class GameAudioPlayer : global::DictionaryCatalog.IAudioSink, IDis
             using var enumerator = new MMDeviceEnumerator();
             using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             // A forced check on the same device with output still playing rebuilds nothing. When
-            // _deviceId is null after a fallback start, the IDs never match, so WASAPI is retried
-            // about every 1.5 s.
-            if (forced || !string.Equals(defaultDevice.ID, _deviceId, StringComparison.OrdinalIgnoreCase))
+            // _deviceId is null after a fallback start, only a device notification rebuilds the
+            // output, so the working fallback is not torn down on every poll.
+            if (forced || (_deviceId is not null && !string.Equals(defaultDevice.ID, _deviceId, StringComparison.OrdinalIgnoreCase)))
             {
                 // Nếu output vẫn đang chạy trên chính thiết bị đó thì không tạo lại.
                 if (!string.Equals(defaultDevice.ID, _deviceId, StringComparison.OrdinalIgnoreCase)
