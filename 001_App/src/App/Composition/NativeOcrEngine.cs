@@ -237,7 +237,7 @@ public sealed partial class NativeOcrEngine : IOcrEngine, IDisposable
 
     /// <summary>
     /// Copy through a per-process temp file, then move it into place. A destination
-    /// of the same size is treated as already up to date.
+    /// with the same size and bytes is treated as already up to date.
     /// </summary>
     private static void CopyIfDifferentByContent(string srcPath, string dstPath)
     {
@@ -245,7 +245,7 @@ public sealed partial class NativeOcrEngine : IOcrEngine, IDisposable
         if (!srcInfo.Exists) return;
 
         var dstInfo = new FileInfo(dstPath);
-        if (dstInfo.Exists && dstInfo.Length == srcInfo.Length)
+        if (dstInfo.Exists && dstInfo.Length == srcInfo.Length && HasSameBytes(srcPath, dstPath))
             return;
 
         // The temp name carries the process id, so two processes staging at once never write the
@@ -268,6 +268,11 @@ public sealed partial class NativeOcrEngine : IOcrEngine, IDisposable
             // Runs on every path, including the caught race, so no temp file is left behind.
             try { if (File.Exists(shadowPath)) File.Delete(shadowPath); } catch { }
         }
+    }
+
+    private static bool HasSameBytes(string firstPath, string secondPath)
+    {
+        return File.ReadAllBytes(firstPath).AsSpan().SequenceEqual(File.ReadAllBytes(secondPath));
     }
 
     private void Init(string? discoveryHint)
