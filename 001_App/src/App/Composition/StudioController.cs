@@ -709,10 +709,9 @@ public sealed class StudioController
             view.MainGrid.Visibility = Visibility.Collapsed;
             return;
         }
-        // RenderThemePack makes ContentGrid visible only after this call returns. So this check
-        // passes only when the grid was collapsed before the current render, and particles are
-        // built only in that case.
-        if (view.ContentGrid == null || view.ContentGrid.Visibility == Visibility.Visible)
+        // RenderThemePack also makes ContentGrid visible after this call returns. Particles and
+        // the overlay are updated on every render, so switching packs replaces them.
+        if (view.ContentGrid == null)
         {
             return;
         }
