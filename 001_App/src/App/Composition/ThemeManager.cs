@@ -375,7 +375,7 @@ namespace App.Composition
             // Color, whatever the key is called.
             if (type == "color")
             {
-                string colorText = value.TryGetProperty("value", out JsonElement colorVal) ? colorVal.GetString() ?? string.Empty : string.Empty;
+                string colorText = value.TryGetProperty("value", out JsonElement colorVal) && colorVal.ValueKind == JsonValueKind.String ? colorVal.GetString() ?? string.Empty : string.Empty;
                 if (TryParseColor(colorText, out Color color))
                 {
                     return color;
@@ -415,7 +415,7 @@ namespace App.Composition
                             }
 
                             JsonElement hexElement = stop[0];
-                            string hex = hexElement.GetString() ?? string.Empty;
+                            string hex = hexElement.ValueKind == JsonValueKind.String ? hexElement.GetString() ?? string.Empty : string.Empty;
                             JsonElement offsetElement = stop[1];
                             double offset = offsetElement.TryGetDouble(out double parsedOffset) ? parsedOffset : 0;
                             if (TryParseColor(hex, out Color stopColor))
@@ -432,8 +432,8 @@ namespace App.Composition
             if (type == EmbeddedResourceStore.Lookup(1136, 33685, 9, -2011449351))
             {
                 string defaultBgHex = EmbeddedResourceStore.Lookup(1145, 33742, 7, -1659274305);
-                string bgHex = value.TryGetProperty(EmbeddedResourceStore.Lookup(1144, 33740, 2, -1604593843), out JsonElement bg) ? bg.GetString() ?? defaultBgHex : defaultBgHex;
-                string fgHex = value.TryGetProperty(EmbeddedResourceStore.Lookup(1146, 33749, 4, -1916933965), out JsonElement fg) ? fg.GetString() ?? "#FF0F172A" : "#FF0F172A";
+                string bgHex = value.TryGetProperty(EmbeddedResourceStore.Lookup(1144, 33740, 2, -1604593843), out JsonElement bg) && bg.ValueKind == JsonValueKind.String ? bg.GetString() ?? defaultBgHex : defaultBgHex;
+                string fgHex = value.TryGetProperty(EmbeddedResourceStore.Lookup(1146, 33749, 4, -1916933965), out JsonElement fg) && fg.ValueKind == JsonValueKind.String ? fg.GetString() ?? "#FF0F172A" : "#FF0F172A";
                 double strokeThickness = value.TryGetProperty(EmbeddedResourceStore.Lookup(1148, 33762, 9, -1637280377), out JsonElement st) && st.TryGetDouble(out double stv) ? stv : 0.7;
                 // The tile size is clamped to 8–128 with a default of 28. A value of 200 gives
                 // 128-unit tiles.
@@ -522,7 +522,7 @@ namespace App.Composition
             if (type == "shadow")
             {
                 string defaultShadowColor = EmbeddedResourceStore.Lookup(1159, 33831, 7, -1248815923);
-                string shColor = value.TryGetProperty("color", out JsonElement shCol) ? shCol.GetString() ?? defaultShadowColor : defaultShadowColor;
+                string shColor = value.TryGetProperty("color", out JsonElement shCol) && shCol.ValueKind == JsonValueKind.String ? shCol.GetString() ?? defaultShadowColor : defaultShadowColor;
                 // Blur is clamped to 0–64 (default 12), depth to 0–32 (default 0) and opacity to
                 // 0–1 (default 0.35). A blur of 100 gives 64.
                 double shBlur = value.TryGetProperty("blur", out JsonElement shBlr) && shBlr.TryGetDouble(out double shBlrv) ? Math.Clamp(shBlrv, 0, 64) : 12;
