@@ -510,7 +510,7 @@ namespace App.LiveSession
             }
             if (key >= Key.NumPad0 && key <= Key.NumPad9)
             {
-                name = $"F{key - Key.NumPad0}";
+                name = $"NumPad{key - Key.NumPad0}";
                 return true;
             }
             if (key >= Key.F1 && key <= Key.F12)
