@@ -28,7 +28,13 @@ public partial class ThemesPageView : UserControl
         InitializeComponent();
         // Loaded can fire again each time the view is re-attached. Cards are built only once, but
         // the selection is synced on every load.
-        Loaded += (_, _) => { if (!m_cardsBuilt) RebuildThemeCards(); SyncSelectionState(); };
+        Loaded += (_, _) =>
+        {
+            ThemeManager.ThemeChanged -= OnGlobalThemeChanged;
+            ThemeManager.ThemeChanged += OnGlobalThemeChanged;
+            if (!m_cardsBuilt) RebuildThemeCards();
+            SyncSelectionState();
+        };
         ThemeManager.ThemeChanged += OnGlobalThemeChanged;
         // A subscription holds a reference to this view, so it is detached when the view leaves
         // the tree.
@@ -314,9 +320,9 @@ public partial class ThemesPageView : UserControl
                 Margin = new Thickness(8, 0, 0, 0),
                 ToolTip = "Trash"
             };
-            // Marks the tunnelling mouse-up as handled at the button. The card's MouseLeftButtonUp
+            // Marks the bubbling mouse-up as handled at the button. The card's MouseLeftButtonUp
             // handler then doesn't run, so pressing Remove doesn't also select this theme.
-            deleteButton.PreviewMouseLeftButtonUp += static (_, args) => args.Handled = true;
+            deleteButton.MouseLeftButtonUp += static (_, args) => args.Handled = true;
             deleteButton.Click += (_, args) =>
             {
                 // Stops Click from bubbling further once the removal is handled here.
