@@ -78,6 +78,11 @@ public partial class ScreenArOverlayWindow : Window
 
     public void SetHostPhysicalBounds(PS5Translator.Core.Abstractions.PixelRect? physicalBounds)
     {
+        if (!Dispatcher.CheckAccess())
+        {
+            if (!Dispatcher.HasShutdownStarted) Dispatcher.BeginInvoke(() => SetHostPhysicalBounds(physicalBounds));
+            return;
+        }
         // Bounds under 200×120 are treated as no host area.
         PS5Translator.Core.Abstractions.PixelRect? normalized = physicalBounds is { Width: >= 200, Height: >= 120 } bounds
             ? bounds
