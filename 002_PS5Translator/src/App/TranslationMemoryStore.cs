@@ -800,9 +800,9 @@ public sealed class TranslationMemoryStore : IDisposable
         {
             if (_disposed)
                 return false;
-            // Only the index lookup or load runs under the lock. Scoring runs after the lock is
-            // released.
-            candidates = GetFuzzyIndex(game);
+            // Only the index lookup or load and a snapshot copy run under the lock. Scoring runs
+            // on the copy after the lock is released.
+            candidates = new List<FuzzyCandidate>(GetFuzzyIndex(game));
         }
 
         if (candidates.Count == 0)
