@@ -644,7 +644,10 @@ public sealed class TranslationService
                     {
                         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                         cts.CancelAfter(batchCallTimeout);
-                        translations = await provider.TranslateBatchAsync(missTexts, glossary, targetLanguage, string.Empty, model, cts.Token);
+                        var batch = await provider.TranslateBatchAsync(missTexts, glossary, targetLanguage, string.Empty, model, cts.Token);
+                        // A short reply cannot be lined up with the misses, so it counts as a failed call.
+                        if (batch.Count < missTexts.Count) throw new FormatException($"Batch returned {batch.Count} of {missTexts.Count} lines.");
+                        translations = batch;
                         usedProvider = provider.ProviderId;
                         usedModel = model;
                         break;
@@ -683,7 +686,10 @@ public sealed class TranslationService
                     {
                         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                         cts.CancelAfter(batchCallTimeout);
-                        translations = await provider.TranslateBatchAsync(missTexts, glossary, targetLanguage, lease.ApiKey, lease.Model, cts.Token);
+                        var batch = await provider.TranslateBatchAsync(missTexts, glossary, targetLanguage, lease.ApiKey, lease.Model, cts.Token);
+                        // A short reply cannot be lined up with the misses, so it counts as a failed call.
+                        if (batch.Count < missTexts.Count) throw new FormatException($"Batch returned {batch.Count} of {missTexts.Count} lines.");
+                        translations = batch;
                         usedProvider = provider.ProviderId;
                         usedModel = lease.Model;
                         break;
@@ -737,12 +743,15 @@ public sealed class TranslationService
                 {
                     int index = missIndexes[j];
                     string translated = translations[j];
-                    try
+                    if (usedProvider != MockProviderId)
                     {
-                        providerMemory?.StoreRecord(scopeKey, missTexts[j], translated, usedProvider + ModelSeparator + usedModel, now());
-                    }
-                    catch
-                    {
+                        try
+                        {
+                            providerMemory?.StoreRecord(scopeKey, missTexts[j], translated, usedProvider + ModelSeparator + usedModel, now());
+                        }
+                        catch
+                        {
+                        }
                     }
                     results[index] = new TranslationResult(translated, AiLabel, usedProvider, usedModel, stopwatch.Elapsed.TotalMilliseconds, false, null);
                 }
