@@ -769,7 +769,7 @@ public sealed class VoiceNameFormatter
 
     public static string BuildSpeakerKey(string rawSpeaker, TtsVoiceSpec voice, bool isPlayer, bool isPlayerLine, PronounResolver resolver = null, string gameKey = "default")
     {
-        string speaker = rawSpeaker.Trim().TrimEnd(':').Trim();
+        string speaker = (rawSpeaker ?? string.Empty).Trim().TrimEnd(':').Trim();
         // Checked before the resolver and the player test. Crowd speakers that share a voice also
         // share a key.
         if (IsCrowdSpeaker(speaker))
