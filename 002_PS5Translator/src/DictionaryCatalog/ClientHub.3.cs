@@ -47,12 +47,12 @@ namespace DictionaryCatalog
 
         /// <summary>
         /// The first query pair whose key matches decides the result, and the header is read only
-        /// when no such pair exists. An empty query returns false before the header is looked at.
+        /// when no such pair exists. An empty query goes straight to the header check.
         /// Tokens are compared ordinally and are case-sensitive.
         /// </summary>
         private bool IsAuthorized(string query, Dictionary<string, string> headers)
         {
-            if (string.IsNullOrEmpty(query)) return false;
+            if (string.IsNullOrEmpty(query)) query = string.Empty;
             var parts = query.Split('&', StringSplitOptions.RemoveEmptyEntries);
             for (var i = 0; i < parts.Length; i++)
             {
