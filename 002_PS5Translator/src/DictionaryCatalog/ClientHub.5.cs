@@ -224,6 +224,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                         }
                     }
                 }
+                SemaphoreSlim writeGate = new SemaphoreSlim(1, 1);
                 // The keep-alive writes G every 25 seconds. Exceptions from cancellation or a
                 // closed socket end it silently.
                 Task pingTask = Task.Run(async delegate
@@ -232,8 +233,16 @@ public sealed partial class ClientHub : IAsyncDisposable
                     {
                         while (true)
                         {
-                            await stream.WriteAsync(G, cts.Token);
-                            await stream.FlushAsync(cts.Token).ConfigureAwait(continueOnCapturedContext: false);
+                            await writeGate.WaitAsync(cts.Token).ConfigureAwait(continueOnCapturedContext: false);
+                            try
+                            {
+                                await stream.WriteAsync(G, cts.Token);
+                                await stream.FlushAsync(cts.Token).ConfigureAwait(continueOnCapturedContext: false);
+                            }
+                            finally
+                            {
+                                writeGate.Release();
+                            }
                             await Task.Delay(25000, cts.Token).ConfigureAwait(continueOnCapturedContext: false);
                         }
                     }
@@ -255,8 +264,16 @@ public sealed partial class ClientHub : IAsyncDisposable
                 await foreach (string item in session.Outbound.Reader.ReadAllAsync(cts.Token))
                 {
                     byte[] bytes = Encoding.UTF8.GetBytes(item);
-                    await stream.WriteAsync(bytes, cts.Token);
-                    await stream.FlushAsync(cts.Token);
+                    await writeGate.WaitAsync(cts.Token);
+                    try
+                    {
+                        await stream.WriteAsync(bytes, cts.Token);
+                        await stream.FlushAsync(cts.Token);
+                    }
+                    finally
+                    {
+                        writeGate.Release();
+                    }
                 }
                 await pingTask;
             }
