@@ -386,7 +386,7 @@ namespace DictionaryCatalog
             {
                 return true;
             }
-            if (!TryGetGame(sourceI, out var definition) || !TryGetGame(sourceJ, out var definition2))
+            if (!TryGetGame(sourceI, out var definition) || !TryGetGame(sourceJ, out var definition2) || definition.Characters == null || definition2.Characters == null)
             {
                 return false;
             }
