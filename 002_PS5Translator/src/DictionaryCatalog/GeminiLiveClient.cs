@@ -121,7 +121,15 @@ public sealed class GeminiLiveClient : IAsyncDisposable
         var endpoint = string.IsNullOrWhiteSpace(_options.Endpoint) ? GeminiLiveEndpoint : _options.Endpoint.Trim();
         var uri = new Uri($"{endpoint}?key={Uri.EscapeDataString(_apiKey)}");
         OnStatusMessage?.Invoke($"Connecting to {_options.Model}...");
-        await _webSocket.ConnectAsync(uri, _cts.Token).ConfigureAwait(false);
+        try
+        {
+            await _webSocket.ConnectAsync(uri, _cts.Token).ConfigureAwait(false);
+        }
+        catch
+        {
+            await StopAsync().ConfigureAwait(false);
+            throw;
+        }
 
         var setupPayload = BuildSetupMessage(_options);
         await SendTextAsync(setupPayload, _cts.Token).ConfigureAwait(false);
