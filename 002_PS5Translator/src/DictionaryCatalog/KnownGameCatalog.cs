@@ -534,10 +534,9 @@ public static partial class KnownGameCatalog
             ? normalizedCurrent
             : currentGameId!.Trim().ToLowerInvariant();
 
-        // Only free-form text that is not in the catalog takes this branch. Catalog matches fall
-        // through to the process and title scan below.
-        if (TryNormalizeInput(incomingText, out var incomingSlug, out var incomingTitle, out var clearsDetected)
-            && clearsDetected)
+        // Catalog matches and free-form text both take this branch. Input that does not
+        // normalize falls through to the process and title scan below.
+        if (TryNormalizeInput(incomingText, out var incomingSlug, out var incomingTitle, out var clearsDetected))
         {
             if (!string.Equals(currentSlug, incomingSlug, StringComparison.OrdinalIgnoreCase))
             {
