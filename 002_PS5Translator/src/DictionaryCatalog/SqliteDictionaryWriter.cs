@@ -192,8 +192,8 @@ public static class SqliteDictionaryWriter
                                 sqliteParameter4.Value = arg;
                                 sqliteParameter5.Value = PayloadCipher.ComposeKeyString(array3, int2, text4, text3);
                                 sqliteParameter6.Value = int3;
-                                sqliteParameter7.Value = arg2;
-                                sqliteParameter8.Value = arg3;
+                                sqliteParameter7.Value = arg3;
+                                sqliteParameter8.Value = arg2;
                                 command.ExecuteNonQuery();
                                 sqliteParameter9.Value = int2;
                                 sqliteParameter10.Value = text4;
