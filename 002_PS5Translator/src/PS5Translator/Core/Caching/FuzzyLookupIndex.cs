@@ -512,7 +512,6 @@ public sealed partial class FuzzyLookupIndex : IDictionaryIndex
         var leftLetter = index > 0 && char.IsLetter(value[index - 1]);
         var rightLetter = index + 1 < value.Length && char.IsLetter(value[index + 1]);
         if (leftLetter && rightLetter) return true;
-        if (leftLetter && !rightLetter && index >= 3 && char.IsLetter(value[index - 2]) && char.IsLetter(value[index - 3])) return true;
 
         if (digit is '0' or '1')
         {
