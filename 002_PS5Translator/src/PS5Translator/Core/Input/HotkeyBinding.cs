@@ -291,7 +291,7 @@ public sealed record HotkeyBinding(HotkeyModifiers Modifiers, string KeyToken)
     {
         // With spaced set, Control+Shift+A shows as "⌃ + ⇧ + A" on macOS and "Control + Shift + A"
         // elsewhere.
-        string separator = spaced ? " + " : string.Empty;
+        string separator = spaced ? " + " : (isMacOs ? string.Empty : "+");
         // Capacity 5 covers the four modifiers plus the key.
         var parts = new List<string>(5);
 
