@@ -59,7 +59,9 @@ public sealed class PronounPairRule
         // them. A self of "i" always yields null.
         if (key == "나")
             return "우리";
-        if (key is "저" or "you" or "tú" or "tu" or "plural_key_5" or "plural_key_6")
+        if (key == "저")
+            return "저희";
+        if (key is "you" or "tú" or "tu" or "plural_key_5" or "plural_key_6")
             return "우리";
         if (key is "i")
             return null;
