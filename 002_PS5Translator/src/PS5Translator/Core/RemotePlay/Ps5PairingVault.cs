@@ -102,7 +102,7 @@ namespace PS5Translator.Core.RemotePlay
                 && string.Equals(ip, otherIp, StringComparison.OrdinalIgnoreCase))
                 return true;
 
-            return !string.IsNullOrEmpty(mac) && string.IsNullOrEmpty(otherMac);
+            return false;
         }
 
         
