@@ -181,7 +181,7 @@ public static class GameDataFiles
                         {
                             try
                             {
-                                SaveStudioConfig(perGameStudioFolder!, studio);
+                                SaveStudioConfig(perGameStudioFolder!, studio, id);
                             }
                             catch
                             {
@@ -218,7 +218,7 @@ public static class GameDataFiles
                         studio.StyleInstruction = scrubbed;
                         try
                         {
-                            SaveStudioConfig(perGameStudioFolder!, studio);
+                            SaveStudioConfig(perGameStudioFolder!, studio, id);
                         }
                         catch
                         {
@@ -239,8 +239,11 @@ public static class GameDataFiles
         return new PerGameStudioConfig { GameId = id };
     }
 
-    /// <summary>Persists combined Studio through a temp file and refreshes the glossary cache.</summary>
-    public static void SaveStudioConfig(string? perGameStudioParentFolder, PerGameStudioConfig studio)
+    /// <summary>
+    /// Persists combined Studio through a temp file and refreshes the glossary cache. The file is
+    /// named after fileGameId when given (the id it was loaded under), else after studio.GameId.
+    /// </summary>
+    public static void SaveStudioConfig(string? perGameStudioParentFolder, PerGameStudioConfig studio, string? fileGameId = null)
     {
         // Without a folder, saving does nothing.
         if (string.IsNullOrWhiteSpace(perGameStudioParentFolder))
@@ -258,7 +261,7 @@ public static class GameDataFiles
             studio.Glossary = new List<GameGlossaryEntryDto>();
         }
 
-        var path = BuildGlossaryPath(perGameStudioParentFolder, id);
+        var path = BuildGlossaryPath(perGameStudioParentFolder, fileGameId ?? id);
         var json = JsonSerializer.Serialize(studio, GameRuleJsonOptions);
         // The unique temp name sits next to the target, so concurrent saves never share a temp
         // file. If writing fails, the existing file is left untouched.

@@ -395,7 +395,7 @@ public sealed partial class StudioModuleController
         var style = text?.Trim() ?? string.Empty;
         var config = GameDataFiles.LoadStudioConfig(_host.DisplayName, gid);
         config.StyleInstruction = style;
-        GameDataFiles.SaveStudioConfig(_host.DisplayName, config);
+        GameDataFiles.SaveStudioConfig(_host.DisplayName, config, gid);
         // Keeps the in-memory editing config in step when the style belongs to the game being
         // edited.
         if (_editingConfig != null && string.Equals(_editingGameId, gid, StringComparison.OrdinalIgnoreCase))

@@ -320,7 +320,7 @@ public sealed class GameSyncCoordinator
 
         var config = GameDataFiles.LoadStudioConfig(storageRoot, normalizedGameId);
         config.StyleInstruction = preset.Prompt;
-        GameDataFiles.SaveStudioConfig(storageRoot, config);
+        GameDataFiles.SaveStudioConfig(storageRoot, config, normalizedGameId);
         return preset;
     }
 
