@@ -62,7 +62,7 @@ public static class ManifestParser
         }
         // Size must be a non-negative integer that fits in Int64. Strings, fractions and negatives
         // fall back to the default; zero is kept.
-        long num = ((!element.TryGetProperty(HashHelper.LookupString(3415, 86194, 10, -1041996035), out var element2) || !element2.TryGetInt64(out var result) || result < 0) ? fallback.SizeBytes : result);
+        long num = ((!element.TryGetProperty(HashHelper.LookupString(3415, 86194, 10, -1041996035), out var element2) || element2.ValueKind != JsonValueKind.Number || !element2.TryGetInt64(out var result) || result < 0) ? fallback.SizeBytes : result);
         string text3 = ReadString(element, HashHelper.LookupString(3416, 86204, 6, -1347571241), fallback.Sha256);
         // Hex of either case passes the check, and an accepted value is stored in lower case.
         string sha = (IsSha256Hex(text3) ? text3.ToLowerInvariant() : fallback.Sha256);
