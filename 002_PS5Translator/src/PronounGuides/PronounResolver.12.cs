@@ -178,8 +178,7 @@ public sealed partial class PronounResolver
             {
                 var prompt = $"Game context: {contextGameId}. Game id: {gameId}.";
                 using var prewarmCts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-                // A timeout is not caught here and reaches the caller. fileStamps is not set in
-                // that case, but the finally still removes the id from activeIds.
+                // A timeout is caught below like any other failure, so it also sets the backoff.
                 var aiResponse = await runner(GameCastPreWarmSystemPrompt, prompt, prewarmCts.Token);
 
                 if (string.IsNullOrWhiteSpace(aiResponse) || !TryParseGuideDocument(gameId, aiResponse, out var parsedGuide))
@@ -243,7 +242,7 @@ public sealed partial class PronounResolver
                     guideUpdatedHandler?.Invoke(gameId);
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex)
             {
                 lock (syncLock)
                 {

@@ -178,7 +178,7 @@ public sealed partial class PronounResolver
                         diagnosticLogHandler?.Invoke(logMessage);
                     guideUpdatedHandler?.Invoke(gameId);
                 }
-            } catch (Exception ex) when (ex is not OperationCanceledException) {
+            } catch (Exception ex) {
                 lock (syncLock)
                     lastLoadTimes[key] = clock() + TimeSpan.FromSeconds(25);
                 diagnosticLogHandler?.Invoke(string.Concat(HashHelper.LookupString(3150, 80435, 32, -1285934301), entityName, HashHelper.LookupString(645, 19620, 3, -153071035), ex.Message));
