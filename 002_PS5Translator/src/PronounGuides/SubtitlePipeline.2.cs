@@ -78,7 +78,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
 
         // After an emit, the renderer and the fallback counters start over, and pacing returns to
         // Adaptive.
-        boxMissCount++;
+        boxMissCount = 0;
         renderer.Reset();
         resolvedPacing = ResolvedSessionPacing.Adaptive;
         discardedCount = 0;
