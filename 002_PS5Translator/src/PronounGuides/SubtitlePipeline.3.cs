@@ -23,7 +23,7 @@ namespace PronounGuides
     {
       this.subtitleVisible = false;
       this.stableSince = new DateTimeOffset?();
-      if (!this.HasInFlightSlots())
+      if (this.HasInFlightSlots())
         this.CancelInFlightSlots();
       Interlocked.Exchange<FrameSnapshot>(ref this.lastFrame, (FrameSnapshot) null);
       this.glossaryCache.Clear();
@@ -86,19 +86,6 @@ namespace PronounGuides
       {
         try
         {
-          // A nonzero count means the previous iteration failed; clearing it here and replacing
-          // any posted error status marks recovery.
-          if (this.boxRevision > 0)
-          {
-            this.boxRevision = 0;
-            if (this.pipelineStarted)
-            {
-              this.pipelineStarted = false;
-              Action<string> statusHandler = this.onStatus;
-              if (statusHandler != null)
-                statusHandler(string.Concat(HashHelper.LookupString(3336, 83900, 33, -90898817), this.frameSource.SourceName, HashHelper.LookupString(2520, 67623, 5, -1036929197), this.outputSink.Name, HashHelper.LookupString(421, 8455, 2, -1482183951)));
-            }
-          }
           if (this.paused)
           {
             // Dropping the buffered frame while paused keeps a stale frame from being replayed on
@@ -182,6 +169,19 @@ namespace PronounGuides
                 this.holdSeconds = 0.0;
                 await this.PublishEventAsync(pacedEvent, utcNow, timing, token, (FrameSnapshot) null);
               }
+            }
+          }
+          // A nonzero count means earlier iterations failed; clearing it after a successful
+          // iteration and replacing any posted error status marks recovery.
+          if (this.boxRevision > 0)
+          {
+            this.boxRevision = 0;
+            if (this.pipelineStarted)
+            {
+              this.pipelineStarted = false;
+              Action<string> statusHandler = this.onStatus;
+              if (statusHandler != null)
+                statusHandler(string.Concat(HashHelper.LookupString(3336, 83900, 33, -90898817), this.frameSource.SourceName, HashHelper.LookupString(2520, 67623, 5, -1036929197), this.outputSink.Name, HashHelper.LookupString(421, 8455, 2, -1482183951)));
             }
           }
         }
