@@ -390,7 +390,7 @@ public sealed class MenuGuard {
 		AnalyzePixels(frameSnapshot2.BgraPixels, frameSnapshot2.Width, frameSnapshot2.Height, frameSnapshot2.Stride, frameSnapshot2.SequenceId, now);
 		// A usable live frame already went through the detector above, so the detector runs again
 		// only on a captured frame.
-		if (noLiveFrame && await ConfirmDetectorAsync(frameSnapshot2, recognitionHost, promptPreset, now, trackNegatives: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
+		if (!ReferenceEquals(frameSnapshot2, liveFullFrame) && await ConfirmDetectorAsync(frameSnapshot2, recognitionHost, promptPreset, now, trackNegatives: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
 		{
 			LockGuard(GuardLockKind.DetectorMode, _hasMotionSample, now);
 			return true;
@@ -1354,10 +1354,10 @@ public sealed class MenuGuard {
 	private bool ShouldUnlockTextAnchored()
 	{
 		CountMotionCells(out var motionRows, out var localRows, out var savedFieldRows);
-		// A sample in which no tracked top cell moved since the previous sample unlocks.
+		// A sample in which no tracked top cell moved since the previous sample keeps the lock.
 		if (motionRows == 0)
 		{
-			return true;
+			return false;
 		}
 		// Only a PixelDiff lock can reach 3 here, because LockGuard counts edge activity for that
 		// kind alone.
