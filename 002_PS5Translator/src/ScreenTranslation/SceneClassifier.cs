@@ -294,7 +294,9 @@ namespace ScreenTranslation
             // the twoColumn flag it measured.
             if (forcedBook)
             {
-                return new ScreenPageStats(ScreenSceneCategory.Menu, proseWords, bookPromptHits, menuVocabularyHits, footerPromptHits, twoColumn);
+                return new ScreenPageStats(
+                    allowExtendedCategories ? ScreenSceneCategory.Cutscene : ScreenSceneCategory.Menu,
+                    proseWords, bookPromptHits, menuVocabularyHits, footerPromptHits, twoColumn);
             }
 
             // When extended categories are off, every extended result below falls back to Menu.
