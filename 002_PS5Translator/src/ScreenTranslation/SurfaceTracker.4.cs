@@ -460,7 +460,7 @@ public sealed partial class SurfaceTracker
     private static bool LooksLikeHeader(string text, double relativeY)
     {
         var upper = text.Trim().ToUpperInvariant();
-        if (upper.StartsWith("Interviewer", StringComparison.Ordinal)
+        if (upper.StartsWith("INTERVIEWER", StringComparison.Ordinal)
             || upper.Contains("ONLY USE IF CHANGE IS NOT PARTICULARLY POSITIVE", StringComparison.Ordinal)
             || upper.Contains("STATE QUO", StringComparison.Ordinal)
             || upper.Contains("DEMARCATES", StringComparison.Ordinal)
