@@ -335,7 +335,7 @@ public sealed partial class SurfaceTracker
         }
 
         var isCalibrating = !manualOnDemandOn && currentMode == ScreenArOperationMode.Calibrate;
-        if (!ShouldSkipFrame(result.Lines, width, height, block, previousBlock, isCalibrating))
+        if (ShouldSkipFrame(result.Lines, width, height, block, previousBlock, isCalibrating))
         {
             ResetToEpoch(generation);
             return;
