@@ -1051,8 +1051,9 @@ public static class TextBlockBuilder
         var left = Math.Clamp(minLeft / layout.CanonicalWidth, 0.005, 0.9);
         var top = Math.Clamp(minTop / layout.CanonicalHeight, 0.005, 0.94);
         var rawWidth = (maxRight - minLeft) / layout.CanonicalWidth;
-        // Titles are widened to at least 0.28. All blocks are at least 0.14 wide and end by 0.99.
-        var width = Math.Clamp(isTitle ? Math.Max(rawWidth, 0.28) : rawWidth, 0.14, 0.99 - left);
+        // Titles are widened to at least 0.28. Blocks are at least 0.14 wide where room allows and
+        // end by 0.99.
+        var width = Math.Clamp(isTitle ? Math.Max(rawWidth, 0.28) : rawWidth, Math.Min(0.14, 0.99 - left), 0.99 - left);
         var height = Math.Clamp((maxBottom - minTop) / layout.CanonicalHeight, 0.03, 0.99 - top);
         var bounds2 = new NormalizedRect(left, top, width, height);
 
@@ -1506,6 +1507,9 @@ public static class TextBlockBuilder
 
         var result = new List<OcrLineSegment>(segments.Count);
         var consumed = new bool[segments.Count];
+        // Where each emitted segment sits in result, so an earlier one absorbed later is taken out.
+        var slot = new int[segments.Count];
+        var absorbed = new bool[segments.Count];
         for (var i = 0; i < segments.Count; i++)
         {
             if (consumed[i])
@@ -1515,13 +1519,14 @@ public static class TextBlockBuilder
             // Upper-case segments neither absorb other segments nor get absorbed.
             if (!IsMostlyUppercase(current.Line.Text))
             {
-                // Every other segment is scanned, earlier ones included. current grows after each
+                // Every other segment is scanned, earlier ones included; an earlier one is taken as
+                // it stands in the result and leaves it when absorbed. current grows after each
                 // merge, so later tests measure against the merged box.
                 for (var j = 0; j < segments.Count; j++)
                 {
                     if (j == i || consumed[j])
                         continue;
-                    var other = segments[j];
+                    var other = j < i ? result[slot[j]] : segments[j];
                     if (IsMostlyUppercase(other.Line.Text))
                         continue;
 
@@ -1550,14 +1555,17 @@ public static class TextBlockBuilder
                         // of the absorbed part.
                         current = new OcrLineSegment(merged, current.HadLeadingIcon, other.HadTrailingIcon);
                         consumed[j] = true;
+                        if (j < i)
+                            absorbed[slot[j]] = true;
                     }
                 }
             }
 
+            slot[i] = result.Count;
             result.Add(current);
         }
 
-        return result;
+        return result.Where((_, k) => !absorbed[k]).ToList();
     }
 
     private static List<List<OcrWord>> SplitWordRuns(IReadOnlyList<OcrWord> words, int lineHeight)
