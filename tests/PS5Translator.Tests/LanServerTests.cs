@@ -244,8 +244,10 @@ public class LanServerTests
         Assert.Null(missing.Device);
 
         var tv = await service.ResolveDeviceAsync(new ConnectedTvDeviceInfo("127.0.0.1", AndroidOs, "1.0.0", DateTimeOffset.UtcNow));
-        // With a TV saved, probing returns it without touching the network.
-        Assert.Same(tv, await service.ProbeDeviceAsync("tv.invalid"));
+        // With a TV saved, a blank input still returns it, but a new address is probed: no TV
+        // answers at this one.
+        Assert.Same(tv, await service.ProbeDeviceAsync(string.Empty));
+        Assert.Null(await service.ProbeDeviceAsync("tv.invalid"));
         // The pairing tunnel does not open: no session is kept, so a code cannot be sent.
         Assert.False((await service.RestoreSessionAsync(tv.Id)).Item1);
         Assert.True((await service.RenewCertificateAsync("1234", 8787)).NeedsAndroidPinPairing);

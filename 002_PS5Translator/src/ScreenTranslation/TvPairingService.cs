@@ -101,9 +101,8 @@ namespace ScreenTranslation
 		public async Task<TvDevice> ProbeDeviceAsync(string input, CancellationToken ct = default(CancellationToken))
 		{
 			string ip = (input ?? string.Empty).Trim();
-			// When any TV is already saved, the input is ignored and the default TV is returned
-			// without probing.
-			if (ip.Length == 0 || _vault.HasAnySavedTv)
+			// When the input is blank, the default TV is returned without probing.
+			if (ip.Length == 0)
 			{
 				return _vault.GetDefault();
 			}
