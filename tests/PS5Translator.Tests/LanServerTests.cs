@@ -36,16 +36,16 @@ public class LanServerTests
     }
 
     // One raw HTTP/1.1 exchange on 127.0.0.1; returns everything the server sent before closing.
-    private static async Task<string> HttpAsync(int port, string method, string target, string body = null) =>
-        Encoding.UTF8.GetString(await HttpBytesAsync(port, method, target, body));
+    private static async Task<string> HttpAsync(int port, string method, string target, string body = null, string header = null) =>
+        Encoding.UTF8.GetString(await HttpBytesAsync(port, method, target, body, header));
 
-    private static async Task<byte[]> HttpBytesAsync(int port, string method, string target, string body = null)
+    private static async Task<byte[]> HttpBytesAsync(int port, string method, string target, string body = null, string header = null)
     {
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, port);
         var stream = client.GetStream();
         var bodyBytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
-        var head = $"{method} {target} HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: {bodyBytes.Length}\r\n\r\n";
+        var head = $"{method} {target} HTTP/1.1\r\nHost: 127.0.0.1\r\n{(header == null ? "" : header + "\r\n")}Content-Length: {bodyBytes.Length}\r\n\r\n";
         await stream.WriteAsync(Encoding.ASCII.GetBytes(head).Concat(bodyBytes).ToArray());
         client.Client.Shutdown(SocketShutdown.Send);
         using var ms = new MemoryStream();
@@ -141,6 +141,9 @@ public class LanServerTests
         Assert.Equal((PinRefused, PinRefused, "200 OK"), (Status(missing), Status(wrong), Status(right)));
         Assert.EndsWith("Invalid or missing PIN.", wrong);
         Assert.Contains("\"app\":\"PS5 Translator\"", right);
+        // The PIN is also taken from its header, on a request without a query.
+        var header = await HttpAsync(hub.Port, "GET", "/state.json", header: $"{HashHelper.LookupString(5254, 120173, 16, -601460573)}: 4321");
+        Assert.Equal("200 OK", Status(header));
     }
 
     [Fact]

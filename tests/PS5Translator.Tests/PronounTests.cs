@@ -247,6 +247,7 @@ public class PronounTests : IDisposable
         Assert.NotEqual(alice.Id, bob.Id);
         Assert.Equal(VoiceNameFormatter.GetDefaultVoice(TtsEngineKind.Local).Id, formatter.ResolveVoice("g", "Alice", TtsEngineKind.Local, false).Id);
         Assert.StartsWith(PS5Translator.Core.Localization.Strings.Vi_SCENE_CROWD, VoiceNameFormatter.BuildSpeakerKey("Bandit 3", bob, false, false));
+        Assert.Equal(PS5Translator.Core.Localization.Strings.Vi_NARRATION, VoiceNameFormatter.BuildSpeakerKey(null!, bob, false, false));
 
         TtsVoiceSpec registered = VoiceRegistry.VoiceSpecs[0];
         Assert.True(VoiceRegistry.TryResolveVoiceName(registered.Id, out string byId));

@@ -111,5 +111,15 @@ public partial class RemotePlayTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.StartAsync());
         Assert.Contains("API key not valid", error.Message);
         Assert.False(client.IsRunning);
+
+        // A connect that fails leaves no live session behind, so a retry connects again.
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var unreachable = new GeminiLiveClient(new PushedAudioSource(), "test-key", new GeminiLiveAudioOptions { Endpoint = $"ws://127.0.0.1:{port}/live" });
+        await Assert.ThrowsAnyAsync<Exception>(() => unreachable.StartAsync());
+        Assert.False(unreachable.IsRunning);
+        await Assert.ThrowsAnyAsync<Exception>(() => unreachable.StartAsync());
     }
 }

@@ -126,6 +126,9 @@ public partial class RemotePlayTests
         var reloaded = await new PairingManager(store).ResolveActiveCredentialsAsync();
         Assert.Equal("127.0.0.4", reloaded.HostIp);
         Assert.Equal(2, manager.PairedVault.Count);
+
+        // A console without a MAC, with other keys and another address, does not replace a paired one.
+        Assert.Equal(2, PairingVaultService.MergeCredentialLists([livingRoom], [Paired("127.0.0.3", 3)]).Count);
     }
 
     [Fact]

@@ -150,15 +150,37 @@ public class SubtitlePipelineTests
             diagnostics.Enqueue(d);
             if (diagnostics.Count >= 3) three.TrySetResult();
         };
+        // Repeated failures also reach the user as an error status.
+        var errorStatus = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        pipeline.OnStatusMessage += s => { if (s.Contains("OCR down")) errorStatus.TrySetResult(); };
 
         await pipeline.StartAsync(CancellationToken.None);
         await three.Task.WaitAsync(TimeSpan.FromSeconds(4));
+        await errorStatus.Task.WaitAsync(TimeSpan.FromSeconds(4));
 
         await pipeline.StopAsync();
         Assert.True(diagnostics.Count >= 3);
         Assert.All(diagnostics, d => Assert.Contains("OCR down", d));
         Assert.All(diagnostics, d => Assert.DoesNotContain("sk-live-1234567890abcdef", d));
         Assert.True(frames.Captures >= 3);
+    }
+
+    [Fact]
+    public void TextBlockBuilder_BodyNearTheRightEdgeEndsAtTheFrameEdge()
+    {
+        var lines = new[] { Line("The gate opens at night.", 356, 100, 40, 16), Line("Bring the lantern here.", 356, 120, 40, 16) };
+        var surface = TextBlockBuilder.BuildRectifiedBlock(lines, new byte[400 * 300 * 4], 400, 300, 1600, new NormalizedQuad(0, 0, 1, 0, 1, 1, 0, 1), Homography.Identity, 1);
+        var block = Assert.Single(surface.Blocks);
+        Assert.Equal(0.99, block.Bounds.Right, 6);
+    }
+
+    [Fact]
+    public void TextBlockBuilder_JoinsAContinuationListedBeforeItsLineOnce()
+    {
+        var lines = new[] { Line("and the lantern too.", 250, 100, 150, 20), Line("Bring the key", 100, 100, 140, 20), Line("Nothing else here.", 100, 200, 160, 20) };
+        var blocks = TextBlockBuilder.BuildCandidates(lines, new byte[640 * 360 * 4], 640, 360, 2560, 1, null, true).SelectMany(s => s.Blocks).ToList();
+        var joined = Assert.Single(blocks, b => b.SourceEn.Contains("and the lantern too.", StringComparison.Ordinal));
+        Assert.StartsWith("Bring the key", joined.SourceEn, StringComparison.Ordinal);
     }
 
     private sealed class FailingOcr : IOcrEngine

@@ -160,6 +160,35 @@ public sealed class TranslationTests : IDisposable
         }
     }
 
+    // A keyless provider that answers a batch with its first line only.
+    private sealed class ShortBatchProvider : ITranslationProvider
+    {
+        public string ProviderId => "short";
+        public bool RequiresApiKey => false;
+        public IReadOnlyList<string> DefaultModelChain => new[] { "short-model" };
+        public Task<string> TranslateAsync(TranslationRequest request, string apiKey, string model, CancellationToken cancellationToken = default) => Task.FromResult("x");
+        public Task<IReadOnlyList<string>> TranslateBatchAsync(IReadOnlyList<string> lines, GameGlossary glossary, string apiKey, string model, string? tonePrefix, CancellationToken cancellationToken = default)
+            => Task.FromResult<IReadOnlyList<string>>(new[] { "Bắt đầu" });
+    }
+
+    [Fact]
+    public async Task TranslateBatchAsync_ShortProviderReplyFallsBackToSourceInsteadOfThrowing()
+    {
+        var service = new TranslationService(new RetryAwareKeyRotator(), new ITranslationProvider[] { new ShortBatchProvider() }, clock: () => Now);
+
+        var results = await service.TranslateBatchAsync(new[] { "Start", "Continue the game" });
+
+        Assert.Equal(2, results.Count);
+        Assert.Equal(("Continue the game", "fallback-original"), (results[1].TranslatedText, results[1].SourceTier));
+    }
+
+    [Fact]
+    public void FuzzyLookup_DigitEndingAWordMustMatchTheEntryNumber()
+    {
+        Assert.False(PS5Translator.Core.Caching.FuzzyLookupIndex.NumbersCompatible("Open door2", ["3"], 0.95));
+        Assert.True(PS5Translator.Core.Caching.FuzzyLookupIndex.NumbersCompatible("Open door2", ["2"], 0.95));
+    }
+
     [Fact]
     public void SqliteDictionaryWriter_BuildsPackFromEntries()
     {
