@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 namespace PS5Translator.Windows.Views;
 
 /// <summary>
-/// What MainWindow.2's PIN-pair handler keeps on the window: the last pair result and the
+/// What the PIN-pair handler (PairPs5Pin_Click) keeps on the window: the last pair result and the
 /// wizard header refresh that shows it. The pairing itself is the pairing module's.
 /// </summary>
 public partial class MainWindow

@@ -15,7 +15,7 @@ public sealed partial class LiveSessionController
 {
     /// <summary>
     /// Shows the message and finishes the session once no capture is running. The fatal-disconnect
-    /// report is ReportErrorAsync (LiveSessionController.5).
+    /// report is ReportErrorAsync (LiveSessionController.SourceLifecycle.cs).
     /// </summary>
     internal async Task ReportStatusAndFinishAsync(string? message)
     {
