@@ -1308,29 +1308,29 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarOpacityText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 330:
-            this.ThemesToolbarCheckA = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarCheckA.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
-            this.ThemesToolbarCheckA.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrSmartCooldownCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.OcrSmartCooldownCheck.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrSmartCooldownCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
             return;
             case 331:
-            this.ThemesToolbarCheckB = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarCheckB.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
-            this.ThemesToolbarCheckB.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreSfxCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.OcrIgnoreSfxCheck.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreSfxCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
             return;
             case 332:
-            this.ThemesToolbarCheckC = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarCheckC.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
-            this.ThemesToolbarCheckC.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreOutliersCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.OcrIgnoreOutliersCheck.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreOutliersCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
             return;
             case 333:
-            this.ThemesToolbarCheckD = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarCheckD.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
-            this.ThemesToolbarCheckD.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreSkewCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.OcrIgnoreSkewCheck.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreSkewCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
             return;
             case 334:
-            this.ThemesToolbarCheckE = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarCheckE.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
-            this.ThemesToolbarCheckE.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreMenuCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.OcrIgnoreMenuCheck.Checked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
+            this.OcrIgnoreMenuCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OcrFilterSettings_Changed);
             return;
             case 335:
             this.ThemesToolbarLayoutGrid = ((System.Windows.Controls.Grid)(target));
@@ -1574,23 +1574,23 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterRow = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 403:
-            this.ThemesToolbarPopupFooterCheckB = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarPopupFooterCheckB.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
-            this.ThemesToolbarPopupFooterCheckB.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.PronounRewriteCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.PronounRewriteCheck.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.PronounRewriteCheck.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
             return;
             case 404:
-            this.ThemesToolbarPopupFooterCheckC = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarPopupFooterCheckC.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
-            this.ThemesToolbarPopupFooterCheckC.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.ProfanitySoftenCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.ProfanitySoftenCheck.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.ProfanitySoftenCheck.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
             return;
             case 405:
-            this.ThemesToolbarPopupFooterComboB = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesToolbarPopupFooterComboB.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.PronounSettings_Changed);
+            this.PronounSidecarProviderCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.PronounSidecarProviderCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.PronounSettings_Changed);
             return;
             case 406:
-            this.ThemesToolbarPopupFooterCheckD = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarPopupFooterCheckD.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
-            this.ThemesToolbarPopupFooterCheckD.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.PronounAiLearnCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.PronounAiLearnCheck.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.PronounAiLearnCheck.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
             return;
             case 407:
             this.ThemesToolbarPopupFooterCancel = ((System.Windows.Controls.Button)(target));
@@ -1782,8 +1782,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterBorderB = ((System.Windows.Controls.Border)(target));
             return;
             case 471:
-            this.ThemesToolbarPopupFooterComboG = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesToolbarPopupFooterComboG.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.PrimaryProvider_Changed);
+            this.ProviderRoutingCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.ProviderRoutingCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.PrimaryProvider_Changed);
             return;
             // Ids 472 to 476 raise ModelsSubTab_Checked, once per switch.
             case 472:
@@ -2064,19 +2064,19 @@ namespace PS5Translator.Windows.Views {
             // 555 and 556. Its second parameter is RoutedEventArgs or a base type, and the sliders
             // raise it on every step of a drag.
             case 543:
-            this.ThemesToolbarPopupFooterComboL = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesToolbarPopupFooterComboL.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
+            this.OverlayVisualStyleCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.OverlayVisualStyleCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
             return;
             case 544:
-            this.ThemesToolbarPopupFooterSliderA = ((System.Windows.Controls.Slider)(target));
-            this.ThemesToolbarPopupFooterSliderA.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
+            this.OverlayFontSizeSlider = ((System.Windows.Controls.Slider)(target));
+            this.OverlayFontSizeSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
             return;
             case 545:
             this.ThemesToolbarPopupFooterLabelN = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 546:
-            this.ThemesToolbarPopupFooterSliderB = ((System.Windows.Controls.Slider)(target));
-            this.ThemesToolbarPopupFooterSliderB.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
+            this.OverlayMaxWidthSlider = ((System.Windows.Controls.Slider)(target));
+            this.OverlayMaxWidthSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
             return;
             case 547:
             this.ThemesToolbarPopupFooterTextN = ((System.Windows.Controls.TextBlock)(target));
@@ -2098,33 +2098,33 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterLabelQ = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 553:
-            this.ThemesTailComboA = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboA.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
+            this.SpeakerLayoutCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.SpeakerLayoutCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
             return;
             case 554:
-            this.ThemesTailComboB = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboB.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
+            this.SpeakerColorCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.SpeakerColorCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
             return;
             case 555:
-            this.ThemesTailCheckA = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckA.Checked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
-            this.ThemesTailCheckA.Unchecked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
+            this.ShowEnglishCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.ShowEnglishCheck.Checked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
+            this.ShowEnglishCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
             return;
             case 556:
-            this.ThemesTailCheckB = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckB.Checked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
-            this.ThemesTailCheckB.Unchecked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
+            this.RollingSubCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.RollingSubCheck.Checked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
+            this.RollingSubCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OverlaySettings_Changed);
             return;
             case 557:
-            this.ThemesTailComboC = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboC.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlayModeCombo_SelectionChanged);
+            this.OverlayDisplayModeCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.OverlayDisplayModeCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlayModeCombo_SelectionChanged);
             return;
             case 558:
             this.ThemesTailPanelA = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 559:
-            this.ThemesTailComboD = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboD.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
+            this.SourceCoverStyleCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.SourceCoverStyleCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
             return;
             case 560:
             this.ThemesTailPanelB = ((System.Windows.Controls.StackPanel)(target));
@@ -2188,22 +2188,22 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.SelectRoi_Click);
             return;
             case 576:
-            this.ThemesTailComboE = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboE.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
+            this.SubtitleScrollModeCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.SubtitleScrollModeCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OverlaySettings_Changed);
             return;
             case 577:
             this.ThemesTailPanelD = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 578:
-            this.ThemesTailSliderA = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderA.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
+            this.HistoryScaleStepSlider = ((System.Windows.Controls.Slider)(target));
+            this.HistoryScaleStepSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
             return;
             case 579:
             this.ThemesTailTextF = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 580:
-            this.ThemesTailSliderB = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderB.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
+            this.HistoryFadeStepSlider = ((System.Windows.Controls.Slider)(target));
+            this.HistoryFadeStepSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
             return;
             case 581:
             this.ThemesTailTextG = ((System.Windows.Controls.TextBlock)(target));
@@ -2242,8 +2242,8 @@ namespace PS5Translator.Windows.Views {
             // ValueChanged at ids 595, 612, 614 and 631, and to Checked and Unchecked at id 600.
             // Its second parameter is RoutedEventArgs or a base type.
             case 591:
-            this.ThemesTailComboF = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboF.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
+            this.TvVisualStyleCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TvVisualStyleCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
             return;
             // The sliders at ids 592 and 605 raise TvLayoutSlider_Changed rather than
             // TvSettings_Changed. It runs on every step of a drag.
@@ -2258,32 +2258,32 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailPanelF = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 595:
-            this.ThemesTailSliderD = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderD.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
+            this.TvBgOpacitySlider = ((System.Windows.Controls.Slider)(target));
+            this.TvBgOpacitySlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
             return;
             case 596:
             this.ThemesTailTextI = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 597:
-            this.ThemesTailComboG = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboG.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
+            this.TvSpeakerLayoutCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TvSpeakerLayoutCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
             return;
             case 598:
-            this.ThemesTailComboH = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboH.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
+            this.TvSpeakerColorCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TvSpeakerColorCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
             return;
             case 599:
-            this.ThemesTailComboI = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboI.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
+            this.TvSubWidthCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TvSubWidthCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
             return;
             case 600:
-            this.ThemesTailCheckC = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckC.Checked += new System.Windows.RoutedEventHandler(this.TvSettings_Changed);
-            this.ThemesTailCheckC.Unchecked += new System.Windows.RoutedEventHandler(this.TvSettings_Changed);
+            this.TvShowSourceCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.TvShowSourceCheck.Checked += new System.Windows.RoutedEventHandler(this.TvSettings_Changed);
+            this.TvShowSourceCheck.Unchecked += new System.Windows.RoutedEventHandler(this.TvSettings_Changed);
             return;
             case 601:
-            this.ThemesTailComboJ = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboJ.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
+            this.TvSubModeCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TvSubModeCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
             return;
             case 602:
             this.ThemesTailTextJ = ((System.Windows.Controls.TextBlock)(target));
@@ -2311,29 +2311,29 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.ResetTvRoi_Click);
             return;
             case 610:
-            this.ThemesTailComboK = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboK.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
+            this.TvScrollModeCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TvScrollModeCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
             return;
             case 611:
             this.ThemesTailPanelG = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 612:
-            this.ThemesTailSliderF = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderF.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
+            this.TvHistoryScaleStepSlider = ((System.Windows.Controls.Slider)(target));
+            this.TvHistoryScaleStepSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
             return;
             case 613:
             this.ThemesTailTextN = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 614:
-            this.ThemesTailSliderG = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderG.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
+            this.TvHistoryFadeStepSlider = ((System.Windows.Controls.Slider)(target));
+            this.TvHistoryFadeStepSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
             return;
             case 615:
             this.ThemesTailTextO = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 616:
-            this.ThemesTailComboL = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboL.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
+            this.TvKeepLastCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TvKeepLastCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TvSettings_Changed);
             return;
             case 617:
             this.ThemesTailScroller = ((System.Windows.Controls.ScrollViewer)(target));
@@ -2345,16 +2345,16 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.StopTts_Click);
             return;
             case 620:
-            this.ThemesTailCheckD = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckD.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
-            this.ThemesTailCheckD.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsEnabledCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.TtsEnabledCheck.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsEnabledCheck.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
             return;
             // TtsSettings_Changed is bound to SelectionChanged, to ValueChanged at ids 625, 627
             // and 640, and to Checked and Unchecked at ids 620 and 635 to 637. Its second
             // parameter is RoutedEventArgs or a base type.
             case 621:
-            this.ThemesTailComboM = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboM.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsSettings_Changed);
+            this.TtsEngineCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TtsEngineCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsSettings_Changed);
             return;
             case 622:
             this.ThemesTailTextP = ((System.Windows.Controls.TextBlock)(target));
@@ -2366,19 +2366,19 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextQ = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 625:
-            this.ThemesTailSliderH = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderH.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TtsSettings_Changed);
+            this.TtsSpeechRateSlider = ((System.Windows.Controls.Slider)(target));
+            this.TtsSpeechRateSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TtsSettings_Changed);
             return;
             case 626:
             this.ThemesTailTextR = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 627:
-            this.ThemesTailSliderI = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderI.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TtsSettings_Changed);
+            this.TtsVolumeSlider = ((System.Windows.Controls.Slider)(target));
+            this.TtsVolumeSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TtsSettings_Changed);
             return;
             case 628:
-            this.ThemesTailComboN = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboN.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsRouteTv_Changed);
+            this.TtsRouteCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TtsRouteCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsRouteTv_Changed);
             return;
             case 629:
             this.ThemesTailPanelI = ((System.Windows.Controls.StackPanel)(target));
@@ -2388,46 +2388,46 @@ namespace PS5Translator.Windows.Views {
             return;
             // This slider raises TvSettings_Changed, not TtsSettings_Changed.
             case 631:
-            this.ThemesTailSliderJ = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderJ.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
+            this.TvVoiceVolumeSlider = ((System.Windows.Controls.Slider)(target));
+            this.TvVoiceVolumeSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TvSettings_Changed);
             return;
             case 632:
             this.ThemesTailPanelJ = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 633:
-            this.ThemesTailComboO = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboO.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsSettings_Changed);
+            this.TtsVoiceCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TtsVoiceCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsSettings_Changed);
             return;
             case 634:
-            this.ThemesTailCheckE = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckE.Checked += new System.Windows.RoutedEventHandler(this.VoiceOnlyHideSubtitles_Changed);
-            this.ThemesTailCheckE.Unchecked += new System.Windows.RoutedEventHandler(this.VoiceOnlyHideSubtitles_Changed);
+            this.VoiceOnlyHideSubtitlesCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.VoiceOnlyHideSubtitlesCheck.Checked += new System.Windows.RoutedEventHandler(this.VoiceOnlyHideSubtitles_Changed);
+            this.VoiceOnlyHideSubtitlesCheck.Unchecked += new System.Windows.RoutedEventHandler(this.VoiceOnlyHideSubtitles_Changed);
             return;
             case 635:
-            this.ThemesTailCheckF = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckF.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
-            this.ThemesTailCheckF.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsMultiVoiceCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.TtsMultiVoiceCheck.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsMultiVoiceCheck.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
             return;
             case 636:
-            this.ThemesTailCheckG = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckG.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
-            this.ThemesTailCheckG.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsSpeakSpeakerCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.TtsSpeakSpeakerCheck.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsSpeakSpeakerCheck.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
             return;
             case 637:
-            this.ThemesTailCheckH = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckH.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
-            this.ThemesTailCheckH.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsAutoSpeedLongLinesCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.TtsAutoSpeedLongLinesCheck.Checked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
+            this.TtsAutoSpeedLongLinesCheck.Unchecked += new System.Windows.RoutedEventHandler(this.TtsSettings_Changed);
             return;
             case 638:
-            this.ThemesTailComboP = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesTailComboP.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsSettings_Changed);
+            this.TtsOverlapModeCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.TtsOverlapModeCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.TtsSettings_Changed);
             return;
             case 639:
             this.ThemesTailTextT = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 640:
-            this.ThemesTailSliderK = ((System.Windows.Controls.Slider)(target));
-            this.ThemesTailSliderK.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TtsSettings_Changed);
+            this.TtsQueueCatchUpSlider = ((System.Windows.Controls.Slider)(target));
+            this.TtsQueueCatchUpSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.TtsSettings_Changed);
             return;
             case 641:
             this.ThemesTailTextU = ((System.Windows.Controls.TextBlock)(target));
@@ -2449,8 +2449,8 @@ namespace PS5Translator.Windows.Views {
             // Ids 646 and 654 raise VieNeuTier_Changed, and only the newly checked button raises
             // it.
             case 646:
-            this.ThemesTailRadioA = ((System.Windows.Controls.RadioButton)(target));
-            this.ThemesTailRadioA.Checked += new System.Windows.RoutedEventHandler(this.VieNeuTier_Changed);
+            this.VieNeuStandardTierRadio = ((System.Windows.Controls.RadioButton)(target));
+            this.VieNeuStandardTierRadio.Checked += new System.Windows.RoutedEventHandler(this.VieNeuTier_Changed);
             return;
             case 647:
             this.ThemesTailDotA = ((System.Windows.Shapes.Ellipse)(target));
@@ -2476,8 +2476,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailButtonG.Click += new System.Windows.RoutedEventHandler(this.UninstallVieNeuTurbo_Click);
             return;
             case 654:
-            this.ThemesTailRadioB = ((System.Windows.Controls.RadioButton)(target));
-            this.ThemesTailRadioB.Checked += new System.Windows.RoutedEventHandler(this.VieNeuTier_Changed);
+            this.VieNeuHighTierRadio = ((System.Windows.Controls.RadioButton)(target));
+            this.VieNeuHighTierRadio.Checked += new System.Windows.RoutedEventHandler(this.VieNeuTier_Changed);
             return;
             case 655:
             this.ThemesTailDotB = ((System.Windows.Shapes.Ellipse)(target));
@@ -2601,9 +2601,9 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextAj = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 694:
-            this.ThemesTailCheckI = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesTailCheckI.Checked += new System.Windows.RoutedEventHandler(this.AutoUpdateCheck_Changed);
-            this.ThemesTailCheckI.Unchecked += new System.Windows.RoutedEventHandler(this.AutoUpdateCheck_Changed);
+            this.AutoCheckUpdatesCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.AutoCheckUpdatesCheck.Checked += new System.Windows.RoutedEventHandler(this.AutoUpdateCheck_Changed);
+            this.AutoCheckUpdatesCheck.Unchecked += new System.Windows.RoutedEventHandler(this.AutoUpdateCheck_Changed);
             return;
             case 695:
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenCommunityLink_Click);

@@ -26,7 +26,7 @@ namespace PS5Translator.Windows.Views
             e.Cancel = true;
             // True when the box is checked or not present (null); only an explicit unchecked state
             // gives false. It is read before any window is hidden.
-            bool clearDataOnExit = ThemesTailCheckI?.IsChecked != false;
+            bool clearDataOnExit = AutoCheckUpdatesCheck?.IsChecked != false;
             Updates?.StopMonitoring();
             Updates?.StopMonitoring();
             Player?.Controller.Stop();
@@ -288,7 +288,7 @@ namespace PS5Translator.Windows.Views
             }
 
             SendUsageHeartbeatSafeAsync(true);
-            if (ThemesTailCheckI?.IsChecked != false)
+            if (AutoCheckUpdatesCheck?.IsChecked != false)
             {
                 CheckForUpdatesSilentlyOnStartupAsync();
             }
