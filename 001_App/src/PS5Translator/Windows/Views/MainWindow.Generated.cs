@@ -102,8 +102,8 @@ namespace PS5Translator.Windows.Views {
             case 15:
             // A click on this button runs ToggleTheme_Click. Only the handler name has to match a
             // method, so renaming the field does not change the wiring.
-            this.CloseButton = ((System.Windows.Controls.Button)(target));
-            this.CloseButton.Click += new System.Windows.RoutedEventHandler(this.ToggleTheme_Click);
+            this.ToggleThemeButton = ((System.Windows.Controls.Button)(target));
+            this.ToggleThemeButton.Click += new System.Windows.RoutedEventHandler(this.ToggleTheme_Click);
             return;
             case 16:
             this.CloseIcon = ((System.Windows.Shapes.Path)(target));
@@ -153,8 +153,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenNewPresetBox_Click);
             return;
             case 29:
-            this.RetryButton = ((System.Windows.Controls.Button)(target));
-            this.RetryButton.Click += new System.Windows.RoutedEventHandler(this.PresetMoreMenu_Click);
+            this.PresetMoreMenuButton = ((System.Windows.Controls.Button)(target));
+            this.PresetMoreMenuButton.Click += new System.Windows.RoutedEventHandler(this.PresetMoreMenu_Click);
             return;
             // The ContextMenu is connected through the same switch even though it opens in its own
             // popup outside the window's visual tree. Its items, ids 31 to 33, are wired here
@@ -169,8 +169,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.MenuItem)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenNewPresetBox_Click);
             return;
             case 33:
-            this.LanguageMenuItem = ((System.Windows.Controls.MenuItem)(target));
-            this.LanguageMenuItem.Click += new System.Windows.RoutedEventHandler(this.DeletePreset_Click);
+            this.DeletePresetMenuItem = ((System.Windows.Controls.MenuItem)(target));
+            this.DeletePresetMenuItem.Click += new System.Windows.RoutedEventHandler(this.DeletePreset_Click);
             return;
             // SelectionChanged also fires when SelectedIndex or SelectedItem is set from code, or
             // from XAML during loading, not only on a user pick. A handler that saves settings
@@ -197,8 +197,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.CancelNewPreset_Click);
             return;
             case 39:
-            this.SearchButton = ((System.Windows.Controls.Button)(target));
-            this.SearchButton.Click += new System.Windows.RoutedEventHandler(this.OpenWebGuides_Click);
+            this.OpenWebGuidesButton = ((System.Windows.Controls.Button)(target));
+            this.OpenWebGuidesButton.Click += new System.Windows.RoutedEventHandler(this.OpenWebGuides_Click);
             return;
             // MouseEnter and MouseLeave are raised only on this border and do not bubble from
             // children. Moving the pointer between children of the border raises neither event,
@@ -221,8 +221,8 @@ namespace PS5Translator.Windows.Views {
             this.SearchResultText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 45:
-            this.ClearSearchButton = ((System.Windows.Controls.Button)(target));
-            this.ClearSearchButton.Click += new System.Windows.RoutedEventHandler(this.SidebarTipAction_Click);
+            this.SidebarTipActionButton = ((System.Windows.Controls.Button)(target));
+            this.SidebarTipActionButton.Click += new System.Windows.RoutedEventHandler(this.SidebarTipAction_Click);
             return;
             case 46:
             this.EmptyStateText = ((System.Windows.Controls.TextBlock)(target));
@@ -292,8 +292,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Border)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.HeaderDragZone_MouseLeftButtonDown);
             return;
             case 62:
-            this.ShareButton = ((System.Windows.Controls.Button)(target));
-            this.ShareButton.Click += new System.Windows.RoutedEventHandler(this.StartStop_Click);
+            this.StartStopButton = ((System.Windows.Controls.Button)(target));
+            this.StartStopButton.Click += new System.Windows.RoutedEventHandler(this.StartStop_Click);
             return;
             case 63:
             this.ShareIcon = ((System.Windows.Shapes.Path)(target));
@@ -304,8 +304,8 @@ namespace PS5Translator.Windows.Views {
             // SelectRoi_Click is also attached at ids 575 and 608. Three buttons in different
             // parts of the window start the same action.
             case 65:
-            this.DownloadButton = ((System.Windows.Controls.Button)(target));
-            this.DownloadButton.Click += new System.Windows.RoutedEventHandler(this.SelectRoi_Click);
+            this.SelectRoiButton = ((System.Windows.Controls.Button)(target));
+            this.SelectRoiButton.Click += new System.Windows.RoutedEventHandler(this.SelectRoi_Click);
             return;
             case 66:
             this.DownloadBorder = ((System.Windows.Controls.Border)(target));
@@ -314,8 +314,8 @@ namespace PS5Translator.Windows.Views {
             this.DownloadText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 68:
-            this.PauseButton = ((System.Windows.Controls.Button)(target));
-            this.PauseButton.Click += new System.Windows.RoutedEventHandler(this.TranslateMenu_Click);
+            this.TranslateMenuButton = ((System.Windows.Controls.Button)(target));
+            this.TranslateMenuButton.Click += new System.Windows.RoutedEventHandler(this.TranslateMenu_Click);
             return;
             case 69:
             this.PauseIcon = ((System.Windows.Shapes.Path)(target));
@@ -360,8 +360,8 @@ namespace PS5Translator.Windows.Views {
             this.QueueClearButton.Click += new System.Windows.RoutedEventHandler(this.MainScreenArMode_Click);
             return;
             case 80:
-            this.QueueOpenButton = ((System.Windows.Controls.Button)(target));
-            this.QueueOpenButton.Click += new System.Windows.RoutedEventHandler(this.QuickTranslate_Click);
+            this.QuickTranslateButton = ((System.Windows.Controls.Button)(target));
+            this.QuickTranslateButton.Click += new System.Windows.RoutedEventHandler(this.QuickTranslate_Click);
             return;
             case 81:
             this.HistoryBorder = ((System.Windows.Controls.Border)(target));
@@ -397,8 +397,8 @@ namespace PS5Translator.Windows.Views {
             this.HistoryDate = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 90:
-            this.FavoriteButton = ((System.Windows.Controls.Button)(target));
-            this.FavoriteButton.Click += new System.Windows.RoutedEventHandler(this.ActiveGameHeader_Click);
+            this.ActiveGameHeaderButton = ((System.Windows.Controls.Button)(target));
+            this.ActiveGameHeaderButton.Click += new System.Windows.RoutedEventHandler(this.ActiveGameHeader_Click);
             return;
             case 91:
             this.FavoriteText = ((System.Windows.Controls.TextBlock)(target));
@@ -430,12 +430,12 @@ namespace PS5Translator.Windows.Views {
             this.FavoriteBorder = ((System.Windows.Controls.Border)(target));
             return;
             case 100:
-            this.FavoriteAddButton = ((System.Windows.Controls.Button)(target));
-            this.FavoriteAddButton.Click += new System.Windows.RoutedEventHandler(this.RejectAutoGame_Click);
+            this.RejectAutoGameButton = ((System.Windows.Controls.Button)(target));
+            this.RejectAutoGameButton.Click += new System.Windows.RoutedEventHandler(this.RejectAutoGame_Click);
             return;
             case 101:
-            this.FavoriteRemoveButton = ((System.Windows.Controls.Button)(target));
-            this.FavoriteRemoveButton.Click += new System.Windows.RoutedEventHandler(this.DismissGamePrompt_Click);
+            this.DismissGamePromptButton = ((System.Windows.Controls.Button)(target));
+            this.DismissGamePromptButton.Click += new System.Windows.RoutedEventHandler(this.DismissGamePrompt_Click);
             return;
             case 102:
             this.NotifyDot = ((System.Windows.Shapes.Ellipse)(target));
@@ -459,23 +459,23 @@ namespace PS5Translator.Windows.Views {
             // FilterList at id 111. Changing one of them changes how the popup opens, filters and
             // closes.
             case 108:
-            this.FilterBox = ((System.Windows.Controls.TextBox)(target));
+            this.PromptGameInputBox = ((System.Windows.Controls.TextBox)(target));
             // GotFocus follows logical focus and bubbles. It fires when the box itself gains
             // focus, whether from a click, Tab or code.
-            this.FilterBox.GotFocus += new System.Windows.RoutedEventHandler(this.PromptGameInputBox_GotFocus);
+            this.PromptGameInputBox.GotFocus += new System.Windows.RoutedEventHandler(this.PromptGameInputBox_GotFocus);
             // LostKeyboardFocus fires whenever keyboard focus leaves the box, even when logical
             // focus stays inside its focus scope. This happens, for example, when another window
             // or a popup takes the keyboard. LostFocus would miss those moves.
-            this.FilterBox.LostKeyboardFocus += new System.Windows.Input.KeyboardFocusChangedEventHandler(this.PromptGameInputBox_LostKeyboardFocus);
+            this.PromptGameInputBox.LostKeyboardFocus += new System.Windows.Input.KeyboardFocusChangedEventHandler(this.PromptGameInputBox_LostKeyboardFocus);
             // A TextBox handles mouse-down itself to place the caret and marks the event handled.
             // Only the preview form reaches code here, and it runs before the caret moves.
-            this.FilterBox.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.PromptGameInputBox_PreviewMouseLeftButtonDown);
+            this.PromptGameInputBox.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.PromptGameInputBox_PreviewMouseLeftButtonDown);
             // TextChanged fires for typing, paste, undo and any assignment to Text from code. Code
             // that fills this box therefore runs the handler too.
-            this.FilterBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.PromptGameInputBox_TextChanged);
+            this.PromptGameInputBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.PromptGameInputBox_TextChanged);
             // PreviewKeyDown sees arrow keys before the TextBox consumes them for caret movement.
             // A bubbling KeyDown would never receive the arrows that drive the suggestion list.
-            this.FilterBox.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.PromptGameInputBox_PreviewKeyDown);
+            this.PromptGameInputBox.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.PromptGameInputBox_PreviewKeyDown);
             return;
             case 109:
             this.FilterLabel = ((System.Windows.Controls.TextBlock)(target));
@@ -492,8 +492,8 @@ namespace PS5Translator.Windows.Views {
             this.FilterList.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.PromptGameAcList_PreviewMouseLeftButtonDown);
             return;
             case 112:
-            this.FilterApplyButton = ((System.Windows.Controls.Button)(target));
-            this.FilterApplyButton.Click += new System.Windows.RoutedEventHandler(this.ConfirmPromptGame_Click);
+            this.ConfirmPromptGameButton = ((System.Windows.Controls.Button)(target));
+            this.ConfirmPromptGameButton.Click += new System.Windows.RoutedEventHandler(this.ConfirmPromptGame_Click);
             return;
             // Checked and Unchecked share one handler, so it reads IsChecked for the new state
             // instead of assuming a direction. AutoStyleByGameCheck_Changed is also attached to id
@@ -508,12 +508,12 @@ namespace PS5Translator.Windows.Views {
             this.FilterBorder = ((System.Windows.Controls.Border)(target));
             return;
             case 115:
-            this.FilterResetButton = ((System.Windows.Controls.Button)(target));
-            this.FilterResetButton.Click += new System.Windows.RoutedEventHandler(this.SwitchInstantPacing_Click);
+            this.SwitchInstantPacingButton = ((System.Windows.Controls.Button)(target));
+            this.SwitchInstantPacingButton.Click += new System.Windows.RoutedEventHandler(this.SwitchInstantPacing_Click);
             return;
             case 116:
-            this.FilterCloseButton = ((System.Windows.Controls.Button)(target));
-            this.FilterCloseButton.Click += new System.Windows.RoutedEventHandler(this.DismissTypewriterNotice_Click);
+            this.DismissTypewriterNoticeButton = ((System.Windows.Controls.Button)(target));
+            this.DismissTypewriterNoticeButton.Click += new System.Windows.RoutedEventHandler(this.DismissTypewriterNotice_Click);
             return;
             case 117:
             this.FilterCountText = ((System.Windows.Controls.TextBlock)(target));
@@ -525,12 +525,12 @@ namespace PS5Translator.Windows.Views {
             this.ResultBorder = ((System.Windows.Controls.Border)(target));
             return;
             case 120:
-            this.ResultOpenButton = ((System.Windows.Controls.Button)(target));
-            this.ResultOpenButton.Click += new System.Windows.RoutedEventHandler(this.AcceptTurboSwitchNano_Click);
+            this.AcceptTurboSwitchNanoButton = ((System.Windows.Controls.Button)(target));
+            this.AcceptTurboSwitchNanoButton.Click += new System.Windows.RoutedEventHandler(this.AcceptTurboSwitchNano_Click);
             return;
             case 121:
-            this.ResultCopyButton = ((System.Windows.Controls.Button)(target));
-            this.ResultCopyButton.Click += new System.Windows.RoutedEventHandler(this.DismissTurboAlert_Click);
+            this.DismissTurboAlertButton = ((System.Windows.Controls.Button)(target));
+            this.DismissTurboAlertButton.Click += new System.Windows.RoutedEventHandler(this.DismissTurboAlert_Click);
             return;
             case 122:
             this.ResultText = ((System.Windows.Controls.TextBlock)(target));
@@ -610,22 +610,22 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.RefreshWindows_Click);
             return;
             case 140:
-            this.ThemesSaveButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesSaveButton.Click += new System.Windows.RoutedEventHandler(this.ToggleBorderless_Click);
+            this.ToggleBorderlessButton = ((System.Windows.Controls.Button)(target));
+            this.ToggleBorderlessButton.Click += new System.Windows.RoutedEventHandler(this.ToggleBorderless_Click);
             return;
             case 141:
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenChiakiGithub_Click);
             return;
             case 142:
-            this.ThemesLoadButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesLoadButton.Click += new System.Windows.RoutedEventHandler(this.ChiakiUpdate_Click);
+            this.ChiakiUpdateButton = ((System.Windows.Controls.Button)(target));
+            this.ChiakiUpdateButton.Click += new System.Windows.RoutedEventHandler(this.ChiakiUpdate_Click);
             return;
             case 143:
             this.ThemesNameText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 144:
-            this.ThemesDeleteButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesDeleteButton.Click += new System.Windows.RoutedEventHandler(this.ChiakiAction_Click);
+            this.ChiakiActionButton = ((System.Windows.Controls.Button)(target));
+            this.ChiakiActionButton.Click += new System.Windows.RoutedEventHandler(this.ChiakiAction_Click);
             return;
             case 145:
             this.ThemesIcon = ((System.Windows.Shapes.Path)(target));
@@ -637,9 +637,9 @@ namespace PS5Translator.Windows.Views {
             this.ThemesStatusText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 148:
-            this.ThemesAnimateCheck = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesAnimateCheck.Checked += new System.Windows.RoutedEventHandler(this.GeneralSettings_Changed);
-            this.ThemesAnimateCheck.Unchecked += new System.Windows.RoutedEventHandler(this.GeneralSettings_Changed);
+            this.AutoBorderlessCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.AutoBorderlessCheck.Checked += new System.Windows.RoutedEventHandler(this.GeneralSettings_Changed);
+            this.AutoBorderlessCheck.Unchecked += new System.Windows.RoutedEventHandler(this.GeneralSettings_Changed);
             return;
             case 149:
             this.ThemesListPanel = ((System.Windows.Controls.StackPanel)(target));
@@ -653,8 +653,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.RefreshCaptureCards_Click);
             return;
             case 152:
-            this.ThemesExportButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesExportButton.Click += new System.Windows.RoutedEventHandler(this.OpenCapturePlayer_Click);
+            this.OpenCapturePlayerButton = ((System.Windows.Controls.Button)(target));
+            this.OpenCapturePlayerButton.Click += new System.Windows.RoutedEventHandler(this.OpenCapturePlayer_Click);
             // Ids 153 to 158 share CaptureCardSetting_Changed. Setting several of these combos
             // from code in a row runs the handler once per combo.
             return;
@@ -686,8 +686,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.CaptureCardReset_Click);
             return;
             case 160:
-            this.ThemesImportButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesImportButton.Click += new System.Windows.RoutedEventHandler(this.CaptureCardApplyReconnect_Click);
+            this.CaptureCardApplyReconnectButton = ((System.Windows.Controls.Button)(target));
+            this.CaptureCardApplyReconnectButton.Click += new System.Windows.RoutedEventHandler(this.CaptureCardApplyReconnect_Click);
             return;
             case 161:
             this.ThemesLabelText = ((System.Windows.Controls.TextBlock)(target));
@@ -696,9 +696,9 @@ namespace PS5Translator.Windows.Views {
             this.ThemesOptionsPanel = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 163:
-            this.ThemesBoldCheck = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesBoldCheck.Checked += new System.Windows.RoutedEventHandler(this.LiveAudioSpeak_Changed);
-            this.ThemesBoldCheck.Unchecked += new System.Windows.RoutedEventHandler(this.LiveAudioSpeak_Changed);
+            this.LiveAudioSpeakCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.LiveAudioSpeakCheck.Checked += new System.Windows.RoutedEventHandler(this.LiveAudioSpeak_Changed);
+            this.LiveAudioSpeakCheck.Unchecked += new System.Windows.RoutedEventHandler(this.LiveAudioSpeak_Changed);
             // JumpToModels_Click is also attached at id 288.
             return;
             case 164:
@@ -712,19 +712,19 @@ namespace PS5Translator.Windows.Views {
             this.ThemesColorCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.Ps5HeaderQuickCombo_SelectionChanged);
             return;
             case 167:
-            this.ThemesPreviewButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesPreviewButton.Click += new System.Windows.RoutedEventHandler(this.OpenGamePlayer_Click);
+            this.OpenGamePlayerButton = ((System.Windows.Controls.Button)(target));
+            this.OpenGamePlayerButton.Click += new System.Windows.RoutedEventHandler(this.OpenGamePlayer_Click);
             return;
             case 168:
-            this.ThemesCloseButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesCloseButton.Click += new System.Windows.RoutedEventHandler(this.ProbePs5Now_Click);
+            this.ProbePs5NowButton = ((System.Windows.Controls.Button)(target));
+            this.ProbePs5NowButton.Click += new System.Windows.RoutedEventHandler(this.ProbePs5Now_Click);
             return;
             case 169:
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.WakePs5_Click);
             return;
             case 170:
-            this.ThemesConfirmButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesConfirmButton.Click += new System.Windows.RoutedEventHandler(this.TogglePs5Wizard_Click);
+            this.TogglePs5WizardButton = ((System.Windows.Controls.Button)(target));
+            this.TogglePs5WizardButton.Click += new System.Windows.RoutedEventHandler(this.TogglePs5Wizard_Click);
             return;
             case 171:
             this.ThemesTitleText = ((System.Windows.Controls.TextBlock)(target));
@@ -757,8 +757,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesVersionText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 181:
-            this.ThemesHelpButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesHelpButton.Click += new System.Windows.RoutedEventHandler(this.DiscoverPs5Lan_Click);
+            this.DiscoverPs5LanButton = ((System.Windows.Controls.Button)(target));
+            this.DiscoverPs5LanButton.Click += new System.Windows.RoutedEventHandler(this.DiscoverPs5Lan_Click);
             return;
             case 182:
             this.ThemesModeRadioA = ((System.Windows.Controls.RadioButton)(target));
@@ -785,33 +785,33 @@ namespace PS5Translator.Windows.Views {
             // the user is still typing and has to accept text that does not yet parse.
             return;
             case 188:
-            this.Ps5IpTextBox = ((System.Windows.Controls.TextBox)(target));
-            this.Ps5IpTextBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.Ps5IpBox_TextChanged);
+            this.Ps5IpBox = ((System.Windows.Controls.TextBox)(target));
+            this.Ps5IpBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.Ps5IpBox_TextChanged);
             return;
             case 189:
             this.ThemesHexLabel = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 190:
-            this.ThemesRgbBox = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesRgbBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.Ps5ConsolePinBox_TextChanged);
+            this.Ps5ConsolePinBox = ((System.Windows.Controls.TextBox)(target));
+            this.Ps5ConsolePinBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.Ps5ConsolePinBox_TextChanged);
             return;
             case 191:
             this.ThemesRgbLabel = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 192:
-            this.ThemesPickButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesPickButton.Click += new System.Windows.RoutedEventHandler(this.DiagnosePs5_Click);
+            this.DiagnosePs5Button = ((System.Windows.Controls.Button)(target));
+            this.DiagnosePs5Button.Click += new System.Windows.RoutedEventHandler(this.DiagnosePs5_Click);
             return;
             case 193:
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.ImportChiakiConfig_Click);
             return;
             case 194:
-            this.ThemesResetColorButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesResetColorButton.Click += new System.Windows.RoutedEventHandler(this.ImportPs5Pairing_Click);
+            this.ImportPs5PairingButton = ((System.Windows.Controls.Button)(target));
+            this.ImportPs5PairingButton.Click += new System.Windows.RoutedEventHandler(this.ImportPs5Pairing_Click);
             return;
             case 195:
-            this.ThemesCopyButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesCopyButton.Click += new System.Windows.RoutedEventHandler(this.ExportPs5Pairing_Click);
+            this.ExportPs5PairingButton = ((System.Windows.Controls.Button)(target));
+            this.ExportPs5PairingButton.Click += new System.Windows.RoutedEventHandler(this.ExportPs5Pairing_Click);
             return;
             case 196:
             this.ThemesSwatchBorder = ((System.Windows.Controls.Border)(target));
@@ -829,8 +829,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesGradientPanel = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 201:
-            this.ThemesGradientBox = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesGradientBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.Ps5PairIpMirrorBox_TextChanged);
+            this.Ps5PairIpMirrorBox = ((System.Windows.Controls.TextBox)(target));
+            this.Ps5PairIpMirrorBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.Ps5PairIpMirrorBox_TextChanged);
             return;
             case 202:
             this.ThemesGradientLabel = ((System.Windows.Controls.TextBlock)(target));
@@ -842,15 +842,15 @@ namespace PS5Translator.Windows.Views {
             this.ThemesGradientText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 205:
-            this.ThemesGradientButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesGradientButton.Click += new System.Windows.RoutedEventHandler(this.TogglePsnStepBody_Click);
+            this.TogglePsnStepBodyButton = ((System.Windows.Controls.Button)(target));
+            this.TogglePsnStepBodyButton.Click += new System.Windows.RoutedEventHandler(this.TogglePsnStepBody_Click);
             return;
             case 206:
             this.ThemesShadowText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 207:
-            this.ThemesShadowButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesShadowButton.Click += new System.Windows.RoutedEventHandler(this.ToggleManualPsnId_Click);
+            this.ToggleManualPsnIdButton = ((System.Windows.Controls.Button)(target));
+            this.ToggleManualPsnIdButton.Click += new System.Windows.RoutedEventHandler(this.ToggleManualPsnId_Click);
             return;
             case 208:
             this.ThemesOutlineText = ((System.Windows.Controls.TextBlock)(target));
@@ -875,8 +875,8 @@ namespace PS5Translator.Windows.Views {
             this.PsnRedirectHintText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 215:
-            this.ThemesOpacityButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesOpacityButton.Click += new System.Windows.RoutedEventHandler(this.ExchangeSonyOAuth_Click);
+            this.ExchangeSonyOAuthButton = ((System.Windows.Controls.Button)(target));
+            this.ExchangeSonyOAuthButton.Click += new System.Windows.RoutedEventHandler(this.ExchangeSonyOAuth_Click);
             return;
             case 216:
             this.ThemesBlurPanel = ((System.Windows.Controls.StackPanel)(target));
@@ -906,8 +906,8 @@ namespace PS5Translator.Windows.Views {
             this.Ps5PairPinHintText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 224:
-            this.ThemesOffsetButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesOffsetButton.Click += new System.Windows.RoutedEventHandler(this.PairPs5Pin_Click);
+            this.PairPs5PinButton = ((System.Windows.Controls.Button)(target));
+            this.PairPs5PinButton.Click += new System.Windows.RoutedEventHandler(this.PairPs5Pin_Click);
             return;
             // Ps5StreamSetting_Changed is bound here as a SelectionChangedEventHandler and at ids
             // 236, 240 and 241 as a RoutedEventHandler. Its second parameter must be
@@ -993,8 +993,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.Ps5StreamReset_Click);
             return;
             case 243:
-            this.ThemesEffectButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesEffectButton.Click += new System.Windows.RoutedEventHandler(this.Ps5StreamApplyReconnect_Click);
+            this.Ps5StreamApplyReconnectButton = ((System.Windows.Controls.Button)(target));
+            this.Ps5StreamApplyReconnectButton.Click += new System.Windows.RoutedEventHandler(this.Ps5StreamApplyReconnect_Click);
             return;
             case 244:
             this.ThemesEffectLabel = ((System.Windows.Controls.TextBlock)(target));
@@ -1008,22 +1008,22 @@ namespace PS5Translator.Windows.Views {
             this.ThemesEffectAddButton.Click += new System.Windows.RoutedEventHandler(this.ToggleLanServer_Click);
             return;
             case 247:
-            this.ThemesEffectRemoveButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesEffectRemoveButton.Click += new System.Windows.RoutedEventHandler(this.LaunchTvApp_Click);
+            this.LaunchTvAppButton = ((System.Windows.Controls.Button)(target));
+            this.LaunchTvAppButton.Click += new System.Windows.RoutedEventHandler(this.LaunchTvApp_Click);
             return;
             case 248:
             this.ThemesEffectNameText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 249:
-            this.ThemesEffectMoveUpButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesEffectMoveUpButton.Click += new System.Windows.RoutedEventHandler(this.OpenLanTvPicker_Click);
+            this.OpenLanTvPickerButton = ((System.Windows.Controls.Button)(target));
+            this.OpenLanTvPickerButton.Click += new System.Windows.RoutedEventHandler(this.OpenLanTvPicker_Click);
             return;
             case 250:
             this.ThemesEffectInfoText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 251:
-            this.ThemesEffectMoveDownButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesEffectMoveDownButton.Click += new System.Windows.RoutedEventHandler(this.OpenTvInstaller_Click);
+            this.OpenTvInstallerButton = ((System.Windows.Controls.Button)(target));
+            this.OpenTvInstallerButton.Click += new System.Windows.RoutedEventHandler(this.OpenTvInstaller_Click);
             return;
             case 252:
             this.ThemesEffectImage = ((System.Windows.Controls.Image)(target));
@@ -1036,8 +1036,8 @@ namespace PS5Translator.Windows.Views {
             return;
             // FixWindowsFirewall_Click is also attached at id 301.
             case 255:
-            this.ThemesEffectToggleButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesEffectToggleButton.Click += new System.Windows.RoutedEventHandler(this.FixWindowsFirewall_Click);
+            this.FixWindowsFirewallButton = ((System.Windows.Controls.Button)(target));
+            this.FixWindowsFirewallButton.Click += new System.Windows.RoutedEventHandler(this.FixWindowsFirewall_Click);
             return;
             case 256:
             this.ThemesEffectStateText = ((System.Windows.Controls.TextBlock)(target));
@@ -1058,9 +1058,9 @@ namespace PS5Translator.Windows.Views {
             this.ThemesEffectGrid = ((System.Windows.Controls.Grid)(target));
             return;
             case 262:
-            this.ThemesEffectLockCheck = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesEffectLockCheck.Checked += new System.Windows.RoutedEventHandler(this.TvAutoLaunchOnStart_Changed);
-            this.ThemesEffectLockCheck.Unchecked += new System.Windows.RoutedEventHandler(this.TvAutoLaunchOnStart_Changed);
+            this.TvAutoLaunchOnStartCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.TvAutoLaunchOnStartCheck.Checked += new System.Windows.RoutedEventHandler(this.TvAutoLaunchOnStart_Changed);
+            this.TvAutoLaunchOnStartCheck.Unchecked += new System.Windows.RoutedEventHandler(this.TvAutoLaunchOnStart_Changed);
             return;
             case 263:
             this.ThemesEffectListPanel = ((System.Windows.Controls.StackPanel)(target));
@@ -1079,8 +1079,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesEffectFooterText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 268:
-            this.ThemesEffectFooterButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesEffectFooterButton.Click += new System.Windows.RoutedEventHandler(this.ToggleTvOnboardingGuide_Click);
+            this.ToggleTvOnboardingGuideButton = ((System.Windows.Controls.Button)(target));
+            this.ToggleTvOnboardingGuideButton.Click += new System.Windows.RoutedEventHandler(this.ToggleTvOnboardingGuide_Click);
             return;
             case 269:
             this.ThemesEffectFooterLabel = ((System.Windows.Controls.TextBlock)(target));
@@ -1119,8 +1119,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesFooterButtonB.Click += new System.Windows.RoutedEventHandler(this.PsnPresenceCheckNow_Click);
             return;
             case 278:
-            this.ThemesFooterButtonC = ((System.Windows.Controls.Button)(target));
-            this.ThemesFooterButtonC.Click += new System.Windows.RoutedEventHandler(this.JumpToDictionaryPsn_Click);
+            this.JumpToDictionaryPsnButton = ((System.Windows.Controls.Button)(target));
+            this.JumpToDictionaryPsnButton.Click += new System.Windows.RoutedEventHandler(this.JumpToDictionaryPsn_Click);
             return;
             case 279:
             this.ThemesFooterDot = ((System.Windows.Shapes.Ellipse)(target));
@@ -1177,9 +1177,9 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPanel = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 296:
-            this.ThemesToolbarToggle = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarToggle.Checked += new System.Windows.RoutedEventHandler(this.HideDesktopOverlay_Changed);
-            this.ThemesToolbarToggle.Unchecked += new System.Windows.RoutedEventHandler(this.HideDesktopOverlay_Changed);
+            this.HideDesktopOverlayCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.HideDesktopOverlayCheck.Checked += new System.Windows.RoutedEventHandler(this.HideDesktopOverlay_Changed);
+            this.HideDesktopOverlayCheck.Unchecked += new System.Windows.RoutedEventHandler(this.HideDesktopOverlay_Changed);
             return;
             case 297:
             this.ThemesToolbarItemsPanel = ((System.Windows.Controls.StackPanel)(target));
@@ -1211,30 +1211,30 @@ namespace PS5Translator.Windows.Views {
             // in this box does not raise it; it fires when focus moves to another element within
             // this window's focus scope.
             case 305:
-            this.ThemesToolbarNameBox = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarNameBox.LostFocus += new System.Windows.RoutedEventHandler(this.LanConfig_LostFocus);
+            this.LanPortBox = ((System.Windows.Controls.TextBox)(target));
+            this.LanPortBox.LostFocus += new System.Windows.RoutedEventHandler(this.LanConfig_LostFocus);
             return;
             // This box raises LanPinBox_TextChanged on every keystroke and LanConfig_LostFocus
             // when focus leaves. Per-keystroke work and the step on leaving live in separate
             // methods, and the second is shared with id 305.
             case 306:
-            this.ThemesToolbarValueBox = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarValueBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.LanPinBox_TextChanged);
-            this.ThemesToolbarValueBox.LostFocus += new System.Windows.RoutedEventHandler(this.LanConfig_LostFocus);
+            this.LanPinBox = ((System.Windows.Controls.TextBox)(target));
+            this.LanPinBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.LanPinBox_TextChanged);
+            this.LanPinBox.LostFocus += new System.Windows.RoutedEventHandler(this.LanConfig_LostFocus);
             return;
             case 307:
             this.ThemesToolbarValueLabel = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 308:
-            this.ThemesToolbarApplyButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarApplyButton.Click += new System.Windows.RoutedEventHandler(this.CopyObsUrl_Click);
+            this.CopyObsUrlButton = ((System.Windows.Controls.Button)(target));
+            this.CopyObsUrlButton.Click += new System.Windows.RoutedEventHandler(this.CopyObsUrl_Click);
             return;
             case 309:
             this.ThemesToolbarSearchBox = ((System.Windows.Controls.TextBox)(target));
             return;
             case 310:
-            this.ThemesToolbarClearButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarClearButton.Click += new System.Windows.RoutedEventHandler(this.CopyLanUrl_Click);
+            this.CopyLanUrlButton = ((System.Windows.Controls.Button)(target));
+            this.CopyLanUrlButton.Click += new System.Windows.RoutedEventHandler(this.CopyLanUrl_Click);
             return;
             case 311:
             this.ThemesToolbarUrlBox = ((System.Windows.Controls.TextBox)(target));
@@ -1258,9 +1258,9 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarHeaderGrid = ((System.Windows.Controls.Grid)(target));
             return;
             case 318:
-            this.ThemesToolbarHeaderCheck = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarHeaderCheck.Checked += new System.Windows.RoutedEventHandler(this.OcrBruteForce_Changed);
-            this.ThemesToolbarHeaderCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OcrBruteForce_Changed);
+            this.OcrBruteForceCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.OcrBruteForceCheck.Checked += new System.Windows.RoutedEventHandler(this.OcrBruteForce_Changed);
+            this.OcrBruteForceCheck.Unchecked += new System.Windows.RoutedEventHandler(this.OcrBruteForce_Changed);
             return;
             case 319:
             this.ThemesToolbarHeaderFrame = ((System.Windows.Controls.Border)(target));
@@ -1286,23 +1286,23 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarCaptionText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 325:
-            this.ThemesToolbarCombo = ((System.Windows.Controls.ComboBox)(target));
-            this.ThemesToolbarCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OcrLayoutMode_Changed);
+            this.OcrLayoutModeCombo = ((System.Windows.Controls.ComboBox)(target));
+            this.OcrLayoutModeCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.OcrLayoutMode_Changed);
             return;
             // OcrFilterSettings_Changed is bound as a RoutedPropertyChangedEventHandler of double
             // at ids 326 and 328 and as a RoutedEventHandler at ids 330 to 334. Its second
             // parameter is therefore RoutedEventArgs or a base type. The sliders raise it on every
             // step of a drag.
             case 326:
-            this.ThemesToolbarSlider = ((System.Windows.Controls.Slider)(target));
-            this.ThemesToolbarSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OcrFilterSettings_Changed);
+            this.OcrMinContrastSlider = ((System.Windows.Controls.Slider)(target));
+            this.OcrMinContrastSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OcrFilterSettings_Changed);
             return;
             case 327:
             this.ThemesToolbarCaption = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 328:
-            this.ThemesToolbarOpacitySlider = ((System.Windows.Controls.Slider)(target));
-            this.ThemesToolbarOpacitySlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OcrFilterSettings_Changed);
+            this.OcrDedupSlider = ((System.Windows.Controls.Slider)(target));
+            this.OcrDedupSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OcrFilterSettings_Changed);
             return;
             case 329:
             this.ThemesToolbarOpacityText = ((System.Windows.Controls.TextBlock)(target));
@@ -1339,8 +1339,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenLogFolder_Click);
             return;
             case 337:
-            this.ThemesToolbarResetButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarResetButton.Click += new System.Windows.RoutedEventHandler(this.ClearTmCache_Click);
+            this.ClearTmCacheButton = ((System.Windows.Controls.Button)(target));
+            this.ClearTmCacheButton.Click += new System.Windows.RoutedEventHandler(this.ClearTmCache_Click);
             return;
             case 338:
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.ClearLiveLog_Click);
@@ -1363,8 +1363,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarSortCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.GameDictCombo_SelectionChanged);
             return;
             case 345:
-            this.ThemesToolbarSortButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarSortButton.Click += new System.Windows.RoutedEventHandler(this.UnloadActiveDictionary_Click);
+            this.UnloadActiveDictionaryButton = ((System.Windows.Controls.Button)(target));
+            this.UnloadActiveDictionaryButton.Click += new System.Windows.RoutedEventHandler(this.UnloadActiveDictionary_Click);
             return;
             case 346:
             this.ThemesToolbarSortText = ((System.Windows.Controls.TextBlock)(target));
@@ -1385,12 +1385,12 @@ namespace PS5Translator.Windows.Views {
             // and works with the popup and list at ids 353 and 354. The preview handlers see
             // clicks and keys before the TextBox consumes them.
             case 351:
-            this.ThemesToolbarTagBox = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarTagBox.GotFocus += new System.Windows.RoutedEventHandler(this.ManualGameInputBox_GotFocus);
-            this.ThemesToolbarTagBox.LostKeyboardFocus += new System.Windows.Input.KeyboardFocusChangedEventHandler(this.ManualGameInputBox_LostKeyboardFocus);
-            this.ThemesToolbarTagBox.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.ManualGameInputBox_PreviewMouseLeftButtonDown);
-            this.ThemesToolbarTagBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.ManualGameInputBox_TextChanged);
-            this.ThemesToolbarTagBox.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.ManualGameInputBox_PreviewKeyDown);
+            this.ManualGameInputBox = ((System.Windows.Controls.TextBox)(target));
+            this.ManualGameInputBox.GotFocus += new System.Windows.RoutedEventHandler(this.ManualGameInputBox_GotFocus);
+            this.ManualGameInputBox.LostKeyboardFocus += new System.Windows.Input.KeyboardFocusChangedEventHandler(this.ManualGameInputBox_LostKeyboardFocus);
+            this.ManualGameInputBox.PreviewMouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.ManualGameInputBox_PreviewMouseLeftButtonDown);
+            this.ManualGameInputBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.ManualGameInputBox_TextChanged);
+            this.ManualGameInputBox.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(this.ManualGameInputBox_PreviewKeyDown);
             return;
             case 352:
             this.ThemesToolbarTagText = ((System.Windows.Controls.TextBlock)(target));
@@ -1420,8 +1420,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupLabel = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 360:
-            this.ThemesToolbarPopupButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupButton.Click += new System.Windows.RoutedEventHandler(this.ClearManualGame_Click);
+            this.ClearManualGameButton = ((System.Windows.Controls.Button)(target));
+            this.ClearManualGameButton.Click += new System.Windows.RoutedEventHandler(this.ClearManualGame_Click);
             return;
             // This box shares AutoStyleByGameCheck_Changed with id 113.
             case 361:
@@ -1445,17 +1445,17 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupStatusText = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 366:
-            this.ThemesToolbarPopupSaveButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupSaveButton.Click += new System.Windows.RoutedEventHandler(this.PsnPresenceLogout_Click);
+            this.PsnPresenceLogoutButton = ((System.Windows.Controls.Button)(target));
+            this.PsnPresenceLogoutButton.Click += new System.Windows.RoutedEventHandler(this.PsnPresenceLogout_Click);
             return;
             case 367:
-            this.ThemesToolbarPopupLoadButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupLoadButton.Click += new System.Windows.RoutedEventHandler(this.PsnResetBoth_Click);
+            this.PsnResetBothButton = ((System.Windows.Controls.Button)(target));
+            this.PsnResetBothButton.Click += new System.Windows.RoutedEventHandler(this.PsnResetBoth_Click);
             return;
             case 368:
-            this.ThemesToolbarPopupEnabledCheck = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarPopupEnabledCheck.Checked += new System.Windows.RoutedEventHandler(this.PsnPresenceAutoSwitch_Changed);
-            this.ThemesToolbarPopupEnabledCheck.Unchecked += new System.Windows.RoutedEventHandler(this.PsnPresenceAutoSwitch_Changed);
+            this.PsnPresenceAutoSwitchCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.PsnPresenceAutoSwitchCheck.Checked += new System.Windows.RoutedEventHandler(this.PsnPresenceAutoSwitch_Changed);
+            this.PsnPresenceAutoSwitchCheck.Unchecked += new System.Windows.RoutedEventHandler(this.PsnPresenceAutoSwitch_Changed);
             return;
             // Ids 369 to 373 raise GameRulesSubTab_Checked, once per switch.
             case 369:
@@ -1482,8 +1482,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupListPanel = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 375:
-            this.ThemesToolbarPopupAddButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupAddButton.Click += new System.Windows.RoutedEventHandler(this.CheckRemoteDictionaries_Click);
+            this.CheckRemoteDictionariesButton = ((System.Windows.Controls.Button)(target));
+            this.CheckRemoteDictionariesButton.Click += new System.Windows.RoutedEventHandler(this.CheckRemoteDictionaries_Click);
             return;
             case 376:
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OpenUserDictionariesFolder_Click);
@@ -1492,8 +1492,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.ScanDictionaries_Click);
             return;
             case 378:
-            this.ThemesToolbarPopupRemoveButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupRemoveButton.Click += new System.Windows.RoutedEventHandler(this.DeleteActiveDictionary_Click);
+            this.DeleteActiveDictionaryButton = ((System.Windows.Controls.Button)(target));
+            this.DeleteActiveDictionaryButton.Click += new System.Windows.RoutedEventHandler(this.DeleteActiveDictionary_Click);
             return;
             case 379:
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.LoadDictionary_Click);
@@ -1514,8 +1514,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterList = ((System.Windows.Controls.ListBox)(target));
             return;
             case 388:
-            this.ThemesToolbarPopupFooterButton = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupFooterButton.Click += new System.Windows.RoutedEventHandler(this.SyncDeltaPacks_Click);
+            this.SyncDeltaPacksButton = ((System.Windows.Controls.Button)(target));
+            this.SyncDeltaPacksButton.Click += new System.Windows.RoutedEventHandler(this.SyncDeltaPacks_Click);
             return;
             case 389:
             this.ThemesToolbarPopupFooterDot = ((System.Windows.Shapes.Ellipse)(target));
@@ -1524,9 +1524,9 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterLabel = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 391:
-            this.ThemesToolbarPopupFooterCheck = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarPopupFooterCheck.Checked += new System.Windows.RoutedEventHandler(this.ShareCommunitySource_Changed);
-            this.ThemesToolbarPopupFooterCheck.Unchecked += new System.Windows.RoutedEventHandler(this.ShareCommunitySource_Changed);
+            this.ShareCommunitySourceLinesCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.ShareCommunitySourceLinesCheck.Checked += new System.Windows.RoutedEventHandler(this.ShareCommunitySource_Changed);
+            this.ShareCommunitySourceLinesCheck.Unchecked += new System.Windows.RoutedEventHandler(this.ShareCommunitySource_Changed);
             return;
             case 392:
             this.ThemesToolbarPopupFooterStack = ((System.Windows.Controls.StackPanel)(target));
@@ -1539,15 +1539,15 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterCombo.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.RulesStylePresetCombo_SelectionChanged);
             return;
             case 395:
-            this.ThemesToolbarPopupFooterSubmit = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupFooterSubmit.Click += new System.Windows.RoutedEventHandler(this.ClearStylePrompt_Click);
+            this.ClearStylePromptButton = ((System.Windows.Controls.Button)(target));
+            this.ClearStylePromptButton.Click += new System.Windows.RoutedEventHandler(this.ClearStylePrompt_Click);
             return;
             // TextChanged runs on every keystroke and LostFocus runs once when focus moves away
             // within the window.
             case 396:
-            this.ThemesToolbarPopupFooterBox = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarPopupFooterBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.RulesStylePromptBox_TextChanged);
-            this.ThemesToolbarPopupFooterBox.LostFocus += new System.Windows.RoutedEventHandler(this.RulesStylePromptBox_LostFocus);
+            this.RulesStylePromptBox = ((System.Windows.Controls.TextBox)(target));
+            this.RulesStylePromptBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.RulesStylePromptBox_TextChanged);
+            this.RulesStylePromptBox.LostFocus += new System.Windows.RoutedEventHandler(this.RulesStylePromptBox_LostFocus);
             return;
             case 397:
             this.ThemesToolbarPopupFooterHint = ((System.Windows.Controls.TextBlock)(target));
@@ -1566,9 +1566,9 @@ namespace PS5Translator.Windows.Views {
             // 406, and to SelectionChanged at id 405. Its second parameter is RoutedEventArgs or a
             // base type.
             case 401:
-            this.ThemesToolbarPopupFooterToggle = ((System.Windows.Controls.CheckBox)(target));
-            this.ThemesToolbarPopupFooterToggle.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
-            this.ThemesToolbarPopupFooterToggle.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.PronounCheck = ((System.Windows.Controls.CheckBox)(target));
+            this.PronounCheck.Checked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
+            this.PronounCheck.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
             return;
             case 402:
             this.ThemesToolbarPopupFooterRow = ((System.Windows.Controls.StackPanel)(target));
@@ -1593,8 +1593,8 @@ namespace PS5Translator.Windows.Views {
             this.PronounAiLearnCheck.Unchecked += new System.Windows.RoutedEventHandler(this.PronounSettings_Changed);
             return;
             case 407:
-            this.ThemesToolbarPopupFooterCancel = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupFooterCancel.Click += new System.Windows.RoutedEventHandler(this.ToggleDictTools_Click);
+            this.ToggleDictToolsButton = ((System.Windows.Controls.Button)(target));
+            this.ToggleDictToolsButton.Click += new System.Windows.RoutedEventHandler(this.ToggleDictTools_Click);
             return;
             case 408:
             this.ThemesToolbarPopupFooterTitle = ((System.Windows.Controls.TextBlock)(target));
@@ -1660,8 +1660,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterTextB = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 428:
-            this.ThemesToolbarPopupFooterButtonB = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupFooterButtonB.Click += new System.Windows.RoutedEventHandler(this.LoadPronounPairsTable_Click);
+            this.LoadPronounPairsTableButton = ((System.Windows.Controls.Button)(target));
+            this.LoadPronounPairsTableButton.Click += new System.Windows.RoutedEventHandler(this.LoadPronounPairsTable_Click);
             return;
             case 429:
             this.ThemesToolbarPopupFooterLabelC = ((System.Windows.Controls.TextBlock)(target));
@@ -1688,8 +1688,8 @@ namespace PS5Translator.Windows.Views {
             // The filter handlers here and at ids 452 and 459 run on every keystroke, including
             // when code clears or sets the text.
             case 436:
-            this.ThemesToolbarPopupFooterFieldC = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarPopupFooterFieldC.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.PronounPairFilterBox_TextChanged);
+            this.PronounPairFilterBox = ((System.Windows.Controls.TextBox)(target));
+            this.PronounPairFilterBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.PronounPairFilterBox_TextChanged);
             return;
             case 437:
             this.ThemesToolbarPopupFooterTextC = ((System.Windows.Controls.TextBlock)(target));
@@ -1704,8 +1704,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterLabelD = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 442:
-            this.ThemesToolbarPopupFooterFieldD = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarPopupFooterFieldD.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.SpeakerNameInputBox_TextChanged);
+            this.SpeakerNameInputBox = ((System.Windows.Controls.TextBox)(target));
+            this.SpeakerNameInputBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.SpeakerNameInputBox_TextChanged);
             return;
             case 443:
             this.ThemesToolbarPopupFooterTextD = ((System.Windows.Controls.TextBlock)(target));
@@ -1721,12 +1721,12 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterComboF = ((System.Windows.Controls.ComboBox)(target));
             return;
             case 447:
-            this.ThemesToolbarPopupFooterButtonC = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupFooterButtonC.Click += new System.Windows.RoutedEventHandler(this.PreviewSelectedSpeakerVoice_Click);
+            this.PreviewSelectedSpeakerVoiceButton = ((System.Windows.Controls.Button)(target));
+            this.PreviewSelectedSpeakerVoiceButton.Click += new System.Windows.RoutedEventHandler(this.PreviewSelectedSpeakerVoice_Click);
             return;
             case 448:
-            this.ThemesToolbarPopupFooterFieldE = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarPopupFooterFieldE.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.SpeakerAliasesInputBox_TextChanged);
+            this.SpeakerAliasesInputBox = ((System.Windows.Controls.TextBox)(target));
+            this.SpeakerAliasesInputBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.SpeakerAliasesInputBox_TextChanged);
             return;
             case 449:
             this.ThemesToolbarPopupFooterLabelE = ((System.Windows.Controls.TextBlock)(target));
@@ -1738,8 +1738,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.ClearLearnedSpeakers_Click);
             return;
             case 452:
-            this.ThemesToolbarPopupFooterFieldF = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarPopupFooterFieldF.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.SpeakerFilterBox_TextChanged);
+            this.SpeakerFilterBox = ((System.Windows.Controls.TextBox)(target));
+            this.SpeakerFilterBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.SpeakerFilterBox_TextChanged);
             return;
             case 453:
             this.ThemesToolbarPopupFooterTextE = ((System.Windows.Controls.TextBlock)(target));
@@ -1751,8 +1751,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterStackG = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 459:
-            this.ThemesToolbarPopupFooterFieldG = ((System.Windows.Controls.TextBox)(target));
-            this.ThemesToolbarPopupFooterFieldG.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.GlossaryFilterBox_TextChanged);
+            this.GlossaryFilterBox = ((System.Windows.Controls.TextBox)(target));
+            this.GlossaryFilterBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.GlossaryFilterBox_TextChanged);
             return;
             case 460:
             this.ThemesToolbarPopupFooterLabelF = ((System.Windows.Controls.TextBlock)(target));
@@ -2027,8 +2027,8 @@ namespace PS5Translator.Windows.Views {
             return;
             case 533:
             // TestOverlay_Click is also attached at id 574.
-            this.ThemesToolbarPopupFooterButtonM = ((System.Windows.Controls.Button)(target));
-            this.ThemesToolbarPopupFooterButtonM.Click += new System.Windows.RoutedEventHandler(this.TestOverlay_Click);
+            this.TestOverlayButton = ((System.Windows.Controls.Button)(target));
+            this.TestOverlayButton.Click += new System.Windows.RoutedEventHandler(this.TestOverlay_Click);
             return;
             case 534:
             this.ThemesToolbarPopupFooterBorderK = ((System.Windows.Controls.Border)(target));
@@ -2085,8 +2085,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesToolbarPopupFooterStackK = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 549:
-            this.ThemesToolbarPopupFooterSliderC = ((System.Windows.Controls.Slider)(target));
-            this.ThemesToolbarPopupFooterSliderC.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
+            this.OverlaySettingsSlider = ((System.Windows.Controls.Slider)(target));
+            this.OverlaySettingsSlider.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.OverlaySettings_Changed);
             return;
             case 550:
             this.ThemesToolbarPopupFooterLabelO = ((System.Windows.Controls.TextBlock)(target));
@@ -2136,18 +2136,18 @@ namespace PS5Translator.Windows.Views {
             // characters, TextChanged follows every change, LostFocus acts when focus leaves, and
             // KeyDown sees Enter.
             case 562:
-            this.ThemesTailBoxA = ((System.Windows.Controls.TextBox)(target));
+            this.OverlayBottomMarginBox = ((System.Windows.Controls.TextBox)(target));
             // PreviewTextInput sees typed characters before they are inserted and can refuse them
             // by setting Handled. Pasted text and the space key do not pass through it, so
             // TextChanged can still receive characters this handler never saw.
-            this.ThemesTailBoxA.PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.OverlayBottomMarginBox_PreviewTextInput);
-            this.ThemesTailBoxA.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.OverlayBottomMarginBox_TextChanged);
-            this.ThemesTailBoxA.LostFocus += new System.Windows.RoutedEventHandler(this.OverlayBottomMarginBox_LostFocus);
-            this.ThemesTailBoxA.KeyDown += new System.Windows.Input.KeyEventHandler(this.OverlayBottomMarginBox_KeyDown);
+            this.OverlayBottomMarginBox.PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.OverlayBottomMarginBox_PreviewTextInput);
+            this.OverlayBottomMarginBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.OverlayBottomMarginBox_TextChanged);
+            this.OverlayBottomMarginBox.LostFocus += new System.Windows.RoutedEventHandler(this.OverlayBottomMarginBox_LostFocus);
+            this.OverlayBottomMarginBox.KeyDown += new System.Windows.Input.KeyEventHandler(this.OverlayBottomMarginBox_KeyDown);
             return;
             case 563:
-            this.ThemesTailButtonA = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonA.Click += new System.Windows.RoutedEventHandler(this.ToggleAutoAlignOverlay_Click);
+            this.ToggleAutoAlignOverlayButton = ((System.Windows.Controls.Button)(target));
+            this.ToggleAutoAlignOverlayButton.Click += new System.Windows.RoutedEventHandler(this.ToggleAutoAlignOverlay_Click);
             return;
             case 564:
             this.ThemesTailIconA = ((System.Windows.Shapes.Path)(target));
@@ -2159,8 +2159,8 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.ResetOverlayPos_Click);
             return;
             case 567:
-            this.ThemesTailButtonB = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonB.Click += new System.Windows.RoutedEventHandler(this.ToggleMoveOverlay_Click);
+            this.ToggleMoveOverlayButton = ((System.Windows.Controls.Button)(target));
+            this.ToggleMoveOverlayButton.Click += new System.Windows.RoutedEventHandler(this.ToggleMoveOverlay_Click);
             return;
             case 568:
             this.ThemesTailIconB = ((System.Windows.Shapes.Path)(target));
@@ -2175,8 +2175,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextD = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 572:
-            this.ThemesTailButtonC = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonC.Click += new System.Windows.RoutedEventHandler(this.CalibrateCaptureViewport_Click);
+            this.CalibrateCaptureViewportButton = ((System.Windows.Controls.Button)(target));
+            this.CalibrateCaptureViewportButton.Click += new System.Windows.RoutedEventHandler(this.CalibrateCaptureViewport_Click);
             return;
             case 573:
             this.ThemesTailTextE = ((System.Windows.Controls.TextBlock)(target));
@@ -2433,8 +2433,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextU = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 642:
-            this.ThemesTailButtonD = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonD.Click += new System.Windows.RoutedEventHandler(this.InstallVieNeu_Click);
+            this.InstallVieNeuButton = ((System.Windows.Controls.Button)(target));
+            this.InstallVieNeuButton.Click += new System.Windows.RoutedEventHandler(this.InstallVieNeu_Click);
             return;
             case 643:
             this.ThemesTailIconC = ((System.Windows.Shapes.Path)(target));
@@ -2443,8 +2443,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextV = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 645:
-            this.ThemesTailButtonE = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonE.Click += new System.Windows.RoutedEventHandler(this.UninstallVieNeuNano_Click);
+            this.UninstallVieNeuNanoButton = ((System.Windows.Controls.Button)(target));
+            this.UninstallVieNeuNanoButton.Click += new System.Windows.RoutedEventHandler(this.UninstallVieNeuNano_Click);
             return;
             // Ids 646 and 654 raise VieNeuTier_Changed, and only the newly checked button raises
             // it.
@@ -2462,8 +2462,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailPanelK = ((System.Windows.Controls.StackPanel)(target));
             return;
             case 650:
-            this.ThemesTailButtonF = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonF.Click += new System.Windows.RoutedEventHandler(this.InstallVieNeuTurbo_Click);
+            this.InstallVieNeuTurboButton = ((System.Windows.Controls.Button)(target));
+            this.InstallVieNeuTurboButton.Click += new System.Windows.RoutedEventHandler(this.InstallVieNeuTurbo_Click);
             return;
             case 651:
             this.ThemesTailIconD = ((System.Windows.Shapes.Path)(target));
@@ -2472,8 +2472,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextX = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 653:
-            this.ThemesTailButtonG = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonG.Click += new System.Windows.RoutedEventHandler(this.UninstallVieNeuTurbo_Click);
+            this.UninstallVieNeuTurboButton = ((System.Windows.Controls.Button)(target));
+            this.UninstallVieNeuTurboButton.Click += new System.Windows.RoutedEventHandler(this.UninstallVieNeuTurbo_Click);
             return;
             case 654:
             this.VieNeuHighTierRadio = ((System.Windows.Controls.RadioButton)(target));
@@ -2486,8 +2486,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextY = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 657:
-            this.ThemesTailButtonH = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonH.Click += new System.Windows.RoutedEventHandler(this.InstallPiper_Click);
+            this.InstallPiperButton = ((System.Windows.Controls.Button)(target));
+            this.InstallPiperButton.Click += new System.Windows.RoutedEventHandler(this.InstallPiper_Click);
             return;
             case 658:
             this.ThemesTailIconE = ((System.Windows.Shapes.Path)(target));
@@ -2496,8 +2496,8 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextZ = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 660:
-            this.ThemesTailButtonI = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonI.Click += new System.Windows.RoutedEventHandler(this.UninstallPiper_Click);
+            this.UninstallPiperButton = ((System.Windows.Controls.Button)(target));
+            this.UninstallPiperButton.Click += new System.Windows.RoutedEventHandler(this.UninstallPiper_Click);
             return;
             case 661:
             this.ThemesTailDotC = ((System.Windows.Shapes.Ellipse)(target));
@@ -2521,12 +2521,12 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailScrollerB = ((System.Windows.Controls.ScrollViewer)(target));
             return;
             case 670:
-            this.ThemesTailButtonJ = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonJ.Click += new System.Windows.RoutedEventHandler(this.OpenFeatureShowcase_Click);
+            this.OpenFeatureShowcaseButton = ((System.Windows.Controls.Button)(target));
+            this.OpenFeatureShowcaseButton.Click += new System.Windows.RoutedEventHandler(this.OpenFeatureShowcase_Click);
             return;
             case 671:
-            this.ThemesTailButtonK = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonK.Click += new System.Windows.RoutedEventHandler(this.OpenStartupFaq_Click);
+            this.OpenStartupFaqButton = ((System.Windows.Controls.Button)(target));
+            this.OpenStartupFaqButton.Click += new System.Windows.RoutedEventHandler(this.OpenStartupFaq_Click);
             return;
             case 672:
             this.ThemesTailButtonL = ((System.Windows.Controls.Button)(target));
@@ -2577,16 +2577,16 @@ namespace PS5Translator.Windows.Views {
             this.ThemesTailTextAg = ((System.Windows.Controls.TextBlock)(target));
             return;
             case 687:
-            this.ThemesTailButtonN = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonN.Click += new System.Windows.RoutedEventHandler(this.ViewCurrentChangelog_Click);
+            this.ViewCurrentChangelogButton = ((System.Windows.Controls.Button)(target));
+            this.ViewCurrentChangelogButton.Click += new System.Windows.RoutedEventHandler(this.ViewCurrentChangelog_Click);
             return;
             case 688:
             this.ThemesTailButtonO = ((System.Windows.Controls.Button)(target));
             this.ThemesTailButtonO.Click += new System.Windows.RoutedEventHandler(this.OpenUpdateDialog_Click);
             return;
             case 689:
-            this.ThemesTailButtonP = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonP.Click += new System.Windows.RoutedEventHandler(this.CheckUpdate_Click);
+            this.CheckUpdateButton = ((System.Windows.Controls.Button)(target));
+            this.CheckUpdateButton.Click += new System.Windows.RoutedEventHandler(this.CheckUpdate_Click);
             return;
             case 690:
             this.ThemesTailTextAh = ((System.Windows.Controls.TextBlock)(target));
@@ -2631,7 +2631,7 @@ namespace PS5Translator.Windows.Views {
             // transparent brush still counts as hit, so clicks on this scrim reach
             // TourScrim_MouseLeftButtonDown only over the painted area.
             case 702:
-            this.ThemesTailIconF = ((System.Windows.Shapes.Path)(target));
+            this.TourScrimPath = ((System.Windows.Shapes.Path)(target));
             ((System.Windows.Shapes.Path)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.TourScrim_MouseLeftButtonDown);
             return;
             case 703:
@@ -2669,12 +2669,12 @@ namespace PS5Translator.Windows.Views {
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.TourSkip_Click);
             return;
             case 714:
-            this.ThemesTailButtonQ = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonQ.Click += new System.Windows.RoutedEventHandler(this.TourPrev_Click);
+            this.TourPrevButton = ((System.Windows.Controls.Button)(target));
+            this.TourPrevButton.Click += new System.Windows.RoutedEventHandler(this.TourPrev_Click);
             return;
             case 715:
-            this.ThemesTailButtonR = ((System.Windows.Controls.Button)(target));
-            this.ThemesTailButtonR.Click += new System.Windows.RoutedEventHandler(this.TourNext_Click);
+            this.TourNextButton = ((System.Windows.Controls.Button)(target));
+            this.TourNextButton.Click += new System.Windows.RoutedEventHandler(this.TourNext_Click);
             return;
             case 716:
             this.ThemesTailTextAo = ((System.Windows.Controls.TextBlock)(target));

@@ -272,7 +272,7 @@ public partial class MainWindow : Window
 
         // Disabled during launch so repeated clicks cannot start several connections; the finally
         // block always re-enables it.
-        ThemesDeleteButton.IsEnabled = false;
+        ChiakiActionButton.IsEnabled = false;
         try
         {
             // Wakes the paired PS5 and opens the Remote Play session; the pairing controller shows
@@ -285,17 +285,17 @@ public partial class MainWindow : Window
         }
         finally
         {
-            ThemesDeleteButton.IsEnabled = true;
+            ChiakiActionButton.IsEnabled = true;
         }
     }
 
     private async void ChiakiUpdate_Click(object sender, RoutedEventArgs e)
     {
-        ThemesLoadButton.IsEnabled = false;
+        ChiakiUpdateButton.IsEnabled = false;
         // The original content is kept so the label is restored after the update, whether it
         // succeeds or fails.
-        var originalContent = ThemesLoadButton.Content;
-        ThemesLoadButton.Content = LocalizedText("Đang Update...", "Updating...");
+        var originalContent = ChiakiUpdateButton.Content;
+        ChiakiUpdateButton.Content = LocalizedText("Đang Update...", "Updating...");
 
         try
         {
@@ -312,8 +312,8 @@ public partial class MainWindow : Window
         }
         finally
         {
-            ThemesLoadButton.IsEnabled = true;
-            ThemesLoadButton.Content = originalContent;
+            ChiakiUpdateButton.IsEnabled = true;
+            ChiakiUpdateButton.Content = originalContent;
         }
     }
 
@@ -408,7 +408,7 @@ public partial class MainWindow : Window
 
     private async void CaptureCardApplyReconnect_Click(object sender, RoutedEventArgs e)
     {
-        ThemesImportButton.IsEnabled = false;
+        CaptureCardApplyReconnectButton.IsEnabled = false;
         try
         {
             // The capture-card profile is saved; a running capture card is handed over again with
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            ThemesImportButton.IsEnabled = true;
+            CaptureCardApplyReconnectButton.IsEnabled = true;
         }
         UpdateContextualVisibility();
     }

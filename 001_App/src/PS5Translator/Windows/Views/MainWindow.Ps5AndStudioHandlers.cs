@@ -88,14 +88,14 @@ public partial class MainWindow : Window
     internal Task<(int Added, int Total)> AddAndSaveApiKeysFromWizardAsync(string providerId, string rawText)
         => AiService is null ? Task.FromResult((0, 0)) : AiService.AddAndCountKeysAsync(providerId, rawText);
 
-    internal string GetCurrentPs5Ip() => Ps5IpTextBox?.Text.Trim() ?? string.Empty;
+    internal string GetCurrentPs5Ip() => Ps5IpBox?.Text.Trim() ?? string.Empty;
 
     internal void SetPs5IpFromWizard(string ip)
     {
         // A blank IP leaves the current text as it is, but the pairing summary is refreshed either
         // way.
-        if (Ps5IpTextBox != null && !string.IsNullOrWhiteSpace(ip))
-            Ps5IpTextBox.Text = ip.Trim();
+        if (Ps5IpBox != null && !string.IsNullOrWhiteSpace(ip))
+            Ps5IpBox.Text = ip.Trim();
         UpdatePs5PairingSummaryUi();
     }
 
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         // The summary is built from the IP text as typed, which can be null when the box does not
         // exist.
         if (Host != null)
-            return Host.FrameHost.TryGetDisplayLabel(Ps5IpTextBox?.Text, out summary);
+            return Host.FrameHost.TryGetDisplayLabel(Ps5IpBox?.Text, out summary);
 
         summary = string.Empty;
         return false;
@@ -323,7 +323,7 @@ public partial class MainWindow : Window
     {
         if (Updates?.CheckEntitlementOrPrompt() != true) return;
         // An empty IP box stops the wake before any library setup or network call.
-        if (string.IsNullOrWhiteSpace(Ps5IpTextBox.Text))
+        if (string.IsNullOrWhiteSpace(Ps5IpBox.Text))
         {
             Catalog?.PipelineAndLogs.SetStatus("Nhập IP PS5 trước khi Wake.");
             return;
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
         // Empty or non-numeric text gives PIN 0. Parsed values are clamped to 0..99999999 before
         // the cast, so the uint is never built from a negative int. For example, "-5" gives 0 and
         // "123456789" gives 99999999.
-        uint pin = (uint)(int.TryParse(ThemesRgbBox.Text.Trim(), out int parsed) ? Math.Clamp(parsed, 0, 99999999) : 0);
+        uint pin = (uint)(int.TryParse(Ps5ConsolePinBox.Text.Trim(), out int parsed) ? Math.Clamp(parsed, 0, 99999999) : 0);
 
         Ps5LastPairStatusText = "Đang pair...";
         // The header refresh is not awaited, so pairing carries on while the header redraws.

@@ -86,11 +86,11 @@ namespace PS5Translator.Windows.Views
         // Game identification (manual search and the auto-detect prompt): CatalogPresenter.
         private void ActiveGameHeader_Click(object sender, RoutedEventArgs e) => Profile?.RefreshIdentityPanel();
 
-        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(ThemesToolbarTagBox.Text);
+        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(ManualGameInputBox.Text);
 
         private void ClearManualGame_Click(object sender, RoutedEventArgs e) => Profile?.ResetGameSelection();
 
-        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(FilterBox.Text);
+        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(PromptGameInputBox.Text);
 
         private void RejectAutoGame_Click(object sender, RoutedEventArgs e) => Profile?.RunCatalogUpdate(true);
 
