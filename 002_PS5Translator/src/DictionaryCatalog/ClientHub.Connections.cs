@@ -65,7 +65,7 @@ public sealed partial class ClientHub : IAsyncDisposable
             if (request.Path.Equals(HashHelper.LookupString(5299, 120683, 7, -1982992653), StringComparison.OrdinalIgnoreCase))
             {
                 // This returns without closing the client, leaving that to the callee.
-                await SendHttpResponseAsync(client, stream, request.Query, clientIpAddress, requestId, cancellationToken);
+                await ServeSseClientAsync(client, stream, request.Query, clientIpAddress, requestId, cancellationToken);
                 return;
             }
 

@@ -21,7 +21,7 @@ public sealed partial class ClientHub : IAsyncDisposable
     /// the session's channel to the socket until cancellation or a write failure. The session is
     /// always removed and the client closed on exit.
     /// </summary>
-    private async Task SendHttpResponseAsync(TcpClient client, NetworkStream stream, string query, string remoteIp, string headerValue, CancellationToken cancellationToken)
+    private async Task ServeSseClientAsync(TcpClient client, NetworkStream stream, string query, string remoteIp, string requestId, CancellationToken cancellationToken)
     {
         var parameters = ParseQueryString(query);
         bool wantsAudio = parameters.TryGetValue(HashHelper.LookupString(3736, 96652, 5, -2108770671), out string audioValue)
@@ -81,7 +81,7 @@ public sealed partial class ClientHub : IAsyncDisposable
 
         // The header is written and flushed here, before the loop below writes any event bytes, so
         // it always reaches the client first.
-        string header = string.Concat(HashHelper.LookupString(5304, 120774, 143, -462677819), headerValue, HashHelper.LookupString(5305, 120917, 17, -1724776173));
+        string header = string.Concat(HashHelper.LookupString(5304, 120774, 143, -462677819), requestId, HashHelper.LookupString(5305, 120917, 17, -1724776173));
         await stream.WriteAsync(Encoding.UTF8.GetBytes(header), cancellationToken);
         await stream.FlushAsync(cancellationToken);
 
