@@ -157,63 +157,63 @@ public sealed partial class ClientHub : IAsyncDisposable
         {
             try
             {
-                string box = cachedTvKey;
-                SseStateDto vi;
+                string tvSnapshot = cachedTvKey;
+                SseStateDto state;
                 SseSubtitleDto subtitleCue;
-                SseSubtitleDto[] array;
-                string dst;
+                SseSubtitleDto[] pendingCues;
+                string activeSource;
                 // State, current cue, pending cues and source are read together under the lock, so
                 // the snapshot is consistent.
                 lock (syncLock)
                 {
-                    vi = currentState;
+                    state = currentState;
                     subtitleCue = currentSubtitle;
-                    array = pendingSubtitles.ToArray();
-                    dst = activeSubtitleSource;
+                    pendingCues = pendingSubtitles.ToArray();
+                    activeSource = activeSubtitleSource;
                 }
                 // Outdated clients get state with Running false, a version event and a synthetic
                 // subtitle holding the update text. They never get live subtitles.
                 if (isOutdated)
                 {
-                    SseStateDto sseStateDto = vi with
+                    SseStateDto sseStateDto = state with
                     {
                         Running = false
                     };
                     session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(1081, 34168, 5, -1503329567), JsonSerializer.Serialize(sseStateDto, jsonOptions)));
-                    string b = VersionHelper.BuildVersionLabel(version, HashHelper.LookupString(5232, 119998, 5, -811922803));
+                    string versionLabel = VersionHelper.BuildVersionLabel(version, HashHelper.LookupString(5232, 119998, 5, -811922803));
                     string data = JsonSerializer.Serialize(new Dictionary<string, object>
                     {
                         [HashHelper.LookupString(5312, 121159, 14, -1484490349)] = (version ?? string.Empty),
                         [HashHelper.LookupString(5313, 121173, 15, -1482617279)] = HashHelper.LookupString(5232, 119998, 5, -811922803),
                         [HashHelper.LookupString(5247, 120140, 2, -576784739)] = os,
-                        [HashHelper.LookupString(1658, 49251, 7, -567038273)] = b
+                        [HashHelper.LookupString(1658, 49251, 7, -567038273)] = versionLabel
                     }, jsonOptions);
                     session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(5314, 121188, 19, -1271696177), data));
-                    string updateText = HashHelper.LookupString(5315, 121207, 14, -314596587) + b;
+                    string updateText = HashHelper.LookupString(5315, 121207, 14, -314596587) + versionLabel;
                     SseSubtitleDto sseSubtitleDto = new SseSubtitleDto(string.Empty, updateText, updateText, true, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), false, (SubtitleNormBoxDto)null);
                     session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(4803, 110301, 8, -1987483423), JsonSerializer.Serialize(sseSubtitleDto, jsonOptions)));
                 }
                 else
                 {
                     // The clamp applies only to this session's copy of the state.
-                    SseStateDto sseStateDto2 = (session.RequiresTizenLegacySafeClamp ? ClampForLegacyTizen(vi) : vi);
+                    SseStateDto sseStateDto2 = (session.RequiresTizenLegacySafeClamp ? ClampForLegacyTizen(state) : state);
                     session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(1081, 34168, 5, -1503329567), JsonSerializer.Serialize(sseStateDto2, jsonOptions)));
-                    if (!vi.IsTvMode && box != null)
+                    if (!state.IsTvMode && tvSnapshot != null)
                     {
-                        session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(5175, 119300, 5, -1029472703), box));
+                        session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(5175, 119300, 5, -1029472703), tvSnapshot));
                     }
-                    if (dst != null)
+                    if (activeSource != null)
                     {
-                        session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(5235, 120020, 14, -983773461), dst));
+                        session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(5235, 120020, 14, -983773461), activeSource));
                     }
                     // No cue is replayed if broadcasting is suppressed, no cue exists or it is
                     // Gone. Clients where ParseBoolFlag(os) is false get the whole pending backlog
                     // in order when it is non-empty. Otherwise only the current cue is sent.
                     if (!SuppressSubtitleBroadcast && subtitleCue is not null && !subtitleCue.Gone)
                     {
-                        if (!VersionHelper.ParseBoolFlag(os) && array.Length != 0)
+                        if (!VersionHelper.ParseBoolFlag(os) && pendingCues.Length != 0)
                         {
-                            foreach (SseSubtitleDto pendingCue in array)
+                            foreach (SseSubtitleDto pendingCue in pendingCues)
                             {
                                 session.Outbound.Writer.TryWrite(FormatSseEvent(HashHelper.LookupString(4803, 110301, 8, -1987483423), JsonSerializer.Serialize(pendingCue, jsonOptions)));
                             }
