@@ -58,7 +58,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                 matchHeader.Equals(HashHelper.LookupString(5297, 120657, 9, -515139625), StringComparison.OrdinalIgnoreCase) &&
                 request.Headers.TryGetValue(HashHelper.LookupString(5298, 120666, 17, -1149613725), out var clientKey))
             {
-                await ServeSseStreamAsync(client, stream, clientKey, request.Query, cancellationToken);
+                await ServeWebSocketClientAsync(client, stream, clientKey, request.Query, cancellationToken);
                 return;
             }
 

@@ -116,7 +116,7 @@ public sealed partial class ClientHub : IAsyncDisposable
         return new HttpRequestData(method, path, queryFromUrl, headers, body);
     }
 
-    private async Task ServeSseStreamAsync(TcpClient client, NetworkStream stream, string webSocketKey, string query, CancellationToken cancellationToken)
+    private async Task ServeWebSocketClientAsync(TcpClient client, NetworkStream stream, string webSocketKey, string query, CancellationToken cancellationToken)
     {
         // The accept value is the Base64 SHA-1 of the client key plus the fixed WebSocket
         // handshake GUID, so the client can confirm the upgrade.
