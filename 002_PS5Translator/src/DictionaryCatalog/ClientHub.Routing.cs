@@ -13,7 +13,7 @@ public sealed partial class ClientHub : IAsyncDisposable
     {
         if (request.Path == "/" || request.Path.Equals("/stream/page", StringComparison.OrdinalIgnoreCase))
         {
-            await SendResponseAsync(stream, "200 OK", "text/html; charset=utf-8", pinBytes, message, cancellation, "no-store");
+            await SendResponseAsync(stream, "200 OK", "text/html; charset=utf-8", pageBytes, message, cancellation, "no-store");
             return;
         }
 

@@ -23,7 +23,7 @@ public sealed partial class ClientHub : IAsyncDisposable
 {
     private readonly IPAddress listenAddress;
     private readonly string? accessToken;
-    private readonly byte[] pinBytes;
+    private readonly byte[] pageBytes;
 
     private TcpListener? listener;
     private CancellationTokenSource? cancelSource;
@@ -416,7 +416,7 @@ public sealed partial class ClientHub : IAsyncDisposable
         // A blank or whitespace PIN is stored as null, and ConfiguredPin then reports an empty
         // string.
         accessToken = string.IsNullOrWhiteSpace(pin) ? null : pin.Trim();
-        pinBytes = LoadEmbeddedPageBytes();
+        pageBytes = LoadEmbeddedPageBytes();
     }
 
     public void Start()
