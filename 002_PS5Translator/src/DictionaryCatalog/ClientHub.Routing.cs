@@ -8,19 +8,19 @@ public sealed partial class ClientHub : IAsyncDisposable
     private async Task RouteRequestAsync(
         NetworkStream stream,
         HttpRequestData request,
-        string message,
+        string requestId,
         CancellationToken cancellation)
     {
         if (request.Path == "/" || request.Path.Equals("/stream/page", StringComparison.OrdinalIgnoreCase))
         {
-            await SendResponseAsync(stream, "200 OK", "text/html; charset=utf-8", pageBytes, message, cancellation, "no-store");
+            await SendResponseAsync(stream, "200 OK", "text/html; charset=utf-8", pageBytes, requestId, cancellation, "no-store");
             return;
         }
 
         if (request.Path.Equals("/stream/rows10.json", StringComparison.OrdinalIgnoreCase))
         {
             var body = $"{{\"lastTenRows\":{ConnectedClientCount},\"sseClients\":{SseClientCount},\"audioClients\":{AudioClientCount}}}";
-            await SendTextResponseAsync(stream, "200 OK", body, message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", body, requestId, cancellation);
             return;
         }
 
@@ -42,7 +42,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                 ["mode"] = "local",
                 ["transport"] = "http"
             }, jsonOptions);
-            await SendTextResponseAsync(stream, "200 OK", state, message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", state, requestId, cancellation);
             return;
         }
 
@@ -57,11 +57,11 @@ public sealed partial class ClientHub : IAsyncDisposable
                 lock (syncLock) audioClips.TryGetValue(audioId, out audioClip);
                 if (audioClip != null)
                 {
-                    await SendResponseAsync(stream, "200 OK", audioClip.MimeType, audioClip.Data, message, cancellation, "no-store");
+                    await SendResponseAsync(stream, "200 OK", audioClip.MimeType, audioClip.Data, requestId, cancellation, "no-store");
                     return;
                 }
             }
-            await SendResponseAsync(stream, "404 Not Found", "text/plain; charset=utf-8", "Audio clip not found"u8.ToArray(), message, cancellation, "no-store");
+            await SendResponseAsync(stream, "404 Not Found", "text/plain; charset=utf-8", "Audio clip not found"u8.ToArray(), requestId, cancellation, "no-store");
             return;
         }
 
@@ -70,7 +70,7 @@ public sealed partial class ClientHub : IAsyncDisposable
             var n = ParseQueryString(request.Query).TryGetValue("count", out var tail) && int.TryParse(tail, out var v) ? Math.Clamp(v, 1, 300) : 300;
             PS5Translator.Core.LanServer.SseLogEntryDto[] snap;
             lock (syncLock) snap = logEntries.TakeLast(n).ToArray();
-            await SendTextResponseAsync(stream, "200 OK", JsonSerializer.Serialize(snap, jsonOptions), message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", JsonSerializer.Serialize(snap, jsonOptions), requestId, cancellation);
             return;
         }
 
@@ -84,7 +84,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                     .OrderByDescending(r => r.Id)
                     .ToArray();
             }
-            await SendTextResponseAsync(stream, "200 OK", JsonSerializer.Serialize(feedSnap, jsonOptions), message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", JsonSerializer.Serialize(feedSnap, jsonOptions), requestId, cancellation);
             return;
         }
 
@@ -104,11 +104,11 @@ public sealed partial class ClientHub : IAsyncDisposable
                     : rec?.FullJpeg;
                 if (jpeg != null && jpeg.Length > 0)
                 {
-                    await SendResponseAsync(stream, "200 OK", "image/jpeg", jpeg, message, cancellation, "public, max-age=60");
+                    await SendResponseAsync(stream, "200 OK", "image/jpeg", jpeg, requestId, cancellation, "public, max-age=60");
                     return;
                 }
             }
-            await SendResponseAsync(stream, "404 Not Found", "text/plain; charset=utf-8", "Screenshot not found"u8.ToArray(), message, cancellation, "no-store");
+            await SendResponseAsync(stream, "404 Not Found", "text/plain; charset=utf-8", "Screenshot not found"u8.ToArray(), requestId, cancellation, "no-store");
             return;
         }
 
@@ -126,7 +126,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                 ["ok"] = ok,
                 ["message"] = msg
             }, jsonOptions);
-            await SendTextResponseAsync(stream, "200 OK", json, message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", json, requestId, cancellation);
             return;
         }
 
@@ -146,7 +146,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                 ["visibleOverlazCount"] = vo,
                 ["message"] = msg
             }, jsonOptions);
-            await SendTextResponseAsync(stream, "200 OK", json, message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", json, requestId, cancellation);
             return;
         }
 
@@ -155,7 +155,7 @@ public sealed partial class ClientHub : IAsyncDisposable
         {
             var (region, offset, scale, autoDetected) = ParseAndLogRequest(request.Query, request.Body);
             OnRemoteTvLayoutUpdated?.Invoke(region, offset, scale, autoDetected);
-            await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", requestId, cancellation);
             return;
         }
 
@@ -165,7 +165,7 @@ public sealed partial class ClientHub : IAsyncDisposable
             var msg = ParseAndLogRequest(request.Query, request.Body).Text;
             if (msg is not null)
                 OnTvDiagnostic?.Invoke(msg);
-            await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", requestId, cancellation);
             return;
         }
 
@@ -175,10 +175,10 @@ public sealed partial class ClientHub : IAsyncDisposable
             var shotId = ParseQueryString(request.Query).TryGetValue("shotId", out var s) && int.TryParse(s, out var id) ? id : 0;
             OnRemoteShotClosed?.Invoke(shotId);
             NotifyAnalysisStored(shotId);
-            await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", message, cancellation);
+            await SendTextResponseAsync(stream, "200 OK", "{\"ok\":true}", requestId, cancellation);
             return;
         }
 
-        await SendResponseAsync(stream, "404 Not Found", "text/plain; charset=utf-8", "Not Found"u8.ToArray(), message, cancellation, "no-store");
+        await SendResponseAsync(stream, "404 Not Found", "text/plain; charset=utf-8", "Not Found"u8.ToArray(), requestId, cancellation, "no-store");
     }
 }
