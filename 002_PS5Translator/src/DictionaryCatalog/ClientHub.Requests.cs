@@ -219,9 +219,9 @@ namespace DictionaryCatalog
             return value;
         }
 
-        private static Task SendTextResponseAsync(NetworkStream stream, string statusText, string text, string extraHeaders, CancellationToken token)
+        private static Task SendTextResponseAsync(NetworkStream stream, string statusText, string text, string requestId, CancellationToken token)
         {
-            return SendResponseAsync(stream, statusText, HashHelper.LookupString(5261, 120223, 31, -1412290913), System.Text.Encoding.UTF8.GetBytes(text), extraHeaders, token, HashHelper.LookupString(5262, 120254, 8, -1809170349));
+            return SendResponseAsync(stream, statusText, HashHelper.LookupString(5261, 120223, 31, -1412290913), System.Text.Encoding.UTF8.GetBytes(text), requestId, token, HashHelper.LookupString(5262, 120254, 8, -1809170349));
         }
 
         /// <summary>

@@ -91,22 +91,22 @@ public sealed partial class ClientHub
         InvokeCloseCallback();
     }
 
-    private static async Task SendLineAsync(NetworkStream stream, string message, CancellationToken token)
+    private static async Task SendLineAsync(NetworkStream stream, string requestId, CancellationToken token)
     {
         // Encoding.ASCII turns non-ASCII characters into '?'.
-        string text = HashHelper.LookupString(5352, 121787, 54, -764756021) + message + HashHelper.LookupString(5353, 121841, 187, -1490930519);
+        string text = HashHelper.LookupString(5352, 121787, 54, -764756021) + requestId + HashHelper.LookupString(5353, 121841, 187, -1490930519);
         await stream.WriteAsync((ReadOnlyMemory<byte>)Encoding.ASCII.GetBytes(text), token);
         await stream.FlushAsync(token);
     }
 
-    private static async Task SendResponseAsync(NetworkStream stream, string statusText, string contentType, byte[] body, string serverName, CancellationToken token, string date)
+    private static async Task SendResponseAsync(NetworkStream stream, string statusText, string contentType, byte[] body, string requestId, CancellationToken token, string cacheControl)
     {
         string lineEnd = HashHelper.LookupString(778, 23316, 2, -1256814443);
         string header = HashHelper.LookupString(5354, 122028, 9, -945721095) + statusText + lineEnd
             + HashHelper.LookupString(5355, 122037, 14, -1792604779) + contentType + lineEnd
             + HashHelper.LookupString(804, 25337, 16, -1913262921) + body.Length + lineEnd
-            + HashHelper.LookupString(5356, 122051, 15, -1561181059) + serverName + lineEnd
-            + HashHelper.LookupString(5357, 122066, 29, -1399963489) + date + lineEnd
+            + HashHelper.LookupString(5356, 122051, 15, -1561181059) + requestId + lineEnd
+            + HashHelper.LookupString(5357, 122066, 29, -1399963489) + cacheControl + lineEnd
             + HashHelper.LookupString(805, 25353, 21, -301405375);
         await stream.WriteAsync((ReadOnlyMemory<byte>)Encoding.ASCII.GetBytes(header), token);
         // body.Length counts bytes, so the header matches the bytes written after it.
