@@ -48,7 +48,7 @@ public sealed partial class SubtitlePipeline
                 if (menuDetector.IsMenuLocked)
                 {
                     var transition = await menuDetector.EvaluateLiveFrameAsync(
-                        snapshot, frameSource, outputSink, Options.OcrLanguageTag, guardTime, cancellationToken);
+                        snapshot, frameSource, ocrEngine, Options.OcrLanguageTag, guardTime, cancellationToken);
                     if (transition == MenuGuardTransition.Close)
                         ReleaseResources();
                 }
@@ -69,7 +69,7 @@ public sealed partial class SubtitlePipeline
                 if (menuDetector.IsMenuLocked)
                 {
                     transition = await menuDetector.EvaluateLiveFrameAsync(
-                        null, frameSource, outputSink, Options.OcrLanguageTag, guardTime, cancellationToken);
+                        null, frameSource, ocrEngine, Options.OcrLanguageTag, guardTime, cancellationToken);
                     if (transition == MenuGuardTransition.Close)
                         ReleaseResources();
                 }
@@ -84,7 +84,7 @@ public sealed partial class SubtitlePipeline
 
         var filters = Options.Filters ?? new SmartOcrFilterOptions();
         UpdateGlitchHold();
-        scoreSmoother.SimilarityThreshold = filters.DeduplicationSimilarity;
+        duplicateFilter.SimilarityThreshold = filters.DeduplicationSimilarity;
 
         int frameWidth;
         int frameHeight;
@@ -159,7 +159,7 @@ public sealed partial class SubtitlePipeline
         var extraFrames = 0;
         var ocrElapsedMs = 0d;
         string text;
-        if (frameBuffer.TryGet(ink.Hash, out var cached, now))
+        if (ocrCache.TryGet(ink.Hash, out var cached, now))
         {
             // The marker means this image already gave no new line, so the frame returns without
             // expiring pacing. A cached empty string instead falls through to the blank-text path
@@ -256,9 +256,9 @@ public sealed partial class SubtitlePipeline
             var ocrImage = isSmallFrame
                 ? TextImageProcessor.DoubleSize(frame.Pixels, frame.Width, frame.Height, frame.Stride)
                 : frame;
-            var ocrOutput = await outputSink.RecognizeText(
+            var ocrOutput = await ocrEngine.RecognizeText(
                 ocrImage.Pixels, ocrImage.Width, ocrImage.Height, ocrImage.Stride, Options.OcrLanguageTag, cancellationToken)
-                ?? OcrResult.Empty(outputSink.Name);
+                ?? OcrResult.Empty(ocrEngine.Name);
             // 0.9 stands in when OCR reports no confidence. Cache hits keep the initial 0.92.
             confidence = ocrOutput.AverageConfidence > 0d ? ocrOutput.AverageConfidence : 0.9;
 
@@ -272,12 +272,12 @@ public sealed partial class SubtitlePipeline
                 var visionWasActive = IsSplitHeaderVisionActive;
                 ProcessOcrFrame(ocrOutput, frame, isSmallFrame);
                 if (wasStandard && resolvedLayout == ResolvedSessionLayout.Standard
-                    && outputSink is ICoverOverlay overlay && frame.Width >= 240)
+                    && ocrEngine is ICoverOverlay overlay && frame.Width >= 240)
                 {
                     overlay.SetVisible(true);
-                    var fullOutput = await outputSink.RecognizeText(
+                    var fullOutput = await ocrEngine.RecognizeText(
                         frame.Pixels, frame.Width, frame.Height, frame.Stride, Options.OcrLanguageTag, cancellationToken)
-                        ?? OcrResult.Empty(outputSink.Name);
+                        ?? OcrResult.Empty(ocrEngine.Name);
                     ProcessOcrFrame(fullOutput, frame, false);
                     UpdateGlitchHold();
                     if (IsSplitHeaderVisionActive)
@@ -287,11 +287,11 @@ public sealed partial class SubtitlePipeline
                         confidence = ocrOutput.AverageConfidence > 0d ? ocrOutput.AverageConfidence : 0.9;
                     }
                 }
-                else if (!visionWasActive && IsSplitHeaderVisionActive && outputSink is ICoverOverlay)
+                else if (!visionWasActive && IsSplitHeaderVisionActive && ocrEngine is ICoverOverlay)
                 {
-                    ocrOutput = await outputSink.RecognizeText(
+                    ocrOutput = await ocrEngine.RecognizeText(
                         frame.Pixels, frame.Width, frame.Height, frame.Stride, Options.OcrLanguageTag, cancellationToken)
-                        ?? OcrResult.Empty(outputSink.Name);
+                        ?? OcrResult.Empty(ocrEngine.Name);
                     isSmallFrame = false;
                     confidence = ocrOutput.AverageConfidence > 0d ? ocrOutput.AverageConfidence : 0.9;
                 }
@@ -299,7 +299,7 @@ public sealed partial class SubtitlePipeline
 
             var splitHeaderText = IsSplitHeaderTextActive;
             // Split-header vision adds a 30 ms hold to soft glitches.
-            renderer.SoftGlitchExtraHold = IsSplitHeaderVisionActive
+            stabilizer.SoftGlitchExtraHold = IsSplitHeaderVisionActive
                 ? TimeSpan.FromMilliseconds(30d)
                 : TimeSpan.Zero;
 
@@ -313,7 +313,7 @@ public sealed partial class SubtitlePipeline
                     // An empty string is cached for rejected frames, so later hits take the
                     // blank-text path. The marker is kept for frames whose text was seen but gave
                     // nothing new.
-                    frameBuffer.Put(ink.Hash, string.Empty, now);
+                    ocrCache.Put(ink.Hash, string.Empty, now);
                     CacheNormBox(ink.Hash, null);
                 }
                 else
@@ -326,17 +326,17 @@ public sealed partial class SubtitlePipeline
                         if (cleaned == null)
                         {
                             text = null;
-                            frameBuffer.Put(ink.Hash, string.Empty, now);
+                            ocrCache.Put(ink.Hash, string.Empty, now);
                             CacheNormBox(ink.Hash, null);
                         }
                         else
                         {
                             // In rolling mode only lines not yet seen are kept. If none remain,
                             // the image is cached as suppressed so repeats return early.
-                            var freshLines = shortSmoother.FilterNew(lines);
+                            var freshLines = shortDeduper.FilterNew(lines);
                             if (freshLines.Count == 0)
                             {
-                                frameBuffer.Put(ink.Hash, SuppressedTextMarker, now);
+                                ocrCache.Put(ink.Hash, SuppressedTextMarker, now);
                                 CacheNormBox(ink.Hash, null);
                                 stableSince = null;
                                 return;
@@ -346,7 +346,7 @@ public sealed partial class SubtitlePipeline
                             if (filters.IgnoreInterjectionsAndSfx && SubtitleFilter.IsInterjectionOnly(text))
                                 text = null;
 
-                            frameBuffer.Put(ink.Hash, text ?? SuppressedTextMarker, now);
+                            ocrCache.Put(ink.Hash, text ?? SuppressedTextMarker, now);
                             CacheNormBox(ink.Hash, text == null ? null : box);
                         }
                     }
@@ -359,7 +359,7 @@ public sealed partial class SubtitlePipeline
                             var tagCount = CountLeadingSpeakerTags(lines);
                             if (tagCount == lines.Length)
                             {
-                                frameBuffer.Put(ink.Hash, SuppressedTextMarker, now);
+                                ocrCache.Put(ink.Hash, SuppressedTextMarker, now);
                                 CacheNormBox(ink.Hash, null);
                                 stableSince = null;
                                 return;
@@ -379,7 +379,7 @@ public sealed partial class SubtitlePipeline
                         if (!string.IsNullOrWhiteSpace(text))
                             CacheVariantNames(text, lines);
 
-                        frameBuffer.Put(ink.Hash, text ?? string.Empty, now);
+                        ocrCache.Put(ink.Hash, text ?? string.Empty, now);
                         CacheNormBox(ink.Hash, text == null ? null : box);
                     }
                 }
@@ -392,7 +392,7 @@ public sealed partial class SubtitlePipeline
                 if (filtered.RejectionReason != null || string.IsNullOrWhiteSpace(filtered.FilteredText))
                 {
                     text = null;
-                    frameBuffer.Put(ink.Hash, string.Empty, now);
+                    ocrCache.Put(ink.Hash, string.Empty, now);
                     CacheNormBox(ink.Hash, null);
                 }
                 else
@@ -405,15 +405,15 @@ public sealed partial class SubtitlePipeline
                         if (extracted == null)
                         {
                             text = null;
-                            frameBuffer.Put(ink.Hash, string.Empty, now);
+                            ocrCache.Put(ink.Hash, string.Empty, now);
                             CacheNormBox(ink.Hash, null);
                         }
                         else
                         {
-                            var freshLines = shortSmoother.FilterNew(lines);
+                            var freshLines = shortDeduper.FilterNew(lines);
                             if (freshLines.Count == 0)
                             {
-                                frameBuffer.Put(ink.Hash, SuppressedTextMarker, now);
+                                ocrCache.Put(ink.Hash, SuppressedTextMarker, now);
                                 CacheNormBox(ink.Hash, null);
                                 stableSince = null;
                                 return;
@@ -423,7 +423,7 @@ public sealed partial class SubtitlePipeline
                             if (filters.IgnoreInterjectionsAndSfx && SubtitleFilter.IsInterjectionOnly(text))
                                 text = null;
 
-                            frameBuffer.Put(ink.Hash, text ?? SuppressedTextMarker, now);
+                            ocrCache.Put(ink.Hash, text ?? SuppressedTextMarker, now);
                             CacheNormBox(ink.Hash, text == null ? null : box);
                         }
                     }
@@ -436,7 +436,7 @@ public sealed partial class SubtitlePipeline
                             var tagCount = CountLeadingSpeakerTags(lines);
                             if (tagCount == lines.Length)
                             {
-                                frameBuffer.Put(ink.Hash, SuppressedTextMarker, now);
+                                ocrCache.Put(ink.Hash, SuppressedTextMarker, now);
                                 CacheNormBox(ink.Hash, null);
                                 stableSince = null;
                                 return;
@@ -456,7 +456,7 @@ public sealed partial class SubtitlePipeline
                         if (!string.IsNullOrWhiteSpace(text))
                             CacheVariantNames(text, lines);
 
-                        frameBuffer.Put(ink.Hash, text ?? string.Empty, now);
+                        ocrCache.Put(ink.Hash, text ?? string.Empty, now);
                         CacheNormBox(ink.Hash, text == null ? null : box);
                     }
                 }
@@ -493,8 +493,8 @@ public sealed partial class SubtitlePipeline
 
         // A null event means the text is not yet stable, so nothing is published.
         var stableEvent = IsTypewriterRpgActive
-            ? pacer.Process(text, now, box, holdStartTime)
-            : renderer.Observe(text, confidence, now, box, isMultiFrame);
+            ? typewriterStabilizer.Process(text, now, box, holdStartTime)
+            : stabilizer.Observe(text, confidence, now, box, isMultiFrame);
         if (stableEvent == null)
             return;
 

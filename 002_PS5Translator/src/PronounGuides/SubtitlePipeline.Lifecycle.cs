@@ -53,11 +53,11 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         strokeRatio = 0d;
         strokeTarget = 0d;
         pacingOverride = null;
-        renderer.Reset();
-        pacer.Reset();
-        scoreSmoother.Reset();
-        shortSmoother.Reset();
-        longSmoother.Reset();
+        stabilizer.Reset();
+        typewriterStabilizer.Reset();
+        duplicateFilter.Reset();
+        shortDeduper.Reset();
+        longDeduper.Reset();
         glossaryCache.Clear();
         pendingTexts.Clear();
         menuDetector.ResetState();
@@ -83,9 +83,9 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         Interlocked.Exchange(ref lastFrame, null);
         ClearStrokeSamples();
         ResetFrameState();
-        renderer.Reset();
-        pacer.Reset();
-        frameBuffer.Clear();
+        stabilizer.Reset();
+        typewriterStabilizer.Reset();
+        ocrCache.Clear();
         holdSeconds = 0d;
         if (subtitleVisible)
         {
@@ -109,7 +109,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             {
                 context.stopwatch = Stopwatch.StartNew();
                 context.lastSentText = null;
-                var result = await sessionServices.TranslateAsync(
+                var result = await translationService.TranslateAsync(
                     new TranslationRequest(
                         context.stableEvent.Text,
                         Options.GameId,

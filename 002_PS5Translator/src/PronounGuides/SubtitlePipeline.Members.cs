@@ -20,17 +20,17 @@ namespace PronounGuides;
 public sealed partial class SubtitlePipeline
 {
     private readonly IFrameSource frameSource;
-    private readonly IOcrEngine outputSink;
-    private readonly TranslationService sessionServices;
+    private readonly IOcrEngine ocrEngine;
+    private readonly TranslationService translationService;
     private volatile ClientHub? lanServer;
 
     private readonly MenuGuard menuDetector = new();
-    private readonly SubtitleStabilizer renderer = new();
-    private readonly SubtitleStabilizer2 pacer;
-    private readonly DuplicateTextFilter scoreSmoother = new();
-    private readonly SubtitleDeduper shortSmoother = new();
-    private readonly SubtitleDeduper longSmoother = new(24);
-    private readonly OcrCache frameBuffer = new();
+    private readonly SubtitleStabilizer stabilizer = new();
+    private readonly SubtitleStabilizer2 typewriterStabilizer;
+    private readonly DuplicateTextFilter duplicateFilter = new();
+    private readonly SubtitleDeduper shortDeduper = new();
+    private readonly SubtitleDeduper longDeduper = new(24);
+    private readonly OcrCache ocrCache = new();
     private readonly SemaphoreSlim translationGate = new(1, 1);
 
     // Caches keyed by image hash or text; only the frame loop touches them.
@@ -117,12 +117,12 @@ public sealed partial class SubtitlePipeline
         TranslationService translationService)
     {
         this.frameSource = frameSource ?? throw new ArgumentNullException(nameof(frameSource));
-        outputSink = ocrEngine ?? throw new ArgumentNullException(nameof(ocrEngine));
-        sessionServices = translationService ?? throw new ArgumentNullException(nameof(translationService));
+        this.ocrEngine = ocrEngine ?? throw new ArgumentNullException(nameof(ocrEngine));
+        this.translationService = translationService ?? throw new ArgumentNullException(nameof(translationService));
         this.lanServer = lanServer;
         Options = options ?? new LivePipelineOptions();
         // Both stabilisers draw from one sequence, so events from either path stay ordered.
-        pacer = new SubtitleStabilizer2(renderer.NextSequenceId);
+        typewriterStabilizer = new SubtitleStabilizer2(stabilizer.NextSequenceId);
     }
 
     public LivePipelineOptions Options { get; }
@@ -235,7 +235,7 @@ public sealed partial class SubtitlePipeline
         boxMissCount = 0;
         discardedCount = 0;
         retryCount = 0;
-        pacer.Reset();
+        typewriterStabilizer.Reset();
     }
 
     private void ResetLayoutFields()
@@ -294,7 +294,7 @@ public sealed partial class SubtitlePipeline
     /// <summary>Drops what was cached from frames seen before a menu closed or the guard was released.</summary>
     private void ReleaseResources()
     {
-        frameBuffer.Clear();
+        ocrCache.Clear();
         boxesByHash.Clear();
         Interlocked.Exchange(ref lastFrame, null);
         ClearStrokeSamples();
@@ -587,7 +587,7 @@ public sealed partial class SubtitlePipeline
         subtitleVisible = false;
         boxVisible = true;
         activeBox = null;
-        var clearMessage = SubtitleBroadcastMessage.Clear(renderer.CurrentSequenceId);
+        var clearMessage = SubtitleBroadcastMessage.Clear(stabilizer.CurrentSequenceId);
         subtitleReadyHandler?.Invoke(clearMessage);
         var hub = lanServer;
         if (hub is not null && hub.IsRunning)

@@ -17,7 +17,8 @@ namespace PronounGuides
   {
     /// <summary>
     /// Menu-lock cleanup, run on every poll while the menu stays locked: it drops visible state,
-    /// the buffered frame and pending text, resets the smoothers and pacer, then announces a clear.
+    /// the buffered frame and pending text, resets the dedupers, duplicate filter and typewriter
+    /// stabilizer, then announces a clear.
     /// </summary>
     private async Task DrainAsync(CancellationToken token)
     {
@@ -28,15 +29,15 @@ namespace PronounGuides
       Interlocked.Exchange<FrameSnapshot>(ref this.lastFrame, (FrameSnapshot) null);
       this.glossaryCache.Clear();
       this.pendingTexts.Clear();
-      this.shortSmoother.Reset();
-      this.longSmoother.Reset();
-      this.pacer.Reset();
-      this.scoreSmoother.Reset();
+      this.shortDeduper.Reset();
+      this.longDeduper.Reset();
+      this.typewriterStabilizer.Reset();
+      this.duplicateFilter.Reset();
       this.activeBox = null;
       this.boxVisible = true;
       // The clear goes to local listeners first, so they are cleared even when the network hub is
       // absent or stopped.
-      SubtitleBroadcastMessage clearMessage = SubtitleBroadcastMessage.Clear(this.renderer.CurrentSequenceId);
+      SubtitleBroadcastMessage clearMessage = SubtitleBroadcastMessage.Clear(this.stabilizer.CurrentSequenceId);
       this.subtitleReadyHandler?.Invoke(clearMessage);
       ClientHub hub = this.lanServer;
       if (hub == null || !hub.IsRunning)
@@ -118,7 +119,7 @@ namespace PronounGuides
                   this.ReleaseResources();
                 if (this.menuDetector.IsMenuLocked)
                 {
-                  transition = await this.menuDetector.EvaluateLiveFrameAsync((FrameSnapshot) null, this.frameSource, this.outputSink, this.Options.OcrLanguageTag, now, token);
+                  transition = await this.menuDetector.EvaluateLiveFrameAsync((FrameSnapshot) null, this.frameSource, this.ocrEngine, this.Options.OcrLanguageTag, now, token);
                   // A Close transition from either menu check releases resources.
                   if (transition == MenuGuardTransition.Close)
                     this.ReleaseResources();
@@ -145,7 +146,7 @@ namespace PronounGuides
                 if (!this.IsTypewriterRpgActive)
                 {
                   StableSubtitleEvent stableEvent;
-                  if ((object) (stableEvent = this.renderer.EmitIfStable(now)) != null)
+                  if ((object) (stableEvent = this.stabilizer.EmitIfStable(now)) != null)
                   {
                     // The accumulated hold time is handed to this event and zeroed, so it is never
                     // counted twice.
@@ -163,7 +164,7 @@ namespace PronounGuides
               // A fresh timestamp, because the awaits above may have taken time.
               DateTimeOffset utcNow = DateTimeOffset.UtcNow;
               StableSubtitleEvent pacedEvent;
-              if ((object) (pacedEvent = this.pacer.TryFlush(utcNow)) != null)
+              if ((object) (pacedEvent = this.typewriterStabilizer.TryFlush(utcNow)) != null)
               {
                 SubtitlePipeline.PacingMeasurement timing = new SubtitlePipeline.PacingMeasurement(this.holdSeconds, 0.0, 0);
                 this.holdSeconds = 0.0;
@@ -181,7 +182,7 @@ namespace PronounGuides
               this.pipelineStarted = false;
               Action<string> statusHandler = this.onStatus;
               if (statusHandler != null)
-                statusHandler(string.Concat(HashHelper.LookupString(3336, 83900, 33, -90898817), this.frameSource.SourceName, HashHelper.LookupString(2520, 67623, 5, -1036929197), this.outputSink.Name, HashHelper.LookupString(421, 8455, 2, -1482183951)));
+                statusHandler(string.Concat(HashHelper.LookupString(3336, 83900, 33, -90898817), this.frameSource.SourceName, HashHelper.LookupString(2520, 67623, 5, -1036929197), this.ocrEngine.Name, HashHelper.LookupString(421, 8455, 2, -1482183951)));
             }
           }
         }
@@ -238,7 +239,7 @@ namespace PronounGuides
       {
         Action<string> statusHandler = this.onStatus;
         if (statusHandler != null)
-          statusHandler(string.Concat(HashHelper.LookupString(3339, 83976, 18, -1525234559), this.frameSource.SourceName, HashHelper.LookupString(3340, 83994, 3, -922270835), this.outputSink.Name, HashHelper.LookupString(700, 21359, 1, -1195987909)));
+          statusHandler(string.Concat(HashHelper.LookupString(3339, 83976, 18, -1525234559), this.frameSource.SourceName, HashHelper.LookupString(3340, 83994, 3, -922270835), this.ocrEngine.Name, HashHelper.LookupString(700, 21359, 1, -1195987909)));
         await this.frameSource.StartAsync(cancellationToken);
       }
       SubtitlePipeline.ProcessClosure closure = new SubtitlePipeline.ProcessClosure();

@@ -71,15 +71,15 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
 
     private void EmitPendingSubtitle(DateTimeOffset now, SubtitleNormBoxDto? box = null)
     {
-        var pendingText = renderer.GetUnemittedText();
-        var pendingBox = renderer.GetPendingBox() ?? box;
+        var pendingText = stabilizer.GetUnemittedText();
+        var pendingBox = stabilizer.GetPendingBox() ?? box;
         if (!string.IsNullOrWhiteSpace(pendingText))
-            pacer.TrackPending(pendingText, pendingBox, now);
+            typewriterStabilizer.TrackPending(pendingText, pendingBox, now);
 
-        // After an emit, the renderer and the fallback counters start over, and pacing returns to
+        // After an emit, the stabilizer and the fallback counters start over, and pacing returns to
         // Adaptive.
         boxMissCount = 0;
-        renderer.Reset();
+        stabilizer.Reset();
         resolvedPacing = ResolvedSessionPacing.Adaptive;
         discardedCount = 0;
         retryCount = 0;
@@ -96,7 +96,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
 
         // If the line showed any growth, the pacing counters are cleared and this line is not used
         // as evidence against adaptive pacing.
-        var hadGrowth = !autoAdvance || pacer.LastPendingHadGrowth || committedStepCount > 0;
+        var hadGrowth = !autoAdvance || typewriterStabilizer.LastPendingHadGrowth || committedStepCount > 0;
         autoAdvance = true;
         committedStepCount = 0;
         if (hadGrowth)
@@ -125,13 +125,13 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
 
         if (resolvedPacing == ResolvedSessionPacing.Adaptive)
         {
-            // Under Adaptive, four such lines switch to Deferred and clear the pacer's pending
-            // state.
+            // Under Adaptive, four such lines switch to Deferred and clear the typewriter
+            // stabilizer's pending state.
             if (++retryCount >= 4)
             {
                 resolvedPacing = ResolvedSessionPacing.Deferred;
                 retryCount = 0;
-                pacer.Reset();
+                typewriterStabilizer.Reset();
                 if (TryUpdatePacingMode(out _))
                     onStatus?.Invoke(HashHelper.LookupString(3332, 83787, 80, -1710026769));
             }
@@ -164,15 +164,15 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             lastCommittedText = null;
             committedStepCount = 0;
             if (IsTypewriterRpgActive)
-                pacer.Process(null, now, null, null);
+                typewriterStabilizer.Process(null, now, null, null);
         }
 
         if (silenceDelay >= Options.EmptySubtitleResetDelay)
         {
-            renderer.Observe(null, 0d, now, null, false);
-            pacer.Process(null, now, null, null);
+            stabilizer.Observe(null, 0d, now, null, false);
+            typewriterStabilizer.Process(null, now, null, null);
             if (IsSplitHeaderTextActive && silenceDelay >= TimeSpan.FromMilliseconds(520))
-                scoreSmoother.Reset();
+                duplicateFilter.Reset();
 
             if (subtitleVisible && !boxVisible)
             {
@@ -212,7 +212,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             return;
 
         if (Options.EnableRealtimeMenuGuard &&
-            await menuDetector.ConfirmMenuAsync(stableEvent.Text, frame, frameSource, outputSink, Options.OcrLanguageTag, timestamp, cancellationToken))
+            await menuDetector.ConfirmMenuAsync(stableEvent.Text, frame, frameSource, ocrEngine, Options.OcrLanguageTag, timestamp, cancellationToken))
         {
             await DrainAsync(cancellationToken);
             return;
@@ -221,21 +221,21 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         var splitHeader = IsSplitHeaderTextActive;
         var typewriter = IsTypewriterRpgActive;
         var accepted = typewriter
-            ? pacer.IsStableCandidate(stableEvent.Text, timestamp)
+            ? typewriterStabilizer.IsStableCandidate(stableEvent.Text, timestamp)
             : splitHeader
-                ? scoreSmoother.TryAcceptWithTimestamp(stableEvent.Text, timestamp)
-                : scoreSmoother.TryAccept(stableEvent.Text);
+                ? duplicateFilter.TryAcceptWithTimestamp(stableEvent.Text, timestamp)
+                : duplicateFilter.TryAccept(stableEvent.Text);
         if (!accepted)
             return;
 
-        // In typewriter mode the pacer decides acceptance, but the score smoother is still fed the
-        // accepted text.
+        // In typewriter mode the typewriter stabilizer decides acceptance, but the duplicate filter
+        // is still fed the accepted text.
         if (typewriter)
         {
             if (splitHeader)
-                scoreSmoother.TryAcceptWithTimestamp(stableEvent.Text, timestamp);
+                duplicateFilter.TryAcceptWithTimestamp(stableEvent.Text, timestamp);
             else
-                scoreSmoother.TryAccept(stableEvent.Text);
+                duplicateFilter.TryAccept(stableEvent.Text);
         }
 
         ObserveRecognizedText(stableEvent.Text);
@@ -247,9 +247,9 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             RegisterSpeaker(speaker);
         }
 
-        longSmoother.Remember(new SingleItemList<string>(stableEvent.Text));
+        longDeduper.Remember(new SingleItemList<string>(stableEvent.Text));
         if (glossaryCache.TryGetValue(stableEvent.Text, out var variants))
-            longSmoother.Remember(variants);
+            longDeduper.Remember(variants);
 
         // The cooldown is applied only when the clear delay is long enough to hold it.
         if ((Options.Filters?.SmartOcrCooldown ?? true) && Options.EmptySubtitleClearDelay >= TimeSpan.FromMilliseconds(350))
@@ -271,7 +271,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         if ((Options.Filters?.SkipTrivialLinesFromAiAndTts ?? false) &&
             SubtitleFilter.IsSpokenDialogue(stableEvent.Text, Options.KnownSpeakers))
         {
-            if (sessionServices.TryTranslateCached(Options.GameId, stableEvent.Text, out var cached, Options.Glossary) && cached is not null)
+            if (translationService.TryTranslateCached(Options.GameId, stableEvent.Text, out var cached, Options.Glossary) && cached is not null)
             {
                 // The gate serialises output. nextSequence is raised to at least this event's id
                 // before the cached result is processed.
@@ -291,7 +291,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             {
                 // An uncached trivial line is recorded and logged with its own text as the result,
                 // and it is never sent for translation.
-                sessionServices.RecordGameTitle(Options.GameId, stableEvent.Text);
+                translationService.RecordGameTitle(Options.GameId, stableEvent.Text);
                 translationLogged?.Invoke(new TranslationLogEntry(
                     DateTimeOffset.Now,
                     stableEvent.Text,

@@ -15,8 +15,8 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
     {
         ResetPacingState();
         Interlocked.Exchange(ref lastFrame, null);
-        frameBuffer.Clear();
-        scoreSmoother.Reset();
+        ocrCache.Clear();
+        duplicateFilter.Reset();
         ClearStrokeSamples();
         holdSeconds = 0d;
         pacingOverride = null;
@@ -40,8 +40,8 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
         // The 30 ms extra hold and the overlay are on only while split-header vision is active.
         // This is called after every layout change so both follow the new state.
         bool active = IsSplitHeaderVisionActive;
-        renderer.SoftGlitchExtraHold = active ? TimeSpan.FromMilliseconds(30d) : TimeSpan.Zero;
-        if (outputSink is ICoverOverlay overlay)
+        stabilizer.SoftGlitchExtraHold = active ? TimeSpan.FromMilliseconds(30d) : TimeSpan.Zero;
+        if (ocrEngine is ICoverOverlay overlay)
         {
             overlay.SetVisible(active);
         }
@@ -335,14 +335,14 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
     }
 
     /// <summary>
-    /// Every transition empties the frame buffer, smoother and last frame before changing the
+    /// Every transition empties the OCR cache, duplicate filter and last frame before changing the
     /// layout, so frames from the old layout do not carry over. Only this transition also clears
     /// speakerClusters, under sessionLock.
     /// </summary>
     private void ClearSession()
     {
-        frameBuffer.Clear();
-        scoreSmoother.Reset();
+        ocrCache.Clear();
+        duplicateFilter.Reset();
         Interlocked.Exchange(ref lastFrame, null);
         resolvedLayout = ResolvedSessionLayout.Alternate;
         ResetLayoutFields();
@@ -351,7 +351,7 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
             speakerClusters.Clear();
         }
 
-        if (outputSink is ICoverOverlay overlay)
+        if (ocrEngine is ICoverOverlay overlay)
         {
             overlay.Refresh();
         }
@@ -362,12 +362,12 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
 
     private void AbortSession()
     {
-        frameBuffer.Clear();
-        scoreSmoother.Reset();
+        ocrCache.Clear();
+        duplicateFilter.Reset();
         Interlocked.Exchange(ref lastFrame, null);
         resolvedLayout = ResolvedSessionLayout.Wide;
         ResetLayoutFields();
-        if (outputSink is ICoverOverlay overlay)
+        if (ocrEngine is ICoverOverlay overlay)
         {
             overlay.Refresh();
         }
@@ -378,12 +378,12 @@ public sealed partial class SubtitlePipeline : IAsyncDisposable
 
     private void CommitSession()
     {
-        frameBuffer.Clear();
-        scoreSmoother.Reset();
+        ocrCache.Clear();
+        duplicateFilter.Reset();
         Interlocked.Exchange(ref lastFrame, null);
         resolvedLayout = ResolvedSessionLayout.WideAlternate;
         ResetLayoutFields();
-        if (outputSink is ICoverOverlay overlay)
+        if (ocrEngine is ICoverOverlay overlay)
         {
             overlay.Refresh();
         }
