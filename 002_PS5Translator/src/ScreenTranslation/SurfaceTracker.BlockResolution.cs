@@ -390,7 +390,7 @@ public sealed partial class SurfaceTracker : IDisposable
 
                 // Only curved surfaces keep a frame copy and per-block locked signatures.
                 FrameSnapshot? planeFrame = surface.Kind == ScreenArSurfaceKind.Curved
-                    ? CopyFrameBuffer2(frameSnapshot)
+                    ? CopyIntoCachedFrameBytes(frameSnapshot)
                     : null;
 
                 activeSurfaces.Add(new SurfaceFingerprint(

@@ -285,7 +285,7 @@ public sealed partial class SurfaceTracker
         bool started = false;
         try
         {
-            context.AnchorFrame2 = CopyFrameBuffer(frame);
+            context.AnchorFrame2 = CopyIntoFrameBuffer(frame);
             FrameSnapshot copy = context.AnchorFrame2;
             // With a baseline, UpdateStability compares the hashRegion pattern. Without one, it
             // compares the candidate's row pattern instead.
@@ -364,7 +364,7 @@ public sealed partial class SurfaceTracker
         return Task.CompletedTask;
     }
 
-    private FrameSnapshot CopyFrameBuffer(FrameSnapshot frame)
+    private FrameSnapshot CopyIntoFrameBuffer(FrameSnapshot frame)
     {
         // Rows times the larger of stride and width*4, capped at the array length. For example,
         // stride 5120, width 1280 and height 720 give 3,686,400 bytes.

@@ -6,7 +6,7 @@ namespace ScreenTranslation;
 
 public sealed partial class SurfaceTracker
 {
-    private FrameSnapshot CopyFrameBuffer2(FrameSnapshot snapshot)
+    private FrameSnapshot CopyIntoCachedFrameBytes(FrameSnapshot snapshot)
     {
         // Only the rows in use are copied: the larger of stride and width*4, times height, capped
         // at the buffer length. For example, 1920x1080 with stride 7680 copies 8,294,400 bytes. A
