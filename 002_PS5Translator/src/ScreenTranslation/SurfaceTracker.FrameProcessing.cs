@@ -323,7 +323,7 @@ public sealed partial class SurfaceTracker
                 pendingRect = report.Candidate.Bounds;
                 pendingSignature = SceneStabilityTracker.ComputeRowPattern(
                     copy.BgraPixels, copy.Width, copy.Height, copy.Stride, report.Candidate.Bounds);
-                pendingHash2 = SceneStabilityTracker.ComputeColumnPattern(
+                pendingColumnHash = SceneStabilityTracker.ComputeColumnPattern(
                     copy.BgraPixels, copy.Width, copy.Height, copy.Stride, report.Candidate.Bounds);
                 pendingScore = SceneStabilityTracker.MeanLumaInRect(
                     copy.BgraPixels, copy.Width, copy.Height, copy.Stride, report.Candidate.Bounds);
@@ -419,7 +419,7 @@ public sealed partial class SurfaceTracker
             deltaPx = contentDeltaPx;
             rect = pendingRect;
             signature = pendingSignature;
-            columnHash = pendingHash2;
+            columnHash = pendingColumnHash;
             score = pendingScore;
         }
 

@@ -63,7 +63,7 @@ public sealed partial class SurfaceTracker : IDisposable
     private double contentDeltaPx;
     private NormalizedRect pendingRect;
     private ulong pendingSignature;
-    private ulong pendingHash2;
+    private ulong pendingColumnHash;
     private double pendingScore;
     private volatile ScreenArOperationMode currentMode;
     private volatile bool active;
