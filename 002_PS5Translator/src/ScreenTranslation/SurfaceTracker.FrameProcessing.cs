@@ -285,8 +285,8 @@ public sealed partial class SurfaceTracker
         bool started = false;
         try
         {
-            context.AnchorFrame2 = CopyIntoFrameBuffer(frame);
-            FrameSnapshot copy = context.AnchorFrame2;
+            context.FrameCopy = CopyIntoFrameBuffer(frame);
+            FrameSnapshot copy = context.FrameCopy;
             // With a baseline, UpdateStability compares the hashRegion pattern. Without one, it
             // compares the candidate's row pattern instead.
             bool captureBaseline =

@@ -291,7 +291,7 @@ public sealed partial class SurfaceTracker
         public SurfaceTracker Owner = null!;
         public CancellationToken Cancellation;
         public bool ForceRefresh;
-        public FrameSnapshot AnchorFrame2 = null!;
+        public FrameSnapshot FrameCopy = null!;
         public long Timestamp;
         public RegionStabilityInfo Region;
         public bool IsPrimary;
@@ -301,7 +301,7 @@ public sealed partial class SurfaceTracker
         {
             try
             {
-                await Owner.ProcessFrameAsync(AnchorFrame2, Region, Timestamp, IsPrimary, AllowFallback, ForceRefresh, Cancellation).ConfigureAwait(false);
+                await Owner.ProcessFrameAsync(FrameCopy, Region, Timestamp, IsPrimary, AllowFallback, ForceRefresh, Cancellation).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
