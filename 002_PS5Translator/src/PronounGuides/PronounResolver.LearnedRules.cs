@@ -164,7 +164,7 @@ public sealed partial class PronounResolver
     }
 
     /// <summary>
-    /// A pair counts when its speaker or target matches Speaker2 or a non-empty Text. For a new
+    /// A pair counts when its speaker or target matches Speaker or a non-empty Text. For a new
     /// entity, it also counts when either side is in RecentParticipants. Names are compared without
     /// regard to case.
     /// </summary>
@@ -178,8 +178,8 @@ public sealed partial class PronounResolver
                 continue;
             }
 
-            if (string.Equals(speaker, context.Speaker2, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(target, context.Speaker2, StringComparison.OrdinalIgnoreCase)
+            if (string.Equals(speaker, context.Speaker, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(target, context.Speaker, StringComparison.OrdinalIgnoreCase)
                 || (!string.IsNullOrEmpty(context.Text)
                     && (string.Equals(speaker, context.Text, StringComparison.OrdinalIgnoreCase)
                         || string.Equals(target, context.Text, StringComparison.OrdinalIgnoreCase)))

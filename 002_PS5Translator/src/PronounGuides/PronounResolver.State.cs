@@ -545,7 +545,7 @@ public sealed partial class PronounResolver
     {
         public bool IsNewEntity;
         public SceneState Scene;
-        public string Speaker2;
+        public string Speaker;
         public string Text;
         public int StartIndex;
         public int EndIndex;

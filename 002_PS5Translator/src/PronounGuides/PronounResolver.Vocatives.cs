@@ -249,7 +249,7 @@ namespace PronounGuides
 			EntityCheckContext context = default;
 			context.IsNewEntity = isNewEntity;
 			context.Scene = state;
-			context.Speaker2 = speaker;
+			context.Speaker = speaker;
 			context.Text = defaultListener;
 			context.StartIndex = 0;
 			context.EndIndex = 0;
