@@ -95,7 +95,7 @@ public class PronounTests : IDisposable
         resolver.ResolveRewrite("g1", "Bob: Hello there.", null, runner);
         Tick();
         resolver.ResolveRewrite("g1", "Alice: Good to see you.", "Game One", runner);
-        await resolver.RunAsync(TimeSpan.FromSeconds(5));
+        await resolver.WaitForPendingTasksAsync(TimeSpan.FromSeconds(5));
 
         string prompt = Assert.Single(prompts);
         Assert.Contains("Speaker: Alice", prompt);
@@ -119,12 +119,12 @@ public class PronounTests : IDisposable
         resolver.ResolveRewrite("g2", "Bob: Hello there.", null, runner);
         Tick();
         resolver.ResolveRewrite("g2", "Alice: Good to see you.", null, runner);
-        await resolver.RunAsync(TimeSpan.FromSeconds(5));
+        await resolver.WaitForPendingTasksAsync(TimeSpan.FromSeconds(5));
         Tick();
         resolver.ResolveRewrite("g2", "Bob: Where are we going?", null, runner);
         Tick();
         resolver.ResolveRewrite("g2", "Alice: To the harbour.", null, runner);
-        await resolver.RunAsync(TimeSpan.FromSeconds(5));
+        await resolver.WaitForPendingTasksAsync(TimeSpan.FromSeconds(5));
 
         Assert.Equal(1, calls);
     }

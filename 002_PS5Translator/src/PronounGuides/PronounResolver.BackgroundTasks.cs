@@ -12,7 +12,7 @@ public sealed partial class PronounResolver
     /// <summary>
     /// Ждёт завершения фоновых задач (с необязательным тайм-аутом).
     /// </summary>
-    public async Task RunAsync(TimeSpan? timeout)
+    public async Task WaitForPendingTasksAsync(TimeSpan? timeout)
     {
         // Completed tasks are pruned and a snapshot is awaited outside the lock, so pending tasks
         // can still take syncLock.
