@@ -470,7 +470,7 @@ public sealed partial class ClientHub : IAsyncDisposable
         broadcastTask = Task.Run(StartSessionLoopAsync);
     }
 
-    public async Task RunAsync()
+    public async Task AbortAsync()
     {
         // Cancel first, then stop the listener, which unblocks a pending accept so the accept task
         // can finish.
