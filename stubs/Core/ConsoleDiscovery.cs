@@ -67,28 +67,28 @@ internal static class ConsoleDiscovery
     }
 
     /// <summary>Detaches the renderer (also the first step of a close).</summary>
-    public static void D(nint session)
+    public static void DetachRenderer(nint session)
     {
         if (Sessions.TryGetValue(session, out var s)) lock (s.Sync) { s.Window = nint.Zero; s.Detached = true; }
     }
 
     /// <summary>Frees the session.</summary>
-    public static void e(nint session) => Sessions.TryRemove(session, out _);
+    public static void FreeSession(nint session) => Sessions.TryRemove(session, out _);
 
     /// <summary>Requests a keyframe: the next frame read is flagged as one.</summary>
-    public static void c(nint session)
+    public static void RequestKeyframe(nint session)
     {
         if (Sessions.TryGetValue(session, out var s)) lock (s.Sync) s.KeyframeRequested = true;
     }
 
     /// <summary>Sets the console PIN.</summary>
-    public static void a(nint session, string pin)
+    public static void SetPin(nint session, string pin)
     {
         if (Sessions.TryGetValue(session, out var s)) lock (s.Sync) s.Pin = pin;
     }
 
     /// <summary>Binds the renderer to a window; 0 on success.</summary>
-    public static int a(nint session, nint window)
+    public static int AttachWindow(nint session, nint window)
     {
         if (!Sessions.TryGetValue(session, out var s)) return -1;
         lock (s.Sync) { s.Window = window; s.Detached = false; }
@@ -96,24 +96,24 @@ internal static class ConsoleDiscovery
     }
 
     /// <summary>Sets the renderer quality level.</summary>
-    public static void A(nint session, int qualityLevel)
+    public static void SetQualityLevel(nint session, int qualityLevel)
     {
         if (Sessions.TryGetValue(session, out var s)) lock (s.Sync) s.QualityLevel = qualityLevel;
     }
 
     /// <summary>Sets the window client size (the stand-in draws nothing, so it is only accepted).</summary>
-    public static void A(nint session, int width, int height)
+    public static void SetWindowSize(nint session, int width, int height)
     {
     }
 
     /// <summary>Sends a controller state to the console.</summary>
-    public static void A(nint session, in GamepadState state)
+    public static void SendGamepadState(nint session, in GamepadState state)
     {
         if (Sessions.TryGetValue(session, out var s)) lock (s.Sync) s.LastGamepadState = state;
     }
 
     /// <summary>Connection info: 0 on success. The stand-in is always connected and streaming.</summary>
-    public static unsafe int A(nint session, out TimingSnapshot info)
+    public static unsafe int GetConnectionInfo(nint session, out TimingSnapshot info)
     {
         info = default;
         if (!Sessions.TryGetValue(session, out var s)) return -1;
@@ -136,7 +136,7 @@ internal static class ConsoleDiscovery
     }
 
     /// <summary>Latest frame timestamp and keyframe flag.</summary>
-    public static bool A(nint session, out ulong timestampNs, out bool isKeyframe, out string detail)
+    public static bool TryGetLatestFrameInfo(nint session, out ulong timestampNs, out bool isKeyframe, out string detail)
     {
         timestampNs = 0;
         isKeyframe = false;
@@ -180,7 +180,7 @@ internal static class ConsoleDiscovery
     /// <summary>
     /// Copies a crop of the next frame. Same results as ReadFrame; the crop is clipped to the frame.
     /// </summary>
-    public static unsafe int A(nint session, ulong frameId, int x, int y, int w, int h, byte* destination, nuint capacity, out int sourceWidth, out int sourceHeight, out int stride, out ulong timestampNs)
+    public static unsafe int ReadFrameCrop(nint session, ulong frameId, int x, int y, int w, int h, byte* destination, nuint capacity, out int sourceWidth, out int sourceHeight, out int stride, out ulong timestampNs)
     {
         sourceWidth = 0;
         sourceHeight = 0;

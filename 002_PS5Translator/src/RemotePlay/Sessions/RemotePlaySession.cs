@@ -205,8 +205,8 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
             _session = nint.Zero;
             if (closingSession != nint.Zero && _nativeAdapter is null)
             {
-                ConsoleDiscovery.D(closingSession);
-                ConsoleDiscovery.e(closingSession);
+                ConsoleDiscovery.DetachRenderer(closingSession);
+                ConsoleDiscovery.FreeSession(closingSession);
             }
             else if (_nativeAdapter is not null && closingSession != nint.Zero)
             {
@@ -241,7 +241,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
             }
             else
             {
-                ConsoleDiscovery.c(_session);
+                ConsoleDiscovery.RequestKeyframe(_session);
             }
             // The pump loop uses this time to allow at most one keyframe request every 2.5 s.
             _lastKeyframeRequestUtc = UtcNow;
@@ -273,7 +273,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
                 }
                 else
                 {
-                    ConsoleDiscovery.a(_session, cleanPin);
+                    ConsoleDiscovery.SetPin(_session, cleanPin);
                 }
             }
         }
@@ -300,7 +300,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
                 return _nativeAdapter.TryQuery(_session, out info, out detail);
             }
 
-            if (ConsoleDiscovery.A(_session, out TimingSnapshot snapshot) != 0)
+            if (ConsoleDiscovery.GetConnectionInfo(_session, out TimingSnapshot snapshot) != 0)
             {
                 return false;
             }
@@ -579,11 +579,11 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
         {
             if (_session != IntPtr.Zero && !_options.HeadlessTvCompanion)
             {
-                var result = ConsoleDiscovery.a(_session, targetHwnd);
+                var result = ConsoleDiscovery.AttachWindow(_session, targetHwnd);
                 if (result == 0)
                 {
                     // A newly bound window gets the current quality level again.
-                    ConsoleDiscovery.A(_session, _qualityLevel);
+                    ConsoleDiscovery.SetQualityLevel(_session, _qualityLevel);
                 }
                 return result;
             }
@@ -608,7 +608,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
         {
             if (_session != IntPtr.Zero && !_options.HeadlessTvCompanion)
             {
-                ConsoleDiscovery.D(_session);
+                ConsoleDiscovery.DetachRenderer(_session);
             }
         }
         finally
@@ -627,7 +627,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
         {
             if (_session != IntPtr.Zero && !_options.HeadlessTvCompanion)
             {
-                ConsoleDiscovery.A(_session, width, height);
+                ConsoleDiscovery.SetWindowSize(_session, width, height);
             }
         }
         finally
@@ -649,7 +649,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
         {
             if (_session != IntPtr.Zero && !_options.HeadlessTvCompanion && _nativeAdapter is null)
             {
-                ConsoleDiscovery.A(_session, level);
+                ConsoleDiscovery.SetQualityLevel(_session, level);
             }
         }
         finally
@@ -673,7 +673,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
             {
                 return false;
             }
-            if (!ConsoleDiscovery.A(_session, out ulong rawTimestampNs, out isKeyframe, out detail))
+            if (!ConsoleDiscovery.TryGetLatestFrameInfo(_session, out ulong rawTimestampNs, out isKeyframe, out detail))
             {
                 return false;
             }
@@ -723,7 +723,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
                     _lastSentState = state;
                     _hasSentState = true;
                 }
-                ConsoleDiscovery.A(_session, in state);
+                ConsoleDiscovery.SendGamepadState(_session, in state);
             }
         }
         finally
@@ -914,7 +914,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
                     ulong cropTimestampNs;
                     fixed (byte* cropPtr = _nativeFrameBuffers[cropBufferIndex])
                     {
-                        cropStatus = ConsoleDiscovery.A(_session, rawFrameId, crop.X, crop.Y, crop.Width, crop.Height, cropPtr, (nuint)_nativeFrameBuffers[cropBufferIndex].Length, out sourceWidth, out sourceHeight, out cropStride, out cropTimestampNs);
+                        cropStatus = ConsoleDiscovery.ReadFrameCrop(_session, rawFrameId, crop.X, crop.Y, crop.Width, crop.Height, cropPtr, (nuint)_nativeFrameBuffers[cropBufferIndex].Length, out sourceWidth, out sourceHeight, out cropStride, out cropTimestampNs);
                     }
                     if (!IsTransientStatus(cropStatus))
                     {
@@ -933,7 +933,7 @@ public sealed partial class RemotePlaySession : IFrameSource, IAsyncDisposable
                             }
                             fixed (byte* resizedPtr = _nativeFrameBuffers[cropBufferIndex])
                             {
-                                cropStatus = ConsoleDiscovery.A(_session, rawFrameId, crop.X, crop.Y, crop.Width, crop.Height, resizedPtr, (nuint)_nativeFrameBuffers[cropBufferIndex].Length, out sourceWidth, out sourceHeight, out cropStride, out cropTimestampNs);
+                                cropStatus = ConsoleDiscovery.ReadFrameCrop(_session, rawFrameId, crop.X, crop.Y, crop.Width, crop.Height, resizedPtr, (nuint)_nativeFrameBuffers[cropBufferIndex].Length, out sourceWidth, out sourceHeight, out cropStride, out cropTimestampNs);
                             }
                         }
                         if (!IsTransientStatus(cropStatus))
