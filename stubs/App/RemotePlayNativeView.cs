@@ -9,17 +9,17 @@ namespace App.LiveSession;
 public static partial class RemotePlayDiscovery
 {
     /// <summary>Resizes a native view (no view exists here: does nothing).</summary>
-    internal static void a(IntPtr view, int width, int height)
+    internal static void ResizeNativeView(IntPtr view, int width, int height)
     {
     }
 
     /// <summary>Sets a native view's scaling mode 0..2 (no view exists here: does nothing).</summary>
-    internal static void B(IntPtr view, int mode)
+    internal static void SetNativeViewMode(IntPtr view, int mode)
     {
     }
 
     /// <summary>Reads a native view's statistics; false, as no view exists here.</summary>
-    internal static bool a(IntPtr view, out ulong frameCount, out bool isActive, out string statusText)
+    internal static bool TryGetNativeViewStats(IntPtr view, out ulong frameCount, out bool isActive, out string statusText)
     {
         frameCount = 0;
         isActive = false;
@@ -28,12 +28,12 @@ public static partial class RemotePlayDiscovery
     }
 
     /// <summary>Frees a native view (no view exists here: does nothing).</summary>
-    internal static void d(IntPtr view)
+    internal static void FreeNativeView(IntPtr view)
     {
     }
 
     /// <summary>Hands one raw frame to a native view (no view exists here: drops it).</summary>
-    internal static unsafe void A(IntPtr view, int layout, byte* data, int byteCount, int width, int height, ulong sequence)
+    internal static unsafe void DeliverFrameToNativeView(IntPtr view, int layout, byte* data, int byteCount, int width, int height, ulong sequence)
     {
     }
 }

@@ -115,7 +115,7 @@ public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
         {
             if (_nativeView != IntPtr.Zero)
             {
-                RemotePlayDiscovery.a(_nativeView, width, height);
+                RemotePlayDiscovery.ResizeNativeView(_nativeView, width, height);
             }
         }
     }
@@ -127,7 +127,7 @@ public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
             if (_nativeView != IntPtr.Zero)
             {
                 // Modes outside 0 to 2 are clamped.
-                RemotePlayDiscovery.B(_nativeView, Math.Clamp(mode, 0, 2));
+                RemotePlayDiscovery.SetNativeViewMode(_nativeView, Math.Clamp(mode, 0, 2));
             }
         }
     }
@@ -144,7 +144,7 @@ public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
                 return false;
             }
 
-            return RemotePlayDiscovery.a(_nativeView, out frameCount, out isActive, out statusText);
+            return RemotePlayDiscovery.TryGetNativeViewStats(_nativeView, out frameCount, out isActive, out statusText);
         }
     }
 
@@ -165,7 +165,7 @@ public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
         {
             try
             {
-                RemotePlayDiscovery.d(native);
+                RemotePlayDiscovery.FreeNativeView(native);
             }
             catch
             {
@@ -188,7 +188,7 @@ public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
             var native = _nativeView;
             if (native != IntPtr.Zero)
             {
-                RemotePlayDiscovery.A(native, (int)layout, data, byteCount, width, height, sequence);
+                RemotePlayDiscovery.DeliverFrameToNativeView(native, (int)layout, data, byteCount, width, height, sequence);
             }
         }
     }
