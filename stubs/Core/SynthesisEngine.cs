@@ -29,7 +29,7 @@ public sealed class SynthesisEngine : IDisposable
     }
 
     /// <summary>Opens the model. Fails when the model file is missing or after Dispose.</summary>
-    public bool A(string modelPath, string? backendName, string? g2pLibraryPath, string backendPreference, int threads, int cacheSlots, out string? error)
+    public bool Open(string modelPath, string? backendName, string? g2pLibraryPath, string backendPreference, int threads, int cacheSlots, out string? error)
     {
         lock (sync)
         {
@@ -54,7 +54,7 @@ public sealed class SynthesisEngine : IDisposable
     /// Streams the tone for the text to onSamples in chunks of chunkMilliseconds at 48000 Hz.
     /// Returns false when the engine is closed, a voice file is missing, or the run was cancelled.
     /// </summary>
-    public bool A(string phonemes, bool hasPhonemes, string refCodesPath, string speakerEmbPath, Action<short[], int> onSamples, CancellationToken cancellation, out string? error, int chunkMilliseconds, int seed)
+    public bool Synthesize(string phonemes, bool hasPhonemes, string refCodesPath, string speakerEmbPath, Action<short[], int> onSamples, CancellationToken cancellation, out string? error, int chunkMilliseconds, int seed)
     {
         error = null;
         int generation = Volatile.Read(ref cancelGeneration);

@@ -248,7 +248,7 @@ public sealed class TurboSpeechEngine : ITtsEngine, IDisposable
         bool hasOutput = false;
         int sampleRate = lastSampleRate;
         long processingTicks = 0L;
-        bool result = engine.A(phonemes, hasPhonemes, voice.RefCodesPath, voice.SpeakerEmbPath, OnSamples, cancellation, out string? st, 300, 0);
+        bool result = engine.Synthesize(phonemes, hasPhonemes, voice.RefCodesPath, voice.SpeakerEmbPath, OnSamples, cancellation, out string? st, 300, 0);
         // Tails are flushed only after a successful, uncancelled run. The trimmer is flushed first
         // so its held-back samples still pass through the resampler before the resampler's own
         // tail.
@@ -386,12 +386,12 @@ public sealed class TurboSpeechEngine : ITtsEngine, IDisposable
         // The open state is captured before opening, so the tracker reset and the ready message
         // happen only on a transition from closed to open.
         bool isOpen = this.engine.IsOpen;
-        bool flag = this.engine.A(this.installer.TurboGgufPath, text, text2, profile.BackendPreference, profile.Threads, profile.VoiceCacheSlots, out string? error);
+        bool flag = this.engine.Open(this.installer.TurboGgufPath, text, text2, profile.BackendPreference, profile.Threads, profile.VoiceCacheSlots, out string? error);
         // The fallback preference is tried once, only when it is non-blank and differs from the
         // primary preference ignoring case.
         if (!flag && !string.IsNullOrWhiteSpace(profile.FallbackBackendPreference) && !string.Equals(profile.BackendPreference, profile.FallbackBackendPreference, StringComparison.OrdinalIgnoreCase))
         {
-            flag = this.engine.A(this.installer.TurboGgufPath, text, text2, profile.FallbackBackendPreference, profile.Threads, profile.VoiceCacheSlots, out string? error2);
+            flag = this.engine.Open(this.installer.TurboGgufPath, text, text2, profile.FallbackBackendPreference, profile.Threads, profile.VoiceCacheSlots, out string? error2);
             // The first error is kept unless the fallback attempt supplies a non-blank one.
             if (!flag && !string.IsNullOrWhiteSpace(error2))
             {
