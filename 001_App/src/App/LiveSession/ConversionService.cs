@@ -46,7 +46,7 @@ public sealed class ConversionService : IDisposable
     public HotkeyRegistrationReport LastReport { get; private set; } = HotkeyRegistrationReport.None;
 
     /// <summary>Attaches to the window's handle and registers the three specs.</summary>
-    public HotkeyRegistrationReport A(Window window, string selectRoiSpec, string menuTranslateSpec, string quickTranslateSpec)
+    public HotkeyRegistrationReport Attach(Window window, string selectRoiSpec, string menuTranslateSpec, string quickTranslateSpec)
     {
         if (_source == null)
         {
@@ -54,27 +54,27 @@ public sealed class ConversionService : IDisposable
             _source = HwndSource.FromHwnd(_handle);
             _source?.AddHook(WndProc);
         }
-        return A(selectRoiSpec, menuTranslateSpec, quickTranslateSpec);
+        return Register(selectRoiSpec, menuTranslateSpec, quickTranslateSpec);
     }
 
     /// <summary>Replaces the registered hotkeys with the three specs (an empty spec leaves its slot free).</summary>
-    public HotkeyRegistrationReport A(string selectRoiSpec, string menuTranslateSpec, string quickTranslateSpec)
+    public HotkeyRegistrationReport Register(string selectRoiSpec, string menuTranslateSpec, string quickTranslateSpec)
     {
         _selectRoiSpec = selectRoiSpec ?? string.Empty;
         _menuTranslateSpec = menuTranslateSpec ?? string.Empty;
         _quickTranslateSpec = quickTranslateSpec ?? string.Empty;
-        return a();
+        return Reregister();
     }
 
     /// <summary>Suspends all hotkeys (while a new combination is being recorded).</summary>
-    public void A()
+    public void Suspend()
     {
         UnregisterAll();
         LastReport = HotkeyRegistrationReport.None;
     }
 
     /// <summary>Registers the current specs again and returns the report.</summary>
-    public HotkeyRegistrationReport a()
+    public HotkeyRegistrationReport Reregister()
     {
         UnregisterAll();
         var (roiRequested, roiRegistered) = Register(SelectRoiId, _selectRoiSpec);
