@@ -25,7 +25,7 @@ public sealed class GameRegistry : IDisposable
     public event Action<GamepadState>? OnControllerStateChanged;
 
     /// <summary>Starts polling at about 60 Hz on the window's dispatcher.</summary>
-    public void A(Window window)
+    public void StartPolling(Window window)
     {
         if (_timer != null)
         {

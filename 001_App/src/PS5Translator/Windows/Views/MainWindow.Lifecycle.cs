@@ -259,7 +259,7 @@ namespace PS5Translator.Windows.Views
             Catalog?.Hotkeys.RegisterHotkeys(this);
             gameRegistry.OnL3R3ComboPressed += StartFullScreenMenuTranslateAgain;
             gameRegistry.OnControllerStateChanged += ForwardStateToGamePlayer;
-            gameRegistry.A(this);
+            gameRegistry.StartPolling(this);
             // The LAN server counts as enabled when DownloadQueue is null.
             bool flag2 = DownloadQueue?.SharedState.LanServerEnabled ?? true;
             if (flag2 || (Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? false))
