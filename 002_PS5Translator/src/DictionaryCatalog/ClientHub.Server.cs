@@ -16,7 +16,7 @@ namespace DictionaryCatalog;
 public sealed partial class ClientHub
 {
     /// <summary>The SSE keep-alive: a comment line, which EventSource ignores.</summary>
-    private static readonly byte[] G = ": ping\n\n"u8.ToArray();
+    private static readonly byte[] SseKeepAliveBytes = ": ping\n\n"u8.ToArray();
 
     /// <summary>How many screen analyses are kept for /screen/analysis/*.</summary>
     private const int MaxStoredAnalyses = 24;

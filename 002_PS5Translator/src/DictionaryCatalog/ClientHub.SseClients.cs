@@ -225,7 +225,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                     }
                 }
                 SemaphoreSlim writeGate = new SemaphoreSlim(1, 1);
-                // The keep-alive writes G every 25 seconds. Exceptions from cancellation or a
+                // The keep-alive writes SseKeepAliveBytes every 25 seconds. Exceptions from cancellation or a
                 // closed socket end it silently.
                 Task pingTask = Task.Run(async delegate
                 {
@@ -236,7 +236,7 @@ public sealed partial class ClientHub : IAsyncDisposable
                             await writeGate.WaitAsync(cts.Token).ConfigureAwait(continueOnCapturedContext: false);
                             try
                             {
-                                await stream.WriteAsync(G, cts.Token);
+                                await stream.WriteAsync(SseKeepAliveBytes, cts.Token);
                                 await stream.FlushAsync(cts.Token).ConfigureAwait(continueOnCapturedContext: false);
                             }
                             finally
