@@ -177,11 +177,11 @@ namespace App.Composition
                 }
                 installerLaunched = true;
             }
-            bool flag = CanWriteToDirectory(update!.InstallDir);
+            bool installDirWritable = CanWriteToDirectory(update!.InstallDir);
             string? error = null;
             // The copy is tried only when the write probe succeeds. Otherwise error stays null and
             // the helper script path below is used.
-            if (flag && TryCopyPayload(update, out error))
+            if (installDirWritable && TryCopyPayload(update, out error))
             {
                 if (restartNow && File.Exists(targetExePath))
                 {
@@ -228,7 +228,7 @@ namespace App.Composition
                 }
                 return new AppUpdateApplyResult(true, "已下载 v" + update.Version + "。");
             }
-            bool needsElevation = !flag;
+            bool needsElevation = !installDirWritable;
             // Without a restart there is no helper run for an unwritable folder, so the call fails
             // and the flag is reset.
             if (!restartNow && needsElevation)
@@ -239,42 +239,41 @@ namespace App.Composition
                 }
                 return new AppUpdateApplyResult(false, "无法启动更新安装器。\n\n请重启或重新登录后再试。");
             }
-            int num = Environment.ProcessId;
+            int processId = Environment.ProcessId;
             // The process id in the file name keeps concurrent instances from sharing one script.
-            string path = Path.Combine(Path.GetTempPath(), $"ps5t_full_update_helper_{num}.cmd");
+            string scriptPath = Path.Combine(Path.GetTempPath(), $"ps5t_full_update_helper_{processId}.cmd");
             // An empty exe path tells the script not to restart.
-            string contents = BuildHelperScript(num, update!.PayloadRootDir, update.InstallDir, restartNow ? targetExePath : string.Empty, update.CleanupWorkDir);
+            string contents = BuildHelperScript(processId, update!.PayloadRootDir, update.InstallDir, restartNow ? targetExePath : string.Empty, update.CleanupWorkDir);
             try
             {
-                File.WriteAllText(path, contents, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+                File.WriteAllText(scriptPath, contents, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 lock (syncRoot)
                 {
                     installerLaunched = false;
                 }
                 // A copy error from TryCopyPayload takes precedence over the script-writing error.
-                return new AppUpdateApplyResult(false, error ?? "无法生成更新安装脚本：" + ex3.Message);
+                return new AppUpdateApplyResult(false, error ?? "无法生成更新安装脚本：" + ex.Message);
             }
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
             processStartInfo.FileName = "cmd.exe";
             // When the /c string starts with a quote, cmd strips the first and last quote. The
             // outer pair keeps the inner quoted path intact, e.g. "/c "C:\Temp\x.cmd"".
-            processStartInfo.Arguments = "\"/c \"" + path + "\"\"";
+            processStartInfo.Arguments = "\"/c \"" + scriptPath + "\"\"";
             // Shell execution is required for the "runas" verb to take effect.
             processStartInfo.UseShellExecute = true;
             processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            ProcessStartInfo processStartInfo2 = processStartInfo;
             if (needsElevation)
             {
-                processStartInfo2.Verb = "runas";
+                processStartInfo.Verb = "runas";
             }
             try
             {
-                Process.Start(processStartInfo2);
+                Process.Start(processStartInfo);
             }
-            catch (Win32Exception ex4) when (ex4.NativeErrorCode == 1223)
+            catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
             {
                 lock (syncRoot)
                 {
@@ -282,13 +281,13 @@ namespace App.Composition
                 }
                 return new AppUpdateApplyResult(false, "已取消管理员授权，更新未安装。");
             }
-            catch (Exception ex5)
+            catch (Exception ex)
             {
                 lock (syncRoot)
                 {
                     installerLaunched = false;
                 }
-                return new AppUpdateApplyResult(false, "无法启动更新安装器：" + ex5.Message);
+                return new AppUpdateApplyResult(false, "无法启动更新安装器：" + ex.Message);
             }
             // The work folder is not deleted here; its path is passed to the script instead.
             lock (syncRoot)
@@ -330,76 +329,75 @@ namespace App.Composition
                 error = "更新目录不存在。";
                 return false;
             }
-            string text = Path.GetFullPath(update.PayloadRootDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string text2 = Path.GetFullPath(update.InstallDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            List<(string Target, string Backup)> list = new();
-            List<string> list2 = new();
+            string payloadRoot = Path.GetFullPath(update.PayloadRootDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string installRoot = Path.GetFullPath(update.InstallDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            List<(string Target, string Backup)> backups = new();
+            List<string> createdFiles = new();
             try
             {
-                string[] files = Directory.GetFiles(text, "*", SearchOption.AllDirectories);
+                string[] files = Directory.GetFiles(payloadRoot, "*", SearchOption.AllDirectories);
                 if (files.Length == 0)
                 {
                     error = "更新文件为空。";
                     return false;
                 }
-                foreach (string text3 in files)
+                foreach (string sourceFile in files)
                 {
-                    string path = Path.GetRelativePath(text, text3);
-                    string text4 = Path.GetFullPath(Path.Combine(text2, path));
+                    string relativePath = Path.GetRelativePath(payloadRoot, sourceFile);
+                    string targetFile = Path.GetFullPath(Path.Combine(installRoot, relativePath));
                     // Skips entries that resolve outside the install folder, e.g. "C:\App" with
                     // relative "..\x.dll" gives "C:\x.dll". The added separator also stops the
                     // sibling "C:\AppOld" from matching.
-                    if (!text4.StartsWith(text2 + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    if (!targetFile.StartsWith(installRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
-                    string directoryName = Path.GetDirectoryName(text4);
+                    string directoryName = Path.GetDirectoryName(targetFile);
                     if (!string.IsNullOrEmpty(directoryName))
                     {
                         Directory.CreateDirectory(directoryName);
                     }
                     // Files that did not exist before are tracked so rollback can delete them.
-                    if (!File.Exists(text4))
+                    if (!File.Exists(targetFile))
                     {
-                        File.Copy(text3, text4, overwrite: true);
-                        DeleteBackupFile(text4);
-                        list2.Add(text4);
+                        File.Copy(sourceFile, targetFile, overwrite: true);
+                        DeleteBackupFile(targetFile);
+                        createdFiles.Add(targetFile);
                         continue;
                     }
-                    bool flag = false;
+                    bool copiedInPlace = false;
                     // Other files are first overwritten in place. If that fails, e.g. because the
                     // file is locked, the code falls through to the rename-then-copy path.
-                    if (!text3.EndsWith("/PS5Translator.App.exe", StringComparison.OrdinalIgnoreCase) && !text3.EndsWith("/PS5Translator.GUI.exe", StringComparison.OrdinalIgnoreCase))
+                    if (!sourceFile.EndsWith("/PS5Translator.App.exe", StringComparison.OrdinalIgnoreCase) && !sourceFile.EndsWith("/PS5Translator.GUI.exe", StringComparison.OrdinalIgnoreCase))
                     {
                         try
                         {
-                            File.Copy(text3, text4, overwrite: true);
-                            DeleteBackupFile(text4);
-                            flag = true;
+                            File.Copy(sourceFile, targetFile, overwrite: true);
+                            DeleteBackupFile(targetFile);
+                            copiedInPlace = true;
                         }
                         catch
                         {
                         }
                     }
-                    if (flag)
+                    if (copiedInPlace)
                     {
                         continue;
                     }
-                    string text5 = GetBackupPath(text4);
+                    string backupPath = GetBackupPath(targetFile);
                     // The backup is recorded right after the move, so rollback can restore it even
                     // if the following copy throws.
-                    File.Move(text4, text5);
-                    list.Add((text4, text5));
-                    File.Copy(text3, text4, overwrite: true);
+                    File.Move(targetFile, backupPath);
+                    backups.Add((targetFile, backupPath));
+                    File.Copy(sourceFile, targetFile, overwrite: true);
                 }
                 // Backups are removed only after every file is in place. Failures are ignored, so
                 // a backup of a file still in use stays behind for a later cleanup.
-                foreach (var item in list)
+                foreach (var item in backups)
                 {
-                    string path2 = item.Backup;
                     try
                     {
-                        File.Delete(path2);
+                        File.Delete(item.Backup);
                     }
                     catch
                     {
@@ -410,13 +408,13 @@ namespace App.Composition
             catch (Exception ex)
             {
                 error = ex.Message;
-                foreach (string text6 in list2)
+                foreach (string createdFile in createdFiles)
                 {
                     try
                     {
-                        if (File.Exists(text6))
+                        if (File.Exists(createdFile))
                         {
-                            File.Delete(text6);
+                            File.Delete(createdFile);
                         }
                     }
                     catch
@@ -425,9 +423,9 @@ namespace App.Composition
                 }
                 // Restores in reverse order of renaming. An existing target is deleted first
                 // because File.Move does not overwrite.
-                for (int num = list.Count - 1; num >= 0; num--)
+                for (int i = backups.Count - 1; i >= 0; i--)
                 {
-                    var (target, backup) = list[num];
+                    var (target, backup) = backups[i];
                     try
                     {
                         if (File.Exists(backup))
@@ -480,12 +478,11 @@ namespace App.Composition
             try
             {
                 string[] files = Directory.EnumerateFiles(directory, "*.old_*", SearchOption.AllDirectories).ToArray();
-                string[] array = files;
-                foreach (string text in array)
+                foreach (string file in files)
                 {
                     try
                     {
-                        File.Delete(text);
+                        File.Delete(file);
                     }
                     catch
                     {
@@ -501,7 +498,7 @@ namespace App.Composition
         {
             // The trailing separator keeps a sibling such as "C:\dest2" from passing the prefix
             // test.
-            string text = Path.GetFullPath(destinationDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string destinationRoot = Path.GetFullPath(destinationDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using ZipArchive zipArchive = ZipFile.OpenRead(zipPath);
             foreach (ZipArchiveEntry entry in zipArchive.Entries)
             {
@@ -510,18 +507,18 @@ namespace App.Composition
                 {
                     continue;
                 }
-                string text2 = Path.GetFullPath(Path.Combine(destinationDir, entry.FullName));
-                if (!text2.StartsWith(text, StringComparison.OrdinalIgnoreCase))
+                string entryPath = Path.GetFullPath(Path.Combine(destinationDir, entry.FullName));
+                if (!entryPath.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     // One entry resolving outside the destination aborts the whole extraction.
                     throw new InvalidDataException("ZIP 条目路径越界：" + entry.FullName);
                 }
-                string directoryName = Path.GetDirectoryName(text2);
+                string directoryName = Path.GetDirectoryName(entryPath);
                 if (!string.IsNullOrEmpty(directoryName))
                 {
                     Directory.CreateDirectory(directoryName);
                 }
-                entry.ExtractToFile(text2, overwrite: true);
+                entry.ExtractToFile(entryPath, overwrite: true);
             }
         }
 
@@ -534,8 +531,8 @@ namespace App.Composition
             try
             {
                 // Stored relative to workDir; LoadManifest resolves it against the same folder.
-                string value = Path.GetRelativePath(workDir, payloadDir);
-                PersistedStagedUpdateManifest obj = new PersistedStagedUpdateManifest
+                string payloadRelativeDir = Path.GetRelativePath(workDir, payloadDir);
+                PersistedStagedUpdateManifest manifest = new PersistedStagedUpdateManifest
                 {
                     Version = release.Version,
                     TagName = release.TagName,
@@ -544,20 +541,19 @@ namespace App.Composition
                     HtmlUrl = release.HtmlUrl,
                     PublishedAtUtc = release.PublishedAtUtc
                 };
-                obj.AssetSizeBytes = release.PreferredAsset?.SizeBytes ?? 0;
-                obj.ExpectedSha256 = release.ExpectedSha256;
-                obj.PayloadRelativeDir = value;
-                obj.TargetExeName = targetExeName;
-                obj.TargetExeSha256 = targetExeSha256;
-                PersistedStagedUpdateManifest persistedStagedUpdateManifest = obj;
-                persistedStagedUpdateManifest.ChangelogHistory = release.ChangelogHistory?.Select((AppReleaseChangelogItem item) => new PersistedChangelogEntry
+                manifest.AssetSizeBytes = release.PreferredAsset?.SizeBytes ?? 0;
+                manifest.ExpectedSha256 = release.ExpectedSha256;
+                manifest.PayloadRelativeDir = payloadRelativeDir;
+                manifest.TargetExeName = targetExeName;
+                manifest.TargetExeSha256 = targetExeSha256;
+                manifest.ChangelogHistory = release.ChangelogHistory?.Select((AppReleaseChangelogItem item) => new PersistedChangelogEntry
                 {
                     Version = item.Version,
                     ReleaseName = item.ReleaseName,
                     Notes = item.Notes,
                     PublishedAtUtc = item.PublishedAtUtc
                 }).ToList();
-                string contents = JsonSerializer.Serialize(persistedStagedUpdateManifest, new JsonSerializerOptions
+                string contents = JsonSerializer.Serialize(manifest, new JsonSerializerOptions
                 {
                     WriteIndented = true
                 });
@@ -576,41 +572,41 @@ namespace App.Composition
         {
             try
             {
-                string value = Path.Combine(workDir, "staged-update.json");
-                if (!File.Exists(value))
+                string manifestPath = Path.Combine(workDir, "staged-update.json");
+                if (!File.Exists(manifestPath))
                 {
                     return null;
                 }
-                PersistedStagedUpdateManifest? manifest = JsonSerializer.Deserialize<PersistedStagedUpdateManifest>(File.ReadAllText(value, Encoding.UTF8));
+                PersistedStagedUpdateManifest? manifest = JsonSerializer.Deserialize<PersistedStagedUpdateManifest>(File.ReadAllText(manifestPath, Encoding.UTF8));
                 if (manifest == null || string.IsNullOrWhiteSpace(manifest.Version))
                 {
                     return null;
                 }
-                string text = Path.GetFullPath(workDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                string text2 = Path.GetFullPath(Path.Combine(text, manifest.PayloadRelativeDir));
-                if (!text2.Equals(text, StringComparison.OrdinalIgnoreCase) && !text2.StartsWith(text + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                string workRoot = Path.GetFullPath(workDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string payloadDir = Path.GetFullPath(Path.Combine(workRoot, manifest.PayloadRelativeDir));
+                if (!payloadDir.Equals(workRoot, StringComparison.OrdinalIgnoreCase) && !payloadDir.StartsWith(workRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
                 }
                 // GetFileName drops any folder part, so the exe is always looked up directly in
                 // the payload folder.
-                string text3 = (string.IsNullOrWhiteSpace(manifest.TargetExeName) ? defaultExeName : Path.GetFileName(manifest.TargetExeName));
+                string exeName = (string.IsNullOrWhiteSpace(manifest.TargetExeName) ? defaultExeName : Path.GetFileName(manifest.TargetExeName));
                 if (string.IsNullOrWhiteSpace(manifest.TargetExeSha256))
                 {
                     return null;
                 }
-                string path = Path.Combine(text2, text3);
-                if (!File.Exists(path))
+                string exePath = Path.Combine(payloadDir, exeName);
+                if (!File.Exists(exePath))
                 {
                     return null;
                 }
-                using FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using FileStream fileStream = new FileStream(exePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (!string.Equals(Convert.ToHexString(SHA256.HashData(fileStream)).ToLowerInvariant(), manifest.TargetExeSha256, StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
                 }
                 // An asset is rebuilt only when a positive size was saved.
-                GitHubReleaseAssetInfo? gitHubReleaseAssetInfo = ((manifest.AssetSizeBytes > 0) ? new GitHubReleaseAssetInfo(text3, manifest.HtmlUrl, manifest.AssetSizeBytes, manifest.PublishedAtUtc, manifest.ExpectedSha256) : null);
+                GitHubReleaseAssetInfo? preferredAsset = ((manifest.AssetSizeBytes > 0) ? new GitHubReleaseAssetInfo(exeName, manifest.HtmlUrl, manifest.AssetSizeBytes, manifest.PublishedAtUtc, manifest.ExpectedSha256) : null);
                 string version = manifest.Version;
                 string tagName = (string.IsNullOrWhiteSpace(manifest.TagName) ? ("v" + manifest.Version) : manifest.TagName);
                 string releaseName = (string.IsNullOrWhiteSpace(manifest.ReleaseName) ? ("v" + manifest.Version) : manifest.ReleaseName);
@@ -618,20 +614,19 @@ namespace App.Composition
                 string htmlUrl = (string.IsNullOrWhiteSpace(manifest.HtmlUrl) ? "https://github.com/example-dev/PS5Translator-Returns/releases" : manifest.HtmlUrl);
                 // An unset date falls back to the load time.
                 DateTimeOffset publishedAtUtc = ((!(manifest.PublishedAtUtc == default(DateTimeOffset))) ? manifest.PublishedAtUtc : DateTimeOffset.UtcNow);
-                GitHubReleaseAssetInfo? preferredAsset = gitHubReleaseAssetInfo;
                 string expectedSha = manifest.ExpectedSha256;
-                IReadOnlyList<GitHubReleaseAssetInfo> downloadAssets = ((gitHubReleaseAssetInfo != null) ? [gitHubReleaseAssetInfo] : []);
-                List<PersistedChangelogEntry> changelogHistory = manifest.ChangelogHistory;
-                List<AppReleaseChangelogItem> changelogHistory2;
-                if (changelogHistory == null)
+                IReadOnlyList<GitHubReleaseAssetInfo> downloadAssets = ((preferredAsset != null) ? [preferredAsset] : []);
+                List<PersistedChangelogEntry> savedChangelog = manifest.ChangelogHistory;
+                List<AppReleaseChangelogItem> changelogHistory;
+                if (savedChangelog == null)
                 {
-                    changelogHistory2 = null;
+                    changelogHistory = null;
                 }
                 else
                 {
-                    changelogHistory2 = changelogHistory.Select((PersistedChangelogEntry entry) => new AppReleaseChangelogItem(entry.Version, entry.ReleaseName, entry.Notes, entry.PublishedAtUtc)).ToList();
+                    changelogHistory = savedChangelog.Select((PersistedChangelogEntry entry) => new AppReleaseChangelogItem(entry.Version, entry.ReleaseName, entry.Notes, entry.PublishedAtUtc)).ToList();
                 }
-                return new StagedWindowsUpdate(manifest.Version, text2, installDir, text3, workDir, new AppReleaseInfo(version, tagName, releaseName, notes, htmlUrl, publishedAtUtc, preferredAsset, expectedSha, downloadAssets, changelogHistory2));
+                return new StagedWindowsUpdate(manifest.Version, payloadDir, installDir, exeName, workDir, new AppReleaseInfo(version, tagName, releaseName, notes, htmlUrl, publishedAtUtc, preferredAsset, expectedSha, downloadAssets, changelogHistory));
             }
             catch
             {
@@ -645,23 +640,23 @@ namespace App.Composition
         /// </summary>
         private static void DeleteOtherUpdateDirectories(string keepDir)
         {
-            string text = GetUpdatesRoot();
-            if (!Directory.Exists(text))
+            string updatesRoot = GetUpdatesRoot();
+            if (!Directory.Exists(updatesRoot))
             {
                 return;
             }
-            string text2 = Path.GetFullPath(keepDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string keepPath = Path.GetFullPath(keepDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             try
             {
-                string[] directories = Directory.GetDirectories(text);
+                string[] directories = Directory.GetDirectories(updatesRoot);
                 for (int i = 0; i < directories.Length; i++)
                 {
-                    string text3 = directories[i];
-                    if (string.Equals(Path.GetFullPath(text3).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), text2, StringComparison.OrdinalIgnoreCase))
+                    string directory = directories[i];
+                    if (string.Equals(Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), keepPath, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
-                    DeleteDirectory(text3);
+                    DeleteDirectory(directory);
                 }
             }
             catch
@@ -698,19 +693,19 @@ namespace App.Composition
         {
             // ProcessPath can be null. The base directory is used then, and the exe name falls
             // back to the default.
-            string text = Environment.ProcessPath ?? string.Empty;
-            string text2;
-            if (string.IsNullOrWhiteSpace(text))
+            string processPath = Environment.ProcessPath ?? string.Empty;
+            string baseDir;
+            if (string.IsNullOrWhiteSpace(processPath))
             {
-                text2 = AppContext.BaseDirectory;
+                baseDir = AppContext.BaseDirectory;
             }
             else
             {
-                text2 = Path.GetDirectoryName(text) ?? AppContext.BaseDirectory;
+                baseDir = Path.GetDirectoryName(processPath) ?? AppContext.BaseDirectory;
             }
             // Trimming first normalizes e.g. "C:\App\" to "C:\App".
-            string result = Path.GetFullPath(text2.TrimEnd('\\', '/'));
-            exeName = (string.IsNullOrWhiteSpace(text) ? "PS5Translator.App.exe" : Path.GetFileName(text));
+            string result = Path.GetFullPath(baseDir.TrimEnd('\\', '/'));
+            exeName = (string.IsNullOrWhiteSpace(processPath) ? "PS5Translator.App.exe" : Path.GetFileName(processPath));
             return result;
         }
 
@@ -737,9 +732,9 @@ namespace App.Composition
             catch
             {
             }
-            string value = Path.Combine(Path.GetTempPath(), $"PS5Translator-v{version}-{Guid.NewGuid():N}");
-            Directory.CreateDirectory(value);
-            return value;
+            string tempDir = Path.Combine(Path.GetTempPath(), $"PS5Translator-v{version}-{Guid.NewGuid():N}");
+            Directory.CreateDirectory(tempDir);
+            return tempDir;
         }
 
         /// <summary>
@@ -749,29 +744,29 @@ namespace App.Composition
         private static string ResolvePayloadDirectory(string extractDir, string targetExeName, out string resolvedExeName)
         {
             resolvedExeName = targetExeName;
-            string? text = FindTargetExe(extractDir, targetExeName);
-            if (text != null)
+            string? exePath = FindTargetExe(extractDir, targetExeName);
+            if (exePath != null)
             {
-                resolvedExeName = Path.GetFileName(text);
+                resolvedExeName = Path.GetFileName(exePath);
                 return extractDir;
             }
-            string? text2 = Directory.EnumerateFiles(extractDir, "PS5Translator*.exe", SearchOption.AllDirectories)
+            string? foundExe = Directory.EnumerateFiles(extractDir, "PS5Translator*.exe", SearchOption.AllDirectories)
                 .FirstOrDefault((string file) =>
                     string.Equals(Path.GetFileName(file), "PS5Translator.App.exe", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(Path.GetFileName(file), "PS5Translator-WPF.exe", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(Path.GetFileName(file), targetExeName, StringComparison.OrdinalIgnoreCase));
-            if (text2 != null)
+            if (foundExe != null)
             {
-                resolvedExeName = Path.GetFileName(text2);
-                return Path.GetDirectoryName(text2) ?? extractDir;
+                resolvedExeName = Path.GetFileName(foundExe);
+                return Path.GetDirectoryName(foundExe) ?? extractDir;
             }
             string[] directories = Directory.GetDirectories(extractDir);
             if (directories.Length == 1)
             {
-                string? text3 = FindTargetExe(directories[0], targetExeName);
-                if (text3 != null)
+                string? nestedExe = FindTargetExe(directories[0], targetExeName);
+                if (nestedExe != null)
                 {
-                    resolvedExeName = Path.GetFileName(text3);
+                    resolvedExeName = Path.GetFileName(nestedExe);
                     return directories[0];
                 }
             }
@@ -783,11 +778,11 @@ namespace App.Composition
             // Candidates are tried in order, so the given name wins over the defaults.
             for (int i = 0; i < new string?[3] { targetExeName, "PS5Translator.App.exe", "PS5Translator-WPF.exe" }.Length; i++)
             {
-                string? text = new string?[3] { targetExeName, "PS5Translator.App.exe", "PS5Translator-WPF.exe" }[i];
-                string text2 = Path.Combine(directory, text);
-                if (File.Exists(text2))
+                string? candidate = new string?[3] { targetExeName, "PS5Translator.App.exe", "PS5Translator-WPF.exe" }[i];
+                string candidatePath = Path.Combine(directory, candidate);
+                if (File.Exists(candidatePath))
                 {
-                    return text2;
+                    return candidatePath;
                 }
             }
             return null;
