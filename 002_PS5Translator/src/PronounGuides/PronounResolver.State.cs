@@ -534,13 +534,13 @@ public sealed partial class PronounResolver
         return false;
     }
 
-    /// <summary>Decompiler closure: the game ids AddPairRule/AddCharacterProfile touched.</summary>
+    /// <summary>The game ids AddPairRule/AddCharacterProfile touched.</summary>
     private struct NameFilterScope
     {
         public HashSet<string> Names;
     }
 
-    /// <summary>Decompiler closure: the vote counters TallyPronounUsage fills.</summary>
+    /// <summary>The vote counters TallyPronounUsage fills.</summary>
     private struct EntityCheckContext
     {
         public bool IsNewEntity;
@@ -551,7 +551,7 @@ public sealed partial class PronounResolver
         public int EndIndex;
     }
 
-    /// <summary>Decompiler leftover: the cached lambdas of BuildAliasMap.</summary>
+    /// <summary>The cached lambdas of BuildAliasMap.</summary>
     private sealed class CachedDelegates
     {
         public static readonly CachedDelegates Instance = new();

@@ -5,8 +5,8 @@ using System.Threading.Tasks;
 namespace App.Composition
 {
     /// <summary>
-    /// Every member forwards to one RuntimeCoordinator. Event handlers are attached directly to the
-    /// coordinator and stay attached as long as it does, unless they are removed.
+    /// Every member forwards to one TurboSpeechEngine. Event handlers are attached directly to the
+    /// engine and stay attached as long as it does, unless they are removed.
     /// </summary>
     public sealed class TranslationRuntime : global::DictionaryCatalog.ITtsEngine, IDisposable
     {

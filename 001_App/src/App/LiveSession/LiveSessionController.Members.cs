@@ -17,8 +17,8 @@ using PS5Translator.Windows.Services;
 namespace App.LiveSession;
 
 /// <summary>
-/// The starters of the controller's async methods (each runs its state machine), the members
-/// the other parts call that had no body, and the compiler's closure classes.
+/// The starters of the controller's async methods (each runs its state machine), the capture,
+/// game-selection and catalog helpers they share, and the closure classes of their lambdas.
 /// </summary>
 public sealed partial class LiveSessionController
 {

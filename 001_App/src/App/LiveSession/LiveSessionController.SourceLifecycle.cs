@@ -64,7 +64,7 @@ namespace App.LiveSession
 
         private static async Task DisposeSessionAsync(IFrameSource source)
         {
-            // FrameSource gets 4000 ms to dispose, every other source 1500 ms.
+            // A RemotePlaySession gets 4000 ms to dispose, every other source 1500 ms.
             int timeoutMs = source is RemotePlaySession ? 4000 : 1500;
             try
             {

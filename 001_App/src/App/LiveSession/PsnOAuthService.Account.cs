@@ -18,7 +18,7 @@ public static partial class PsnOAuthService
     private const int VaultSchemaVersion = 1;
 
     /// <summary>
-    /// The sign-in service's address (PSN is an outside service and is not rebuilt here): the
+    /// The sign-in service's address (PSN is an outside service): the
     /// authorization code is POSTed to it as a form (grant_type, code) and the reply is read as
     /// {"onlineId", "accountId"}. Null means sign-in is unavailable.
     /// </summary>

@@ -4,8 +4,7 @@ using System.Buffers.Binary;
 namespace App.LiveSession;
 
 /// <summary>
-/// PSN account helpers of the PS5 pairing page. Partial: the sign-in, vault and credential
-/// members its other callers use go in further files of this class.
+/// PSN account helpers of the PS5 pairing page.
 /// </summary>
 public static partial class PsnOAuthService
 {

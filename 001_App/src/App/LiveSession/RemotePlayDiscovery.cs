@@ -4,8 +4,7 @@ using System.Diagnostics;
 namespace App.LiveSession;
 
 /// <summary>
-/// PS5 Remote Play discovery and runtime checks. Partial: the discovery, registration and
-/// availability members its other callers use go in further files of this class.
+/// PS5 Remote Play discovery and runtime checks.
 /// </summary>
 public static partial class RemotePlayDiscovery
 {

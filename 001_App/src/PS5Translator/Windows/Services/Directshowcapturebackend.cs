@@ -1490,8 +1490,8 @@ internal sealed partial class DirectShowCaptureBackend : IDisposable
     }
 }
 
-// The rest of the native ISampleGrabberCB object whose instance layout and Release/SampleCB
-// entries stand in Directshowcapturebackend.cs: the shared vtable, QueryInterface, AddRef,
+// The rest of the native ISampleGrabberCB object, whose instance layout and Release/SampleCB
+// entries are in the first part of this file: the shared vtable, QueryInterface, AddRef,
 // BufferCB and the final release.
 internal sealed partial class DirectShowCaptureBackend
 {

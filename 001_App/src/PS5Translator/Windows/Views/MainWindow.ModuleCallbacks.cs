@@ -10,7 +10,9 @@ using RemotePlay.Sessions;
 namespace PS5Translator.Windows.Views
 {
     /// <summary>
-    /// MainWindow.xaml 的交互逻辑
+    /// The callbacks the modules use (status and log, the API key, LAN server and pronoun resolver
+    /// getters, the ROI and menu-translate starters, the start-up checks) and some window event
+    /// handlers.
     /// </summary>
     public partial class MainWindow : Window
     {
