@@ -463,12 +463,12 @@ namespace App.Composition
             }
         }
 
-        /// <summary>
-        /// The "*.old_*" pattern matches both backup name forms. All errors are swallowed.
-        /// </summary>
         /// <summary>Removes the backups an applied update left in the install folder.</summary>
         public static void DeleteLeftoverBackups() => DeleteBackupFiles(GetInstallDirectory(out _));
 
+        /// <summary>
+        /// The "*.old_*" pattern matches both backup name forms. All errors are swallowed.
+        /// </summary>
         private static void DeleteBackupFiles(string directory)
         {
             if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory))

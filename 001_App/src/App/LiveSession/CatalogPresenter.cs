@@ -346,7 +346,7 @@ namespace App.LiveSession
             // Worked out before the download starts, because afterwards the current path may no
             // longer name the old file. It is true when the active file has the pack's file name
             // (ignoring case), or when GetLatestVersion equals the row's GameId. hadNoPrevious
-            // feeds the same choice in ResolveSelectionPath.
+            // feeds the same choice in PickSelectedPath.
             bool replacesActive = !string.IsNullOrWhiteSpace(previousPath)
                 && (string.Equals(System.IO.Path.GetFileName(previousPath), row.FileName, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(_context.GetLatestVersion(), row.GameId, StringComparison.OrdinalIgnoreCase));
@@ -628,7 +628,7 @@ namespace App.LiveSession
                 else
                 {
                     _eventBus.Publish(new GameSelectedEvent(identity.Item1, identity.Item2 ?? identity.Item1, identity.Item3 ?? string.Empty, registered));
-                    // The installed entry is looked for only when UpdateGame returns true.
+                    // The installed entry is looked for only when TryRecordAutoSync returns true.
                     // Otherwise the event is the only effect.
                     if (_dictionaries.TryRecordAutoSync(identity.Item1, identity.Item3, currentGameId))
                     {

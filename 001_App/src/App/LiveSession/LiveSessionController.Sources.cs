@@ -262,8 +262,7 @@ public sealed partial class LiveSessionController
 	{
 		if (pipeline != null)
 		{
-			// Filters are assigned before ApplyFilters so that the new options are the ones
-			// applied.
+			// Filters are assigned before StopSession so that its reset reads the new options.
 			pipeline.Options.Filters = BuildFilterOptions();
 			pipeline.StopSession();
 		}

@@ -2137,8 +2137,8 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// Replaces the whole vault with the file's entries. PickActive chooses the active entry using
-    /// the current host text. Blank input, or a file that yields no entries, is reported and
+    /// Replaces the whole vault with the file's entries. SelectCredentialByIp chooses the active
+    /// entry using the current host text. Blank input, or a file that yields no entries, is reported and
     /// changes nothing.
     /// </summary>
     private async Task ImportVaultAsync(string json)

@@ -86,7 +86,7 @@ public sealed class RemotePlayController
 			panel.RefreshAll();
 			return;
 		}
-		// Set only after TryBeginAutoWake accepts, so a refused attempt leaves the guard clear.
+		// Set only after ShouldProbe accepts, so a refused attempt leaves the guard clear.
 		// The finally always resets it, even when discovery throws, so one failure cannot block
 		// later auto-wakes.
 		autoWakeRunning = true;
