@@ -258,7 +258,7 @@ namespace ScreenTranslation
 			string lanIp = ClientHub.PickPreferredLanIp(ClientHub.DiscoverLanAddresses(), ip);
 			// Ports outside 1..65535, including 0 and negatives, fall back to 8787, so 0 or 70000
 			// both give 8787.
-			int effectivePort = (port > 0 && port <= 65535) ? port : 8787;
+			int effectivePort = (port > 0 && port <= 65535) ? port : SeedBundleBuilder.DefaultPort;
 			string launchUrl = $"{HashHelper.LookupString(471, 10091, 7, -1457903311)}{lanIp}{HashHelper.LookupString(453, 9429, 1, -1342252717)}{effectivePort}";
 			IReadOnlyList<string> seedUrls = SeedBundleBuilder.DiscoverSeedUrls(effectivePort, new SingleItemList<string>(launchUrl));
 			progress?.Invoke(forcePair ? (HashHelper.LookupString(3731, 96421, 36, -732477461) + device.DisplayName + HashHelper.LookupString(510, 11654, 3, -1875132993)) : (HashHelper.LookupString(3730, 96391, 30, -756485559) + device.DisplayName + HashHelper.LookupString(510, 11654, 3, -1875132993)));

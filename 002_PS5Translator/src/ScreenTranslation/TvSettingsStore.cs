@@ -117,7 +117,7 @@ public sealed class TvSettingsStore
 		return value2;
 	}
 
-	public static int ParsePort(string? value, int defaultPort = 8787)
+	public static int ParsePort(string? value, int defaultPort = App.SeedBundleBuilder.DefaultPort)
 	{
 		// Null, non-numeric, zero, negative or above 65535 all give the default port.
 		if (!int.TryParse(value, out var result) || result <= 0 || result > 65535)

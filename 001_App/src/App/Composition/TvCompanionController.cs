@@ -732,7 +732,7 @@ public sealed class TvCompanionController
     {
         // The server's port is used whenever a server object exists, even a stopped one. Otherwise
         // the typed address is parsed with 8787 as the default.
-        return _getLanServer()?.Port ?? TvSettingsStore.ParsePort(_view.TvAddressInput?.Text, 8787);
+        return _getLanServer()?.Port ?? TvSettingsStore.ParsePort(_view.TvAddressInput?.Text);
     }
 
     private static string ShortenTvName(string displayName, string platform)

@@ -105,7 +105,7 @@ public sealed class TvCompanionPanel {
 		var server = _server;
 		if (server != null && server.IsRunning)
 			return;
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
 		StartServer(port, _controls.TvPortInput?.Text);
 	}
 
@@ -485,7 +485,7 @@ public sealed class TvCompanionPanel {
 			ShowPairingDetails(server, devices, hasOutdated);
 			return;
 		}
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
 		ShowPairingUnavailable(port);
 	}
 
@@ -751,7 +751,7 @@ public sealed class TvCompanionPanel {
 		// Starts the server first, so the installer gets the live port. The typed port is used
 		// only if the start failed.
 		StartServerIfNeeded();
-		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
 		// With no address given, the last remembered TV IP is used.
 		var targetIp = !string.IsNullOrWhiteSpace(address) ? address.Trim() : _settings.LastTvIp;
 		var installedIp = _callbacks.ShowTvInstallerWindow(owner, targetIp, port, platform, _performTvOtaUpdate);
@@ -773,7 +773,7 @@ public sealed class TvCompanionPanel {
 		var server = _server;
 		if (server == null || !server.IsRunning)
 			return;
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
 		var pin = (_controls.TvPortInput?.Text ?? string.Empty).Trim();
 		// Nothing restarts when both port and trimmed pin match the running server. Ordinal
 		// comparison makes a change in pin casing count as a change.
@@ -814,7 +814,7 @@ public sealed class TvCompanionPanel {
 			return;
 		}
 		_settings.SetLanServerEnabled(true);
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
 		_callbacks.ClosePanel();
 		StartServer(port, _controls.TvPortInput?.Text);
 	}
@@ -844,7 +844,7 @@ public sealed class TvCompanionPanel {
 	}
 
 	public async Task VerifyConnectionAsync() {
-		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text, 8787);
+		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
 		_callbacks.SetTvModuleStatus($"{EmbeddedResourceStore.Lookup(1659, 46110, 49, -364639019)}{port}{EmbeddedResourceStore.Lookup(191, 6314, 3, -1985006851)}", TvModuleStatusTone.Info);
 		var (succeeded, message) = await FirewallPortProbe.AddInboundRuleAsync(port, default);
 		_callbacks.SetTvModuleStatus(message, succeeded ? TvModuleStatusTone.Success : TvModuleStatusTone.Warning);

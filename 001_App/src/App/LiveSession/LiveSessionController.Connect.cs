@@ -169,7 +169,7 @@ public sealed partial class LiveSessionController
                 if (selectedMode == 4)
                 {
                     // 8787 is used when there is no server.
-                    int port = services.SessionProvider()?.Port ?? 8787;
+                    int port = services.SessionProvider()?.Port ?? SeedBundleBuilder.DefaultPort;
                     bus.Publish(new LanInfoEvent(ResolveGameId(), port));
                 }
 

@@ -2262,7 +2262,7 @@ public sealed partial class SubtitleOverlayController
         // The LAN port falls back to 8787 when the box is empty, not a number, or outside 1–65535.
         var lanPort = int.TryParse(_controls.FirstTextBox?.Text, out var parsedPort) && parsedPort > 0 && parsedPort <= 65535
             ? parsedPort
-            : 8787;
+            : SeedBundleBuilder.DefaultPort;
         var (lanServerEnabled, lastTvIp, reinstallNoticeAckVersion, perGameTvLayouts) = _host.LoadTvLayouts();
         // Unbound callbacks save all-false onboarding flags and empty hotkey specs.
         var (completedOnboardingSetup, completedAppTour, hideStartupFaqPopup) = _getOnboardingFlags?.Invoke() ?? (false, false, false);

@@ -114,7 +114,7 @@ public sealed class PersistedUiSettings
 
     public bool ShareCommunitySourceLines { get; set; } = true;
     public bool LanServerEnabled { get; set; } = true;
-    public int LanPort { get; set; } = 8787;
+    public int LanPort { get; set; } = global::App.SeedBundleBuilder.DefaultPort;
     /// <summary>
     /// Optional admin PIN the phone-Remote must enter to log in. Empty (the
     /// default) = no PIN.

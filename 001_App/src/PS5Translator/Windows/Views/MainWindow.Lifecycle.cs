@@ -267,7 +267,7 @@ namespace PS5Translator.Windows.Views
                 DownloadQueue?.SharedState.SetLanServerEnabled(true);
                 // A port that is not a positive integer falls back to 8787. For example, "0" or
                 // "abc" gives 8787, and "9000" gives 9000.
-                int num2 = ((!int.TryParse(LanPortBox.Text, out var result) || result <= 0) ? 8787 : result);
+                int num2 = ((!int.TryParse(LanPortBox.Text, out var result) || result <= 0) ? global::App.SeedBundleBuilder.DefaultPort : result);
                 // A blank pairing value becomes null; any other value is trimmed.
                 string pairing = (string.IsNullOrWhiteSpace(LanPinBox.Text) ? null : LanPinBox.Text.Trim());
                 DownloadQueue?.ServerManager.StartServer(num2, pairing);

@@ -26,11 +26,11 @@ namespace PS5Translator.Windows.Views
         /// Modal helper that installs the TV app for the selected platform. After it closes, the
         /// caller reads LastTvIp, SelectedTabIndex, InstallSucceeded and InstalledPlatform.
         /// </summary>
-        public TvInstallerWindow(HttpClient httpClient, string? initialTvIp = null, int lanPort = 8787, string? initialPlatform = null, Func<string, string, Action<string>, CancellationToken, Task>? onPostInstallAsync = null)
+        public TvInstallerWindow(HttpClient httpClient, string? initialTvIp = null, int lanPort = global::App.SeedBundleBuilder.DefaultPort, string? initialPlatform = null, Func<string, string, Action<string>, CancellationToken, Task>? onPostInstallAsync = null)
         {
             _httpClient = httpClient;
             // Ports outside 1..65535 fall back to 8787. For example, 0 or 70000 both become 8787.
-            _lanPort    = (lanPort > 0 && lanPort <= 65535) ? lanPort : 8787;
+            _lanPort    = (lanPort > 0 && lanPort <= 65535) ? lanPort : global::App.SeedBundleBuilder.DefaultPort;
             _initialPlatform = initialPlatform;
             _onPostInstallAsync = onPostInstallAsync;
             InitializeComponent();
