@@ -58,7 +58,7 @@ public sealed class TranslationOverlay
         isFadingOut = false;
         // Bumping the generation cancels the completion handlers of any running fade.
         fadeGeneration++;
-        element.BeginAnimation(UIElement.OpacityProperty, (AnimationTimeline)null);
+        element.BeginAnimation(UIElement.OpacityProperty, null);
         element.Opacity = opacity;
     }
 
@@ -66,7 +66,7 @@ public sealed class TranslationOverlay
     {
         if (!animate)
         {
-            element.BeginAnimation(UIElement.OpacityProperty, (AnimationTimeline)null);
+            element.BeginAnimation(UIElement.OpacityProperty, null);
             element.Opacity = 1.0;
             return;
         }
@@ -81,7 +81,7 @@ public sealed class TranslationOverlay
         double from = Math.Clamp(element.Opacity, 0.0, 0.95);
         // The running animation is removed first; otherwise it keeps overriding the local Opacity
         // value.
-        element.BeginAnimation(UIElement.OpacityProperty, (AnimationTimeline)null);
+        element.BeginAnimation(UIElement.OpacityProperty, null);
         element.Opacity = from;
         DoubleAnimation doubleAnimation = new DoubleAnimation(from, 1.0, TimeSpan.FromMilliseconds(170.0))
         {
