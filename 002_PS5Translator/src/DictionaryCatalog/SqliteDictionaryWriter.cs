@@ -17,22 +17,22 @@ public static class SqliteDictionaryWriter
     /// Hashes the UTF-8 bytes of a key with SHA-256 and returns the first eight bytes
     /// as a little-endian integer.
     /// </summary>
-    public static long ComputeKeyHash(string y)
+    public static long ComputeKeyHash(string normalizedKey)
     {
         // UTF-8 needs at most (length + 1) * 3 bytes. Up to 340 characters (1023 bytes) the key is
         // encoded on the stack; longer keys fall back to a heap array. A null key throws on
         // Length.
-        int z = Encoding.UTF8.GetMaxByteCount(y.Length);
+        int z = Encoding.UTF8.GetMaxByteCount(normalizedKey.Length);
         Span<byte> span = stackalloc byte[32];
         if (z <= 1024)
         {
             Span<byte> by = stackalloc byte[z];
-            int ch = Encoding.UTF8.GetBytes(y, by);
+            int ch = Encoding.UTF8.GetBytes(normalizedKey, by);
             SHA256.HashData(by.Slice(0, ch), span);
         }
         else
         {
-            SHA256.HashData(Encoding.UTF8.GetBytes(y), span);
+            SHA256.HashData(Encoding.UTF8.GetBytes(normalizedKey), span);
         }
         // Only the first 8 of the 32 hash bytes are used, so the result can be negative, and
         // different keys can share a value.
@@ -41,29 +41,29 @@ public static class SqliteDictionaryWriter
 
     /// <summary>Build an unencrypted SQLite dictionary from a JSON-lines file.</summary>
     public static SqliteDictionaryBuildResult BuildFromPath(
-        string y,
-        string z,
-        string @as = "default",
-        bool by = false)
+        string sourcePath,
+        string outputPath,
+        string gameId = "default",
+        bool normalize = false)
     {
-        using FileStream ch = File.OpenRead(y);
+        using FileStream ch = File.OpenRead(sourcePath);
         // The entry sequence is lazy but is fully consumed inside the call, before the stream is
         // disposed.
-        return BuildFromEntries(ReadJsonLines(ch), z, @as, by);
+        return BuildFromEntries(ReadJsonLines(ch), outputPath, gameId, normalize);
     }
 
     /// <summary>Build a SQLite dictionary with row-level encryption from a JSON-lines file.</summary>
     public static SqliteDictionaryBuildResult BuildPackFromPath(
-        string y,
-        string z,
+        string sourcePath,
+        string outputPath,
         ReadOnlySpan<byte> packDek32,
-        string @as = "default",
+        string gameId = "default",
         string? gameTitle = null,
-        int by = 0,
-        bool ch = false)
+        int packTier = 0,
+        bool normalize = false)
     {
-        using FileStream cw = File.OpenRead(y);
-        return BuildPackFromEntries(ReadJsonLines(cw), z, packDek32, @as, gameTitle, by, ch);
+        using FileStream cw = File.OpenRead(sourcePath);
+        return BuildPackFromEntries(ReadJsonLines(cw), outputPath, packDek32, gameId, gameTitle, packTier, normalize);
     }
 
     /// <summary>
@@ -73,21 +73,21 @@ public static class SqliteDictionaryWriter
     /// written to a temporary file and then sealed into an encrypted archive.
     /// </summary>
     public static SqliteDictionaryBuildResult BuildPackFromSqlite(
-        string y,
-        string z,
+        string sourcePath,
+        string outputPath,
         ReadOnlySpan<byte> packDek32,
         string? gameIdOverride = null,
         string? gameTitleOverride = null,
-        int @as = 0)
+        int packTier = 0)
     {
         HpakHeaderMetadata hpakHeaderMetadata = default;
         SqliteDictionaryBuildResult result = default;
-        ArgumentException.ThrowIfNullOrWhiteSpace(y);
-        ArgumentException.ThrowIfNullOrWhiteSpace(z);
+        ArgumentException.ThrowIfNullOrWhiteSpace(sourcePath);
+        ArgumentException.ThrowIfNullOrWhiteSpace(outputPath);
         if (packDek32.Length != 32)
             throw new ArgumentException("packDek32 must be 32 bytes.", nameof(packDek32));
         using SqliteConnection by = SqliteHelper.OpenConnection(
-            CacheFiles.ResolveCachedFile(y, null),
+            CacheFiles.ResolveCachedFile(sourcePath, null),
             SqliteOpenMode.ReadOnly,
             default);
 
@@ -112,10 +112,10 @@ public static class SqliteDictionaryWriter
         }
         // Precedence is the explicit override, then the stored game_id, then a key derived from
         // the source path. The same order applies to the title below.
-        string text = (string.IsNullOrWhiteSpace(gameIdOverride) ? (ch.TryGetValue("game_id", out string? do2) && !string.IsNullOrWhiteSpace(do2) ? do2.Trim() : DictionaryCatalogLoader.DeriveGameKey(y)) : gameIdOverride.Trim());
+        string text = (string.IsNullOrWhiteSpace(gameIdOverride) ? (ch.TryGetValue("game_id", out string? do2) && !string.IsNullOrWhiteSpace(do2) ? do2.Trim() : DictionaryCatalogLoader.DeriveGameKey(sourcePath)) : gameIdOverride.Trim());
         string gameTitle = (string.IsNullOrWhiteSpace(gameTitleOverride) ? (ch.TryGetValue("game_title", out string? en) && !string.IsNullOrWhiteSpace(en) ? en.Trim() : DictionaryCatalogLoader.ResolveTitle(text, null, null)) : gameTitleOverride.Trim());
-        bool flag = z.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || z.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase);
-        string path = Path.GetFullPath(z);
+        bool flag = outputPath.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || outputPath.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase);
+        string path = Path.GetFullPath(outputPath);
         string directoryName = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directoryName))
         {
@@ -206,7 +206,7 @@ public static class SqliteDictionaryWriter
                             entryCount = ((ch.TryGetValue("entry_count", out string? gz) && int.TryParse(gz, out int gy) && gy >= pairCount) ? gy : pairCount);
                             SetMetadata(target, sqliteTransaction, "page_size", "4");
                             SetMetadata(target, sqliteTransaction, "row_encryption", "aes-gcm-v1");
-                            SetMetadata(target, sqliteTransaction, "row_codec", @as.ToString());
+                            SetMetadata(target, sqliteTransaction, "row_codec", packTier.ToString());
                             SetMetadata(target, sqliteTransaction, "game_id", text);
                             if (!string.IsNullOrWhiteSpace(gameTitle))
                             {
@@ -240,7 +240,7 @@ public static class SqliteDictionaryWriter
                 hpakHeaderMetadata = new HpakHeaderMetadata
                 {
                     Version = 2,
-                    PackTier = @as,
+                    PackTier = packTier,
                     GameId = text,
                     GameTitle = gameTitle,
                     EntryCount = entryCount,
@@ -278,14 +278,14 @@ public static class SqliteDictionaryWriter
     }
 
     public static SqliteDictionaryBuildResult BuildFromEntries(
-        IEnumerable<DictionaryEntry> y,
-        string z,
-        string @as = "default",
-        bool by = false)
+        IEnumerable<DictionaryEntry> entries,
+        string outputPath,
+        string gameId = "default",
+        bool normalize = false)
     {
         // An empty key selects the unencrypted path: plain hashes and translations, and no
         // row_encryption or row_codec metadata.
-        return BuildCore(y, z, ReadOnlySpan<byte>.Empty, @as, null, -1, by);
+        return BuildCore(entries, outputPath, ReadOnlySpan<byte>.Empty, gameId, null, -1, normalize);
     }
 
     /// <summary>
@@ -294,37 +294,37 @@ public static class SqliteDictionaryWriter
     /// <c>.hpak</c> or <c>.hpak.gz</c>, the database is sealed into an encrypted archive.
     /// </summary>
     public static SqliteDictionaryBuildResult BuildPackFromEntries(
-        IEnumerable<DictionaryEntry> y,
-        string z,
+        IEnumerable<DictionaryEntry> entries,
+        string outputPath,
         ReadOnlySpan<byte> packDek32,
-        string @as = "default",
+        string gameId = "default",
         string? gameTitle = null,
-        int by = 0,
-        bool ch = false)
+        int packTier = 0,
+        bool normalize = false)
     {
         if (packDek32.Length != 32)
             throw new ArgumentException("packDek32 must be 32 bytes.", nameof(packDek32));
-        return BuildCore(y, z, packDek32, @as, gameTitle, by, ch);
+        return BuildCore(entries, outputPath, packDek32, gameId, gameTitle, packTier, normalize);
     }
 
     private static SqliteDictionaryBuildResult BuildCore(
-        IEnumerable<DictionaryEntry> y,
-        string z,
+        IEnumerable<DictionaryEntry> entries,
+        string outputPath,
         ReadOnlySpan<byte> optionalPackDek32,
-        string @as,
+        string gameId,
         string? gameTitle,
-        int by,
-        bool ch)
+        int packTier,
+        bool normalize)
     {
         Dictionary<string, GroupAccumulator>.ValueCollection.Enumerator enumerator = default;
         GroupAccumulator current = default;
         int distinctTranslations = default;
-        ArgumentException.ThrowIfNullOrWhiteSpace(z);
+        ArgumentException.ThrowIfNullOrWhiteSpace(outputPath);
         bool hasPackDek = !optionalPackDek32.IsEmpty;
         // Archive output requires a key. Without one, a ".hpak" path receives a plain SQLite file
         // written directly at that path.
-        bool flag = hasPackDek && (z.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || z.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase));
-        string path = Path.GetFullPath(z);
+        bool flag = hasPackDek && (outputPath.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || outputPath.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase));
+        string path = Path.GetFullPath(outputPath);
         string directoryName = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directoryName))
         {
@@ -332,13 +332,13 @@ public static class SqliteDictionaryWriter
         }
         // All entries are grouped before the database is opened, so the whole input is held in
         // memory at once.
-        Dictionary<string, GroupAccumulator> dictionary = GroupEntries(y, ch, out var y2);
+        Dictionary<string, GroupAccumulator> dictionary = GroupEntries(entries, normalize, out var y2);
         string text = (flag ? Path.Combine(Path.GetTempPath(), $"ps5_hpak_{Guid.NewGuid():N}.sqlite") : path);
         byte[] array = (hasPackDek ? PayloadCipher.DecryptHeader(optionalPackDek32) : Array.Empty<byte>());
         byte[] array2 = (hasPackDek ? PayloadCipher.DecryptSignature(optionalPackDek32) : Array.Empty<byte>());
         byte[] array3 = (hasPackDek ? PayloadCipher.DecryptTrailer(optionalPackDek32) : Array.Empty<byte>());
         // A blank game id falls back to "default". The value is stored trimmed.
-        string text2 = (string.IsNullOrWhiteSpace(@as) ? "default" : @as.Trim());
+        string text2 = (string.IsNullOrWhiteSpace(gameId) ? "default" : gameId.Trim());
         int num = 0;
         try
         {
@@ -409,7 +409,7 @@ public static class SqliteDictionaryWriter
                                 SetMetadata(z2, sqliteTransaction, "row_encryption", "aes-gcm-v1");
                                 // Negative codec values are stored as 0. The archive header clamps
                                 // its pack tier the same way.
-                                SetMetadata(z2, sqliteTransaction, "row_codec", Math.Max(0, by).ToString());
+                                SetMetadata(z2, sqliteTransaction, "row_codec", Math.Max(0, packTier).ToString());
                             }
                             SetMetadata(z2, sqliteTransaction, "game_id", text2);
                             if (!string.IsNullOrWhiteSpace(gameTitle))
@@ -452,7 +452,7 @@ public static class SqliteDictionaryWriter
                 HpakHeaderMetadata hpakHeaderMetadata = new HpakHeaderMetadata
                 {
                     Version = 2,
-                    PackTier = Math.Max(0, by),
+                    PackTier = Math.Max(0, packTier),
                     GameId = text2,
                     GameTitle = (string.IsNullOrWhiteSpace(gameTitle) ? DictionaryCatalogLoader.ResolveTitle(text2, null, null) : gameTitle.Trim()),
                     EntryCount = y2,
@@ -482,25 +482,25 @@ public static class SqliteDictionaryWriter
     }
 
     /// <summary>
-    /// Returns one accumulator per normalized key and, through y2, the number of entries accepted;
-    /// skipped entries are not counted.
+    /// Returns one accumulator per normalized key and, through acceptedCount, the number of entries
+    /// accepted; skipped entries are not counted.
     /// </summary>
-    private static Dictionary<string, GroupAccumulator> GroupEntries(IEnumerable<DictionaryEntry> y, bool z, out int y2)
+    private static Dictionary<string, GroupAccumulator> GroupEntries(IEnumerable<DictionaryEntry> entries, bool normalize, out int acceptedCount)
     {
         Dictionary<string, GroupAccumulator> dictionary = new(StringComparer.Ordinal);
-        y2 = 0;
-        foreach (DictionaryEntry item in y)
+        acceptedCount = 0;
+        foreach (DictionaryEntry item in entries)
         {
-            // When z is set, both sides are normalized and the key is always rebuilt from the
-            // English text, ignoring any supplied EnNorm.
-            string text = (z ? FuzzyLookupIndex.NormalizeText(item.En) : item.En);
-            string text2 = (z ? FuzzyLookupIndex.NormalizeText(item.Vi) : item.Vi);
+            // When normalize is set, both sides are normalized and the key is always rebuilt from
+            // the English text, ignoring any supplied EnNorm.
+            string text = (normalize ? FuzzyLookupIndex.NormalizeText(item.En) : item.En);
+            string text2 = (normalize ? FuzzyLookupIndex.NormalizeText(item.Vi) : item.Vi);
             // Entries with a blank source or a blank translation are dropped before counting.
             if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(text2))
             {
                 continue;
             }
-            string text3 = ((z || string.IsNullOrWhiteSpace(item.EnNorm)) ? FuzzyLookupIndex.NormalizeKey(text) : FuzzyLookupIndex.NormalizeKey(item.EnNorm));
+            string text3 = ((normalize || string.IsNullOrWhiteSpace(item.EnNorm)) ? FuzzyLookupIndex.NormalizeKey(text) : FuzzyLookupIndex.NormalizeKey(item.EnNorm));
             if (text3.Length == 0)
             {
                 continue;
@@ -508,7 +508,7 @@ public static class SqliteDictionaryWriter
             // Translations are trimmed before comparison, so ones that differ only in surrounding
             // whitespace count as a single translation.
             string trim = text2.Trim();
-            y2++;
+            acceptedCount++;
             // The first entry seen for a key fixes the canonical text, numbers, negations and
             // stored translation. Later entries only add to the distinct set.
             if (!dictionary.TryGetValue(text3, out var value))
@@ -557,12 +557,12 @@ public static class SqliteDictionaryWriter
         public HashSet<string> DistinctTranslations { get; } = new HashSet<string>(StringComparer.Ordinal);
     }
 
-    private static void CreateSchema(SqliteConnection y)
+    private static void CreateSchema(SqliteConnection connection)
     {
         // Existing tables are dropped first, so a reused file never mixes old and new rows. The
         // full-text table goes before its content table.
         Execute(
-            y,
+            connection,
             """
             DROP TABLE IF EXISTS decrypt_manifest;
             DROP TABLE IF EXISTS translation_metadata;
@@ -614,10 +614,10 @@ public static class SqliteDictionaryWriter
     /// Builds one prepared insert whose parameters are rebound for every row. The out parameters
     /// follow the column order of the statement.
     /// </summary>
-    private static SqliteCommand CreateEntryCommand(SqliteConnection y, SqliteTransaction z, out SqliteParameter @as, out SqliteParameter by, out SqliteParameter ch, out SqliteParameter cw, out SqliteParameter @do, out SqliteParameter eh, out SqliteParameter en, out SqliteParameter ew)
+    private static SqliteCommand CreateEntryCommand(SqliteConnection connection, SqliteTransaction transaction, out SqliteParameter idParam, out SqliteParameter enNormParam, out SqliteParameter sizeParam, out SqliteParameter positivesParam, out SqliteParameter numbersParam, out SqliteParameter negationsParam, out SqliteParameter translationsCountParam, out SqliteParameter translationParam)
     {
-        SqliteCommand sqliteCommand = y.CreateCommand();
-        sqliteCommand.Transaction = z;
+        SqliteCommand sqliteCommand = connection.CreateCommand();
+        sqliteCommand.Transaction = transaction;
         
         sqliteCommand.CommandText = """
             INSERT INTO entries
@@ -626,14 +626,14 @@ public static class SqliteDictionaryWriter
                 (@id, @en_norm, @size, @positives, @numbers, @negations, @count, @translation);
             """;
 
-        @as = sqliteCommand.Parameters.Add("@id", SqliteType.Integer);
-        by = sqliteCommand.Parameters.Add("@en_norm", SqliteType.Integer);
-        ch = sqliteCommand.Parameters.Add("@size", SqliteType.Integer);
-        cw = sqliteCommand.Parameters.Add("@positives", SqliteType.Text);
-        @do = sqliteCommand.Parameters.Add("@numbers", SqliteType.Text);
-        eh = sqliteCommand.Parameters.Add("@negations", SqliteType.Integer);
-        en = sqliteCommand.Parameters.Add("@count", SqliteType.Text);
-        ew = sqliteCommand.Parameters.Add("@translation", SqliteType.Text);
+        idParam = sqliteCommand.Parameters.Add("@id", SqliteType.Integer);
+        enNormParam = sqliteCommand.Parameters.Add("@en_norm", SqliteType.Integer);
+        sizeParam = sqliteCommand.Parameters.Add("@size", SqliteType.Integer);
+        positivesParam = sqliteCommand.Parameters.Add("@positives", SqliteType.Text);
+        numbersParam = sqliteCommand.Parameters.Add("@numbers", SqliteType.Text);
+        negationsParam = sqliteCommand.Parameters.Add("@negations", SqliteType.Integer);
+        translationsCountParam = sqliteCommand.Parameters.Add("@count", SqliteType.Text);
+        translationParam = sqliteCommand.Parameters.Add("@translation", SqliteType.Text);
         
         return sqliteCommand;
     }
@@ -642,13 +642,13 @@ public static class SqliteDictionaryWriter
     /// Prepared insert for the full-text index. The rowid must equal the id of the matching entries
     /// row.
     /// </summary>
-    private static SqliteCommand CreateFtsCommand(SqliteConnection y, SqliteTransaction z, out SqliteParameter @as, out SqliteParameter by)
+    private static SqliteCommand CreateFtsCommand(SqliteConnection connection, SqliteTransaction transaction, out SqliteParameter idParam, out SqliteParameter enNormParam)
     {
-        SqliteCommand sqliteCommand = y.CreateCommand();
-        sqliteCommand.Transaction = z;
+        SqliteCommand sqliteCommand = connection.CreateCommand();
+        sqliteCommand.Transaction = transaction;
         sqliteCommand.CommandText = "INSERT INTO entries_fts(rowid, en_norm) VALUES(@id, @en_norm);";
-        @as = sqliteCommand.Parameters.Add("@id", SqliteType.Integer);
-        by = sqliteCommand.Parameters.Add("@en_norm", SqliteType.Text);
+        idParam = sqliteCommand.Parameters.Add("@id", SqliteType.Integer);
+        enNormParam = sqliteCommand.Parameters.Add("@en_norm", SqliteType.Text);
         return sqliteCommand;
     }
 
@@ -656,9 +656,9 @@ public static class SqliteDictionaryWriter
     /// Reads lines lazily. The stream is left open so that the caller who opened it also disposes
     /// it.
     /// </summary>
-    private static IEnumerable<DictionaryEntry> ReadJsonLines(Stream y)
+    private static IEnumerable<DictionaryEntry> ReadJsonLines(Stream stream)
     {
-        using StreamReader sr = new StreamReader(y, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, -1, leaveOpen: true);
+        using StreamReader sr = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, -1, leaveOpen: true);
         string text;
         while ((text = sr.ReadLine()) != null)
         {
@@ -686,23 +686,23 @@ public static class SqliteDictionaryWriter
     /// <summary>
     /// This is an upsert, so a key written twice keeps its last value.
     /// </summary>
-    private static void SetMetadata(SqliteConnection y, SqliteTransaction z, string @as, string by)
+    private static void SetMetadata(SqliteConnection connection, SqliteTransaction transaction, string key, string value)
     {
-        using SqliteCommand sqliteCommand = y.CreateCommand();
-        sqliteCommand.Transaction = z;
+        using SqliteCommand sqliteCommand = connection.CreateCommand();
+        sqliteCommand.Transaction = transaction;
         sqliteCommand.CommandText = "INSERT INTO translation_metadata(key, value) VALUES(@key, @value) ON CONFLICT(key) DO UPDATE SET value=excluded.value;";
-        sqliteCommand.Parameters.AddWithValue("@key", @as);
-        sqliteCommand.Parameters.AddWithValue("@value", by);
+        sqliteCommand.Parameters.AddWithValue("@key", key);
+        sqliteCommand.Parameters.AddWithValue("@value", value);
         sqliteCommand.ExecuteNonQuery();
     }
 
     /// <summary>
     /// Runs outside any transaction. It is used for multi-statement scripts and for VACUUM.
     /// </summary>
-    private static void Execute(SqliteConnection y, string z)
+    private static void Execute(SqliteConnection connection, string sql)
     {
-        using SqliteCommand sqliteCommand = y.CreateCommand();
-        sqliteCommand.CommandText = z;
+        using SqliteCommand sqliteCommand = connection.CreateCommand();
+        sqliteCommand.CommandText = sql;
         sqliteCommand.ExecuteNonQuery();
     }
 }
