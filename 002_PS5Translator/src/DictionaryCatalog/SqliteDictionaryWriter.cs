@@ -22,13 +22,13 @@ public static class SqliteDictionaryWriter
         // UTF-8 needs at most (length + 1) * 3 bytes. Up to 340 characters (1023 bytes) the key is
         // encoded on the stack; longer keys fall back to a heap array. A null key throws on
         // Length.
-        int z = Encoding.UTF8.GetMaxByteCount(normalizedKey.Length);
+        int maxByteCount = Encoding.UTF8.GetMaxByteCount(normalizedKey.Length);
         Span<byte> span = stackalloc byte[32];
-        if (z <= 1024)
+        if (maxByteCount <= 1024)
         {
-            Span<byte> by = stackalloc byte[z];
-            int ch = Encoding.UTF8.GetBytes(normalizedKey, by);
-            SHA256.HashData(by.Slice(0, ch), span);
+            Span<byte> keyBytes = stackalloc byte[maxByteCount];
+            int byteCount = Encoding.UTF8.GetBytes(normalizedKey, keyBytes);
+            SHA256.HashData(keyBytes.Slice(0, byteCount), span);
         }
         else
         {
@@ -46,10 +46,10 @@ public static class SqliteDictionaryWriter
         string gameId = "default",
         bool normalize = false)
     {
-        using FileStream ch = File.OpenRead(sourcePath);
+        using FileStream input = File.OpenRead(sourcePath);
         // The entry sequence is lazy but is fully consumed inside the call, before the stream is
         // disposed.
-        return BuildFromEntries(ReadJsonLines(ch), outputPath, gameId, normalize);
+        return BuildFromEntries(ReadJsonLines(input), outputPath, gameId, normalize);
     }
 
     /// <summary>Build a SQLite dictionary with row-level encryption from a JSON-lines file.</summary>
@@ -62,8 +62,8 @@ public static class SqliteDictionaryWriter
         int packTier = 0,
         bool normalize = false)
     {
-        using FileStream cw = File.OpenRead(sourcePath);
-        return BuildPackFromEntries(ReadJsonLines(cw), outputPath, packDek32, gameId, gameTitle, packTier, normalize);
+        using FileStream input = File.OpenRead(sourcePath);
+        return BuildPackFromEntries(ReadJsonLines(input), outputPath, packDek32, gameId, gameTitle, packTier, normalize);
     }
 
     /// <summary>
@@ -86,35 +86,35 @@ public static class SqliteDictionaryWriter
         ArgumentException.ThrowIfNullOrWhiteSpace(outputPath);
         if (packDek32.Length != 32)
             throw new ArgumentException("packDek32 must be 32 bytes.", nameof(packDek32));
-        using SqliteConnection by = SqliteHelper.OpenConnection(
+        using SqliteConnection source = SqliteHelper.OpenConnection(
             CacheFiles.ResolveCachedFile(sourcePath, null),
             SqliteOpenMode.ReadOnly,
             default);
 
         // --- Pre-load metadata dictionary with case-insensitive keys ---
-        Dictionary<string, string> ch = new(StringComparer.OrdinalIgnoreCase);
-        using (SqliteCommand probe = by.CreateCommand())
+        Dictionary<string, string> metadata = new(StringComparer.OrdinalIgnoreCase);
+        using (SqliteCommand probe = source.CreateCommand())
         {
             probe.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND name='translation_metadata'";
             // The metadata table is optional. When it is absent, every value falls back to an
             // override or a derived value.
             if (probe.ExecuteScalar() != null)
             {
-                using SqliteCommand cw = by.CreateCommand();
-                cw.CommandText = "SELECT key, value FROM translation_metadata";
-                using SqliteDataReader sqliteDataReader = cw.ExecuteReader();
+                using SqliteCommand query = source.CreateCommand();
+                query.CommandText = "SELECT key, value FROM translation_metadata";
+                using SqliteDataReader sqliteDataReader = query.ExecuteReader();
                 while (sqliteDataReader.Read())
                 {
                     if (!sqliteDataReader.IsDBNull(0) && !sqliteDataReader.IsDBNull(1))
-                        ch[sqliteDataReader.GetString(0)] = sqliteDataReader.GetString(1);
+                        metadata[sqliteDataReader.GetString(0)] = sqliteDataReader.GetString(1);
                 }
             }
         }
         // Precedence is the explicit override, then the stored game_id, then a key derived from
         // the source path. The same order applies to the title below.
-        string text = (string.IsNullOrWhiteSpace(gameIdOverride) ? (ch.TryGetValue("game_id", out string? do2) && !string.IsNullOrWhiteSpace(do2) ? do2.Trim() : DictionaryCatalogLoader.DeriveGameKey(sourcePath)) : gameIdOverride.Trim());
-        string gameTitle = (string.IsNullOrWhiteSpace(gameTitleOverride) ? (ch.TryGetValue("game_title", out string? en) && !string.IsNullOrWhiteSpace(en) ? en.Trim() : DictionaryCatalogLoader.ResolveTitle(text, null, null)) : gameTitleOverride.Trim());
-        bool flag = outputPath.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || outputPath.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase);
+        string gameId = (string.IsNullOrWhiteSpace(gameIdOverride) ? (metadata.TryGetValue("game_id", out string? storedGameId) && !string.IsNullOrWhiteSpace(storedGameId) ? storedGameId.Trim() : DictionaryCatalogLoader.DeriveGameKey(sourcePath)) : gameIdOverride.Trim());
+        string gameTitle = (string.IsNullOrWhiteSpace(gameTitleOverride) ? (metadata.TryGetValue("game_title", out string? storedTitle) && !string.IsNullOrWhiteSpace(storedTitle) ? storedTitle.Trim() : DictionaryCatalogLoader.ResolveTitle(gameId, null, null)) : gameTitleOverride.Trim());
+        bool sealAsArchive = outputPath.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || outputPath.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase);
         string path = Path.GetFullPath(outputPath);
         string directoryName = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directoryName))
@@ -123,23 +123,23 @@ public static class SqliteDictionaryWriter
         }
         // Archive output is staged in a uniquely named temporary database and sealed afterwards.
         // Any other output is written in place.
-        string text2 = (flag ? Path.Combine(Path.GetTempPath(), $"ps5_hpak_{Guid.NewGuid():N}.sqlite") : path);
-        // The first array is the connection's open key and is also handed to the archive writer.
+        string databasePath = (sealAsArchive ? Path.Combine(Path.GetTempPath(), $"ps5_hpak_{Guid.NewGuid():N}.sqlite") : path);
+        // The page key is the connection's open key and is also handed to the archive writer.
         // The other two are used per row.
-        byte[] array = PayloadCipher.DecryptHeader(packDek32);
-        byte[] array2 = PayloadCipher.DecryptSignature(packDek32);
-        byte[] array3 = PayloadCipher.DecryptTrailer(packDek32);
+        byte[] pageKey = PayloadCipher.DecryptHeader(packDek32);
+        byte[] hashKey = PayloadCipher.DecryptSignature(packDek32);
+        byte[] rowKey = PayloadCipher.DecryptTrailer(packDek32);
         int pairCount = 0;
-        int num = 0;
+        int duplicateKeyCount = 0;
         int entryCount = 0;
         try
         {
             // Any existing file at the target is removed so the new database starts empty.
-            if (File.Exists(text2))
+            if (File.Exists(databasePath))
             {
-                File.Delete(text2);
+                File.Delete(databasePath);
             }
-            using (SqliteConnection target = SqliteHelper.OpenConnection(text2, SqliteOpenMode.ReadWriteCreate, array))
+            using (SqliteConnection target = SqliteHelper.OpenConnection(databasePath, SqliteOpenMode.ReadWriteCreate, pageKey))
             {
                 CreateSchema(target);
                 using (SqliteTransaction sqliteTransaction = target.BeginTransaction())
@@ -161,7 +161,7 @@ public static class SqliteDictionaryWriter
                         command2 = CreateFtsCommand(target, sqliteTransaction, out sqliteParameter9, out sqliteParameter10);
                         try
                         {
-                            using SqliteCommand sqliteCommand = by.CreateCommand();
+                            using SqliteCommand sqliteCommand = source.CreateCommand();
                             // The join with entries_fts means only rows present in both the
                             // content table and its full-text index are copied. Source rowids
                             // become the new ids.
@@ -169,52 +169,52 @@ public static class SqliteDictionaryWriter
                             using SqliteDataReader sqliteDataReader2 = sqliteCommand.ExecuteReader();
                             while (sqliteDataReader2.Read())
                             {
-                                long int2 = sqliteDataReader2.GetInt64(0);
-                                string arg = sqliteDataReader2.GetString(1);
-                                string text3 = sqliteDataReader2.GetString(2);
-                                int int3 = sqliteDataReader2.GetInt32(3);
-                                string arg2 = sqliteDataReader2.GetString(4);
-                                string arg3 = sqliteDataReader2.GetString(5);
-                                string text4 = FuzzyLookupIndex.NormalizeKey(arg);
+                                long rowId = sqliteDataReader2.GetInt64(0);
+                                string en = sqliteDataReader2.GetString(1);
+                                string vi = sqliteDataReader2.GetString(2);
+                                int translationsCount = sqliteDataReader2.GetInt32(3);
+                                string negations = sqliteDataReader2.GetString(4);
+                                string numbers = sqliteDataReader2.GetString(5);
+                                string normalizedKey = FuzzyLookupIndex.NormalizeKey(en);
                                 // Rows whose normalized key is empty are skipped and counted
                                 // nowhere.
-                                if (text4.Length == 0)
+                                if (normalizedKey.Length == 0)
                                     continue;
                                 // This counts keys whose source row records more than one
                                 // translation and is reported as duplicate_key_count.
-                                if (int3 > 1)
+                                if (translationsCount > 1)
                                 {
-                                    num++;
+                                    duplicateKeyCount++;
                                 }
-                                sqliteParameter.Value = int2;
-                                sqliteParameter2.Value = PayloadCipher.ReadNumericField(array2, text4);
-                                sqliteParameter3.Value = text4.Length;
-                                sqliteParameter4.Value = arg;
-                                sqliteParameter5.Value = PayloadCipher.ComposeKeyString(array3, int2, text4, text3);
-                                sqliteParameter6.Value = int3;
-                                sqliteParameter7.Value = arg3;
-                                sqliteParameter8.Value = arg2;
+                                sqliteParameter.Value = rowId;
+                                sqliteParameter2.Value = PayloadCipher.ReadNumericField(hashKey, normalizedKey);
+                                sqliteParameter3.Value = normalizedKey.Length;
+                                sqliteParameter4.Value = en;
+                                sqliteParameter5.Value = PayloadCipher.ComposeKeyString(rowKey, rowId, normalizedKey, vi);
+                                sqliteParameter6.Value = translationsCount;
+                                sqliteParameter7.Value = numbers;
+                                sqliteParameter8.Value = negations;
                                 command.ExecuteNonQuery();
-                                sqliteParameter9.Value = int2;
-                                sqliteParameter10.Value = text4;
+                                sqliteParameter9.Value = rowId;
+                                sqliteParameter10.Value = normalizedKey;
                                 command2.ExecuteNonQuery();
                                 pairCount++;
                             }
                             // A stored entry_count is kept only if it parses and is at least the
                             // number of rows written. For example, if 100 rows are written, a
                             // stored 120 is kept and a stored 80 becomes 100.
-                            entryCount = ((ch.TryGetValue("entry_count", out string? gz) && int.TryParse(gz, out int gy) && gy >= pairCount) ? gy : pairCount);
+                            entryCount = ((metadata.TryGetValue("entry_count", out string? storedEntryCountText) && int.TryParse(storedEntryCountText, out int storedEntryCount) && storedEntryCount >= pairCount) ? storedEntryCount : pairCount);
                             SetMetadata(target, sqliteTransaction, "page_size", "4");
                             SetMetadata(target, sqliteTransaction, "row_encryption", "aes-gcm-v1");
                             SetMetadata(target, sqliteTransaction, "row_codec", packTier.ToString());
-                            SetMetadata(target, sqliteTransaction, "game_id", text);
+                            SetMetadata(target, sqliteTransaction, "game_id", gameId);
                             if (!string.IsNullOrWhiteSpace(gameTitle))
                             {
                                 SetMetadata(target, sqliteTransaction, "game_title", gameTitle);
                             }
                             SetMetadata(target, sqliteTransaction, "entry_count", entryCount.ToString());
                             SetMetadata(target, sqliteTransaction, "unique_key_count", pairCount.ToString());
-                            SetMetadata(target, sqliteTransaction, "duplicate_key_count", num.ToString());
+                            SetMetadata(target, sqliteTransaction, "duplicate_key_count", duplicateKeyCount.ToString());
                             SetMetadata(target, sqliteTransaction, "built_at_utc", DateTimeOffset.UtcNow.ToString("O"));
                             sqliteTransaction.Commit();
                             // VACUUM cannot run inside an open transaction, so it has to come
@@ -235,39 +235,39 @@ public static class SqliteDictionaryWriter
             // Pooled connections keep the database file open, so the pools are released before the
             // file is read into the archive and the temporary copy is deleted.
             SqliteConnection.ClearAllPools();
-            if (flag)
+            if (sealAsArchive)
             {
                 hpakHeaderMetadata = new HpakHeaderMetadata
                 {
                     Version = 2,
                     PackTier = packTier,
-                    GameId = text,
+                    GameId = gameId,
                     GameTitle = gameTitle,
                     EntryCount = entryCount,
                     UniqueKeyCount = pairCount,
                     PageSize = 16384
                 };
             }
-            if (flag)
+            if (sealAsArchive)
             {
-                HpakFile.EncryptToFile(text2, path, array, packDek32, hpakHeaderMetadata, CompressionLevel.Optimal);
+                HpakFile.EncryptToFile(databasePath, path, pageKey, packDek32, hpakHeaderMetadata, CompressionLevel.Optimal);
             }
-            result = new SqliteDictionaryBuildResult(path, entryCount, pairCount, num);
+            result = new SqliteDictionaryBuildResult(path, entryCount, pairCount, duplicateKeyCount);
         }
         finally
         {
             // Key material is wiped on every path, including when the build throws partway
             // through.
-            CryptographicOperations.ZeroMemory(array);
-            CryptographicOperations.ZeroMemory(array2);
-            CryptographicOperations.ZeroMemory(array3);
-            if (flag && File.Exists(text2))
+            CryptographicOperations.ZeroMemory(pageKey);
+            CryptographicOperations.ZeroMemory(hashKey);
+            CryptographicOperations.ZeroMemory(rowKey);
+            if (sealAsArchive && File.Exists(databasePath))
             {
                 // The temporary copy is deleted on a best-effort basis; a failure here is
                 // swallowed so it cannot replace an exception that is already propagating.
                 try
                 {
-                    File.Delete(text2);
+                    File.Delete(databasePath);
                 }
                 catch
                 {
@@ -323,7 +323,7 @@ public static class SqliteDictionaryWriter
         bool hasPackDek = !optionalPackDek32.IsEmpty;
         // Archive output requires a key. Without one, a ".hpak" path receives a plain SQLite file
         // written directly at that path.
-        bool flag = hasPackDek && (outputPath.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || outputPath.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase));
+        bool sealAsArchive = hasPackDek && (outputPath.EndsWith(".hpak", StringComparison.OrdinalIgnoreCase) || outputPath.EndsWith(".hpak.gz", StringComparison.OrdinalIgnoreCase));
         string path = Path.GetFullPath(outputPath);
         string directoryName = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directoryName))
@@ -332,24 +332,24 @@ public static class SqliteDictionaryWriter
         }
         // All entries are grouped before the database is opened, so the whole input is held in
         // memory at once.
-        Dictionary<string, GroupAccumulator> dictionary = GroupEntries(entries, normalize, out var y2);
-        string text = (flag ? Path.Combine(Path.GetTempPath(), $"ps5_hpak_{Guid.NewGuid():N}.sqlite") : path);
-        byte[] array = (hasPackDek ? PayloadCipher.DecryptHeader(optionalPackDek32) : Array.Empty<byte>());
-        byte[] array2 = (hasPackDek ? PayloadCipher.DecryptSignature(optionalPackDek32) : Array.Empty<byte>());
-        byte[] array3 = (hasPackDek ? PayloadCipher.DecryptTrailer(optionalPackDek32) : Array.Empty<byte>());
+        Dictionary<string, GroupAccumulator> dictionary = GroupEntries(entries, normalize, out var entryCount);
+        string databasePath = (sealAsArchive ? Path.Combine(Path.GetTempPath(), $"ps5_hpak_{Guid.NewGuid():N}.sqlite") : path);
+        byte[] pageKey = (hasPackDek ? PayloadCipher.DecryptHeader(optionalPackDek32) : Array.Empty<byte>());
+        byte[] hashKey = (hasPackDek ? PayloadCipher.DecryptSignature(optionalPackDek32) : Array.Empty<byte>());
+        byte[] rowKey = (hasPackDek ? PayloadCipher.DecryptTrailer(optionalPackDek32) : Array.Empty<byte>());
         // A blank game id falls back to "default". The value is stored trimmed.
-        string text2 = (string.IsNullOrWhiteSpace(gameId) ? "default" : gameId.Trim());
-        int num = 0;
+        string gameIdOrDefault = (string.IsNullOrWhiteSpace(gameId) ? "default" : gameId.Trim());
+        int duplicateKeyCount = 0;
         try
         {
-            if (File.Exists(text))
+            if (File.Exists(databasePath))
             {
-                File.Delete(text);
+                File.Delete(databasePath);
             }
-            using (SqliteConnection z2 = SqliteHelper.OpenConnection(text, SqliteOpenMode.ReadWriteCreate, array))
+            using (SqliteConnection connection = SqliteHelper.OpenConnection(databasePath, SqliteOpenMode.ReadWriteCreate, pageKey))
             {
-                CreateSchema(z2);
-                using (SqliteTransaction sqliteTransaction = z2.BeginTransaction())
+                CreateSchema(connection);
+                using (SqliteTransaction sqliteTransaction = connection.BeginTransaction())
                 {
                     SqliteCommand command;
                     SqliteParameter sqliteParameter;
@@ -360,19 +360,19 @@ public static class SqliteDictionaryWriter
                     SqliteParameter sqliteParameter6;
                     SqliteParameter sqliteParameter7;
                     SqliteParameter sqliteParameter8;
-                    command = CreateEntryCommand(z2, sqliteTransaction, out sqliteParameter, out sqliteParameter2, out sqliteParameter3, out sqliteParameter4, out sqliteParameter5, out sqliteParameter6, out sqliteParameter7, out sqliteParameter8);
+                    command = CreateEntryCommand(connection, sqliteTransaction, out sqliteParameter, out sqliteParameter2, out sqliteParameter3, out sqliteParameter4, out sqliteParameter5, out sqliteParameter6, out sqliteParameter7, out sqliteParameter8);
                     try
                     {
                         SqliteCommand command2;
                         SqliteParameter sqliteParameter9;
                         SqliteParameter sqliteParameter10;
-                        command2 = CreateFtsCommand(z2, sqliteTransaction, out sqliteParameter9, out sqliteParameter10);
+                        command2 = CreateFtsCommand(connection, sqliteTransaction, out sqliteParameter9, out sqliteParameter10);
                         try
                         {
                             // Ids are assigned sequentially from 1 in the dictionary's enumeration
                             // order. The same id is used for the entries row and its full-text
                             // row.
-                            long num2 = 1L;
+                            long rowId = 1L;
                             enumerator = dictionary.Values.GetEnumerator();
                             try
                             {
@@ -380,22 +380,22 @@ public static class SqliteDictionaryWriter
                                 {
                                     current = enumerator.Current;
                                     distinctTranslations = current.DistinctTranslations.Count;
-                                    sqliteParameter.Value = num2;
-                                    sqliteParameter2.Value = (hasPackDek ? PayloadCipher.ReadNumericField(array2, current.EnNorm) : ComputeKeyHash(current.EnNorm));
+                                    sqliteParameter.Value = rowId;
+                                    sqliteParameter2.Value = (hasPackDek ? PayloadCipher.ReadNumericField(hashKey, current.EnNorm) : ComputeKeyHash(current.EnNorm));
                                     sqliteParameter3.Value = current.EnNorm.Length;
                                     sqliteParameter4.Value = current.CanonicalEn;
-                                    sqliteParameter5.Value = (hasPackDek ? PayloadCipher.ComposeKeyString(array3, num2, current.EnNorm, current.FirstTranslation) : current.FirstTranslation);
+                                    sqliteParameter5.Value = (hasPackDek ? PayloadCipher.ComposeKeyString(rowKey, rowId, current.EnNorm, current.FirstTranslation) : current.FirstTranslation);
                                     sqliteParameter6.Value = distinctTranslations;
                                     sqliteParameter7.Value = current.NumbersCsv;
                                     sqliteParameter8.Value = current.NegationsCsv;
                                     command.ExecuteNonQuery();
-                                    sqliteParameter9.Value = num2;
+                                    sqliteParameter9.Value = rowId;
                                     sqliteParameter10.Value = current.EnNorm;
                                     command2.ExecuteNonQuery();
-                                    num2++;
+                                    rowId++;
                                     if (distinctTranslations > 1)
                                     {
-                                        num++;
+                                        duplicateKeyCount++;
                                     }
                                 }
                             }
@@ -403,26 +403,26 @@ public static class SqliteDictionaryWriter
                             {
                                 enumerator.Dispose();
                             }
-                            SetMetadata(z2, sqliteTransaction, "page_size", (hasPackDek ? 4 : 2).ToString());
+                            SetMetadata(connection, sqliteTransaction, "page_size", (hasPackDek ? 4 : 2).ToString());
                             if (hasPackDek)
                             {
-                                SetMetadata(z2, sqliteTransaction, "row_encryption", "aes-gcm-v1");
+                                SetMetadata(connection, sqliteTransaction, "row_encryption", "aes-gcm-v1");
                                 // Negative codec values are stored as 0. The archive header clamps
                                 // its pack tier the same way.
-                                SetMetadata(z2, sqliteTransaction, "row_codec", Math.Max(0, packTier).ToString());
+                                SetMetadata(connection, sqliteTransaction, "row_codec", Math.Max(0, packTier).ToString());
                             }
-                            SetMetadata(z2, sqliteTransaction, "game_id", text2);
+                            SetMetadata(connection, sqliteTransaction, "game_id", gameIdOrDefault);
                             if (!string.IsNullOrWhiteSpace(gameTitle))
                             {
-                                SetMetadata(z2, sqliteTransaction, "game_title", gameTitle.Trim());
+                                SetMetadata(connection, sqliteTransaction, "game_title", gameTitle.Trim());
                             }
                             // entry_count includes duplicates, while unique_key_count counts
                             // distinct keys. For example, 5 accepted entries over 3 keys, one of
                             // which has two different translations, give 5, 3 and 1.
-                            SetMetadata(z2, sqliteTransaction, "entry_count", y2.ToString());
-                            SetMetadata(z2, sqliteTransaction, "unique_key_count", dictionary.Count.ToString());
-                            SetMetadata(z2, sqliteTransaction, "duplicate_key_count", num.ToString());
-                            SetMetadata(z2, sqliteTransaction, "built_at_utc", DateTimeOffset.UtcNow.ToString("O"));
+                            SetMetadata(connection, sqliteTransaction, "entry_count", entryCount.ToString());
+                            SetMetadata(connection, sqliteTransaction, "unique_key_count", dictionary.Count.ToString());
+                            SetMetadata(connection, sqliteTransaction, "duplicate_key_count", duplicateKeyCount.ToString());
+                            SetMetadata(connection, sqliteTransaction, "built_at_utc", DateTimeOffset.UtcNow.ToString("O"));
                             sqliteTransaction.Commit();
                         }
                         finally
@@ -439,40 +439,40 @@ public static class SqliteDictionaryWriter
                 // the write-ahead log so the single file holds all the data.
                 if (hasPackDek)
                 {
-                    Execute(z2, "VACUUM");
+                    Execute(connection, "VACUUM");
                 }
                 else
                 {
-                    Execute(z2, "PRAGMA wal_checkpoint(TRUNCATE); VACUUM;");
+                    Execute(connection, "PRAGMA wal_checkpoint(TRUNCATE); VACUUM;");
                 }
             }
             SqliteConnection.ClearAllPools();
-            if (flag)
+            if (sealAsArchive)
             {
                 HpakHeaderMetadata hpakHeaderMetadata = new HpakHeaderMetadata
                 {
                     Version = 2,
                     PackTier = Math.Max(0, packTier),
-                    GameId = text2,
-                    GameTitle = (string.IsNullOrWhiteSpace(gameTitle) ? DictionaryCatalogLoader.ResolveTitle(text2, null, null) : gameTitle.Trim()),
-                    EntryCount = y2,
+                    GameId = gameIdOrDefault,
+                    GameTitle = (string.IsNullOrWhiteSpace(gameTitle) ? DictionaryCatalogLoader.ResolveTitle(gameIdOrDefault, null, null) : gameTitle.Trim()),
+                    EntryCount = entryCount,
                     UniqueKeyCount = dictionary.Count,
                     PageSize = 16384
                 };
-                HpakFile.EncryptToFile(text, path, array, optionalPackDek32, hpakHeaderMetadata, CompressionLevel.Optimal);
+                HpakFile.EncryptToFile(databasePath, path, pageKey, optionalPackDek32, hpakHeaderMetadata, CompressionLevel.Optimal);
             }
-            return new SqliteDictionaryBuildResult(path, y2, dictionary.Count, num);
+            return new SqliteDictionaryBuildResult(path, entryCount, dictionary.Count, duplicateKeyCount);
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(array);
-            CryptographicOperations.ZeroMemory(array2);
-            CryptographicOperations.ZeroMemory(array3);
-            if (flag && File.Exists(text))
+            CryptographicOperations.ZeroMemory(pageKey);
+            CryptographicOperations.ZeroMemory(hashKey);
+            CryptographicOperations.ZeroMemory(rowKey);
+            if (sealAsArchive && File.Exists(databasePath))
             {
                 try
                 {
-                    File.Delete(text);
+                    File.Delete(databasePath);
                 }
                 catch
                 {
@@ -493,41 +493,41 @@ public static class SqliteDictionaryWriter
         {
             // When normalize is set, both sides are normalized and the key is always rebuilt from
             // the English text, ignoring any supplied EnNorm.
-            string text = (normalize ? FuzzyLookupIndex.NormalizeText(item.En) : item.En);
-            string text2 = (normalize ? FuzzyLookupIndex.NormalizeText(item.Vi) : item.Vi);
+            string en = (normalize ? FuzzyLookupIndex.NormalizeText(item.En) : item.En);
+            string vi = (normalize ? FuzzyLookupIndex.NormalizeText(item.Vi) : item.Vi);
             // Entries with a blank source or a blank translation are dropped before counting.
-            if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(text2))
+            if (string.IsNullOrWhiteSpace(en) || string.IsNullOrWhiteSpace(vi))
             {
                 continue;
             }
-            string text3 = ((normalize || string.IsNullOrWhiteSpace(item.EnNorm)) ? FuzzyLookupIndex.NormalizeKey(text) : FuzzyLookupIndex.NormalizeKey(item.EnNorm));
-            if (text3.Length == 0)
+            string enNorm = ((normalize || string.IsNullOrWhiteSpace(item.EnNorm)) ? FuzzyLookupIndex.NormalizeKey(en) : FuzzyLookupIndex.NormalizeKey(item.EnNorm));
+            if (enNorm.Length == 0)
             {
                 continue;
             }
             // Translations are trimmed before comparison, so ones that differ only in surrounding
             // whitespace count as a single translation.
-            string trim = text2.Trim();
+            string trim = vi.Trim();
             acceptedCount++;
             // The first entry seen for a key fixes the canonical text, numbers, negations and
             // stored translation. Later entries only add to the distinct set.
-            if (!dictionary.TryGetValue(text3, out var value))
+            if (!dictionary.TryGetValue(enNorm, out var value))
             {
-                string[] arg = FuzzyLookupIndex.ExtractNumbers(text);
-                HashSet<string> negations = FuzzyLookupIndex.ExtractNegations(text);
+                string[] numbers = FuzzyLookupIndex.ExtractNumbers(en);
+                HashSet<string> negations = FuzzyLookupIndex.ExtractNegations(en);
                 // Negations are sorted ordinally so the same set always yields the same CSV.
                 // Numbers keep their extraction order.
-                string negationsCsv = ((negations.Count != 0) ? string.Join(',', negations.OrderBy((string np2) => np2, StringComparer.Ordinal)) : string.Empty);
+                string negationsCsv = ((negations.Count != 0) ? string.Join(',', negations.OrderBy((string negation) => negation, StringComparer.Ordinal)) : string.Empty);
                 value = new GroupAccumulator
                 {
-                    EnNorm = text3,
-                    CanonicalEn = text.Trim(),
-                    NumbersCsv = ((arg.Length != 0) ? string.Join(',', arg) : string.Empty),
+                    EnNorm = enNorm,
+                    CanonicalEn = en.Trim(),
+                    NumbersCsv = ((numbers.Length != 0) ? string.Join(',', numbers) : string.Empty),
                     NegationsCsv = negationsCsv,
                     FirstTranslation = trim
                 };
                 value.DistinctTranslations.Add(trim);
-                dictionary[text3] = value;
+                dictionary[enNorm] = value;
                 continue;
             }
             value.DistinctTranslations.Add(trim);
@@ -659,17 +659,17 @@ public static class SqliteDictionaryWriter
     private static IEnumerable<DictionaryEntry> ReadJsonLines(Stream stream)
     {
         using StreamReader sr = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, -1, leaveOpen: true);
-        string text;
-        while ((text = sr.ReadLine()) != null)
+        string line;
+        while ((line = sr.ReadLine()) != null)
         {
-            if (string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(line))
             {
                 continue;
             }
             DictionaryEntry dictionaryEntry;
             try
             {
-                dictionaryEntry = JsonSerializer.Deserialize<DictionaryEntry>(text);
+                dictionaryEntry = JsonSerializer.Deserialize<DictionaryEntry>(line);
             }
             catch (JsonException)
             {
