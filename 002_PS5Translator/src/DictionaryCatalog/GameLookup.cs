@@ -120,9 +120,7 @@ namespace DictionaryCatalog
             // characters, excluding the same role as the index does.
             if (GetCatalog().SpeakerToGames.TryGetValue(characterName2, out var value) && value.Any(delegate(string y)
             {
-                string text2 = y;
-                string text3 = b;
-                return string.Equals(text2, text3, StringComparison.OrdinalIgnoreCase) || IsSameCharacter(b, y);
+                return string.Equals(y, b, StringComparison.OrdinalIgnoreCase) || IsSameCharacter(b, y);
             }))
             {
                 return true;
@@ -232,8 +230,7 @@ namespace DictionaryCatalog
             {
                 string[] array = message.Split(TokenSplitChars, StringSplitOptions.RemoveEmptyEntries);
                 HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                string[] array2 = array;
-                foreach (string text2 in array2)
+                foreach (string text2 in array)
                 {
                     // Words under four characters are skipped. The set drops repeats
                     // case-insensitively, so "Kratos kratos" counts once.
@@ -301,10 +298,9 @@ namespace DictionaryCatalog
             }
             StringBuilder stringBuilder = new StringBuilder(value.Length);
             bool flag = true;
-            string text = value;
-            for (int num = 0; num < text.Length; num++)
+            for (int num = 0; num < value.Length; num++)
             {
-                char c = text[num] switch
+                char c = value[num] switch
                 {
                     '\t' => ' ', 
                     '\n' => ' ', 
@@ -331,9 +327,7 @@ namespace DictionaryCatalog
             }
             if (stringBuilder.Length > 0 && stringBuilder[stringBuilder.Length - 1] == ' ')
             {
-                StringBuilder stringBuilder2 = stringBuilder;
-                int length = stringBuilder2.Length;
-                stringBuilder2.Length = length - 1;
+                stringBuilder.Length--;
             }
             return stringBuilder.ToString();
         }
@@ -436,8 +430,7 @@ namespace DictionaryCatalog
                 List<string> first = value.Intersect(value2, StringComparer.OrdinalIgnoreCase).ToList();
                 if (first.Count > 1)
                 {
-                    string text = first.FirstOrDefault((string y) => catalog.BySlug.TryGetValue(y, out var value3) && value3.IsFeatured);
-                    gameId = text ?? first[0];
+                    gameId = first.FirstOrDefault((string y) => catalog.BySlug.TryGetValue(y, out var value3) && value3.IsFeatured) ?? first[0];
                     return true;
                 }
                 if (first.Count == 1)
@@ -497,8 +490,7 @@ namespace DictionaryCatalog
                 return true;
             }
             CatalogIndex index = GetCatalog();
-            string text = games.FirstOrDefault((string g) => index.BySlug.TryGetValue(g, out var value) && value.IsFeatured);
-            resolvedGameId = text ?? games[0];
+            resolvedGameId = games.FirstOrDefault((string g) => index.BySlug.TryGetValue(g, out var value) && value.IsFeatured) ?? games[0];
             return true;
         }
 
