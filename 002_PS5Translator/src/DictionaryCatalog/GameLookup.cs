@@ -94,13 +94,13 @@ namespace DictionaryCatalog
 
         public static bool IsKnownSpeaker(string value)
         {
-            string t = NormalizeKey(value);
+            string key = NormalizeKey(value);
             // Keys under two characters and generic stoplist words never count as known speakers.
-            if (t.Length < 2 || GenericIdentificationStoplist.Contains(t))
+            if (key.Length < 2 || GenericIdentificationStoplist.Contains(key))
             {
                 return false;
             }
-            return GetCatalog().SpeakerToGames.ContainsKey(t);
+            return GetCatalog().SpeakerToGames.ContainsKey(key);
         }
 
         public static bool MatchesGameContext(string gameId, string characterName)
@@ -109,29 +109,29 @@ namespace DictionaryCatalog
             {
                 return false;
             }
-            string b = gameId.Trim();
-            string characterName2 = NormalizeKey(characterName);
-            if (characterName2.Length < 2)
+            string trimmedGameId = gameId.Trim();
+            string key = NormalizeKey(characterName);
+            if (key.Length < 2)
             {
                 return false;
             }
             // First accepts any game indexed for this speaker that equals the given id or shares a
             // character with it. Failing that, it compares the raw name against the game's own
             // characters, excluding the same role as the index does.
-            if (GetCatalog().SpeakerToGames.TryGetValue(characterName2, out var value) && value.Any(delegate(string y)
+            if (GetCatalog().SpeakerToGames.TryGetValue(key, out var games) && games.Any(delegate(string candidate)
             {
-                return string.Equals(y, b, StringComparison.OrdinalIgnoreCase) || IsSameCharacter(b, y);
+                return string.Equals(candidate, trimmedGameId, StringComparison.OrdinalIgnoreCase) || IsSameCharacter(trimmedGameId, candidate);
             }))
             {
                 return true;
             }
-            if (!TryGetGame(b, out var definition))
+            if (!TryGetGame(trimmedGameId, out var definition))
             {
                 return false;
             }
-            foreach (KeyValuePair<string, PS5Translator.Core.Pronouns.PronounCharacterProfile> item in definition.Characters ?? new Dictionary<string, PS5Translator.Core.Pronouns.PronounCharacterProfile>())
+            foreach (KeyValuePair<string, PS5Translator.Core.Pronouns.PronounCharacterProfile> character in definition.Characters ?? new Dictionary<string, PS5Translator.Core.Pronouns.PronounCharacterProfile>())
             {
-                if (!string.Equals(item.Value?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase) && PronounResolver.NamesMatch(item.Key, characterName))
+                if (!string.Equals(character.Value?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase) && PronounResolver.NamesMatch(character.Key, characterName))
                 {
                     return true;
                 }
@@ -208,53 +208,53 @@ namespace DictionaryCatalog
             CatalogIndex catalogIndex = GetCatalog();
             if (!string.IsNullOrWhiteSpace(speaker))
             {
-                string text = NormalizeKey(speaker);
-                if (text.Length >= 2 && !GenericIdentificationStoplist.Contains(text) && catalogIndex.SpeakerToGames.TryGetValue(text, out var value))
+                string speakerKey = NormalizeKey(speaker);
+                if (speakerKey.Length >= 2 && !GenericIdentificationStoplist.Contains(speakerKey) && catalogIndex.SpeakerToGames.TryGetValue(speakerKey, out var games))
                 {
-                    bool flag = CommonEverydayFirstNames.Contains(text);
+                    bool isCommonName = CommonEverydayFirstNames.Contains(speakerKey);
                     // Speaker weight falls as the name spreads across more games. One game gives
                     // 3.5, two or three give 1.25, four to twelve give 1.1, and more give 0.4. A
                     // common first name is capped at 0.85 and drops to 0.4 from four games on.
-                    double num = ((value.Count == 1) ? 3.5 : ((value.Count <= 3) ? 1.25 : ((!flag && value.Count <= 12) ? 1.1 : 0.4)));
-                    if (flag)
+                    double weight = ((games.Count == 1) ? 3.5 : ((games.Count <= 3) ? 1.25 : ((!isCommonName && games.Count <= 12) ? 1.1 : 0.4)));
+                    if (isCommonName)
                     {
-                        num = Math.Min(num, 0.85);
+                        weight = Math.Min(weight, 0.85);
                     }
-                    foreach (string item in value)
+                    foreach (string gameId in games)
                     {
-                        AddScore(matches, item, num, HashHelper.LookupString(1273, 38680, 4, -890603797) + text);
+                        AddScore(matches, gameId, weight, HashHelper.LookupString(1273, 38680, 4, -890603797) + speakerKey);
                     }
                 }
             }
             if (!string.IsNullOrWhiteSpace(message))
             {
-                string[] array = message.Split(TokenSplitChars, StringSplitOptions.RemoveEmptyEntries);
-                HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (string text2 in array)
+                string[] tokens = message.Split(TokenSplitChars, StringSplitOptions.RemoveEmptyEntries);
+                HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (string token in tokens)
                 {
                     // Words under four characters are skipped. The set drops repeats
                     // case-insensitively, so "Kratos kratos" counts once.
-                    if (text2.Length < 4 || !hashSet.Add(text2))
+                    if (token.Length < 4 || !seen.Add(token))
                     {
                         continue;
                     }
-                    string value2 = text2.ToLowerInvariant();
-                    if (GenericIdentificationStoplist.Contains(value2) || !catalogIndex.TokenToGames.TryGetValue(value2, out var value3))
+                    string word = token.ToLowerInvariant();
+                    if (GenericIdentificationStoplist.Contains(word) || !catalogIndex.TokenToGames.TryGetValue(word, out var games))
                     {
                         continue;
                     }
-                    bool flag2 = CommonEverydayFirstNames.Contains(value2);
+                    bool isCommonWord = CommonEverydayFirstNames.Contains(word);
                     // Same scheme for message words, but lower. One game gives 1.6, two or three
                     // give 0.75, four to ten give 0.55, and more give 0.2. Common first names are
                     // capped at 0.55 and drop to 0.2 from four games on.
-                    double num2 = ((value3.Count == 1) ? 1.6 : ((value3.Count <= 3) ? 0.75 : ((!flag2 && value3.Count <= 10) ? 0.55 : 0.2)));
-                    if (flag2)
+                    double weight = ((games.Count == 1) ? 1.6 : ((games.Count <= 3) ? 0.75 : ((!isCommonWord && games.Count <= 10) ? 0.55 : 0.2)));
+                    if (isCommonWord)
                     {
-                        num2 = Math.Min(num2, 0.55);
+                        weight = Math.Min(weight, 0.55);
                     }
-                    foreach (string item2 in value3)
+                    foreach (string gameId in games)
                     {
-                        AddScore(matches, item2, num2, HashHelper.LookupString(5541, 124045, 4, -747533885) + value2);
+                        AddScore(matches, gameId, weight, HashHelper.LookupString(5541, 124045, 4, -747533885) + word);
                     }
                 }
                 if (catalogIndex.PhraseToGames.Count > 0)
@@ -272,9 +272,9 @@ namespace DictionaryCatalog
                                 // BuildCatalog). A phrase unique to one game scores 2.5; otherwise
                                 // it scores 1.1.
                                 double weight = ((gameList.Count == 1) ? 2.5 : 1.1);
-                                foreach (string item3 in gameList)
+                                foreach (string gameId in gameList)
                                 {
-                                    AddScore(matches, item3, weight, HashHelper.LookupString(5542, 124049, 4, -1029748363) + key);
+                                    AddScore(matches, gameId, weight, HashHelper.LookupString(5542, 124049, 4, -1029748363) + key);
                                 }
                             }
                         }
@@ -297,10 +297,10 @@ namespace DictionaryCatalog
                 return string.Empty;
             }
             StringBuilder stringBuilder = new StringBuilder(value.Length);
-            bool flag = true;
-            for (int num = 0; num < value.Length; num++)
+            bool lastWasSpace = true;
+            for (int i = 0; i < value.Length; i++)
             {
-                char c = value[num] switch
+                char c = value[i] switch
                 {
                     '\t' => ' ', 
                     '\n' => ' ', 
@@ -315,15 +315,15 @@ namespace DictionaryCatalog
                 };
                 if (c == ' ')
                 {
-                    if (!flag)
+                    if (!lastWasSpace)
                     {
                         stringBuilder.Append(' ');
-                        flag = true;
+                        lastWasSpace = true;
                     }
                     continue;
                 }
                 stringBuilder.Append(c);
-                flag = false;
+                lastWasSpace = false;
             }
             if (stringBuilder.Length > 0 && stringBuilder[stringBuilder.Length - 1] == ' ')
             {
@@ -340,21 +340,21 @@ namespace DictionaryCatalog
         /// </summary>
         private static bool ContainsWholePhrase(string haystack, string needle)
         {
-            int num = 0;
+            int index = 0;
             while (true)
             {
-                if ((num = haystack.IndexOf(needle, num, StringComparison.Ordinal)) < 0)
+                if ((index = haystack.IndexOf(needle, index, StringComparison.Ordinal)) < 0)
                 {
                     return false;
                 }
-                bool flag = num == 0 || !char.IsLetterOrDigit(haystack[num - 1]);
-                int num2 = num + needle.Length;
-                bool flag2 = num2 == haystack.Length || !char.IsLetterOrDigit(haystack[num2]);
-                if (flag && flag2)
+                bool startsAtBoundary = index == 0 || !char.IsLetterOrDigit(haystack[index - 1]);
+                int end = index + needle.Length;
+                bool endsAtBoundary = end == haystack.Length || !char.IsLetterOrDigit(haystack[end]);
+                if (startsAtBoundary && endsAtBoundary)
                 {
                     break;
                 }
-                num++;
+                index++;
             }
             return true;
         }
@@ -380,21 +380,21 @@ namespace DictionaryCatalog
             {
                 return true;
             }
-            if (!TryGetGame(sourceI, out var definition) || !TryGetGame(sourceJ, out var definition2) || definition.Characters == null || definition2.Characters == null)
+            if (!TryGetGame(sourceI, out var definition) || !TryGetGame(sourceJ, out var otherDefinition) || definition.Characters == null || otherDefinition.Characters == null)
             {
                 return false;
             }
-            int num = 0;
+            int sharedCount = 0;
             foreach (KeyValuePair<string, PS5Translator.Core.Pronouns.PronounCharacterProfile> character in definition.Characters)
             {
-                string item = character.Key;
-                PS5Translator.Core.Pronouns.PronounCharacterProfile item2 = character.Value;
-                if (string.Equals(item2?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase))
+                string name = character.Key;
+                PS5Translator.Core.Pronouns.PronounCharacterProfile profile = character.Value;
+                if (string.Equals(profile?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
-                string text = NormalizeKey(item);
-                if (text.Length >= 3 && !GenericIdentificationStoplist.Contains(text) && !CommonEverydayFirstNames.Contains(text) && definition2.Characters.TryGetValue(item, out var value) && !string.Equals(value?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase) && (++num >= 1))
+                string key = NormalizeKey(name);
+                if (key.Length >= 3 && !GenericIdentificationStoplist.Contains(key) && !CommonEverydayFirstNames.Contains(key) && otherDefinition.Characters.TryGetValue(name, out var otherProfile) && !string.Equals(otherProfile?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase) && (++sharedCount >= 1))
                 {
                     return true;
                 }
@@ -408,42 +408,42 @@ namespace DictionaryCatalog
             {
                 return Array.Empty<BundledGameKnowledgeEntry>();
             }
-            string value = slug.Trim();
+            string trimmedSlug = slug.Trim();
             // Excludes the game itself. The sort is stable, so featured games come first and
             // catalog order is kept within each group.
-            return GetCatalog().All.Where((BundledGameKnowledgeEntry y) => !string.Equals(y.GameId, value, StringComparison.OrdinalIgnoreCase) && IsSameCharacter(value, y.GameId)).OrderByDescending((BundledGameKnowledgeEntry y) => y.IsFeatured).ToArray();
+            return GetCatalog().All.Where((BundledGameKnowledgeEntry game) => !string.Equals(game.GameId, trimmedSlug, StringComparison.OrdinalIgnoreCase) && IsSameCharacter(trimmedSlug, game.GameId)).OrderByDescending((BundledGameKnowledgeEntry game) => game.IsFeatured).ToArray();
         }
 
         public static bool TryResolveGameId(string speakerId, string fallbackSpeakerName, out string gameId)
         {
             CatalogIndex catalog = GetCatalog();
             gameId = string.Empty;
-            string key = NormalizeKey(speakerId);
-            string key2 = NormalizeKey(fallbackSpeakerName);
-            catalog.SpeakerToGames.TryGetValue(key, out var value);
-            catalog.SpeakerToGames.TryGetValue(key2, out var value2);
+            string idKey = NormalizeKey(speakerId);
+            string nameKey = NormalizeKey(fallbackSpeakerName);
+            catalog.SpeakerToGames.TryGetValue(idKey, out var idGames);
+            catalog.SpeakerToGames.TryGetValue(nameKey, out var nameGames);
             // A game listed for both the id and the fallback name is preferred. Among several, a
             // featured game wins; otherwise list order decides. Only without any overlap is each
             // key resolved on its own, id first.
-            if (value != null && value.Count > 0 && value2 != null && value2.Count > 0)
+            if (idGames != null && idGames.Count > 0 && nameGames != null && nameGames.Count > 0)
             {
-                List<string> first = value.Intersect(value2, StringComparer.OrdinalIgnoreCase).ToList();
-                if (first.Count > 1)
+                List<string> shared = idGames.Intersect(nameGames, StringComparer.OrdinalIgnoreCase).ToList();
+                if (shared.Count > 1)
                 {
-                    gameId = first.FirstOrDefault((string y) => catalog.BySlug.TryGetValue(y, out var value3) && value3.IsFeatured) ?? first[0];
+                    gameId = shared.FirstOrDefault((string slug) => catalog.BySlug.TryGetValue(slug, out var entry) && entry.IsFeatured) ?? shared[0];
                     return true;
                 }
-                if (first.Count == 1)
+                if (shared.Count == 1)
                 {
-                    gameId = first[0];
+                    gameId = shared[0];
                     return true;
                 }
             }
-            if (TryResolveFromCandidates(key, value, out gameId))
+            if (TryResolveFromCandidates(idKey, idGames, out gameId))
             {
                 return true;
             }
-            if (TryResolveFromCandidates(key2, value2, out gameId))
+            if (TryResolveFromCandidates(nameKey, nameGames, out gameId))
             {
                 return true;
             }
@@ -507,12 +507,12 @@ namespace DictionaryCatalog
         {
             try
             {
-                byte[] b = ResourceCrypto.TryLoadEmbedded(typeof(GameLookup).Assembly, HashHelper.LookupString(5543, 124053, 25, -861100153));
-                if (b == null || b.Length == 0)
+                byte[] data = ResourceCrypto.TryLoadEmbedded(typeof(GameLookup).Assembly, HashHelper.LookupString(5543, 124053, 25, -861100153));
+                if (data == null || data.Length == 0)
                 {
                     return new CatalogIndex();
                 }
-                using MemoryStream stream = new MemoryStream(b, writable: false);
+                using MemoryStream stream = new MemoryStream(data, writable: false);
                 using GZipStream inputStream = new GZipStream(stream, CompressionMode.Decompress);
                 BundledGameKnowledgeDocument bundledGameKnowledgeDocument = JsonSerializer.Deserialize<BundledGameKnowledgeDocument>(inputStream, new JsonSerializerOptions
                 {
@@ -522,11 +522,11 @@ namespace DictionaryCatalog
                 {
                     return new CatalogIndex();
                 }
-                List<BundledGameKnowledgeEntry> list = new List<BundledGameKnowledgeEntry>(bundledGameKnowledgeDocument.Games.Count);
-                Dictionary<string, BundledGameKnowledgeEntry> dictionary = new Dictionary<string, BundledGameKnowledgeEntry>(StringComparer.OrdinalIgnoreCase);
-                Dictionary<string, List<string>> dictionary2 = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-                Dictionary<string, List<string>> dictionary3 = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-                Dictionary<string, List<string>> dictionary4 = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+                List<BundledGameKnowledgeEntry> all = new List<BundledGameKnowledgeEntry>(bundledGameKnowledgeDocument.Games.Count);
+                Dictionary<string, BundledGameKnowledgeEntry> bySlug = new Dictionary<string, BundledGameKnowledgeEntry>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, List<string>> speakerToGames = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, List<string>> tokenToGames = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, List<string>> phraseIndex = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
                 foreach (BundledGameKnowledgeEntry game in bundledGameKnowledgeDocument.Games)
                 {
                     if (string.IsNullOrWhiteSpace(game.GameId))
@@ -536,41 +536,41 @@ namespace DictionaryCatalog
                     // Trims and lowercases the id and writes it back into the entry itself. Later
                     // lookups and guide slugs therefore see the normalized id. For a repeated id,
                     // the first entry wins.
-                    string text = (game.GameId = game.GameId.Trim().ToLowerInvariant());
-                    if (dictionary.ContainsKey(text))
+                    string gameId = (game.GameId = game.GameId.Trim().ToLowerInvariant());
+                    if (bySlug.ContainsKey(gameId))
                     {
                         continue;
                     }
-                    dictionary[text] = game;
-                    list.Add(game);
+                    bySlug[gameId] = game;
+                    all.Add(game);
                     if (game.Characters != null)
                     {
-                        foreach (KeyValuePair<string, PS5Translator.Core.Pronouns.PronounCharacterProfile> item in game.Characters)
+                        foreach (KeyValuePair<string, PS5Translator.Core.Pronouns.PronounCharacterProfile> character in game.Characters)
                         {
                             // Characters with this role never enter the speaker index. They become
                             // message tokens only as single words of five or more characters that
                             // are on neither stoplist.
-                            if (string.Equals(item.Value?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(character.Value?.Role, HashHelper.LookupString(3092, 79598, 6, -132246521), StringComparison.OrdinalIgnoreCase))
                             {
-                                if (item.Key.Length >= 5 && !item.Key.Contains(' ') && !GenericIdentificationStoplist.Contains(item.Key) && !AmbiguousAnimalTokenStoplist.Contains(item.Key))
+                                if (character.Key.Length >= 5 && !character.Key.Contains(' ') && !GenericIdentificationStoplist.Contains(character.Key) && !AmbiguousAnimalTokenStoplist.Contains(character.Key))
                                 {
-                                    AddToken(dictionary3, item.Key, text);
+                                    AddToken(tokenToGames, character.Key, gameId);
                                 }
                                 continue;
                             }
                             // Every other character's name and aliases become speaker keys. The
                             // name also becomes a message token when it has at least four
                             // characters and is not on the generic stoplist.
-                            AddToken(dictionary2, item.Key, text);
-                            if (item.Key.Length >= 4 && !GenericIdentificationStoplist.Contains(item.Key))
+                            AddToken(speakerToGames, character.Key, gameId);
+                            if (character.Key.Length >= 4 && !GenericIdentificationStoplist.Contains(character.Key))
                             {
-                                AddToken(dictionary3, item.Key, text);
+                                AddToken(tokenToGames, character.Key, gameId);
                             }
-                            if (item.Value?.Aliases != null)
+                            if (character.Value?.Aliases != null)
                             {
-                                foreach (string alias in item.Value.Aliases)
+                                foreach (string alias in character.Value.Aliases)
                                 {
-                                    AddToken(dictionary2, alias, text);
+                                    AddToken(speakerToGames, alias, gameId);
                                 }
                             }
                         }
@@ -579,32 +579,32 @@ namespace DictionaryCatalog
                     {
                         foreach (string signatureToken in game.SignatureTokens)
                         {
-                            AddTermIndex(dictionary3, dictionary4, signatureToken, text);
+                            AddTermIndex(tokenToGames, phraseIndex, signatureToken, gameId);
                         }
                     }
                     if (game.CoreGlossary == null)
                     {
                         continue;
                     }
-                    foreach (GameGlossaryEntryDto item2 in game.CoreGlossary)
+                    foreach (GameGlossaryEntryDto glossaryEntry in game.CoreGlossary)
                     {
                         // Glossary sources shorter than five characters after trimming are not
                         // indexed at all.
-                        if (!string.IsNullOrWhiteSpace(item2?.Source) && item2.Source.Trim().Length >= 5)
+                        if (!string.IsNullOrWhiteSpace(glossaryEntry?.Source) && glossaryEntry.Source.Trim().Length >= 5)
                         {
-                            AddTermIndex(dictionary3, dictionary4, item2.Source, text);
+                            AddTermIndex(tokenToGames, phraseIndex, glossaryEntry.Source, gameId);
                         }
                     }
                 }
                 // Phrases used by more than three games are dropped entirely, so common wording
                 // cannot spread phrase scores widely.
-                var phraseToGames = dictionary4.Where((KeyValuePair<string, List<string>> kv) => kv.Value.Count >= 1 && kv.Value.Count <= 3).Select((KeyValuePair<string, List<string>> kv) => (kv.Key, kv.Value)).ToArray();
+                var phraseToGames = phraseIndex.Where((KeyValuePair<string, List<string>> kv) => kv.Value.Count >= 1 && kv.Value.Count <= 3).Select((KeyValuePair<string, List<string>> kv) => (kv.Key, kv.Value)).ToArray();
                 return new CatalogIndex
                 {
-                    All = list,
-                    BySlug = dictionary,
-                    SpeakerToGames = dictionary2,
-                    TokenToGames = dictionary3,
+                    All = all,
+                    BySlug = bySlug,
+                    SpeakerToGames = speakerToGames,
+                    TokenToGames = tokenToGames,
                     PhraseToGames = phraseToGames
                 };
             }
@@ -684,19 +684,19 @@ namespace DictionaryCatalog
         /// </summary>
         internal static void AddTermIndex(Dictionary<string, List<string>> tokenIndex, Dictionary<string, List<string>> phraseIndex, string rawTerm, string gameId)
         {
-            string text = NormalizePhrase(rawTerm);
-            if (text.Length < 4 || GenericIdentificationStoplist.Contains(text))
+            string term = NormalizePhrase(rawTerm);
+            if (term.Length < 4 || GenericIdentificationStoplist.Contains(term))
             {
                 return;
             }
-            if (!text.Contains(' ') && !text.Contains('\''))
+            if (!term.Contains(' ') && !term.Contains('\''))
             {
-                AddToken(tokenIndex, text, gameId);
+                AddToken(tokenIndex, term, gameId);
                 return;
             }
-            if (text.Length >= 5)
+            if (term.Length >= 5)
             {
-                AddToken(phraseIndex, text, gameId);
+                AddToken(phraseIndex, term, gameId);
             }
         }
     }
