@@ -587,7 +587,7 @@ public sealed class MenuGuard {
 			int num = 240;
 			// The warp target is 240 pixels wide, with a height of 240 * aspect ratio clamped to
 			// 320–520. Aspect 2.0 gives 480, 1.0 gives 320 and 2.5 gives 520.
-			int num2 = Math.Clamp((int)Math.Round((double)num * (double)detection.AspectRatio), 320, 520);
+			int num2 = Math.Clamp((int)Math.Round(num * detection.AspectRatio), 320, 520);
 			byte[] empty = Array.Empty<byte>();
 			if (!SubtitleRegionDetector.WarpFrameToBuffer(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, detection.ScreenQuad, num, num2, ref empty, out Homography _))
 			{
@@ -749,8 +749,8 @@ public sealed class MenuGuard {
 				continue;
 			}
 			PixelRect bounds = ocrLine.Bounds;
-			double top = (double)bounds.Y / (double)height;
-			double centerX = ((double)bounds.X + (double)bounds.Width * 0.5) / (double)width;
+			double top = (double)bounds.Y / height;
+			double centerX = (bounds.X + bounds.Width * 0.5) / width;
 			// A line whose top is in the bottom 24%, with its center between 16% and 84% of the
 			// width, is ignored entirely.
 			if (top >= 0.76 && centerX >= 0.16 && centerX <= 0.84)
@@ -765,7 +765,7 @@ public sealed class MenuGuard {
 			// Counter values add only their pixel center, never vocabulary.
 			if (IsCounterValue(text))
 			{
-				counterCenters.Add((double)bounds.X + (double)bounds.Width * 0.5);
+				counterCenters.Add(bounds.X + bounds.Width * 0.5);
 				continue;
 			}
 			int wordCount = CountWords(text);
@@ -803,7 +803,7 @@ public sealed class MenuGuard {
 		}
 		foreach (string word in menuWords)
 		{
-			if (IsStatLabel(word) && LargestCluster(counterCenters, (double)width * 0.07) >= 3)
+			if (IsStatLabel(word) && LargestCluster(counterCenters, width * 0.07) >= 3)
 			{
 				return true;
 			}
@@ -830,13 +830,13 @@ public sealed class MenuGuard {
 			OcrLine ocrLine = lines[i];
 			string text = ocrLine.Text?.Trim() ?? string.Empty;
 			PixelRect bounds = ocrLine.Bounds;
-			double top = (double)bounds.Y / (double)height;
+			double top = (double)bounds.Y / height;
 			if (text.Length < 2)
 			{
 				continue;
 			}
-			double left = (double)bounds.X / (double)width;
-			double right = (double)(bounds.X + bounds.Width) / (double)width;
+			double left = (double)bounds.X / width;
+			double right = (double)(bounds.X + bounds.Width) / width;
 			string key = ScreenTextTranslator.NormalizeKey(text);
 			// Prompts are read only from the bottom corners or the bottom edge. A corner line
 			// starts at 72% of the height or lower and lies in the outer 32% of the width. An edge
@@ -860,7 +860,7 @@ public sealed class MenuGuard {
 			{
 				leftCornerLines++;
 			}
-			double centerX = ((double)bounds.X + (double)bounds.Width * 0.5) / (double)width;
+			double centerX = (bounds.X + bounds.Width * 0.5) / width;
 			// Body counts use only lines whose top lies between 8% and 84% of the height.
 			if (top < 0.08 || top > 0.84)
 			{
