@@ -371,26 +371,24 @@ public sealed class MenuGuard {
 		{
 			return false;
 		}
-		FrameSnapshot result;
+		FrameSnapshot frame;
 		if (liveFullFrame != null && !liveFullFrame.PreCroppedRoi.HasValue && liveFullFrame.Width >= 160 && liveFullFrame.Height >= 120)
 		{
-			result = liveFullFrame;
+			frame = liveFullFrame;
 		}
 		else
 		{
-			FrameSnapshot frameSnapshot = await TryCaptureFrameAsync(captureHost, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			result = frameSnapshot;
+			frame = await TryCaptureFrameAsync(captureHost, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
-		FrameSnapshot frameSnapshot2 = result;
-		if (frameSnapshot2 == null || frameSnapshot2.PreCroppedRoi.HasValue || frameSnapshot2.Width < 160 || frameSnapshot2.Height < 120)
+		if (frame == null || frame.PreCroppedRoi.HasValue || frame.Width < 160 || frame.Height < 120)
 		{
 			return false;
 		}
 		// Refreshes the activity counts and motion state that the gates below read.
-		AnalyzePixels(frameSnapshot2.BgraPixels, frameSnapshot2.Width, frameSnapshot2.Height, frameSnapshot2.Stride, frameSnapshot2.SequenceId, now);
+		AnalyzePixels(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, frame.SequenceId, now);
 		// A usable live frame already went through the detector above, so the detector runs again
 		// only on a captured frame.
-		if (!ReferenceEquals(frameSnapshot2, liveFullFrame) && await ConfirmDetectorAsync(frameSnapshot2, recognitionHost, promptPreset, now, trackNegatives: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
+		if (!ReferenceEquals(frame, liveFullFrame) && await ConfirmDetectorAsync(frame, recognitionHost, promptPreset, now, trackNegatives: true, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
 		{
 			LockGuard(GuardLockKind.DetectorMode, _hasMotionSample, now);
 			return true;
@@ -414,7 +412,7 @@ public sealed class MenuGuard {
 		{
 			return false;
 		}
-		GuardLockKind lockKind = await RecognizeGuardLockAsync(frameSnapshot2, recognitionHost, promptPreset, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		GuardLockKind lockKind = await RecognizeGuardLockAsync(frame, recognitionHost, promptPreset, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		if (lockKind != GuardLockKind.None)
 		{
 			LockGuard(lockKind, _hasMotionSample, now);
@@ -486,17 +484,14 @@ public sealed class MenuGuard {
 	{
 		try
 		{
-			ValueTuple<byte[], int, int, int> valueTuple = PrepareOcrFrame(frame);
-			byte[] item = valueTuple.Item1;
-			int item2 = valueTuple.Item2;
-			int item3 = valueTuple.Item3;
+			var (pixels, width, height, stride) = PrepareOcrFrame(frame);
 			// OCR is skipped below 64 x 48 after preparation. Any failure reads as no menu.
-			if (item2 < 64 || item3 < 48)
+			if (width < 64 || height < 48)
 			{
 				return GuardLockKind.None;
 			}
-			OcrResult result = await recognitionHost.RecognizeText(item, item2, item3, valueTuple.Item4, BuildPrompt(promptPreset), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			return ClassifyMenuLayout(result.Lines, item2, item3);
+			OcrResult result = await recognitionHost.RecognizeText(pixels, width, height, stride, BuildPrompt(promptPreset), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			return ClassifyMenuLayout(result.Lines, width, height);
 		}
 		catch (OperationCanceledException)
 		{
