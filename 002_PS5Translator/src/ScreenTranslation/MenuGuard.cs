@@ -181,15 +181,15 @@ public sealed class MenuGuard {
 	{
 		// Only these characters split tokens, so '?', '!' and ':' stay attached to the word they
 		// follow.
-		string[] array = (visionText ?? string.Empty).Split(new char[12]
+		string[] tokens = (visionText ?? string.Empty).Split(new char[12]
 		{
 			' ', '\r', '\n', '\t', ',', '.', ';', '"', '“', '”',
 			'(', ')'
 		}, StringSplitOptions.RemoveEmptyEntries);
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < tokens.Length; i++)
 		{
-			string text = array[i];
-			if (ConversationalDialogueTokens.Contains(text))
+			string token = tokens[i];
+			if (ConversationalDialogueTokens.Contains(token))
 			{
 				return true;
 			}
@@ -522,41 +522,41 @@ public sealed class MenuGuard {
 
 	private static ValueTuple<byte[], int, int, int> PrepareOcrFrame(FrameSnapshot frame)
 	{
-		int num = frame.Width;
-		int num2 = frame.Height;
-		int num3 = ((frame.Stride > 0) ? frame.Stride : (num * 4));
+		int width = frame.Width;
+		int height = frame.Height;
+		int stride = ((frame.Stride > 0) ? frame.Stride : (width * 4));
 		byte[] bgraPixels = frame.BgraPixels;
 		// Tightly packed frames narrower than 2200 pixels go to OCR as they are, without a copy.
-		if (bgraPixels.Length >= num3 * num2 && num < 2200 && num3 == num * 4)
+		if (bgraPixels.Length >= stride * height && width < 2200 && stride == width * 4)
 		{
-			return new ValueTuple<byte[], int, int, int>(bgraPixels, num, num2, num3);
+			return new ValueTuple<byte[], int, int, int>(bgraPixels, width, height, stride);
 		}
 		// Wider frames are halved in both directions. For example, 3840 x 2160 becomes 1920 x 1080
 		// with a stride of 7680.
-		int num4 = ((num < 2200) ? 1 : 2);
-		int num5 = Math.Max(64, num / num4);
-		int num6 = Math.Max(48, num2 / num4);
-		int num7 = num5 * 4;
-		byte[] array = new byte[num7 * num6];
-		if (num4 == 1)
+		int scale = ((width < 2200) ? 1 : 2);
+		int outWidth = Math.Max(64, width / scale);
+		int outHeight = Math.Max(48, height / scale);
+		int outStride = outWidth * 4;
+		byte[] pixels = new byte[outStride * outHeight];
+		if (scale == 1)
 		{
 			// Copies width * 4 bytes from each source row, dropping any stride padding. Rows that
 			// would read past the buffer stay zero.
-			for (int i = 0; i < num6; i++)
+			for (int i = 0; i < outHeight; i++)
 			{
-				int num8 = i * num3;
-				if (num8 + num7 <= bgraPixels.Length)
+				int sourceOffset = i * stride;
+				if (sourceOffset + outStride <= bgraPixels.Length)
 				{
-					Buffer.BlockCopy(bgraPixels, num8, array, i * num7, num7);
+					Buffer.BlockCopy(bgraPixels, sourceOffset, pixels, i * outStride, outStride);
 				}
 			}
-			return new ValueTuple<byte[], int, int, int>(array, num5, num6, num7);
+			return new ValueTuple<byte[], int, int, int>(pixels, outWidth, outHeight, outStride);
 		}
-		for (int row = 0; row < num6; row++)
+		for (int row = 0; row < outHeight; row++)
 		{
-			int sourceRow = (row * 2) * num3;
-			int targetRow = row * num7;
-			for (int column = 0; column < num5; column++)
+			int sourceRow = (row * 2) * stride;
+			int targetRow = row * outStride;
+			for (int column = 0; column < outWidth; column++)
 			{
 				// Takes every second pixel of every second row, 8 bytes apart in the source. Alpha
 				// is forced to 255.
@@ -566,29 +566,29 @@ public sealed class MenuGuard {
 				{
 					break;
 				}
-				array[target] = bgraPixels[source];
-				array[target + 1] = bgraPixels[source + 1];
-				array[target + 2] = bgraPixels[source + 2];
-				array[target + 3] = 255;
+				pixels[target] = bgraPixels[source];
+				pixels[target + 1] = bgraPixels[source + 1];
+				pixels[target + 2] = bgraPixels[source + 2];
+				pixels[target + 3] = 255;
 			}
 		}
-		return new ValueTuple<byte[], int, int, int>(array, num5, num6, num7);
+		return new ValueTuple<byte[], int, int, int>(pixels, outWidth, outHeight, outStride);
 	}
 
 	private static async Task<bool> ConfirmOcrMenuAsync(FrameSnapshot frame, DetectionResult detection, IOcrEngine recognitionHost, string promptPreset, CancellationToken cancellationToken)
 	{
 		try
 		{
-			int num = 240;
+			int warpWidth = 240;
 			// The warp target is 240 pixels wide, with a height of 240 * aspect ratio clamped to
 			// 320–520. Aspect 2.0 gives 480, 1.0 gives 320 and 2.5 gives 520.
-			int num2 = Math.Clamp((int)Math.Round(num * detection.AspectRatio), 320, 520);
-			byte[] empty = Array.Empty<byte>();
-			if (!SubtitleRegionDetector.WarpFrameToBuffer(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, detection.ScreenQuad, num, num2, ref empty, out Homography _))
+			int warpHeight = Math.Clamp((int)Math.Round(warpWidth * detection.AspectRatio), 320, 520);
+			byte[] warped = Array.Empty<byte>();
+			if (!SubtitleRegionDetector.WarpFrameToBuffer(frame.BgraPixels, frame.Width, frame.Height, frame.Stride, detection.ScreenQuad, warpWidth, warpHeight, ref warped, out Homography _))
 			{
 				return false;
 			}
-			OcrResult result = await recognitionHost.RecognizeText(empty, num, num2, num * 4, BuildPrompt(promptPreset), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			OcrResult result = await recognitionHost.RecognizeText(warped, warpWidth, warpHeight, warpWidth * 4, BuildPrompt(promptPreset), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			// At least two lines with two or more letters each confirm a menu.
 			return CountLongTextLines(result.Lines) >= 2;
 		}
@@ -608,7 +608,7 @@ public sealed class MenuGuard {
 		{
 			return 0;
 		}
-		int num = 0;
+		int count = 0;
 		for (int i = 0; i < lines.Count; i++)
 		{
 			string text = lines[i].Text?.Trim() ?? string.Empty;
@@ -616,21 +616,21 @@ public sealed class MenuGuard {
 			// not.
 			if (text.Length >= 2)
 			{
-				int num2 = 0;
+				int letters = 0;
 				for (int j = 0; j < text.Length; j++)
 				{
 					if (char.IsLetter(text[j]))
 					{
-						num2++;
+						letters++;
 					}
 				}
-				if (num2 >= 2)
+				if (letters >= 2)
 				{
-					num++;
+					count++;
 				}
 			}
 		}
-		return num;
+		return count;
 	}
 
 	private bool IsRecentNegativeQuad(NormalizedQuad screenQuad, DateTimeOffset now)
@@ -663,13 +663,13 @@ public sealed class MenuGuard {
 	{
 		// Compares corner averages per axis, which is a box test rather than a distance. At 0.08,
 		// centers (0.50, 0.30) and (0.56, 0.37) match, but (0.50, 0.30) and (0.59, 0.30) do not.
-		double num = (left.X0 + left.X1 + left.X2 + left.X3) * 0.25;
-		double num2 = (left.Y0 + left.Y1 + left.Y2 + left.Y3) * 0.25;
-		double num3 = (right.X0 + right.X1 + right.X2 + right.X3) * 0.25;
-		double num4 = (right.Y0 + right.Y1 + right.Y2 + right.Y3) * 0.25;
-		if (Math.Abs(num - num3) <= tolerance)
+		double leftX = (left.X0 + left.X1 + left.X2 + left.X3) * 0.25;
+		double leftY = (left.Y0 + left.Y1 + left.Y2 + left.Y3) * 0.25;
+		double rightX = (right.X0 + right.X1 + right.X2 + right.X3) * 0.25;
+		double rightY = (right.Y0 + right.Y1 + right.Y2 + right.Y3) * 0.25;
+		if (Math.Abs(leftX - rightX) <= tolerance)
 		{
-			return Math.Abs(num2 - num4) <= tolerance;
+			return Math.Abs(leftY - rightY) <= tolerance;
 		}
 		return false;
 	}
@@ -928,16 +928,16 @@ public sealed class MenuGuard {
 	private static void CollectPromptMatches(OcrLine line, string normalised, string prefix, HashSet<string> bookActions, HashSet<string> inspectActions, HashSet<string> documentActions, HashSet<string> phoneFooterActions)
 	{
 		AddPromptMatch(prefix, bookActions, inspectActions, documentActions, phoneFooterActions);
-		string[] array = normalised.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-		if (array.Length >= 2 && array.Length <= 5)
+		string[] tokens = normalised.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+		if (tokens.Length >= 2 && tokens.Length <= 5)
 		{
 			// Also tries the text with its first word, its last word, or both removed, so one
 			// extra word at an end does not block a match.
-			AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', array[..^1])), bookActions, inspectActions, documentActions, phoneFooterActions);
-			AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', array[1..])), bookActions, inspectActions, documentActions, phoneFooterActions);
-			if (array.Length >= 3)
+			AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', tokens[..^1])), bookActions, inspectActions, documentActions, phoneFooterActions);
+			AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', tokens[1..])), bookActions, inspectActions, documentActions, phoneFooterActions);
+			if (tokens.Length >= 3)
 			{
-				AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', array[1..^1])), bookActions, inspectActions, documentActions, phoneFooterActions);
+				AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', tokens[1..^1])), bookActions, inspectActions, documentActions, phoneFooterActions);
 			}
 		}
 		IReadOnlyList<OcrWord> words = line.Words;
@@ -947,32 +947,32 @@ public sealed class MenuGuard {
 		}
 		// A gap of at least max(14, 1.15 x line height) pixels starts a new word group. A
 		// 20-pixel-high line splits at gaps of 23 pixels.
-		int num2 = Math.Max(14, (int)(line.Bounds.Height * 1.15));
-		int num3 = 0;
+		int gapThreshold = Math.Max(14, (int)(line.Bounds.Height * 1.15));
+		int start = 0;
 		// The loop runs up to words.Count so that the last group is also processed.
 		for (int j = 1; j <= words.Count; j++)
 		{
-			if (j != words.Count && words[j].Bounds.X - (words[j - 1].Bounds.X + words[j - 1].Bounds.Width) < num2)
+			if (j != words.Count && words[j].Bounds.X - (words[j - 1].Bounds.X + words[j - 1].Bounds.Width) < gapThreshold)
 			{
 				continue;
 			}
-			int num5 = j - num3;
-			if (num5 >= 1 && num5 <= 4)
+			int count = j - start;
+			if (count >= 1 && count <= 4)
 			{
-				string text = string.Join(' ', from w in words.Skip(num3).Take(num5)
+				string text = string.Join(' ', from w in words.Skip(start).Take(count)
 					select w.Text);
 				AddPromptMatch(ScreenTextTranslator.NormalizeKey(text), bookActions, inspectActions, documentActions, phoneFooterActions);
-				if (num5 >= 2)
+				if (count >= 2)
 				{
-					string[] array2 = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-					if (array2.Length >= 2)
+					string[] groupTokens = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+					if (groupTokens.Length >= 2)
 					{
-						AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', array2[1..])), bookActions, inspectActions, documentActions, phoneFooterActions);
-						AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', array2[..^1])), bookActions, inspectActions, documentActions, phoneFooterActions);
+						AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', groupTokens[1..])), bookActions, inspectActions, documentActions, phoneFooterActions);
+						AddPromptMatch(ScreenTextTranslator.NormalizeKey(string.Join(' ', groupTokens[..^1])), bookActions, inspectActions, documentActions, phoneFooterActions);
 					}
 				}
 			}
-			num3 = j;
+			start = j;
 		}
 	}
 
@@ -1010,14 +1010,14 @@ public sealed class MenuGuard {
 		{
 			menuWords.Add(match);
 		}
-		string[] array = normalised.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-		if (array.Length >= 2 && array.Length <= 5)
+		string[] tokens = normalised.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+		if (tokens.Length >= 2 && tokens.Length <= 5)
 		{
-			if (TryMatchMenuVocabulary(ScreenTextTranslator.NormalizeKey(string.Join(' ', array[1..])), out match))
+			if (TryMatchMenuVocabulary(ScreenTextTranslator.NormalizeKey(string.Join(' ', tokens[1..])), out match))
 			{
 				menuWords.Add(match);
 			}
-			if (TryMatchMenuVocabulary(ScreenTextTranslator.NormalizeKey(string.Join(' ', array[..^1])), out match))
+			if (TryMatchMenuVocabulary(ScreenTextTranslator.NormalizeKey(string.Join(' ', tokens[..^1])), out match))
 			{
 				menuWords.Add(match);
 			}
@@ -1045,12 +1045,12 @@ public sealed class MenuGuard {
 		}
 		// This per-token fallback runs only when the word-group pass did not. It also needs 2–6
 		// tokens and no lowercase letters.
-		int num = array.Length;
-		if (num >= 2 && num <= 6 && !normalised.Any(char.IsLower))
+		int tokenCount = tokens.Length;
+		if (tokenCount >= 2 && tokenCount <= 6 && !normalised.Any(char.IsLower))
 		{
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < tokens.Length; i++)
 			{
-				if (TryMatchMenuVocabulary(ScreenTextTranslator.NormalizeKey(array[i]), out match))
+				if (TryMatchMenuVocabulary(ScreenTextTranslator.NormalizeKey(tokens[i]), out match))
 				{
 					menuWords.Add(match);
 				}
@@ -1121,25 +1121,25 @@ public sealed class MenuGuard {
 
 	private static int LargestCluster(List<double> centers, double tolerance)
 	{
-		int num = 0;
+		int largest = 0;
 		for (int i = 0; i < centers.Count; i++)
 		{
-			int num2 = 0;
-			double num3 = centers[i];
+			int count = 0;
+			double center = centers[i];
 			// Each center counts itself, so any non-empty list gives at least 1.
 			for (int j = 0; j < centers.Count; j++)
 			{
-				if (Math.Abs(centers[j] - num3) <= tolerance)
+				if (Math.Abs(centers[j] - center) <= tolerance)
 				{
-					num2++;
+					count++;
 				}
 			}
-			if (num2 > num)
+			if (count > largest)
 			{
-				num = num2;
+				largest = count;
 			}
 		}
-		return num;
+		return largest;
 	}
 
 	private static bool IsCounterValue(string value)
@@ -1162,13 +1162,13 @@ public sealed class MenuGuard {
 		{
 			return true;
 		}
-		int num = 0;
+		int digits = 0;
 		for (int i = 0; i < text.Length; i++)
 		{
 			char c = text[i];
 			if (char.IsDigit(c))
 			{
-				num++;
+				digits++;
 				continue;
 			}
 			switch (c)
@@ -1184,19 +1184,19 @@ public sealed class MenuGuard {
 		}
 		// Allows one to four digits plus %, +, -, . or /. "+12%" and "3/10" pass, while "12345"
 		// and "1,000" do not.
-		if (num < 1)
+		if (digits < 1)
 		{
 			return false;
 		}
-		return num <= 4;
+		return digits <= 4;
 	}
 
 	private MenuGuardTransition AnalyzePixels(byte[] bgraPixels, int width, int height, int stride, ulong sequenceId, DateTimeOffset now)
 	{
-		int num = ((stride > 0) ? stride : (width * 4));
+		int rowStride = ((stride > 0) ? stride : (width * 4));
 		// A buffer shorter than height * stride is ignored without touching any state, including
 		// the sample time.
-		if (bgraPixels.Length < height * num)
+		if (bgraPixels.Length < height * rowStride)
 		{
 			return MenuGuardTransition.None;
 		}
@@ -1207,20 +1207,20 @@ public sealed class MenuGuard {
 			_lastSampleTime = now;
 			return MenuGuardTransition.None;
 		}
-		SceneStabilityTracker.ComputeLumaGradients(bgraPixels, width, height, num, _cellLuma, _cellGradient, _cellEdges);
+		SceneStabilityTracker.ComputeLumaGradients(bgraPixels, width, height, rowStride, _cellLuma, _cellGradient, _cellEdges);
 		_lastSampleTime = now;
-		int num2 = CountTopActivity();
-		int num3 = CountFooterActivity();
-		_topActivity = num2;
-		_footerActivity = num3;
+		int topActivity = CountTopActivity();
+		int footerActivity = CountFooterActivity();
+		_topActivity = topActivity;
+		_footerActivity = footerActivity;
 		if (_isLocked)
 		{
 			// ShouldUnlock must run before StoreBaseline. Its motion count compares the current
 			// cells with the previous sample, which StoreBaseline overwrites.
-			bool num4 = ShouldUnlock(bgraPixels, width, height, num);
+			bool unlock = ShouldUnlock(bgraPixels, width, height, rowStride);
 			StoreBaseline(sequenceId, now);
 			_hasBaseline = true;
-			if (num4)
+			if (unlock)
 			{
 				ResetLock();
 				return MenuGuardTransition.Close;
@@ -1234,7 +1234,7 @@ public sealed class MenuGuard {
 		{
 			// The same ordering applies here. UpdateMenuCandidate reads _previousLuma and
 			// _previousGradient, so the baseline is replaced only after it runs.
-			UpdateMenuCandidate(num2);
+			UpdateMenuCandidate(topActivity);
 			_hasMotionSample = true;
 			StoreBaseline(sequenceId, now);
 		}
@@ -1244,7 +1244,7 @@ public sealed class MenuGuard {
 			// candidate then comes from activity alone: 4 active top cells or 2 active footer
 			// cells, the same floor ConfirmMenuAsync uses without a motion sample.
 			Array.Fill(_stableCells, true);
-			_menuCandidate = num2 >= 4 || num3 >= 2;
+			_menuCandidate = topActivity >= 4 || footerActivity >= 2;
 			_hasMotionSample = false;
 			StoreBaseline(sequenceId, now);
 			_hasBaseline = true;
@@ -1306,29 +1306,29 @@ public sealed class MenuGuard {
 		// some footer cell was flagged. Otherwise the text-anchored rules decide.
 		if (_lockedActiveTopCount >= 2)
 		{
-			int num = 0;
-			int num2 = 0;
+			int flaggedCells = 0;
+			int changedCells = 0;
 			for (int i = 96; i < 144; i++)
 			{
 				if (!_lockedFooterCells[i])
 				{
 					continue;
 				}
-				num++;
+				flaggedCells++;
 				// A footer cell counts as changed when luma moved by 10 or more or gradient by 4
 				// or more. It also counts when a cell that had 2 or more edges now has none.
-				bool num3 = MathF.Abs(_cellLuma[i] - _lockedLuma[i]) >= 10f || MathF.Abs(_cellGradient[i] - _lockedGradient[i]) >= 4f;
-				bool num4 = _lockedFooterEdges[i] >= 2 && _cellEdges[i] == 0;
-				if (num3 || num4)
+				bool valueChanged = MathF.Abs(_cellLuma[i] - _lockedLuma[i]) >= 10f || MathF.Abs(_cellGradient[i] - _lockedGradient[i]) >= 4f;
+				bool edgesLost = _lockedFooterEdges[i] >= 2 && _cellEdges[i] == 0;
+				if (valueChanged || edgesLost)
 				{
-					num2++;
+					changedCells++;
 				}
 			}
-			if (num > 0)
+			if (flaggedCells > 0)
 			{
 				// Half the flagged footer cells changing is enough to unlock. With 20 flagged
 				// cells, 10 changed cells unlock.
-				if (num2 * 100 >= num * 50)
+				if (changedCells * 100 >= flaggedCells * 50)
 				{
 					return true;
 				}
@@ -1336,7 +1336,7 @@ public sealed class MenuGuard {
 				{
 					return true;
 				}
-				if (motionRows > 0 && localRows * 100 >= motionRows * 72 && num2 * 100 >= num * 35)
+				if (motionRows > 0 && localRows * 100 >= motionRows * 72 && changedCells * 100 >= flaggedCells * 35)
 				{
 					return true;
 				}
@@ -1358,23 +1358,23 @@ public sealed class MenuGuard {
 		// kind alone.
 		if (_lockedEdgeActivity >= 3)
 		{
-			int num = 0;
-			int num2 = 0;
+			int snapshotCells = 0;
+			int changedCells = 0;
 			for (int i = 0; i < 96; i++)
 			{
 				if (!_lockedTopCells[i])
 				{
 					continue;
 				}
-				num++;
+				snapshotCells++;
 				if (MathF.Abs(_cellLuma[i] - _lockedLuma[i]) >= 12f || MathF.Abs(_cellGradient[i] - _lockedGradient[i]) >= 4.5f || (_lockedTopEdges[i] >= 2 && _cellEdges[i] == 0))
 				{
-					num2++;
+					changedCells++;
 				}
 			}
 			// Needs at least 3 snapshot cells, with 55% or more of them changed. For example, 6 of
 			// 10 unlocks and 5 of 10 does not.
-			if (num >= 3 && num2 * 100 >= num * 55)
+			if (snapshotCells >= 3 && changedCells * 100 >= snapshotCells * 55)
 			{
 				return true;
 			}
@@ -1415,33 +1415,33 @@ public sealed class MenuGuard {
 
 	private int CountTopActivity()
 	{
-		int num = 0;
+		int count = 0;
 		for (int i = 0; i < 96; i++)
 		{
 			if (_cellEdges[i] >= 2 || _cellGradient[i] >= 6f)
 			{
-				num++;
+				count++;
 			}
 		}
-		return num;
+		return count;
 	}
 
 	private int CountFooterActivity()
 	{
-		int num = 0;
+		int count = 0;
 		for (int i = 6; i < 9; i++)
 		{
-			int num2 = i * 16;
+			int rowStart = i * 16;
 			for (int j = 0; j < 16; j++)
 			{
 				// Only the outer columns 0–4 and 11–15 of the footer rows count, at most 30 cells.
-				if ((j <= 4 || j >= 11) && (_cellEdges[num2 + j] >= 2 || _cellGradient[num2 + j] >= 5f))
+				if ((j <= 4 || j >= 11) && (_cellEdges[rowStart + j] >= 2 || _cellGradient[rowStart + j] >= 5f))
 				{
-					num++;
+					count++;
 				}
 			}
 		}
-		return num;
+		return count;
 	}
 
 	private void UpdateMenuCandidate(int topActivity)
@@ -1610,17 +1610,17 @@ public sealed class MenuGuard {
 
 	private bool MatchesNegativeScene()
 	{
-		int num = 0;
+		int matchingCells = 0;
 		for (int i = 0; i < 96; i++)
 		{
 			if (MathF.Abs(_cellLuma[i] - _negativeSceneLuma[i]) <= 4.5f)
 			{
-				num++;
+				matchingCells++;
 			}
 		}
 		// At least 81 of the 96 top cells must be within 4.5 luma of the recorded scene. 81 * 100
 		// = 8100 passes 8064, while 80 * 100 = 8000 does not.
-		return num * 100 >= 8064;
+		return matchingCells * 100 >= 8064;
 	}
 
 	private void StoreBaseline(ulong sequenceId, DateTimeOffset now)
