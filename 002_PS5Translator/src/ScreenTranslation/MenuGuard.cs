@@ -520,7 +520,7 @@ public sealed class MenuGuard {
 		return HashHelper.LookupString(3983, 100809, 12, -1085911113);
 	}
 
-	private static ValueTuple<byte[], int, int, int> PrepareOcrFrame(FrameSnapshot frame)
+	private static (byte[] Pixels, int Width, int Height, int Stride) PrepareOcrFrame(FrameSnapshot frame)
 	{
 		int width = frame.Width;
 		int height = frame.Height;
@@ -529,7 +529,7 @@ public sealed class MenuGuard {
 		// Tightly packed frames narrower than 2200 pixels go to OCR as they are, without a copy.
 		if (bgraPixels.Length >= stride * height && width < 2200 && stride == width * 4)
 		{
-			return new ValueTuple<byte[], int, int, int>(bgraPixels, width, height, stride);
+			return (bgraPixels, width, height, stride);
 		}
 		// Wider frames are halved in both directions. For example, 3840 x 2160 becomes 1920 x 1080
 		// with a stride of 7680.
@@ -550,7 +550,7 @@ public sealed class MenuGuard {
 					Buffer.BlockCopy(bgraPixels, sourceOffset, pixels, i * outStride, outStride);
 				}
 			}
-			return new ValueTuple<byte[], int, int, int>(pixels, outWidth, outHeight, outStride);
+			return (pixels, outWidth, outHeight, outStride);
 		}
 		for (int row = 0; row < outHeight; row++)
 		{
@@ -572,7 +572,7 @@ public sealed class MenuGuard {
 				pixels[target + 3] = 255;
 			}
 		}
-		return new ValueTuple<byte[], int, int, int>(pixels, outWidth, outHeight, outStride);
+		return (pixels, outWidth, outHeight, outStride);
 	}
 
 	private static async Task<bool> ConfirmOcrMenuAsync(FrameSnapshot frame, DetectionResult detection, IOcrEngine recognitionHost, string promptPreset, CancellationToken cancellationToken)
