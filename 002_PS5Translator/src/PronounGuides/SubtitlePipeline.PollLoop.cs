@@ -26,7 +26,7 @@ namespace PronounGuides
       this.stableSince = new DateTimeOffset?();
       if (this.HasInFlightSlots())
         this.CancelInFlightSlots();
-      Interlocked.Exchange<FrameSnapshot>(ref this.lastFrame, (FrameSnapshot) null);
+      Interlocked.Exchange(ref this.lastFrame, null);
       this.glossaryCache.Clear();
       this.pendingTexts.Clear();
       this.shortDeduper.Reset();
@@ -57,7 +57,7 @@ namespace PronounGuides
     /// Order matters: local listeners and the log see the subtitle before the awaited network
     /// broadcast, so a slow or cancelled broadcast cannot hold them back.
     /// </summary>
-    private async Task ProcessSubtitleAsync(StableSubtitleEvent sourceEvent, TranslationResult translation, bool isInterim, SubtitlePipeline.PacingMeasurement timing, CancellationToken token)
+    private async Task ProcessSubtitleAsync(StableSubtitleEvent sourceEvent, TranslationResult translation, bool isInterim, PacingMeasurement timing, CancellationToken token)
     {
       (string speaker, string line) = SubtitlePipeline.SplitSpeakerLine(translation.TranslatedText, sourceEvent.Text);
       if (this.IsSplitHeaderTextActive && !string.IsNullOrWhiteSpace(speaker))
@@ -91,7 +91,7 @@ namespace PronounGuides
           {
             // Dropping the buffered frame while paused keeps a stale frame from being replayed on
             // resume.
-            Interlocked.Exchange<FrameSnapshot>(ref this.lastFrame, (FrameSnapshot) null);
+            Interlocked.Exchange(ref this.lastFrame, null);
           }
           else
           {
@@ -119,7 +119,7 @@ namespace PronounGuides
                   this.ReleaseResources();
                 if (this.menuDetector.IsMenuLocked)
                 {
-                  transition = await this.menuDetector.EvaluateLiveFrameAsync((FrameSnapshot) null, this.frameSource, this.ocrEngine, this.Options.OcrLanguageTag, now, token);
+                  transition = await this.menuDetector.EvaluateLiveFrameAsync(null, this.frameSource, this.ocrEngine, this.Options.OcrLanguageTag, now, token);
                   // A Close transition from either menu check releases resources.
                   if (transition == MenuGuardTransition.Close)
                     this.ReleaseResources();
@@ -132,7 +132,7 @@ namespace PronounGuides
               {
                 // The buffered frame is replayed only in split-header or typewriter modes and only
                 // once now reaches lastBoxAt; the exchange takes it, so it is processed once.
-                FrameSnapshot pendingFrame = !this.IsSplitHeaderTextActive && !this.IsTypewriterRpgActive || !(now >= this.lastBoxAt) ? (FrameSnapshot) null : Interlocked.Exchange<FrameSnapshot>(ref this.lastFrame, (FrameSnapshot) null);
+                FrameSnapshot pendingFrame = !this.IsSplitHeaderTextActive && !this.IsTypewriterRpgActive || !(now >= this.lastBoxAt) ? null : Interlocked.Exchange(ref this.lastFrame, null);
                 if (pendingFrame != null)
                 {
                   await this.ProcessFrameAsync(pendingFrame, token);
@@ -146,13 +146,13 @@ namespace PronounGuides
                 if (!this.IsTypewriterRpgActive)
                 {
                   StableSubtitleEvent stableEvent;
-                  if ((object) (stableEvent = this.stabilizer.EmitIfStable(now)) != null)
+                  if ((stableEvent = this.stabilizer.EmitIfStable(now)) is not null)
                   {
                     // The accumulated hold time is handed to this event and zeroed, so it is never
                     // counted twice.
-                    SubtitlePipeline.PacingMeasurement timing = new SubtitlePipeline.PacingMeasurement(this.holdSeconds, 0.0, 0);
+                    PacingMeasurement timing = new PacingMeasurement(this.holdSeconds, 0.0, 0);
                     this.holdSeconds = 0.0;
-                    await this.PublishEventAsync(stableEvent, now, timing, token, (FrameSnapshot) null);
+                    await this.PublishEventAsync(stableEvent, now, timing, token, null);
                   }
                 }
               }
@@ -164,11 +164,11 @@ namespace PronounGuides
               // A fresh timestamp, because the awaits above may have taken time.
               DateTimeOffset utcNow = DateTimeOffset.UtcNow;
               StableSubtitleEvent pacedEvent;
-              if ((object) (pacedEvent = this.typewriterStabilizer.TryFlush(utcNow)) != null)
+              if ((pacedEvent = this.typewriterStabilizer.TryFlush(utcNow)) is not null)
               {
-                SubtitlePipeline.PacingMeasurement timing = new SubtitlePipeline.PacingMeasurement(this.holdSeconds, 0.0, 0);
+                PacingMeasurement timing = new PacingMeasurement(this.holdSeconds, 0.0, 0);
                 this.holdSeconds = 0.0;
-                await this.PublishEventAsync(pacedEvent, utcNow, timing, token, (FrameSnapshot) null);
+                await this.PublishEventAsync(pacedEvent, utcNow, timing, token, null);
               }
             }
           }
