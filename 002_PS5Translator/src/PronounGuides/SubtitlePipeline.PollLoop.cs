@@ -139,8 +139,7 @@ namespace PronounGuides
                 }
                 else
                 {
-                  DateTimeOffset? stableSince = this.stableSince;
-                  if (stableSince.HasValue)
+                  if (this.stableSince.HasValue)
                     await this.ExpirePacingAsync(now, token);
                 }
                 if (!this.IsTypewriterRpgActive)
