@@ -110,10 +110,10 @@ namespace App.LiveSession
 
         public void ScheduleStartupCheck()
         {
-            // If the context is already running, onboarding is marked done and persisted right
+            // If a cloud API key is already set, onboarding is marked done and persisted right
             // away, and the deferred setup check is skipped.
             bool shouldCheckSetup = !_hasCompletedOnboardingSetup;
-            if (shouldCheckSetup && _context.IsRunning())
+            if (shouldCheckSetup && _context.HasAnyCloudApiKey())
             {
                 _hasCompletedOnboardingSetup = true;
                 _persistUiPreferences();
@@ -124,13 +124,13 @@ namespace App.LiveSession
             // do not alter this startup pass.
             bool showFaq = !_hideStartupFaqPopup;
 
-            // This runs at ApplicationIdle, after startup work. History clearing is awaited first,
+            // This runs at ApplicationIdle, after startup work. The showcase loop is awaited first,
             // so the FAQ prompt and setup only follow once it has finished.
             _context.UiDispatcher.BeginInvoke(new Func<Task>(async () =>
             {
-                if (_context.IsSignedIn() && _context.IsTvConnected())
+                if (_context.IsWindowLoaded() && _context.IsWindowVisible())
                 {
-                    await _context.ClearHistoryAsync();
+                    await _context.RunShowcaseLoopAsync();
                 }
 
                 if (showFaq)
@@ -138,7 +138,7 @@ namespace App.LiveSession
                     ConfirmStartupFaqChoice();
                 }
 
-                if (shouldCheckSetup && _context.IsSignedIn())
+                if (shouldCheckSetup && _context.IsWindowLoaded())
                 {
                     FinishSetup();
                 }
@@ -159,9 +159,9 @@ namespace App.LiveSession
 
         private void ConfirmStartupFaqChoice()
         {
-            // The context decides the new value from the current one. Preferences are persisted
-            // only when it actually changes.
-            bool hide = _context.ToggleOption(_hideStartupFaqPopup);
+            // The FAQ dialog returns the new value. Preferences are persisted only when it actually
+            // changes.
+            bool hide = _context.ShowStartupFaq(_hideStartupFaqPopup);
             if (_hideStartupFaqPopup != hide)
             {
                 _hideStartupFaqPopup = hide;
@@ -181,9 +181,9 @@ namespace App.LiveSession
 
         private void FinishSetup()
         {
-            // IsProcessing is read before the flag is set and persisted. When it is true, the tour
-            // starts on a later Loaded pass instead of inside this call.
-            bool startTour = _context.IsProcessing();
+            // ShowQuickSetup runs before the flag is set and persisted. When it returns true, the
+            // tour starts on a later Loaded pass instead of inside this call.
+            bool startTour = _context.ShowQuickSetup();
             _hasCompletedOnboardingSetup = true;
             _persistUiPreferences();
 
@@ -386,7 +386,7 @@ namespace App.LiveSession
             {
                 // If the key does not resolve to a Geometry, the previous step's icon stays on
                 // screen.
-                Geometry? icon = _context.ResolveValue(step.IconKey) as Geometry;
+                Geometry? icon = _context.FindResource(step.IconKey) as Geometry;
                 if (icon is not null)
                 {
                     _view.SecondIconPath.Data = icon;

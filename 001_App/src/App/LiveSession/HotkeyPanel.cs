@@ -53,7 +53,7 @@ namespace App.LiveSession
 
         public void RegisterHotkeys(Window window)
         {
-            HotkeyRegistrationReport hotkeyRegistrationReport = _context.Catalog.Attach(window, _selectRoiSpec, _menuTranslateSpec, _quickTranslateSpec);
+            HotkeyRegistrationReport hotkeyRegistrationReport = _context.HotkeyService.Attach(window, _selectRoiSpec, _menuTranslateSpec, _quickTranslateSpec);
             UpdateSlotDisplays(hotkeyRegistrationReport);
         }
 
@@ -83,9 +83,9 @@ namespace App.LiveSession
                     _view.ButtonBorder.Visibility = ((_view.FourthRadio?.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed);
                 }
             }
-            // The two stacks are toggled only when signed in and both exist. Otherwise they are
-            // left as they are.
-            if (_context.IsSignedIn() && _view.OptionStack != null && _view.ButtonStack != null)
+            // The two stacks are toggled only once the window has loaded and both exist. Otherwise
+            // they are left as they are.
+            if (_context.IsWindowLoaded() && _view.OptionStack != null && _view.ButtonStack != null)
             {
                 _view.OptionStack.Visibility = (fifthSelected ? Visibility.Collapsed : Visibility.Visible);
                 _view.ButtonStack.Visibility = (fifthSelected ? Visibility.Visible : Visibility.Collapsed);
@@ -106,7 +106,7 @@ namespace App.LiveSession
 
         public void RegisterAndReport(bool persist, bool reportFailures = false)
         {
-            HotkeyRegistrationReport report = _context.Catalog.Register(_selectRoiSpec, _menuTranslateSpec, _quickTranslateSpec);
+            HotkeyRegistrationReport report = _context.HotkeyService.Register(_selectRoiSpec, _menuTranslateSpec, _quickTranslateSpec);
             // A slot counts as failed only if it was requested and not registered. Nothing is
             // shown unless reportFailures is true.
             if (reportFailures)
@@ -258,8 +258,8 @@ namespace App.LiveSession
                 {
                     // Set before the displays refresh so this slot renders in the recording state.
                     _recordingSlot = slot;
-                    _context.Catalog.Suspend();
-                    UpdateSlotDisplays(_context.Catalog.LastReport);
+                    _context.HotkeyService.Suspend();
+                    UpdateSlotDisplays(_context.HotkeyService.LastReport);
                 }
                 else
                 {
@@ -278,7 +278,7 @@ namespace App.LiveSession
             {
                 CancelRecording(false);
                 SetSlotSpec(slot, string.Empty);
-                _context.Catalog.Reregister();
+                _context.HotkeyService.Reregister();
                 RegisterAndReport(true, false);
                 _reportStatus("已停止录制「" + GetSlotName(slot) + "」热键", LiveSessionStatusTone.Info);
             }
@@ -294,7 +294,7 @@ namespace App.LiveSession
             _selectRoiSpec = HotkeyBinding.DefaultScreenshotMenuSpec;
             _menuTranslateSpec = HotkeyBinding.DefaultMenuTranslateSpec;
             _quickTranslateSpec = HotkeyBinding.DefaultQuickTranslateSpec;
-            _context.Catalog.Reregister();
+            _context.HotkeyService.Reregister();
             RegisterAndReport(true, true);
             _reportStatus("已恢复全部热键为默认值 F1/F2/F11", LiveSessionStatusTone.Success);
         }
@@ -312,12 +312,12 @@ namespace App.LiveSession
             _recordingSlot = null;
             if (restoreRegistration)
             {
-                HotkeyRegistrationReport hotkeyRegistrationReport = _context.Catalog.Reregister();
+                HotkeyRegistrationReport hotkeyRegistrationReport = _context.HotkeyService.Reregister();
                 UpdateSlotDisplays(hotkeyRegistrationReport);
             }
             else
             {
-                UpdateSlotDisplays(_context.Catalog.LastReport);
+                UpdateSlotDisplays(_context.HotkeyService.LastReport);
             }
         }
 
@@ -393,8 +393,8 @@ namespace App.LiveSession
             // combination instead of the recording prompt.
             _recordingSlot = null;
             SetSlotSpec(slot, canonicalString);
-            _context.Catalog.Reregister();
-            HotkeyRegistrationReport hotkeyRegistrationReport = _context.Catalog.Register(_selectRoiSpec, _menuTranslateSpec, _quickTranslateSpec);
+            _context.HotkeyService.Reregister();
+            HotkeyRegistrationReport hotkeyRegistrationReport = _context.HotkeyService.Register(_selectRoiSpec, _menuTranslateSpec, _quickTranslateSpec);
             UpdateSlotDisplays(hotkeyRegistrationReport);
             _saveSettings();
             // Only the slot just recorded decides the result message. The default arm cannot be

@@ -127,11 +127,11 @@ public sealed partial class LiveSessionController
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653));
 						message.AppendFormatted(owner.ResolveGameId());
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2262, 66812, 6, -1748804767));
-						message.AppendFormatted(owner.services.Services.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
+						message.AppendFormatted(owner.services.LocalDictionary.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2263, 66818, 7, -244856033));
-						message.AppendFormatted(owner.services.Services.UniqueKeyCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
+						message.AppendFormatted(owner.services.LocalDictionary.UniqueKeyCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2354, 70429, 8, -1961170967));
-						message.AppendFormatted(owner.services.Services.SqliteDictionaryCount);
+						message.AppendFormatted(owner.services.LocalDictionary.SqliteDictionaryCount);
 						message.AppendLiteral(EmbeddedResourceStore.Lookup(2355, 70437, 22, -592344641));
 						label.Text = message.ToStringAndClear();
 						step = -1137808970;
@@ -143,14 +143,14 @@ public sealed partial class LiveSessionController
 						// count it returns is added.
 						if (DictionaryCatalogLoader.HasCatalogExtension(path))
 						{
-							fileEntryCount = owner.services.Services.OpenSqlite(path, null).EntryCount;
+							fileEntryCount = owner.services.LocalDictionary.OpenSqlite(path, null).EntryCount;
 							step = -2143981122;
 							continue;
 						}
 						step = 1814565917;
 						continue;
 					case 11:
-						loadedCount += owner.services.Services.MemoryMatchCount(path);
+						loadedCount += owner.services.LocalDictionary.MemoryMatchCount(path);
 						step = -1346884197;
 						continue;
 					case 12:
@@ -180,7 +180,7 @@ public sealed partial class LiveSessionController
 							TextBox searchBox = owner.controls.LogSearchBox;
 							message = new DefaultInterpolatedStringHandler(47, 3);
 							message.AppendLiteral(EmbeddedResourceStore.Lookup(2356, 70459, 24, -548262469));
-							message.AppendFormatted(owner.services.Services.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
+							message.AppendFormatted(owner.services.LocalDictionary.EntryCount, EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301));
 							message.AppendLiteral(EmbeddedResourceStore.Lookup(2357, 70483, 16, -561601033));
 							// Reports the number of keys passed in, including the applied one,
 							// beside the dictionary's total entry count.

@@ -47,7 +47,7 @@ public sealed partial class LiveSessionController
     {
         SetStatus(EmbeddedResourceStore.Lookup(2374, 71210, 34, -160156127), LiveSessionStatusTone.Info);
         services.OnSessionStopping();
-        services.Paths.ResetSynthesis();
+        services.SubtitleSpeaker.ResetSynthesis();
         frameSink.HideAllOverlays(null);
 
         var oldPipeline = pipeline;
@@ -145,7 +145,7 @@ public sealed partial class LiveSessionController
                     services.ShowDesktopOverlay();
                 }
 
-                var server = services.SessionProvider();
+                var server = services.LanServerProvider();
                 if (server != null && server.IsRunning)
                 {
                     server.SetSubtitleActive(recorder.IsVoiceOnlyChecked, default(CancellationToken));
@@ -153,7 +153,7 @@ public sealed partial class LiveSessionController
 
                 if (selectedMode == 4)
                 {
-                    var readOnlyList = services.SessionProvider()?.GetConnectedTvDevices().Where(device => device.IsOutdated).ToList();
+                    var readOnlyList = services.LanServerProvider()?.GetConnectedTvDevices().Where(device => device.IsOutdated).ToList();
                     if (readOnlyList != null && readOnlyList.Count > 0)
                     {
                         var target = readOnlyList[0];
@@ -169,7 +169,7 @@ public sealed partial class LiveSessionController
                 if (selectedMode == 4)
                 {
                     // 8787 is used when there is no server.
-                    int port = services.SessionProvider()?.Port ?? SeedBundleBuilder.DefaultPort;
+                    int port = services.LanServerProvider()?.Port ?? SeedBundleBuilder.DefaultPort;
                     bus.Publish(new LanInfoEvent(ResolveGameId(), port));
                 }
 

@@ -71,14 +71,14 @@ public sealed partial class LiveSessionController
     {
         try
         {
-            var deltaSync = services.ConfigProvider();
+            var deltaSync = services.DeltaSyncProvider();
             // Uploads only when there are pending items and a provider exists. A null provider
             // means nothing is sent.
-            if (services.ReadOnlyItems.CountQueued(null) > 0 && deltaSync is not null)
+            if (services.TranslationMemory.CountQueued(null) > 0 && deltaSync is not null)
             {
                 // Nothing after this await needs the UI thread, so the continuation may resume on
                 // any thread.
-                await deltaSync.UploadSourcesAsync(services.ReadOnlyItems, null, 1, false, default).ConfigureAwait(false);
+                await deltaSync.UploadSourcesAsync(services.TranslationMemory, null, 1, false, default).ConfigureAwait(false);
             }
         }
         catch
@@ -145,7 +145,7 @@ public sealed partial class LiveSessionController
         // Lines flagged to skip AI and TTS are not spoken, but they are still logged.
         if (!entry.SkippedAiAndTts)
         {
-            services.Paths.Speak(entry.TranslatedVi, false, entry.Speaker, false, false);
+            services.SubtitleSpeaker.Speak(entry.TranslatedVi, false, entry.Speaker, false, false);
         }
 
         services.UiDispatcher.BeginInvoke(() => AppendLogEntry(entry));
@@ -205,7 +205,7 @@ public sealed partial class LiveSessionController
             controls.SubtitleLabel.Text = entry.DisplayName;
         }
 
-        services.ProfileProvider()?.BeginProvisionalWindow();
+        services.GameIdentifierProvider()?.BeginProvisionalWindow();
         // Measures only the load, and the time is passed on in milliseconds. It is stopped only
         // when the result is applied.
         var stopwatch = Stopwatch.StartNew();
@@ -222,12 +222,12 @@ public sealed partial class LiveSessionController
             {
                 if (entry.Kind == DictionaryFileKind.Secondary)
                 {
-                    services.Services.ClearAll();
-                    entryCount = services.Services.MemoryMatchCount(filePath);
+                    services.LocalDictionary.ClearAll();
+                    entryCount = services.LocalDictionary.MemoryMatchCount(filePath);
                     return;
                 }
 
-                var result = services.Services.OpenSqlite(filePath, null);
+                var result = services.LocalDictionary.OpenSqlite(filePath, null);
                 // A blank game id from the loader falls back to the catalog's id. A glossary load
                 // never changes it.
                 gameId = string.IsNullOrWhiteSpace(result.GameId) ? entry.GameId : result.GameId;

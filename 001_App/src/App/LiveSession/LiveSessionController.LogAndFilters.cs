@@ -98,12 +98,12 @@ public sealed partial class LiveSessionController
             controls.VolumeLabel.Text = $"{(int)controls.VolumeSlider.Value}";
         }
         // Filters reach the pipeline even while settings are loading; only saving is skipped then,
-        // and it also needs a signed-in user.
+        // and it also needs a loaded window.
         if (pipeline != null)
         {
             pipeline.Options.Filters = BuildFilterOptions();
         }
-        if (recorder.IsLoadingUiSettings || !services.IsSignedIn())
+        if (recorder.IsLoadingUiSettings || !services.IsWindowLoaded())
         {
             return;
         }
@@ -123,7 +123,7 @@ public sealed partial class LiveSessionController
         {
             pipeline.Options.Filters = BuildFilterOptions();
         }
-        if (!services.IsSignedIn())
+        if (!services.IsWindowLoaded())
         {
             return;
         }
@@ -279,7 +279,7 @@ public sealed partial class LiveSessionController
                     string message = EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)
                         + sourceName
                         + EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)
-                        + SubtitleHelpers.GetDisplayLabel(services.AppState.Name)
+                        + SubtitleHelpers.GetDisplayLabel(services.OcrEngine.Name)
                         + EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979);
                     SetStatus(message, LiveSessionStatusTone.Success);
                 }
@@ -289,7 +289,7 @@ public sealed partial class LiveSessionController
         // source and a profile target.
         if (!entry.SkippedAiAndTts && !string.IsNullOrWhiteSpace(entry.SourceEn))
         {
-            var target = services.ProfileProvider();
+            var target = services.GameIdentifierProvider();
             if (target != null)
             {
                 var forwarder = new TranslateForwarder();
@@ -298,7 +298,7 @@ public sealed partial class LiveSessionController
                     ? entry.SourceEn
                     : entry.Speaker + EmbeddedResourceStore.Lookup(565, 17778, 2, -1619680093) + entry.SourceEn;
                 forwarder.Translator = services.GetTranslationService();
-                target.ObserveSampleAsync(GetGameIdOrDefault(), text, forwarder.Translate, services.GetEnabledTags(), null, default);
+                target.ObserveSampleAsync(GetGameIdOrDefault(), text, forwarder.Translate, services.GetInstalledSlugs(), null, default);
             }
         }
     }
@@ -419,7 +419,7 @@ public sealed partial class LiveSessionController
             frameBuffer.Flush();
             Process.Start(new ProcessStartInfo(
                 EmbeddedResourceStore.Lookup(2305, 67789, 12, -290705495),
-                EmbeddedResourceStore.Lookup(2306, 67801, 9, -1536385291) + services.Endpoint + EmbeddedResourceStore.Lookup(653, 20536, 1, -236936535))
+                EmbeddedResourceStore.Lookup(2306, 67801, 9, -1536385291) + services.SessionLogPath + EmbeddedResourceStore.Lookup(653, 20536, 1, -236936535))
             {
                 UseShellExecute = true
             });
@@ -447,7 +447,7 @@ public sealed partial class LiveSessionController
 
     public void StartSession()
     {
-        int pendingCount = services.ReadOnlyItems.CountEntries(null);
+        int pendingCount = services.TranslationMemory.CountEntries(null);
         // Zero or fewer pending items ends the call with an info status and no prompt.
         if (pendingCount <= 0)
         {
@@ -458,7 +458,7 @@ public sealed partial class LiveSessionController
         string prompt = EmbeddedResourceStore.Lookup(2310, 67927, 11, -548242759)
             + pendingCount.ToString(countFormat)
             + EmbeddedResourceStore.Lookup(2311, 67938, 223, -215371643);
-        bool confirmed = services.ValidateCredentials(
+        bool confirmed = services.ConfirmDangerous(
             EmbeddedResourceStore.Lookup(2309, 67899, 28, -922223297),
             prompt,
             EmbeddedResourceStore.Lookup(2312, 68161, 22, -566326909),
@@ -469,7 +469,7 @@ public sealed partial class LiveSessionController
         }
         // The translator is reset before the items are removed.
         services.GetTranslationService().ResetState();
-        int removedCount = services.ReadOnlyItems.ClearEntries(null);
+        int removedCount = services.TranslationMemory.ClearEntries(null);
         SetStatus(EmbeddedResourceStore.Lookup(2314, 68227, 10, -1477348091)
             + removedCount.ToString(countFormat)
             + EmbeddedResourceStore.Lookup(2315, 68237, 86, -839470021), LiveSessionStatusTone.Success);

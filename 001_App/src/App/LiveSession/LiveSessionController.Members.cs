@@ -262,7 +262,7 @@ public sealed partial class LiveSessionController
     public string ResolveGameId()
     {
         string dictionaryGameId = GetGameIdOrDefault();
-        GameSessionTracker? tracker = services.ProfileProvider?.Invoke();
+        GameSessionTracker? tracker = services.GameIdentifierProvider?.Invoke();
         string? slug = tracker?.ResolveGameIdentity(PronounLabelResolver.IsUnknown(dictionaryGameId) ? null : dictionaryGameId).Slug;
         return string.IsNullOrWhiteSpace(slug) ? dictionaryGameId : slug!;
     }
@@ -280,7 +280,7 @@ public sealed partial class LiveSessionController
         captureProcessName = window.ProcessName;
         if (window.Handle != IntPtr.Zero)
         {
-            services.ProfileProvider?.Invoke()?.ApplyKnownGame(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
+            services.GameIdentifierProvider?.Invoke()?.ApplyKnownGame(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
         }
         ApplyAwakeLevel();
         if (captureState is WindowCaptureSource && pipeline != null && pipeline.IsRunning)
@@ -346,7 +346,7 @@ public sealed partial class LiveSessionController
     private void ClearSessionState(bool force)
     {
         ++pendingCount;
-        services.Services.ClearAll();
+        services.LocalDictionary.ClearAll();
         dictionaryPath = null;
         if (controls.HistoryHintLabel != null)
         {

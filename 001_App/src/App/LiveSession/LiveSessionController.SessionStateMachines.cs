@@ -63,9 +63,9 @@ public sealed partial class LiveSessionController
 					audioOptions = geminiLiveAudioOptions;
 					e.services.PrepareSession();
 					// Audio sessions never target a window, only the source label.
-					e.services.ProfileProvider()?.ApplyKnownGame(null, e.services.GetSourceLabel());
+					e.services.GameIdentifierProvider()?.ApplyKnownGame(null, e.services.GetSourceLabel());
 					apiKey = e.ResolveGameId();
-					e.liveAudio = new GeminiLiveClient(e.activeCapture, text3, geminiLiveAudioOptions, e.services.SessionProvider(), e.services.ReadOnlyItems, apiKey, e.audioRouter);
+					e.liveAudio = new GeminiLiveClient(e.activeCapture, text3, geminiLiveAudioOptions, e.services.LanServerProvider(), e.services.TranslationMemory, apiKey, e.audioRouter);
 					// Subscribed before StartAsync so startup status and subtitles reach the UI.
 					e.liveAudio.OnSubtitleReady += e.ShowSubtitleOnUi;
 					e.liveAudio.OnTranslationLogged += e.DispatchLogEntry;
@@ -244,14 +244,14 @@ public sealed partial class LiveSessionController
 					CapturableWindowInfo window = (Mode == 0) ? e.controls.SecondaryLanguageCombo?.SelectedItem as CapturableWindowInfo : null;
 					if (window != null && window.Handle != IntPtr.Zero)
 					{
-						e.services.ProfileProvider()?.ApplyKnownGame(window.ProcessName, window.Title);
+						e.services.GameIdentifierProvider()?.ApplyKnownGame(window.ProcessName, window.Title);
 					}
 					else
 					{
-						e.services.ProfileProvider()?.ApplyKnownGame(null, e.services.GetSourceLabel());
+						e.services.GameIdentifierProvider()?.ApplyKnownGame(null, e.services.GetSourceLabel());
 					}
-					e.services.SaveSelection();
-					e.services.UpdateCaptureButtons();
+					e.services.SaveUiSettings();
+					e.services.RefreshDeviceInfo();
 					gameId = e.ResolveGameId();
 					GameGlossary glossary = e.services.LoadGlossary(gameId);
 					// Capture-card modes take the ROI from the game profile; other modes use the
@@ -263,11 +263,11 @@ public sealed partial class LiveSessionController
 						EnableRollingSubtitleMode = (e.controls.OutlineCheck?.IsChecked ?? false),
 						Filters = e.BuildFilterOptions(),
 						Glossary = glossary,
-						KnownSpeakers = (IReadOnlyCollection<string>)e.services.Storage.GetCharacterNames(gameId)
+						KnownSpeakers = (IReadOnlyCollection<string>)e.services.PronounResolver.GetCharacterNames(gameId)
 					};
 					e.services.MarkGameActive(gameId);
 					e.ClearOverlayHold(true);
-					e.pipeline = new SubtitlePipeline(e.captureState, e.services.AppState, e.services.SessionProvider(), options, e.services.GetTranslationService());
+					e.pipeline = new SubtitlePipeline(e.captureState, e.services.OcrEngine, e.services.LanServerProvider(), options, e.services.GetTranslationService());
 					// Handlers are attached before StartAsync so events raised during startup are
 					// not lost.
 					e.pipeline.OnSubtitleReady += e.DispatchSubtitleOverlay;
@@ -277,7 +277,7 @@ public sealed partial class LiveSessionController
 					e.pipeline.OnEffectivePacingModeChanged += e.DispatchPacingMode;
 					e.pipeline.OnDiagnosticLogged += e.AppendMessage;
 					e.CloseOtherWindows(Mode);
-					e.services.ResetStatistics();
+					e.services.ClearLog();
 					stepAwaiter = e.pipeline.StartAsync(default(CancellationToken)).GetAwaiter();
 					if (!stepAwaiter.IsCompleted)
 					{
@@ -306,7 +306,7 @@ public sealed partial class LiveSessionController
 					e.controls.TitleLabel.Text = EmbeddedResourceStore.Lookup(2369, 70961, 26, -1361159549);
 				}
 				e.services.RefreshUi();
-				e.SetStatus($"{EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)}{e.captureState.SourceName}{EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)}{SubtitleHelpers.GetDisplayLabel(e.services.AppState.Name)}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", LiveSessionStatusTone.Success);
+				e.SetStatus($"{EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)}{e.captureState.SourceName}{EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)}{SubtitleHelpers.GetDisplayLabel(e.services.OcrEngine.Name)}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", LiveSessionStatusTone.Success);
 				e.bus.Publish(new SessionStatusEvent(true, Mode, gameId));
 				EventBus bus = e.bus;
 				bool visibility = !PronounLabelResolver.IsGenericGame(gameId);
@@ -368,7 +368,7 @@ public sealed partial class LiveSessionController
 				{
 					e.services.OnSessionStopping();
 					e.frameSink.HideAllOverlays(null);
-					e.services.Paths.ResetSynthesis();
+					e.services.SubtitleSpeaker.ResetSynthesis();
 					cur = e.pipeline;
 					e.pipeline = null;
 				}
@@ -532,9 +532,9 @@ public sealed partial class LiveSessionController
 					{
 					}
 				}
-				// Reached whether each disposal finished, timed out or threw, so the buttons
-				// always reflect the idle state.
-				e.services.UpdateCaptureButtons();
+				// Reached whether each disposal finished, timed out or threw, so the device info
+				// always reflects the idle state.
+				e.services.RefreshDeviceInfo();
 				e.ScheduleRefreshIfNeeded();
 			}
 			catch (Exception exception)

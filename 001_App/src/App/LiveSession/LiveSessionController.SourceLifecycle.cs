@@ -38,7 +38,7 @@ namespace App.LiveSession
             else if (mode == 3 || mode == 4)
             {
                 bool flag = true;
-                result = await this.services.RunTranslationAsync(mode == 4, flag, cancellationToken);
+                result = await this.services.CreateRemotePlayFrameSourceAsync(mode == 4, flag, cancellationToken);
             }
             else
             {
@@ -126,7 +126,7 @@ namespace App.LiveSession
                 return;
             }
             this.services.OnSessionStopping();
-            this.services.Paths.ResetSynthesis();
+            this.services.SubtitleSpeaker.ResetSynthesis();
             this.frameSink.HandleFatalDisconnect(message);
             // The field is cleared before awaiting so that a re-entrant call finds no pipeline and
             // a pipeline created during the wait is left untouched.
@@ -151,7 +151,7 @@ namespace App.LiveSession
                 return;
             }
             this.recorder.UpdateIndicators(false);
-            this.services.UpdateCaptureButtons();
+            this.services.RefreshDeviceInfo();
             this.ApplyAwakeLevel();
             if (LicenseUnlockClient.CanRefreshLease())
             {

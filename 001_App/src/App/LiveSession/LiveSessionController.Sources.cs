@@ -52,7 +52,7 @@ public sealed partial class LiveSessionController
 	{
 		// Only the lookup itself is timed. F0 rounds the time, so 0.4 ms shows as 0 ms.
 		Stopwatch stopwatch = Stopwatch.StartNew();
-		DictionaryLookupResult dictionaryLookupResult = services.Services.Lookup(controls.LogFilterBox?.Text ?? string.Empty);
+		DictionaryLookupResult dictionaryLookupResult = services.LocalDictionary.Lookup(controls.LogFilterBox?.Text ?? string.Empty);
 		stopwatch.Stop();
 		if (controls.LogSearchBox != null)
 		{
@@ -72,9 +72,9 @@ public sealed partial class LiveSessionController
 			return;
 		}
 		liveAudio.Options.EnableAudioPlayback = playbackEnabled;
-		// Status, overlay reset and save are skipped while UI settings are loading or when not
-		// signed in.
-		if (!recorder.IsLoadingUiSettings && services.IsSignedIn())
+		// Status, overlay reset and save are skipped while UI settings are loading or before the
+		// window has loaded.
+		if (!recorder.IsLoadingUiSettings && services.IsWindowLoaded())
 		{
 			SetStatus(playbackEnabled ? "回放器音录制解码已开启" : (recorder.IsVoiceOnlyChecked ? "选音轨播放器安全模式（已开启）" : "正在收听"), LiveSessionStatusTone.Info);
 			recorder.ResetOverlayState();
@@ -94,11 +94,11 @@ public sealed partial class LiveSessionController
 		{
 			controls.HeaderLabel.Text = "停止";
 			// A missing resource leaves the current icon or style unchanged.
-			if (services.ResolveValue("RunningIconGeometry") is Geometry runningIcon)
+			if (services.FindResource("RunningIconGeometry") is Geometry runningIcon)
 			{
 				controls.TitleIcon.Data = runningIcon;
 			}
-			if (services.ResolveValue("RunningButtonStyle") is Style runningStyle)
+			if (services.FindResource("RunningButtonStyle") is Style runningStyle)
 			{
 				controls.TitleButton.Style = runningStyle;
 			}
@@ -106,11 +106,11 @@ public sealed partial class LiveSessionController
 		else
 		{
 			controls.HeaderLabel.Text = "开始";
-			if (services.ResolveValue("IdleIconGeometry") is Geometry idleIcon)
+			if (services.FindResource("IdleIconGeometry") is Geometry idleIcon)
 			{
 				controls.TitleIcon.Data = idleIcon;
 			}
-			if (services.ResolveValue("IdleButtonStyle") is Style idleStyle)
+			if (services.FindResource("IdleButtonStyle") is Style idleStyle)
 			{
 				controls.TitleButton.Style = idleStyle;
 			}
@@ -249,7 +249,7 @@ public sealed partial class LiveSessionController
 		}
 		captureProcessName = window.ProcessName;
 		services.ConnectTv();
-		services.ProfileProvider()?.ApplyKnownGame(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
+		services.GameIdentifierProvider()?.ApplyKnownGame(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
 		services.ReloadDictionaries();
 		RefreshWindowPreview();
 		pipeline?.StopSession();
@@ -270,7 +270,7 @@ public sealed partial class LiveSessionController
 		{
 			isApplyingFilters = false;
 		}
-		if (!recorder.IsLoadingUiSettings && services.IsSignedIn())
+		if (!recorder.IsLoadingUiSettings && services.IsWindowLoaded())
 		{
 			recorder.SaveSettings();
 		}

@@ -72,7 +72,7 @@ public sealed partial class LiveSessionController
         this.recorder = recorder;
         this.frameSink = frameSink;
 
-        frameBuffer = new RollingFileLogger(services.Endpoint, 2097152L, 20000, 16384);
+        frameBuffer = new RollingFileLogger(services.SessionLogPath, 2097152L, 20000, 16384);
         resources = new DisplayAwakeKeeper(services.UiDispatcher);
         awakeLevelSink = new DisplayAwakeController(resources.Apply);
         if (controls.HistoryList is not null)
@@ -220,8 +220,8 @@ public sealed partial class LiveSessionController
             return;
         }
 
-        // The border shows only once progress reaches 780.
-        controls.ModeBorder.Visibility = services.GetProgress() >= 780d ? Visibility.Visible : Visibility.Collapsed;
+        // The border shows only once the window is at least 780 high.
+        controls.ModeBorder.Visibility = services.GetWindowHeight() >= 780d ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void UpdateRotationHint()
@@ -494,14 +494,14 @@ public sealed partial class LiveSessionController
 
     private void OnWindowPollTick(object? sender, EventArgs e)
     {
-        if (!services.IsSignedIn())
+        if (!services.IsWindowLoaded())
         {
             return;
         }
 
         if (pipeline is null && liveAudio is null)
         {
-            services.SetPlaybackAsync(false);
+            services.ProbePs5StatusAsync(false);
             services.InstallUpdate();
         }
 
@@ -546,7 +546,7 @@ public sealed partial class LiveSessionController
     public void OnWindowSelectionChanged()
     {
         // Skips changes made while UI settings load or while RefreshWindowList rebuilds the list.
-        if (!services.IsSignedIn() || recorder.IsLoadingUiSettings || isRefreshingWindows)
+        if (!services.IsWindowLoaded() || recorder.IsLoadingUiSettings || isRefreshingWindows)
         {
             return;
         }

@@ -204,7 +204,7 @@ public sealed partial class LiveSessionController2
         HideAllOverlays(null);
         try { _quickRoiPopup?.Close(); } catch { }
         _quickRoiPopup = null;
-        _context.OpenLogs();
+        _context.HandleFullscreenTransition();
     }
 
     public void ClosePlayerWindow()
@@ -344,7 +344,7 @@ public sealed partial class LiveSessionController2
 
         try { _menuOverlayWin?.Hide(); _menuOverlayWin?.Close(); _menuOverlayWin = null; } catch { }
 
-        try { _context.Paths.RunPlaybackPipeline(); } catch { }
+        try { _context.SubtitleSpeaker.RunPlaybackPipeline(); } catch { }
 
         try { _quickRoiPopup?.Hide(); _quickRoiPopup?.Close(); _quickRoiPopup = null; } catch { }
 
@@ -371,8 +371,8 @@ public sealed partial class LiveSessionController2
             return;
         }
 
-        var primary = _context.Downloads.GetCurrentName();
-        var detail = primary != null ? _context.Downloads.GetDetail(primary) : null;
+        var primary = _context.Gamepad.GetCurrentName();
+        var detail = primary != null ? _context.Gamepad.GetDetail(primary) : null;
         ApplyHotkeyBadges(primary, detail, _getPlayerHotkeySpecs?.Invoke().Roi);
     }
 
@@ -383,7 +383,7 @@ public sealed partial class LiveSessionController2
             return;
         }
 
-        var pending = _context.Downloads.GetCurrentName();
+        var pending = _context.Gamepad.GetCurrentName();
         if (pending != null)
         {
             await ShowNoticeAsync(pending, false);
@@ -490,7 +490,7 @@ public sealed partial class LiveSessionController2
         bool restoreSubtitleOverlaySamplePreviewAfterFlow)
     {
         // The dialog has three outcomes: a confirmed rect is saved and flashed, a cancel with
-        // changed options re-imports the layout and saves, and a plain cancel only restores the
+        // changed options refreshes the TV overlay and saves, and a plain cancel only restores the
         // guide.
         if (dialogResult.GetValueOrDefault() && selected.HasValue)
         {
@@ -528,7 +528,7 @@ public sealed partial class LiveSessionController2
 
         if (_subtitleOverlay.HasOverlayOptionsChanged())
         {
-            _context.ImportLayout();
+            _context.RefreshTvOverlay();
             _subtitleOverlay.SaveSettings();
             if (restoreSubtitleOverlaySamplePreviewAfterFlow)
             {
@@ -671,7 +671,7 @@ public sealed partial class LiveSessionController2
         // During the discovery start-up grace period the temporary stream gets 14 s to deliver a
         // frame instead of 6 s.
         var extendedWait = RemotePlayDiscovery.IsWithinStartupGrace(DateTimeOffset.UtcNow);
-        var temporaryStream = await _context.RunTranslationAsync(true, extendedWait, CancellationToken.None);
+        var temporaryStream = await _context.CreateRemotePlayFrameSourceAsync(true, extendedWait, CancellationToken.None);
         // The temporary stream is always disposed here, whether or not a frame arrived.
         await using (temporaryStream)
         {
@@ -751,7 +751,7 @@ public sealed partial class LiveSessionController2
 
     private void RefreshOverlayAfterRoiChange()
     {
-        _context.ApplyLayout();
+        _context.SaveTtsOptions();
         _subtitleOverlay.UpdateTextLabels();
         _subtitleOverlay.ShowOverlay();
         _subtitleOverlay.SaveSettings();
@@ -829,7 +829,7 @@ public sealed partial class LiveSessionController2
             }
 
             var ocrWatch = Stopwatch.StartNew();
-            var ocr = await _context.AppState.RecognizeText(
+            var ocr = await _context.OcrEngine.RecognizeText(
                 frame.BgraPixels,
                 frame.Width,
                 frame.Height,
@@ -887,10 +887,10 @@ public sealed partial class LiveSessionController2
                 translation.SourceTier,
                 region.X,
                 region.Y + region.Height + 10);
-            _context.OpenFolder();
+            _context.RefreshContextualVisibility();
             if (!string.IsNullOrWhiteSpace(translation.TranslatedText))
             {
-                _context.Paths.Speak(translation.TranslatedText, false, null, false, true);
+                _context.SubtitleSpeaker.Speak(translation.TranslatedText, false, null, false, true);
             }
         }
         catch (Exception ex)
@@ -916,7 +916,7 @@ public sealed partial class LiveSessionController2
 
     private void OnQuickRoiPopupDismissed()
     {
-        try { _context.Paths.RunPlaybackPipeline(); } catch { }
+        try { _context.SubtitleSpeaker.RunPlaybackPipeline(); } catch { }
     }
 
     public void ApplyTranslateStateVisuals(bool translating, bool overlayVisible)
@@ -942,7 +942,7 @@ public sealed partial class LiveSessionController2
             button.SetResourceReference(Control.BorderBrushProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
             label.Foreground = Brushes.White;
             button.ToolTip = EmbeddedResourceStore.Lookup(2551, 80327, 109, -926354093);
-            if (_context.ResolveValue(EmbeddedResourceStore.Lookup(2550, 80318, 9, -572334647)) is Geometry translatingIcon)
+            if (_context.FindResource(EmbeddedResourceStore.Lookup(2550, 80318, 9, -572334647)) is Geometry translatingIcon)
             {
                 icon.Data = translatingIcon;
             }
@@ -958,7 +958,7 @@ public sealed partial class LiveSessionController2
             button.SetResourceReference(Control.BorderBrushProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
             label.Foreground = Brushes.White;
             button.ToolTip = EmbeddedResourceStore.Lookup(2552, 80436, 84, -1520376013);
-            if (_context.ResolveValue(EmbeddedResourceStore.Lookup(2550, 80318, 9, -572334647)) is Geometry visibleIcon)
+            if (_context.FindResource(EmbeddedResourceStore.Lookup(2550, 80318, 9, -572334647)) is Geometry visibleIcon)
             {
                 icon.Data = visibleIcon;
             }
@@ -975,7 +975,7 @@ public sealed partial class LiveSessionController2
         button.ToolTip = captureMode
             ? EmbeddedResourceStore.Lookup(2385, 72094, 86, -1602375407)
             : EmbeddedResourceStore.Lookup(2384, 71970, 124, -2031718035);
-        if (_context.ResolveValue(EmbeddedResourceStore.Lookup(2497, 77365, 8, -1355284515)) is Geometry idleIcon)
+        if (_context.FindResource(EmbeddedResourceStore.Lookup(2497, 77365, 8, -1355284515)) is Geometry idleIcon)
         {
             icon.Data = idleIcon;
         }
@@ -1102,10 +1102,10 @@ public sealed partial class LiveSessionController2
         if (_menuTranslator is null)
         {
             _menuTranslator = new MenuOverlayService(
-                _context.AppState,
+                _context.OcrEngine,
                 _context.GetTranslationService(),
-                _context.Services,
-                _context.SessionProvider());
+                _context.LocalDictionary,
+                _context.LanServerProvider());
         }
 
         // Removing before adding keeps exactly one subscription however often this is called on
@@ -1164,7 +1164,7 @@ public sealed partial class LiveSessionController2
 
     private int PublishMenuAnalysis(FrameSnapshot frame, IReadOnlyList<MenuOverlayBox> boxes)
     {
-        var server = _context.SessionProvider();
+        var server = _context.LanServerProvider();
         // With no server there is nothing to publish, and 0 is returned as the published count.
         if (server is null)
         {
@@ -1558,7 +1558,7 @@ public sealed partial class LiveSessionController2
 
     public void ReadCaptureCardProfileFromUi()
     {
-        if (_suppressSelectionChanged || !_context.IsSignedIn())
+        if (_suppressSelectionChanged || !_context.IsWindowLoaded())
         {
             return;
         }

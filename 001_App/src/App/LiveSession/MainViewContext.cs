@@ -28,27 +28,26 @@ public sealed class MainViewContext {
 
     public HttpClient Http { get; set; }
 
-    public IOcrEngine AppState { get; set; }
+    public IOcrEngine OcrEngine { get; set; }
 
-    public CompositeDictionary Services { get; set; }
+    public CompositeDictionary LocalDictionary { get; set; }
 
-    public PronounResolver Storage { get; set; }
+    public PronounResolver PronounResolver { get; set; }
 
-    public TranslationMemoryStore ReadOnlyItems { get; set; }
+    public TranslationMemoryStore TranslationMemory { get; set; }
 
-    public ConversionService Catalog { get; set; }
+    public ConversionService HotkeyService { get; set; }
 
-    public GameRegistry Downloads { get; set; }
+    public GameRegistry Gamepad { get; set; }
 
-    public SubtitleSpeaker Paths { get; set; }
+    public SubtitleSpeaker SubtitleSpeaker { get; set; }
 
     /// <summary>
-    /// Endpoint, Locale and BuildChannel are captured once. GetCurrentLanguage runs on each call,
-    /// so it can differ from Locale later on.
+    /// SessionLogPath, UiSettingsPath and BuildChannel are captured once.
     /// </summary>
-    public string Endpoint { get; set; }
+    public string SessionLogPath { get; set; }
 
-    public string Locale { get; set; }
+    public string UiSettingsPath { get; set; }
 
     public string BuildChannel { get; set; }
 
@@ -56,27 +55,23 @@ public sealed class MainViewContext {
     /// Each provider runs its delegate per call, so successive calls may hand back different
     /// instances.
     /// </summary>
-    public Func<ClientHub> SessionProvider { get; set; }
+    public Func<ClientHub> LanServerProvider { get; set; }
 
-    public Func<GameSessionTracker> ProfileProvider { get; set; }
+    public Func<GameSessionTracker> GameIdentifierProvider { get; set; }
 
-    public Func<DeltaSyncClient> ConfigProvider { get; set; }
+    public Func<DeltaSyncClient> DeltaSyncProvider { get; set; }
 
-    public Func<bool> IsSignedIn { get; set; }
+    public Func<bool> IsWindowLoaded { get; set; }
 
-    public Func<bool> IsTvConnected { get; set; }
+    public Func<bool> IsWindowVisible { get; set; }
 
-    /// <summary>
-    /// Progress is read as a double but written as an int, so a value that was read must be
-    /// converted before it is passed to SetProgress.
-    /// </summary>
-    public Func<double> GetProgress { get; set; }
+    public Func<double> GetWindowHeight { get; set; }
 
-    public Func<string, object> ResolveValue { get; set; }
+    public Func<string, object> FindResource { get; set; }
 
-    public Func<bool> IsRunning { get; set; }
+    public Func<bool> HasAnyCloudApiKey { get; set; }
 
-    public Func<string> GetCurrentLanguage { get; set; }
+    public Func<string> GetFirstGeminiKey { get; set; }
 
     public Action RefreshDictionary { get; set; }
 
@@ -88,51 +83,58 @@ public sealed class MainViewContext {
 
     public Action<bool> SetBusy { get; set; }
 
-    public Action ShowSettings { get; set; }
+    /// <summary>
+    /// UpdateContextualVisibility, RefreshContextualVisibility, UpdatePageVisibility and RefreshUi
+    /// are all bound to the window's UpdateContextualVisibility.
+    /// </summary>
+    public Action UpdateContextualVisibility { get; set; }
 
-    public Action<int> SetProgress { get; set; }
+    public Action<int> SelectEngineIndex { get; set; }
 
-    public Func<int> GetSelectedIndex { get; set; }
+    public Func<int> GetSelectedEngineIndex { get; set; }
 
-    public Action<string> ShowMessage { get; set; }
+    public Action<string> SelectVieNeuQualityTier { get; set; }
 
-    public Func<string> GetInputText { get; set; }
+    public Func<string> GetVieNeuQualityTier { get; set; }
 
-    public Action<IReadOnlyList<string>> ShowLines { get; set; }
+    public Action<IReadOnlyList<string>> SetDisabledVoiceIds { get; set; }
 
-    public Func<List<string>> GetSelectedLines { get; set; }
+    public Func<List<string>> GetDisabledVoiceIds { get; set; }
 
-    public Action OpenFolder { get; set; }
+    /// <summary>Bound to the window's UpdateContextualVisibility, like UpdateContextualVisibility.</summary>
+    public Action RefreshContextualVisibility { get; set; }
 
-    public Func<string> GetFolderPath { get; set; }
+    public Func<string> GetAudioOutputMode { get; set; }
 
-    public Func<bool> CanPlay { get; set; }
+    public Func<bool> GetRouteAudioToTv { get; set; }
 
     public Action StopPlayback { get; set; }
 
-    public Action<string> Navigate { get; set; }
+    public Action<string> SelectSidecarProvider { get; set; }
 
-    public Func<string> GetPageName { get; set; }
+    public Func<string> GetSidecarProvider { get; set; }
 
     /// <summary>
     /// The tuple elements are unnamed, so their order is the only contract. It matches
-    /// LoadTvLayouts, which means a loaded value can be deconstructed and passed straight back.
+    /// LoadLanSettings, which means a loaded value can be deconstructed and passed straight back.
     /// </summary>
-    public Action<bool, string, string, Dictionary<string, PerGameTvLayoutProfile>> SaveTvLayouts { get; set; }
+    public Action<bool, string, string, Dictionary<string, PerGameTvLayoutProfile>> SaveLanSettings { get; set; }
 
-    public Func<(bool, string, string, Dictionary<string, PerGameTvLayoutProfile>)> LoadTvLayouts { get; set; }
+    public Func<(bool, string, string, Dictionary<string, PerGameTvLayoutProfile>)> LoadLanSettings { get; set; }
 
     public Func<string, PerGameTvLayoutProfile> GetTvLayoutForGame { get; set; }
 
-    public Action RefreshLayout { get; set; }
+    /// <summary>UpdateTvLabels and RefreshTvLabels are both bound to the TV overlay's UpdateLabels.</summary>
+    public Action UpdateTvLabels { get; set; }
 
-    public Action ResetLayout { get; set; }
+    /// <summary>Bound to the TV overlay's UpdateLabels, like UpdateTvLabels.</summary>
+    public Action RefreshTvLabels { get; set; }
 
-    public Action ApplyLayout { get; set; }
+    public Action SaveTtsOptions { get; set; }
 
-    public Action ExportLayout { get; set; }
+    public Action ApplyApiKeyToggleSettings { get; set; }
 
-    public Action ImportLayout { get; set; }
+    public Action RefreshTvOverlay { get; set; }
 
     public Action PreviewLayout { get; set; }
 
@@ -158,21 +160,21 @@ public sealed class MainViewContext {
 
     public Action SaveDictionaries { get; set; }
 
-    public Func<HashSet<string>> GetEnabledTags { get; set; }
+    public Func<HashSet<string>> GetInstalledSlugs { get; set; }
 
     public Action<bool> SetAutoStart { get; set; }
 
     /// <summary>
     /// The two bools are positional. Nothing in the types ties their order to the names in
-    /// GetAudioOptions.
+    /// GetPsnPreferences.
     /// </summary>
-    public Action<bool, bool> SetAudioOptions { get; set; }
+    public Action<bool, bool> SetPsnPreferences { get; set; }
 
-    public Func<(bool DeferDetach, bool ReattachOnNewSession)> GetAudioOptions { get; set; }
+    public Func<(bool AutoSwitch, bool PromptDismissedForever)> GetPsnPreferences { get; set; }
 
-    public Action<string> SetLanguage { get; set; }
+    public Action<string> MarkVersionNotified { get; set; }
 
-    public Func<string> GetThemeName { get; set; }
+    public Func<string> GetLastNotifiedVersion { get; set; }
 
     public Func<bool> IsUpdateAvailable { get; set; }
 
@@ -180,34 +182,35 @@ public sealed class MainViewContext {
 
     public Action InstallUpdate { get; set; }
 
-    public Action RestartApp { get; set; }
+    /// <summary>Bound to the window's UpdateContextualVisibility, like UpdateContextualVisibility.</summary>
+    public Action UpdatePageVisibility { get; set; }
 
-    public Func<bool, Task> SetPlaybackAsync { get; set; }
+    public Func<bool, Task> ProbePs5StatusAsync { get; set; }
 
     /// <summary>
-    /// The token lets a caller abandon a running translation. The two leading bools are unnamed and
+    /// The token lets a caller abandon creating the source. The two leading bools are unnamed and
     /// positional.
     /// </summary>
-    public Func<bool, bool, CancellationToken, Task<RemotePlaySession>> RunTranslationAsync { get; set; }
+    public Func<bool, bool, CancellationToken, Task<RemotePlaySession>> CreateRemotePlayFrameSourceAsync { get; set; }
 
-    public Func<bool, bool> ToggleOption { get; set; }
+    public Func<bool, bool> ShowStartupFaq { get; set; }
 
-    public Func<bool> IsProcessing { get; set; }
+    public Func<bool> ShowQuickSetup { get; set; }
 
     /// <summary>
-    /// Both validators take four strings, so transposed arguments still compile.
+    /// Both confirmations take four strings, so transposed arguments still compile.
     /// </summary>
-    public Func<string, string, string, string, bool> ValidateCredentials { get; set; }
+    public Func<string, string, string, string, bool> ConfirmDangerous { get; set; }
 
-    public Func<string, string, string, string, bool> ValidateEndpoint { get; set; }
+    public Func<string, string, string, string, bool> Confirm { get; set; }
 
-    public Action OpenLogs { get; set; }
+    public Action HandleFullscreenTransition { get; set; }
 
-    public Action<IReadOnlyList<string>> ShowWarnings { get; set; }
+    public Action<IReadOnlyList<string>> SetDismissedShowcaseIds { get; set; }
 
-    public Func<List<string>> GetWarnings { get; set; }
+    public Func<List<string>> GetDismissedShowcaseIds { get; set; }
 
-    public Func<Task> ClearHistoryAsync { get; set; }
+    public Func<Task> RunShowcaseLoopAsync { get; set; }
 
     // Members the live-session controller uses (filled by the binder like the others).
 
@@ -225,16 +228,16 @@ public sealed class MainViewContext {
     /// <summary>Runs before a capture or live-audio session is built.</summary>
     public Action PrepareSession { get; set; }
 
-    public Action SaveSelection { get; set; }
+    public Action SaveUiSettings { get; set; }
 
     public Action<string> MarkGameActive { get; set; }
 
-    public Action ResetStatistics { get; set; }
+    public Action ClearLog { get; set; }
 
     /// <summary>Redraws the window's session-dependent parts after a start or a stop.</summary>
     public Action RefreshUi { get; set; }
 
-    public Action UpdateCaptureButtons { get; set; }
+    public Action RefreshDeviceInfo { get; set; }
 
     /// <summary>Runs first when a session is torn down.</summary>
     public Action OnSessionStopping { get; set; }

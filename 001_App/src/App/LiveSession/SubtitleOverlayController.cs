@@ -225,7 +225,7 @@ public sealed partial class SubtitleOverlayController
         // Only an explicit unchecked state counts as hiding; a missing control or indeterminate
         // state does not.
         var hideOnCapture = _controls.SecondaryCheck?.IsChecked == false;
-        return SubtitleHelpers.IsNamedMatch(modeIdx, hideOnCapture, _host.GetFolderPath());
+        return SubtitleHelpers.IsNamedMatch(modeIdx, hideOnCapture, _host.GetAudioOutputMode());
     }
 
     public bool IsVoiceOnlyChecked => _controls.FourthFlagCheck?.IsChecked == true;
@@ -309,15 +309,15 @@ public sealed partial class SubtitleOverlayController
             EnsureOverlayShown();
         }
 
-        _host.ImportLayout();
+        _host.RefreshTvOverlay();
         _host.PreviewLayout();
     }
 
     public void ApplySourceSelection()
     {
-        // Ignored while settings load or when not signed in, so restoring values neither shows the
-        // overlay nor saves.
-        if (_isLoadingUiSettings || !_host.IsSignedIn()) return;
+        // Ignored while settings load or before the window has loaded, so restoring values neither
+        // shows the overlay nor saves.
+        if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
 
         var overlayUnchecked = _controls.SecondaryCheck?.IsChecked == false;
         if (HasOverlayOptionsChanged())
@@ -340,7 +340,7 @@ public sealed partial class SubtitleOverlayController
             UpdateHelpPanel(false);
             if (overlayUnchecked)
             {
-                _host.RefreshLayout();
+                _host.UpdateTvLabels();
                 _setLiveSessionStatus(EmbeddedResourceStore.Lookup(2382, 71839, 118, -1573485469), LiveSessionStatusTone.Info);
             }
             else if (IsVoiceOnlyActive())
@@ -418,7 +418,7 @@ public sealed partial class SubtitleOverlayController
         // SelectedIndex is -1 when nothing is selected, so the mode is floored at 0. Indices 0–3
         // are PC sources, remembered in _lastPcSourceMode, and 4 is the TV mode.
         var sourceMode = Math.Max(0, _controls.PrimaryCombo?.SelectedIndex ?? 0);
-        if (_isLoadingUiSettings || !_host.IsSignedIn())
+        if (_isLoadingUiSettings || !_host.IsWindowLoaded())
         {
             _lastSourceMode = sourceMode;
             if (sourceMode >= 0 && sourceMode <= 3) _lastPcSourceMode = sourceMode;
@@ -447,7 +447,7 @@ public sealed partial class SubtitleOverlayController
             if (plan.RequiresUserConfirmation)
             {
                 var (title, message, confirmText) = SubtitleHelpers.BuildLabelTuple(sourceMode, plan.ClosePlayerWindow, playerOpen);
-                if (!_host.ValidateEndpoint(title, message, confirmText, EmbeddedResourceStore.Lookup(2383, 71957, 13, -855070905)))
+                if (!_host.Confirm(title, message, confirmText, EmbeddedResourceStore.Lookup(2383, 71957, 13, -855070905)))
                 {
                     RevertSourceSelection(previousMode);
                     return;
@@ -481,21 +481,21 @@ public sealed partial class SubtitleOverlayController
             _host.UiDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => onboardingHandler()));
         }
 
-        // TV mode imports the layout before previewing it; the other modes preview first. The two
-        // orders are not interchangeable.
+        // TV mode refreshes the TV overlay before previewing the layout; the other modes preview
+        // first. The two orders are not interchangeable.
         if (sourceMode == 4)
         {
-            _host.ImportLayout();
+            _host.RefreshTvOverlay();
             _host.PreviewLayout();
         }
         else
         {
             _host.PreviewLayout();
-            _host.ImportLayout();
+            _host.RefreshTvOverlay();
         }
 
         RefreshAndRun(_onSyncModuleCheckboxStatesToTvServer);
-        _host.OpenFolder();
+        _host.RefreshContextualVisibility();
         SaveSettings();
     }
 
@@ -536,7 +536,7 @@ public sealed partial class SubtitleOverlayController
     {
         // Radio One restores the remembered PC source, defaulting to 0 if none is valid, and Radio
         // Two selects the TV mode 4.
-        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsSignedIn() || _controls.PrimaryCombo == null) return;
+        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsWindowLoaded() || _controls.PrimaryCombo == null) return;
 
         if (_controls.PrimaryRadioTwo?.IsChecked == true)
         {
@@ -552,7 +552,7 @@ public sealed partial class SubtitleOverlayController
 
     public void SyncSourceSelectionFromRadios()
     {
-        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsSignedIn() || _controls.PrimaryCombo == null) return;
+        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsWindowLoaded() || _controls.PrimaryCombo == null) return;
 
         var pcSource = GetSelectedPcSourceRadio();
         if (pcSource < 0 || pcSource > 3) return;
@@ -780,7 +780,7 @@ public sealed partial class SubtitleOverlayController
 
     public void RefreshOverlay(bool applyBounds)
     {
-        _host.ImportLayout();
+        _host.RefreshTvOverlay();
         if (applyBounds)
         {
             ApplyOverlayBounds();
@@ -951,13 +951,13 @@ public sealed partial class SubtitleOverlayController
             };
         }
 
-        _host.RestartApp();
-        _host.ResetLayout();
+        _host.UpdatePageVisibility();
+        _host.RefreshTvLabels();
     }
 
     public void RefreshIfRunning()
     {
-        if (!_isLoadingUiSettings && _host.IsSignedIn())
+        if (!_isLoadingUiSettings && _host.IsWindowLoaded())
         {
             ApplyPreviewLayout();
         }
@@ -1399,7 +1399,7 @@ public sealed partial class SubtitleOverlayController
         {
             // SetResourceReference keeps the idle foreground and stroke following theme changes,
             // and ClearValue returns the button to its default style.
-            if (_host.ResolveValue(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) is Style activeStyle)
+            if (_host.FindResource(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) is Style activeStyle)
             {
                 _controls.BrowseButton.Style = activeStyle;
             }
@@ -1418,7 +1418,7 @@ public sealed partial class SubtitleOverlayController
 
         if (_overlayAutoAlignBottomV2)
         {
-            if (_host.ResolveValue(EmbeddedResourceStore.Lookup(2411, 73589, 7, -1614650595)) is Geometry activeIcon)
+            if (_host.FindResource(EmbeddedResourceStore.Lookup(2411, 73589, 7, -1614650595)) is Geometry activeIcon)
             {
                 _controls.BrowseIcon.Data = activeIcon;
             }
@@ -1427,7 +1427,7 @@ public sealed partial class SubtitleOverlayController
         }
         else
         {
-            if (_host.ResolveValue(EmbeddedResourceStore.Lookup(221, 7407, 9, -757477969)) is Geometry idleIcon)
+            if (_host.FindResource(EmbeddedResourceStore.Lookup(221, 7407, 9, -757477969)) is Geometry idleIcon)
             {
                 _controls.BrowseIcon.Data = idleIcon;
             }
@@ -1459,7 +1459,7 @@ public sealed partial class SubtitleOverlayController
 
         if (active)
         {
-            if (_host.ResolveValue(EmbeddedResourceStore.Lookup(2416, 73683, 8, -625099879)) is Geometry activeIcon)
+            if (_host.FindResource(EmbeddedResourceStore.Lookup(2416, 73683, 8, -625099879)) is Geometry activeIcon)
             {
                 _controls.OpenIcon.Data = activeIcon;
             }
@@ -1468,7 +1468,7 @@ public sealed partial class SubtitleOverlayController
         }
         else
         {
-            if (_host.ResolveValue(EmbeddedResourceStore.Lookup(221, 7407, 9, -757477969)) is Geometry idleIcon)
+            if (_host.FindResource(EmbeddedResourceStore.Lookup(221, 7407, 9, -757477969)) is Geometry idleIcon)
             {
                 _controls.OpenIcon.Data = idleIcon;
             }
@@ -1488,7 +1488,7 @@ public sealed partial class SubtitleOverlayController
         }
         else
         {
-            if (_host.ResolveValue(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) is Style idleStyle)
+            if (_host.FindResource(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) is Style idleStyle)
             {
                 _controls.ResetActionButton.Style = idleStyle;
             }
@@ -1499,7 +1499,7 @@ public sealed partial class SubtitleOverlayController
 
     public void ApplyHistorySettings(Action onApplied)
     {
-        if (_isLoadingUiSettings || !_host.IsSignedIn()) return;
+        if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
         if (_controls.DirectionCombo == null || _controls.ThirdSlider == null) return;
 
         var displayMode = Math.Max(0, _controls.DirectionCombo.SelectedIndex);
@@ -1594,7 +1594,7 @@ public sealed partial class SubtitleOverlayController
 
         // During loading only labels and stored values are updated; rendering and the timed save
         // are skipped.
-        if (_isLoadingUiSettings || !_host.IsSignedIn()) return;
+        if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
 
         UpdateCaptureControls();
         ApplyPreviewLayout();
@@ -1833,7 +1833,7 @@ public sealed partial class SubtitleOverlayController
 
     public void CommitBottomMargin()
     {
-        if (_isLoadingUiSettings || !_host.IsSignedIn()) return;
+        if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
         if (_controls.PathTextBox == null) return;
         // Text that does not parse, including an empty box, is ignored and the previous margin
         // kept.
@@ -1926,10 +1926,10 @@ public sealed partial class SubtitleOverlayController
         {
             // A missing file, unreadable JSON, a null result or an exception inside ApplySettings
             // all end in the fallback below with no error shown.
-            if (System.IO.File.Exists(_host.Locale))
+            if (System.IO.File.Exists(_host.UiSettingsPath))
             {
                 var settings = JsonSerializer.Deserialize<PersistedUiSettings>(
-                    System.IO.File.ReadAllText(_host.Locale, Encoding.UTF8),
+                    System.IO.File.ReadAllText(_host.UiSettingsPath, Encoding.UTF8),
                     JsonOptions);
                 if (settings != null)
                 {
@@ -1993,7 +1993,7 @@ public sealed partial class SubtitleOverlayController
             // callback are not skipped.
             _isLoadingUiSettings = false;
             onApplied();
-            if (_host.IsSignedIn())
+            if (_host.IsWindowLoaded())
             {
                 // A source change caused by loaded settings applies the switch plan directly,
                 // without the confirmation prompt used for user changes.
@@ -2251,10 +2251,10 @@ public sealed partial class SubtitleOverlayController
 
         UpdateIcons();
         UpdateTextLabels();
-        _host.ApplyLayout();
-        _host.ExportLayout();
+        _host.SaveTtsOptions();
+        _host.ApplyApiKeyToggleSettings();
         _onSettingChangedSyncSource?.Invoke();
-        _host.ShowSettings();
+        _host.UpdateContextualVisibility();
     }
 
     public PersistedUiSettings BuildPersistedSettings()
@@ -2263,12 +2263,12 @@ public sealed partial class SubtitleOverlayController
         var lanPort = int.TryParse(_controls.FirstTextBox?.Text, out var parsedPort) && parsedPort > 0 && parsedPort <= 65535
             ? parsedPort
             : SeedBundleBuilder.DefaultPort;
-        var (lanServerEnabled, lastTvIp, reinstallNoticeAckVersion, perGameTvLayouts) = _host.LoadTvLayouts();
+        var (lanServerEnabled, lastTvIp, reinstallNoticeAckVersion, perGameTvLayouts) = _host.LoadLanSettings();
         // Unbound callbacks save all-false onboarding flags and empty hotkey specs.
         var (completedOnboardingSetup, completedAppTour, hideStartupFaqPopup) = _getOnboardingFlags?.Invoke() ?? (false, false, false);
         var (hotkeySelectRoi, hotkeyMenuTranslate, hotkeyQuickTranslate) = _getHotkeySpecs?.Invoke() ?? ("", "", "");
-        var (psnPresenceAutoSwitch, psnPresencePromptDismissedForever) = _host.GetAudioOptions();
-        var captureTarget = _host.ProfileProvider();
+        var (psnPresenceAutoSwitch, psnPresencePromptDismissedForever) = _host.GetPsnPreferences();
+        var captureTarget = _host.GameIdentifierProvider();
 
         // Checkboxes read with != false count a missing control or an indeterminate state as on,
         // and those read with == true count it as off. An absent capture region is written as 0×0,
@@ -2307,8 +2307,8 @@ public sealed partial class SubtitleOverlayController
             TtsEnabled = _controls.ThirdFlagCheck?.IsChecked == true,
             VoiceOnlyHideSubtitles = _controls.FourthFlagCheck?.IsChecked == true,
             LiveAudioSpeak = _controls.FifthFlagCheck?.IsChecked != false,
-            TtsEngine = _host.GetSelectedIndex(),
-            VieNeuQualityTier = _host.GetInputText(),
+            TtsEngine = _host.GetSelectedEngineIndex(),
+            VieNeuQualityTier = _host.GetVieNeuQualityTier(),
             TtsGeminiVoiceIndex = Math.Max(0, _controls.SecondaryDirectionCombo?.SelectedIndex ?? 0),
             TtsSpeechRate = _controls.SixthSlider?.Value ?? 1.2,
             TtsVolume = _controls.SeventhSlider?.Value ?? 110d,
@@ -2317,15 +2317,15 @@ public sealed partial class SubtitleOverlayController
             TtsOverlapMode = Math.Clamp(_controls.TertiaryCombo?.SelectedIndex ?? 0, 0, 2),
             TtsQueueCatchUpPercent = (int)(_controls.EighthSlider?.Value ?? 10d),
             TtsAutoSpeedLongLines = _controls.SeventhFlagCheck?.IsChecked != false,
-            TtsAudioOutputMode = _host.GetFolderPath(),
-            TtsRouteAudioToTv = _host.CanPlay(),
+            TtsAudioOutputMode = _host.GetAudioOutputMode(),
+            TtsRouteAudioToTv = _host.GetRouteAudioToTv(),
             TtsMultiVoice = _controls.EighthFlagCheck?.IsChecked != false,
-            DisabledTtsVoiceIds = _host.GetSelectedLines(),
+            DisabledTtsVoiceIds = _host.GetDisabledVoiceIds(),
             PronounEnabled = _controls.SixteenthFlagCheck?.IsChecked != false,
             PronounRewriteEnabled = _controls.SeventeenthFlagCheck?.IsChecked == true,
             ProfanitySoftenEnabled = _controls.EighteenthFlagCheck?.IsChecked == true,
             PronounAiLearnEnabled = _controls.NineteenthFlagCheck?.IsChecked == true,
-            PronounSidecarProvider = _host.GetPageName(),
+            PronounSidecarProvider = _host.GetSidecarProvider(),
             SelectedDictionaryPath = _getSelectedDictionaryPath?.Invoke(),
             ManualGameSlug = captureTarget?.ManualSlug,
             ManualGameTitle = captureTarget?.ManualTitle,
@@ -2373,13 +2373,13 @@ public sealed partial class SubtitleOverlayController
             TvReinstallNoticeAckVersion = reinstallNoticeAckVersion,
             PerGameTvLayouts = perGameTvLayouts,
             AutoCheckUpdates = _controls.TwentySecondFlagCheck?.IsChecked != false,
-            LastNotifiedAppVersion = _host.GetThemeName(),
+            LastNotifiedAppVersion = _host.GetLastNotifiedVersion(),
             IsLightTheme = ThemeManager.CurrentTheme == AppThemeMode.Dark,
             VisualTheme = ThemeManager.CurrentVisualThemeId,
             HasCompletedOnboardingSetup = completedOnboardingSetup,
             HasCompletedAppTour = completedAppTour,
             HideStartupFaqPopup = hideStartupFaqPopup,
-            DismissedShowcaseCampaignIds = _host.GetWarnings(),
+            DismissedShowcaseCampaignIds = _host.GetDismissedShowcaseIds(),
             HotkeySelectRoi = hotkeySelectRoi,
             HotkeyMenuTranslate = hotkeyMenuTranslate,
             HotkeyQuickTranslate = hotkeyQuickTranslate,
@@ -2461,8 +2461,8 @@ public sealed partial class SubtitleOverlayController
 
     public void StartRefreshTimer()
     {
-        // Changes made while loading or signed out never schedule a save.
-        if (_isLoadingUiSettings || !_host.IsSignedIn()) return;
+        // Changes made while loading or before the window has loaded never schedule a save.
+        if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
 
         if (_uiSettingsSaveTimer == null)
         {
@@ -2481,14 +2481,14 @@ public sealed partial class SubtitleOverlayController
     {
         // A direct save cancels any pending timed save, so the same state is not written twice.
         _uiSettingsSaveTimer?.Stop();
-        if (_isLoadingUiSettings || !_host.IsSignedIn()) return;
+        if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
 
         try
         {
             var settings = BuildPersistedSettings();
             // The file is written atomically; any serialisation or I/O error is swallowed and the
             // previous file stays in place.
-            StorageHelpers.WriteFileAtomically(_host.Locale, JsonSerializer.Serialize(settings, JsonOptions));
+            StorageHelpers.WriteFileAtomically(_host.UiSettingsPath, JsonSerializer.Serialize(settings, JsonOptions));
         }
         catch
         {
@@ -2507,7 +2507,7 @@ public sealed partial class SubtitleOverlayController
             _anchorYNorm = anchorY;
             UpdateIcons();
             UpdateTextLabels();
-            _host.ImportLayout();
+            _host.RefreshTvOverlay();
             SaveSettings();
         }));
     }
