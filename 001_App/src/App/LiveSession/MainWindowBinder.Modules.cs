@@ -33,8 +33,8 @@ internal static partial class MainWindowBinder
             Http = window.ApiClient,
             Session = window.ImageCache,
             Preferences = new PersistedUiSettings(),
-            ReadOnlyItems = window.Scheduler,
-            Storage = window.Fetcher,
+            ReadOnlyItems = window.TranslationMemory,
+            Storage = window.PronounResolver,
             GetProfile = bridge.GetGameIdentifier,
             GetApiKey = () => window.AiService?.FirstGeminiRawKey,
             HasApiKey = bridge.IsWindowLoaded,
@@ -109,7 +109,7 @@ internal static partial class MainWindowBinder
         var moduleHost = new TtsModuleHost(
             window.Dispatcher,
             window.ApiClient,
-            window.Validator,
+            window.SubtitleSpeaker,
             window.Notifier,
             window.Locator,
             () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
@@ -117,13 +117,13 @@ internal static partial class MainWindowBinder
             bridge.IsLoadingSettings,
             window.TryFindResource,
             bridge.DesktopOverlayDetach,
-            window.Validator.ResetSynthesis,
+            window.SubtitleSpeaker.ResetSynthesis,
             bridge.RefreshSpeakerControls,
             () => window.Catalog?.DesktopOverlay.SaveSettings(),
-            window.Validator.HandleEngineReset,
+            window.SubtitleSpeaker.HandleEngineReset,
             bridge.SetStatus);
         window.Translator = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
-        window.Validator.OnDiagnostic += message => window.Catalog?.PipelineAndLogs.AppendMessage(message);
+        window.SubtitleSpeaker.OnDiagnostic += message => window.Catalog?.PipelineAndLogs.AppendMessage(message);
     }
 
     /// <summary>
@@ -151,8 +151,8 @@ internal static partial class MainWindowBinder
         var callbacks = new MainViewCallbacks(
             Path.Combine(window.ConfigPath, Lookup(2742, 87151, 23, -1166313635)),
             Path.Combine(window.ConfigPath, "settings_presets.json"),
-            window.Fetcher,
-            window.Validator,
+            window.PronounResolver,
+            window.SubtitleSpeaker,
             window.Notifier,
             window.Locator,
             bridge.GetActivePipeline,
@@ -218,13 +218,13 @@ internal static partial class MainWindowBinder
         {
             UiDispatcher = window.Dispatcher,
             Http = window.ApiClient,
-            OcrEngine = window.Resolver,
-            LocalDictionary = window.Patcher,
-            PronounResolver = window.Fetcher,
-            TranslationMemory = window.Scheduler,
-            HotkeyService = window.Converter,
-            Gamepad = window.GetGameRegistry(),
-            SubtitleSpeaker = window.Validator,
+            OcrEngine = window.OcrEngine,
+            LocalDictionary = window.LocalDictionary,
+            PronounResolver = window.PronounResolver,
+            TranslationMemory = window.TranslationMemory,
+            HotkeyService = window.HotkeyService,
+            Gamepad = window.GetGamepad(),
+            SubtitleSpeaker = window.SubtitleSpeaker,
             SessionLogPath = Path.Combine(window.ConfigPath, "logs", "session.log"),
             UiSettingsPath = Path.Combine(window.ConfigPath, "ui_settings.json"),
             LanServerProvider = bridge.GetActiveLanServer,
@@ -317,8 +317,8 @@ internal static partial class MainWindowBinder
             Http = window.ApiClient,
             Updater = window.ImageCache,
             GetSettings = window.GetTranslationService,
-            Translator = window.Patcher,
-            ReadOnlyItems = window.Scheduler,
+            Translator = window.LocalDictionary,
+            ReadOnlyItems = window.TranslationMemory,
             GetCatalogEntries = bridge.GetDictionaryCatalog,
             CatalogPath = window.ConfigPath,
             GetCurrentVersion = bridge.GetSelectedDictionaryPath,

@@ -73,7 +73,7 @@ internal static partial class MainWindowBinder
         var service = new VoiceModelService(window.Locator.InstallDirectory, window.Locator.GetModelPath, window.Localization);
         window.Updater = service;
         window.Locator.RegisterInstaller(service.Installer, service.DownloadModelAsync);
-        window.Validator.AttachEngine(service.Runtime);
+        window.SubtitleSpeaker.AttachEngine(service.Runtime);
     }
 
     private static OverlayControls CreateOverlayControls(MainWindow window)

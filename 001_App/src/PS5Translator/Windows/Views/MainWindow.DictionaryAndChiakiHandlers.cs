@@ -140,7 +140,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Task.Run(Validator.StopServerProcessSafely);
+		await Task.Run(SubtitleSpeaker.StopServerProcessSafely);
 	}
 
 	private async void OnTranslatorRestartClick(object sender, RoutedEventArgs e)
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Task.Run(Validator.StopServerProcessSafely);
+		await Task.Run(SubtitleSpeaker.StopServerProcessSafely);
 		await Translator.Pipeline.LoadEngineAsync();
 	}
 

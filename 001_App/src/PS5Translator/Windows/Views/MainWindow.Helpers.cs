@@ -63,16 +63,16 @@ namespace PS5Translator.Windows.Views
             => translationService ??= new global::App.TranslationService(
                 KeyPool,
                 new global::App.ITranslationProvider[] { global::App.Providers.ChatCompletionProvider.CreateOpenAi(ApiClient), global::App.Providers.ChatCompletionProvider.CreateAzureOpenAi(ApiClient) },
-                Patcher,
-                Scheduler,
-                pronounResolver: Fetcher);
+                LocalDictionary,
+                TranslationMemory,
+                pronounResolver: PronounResolver);
 
         /// <summary>Checks one API key for the setup wizard through the API keys module.</summary>
         internal System.Threading.Tasks.Task<PS5Translator.Core.Translation.ApiKeyValidationResult> ValidateApiKeyAsync(string providerId, string key)
             => AiService.ValidateKeyAsync(providerId, key);
 
         /// <summary>The gamepad service, for the live-session context (the field stays private).</summary>
-        internal global::App.LiveSession.GameRegistry GetGameRegistry() => gameRegistry;
+        internal global::App.LiveSession.GameRegistry GetGamepad() => gamepad;
 
         /// <summary>Asks the window manager for the dark title bar (attribute 20, immersive dark mode).</summary>
         private void EnableWindowsDarkTitleBar()

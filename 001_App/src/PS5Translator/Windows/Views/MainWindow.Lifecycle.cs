@@ -81,7 +81,7 @@ namespace PS5Translator.Windows.Views
             {
                 // Each disposal has its own guard so that one failing service does not skip the
                 // disposals after it.
-                Converter.Dispose();
+                HotkeyService.Dispose();
             }
             catch
             {
@@ -89,7 +89,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                gameRegistry.Dispose();
+                gamepad.Dispose();
             }
             catch
             {
@@ -115,7 +115,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                Validator.Dispose();
+                SubtitleSpeaker.Dispose();
             }
             catch
             {
@@ -131,7 +131,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                Patcher.Dispose();
+                LocalDictionary.Dispose();
             }
             catch
             {
@@ -139,7 +139,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                Scheduler.Dispose();
+                TranslationMemory.Dispose();
             }
             catch
             {
@@ -147,7 +147,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                Resolver.Dispose();
+                OcrEngine.Dispose();
             }
             catch
             {
@@ -209,7 +209,7 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         private async void MainWindow_Loaded(object? sender, RoutedEventArgs? e)
         {
-            ProgressText.Text = global::App.Composition.EmbeddedResourceStore.Lookup(207, 6557, 5, -1640691927) + global::App.Media.SubtitleHelpers.GetDisplayLabel(Resolver.Name);
+            ProgressText.Text = global::App.Composition.EmbeddedResourceStore.Lookup(207, 6557, 5, -1640691927) + global::App.Media.SubtitleHelpers.GetDisplayLabel(OcrEngine.Name);
             RefreshNativeBridgeStatus();
             Catalog?.PipelineAndLogs.RefreshWindowList(true, false);
             if (Catalog != null)
@@ -253,13 +253,13 @@ namespace PS5Translator.Windows.Views
             if (AiService != null) await AiService.InitializeAsync();
             // Controller and hotkey handlers are attached only after dictionaries and saved AI
             // keys have loaded.
-            Converter.OnSelectRoiPressed += StartSubtitleRoiSelection;
-            Converter.OnQuickRoiTranslatePressed += StartQuickRoiTranslate;
-            Converter.OnMenuTranslatePressed += StartFullScreenMenuTranslate;
+            HotkeyService.OnSelectRoiPressed += StartSubtitleRoiSelection;
+            HotkeyService.OnQuickRoiTranslatePressed += StartQuickRoiTranslate;
+            HotkeyService.OnMenuTranslatePressed += StartFullScreenMenuTranslate;
             Catalog?.Hotkeys.RegisterHotkeys(this);
-            gameRegistry.OnL3R3ComboPressed += StartFullScreenMenuTranslateAgain;
-            gameRegistry.OnControllerStateChanged += ForwardStateToGamePlayer;
-            gameRegistry.StartPolling(this);
+            gamepad.OnL3R3ComboPressed += StartFullScreenMenuTranslateAgain;
+            gamepad.OnControllerStateChanged += ForwardStateToGamePlayer;
+            gamepad.StartPolling(this);
             // The LAN server counts as enabled when DownloadQueue is null.
             bool flag2 = DownloadQueue?.SharedState.LanServerEnabled ?? true;
             if (flag2 || (Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? false))

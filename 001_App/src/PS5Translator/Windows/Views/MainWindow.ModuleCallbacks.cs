@@ -55,7 +55,7 @@ namespace PS5Translator.Windows.Views
 
         private PronounResolver GetLocalizer()
         {
-            return Fetcher;
+            return PronounResolver;
         }
 
         private void ShowStatusMessage(string msg)

@@ -54,10 +54,10 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         internal global::App.Composition.ControllerHost Player;
         internal readonly JsonFileStore ImageCache;
-        internal readonly NativeOcrEngine Resolver;
-        internal readonly CompositeDictionary Patcher;
-        internal readonly PronounResolver Fetcher;
-        internal readonly TranslationMemoryStore Scheduler;
+        internal readonly NativeOcrEngine OcrEngine;
+        internal readonly CompositeDictionary LocalDictionary;
+        internal readonly PronounResolver PronounResolver;
+        internal readonly TranslationMemoryStore TranslationMemory;
         /// <summary>
         /// ApiClient and DownloadClient are two separate HttpClient instances held for the window's
         /// lifetime. HttpClient is meant to be reused across requests rather than created per call.
@@ -65,16 +65,16 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         internal readonly HttpClient ApiClient;
         internal readonly HttpClient DownloadClient;
-        internal readonly ConversionService Converter;
+        internal readonly ConversionService HotkeyService;
         /// <summary>
         /// Unlike the services around it, this field is private, so other types in the assembly
-        /// cannot reach the game registry through the window.
+        /// cannot reach the gamepad through the window.
         /// </summary>
-        private readonly GameRegistry gameRegistry;
+        private readonly GameRegistry gamepad;
         internal readonly SettingsStore Database;
         internal readonly DependencyInstaller Notifier;
         internal readonly VoiceRuntimeInstaller Locator;
-        internal readonly SubtitleSpeaker Validator;
+        internal readonly SubtitleSpeaker SubtitleSpeaker;
         /// <summary>
         /// These three strings are readonly, so the endpoints and config location are fixed when
         /// the window is built. Pointing at different ones needs a new window instance.
