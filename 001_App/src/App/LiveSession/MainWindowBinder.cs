@@ -851,12 +851,12 @@ internal static partial class MainWindowBinder
             return Window.PrimaryView?.Coordinator.LoadGlossary(gameId) ?? GameGlossary.Empty(gameId);
         }
 
-        internal void SetHiddenModuleIds(IReadOnlyList<string> ids)
+        internal void SetDisabledVoiceIds(IReadOnlyList<string> ids)
         {
             Window.Translator?.Pipeline.LoadDisabledVoiceIds(ids);
         }
 
-        internal List<string> GetHiddenModuleIds()
+        internal List<string> GetDisabledVoiceIds()
         {
             return Window.Translator?.Pipeline.GetDisabledVoiceIds() ?? new List<string>();
         }
@@ -908,7 +908,7 @@ internal static partial class MainWindowBinder
             Window.Profile?.ReloadAndRefresh();
         }
 
-        internal void SetLanServerState(bool autoSwitch, bool dismissedForever)
+        internal void SetPsnPreferences(bool autoSwitch, bool dismissedForever)
         {
             Window.Profile?.SetPromptDismissed(autoSwitch, dismissedForever);
         }
@@ -934,7 +934,7 @@ internal static partial class MainWindowBinder
             return Window.SendUsageHeartbeatSafeAsync(true);
         }
 
-        internal Task ProbeTvStatus(bool force)
+        internal Task ProbePs5StatusAsync(bool force)
         {
             return Window.ProbeActivePs5StatusAsync(force, false);
         }
