@@ -14,27 +14,27 @@ namespace App.Composition
         /// </summary>
         public readonly global::System.Windows.Threading.Dispatcher UiDispatcher;
 
-        public readonly global::System.Func<string> GetSelectedLanguage;
+        public readonly global::System.Func<string> ResolveGameId;
 
-        public readonly global::System.Func<bool> IsVoiceEnabled;
+        public readonly global::System.Func<bool> IsWindowLoaded;
 
-        public readonly global::System.Func<bool> IsTvConnected;
+        public readonly global::System.Func<bool> IsWindowVisible;
 
-        public readonly global::System.Func<bool> IsLanServerRunning;
+        public readonly global::System.Func<bool> IsLoadingUiSettings;
 
-        public readonly global::System.Action<bool> SetOverlayVisible;
+        public readonly global::System.Action<bool> SetLoadingUiSettings;
 
-        public readonly global::System.Func<bool> IsTvPaired;
+        public readonly global::System.Func<bool> IsShutdownPending;
 
-        public readonly global::System.Func<(double X, double Y, bool Visible, int TestPhase)> GetOverlayPlacement;
+        public readonly global::System.Func<(double AnchorX, double AnchorY, bool AutoAlign, int BottomMarginPx)> GetOverlayPlacement;
 
-        public readonly global::System.Func<PS5Translator.Core.Abstractions.NormalizedRect> GetOverlayRect;
+        public readonly global::System.Func<PS5Translator.Core.Abstractions.NormalizedRect> GetSubtitleRoi;
 
-        public readonly global::System.Func<(bool ShouldRun, bool HasPipeline, bool HasMirrorStream)> GetPipelineState;
+        public readonly global::System.Func<(bool IsLiveStreamRunning, bool IsMenuAnalyzing, bool IsRemotePlayRunning)> GetLiveStatusFlags;
 
-        public readonly global::System.Func<bool> IsPs5StreamActive;
+        public readonly global::System.Func<bool> IsDesktopOverlayShown;
 
-        public readonly global::System.Action<PS5Translator.Core.Abstractions.NormalizedRect> ApplyOverlayRect;
+        public readonly global::System.Action<PS5Translator.Core.Abstractions.NormalizedRect> SetSubtitleRoi;
 
         public readonly global::System.Action<global::DictionaryCatalog.ClientHub> BindLanServer;
 
@@ -42,17 +42,17 @@ namespace App.Composition
         /// Tuple element names are not part of a delegate's type. Any function returning (bool,
         /// string) fits, so the meaning of each element rests on its position.
         /// </summary>
-        public readonly global::System.Func<global::System.Threading.Tasks.Task<(bool ShouldRun, string Status)>> ToggleTranslationPipeline;
+        public readonly global::System.Func<global::System.Threading.Tasks.Task<(bool Running, string Error)>> ToggleTranslationPipeline;
 
         /// <summary>
         /// The caller supplies the token. Cancelling it is the only way this delegate offers to
         /// abandon the analysis.
         /// </summary>
-        public readonly global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<(bool ShouldRun, int CapturedPackets, string DetailedStatus)>> ExecuteRemoteMenuAnalyze;
+        public readonly global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<(bool Success, int Published, string Error)>> ExecuteRemoteMenuAnalyze;
 
-        public readonly global::System.Action RestartPipeline;
+        public readonly global::System.Action HideAllOverlays;
 
-        public readonly global::System.Action StopPipeline;
+        public readonly global::System.Action RefreshTvOverlay;
 
         public readonly global::System.Func<string, object?> FindHostResource;
 
@@ -71,7 +71,7 @@ namespace App.Composition
         /// <summary>
         /// Error is nullable. Read Success first rather than inferring failure from a null Error.
         /// </summary>
-        public readonly global::System.Func<string, global::System.Func<string, global::System.Threading.Tasks.Task<(bool ShouldRun, string Status)>>, (bool Success, string? Error)> ShowAndroidPinPairingDialog;
+        public readonly global::System.Func<string, global::System.Func<string, global::System.Threading.Tasks.Task<(bool Succeeded, string Message)>>, (bool Success, string? Error)> ShowAndroidPinPairingDialog;
 
         /// <summary>
         /// The whole result is nullable. A null result carries no device, playback entry or
@@ -79,7 +79,7 @@ namespace App.Composition
         /// </summary>
         public readonly global::System.Func<global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<IReadOnlyList<global::ScreenTranslation.DeviceIdentity>>>, global::System.Func<IReadOnlyList<global::ScreenTranslation.TvDevice>>, (global::ScreenTranslation.DeviceIdentity Device, global::ScreenTranslation.TvDevice Playback, bool PlaybackDetected)?> ShowLanTvPickerDialog;
 
-        public readonly global::System.Action ClosePanel;
+        public readonly global::System.Action RefreshTvSession;
 
         public readonly global::System.Action<string> LogStatus;
 
@@ -91,50 +91,50 @@ namespace App.Composition
         /// </summary>
         public MainWindowCallbacks(
             global::System.Windows.Threading.Dispatcher uiDispatcher,
-            global::System.Func<string> getSelectedLanguage,
-            global::System.Func<bool> isVoiceEnabled,
-            global::System.Func<bool> isTvConnected,
-            global::System.Func<bool> isLanServerRunning,
-            global::System.Action<bool> setOverlayVisible,
-            global::System.Func<bool> isTvPaired,
-            global::System.Func<(double X, double Y, bool Visible, int TestPhase)> getDesktopOverlayPlacementState,
-            global::System.Func<PS5Translator.Core.Abstractions.NormalizedRect> getOverlayRect,
-            global::System.Func<(bool ShouldRun, bool HasPipeline, bool HasMirrorStream)> getPipelineAndPs5StreamState,
-            global::System.Func<bool> isPs5StreamActive,
-            global::System.Action<PS5Translator.Core.Abstractions.NormalizedRect> applyOverlayRect,
+            global::System.Func<string> resolveGameId,
+            global::System.Func<bool> isWindowLoaded,
+            global::System.Func<bool> isWindowVisible,
+            global::System.Func<bool> isLoadingUiSettings,
+            global::System.Action<bool> setLoadingUiSettings,
+            global::System.Func<bool> isShutdownPending,
+            global::System.Func<(double AnchorX, double AnchorY, bool AutoAlign, int BottomMarginPx)> getDesktopOverlayPlacementState,
+            global::System.Func<PS5Translator.Core.Abstractions.NormalizedRect> getSubtitleRoi,
+            global::System.Func<(bool IsLiveStreamRunning, bool IsMenuAnalyzing, bool IsRemotePlayRunning)> getLiveStatusFlags,
+            global::System.Func<bool> isDesktopOverlayShown,
+            global::System.Action<PS5Translator.Core.Abstractions.NormalizedRect> setSubtitleRoi,
             global::System.Action<global::DictionaryCatalog.ClientHub> bindLanServerToActivePipelines,
-            global::System.Func<global::System.Threading.Tasks.Task<(bool ShouldRun, string Status)>> toggleTranslationPipelineAsync,
-            global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<(bool ShouldRun, int CapturedPackets, string DetailedStatus)>> executeRemoteMenuAnalyzeAsync,
-            global::System.Action restartPipeline,
-            global::System.Action stopPipeline,
+            global::System.Func<global::System.Threading.Tasks.Task<(bool Running, string Error)>> toggleTranslationPipelineAsync,
+            global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<(bool Success, int Published, string Error)>> executeRemoteMenuAnalyzeAsync,
+            global::System.Action hideAllOverlays,
+            global::System.Action refreshTvOverlay,
             global::System.Func<string, object?> findHostResource,
             global::System.Func<string, int, bool, global::System.Windows.Media.Brush> resolveBrush,
             global::System.Action<string, string> showNotification,
             global::System.Func<global::PS5Translator.Core.LanServer.ConnectedTvDeviceInfo, global::DictionaryCatalog.ClientHub, bool> showOutdatedTvPromptDialog,
             global::System.Func<global::System.Windows.Window, string, int, string, global::System.Func<string, string, global::System.Action<string>, global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task>, string?> showTvInstallerWindow,
-            global::System.Func<string, global::System.Func<string, global::System.Threading.Tasks.Task<(bool ShouldRun, string Status)>>, (bool Success, string? Error)> showAndroidPinPairingDialog,
+            global::System.Func<string, global::System.Func<string, global::System.Threading.Tasks.Task<(bool Succeeded, string Message)>>, (bool Success, string? Error)> showAndroidPinPairingDialog,
             global::System.Func<global::System.Func<global::System.Threading.CancellationToken, global::System.Threading.Tasks.Task<IReadOnlyList<global::ScreenTranslation.DeviceIdentity>>>, global::System.Func<IReadOnlyList<global::ScreenTranslation.TvDevice>>, (global::ScreenTranslation.DeviceIdentity Device, global::ScreenTranslation.TvDevice Playback, bool PlaybackDetected)?> showLanTvPickerDialog,
-            global::System.Action closePanel,
+            global::System.Action refreshTvSession,
             global::System.Action<string> logStatus,
             global::System.Action<string, global::PS5Translator.Windows.Modules.TvAndLanCompanion.TvModuleStatusTone> setTvModuleStatus)
         {
             UiDispatcher = uiDispatcher;
-            GetSelectedLanguage = getSelectedLanguage;
-            IsVoiceEnabled = isVoiceEnabled;
-            IsTvConnected = isTvConnected;
-            IsLanServerRunning = isLanServerRunning;
-            SetOverlayVisible = setOverlayVisible;
-            IsTvPaired = isTvPaired;
+            ResolveGameId = resolveGameId;
+            IsWindowLoaded = isWindowLoaded;
+            IsWindowVisible = isWindowVisible;
+            IsLoadingUiSettings = isLoadingUiSettings;
+            SetLoadingUiSettings = setLoadingUiSettings;
+            IsShutdownPending = isShutdownPending;
             GetOverlayPlacement = getDesktopOverlayPlacementState;
-            GetOverlayRect = getOverlayRect;
-            GetPipelineState = getPipelineAndPs5StreamState;
-            IsPs5StreamActive = isPs5StreamActive;
-            ApplyOverlayRect = applyOverlayRect;
+            GetSubtitleRoi = getSubtitleRoi;
+            GetLiveStatusFlags = getLiveStatusFlags;
+            IsDesktopOverlayShown = isDesktopOverlayShown;
+            SetSubtitleRoi = setSubtitleRoi;
             BindLanServer = bindLanServerToActivePipelines;
             ToggleTranslationPipeline = toggleTranslationPipelineAsync;
             ExecuteRemoteMenuAnalyze = executeRemoteMenuAnalyzeAsync;
-            RestartPipeline = restartPipeline;
-            StopPipeline = stopPipeline;
+            HideAllOverlays = hideAllOverlays;
+            RefreshTvOverlay = refreshTvOverlay;
             FindHostResource = findHostResource;
             ResolveBrush = resolveBrush;
             ShowNotification = showNotification;
@@ -142,7 +142,7 @@ namespace App.Composition
             ShowTvInstallerWindow = showTvInstallerWindow;
             ShowAndroidPinPairingDialog = showAndroidPinPairingDialog;
             ShowLanTvPickerDialog = showLanTvPickerDialog;
-            ClosePanel = closePanel;
+            RefreshTvSession = refreshTvSession;
             LogStatus = logStatus;
             SetTvModuleStatus = setTvModuleStatus;
         }

@@ -174,7 +174,7 @@ public sealed class TvCompanionPanel {
 			return (error == null, error);
 		};
 		server.OnRemoteAnalyzeRequested = cancellationToken => _callbacks.UiDispatcher.InvokeAsync(() => _callbacks.ExecuteRemoteMenuAnalyze(cancellationToken)).Task.Unwrap();
-		server.OnRemoteShotClosed = exitCode => _callbacks.UiDispatcher.BeginInvoke(_callbacks.RestartPipeline);
+		server.OnRemoteShotClosed = exitCode => _callbacks.UiDispatcher.BeginInvoke(_callbacks.HideAllOverlays);
 		server.OnRemoteTvLayoutUpdated = (deviceIp, fontSize, bottomMargin, visible) => _callbacks.UiDispatcher.BeginInvoke(new Action(() => remoteLayoutCallback?.Invoke(deviceIp, fontSize, bottomMargin, visible)));
 		server.OnTvDiagnostic = text => _callbacks.UiDispatcher.BeginInvoke(new Action(() => _callbacks.LogStatus(EmbeddedResourceStore.Lookup(1657, 46083, 5, -232176693) + text)));
 		// _server is set only after Start returns. If Start throws, the field stays null and the
@@ -361,7 +361,7 @@ public sealed class TvCompanionPanel {
 		if (_controls.ConnectButton != null)
 			_controls.ConnectButton.Visibility = Visibility.Collapsed;
 		_requestRefreshTvDevices?.Invoke();
-		_callbacks.StopPipeline();
+		_callbacks.RefreshTvOverlay();
 	}
 
 	private void ShowServerStopped() {
@@ -387,7 +387,7 @@ public sealed class TvCompanionPanel {
 		if (_controls.ConnectButton != null)
 			_controls.ConnectButton.Visibility = Visibility.Visible;
 		_requestRefreshTvDevices?.Invoke();
-		_callbacks.StopPipeline();
+		_callbacks.RefreshTvOverlay();
 	}
 
 	/// <summary>
@@ -714,24 +714,24 @@ public sealed class TvCompanionPanel {
 	/// <summary>
 	/// Each IP, platform and version combination is announced once, compared without regard to
 	/// case, until the set is cleared. The warning status is always set on the first announcement.
-	/// The prompt needs voice enabled, a TV connected, no open prompt and no paired TV.
+	/// The prompt needs the window loaded and visible, no open prompt and no pending shutdown.
 	/// </summary>
 	public void RegisterTvDevice(ConnectedTvDeviceInfo device) {
 		var deviceKey = $"{device.Ip}{EmbeddedResourceStore.Lookup(1254, 35909, 1, -582461733)}{device.CanonicalTvPlatform}{EmbeddedResourceStore.Lookup(1254, 35909, 1, -582461733)}{device.Version}";
 		if (!_announcedTvDevices.Add(deviceKey))
 			return;
 		_callbacks.SetTvModuleStatus(VersionHelper.DescribeDevice(device), TvModuleStatusTone.Warning);
-		if (!_callbacks.IsVoiceEnabled())
+		if (!_callbacks.IsWindowLoaded())
 			return;
-		if (!_callbacks.IsTvConnected())
+		if (!_callbacks.IsWindowVisible())
 			return;
-		if (_isOutdatedTvModalOpen || _callbacks.IsTvPaired())
+		if (_isOutdatedTvModalOpen || _callbacks.IsShutdownPending())
 			return;
 		TryConnectTv(device);
 	}
 
 	public void TryConnectTv(ConnectedTvDeviceInfo device) {
-		if (_isOutdatedTvModalOpen || !_callbacks.IsVoiceEnabled() || !_callbacks.IsTvConnected())
+		if (_isOutdatedTvModalOpen || !_callbacks.IsWindowLoaded() || !_callbacks.IsWindowVisible())
 			return;
 
 		// While the prompt is up the flag stays set, so calls made during it return early. finally
@@ -755,19 +755,19 @@ public sealed class TvCompanionPanel {
 		// With no address given, the last remembered TV IP is used.
 		var targetIp = !string.IsNullOrWhiteSpace(address) ? address.Trim() : _settings.LastTvIp;
 		var installedIp = _callbacks.ShowTvInstallerWindow(owner, targetIp, port, platform, _performTvOtaUpdate);
-		// Only a non-empty result is remembered and closes the panel. A cancelled install leaves
-		// both untouched.
+		// Only a non-empty result is remembered and refreshes the TV session. A cancelled install
+		// leaves both untouched.
 		if (!string.IsNullOrWhiteSpace(installedIp)) {
 			_settings.SetLastTvIp(installedIp);
-			_callbacks.ClosePanel();
+			_callbacks.RefreshTvSession();
 		}
 		_requestRefreshTvDevices?.Invoke();
 	}
 
 	public async Task ApplyPinChangeAsync() {
-		if (_callbacks.IsLanServerRunning()) {
+		if (_callbacks.IsLoadingUiSettings()) {
 			UpdateHelpTextVisibility();
-			_callbacks.ClosePanel();
+			_callbacks.RefreshTvSession();
 			return;
 		}
 		var server = _server;
@@ -779,9 +779,9 @@ public sealed class TvCompanionPanel {
 		// comparison makes a change in pin casing count as a change.
 		if (port == server.Port && string.Equals(pin, server.ConfiguredPin, StringComparison.Ordinal))
 			return;
-		if (!_callbacks.IsVoiceEnabled()) {
+		if (!_callbacks.IsWindowLoaded()) {
 			UpdateHelpTextVisibility();
-			_callbacks.ClosePanel();
+			_callbacks.RefreshTvSession();
 			return;
 		}
 		// Cleared before disposal, so refreshes during the await treat the server as gone.
@@ -808,14 +808,14 @@ public sealed class TvCompanionPanel {
 			_lastTvStatusText = null;
 			_eventBus.Publish(new ServerStatus(false, server.Port, string.Empty));
 			_callbacks.BindLanServer(null);
-			_callbacks.ClosePanel();
+			_callbacks.RefreshTvSession();
 			RefreshConnectionStatus();
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1666, 46558, 38, -1940322387), TvModuleStatusTone.Neutral);
 			return;
 		}
 		_settings.SetLanServerEnabled(true);
 		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
-		_callbacks.ClosePanel();
+		_callbacks.RefreshTvSession();
 		StartServer(port, _controls.TvPortInput?.Text);
 	}
 

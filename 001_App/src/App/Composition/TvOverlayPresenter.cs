@@ -45,7 +45,7 @@ public sealed class TvOverlayPresenter
     }
 
     public PerGameTvLayoutProfile LoadProfile(string gameId)
-        => _settings.GetOrCreateLayoutProfile(gameId, _callbacks.GetSelectedLanguage());
+        => _settings.GetOrCreateLayoutProfile(gameId, _callbacks.ResolveGameId());
 
     public SubtitleOverlayStyleDto BuildOverlayStyle()
     {
@@ -85,7 +85,7 @@ public sealed class TvOverlayPresenter
         var liveCaptionFontSize = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.OverlayOpacitySlider?.Value ?? 10d));
         var liveCaptionPaddingBottom = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.OverlayScaleSlider?.Value ?? 20d));
         var liveCaptionSpeechWidth = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.PitchSlider?.Value ?? 60d));
-        var roi = _callbacks.GetOverlayRect();
+        var roi = _callbacks.GetSubtitleRoi();
 
         return SubtitleOverlayStyleDto.Create(
             splitScreenIndex,
@@ -106,7 +106,7 @@ public sealed class TvOverlayPresenter
             splitGameIndex,
             liveCaptionSpeechWidth,
             displayFontFamily,
-            _callbacks.IsPs5StreamActive());
+            _callbacks.IsDesktopOverlayShown());
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ public sealed class TvOverlayPresenter
         var settings = BuildOverlayStyle();
         // The tasks are discarded, so this returns before the server has applied anything.
         _ = server.BroadcastOverlayStyle(settings, CancellationToken.None);
-        _ = server.SetSubtitleActive(_callbacks.IsPs5StreamActive(), CancellationToken.None);
+        _ = server.SetSubtitleActive(_callbacks.IsDesktopOverlayShown(), CancellationToken.None);
     }
 
     public void PushTvState()
@@ -164,10 +164,10 @@ public sealed class TvOverlayPresenter
             return;
         }
 
-        var streamActive = _callbacks.IsPs5StreamActive();
-        var profile = LoadProfile(_callbacks.GetSelectedLanguage());
+        var streamActive = _callbacks.IsDesktopOverlayShown();
+        var profile = LoadProfile(_callbacks.ResolveGameId());
         var isTvMode = IsTvModeSelected;
-        var (webCompanionEnabled, rawOcrEnabled, windowingOverlayEnabled) = _callbacks.GetPipelineState();
+        var (webCompanionEnabled, rawOcrEnabled, windowingOverlayEnabled) = _callbacks.GetLiveStatusFlags();
 
         // These control defaults match the ones UpdatePreviewLayout uses (65 opacity, 10/20 steps,
         // index 1 for quality, chunk size and buffer), so an absent control gives the same values
@@ -205,8 +205,8 @@ public sealed class TvOverlayPresenter
 
     /// <summary>
     /// Returns without touching the UI when the box is not applied. An applied but unchanged box
-    /// only refreshes the labels. Only a change closes the panel, rebroadcasts and publishes the
-    /// layout event.
+    /// only refreshes the labels. Only a change refreshes the TV session, rebroadcasts and
+    /// publishes the layout event.
     /// </summary>
     public void ApplyNormBox(string gameId, SubtitleNormBoxDto normBox)
     {
@@ -223,17 +223,17 @@ public sealed class TvOverlayPresenter
             return;
         }
 
-        _callbacks.ClosePanel();
+        _callbacks.RefreshTvSession();
         PushTvState();
         _eventBus.Publish(new GameSubtitleStyle(profile.GameId, profile.SubY, profile.FontScale));
     }
 
     public void ApplyProfileOverrides(string gameId, int? subtitleMargin, double? fontScale, bool? autoAlign)
     {
-        var profile = LoadProfile(_callbacks.GetSelectedLanguage());
+        var profile = LoadProfile(_callbacks.ResolveGameId());
         // The prior value is captured so the finally block can put it back after the checkbox is
         // changed, even if that assignment throws.
-        var previousState = _callbacks.IsLanServerRunning();
+        var previousState = _callbacks.IsLoadingUiSettings();
         if (subtitleMargin.HasValue || fontScale.HasValue)
         {
             TvLayoutAligner.ApplyManualOverride(profile, subtitleMargin, fontScale);
@@ -242,14 +242,14 @@ public sealed class TvOverlayPresenter
         // The checkbox is only touched when a value is given and the control exists.
         if (autoAlign.HasValue && _controls.NoiseFilterCheck != null)
         {
-            _callbacks.SetOverlayVisible(true);
+            _callbacks.SetLoadingUiSettings(true);
             try
             {
                 _controls.NoiseFilterCheck.IsChecked = autoAlign.Value;
             }
             finally
             {
-                _callbacks.SetOverlayVisible(previousState);
+                _callbacks.SetLoadingUiSettings(previousState);
             }
         }
 
@@ -257,7 +257,7 @@ public sealed class TvOverlayPresenter
         // so it carries the already-updated SubY and FontScale.
         UpdateLabels();
         UpdatePreviewLayout();
-        _callbacks.ClosePanel();
+        _callbacks.RefreshTvSession();
         PushTvState();
         _eventBus.Publish(new GameSubtitleStyle(profile.GameId, profile.SubY, profile.FontScale));
     }
@@ -272,7 +272,7 @@ public sealed class TvOverlayPresenter
             return;
         }
 
-        var profile = LoadProfile(_callbacks.GetSelectedLanguage());
+        var profile = LoadProfile(_callbacks.ResolveGameId());
         // A profile whose id matches this fixed id, compared case-insensitively, is shown with a
         // fixed name instead of its DisplayName.
         var profileName = profile.GameId.Equals(EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039), StringComparison.OrdinalIgnoreCase)
@@ -332,8 +332,8 @@ public sealed class TvOverlayPresenter
     /// </summary>
     private void ApplyProfileToSliders(PerGameTvLayoutProfile profile, int fontPx)
     {
-        var previousState = _callbacks.IsLanServerRunning();
-        _callbacks.SetOverlayVisible(true);
+        var previousState = _callbacks.IsLoadingUiSettings();
+        _callbacks.SetLoadingUiSettings(true);
         try
         {
             if (_controls.LatencySlider != null)
@@ -365,7 +365,7 @@ public sealed class TvOverlayPresenter
         }
         finally
         {
-            _callbacks.SetOverlayVisible(previousState);
+            _callbacks.SetLoadingUiSettings(previousState);
         }
     }
 
@@ -381,15 +381,15 @@ public sealed class TvOverlayPresenter
             _controls.FooterHintLabel.Text = $"{(int)_controls.FooterHintSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
         }
 
-        // Preview, panel and state are only updated while IsLanServerRunning() is false and voice
-        // is enabled; the percentage labels above are refreshed regardless.
-        if (_callbacks.IsLanServerRunning() || !_callbacks.IsVoiceEnabled())
+        // Preview, TV session and state are only updated while IsLoadingUiSettings() is false and
+        // the window is loaded; the percentage labels above are refreshed regardless.
+        if (_callbacks.IsLoadingUiSettings() || !_callbacks.IsWindowLoaded())
         {
             return;
         }
 
         UpdatePreviewLayout();
-        _callbacks.ClosePanel();
+        _callbacks.RefreshTvSession();
         PushTvState();
     }
 
@@ -398,12 +398,12 @@ public sealed class TvOverlayPresenter
     /// </summary>
     public void SaveCurrentProfile()
     {
-        if (_callbacks.IsLanServerRunning() || !_callbacks.IsVoiceEnabled())
+        if (_callbacks.IsLoadingUiSettings() || !_callbacks.IsWindowLoaded())
         {
             return;
         }
 
-        var profile = LoadProfile(_callbacks.GetSelectedLanguage());
+        var profile = LoadProfile(_callbacks.ResolveGameId());
         // A missing slider keeps the profile's current value instead of overwriting it.
         var subY = _controls.LatencySlider != null
             ? (int)Math.Round(_controls.LatencySlider.Value)
@@ -415,21 +415,21 @@ public sealed class TvOverlayPresenter
         TvLayoutAligner.ApplyManualOverride(profile, subY, fontScale);
         UpdateLabels();
         UpdatePreviewLayout();
-        _callbacks.ClosePanel();
+        _callbacks.RefreshTvSession();
         PushTvState();
         _eventBus.Publish(new GameSubtitleStyle(profile.GameId, profile.SubY, profile.FontScale));
     }
 
     public void ReportProfileStatus()
     {
-        var profile = LoadProfile(_callbacks.GetSelectedLanguage());
+        var profile = LoadProfile(_callbacks.ResolveGameId());
         // Unlike SaveCurrentProfile, this does not read the sliders: it puts the game's layout
         // back to the defaults (SubY 70, scale 0.74, auto-align on again), and UpdateLabels then
         // moves the sliders to those values.
         TvLayoutAligner.ResetToDefaults(profile);
         UpdateLabels();
         UpdatePreviewLayout();
-        _callbacks.ClosePanel();
+        _callbacks.RefreshTvSession();
         PushTvState();
         _callbacks.SetTvModuleStatus(
             EmbeddedResourceStore.Lookup(1686, 46910, 62, -160725221) + profile.DisplayName + EmbeddedResourceStore.Lookup(1687, 46972, 30, -2059432349),
@@ -438,14 +438,14 @@ public sealed class TvOverlayPresenter
 
     public void ResetRoi()
     {
-        var profile = LoadProfile(_callbacks.GetSelectedLanguage());
+        var profile = LoadProfile(_callbacks.ResolveGameId());
         // The effective ROI is read after the reset so the overlay and the status message show the
         // default region.
         profile.ResetRoiToDefault();
         var roi = profile.GetEffectiveRoi();
-        _callbacks.ApplyOverlayRect(roi);
+        _callbacks.SetSubtitleRoi(roi);
         UpdateLabels();
-        _callbacks.ClosePanel();
+        _callbacks.RefreshTvSession();
 
         var roiFormat = EmbeddedResourceStore.Lookup(340, 11424, 2, -1218487341);
         _callbacks.SetTvModuleStatus(
@@ -472,7 +472,7 @@ public sealed class TvOverlayPresenter
     public void RefreshIfAllowed()
     {
         // Same condition as the guards in UpdateSliderLabels and SaveCurrentProfile.
-        if (!_callbacks.IsLanServerRunning() && _callbacks.IsVoiceEnabled())
+        if (!_callbacks.IsLoadingUiSettings() && _callbacks.IsWindowLoaded())
         {
             UpdatePreviewLayout();
         }
