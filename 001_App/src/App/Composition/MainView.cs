@@ -325,90 +325,88 @@ namespace App.Composition
     }
 
     /// <summary>
-    /// Most members are delegates, so state such as IsProcessing, HasPendingChanges, IsReady and
+    /// Most members are delegates, so state such as IsWindowLoaded, HasPendingChanges, IsReady and
     /// the selected dictionary path is read fresh on every call rather than captured when this
     /// object is built.
     /// </summary>
     public sealed class MainViewCallbacks
     {
         /// <summary>
-        /// Several parameter names differ from the fields they fill: workspace sets the Localizer
-        /// Workspace, context the SubtitleSpeaker Context, services the DependencyInstaller
-        /// Services, locator the VoiceRuntimeInstaller Locator, getActivePipeline sets
+        /// Several parameter names differ from the fields they fill: getActivePipeline sets
         /// ActivePipelineProvider, findHostResource sets HostResourceLookup and
         /// showDangerConfirmDialog sets ConfirmDangerousAction. Named arguments must use the
         /// parameter names, not the field names.
         /// </summary>
         public MainViewCallbacks(
-            string displayName,
-            string dataPath,
-            PronounResolver workspace,
-            SubtitleSpeaker context,
+            string perGameStudioFolder,
+            string settingsPresetsPath,
+            PronounResolver pronounResolver,
+            SubtitleSpeaker subtitleSpeaker,
             DependencyInstaller services,
             VoiceRuntimeInstaller locator,
             Func<SubtitlePipeline?> getActivePipeline,
             Func<System.Collections.Generic.IReadOnlyList<PS5Translator.Core.Dictionary.DictionaryCatalogEntry>> dictionaryCatalogProvider,
-            Func<string> projectPathProvider,
+            Func<string> gameIdProvider,
             Func<string> getSelectedDictionaryPath,
-            Func<bool> isProcessing,
+            Func<bool> isWindowLoaded,
             Func<bool> hasPendingChanges,
             Func<bool> isReady,
             Func<string, bool> isTtsVoiceDisabled,
             Func<string, object?> findHostResource,
             Func<PS5Translator.Windows.Services.PersistedUiSettings> loadSettings,
             Action<PS5Translator.Windows.Services.PersistedUiSettings> saveSettings,
-            Action showAbout,
-            Action showOptions,
+            Action saveCurrentUiSettings,
+            Action applyFullPresetRuntimeRefresh,
             Func<string, bool, Task> refreshDictionaryCatalogAndLoadAsync,
-            Action clearCache,
-            Action reload,
-            Action shutdown,
+            Action refreshPipeline,
+            Action triggerRemoteCatalogLazyLoad,
+            Action triggerBackgroundAutoUpdate,
             Func<string> getLatestReleaseUrl,
-            Action checkForUpdates,
-            Action restart,
+            Action refreshLiveLogsTheme,
+            Action syncThemeSelection,
             Action<string, PS5Translator.Windows.Modules.StudioAndPresets.StudioModuleStatusTone> showStudioStatus,
             Func<string, string, string, string, string, bool> showDangerConfirmDialog)
         {
             // Values are stored without null checks. Nullable annotations only raise compile-time
             // warnings, so a null delegate still gets through at runtime and throws
             // NullReferenceException when it is later invoked.
-            DisplayName = displayName;
-            DataPath = dataPath;
-            Workspace = workspace;
-            Context = context;
+            PerGameStudioFolder = perGameStudioFolder;
+            SettingsPresetsPath = settingsPresetsPath;
+            PronounResolver = pronounResolver;
+            SubtitleSpeaker = subtitleSpeaker;
             Services = services;
             Locator = locator;
             ActivePipelineProvider = getActivePipeline;
             DictionaryCatalogProvider = dictionaryCatalogProvider;
-            ProjectPathProvider = projectPathProvider;
+            GameIdProvider = gameIdProvider;
             SelectedDictionaryPathProvider = getSelectedDictionaryPath;
-            IsProcessing = isProcessing;
+            IsWindowLoaded = isWindowLoaded;
             HasPendingChanges = hasPendingChanges;
             IsReady = isReady;
             IsTtsVoiceDisabled = isTtsVoiceDisabled;
             HostResourceLookup = findHostResource;
             LoadSettings = loadSettings;
             SaveSettings = saveSettings;
-            ShowAbout = showAbout;
-            ShowOptions = showOptions;
+            SaveCurrentUiSettings = saveCurrentUiSettings;
+            ApplyFullPresetRuntimeRefresh = applyFullPresetRuntimeRefresh;
             RefreshDictionaryCatalogAndLoadAsync = refreshDictionaryCatalogAndLoadAsync;
-            ClearCache = clearCache;
-            Reload = reload;
-            Shutdown = shutdown;
+            RefreshPipeline = refreshPipeline;
+            TriggerRemoteCatalogLazyLoad = triggerRemoteCatalogLazyLoad;
+            TriggerBackgroundAutoUpdate = triggerBackgroundAutoUpdate;
             GetLatestReleaseUrl = getLatestReleaseUrl;
-            CheckForUpdates = checkForUpdates;
-            Restart = restart;
+            RefreshLiveLogsTheme = refreshLiveLogsTheme;
+            SyncThemeSelection = syncThemeSelection;
             ShowStudioStatus = showStudioStatus;
             ConfirmDangerousAction = showDangerConfirmDialog;
         }
 
-        public readonly string DisplayName;
+        public readonly string PerGameStudioFolder;
 
-        public readonly string DataPath;
+        public readonly string SettingsPresetsPath;
 
-        public readonly PronounResolver Workspace;
+        public readonly PronounResolver PronounResolver;
 
-        public readonly SubtitleSpeaker Context;
+        public readonly SubtitleSpeaker SubtitleSpeaker;
 
         public readonly DependencyInstaller Services;
 
@@ -421,11 +419,11 @@ namespace App.Composition
 
         public readonly Func<System.Collections.Generic.IReadOnlyList<PS5Translator.Core.Dictionary.DictionaryCatalogEntry>> DictionaryCatalogProvider;
 
-        public readonly Func<string> ProjectPathProvider;
+        public readonly Func<string> GameIdProvider;
 
         public readonly Func<string> SelectedDictionaryPathProvider;
 
-        public readonly Func<bool> IsProcessing;
+        public readonly Func<bool> IsWindowLoaded;
 
         public readonly Func<bool> HasPendingChanges;
 
@@ -443,9 +441,9 @@ namespace App.Composition
 
         public readonly Action<PS5Translator.Windows.Services.PersistedUiSettings> SaveSettings;
 
-        public readonly Action ShowAbout;
+        public readonly Action SaveCurrentUiSettings;
 
-        public readonly Action ShowOptions;
+        public readonly Action ApplyFullPresetRuntimeRefresh;
 
         /// <summary>
         /// Returns a Task. An exception thrown inside it reaches the caller only if the task is
@@ -453,17 +451,17 @@ namespace App.Composition
         /// </summary>
         public readonly Func<string, bool, Task> RefreshDictionaryCatalogAndLoadAsync;
 
-        public readonly Action ClearCache;
+        public readonly Action RefreshPipeline;
 
-        public readonly Action Reload;
+        public readonly Action TriggerRemoteCatalogLazyLoad;
 
-        public readonly Action Shutdown;
+        public readonly Action TriggerBackgroundAutoUpdate;
 
         public readonly Func<string> GetLatestReleaseUrl;
 
-        public readonly Action CheckForUpdates;
+        public readonly Action RefreshLiveLogsTheme;
 
-        public readonly Action Restart;
+        public readonly Action SyncThemeSelection;
 
         public readonly Action<string, PS5Translator.Windows.Modules.StudioAndPresets.StudioModuleStatusTone> ShowStudioStatus;
 

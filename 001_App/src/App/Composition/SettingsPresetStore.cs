@@ -5,8 +5,8 @@ using PS5Translator.Windows.Services;
 namespace App.Composition
 {
     /// <summary>
-    /// The settings-preset file StudioController reads and writes as JSON at MainViewCallbacks.DataPath:
-    /// every saved preset and the id of the one in use.
+    /// The settings-preset file StudioController reads and writes as JSON at
+    /// MainViewCallbacks.SettingsPresetsPath: every saved preset and the id of the one in use.
     /// </summary>
     public sealed class SettingsPresetStoreFile
     {

@@ -81,7 +81,7 @@ public sealed class StudioController
             if (selectedItem?.Settings != null)
             {
                 callbacks.SaveSettings.Invoke(selectedItem.Settings);
-                callbacks.ShowAbout.Invoke();
+                callbacks.SaveCurrentUiSettings.Invoke();
             }
         }
     }
@@ -94,9 +94,9 @@ public sealed class StudioController
     {
         try
         {
-            if (File.Exists(callbacks.DataPath))
+            if (File.Exists(callbacks.SettingsPresetsPath))
             {
-                SettingsPresetStoreFile settingsPresetStoreFile = JsonSerializer.Deserialize<SettingsPresetStoreFile>(File.ReadAllText(callbacks.DataPath, Encoding.UTF8), JsonOptions);
+                SettingsPresetStoreFile settingsPresetStoreFile = JsonSerializer.Deserialize<SettingsPresetStoreFile>(File.ReadAllText(callbacks.SettingsPresetsPath, Encoding.UTF8), JsonOptions);
                 if (settingsPresetStoreFile != null && settingsPresetStoreFile.Presets.Count > 0)
                 {
                     presetStore = settingsPresetStoreFile;
@@ -141,7 +141,7 @@ public sealed class StudioController
         try
         {
             string contents = JsonSerializer.Serialize(presetStore, JsonOptions);
-            StorageHelpers.WriteFileAtomically(callbacks.DataPath, contents);
+            StorageHelpers.WriteFileAtomically(callbacks.SettingsPresetsPath, contents);
         }
         catch
         {
@@ -219,17 +219,17 @@ public sealed class StudioController
         string previousPath = callbacks.SelectedDictionaryPathProvider.Invoke();
         presetStore.ActivePresetId = settingsPresetEntry.Id;
         callbacks.SaveSettings.Invoke(settingsPresetEntry.Settings);
-        callbacks.ShowOptions.Invoke();
-        callbacks.ShowAbout.Invoke();
+        callbacks.ApplyFullPresetRuntimeRefresh.Invoke();
+        callbacks.SaveCurrentUiSettings.Invoke();
         SavePresetStore();
         string currentPath = callbacks.SelectedDictionaryPathProvider.Invoke();
         if (!string.Equals(previousPath ?? string.Empty, currentPath ?? string.Empty, StringComparison.OrdinalIgnoreCase))
         {
             await callbacks.RefreshDictionaryCatalogAndLoadAsync.Invoke(currentPath, false);
         }
-        // The success status and the event are published only when IsProcessing returns true.
+        // The success status and the event are published only when IsWindowLoaded returns true.
         // Otherwise the method ends silently after applying and saving.
-        if (!callbacks.IsProcessing.Invoke())
+        if (!callbacks.IsWindowLoaded.Invoke())
         {
             return;
         }
@@ -241,9 +241,9 @@ public sealed class StudioController
     {
         if (view.LanguagePanel != null && view.SearchTextBox != null)
         {
-            string text = callbacks.ProjectPathProvider.Invoke();
-            // The proposed name comes from the project path unless that path is blank or equals
-            // the fixed default id. Otherwise it is a fixed prefix plus Count + 1, so three
+            string text = callbacks.GameIdProvider.Invoke();
+            // The proposed name comes from the game id unless that id is blank or equals the
+            // fixed default id. Otherwise it is a fixed prefix plus Count + 1, so three
             // presets give 4. Names are not checked for uniqueness.
             string text2 = ((!string.IsNullOrWhiteSpace(text) && !string.Equals(text, EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039), StringComparison.OrdinalIgnoreCase))
                 ? global::DictionaryCatalog.DictionaryCatalogLoader.ResolveTitle(text, null, null) + EmbeddedResourceStore.Lookup(1876, 53991, 23, -921361059)
@@ -298,7 +298,7 @@ public sealed class StudioController
         presetStore.Presets.Add(settingsPresetEntry);
         presetStore.ActivePresetId = settingsPresetEntry.Id;
         SavePresetStore();
-        callbacks.ShowAbout.Invoke();
+        callbacks.SaveCurrentUiSettings.Invoke();
         // Because of the refresh guard, selecting the new preset here does not re-apply it.
         RefreshPresetList(settingsPresetEntry.Id);
         if (view.LanguagePanel != null)
@@ -318,7 +318,7 @@ public sealed class StudioController
             selectedItem.Settings = callbacks.LoadSettings.Invoke();
             selectedItem.UpdatedUtc = DateTimeOffset.UtcNow.ToString(EmbeddedResourceStore.Lookup(990, 30303, 1, -898133371));
             SavePresetStore();
-            callbacks.ShowAbout.Invoke();
+            callbacks.SaveCurrentUiSettings.Invoke();
             callbacks.ShowStudioStatus.Invoke(EmbeddedResourceStore.Lookup(1881, 54095, 56, -2058857249) + selectedItem.Name + EmbeddedResourceStore.Lookup(1879, 54045, 2, -1380614645), StudioModuleStatusTone.Success);
         }
     }
@@ -370,11 +370,12 @@ public sealed class StudioController
 
     public void ApplyOptionalSettings()
     {
-        callbacks.ShowAbout.Invoke();
+        callbacks.SaveCurrentUiSettings.Invoke();
         if (view.EnableCheckBox?.IsChecked == true)
         {
-            // ShowAbout always runs first; Shutdown is called only when the box is checked.
-            callbacks.Shutdown.Invoke();
+            // SaveCurrentUiSettings always runs first; TriggerBackgroundAutoUpdate is called only
+            // when the box is checked.
+            callbacks.TriggerBackgroundAutoUpdate.Invoke();
         }
     }
 
@@ -550,7 +551,7 @@ public sealed class StudioController
         eventBus.Publish<ThemeInfo>(new ThemeInfo(ThemeManager.CurrentVisualThemeId, ThemeManager.UsesLightSurface));
         ThemeManager.SetTheme(mode);
         RefreshThemeVisuals();
-        callbacks.ShowAbout.Invoke();
+        callbacks.SaveCurrentUiSettings.Invoke();
     }
 
     public void ApplyThemeById(string themeId)
@@ -558,7 +559,7 @@ public sealed class StudioController
         eventBus.Publish<ThemeInfo>(new ThemeInfo(ThemeManager.CurrentVisualThemeId, ThemeManager.UsesLightSurface));
         ThemeManager.SetVisualTheme(themeId);
         RefreshThemeVisuals();
-        callbacks.ShowAbout.Invoke();
+        callbacks.SaveCurrentUiSettings.Invoke();
         // The pack's own activation message wins. Otherwise the message depends on IsLight after
         // the switch.
         string message = ThemeManager.ActiveSummary?.ActivateMessage ?? (ThemeManager.IsLight ? EmbeddedResourceStore.Lookup(1911, 55118, 88, -1897021167) : EmbeddedResourceStore.Lookup(1910, 55030, 88, -131849497));
@@ -579,8 +580,8 @@ public sealed class StudioController
         bool isCustom = ThemeManager.IsCustomTheme;
         bool isLight = ThemeManager.IsLight;
         view.PrimaryButton.IsEnabled = !isCustom;
-        // If either element is missing, Restart, onThemeRefreshed, ApplyActiveTheme and
-        // CheckForUpdates are skipped as well.
+        // If either element is missing, SyncThemeSelection, onThemeRefreshed, ApplyActiveTheme and
+        // RefreshLiveLogsTheme are skipped as well.
         if (view.ArrowPath == null || view.TitleText == null)
         {
             return;
@@ -605,10 +606,10 @@ public sealed class StudioController
             }
             view.PrimaryButton.ToolTip = (isLight ? EmbeddedResourceStore.Lookup(1919, 55451, 77, -1773857719) : EmbeddedResourceStore.Lookup(1918, 55374, 77, -893382995));
         }
-        callbacks.Restart.Invoke();
+        callbacks.SyncThemeSelection.Invoke();
         onThemeRefreshed.Invoke();
         ApplyActiveTheme();
-        callbacks.CheckForUpdates.Invoke();
+        callbacks.RefreshLiveLogsTheme.Invoke();
     }
 
     public void ApplyActiveTheme()

@@ -86,35 +86,35 @@ public sealed partial class StudioModuleController
     /// ApplyActiveGame refresh that cache.
     /// </summary>
     public GameGlossary ResolveGlossary(string gameId)
-        => _moduleUpdate.GetGlossary(_host.DisplayName, gameId, _host.ProjectPathProvider(), _studioConfig);
+        => _moduleUpdate.GetGlossary(_host.PerGameStudioFolder, gameId, _host.GameIdProvider(), _studioConfig);
 
     public GameGlossary LoadGlossary(string gameId)
     {
-        _studioConfig = GameDataFiles.LoadStudioConfig(_host.DisplayName, gameId);
+        _studioConfig = GameDataFiles.LoadStudioConfig(_host.PerGameStudioFolder, gameId);
         return _studioConfig.ToGameGlossary();
     }
 
     /// <summary>
-    /// Does nothing unless processing. Re-reads the project game's config and pushes the game id,
-    /// glossary and known speakers into the running pipeline, then clears the cache so later work
-    /// uses the new options.
+    /// Does nothing until the window is loaded. Re-reads the current game's config and pushes the
+    /// game id, glossary and known speakers into the running pipeline, then refreshes the pipeline
+    /// so later work uses the new options.
     /// </summary>
     public void ApplyActiveGame()
     {
-        if (!_host.IsProcessing())
+        if (!_host.IsWindowLoaded())
             return;
 
-        var gameId = _host.ProjectPathProvider();
-        _studioConfig = GameDataFiles.LoadStudioConfig(_host.DisplayName, gameId);
+        var gameId = _host.GameIdProvider();
+        _studioConfig = GameDataFiles.LoadStudioConfig(_host.PerGameStudioFolder, gameId);
         var pipeline = _host.ActivePipelineProvider();
         if (pipeline != null)
         {
             pipeline.Options.GameId = gameId;
             pipeline.Options.Glossary = _studioConfig.ToGameGlossary();
-            pipeline.Options.KnownSpeakers = _host.Workspace.GetCharacterNames(gameId);
+            pipeline.Options.KnownSpeakers = _host.PronounResolver.GetCharacterNames(gameId);
         }
 
-        _host.ClearCache();
+        _host.RefreshPipeline();
         if (_ui.SecondRadioButton?.IsChecked == true)
             LoadGame(gameId);
         RebuildGameRules(true);
@@ -127,22 +127,22 @@ public sealed partial class StudioModuleController
     }
 
     /// <summary>
-    /// Known speakers are refreshed whenever the id matches the project game, even when not
-    /// processing. The guide is merged only for the game currently being edited.
+    /// Known speakers are refreshed whenever the id matches the current game, even before the
+    /// window is loaded. The guide is merged only for the game currently being edited.
     /// </summary>
     public void SwitchGame(string gameId)
     {
         var gid = GameDataFiles.NormalizeGameId(gameId);
         var pipeline = _host.ActivePipelineProvider();
-        if (pipeline != null && string.Equals(_host.ProjectPathProvider(), gid, StringComparison.OrdinalIgnoreCase))
-            pipeline.Options.KnownSpeakers = _host.Workspace.GetCharacterNames(gid);
+        if (pipeline != null && string.Equals(_host.GameIdProvider(), gid, StringComparison.OrdinalIgnoreCase))
+            pipeline.Options.KnownSpeakers = _host.PronounResolver.GetCharacterNames(gid);
 
-        if (!_host.IsProcessing())
+        if (!_host.IsWindowLoaded())
             return;
         if (!string.Equals(_editingGameId, gid, StringComparison.OrdinalIgnoreCase))
             return;
 
-        _guide = _host.Workspace.GetGuideSnapshot(gid);
+        _guide = _host.PronounResolver.GetGuideSnapshot(gid);
         MergeGuide(_guide);
         RefreshSummary();
         UpdatePairHeader();
@@ -221,7 +221,7 @@ public sealed partial class StudioModuleController
     }
 
     /// <summary>
-    /// With preferCurrentGame the project game is selected; otherwise the game already being edited
+    /// With preferCurrentGame the current game is selected; otherwise the game already being edited
     /// stays selected. If neither is in the list, the first item is used.
     /// </summary>
     public void RebuildGameRules(bool preferCurrentGame)
@@ -230,18 +230,18 @@ public sealed partial class StudioModuleController
             return;
 
         var dictIds = _moduleUpdate.CollectGameIds(
-            _host.ProjectPathProvider(),
-            _host.Workspace.GetKnownCharacterNames(),
+            _host.GameIdProvider(),
+            _host.PronounResolver.GetKnownCharacterNames(),
             _host.DictionaryCatalogProvider());
         var items = new List<GameRulesComboItemVm>(dictIds.Count);
         foreach (var id in dictIds)
         {
             var label = _moduleUpdate.ResolveSourceName(id);
-            items.Add(new GameRulesComboItemVm(id, label, _host.Workspace.IsStaticGuideLoaded(id), false));
+            items.Add(new GameRulesComboItemVm(id, label, _host.PronounResolver.IsStaticGuideLoaded(id), false));
         }
 
         var currentId = preferCurrentGame
-            ? _host.ProjectPathProvider().ToLowerInvariant()
+            ? _host.GameIdProvider().ToLowerInvariant()
             : _editingGameId;
 
         var selected = items.FirstOrDefault(x => string.Equals(x.GameId, currentId, StringComparison.OrdinalIgnoreCase))
@@ -269,7 +269,7 @@ public sealed partial class StudioModuleController
 
     public void ApplySelectedGameRule()
     {
-        if (_gameRulePickerPopulating || !_host.IsProcessing())
+        if (_gameRulePickerPopulating || !_host.IsWindowLoaded())
             return;
         if (_ui.TargetComboBox?.SelectedItem is not GameRulesComboItemVm item)
             return;
@@ -297,17 +297,17 @@ public sealed partial class StudioModuleController
 
         if (first)
         {
-            _host.Reload();
+            _host.TriggerRemoteCatalogLazyLoad();
             return;
         }
 
         if (second)
         {
-            LoadGame(_host.ProjectPathProvider());
+            LoadGame(_host.GameIdProvider());
             return;
         }
 
-        if (!_host.IsProcessing())
+        if (!_host.IsWindowLoaded())
             return;
 
         // The game picker is filled the first time the dictionary view is opened.
@@ -350,7 +350,7 @@ public sealed partial class StudioModuleController
         FlushPendingStyle();
         var gid = GameDataFiles.NormalizeGameId(gameId);
         _styleGameId = gid;
-        var config = GameDataFiles.LoadStudioConfig(_host.DisplayName, gid);
+        var config = GameDataFiles.LoadStudioConfig(_host.PerGameStudioFolder, gid);
         EnsurePresetItems();
         SetStyleText(config.StyleInstruction ?? string.Empty);
         if (_ui.OptionLabel != null)
@@ -393,16 +393,16 @@ public sealed partial class StudioModuleController
         _styleDirty = false;
         var gid = GameDataFiles.NormalizeGameId(gameId);
         var style = text?.Trim() ?? string.Empty;
-        var config = GameDataFiles.LoadStudioConfig(_host.DisplayName, gid);
+        var config = GameDataFiles.LoadStudioConfig(_host.PerGameStudioFolder, gid);
         config.StyleInstruction = style;
-        GameDataFiles.SaveStudioConfig(_host.DisplayName, config, gid);
+        GameDataFiles.SaveStudioConfig(_host.PerGameStudioFolder, config, gid);
         // Keeps the in-memory editing config in step when the style belongs to the game being
         // edited.
         if (_editingConfig != null && string.Equals(_editingGameId, gid, StringComparison.OrdinalIgnoreCase))
             _editingConfig.StyleInstruction = style;
 
-        // Only the project game's cached config and the running pipeline's glossary are refreshed.
-        if (!string.Equals(gid, _host.ProjectPathProvider(), StringComparison.OrdinalIgnoreCase))
+        // Only the current game's cached config and the running pipeline's glossary are refreshed.
+        if (!string.Equals(gid, _host.GameIdProvider(), StringComparison.OrdinalIgnoreCase))
             return;
 
         _studioConfig = config;
@@ -448,10 +448,10 @@ public sealed partial class StudioModuleController
 
         _guideDirty = false;
         var guide = BuildSaveData().Item1;
-        _host.Workspace.SaveGuide(_editingGameId, guide);
-        _guide = _host.Workspace.GetGuideSnapshot(_editingGameId);
+        _host.PronounResolver.SaveGuide(_editingGameId, guide);
+        _guide = _host.PronounResolver.GetGuideSnapshot(_editingGameId);
         RefreshSummary();
-        if (string.Equals(_editingGameId, _host.ProjectPathProvider(), StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(_editingGameId, _host.GameIdProvider(), StringComparison.OrdinalIgnoreCase))
             ApplyActiveGame();
     }
 
@@ -473,13 +473,13 @@ public sealed partial class StudioModuleController
         _charFiltered.Clear();
         _glossaryBaseline.Clear();
         _glossaryFiltered.Clear();
-        // This always loads the style of the project game, not the game being edited.
+        // This always loads the style of the current game, not the game being edited.
         if (_ui.SecondRadioButton?.IsChecked == true
-            || string.Equals(_editingGameId, _host.ProjectPathProvider(), StringComparison.OrdinalIgnoreCase))
-            LoadGame(_host.ProjectPathProvider());
+            || string.Equals(_editingGameId, _host.GameIdProvider(), StringComparison.OrdinalIgnoreCase))
+            LoadGame(_host.GameIdProvider());
 
-        _guide = _host.Workspace.GetGuideSnapshot(_editingGameId);
-        _editingConfig = GameDataFiles.LoadStudioConfig(_host.DisplayName, _editingGameId);
+        _guide = _host.PronounResolver.GetGuideSnapshot(_editingGameId);
+        _editingConfig = GameDataFiles.LoadStudioConfig(_host.PerGameStudioFolder, _editingGameId);
         if (_ui.DetailTextBox != null)
             _ui.DetailTextBox.Text = string.Empty;
         if (_ui.NoteTextBox != null)
@@ -610,13 +610,13 @@ public sealed partial class StudioModuleController
     }
 
     /// <summary>
-    /// Applies a preset and saves it at once to the project game, with no debounce. The placeholder
+    /// Applies a preset and saves it at once to the current game, with no debounce. The placeholder
     /// item, whose Tag is empty, and presets without prompt text are ignored, so choosing the
     /// placeholder leaves the text alone.
     /// </summary>
     public void OnPresetChanged()
     {
-        if (_suppressStyleEvents || !_host.IsProcessing())
+        if (_suppressStyleEvents || !_host.IsWindowLoaded())
             return;
         if (_ui.VoiceComboBox == null || _ui.PathTextBox == null)
             return;
@@ -630,7 +630,7 @@ public sealed partial class StudioModuleController
             return;
 
         SetStyleText(preset.Prompt);
-        var gid = GameDataFiles.NormalizeGameId(_host.ProjectPathProvider());
+        var gid = GameDataFiles.NormalizeGameId(_host.GameIdProvider());
         _styleGameId = gid;
         SaveStyle(gid, preset.Prompt);
         UpdatePresetState();
@@ -640,15 +640,15 @@ public sealed partial class StudioModuleController
     }
 
     /// <summary>
-    /// Debounces the style save to 450 ms after the last keystroke. The target game is the project
+    /// Debounces the style save to 450 ms after the last keystroke. The target game is the current
     /// game, captured anew on each edit.
     /// </summary>
     public void OnStyleEdited()
     {
-        if (_suppressStyleEvents || !_host.IsProcessing())
+        if (_suppressStyleEvents || !_host.IsWindowLoaded())
             return;
 
-        _styleGameId = GameDataFiles.NormalizeGameId(_host.ProjectPathProvider());
+        _styleGameId = GameDataFiles.NormalizeGameId(_host.GameIdProvider());
         _styleDirty = true;
         if (_styleSaveDebounceTimer == null)
         {
@@ -667,7 +667,7 @@ public sealed partial class StudioModuleController
             return;
 
         SetStyleText(string.Empty);
-        var gid = GameDataFiles.NormalizeGameId(_host.ProjectPathProvider());
+        var gid = GameDataFiles.NormalizeGameId(_host.GameIdProvider());
         _styleGameId = gid;
         SaveStyle(gid, string.Empty);
         UpdatePresetState();
@@ -1381,7 +1381,7 @@ public sealed partial class StudioModuleController
         // The style text is flushed to disk and then read back, so the saved config takes its
         // style from the file rather than from _editingConfig.
         FlushPendingStyle();
-        var stored = GameDataFiles.LoadStudioConfig(_host.DisplayName, _editingGameId);
+        var stored = GameDataFiles.LoadStudioConfig(_host.PerGameStudioFolder, _editingGameId);
         var config = new PerGameStudioConfig
         {
             SchemaVersion = 1,
@@ -1413,9 +1413,9 @@ public sealed partial class StudioModuleController
         _guideDirty = false;
         var showPairs = _pairsTableMode && _ui.DetailPanel?.Visibility == Visibility.Visible;
         var (guide, config) = BuildSaveData();
-        _host.Workspace.SaveGuide(_editingGameId, guide);
-        GameDataFiles.SaveStudioConfig(_host.DisplayName, config);
-        if (string.Equals(_editingGameId, _host.ProjectPathProvider(), StringComparison.OrdinalIgnoreCase))
+        _host.PronounResolver.SaveGuide(_editingGameId, guide);
+        GameDataFiles.SaveStudioConfig(_host.PerGameStudioFolder, config);
+        if (string.Equals(_editingGameId, _host.GameIdProvider(), StringComparison.OrdinalIgnoreCase))
             ApplyActiveGame();
 
         // This runs after both writes. It rebuilds every table from what was just stored, so rows
@@ -1487,14 +1487,14 @@ public sealed partial class StudioModuleController
     {
         var (guide, config) = GameDataFiles.ParseRulesBundle(text, _editingGameId);
         if (guide != null)
-            _host.Workspace.SaveGuide(_editingGameId, guide);
+            _host.PronounResolver.SaveGuide(_editingGameId, guide);
         if (config != null)
-            GameDataFiles.SaveStudioConfig(_host.DisplayName, config);
+            GameDataFiles.SaveStudioConfig(_host.PerGameStudioFolder, config);
 
         var showPairs = _ui.DetailPanel?.Visibility == Visibility.Visible;
         RefreshForGame(_editingGameId, showPairs);
-        // Runs unconditionally. ApplyActiveGame reloads the project game itself and does nothing
-        // while not processing.
+        // Runs unconditionally. ApplyActiveGame reloads the current game itself and does nothing
+        // before the window is loaded.
         ApplyActiveGame();
         var pairCount = guide?.Pairs.Count ?? _guide?.Pairs.Count ?? 0;
         var charCount = guide?.Characters.Count ?? _guide?.Characters.Count ?? 0;
@@ -1523,7 +1523,7 @@ public sealed partial class StudioModuleController
 
         _guideSaveDebounceTimer?.Stop();
         _guideDirty = false;
-        var deleted = _host.Workspace.RemoveGuide(_editingGameId);
+        var deleted = _host.PronounResolver.RemoveGuide(_editingGameId);
         // Removes the studio config file, which holds the glossary and style text.
         DeleteStudioConfigFile(_editingGameId);
         RefreshForGame(_editingGameId, _ui.ThirdRadioButton?.IsChecked == true);
@@ -1539,7 +1539,7 @@ public sealed partial class StudioModuleController
     {
         try
         {
-            var path = GameDataFiles.BuildGlossaryPath(_host.DisplayName, gameId);
+            var path = GameDataFiles.BuildGlossaryPath(_host.PerGameStudioFolder, gameId);
             if (File.Exists(path))
                 File.Delete(path);
         }
@@ -1559,7 +1559,7 @@ public sealed partial class StudioModuleController
 
     private void RefreshAfterEntitlementChange()
     {
-        if (!_host.IsProcessing())
+        if (!_host.IsWindowLoaded())
             return;
 
         UpdatePresetState();
@@ -1605,6 +1605,6 @@ public sealed partial class StudioModuleController
         }
 
         var speaker = string.IsNullOrWhiteSpace(name) ? null : name.Trim();
-        _host.Context.Speak(TtsOptionMapper.GetPreviewVoiceId(true), true, speaker, true, false);
+        _host.SubtitleSpeaker.Speak(TtsOptionMapper.GetPreviewVoiceId(true), true, speaker, true, false);
     }
 }
