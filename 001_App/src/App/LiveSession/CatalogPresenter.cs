@@ -81,8 +81,8 @@ namespace App.LiveSession
             // initial defaults stay.
             RefreshPsnState();
             _presence.SetOfflineCallbacks(IsCoveredGameId, () => _currentGameId);
-            _presence.SetRemotePlayChecks(_context.HasEntitlement, () => _isSignedInToPsn);
-            _presence.SetForeground(_context.IsOnline());
+            _presence.SetRemotePlayChecks(_context.HasPairedAccount, () => _isSignedInToPsn);
+            _presence.SetForeground(_context.IsPs5ModeSelected());
             _presence.SnapshotChanged += OnPresenceSnapshotChanged;
             _presence.GameDetected += OnGameDetected;
             _eventBus.Publish<SessionModeChanged>(OnSessionModeChanged);
@@ -101,8 +101,8 @@ namespace App.LiveSession
                 return;
             }
 
-            _isSignedInToPsn = _context.IsSignedInToPsn();
-            _currentGameId = _context.GetReleaseNotes() ?? EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
+            _isSignedInToPsn = _context.IsRemotePlayActive();
+            _currentGameId = _context.ResolveGameId() ?? EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
         }
 
         public bool IsRemoteCatalogLoading => _isRemoteCatalogLoading;
@@ -139,7 +139,7 @@ namespace App.LiveSession
 
         public void ReloadCatalog()
         {
-            _ = _context.InstallDictionaryAsync(null, false);
+            _ = _context.RefreshDictionaryCatalogAndLoadAsync(null, false);
         }
 
         public void RemoveGameEntry(string gameId)
@@ -151,7 +151,7 @@ namespace App.LiveSession
         {
             _dictionaries.ResetSyncedSlugs();
             _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
-            await _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, true);
+            await _context.ApplyCatalogEntryAsync(DictionaryCatalogEntry.NoneOption, true);
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2724, 86407, 104, -969337683), ModuleStatusTone.Info);
         }
 
@@ -342,7 +342,7 @@ namespace App.LiveSession
             row.IsDownloading = true;
             row.DownloadProgressLabel = EmbeddedResourceStore.Lookup(2715, 86002, 14, -1311049189);
             string folder = GameSyncCoordinator.GetStorageDirectory();
-            string previousPath = _context.GetCurrentVersion();
+            string previousPath = _context.GetSelectedDictionaryPath();
             // Worked out before the download starts, because afterwards the current path may no
             // longer name the old file. It is true when the active file has the pack's file name
             // (ignoring case), or when GetLatestVersion equals the row's GameId. hadNoPrevious
@@ -377,7 +377,7 @@ namespace App.LiveSession
                         ModuleStatusTone.Error);
                     if (replacesActive && !string.IsNullOrWhiteSpace(previousPath) && File.Exists(previousPath))
                     {
-                        await _context.InstallDictionaryAsync(previousPath, false);
+                        await _context.RefreshDictionaryCatalogAndLoadAsync(previousPath, false);
                     }
                 }
             }
@@ -413,9 +413,9 @@ namespace App.LiveSession
             // Rescans first so the new file is in the catalog before a path is chosen and
             // installed. RefreshPackRows(null) then reuses the remote list already held, so the
             // row shows as installed without another fetch.
-            await _context.InstallDictionaryAsync(null, false);
+            await _context.RefreshDictionaryCatalogAndLoadAsync(null, false);
             string pathToSelect = GameSyncCoordinator.PickSelectedPath(replacesActive, hadNoPrevious, previousSelectedPath, record.FilePath);
-            await _context.InstallDictionaryAsync(pathToSelect, false);
+            await _context.RefreshDictionaryCatalogAndLoadAsync(pathToSelect, false);
             RefreshPackRows(null);
             _eventBus.Publish(new DictionaryPackInstalledEvent(row.GameId, row.DisplayName, record.FilePath, row.Remote.Version));
             _context.ShowModuleStatus(
@@ -446,12 +446,12 @@ namespace App.LiveSession
 
         public async Task ReplaceDictionaryFileAsync(string displayName, string filePath)
         {
-            string currentPath = _context.GetCurrentVersion();
+            string currentPath = _context.GetSelectedDictionaryPath();
             // The file is already gone. The current dictionary is reloaded and the rows refreshed,
             // with no prompt and no delete.
             if (!File.Exists(filePath))
             {
-                await _context.InstallDictionaryAsync(currentPath, false);
+                await _context.RefreshDictionaryCatalogAndLoadAsync(currentPath, false);
                 RefreshPackRows(null);
                 return;
             }
@@ -459,7 +459,7 @@ namespace App.LiveSession
             string sizeText = DescribeFileSize(filePath);
             // Asked with the display name, file name and size text. A false result cancels before
             // anything is released or deleted.
-            if (!_context.ValidateDownloadUrl(displayName, System.IO.Path.GetFileName(filePath), sizeText))
+            if (!_context.ConfirmDictionaryDelete(displayName, System.IO.Path.GetFileName(filePath), sizeText))
             {
                 return;
             }
@@ -519,7 +519,7 @@ namespace App.LiveSession
                 _context.ShowModuleStatus(result.Message, ModuleStatusTone.Error);
                 if (wasActive && File.Exists(filePath))
                 {
-                    await _context.InstallDictionaryAsync(filePath, false);
+                    await _context.RefreshDictionaryCatalogAndLoadAsync(filePath, false);
                 }
                 return;
             }
@@ -531,7 +531,7 @@ namespace App.LiveSession
             // A deleted active dictionary is replaced by null. Otherwise the selection held before
             // the delete is reinstalled.
             string nextPath = wasActive ? null : previousSelectedPath;
-            await _context.InstallDictionaryAsync(nextPath, false);
+            await _context.RefreshDictionaryCatalogAndLoadAsync(nextPath, false);
             // Skipped until a fetch has succeeded, because before that there are no remote rows to
             // rebuild.
             if (_hasLoadedRemoteCatalogOnce)
@@ -542,7 +542,7 @@ namespace App.LiveSession
 
         private void ReleaseActiveDictionary()
         {
-            _context.Translator.ClearAll();
+            _context.LocalDictionary.ClearAll();
             SqliteDictionary.ClearConnectionPools();
         }
 
@@ -564,18 +564,18 @@ namespace App.LiveSession
         {
             if (_dictionaries.TrySetLayoutSlug(slug))
             {
-                _context.OpenCatalogFolder();
+                _context.SyncOverviewStyle();
             }
         }
 
         /// <summary>
         /// Resolves the current game and moves the catalog selection to match. identity holds slug,
-        /// title and source in Item1 to Item3. The early returns skip the SetCatalogBusy and
-        /// RefreshIdentityPanel calls at the end.
+        /// title and source in Item1 to Item3. The early returns skip the
+        /// SyncHostAfterGameContextChanged and RefreshIdentityPanel calls at the end.
         /// </summary>
         public void ApplyGameIdentification()
         {
-            string currentGameId = _context.GetReleaseNotes();
+            string currentGameId = _context.ResolveGameId();
             var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(currentGameId);
             // Runs before any branch so an idle search box never shows a stale query next to the
             // newly resolved game.
@@ -586,7 +586,7 @@ namespace App.LiveSession
                 bool registered = _dictionaries.TrySetLayoutSlug(identity.Item1);
                 if (registered)
                 {
-                    _context.OpenCatalogFolder();
+                    _context.SyncOverviewStyle();
                 }
                 _dictionaries.GameIdentifier.RestoreRecentSlugs(identity.Item1, identity.Item2);
                 // Runs when the current game id is the overridden dictionary game and the resolved
@@ -617,7 +617,7 @@ namespace App.LiveSession
 
                     ResolvePreset(identity.Item1, title);
                     _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
-                    _ = _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, true);
+                    _ = _context.ApplyCatalogEntryAsync(DictionaryCatalogEntry.NoneOption, true);
                     _dictionaries.GameIdentifier.ClearOverriddenDictionaryGameId();
                     busy = true;
                     _eventBus.Publish(new GameSelectedEvent(identity.Item1, title, identity.Item3 ?? string.Empty, registered));
@@ -641,7 +641,7 @@ namespace App.LiveSession
                         // Reloads the catalog only while IsUpdateInstalling returns true.
                         if (_context.IsUpdateInstalling())
                         {
-                            _context.ReloadCatalog();
+                            _context.SaveUiSettings();
                         }
                     }
                 }
@@ -652,7 +652,7 @@ namespace App.LiveSession
                 _dictionaries.ClearAutoSyncedSlug(identity.Item1);
             }
 
-            _context.SetCatalogBusy(busy);
+            _context.SyncHostAfterGameContextChanged(busy);
             RefreshIdentityPanel();
         }
 
@@ -674,7 +674,7 @@ namespace App.LiveSession
 
         private bool TrySelectInstalledEntry(string slug, string title)
         {
-            var entry = _dictionaries.ResolveInstalledDictionary(slug, _context.GetReleaseNotes(), _context.GetCatalogEntries(), null);
+            var entry = _dictionaries.ResolveInstalledDictionary(slug, _context.ResolveGameId(), _context.GetCatalogEntries(), null);
             if (entry == null || string.IsNullOrWhiteSpace(entry.FilePath))
             {
                 return false;
@@ -694,7 +694,7 @@ namespace App.LiveSession
         /// </summary>
         public void RefreshIdentityPanel()
         {
-            string gameId = _context.GetReleaseNotes();
+            string gameId = _context.ResolveGameId();
             bool hasGame = !KnownGameCatalog.IsIgnoredTitle(gameId);
             _currentGameId = gameId ?? EmbeddedResourceStore.Lookup(202, 6478, 7, -1809615039);
             var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(gameId);
@@ -713,7 +713,7 @@ namespace App.LiveSession
 
         private void UpdateGameStatus(string gameId, bool hasGame)
         {
-            var status = _dictionaries.BuildSyncStatusBanner(gameId, hasGame, _context.GetChannel());
+            var status = _dictionaries.BuildSyncStatusBanner(gameId, hasGame, _context.GetActiveSourceName());
             if (_view.SecondEllipse == null || _view.FifthTextBlock == null)
             {
                 return;
@@ -801,8 +801,8 @@ namespace App.LiveSession
             // With no delta dictionaries, the lamp takes the other brush and the text is left as
             // it was. Otherwise the dictionary count is inserted as is and the entry count uses
             // the looked-up format, as in 3 dictionaries and 12345 entries.
-            int deltaDictionaries = _context.Translator.DeltaDictionaryCount;
-            int deltaEntries = _context.Translator.DeltaEntryCount;
+            int deltaDictionaries = _context.LocalDictionary.DeltaDictionaryCount;
+            int deltaEntries = _context.LocalDictionary.DeltaEntryCount;
             if (_view.SeventhEllipse != null && _view.SixteenthTextBlock != null)
             {
                 _view.SeventhEllipse.SetResourceReference(
@@ -1195,12 +1195,12 @@ namespace App.LiveSession
         }
 
         /// <summary>
-        /// Ignored while the toggles are being set from code or while CanCheckForUpdates returns
+        /// Ignored while the toggles are being set from code or while IsLoadingUiSettings returns
         /// true. The change is applied only while IsUpdateInstalling returns true.
         /// </summary>
         public void OnPresenceToggleChanged(object sender)
         {
-            if (_suppressRemotePlayToggle || _context.CanCheckForUpdates())
+            if (_suppressRemotePlayToggle || _context.IsLoadingUiSettings())
             {
                 return;
             }
@@ -1214,7 +1214,7 @@ namespace App.LiveSession
             }
 
             SetRemotePlayToggles(enabled);
-            _context.ReloadCatalog();
+            _context.SaveUiSettings();
         }
 
         private PronounChoice ResolvePreset(string gameId, string title)
@@ -1222,7 +1222,7 @@ namespace App.LiveSession
             var checkBox = _view.SecondCheckBox;
             // Counts as on only when the checkbox exists and is checked; a null state is off here.
             bool useRemotePlay = checkBox != null && checkBox.IsChecked.GetValueOrDefault();
-            return _dictionaries.ResolvePerGameStyle(useRemotePlay, _context.CatalogPath, gameId, title);
+            return _dictionaries.ResolvePerGameStyle(useRemotePlay, _context.ConfigPath, gameId, title);
         }
 
         public void SelectGame(string query)
@@ -1241,7 +1241,7 @@ namespace App.LiveSession
 
             _presence.ClearAll();
             CloseGamePopups();
-            string currentGameId = _context.GetReleaseNotes();
+            string currentGameId = _context.ResolveGameId();
             // The override is cleared only when a game is known and it differs from the chosen
             // slug.
             if (!KnownGameCatalog.IsIgnoredTitle(currentGameId) && !string.Equals(currentGameId, slug, StringComparison.OrdinalIgnoreCase))
@@ -1269,15 +1269,15 @@ namespace App.LiveSession
             // Read before the switch to None; only the message wording depends on it.
             bool wasInstalled = BuildInstalledSlugSet().Contains(slug);
             _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
-            _ = _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, true);
-            _context.SetCatalogBusy(true);
+            _ = _context.ApplyCatalogEntryAsync(DictionaryCatalogEntry.NoneOption, true);
+            _context.SyncHostAfterGameContextChanged(true);
             _context.ShowModuleStatus(
                 wasInstalled
                     ? EmbeddedResourceStore.Lookup(2695, 85457, 30, -566912831) + title + presetLabel + EmbeddedResourceStore.Lookup(2696, 85487, 40, -1503131803)
                     : EmbeddedResourceStore.Lookup(2695, 85457, 30, -566912831) + title + presetLabel + EmbeddedResourceStore.Lookup(266, 8646, 1, -1987535527),
                 ModuleStatusTone.Success);
             RefreshIdentityPanel();
-            _context.ReloadCatalog();
+            _context.SaveUiSettings();
         }
 
         private void SetSearchText(bool setFirst, string text, bool clearSecond)
@@ -1310,13 +1310,13 @@ namespace App.LiveSession
             // Awaited first so EntryCount in the message reflects the newly loaded dictionary.
             // Callers start this without awaiting, so the message appears only after loading
             // finishes.
-            await _context.ToggleDictionaryAsync(entry, true);
-            _context.CancelDownload();
+            await _context.ApplyCatalogEntryAsync(entry, true);
+            _context.RefreshActiveGameStudioRuntime();
             _context.ShowModuleStatus(
                 EmbeddedResourceStore.Lookup(2709, 85897, 19, -1570036977)
                     + title
                     + EmbeddedResourceStore.Lookup(2710, 85916, 23, -1750617193)
-                    + _context.Translator.EntryCount.ToString(EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301))
+                    + _context.LocalDictionary.EntryCount.ToString(EmbeddedResourceStore.Lookup(1501, 41185, 2, -25150301))
                     + EmbeddedResourceStore.Lookup(2711, 85939, 6, -1972116585)
                     + presetLabel
                     + EmbeddedResourceStore.Lookup(266, 8646, 1, -1987535527),
@@ -1397,7 +1397,7 @@ namespace App.LiveSession
             }
 
             string query = _view.FirstTextBox?.Text?.Trim() ?? string.Empty;
-            var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(_context.GetReleaseNotes());
+            var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(_context.ResolveGameId());
             // Queries shorter than two characters are ignored, and the resolved game decides
             // instead. For example, "a" falls back to the current identity's slug, which must
             // itself be known. A known game hides the checkbox.
@@ -1440,7 +1440,7 @@ namespace App.LiveSession
             // Autocomplete opens only for typing by the user: text written from code and a box
             // without keyboard focus are skipped. The placeholder and checkbox are updated either
             // way.
-            if (_context.CanCheckForUpdates() || _suppressSearchTextEvents)
+            if (_context.IsLoadingUiSettings() || _suppressSearchTextEvents)
             {
                 return;
             }
@@ -1459,7 +1459,7 @@ namespace App.LiveSession
                 _view.FifteenthTextBlock.Visibility = string.IsNullOrEmpty(_view.SecondTextBox.Text) ? Visibility.Visible : Visibility.Collapsed;
             }
             UpdatePromptVisibility(_dictionaries.GameIdentifier.PendingPrompt);
-            if (_context.CanCheckForUpdates() || _suppressSearchTextEvents)
+            if (_context.IsLoadingUiSettings() || _suppressSearchTextEvents)
             {
                 return;
             }
@@ -1580,7 +1580,7 @@ namespace App.LiveSession
             if (_presence.TryUndoTitleMatch(out previousPath))
             {
                 _ = SelectByPathAsync(previousPath);
-                _context.SetCatalogBusy(true);
+                _context.SyncHostAfterGameContextChanged(true);
                 return;
             }
 
@@ -1596,7 +1596,7 @@ namespace App.LiveSession
             }
 
             SetSearchText(true, string.Empty, true);
-            _context.SetCatalogBusy(false);
+            _context.SyncHostAfterGameContextChanged(false);
             // Uses the display name if there is one, then the slug, then the looked-up text when
             // nextSlug is null.
             string title = KnownGameCatalog.ResolveTitle(nextSlug) ?? nextSlug ?? EmbeddedResourceStore.Lookup(2697, 85527, 4, -1216642235);
@@ -1635,7 +1635,7 @@ namespace App.LiveSession
         {
             // An automatically identified game is rejected through RunCatalogUpdate; a manual one
             // is cleared here.
-            if (GameSessionTracker.IsPlaceholderSlug(_dictionaries.GameIdentifier.ResolveGameIdentity(_context.GetReleaseNotes()).Item3))
+            if (GameSessionTracker.IsPlaceholderSlug(_dictionaries.GameIdentifier.ResolveGameIdentity(_context.ResolveGameId()).Item3))
             {
                 RunCatalogUpdate(false);
                 return;
@@ -1644,10 +1644,10 @@ namespace App.LiveSession
             _presence.ClearAll();
             _dictionaries.GameIdentifier.ResetSession();
             SetSearchText(true, string.Empty, false);
-            _context.SetCatalogBusy(false);
+            _context.SyncHostAfterGameContextChanged(false);
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2701, 85695, 38, -1351950603), ModuleStatusTone.Info);
             RefreshIdentityPanel();
-            _context.ReloadCatalog();
+            _context.SaveUiSettings();
         }
 
         public void ReevaluatePrompt()
@@ -1673,7 +1673,7 @@ namespace App.LiveSession
 
             if (_dictionaries.GameIdentifier.PendingPrompt == null)
             {
-                var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(_context.GetReleaseNotes());
+                var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(_context.ResolveGameId());
                 if (GameSessionTracker.IsPlaceholderSlug(identity.Item3))
                 {
                     _dictionaries.GameIdentifier.DismissAutoBanner();
@@ -1728,7 +1728,7 @@ namespace App.LiveSession
         public void ReloadAndRefresh()
         {
             RefreshPsnState();
-            _presence.SetForeground(_context.IsOnline());
+            _presence.SetForeground(_context.IsPs5ModeSelected());
             _presence.StartRefreshLoop();
         }
 
@@ -1777,7 +1777,7 @@ namespace App.LiveSession
 
         public async Task SyncPsnAccountAsync()
         {
-            if (!_context.IsLoading())
+            if (!_context.ConfirmPsnReset())
             {
                 return;
             }
@@ -1785,7 +1785,7 @@ namespace App.LiveSession
             var snapshot = await _presence.ResetPresenceAsync(default);
             ApplyPresenceSnapshot(_presence.GetSnapshot());
             RefreshIdentityPanel();
-            await _context.SyncEntitlementsAsync();
+            await _context.RunOnboardingAsync();
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2718, 86049, 132, -179847095), ModuleStatusTone.Info);
         }
 
@@ -1846,7 +1846,7 @@ namespace App.LiveSession
 
         public void OnRemotePlayToggled()
         {
-            if (_suppressAutoSwitchToggle || _context.CanCheckForUpdates())
+            if (_suppressAutoSwitchToggle || _context.IsLoadingUiSettings())
             {
                 return;
             }
@@ -1859,7 +1859,7 @@ namespace App.LiveSession
             }
 
             _presence.SetAutoSwitchEnabled(enabled);
-            _context.ReloadCatalog();
+            _context.SaveUiSettings();
         }
 
         /// <summary>
@@ -1971,7 +1971,7 @@ namespace App.LiveSession
                 }
 
                 PronounChoice appliedPreset = null;
-                string currentGameId = _context.GetReleaseNotes();
+                string currentGameId = _context.ResolveGameId();
                 // The dictionary changes only when a game is known and differs from the detected
                 // slug. The status message, event and busy flag below still follow for every
                 // SwitchGame result with a slug.
@@ -1985,7 +1985,7 @@ namespace App.LiveSession
                     string currentPath = null;
                     if (hasFile)
                     {
-                        currentPath = _context.GetCurrentVersion();
+                        currentPath = _context.GetSelectedDictionaryPath();
                         // The presence service is given the path that was active before the
                         // switch.
                         _presence.SetUndoDictionaryPath(currentPath);
@@ -2004,7 +2004,7 @@ namespace App.LiveSession
                                 appliedPreset = ResolvePreset(entryGameId, result.ResolvedTitle) ?? appliedPreset;
                             }
                             _context.SelectCatalogEntry(entry);
-                            await _context.ToggleDictionaryAsync(entry, false);
+                            await _context.ApplyCatalogEntryAsync(entry, false);
                         }
                     }
                     else
@@ -2012,7 +2012,7 @@ namespace App.LiveSession
                         // There is no installed file for the detected game, so the dictionary is
                         // switched off instead of keeping the previous game's.
                         _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
-                        await _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, false);
+                        await _context.ApplyCatalogEntryAsync(DictionaryCatalogEntry.NoneOption, false);
                     }
                 }
 
@@ -2023,7 +2023,7 @@ namespace App.LiveSession
                     EmbeddedResourceStore.Lookup(2674, 84534, 18, -96354247) + result.ResolvedTitle + presetLabel + EmbeddedResourceStore.Lookup(266, 8646, 1, -1987535527),
                     ModuleStatusTone.Success);
                 _eventBus.Publish(new GameSelectedEvent(result.ResolvedSlug, result.ResolvedTitle, EmbeddedResourceStore.Lookup(2717, 86037, 12, -710710203), true));
-                _context.SetCatalogBusy(true);
+                _context.SyncHostAfterGameContextChanged(true);
                 RefreshIdentityPanel();
                 return;
             }
@@ -2045,15 +2045,15 @@ namespace App.LiveSession
                 if (entry != null)
                 {
                     _context.SelectCatalogEntry(entry);
-                    await _context.ToggleDictionaryAsync(entry, false);
+                    await _context.ApplyCatalogEntryAsync(entry, false);
                     return;
                 }
             }
 
-            if (!KnownGameCatalog.IsIgnoredTitle(_context.GetReleaseNotes()))
+            if (!KnownGameCatalog.IsIgnoredTitle(_context.ResolveGameId()))
             {
                 _context.SelectCatalogEntry(DictionaryCatalogEntry.NoneOption);
-                await _context.ToggleDictionaryAsync(DictionaryCatalogEntry.NoneOption, false);
+                await _context.ApplyCatalogEntryAsync(DictionaryCatalogEntry.NoneOption, false);
             }
         }
 
@@ -2098,7 +2098,7 @@ namespace App.LiveSession
 
         public void OnCommunitySourcesToggled()
         {
-            if (_context.CanCheckForUpdates())
+            if (_context.IsLoadingUiSettings())
             {
                 return;
             }
@@ -2106,8 +2106,8 @@ namespace App.LiveSession
             var checkBox = _view.FourthCheckBox;
             // A missing checkbox or a null state counts as enabled.
             bool enabled = checkBox == null || checkBox.IsChecked != false;
-            _context.GetSettings().EnableCommunitySourceHarvesting = enabled;
-            _context.ReloadCatalog();
+            _context.GetTranslationService().EnableCommunitySourceHarvesting = enabled;
+            _context.SaveUiSettings();
         }
 
         public async Task SyncDeltaQuietlyAsync()
@@ -2116,7 +2116,7 @@ namespace App.LiveSession
             // dispatcher.
             try
             {
-                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.Translator, null, null, false, default, GameSyncCoordinator.GetStorageDirectory());
+                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.LocalDictionary, null, null, false, default, GameSyncCoordinator.GetStorageDirectory());
                 _context.UiDispatcher.BeginInvoke(new Action(() => ReportDeltaSyncResult(result)));
             }
             catch
@@ -2128,12 +2128,12 @@ namespace App.LiveSession
         {
             // The sync message replaces the delta line only when no delta dictionary is loaded,
             // because otherwise RefreshDeltaIndicators writes the count there.
-            if (_context.Translator.DeltaDictionaryCount == 0 && _view.SixteenthTextBlock != null)
+            if (_context.LocalDictionary.DeltaDictionaryCount == 0 && _view.SixteenthTextBlock != null)
             {
                 _view.SixteenthTextBlock.Text = result.Message;
             }
             RefreshIdentityPanel();
-            _context.PauseDownload();
+            _context.NotifyGameIdentifierChanged();
         }
 
         public async Task RunDeltaSyncAsync()
@@ -2157,19 +2157,19 @@ namespace App.LiveSession
                 bool harvestSources = checkBox == null || checkBox.IsChecked != false;
                 // Pending sources are uploaded first, but only when harvesting is on and at least
                 // one source is pending. A missing or indeterminate checkbox counts as on.
-                if (harvestSources && _context.ReadOnlyItems.CountQueued(null) > 0)
+                if (harvestSources && _context.TranslationMemory.CountQueued(null) > 0)
                 {
-                    await _dictionaries.DeltaSyncService.UploadSourcesAsync(_context.ReadOnlyItems, null, 1, true, default);
+                    await _dictionaries.DeltaSyncService.UploadSourcesAsync(_context.TranslationMemory, null, 1, true, default);
                 }
 
-                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.Translator, null, null, true, default, GameSyncCoordinator.GetStorageDirectory());
+                var result = await _dictionaries.DeltaSyncService.SyncAsync(_context.LocalDictionary, null, null, true, default, GameSyncCoordinator.GetStorageDirectory());
                 if (_view.SixteenthTextBlock != null)
                 {
                     _view.SixteenthTextBlock.Text = result.Message;
                 }
                 _context.ShowModuleStatus(result.Message, result.Success ? ModuleStatusTone.Success : ModuleStatusTone.Warning);
                 RefreshIdentityPanel();
-                _context.PauseDownload();
+                _context.NotifyGameIdentifierChanged();
             }
             finally
             {
@@ -2226,7 +2226,7 @@ namespace App.LiveSession
             if (result == PsnModalResult.Cancel)
             {
                 _psnPromptDismissedForever = true;
-                _context.ReloadCatalog();
+                _context.SaveUiSettings();
             }
         }
     }

@@ -26,11 +26,11 @@ public sealed class CatalogViewContext {
 
     public JsonFileStore Updater { get; set; }
 
-    public Func<TranslationService> GetSettings { get; set; }
+    public Func<TranslationService> GetTranslationService { get; set; }
 
-    public CompositeDictionary Translator { get; set; }
+    public CompositeDictionary LocalDictionary { get; set; }
 
-    public TranslationMemoryStore ReadOnlyItems { get; set; }
+    public TranslationMemoryStore TranslationMemory { get; set; }
 
     public Func<IReadOnlyList<DictionaryCatalogEntry>> GetCatalogEntries { get; set; }
 
@@ -38,51 +38,51 @@ public sealed class CatalogViewContext {
     /// Fixed when the context is built. Unlike the Func members, it does not re-read anything
     /// afterwards.
     /// </summary>
-    public string CatalogPath { get; set; }
+    public string ConfigPath { get; set; }
 
     /// <summary>
     /// This is a delegate, so it runs on every call and gives the value at that moment, not the
     /// value at construction.
     /// </summary>
-    public Func<string> GetCurrentVersion { get; set; }
+    public Func<string> GetSelectedDictionaryPath { get; set; }
 
     public Func<string> GetLatestVersion { get; set; }
 
-    public Func<string> GetReleaseNotes { get; set; }
+    public Func<string> ResolveGameId { get; set; }
 
     public Func<bool> IsUpdateInstalling { get; set; }
 
-    public Func<bool> CanCheckForUpdates { get; set; }
+    public Func<bool> IsLoadingUiSettings { get; set; }
 
-    public Func<bool> HasStagedUpdate { get; set; }
+    public Func<bool> CanPresentAutoUpdateModal { get; set; }
 
-    public Func<string> GetChannel { get; set; }
+    public Func<string> GetActiveSourceName { get; set; }
 
     public Func<object, Style> ResolveStyle { get; set; }
 
     public Action<string, ModuleStatusTone> ShowModuleStatus { get; set; }
 
-    public Action ReloadCatalog { get; set; }
+    public Action SaveUiSettings { get; set; }
 
-    public Func<string, bool, Task> InstallDictionaryAsync { get; set; }
+    public Func<string, bool, Task> RefreshDictionaryCatalogAndLoadAsync { get; set; }
 
-    public Func<DictionaryCatalogEntry, bool, Task> ToggleDictionaryAsync { get; set; }
+    public Func<DictionaryCatalogEntry, bool, Task> ApplyCatalogEntryAsync { get; set; }
 
     public Action<DictionaryCatalogEntry> SelectCatalogEntry { get; set; }
 
     public Func<Task> RefreshCatalogAsync { get; set; }
 
-    public Action OpenCatalogFolder { get; set; }
+    public Action SyncOverviewStyle { get; set; }
 
-    public Action<bool> SetCatalogBusy { get; set; }
+    public Action<bool> SyncHostAfterGameContextChanged { get; set; }
 
-    public Action CancelDownload { get; set; }
+    public Action RefreshActiveGameStudioRuntime { get; set; }
 
-    public Action PauseDownload { get; set; }
+    public Action NotifyGameIdentifierChanged { get; set; }
 
-    public Action<string> ShowCatalogMessage { get; set; }
+    public Action<string> OpenExternalUrl { get; set; }
 
-    public Action ClearCatalogSelection { get; set; }
+    public Action UpdateContextualVisibility { get; set; }
 
     public Func<string, AppReleaseInfo, (bool HasLocalChange, StagedWindowsUpdate? StagedUpdate)> StageWindowsUpdate { get; set; }
 
@@ -94,17 +94,17 @@ public sealed class CatalogViewContext {
     /// </summary>
     public Func<string, AppReleaseInfo, RuntimeEntitlementStatus, (bool CanInstall, StagedWindowsUpdate? StagedUpdate, bool ShowDownloadAction, bool ShowInstallAction)> VerifyRelease { get; set; }
 
-    public Func<string, string, string, bool> ValidateDownloadUrl { get; set; }
+    public Func<string, string, string, bool> ConfirmDictionaryDelete { get; set; }
 
     public Func<Window, int, Func<string, bool, Task<(bool, bool, string)>>, PsnModalResult> ShowPsnModal { get; set; }
 
-    public Func<string, bool> HasEntitlement { get; set; }
+    public Func<string, bool> HasPairedAccount { get; set; }
 
-    public Func<bool> IsSignedInToPsn { get; set; }
+    public Func<bool> IsRemotePlayActive { get; set; }
 
-    public Func<bool> IsOnline { get; set; }
+    public Func<bool> IsPs5ModeSelected { get; set; }
 
-    public Func<bool> IsLoading { get; set; }
+    public Func<bool> ConfirmPsnReset { get; set; }
 
-    public Func<Task> SyncEntitlementsAsync { get; set; }
+    public Func<Task> RunOnboardingAsync { get; set; }
 }

@@ -156,7 +156,7 @@ namespace App.LiveSession
         private async Task ApplyUnlockOutcomeAsync(bool wasUnlocked, RuntimeEntitlementStatus status, LicenseUnlockResult result, string version, bool silent)
         {
             UnlockPolicy outcome = settings.BuildUnlockPolicy(wasUnlocked, status, result, version, silent, IsAutoInstallEnabled(), isDownloading, AppUpdater.GetStagedUpdate() != null);
-            if (outcome.ReloadDictionariesAfterUnlock) { await context.InstallDictionaryAsync(context.GetCurrentVersion(), false); }
+            if (outcome.ReloadDictionariesAfterUnlock) { await context.RefreshDictionaryCatalogAndLoadAsync(context.GetSelectedDictionaryPath(), false); }
             // This is published for every outcome, including a mandatory lock. A null
             // LatestVersion is sent as an empty string.
             eventBus.Publish(new EntitlementChangedMessage(status.IsUnlocked, result.ForceUpdateRequired, status.LatestVersion ?? string.Empty, outcome.ResolvedStoreUrl));
@@ -202,9 +202,9 @@ namespace App.LiveSession
             if (outcome.Item3 && EntitlementManager.GetEntitlementStatus(null).IsUnlocked)
             {
                 context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2739, 87018, 55, -1049208485), ModuleStatusTone.Success);
-                await context.InstallDictionaryAsync(context.GetCurrentVersion(), false);
+                await context.RefreshDictionaryCatalogAndLoadAsync(context.GetSelectedDictionaryPath(), false);
             }
-            if (!outcome.Item4) { context.ClearCatalogSelection(); return; }
+            if (!outcome.Item4) { context.UpdateContextualVisibility(); return; }
             isShuttingDown = true;
             // With no pending release, the current version string is shown instead.
             DeferStagedRestart(outcome.Item2!, pendingRelease?.Version ?? fallbackVersion);
@@ -437,7 +437,7 @@ namespace App.LiveSession
             // directly.
             if (!showErrors) { ScheduleRelease(installedRelease); return; }
             settings.MarkPromptedVersion(installedRelease.Version);
-            context.ReloadCatalog();
+            context.SaveUiSettings();
             StageRelease(installedRelease);
         }
         private void ShowDownloadFailed(string version)
@@ -448,8 +448,8 @@ namespace App.LiveSession
         }
         private bool CanScheduleRelease()
         {
-            // Scheduling also requires the context to report a staged update.
-            if (isShuttingDown || isLockModalOpen || isStaging) return false; return context.HasStagedUpdate();
+            // Scheduling also requires that the window can present the auto-update modal.
+            if (isShuttingDown || isLockModalOpen || isStaging) return false; return context.CanPresentAutoUpdateModal();
         }
         public void ScheduleRelease(AppReleaseInfo release)
         {
@@ -460,7 +460,7 @@ namespace App.LiveSession
             // The version is marked before staging, so a repeat call cannot prompt again even if
             // staging fails.
             deferredRelease = null; settings.MarkPromptedVersion(release.Version);
-            context.ReloadCatalog();
+            context.SaveUiSettings();
             StageRelease(release);
         }
         public void ApplyDeferredRelease()
@@ -471,7 +471,7 @@ namespace App.LiveSession
             AppReleaseInfo release = deferredRelease; deferredRelease = null;
             if (settings.IsPromptedVersion(release.Version)) return;
             settings.MarkPromptedVersion(release.Version);
-            context.ReloadCatalog();
+            context.SaveUiSettings();
             StageRelease(release);
         }
         public void ShowUpdateAvailableTooltip(string version)
@@ -493,7 +493,7 @@ namespace App.LiveSession
             // A staged release takes priority over a pending one that has not been downloaded.
             if (staged?.Release != null) { StageRelease(staged.Release); return; }
             if (pendingRelease != null) { StageRelease(pendingRelease); return; }
-            context.ShowCatalogMessage(settings.LatestReleaseUrl);
+            context.OpenExternalUrl(settings.LatestReleaseUrl);
         }
         public void StageRelease(AppReleaseInfo release)
         {
@@ -512,7 +512,7 @@ namespace App.LiveSession
             // lock modal and heartbeat-driven refreshes all refuse to run.
             deferredStagedUpdate = deferredStaged; isShuttingDown = true;
             context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2737, 86945, 69, -486908873) + notifiedVersion + EmbeddedResourceStore.Lookup(191, 6314, 3, -1985006851), ModuleStatusTone.Info);
-            context.ClearCatalogSelection();
+            context.UpdateContextualVisibility();
         }
         private bool IsAutoInstallEnabled()
         {
