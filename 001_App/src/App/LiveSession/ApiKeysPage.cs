@@ -129,17 +129,17 @@ public sealed partial class ApiKeysPage
         var selectedIndex = _controls.StrategyComboBox?.SelectedIndex ?? 0;
         // The strategy index is read on the UI thread before Task.Run, because the pool thread
         // must not touch WPF controls. The routing task is not awaited.
-        _ = Task.Run(() => _keyTools.StartRoutingAsync(_context.Http, _context.RoutingConfig, selectedIndex));
+        _ = Task.Run(() => _keyTools.StartRoutingAsync(_context.Http, _context.KeyPool, selectedIndex));
     }
 
     public void HandleProviderChanged()
     {
-        // Provider changes are ignored while loading, while routing is enabled, or when no API key
-        // is present.
-        if (_context.IsRoutingEnabled() || _isLoading || !_context.HasApiKey())
+        // Provider changes are ignored while this page or the UI settings are loading, or before
+        // the window is loaded.
+        if (_context.IsLoadingUiSettings() || _isLoading || !_context.IsWindowLoaded())
             return;
 
-        _context.RefreshApiKeys();
+        _context.SaveUiSettings();
 
         var selectedProvider =
             (_controls.StrategyComboBox?.SelectedItem as ComboBoxItem)?.Content?.ToString();
@@ -174,42 +174,42 @@ public sealed partial class ApiKeysPage
 
     private async Task LoadSettingsAsync()
     {
-        var geminiText = await _context.Session.GetAsync(GeminiKeysSetting, CancellationToken.None);
+        var geminiText = await _context.SettingsStore.GetAsync(GeminiKeysSetting, CancellationToken.None);
         ReplaceKeys(GeminiProviderId, ApiKeyTools.SplitKeys(geminiText));
 
-        var primaryText = await _context.Session.GetAsync(PrimaryKeysSetting, CancellationToken.None);
+        var primaryText = await _context.SettingsStore.GetAsync(PrimaryKeysSetting, CancellationToken.None);
         ReplaceKeys(PrimaryProviderId, ApiKeyTools.SplitKeys(primaryText));
 
-        var tertiaryText = await _context.Session.GetAsync(TertiaryKeysSetting, CancellationToken.None);
+        var tertiaryText = await _context.SettingsStore.GetAsync(TertiaryKeysSetting, CancellationToken.None);
         ReplaceKeys(TertiaryProviderId, ApiKeyTools.SplitKeys(tertiaryText));
 
-        var model = await _context.Session.GetAsync(ModelSetting, CancellationToken.None);
+        var model = await _context.SettingsStore.GetAsync(ModelSetting, CancellationToken.None);
         if (!string.IsNullOrWhiteSpace(model) && _controls.ModelComboBox != null)
             _controls.ModelComboBox.Text = model;
 
-        var region = await _context.Session.GetAsync(RegionSetting, CancellationToken.None);
+        var region = await _context.SettingsStore.GetAsync(RegionSetting, CancellationToken.None);
         if (!string.IsNullOrWhiteSpace(region) && _controls.RegionComboBox != null)
             _controls.RegionComboBox.Text = region;
 
-        var route = await _context.Session.GetAsync(RouteSetting, CancellationToken.None);
+        var route = await _context.SettingsStore.GetAsync(RouteSetting, CancellationToken.None);
         // A stored route is applied only when IsValidRoute accepts it. An unknown route leaves the
         // combo box unchanged.
         if (ApiKeyTools.IsValidRoute(route) && _controls.RouteComboBox != null)
             _controls.RouteComboBox.Text = route;
 
-        var tertiaryOption = await _context.Session.GetAsync(TertiaryOptionSetting, CancellationToken.None);
+        var tertiaryOption = await _context.SettingsStore.GetAsync(TertiaryOptionSetting, CancellationToken.None);
         if (!string.IsNullOrWhiteSpace(tertiaryOption) && _controls.TertiaryComboBox != null)
             _controls.TertiaryComboBox.Text = tertiaryOption;
 
-        var proxyUrl = await _context.Session.GetAsync(ProxyUrlSetting, CancellationToken.None);
+        var proxyUrl = await _context.SettingsStore.GetAsync(ProxyUrlSetting, CancellationToken.None);
         if (!string.IsNullOrWhiteSpace(proxyUrl) && _controls.ProxyUrlBox != null)
             _controls.ProxyUrlBox.Text = proxyUrl;
 
-        var proxyPort = await _context.Session.GetAsync(ProxyPortSetting, CancellationToken.None);
+        var proxyPort = await _context.SettingsStore.GetAsync(ProxyPortSetting, CancellationToken.None);
         if (!string.IsNullOrWhiteSpace(proxyPort) && _controls.ProxyPortBox != null)
             _controls.ProxyPortBox.Text = proxyPort;
 
-        var strategyText = await _context.Session.GetAsync(StrategySetting, CancellationToken.None);
+        var strategyText = await _context.SettingsStore.GetAsync(StrategySetting, CancellationToken.None);
         // The stored strategy is applied only when it parses and falls within 0..Items.Count-1.
         // Otherwise the current selection is kept.
         if (_controls.StrategyComboBox != null && int.TryParse(strategyText, out var strategyIndex) && strategyIndex >= 0)
@@ -258,7 +258,7 @@ public sealed partial class ApiKeysPage
 
     public void RefreshIfReady()
     {
-        if (_isLoading || !_context.HasApiKey())
+        if (_isLoading || !_context.IsWindowLoaded())
             return;
 
         UpdateDirtyIndicator();
@@ -422,7 +422,7 @@ public sealed partial class ApiKeysPage
     {
         var items = GetKeysForProvider(providerId);
         var joined = string.Join(KeySeparator, items.Select(x => x.RawKey));
-        await _context.Session.SetAsync(ApiKeyTools.GetStorageKey(providerId), joined, CancellationToken.None);
+        await _context.SettingsStore.SetAsync(ApiKeyTools.GetStorageKey(providerId), joined, CancellationToken.None);
         RefreshCachedPrimaryKey();
         UpdateCountLabels();
         // The count event is published only after the joined list has been written, and after the
@@ -714,21 +714,21 @@ public sealed partial class ApiKeysPage
 
         // The lists are written again after SaveAllKeysAsync, so storage matches the in-memory
         // lists even when nothing new was submitted.
-        await _context.Session.SetAsync(GeminiKeysSetting, string.Join(KeySeparator, _geminiKeys.Select(x => x.RawKey)), CancellationToken.None);
-        await _context.Session.SetAsync(PrimaryKeysSetting, string.Join(KeySeparator, _primaryKeys.Select(x => x.RawKey)), CancellationToken.None);
-        await _context.Session.SetAsync(TertiaryKeysSetting, string.Join(KeySeparator, _tertiaryKeys.Select(x => x.RawKey)), CancellationToken.None);
+        await _context.SettingsStore.SetAsync(GeminiKeysSetting, string.Join(KeySeparator, _geminiKeys.Select(x => x.RawKey)), CancellationToken.None);
+        await _context.SettingsStore.SetAsync(PrimaryKeysSetting, string.Join(KeySeparator, _primaryKeys.Select(x => x.RawKey)), CancellationToken.None);
+        await _context.SettingsStore.SetAsync(TertiaryKeysSetting, string.Join(KeySeparator, _tertiaryKeys.Select(x => x.RawKey)), CancellationToken.None);
         // Text is saved untrimmed, while the snapshot compares trimmed values.
-        await _context.Session.SetAsync(ModelSetting, _controls.ModelComboBox?.Text ?? string.Empty, CancellationToken.None);
-        await _context.Session.SetAsync(RegionSetting, _controls.RegionComboBox?.Text ?? string.Empty, CancellationToken.None);
-        await _context.Session.SetAsync(RouteSetting, _controls.RouteComboBox?.Text ?? string.Empty, CancellationToken.None);
-        await _context.Session.SetAsync(TertiaryOptionSetting, _controls.TertiaryComboBox?.Text ?? string.Empty, CancellationToken.None);
-        await _context.Session.SetAsync(ProxyUrlSetting, _controls.ProxyUrlBox?.Text ?? string.Empty, CancellationToken.None);
-        await _context.Session.SetAsync(ProxyPortSetting, _controls.ProxyPortBox?.Text ?? string.Empty, CancellationToken.None);
+        await _context.SettingsStore.SetAsync(ModelSetting, _controls.ModelComboBox?.Text ?? string.Empty, CancellationToken.None);
+        await _context.SettingsStore.SetAsync(RegionSetting, _controls.RegionComboBox?.Text ?? string.Empty, CancellationToken.None);
+        await _context.SettingsStore.SetAsync(RouteSetting, _controls.RouteComboBox?.Text ?? string.Empty, CancellationToken.None);
+        await _context.SettingsStore.SetAsync(TertiaryOptionSetting, _controls.TertiaryComboBox?.Text ?? string.Empty, CancellationToken.None);
+        await _context.SettingsStore.SetAsync(ProxyUrlSetting, _controls.ProxyUrlBox?.Text ?? string.Empty, CancellationToken.None);
+        await _context.SettingsStore.SetAsync(ProxyPortSetting, _controls.ProxyPortBox?.Text ?? string.Empty, CancellationToken.None);
 
         var strategyIndex = _controls.StrategyComboBox?.SelectedIndex ?? 0;
         // SelectedIndex is -1 when nothing is selected. That value is stored as is, and loading
         // skips it because of the non-negative check.
-        await _context.Session.SetAsync(StrategySetting, strategyIndex.ToString(), CancellationToken.None);
+        await _context.SettingsStore.SetAsync(StrategySetting, strategyIndex.ToString(), CancellationToken.None);
 
         RefreshCachedPrimaryKey();
         UpdateCountLabels();
@@ -757,19 +757,19 @@ public sealed partial class ApiKeysPage
             _controls.OptionsPanel.Opacity = enabled ? 1d : 0.48;
         }
 
-        // The panel state above is always applied, but storage flags are written only when all
-        // three checkboxes exist.
+        // The panel state above is always applied, but the pronoun resolver flags are written only
+        // when all three checkboxes exist.
         if (_controls.RetryCheckBox == null || _controls.ShowKeysCheckBox == null || _controls.MaskKeysCheckBox == null)
             return;
 
         var retry = _controls.RetryCheckBox.IsChecked.GetValueOrDefault();
-        _context.Storage.Enabled = enabled;
+        _context.PronounResolver.Enabled = enabled;
         // AI learning and pre-warm need both the master toggle and retry to be on.
-        _context.Storage.EnableAiLearning = enabled && retry;
-        _context.Storage.EnableGameCastPreWarm = enabled && retry;
-        _context.Storage.EnablePronounRewrite = _controls.ShowKeysCheckBox.IsChecked.GetValueOrDefault();
-        _context.Storage.EnableProfanitySoftening = _controls.MaskKeysCheckBox.IsChecked.GetValueOrDefault();
-        _context.Storage.SidecarProviderPreference = GetSidecarProviderPreference();
+        _context.PronounResolver.EnableAiLearning = enabled && retry;
+        _context.PronounResolver.EnableGameCastPreWarm = enabled && retry;
+        _context.PronounResolver.EnablePronounRewrite = _controls.ShowKeysCheckBox.IsChecked.GetValueOrDefault();
+        _context.PronounResolver.EnableProfanitySoftening = _controls.MaskKeysCheckBox.IsChecked.GetValueOrDefault();
+        _context.PronounResolver.SidecarProviderPreference = GetSidecarProviderPreference();
 
         if (_controls.ProviderComboBox != null)
             _controls.ProviderComboBox.IsEnabled = enabled && retry;
@@ -815,11 +815,11 @@ public sealed partial class ApiKeysPage
 
     public void SyncToggleSettings()
     {
-        if (_context.IsRoutingEnabled() || !_context.HasApiKey())
+        if (_context.IsLoadingUiSettings() || !_context.IsWindowLoaded())
             return;
 
         ApplyToggleSettings();
-        _context.RefreshApiKeys();
+        _context.SaveUiSettings();
     }
 
     /// <summary>Checks one key of a provider before it is added to the list.</summary>

@@ -21,15 +21,15 @@ public sealed class ApiKeysViewContext {
 
     public HttpClient Http { get; set; }
 
-    public JsonFileStore Session { get; set; }
+    public JsonFileStore SettingsStore { get; set; }
 
     public PersistedUiSettings Preferences { get; set; }
 
-    public TranslationMemoryStore ReadOnlyItems { get; set; }
+    public TranslationMemoryStore TranslationMemory { get; set; }
 
-    public PronounResolver Storage { get; set; }
+    public PronounResolver PronounResolver { get; set; }
 
-    public Func<GameSessionTracker> GetProfile { get; set; }
+    public Func<GameSessionTracker> GetGameIdentifier { get; set; }
 
     /// <summary>
     /// This is a delegate rather than a string, so the key is fetched on each call instead of being
@@ -39,16 +39,16 @@ public sealed class ApiKeysViewContext {
 
     public Func<string, GameGlossary> LoadGameGlossary { get; set; }
 
-    public Func<bool> HasApiKey { get; set; }
+    public Func<bool> IsWindowLoaded { get; set; }
 
-    public Func<bool> IsRoutingEnabled { get; set; }
+    public Func<bool> IsLoadingUiSettings { get; set; }
 
-    public Action RefreshApiKeys { get; set; }
+    public Action SaveUiSettings { get; set; }
 
     public Action<string> SetRoutingHost { get; set; }
 
     public Action<string, ApiKeysStatusTone> ShowStatus { get; set; }
 
     /// <summary>The key pool the stored keys are routed into (the live session leases from it).</summary>
-    public RetryAwareKeyRotator RoutingConfig { get; set; }
+    public RetryAwareKeyRotator KeyPool { get; set; }
 }

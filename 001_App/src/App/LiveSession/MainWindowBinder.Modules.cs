@@ -31,17 +31,17 @@ internal static partial class MainWindowBinder
         {
             UiDispatcher = window.Dispatcher,
             Http = window.ApiClient,
-            Session = window.ImageCache,
+            SettingsStore = window.ImageCache,
             Preferences = new PersistedUiSettings(),
-            ReadOnlyItems = window.TranslationMemory,
-            Storage = window.PronounResolver,
-            GetProfile = bridge.GetGameIdentifier,
+            TranslationMemory = window.TranslationMemory,
+            PronounResolver = window.PronounResolver,
+            GetGameIdentifier = bridge.GetGameIdentifier,
             GetApiKey = () => window.AiService?.FirstGeminiRawKey,
-            HasApiKey = bridge.IsWindowLoaded,
-            IsRoutingEnabled = bridge.IsLoadingSettings,
-            RefreshApiKeys = () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            IsWindowLoaded = bridge.IsWindowLoaded,
+            IsLoadingUiSettings = bridge.IsLoadingSettings,
+            SaveUiSettings = () => window.Catalog?.DesktopOverlay.SaveSettings(),
             ShowStatus = bridge.SetApiKeysStatus,
-            RoutingConfig = window.KeyPool,
+            KeyPool = window.KeyPool,
         };
         window.AiService = new ApiKeysPage(window.Localization, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
     }
