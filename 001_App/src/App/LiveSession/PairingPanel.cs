@@ -728,7 +728,7 @@ public sealed class PairingPanel
 
         RefreshComboBoxes();
         RefreshAll();
-        _shell.Refresh();
+        _shell.RefreshTvOverlay();
         int count = _session.PairedVault.Count;
         // The suffix is left out when the vault is empty.
         string suffix = count <= 0
@@ -1161,9 +1161,9 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// Reads the mode radios and shows the matching panel. If the options mode is picked and a
-    /// session is active, the controls are filled from the selected profile. Without an active
-    /// session it returns before setting _autoProbeOverridden, so later refreshes may still change
+    /// Reads the mode radios and shows the matching panel. If the options mode is picked and the
+    /// window is loaded, the controls are filled from the stream profile. Before the window is
+    /// loaded it returns before setting _autoProbeOverridden, so later refreshes may still change
     /// the mode.
     /// </summary>
     public void ApplyToggleSelections()
@@ -1173,12 +1173,12 @@ public sealed class PairingPanel
         UpdateModePanels(tertiary, quaternary);
         if (quaternary)
         {
-            if (!_shell.HasActiveSession())
+            if (!_shell.IsWindowLoaded())
             {
                 return;
             }
 
-            ApplyStreamSettings(_shell.GetSelectedItem());
+            ApplyStreamSettings(_shell.GetStreamProfile());
         }
 
         _autoProbeOverridden = true;
@@ -1361,38 +1361,38 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// Does nothing while ApplyStreamSettings is filling the controls or when no session is active.
+    /// Does nothing while ApplyStreamSettings is filling the controls or before the window is loaded.
     /// </summary>
     public void SaveStreamSettings(bool persist)
     {
-        if (_applyingStreamSettings || !_shell.HasActiveSession())
+        if (_applyingStreamSettings || !_shell.IsWindowLoaded())
         {
             return;
         }
 
         var profile = ReadStreamSettings();
-        _shell.SetItemSelected(profile, persist);
+        _shell.ApplyStreamProfile(profile, persist);
     }
 
     /// <summary>
-    /// Copies the selected profile with only the bitrate replaced, and always persists it. Does
-    /// nothing without an active session.
+    /// Copies the stream profile with only the bitrate replaced, and always persists it. Does
+    /// nothing before the window is loaded.
     /// </summary>
     public void SetBitrate(int bitrateKbps)
     {
-        if (!_shell.HasActiveSession())
+        if (!_shell.IsWindowLoaded())
         {
             return;
         }
 
-        var current = _shell.GetSelectedItem();
+        var current = _shell.GetStreamProfile();
         var updated = new BitrateMapper(current.Height, current.MaxFps, bitrateKbps, current.CodecCode, current.AudioBufferMs, current.AutoDowngrade, current.EnableIdrOnFecFailure, current.SharpnessLevel);
-        _shell.SetItemSelected(updated, true);
+        _shell.ApplyStreamProfile(updated, true);
     }
 
     public void ResetStreamSettings()
     {
-        _shell.SetItemSelected(BitrateMapper.Default, true);
+        _shell.ApplyStreamProfile(BitrateMapper.Default, true);
         _shell.ShowStatus(Lookup(2124, 60647, 97, -1477704443), Ps5ModuleStatusTone.Info);
     }
 
@@ -1570,10 +1570,10 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// RootPanel shows when the console picker is at index 3 or 4, a pairing is saved, or the
-    /// shell's current index is above 0. ConsoleGrid uses the same rule without the current-index
-    /// condition. ContentGrid needs index 4 or a current index above 0. A missing console picker
-    /// counts as index 0.
+    /// RootPanel shows when the console picker is at index 3 or 4, a pairing is saved, or a device
+    /// is connected to the LAN server. ConsoleGrid uses the same rule without the connected-device
+    /// condition. ContentGrid needs index 4 or a connected device. A missing console picker counts
+    /// as index 0.
     /// </summary>
     public void UpdateButtonVisibility()
     {
@@ -1585,8 +1585,8 @@ public sealed class PairingPanel
         int consoleIndex = _controls.ConsoleComboBox?.SelectedIndex ?? 0;
         bool consoleMode = consoleIndex == 3 || consoleIndex == 4;
         bool hasSavedPairing = _session.HasAnyValidKeys();
-        int currentIndex = _shell.GetCurrentIndex();
-        bool visible = consoleMode | hasSavedPairing || currentIndex > 0;
+        int connectedDeviceCount = _shell.GetConnectedDeviceCount();
+        bool visible = consoleMode | hasSavedPairing || connectedDeviceCount > 0;
         _controls.RootPanel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         if (_controls.ConsoleGrid != null)
         {
@@ -1595,7 +1595,7 @@ public sealed class PairingPanel
 
         if (_controls.ContentGrid != null)
         {
-            _controls.ContentGrid.Visibility = consoleIndex == 4 || currentIndex > 0 ? Visibility.Visible : Visibility.Collapsed;
+            _controls.ContentGrid.Visibility = consoleIndex == 4 || connectedDeviceCount > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 
@@ -2160,7 +2160,7 @@ public sealed class PairingPanel
         await _session.SaveVaultAsync(imported, active, default);
         ApplyCredentials(active);
         RefreshComboBoxes();
-        _shell.Refresh();
+        _shell.RefreshTvOverlay();
         int count = _session.PairedVault.Count;
         string message;
         if (imported.Count <= 1)

@@ -490,8 +490,8 @@ public sealed class RemotePlayController
 		// Stored on the session, where later ResolveTargetAsync calls fall back to it when no host
 		// is typed.
 		session.SetActiveCredentials(credentials);
-		// The selected item is passed only when SDK probing is off; otherwise null is passed.
-		Ps5SessionOptions options = PairingManager.CreateSessionOptions(host, credentials, controls.HostPortBox?.Text, allowSdkProbe, closeExistingSession, allowSdkProbe ? null : shell.GetSelectedItem());
+		// The stream profile is passed only when SDK probing is off; otherwise null is passed.
+		Ps5SessionOptions options = PairingManager.CreateSessionOptions(host, credentials, controls.HostPortBox?.Text, allowSdkProbe, closeExistingSession, allowSdkProbe ? null : shell.GetStreamProfile());
 		// The second argument is closeExistingSession, which AttachClient receives as its
 		// allowSdkProbe parameter. So the fatal-disconnect handler is attached only when an
 		// existing session is being closed.
@@ -637,7 +637,7 @@ public sealed class RemotePlayController
 
 	private void OnMenuComboPressed()
 	{
-		shell.UiDispatcher.BeginInvoke(shell.ReloadProfiles);
+		shell.UiDispatcher.BeginInvoke(shell.RunFullScreenMenuTranslate);
 	}
 
 	private void OnStatusChanged(string message, bool isError)
@@ -647,7 +647,7 @@ public sealed class RemotePlayController
 			shell.ShowMessage(EmbeddedResourceStore.Lookup(2200, 63941, 13, -164924287) + message);
 			shell.ShowStatus(message, isError ? Ps5ModuleStatusTone.Warning : Ps5ModuleStatusTone.Info);
 			panel.RefreshAll();
-			shell.Refresh();
+			shell.RefreshTvOverlay();
 		}));
 	}
 

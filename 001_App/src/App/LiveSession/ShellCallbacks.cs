@@ -19,18 +19,18 @@ public sealed class ShellCallbacks
     public readonly Dispatcher UiDispatcher;
     public readonly HttpClient ApiClient;
     public readonly Func<IFrameSource> GetActiveFrameSource;
-    public readonly Func<int> GetCurrentIndex;
-    public readonly Func<bool> HasActiveSession;
+    public readonly Func<int> GetConnectedDeviceCount;
+    public readonly Func<bool> IsWindowLoaded;
     public readonly Func<string, object> FindHostResource;
     public readonly Action<string, Ps5ModuleStatusTone> ShowStatus;
     public readonly Action<string> ShowMessage;
-    public readonly Action Refresh;
-    public readonly Action ReloadProfiles;
+    public readonly Action RefreshTvOverlay;
+    public readonly Action RunFullScreenMenuTranslate;
     public readonly Func<string, string, bool> ConfirmOverwrite;
     public readonly Func<string> ShowExportPairingSaveDialog;
     public readonly Func<string> ShowImportPairingOpenDialog;
-    public readonly Func<global::PronounGuides.BitrateMapper> GetSelectedItem;
-    public readonly Action<global::PronounGuides.BitrateMapper, bool> SetItemSelected;
+    public readonly Func<global::PronounGuides.BitrateMapper> GetStreamProfile;
+    public readonly Action<global::PronounGuides.BitrateMapper, bool> ApplyStreamProfile;
     public readonly Func<Task> StartDiscoveryAsync;
     /// <summary>
     /// Returns an unnamed tuple, so callers rely on position: Item1 is the flag and Item2 the
@@ -39,26 +39,26 @@ public sealed class ShellCallbacks
     public readonly Func<string, (bool, string)> CheckRemotePlayConflict;
 
     /// <summary>
-    /// Delegates of matching shape, such as refresh and reloadProfiles or the two dialog Funcs, can
-    /// be swapped at the call site without a compile error.
+    /// Delegates of matching shape, such as refreshTvOverlay and runFullScreenMenuTranslate or the
+    /// two dialog Funcs, can be swapped at the call site without a compile error.
     /// </summary>
-    public ShellCallbacks(Dispatcher uiDispatcher, HttpClient apiClient, Func<IFrameSource> getActiveFrameSource, Func<int> getCurrentIndex, Func<bool> hasActiveSession, Func<string, object> findHostResource, Action<string, Ps5ModuleStatusTone> showStatus, Action<string> showMessage, Action refresh, Action reloadProfiles, Func<string, string, bool> confirmOverwrite, Func<string> showExportPairingSaveDialog, Func<string> showImportPairingOpenDialog, Func<global::PronounGuides.BitrateMapper> getSelectedItem, Action<global::PronounGuides.BitrateMapper, bool> setItemSelected, Func<Task> startDiscoveryAsync, Func<string, (bool, string)> checkRemotePlayConflictWithMainPsn)
+    public ShellCallbacks(Dispatcher uiDispatcher, HttpClient apiClient, Func<IFrameSource> getActiveFrameSource, Func<int> getConnectedDeviceCount, Func<bool> isWindowLoaded, Func<string, object> findHostResource, Action<string, Ps5ModuleStatusTone> showStatus, Action<string> showMessage, Action refreshTvOverlay, Action runFullScreenMenuTranslate, Func<string, string, bool> confirmOverwrite, Func<string> showExportPairingSaveDialog, Func<string> showImportPairingOpenDialog, Func<global::PronounGuides.BitrateMapper> getStreamProfile, Action<global::PronounGuides.BitrateMapper, bool> applyStreamProfile, Func<Task> startDiscoveryAsync, Func<string, (bool, string)> checkRemotePlayConflictWithMainPsn)
     {
         UiDispatcher = uiDispatcher;
         ApiClient = apiClient;
         GetActiveFrameSource = getActiveFrameSource;
-        GetCurrentIndex = getCurrentIndex;
-        HasActiveSession = hasActiveSession;
+        GetConnectedDeviceCount = getConnectedDeviceCount;
+        IsWindowLoaded = isWindowLoaded;
         FindHostResource = findHostResource;
         ShowStatus = showStatus;
         ShowMessage = showMessage;
-        Refresh = refresh;
-        ReloadProfiles = reloadProfiles;
+        RefreshTvOverlay = refreshTvOverlay;
+        RunFullScreenMenuTranslate = runFullScreenMenuTranslate;
         ConfirmOverwrite = confirmOverwrite;
         ShowExportPairingSaveDialog = showExportPairingSaveDialog;
         ShowImportPairingOpenDialog = showImportPairingOpenDialog;
-        GetSelectedItem = getSelectedItem;
-        SetItemSelected = setItemSelected;
+        GetStreamProfile = getStreamProfile;
+        ApplyStreamProfile = applyStreamProfile;
         StartDiscoveryAsync = startDiscoveryAsync;
         CheckRemotePlayConflict = checkRemotePlayConflictWithMainPsn;
     }
