@@ -35,54 +35,54 @@ namespace App.Composition
     {
         public readonly Dispatcher dispatcher;
         public readonly HttpClient httpClient;
-        public readonly string placementId;
-        public readonly string region;
+        public readonly string appVersion;
+        public readonly string cacheFilePath;
         public readonly string platform;
         /// <summary>
         /// These predicates are called at each check, so they reflect the host's state at that
         /// moment, not at construction.
         /// </summary>
         public readonly Func<bool> canShowOverlay;
-        public readonly Func<bool> canLoadCampaigns;
+        public readonly Func<bool> isWindowVisible;
         public readonly Func<bool> canRetry;
-        public readonly Action onVisibilityChanged;
+        public readonly Action saveUiSettings;
         /// <summary>
         /// When a requested activation finds no campaign, this receives the controller's
         /// no-campaign state and 1.
         /// </summary>
-        public readonly Action<string, int> reportError;
+        public readonly Action<string, int> setStatus;
         /// <summary>
         /// This receives the campaign, whether it is already dismissed, and the platform. Its
         /// DontShowAgain result is compared with that dismissed flag.
         /// </summary>
-        public readonly Func<ShowcaseCampaign, bool, string, OverlayDecision> buildDecision;
+        public readonly Func<ShowcaseCampaign, bool, string, OverlayDecision> showShowcase;
         public readonly Action<string> runCtaAction;
 
         public OverlayDependencies(
             Dispatcher dispatcher,
             HttpClient httpClient,
-            string placementId,
-            string region,
+            string appVersion,
+            string cacheFilePath,
             string platform,
             Func<bool> canShowOverlay,
-            Func<bool> canLoadCampaigns,
+            Func<bool> isWindowVisible,
             Func<bool> canRetry,
-            Action onVisibilityChanged,
-            Action<string, int> reportError,
-            Func<ShowcaseCampaign, bool, string, OverlayDecision> buildDecision,
+            Action saveUiSettings,
+            Action<string, int> setStatus,
+            Func<ShowcaseCampaign, bool, string, OverlayDecision> showShowcase,
             Action<string> runCtaAction)
         {
             this.dispatcher = dispatcher;
             this.httpClient = httpClient;
-            this.placementId = placementId;
-            this.region = region;
+            this.appVersion = appVersion;
+            this.cacheFilePath = cacheFilePath;
             this.platform = platform;
             this.canShowOverlay = canShowOverlay;
-            this.canLoadCampaigns = canLoadCampaigns;
+            this.isWindowVisible = isWindowVisible;
             this.canRetry = canRetry;
-            this.onVisibilityChanged = onVisibilityChanged;
-            this.reportError = reportError;
-            this.buildDecision = buildDecision;
+            this.saveUiSettings = saveUiSettings;
+            this.setStatus = setStatus;
+            this.showShowcase = showShowcase;
             this.runCtaAction = runCtaAction;
         }
     }

@@ -59,7 +59,7 @@ namespace App.LiveSession
         }
 
         /// <summary>
-        /// Seeds the cached campaigns for the region and starts the background
+        /// Seeds the campaigns from the cache file and starts the background
         /// campaign load. Only the first call has an effect.
         /// </summary>
         public void EnsureLoaded()
@@ -71,13 +71,13 @@ namespace App.LiveSession
 
             // The cache is read before the fetch starts, so a slow or failed fetch still has a
             // fallback.
-            _response = ShowcaseFeedClient.LoadFromCache(_deps.region);
+            _response = ShowcaseFeedClient.LoadFromCache(_deps.cacheFilePath);
             _fetchTask = LoadCampaignsAsync();
         }
 
         /// <summary>
-        /// Shows the overlay automatically once, when loading, retrying and
-        /// showing are allowed and a campaign that was not dismissed is available.
+        /// Shows the overlay automatically once, when the window is visible and
+        /// loaded, canRetry allows it and a campaign that was not dismissed is available.
         /// </summary>
         public async Task RunOverlayLoopAsync()
         {
@@ -86,7 +86,7 @@ namespace App.LiveSession
                 return;
             }
 
-            if (!_deps.canLoadCampaigns())
+            if (!_deps.isWindowVisible())
             {
                 return;
             }
@@ -145,7 +145,7 @@ namespace App.LiveSession
             var campaign = RemotePlayUtilities.FindCampaign(response.Campaigns, _deps.platform, AppUpdater.GetVersionString());
             if (campaign == null)
             {
-                _deps.reportError(NoCampaignState, 1);
+                _deps.setStatus(NoCampaignState, 1);
                 return;
             }
 
@@ -176,7 +176,7 @@ namespace App.LiveSession
         {
             try
             {
-                var response = await _apiClient.FetchAsync(_deps.platform, AppUpdater.GetVersionString(), _deps.region, default).ConfigureAwait(false);
+                var response = await _apiClient.FetchAsync(_deps.platform, AppUpdater.GetVersionString(), _deps.cacheFilePath, default).ConfigureAwait(false);
                 // An empty result replaces the stored one only when the stored one is also empty,
                 // so a non-empty last good set is never overwritten by an empty one.
                 if (response.Campaigns.Count > 0 || _response.Campaigns.Count == 0)
@@ -195,7 +195,7 @@ namespace App.LiveSession
 
         private void ShowOverlay(ShowcaseCampaign campaign, bool requested)
         {
-            if (_overlayActive || !_deps.canShowOverlay() || !_deps.canLoadCampaigns())
+            if (_overlayActive || !_deps.canShowOverlay() || !_deps.isWindowVisible())
             {
                 return;
             }
@@ -209,7 +209,7 @@ namespace App.LiveSession
                 // This is read before the decision is built, so the user's choice is compared with
                 // the state they were shown.
                 var wasDismissed = RemotePlayUtilities.IsCampaignDismissed(campaign.Id, _dismissedIds);
-                var decision = _deps.buildDecision(campaign, wasDismissed, _deps.platform);
+                var decision = _deps.showShowcase(campaign, wasDismissed, _deps.platform);
                 // This is applied before the CTA runs, so the choice is kept even if the action
                 // throws.
                 ApplyDontShowAgain(campaign.Id, wasDismissed, decision.DontShowAgain);
@@ -235,7 +235,7 @@ namespace App.LiveSession
             }
 
             _dismissedIds = RemotePlayUtilities.MergeRecentItems(_dismissedIds, campaignId, dontShowAgain);
-            _deps.onVisibilityChanged();
+            _deps.saveUiSettings();
             _eventBus.Publish(new DontShowAgainChangedEvent(campaignId, dontShowAgain));
         }
     }
