@@ -66,7 +66,7 @@ namespace App.Composition
             this.optionMapper = optionMapper;
             this.host = host;
             this.view = view;
-            host.Voices.OnTurboPerformanceAlert += HandleHealthAlert;
+            host.SubtitleSpeaker.OnTurboPerformanceAlert += HandleHealthAlert;
         }
 
         /// <summary>
@@ -170,9 +170,9 @@ namespace App.Composition
 
         public void OnEngineChanged()
         {
-            // Nothing is done while a tier change comes from code, while IsEnabled() holds, or
-            // while IsSpeaking() is false.
-            if (suppressTierChange || host.IsEnabled() || !host.IsSpeaking())
+            // Nothing is done while a tier change comes from code, while IsLoadingUiSettings()
+            // holds, or while IsWindowLoaded() is false.
+            if (suppressTierChange || host.IsLoadingUiSettings() || !host.IsWindowLoaded())
             {
                 return;
             }
@@ -189,13 +189,13 @@ namespace App.Composition
             SaveOptions();
             RefreshQualityState();
             RebuildVoiceList();
-            host.OnReset();
-            host.OnRefresh();
+            host.HandleEngineReset();
+            host.RefreshSpeakerControls();
             eventBus.Publish(new global::ScreenTranslation.QualityTier(TtsOptionMapper.ToTierKey(vieNeuQualityTier), vieNeuQualityTier == VieNeuQualityTier.High));
-            string status = BuildTierStatus(vieNeuQualityTier, host.Player.IsTurboInstalled, host.Player.IsInstalled);
+            string status = BuildTierStatus(vieNeuQualityTier, host.VoiceRuntimeInstaller.IsTurboInstalled, host.VoiceRuntimeInstaller.IsInstalled);
             // A warning is shown when the data for the chosen tier is missing. Otherwise the tone
             // is informational.
-            TtsModuleStatusTone tone = ((vieNeuQualityTier == VieNeuQualityTier.High && !host.Player.IsTurboInstalled) || (vieNeuQualityTier == VieNeuQualityTier.Standard && !host.Player.IsInstalled)) ? TtsModuleStatusTone.Warning : TtsModuleStatusTone.Info;
+            TtsModuleStatusTone tone = ((vieNeuQualityTier == VieNeuQualityTier.High && !host.VoiceRuntimeInstaller.IsTurboInstalled) || (vieNeuQualityTier == VieNeuQualityTier.Standard && !host.VoiceRuntimeInstaller.IsInstalled)) ? TtsModuleStatusTone.Warning : TtsModuleStatusTone.Info;
             host.StatusChanged(status, tone);
         }
 
@@ -257,7 +257,7 @@ namespace App.Composition
             {
                 view.StatusBorder.Visibility = Visibility.Collapsed;
             }
-            host.OnRefresh();
+            host.RefreshSpeakerControls();
             // The event carries turbo = false, and the same key then drives SetQualityTier, so the
             // radios move to Normal.
             eventBus.Publish(new global::ScreenTranslation.QualityTier(EmbeddedResourceStore.Lookup(193, 6354, 4, -1818877825), false));
@@ -268,7 +268,7 @@ namespace App.Composition
             RebuildVoiceList();
             // If the voices are missing, the install starts at once. UpdateEngineAsync sets the
             // tier and engine again and handles its own errors.
-            if (!host.Player.IsInstalled)
+            if (!host.VoiceRuntimeInstaller.IsInstalled)
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1771, 50461, 81, -2009126371), TtsModuleStatusTone.Success);
                 await UpdateEngineAsync();
@@ -283,7 +283,7 @@ namespace App.Composition
             {
                 view.StatusBorder.Visibility = Visibility.Collapsed;
             }
-            host.Voices.ReleaseEngine();
+            host.SubtitleSpeaker.ReleaseEngine();
             host.StatusChanged(EmbeddedResourceStore.Lookup(1726, 48620, 77, -1315961477), TtsModuleStatusTone.Neutral);
         }
 
@@ -309,7 +309,7 @@ namespace App.Composition
             }
             // The rebuild makes the checkboxes show the loaded set.
             RebuildVoiceList();
-            host.OnReset();
+            host.HandleEngineReset();
         }
 
         public int GetSelectedEngineIndex()
@@ -469,7 +469,7 @@ namespace App.Composition
             // Pitch is stored as slider / 100, so 150 becomes 1.5. Volume is truncated to an int
             // and is 10 when there is no slider. SkipEmpty and SpeakOnSelect use != false, so a
             // null counts as on, while Mute and ShowHints need an explicit true.
-            host.Voices.Options = new SubtitleTtsOptions(view.MuteCheckBox?.IsChecked == true, engine, outputDevice, view.RateSlider.Value, view.PitchSlider.Value / 100.0, view.ShowHintsCheckBox?.IsChecked == true, overlapMode, (int)(view.VolumeSlider?.Value ?? 10.0), view.SkipEmptyCheckBox?.IsChecked != false, IsSystemFallbackEnabled(), view.SpeakOnSelectCheckBox?.IsChecked != false, host.ReadSelectedText(), disabledIds, GetQualityTier());
+            host.SubtitleSpeaker.Options = new SubtitleTtsOptions(view.MuteCheckBox?.IsChecked == true, engine, outputDevice, view.RateSlider.Value, view.PitchSlider.Value / 100.0, view.ShowHintsCheckBox?.IsChecked == true, overlapMode, (int)(view.VolumeSlider?.Value ?? 10.0), view.SkipEmptyCheckBox?.IsChecked != false, IsSystemFallbackEnabled(), view.SpeakOnSelectCheckBox?.IsChecked != false, host.ResolveGameId(), disabledIds, GetQualityTier());
         }
 
         public void RefreshSliderLabels()
@@ -486,14 +486,14 @@ namespace App.Composition
             {
                 view.VolumeLabel.Text = $"{EmbeddedResourceStore.Lookup(926, 29016, 1, -912324511)}{(int)view.VolumeSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
             }
-            if (host.IsEnabled() || !host.IsSpeaking())
+            if (host.IsLoadingUiSettings() || !host.IsWindowLoaded())
             {
                 return;
             }
-            host.OnStart();
+            host.RefreshDesktopOverlay();
             SaveOptions();
-            host.OnStop();
-            host.OnClose();
+            host.ResetSynthesis();
+            host.SaveUiSettings();
         }
 
         public void UpdateCheckboxStates()
@@ -507,7 +507,7 @@ namespace App.Composition
             {
                 view.RepeatCheckBox.IsChecked = true;
             }
-            host.OnStart();
+            host.RefreshDesktopOverlay();
             SaveOptions();
             host.StatusChanged(autoPlay ? EmbeddedResourceStore.Lookup(1732, 48913, 95, -415598399) : EmbeddedResourceStore.Lookup(1731, 48802, 111, -1699794927), TtsModuleStatusTone.Info);
             if (autoPlay && !thirdVoice && view.MuteCheckBox != null && view.MuteCheckBox.IsChecked != true)
@@ -516,12 +516,12 @@ namespace App.Composition
                 // This message is issued after the general auto-play message.
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1730, 48709, 93, -1979770331), TtsModuleStatusTone.Info);
             }
-            if (host.IsEnabled() || !host.IsSpeaking())
+            if (host.IsLoadingUiSettings() || !host.IsWindowLoaded())
             {
                 return;
             }
-            host.OnStop();
-            host.OnRefresh();
+            host.ResetSynthesis();
+            host.RefreshSpeakerControls();
             host.StatusChanged(EmbeddedResourceStore.Lookup(1733, 49008, 106, -1240044385), TtsModuleStatusTone.Info);
         }
 
@@ -534,7 +534,7 @@ namespace App.Composition
             {
                 // When installed, the install button is swapped for the stop button, and the
                 // reverse when not installed.
-                if (host.Player.IsInstalled)
+                if (host.VoiceRuntimeInstaller.IsInstalled)
                 {
                     view.HintLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.Standard) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
                     view.HintLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
@@ -574,7 +574,7 @@ namespace App.Composition
                 return;
             }
             VieNeuQualityTier vieNeuQualityTier = GetQualityTier();
-            if (host.Player.IsTurboInstalled)
+            if (host.VoiceRuntimeInstaller.IsTurboInstalled)
             {
                 view.TestLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.High) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
                 view.TestLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
@@ -648,14 +648,14 @@ namespace App.Composition
             SelectEngineIndex(5);
             // When the data is already present, the options are only re-applied and nothing is
             // downloaded.
-            if (host.Player.IsTurboInstalled)
+            if (host.VoiceRuntimeInstaller.IsTurboInstalled)
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1775, 50754, 44, -370010653), TtsModuleStatusTone.Info);
                 SaveOptions();
                 RefreshQualityState();
                 RebuildVoiceList();
-                host.OnReset();
-                host.OnRefresh();
+                host.HandleEngineReset();
+                host.RefreshSpeakerControls();
                 return;
             }
             installingTurbo = true;
@@ -687,20 +687,20 @@ namespace App.Composition
             // Progress<T> posts to the context it was created on. Created here on the UI thread,
             // its callback can write to the labels.
             Progress<string> progress = new Progress<string>(ReportTurboProgress);
-            host.OnStart();
+            host.RefreshDesktopOverlay();
             SaveOptions();
             host.StatusChanged(EmbeddedResourceStore.Lookup(1770, 50402, 59, -452670969), TtsModuleStatusTone.Success);
             // CancellationToken.None means the download cannot be cancelled from this panel.
-            await host.Player.DownloadTurboAsync(HttpClientFactory.LargeDownloadClient, progress, CancellationToken.None);
+            await host.VoiceRuntimeInstaller.DownloadTurboAsync(HttpClientFactory.LargeDownloadClient, progress, CancellationToken.None);
             // The tier and the engine are applied again after the download, since the installed
             // state has changed. The two events are published only when the download succeeds.
             SetQualityTier(EmbeddedResourceStore.Lookup(1768, 50382, 8, -2092353581));
             SelectEngineIndex(5);
             RefreshQualityState();
             RebuildVoiceList();
-            host.OnReset();
-            host.OnRefresh();
-            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(1769, 50390, 12, -1794042035), host.Player.TurboDirectory));
+            host.HandleEngineReset();
+            host.RefreshSpeakerControls();
+            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(1769, 50390, 12, -1794042035), host.VoiceRuntimeInstaller.TurboDirectory));
             eventBus.Publish(new global::ScreenTranslation.QualityTier(EmbeddedResourceStore.Lookup(1768, 50382, 8, -2092353581), true));
         }
 
@@ -737,15 +737,15 @@ namespace App.Composition
                 await Task.Run(RemoveVoiceDataCore);
                 // If Normal voice data was removed while Turbo data is present, the selection
                 // moves to Turbo.
-                if (GetQualityTier() == VieNeuQualityTier.Standard && host.Player.IsTurboInstalled)
+                if (GetQualityTier() == VieNeuQualityTier.Standard && host.VoiceRuntimeInstaller.IsTurboInstalled)
                 {
                     SetQualityTier(EmbeddedResourceStore.Lookup(1768, 50382, 8, -2092353581));
                 }
                 SaveOptions();
                 RefreshQualityState();
                 RebuildVoiceList();
-                host.OnReset();
-                host.OnRefresh();
+                host.HandleEngineReset();
+                host.RefreshSpeakerControls();
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1780, 50995, 28, -1872172891), TtsModuleStatusTone.Info);
             }
             catch (Exception ex)
@@ -791,8 +791,8 @@ namespace App.Composition
                 SaveOptions();
                 RefreshQualityState();
                 RebuildVoiceList();
-                host.OnReset();
-                host.OnRefresh();
+                host.HandleEngineReset();
+                host.RefreshSpeakerControls();
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1784, 51141, 25, -1010909063), TtsModuleStatusTone.Info);
             }
             catch (Exception ex)
@@ -819,14 +819,14 @@ namespace App.Composition
             // install is needed.
             SetQualityTier(EmbeddedResourceStore.Lookup(193, 6354, 4, -1818877825));
             SelectEngineIndex(5);
-            if (host.Player.IsInstalled)
+            if (host.VoiceRuntimeInstaller.IsInstalled)
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1774, 50707, 47, -1150755479), TtsModuleStatusTone.Info);
                 SaveOptions();
                 RefreshQualityState();
                 RebuildVoiceList();
-                host.OnReset();
-                host.OnRefresh();
+                host.HandleEngineReset();
+                host.RefreshSpeakerControls();
                 return;
             }
             // The flag is set only on the install path and is cleared in finally even if the
@@ -857,18 +857,18 @@ namespace App.Composition
         private async Task InstallVoicesAsync()
         {
             Progress<string> progress = new Progress<string>(ReportVoiceProgress);
-            host.OnStart();
+            host.RefreshDesktopOverlay();
             SaveOptions();
             host.StatusChanged(EmbeddedResourceStore.Lookup(1767, 50324, 58, -418751629), TtsModuleStatusTone.Success);
-            await host.Player.InstallAsync(host.Http, progress, CancellationToken.None);
+            await host.VoiceRuntimeInstaller.InstallAsync(host.Http, progress, CancellationToken.None);
             SetQualityTier(EmbeddedResourceStore.Lookup(193, 6354, 4, -1818877825));
             SelectEngineIndex(5);
             RefreshQualityState();
             RebuildVoiceList();
-            host.OnReset();
-            host.OnRefresh();
+            host.HandleEngineReset();
+            host.RefreshSpeakerControls();
             // A null ActiveInstallDirectory is sent as an empty string.
-            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(1171, 33907, 6, -1016927233), host.Player.ActiveInstallDirectory ?? string.Empty));
+            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(1171, 33907, 6, -1016927233), host.VoiceRuntimeInstaller.ActiveInstallDirectory ?? string.Empty));
         }
 
         private void ShowVoiceError(string message)
@@ -891,9 +891,9 @@ namespace App.Composition
             {
                 return;
             }
-            // This status comes from host.Settings, while the tier controls above follow
-            // host.Player.
-            if (host.Settings.IsInstalled)
+            // This status comes from host.DependencyInstaller, while the tier controls above
+            // follow host.VoiceRuntimeInstaller.
+            if (host.DependencyInstaller.IsInstalled)
             {
                 view.ResetLabel.Text = EmbeddedResourceStore.Lookup(1747, 49441, 32, -2125750123);
                 view.ResetLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
@@ -938,15 +938,15 @@ namespace App.Composition
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1776, 50798, 43, -1580618119), TtsModuleStatusTone.Info);
                 // LoadEngineCore resets the engine, stops the server process and uninstalls
-                // Settings.
+                // DependencyInstaller.
                 await Task.Run(LoadEngineCore);
                 RefreshVoiceDataStatus();
                 RebuildVoiceList();
-                host.OnReset();
-                host.OnRefresh();
-                // If Settings still reports installed after that, the message is shown as a
-                // warning.
-                host.StatusChanged(host.Settings.IsInstalled ? EmbeddedResourceStore.Lookup(1778, 50885, 84, -717919067) : EmbeddedResourceStore.Lookup(1777, 50841, 44, -285318627), host.Settings.IsInstalled ? TtsModuleStatusTone.Warning : TtsModuleStatusTone.Info);
+                host.HandleEngineReset();
+                host.RefreshSpeakerControls();
+                // If DependencyInstaller still reports installed after that, the message is shown
+                // as a warning.
+                host.StatusChanged(host.DependencyInstaller.IsInstalled ? EmbeddedResourceStore.Lookup(1778, 50885, 84, -717919067) : EmbeddedResourceStore.Lookup(1777, 50841, 44, -285318627), host.DependencyInstaller.IsInstalled ? TtsModuleStatusTone.Warning : TtsModuleStatusTone.Info);
             }
             catch (Exception ex)
             {
@@ -964,9 +964,9 @@ namespace App.Composition
 
         public async Task RunInstallAsync()
         {
-            // Nothing is installed again when Settings is already installed. Only a status is
-            // shown.
-            if (host.Settings.IsInstalled)
+            // Nothing is installed again when DependencyInstaller is already installed. Only a
+            // status is shown.
+            if (host.DependencyInstaller.IsInstalled)
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1773, 50676, 31, -1736200099), TtsModuleStatusTone.Info);
                 return;
@@ -998,13 +998,13 @@ namespace App.Composition
             // Tag 1 maps to Neural, and it is selected before the save so the saved options use
             // it.
             SelectEngineIndex(1);
-            host.OnStart();
+            host.RefreshDesktopOverlay();
             SaveOptions();
-            host.OnRefresh();
+            host.RefreshSpeakerControls();
             host.StatusChanged(EmbeddedResourceStore.Lookup(1766, 50280, 44, -199886297), TtsModuleStatusTone.Success);
-            await host.Settings.InstallAsync(host.Http, progress, CancellationToken.None);
+            await host.DependencyInstaller.InstallAsync(host.Http, progress, CancellationToken.None);
             RefreshVoiceDataStatus();
-            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(991, 30304, 5, -1469279031), host.Settings.InstallDirectory));
+            eventBus.Publish(new global::ScreenTranslation.EngineLocation(EmbeddedResourceStore.Lookup(991, 30304, 5, -1469279031), host.DependencyInstaller.InstallDirectory));
         }
 
         private void ShowEngineError(string message)
@@ -1023,9 +1023,9 @@ namespace App.Composition
 
         public void OnVoiceToggled(object sender)
         {
-            // Toggles are ignored while suppressVoiceToggle is set, while IsSpeaking() is false,
-            // or while IsEnabled() holds.
-            if (suppressVoiceToggle || !host.IsSpeaking() || host.IsEnabled())
+            // Toggles are ignored while suppressVoiceToggle is set, while IsWindowLoaded() is
+            // false, or while IsLoadingUiSettings() holds.
+            if (suppressVoiceToggle || !host.IsWindowLoaded() || host.IsLoadingUiSettings())
             {
                 return;
             }
@@ -1054,10 +1054,10 @@ namespace App.Composition
             }
             voicePreviewItemVm.IsEnabled = enabled;
             voicePreviewItemVm.NotifyChanged();
-            host.OnReset();
+            host.HandleEngineReset();
             eventBus.Publish(new global::ScreenTranslation.VoiceChoice(voicePreviewItemVm.Id, enabled));
             SaveOptions();
-            host.OnRefresh();
+            host.RefreshSpeakerControls();
             host.StatusChanged(enabled ? (EmbeddedResourceStore.Lookup(1758, 49926, 25, -1401489505) + voicePreviewItemVm.DisplayName + EmbeddedResourceStore.Lookup(266, 8646, 1, -1987535527)) : (EmbeddedResourceStore.Lookup(1756, 49822, 19, -1332565385) + voicePreviewItemVm.DisplayName + EmbeddedResourceStore.Lookup(1757, 49841, 85, -1165923287)), TtsModuleStatusTone.Info);
         }
 
@@ -1065,38 +1065,38 @@ namespace App.Composition
         {
             // The options are saved first so the engine read next matches the controls.
             SaveOptions();
-            TtsEngineMode engine = host.Voices.Options.Engine;
+            TtsEngineMode engine = host.SubtitleSpeaker.Options.Engine;
             bool flag = view.SpeakOnSelectCheckBox?.IsChecked != false;
-            // With SpeakOnSelect on, only the Neural engine needs Settings installed. With it off,
-            // the Player voices must be installed.
+            // With SpeakOnSelect on, only the Neural engine needs DependencyInstaller installed.
+            // With it off, the VoiceRuntimeInstaller voices must be installed.
             if (flag)
             {
-                if (engine == TtsEngineMode.Neural && !host.Settings.IsInstalled)
+                if (engine == TtsEngineMode.Neural && !host.DependencyInstaller.IsInstalled)
                 {
                     host.StatusChanged(EmbeddedResourceStore.Lookup(1764, 50173, 80, -1999816215), TtsModuleStatusTone.Warning);
                     return;
                 }
             }
-            else if (!host.Player.IsInstalled)
+            else if (!host.VoiceRuntimeInstaller.IsInstalled)
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1760, 50034, 78, -1827560843), TtsModuleStatusTone.Warning);
                 return;
             }
             // Offline on the Turbo tier also needs the Turbo data. The preview does not start
             // until all checks pass.
-            if (engine == TtsEngineMode.Offline && GetQualityTier() == VieNeuQualityTier.High && !host.Player.IsTurboInstalled)
+            if (engine == TtsEngineMode.Offline && GetQualityTier() == VieNeuQualityTier.High && !host.VoiceRuntimeInstaller.IsTurboInstalled)
             {
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1759, 49951, 83, -742170673), TtsModuleStatusTone.Warning);
                 return;
             }
             string voiceId = TtsOptionMapper.GetPreviewVoiceId(flag);
-            host.Voices.Speak(voiceId, true, null, true, false);
+            host.SubtitleSpeaker.Speak(voiceId, true, null, true, false);
             host.StatusChanged($"{EmbeddedResourceStore.Lookup(1761, 50112, 19, -1300936611)}{(flag ? EmbeddedResourceStore.Lookup(1763, 50145, 28, -1087673035) : EmbeddedResourceStore.Lookup(1762, 50131, 14, -2136293885))}{EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653)}{(view.LanguageComboBox?.SelectedItem as ComboBoxItem)?.Content}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", TtsModuleStatusTone.Info);
         }
 
         public void ClearEngineSettings()
         {
-            host.Voices.HandleEngineReset();
+            host.SubtitleSpeaker.HandleEngineReset();
             host.StatusChanged(EmbeddedResourceStore.Lookup(1765, 50253, 27, -1623223521), TtsModuleStatusTone.Neutral);
         }
 
@@ -1115,16 +1115,16 @@ namespace App.Composition
         /// </summary>
         private void RemoveVoiceDataCore()
         {
-            host.Voices.HandleEngineReset();
-            host.Voices.ResetSynthesis();
-            host.Player.DeleteVoiceData();
+            host.SubtitleSpeaker.HandleEngineReset();
+            host.SubtitleSpeaker.ResetSynthesis();
+            host.VoiceRuntimeInstaller.DeleteVoiceData();
         }
 
         private void RepairInstallCore()
         {
-            host.Voices.HandleEngineReset();
-            host.Voices.ResetSynthesis();
-            host.Player.DeleteTurboData();
+            host.SubtitleSpeaker.HandleEngineReset();
+            host.SubtitleSpeaker.ResetSynthesis();
+            host.VoiceRuntimeInstaller.DeleteTurboData();
         }
 
         private void ReportVoiceProgress(string message)
@@ -1138,10 +1138,10 @@ namespace App.Composition
 
         private void LoadEngineCore()
         {
-            host.Voices.HandleEngineReset();
-            // The server process is stopped before Settings.Uninstall runs.
-            host.Voices.StopServerProcessSafely();
-            host.Settings.Uninstall();
+            host.SubtitleSpeaker.HandleEngineReset();
+            // The server process is stopped before DependencyInstaller.Uninstall runs.
+            host.SubtitleSpeaker.StopServerProcessSafely();
+            host.DependencyInstaller.Uninstall();
         }
 
         private void ReportEngineProgress(string message)

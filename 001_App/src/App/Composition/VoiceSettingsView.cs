@@ -186,22 +186,22 @@ namespace App.Composition
         /// lifetime.
         /// </summary>
         public readonly HttpClient Http;
-        public readonly SubtitleSpeaker Voices;
-        public readonly DependencyInstaller Settings;
-        public readonly VoiceRuntimeInstaller Player;
-        public readonly Func<string> ReadSelectedText;
+        public readonly SubtitleSpeaker SubtitleSpeaker;
+        public readonly DependencyInstaller DependencyInstaller;
+        public readonly VoiceRuntimeInstaller VoiceRuntimeInstaller;
+        public readonly Func<string> ResolveGameId;
         /// <summary>
         /// Both flags are delegates, so each call reads the current state rather than a value
         /// captured at construction.
         /// </summary>
-        public readonly Func<bool> IsSpeaking;
-        public readonly Func<bool> IsEnabled;
+        public readonly Func<bool> IsWindowLoaded;
+        public readonly Func<bool> IsLoadingUiSettings;
         public readonly Func<string, WpfObject> ResolveHostResource;
-        public readonly Action OnStart;
-        public readonly Action OnStop;
-        public readonly Action OnRefresh;
-        public readonly Action OnClose;
-        public readonly Action OnReset;
+        public readonly Action RefreshDesktopOverlay;
+        public readonly Action ResetSynthesis;
+        public readonly Action RefreshSpeakerControls;
+        public readonly Action SaveUiSettings;
+        public readonly Action HandleEngineReset;
         /// <summary>
         /// Receives the status text together with its tone.
         /// </summary>
@@ -216,34 +216,34 @@ namespace App.Composition
         public TtsModuleHost(
             Dispatcher uiDispatcher,
             HttpClient http,
-            SubtitleSpeaker voices,
-            DependencyInstaller settings,
-            VoiceRuntimeInstaller player,
-            Func<string> readSelectedText,
-            Func<bool> isSpeaking,
-            Func<bool> isEnabled,
+            SubtitleSpeaker subtitleSpeaker,
+            DependencyInstaller dependencyInstaller,
+            VoiceRuntimeInstaller voiceRuntimeInstaller,
+            Func<string> resolveGameId,
+            Func<bool> isWindowLoaded,
+            Func<bool> isLoadingUiSettings,
             Func<string, WpfObject> findHostResource,
-            Action onStart,
-            Action onStop,
-            Action onRefresh,
-            Action onClose,
-            Action onReset,
+            Action refreshDesktopOverlay,
+            Action resetSynthesis,
+            Action refreshSpeakerControls,
+            Action saveUiSettings,
+            Action handleEngineReset,
             Action<string, PS5Translator.Windows.Modules.TtsAndVoice.TtsModuleStatusTone> statusChanged)
         {
             this.UiDispatcher = uiDispatcher;
             this.Http = http;
-            this.Voices = voices;
-            this.Settings = settings;
-            this.Player = player;
-            this.ReadSelectedText = readSelectedText;
-            this.IsSpeaking = isSpeaking;
-            this.IsEnabled = isEnabled;
+            this.SubtitleSpeaker = subtitleSpeaker;
+            this.DependencyInstaller = dependencyInstaller;
+            this.VoiceRuntimeInstaller = voiceRuntimeInstaller;
+            this.ResolveGameId = resolveGameId;
+            this.IsWindowLoaded = isWindowLoaded;
+            this.IsLoadingUiSettings = isLoadingUiSettings;
             this.ResolveHostResource = findHostResource;
-            this.OnStart = onStart;
-            this.OnStop = onStop;
-            this.OnRefresh = onRefresh;
-            this.OnClose = onClose;
-            this.OnReset = onReset;
+            this.RefreshDesktopOverlay = refreshDesktopOverlay;
+            this.ResetSynthesis = resetSynthesis;
+            this.RefreshSpeakerControls = refreshSpeakerControls;
+            this.SaveUiSettings = saveUiSettings;
+            this.HandleEngineReset = handleEngineReset;
             this.StatusChanged = statusChanged;
         }
     }
