@@ -20,69 +20,69 @@ namespace App.Composition
         /// this.
         /// </summary>
         public readonly Dispatcher UiDispatcher;
-        public readonly Pipeline.IOcrEngine Config;
+        public readonly Pipeline.IOcrEngine OcrEngine;
         public readonly string Label;
-        public readonly Func<string> ReadText;
+        public readonly Func<string> ResolveGameId;
         public readonly Func<string, GameGlossary> LoadGlossary;
-        public readonly Func<IFrameSource> ReadSnapshot;
-        public readonly Func<int> ReadCount;
-        public readonly Func<bool> IsReady;
-        public readonly Func<PixelRect> ReadRect;
+        public readonly Func<IFrameSource> GetActiveFrameSource;
+        public readonly Func<int> GetPlayMode;
+        public readonly Func<bool> IsDesktopOverlayVisible;
+        public readonly Func<PixelRect> GetCaptureRegion;
         /// <summary>
         /// May return null, which callers must handle.
         /// </summary>
-        public readonly Func<PixelRect?> ReadOptionalRect;
-        public readonly Func<IntPtr> ReadHandle;
-        public readonly Func<bool> IsEnabled;
-        public readonly Func<SubtitleNormBoxDto> ReadSubtitleBox;
-        public readonly Action<bool> SetVisible;
-        public readonly Func<Pipeline.ClientHub> ReadState;
-        public readonly Action<ScreenArOperationMode> ApplyMode;
-        public readonly Action<bool, bool> SetFlags;
-        public readonly Action<string, bool> NotifyText;
+        public readonly Func<PixelRect?> GetVideoStageBounds;
+        public readonly Func<IntPtr> GetCaptureHandle;
+        public readonly Func<bool> IsMenuTranslateBusy;
+        public readonly Func<SubtitleNormBoxDto> GetActiveSubtitleBox;
+        public readonly Action<bool> SetSubtitlesEnabled;
+        public readonly Func<Pipeline.ClientHub> GetActiveLanServer;
+        public readonly Action<ScreenArOperationMode> ApplyScreenArMode;
+        public readonly Action<bool, bool> SetMenuTranslateState;
+        public readonly Action<string, bool> ShowTransientNotice;
         public readonly Action<string> ShowMessage;
         public readonly Func<bool> IsPaused;
         public readonly Action<string> LogMessage;
         public readonly Action<TranslationLogEntry> AppendLogEntry;
-        public readonly Action<string> ReportStatus;
-        public readonly Action RequestRefresh;
+        public readonly Action<string> ReportTvStatus;
+        public readonly Action RefreshDesktopOverlay;
         /// <summary>
         /// The translation service the screen-text tracker translates with (read on every use).
         /// </summary>
-        public readonly Func<global::App.TranslationService> ReadTranslator;
+        public readonly Func<global::App.TranslationService> GetTranslationService;
 
-        public EventHub(Dispatcher uiDispatcher, Pipeline.IOcrEngine config, string label, Func<string> readText, Func<string, GameGlossary> loadGlossary,
-            Func<IFrameSource> readSnapshot, Func<int> readCount, Func<bool> isReady, Func<PixelRect> readRect, Func<PixelRect?> readOptionalRect,
-            Func<IntPtr> readHandle, Func<bool> isEnabled, Func<SubtitleNormBoxDto> readSubtitleBox, Action<bool> setVisible, Func<Pipeline.ClientHub> readState,
-            Action<ScreenArOperationMode> applyMode, Action<bool, bool> setFlags, Action<string, bool> notifyText, Action<string> showMessage, Func<bool> isPaused,
-            Action<string> logMessage, Action<TranslationLogEntry> appendLogEntry, Action<string> reportStatus, Action requestRefresh,
-            Func<global::App.TranslationService> readTranslator)
+        public EventHub(Dispatcher uiDispatcher, Pipeline.IOcrEngine ocrEngine, string label, Func<string> resolveGameId, Func<string, GameGlossary> loadGlossary,
+            Func<IFrameSource> getActiveFrameSource, Func<int> getPlayMode, Func<bool> isDesktopOverlayVisible, Func<PixelRect> getCaptureRegion, Func<PixelRect?> getVideoStageBounds,
+            Func<IntPtr> getCaptureHandle, Func<bool> isMenuTranslateBusy, Func<SubtitleNormBoxDto> getActiveSubtitleBox, Action<bool> setSubtitlesEnabled, Func<Pipeline.ClientHub> getActiveLanServer,
+            Action<ScreenArOperationMode> applyScreenArMode, Action<bool, bool> setMenuTranslateState, Action<string, bool> showTransientNotice, Action<string> showMessage, Func<bool> isPaused,
+            Action<string> logMessage, Action<TranslationLogEntry> appendLogEntry, Action<string> reportTvStatus, Action refreshDesktopOverlay,
+            Func<global::App.TranslationService> getTranslationService)
         {
             UiDispatcher = uiDispatcher;
-            Config = config;
+            OcrEngine = ocrEngine;
             Label = label;
-            ReadText = readText;
+            ResolveGameId = resolveGameId;
             LoadGlossary = loadGlossary;
-            ReadSnapshot = readSnapshot;
-            ReadCount = readCount;
-            IsReady = isReady;
-            ReadRect = readRect;
-            ReadOptionalRect = readOptionalRect;
-            ReadHandle = readHandle;
-            IsEnabled = isEnabled;
-            ReadSubtitleBox = readSubtitleBox;
-            SetVisible = setVisible;
-            ReadState = readState;
-            ApplyMode = applyMode;
-            SetFlags = setFlags;
-            NotifyText = notifyText;
+            GetActiveFrameSource = getActiveFrameSource;
+            GetPlayMode = getPlayMode;
+            IsDesktopOverlayVisible = isDesktopOverlayVisible;
+            GetCaptureRegion = getCaptureRegion;
+            GetVideoStageBounds = getVideoStageBounds;
+            GetCaptureHandle = getCaptureHandle;
+            IsMenuTranslateBusy = isMenuTranslateBusy;
+            GetActiveSubtitleBox = getActiveSubtitleBox;
+            SetSubtitlesEnabled = setSubtitlesEnabled;
+            GetActiveLanServer = getActiveLanServer;
+            ApplyScreenArMode = applyScreenArMode;
+            SetMenuTranslateState = setMenuTranslateState;
+            ShowTransientNotice = showTransientNotice;
             ShowMessage = showMessage;
             IsPaused = isPaused;
             LogMessage = logMessage;
             AppendLogEntry = appendLogEntry;
-            ReportStatus = reportStatus;
-            RequestRefresh = requestRefresh;
-            ReadTranslator = readTranslator;
+            ReportTvStatus = reportTvStatus;
+            RefreshDesktopOverlay = refreshDesktopOverlay;
+            GetTranslationService = getTranslationService;
         }
     }
 }

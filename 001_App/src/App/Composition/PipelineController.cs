@@ -38,7 +38,7 @@ namespace App.Composition
         {
             this.hub = hub;
             // A full-screen menu on screen hides the subtitles until it closes.
-            tracker = new SurfaceTracker(hub.Config, hub.ReadTranslator, hub.ReadText, hub.LoadGlossary, () => hub.ReadSubtitleBox(), menuActive => hub.SetVisible(!menuActive));
+            tracker = new SurfaceTracker(hub.OcrEngine, hub.GetTranslationService, hub.ResolveGameId, hub.LoadGlossary, () => hub.GetActiveSubtitleBox(), menuActive => hub.SetSubtitlesEnabled(!menuActive));
             tracker.OnSurfacesUpdated += OnSurfacesUpdated;
             tracker.OnSurfaceCleared += OnSurfaceCleared;
             tracker.OnLogEntry += OnLogEntry;
@@ -65,13 +65,13 @@ namespace App.Composition
             Log(source + ": " + description);
             PostToUi(delegate
             {
-                hub.ApplyMode(mode);
+                hub.ApplyScreenArMode(mode);
                 if (mode == ScreenArOperationMode.Idle)
                 {
                     lastSnapshot = null;
                     overlay?.FadeOutAndHide();
-                    hub.SetFlags(false, false);
-                    Observe(hub.ReadState()?.RemoveSurface(null));
+                    hub.SetMenuTranslateState(false, false);
+                    Observe(hub.GetActiveLanServer()?.RemoveSurface(null));
                 }
                 else
                 {
@@ -79,7 +79,7 @@ namespace App.Composition
                 }
                 if (announce && previous != mode)
                 {
-                    hub.NotifyText(description, false);
+                    hub.ShowTransientNotice(description, false);
                     hub.ShowMessage(description);
                 }
             });
@@ -100,7 +100,7 @@ namespace App.Composition
         /// </summary>
         public bool TryInterceptMenuTranslate()
         {
-            if (disposed || tracker.OperationMode == ScreenArOperationMode.Idle || hub.IsEnabled())
+            if (disposed || tracker.OperationMode == ScreenArOperationMode.Idle || hub.IsMenuTranslateBusy())
             {
                 return false;
             }
@@ -111,11 +111,11 @@ namespace App.Composition
             if (tracker.IsManualOnDemandActive)
             {
                 tracker.Reset();
-                hub.SetFlags(false, false);
+                hub.SetMenuTranslateState(false, false);
                 Volatile.Write(ref onDemandBusy, 0);
                 return true;
             }
-            IFrameSource source = hub.ReadSnapshot();
+            IFrameSource source = hub.GetActiveFrameSource();
             PrepareOverlay();
             Observe(RunOnDemandAsync(source));
             return true;
@@ -147,7 +147,7 @@ namespace App.Composition
             try
             {
                 overlay?.HideImmediate();
-                hub.RequestRefresh();
+                hub.RefreshDesktopOverlay();
             }
             finally
             {
@@ -199,14 +199,14 @@ namespace App.Composition
         {
             CancellationTokenSource cancellation = new CancellationTokenSource();
             Interlocked.Exchange(ref onDemandCancellation, cancellation)?.Cancel();
-            PostToUi(() => hub.SetFlags(true, false));
+            PostToUi(() => hub.SetMenuTranslateState(true, false));
             bool found = false;
             try
             {
                 FrameSnapshot frame = source != null && source.IsRunning ? await source.CaptureFrameAsync(0, cancellation.Token).ConfigureAwait(false) : null;
                 if (frame == null)
                 {
-                    PostToUi(() => hub.NotifyText("No picture to translate yet.", true));
+                    PostToUi(() => hub.ShowTransientNotice("No picture to translate yet.", true));
                     return;
                 }
                 found = await tracker.TryRetainCachedOverlayAsync(frame, cancellation.Token).ConfigureAwait(false);
@@ -217,7 +217,7 @@ namespace App.Composition
                 }
                 else
                 {
-                    PostToUi(() => hub.NotifyText("No text found on screen.", false));
+                    PostToUi(() => hub.ShowTransientNotice("No text found on screen.", false));
                 }
             }
             catch (OperationCanceledException)
@@ -226,14 +226,14 @@ namespace App.Composition
             catch (Exception ex)
             {
                 Log(ex.Message);
-                PostToUi(() => hub.NotifyText(ex.Message, true));
+                PostToUi(() => hub.ShowTransientNotice(ex.Message, true));
             }
             finally
             {
                 Interlocked.CompareExchange(ref onDemandCancellation, null, cancellation);
                 cancellation.Dispose();
                 Volatile.Write(ref onDemandBusy, 0);
-                PostToUi(() => hub.SetFlags(false, found));
+                PostToUi(() => hub.SetMenuTranslateState(false, found));
             }
         }
 
@@ -289,7 +289,7 @@ namespace App.Composition
                 {
                     try
                     {
-                        (IFrameSource source, bool paused) = await OnUiAsync(() => (hub.ReadSnapshot(), hub.IsPaused())).ConfigureAwait(false);
+                        (IFrameSource source, bool paused) = await OnUiAsync(() => (hub.GetActiveFrameSource(), hub.IsPaused())).ConfigureAwait(false);
                         if (!ReferenceEquals(source, lastSource))
                         {
                             lastSource = source;
@@ -344,7 +344,7 @@ namespace App.Composition
                 }
                 ScreenArOverlayWindow window = PrepareOverlay();
                 window.RenderUpdate(snapshot);
-                Observe(hub.ReadState()?.BroadcastSurfaceSnapshot(snapshot));
+                Observe(hub.GetActiveLanServer()?.BroadcastSurfaceSnapshot(snapshot));
             });
         }
 
@@ -356,9 +356,9 @@ namespace App.Composition
                 overlay?.FadeOutAndHide();
                 if (Volatile.Read(ref onDemandBusy) == 0)
                 {
-                    hub.SetFlags(false, false);
+                    hub.SetMenuTranslateState(false, false);
                 }
-                Observe(hub.ReadState()?.RemoveSurface(surfaceId));
+                Observe(hub.GetActiveLanServer()?.RemoveSurface(surfaceId));
             });
         }
 
@@ -412,8 +412,8 @@ namespace App.Composition
                 };
                 overlay = window;
             }
-            int playMode = hub.ReadCount();
-            IntPtr handle = hub.ReadHandle();
+            int playMode = hub.GetPlayMode();
+            IntPtr handle = hub.GetCaptureHandle();
             // A picture taken from the screen (a game window, the player or a monitor) must not
             // contain the overlay itself; a stream or capture card picture may be recorded with it.
             overlay.SetExcludeFromCapture(handle != IntPtr.Zero || playMode == 0 || playMode == 2);
@@ -427,12 +427,12 @@ namespace App.Composition
         /// </summary>
         private PixelRect? ReadHostBounds()
         {
-            IntPtr handle = hub.ReadHandle();
-            if (hub.ReadCount() == 0 && handle != IntPtr.Zero && WindowCaptureSource.TryGetWindowBounds(handle, out PixelRect windowBounds))
+            IntPtr handle = hub.GetCaptureHandle();
+            if (hub.GetPlayMode() == 0 && handle != IntPtr.Zero && WindowCaptureSource.TryGetWindowBounds(handle, out PixelRect windowBounds))
             {
                 return windowBounds;
             }
-            return hub.ReadOptionalRect() ?? hub.ReadRect();
+            return hub.GetVideoStageBounds() ?? hub.GetCaptureRegion();
         }
 
         private void RedrawAfterTransition()
