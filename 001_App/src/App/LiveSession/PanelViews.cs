@@ -121,72 +121,70 @@ namespace App.LiveSession {
     /// no null check.
     /// </summary>
     public sealed class OptionsPageView {
-        public readonly System.Windows.Controls.RadioButton PrimaryRadioOne, PrimaryRadioTwo, SecondaryRadioOne, SecondaryRadioTwo, SecondaryRadioThree, SecondaryRadioFour;
-        public readonly System.Windows.Controls.ComboBox PrimaryCombo, SecondaryCombo, ActionCombo, FontCombo, AlignmentCombo, WrapCombo, DirectionCombo, WeightCombo, ExtraCombo, SecondaryDirectionCombo, TertiaryCombo, QuaternaryCombo, QuinaryCombo, SenaryCombo, SeptenaryCombo, OctonaryCombo, NonaryCombo, DecimalCombo, DuodecimalCombo;
-        public readonly System.Windows.Controls.CheckBox PrimaryCheck, SecondaryCheck, TertiaryCheck;
+        public readonly System.Windows.Controls.RadioButton PcPlayModeRadio, SmartTvRadio, SecondaryRadioOne, SecondaryRadioTwo, SecondaryRadioThree, SecondaryRadioFour;
+        public readonly System.Windows.Controls.ComboBox PlayModeCombo, WindowListCombo, TtsRouteCombo, OverlayVisualStyleCombo, SpeakerLayoutCombo, SpeakerColorCombo, OverlayDisplayModeCombo, SourceCoverStyleCombo, SubtitleScrollModeCombo, TtsVoiceCombo, TtsOverlapModeCombo, OcrLayoutModeCombo, TvSubModeCombo, TvVisualStyleCombo, TvSpeakerLayoutCombo, TvSubWidthCombo, TvScrollModeCombo, TvSpeakerColorCombo, TvKeepLastCombo;
+        public readonly System.Windows.Controls.CheckBox AutoBorderlessCheck, HideDesktopOverlayCheck, TertiaryCheck;
         public readonly System.Windows.Controls.StackPanel PrimaryStack, SecondaryStack, TertiaryStack, QuaternaryStack, ActionStack, SliderStack, DirectionStack, WeightStack, OpenStack, ExtraStack;
         public readonly System.Windows.Controls.Border PrimaryBorder, TertiaryBorder, QuaternaryBorder, ActionBorderTwo, ResetBorder, OutlinedBorder;
-        public readonly System.Windows.Controls.Button TertiaryButton, FirstActionButton, SecondActionButton, ThirdActionButton, FourthActionButton, ResetActionButton, BrowseButton, OpenButton, ExtraButton;
-        public readonly System.Windows.Controls.TextBlock TertiaryLabel, SecondaryLabel, QuaternaryLabel, ActionLabel, OutlinedCaption, FirstSliderValue, SecondSliderValue, ThirdSliderValue, ScaleLabel, SpacingLabel, PathLabel, BrowseLabel, OpenLabel, ExtraLabel, ExtraButtonLabel, FourthSliderValue, FifthSliderLabel, SixthSliderValue, SeventhSliderLabel, EighthSliderValue, NinthSliderLabel, TenthSliderValue, EleventhSliderLabel, TwelfthSliderValue, ThirteenthSliderLabel, FourteenthSliderValue;
+        public readonly System.Windows.Controls.Button OpenGamePlayerButton, SelectRoiButton, QuickTranslateButton, ThirdActionButton, TranslateMenuButton, TestOverlayButton, ToggleAutoAlignOverlayButton, ToggleMoveOverlayButton, CalibrateCaptureViewportButton;
+        public readonly System.Windows.Controls.TextBlock TertiaryLabel, SecondaryLabel, QuaternaryLabel, MenuStatusText, OutlinedCaption, OverlayFontSizeValueText, OverlayMaxWidthValueText, OverlaySettingsValueText, ScaleLabel, SpacingLabel, PathLabel, AutoAlignOverlayLabel, MoveOverlayLabel, ExtraLabel, CalibrateCaptureViewportLabel, HistoryScaleStepValueText, HistoryFadeStepValueText, TtsSpeechRateValueText, TtsVolumeValueText, TtsQueueCatchUpValueText, OcrMinContrastValueText, OcrDedupValueText, TvBgOpacityValueText, TvHistoryScaleStepValueText, TvHistoryFadeStepValueText, TvVoiceVolumeValueText;
         /// <summary>
         /// These five fields use a custom OutlinedTextBlock type, not a System.Windows.Controls
         /// type. Callers must pass instances of that exact type.
         /// </summary>
         public readonly PS5Translator.Windows.Controls.OutlinedTextBlock FirstOutlinedText, SecondOutlinedText, ThirdOutlinedText, FourthOutlinedText, FifthOutlinedText;
-        public readonly System.Windows.Controls.TextBox PathTextBox, FirstTextBox, SecondTextBox;
-        public readonly System.Windows.Controls.Slider FirstSlider, SecondSlider, ThirdSlider, FourthSlider, FifthSlider, SixthSlider, SeventhSlider, EighthSlider, NinthSlider, TenthSlider, EleventhSlider, TwelfthSlider, ThirteenthSlider, FourteenthSlider;
-        public readonly System.Windows.Shapes.Path BrowseIcon, OpenIcon;
+        public readonly System.Windows.Controls.TextBox OverlayBottomMarginBox, LanPortBox, LanPinBox;
+        public readonly System.Windows.Controls.Slider OverlayFontSizeSlider, OverlayMaxWidthSlider, OverlaySettingsSlider, HistoryScaleStepSlider, HistoryFadeStepSlider, TtsSpeechRateSlider, TtsVolumeSlider, TtsQueueCatchUpSlider, OcrMinContrastSlider, OcrDedupSlider, TvBgOpacitySlider, TvHistoryScaleStepSlider, TvHistoryFadeStepSlider, TvVoiceVolumeSlider;
+        public readonly System.Windows.Shapes.Path AutoAlignOverlayIcon, MoveOverlayIcon;
         /// <summary>
-        /// The flag check boxes are numbered by their position in the parameter list, not by where
-        /// they sit on the page. They are interleaved with sliders and combo boxes. The
-        /// twenty-second comes last, after the two text boxes.
+        /// In the parameter list these check boxes are interleaved with sliders and combo boxes.
+        /// AutoCheckUpdatesCheck comes last, after the two LAN text boxes.
         /// </summary>
-        public readonly System.Windows.Controls.CheckBox FirstFlagCheck, SecondFlagCheck, ThirdFlagCheck, FourthFlagCheck, FifthFlagCheck, SixthFlagCheck, SeventhFlagCheck, EighthFlagCheck, NinthFlagCheck, TenthFlagCheck, EleventhFlagCheck, TwelfthFlagCheck, ThirteenthFlagCheck, FourteenthFlagCheck, FifteenthFlagCheck, SixteenthFlagCheck, SeventeenthFlagCheck, EighteenthFlagCheck, NineteenthFlagCheck, TwentiethFlagCheck, TwentyFirstFlagCheck, TwentySecondFlagCheck;
+        public readonly System.Windows.Controls.CheckBox ShowEnglishCheck, RollingSubCheck, TtsEnabledCheck, VoiceOnlyHideSubtitlesCheck, LiveAudioSpeakCheck, TtsSpeakSpeakerCheck, TtsAutoSpeedLongLinesCheck, TtsMultiVoiceCheck, OcrBruteForceCheck, OcrSmartCooldownCheck, OcrIgnoreSfxCheck, OcrIgnoreOutliersCheck, OcrIgnoreSkewCheck, OcrIgnoreMenuCheck, TvShowSourceCheck, PronounCheck, PronounRewriteCheck, ProfanitySoftenCheck, PronounAiLearnCheck, ShareCommunitySourceLinesCheck, AutoSelectStylePresetByGameCheck, AutoCheckUpdatesCheck;
         public readonly System.Windows.Controls.Grid PrimaryGrid, SecondaryGrid;
         /// <summary>
         /// Parameters follow the page's layout rather than the type-grouped field declarations.
-        /// Each slider is immediately followed by the text block that belongs to it. For some
-        /// sliders that text block is named Value and for others Label (fifth, seventh, ninth,
-        /// eleventh, thirteenth). Callers must keep each slider and its text block adjacent and in
-        /// this order. Most neighbouring parameters share a type, so a misplaced argument compiles
-        /// and binds the wrong control.
+        /// Each slider is immediately followed by the text block that shows its value (named after
+        /// the slider, ending in ValueText). Callers must keep each slider and its text block
+        /// adjacent and in this order. Most neighbouring parameters share a type, so a misplaced
+        /// argument compiles and binds the wrong control.
         /// </summary>
-        public OptionsPageView(System.Windows.Controls.ComboBox primaryCombo, System.Windows.Controls.RadioButton primaryRadioOne, System.Windows.Controls.RadioButton primaryRadioTwo, System.Windows.Controls.Border primaryBorder, System.Windows.Controls.RadioButton secondaryRadioOne, System.Windows.Controls.RadioButton secondaryRadioTwo, System.Windows.Controls.RadioButton secondaryRadioThree, System.Windows.Controls.RadioButton secondaryRadioFour, System.Windows.Controls.StackPanel primaryStack, System.Windows.Controls.ComboBox secondaryCombo, System.Windows.Controls.CheckBox primaryCheck, System.Windows.Controls.StackPanel secondaryStack, System.Windows.Controls.StackPanel tertiaryStack, System.Windows.Controls.Border tertiaryBorder, System.Windows.Controls.Button tertiaryButton, System.Windows.Controls.TextBlock tertiaryLabel, System.Windows.Controls.Border quaternaryBorder, System.Windows.Controls.StackPanel quaternaryStack, System.Windows.Controls.CheckBox secondaryCheck, System.Windows.Controls.TextBlock secondaryLabel, System.Windows.Controls.Grid primaryGrid, System.Windows.Controls.Grid secondaryGrid, System.Windows.Controls.CheckBox tertiaryCheck, System.Windows.Controls.TextBlock quaternaryLabel, System.Windows.Controls.Button firstActionButton, System.Windows.Controls.Button secondActionButton, System.Windows.Controls.Button thirdActionButton, System.Windows.Controls.Button fourthActionButton, System.Windows.Controls.TextBlock actionLabel, System.Windows.Controls.StackPanel actionStack, System.Windows.Controls.ComboBox actionCombo, System.Windows.Controls.Border actionBorderTwo, System.Windows.Controls.Button resetActionButton, System.Windows.Controls.Border resetBorder, PS5Translator.Windows.Controls.OutlinedTextBlock firstOutlinedText, PS5Translator.Windows.Controls.OutlinedTextBlock secondOutlinedText, System.Windows.Controls.TextBlock outlinedCaption, System.Windows.Controls.Border outlinedBorder, PS5Translator.Windows.Controls.OutlinedTextBlock thirdOutlinedText, PS5Translator.Windows.Controls.OutlinedTextBlock fourthOutlinedText, PS5Translator.Windows.Controls.OutlinedTextBlock fifthOutlinedText, System.Windows.Controls.ComboBox fontCombo, System.Windows.Controls.Slider firstSlider, System.Windows.Controls.TextBlock firstSliderValue, System.Windows.Controls.Slider secondSlider, System.Windows.Controls.TextBlock secondSliderValue, System.Windows.Controls.StackPanel sliderStack, System.Windows.Controls.Slider thirdSlider, System.Windows.Controls.TextBlock thirdSliderValue, System.Windows.Controls.TextBlock scaleLabel, System.Windows.Controls.TextBlock spacingLabel, System.Windows.Controls.ComboBox alignmentCombo, System.Windows.Controls.ComboBox wrapCombo, System.Windows.Controls.CheckBox firstFlagCheck, System.Windows.Controls.CheckBox secondFlagCheck, System.Windows.Controls.ComboBox directionCombo, System.Windows.Controls.StackPanel directionStack, System.Windows.Controls.ComboBox weightCombo, System.Windows.Controls.StackPanel weightStack, System.Windows.Controls.TextBlock pathLabel, System.Windows.Controls.TextBox pathTextBox, System.Windows.Controls.Button browseButton, System.Windows.Shapes.Path browseIcon, System.Windows.Controls.TextBlock browseLabel, System.Windows.Controls.Button openButton, System.Windows.Shapes.Path openIcon, System.Windows.Controls.TextBlock openLabel, System.Windows.Controls.StackPanel openStack, System.Windows.Controls.TextBlock extraLabel, System.Windows.Controls.Button extraButton, System.Windows.Controls.TextBlock extraButtonLabel, System.Windows.Controls.ComboBox extraCombo, System.Windows.Controls.StackPanel extraStack, System.Windows.Controls.Slider fourthSlider, System.Windows.Controls.TextBlock fourthSliderValue, System.Windows.Controls.Slider fifthSlider, System.Windows.Controls.TextBlock fifthSliderLabel, System.Windows.Controls.CheckBox thirdFlagCheck, System.Windows.Controls.CheckBox fourthFlagCheck, System.Windows.Controls.CheckBox fifthFlagCheck, System.Windows.Controls.ComboBox secondaryDirectionCombo, System.Windows.Controls.Slider sixthSlider, System.Windows.Controls.TextBlock sixthSliderValue, System.Windows.Controls.Slider seventhSlider, System.Windows.Controls.TextBlock seventhSliderLabel, System.Windows.Controls.CheckBox sixthFlagCheck, System.Windows.Controls.ComboBox tertiaryCombo, System.Windows.Controls.Slider eighthSlider, System.Windows.Controls.TextBlock eighthSliderValue, System.Windows.Controls.CheckBox seventhFlagCheck, System.Windows.Controls.CheckBox eighthFlagCheck, System.Windows.Controls.ComboBox quaternaryCombo, System.Windows.Controls.CheckBox ninthFlagCheck, System.Windows.Controls.Slider ninthSlider, System.Windows.Controls.TextBlock ninthSliderLabel, System.Windows.Controls.Slider tenthSlider, System.Windows.Controls.TextBlock tenthSliderValue, System.Windows.Controls.CheckBox tenthFlagCheck, System.Windows.Controls.CheckBox eleventhFlagCheck, System.Windows.Controls.CheckBox twelfthFlagCheck, System.Windows.Controls.CheckBox thirteenthFlagCheck, System.Windows.Controls.CheckBox fourteenthFlagCheck, System.Windows.Controls.ComboBox quinaryCombo, System.Windows.Controls.ComboBox senaryCombo, System.Windows.Controls.Slider eleventhSlider, System.Windows.Controls.TextBlock eleventhSliderLabel, System.Windows.Controls.ComboBox septenaryCombo, System.Windows.Controls.ComboBox octonaryCombo, System.Windows.Controls.ComboBox nonaryCombo, System.Windows.Controls.Slider twelfthSlider, System.Windows.Controls.TextBlock twelfthSliderValue, System.Windows.Controls.Slider thirteenthSlider, System.Windows.Controls.TextBlock thirteenthSliderLabel, System.Windows.Controls.CheckBox fifteenthFlagCheck, System.Windows.Controls.ComboBox decimalCombo, System.Windows.Controls.ComboBox duodecimalCombo, System.Windows.Controls.Slider fourteenthSlider, System.Windows.Controls.TextBlock fourteenthSliderValue, System.Windows.Controls.CheckBox sixteenthFlagCheck, System.Windows.Controls.CheckBox seventeenthFlagCheck, System.Windows.Controls.CheckBox eighteenthFlagCheck, System.Windows.Controls.CheckBox nineteenthFlagCheck, System.Windows.Controls.CheckBox twentiethFlagCheck, System.Windows.Controls.CheckBox twentyFirstFlagCheck, System.Windows.Controls.TextBox firstTextBox, System.Windows.Controls.TextBox secondTextBox, System.Windows.Controls.CheckBox twentySecondFlagCheck) {
+        public OptionsPageView(System.Windows.Controls.ComboBox playModeCombo, System.Windows.Controls.RadioButton pcPlayModeRadio, System.Windows.Controls.RadioButton smartTvRadio, System.Windows.Controls.Border primaryBorder, System.Windows.Controls.RadioButton secondaryRadioOne, System.Windows.Controls.RadioButton secondaryRadioTwo, System.Windows.Controls.RadioButton secondaryRadioThree, System.Windows.Controls.RadioButton secondaryRadioFour, System.Windows.Controls.StackPanel primaryStack, System.Windows.Controls.ComboBox windowListCombo, System.Windows.Controls.CheckBox autoBorderlessCheck, System.Windows.Controls.StackPanel secondaryStack, System.Windows.Controls.StackPanel tertiaryStack, System.Windows.Controls.Border tertiaryBorder, System.Windows.Controls.Button openGamePlayerButton, System.Windows.Controls.TextBlock tertiaryLabel, System.Windows.Controls.Border quaternaryBorder, System.Windows.Controls.StackPanel quaternaryStack, System.Windows.Controls.CheckBox hideDesktopOverlayCheck, System.Windows.Controls.TextBlock secondaryLabel, System.Windows.Controls.Grid primaryGrid, System.Windows.Controls.Grid secondaryGrid, System.Windows.Controls.CheckBox tertiaryCheck, System.Windows.Controls.TextBlock quaternaryLabel, System.Windows.Controls.Button selectRoiButton, System.Windows.Controls.Button quickTranslateButton, System.Windows.Controls.Button thirdActionButton, System.Windows.Controls.Button translateMenuButton, System.Windows.Controls.TextBlock menuStatusText, System.Windows.Controls.StackPanel actionStack, System.Windows.Controls.ComboBox ttsRouteCombo, System.Windows.Controls.Border actionBorderTwo, System.Windows.Controls.Button testOverlayButton, System.Windows.Controls.Border resetBorder, PS5Translator.Windows.Controls.OutlinedTextBlock firstOutlinedText, PS5Translator.Windows.Controls.OutlinedTextBlock secondOutlinedText, System.Windows.Controls.TextBlock outlinedCaption, System.Windows.Controls.Border outlinedBorder, PS5Translator.Windows.Controls.OutlinedTextBlock thirdOutlinedText, PS5Translator.Windows.Controls.OutlinedTextBlock fourthOutlinedText, PS5Translator.Windows.Controls.OutlinedTextBlock fifthOutlinedText, System.Windows.Controls.ComboBox overlayVisualStyleCombo, System.Windows.Controls.Slider overlayFontSizeSlider, System.Windows.Controls.TextBlock overlayFontSizeValueText, System.Windows.Controls.Slider overlayMaxWidthSlider, System.Windows.Controls.TextBlock overlayMaxWidthValueText, System.Windows.Controls.StackPanel sliderStack, System.Windows.Controls.Slider overlaySettingsSlider, System.Windows.Controls.TextBlock overlaySettingsValueText, System.Windows.Controls.TextBlock scaleLabel, System.Windows.Controls.TextBlock spacingLabel, System.Windows.Controls.ComboBox speakerLayoutCombo, System.Windows.Controls.ComboBox speakerColorCombo, System.Windows.Controls.CheckBox showEnglishCheck, System.Windows.Controls.CheckBox rollingSubCheck, System.Windows.Controls.ComboBox overlayDisplayModeCombo, System.Windows.Controls.StackPanel directionStack, System.Windows.Controls.ComboBox sourceCoverStyleCombo, System.Windows.Controls.StackPanel weightStack, System.Windows.Controls.TextBlock pathLabel, System.Windows.Controls.TextBox overlayBottomMarginBox, System.Windows.Controls.Button toggleAutoAlignOverlayButton, System.Windows.Shapes.Path autoAlignOverlayIcon, System.Windows.Controls.TextBlock autoAlignOverlayLabel, System.Windows.Controls.Button toggleMoveOverlayButton, System.Windows.Shapes.Path moveOverlayIcon, System.Windows.Controls.TextBlock moveOverlayLabel, System.Windows.Controls.StackPanel openStack, System.Windows.Controls.TextBlock extraLabel, System.Windows.Controls.Button calibrateCaptureViewportButton, System.Windows.Controls.TextBlock calibrateCaptureViewportLabel, System.Windows.Controls.ComboBox subtitleScrollModeCombo, System.Windows.Controls.StackPanel extraStack, System.Windows.Controls.Slider historyScaleStepSlider, System.Windows.Controls.TextBlock historyScaleStepValueText, System.Windows.Controls.Slider historyFadeStepSlider, System.Windows.Controls.TextBlock historyFadeStepValueText, System.Windows.Controls.CheckBox ttsEnabledCheck, System.Windows.Controls.CheckBox voiceOnlyHideSubtitlesCheck, System.Windows.Controls.CheckBox liveAudioSpeakCheck, System.Windows.Controls.ComboBox ttsVoiceCombo, System.Windows.Controls.Slider ttsSpeechRateSlider, System.Windows.Controls.TextBlock ttsSpeechRateValueText, System.Windows.Controls.Slider ttsVolumeSlider, System.Windows.Controls.TextBlock ttsVolumeValueText, System.Windows.Controls.CheckBox ttsSpeakSpeakerCheck, System.Windows.Controls.ComboBox ttsOverlapModeCombo, System.Windows.Controls.Slider ttsQueueCatchUpSlider, System.Windows.Controls.TextBlock ttsQueueCatchUpValueText, System.Windows.Controls.CheckBox ttsAutoSpeedLongLinesCheck, System.Windows.Controls.CheckBox ttsMultiVoiceCheck, System.Windows.Controls.ComboBox ocrLayoutModeCombo, System.Windows.Controls.CheckBox ocrBruteForceCheck, System.Windows.Controls.Slider ocrMinContrastSlider, System.Windows.Controls.TextBlock ocrMinContrastValueText, System.Windows.Controls.Slider ocrDedupSlider, System.Windows.Controls.TextBlock ocrDedupValueText, System.Windows.Controls.CheckBox ocrSmartCooldownCheck, System.Windows.Controls.CheckBox ocrIgnoreSfxCheck, System.Windows.Controls.CheckBox ocrIgnoreOutliersCheck, System.Windows.Controls.CheckBox ocrIgnoreSkewCheck, System.Windows.Controls.CheckBox ocrIgnoreMenuCheck, System.Windows.Controls.ComboBox tvSubModeCombo, System.Windows.Controls.ComboBox tvVisualStyleCombo, System.Windows.Controls.Slider tvBgOpacitySlider, System.Windows.Controls.TextBlock tvBgOpacityValueText, System.Windows.Controls.ComboBox tvSpeakerLayoutCombo, System.Windows.Controls.ComboBox tvSubWidthCombo, System.Windows.Controls.ComboBox tvScrollModeCombo, System.Windows.Controls.Slider tvHistoryScaleStepSlider, System.Windows.Controls.TextBlock tvHistoryScaleStepValueText, System.Windows.Controls.Slider tvHistoryFadeStepSlider, System.Windows.Controls.TextBlock tvHistoryFadeStepValueText, System.Windows.Controls.CheckBox tvShowSourceCheck, System.Windows.Controls.ComboBox tvSpeakerColorCombo, System.Windows.Controls.ComboBox tvKeepLastCombo, System.Windows.Controls.Slider tvVoiceVolumeSlider, System.Windows.Controls.TextBlock tvVoiceVolumeValueText, System.Windows.Controls.CheckBox pronounCheck, System.Windows.Controls.CheckBox pronounRewriteCheck, System.Windows.Controls.CheckBox profanitySoftenCheck, System.Windows.Controls.CheckBox pronounAiLearnCheck, System.Windows.Controls.CheckBox shareCommunitySourceLinesCheck, System.Windows.Controls.CheckBox autoSelectStylePresetByGameCheck, System.Windows.Controls.TextBox lanPortBox, System.Windows.Controls.TextBox lanPinBox, System.Windows.Controls.CheckBox autoCheckUpdatesCheck) {
             // Assignments run in parameter order. Since nothing reads the fields during
             // construction, the order of these lines has no effect.
-            PrimaryCombo = primaryCombo;
-            PrimaryRadioOne = primaryRadioOne;
-            PrimaryRadioTwo = primaryRadioTwo;
+            PlayModeCombo = playModeCombo;
+            PcPlayModeRadio = pcPlayModeRadio;
+            SmartTvRadio = smartTvRadio;
             PrimaryBorder = primaryBorder;
             SecondaryRadioOne = secondaryRadioOne;
             SecondaryRadioTwo = secondaryRadioTwo;
             SecondaryRadioThree = secondaryRadioThree;
             SecondaryRadioFour = secondaryRadioFour;
             PrimaryStack = primaryStack;
-            SecondaryCombo = secondaryCombo;
-            PrimaryCheck = primaryCheck;
+            WindowListCombo = windowListCombo;
+            AutoBorderlessCheck = autoBorderlessCheck;
             SecondaryStack = secondaryStack;
             TertiaryStack = tertiaryStack;
             TertiaryBorder = tertiaryBorder;
-            TertiaryButton = tertiaryButton;
+            OpenGamePlayerButton = openGamePlayerButton;
             TertiaryLabel = tertiaryLabel;
             QuaternaryBorder = quaternaryBorder;
             QuaternaryStack = quaternaryStack;
-            SecondaryCheck = secondaryCheck;
+            HideDesktopOverlayCheck = hideDesktopOverlayCheck;
             SecondaryLabel = secondaryLabel;
             PrimaryGrid = primaryGrid;
             SecondaryGrid = secondaryGrid;
             TertiaryCheck = tertiaryCheck;
             QuaternaryLabel = quaternaryLabel;
-            FirstActionButton = firstActionButton;
-            SecondActionButton = secondActionButton;
+            SelectRoiButton = selectRoiButton;
+            QuickTranslateButton = quickTranslateButton;
             ThirdActionButton = thirdActionButton;
-            FourthActionButton = fourthActionButton;
-            ActionLabel = actionLabel;
+            TranslateMenuButton = translateMenuButton;
+            MenuStatusText = menuStatusText;
             ActionStack = actionStack;
-            ActionCombo = actionCombo;
+            TtsRouteCombo = ttsRouteCombo;
             ActionBorderTwo = actionBorderTwo;
-            ResetActionButton = resetActionButton;
+            TestOverlayButton = testOverlayButton;
             ResetBorder = resetBorder;
             FirstOutlinedText = firstOutlinedText;
             SecondOutlinedText = secondOutlinedText;
@@ -195,96 +193,96 @@ namespace App.LiveSession {
             ThirdOutlinedText = thirdOutlinedText;
             FourthOutlinedText = fourthOutlinedText;
             FifthOutlinedText = fifthOutlinedText;
-            FontCombo = fontCombo;
+            OverlayVisualStyleCombo = overlayVisualStyleCombo;
             // Slider and text block pairs are assigned side by side here, matching their pairing
             // in the parameter list.
-            FirstSlider = firstSlider;
-            FirstSliderValue = firstSliderValue;
-            SecondSlider = secondSlider;
-            SecondSliderValue = secondSliderValue;
+            OverlayFontSizeSlider = overlayFontSizeSlider;
+            OverlayFontSizeValueText = overlayFontSizeValueText;
+            OverlayMaxWidthSlider = overlayMaxWidthSlider;
+            OverlayMaxWidthValueText = overlayMaxWidthValueText;
             SliderStack = sliderStack;
-            ThirdSlider = thirdSlider;
-            ThirdSliderValue = thirdSliderValue;
+            OverlaySettingsSlider = overlaySettingsSlider;
+            OverlaySettingsValueText = overlaySettingsValueText;
             ScaleLabel = scaleLabel;
             SpacingLabel = spacingLabel;
-            AlignmentCombo = alignmentCombo;
-            WrapCombo = wrapCombo;
-            FirstFlagCheck = firstFlagCheck;
-            SecondFlagCheck = secondFlagCheck;
-            DirectionCombo = directionCombo;
+            SpeakerLayoutCombo = speakerLayoutCombo;
+            SpeakerColorCombo = speakerColorCombo;
+            ShowEnglishCheck = showEnglishCheck;
+            RollingSubCheck = rollingSubCheck;
+            OverlayDisplayModeCombo = overlayDisplayModeCombo;
             DirectionStack = directionStack;
-            WeightCombo = weightCombo;
+            SourceCoverStyleCombo = sourceCoverStyleCombo;
             WeightStack = weightStack;
             PathLabel = pathLabel;
-            PathTextBox = pathTextBox;
-            BrowseButton = browseButton;
-            BrowseIcon = browseIcon;
-            BrowseLabel = browseLabel;
-            OpenButton = openButton;
-            OpenIcon = openIcon;
-            OpenLabel = openLabel;
+            OverlayBottomMarginBox = overlayBottomMarginBox;
+            ToggleAutoAlignOverlayButton = toggleAutoAlignOverlayButton;
+            AutoAlignOverlayIcon = autoAlignOverlayIcon;
+            AutoAlignOverlayLabel = autoAlignOverlayLabel;
+            ToggleMoveOverlayButton = toggleMoveOverlayButton;
+            MoveOverlayIcon = moveOverlayIcon;
+            MoveOverlayLabel = moveOverlayLabel;
             OpenStack = openStack;
             ExtraLabel = extraLabel;
-            ExtraButton = extraButton;
-            ExtraButtonLabel = extraButtonLabel;
-            ExtraCombo = extraCombo;
+            CalibrateCaptureViewportButton = calibrateCaptureViewportButton;
+            CalibrateCaptureViewportLabel = calibrateCaptureViewportLabel;
+            SubtitleScrollModeCombo = subtitleScrollModeCombo;
             ExtraStack = extraStack;
-            FourthSlider = fourthSlider;
-            FourthSliderValue = fourthSliderValue;
-            FifthSlider = fifthSlider;
-            FifthSliderLabel = fifthSliderLabel;
-            ThirdFlagCheck = thirdFlagCheck;
-            FourthFlagCheck = fourthFlagCheck;
-            FifthFlagCheck = fifthFlagCheck;
-            SecondaryDirectionCombo = secondaryDirectionCombo;
-            SixthSlider = sixthSlider;
-            SixthSliderValue = sixthSliderValue;
-            SeventhSlider = seventhSlider;
-            SeventhSliderLabel = seventhSliderLabel;
-            SixthFlagCheck = sixthFlagCheck;
-            TertiaryCombo = tertiaryCombo;
-            EighthSlider = eighthSlider;
-            EighthSliderValue = eighthSliderValue;
-            SeventhFlagCheck = seventhFlagCheck;
-            EighthFlagCheck = eighthFlagCheck;
-            QuaternaryCombo = quaternaryCombo;
-            NinthFlagCheck = ninthFlagCheck;
-            NinthSlider = ninthSlider;
-            NinthSliderLabel = ninthSliderLabel;
-            TenthSlider = tenthSlider;
-            TenthSliderValue = tenthSliderValue;
-            TenthFlagCheck = tenthFlagCheck;
-            EleventhFlagCheck = eleventhFlagCheck;
-            TwelfthFlagCheck = twelfthFlagCheck;
-            ThirteenthFlagCheck = thirteenthFlagCheck;
-            FourteenthFlagCheck = fourteenthFlagCheck;
-            QuinaryCombo = quinaryCombo;
-            SenaryCombo = senaryCombo;
-            EleventhSlider = eleventhSlider;
-            EleventhSliderLabel = eleventhSliderLabel;
-            SeptenaryCombo = septenaryCombo;
-            OctonaryCombo = octonaryCombo;
-            NonaryCombo = nonaryCombo;
-            TwelfthSlider = twelfthSlider;
-            TwelfthSliderValue = twelfthSliderValue;
-            ThirteenthSlider = thirteenthSlider;
-            ThirteenthSliderLabel = thirteenthSliderLabel;
-            FifteenthFlagCheck = fifteenthFlagCheck;
-            DecimalCombo = decimalCombo;
-            DuodecimalCombo = duodecimalCombo;
-            FourteenthSlider = fourteenthSlider;
-            FourteenthSliderValue = fourteenthSliderValue;
-            SixteenthFlagCheck = sixteenthFlagCheck;
-            SeventeenthFlagCheck = seventeenthFlagCheck;
-            EighteenthFlagCheck = eighteenthFlagCheck;
-            NineteenthFlagCheck = nineteenthFlagCheck;
-            TwentiethFlagCheck = twentiethFlagCheck;
-            TwentyFirstFlagCheck = twentyFirstFlagCheck;
-            // FirstTextBox and SecondTextBox are passed near the end, apart from PathTextBox,
-            // which is passed with the browse and open controls.
-            FirstTextBox = firstTextBox;
-            SecondTextBox = secondTextBox;
-            TwentySecondFlagCheck = twentySecondFlagCheck;
+            HistoryScaleStepSlider = historyScaleStepSlider;
+            HistoryScaleStepValueText = historyScaleStepValueText;
+            HistoryFadeStepSlider = historyFadeStepSlider;
+            HistoryFadeStepValueText = historyFadeStepValueText;
+            TtsEnabledCheck = ttsEnabledCheck;
+            VoiceOnlyHideSubtitlesCheck = voiceOnlyHideSubtitlesCheck;
+            LiveAudioSpeakCheck = liveAudioSpeakCheck;
+            TtsVoiceCombo = ttsVoiceCombo;
+            TtsSpeechRateSlider = ttsSpeechRateSlider;
+            TtsSpeechRateValueText = ttsSpeechRateValueText;
+            TtsVolumeSlider = ttsVolumeSlider;
+            TtsVolumeValueText = ttsVolumeValueText;
+            TtsSpeakSpeakerCheck = ttsSpeakSpeakerCheck;
+            TtsOverlapModeCombo = ttsOverlapModeCombo;
+            TtsQueueCatchUpSlider = ttsQueueCatchUpSlider;
+            TtsQueueCatchUpValueText = ttsQueueCatchUpValueText;
+            TtsAutoSpeedLongLinesCheck = ttsAutoSpeedLongLinesCheck;
+            TtsMultiVoiceCheck = ttsMultiVoiceCheck;
+            OcrLayoutModeCombo = ocrLayoutModeCombo;
+            OcrBruteForceCheck = ocrBruteForceCheck;
+            OcrMinContrastSlider = ocrMinContrastSlider;
+            OcrMinContrastValueText = ocrMinContrastValueText;
+            OcrDedupSlider = ocrDedupSlider;
+            OcrDedupValueText = ocrDedupValueText;
+            OcrSmartCooldownCheck = ocrSmartCooldownCheck;
+            OcrIgnoreSfxCheck = ocrIgnoreSfxCheck;
+            OcrIgnoreOutliersCheck = ocrIgnoreOutliersCheck;
+            OcrIgnoreSkewCheck = ocrIgnoreSkewCheck;
+            OcrIgnoreMenuCheck = ocrIgnoreMenuCheck;
+            TvSubModeCombo = tvSubModeCombo;
+            TvVisualStyleCombo = tvVisualStyleCombo;
+            TvBgOpacitySlider = tvBgOpacitySlider;
+            TvBgOpacityValueText = tvBgOpacityValueText;
+            TvSpeakerLayoutCombo = tvSpeakerLayoutCombo;
+            TvSubWidthCombo = tvSubWidthCombo;
+            TvScrollModeCombo = tvScrollModeCombo;
+            TvHistoryScaleStepSlider = tvHistoryScaleStepSlider;
+            TvHistoryScaleStepValueText = tvHistoryScaleStepValueText;
+            TvHistoryFadeStepSlider = tvHistoryFadeStepSlider;
+            TvHistoryFadeStepValueText = tvHistoryFadeStepValueText;
+            TvShowSourceCheck = tvShowSourceCheck;
+            TvSpeakerColorCombo = tvSpeakerColorCombo;
+            TvKeepLastCombo = tvKeepLastCombo;
+            TvVoiceVolumeSlider = tvVoiceVolumeSlider;
+            TvVoiceVolumeValueText = tvVoiceVolumeValueText;
+            PronounCheck = pronounCheck;
+            PronounRewriteCheck = pronounRewriteCheck;
+            ProfanitySoftenCheck = profanitySoftenCheck;
+            PronounAiLearnCheck = pronounAiLearnCheck;
+            ShareCommunitySourceLinesCheck = shareCommunitySourceLinesCheck;
+            AutoSelectStylePresetByGameCheck = autoSelectStylePresetByGameCheck;
+            // LanPortBox and LanPinBox are passed near the end, apart from OverlayBottomMarginBox,
+            // which is passed with the auto-align and move-overlay controls.
+            LanPortBox = lanPortBox;
+            LanPinBox = lanPinBox;
+            AutoCheckUpdatesCheck = autoCheckUpdatesCheck;
         }
     }
 }

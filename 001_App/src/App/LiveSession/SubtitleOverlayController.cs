@@ -205,12 +205,12 @@ public sealed partial class SubtitleOverlayController
     {
         // Source index 4 always hides the desktop overlay. A missing checkbox counts as not
         // hidden, and only an explicit unchecked state hides it.
-        if (_controls.PrimaryCombo?.SelectedIndex == 4)
+        if (_controls.PlayModeCombo?.SelectedIndex == 4)
         {
             return true;
         }
 
-        var overlayCheck = _controls.SecondaryCheck;
+        var overlayCheck = _controls.HideDesktopOverlayCheck;
         if (overlayCheck == null)
         {
             return false;
@@ -221,21 +221,21 @@ public sealed partial class SubtitleOverlayController
 
     public bool ResolveAudioOutputMode()
     {
-        var modeIdx = _controls.PrimaryCombo?.SelectedIndex ?? 0;
+        var modeIdx = _controls.PlayModeCombo?.SelectedIndex ?? 0;
         // Only an explicit unchecked state counts as hiding; a missing control or indeterminate
         // state does not.
-        var hideOnCapture = _controls.SecondaryCheck?.IsChecked == false;
+        var hideOnCapture = _controls.HideDesktopOverlayCheck?.IsChecked == false;
         return SubtitleHelpers.IsNamedMatch(modeIdx, hideOnCapture, _host.GetAudioOutputMode());
     }
 
-    public bool IsVoiceOnlyChecked => _controls.FourthFlagCheck?.IsChecked == true;
+    public bool IsVoiceOnlyChecked => _controls.VoiceOnlyHideSubtitlesCheck?.IsChecked == true;
 
     public bool IsVoiceOnlyActive()
     {
-        var voiceOnlyChecked = _controls.FourthFlagCheck?.IsChecked == true;
-        var ttsChecked = _controls.ThirdFlagCheck?.IsChecked == true;
-        var isPcBranch = (_controls.PrimaryCombo?.SelectedIndex ?? 0) == 2;
-        var showLanHideOption = _controls.FifthFlagCheck?.IsChecked == true;
+        var voiceOnlyChecked = _controls.VoiceOnlyHideSubtitlesCheck?.IsChecked == true;
+        var ttsChecked = _controls.TtsEnabledCheck?.IsChecked == true;
+        var isPcBranch = (_controls.PlayModeCombo?.SelectedIndex ?? 0) == 2;
+        var showLanHideOption = _controls.LiveAudioSpeakCheck?.IsChecked == true;
         return SubtitleHelpers.ShouldPromptAction(
             voiceOnlyChecked,
             ttsChecked,
@@ -248,11 +248,11 @@ public sealed partial class SubtitleOverlayController
     /// </summary>
     public bool HasOverlayOptionsChanged()
     {
-        var modeIdx = _controls.PrimaryCombo?.SelectedIndex ?? 0;
-        var hideOnCapture = _controls.SecondaryCheck?.IsChecked == false;
-        var voiceOnlyChecked = _controls.FourthFlagCheck?.IsChecked == true;
-        var ttsChecked = _controls.ThirdFlagCheck?.IsChecked == true;
-        var showLanHideOption = _controls.FifthFlagCheck?.IsChecked == true;
+        var modeIdx = _controls.PlayModeCombo?.SelectedIndex ?? 0;
+        var hideOnCapture = _controls.HideDesktopOverlayCheck?.IsChecked == false;
+        var voiceOnlyChecked = _controls.VoiceOnlyHideSubtitlesCheck?.IsChecked == true;
+        var ttsChecked = _controls.TtsEnabledCheck?.IsChecked == true;
+        var showLanHideOption = _controls.LiveAudioSpeakCheck?.IsChecked == true;
 
         return SubtitleHelpers.ShouldUseFallback(
             modeIdx,
@@ -266,7 +266,7 @@ public sealed partial class SubtitleOverlayController
     {
         if (_controls.QuaternaryLabel == null) return;
 
-        var isTvMode = (_controls.PrimaryCombo?.SelectedIndex ?? 0) == 4;
+        var isTvMode = (_controls.PlayModeCombo?.SelectedIndex ?? 0) == 4;
         // TV mode takes precedence over voice-only when choosing the hint.
         _controls.QuaternaryLabel.Text = isTvMode
             ? EmbeddedResourceStore.Lookup(2379, 71583, 77, -633047865)
@@ -304,7 +304,7 @@ public sealed partial class SubtitleOverlayController
 
             UpdateHelpPanel(false);
         }
-        else if (_controls.PrimaryCombo?.SelectedIndex != 4)
+        else if (_controls.PlayModeCombo?.SelectedIndex != 4)
         {
             EnsureOverlayShown();
         }
@@ -319,7 +319,7 @@ public sealed partial class SubtitleOverlayController
         // shows the overlay nor saves.
         if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
 
-        var overlayUnchecked = _controls.SecondaryCheck?.IsChecked == false;
+        var overlayUnchecked = _controls.HideDesktopOverlayCheck?.IsChecked == false;
         if (HasOverlayOptionsChanged())
         {
             if (_activeSubtitleOverlay != null)
@@ -348,7 +348,7 @@ public sealed partial class SubtitleOverlayController
                 _setLiveSessionStatus(EmbeddedResourceStore.Lookup(2380, 71660, 122, -200301305), LiveSessionStatusTone.Info);
             }
         }
-        else if (_controls.PrimaryCombo?.SelectedIndex != 4)
+        else if (_controls.PlayModeCombo?.SelectedIndex != 4)
         {
             EnsureOverlayShown();
             _setLiveSessionStatus(EmbeddedResourceStore.Lookup(2381, 71782, 57, -1754392955), LiveSessionStatusTone.Info);
@@ -417,7 +417,7 @@ public sealed partial class SubtitleOverlayController
 
         // SelectedIndex is -1 when nothing is selected, so the mode is floored at 0. Indices 0–3
         // are PC sources, remembered in _lastPcSourceMode, and 4 is the TV mode.
-        var sourceMode = Math.Max(0, _controls.PrimaryCombo?.SelectedIndex ?? 0);
+        var sourceMode = Math.Max(0, _controls.PlayModeCombo?.SelectedIndex ?? 0);
         if (_isLoadingUiSettings || !_host.IsWindowLoaded())
         {
             _lastSourceMode = sourceMode;
@@ -501,7 +501,7 @@ public sealed partial class SubtitleOverlayController
 
     private void RevertSourceSelection(int sourceMode)
     {
-        if (_controls.PrimaryCombo == null) return;
+        if (_controls.PlayModeCombo == null) return;
 
         // Setting SelectedIndex raises the combo's change handler, and the guard makes
         // HandleSourceChanged return at once, so the revert does not trigger another switch.
@@ -510,9 +510,9 @@ public sealed partial class SubtitleOverlayController
         {
             // An index outside the item list leaves the combo as it is but is still recorded as
             // the last mode.
-            if (sourceMode >= 0 && sourceMode < _controls.PrimaryCombo.Items.Count)
+            if (sourceMode >= 0 && sourceMode < _controls.PlayModeCombo.Items.Count)
             {
-                _controls.PrimaryCombo.SelectedIndex = sourceMode;
+                _controls.PlayModeCombo.SelectedIndex = sourceMode;
             }
 
             if (sourceMode >= 0 && sourceMode <= 3)
@@ -534,34 +534,34 @@ public sealed partial class SubtitleOverlayController
 
     public void RestoreLastPcSource()
     {
-        // Radio One restores the remembered PC source, defaulting to 0 if none is valid, and Radio
-        // Two selects the TV mode 4.
-        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsWindowLoaded() || _controls.PrimaryCombo == null) return;
+        // PcPlayModeRadio restores the remembered PC source, defaulting to 0 if none is valid, and
+        // SmartTvRadio selects the TV mode 4.
+        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsWindowLoaded() || _controls.PlayModeCombo == null) return;
 
-        if (_controls.PrimaryRadioTwo?.IsChecked == true)
+        if (_controls.SmartTvRadio?.IsChecked == true)
         {
-            _controls.PrimaryCombo.SelectedIndex = 4;
+            _controls.PlayModeCombo.SelectedIndex = 4;
             return;
         }
 
-        if (_controls.PrimaryRadioOne?.IsChecked == true)
+        if (_controls.PcPlayModeRadio?.IsChecked == true)
         {
-            _controls.PrimaryCombo.SelectedIndex = _lastPcSourceMode >= 0 && _lastPcSourceMode <= 3 ? _lastPcSourceMode : 0;
+            _controls.PlayModeCombo.SelectedIndex = _lastPcSourceMode >= 0 && _lastPcSourceMode <= 3 ? _lastPcSourceMode : 0;
         }
     }
 
     public void SyncSourceSelectionFromRadios()
     {
-        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsWindowLoaded() || _controls.PrimaryCombo == null) return;
+        if (_syncingSourceSelection || _isLoadingUiSettings || !_host.IsWindowLoaded() || _controls.PlayModeCombo == null) return;
 
         var pcSource = GetSelectedPcSourceRadio();
         if (pcSource < 0 || pcSource > 3) return;
 
         // While the PC branch is selected the combo follows the radio; otherwise the choice is
         // only remembered for the next switch back.
-        if (_controls.PrimaryRadioOne?.IsChecked == true)
+        if (_controls.PcPlayModeRadio?.IsChecked == true)
         {
-            _controls.PrimaryCombo.SelectedIndex = pcSource;
+            _controls.PlayModeCombo.SelectedIndex = pcSource;
         }
         else
         {
@@ -601,17 +601,17 @@ public sealed partial class SubtitleOverlayController
 
     public void SyncSourceRadios()
     {
-        if (_syncingSourceSelection || _controls.PrimaryCombo == null) return;
+        if (_syncingSourceSelection || _controls.PlayModeCombo == null) return;
 
         // The guard stops radio Checked handlers, via SyncSourceSelectionFromRadios, from writing
         // back into the combo while the radios are being aligned to it.
         _syncingSourceSelection = true;
         try
         {
-            var sourceMode = Math.Max(0, _controls.PrimaryCombo.SelectedIndex);
+            var sourceMode = Math.Max(0, _controls.PlayModeCombo.SelectedIndex);
             var isTvMode = sourceMode == 4;
-            SetRadio(_controls.PrimaryRadioTwo, isTvMode);
-            SetRadio(_controls.PrimaryRadioOne, !isTvMode);
+            SetRadio(_controls.SmartTvRadio, isTvMode);
+            SetRadio(_controls.PcPlayModeRadio, !isTvMode);
             // In TV mode the PC radios keep showing the last PC source, so switching back restores
             // it.
             var pcSource = isTvMode ? _lastPcSourceMode : sourceMode;
@@ -662,7 +662,7 @@ public sealed partial class SubtitleOverlayController
 
     public NormalizedRect GetEffectiveRoi2()
     {
-        var sourceMode = _controls.PrimaryCombo?.SelectedIndex;
+        var sourceMode = _controls.PlayModeCombo?.SelectedIndex;
         var usesGameLayout = sourceMode == 1 || sourceMode == 3;
         if (usesGameLayout && _getResolvedDictionaryPath != null)
         {
@@ -675,9 +675,9 @@ public sealed partial class SubtitleOverlayController
 
     public PixelRect GetCaptureRegion()
     {
-        if (_controls.PrimaryCombo?.SelectedIndex == 0)
+        if (_controls.PlayModeCombo?.SelectedIndex == 0)
         {
-            var window = _controls.SecondaryCombo?.SelectedItem as CapturableWindowInfo;
+            var window = _controls.WindowListCombo?.SelectedItem as CapturableWindowInfo;
             if (window != null)
             {
                 if (window.Handle != IntPtr.Zero)
@@ -708,7 +708,7 @@ public sealed partial class SubtitleOverlayController
         }
 
         // A custom display region is used only in mode 1 and only if it is at least 200×120.
-        if (_controls.PrimaryCombo?.SelectedIndex == 1 && _captureDisplayBounds is { Width: >= 200, Height: >= 120 } displayBounds)
+        if (_controls.PlayModeCombo?.SelectedIndex == 1 && _captureDisplayBounds is { Width: >= 200, Height: >= 120 } displayBounds)
         {
             return displayBounds;
         }
@@ -720,7 +720,7 @@ public sealed partial class SubtitleOverlayController
     {
         var gamePlayerWindow = _getGamePlayerWindow?.Invoke();
         var menuOverlayWindow = _getMenuOverlayWindow?.Invoke();
-        var sourceMode = _controls.PrimaryCombo?.SelectedIndex;
+        var sourceMode = _controls.PlayModeCombo?.SelectedIndex;
         var followsPlayer = sourceMode == 1 || sourceMode == 3;
 
         // Modes 1 and 3 track the game player's video area, but only while the player is loaded,
@@ -751,8 +751,8 @@ public sealed partial class SubtitleOverlayController
 
         // Only the window-capture branch passes a real window handle to the subtitle overlay;
         // every other branch passes IntPtr.Zero.
-        if (_controls.PrimaryCombo?.SelectedIndex == 0
-            && _controls.SecondaryCombo?.SelectedItem is CapturableWindowInfo window)
+        if (_controls.PlayModeCombo?.SelectedIndex == 0
+            && _controls.WindowListCombo?.SelectedItem is CapturableWindowInfo window)
         {
             var windowBounds = GetCaptureRegion();
             _activeSubtitleOverlay?.SetHostPhysicalBounds(windowBounds, window.Handle);
@@ -760,7 +760,7 @@ public sealed partial class SubtitleOverlayController
             return;
         }
 
-        if (_controls.PrimaryCombo?.SelectedIndex == 1
+        if (_controls.PlayModeCombo?.SelectedIndex == 1
             && _captureDisplayBounds is { Width: >= 200, Height: >= 120 } displayBounds)
         {
             _activeSubtitleOverlay?.SetHostPhysicalBounds(displayBounds, IntPtr.Zero);
@@ -790,33 +790,33 @@ public sealed partial class SubtitleOverlayController
 
         // Every combo maps its own index 1 to the non-default option; a missing control or any
         // other index gives the first option.
-        var displayMode = _controls.DirectionCombo?.SelectedIndex == 1 ? OverlayDisplayMode.Expanded : OverlayDisplayMode.Compact;
-        var coverStyle = _controls.WeightCombo?.SelectedIndex == 1 ? SourceCoverStyle.None : SourceCoverStyle.Blur;
-        var fontCombo = _controls.FontCombo;
+        var displayMode = _controls.OverlayDisplayModeCombo?.SelectedIndex == 1 ? OverlayDisplayMode.Expanded : OverlayDisplayMode.Compact;
+        var coverStyle = _controls.SourceCoverStyleCombo?.SelectedIndex == 1 ? SourceCoverStyle.None : SourceCoverStyle.Blur;
+        var visualStyleCombo = _controls.OverlayVisualStyleCombo;
         // A missing or unselected style combo gives style 0.
-        var visualStyle = (OverlayVisualStyle)(fontCombo != null && fontCombo.SelectedIndex >= 0 ? fontCombo.SelectedIndex : 0);
-        var speakerLayout = _controls.AlignmentCombo?.SelectedIndex == 1 ? SpeakerDisplayLayout.Inline : SpeakerDisplayLayout.Stacked;
+        var visualStyle = (OverlayVisualStyle)(visualStyleCombo != null && visualStyleCombo.SelectedIndex >= 0 ? visualStyleCombo.SelectedIndex : 0);
+        var speakerLayout = _controls.SpeakerLayoutCombo?.SelectedIndex == 1 ? SpeakerDisplayLayout.Inline : SpeakerDisplayLayout.Stacked;
         // Index 0 is monochrome, 2 is by language, and anything else, including no selection, is
         // by role.
-        var speakerColorMode = _controls.WrapCombo?.SelectedIndex switch
+        var speakerColorMode = _controls.SpeakerColorCombo?.SelectedIndex switch
         {
             0 => SpeakerColorMode.Monochrome,
             2 => SpeakerColorMode.ByLanguage,
             _ => SpeakerColorMode.ByRole
         };
-        var scrollMode = _controls.ExtraCombo?.SelectedIndex switch
+        var scrollMode = _controls.SubtitleScrollModeCombo?.SelectedIndex switch
         {
             0 => SubtitleScrollMode.Static,
             2 => SubtitleScrollMode.Paged,
             _ => SubtitleScrollMode.Smooth
         };
-        var fontSize = _controls.FirstSlider?.Value ?? 26d;
+        var fontSize = _controls.OverlayFontSizeSlider?.Value ?? 26d;
         // The slider works in percent, while the overlay takes a 0–1 fraction.
-        var opacity = (_controls.ThirdSlider?.Value ?? 65d) / 100d;
-        var showEnglish = _controls.FirstFlagCheck?.IsChecked == true;
-        var historyScaleStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FourthSlider?.Value ?? 10d));
-        var historyFadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FifthSlider?.Value ?? 20d));
-        var maxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.SecondSlider?.Value ?? 60d));
+        var opacity = (_controls.OverlaySettingsSlider?.Value ?? 65d) / 100d;
+        var showEnglish = _controls.ShowEnglishCheck?.IsChecked == true;
+        var historyScaleStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.HistoryScaleStepSlider?.Value ?? 10d));
+        var historyFadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.HistoryFadeStepSlider?.Value ?? 20d));
+        var maxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.OverlayMaxWidthSlider?.Value ?? 60d));
         var roi = GetEffectiveRoi2();
 
         _activeSubtitleOverlay.Configure(new SubtitleOverlayConfig(
@@ -855,9 +855,9 @@ public sealed partial class SubtitleOverlayController
     {
         // If any of the three required containers is missing, no panel visibility is updated at
         // all.
-        if (_controls.PrimaryCombo == null || _controls.PrimaryStack == null || _controls.TertiaryStack == null) return;
+        if (_controls.PlayModeCombo == null || _controls.PrimaryStack == null || _controls.TertiaryStack == null) return;
 
-        var sourceMode = Math.Max(0, _controls.PrimaryCombo.SelectedIndex);
+        var sourceMode = Math.Max(0, _controls.PlayModeCombo.SelectedIndex);
         _controls.PrimaryStack.Visibility = sourceMode == 0 ? Visibility.Visible : Visibility.Collapsed;
         if (_controls.SecondaryStack != null)
         {
@@ -865,9 +865,9 @@ public sealed partial class SubtitleOverlayController
         }
 
         _controls.TertiaryStack.Visibility = sourceMode == 2 ? Visibility.Visible : Visibility.Collapsed;
-        if (_controls.TertiaryButton != null)
+        if (_controls.OpenGamePlayerButton != null)
         {
-            _controls.TertiaryButton.Visibility = sourceMode == 3 ? Visibility.Visible : Visibility.Collapsed;
+            _controls.OpenGamePlayerButton.Visibility = sourceMode == 3 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         var isTvMode = sourceMode == 4;
@@ -915,9 +915,9 @@ public sealed partial class SubtitleOverlayController
                 : EmbeddedResourceStore.Lookup(2392, 72639, 35, -1953938085);
         }
 
-        if (_controls.SecondActionButton != null)
+        if (_controls.QuickTranslateButton != null)
         {
-            _controls.SecondActionButton.Visibility = isTvMode ? Visibility.Collapsed : Visibility.Visible;
+            _controls.QuickTranslateButton.Visibility = isTvMode ? Visibility.Collapsed : Visibility.Visible;
         }
 
         if (_controls.ThirdActionButton != null)
@@ -925,9 +925,9 @@ public sealed partial class SubtitleOverlayController
             _controls.ThirdActionButton.Visibility = isTvMode ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        if (_controls.FourthActionButton != null)
+        if (_controls.TranslateMenuButton != null)
         {
-            _controls.FourthActionButton.ToolTip = isTvMode
+            _controls.TranslateMenuButton.ToolTip = isTvMode
                 ? EmbeddedResourceStore.Lookup(2385, 72094, 86, -1602375407)
                 : EmbeddedResourceStore.Lookup(2384, 71970, 124, -2031718035);
         }
@@ -939,10 +939,10 @@ public sealed partial class SubtitleOverlayController
         }
 
         UpdateSourceHintText();
-        if (_controls.FirstActionButton != null)
+        if (_controls.SelectRoiButton != null)
         {
-            _controls.FirstActionButton.Visibility = Visibility.Visible;
-            _controls.FirstActionButton.ToolTip = sourceMode switch
+            _controls.SelectRoiButton.Visibility = Visibility.Visible;
+            _controls.SelectRoiButton.ToolTip = sourceMode switch
             {
                 3 => EmbeddedResourceStore.Lookup(2386, 72180, 67, -1153706575),
                 4 => EmbeddedResourceStore.Lookup(2387, 72247, 124, -1491111279),
@@ -984,8 +984,8 @@ public sealed partial class SubtitleOverlayController
         if (_controls.ResetBorder == null || _controls.ThirdOutlinedText == null) return;
         if (_controls.FourthOutlinedText == null || _controls.FifthOutlinedText == null) return;
 
-        var fontSize = _controls.FirstSlider?.Value ?? 26d;
-        var maxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.SecondSlider?.Value ?? 60d));
+        var fontSize = _controls.OverlayFontSizeSlider?.Value ?? 26d;
+        var maxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.OverlayMaxWidthSlider?.Value ?? 60d));
         var previewWidth = _controls.ActionBorderTwo is { ActualWidth: > 160 } previewBorder
             ? previewBorder.ActualWidth
             : 940d;
@@ -1000,18 +1000,18 @@ public sealed partial class SubtitleOverlayController
         // 10.5 and 34 so the preview stays legible.
         var previewFontSize = Math.Clamp(fontSize * previewScale, 10.5, 34d);
 
-        var visualStyleIndex = _controls.FontCombo?.SelectedIndex ?? 0;
-        var speakerColorIndex = Math.Clamp(_controls.WrapCombo?.SelectedIndex ?? 1, 0, 2);
-        var isCoverMode = _controls.DirectionCombo?.SelectedIndex == 1;
-        var opacity = (_controls.ThirdSlider?.Value ?? 65d) / 100d;
+        var visualStyleIndex = _controls.OverlayVisualStyleCombo?.SelectedIndex ?? 0;
+        var speakerColorIndex = Math.Clamp(_controls.SpeakerColorCombo?.SelectedIndex ?? 1, 0, 2);
+        var isCoverMode = _controls.OverlayDisplayModeCombo?.SelectedIndex == 1;
+        var opacity = (_controls.OverlaySettingsSlider?.Value ?? 65d) / 100d;
         // Stroke widths scale with the preview font relative to 26 pt. A 13 pt preview gives 0.5,
         // which is clamped up to 0.55.
         var strokeScale = Math.Clamp(previewFontSize / 26d, 0.55, 1.45);
-        var showEnglish = _controls.FirstFlagCheck?.IsChecked == true;
-        var inlineSpeaker = _controls.AlignmentCombo?.SelectedIndex == 1;
-        var scrollMode = _controls.ExtraCombo?.SelectedIndex ?? 1;
-        var historyScaleStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FourthSlider?.Value ?? 10d));
-        var historyFadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FifthSlider?.Value ?? 20d));
+        var showEnglish = _controls.ShowEnglishCheck?.IsChecked == true;
+        var inlineSpeaker = _controls.SpeakerLayoutCombo?.SelectedIndex == 1;
+        var scrollMode = _controls.SubtitleScrollModeCombo?.SelectedIndex ?? 1;
+        var historyScaleStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.HistoryScaleStepSlider?.Value ?? 10d));
+        var historyFadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.HistoryFadeStepSlider?.Value ?? 20d));
 
         UpdatePreviewText(inlineSpeaker, scrollMode, previewFontSize, previewMaxWidth, strokeScale, showEnglish, historyScaleStep, historyFadeStep);
         ApplyPreviewVisuals(visualStyleIndex, speakerColorIndex, isCoverMode, opacity, strokeScale, previewFontSize, previewScale);
@@ -1298,7 +1298,7 @@ public sealed partial class SubtitleOverlayController
             _controls.SecondOutlinedText.StrokeThickness = Math.Max(1.9 * scale, _controls.SecondOutlinedText.StrokeThickness);
         }
 
-        if (_controls.WeightCombo?.SelectedIndex == 1)
+        if (_controls.SourceCoverStyleCombo?.SelectedIndex == 1)
         {
             _controls.OutlinedBorder.Background = new SolidColorBrush(Color.FromArgb(cover.SolidAlpha, 8, 10, 14));
             _controls.OutlinedBorder.BorderBrush = new SolidColorBrush(Color.FromArgb(52, 255, 255, 255));
@@ -1347,7 +1347,7 @@ public sealed partial class SubtitleOverlayController
                           + roi.Width.ToString(format)
                           + EmbeddedResourceStore.Lookup(1681, 46819, 6, -1720835253)
                           + roi.Height.ToString(format);
-            if (_controls.PrimaryCombo?.SelectedIndex == 1)
+            if (_controls.PlayModeCombo?.SelectedIndex == 1)
             {
                 // The display region is shown only when it is at least 200×120.
                 var displayText = _captureDisplayBounds is { Width: >= 200, Height: >= 120 } displayBounds
@@ -1365,9 +1365,9 @@ public sealed partial class SubtitleOverlayController
             }
         }
 
-        if (_controls.ExtraButtonLabel != null)
+        if (_controls.CalibrateCaptureViewportLabel != null)
         {
-            _controls.ExtraButtonLabel.Text = _captureDisplayBounds is { Width: >= 200, Height: >= 120 }
+            _controls.CalibrateCaptureViewportLabel.Text = _captureDisplayBounds is { Width: >= 200, Height: >= 120 }
                 ? EmbeddedResourceStore.Lookup(2405, 73382, 24, -1171884207)
                 : EmbeddedResourceStore.Lookup(2404, 73359, 23, -878822183);
         }
@@ -1393,7 +1393,7 @@ public sealed partial class SubtitleOverlayController
 
     public void UpdateIcons()
     {
-        if (_controls.BrowseButton == null || _controls.BrowseLabel == null) return;
+        if (_controls.ToggleAutoAlignOverlayButton == null || _controls.AutoAlignOverlayLabel == null) return;
 
         if (_overlayAutoAlignBottomV2)
         {
@@ -1401,108 +1401,108 @@ public sealed partial class SubtitleOverlayController
             // and ClearValue returns the button to its default style.
             if (_host.FindResource(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) is Style activeStyle)
             {
-                _controls.BrowseButton.Style = activeStyle;
+                _controls.ToggleAutoAlignOverlayButton.Style = activeStyle;
             }
 
-            _controls.BrowseLabel.Text = EmbeddedResourceStore.Lookup(2412, 73596, 22, -390178957);
-            _controls.BrowseLabel.Foreground = Brushes.White;
+            _controls.AutoAlignOverlayLabel.Text = EmbeddedResourceStore.Lookup(2412, 73596, 22, -390178957);
+            _controls.AutoAlignOverlayLabel.Foreground = Brushes.White;
         }
         else
         {
-            _controls.BrowseButton.ClearValue(FrameworkElement.StyleProperty);
-            _controls.BrowseLabel.Text = EmbeddedResourceStore.Lookup(2413, 73618, 29, -1045727021);
-            _controls.BrowseLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(55, 1912, 14, -638726575));
+            _controls.ToggleAutoAlignOverlayButton.ClearValue(FrameworkElement.StyleProperty);
+            _controls.AutoAlignOverlayLabel.Text = EmbeddedResourceStore.Lookup(2413, 73618, 29, -1045727021);
+            _controls.AutoAlignOverlayLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(55, 1912, 14, -638726575));
         }
 
-        if (_controls.BrowseIcon == null) return;
+        if (_controls.AutoAlignOverlayIcon == null) return;
 
         if (_overlayAutoAlignBottomV2)
         {
             if (_host.FindResource(EmbeddedResourceStore.Lookup(2411, 73589, 7, -1614650595)) is Geometry activeIcon)
             {
-                _controls.BrowseIcon.Data = activeIcon;
+                _controls.AutoAlignOverlayIcon.Data = activeIcon;
             }
 
-            _controls.BrowseIcon.Stroke = Brushes.White;
+            _controls.AutoAlignOverlayIcon.Stroke = Brushes.White;
         }
         else
         {
             if (_host.FindResource(EmbeddedResourceStore.Lookup(221, 7407, 9, -757477969)) is Geometry idleIcon)
             {
-                _controls.BrowseIcon.Data = idleIcon;
+                _controls.AutoAlignOverlayIcon.Data = idleIcon;
             }
 
-            _controls.BrowseIcon.SetResourceReference(Shape.StrokeProperty, EmbeddedResourceStore.Lookup(70, 2028, 16, -1491788199));
+            _controls.AutoAlignOverlayIcon.SetResourceReference(Shape.StrokeProperty, EmbeddedResourceStore.Lookup(70, 2028, 16, -1491788199));
         }
     }
 
     public void UpdateIndicators(bool active)
     {
-        if (_controls.OpenButton == null || _controls.OpenLabel == null) return;
+        if (_controls.ToggleMoveOverlayButton == null || _controls.MoveOverlayLabel == null) return;
 
         if (active)
         {
-            _controls.OpenLabel.Text = EmbeddedResourceStore.Lookup(2414, 73647, 15, -1924304351);
-            _controls.OpenLabel.Foreground = Brushes.White;
-            _controls.OpenButton.SetResourceReference(Control.BackgroundProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-            _controls.OpenButton.SetResourceReference(Control.BorderBrushProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
+            _controls.MoveOverlayLabel.Text = EmbeddedResourceStore.Lookup(2414, 73647, 15, -1924304351);
+            _controls.MoveOverlayLabel.Foreground = Brushes.White;
+            _controls.ToggleMoveOverlayButton.SetResourceReference(Control.BackgroundProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
+            _controls.ToggleMoveOverlayButton.SetResourceReference(Control.BorderBrushProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
         }
         else
         {
-            _controls.OpenLabel.Text = EmbeddedResourceStore.Lookup(2415, 73662, 21, -61139413);
-            _controls.OpenLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(55, 1912, 14, -638726575));
-            _controls.OpenButton.ClearValue(Control.BackgroundProperty);
-            _controls.OpenButton.ClearValue(Control.BorderBrushProperty);
+            _controls.MoveOverlayLabel.Text = EmbeddedResourceStore.Lookup(2415, 73662, 21, -61139413);
+            _controls.MoveOverlayLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(55, 1912, 14, -638726575));
+            _controls.ToggleMoveOverlayButton.ClearValue(Control.BackgroundProperty);
+            _controls.ToggleMoveOverlayButton.ClearValue(Control.BorderBrushProperty);
         }
 
-        if (_controls.OpenIcon == null) return;
+        if (_controls.MoveOverlayIcon == null) return;
 
         if (active)
         {
             if (_host.FindResource(EmbeddedResourceStore.Lookup(2416, 73683, 8, -625099879)) is Geometry activeIcon)
             {
-                _controls.OpenIcon.Data = activeIcon;
+                _controls.MoveOverlayIcon.Data = activeIcon;
             }
 
-            _controls.OpenIcon.Stroke = Brushes.White;
+            _controls.MoveOverlayIcon.Stroke = Brushes.White;
         }
         else
         {
             if (_host.FindResource(EmbeddedResourceStore.Lookup(221, 7407, 9, -757477969)) is Geometry idleIcon)
             {
-                _controls.OpenIcon.Data = idleIcon;
+                _controls.MoveOverlayIcon.Data = idleIcon;
             }
 
-            _controls.OpenIcon.SetResourceReference(Shape.StrokeProperty, EmbeddedResourceStore.Lookup(70, 2028, 16, -1491788199));
+            _controls.MoveOverlayIcon.SetResourceReference(Shape.StrokeProperty, EmbeddedResourceStore.Lookup(70, 2028, 16, -1491788199));
         }
     }
 
     public void UpdateHelpPanel(bool active)
     {
-        if (_controls.ResetActionButton == null) return;
+        if (_controls.TestOverlayButton == null) return;
 
         if (active)
         {
-            _controls.ResetActionButton.ClearValue(FrameworkElement.StyleProperty);
-            _controls.ResetActionButton.Content = EmbeddedResourceStore.Lookup(2417, 73691, 29, -159802093);
+            _controls.TestOverlayButton.ClearValue(FrameworkElement.StyleProperty);
+            _controls.TestOverlayButton.Content = EmbeddedResourceStore.Lookup(2417, 73691, 29, -159802093);
         }
         else
         {
             if (_host.FindResource(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) is Style idleStyle)
             {
-                _controls.ResetActionButton.Style = idleStyle;
+                _controls.TestOverlayButton.Style = idleStyle;
             }
 
-            _controls.ResetActionButton.Content = EmbeddedResourceStore.Lookup(2418, 73720, 35, -2144078635);
+            _controls.TestOverlayButton.Content = EmbeddedResourceStore.Lookup(2418, 73720, 35, -2144078635);
         }
     }
 
     public void ApplyHistorySettings(Action onApplied)
     {
         if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
-        if (_controls.DirectionCombo == null || _controls.ThirdSlider == null) return;
+        if (_controls.OverlayDisplayModeCombo == null || _controls.OverlaySettingsSlider == null) return;
 
-        var displayMode = Math.Max(0, _controls.DirectionCombo.SelectedIndex);
+        var displayMode = Math.Max(0, _controls.OverlayDisplayModeCombo.SelectedIndex);
         if (displayMode != _displayModeIndex)
         {
             // The slider is shared by two settings, so its current value is stored under the mode
@@ -1510,11 +1510,11 @@ public sealed partial class SubtitleOverlayController
             // 20–100; the others keep a background opacity in 0–100.
             if (_displayModeIndex == 1)
             {
-                _subtitleCoverIntensity = Math.Clamp(_controls.ThirdSlider.Value, 20d, 100d);
+                _subtitleCoverIntensity = Math.Clamp(_controls.OverlaySettingsSlider.Value, 20d, 100d);
             }
             else
             {
-                _subtitleBgOpacity = Math.Clamp(_controls.ThirdSlider.Value, 0d, 100d);
+                _subtitleBgOpacity = Math.Clamp(_controls.OverlaySettingsSlider.Value, 0d, 100d);
             }
 
             _displayModeIndex = displayMode;
@@ -1534,11 +1534,11 @@ public sealed partial class SubtitleOverlayController
                 // Minimum must be set before Value. WPF coerces a slider's Value into its current
                 // range, so restoring an opacity of 5 while the old minimum of 20 still applied
                 // would come back as 20.
-                _controls.ThirdSlider.Minimum = displayMode == 1 ? 20 : 0;
-                _controls.ThirdSlider.Value = displayMode == 1 ? _subtitleCoverIntensity : _subtitleBgOpacity;
-                if (_controls.ThirdSliderValue != null)
+                _controls.OverlaySettingsSlider.Minimum = displayMode == 1 ? 20 : 0;
+                _controls.OverlaySettingsSlider.Value = displayMode == 1 ? _subtitleCoverIntensity : _subtitleBgOpacity;
+                if (_controls.OverlaySettingsValueText != null)
                 {
-                    _controls.ThirdSliderValue.Text = $"{(int)_controls.ThirdSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+                    _controls.OverlaySettingsValueText.Text = $"{(int)_controls.OverlaySettingsSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
                 }
             }
             finally
@@ -1554,41 +1554,41 @@ public sealed partial class SubtitleOverlayController
 
     public void RefreshSliderLabels(Action onApplied)
     {
-        if (_controls.FirstSliderValue != null && _controls.FirstSlider != null)
+        if (_controls.OverlayFontSizeValueText != null && _controls.OverlayFontSizeSlider != null)
         {
-            _controls.FirstSliderValue.Text = $"{(int)_controls.FirstSlider.Value}{EmbeddedResourceStore.Lookup(1685, 46907, 3, -589180171)}";
+            _controls.OverlayFontSizeValueText.Text = $"{(int)_controls.OverlayFontSizeSlider.Value}{EmbeddedResourceStore.Lookup(1685, 46907, 3, -589180171)}";
         }
 
-        if (_controls.ThirdSliderValue != null && _controls.ThirdSlider != null)
+        if (_controls.OverlaySettingsValueText != null && _controls.OverlaySettingsSlider != null)
         {
-            _controls.ThirdSliderValue.Text = $"{(int)_controls.ThirdSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+            _controls.OverlaySettingsValueText.Text = $"{(int)_controls.OverlaySettingsSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
         }
 
-        if (_controls.SecondSliderValue != null && _controls.SecondSlider != null)
+        if (_controls.OverlayMaxWidthValueText != null && _controls.OverlayMaxWidthSlider != null)
         {
-            _controls.SecondSliderValue.Text = $"{(int)Math.Round(_controls.SecondSlider.Value)}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+            _controls.OverlayMaxWidthValueText.Text = $"{(int)Math.Round(_controls.OverlayMaxWidthSlider.Value)}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
         }
 
-        if (_controls.FourthSliderValue != null && _controls.FourthSlider != null)
+        if (_controls.HistoryScaleStepValueText != null && _controls.HistoryScaleStepSlider != null)
         {
-            _controls.FourthSliderValue.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FourthSlider.Value));
+            _controls.HistoryScaleStepValueText.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.HistoryScaleStepSlider.Value));
         }
 
-        if (_controls.FifthSliderLabel != null && _controls.FifthSlider != null)
+        if (_controls.HistoryFadeStepValueText != null && _controls.HistoryFadeStepSlider != null)
         {
-            _controls.FifthSliderLabel.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FifthSlider.Value));
+            _controls.HistoryFadeStepValueText.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.HistoryFadeStepSlider.Value));
         }
 
         // This keeps the per-mode store in step with every slider move.
-        if (_controls.ThirdSlider != null && _controls.DirectionCombo != null)
+        if (_controls.OverlaySettingsSlider != null && _controls.OverlayDisplayModeCombo != null)
         {
-            if (_controls.DirectionCombo.SelectedIndex == 1)
+            if (_controls.OverlayDisplayModeCombo.SelectedIndex == 1)
             {
-                _subtitleCoverIntensity = Math.Clamp(_controls.ThirdSlider.Value, 20d, 100d);
+                _subtitleCoverIntensity = Math.Clamp(_controls.OverlaySettingsSlider.Value, 20d, 100d);
             }
             else
             {
-                _subtitleBgOpacity = Math.Clamp(_controls.ThirdSlider.Value, 0d, 100d);
+                _subtitleBgOpacity = Math.Clamp(_controls.OverlaySettingsSlider.Value, 0d, 100d);
             }
         }
 
@@ -1756,9 +1756,9 @@ public sealed partial class SubtitleOverlayController
         {
             // Drag mode is only entered with display mode 0. ApplyHistorySettings leaves drag mode
             // when mode 1 is selected.
-            if (_controls.DirectionCombo != null && _controls.DirectionCombo.SelectedIndex != 0)
+            if (_controls.OverlayDisplayModeCombo != null && _controls.OverlayDisplayModeCombo.SelectedIndex != 0)
             {
-                _controls.DirectionCombo.SelectedIndex = 0;
+                _controls.OverlayDisplayModeCombo.SelectedIndex = 0;
             }
 
             _activeSubtitleOverlay.ShowSampleWithRoiGuide(BuildSampleSubtitle());
@@ -1834,10 +1834,10 @@ public sealed partial class SubtitleOverlayController
     public void CommitBottomMargin()
     {
         if (_isLoadingUiSettings || !_host.IsWindowLoaded()) return;
-        if (_controls.PathTextBox == null) return;
+        if (_controls.OverlayBottomMarginBox == null) return;
         // Text that does not parse, including an empty box, is ignored and the previous margin
         // kept.
-        if (!int.TryParse(_controls.PathTextBox.Text.Trim(), out var margin)) return;
+        if (!int.TryParse(_controls.OverlayBottomMarginBox.Text.Trim(), out var margin)) return;
 
         // The margin is kept within 0–500 px, and committing one switches on bottom auto-align.
         _overlayBottomMarginPx = Math.Clamp(margin, 0, 500);
@@ -1860,14 +1860,14 @@ public sealed partial class SubtitleOverlayController
 
     public void RestoreBottomMarginText()
     {
-        if (_isLoadingUiSettings || _controls.PathTextBox == null) return;
+        if (_isLoadingUiSettings || _controls.OverlayBottomMarginBox == null) return;
 
         // The loading flag makes text-change handlers ignore this programmatic write. Plain false
         // is correct afterwards because the method returns early when the flag was already set.
         _isLoadingUiSettings = true;
         try
         {
-            _controls.PathTextBox.Text = _overlayBottomMarginPx.ToString();
+            _controls.OverlayBottomMarginBox.Text = _overlayBottomMarginPx.ToString();
         }
         finally
         {
@@ -1877,7 +1877,7 @@ public sealed partial class SubtitleOverlayController
 
     public void HandleBottomMarginKey(KeyEventArgs e)
     {
-        if (_controls.PathTextBox == null) return;
+        if (_controls.OverlayBottomMarginBox == null) return;
 
         if (e.Key == Key.Up || e.Key == Key.Down)
         {
@@ -1886,8 +1886,8 @@ public sealed partial class SubtitleOverlayController
             var step = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? 10 : 2;
             var delta = e.Key == Key.Up ? step : -step;
             var next = Math.Clamp(_overlayBottomMarginPx + delta, 0, 500);
-            _controls.PathTextBox.Text = next.ToString();
-            _controls.PathTextBox.CaretIndex = _controls.PathTextBox.Text.Length;
+            _controls.OverlayBottomMarginBox.Text = next.ToString();
+            _controls.OverlayBottomMarginBox.CaretIndex = _controls.OverlayBottomMarginBox.Text.Length;
             e.Handled = true;
             return;
         }
@@ -1895,7 +1895,7 @@ public sealed partial class SubtitleOverlayController
         if (e.Key == Key.Enter)
         {
             // Enter rewrites the box with the stored margin and reports it.
-            _controls.PathTextBox.Text = _overlayBottomMarginPx.ToString();
+            _controls.OverlayBottomMarginBox.Text = _overlayBottomMarginPx.ToString();
             _setLiveSessionStatus(
                 EmbeddedResourceStore.Lookup(2431, 74570, 57, -1651649865)
                 + _overlayBottomMarginPx
@@ -1950,7 +1950,7 @@ public sealed partial class SubtitleOverlayController
                 _isLoadingUiSettings = true;
                 try
                 {
-                    _lastSourceMode = Math.Max(0, _controls.PrimaryCombo?.SelectedIndex ?? 0);
+                    _lastSourceMode = Math.Max(0, _controls.PlayModeCombo?.SelectedIndex ?? 0);
                     SyncSourceRadios();
                     RefreshAllLabels();
                 }
@@ -1979,7 +1979,7 @@ public sealed partial class SubtitleOverlayController
         }
         finally
         {
-            var sourceMode = Math.Max(0, _controls.PrimaryCombo?.SelectedIndex ?? 0);
+            var sourceMode = Math.Max(0, _controls.PlayModeCombo?.SelectedIndex ?? 0);
             _lastSourceMode = sourceMode;
             if (sourceMode >= 0 && sourceMode <= 3)
             {
@@ -2017,7 +2017,7 @@ public sealed partial class SubtitleOverlayController
                 {
                     HideOverlayForSourceSwitch();
                 }
-                else if (wasHidden && _controls.PrimaryCombo?.SelectedIndex != 4)
+                else if (wasHidden && _controls.PlayModeCombo?.SelectedIndex != 4)
                 {
                     var overlay = _activeSubtitleOverlay;
                     if (overlay == null || !overlay.IsVisible)
@@ -2033,87 +2033,87 @@ public sealed partial class SubtitleOverlayController
     {
         // Each saved combo index is applied only when it lies inside the current item list;
         // otherwise the control keeps its selection.
-        if (_controls.PrimaryCombo != null && settings.SourceMode >= 0 && settings.SourceMode < _controls.PrimaryCombo.Items.Count)
+        if (_controls.PlayModeCombo != null && settings.SourceMode >= 0 && settings.SourceMode < _controls.PlayModeCombo.Items.Count)
         {
-            _controls.PrimaryCombo.SelectedIndex = settings.SourceMode;
+            _controls.PlayModeCombo.SelectedIndex = settings.SourceMode;
         }
 
-        if (_controls.PrimaryCheck != null)
+        if (_controls.AutoBorderlessCheck != null)
         {
-            _controls.PrimaryCheck.IsChecked = settings.AutoBorderless;
+            _controls.AutoBorderlessCheck.IsChecked = settings.AutoBorderless;
         }
 
-        if (_controls.FontCombo != null && settings.VisualStyle >= 0 && settings.VisualStyle < _controls.FontCombo.Items.Count)
+        if (_controls.OverlayVisualStyleCombo != null && settings.VisualStyle >= 0 && settings.VisualStyle < _controls.OverlayVisualStyleCombo.Items.Count)
         {
-            _controls.FontCombo.SelectedIndex = settings.VisualStyle;
+            _controls.OverlayVisualStyleCombo.SelectedIndex = settings.VisualStyle;
         }
 
-        if (_controls.DirectionCombo != null && settings.DisplayMode >= 0 && settings.DisplayMode < _controls.DirectionCombo.Items.Count)
+        if (_controls.OverlayDisplayModeCombo != null && settings.DisplayMode >= 0 && settings.DisplayMode < _controls.OverlayDisplayModeCombo.Items.Count)
         {
-            _controls.DirectionCombo.SelectedIndex = settings.DisplayMode;
+            _controls.OverlayDisplayModeCombo.SelectedIndex = settings.DisplayMode;
         }
 
-        if (_controls.WeightCombo != null && settings.CoverStyle >= 0 && settings.CoverStyle < _controls.WeightCombo.Items.Count)
+        if (_controls.SourceCoverStyleCombo != null && settings.CoverStyle >= 0 && settings.CoverStyle < _controls.SourceCoverStyleCombo.Items.Count)
         {
-            _controls.WeightCombo.SelectedIndex = settings.CoverStyle;
+            _controls.SourceCoverStyleCombo.SelectedIndex = settings.CoverStyle;
         }
 
         _subtitleBgOpacity = Math.Clamp(settings.BgOpacity, 0d, 100d);
         // Files without CoverIntensity get 90, which is also the field default.
         _subtitleCoverIntensity = Math.Clamp(settings.CoverIntensity ?? 90d, 20d, 100d);
-        var isCoverMode = _controls.DirectionCombo?.SelectedIndex == 1;
+        var isCoverMode = _controls.OverlayDisplayModeCombo?.SelectedIndex == 1;
         // This records which mode's value the shared slider now holds, for ApplyHistorySettings.
-        _displayModeIndex = Math.Max(0, _controls.DirectionCombo?.SelectedIndex ?? 0);
-        if (_controls.ThirdSlider != null)
+        _displayModeIndex = Math.Max(0, _controls.OverlayDisplayModeCombo?.SelectedIndex ?? 0);
+        if (_controls.OverlaySettingsSlider != null)
         {
-            _controls.ThirdSlider.Minimum = isCoverMode ? 20 : 0;
+            _controls.OverlaySettingsSlider.Minimum = isCoverMode ? 20 : 0;
             // The slider shows the value that belongs to the loaded display mode.
-            _controls.ThirdSlider.Value = isCoverMode ? _subtitleCoverIntensity : _subtitleBgOpacity;
+            _controls.OverlaySettingsSlider.Value = isCoverMode ? _subtitleCoverIntensity : _subtitleBgOpacity;
         }
 
-        if (_controls.AlignmentCombo != null && settings.SpeakerLayout >= 0 && settings.SpeakerLayout < _controls.AlignmentCombo.Items.Count)
+        if (_controls.SpeakerLayoutCombo != null && settings.SpeakerLayout >= 0 && settings.SpeakerLayout < _controls.SpeakerLayoutCombo.Items.Count)
         {
-            _controls.AlignmentCombo.SelectedIndex = settings.SpeakerLayout;
+            _controls.SpeakerLayoutCombo.SelectedIndex = settings.SpeakerLayout;
         }
 
-        if (_controls.WrapCombo != null && settings.SpeakerColorIndex >= 0 && settings.SpeakerColorIndex < _controls.WrapCombo.Items.Count)
+        if (_controls.SpeakerColorCombo != null && settings.SpeakerColorIndex >= 0 && settings.SpeakerColorIndex < _controls.SpeakerColorCombo.Items.Count)
         {
-            _controls.WrapCombo.SelectedIndex = settings.SpeakerColorIndex;
+            _controls.SpeakerColorCombo.SelectedIndex = settings.SpeakerColorIndex;
         }
 
-        if (_controls.ExtraCombo != null && settings.SubtitleScrollMode >= 0 && settings.SubtitleScrollMode < _controls.ExtraCombo.Items.Count)
+        if (_controls.SubtitleScrollModeCombo != null && settings.SubtitleScrollMode >= 0 && settings.SubtitleScrollMode < _controls.SubtitleScrollModeCombo.Items.Count)
         {
-            _controls.ExtraCombo.SelectedIndex = settings.SubtitleScrollMode;
+            _controls.SubtitleScrollModeCombo.SelectedIndex = settings.SubtitleScrollMode;
         }
 
-        if (_controls.FourthSlider != null)
+        if (_controls.HistoryScaleStepSlider != null)
         {
-            _controls.FourthSlider.Value = SubtitleScaling.ClampFontStepPercent(settings.HistoryScaleStepPercent);
+            _controls.HistoryScaleStepSlider.Value = SubtitleScaling.ClampFontStepPercent(settings.HistoryScaleStepPercent);
         }
 
-        if (_controls.FifthSlider != null)
+        if (_controls.HistoryFadeStepSlider != null)
         {
-            _controls.FifthSlider.Value = SubtitleScaling.ClampLineStepPercent(settings.HistoryFadeStepPercent);
+            _controls.HistoryFadeStepSlider.Value = SubtitleScaling.ClampLineStepPercent(settings.HistoryFadeStepPercent);
         }
 
-        if (_controls.FirstSlider != null)
+        if (_controls.OverlayFontSizeSlider != null)
         {
-            _controls.FirstSlider.Value = Math.Clamp(settings.FontSize, 16d, 48d);
+            _controls.OverlayFontSizeSlider.Value = Math.Clamp(settings.FontSize, 16d, 48d);
         }
 
-        if (_controls.SecondSlider != null)
+        if (_controls.OverlayMaxWidthSlider != null)
         {
-            _controls.SecondSlider.Value = SubtitleLayout.ClampFontSize(settings.OverlayMaxWidthPercent);
+            _controls.OverlayMaxWidthSlider.Value = SubtitleLayout.ClampFontSize(settings.OverlayMaxWidthPercent);
         }
 
-        if (_controls.FirstFlagCheck != null)
+        if (_controls.ShowEnglishCheck != null)
         {
-            _controls.FirstFlagCheck.IsChecked = settings.ShowEnglish;
+            _controls.ShowEnglishCheck.IsChecked = settings.ShowEnglish;
         }
 
-        if (_controls.SecondFlagCheck != null)
+        if (_controls.RollingSubCheck != null)
         {
-            _controls.SecondFlagCheck.IsChecked = settings.RollingSub;
+            _controls.RollingSubCheck.IsChecked = settings.RollingSub;
         }
 
         // Saved anchors are clamped to 0.05–0.95 horizontally and 0.04–0.985 vertically, and the
@@ -2173,80 +2173,80 @@ public sealed partial class SubtitleOverlayController
     private void RefreshAllLabels()
     {
         var percentSuffix = EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763);
-        if (_controls.FirstSliderValue != null && _controls.FirstSlider != null)
+        if (_controls.OverlayFontSizeValueText != null && _controls.OverlayFontSizeSlider != null)
         {
-            _controls.FirstSliderValue.Text = $"{(int)_controls.FirstSlider.Value}{EmbeddedResourceStore.Lookup(1685, 46907, 3, -589180171)}";
+            _controls.OverlayFontSizeValueText.Text = $"{(int)_controls.OverlayFontSizeSlider.Value}{EmbeddedResourceStore.Lookup(1685, 46907, 3, -589180171)}";
         }
 
-        if (_controls.ThirdSliderValue != null && _controls.ThirdSlider != null)
+        if (_controls.OverlaySettingsValueText != null && _controls.OverlaySettingsSlider != null)
         {
-            _controls.ThirdSliderValue.Text = $"{(int)_controls.ThirdSlider.Value}{percentSuffix}";
+            _controls.OverlaySettingsValueText.Text = $"{(int)_controls.OverlaySettingsSlider.Value}{percentSuffix}";
         }
 
-        if (_controls.SecondSliderValue != null && _controls.SecondSlider != null)
+        if (_controls.OverlayMaxWidthValueText != null && _controls.OverlayMaxWidthSlider != null)
         {
-            _controls.SecondSliderValue.Text = $"{(int)Math.Round(_controls.SecondSlider.Value)}{percentSuffix}";
+            _controls.OverlayMaxWidthValueText.Text = $"{(int)Math.Round(_controls.OverlayMaxWidthSlider.Value)}{percentSuffix}";
         }
 
-        if (_controls.FourthSliderValue != null && _controls.FourthSlider != null)
+        if (_controls.HistoryScaleStepValueText != null && _controls.HistoryScaleStepSlider != null)
         {
-            _controls.FourthSliderValue.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FourthSlider.Value));
+            _controls.HistoryScaleStepValueText.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.HistoryScaleStepSlider.Value));
         }
 
-        if (_controls.FifthSliderLabel != null && _controls.FifthSlider != null)
+        if (_controls.HistoryFadeStepValueText != null && _controls.HistoryFadeStepSlider != null)
         {
-            _controls.FifthSliderLabel.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.FifthSlider.Value));
+            _controls.HistoryFadeStepValueText.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.HistoryFadeStepSlider.Value));
         }
 
-        if (_controls.SixthSliderValue != null && _controls.SixthSlider != null)
+        if (_controls.TtsSpeechRateValueText != null && _controls.TtsSpeechRateSlider != null)
         {
-            _controls.SixthSliderValue.Text = _controls.SixthSlider.Value.ToString(EmbeddedResourceStore.Lookup(1677, 46761, 2, -101924071))
+            _controls.TtsSpeechRateValueText.Text = _controls.TtsSpeechRateSlider.Value.ToString(EmbeddedResourceStore.Lookup(1677, 46761, 2, -101924071))
                                               + EmbeddedResourceStore.Lookup(789, 25148, 1, -1833897085);
         }
 
-        if (_controls.SeventhSliderLabel != null && _controls.SeventhSlider != null)
+        if (_controls.TtsVolumeValueText != null && _controls.TtsVolumeSlider != null)
         {
-            _controls.SeventhSliderLabel.Text = $"{(int)_controls.SeventhSlider.Value}{percentSuffix}";
+            _controls.TtsVolumeValueText.Text = $"{(int)_controls.TtsVolumeSlider.Value}{percentSuffix}";
         }
 
-        if (_controls.EighthSliderValue != null && _controls.EighthSlider != null)
+        if (_controls.TtsQueueCatchUpValueText != null && _controls.TtsQueueCatchUpSlider != null)
         {
-            _controls.EighthSliderValue.Text = $"{EmbeddedResourceStore.Lookup(926, 29016, 1, -912324511)}{(int)_controls.EighthSlider.Value}{percentSuffix}";
+            _controls.TtsQueueCatchUpValueText.Text = $"{EmbeddedResourceStore.Lookup(926, 29016, 1, -912324511)}{(int)_controls.TtsQueueCatchUpSlider.Value}{percentSuffix}";
         }
 
-        if (_controls.NinthSliderLabel != null && _controls.NinthSlider != null)
+        if (_controls.OcrMinContrastValueText != null && _controls.OcrMinContrastSlider != null)
         {
-            _controls.NinthSliderLabel.Text = ((int)_controls.NinthSlider.Value).ToString();
+            _controls.OcrMinContrastValueText.Text = ((int)_controls.OcrMinContrastSlider.Value).ToString();
         }
 
-        if (_controls.TenthSliderValue != null && _controls.TenthSlider != null)
+        if (_controls.OcrDedupValueText != null && _controls.OcrDedupSlider != null)
         {
-            _controls.TenthSliderValue.Text = $"{(int)_controls.TenthSlider.Value}{percentSuffix}";
+            _controls.OcrDedupValueText.Text = $"{(int)_controls.OcrDedupSlider.Value}{percentSuffix}";
         }
 
-        if (_controls.EleventhSliderLabel != null && _controls.EleventhSlider != null)
+        if (_controls.TvBgOpacityValueText != null && _controls.TvBgOpacitySlider != null)
         {
-            _controls.EleventhSliderLabel.Text = $"{(int)_controls.EleventhSlider.Value}{percentSuffix}";
+            _controls.TvBgOpacityValueText.Text = $"{(int)_controls.TvBgOpacitySlider.Value}{percentSuffix}";
         }
 
-        if (_controls.TwelfthSliderValue != null && _controls.TwelfthSlider != null)
+        if (_controls.TvHistoryScaleStepValueText != null && _controls.TvHistoryScaleStepSlider != null)
         {
-            _controls.TwelfthSliderValue.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.TwelfthSlider.Value));
+            _controls.TvHistoryScaleStepValueText.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.TvHistoryScaleStepSlider.Value));
         }
 
-        if (_controls.ThirteenthSliderLabel != null && _controls.ThirteenthSlider != null)
+        if (_controls.TvHistoryFadeStepValueText != null && _controls.TvHistoryFadeStepSlider != null)
         {
-            _controls.ThirteenthSliderLabel.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.ThirteenthSlider.Value));
+            _controls.TvHistoryFadeStepValueText.Text = SubtitleHelpers.FormatCountSuffix((int)Math.Round(_controls.TvHistoryFadeStepSlider.Value));
         }
 
-        if (_controls.FourteenthSliderValue != null && _controls.FourteenthSlider != null)
+        if (_controls.TvVoiceVolumeValueText != null && _controls.TvVoiceVolumeSlider != null)
         {
-            _controls.FourteenthSliderValue.Text = $"{(int)_controls.FourteenthSlider.Value}{percentSuffix}";
+            _controls.TvVoiceVolumeValueText.Text = $"{(int)_controls.TvVoiceVolumeSlider.Value}{percentSuffix}";
         }
 
-        if (_controls.PathTextBox != null)
+        if (_controls.OverlayBottomMarginBox != null)
         {
-            _controls.PathTextBox.Text = _overlayBottomMarginPx.ToString();
+            _controls.OverlayBottomMarginBox.Text = _overlayBottomMarginPx.ToString();
         }
 
         UpdateIcons();
@@ -2260,7 +2260,7 @@ public sealed partial class SubtitleOverlayController
     public PersistedUiSettings BuildPersistedSettings()
     {
         // The LAN port falls back to 8787 when the box is empty, not a number, or outside 1–65535.
-        var lanPort = int.TryParse(_controls.FirstTextBox?.Text, out var parsedPort) && parsedPort > 0 && parsedPort <= 65535
+        var lanPort = int.TryParse(_controls.LanPortBox?.Text, out var parsedPort) && parsedPort > 0 && parsedPort <= 65535
             ? parsedPort
             : SeedBundleBuilder.DefaultPort;
         var (lanServerEnabled, lastTvIp, reinstallNoticeAckVersion, perGameTvLayouts) = _host.LoadLanSettings();
@@ -2276,22 +2276,22 @@ public sealed partial class SubtitleOverlayController
         // styles 0, 1 and 4 to 2, and the rest to 0.
         return new PersistedUiSettings
         {
-            SourceMode = Math.Max(0, _controls.PrimaryCombo?.SelectedIndex ?? 0),
-            AutoBorderless = _controls.PrimaryCheck?.IsChecked == true,
-            VisualStyle = Math.Max(0, _controls.FontCombo?.SelectedIndex ?? 0),
-            DisplayMode = Math.Max(0, _controls.DirectionCombo?.SelectedIndex ?? 0),
-            CoverStyle = Math.Max(0, _controls.WeightCombo?.SelectedIndex ?? 0),
+            SourceMode = Math.Max(0, _controls.PlayModeCombo?.SelectedIndex ?? 0),
+            AutoBorderless = _controls.AutoBorderlessCheck?.IsChecked == true,
+            VisualStyle = Math.Max(0, _controls.OverlayVisualStyleCombo?.SelectedIndex ?? 0),
+            DisplayMode = Math.Max(0, _controls.OverlayDisplayModeCombo?.SelectedIndex ?? 0),
+            CoverStyle = Math.Max(0, _controls.SourceCoverStyleCombo?.SelectedIndex ?? 0),
             CoverIntensity = _subtitleCoverIntensity,
-            SpeakerLayout = Math.Max(0, _controls.AlignmentCombo?.SelectedIndex ?? 0),
-            SpeakerColorIndex = Math.Clamp(_controls.WrapCombo?.SelectedIndex ?? 1, 0, 2),
-            SubtitleScrollMode = Math.Clamp(_controls.ExtraCombo?.SelectedIndex ?? 1, 0, 2),
-            HistoryScaleStepPercent = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FourthSlider?.Value ?? 10d)),
-            HistoryFadeStepPercent = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FifthSlider?.Value ?? 20d)),
-            FontSize = _controls.FirstSlider?.Value ?? 26d,
-            OverlayMaxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.SecondSlider?.Value ?? 60d)),
+            SpeakerLayout = Math.Max(0, _controls.SpeakerLayoutCombo?.SelectedIndex ?? 0),
+            SpeakerColorIndex = Math.Clamp(_controls.SpeakerColorCombo?.SelectedIndex ?? 1, 0, 2),
+            SubtitleScrollMode = Math.Clamp(_controls.SubtitleScrollModeCombo?.SelectedIndex ?? 1, 0, 2),
+            HistoryScaleStepPercent = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.HistoryScaleStepSlider?.Value ?? 10d)),
+            HistoryFadeStepPercent = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.HistoryFadeStepSlider?.Value ?? 20d)),
+            FontSize = _controls.OverlayFontSizeSlider?.Value ?? 26d,
+            OverlayMaxWidthPercent = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.OverlayMaxWidthSlider?.Value ?? 60d)),
             BgOpacity = _subtitleBgOpacity,
-            ShowEnglish = _controls.FirstFlagCheck?.IsChecked == true,
-            RollingSub = _controls.SecondFlagCheck?.IsChecked == true,
+            ShowEnglish = _controls.ShowEnglishCheck?.IsChecked == true,
+            RollingSub = _controls.RollingSubCheck?.IsChecked == true,
             AnchorX = _anchorXNorm,
             AnchorY = _anchorYNorm,
             OverlayAutoAlignBottomV2 = _overlayAutoAlignBottomV2,
@@ -2304,75 +2304,75 @@ public sealed partial class SubtitleOverlayController
             CaptureDisplayY = _captureDisplayBounds?.Y ?? 0,
             CaptureDisplayW = _captureDisplayBounds?.Width ?? 0,
             CaptureDisplayH = _captureDisplayBounds?.Height ?? 0,
-            TtsEnabled = _controls.ThirdFlagCheck?.IsChecked == true,
-            VoiceOnlyHideSubtitles = _controls.FourthFlagCheck?.IsChecked == true,
-            LiveAudioSpeak = _controls.FifthFlagCheck?.IsChecked != false,
+            TtsEnabled = _controls.TtsEnabledCheck?.IsChecked == true,
+            VoiceOnlyHideSubtitles = _controls.VoiceOnlyHideSubtitlesCheck?.IsChecked == true,
+            LiveAudioSpeak = _controls.LiveAudioSpeakCheck?.IsChecked != false,
             TtsEngine = _host.GetSelectedEngineIndex(),
             VieNeuQualityTier = _host.GetVieNeuQualityTier(),
-            TtsGeminiVoiceIndex = Math.Max(0, _controls.SecondaryDirectionCombo?.SelectedIndex ?? 0),
-            TtsSpeechRate = _controls.SixthSlider?.Value ?? 1.2,
-            TtsVolume = _controls.SeventhSlider?.Value ?? 110d,
-            TtsSpeakSpeaker = _controls.SixthFlagCheck?.IsChecked == true,
-            TtsInterruptOnNewLine = (_controls.TertiaryCombo?.SelectedIndex ?? 0) == 2,
-            TtsOverlapMode = Math.Clamp(_controls.TertiaryCombo?.SelectedIndex ?? 0, 0, 2),
-            TtsQueueCatchUpPercent = (int)(_controls.EighthSlider?.Value ?? 10d),
-            TtsAutoSpeedLongLines = _controls.SeventhFlagCheck?.IsChecked != false,
+            TtsGeminiVoiceIndex = Math.Max(0, _controls.TtsVoiceCombo?.SelectedIndex ?? 0),
+            TtsSpeechRate = _controls.TtsSpeechRateSlider?.Value ?? 1.2,
+            TtsVolume = _controls.TtsVolumeSlider?.Value ?? 110d,
+            TtsSpeakSpeaker = _controls.TtsSpeakSpeakerCheck?.IsChecked == true,
+            TtsInterruptOnNewLine = (_controls.TtsOverlapModeCombo?.SelectedIndex ?? 0) == 2,
+            TtsOverlapMode = Math.Clamp(_controls.TtsOverlapModeCombo?.SelectedIndex ?? 0, 0, 2),
+            TtsQueueCatchUpPercent = (int)(_controls.TtsQueueCatchUpSlider?.Value ?? 10d),
+            TtsAutoSpeedLongLines = _controls.TtsAutoSpeedLongLinesCheck?.IsChecked != false,
             TtsAudioOutputMode = _host.GetAudioOutputMode(),
             TtsRouteAudioToTv = _host.GetRouteAudioToTv(),
-            TtsMultiVoice = _controls.EighthFlagCheck?.IsChecked != false,
+            TtsMultiVoice = _controls.TtsMultiVoiceCheck?.IsChecked != false,
             DisabledTtsVoiceIds = _host.GetDisabledVoiceIds(),
-            PronounEnabled = _controls.SixteenthFlagCheck?.IsChecked != false,
-            PronounRewriteEnabled = _controls.SeventeenthFlagCheck?.IsChecked == true,
-            ProfanitySoftenEnabled = _controls.EighteenthFlagCheck?.IsChecked == true,
-            PronounAiLearnEnabled = _controls.NineteenthFlagCheck?.IsChecked == true,
+            PronounEnabled = _controls.PronounCheck?.IsChecked != false,
+            PronounRewriteEnabled = _controls.PronounRewriteCheck?.IsChecked == true,
+            ProfanitySoftenEnabled = _controls.ProfanitySoftenCheck?.IsChecked == true,
+            PronounAiLearnEnabled = _controls.PronounAiLearnCheck?.IsChecked == true,
             PronounSidecarProvider = _host.GetSidecarProvider(),
             SelectedDictionaryPath = _getSelectedDictionaryPath?.Invoke(),
             ManualGameSlug = captureTarget?.ManualSlug,
             ManualGameTitle = captureTarget?.ManualTitle,
             RecentGameSlugs = captureTarget != null ? captureTarget.RecentConfirmedSlugs.ToList() : new System.Collections.Generic.List<string>(),
-            AutoSelectStylePresetByGame = _controls.TwentyFirstFlagCheck?.IsChecked == true,
+            AutoSelectStylePresetByGame = _controls.AutoSelectStylePresetByGameCheck?.IsChecked == true,
             PsnPresenceAutoSwitch = psnPresenceAutoSwitch,
             PsnPresencePromptDismissedForever = psnPresencePromptDismissedForever,
-            ShareCommunitySourceLines = _controls.TwentiethFlagCheck?.IsChecked != false,
+            ShareCommunitySourceLines = _controls.ShareCommunitySourceLinesCheck?.IsChecked != false,
             LanServerEnabled = lanServerEnabled,
             LanPort = lanPort,
-            LanPin = _controls.SecondTextBox?.Text?.Trim() ?? string.Empty,
-            HideDesktopOverlay = _controls.SecondaryCheck?.IsChecked == false,
-            OcrLayoutMode = Math.Clamp(_controls.QuaternaryCombo?.SelectedIndex ?? 0, 0, 3),
-            OcrBruteForce = _controls.NinthFlagCheck?.IsChecked == true,
+            LanPin = _controls.LanPinBox?.Text?.Trim() ?? string.Empty,
+            HideDesktopOverlay = _controls.HideDesktopOverlayCheck?.IsChecked == false,
+            OcrLayoutMode = Math.Clamp(_controls.OcrLayoutModeCombo?.SelectedIndex ?? 0, 0, 3),
+            OcrBruteForce = _controls.OcrBruteForceCheck?.IsChecked == true,
             OcrBruteForceSteps = _getSelectedTvSubModeIndex?.Invoke() ?? 1,
-            OcrMinContrast = (int)(_controls.NinthSlider?.Value ?? 45d),
-            OcrDedupPercent = (int)(_controls.TenthSlider?.Value ?? 80d),
-            OcrSmartCooldown = _controls.TenthFlagCheck?.IsChecked != false,
-            OcrIgnoreSfx = _controls.EleventhFlagCheck?.IsChecked != false,
+            OcrMinContrast = (int)(_controls.OcrMinContrastSlider?.Value ?? 45d),
+            OcrDedupPercent = (int)(_controls.OcrDedupSlider?.Value ?? 80d),
+            OcrSmartCooldown = _controls.OcrSmartCooldownCheck?.IsChecked != false,
+            OcrIgnoreSfx = _controls.OcrIgnoreSfxCheck?.IsChecked != false,
             OcrSkipTrivial = false,
-            OcrIgnoreOutliers = _controls.TwelfthFlagCheck?.IsChecked != false,
-            OcrIgnoreSkew = _controls.ThirteenthFlagCheck?.IsChecked != false,
-            OcrIgnoreMenu = _controls.FourteenthFlagCheck?.IsChecked != false,
-            TvSubModeIndex = Math.Max(0, _controls.QuinaryCombo?.SelectedIndex ?? 0),
-            TvSubBgIndex = (_controls.SenaryCombo?.SelectedIndex ?? 0) switch
+            OcrIgnoreOutliers = _controls.OcrIgnoreOutliersCheck?.IsChecked != false,
+            OcrIgnoreSkew = _controls.OcrIgnoreSkewCheck?.IsChecked != false,
+            OcrIgnoreMenu = _controls.OcrIgnoreMenuCheck?.IsChecked != false,
+            TvSubModeIndex = Math.Max(0, _controls.TvSubModeCombo?.SelectedIndex ?? 0),
+            TvSubBgIndex = (_controls.TvVisualStyleCombo?.SelectedIndex ?? 0) switch
             {
                 5 => 1,
                 0 or 1 or 4 => 2,
                 _ => 0
             },
-            TvVisualStyleIndex = Math.Clamp(_controls.SenaryCombo?.SelectedIndex ?? 0, 0, 5),
-            TvBgOpacity = _controls.EleventhSlider?.Value ?? 65d,
-            TvSpeakerLayoutIndex = Math.Clamp(_controls.SeptenaryCombo?.SelectedIndex ?? 1, 0, 1),
-            TvSubWidthIndex = Math.Max(0, _controls.OctonaryCombo?.SelectedIndex ?? 0),
-            TvShowPrev = (_controls.NonaryCombo?.SelectedIndex ?? 1) >= 1,
-            TvScrollModeIndex = Math.Clamp(_controls.NonaryCombo?.SelectedIndex ?? 1, 0, 2),
-            TvHistoryScaleStepPercent = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.TwelfthSlider?.Value ?? 10d)),
-            TvHistoryFadeStepPercent = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.ThirteenthSlider?.Value ?? 20d)),
+            TvVisualStyleIndex = Math.Clamp(_controls.TvVisualStyleCombo?.SelectedIndex ?? 0, 0, 5),
+            TvBgOpacity = _controls.TvBgOpacitySlider?.Value ?? 65d,
+            TvSpeakerLayoutIndex = Math.Clamp(_controls.TvSpeakerLayoutCombo?.SelectedIndex ?? 1, 0, 1),
+            TvSubWidthIndex = Math.Max(0, _controls.TvSubWidthCombo?.SelectedIndex ?? 0),
+            TvShowPrev = (_controls.TvScrollModeCombo?.SelectedIndex ?? 1) >= 1,
+            TvScrollModeIndex = Math.Clamp(_controls.TvScrollModeCombo?.SelectedIndex ?? 1, 0, 2),
+            TvHistoryScaleStepPercent = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.TvHistoryScaleStepSlider?.Value ?? 10d)),
+            TvHistoryFadeStepPercent = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.TvHistoryFadeStepSlider?.Value ?? 20d)),
             TvHoldPrev = true,
-            TvShowSource = _controls.FifteenthFlagCheck?.IsChecked == true,
-            TvSpeakerColorIndex = Math.Max(0, _controls.DecimalCombo?.SelectedIndex ?? 1),
-            TvKeepLastIndex = Math.Max(0, _controls.DuodecimalCombo?.SelectedIndex ?? 1),
-            TvVoiceVolume = (int)(_controls.FourteenthSlider?.Value ?? 100d),
+            TvShowSource = _controls.TvShowSourceCheck?.IsChecked == true,
+            TvSpeakerColorIndex = Math.Max(0, _controls.TvSpeakerColorCombo?.SelectedIndex ?? 1),
+            TvKeepLastIndex = Math.Max(0, _controls.TvKeepLastCombo?.SelectedIndex ?? 1),
+            TvVoiceVolume = (int)(_controls.TvVoiceVolumeSlider?.Value ?? 100d),
             LastTvIp = lastTvIp,
             TvReinstallNoticeAckVersion = reinstallNoticeAckVersion,
             PerGameTvLayouts = perGameTvLayouts,
-            AutoCheckUpdates = _controls.TwentySecondFlagCheck?.IsChecked != false,
+            AutoCheckUpdates = _controls.AutoCheckUpdatesCheck?.IsChecked != false,
             LastNotifiedAppVersion = _host.GetLastNotifiedVersion(),
             IsLightTheme = ThemeManager.CurrentTheme == AppThemeMode.Dark,
             VisualTheme = ThemeManager.CurrentVisualThemeId,
