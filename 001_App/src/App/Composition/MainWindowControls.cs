@@ -18,21 +18,21 @@ namespace App.Composition
         /// </summary>
         public readonly global::System.Windows.Shapes.Ellipse StatusDot;
         public readonly global::System.Windows.Controls.TextBlock StatusText;
-        public readonly global::System.Windows.Controls.ComboBox BackendSelector;
+        public readonly global::System.Windows.Controls.ComboBox PlayModeCombo;
         /// <summary>
-        /// HostInput is one of five TextBox fields. Each is told apart only by its name.
+        /// Ps5IpBox is one of five TextBox fields. Each is told apart only by its name.
         /// </summary>
-        public readonly global::System.Windows.Controls.TextBox HostInput;
+        public readonly global::System.Windows.Controls.TextBox Ps5IpBox;
         /// <summary>
-        /// ConnectButton and DisconnectButton have the same type and are adjacent parameters, so
+        /// ConnectButton and LaunchTvAppButton have the same type and are adjacent parameters, so
         /// swapping them compiles and inverts the two actions.
         /// </summary>
         public readonly global::System.Windows.Controls.Button ConnectButton;
-        public readonly global::System.Windows.Controls.Button DisconnectButton;
+        public readonly global::System.Windows.Controls.Button LaunchTvAppButton;
         public readonly global::System.Windows.Controls.TextBlock ConnectionLabel;
-        public readonly global::System.Windows.Controls.Button RefreshButton;
+        public readonly global::System.Windows.Controls.Button OpenLanTvPickerButton;
         public readonly global::System.Windows.Controls.TextBlock RefreshLabel;
-        public readonly global::System.Windows.Controls.Button CopyButton;
+        public readonly global::System.Windows.Controls.Button OpenTvInstallerButton;
         public readonly global::System.Windows.Controls.Border StatusBorder;
         public readonly global::System.Windows.Controls.Border ContentBorder;
         public readonly global::System.Windows.Controls.Grid ContentGrid;
@@ -41,13 +41,13 @@ namespace App.Composition
         public readonly global::System.Windows.Controls.ComboBox LanguageSelector;
         public readonly global::System.Windows.Controls.StackPanel VoicePanel;
         public readonly global::System.Windows.Controls.TextBlock VoiceLabel;
-        public readonly global::System.Windows.Controls.CheckBox EnableVoiceCheck;
-        public readonly global::System.Windows.Controls.Button InstallButton;
+        public readonly global::System.Windows.Controls.CheckBox TvAutoLaunchOnStartCheck;
+        public readonly global::System.Windows.Controls.Button ToggleTvOnboardingGuideButton;
         public readonly global::System.Windows.Controls.TextBlock InstallLabel;
         public readonly global::System.Windows.Controls.Grid TvStatusGrid;
         public readonly global::System.Windows.Shapes.Ellipse TvStatusDot;
         public readonly global::System.Windows.Controls.TextBlock TvStatusText;
-        public readonly global::System.Windows.Controls.Button TvRefreshButton;
+        public readonly global::System.Windows.Controls.Button FixWindowsFirewallButton;
         public readonly global::System.Windows.Controls.TextBlock TvRefreshLabel;
         public readonly global::System.Windows.Controls.Border TvBorder;
         public readonly global::System.Windows.Controls.StackPanel TvPanel;
@@ -79,40 +79,41 @@ namespace App.Composition
         public readonly global::System.Windows.Shapes.Path TvIconPath;
         public readonly global::System.Windows.Controls.TextBlock TvAddressLabel;
         /// <summary>
-        /// TvAddressInput, TvPortInput, TvNameInput and TvTokenInput are all TextBox. A port typed
+        /// LanPortBox, LanPinBox, PairingCodeBox and LanUrlBox are all TextBox. A port typed
         /// here is raw text until the code reading it parses it.
         /// </summary>
-        public readonly global::System.Windows.Controls.TextBox TvAddressInput;
-        public readonly global::System.Windows.Controls.TextBox TvPortInput;
-        public readonly global::System.Windows.Controls.TextBlock TvPortLabel;
-        public readonly global::System.Windows.Controls.Button TvScanButton;
-        public readonly global::System.Windows.Controls.TextBox TvNameInput;
-        public readonly global::System.Windows.Controls.Button TvSaveButton;
-        public readonly global::System.Windows.Controls.TextBox TvTokenInput;
+        public readonly global::System.Windows.Controls.TextBox LanPortBox;
+        public readonly global::System.Windows.Controls.TextBox LanPinBox;
+        public readonly global::System.Windows.Controls.TextBlock LanPinPlaceholderText;
+        public readonly global::System.Windows.Controls.Button CopyObsUrlButton;
+        public readonly global::System.Windows.Controls.TextBox PairingCodeBox;
+        public readonly global::System.Windows.Controls.Button CopyLanUrlButton;
+        public readonly global::System.Windows.Controls.TextBox LanUrlBox;
         public readonly global::System.Windows.Controls.Border TvTokenBorder;
         public readonly global::System.Windows.Controls.Image TvPreviewImage;
         public readonly global::System.Windows.Controls.TextBlock TvPreviewLabel;
-        public readonly global::System.Windows.Controls.ComboBox TvResolutionSelector;
+        public readonly global::System.Windows.Controls.ComboBox OverlayVisualStyleCombo;
         /// <summary>
-        /// Volume, pitch and speed are three adjacent Slider parameters. A swapped argument
+        /// OverlayFontSizeSlider, OverlayMaxWidthSlider and OverlaySettingsSlider are three
+        /// adjacent Slider parameters. A swapped argument
         /// compiles and binds one slider's value to another setting.
         /// </summary>
-        public readonly global::System.Windows.Controls.Slider VolumeSlider;
-        public readonly global::System.Windows.Controls.Slider PitchSlider;
-        public readonly global::System.Windows.Controls.Slider SpeedSlider;
-        public readonly global::System.Windows.Controls.ComboBox VoiceSelector;
-        public readonly global::System.Windows.Controls.ComboBox ModelSelector;
-        public readonly global::System.Windows.Controls.CheckBox AutoStartCheck;
-        public readonly global::System.Windows.Controls.CheckBox ShowOverlayCheck;
+        public readonly global::System.Windows.Controls.Slider OverlayFontSizeSlider;
+        public readonly global::System.Windows.Controls.Slider OverlayMaxWidthSlider;
+        public readonly global::System.Windows.Controls.Slider OverlaySettingsSlider;
+        public readonly global::System.Windows.Controls.ComboBox SpeakerLayoutCombo;
+        public readonly global::System.Windows.Controls.ComboBox SpeakerColorCombo;
+        public readonly global::System.Windows.Controls.CheckBox AutoBorderlessCheck;
+        public readonly global::System.Windows.Controls.CheckBox ShowEnglishCheck;
         /// <summary>
-        /// The overlay position, style and font selectors are consecutive ComboBox parameters and
-        /// are just as easy to misorder.
+        /// OverlayDisplayModeCombo, SourceCoverStyleCombo and SubtitleScrollModeCombo are
+        /// consecutive ComboBox parameters and are just as easy to misorder.
         /// </summary>
-        public readonly global::System.Windows.Controls.ComboBox OverlayPositionSelector;
-        public readonly global::System.Windows.Controls.ComboBox OverlayStyleSelector;
-        public readonly global::System.Windows.Controls.ComboBox OverlayFontSelector;
-        public readonly global::System.Windows.Controls.Slider OverlayOpacitySlider;
-        public readonly global::System.Windows.Controls.Slider OverlayScaleSlider;
+        public readonly global::System.Windows.Controls.ComboBox OverlayDisplayModeCombo;
+        public readonly global::System.Windows.Controls.ComboBox SourceCoverStyleCombo;
+        public readonly global::System.Windows.Controls.ComboBox SubtitleScrollModeCombo;
+        public readonly global::System.Windows.Controls.Slider HistoryScaleStepSlider;
+        public readonly global::System.Windows.Controls.Slider HistoryFadeStepSlider;
         public readonly global::System.Windows.Controls.Border OverlayBorder;
         public readonly global::System.Windows.Controls.Border OverlayPreviewBorder;
         /// <summary>
@@ -125,22 +126,22 @@ namespace App.Composition
         public readonly global::PS5Translator.Windows.Controls.OutlinedTextBlock OverlayCaptionText;
         public readonly global::PS5Translator.Windows.Controls.OutlinedTextBlock OverlayFooterText;
         public readonly global::PS5Translator.Windows.Controls.OutlinedTextBlock OverlayBadgeText;
-        public readonly global::System.Windows.Controls.ComboBox ThemeSelector;
+        public readonly global::System.Windows.Controls.ComboBox TvVisualStyleCombo;
         public readonly global::System.Windows.Controls.Slider ThemeIntensitySlider;
         public readonly global::System.Windows.Controls.TextBlock ThemeLabel;
         public readonly global::System.Windows.Controls.StackPanel AdvancedPanel;
-        public readonly global::System.Windows.Controls.Slider AdvancedSlider;
-        public readonly global::System.Windows.Controls.TextBlock AdvancedLabel;
-        public readonly global::System.Windows.Controls.ComboBox QualitySelector;
+        public readonly global::System.Windows.Controls.Slider TvBgOpacitySlider;
+        public readonly global::System.Windows.Controls.TextBlock TvBgOpacityValueText;
+        public readonly global::System.Windows.Controls.ComboBox TvSpeakerLayoutCombo;
         /// <summary>
-        /// QualitySelector, ChunkSizeSelector, DeviceSelector, SampleRateSelector and
-        /// BufferSelector are all ComboBox. Give them as named arguments when the constructor call
-        /// is edited.
+        /// TvSpeakerLayoutCombo, TvSpeakerColorCombo, TvSubWidthCombo, TvSubModeCombo and
+        /// TvScrollModeCombo are all ComboBox. Give them as named arguments when the constructor
+        /// call is edited.
         /// </summary>
-        public readonly global::System.Windows.Controls.ComboBox ChunkSizeSelector;
-        public readonly global::System.Windows.Controls.ComboBox DeviceSelector;
-        public readonly global::System.Windows.Controls.CheckBox NoiseFilterCheck;
-        public readonly global::System.Windows.Controls.ComboBox SampleRateSelector;
+        public readonly global::System.Windows.Controls.ComboBox TvSpeakerColorCombo;
+        public readonly global::System.Windows.Controls.ComboBox TvSubWidthCombo;
+        public readonly global::System.Windows.Controls.CheckBox TvShowSourceCheck;
+        public readonly global::System.Windows.Controls.ComboBox TvSubModeCombo;
         public readonly global::System.Windows.Controls.TextBlock SampleRateLabel;
         public readonly global::System.Windows.Controls.TextBlock LatencyLabel;
         /// <summary>
@@ -150,19 +151,19 @@ namespace App.Composition
         public readonly global::System.Windows.Controls.Slider LatencySlider;
         public readonly global::System.Windows.Controls.TextBlock BufferLabel;
         public readonly global::System.Windows.Controls.TextBlock BufferValueLabel;
-        public readonly global::System.Windows.Controls.ComboBox BufferSelector;
+        public readonly global::System.Windows.Controls.ComboBox TvScrollModeCombo;
         public readonly global::System.Windows.Controls.StackPanel FooterPanel;
         /// <summary>
         /// The footer group holds three Sliders and four TextBlocks in alternating order. Keep the
         /// parameter list, the field list and the call site in the same order.
         /// </summary>
-        public readonly global::System.Windows.Controls.Slider FooterSlider;
-        public readonly global::System.Windows.Controls.TextBlock FooterLabel;
-        public readonly global::System.Windows.Controls.Slider FooterValueSlider;
-        public readonly global::System.Windows.Controls.TextBlock FooterValueLabel;
-        public readonly global::System.Windows.Controls.ComboBox FooterSelector;
-        public readonly global::System.Windows.Controls.TextBlock FooterHintLabel;
-        public readonly global::System.Windows.Controls.Slider FooterHintSlider;
+        public readonly global::System.Windows.Controls.Slider TvHistoryScaleStepSlider;
+        public readonly global::System.Windows.Controls.TextBlock TvHistoryScaleStepValueText;
+        public readonly global::System.Windows.Controls.Slider TvHistoryFadeStepSlider;
+        public readonly global::System.Windows.Controls.TextBlock TvHistoryFadeStepValueText;
+        public readonly global::System.Windows.Controls.ComboBox TvKeepLastCombo;
+        public readonly global::System.Windows.Controls.TextBlock TvVoiceVolumeValueText;
+        public readonly global::System.Windows.Controls.Slider TvVoiceVolumeSlider;
 
         /// <summary>
         /// All parameters are positional and none is checked for null. A null control is stored as
@@ -173,14 +174,14 @@ namespace App.Composition
             global::System.Windows.Controls.Grid rootGrid,
             global::System.Windows.Shapes.Ellipse statusDot,
             global::System.Windows.Controls.TextBlock statusText,
-            global::System.Windows.Controls.ComboBox backendSelector,
-            global::System.Windows.Controls.TextBox hostInput,
+            global::System.Windows.Controls.ComboBox playModeCombo,
+            global::System.Windows.Controls.TextBox ps5IpBox,
             global::System.Windows.Controls.Button connectButton,
-            global::System.Windows.Controls.Button disconnectButton,
+            global::System.Windows.Controls.Button launchTvAppButton,
             global::System.Windows.Controls.TextBlock connectionLabel,
-            global::System.Windows.Controls.Button refreshButton,
+            global::System.Windows.Controls.Button openLanTvPickerButton,
             global::System.Windows.Controls.TextBlock refreshLabel,
-            global::System.Windows.Controls.Button copyButton,
+            global::System.Windows.Controls.Button openTvInstallerButton,
             global::System.Windows.Controls.Border statusBorder,
             global::System.Windows.Controls.Border contentBorder,
             global::System.Windows.Controls.Grid contentGrid,
@@ -189,13 +190,13 @@ namespace App.Composition
             global::System.Windows.Controls.ComboBox languageSelector,
             global::System.Windows.Controls.StackPanel voicePanel,
             global::System.Windows.Controls.TextBlock voiceLabel,
-            global::System.Windows.Controls.CheckBox enableVoiceCheck,
-            global::System.Windows.Controls.Button installButton,
+            global::System.Windows.Controls.CheckBox tvAutoLaunchOnStartCheck,
+            global::System.Windows.Controls.Button toggleTvOnboardingGuideButton,
             global::System.Windows.Controls.TextBlock installLabel,
             global::System.Windows.Controls.Grid tvStatusGrid,
             global::System.Windows.Shapes.Ellipse tvStatusDot,
             global::System.Windows.Controls.TextBlock tvStatusText,
-            global::System.Windows.Controls.Button tvRefreshButton,
+            global::System.Windows.Controls.Button fixWindowsFirewallButton,
             global::System.Windows.Controls.TextBlock tvRefreshLabel,
             global::System.Windows.Controls.Border tvBorder,
             global::System.Windows.Controls.StackPanel tvPanel,
@@ -210,29 +211,29 @@ namespace App.Composition
             global::System.Windows.Controls.Button tvDisconnectButton,
             global::System.Windows.Shapes.Path tvIconPath,
             global::System.Windows.Controls.TextBlock tvAddressLabel,
-            global::System.Windows.Controls.TextBox tvAddressInput,
-            global::System.Windows.Controls.TextBox tvPortInput,
-            global::System.Windows.Controls.TextBlock tvPortLabel,
-            global::System.Windows.Controls.Button tvScanButton,
-            global::System.Windows.Controls.TextBox tvNameInput,
-            global::System.Windows.Controls.Button tvSaveButton,
-            global::System.Windows.Controls.TextBox tvTokenInput,
+            global::System.Windows.Controls.TextBox lanPortBox,
+            global::System.Windows.Controls.TextBox lanPinBox,
+            global::System.Windows.Controls.TextBlock lanPinPlaceholderText,
+            global::System.Windows.Controls.Button copyObsUrlButton,
+            global::System.Windows.Controls.TextBox pairingCodeBox,
+            global::System.Windows.Controls.Button copyLanUrlButton,
+            global::System.Windows.Controls.TextBox lanUrlBox,
             global::System.Windows.Controls.Border tvTokenBorder,
             global::System.Windows.Controls.Image tvPreviewImage,
             global::System.Windows.Controls.TextBlock tvPreviewLabel,
-            global::System.Windows.Controls.ComboBox tvResolutionSelector,
-            global::System.Windows.Controls.Slider volumeSlider,
-            global::System.Windows.Controls.Slider pitchSlider,
-            global::System.Windows.Controls.Slider speedSlider,
-            global::System.Windows.Controls.ComboBox voiceSelector,
-            global::System.Windows.Controls.ComboBox modelSelector,
-            global::System.Windows.Controls.CheckBox autoStartCheck,
-            global::System.Windows.Controls.CheckBox showOverlayCheck,
-            global::System.Windows.Controls.ComboBox overlayPositionSelector,
-            global::System.Windows.Controls.ComboBox overlayStyleSelector,
-            global::System.Windows.Controls.ComboBox overlayFontSelector,
-            global::System.Windows.Controls.Slider overlayOpacitySlider,
-            global::System.Windows.Controls.Slider overlayScaleSlider,
+            global::System.Windows.Controls.ComboBox overlayVisualStyleCombo,
+            global::System.Windows.Controls.Slider overlayFontSizeSlider,
+            global::System.Windows.Controls.Slider overlayMaxWidthSlider,
+            global::System.Windows.Controls.Slider overlaySettingsSlider,
+            global::System.Windows.Controls.ComboBox speakerLayoutCombo,
+            global::System.Windows.Controls.ComboBox speakerColorCombo,
+            global::System.Windows.Controls.CheckBox autoBorderlessCheck,
+            global::System.Windows.Controls.CheckBox showEnglishCheck,
+            global::System.Windows.Controls.ComboBox overlayDisplayModeCombo,
+            global::System.Windows.Controls.ComboBox sourceCoverStyleCombo,
+            global::System.Windows.Controls.ComboBox subtitleScrollModeCombo,
+            global::System.Windows.Controls.Slider historyScaleStepSlider,
+            global::System.Windows.Controls.Slider historyFadeStepSlider,
             global::System.Windows.Controls.Border overlayBorder,
             global::System.Windows.Controls.Border overlayPreviewBorder,
             global::PS5Translator.Windows.Controls.OutlinedTextBlock overlayTitleText,
@@ -240,45 +241,45 @@ namespace App.Composition
             global::PS5Translator.Windows.Controls.OutlinedTextBlock overlayCaptionText,
             global::PS5Translator.Windows.Controls.OutlinedTextBlock overlayFooterText,
             global::PS5Translator.Windows.Controls.OutlinedTextBlock overlayBadgeText,
-            global::System.Windows.Controls.ComboBox themeSelector,
+            global::System.Windows.Controls.ComboBox tvVisualStyleCombo,
             global::System.Windows.Controls.Slider themeIntensitySlider,
             global::System.Windows.Controls.TextBlock themeLabel,
             global::System.Windows.Controls.StackPanel advancedPanel,
-            global::System.Windows.Controls.Slider advancedSlider,
-            global::System.Windows.Controls.TextBlock advancedLabel,
-            global::System.Windows.Controls.ComboBox qualitySelector,
-            global::System.Windows.Controls.ComboBox chunkSizeSelector,
-            global::System.Windows.Controls.ComboBox deviceSelector,
-            global::System.Windows.Controls.CheckBox noiseFilterCheck,
-            global::System.Windows.Controls.ComboBox sampleRateSelector,
+            global::System.Windows.Controls.Slider tvBgOpacitySlider,
+            global::System.Windows.Controls.TextBlock tvBgOpacityValueText,
+            global::System.Windows.Controls.ComboBox tvSpeakerLayoutCombo,
+            global::System.Windows.Controls.ComboBox tvSpeakerColorCombo,
+            global::System.Windows.Controls.ComboBox tvSubWidthCombo,
+            global::System.Windows.Controls.CheckBox tvShowSourceCheck,
+            global::System.Windows.Controls.ComboBox tvSubModeCombo,
             global::System.Windows.Controls.TextBlock sampleRateLabel,
             global::System.Windows.Controls.TextBlock latencyLabel,
             global::System.Windows.Controls.Slider latencySlider,
             global::System.Windows.Controls.TextBlock bufferLabel,
             global::System.Windows.Controls.TextBlock bufferValueLabel,
-            global::System.Windows.Controls.ComboBox bufferSelector,
+            global::System.Windows.Controls.ComboBox tvScrollModeCombo,
             global::System.Windows.Controls.StackPanel footerPanel,
-            global::System.Windows.Controls.Slider footerSlider,
-            global::System.Windows.Controls.TextBlock footerLabel,
-            global::System.Windows.Controls.Slider footerValueSlider,
-            global::System.Windows.Controls.TextBlock footerValueLabel,
-            global::System.Windows.Controls.ComboBox footerSelector,
-            global::System.Windows.Controls.TextBlock footerHintLabel,
-            global::System.Windows.Controls.Slider footerHintSlider)
+            global::System.Windows.Controls.Slider tvHistoryScaleStepSlider,
+            global::System.Windows.Controls.TextBlock tvHistoryScaleStepValueText,
+            global::System.Windows.Controls.Slider tvHistoryFadeStepSlider,
+            global::System.Windows.Controls.TextBlock tvHistoryFadeStepValueText,
+            global::System.Windows.Controls.ComboBox tvKeepLastCombo,
+            global::System.Windows.Controls.TextBlock tvVoiceVolumeValueText,
+            global::System.Windows.Controls.Slider tvVoiceVolumeSlider)
         {
             // When adding a control, add its field, parameter and assignment together. A readonly
             // field left unassigned stays null and draws only a compiler warning.
             RootGrid = rootGrid;
             StatusDot = statusDot;
             StatusText = statusText;
-            BackendSelector = backendSelector;
-            HostInput = hostInput;
+            PlayModeCombo = playModeCombo;
+            Ps5IpBox = ps5IpBox;
             ConnectButton = connectButton;
-            DisconnectButton = disconnectButton;
+            LaunchTvAppButton = launchTvAppButton;
             ConnectionLabel = connectionLabel;
-            RefreshButton = refreshButton;
+            OpenLanTvPickerButton = openLanTvPickerButton;
             RefreshLabel = refreshLabel;
-            CopyButton = copyButton;
+            OpenTvInstallerButton = openTvInstallerButton;
             StatusBorder = statusBorder;
             ContentBorder = contentBorder;
             ContentGrid = contentGrid;
@@ -287,13 +288,13 @@ namespace App.Composition
             LanguageSelector = languageSelector;
             VoicePanel = voicePanel;
             VoiceLabel = voiceLabel;
-            EnableVoiceCheck = enableVoiceCheck;
-            InstallButton = installButton;
+            TvAutoLaunchOnStartCheck = tvAutoLaunchOnStartCheck;
+            ToggleTvOnboardingGuideButton = toggleTvOnboardingGuideButton;
             InstallLabel = installLabel;
             TvStatusGrid = tvStatusGrid;
             TvStatusDot = tvStatusDot;
             TvStatusText = tvStatusText;
-            TvRefreshButton = tvRefreshButton;
+            FixWindowsFirewallButton = fixWindowsFirewallButton;
             TvRefreshLabel = tvRefreshLabel;
             TvBorder = tvBorder;
             TvPanel = tvPanel;
@@ -308,29 +309,29 @@ namespace App.Composition
             TvDisconnectButton = tvDisconnectButton;
             TvIconPath = tvIconPath;
             TvAddressLabel = tvAddressLabel;
-            TvAddressInput = tvAddressInput;
-            TvPortInput = tvPortInput;
-            TvPortLabel = tvPortLabel;
-            TvScanButton = tvScanButton;
-            TvNameInput = tvNameInput;
-            TvSaveButton = tvSaveButton;
-            TvTokenInput = tvTokenInput;
+            LanPortBox = lanPortBox;
+            LanPinBox = lanPinBox;
+            LanPinPlaceholderText = lanPinPlaceholderText;
+            CopyObsUrlButton = copyObsUrlButton;
+            PairingCodeBox = pairingCodeBox;
+            CopyLanUrlButton = copyLanUrlButton;
+            LanUrlBox = lanUrlBox;
             TvTokenBorder = tvTokenBorder;
             TvPreviewImage = tvPreviewImage;
             TvPreviewLabel = tvPreviewLabel;
-            TvResolutionSelector = tvResolutionSelector;
-            VolumeSlider = volumeSlider;
-            PitchSlider = pitchSlider;
-            SpeedSlider = speedSlider;
-            VoiceSelector = voiceSelector;
-            ModelSelector = modelSelector;
-            AutoStartCheck = autoStartCheck;
-            ShowOverlayCheck = showOverlayCheck;
-            OverlayPositionSelector = overlayPositionSelector;
-            OverlayStyleSelector = overlayStyleSelector;
-            OverlayFontSelector = overlayFontSelector;
-            OverlayOpacitySlider = overlayOpacitySlider;
-            OverlayScaleSlider = overlayScaleSlider;
+            OverlayVisualStyleCombo = overlayVisualStyleCombo;
+            OverlayFontSizeSlider = overlayFontSizeSlider;
+            OverlayMaxWidthSlider = overlayMaxWidthSlider;
+            OverlaySettingsSlider = overlaySettingsSlider;
+            SpeakerLayoutCombo = speakerLayoutCombo;
+            SpeakerColorCombo = speakerColorCombo;
+            AutoBorderlessCheck = autoBorderlessCheck;
+            ShowEnglishCheck = showEnglishCheck;
+            OverlayDisplayModeCombo = overlayDisplayModeCombo;
+            SourceCoverStyleCombo = sourceCoverStyleCombo;
+            SubtitleScrollModeCombo = subtitleScrollModeCombo;
+            HistoryScaleStepSlider = historyScaleStepSlider;
+            HistoryFadeStepSlider = historyFadeStepSlider;
             OverlayBorder = overlayBorder;
             OverlayPreviewBorder = overlayPreviewBorder;
             OverlayTitleText = overlayTitleText;
@@ -338,31 +339,31 @@ namespace App.Composition
             OverlayCaptionText = overlayCaptionText;
             OverlayFooterText = overlayFooterText;
             OverlayBadgeText = overlayBadgeText;
-            ThemeSelector = themeSelector;
+            TvVisualStyleCombo = tvVisualStyleCombo;
             ThemeIntensitySlider = themeIntensitySlider;
             ThemeLabel = themeLabel;
             AdvancedPanel = advancedPanel;
-            AdvancedSlider = advancedSlider;
-            AdvancedLabel = advancedLabel;
-            QualitySelector = qualitySelector;
-            ChunkSizeSelector = chunkSizeSelector;
-            DeviceSelector = deviceSelector;
-            NoiseFilterCheck = noiseFilterCheck;
-            SampleRateSelector = sampleRateSelector;
+            TvBgOpacitySlider = tvBgOpacitySlider;
+            TvBgOpacityValueText = tvBgOpacityValueText;
+            TvSpeakerLayoutCombo = tvSpeakerLayoutCombo;
+            TvSpeakerColorCombo = tvSpeakerColorCombo;
+            TvSubWidthCombo = tvSubWidthCombo;
+            TvShowSourceCheck = tvShowSourceCheck;
+            TvSubModeCombo = tvSubModeCombo;
             SampleRateLabel = sampleRateLabel;
             LatencyLabel = latencyLabel;
             LatencySlider = latencySlider;
             BufferLabel = bufferLabel;
             BufferValueLabel = bufferValueLabel;
-            BufferSelector = bufferSelector;
+            TvScrollModeCombo = tvScrollModeCombo;
             FooterPanel = footerPanel;
-            FooterSlider = footerSlider;
-            FooterLabel = footerLabel;
-            FooterValueSlider = footerValueSlider;
-            FooterValueLabel = footerValueLabel;
-            FooterSelector = footerSelector;
-            FooterHintLabel = footerHintLabel;
-            FooterHintSlider = footerHintSlider;
+            TvHistoryScaleStepSlider = tvHistoryScaleStepSlider;
+            TvHistoryScaleStepValueText = tvHistoryScaleStepValueText;
+            TvHistoryFadeStepSlider = tvHistoryFadeStepSlider;
+            TvHistoryFadeStepValueText = tvHistoryFadeStepValueText;
+            TvKeepLastCombo = tvKeepLastCombo;
+            TvVoiceVolumeValueText = tvVoiceVolumeValueText;
+            TvVoiceVolumeSlider = tvVoiceVolumeSlider;
         }
     }
 }

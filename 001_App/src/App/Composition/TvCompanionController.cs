@@ -266,12 +266,12 @@ public sealed class TvCompanionController
 
     public void OnAutoLaunchToggled()
     {
-        if (_suppressRemoteSelectionEvents || _view.EnableVoiceCheck == null)
+        if (_suppressRemoteSelectionEvents || _view.TvAutoLaunchOnStartCheck == null)
         {
             return;
         }
 
-        bool? isChecked = _view.EnableVoiceCheck.IsChecked;
+        bool? isChecked = _view.TvAutoLaunchOnStartCheck.IsChecked;
         // An indeterminate (null) check state counts as disabled.
         bool enabled = isChecked.GetValueOrDefault();
         _remoteStore.SetAutoLaunchOnStart(enabled);
@@ -455,9 +455,9 @@ public sealed class TvCompanionController
         _remoteRefreshInFlight = busy;
         _callbacks.UiDispatcher.BeginInvoke(new Action(() =>
         {
-            if (_view.DisconnectButton != null)
+            if (_view.LaunchTvAppButton != null)
             {
-                _view.DisconnectButton.IsEnabled = !busy;
+                _view.LaunchTvAppButton.IsEnabled = !busy;
             }
 
             if (busy && _view.ConnectionLabel != null && !string.IsNullOrWhiteSpace(statusText))
@@ -481,9 +481,9 @@ public sealed class TvCompanionController
     {
         PopulateTargetSelector(savedTvs, selected, hasTvClient);
 
-        if (_view.EnableVoiceCheck != null)
+        if (_view.TvAutoLaunchOnStartCheck != null)
         {
-            _view.EnableVoiceCheck.IsChecked = _remoteStore.AutoLaunchOnStart;
+            _view.TvAutoLaunchOnStartCheck.IsChecked = _remoteStore.AutoLaunchOnStart;
         }
 
         if (_view.StatusBorder != null)
@@ -577,17 +577,17 @@ public sealed class TvCompanionController
     {
         Style? readyStyle = _callbacks.FindHostResource(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759)) as Style;
 
-        if (_view.RefreshButton != null && readyStyle != null)
+        if (_view.OpenLanTvPickerButton != null && readyStyle != null)
         {
-            _view.RefreshButton.Style = readyStyle;
+            _view.OpenLanTvPickerButton.Style = readyStyle;
         }
 
-        if (_view.CopyButton != null)
+        if (_view.OpenTvInstallerButton != null)
         {
-            _view.CopyButton.Content = EmbeddedResourceStore.Lookup(1619, 45002, 22, -1412312489);
+            _view.OpenTvInstallerButton.Content = EmbeddedResourceStore.Lookup(1619, 45002, 22, -1412312489);
             if (readyStyle != null)
             {
-                _view.CopyButton.Style = readyStyle;
+                _view.OpenTvInstallerButton.Style = readyStyle;
             }
         }
 
@@ -602,32 +602,32 @@ public sealed class TvCompanionController
         // text.
         if (!hasSelection)
         {
-            if (_view.DisconnectButton != null)
+            if (_view.LaunchTvAppButton != null)
             {
-                _view.DisconnectButton.Visibility = Visibility.Collapsed;
+                _view.LaunchTvAppButton.Visibility = Visibility.Collapsed;
             }
 
             return;
         }
 
         // Both controls must exist before anything further is styled or labelled.
-        if (_view.DisconnectButton == null || _view.ConnectionLabel == null)
+        if (_view.LaunchTvAppButton == null || _view.ConnectionLabel == null)
         {
             return;
         }
 
-        _view.DisconnectButton.Visibility = Visibility.Visible;
+        _view.LaunchTvAppButton.Visibility = Visibility.Visible;
 
         Style? activeStyle = _callbacks.FindHostResource(EmbeddedResourceStore.Lookup(1703, 47556, 19, -888477769)) as Style;
         if (activeStyle != null)
         {
-            _view.DisconnectButton.Style = activeStyle;
+            _view.LaunchTvAppButton.Style = activeStyle;
         }
 
         if (isConnected)
         {
             _view.ConnectionLabel.Text = EmbeddedResourceStore.Lookup(1706, 47655, 19, -608511443);
-            _view.DisconnectButton.ToolTip = EmbeddedResourceStore.Lookup(1704, 47575, 17, -1782474359) + selected!.ShortLabel +
+            _view.LaunchTvAppButton.ToolTip = EmbeddedResourceStore.Lookup(1704, 47575, 17, -1782474359) + selected!.ShortLabel +
                 EmbeddedResourceStore.Lookup(1705, 47592, 63, -538362287);
             return;
         }
@@ -635,15 +635,15 @@ public sealed class TvCompanionController
         // hasSelection equals selected != null, so selected is non-null from here on.
         string name = ShortenTvName(selected!.DisplayName, selected.Platform);
         _view.ConnectionLabel.Text = EmbeddedResourceStore.Lookup(1702, 47541, 15, -1033868985) + name;
-        _view.DisconnectButton.ToolTip = EmbeddedResourceStore.Lookup(1700, 47451, 48, -492323279) + selected.ShortLabel +
+        _view.LaunchTvAppButton.ToolTip = EmbeddedResourceStore.Lookup(1700, 47451, 48, -492323279) + selected.ShortLabel +
             EmbeddedResourceStore.Lookup(1701, 47499, 42, -845045693);
     }
 
     private void SetStatusPanelUi(bool isConnected)
     {
-        if (_view.InstallButton != null)
+        if (_view.ToggleTvOnboardingGuideButton != null)
         {
-            _view.InstallButton.Visibility = isConnected
+            _view.ToggleTvOnboardingGuideButton.Visibility = isConnected
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }
@@ -732,7 +732,7 @@ public sealed class TvCompanionController
     {
         // The server's port is used whenever a server object exists, even a stopped one. Otherwise
         // the typed address is parsed with 8787 as the default.
-        return _getLanServer()?.Port ?? TvSettingsStore.ParsePort(_view.TvAddressInput?.Text);
+        return _getLanServer()?.Port ?? TvSettingsStore.ParsePort(_view.LanPortBox?.Text);
     }
 
     private static string ShortenTvName(string displayName, string platform)

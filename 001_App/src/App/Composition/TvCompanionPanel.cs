@@ -92,21 +92,21 @@ public sealed class TvCompanionPanel {
 
 	public void UpdateHelpTextVisibility() {
 		// The label acts as a placeholder: it shows only while the input is empty.
-		if (_controls.TvPortLabel != null && _controls.TvPortInput != null)
-			_controls.TvPortLabel.Visibility = string.IsNullOrEmpty(_controls.TvPortInput.Text) ? Visibility.Visible : Visibility.Collapsed;
+		if (_controls.LanPinPlaceholderText != null && _controls.LanPinBox != null)
+			_controls.LanPinPlaceholderText.Visibility = string.IsNullOrEmpty(_controls.LanPinBox.Text) ? Visibility.Visible : Visibility.Collapsed;
 	}
 
 	/// <summary>
 	/// The enabled setting is saved even when the server is already running, so the intent survives
-	/// a restart. The port comes from TvAddressInput (default 8787) and the pin from TvPortInput.
+	/// a restart. The port comes from LanPortBox (default 8787) and the pin from LanPinBox.
 	/// </summary>
 	public void StartServerIfNeeded() {
 		_settings.SetLanServerEnabled(true);
 		var server = _server;
 		if (server != null && server.IsRunning)
 			return;
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
-		StartServer(port, _controls.TvPortInput?.Text);
+		var port = TvSettingsStore.ParsePort(_controls.LanPortBox?.Text);
+		StartServer(port, _controls.LanPinBox?.Text);
 	}
 
 	/// <summary>
@@ -187,15 +187,15 @@ public sealed class TvCompanionPanel {
 		_callbacks.BindLanServer(server);
 		_isOutdatedTvModalOpenSync?.Invoke();
 
-		// If the server reports no base URL, one is built from the port, so the token field and QR
+		// If the server reports no base URL, one is built from the port, so the URL box and QR
 		// code always get a value.
 		var endpointBaseUrl = server.GetAccessUrls(false).FirstOrDefault()
 			?? $"{EmbeddedResourceStore.Lookup(1584, 44099, 17, -1136829791)}{server.Port}{EmbeddedResourceStore.Lookup(899, 28189, 1, -1678402203)}";
 		var pairingCode = server.ConfiguredPin;
-		if (_controls.TvTokenInput != null)
-			_controls.TvTokenInput.Text = endpointBaseUrl;
-		if (_controls.TvNameInput != null)
-			_controls.TvNameInput.Text = pairingCode;
+		if (_controls.LanUrlBox != null)
+			_controls.LanUrlBox.Text = endpointBaseUrl;
+		if (_controls.PairingCodeBox != null)
+			_controls.PairingCodeBox.Text = pairingCode;
 		RenderQrCode(endpointBaseUrl);
 		RefreshConnectionStatus();
 		_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1585, 44116, 45, -1751838337) + endpointBaseUrl, TvModuleStatusTone.Success);
@@ -485,7 +485,7 @@ public sealed class TvCompanionPanel {
 			ShowPairingDetails(server, devices, hasOutdated);
 			return;
 		}
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
+		var port = TvSettingsStore.ParsePort(_controls.LanPortBox?.Text);
 		ShowPairingUnavailable(port);
 	}
 
@@ -529,14 +529,14 @@ public sealed class TvCompanionPanel {
 				_controls.TvIconPath.Data = geometry;
 		}
 		var placeholderText = hasStatusText ? _lastTvStatusText : EmbeddedResourceStore.Lookup(1634, 45346, 79, -953793979);
-		if (_controls.TvNameInput != null)
-			_controls.TvNameInput.Text = placeholderText;
-		if (_controls.TvTokenInput != null)
-			_controls.TvTokenInput.Text = placeholderText;
-		if (_controls.TvScanButton != null)
-			_controls.TvScanButton.IsEnabled = false;
-		if (_controls.TvSaveButton != null)
-			_controls.TvSaveButton.IsEnabled = false;
+		if (_controls.PairingCodeBox != null)
+			_controls.PairingCodeBox.Text = placeholderText;
+		if (_controls.LanUrlBox != null)
+			_controls.LanUrlBox.Text = placeholderText;
+		if (_controls.CopyObsUrlButton != null)
+			_controls.CopyObsUrlButton.IsEnabled = false;
+		if (_controls.CopyLanUrlButton != null)
+			_controls.CopyLanUrlButton.IsEnabled = false;
 		if (_controls.TvConnectButton != null)
 			_controls.TvConnectButton.IsEnabled = false;
 		// Dims the token area while the pairing inputs hold placeholder text.
@@ -596,14 +596,14 @@ public sealed class TvCompanionPanel {
 			if (geometry != null)
 				_controls.TvIconPath.Data = geometry;
 		}
-		if (_controls.TvNameInput != null)
-			_controls.TvNameInput.Text = pairingCode;
-		if (_controls.TvTokenInput != null)
-			_controls.TvTokenInput.Text = endpointBaseUrl;
-		if (_controls.TvScanButton != null)
-			_controls.TvScanButton.IsEnabled = true;
-		if (_controls.TvSaveButton != null)
-			_controls.TvSaveButton.IsEnabled = true;
+		if (_controls.PairingCodeBox != null)
+			_controls.PairingCodeBox.Text = pairingCode;
+		if (_controls.LanUrlBox != null)
+			_controls.LanUrlBox.Text = endpointBaseUrl;
+		if (_controls.CopyObsUrlButton != null)
+			_controls.CopyObsUrlButton.IsEnabled = true;
+		if (_controls.CopyLanUrlButton != null)
+			_controls.CopyLanUrlButton.IsEnabled = true;
 		if (_controls.TvConnectButton != null)
 			_controls.TvConnectButton.IsEnabled = true;
 		if (_controls.TvTokenBorder != null)
@@ -751,7 +751,7 @@ public sealed class TvCompanionPanel {
 		// Starts the server first, so the installer gets the live port. The typed port is used
 		// only if the start failed.
 		StartServerIfNeeded();
-		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
+		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.LanPortBox?.Text);
 		// With no address given, the last remembered TV IP is used.
 		var targetIp = !string.IsNullOrWhiteSpace(address) ? address.Trim() : _settings.LastTvIp;
 		var installedIp = _callbacks.ShowTvInstallerWindow(owner, targetIp, port, platform, _performTvOtaUpdate);
@@ -773,8 +773,8 @@ public sealed class TvCompanionPanel {
 		var server = _server;
 		if (server == null || !server.IsRunning)
 			return;
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
-		var pin = (_controls.TvPortInput?.Text ?? string.Empty).Trim();
+		var port = TvSettingsStore.ParsePort(_controls.LanPortBox?.Text);
+		var pin = (_controls.LanPinBox?.Text ?? string.Empty).Trim();
 		// Nothing restarts when both port and trimmed pin match the running server. Ordinal
 		// comparison makes a change in pin casing count as a change.
 		if (port == server.Port && string.Equals(pin, server.ConfiguredPin, StringComparison.Ordinal))
@@ -814,9 +814,9 @@ public sealed class TvCompanionPanel {
 			return;
 		}
 		_settings.SetLanServerEnabled(true);
-		var port = TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
+		var port = TvSettingsStore.ParsePort(_controls.LanPortBox?.Text);
 		_callbacks.RefreshTvSession();
-		StartServer(port, _controls.TvPortInput?.Text);
+		StartServer(port, _controls.LanPinBox?.Text);
 	}
 
 	private async Task CheckFirewallAsync(int port) {
@@ -830,34 +830,34 @@ public sealed class TvCompanionPanel {
 	}
 
 	private void ShowFirewallResult(int port, FirewallPortCheckResult checkResult) {
-		if (_controls.TvRefreshButton == null)
+		if (_controls.FixWindowsFirewallButton == null)
 			return;
 
 		// The allow-rule button is shown only while the probe reports that a rule is needed.
 		if (checkResult.NeedsAllowRule) {
 			if (_controls.TvRefreshLabel != null)
 				_controls.TvRefreshLabel.Text = $"{EmbeddedResourceStore.Lookup(1658, 46088, 22, -1802024151)}{port}{EmbeddedResourceStore.Lookup(81, 2224, 1, -1878029297)}";
-			_controls.TvRefreshButton.Visibility = Visibility.Visible;
+			_controls.FixWindowsFirewallButton.Visibility = Visibility.Visible;
 		} else {
-			_controls.TvRefreshButton.Visibility = Visibility.Collapsed;
+			_controls.FixWindowsFirewallButton.Visibility = Visibility.Collapsed;
 		}
 	}
 
 	public async Task VerifyConnectionAsync() {
-		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.TvAddressInput?.Text);
+		var port = _server?.Port ?? TvSettingsStore.ParsePort(_controls.LanPortBox?.Text);
 		_callbacks.SetTvModuleStatus($"{EmbeddedResourceStore.Lookup(1659, 46110, 49, -364639019)}{port}{EmbeddedResourceStore.Lookup(191, 6314, 3, -1985006851)}", TvModuleStatusTone.Info);
 		var (succeeded, message) = await FirewallPortProbe.AddInboundRuleAsync(port, default);
 		_callbacks.SetTvModuleStatus(message, succeeded ? TvModuleStatusTone.Success : TvModuleStatusTone.Warning);
 		if (!succeeded)
 			return;
 		// The button is hidden right away, and a new probe then confirms the rule took effect.
-		if (_controls.TvRefreshButton != null)
-			_controls.TvRefreshButton.Visibility = Visibility.Collapsed;
+		if (_controls.FixWindowsFirewallButton != null)
+			_controls.FixWindowsFirewallButton.Visibility = Visibility.Collapsed;
 		_ = CheckFirewallAsync(port);
 	}
 
 	/// <summary>
-	/// Copies the URL shown in the token field to the clipboard. It does nothing when the field is
+	/// Copies the URL shown in the URL box to the clipboard. It does nothing when the field is
 	/// blank. A false result from Clipboard2.SetText is reported as a warning.
 	/// </summary>
 	public void ValidateManualIp() {
@@ -866,9 +866,9 @@ public sealed class TvCompanionPanel {
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1649, 45715, 78, -1840972953), TvModuleStatusTone.Warning);
 			return;
 		}
-		if (string.IsNullOrWhiteSpace(_controls.TvTokenInput?.Text))
+		if (string.IsNullOrWhiteSpace(_controls.LanUrlBox?.Text))
 			return;
-		if (Clipboard2.SetText(_controls.TvTokenInput.Text))
+		if (Clipboard2.SetText(_controls.LanUrlBox.Text))
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1650, 45793, 81, -226668281), TvModuleStatusTone.Info);
 		else
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1651, 45874, 85, -1926894655), TvModuleStatusTone.Warning);
@@ -883,9 +883,9 @@ public sealed class TvCompanionPanel {
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1649, 45715, 78, -1840972953), TvModuleStatusTone.Warning);
 			return;
 		}
-		if (string.IsNullOrWhiteSpace(_controls.TvNameInput?.Text))
+		if (string.IsNullOrWhiteSpace(_controls.PairingCodeBox?.Text))
 			return;
-		if (Clipboard2.SetText(_controls.TvNameInput.Text))
+		if (Clipboard2.SetText(_controls.PairingCodeBox.Text))
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1652, 45959, 91, -293644569), TvModuleStatusTone.Info);
 		else
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1651, 45874, 85, -1926894655), TvModuleStatusTone.Warning);
@@ -914,15 +914,15 @@ public sealed class TvCompanionPanel {
 			_callbacks.SetTvModuleStatus(EmbeddedResourceStore.Lookup(1661, 46214, 193, -2136032571), TvModuleStatusTone.Warning);
 			return;
 		}
-		// Backend index 4 switches which selectors supply the sample flag and index. A missing
+		// Play mode index 4 switches which selectors supply the sample flag and index. A missing
 		// selector falls back to index 1.
-		var useAlternateSelectors = (_controls.BackendSelector?.SelectedIndex ?? 0) == 4;
+		var useAlternateSelectors = (_controls.PlayModeCombo?.SelectedIndex ?? 0) == 4;
 		var sampleFlag = useAlternateSelectors
-			? _controls.SampleRateSelector?.SelectedIndex == 1
-			: _controls.OverlayPositionSelector?.SelectedIndex == 1;
+			? _controls.TvSubModeCombo?.SelectedIndex == 1
+			: _controls.OverlayDisplayModeCombo?.SelectedIndex == 1;
 		var sampleIndex = useAlternateSelectors
-			? (_controls.BufferSelector?.SelectedIndex ?? 1)
-			: (_controls.OverlayFontSelector?.SelectedIndex ?? 1);
+			? (_controls.TvScrollModeCombo?.SelectedIndex ?? 1)
+			: (_controls.SubtitleScrollModeCombo?.SelectedIndex ?? 1);
 		var messages = _settings.TakeSubtitleBatch(sampleFlag, sampleIndex);
 		// Messages go out in order with 35 ms between them and no pause after the last.
 		for (int index = 0; index < messages.Count; index++) {

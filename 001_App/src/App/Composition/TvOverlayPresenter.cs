@@ -50,24 +50,24 @@ public sealed class TvOverlayPresenter
     public SubtitleOverlayStyleDto BuildOverlayStyle()
     {
         // Only index 1 maps to 1. A null selector, no selection (-1) or any other index gives 0.
-        var splitScreenIndex = _controls.OverlayPositionSelector?.SelectedIndex == 1 ? 1 : 0;
-        var splitGameIndex = _controls.OverlayStyleSelector?.SelectedIndex == 1 ? 1 : 0;
+        var splitScreenIndex = _controls.OverlayDisplayModeCombo?.SelectedIndex == 1 ? 1 : 0;
+        var splitGameIndex = _controls.SourceCoverStyleCombo?.SelectedIndex == 1 ? 1 : 0;
 
         // A null selector or no selection (-1) gives 0, so the DTO never receives a negative
         // index.
-        var resWidth = _controls.TvResolutionSelector?.SelectedIndex >= 0 ? _controls.TvResolutionSelector.SelectedIndex : 0;
-        var underlineMode = _controls.VoiceSelector?.SelectedIndex == 1 ? 1 : 0;
+        var resWidth = _controls.OverlayVisualStyleCombo?.SelectedIndex >= 0 ? _controls.OverlayVisualStyleCombo.SelectedIndex : 0;
+        var underlineMode = _controls.SpeakerLayoutCombo?.SelectedIndex == 1 ? 1 : 0;
 
-        // A null ModelSelector counts as index 1, which falls through to the default family.
-        var displayFontFamily = (_controls.ModelSelector?.SelectedIndex ?? 1) switch
+        // A null SpeakerColorCombo counts as index 1, which falls through to the default family.
+        var displayFontFamily = (_controls.SpeakerColorCombo?.SelectedIndex ?? 1) switch
         {
             0 => EmbeddedResourceStore.Lookup(1667, 46596, 3, -675005565),
             2 => EmbeddedResourceStore.Lookup(1146, 33749, 4, -1916933965),
             _ => EmbeddedResourceStore.Lookup(818, 25963, 4, -1412331741)
         };
-        var displayFontSize = _controls.VolumeSlider?.Value ?? 26;
-        var displayFontScale = (_controls.SpeedSlider?.Value ?? 65) / 100d;
-        var displayBold = _controls.ShowOverlayCheck?.IsChecked == true;
+        var displayFontSize = _controls.OverlayFontSizeSlider?.Value ?? 26;
+        var displayFontScale = (_controls.OverlaySettingsSlider?.Value ?? 65) / 100d;
+        var displayBold = _controls.ShowEnglishCheck?.IsChecked == true;
         var (roiX, roiY, roiUseDefault, roiBottomOffsetPx) = _callbacks.GetOverlayPlacement();
         // Default placement centres the overlay horizontally and derives its extent from the
         // bottom offset against a 1080-pixel frame.
@@ -79,12 +79,12 @@ public sealed class TvOverlayPresenter
             : roiY;
         // Selector index 0..2 maps to strength 1..3. A null selector gives 2, and no selection
         // (-1) is clamped up to 1.
-        var outlineStrength = Math.Clamp((_controls.OverlayFontSelector?.SelectedIndex ?? 1) + 1, 1, 3);
+        var outlineStrength = Math.Clamp((_controls.SubtitleScrollModeCombo?.SelectedIndex ?? 1) + 1, 1, 3);
         // Slider values are rounded to whole steps before normalizing, so 10.4 and 9.6 both become
         // 10.
-        var liveCaptionFontSize = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.OverlayOpacitySlider?.Value ?? 10d));
-        var liveCaptionPaddingBottom = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.OverlayScaleSlider?.Value ?? 20d));
-        var liveCaptionSpeechWidth = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.PitchSlider?.Value ?? 60d));
+        var liveCaptionFontSize = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.HistoryScaleStepSlider?.Value ?? 10d));
+        var liveCaptionPaddingBottom = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.HistoryFadeStepSlider?.Value ?? 20d));
+        var liveCaptionSpeechWidth = SubtitleLayout.ClampFontSize((int)Math.Round(_controls.OverlayMaxWidthSlider?.Value ?? 60d));
         var roi = _callbacks.GetSubtitleRoi();
 
         return SubtitleOverlayStyleDto.Create(
@@ -110,9 +110,9 @@ public sealed class TvOverlayPresenter
     }
 
     /// <summary>
-    /// TV mode means backend index 4 exactly. A null selector counts as 0 and so is not TV mode.
+    /// TV mode means play mode index 4 exactly. A null selector counts as 0 and so is not TV mode.
     /// </summary>
-    public bool IsTvModeSelected => (_controls.BackendSelector?.SelectedIndex ?? 0) == 4;
+    public bool IsTvModeSelected => (_controls.PlayModeCombo?.SelectedIndex ?? 0) == 4;
 
     /// <summary>
     /// Both branches send the same two pushes. TV mode sends the style before the state; other
@@ -174,18 +174,18 @@ public sealed class TvOverlayPresenter
         // in the preview and on the TV.
         var displaySettings = TvSettingsStore.BuildDisplaySettings(
             profile,
-            _controls.SampleRateSelector?.SelectedIndex ?? 0,
-            _controls.ThemeSelector?.SelectedIndex ?? 0,
-            _controls.AdvancedSlider?.Value ?? 65d,
-            _controls.QualitySelector?.SelectedIndex ?? 1,
-            _controls.DeviceSelector?.SelectedIndex ?? 0,
-            _controls.ChunkSizeSelector?.SelectedIndex ?? 1,
-            _controls.FooterSelector?.SelectedIndex ?? 1,
-            _controls.BufferSelector?.SelectedIndex ?? 1,
-            _controls.FooterSlider?.Value ?? 10d,
-            _controls.FooterValueSlider?.Value ?? 20d,
-            _controls.NoiseFilterCheck?.IsChecked == true,
-            (int)(_controls.FooterHintSlider?.Value ?? 100d),
+            _controls.TvSubModeCombo?.SelectedIndex ?? 0,
+            _controls.TvVisualStyleCombo?.SelectedIndex ?? 0,
+            _controls.TvBgOpacitySlider?.Value ?? 65d,
+            _controls.TvSpeakerLayoutCombo?.SelectedIndex ?? 1,
+            _controls.TvSubWidthCombo?.SelectedIndex ?? 0,
+            _controls.TvSpeakerColorCombo?.SelectedIndex ?? 1,
+            _controls.TvKeepLastCombo?.SelectedIndex ?? 1,
+            _controls.TvScrollModeCombo?.SelectedIndex ?? 1,
+            _controls.TvHistoryScaleStepSlider?.Value ?? 10d,
+            _controls.TvHistoryFadeStepSlider?.Value ?? 20d,
+            _controls.TvShowSourceCheck?.IsChecked == true,
+            (int)(_controls.TvVoiceVolumeSlider?.Value ?? 100d),
             streamActive);
 
         var state = new SseStateDto(
@@ -193,9 +193,9 @@ public sealed class TvOverlayPresenter
             rawOcrEnabled,
             profile.DisplayName,
             profile.GameId,
-            _controls.AutoStartCheck?.IsChecked != false,
+            _controls.AutoBorderlessCheck?.IsChecked != false,
             Array.Empty<string>(),
-            _controls.HostInput?.Text?.Trim() ?? string.Empty,
+            _controls.Ps5IpBox?.Text?.Trim() ?? string.Empty,
             windowingOverlayEnabled,
             displaySettings,
             isTvMode);
@@ -240,12 +240,12 @@ public sealed class TvOverlayPresenter
         }
 
         // The checkbox is only touched when a value is given and the control exists.
-        if (autoAlign.HasValue && _controls.NoiseFilterCheck != null)
+        if (autoAlign.HasValue && _controls.TvShowSourceCheck != null)
         {
             _callbacks.SetLoadingUiSettings(true);
             try
             {
-                _controls.NoiseFilterCheck.IsChecked = autoAlign.Value;
+                _controls.TvShowSourceCheck.IsChecked = autoAlign.Value;
             }
             finally
             {
@@ -371,14 +371,14 @@ public sealed class TvOverlayPresenter
 
     public void UpdateSliderLabels()
     {
-        if (_controls.AdvancedLabel != null && _controls.AdvancedSlider != null)
+        if (_controls.TvBgOpacityValueText != null && _controls.TvBgOpacitySlider != null)
         {
-            _controls.AdvancedLabel.Text = $"{(int)_controls.AdvancedSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+            _controls.TvBgOpacityValueText.Text = $"{(int)_controls.TvBgOpacitySlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
         }
 
-        if (_controls.FooterHintLabel != null && _controls.FooterHintSlider != null)
+        if (_controls.TvVoiceVolumeValueText != null && _controls.TvVoiceVolumeSlider != null)
         {
-            _controls.FooterHintLabel.Text = $"{(int)_controls.FooterHintSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+            _controls.TvVoiceVolumeValueText.Text = $"{(int)_controls.TvVoiceVolumeSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
         }
 
         // Preview, TV session and state are only updated while IsLoadingUiSettings() is false and
@@ -494,12 +494,12 @@ public sealed class TvOverlayPresenter
         }
 
         // The preset is clamped to 0..5 so the chrome switch always hits a case.
-        var stylePreset = Math.Clamp(_controls.ThemeSelector?.SelectedIndex ?? 0, 0, 5);
-        var isCompact = _controls.SampleRateSelector?.SelectedIndex == 1;
+        var stylePreset = Math.Clamp(_controls.TvVisualStyleCombo?.SelectedIndex ?? 0, 0, 5);
+        var isCompact = _controls.TvSubModeCombo?.SelectedIndex == 1;
         // A null selector counts as index 1, which hides the caption.
-        var hideCaption = (_controls.QualitySelector?.SelectedIndex ?? 1) == 1;
-        var colorMode = _controls.ChunkSizeSelector?.SelectedIndex ?? 1;
-        var historyLines = _controls.BufferSelector?.SelectedIndex ?? 1;
+        var hideCaption = (_controls.TvSpeakerLayoutCombo?.SelectedIndex ?? 1) == 1;
+        var colorMode = _controls.TvSpeakerColorCombo?.SelectedIndex ?? 1;
+        var historyLines = _controls.TvScrollModeCombo?.SelectedIndex ?? 1;
         var fontScale = (_controls.ThemeIntensitySlider?.Value ?? 74d) / 100d;
 
         // A width of 160 or less, such as 0 before layout, falls back to 940.
@@ -510,7 +510,7 @@ public sealed class TvOverlayPresenter
         // Example: font scale 0.74 and card scale 0.5 give 46 × 0.74 × 0.5 = 17.02 px. The result
         // is always within 11..34.
         var fontPx = Math.Clamp(46d * fontScale * cardScale, 11d, 34d);
-        var widthFraction = (_controls.DeviceSelector?.SelectedIndex ?? 0) switch
+        var widthFraction = (_controls.TvSubWidthCombo?.SelectedIndex ?? 0) switch
         {
             1 => 0.6,
             2 => 0.75,
@@ -520,20 +520,20 @@ public sealed class TvOverlayPresenter
         // Example: width 940 at 0.84 gives min(916, 789.6) = 789.6. Width 200 at 0.6 gives 120,
         // which is raised to the 180 floor.
         _controls.OverlayPreviewBorder.MaxWidth = Math.Max(180d, Math.Min(cardWidth - 24d, cardWidth * widthFraction));
-        var backgroundOpacity = (_controls.AdvancedSlider?.Value ?? 65d) / 100d;
-        var showBadge = _controls.NoiseFilterCheck?.IsChecked == true;
+        var backgroundOpacity = (_controls.TvBgOpacitySlider?.Value ?? 65d) / 100d;
+        var showBadge = _controls.TvShowSourceCheck?.IsChecked == true;
 
         UpdatePanelAvailability(stylePreset, isCompact, historyLines);
-        var sizeStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.FooterSlider?.Value ?? 10d));
-        var fadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.FooterValueSlider?.Value ?? 20d));
-        if (_controls.FooterLabel != null)
+        var sizeStep = SubtitleScaling.ClampFontStepPercent((int)Math.Round(_controls.TvHistoryScaleStepSlider?.Value ?? 10d));
+        var fadeStep = SubtitleScaling.ClampLineStepPercent((int)Math.Round(_controls.TvHistoryFadeStepSlider?.Value ?? 20d));
+        if (_controls.TvHistoryScaleStepValueText != null)
         {
-            _controls.FooterLabel.Text = FormatStepLabel(sizeStep);
+            _controls.TvHistoryScaleStepValueText.Text = FormatStepLabel(sizeStep);
         }
 
-        if (_controls.FooterValueLabel != null)
+        if (_controls.TvHistoryFadeStepValueText != null)
         {
-            _controls.FooterValueLabel.Text = FormatStepLabel(fadeStep);
+            _controls.TvHistoryFadeStepValueText.Text = FormatStepLabel(fadeStep);
         }
 
         // Strokes scale relative to a 26 px font. Example: 17.02/26 = 0.65; 11 px gives 0.42,
@@ -566,9 +566,9 @@ public sealed class TvOverlayPresenter
             _controls.FooterPanel.Opacity = 1d;
         }
 
-        if (_controls.AdvancedLabel != null && _controls.AdvancedSlider != null)
+        if (_controls.TvBgOpacityValueText != null && _controls.TvBgOpacitySlider != null)
         {
-            _controls.AdvancedLabel.Text = $"{(int)_controls.AdvancedSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+            _controls.TvBgOpacityValueText.Text = $"{(int)_controls.TvBgOpacitySlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
         }
     }
 
