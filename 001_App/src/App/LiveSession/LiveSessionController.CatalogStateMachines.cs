@@ -437,7 +437,7 @@ public sealed partial class LiveSessionController
 							// The language combo is put back to the requested index through the
 							// recorder queue only when its index differs from it. A null combo
 							// skips this step.
-							if (owner.controls.PrimaryLanguageCombo != null && owner.controls.PrimaryLanguageCombo.SelectedIndex != selectionState.Index)
+							if (owner.controls.PlayModeCombo != null && owner.controls.PlayModeCombo.SelectedIndex != selectionState.Index)
 							{
 								owner.recorder.RunSuppressed(selectionState.ApplySelectedIndex);
 							}

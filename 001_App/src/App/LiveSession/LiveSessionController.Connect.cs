@@ -107,9 +107,9 @@ public sealed partial class LiveSessionController
             return (HasActiveCapture(), null);
         }
 
-        if ((object?)controls.TitleButton != null)
+        if ((object?)controls.StartStopButton != null)
         {
-            controls.TitleButton!.IsEnabled = false;
+            controls.StartStopButton!.IsEnabled = false;
         }
         frameSink.SetPipelineBusy(true);
 
@@ -117,7 +117,7 @@ public sealed partial class LiveSessionController
         {
             try
             {
-                int selectedMode = controls.PrimaryLanguageCombo?.SelectedIndex ?? 0;
+                int selectedMode = controls.PlayModeCombo?.SelectedIndex ?? 0;
                 if (HasActiveCapture())
                 {
                     // A negative keepAwakeSetting falls back to the selected mode.
@@ -139,7 +139,7 @@ public sealed partial class LiveSessionController
                     return (false, EmbeddedResourceStore.Lookup(2376, 71328, 88, -1721882883));
                 }
 
-                bool? isChecked = controls.ShadowCheck?.IsChecked;
+                bool? isChecked = controls.HideDesktopOverlayCheck?.IsChecked;
                 if (SubtitleHelpers.ShouldSkipLine(selectedMode, (isChecked != null && !isChecked!.Value), services.IsOverlaySuppressed()))
                 {
                     services.ShowDesktopOverlay();
@@ -200,9 +200,9 @@ public sealed partial class LiveSessionController
         finally
         {
             // Runs on every path, including failures, so the control never stays disabled.
-            if ((object?)controls.TitleButton != null)
+            if ((object?)controls.StartStopButton != null)
             {
-                controls.TitleButton!.IsEnabled = true;
+                controls.StartStopButton!.IsEnabled = true;
             }
             frameSink.SetPipelineBusy(false);
             operationGate.Release();

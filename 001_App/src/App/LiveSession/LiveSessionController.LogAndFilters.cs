@@ -23,11 +23,11 @@ public sealed partial class LiveSessionController
         {
             controls.LogBorder.Visibility = Visibility.Collapsed;
         }
-        ComboBox voiceCombo = controls.VoiceCombo;
+        ComboBox voiceCombo = controls.OcrLayoutModeCombo;
         if (voiceCombo != null && voiceCombo.SelectedIndex == 3)
         {
             // Selection 3 is moved back to 0 when the session stops.
-            controls.VoiceCombo.SelectedIndex = 0;
+            controls.OcrLayoutModeCombo.SelectedIndex = 0;
         }
         var activePipeline = pipeline;
         if (activePipeline != null)
@@ -89,13 +89,13 @@ public sealed partial class LiveSessionController
 
     public void RefreshFilterUi()
     {
-        if (controls.SpeedLabel != null && controls.SpeedSlider != null)
+        if (controls.OcrDedupValueText != null && controls.OcrDedupSlider != null)
         {
-            controls.SpeedLabel.Text = $"{(int)controls.SpeedSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+            controls.OcrDedupValueText.Text = $"{(int)controls.OcrDedupSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
         }
-        if (controls.VolumeLabel != null && controls.VolumeSlider != null)
+        if (controls.OcrMinContrastValueText != null && controls.OcrMinContrastSlider != null)
         {
-            controls.VolumeLabel.Text = $"{(int)controls.VolumeSlider.Value}";
+            controls.OcrMinContrastValueText.Text = $"{(int)controls.OcrMinContrastSlider.Value}";
         }
         // Filters reach the pipeline even while settings are loading; only saving is skipped then,
         // and it also needs a loaded window.
@@ -166,7 +166,7 @@ public sealed partial class LiveSessionController
 
     public void UpdateStatusIndicator()
     {
-        bool apiEnabled = controls.ApiEnabledCheck?.IsChecked == true;
+        bool apiEnabled = controls.OcrBruteForceCheck?.IsChecked == true;
         if (controls.ApiBorder != null)
         {
             controls.ApiBorder.Visibility = apiEnabled ? Visibility.Visible : Visibility.Collapsed;
@@ -189,20 +189,20 @@ public sealed partial class LiveSessionController
 
     public SmartOcrFilterOptions BuildFilterOptions()
     {
-        int voiceIndex = controls.VoiceCombo?.SelectedIndex ?? 0;
-        bool apiEnabled = controls.ApiEnabledCheck?.IsChecked == true;
+        int voiceIndex = controls.OcrLayoutModeCombo?.SelectedIndex ?? 0;
+        bool apiEnabled = controls.OcrBruteForceCheck?.IsChecked == true;
         int pacing = ReadPacingSelection();
         // With no slider, volume falls back to 45 and speed to 80; the cast truncates, so 45.9
         // becomes 45.
-        int volume = (int)(controls.VolumeSlider?.Value ?? 45d);
-        double speed = controls.SpeedSlider?.Value ?? 80d;
+        int volume = (int)(controls.OcrMinContrastSlider?.Value ?? 45d);
+        double speed = controls.OcrDedupSlider?.Value ?? 80d;
         // With "!= false", a missing checkbox or an indeterminate one counts as on, unlike
-        // ApiEnabledCheck above, where only an explicit check counts.
-        bool notify = controls.NotifyCheck?.IsChecked != false;
-        bool log = controls.LogCheck?.IsChecked != false;
-        bool dictionary = controls.DictionaryCheck?.IsChecked != false;
-        bool debug = controls.DebugCheck?.IsChecked != false;
-        bool experimental = controls.ExperimentalCheck?.IsChecked != false;
+        // OcrBruteForceCheck above, where only an explicit check counts.
+        bool notify = controls.OcrSmartCooldownCheck?.IsChecked != false;
+        bool log = controls.OcrIgnoreSfxCheck?.IsChecked != false;
+        bool dictionary = controls.OcrIgnoreOutliersCheck?.IsChecked != false;
+        bool debug = controls.OcrIgnoreSkewCheck?.IsChecked != false;
+        bool experimental = controls.OcrIgnoreMenuCheck?.IsChecked != false;
         return SubtitleHelpers.BuildOcrFilterOptions(voiceIndex, apiEnabled, pacing, volume, speed, notify, log, dictionary, debug, experimental);
     }
 

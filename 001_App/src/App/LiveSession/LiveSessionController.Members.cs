@@ -313,12 +313,12 @@ public sealed partial class LiveSessionController
     /// <summary>The show/minimize button of the chosen window is usable while that window exists (or no window is chosen).</summary>
     private void RefreshWindowPreview()
     {
-        if (controls.SwapLanguagesButton == null)
+        if (controls.ToggleBorderlessButton == null)
         {
             return;
         }
-        var selected = controls.SecondaryLanguageCombo?.SelectedItem as CapturableWindowInfo;
-        controls.SwapLanguagesButton.IsEnabled = selected == null || selected.Handle == IntPtr.Zero || WindowCaptureSource.TryGetWindowBounds(selected.Handle, out _);
+        var selected = controls.WindowListCombo?.SelectedItem as CapturableWindowInfo;
+        controls.ToggleBorderlessButton.IsEnabled = selected == null || selected.Handle == IntPtr.Zero || WindowCaptureSource.TryGetWindowBounds(selected.Handle, out _);
     }
 
     /// <summary>A loaded dictionary becomes the session's dictionary: path, labels and the running pipeline's game.</summary>
@@ -458,9 +458,9 @@ public sealed partial class LiveSessionController
 
         public void ApplySelectedIndex()
         {
-            if (Owner.controls.PrimaryLanguageCombo != null)
+            if (Owner.controls.PlayModeCombo != null)
             {
-                Owner.controls.PrimaryLanguageCombo.SelectedIndex = Index;
+                Owner.controls.PlayModeCombo.SelectedIndex = Index;
             }
         }
     }

@@ -58,7 +58,7 @@ public sealed partial class LiveSessionController
 					GeminiLiveAudioOptions geminiLiveAudioOptions = new GeminiLiveAudioOptions
 					{
 						Model = text2,
-						EnableAudioPlayback = (e.controls.FallbackCheck?.IsChecked ?? false)
+						EnableAudioPlayback = (e.controls.LiveAudioSpeakCheck?.IsChecked ?? false)
 					};
 					audioOptions = geminiLiveAudioOptions;
 					e.services.PrepareSession();
@@ -88,11 +88,11 @@ public sealed partial class LiveSessionController
 				startAwaiter.GetResult();
 				e.SetPlaceholderVisual(true);
 				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-				if (e.controls.TitleLabel != null)
+				if (e.controls.StatusText != null)
 				{
 					// The mode text depends on whether audio playback was enabled in the options
 					// built above.
-					e.controls.TitleLabel.Text = audioOptions.EnableAudioPlayback ? EmbeddedResourceStore.Lookup(2366, 70828, 29, -1277180133) : EmbeddedResourceStore.Lookup(2365, 70803, 25, -1866737271);
+					e.controls.StatusText.Text = audioOptions.EnableAudioPlayback ? EmbeddedResourceStore.Lookup(2366, 70828, 29, -1277180133) : EmbeddedResourceStore.Lookup(2365, 70803, 25, -1866737271);
 				}
 				e.services.RefreshUi();
 				e.bus.Publish(new SessionStatusEvent(true, Index, apiKey));
@@ -241,7 +241,7 @@ public sealed partial class LiveSessionController
 					e.services.PrepareSession();
 					// A window target is used only in Mode 0 with a non-zero handle; otherwise the
 					// source label is the target.
-					CapturableWindowInfo window = (Mode == 0) ? e.controls.SecondaryLanguageCombo?.SelectedItem as CapturableWindowInfo : null;
+					CapturableWindowInfo window = (Mode == 0) ? e.controls.WindowListCombo?.SelectedItem as CapturableWindowInfo : null;
 					if (window != null && window.Handle != IntPtr.Zero)
 					{
 						e.services.GameIdentifierProvider()?.ApplyKnownGame(window.ProcessName, window.Title);
@@ -260,7 +260,7 @@ public sealed partial class LiveSessionController
 					{
 						GameId = gameId,
 						SubtitleRoi = SubtitleHelpers.IsTargetModeWide(Mode) ? e.services.GetTvLayoutForGame(gameId).GetEffectiveRoi() : e.recorder.SubtitleRoi,
-						EnableRollingSubtitleMode = (e.controls.OutlineCheck?.IsChecked ?? false),
+						EnableRollingSubtitleMode = (e.controls.RollingSubCheck?.IsChecked ?? false),
 						Filters = e.BuildFilterOptions(),
 						Glossary = glossary,
 						KnownSpeakers = (IReadOnlyCollection<string>)e.services.PronounResolver.GetCharacterNames(gameId)
@@ -301,9 +301,9 @@ public sealed partial class LiveSessionController
 				e.recorder.RefreshIfRunning();
 				e.SetPlaceholderVisual(true);
 				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-				if (e.controls.TitleLabel != null)
+				if (e.controls.StatusText != null)
 				{
-					e.controls.TitleLabel.Text = EmbeddedResourceStore.Lookup(2369, 70961, 26, -1361159549);
+					e.controls.StatusText.Text = EmbeddedResourceStore.Lookup(2369, 70961, 26, -1361159549);
 				}
 				e.services.RefreshUi();
 				e.SetStatus($"{EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)}{e.captureState.SourceName}{EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)}{SubtitleHelpers.GetDisplayLabel(e.services.OcrEngine.Name)}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", LiveSessionStatusTone.Success);
@@ -702,9 +702,9 @@ public sealed partial class LiveSessionController
 				}
 				e.recorder.ActiveSubtitleOverlay?.ClearSubtitle();
 				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(267, 8647, 15, -1681169539));
-				if (e.controls.TitleLabel != null)
+				if (e.controls.StatusText != null)
 				{
-					e.controls.TitleLabel.Text = EmbeddedResourceStore.Lookup(2346, 69894, 11, -911673193);
+					e.controls.StatusText.Text = EmbeddedResourceStore.Lookup(2346, 69894, 11, -911673193);
 				}
 				e.SetPlaceholderVisual(false);
 				e.ClearOverlayHold(true);
@@ -713,10 +713,10 @@ public sealed partial class LiveSessionController
 				// A null statusText falls back to a stored default message.
 				e.SetStatus(statusText ?? EmbeddedResourceStore.Lookup(2373, 71183, 27, -251756627), LiveSessionStatusTone.Neutral);
 				// A missing source combo publishes index 0.
-				e.bus.Publish(new SessionStatusEvent(false, e.controls.PrimaryLanguageCombo?.SelectedIndex ?? 0, e.ResolveGameId()));
+				e.bus.Publish(new SessionStatusEvent(false, e.controls.PlayModeCombo?.SelectedIndex ?? 0, e.ResolveGameId()));
 				EventBus bus = e.bus;
 				bool isLive = !PronounLabelResolver.IsGenericGame(e.ResolveGameId());
-				int num = e.controls.PrimaryLanguageCombo?.SelectedIndex ?? 0;
+				int num = e.controls.PlayModeCombo?.SelectedIndex ?? 0;
 				// The same 1, 3 or 4 rule as on start, now keyed on the combo's current index.
 				bool hide = num == 1 || num == 3 || num == 4;
 				bus.Publish(new SessionModeChanged(false, isLive, hide));

@@ -42,7 +42,7 @@ namespace App.LiveSession
             }
             else
             {
-                PS5Translator.Windows.Services.CapturableWindowInfo capturableWindowInfo = ((this.controls.SecondaryLanguageCombo != null) ? (((Selector)this.controls.SecondaryLanguageCombo).SelectedItem as PS5Translator.Windows.Services.CapturableWindowInfo) : null);
+                PS5Translator.Windows.Services.CapturableWindowInfo capturableWindowInfo = ((this.controls.WindowListCombo != null) ? (((Selector)this.controls.WindowListCombo).SelectedItem as PS5Translator.Windows.Services.CapturableWindowInfo) : null);
                 PS5Translator.Windows.Services.CapturableWindowInfo capturableWindowInfo2 = capturableWindowInfo;
                 // With no window selected, this falls back to a zero handle, default bounds,
                 // monitor 0 and an empty process name.
@@ -165,16 +165,16 @@ namespace App.LiveSession
             {
                 indicator.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
             }
-            if (this.controls.TitleLabel != null)
+            if (this.controls.StatusText != null)
             {
-                this.controls.TitleLabel.Text = EmbeddedResourceStore.Lookup(2349, 69954, 21, -1567192871);
+                this.controls.StatusText.Text = EmbeddedResourceStore.Lookup(2349, 69954, 21, -1567192871);
             }
             bool showPronouns = !PronounLabelResolver.IsGenericGame(this.ResolveGameId());
-            int selectedMode = ((this.controls.PrimaryLanguageCombo != null) ? ((Selector)this.controls.PrimaryLanguageCombo).SelectedIndex : 0);
+            int selectedMode = ((this.controls.PlayModeCombo != null) ? ((Selector)this.controls.PlayModeCombo).SelectedIndex : 0);
             // Modes 1, 3 and 4 are the non-window sources built in LoadSourceAsync.
             this.bus.Publish(new SessionModeChanged(false, showPronouns, selectedMode is 1 or 3 or 4));
             this.ScheduleRefreshIfNeeded();
-            this.bus.Publish(new SessionStatusEvent(false, (this.controls.PrimaryLanguageCombo != null) ? ((Selector)this.controls.PrimaryLanguageCombo).SelectedIndex : 0, this.ResolveGameId()));
+            this.bus.Publish(new SessionStatusEvent(false, (this.controls.PlayModeCombo != null) ? ((Selector)this.controls.PlayModeCombo).SelectedIndex : 0, this.ResolveGameId()));
             this.services.RefreshUi();
             if (!string.IsNullOrWhiteSpace(message))
             {

@@ -61,7 +61,7 @@ public sealed partial class LiveSessionController
 	}
 	public void ApplyAudioOptions()
 	{
-		bool playbackEnabled = controls.FallbackCheck?.IsChecked == true;
+		bool playbackEnabled = controls.LiveAudioSpeakCheck?.IsChecked == true;
 		// The router stops even when there is no live audio session to update.
 		if (!playbackEnabled)
 		{
@@ -86,33 +86,33 @@ public sealed partial class LiveSessionController
 		// The pipeline state is updated before the control check, so it changes even when the
 		// header controls are absent.
 		frameSink.SetPipelineRunning(isRunning);
-		if (controls.TitleButton == null || controls.HeaderLabel == null || controls.TitleIcon == null)
+		if (controls.StartStopButton == null || controls.StartStopText == null || controls.StartStopIcon == null)
 		{
 			return;
 		}
 		if (isRunning)
 		{
-			controls.HeaderLabel.Text = "停止";
+			controls.StartStopText.Text = "停止";
 			// A missing resource leaves the current icon or style unchanged.
 			if (services.FindResource("RunningIconGeometry") is Geometry runningIcon)
 			{
-				controls.TitleIcon.Data = runningIcon;
+				controls.StartStopIcon.Data = runningIcon;
 			}
 			if (services.FindResource("RunningButtonStyle") is Style runningStyle)
 			{
-				controls.TitleButton.Style = runningStyle;
+				controls.StartStopButton.Style = runningStyle;
 			}
 		}
 		else
 		{
-			controls.HeaderLabel.Text = "开始";
+			controls.StartStopText.Text = "开始";
 			if (services.FindResource("IdleIconGeometry") is Geometry idleIcon)
 			{
-				controls.TitleIcon.Data = idleIcon;
+				controls.StartStopIcon.Data = idleIcon;
 			}
 			if (services.FindResource("IdleButtonStyle") is Style idleStyle)
 			{
-				controls.TitleButton.Style = idleStyle;
+				controls.StartStopButton.Style = idleStyle;
 			}
 		}
 	}
@@ -121,7 +121,7 @@ public sealed partial class LiveSessionController
 		// Returns early only on the UI thread with the pin box explicitly unchecked; an
 		// indeterminate (null) pin box, or any call from another thread, still queues the upload
 		// on the thread pool.
-		if (services.UiDispatcher.CheckAccess() && controls.HistoryPinCheck?.IsChecked == false)
+		if (services.UiDispatcher.CheckAccess() && controls.ShareCommunitySourceLinesCheck?.IsChecked == false)
 		{
 			return;
 		}
@@ -169,9 +169,9 @@ public sealed partial class LiveSessionController
 	{
 		SetPlaceholderVisual(false);
 		controls.StatusDot?.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "StatusIdleBrush");
-		if (controls.TitleLabel != null)
+		if (controls.StatusText != null)
 		{
-			controls.TitleLabel.Text = "未开始";
+			controls.StatusText.Text = "未开始";
 		}
 	}
 	private void SyncSourceFromState()
@@ -190,7 +190,7 @@ public sealed partial class LiveSessionController
 	{
 		// Only source 0 with a selected window acts on that window. Every other case activates all
 		// non-minimized, game-related windows.
-		if (sourceIndex == 0 && controls.SecondaryLanguageCombo?.SelectedItem is CapturableWindowInfo selected)
+		if (sourceIndex == 0 && controls.WindowListCombo?.SelectedItem is CapturableWindowInfo selected)
 		{
 			// A zero handle returns without refreshing the preview.
 			if (selected.Handle == IntPtr.Zero)
@@ -199,7 +199,7 @@ public sealed partial class LiveSessionController
 			}
 			// With auto-detect on, a visible window is minimized; a window that is already
 			// minimized is activated instead.
-			if (controls.AutoDetectCheck?.IsChecked == true && !AppStartup.IsWindowMinimized(selected.Handle))
+			if (controls.AutoBorderlessCheck?.IsChecked == true && !AppStartup.IsWindowMinimized(selected.Handle))
 			{
 				AppStartup.MinimizeWindow(selected.Handle);
 			}
@@ -221,11 +221,11 @@ public sealed partial class LiveSessionController
 	public Task<IFrameSource> GetSelectedSourceAsync()
 	{
 		// A null combo falls back to index 0, while a combo with no selection passes -1.
-		return LoadSourceAsync(controls.PrimaryLanguageCombo?.SelectedIndex ?? 0, CancellationToken.None);
+		return LoadSourceAsync(controls.PlayModeCombo?.SelectedIndex ?? 0, CancellationToken.None);
 	}
 	private void ReloadWindowsFor(CapturableWindowInfo window)
 	{
-		if (controls.SecondaryLanguageCombo != null)
+		if (controls.WindowListCombo != null)
 		{
 			// The flag stays raised while the list and selection are replaced, and the finally
 			// block clears it even if listing windows throws.
@@ -237,10 +237,10 @@ public sealed partial class LiveSessionController
 				List<CapturableWindowInfo> items = new List<CapturableWindowInfo>(monitors.Count + windows.Count);
 				items.AddRange(monitors);
 				items.AddRange(windows);
-				controls.SecondaryLanguageCombo.ItemsSource = items;
+				controls.WindowListCombo.ItemsSource = items;
 				// Monitors come before windows. If no listed entry has the same handle, the passed
 				// window object itself is selected.
-				controls.SecondaryLanguageCombo.SelectedItem = items.FirstOrDefault(item => item.Handle == window.Handle) ?? window;
+				controls.WindowListCombo.SelectedItem = items.FirstOrDefault(item => item.Handle == window.Handle) ?? window;
 			}
 			finally
 			{
@@ -266,7 +266,7 @@ public sealed partial class LiveSessionController
 			pipeline.Options.Filters = BuildFilterOptions();
 			pipeline.StopSession();
 		}
-		if (controls.VoiceCombo?.SelectedIndex == 3)
+		if (controls.OcrLayoutModeCombo?.SelectedIndex == 3)
 		{
 			isApplyingFilters = false;
 		}

@@ -128,7 +128,7 @@ public sealed partial class LiveSessionController
         {
             // Unlike SetSubtitleRoi, this stores the region without calling Refresh. It does so
             // only in live subtitle mode, and a missing combo counts as index 0.
-            if (SubtitleHelpers.IsTargetModeWide(controls.PrimaryLanguageCombo?.SelectedIndex ?? 0))
+            if (SubtitleHelpers.IsTargetModeWide(controls.PlayModeCombo?.SelectedIndex ?? 0))
             {
                 pipeline.Options.SubtitleRoi = rect;
             }
@@ -243,7 +243,7 @@ public sealed partial class LiveSessionController
             controls.SourceLabel.Text = $"{index + 1}{EmbeddedResourceStore.Lookup(899, 28189, 1, -1678402203)}{actionItems.Length}";
         }
 
-        if (controls.SourceButton is null || controls.LanguageLabel is null)
+        if (controls.SidebarTipActionButton is null || controls.SidebarTipActionLabel is null)
         {
             return;
         }
@@ -251,10 +251,10 @@ public sealed partial class LiveSessionController
         var hasAction = !string.IsNullOrWhiteSpace(item.ActionLabel) && !string.IsNullOrWhiteSpace(item.ActionId);
         // Hidden, unlike Collapsed, keeps the button's layout space, so the hint text does not
         // shift between items.
-        controls.SourceButton.Visibility = hasAction ? Visibility.Visible : Visibility.Hidden;
+        controls.SidebarTipActionButton.Visibility = hasAction ? Visibility.Visible : Visibility.Hidden;
         if (hasAction)
         {
-            controls.LanguageLabel.Text = item.ActionLabel;
+            controls.SidebarTipActionLabel.Text = item.ActionLabel;
         }
     }
 
@@ -312,9 +312,9 @@ public sealed partial class LiveSessionController
         var actionId = actionItems[rotationIndex].ActionId;
         if (actionId == EmbeddedResourceStore.Lookup(2245, 66349, 8, -38013645))
         {
-            if (controls.ModeRadioOne is not null)
+            if (controls.SidebarConnectionRadio is not null)
             {
-                controls.ModeRadioOne.IsChecked = true;
+                controls.SidebarConnectionRadio.IsChecked = true;
             }
         }
         else if (actionId == EmbeddedResourceStore.Lookup(2246, 66357, 10, -1152582755))
@@ -331,17 +331,17 @@ public sealed partial class LiveSessionController
         }
         else if (actionId == EmbeddedResourceStore.Lookup(2247, 66367, 8, -2093721101))
         {
-            // Without ModeRadioThree nothing changes, including ModeRadioOne. The same holds for
-            // ModeRadioFour below.
-            if (controls.ModeRadioThree is null)
+            // Without JumpTtsButton nothing changes, including SidebarConnectionRadio. The same
+            // holds for ModeRadioFour below.
+            if (controls.JumpTtsButton is null)
             {
                 return;
             }
 
-            controls.ModeRadioThree.IsChecked = true;
-            if (controls.ModeRadioOne is not null)
+            controls.JumpTtsButton.IsChecked = true;
+            if (controls.SidebarConnectionRadio is not null)
             {
-                controls.ModeRadioOne.IsChecked = true;
+                controls.SidebarConnectionRadio.IsChecked = true;
             }
         }
         else if (actionId == EmbeddedResourceStore.Lookup(2248, 66375, 9, -156284921))
@@ -365,7 +365,7 @@ public sealed partial class LiveSessionController
             }
 
             controls.SortAscRadio.IsChecked = true;
-            controls.HistorySearchBox?.Focus();
+            controls.ManualGameInputBox?.Focus();
         }
         else if (actionId == EmbeddedResourceStore.Lookup(2250, 66394, 15, -1827005751))
         {
@@ -397,12 +397,12 @@ public sealed partial class LiveSessionController
 
     public void RefreshWindowList(bool preferGameWindow = true, bool announce = false)
     {
-        if (controls.SecondaryLanguageCombo is null)
+        if (controls.WindowListCombo is null)
         {
             return;
         }
 
-        var current = controls.SecondaryLanguageCombo.SelectedItem as CapturableWindowInfo;
+        var current = controls.WindowListCombo.SelectedItem as CapturableWindowInfo;
         var previousHandle = current is not null ? current.Handle : IntPtr.Zero;
         var (choices, selected, switchedToGame) = BuildWindowChoices(current, preferGameWindow);
 
@@ -412,8 +412,8 @@ public sealed partial class LiveSessionController
         isRefreshingWindows = true;
         try
         {
-            controls.SecondaryLanguageCombo.ItemsSource = choices;
-            controls.SecondaryLanguageCombo.SelectedItem = selected;
+            controls.WindowListCombo.ItemsSource = choices;
+            controls.WindowListCombo.SelectedItem = selected;
         }
         finally
         {
@@ -507,14 +507,14 @@ public sealed partial class LiveSessionController
 
         // Polling only acts when the primary combo is at index 0 and the window list is closed, so
         // the list is never replaced under an open dropdown.
-        if (controls.PrimaryLanguageCombo?.SelectedIndex != 0
-            || controls.SecondaryLanguageCombo is null
-            || controls.SecondaryLanguageCombo.IsDropDownOpen)
+        if (controls.PlayModeCombo?.SelectedIndex != 0
+            || controls.WindowListCombo is null
+            || controls.WindowListCombo.IsDropDownOpen)
         {
             return;
         }
 
-        var current = controls.SecondaryLanguageCombo.SelectedItem as CapturableWindowInfo;
+        var current = controls.WindowListCombo.SelectedItem as CapturableWindowInfo;
         var noSelection = current is null || current.Handle == IntPtr.Zero;
         // A selected window counts as lost when it is minimized, when its bounds can no longer be
         // read, or when its priority is 100 or lower.
@@ -551,7 +551,7 @@ public sealed partial class LiveSessionController
             return;
         }
 
-        var selected = controls.SecondaryLanguageCombo?.SelectedItem as CapturableWindowInfo;
+        var selected = controls.WindowListCombo?.SelectedItem as CapturableWindowInfo;
         if (selected is not null)
         {
             // Picking an entry with a zero handle (a monitor) sets isRestarting. That stops

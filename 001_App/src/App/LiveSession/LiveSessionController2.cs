@@ -249,7 +249,7 @@ public sealed partial class LiveSessionController2
 
     private void AlignModeSelectionWithPlayer()
     {
-        var combo = _controls.PrimaryLanguageCombo;
+        var combo = _controls.PlayModeCombo;
         if (combo == null)
         {
             return;
@@ -261,7 +261,7 @@ public sealed partial class LiveSessionController2
         // change runs suppressed so no selection handler fires.
         if (target != current && target >= 0 && target < combo.Items.Count)
         {
-            _subtitleOverlay.RunSuppressed(() => _controls.PrimaryLanguageCombo.SelectedIndex = target);
+            _subtitleOverlay.RunSuppressed(() => _controls.PlayModeCombo.SelectedIndex = target);
         }
     }
 
@@ -427,11 +427,11 @@ public sealed partial class LiveSessionController2
     public void ApplyBitrateInput()
     {
         // Input that is empty or not a whole number fails the parse and only shows the warning.
-        if (ulong.TryParse(_controls.ApiKeyBox?.Text.Trim() ?? string.Empty, out var accountId))
+        if (ulong.TryParse(_controls.PsnNumericIdTextBox?.Text.Trim() ?? string.Empty, out var accountId))
         {
-            if (_controls.ApiEndpointBox != null)
+            if (_controls.PsnAccountIdTextBox != null)
             {
-                _controls.ApiEndpointBox.Text = PsnOAuthService.EncodeAccountId(accountId);
+                _controls.PsnAccountIdTextBox.Text = PsnOAuthService.EncodeAccountId(accountId);
             }
 
             _statusSink(EmbeddedResourceStore.Lookup(2540, 79917, 43, -413009765), LiveSessionStatusTone.Success);
@@ -443,7 +443,7 @@ public sealed partial class LiveSessionController2
 
     public void SelectSubtitleRoi()
     {
-        if (SubtitleHelpers.IsTargetMode(_controls.PrimaryLanguageCombo?.SelectedIndex ?? 0))
+        if (SubtitleHelpers.IsTargetMode(_controls.PlayModeCombo?.SelectedIndex ?? 0))
         {
             _ = ApplyRoiSelectionAsync();
             return;
@@ -592,7 +592,7 @@ public sealed partial class LiveSessionController2
     private async Task<FrameSnapshot?> CaptureCurrentFrameAsync(bool captureCard)
     {
         // A missing combo is treated as mode 4. A capture-card request is always mode 1.
-        var mode = captureCard ? 1 : (_controls.PrimaryLanguageCombo?.SelectedIndex ?? 4);
+        var mode = captureCard ? 1 : (_controls.PlayModeCombo?.SelectedIndex ?? 4);
         var activeSource = _getActiveFrameSource?.Invoke();
         if (SubtitleHelpers.ShouldSkipLine(mode, _playerIsVisible, activeSource != null && activeSource.IsRunning))
         {
@@ -695,7 +695,7 @@ public sealed partial class LiveSessionController2
         PerGameTvLayoutProfile profile,
         string sourceLabel)
     {
-        var usesPlayerRoi = SubtitleHelpers.IsTargetMode(_controls.PrimaryLanguageCombo?.SelectedIndex ?? 0);
+        var usesPlayerRoi = SubtitleHelpers.IsTargetMode(_controls.PlayModeCombo?.SelectedIndex ?? 0);
 
         // A reset request wins over the dialog result. The default ROI is applied even if the
         // dialog was cancelled.
@@ -790,7 +790,7 @@ public sealed partial class LiveSessionController2
         }
 
         // Index 4 is refused with an info notice before any dialog opens.
-        if (_controls.PrimaryLanguageCombo?.SelectedIndex == 4)
+        if (_controls.PlayModeCombo?.SelectedIndex == 4)
         {
             _statusSink(EmbeddedResourceStore.Lookup(2599, 82362, 147, -1847144283), LiveSessionStatusTone.Info);
             return;
@@ -923,9 +923,9 @@ public sealed partial class LiveSessionController2
     {
         _gameplayerWindow?.SetMenuTranslateState(translating, overlayVisible);
 
-        var button = _controls.CloseButton;
-        var label = _controls.FooterLabel;
-        var icon = _controls.CloseIcon;
+        var button = _controls.TranslateMenuButton;
+        var label = _controls.MenuStatusText;
+        var icon = _controls.TranslateMenuIcon;
         if (button == null || label == null || icon == null)
         {
             return;
@@ -967,7 +967,7 @@ public sealed partial class LiveSessionController2
             return;
         }
 
-        var captureMode = _controls.PrimaryLanguageCombo?.SelectedIndex == 4;
+        var captureMode = _controls.PlayModeCombo?.SelectedIndex == 4;
         label.Text = EmbeddedResourceStore.Lookup(133, 4068, 22, -1298589321);
         button.ClearValue(Control.BackgroundProperty);
         button.ClearValue(Control.BorderBrushProperty);
@@ -1071,7 +1071,7 @@ public sealed partial class LiveSessionController2
                 }
                 else
                 {
-                    var mode = _controls.PrimaryLanguageCombo?.SelectedIndex ?? 0;
+                    var mode = _controls.PlayModeCombo?.SelectedIndex ?? 0;
                     // Without a running source these modes have nothing to screen-capture, so the
                     // tick does nothing.
                     if (mode == 1 || mode == 3 || mode == 4)
@@ -1422,7 +1422,7 @@ public sealed partial class LiveSessionController2
 
         // The combo is rebuilt only when the list changed by name or device id, or was never
         // filled. This avoids resetting the user's selection on every refresh.
-        if (!unchanged || (_controls.HotkeyFiveCombo != null && _controls.HotkeyFiveCombo.Items.Count == 0))
+        if (!unchanged || (_controls.CaptureCardAudioInputCombo != null && _controls.CaptureCardAudioInputCombo.Items.Count == 0))
         {
             PopulateAudioInputCombo(items, selectedDeviceId);
         }
@@ -1458,7 +1458,7 @@ public sealed partial class LiveSessionController2
         _suppressSelectionChanged = true;
         try
         {
-            var combo = _controls.HotkeyFiveCombo;
+            var combo = _controls.CaptureCardAudioInputCombo;
             if (combo != null)
             {
                 combo.ItemsSource = items;
@@ -1485,11 +1485,11 @@ public sealed partial class LiveSessionController2
         _suppressSelectionChanged = true;
         try
         {
-            if (_controls.HotkeyOneCombo != null)
+            if (_controls.CaptureCardResolutionCombo != null)
             {
                 // Only 2160/1440/1080/720 have their own entry. Any other height shows index 0,
                 // which reads back as height 0.
-                _controls.HotkeyOneCombo.SelectedIndex = profile.PreferredHeight switch
+                _controls.CaptureCardResolutionCombo.SelectedIndex = profile.PreferredHeight switch
                 {
                     2160 => 1,
                     1440 => 2,
@@ -1499,53 +1499,53 @@ public sealed partial class LiveSessionController2
                 };
             }
 
-            if (_controls.HotkeyTwoCombo != null)
+            if (_controls.CaptureCardFpsCombo != null)
             {
                 // Any rate of 30 or less shows index 1 and reads back as 30. Anything higher reads
                 // back as 60, so a 24 fps profile round-trips to 30.
-                _controls.HotkeyTwoCombo.SelectedIndex = profile.MaxFps <= 30 ? 1 : 0;
+                _controls.CaptureCardFpsCombo.SelectedIndex = profile.MaxFps <= 30 ? 1 : 0;
             }
 
-            if (_controls.HotkeyThreeCombo != null)
+            if (_controls.CaptureCardPixelFormatCombo != null)
             {
-                _controls.HotkeyThreeCombo.SelectedIndex = Math.Clamp(profile.PixelFormatMode, 0, 2);
+                _controls.CaptureCardPixelFormatCombo.SelectedIndex = Math.Clamp(profile.PixelFormatMode, 0, 2);
             }
 
-            if (_controls.HotkeyFourCombo != null)
+            if (_controls.CaptureCardSharpnessCombo != null)
             {
-                _controls.HotkeyFourCombo.SelectedIndex = Math.Clamp(profile.SharpnessLevel, 0, 2);
+                _controls.CaptureCardSharpnessCombo.SelectedIndex = Math.Clamp(profile.SharpnessLevel, 0, 2);
             }
 
-            if (_controls.HotkeySixCombo != null)
+            if (_controls.CaptureCardAudioBufferCombo != null)
             {
                 var bufferMs = profile.AudioBufferMs;
                 // The buffer is bucketed into three entries: 90 ms or less is 0, 320 ms or more is
                 // 2, everything else is 1. The buckets read back as 90/320/180, so a 150 ms
                 // profile is saved as 180 after any UI edit.
-                _controls.HotkeySixCombo.SelectedIndex = bufferMs <= 90 ? 0 : bufferMs >= 320 ? 2 : 1;
+                _controls.CaptureCardAudioBufferCombo.SelectedIndex = bufferMs <= 90 ? 0 : bufferMs >= 320 ? 2 : 1;
             }
 
             // The device id is only applied once the combo has items. If the saved id is not in
             // the list, selection falls back to the first entry.
-            if (_controls.HotkeyFiveCombo != null && _controls.HotkeyFiveCombo.Items.Count > 0)
+            if (_controls.CaptureCardAudioInputCombo != null && _controls.CaptureCardAudioInputCombo.Items.Count > 0)
             {
-                _controls.HotkeyFiveCombo.SelectedValue = profile.AudioDeviceId;
-                if (_controls.HotkeyFiveCombo.SelectedIndex < 0)
+                _controls.CaptureCardAudioInputCombo.SelectedValue = profile.AudioDeviceId;
+                if (_controls.CaptureCardAudioInputCombo.SelectedIndex < 0)
                 {
-                    _controls.HotkeyFiveCombo.SelectedIndex = 0;
+                    _controls.CaptureCardAudioInputCombo.SelectedIndex = 0;
                 }
             }
 
-            if (_controls.HotkeyLabel != null)
+            if (_controls.CaptureCardProfileText != null)
             {
-                _controls.HotkeyLabel.Text = profile.ToDisplayLabel();
+                _controls.CaptureCardProfileText.Text = profile.ToDisplayLabel();
             }
 
-            if (_controls.HotkeyButton != null)
+            if (_controls.CaptureCardApplyReconnectButton != null)
             {
                 var cardSource = _getActiveFrameSource?.Invoke() as CaptureCardSource;
                 var running = cardSource != null && cardSource.IsRunning;
-                _controls.HotkeyButton.Content = running
+                _controls.CaptureCardApplyReconnectButton.Content = running
                     ? EmbeddedResourceStore.Lookup(169, 5415, 30, -2012111113)
                     : EmbeddedResourceStore.Lookup(168, 5399, 16, -840515721);
             }
@@ -1565,7 +1565,7 @@ public sealed partial class LiveSessionController2
 
         // This is the inverse of the index mapping in ApplyCaptureCardProfile. Index 0 and
         // out-of-range indices give height 0.
-        var height = (_controls.HotkeyOneCombo?.SelectedIndex ?? 0) switch
+        var height = (_controls.CaptureCardResolutionCombo?.SelectedIndex ?? 0) switch
         {
             1 => 2160,
             2 => 1440,
@@ -1573,16 +1573,16 @@ public sealed partial class LiveSessionController2
             4 => 720,
             _ => 0
         };
-        var maxFps = (_controls.HotkeyTwoCombo?.SelectedIndex ?? 0) == 1 ? 30 : 60;
-        var pixelFormat = Math.Clamp(_controls.HotkeyThreeCombo?.SelectedIndex ?? 0, 0, 2);
+        var maxFps = (_controls.CaptureCardFpsCombo?.SelectedIndex ?? 0) == 1 ? 30 : 60;
+        var pixelFormat = Math.Clamp(_controls.CaptureCardPixelFormatCombo?.SelectedIndex ?? 0, 0, 2);
         // When the combo is absent, sharpness falls back to index 1 rather than 0. The other
         // combos fall back to 0.
-        var sharpness = Math.Clamp(_controls.HotkeyFourCombo?.SelectedIndex ?? 1, 0, 2);
+        var sharpness = Math.Clamp(_controls.CaptureCardSharpnessCombo?.SelectedIndex ?? 1, 0, 2);
         // If no audio entry is selected, the profile keeps its current device id rather than
         // clearing it.
-        var audioDeviceId = (_controls.HotkeyFiveCombo?.SelectedItem as CaptureAudioInputInfo)?.DeviceId
+        var audioDeviceId = (_controls.CaptureCardAudioInputCombo?.SelectedItem as CaptureAudioInputInfo)?.DeviceId
                             ?? _subtitleOverlay.CaptureCardProfile.AudioDeviceId;
-        var bufferMs = (_controls.HotkeySixCombo?.SelectedIndex ?? 1) switch
+        var bufferMs = (_controls.CaptureCardAudioBufferCombo?.SelectedIndex ?? 1) switch
         {
             0 => 90,
             2 => 320,
@@ -1908,9 +1908,9 @@ public sealed partial class LiveSessionController2
 
         // The mode combo is synced while change handling is suppressed, so the selection change
         // does not start another pipeline action.
-        if (_controls.PrimaryLanguageCombo != null && _controls.PrimaryLanguageCombo.SelectedIndex != sourceMode)
+        if (_controls.PlayModeCombo != null && _controls.PlayModeCombo.SelectedIndex != sourceMode)
         {
-            _subtitleOverlay.RunSuppressed(() => _controls.PrimaryLanguageCombo.SelectedIndex = sourceMode);
+            _subtitleOverlay.RunSuppressed(() => _controls.PlayModeCombo.SelectedIndex = sourceMode);
         }
 
         CancelConnectAttempt();
@@ -2072,9 +2072,9 @@ public sealed partial class LiveSessionController2
             BeginPlayerPreview(sourceMode);
         }
 
-        if (startPreview && _controls.PrimaryLanguageCombo != null && _controls.PrimaryLanguageCombo.SelectedIndex != sourceMode)
+        if (startPreview && _controls.PlayModeCombo != null && _controls.PlayModeCombo.SelectedIndex != sourceMode)
         {
-            _subtitleOverlay.RunSuppressed(() => _controls.PrimaryLanguageCombo.SelectedIndex = sourceMode);
+            _subtitleOverlay.RunSuppressed(() => _controls.PlayModeCombo.SelectedIndex = sourceMode);
         }
 
         // Loaded priority runs after layout, so the video stage bounds are final when the overlay
@@ -2251,7 +2251,7 @@ public sealed partial class LiveSessionController2
         }
 
         EnsureMenuTranslator(continuous);
-        var mode = _controls.PrimaryLanguageCombo?.SelectedIndex ?? 0;
+        var mode = _controls.PlayModeCombo?.SelectedIndex ?? 0;
         FrameSnapshot? frame = mode == 1 || mode == 3 || mode == 4
             ? await CaptureCurrentFrameAsync(mode == 1)
             : await CaptureScreenRegionAsync(_subtitleOverlay.GetCaptureRegion());
@@ -2273,7 +2273,7 @@ public sealed partial class LiveSessionController2
     {
         try
         {
-            var sourceMode = _controls.PrimaryLanguageCombo?.SelectedIndex ?? 0;
+            var sourceMode = _controls.PlayModeCombo?.SelectedIndex ?? 0;
             var frame = await CaptureCurrentFrameAsync(sourceMode == 1);
             if (frame is null)
             {

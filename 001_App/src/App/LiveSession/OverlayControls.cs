@@ -16,21 +16,21 @@ namespace App.LiveSession
 		/// </summary>
 		public readonly Ellipse StatusDot;
 
-		public readonly TextBlock TitleLabel;
+		public readonly TextBlock StatusText;
 
-		public readonly Button TitleButton;
+		public readonly Button StartStopButton;
 
-		public readonly Path TitleIcon;
+		public readonly Path StartStopIcon;
 
-		public readonly TextBlock HeaderLabel;
+		public readonly TextBlock StartStopText;
 
-		public readonly Button HeaderButton;
+		public readonly Button SelectRoiButton;
 
-		public readonly Button CloseButton;
+		public readonly Button TranslateMenuButton;
 
-		public readonly Path CloseIcon;
+		public readonly Path TranslateMenuIcon;
 
-		public readonly TextBlock FooterLabel;
+		public readonly TextBlock MenuStatusText;
 
 		public readonly TextBlock SubtitleLabel;
 
@@ -46,19 +46,19 @@ namespace App.LiveSession
 
 		public readonly TextBlock SourceHintLabel;
 
-		public readonly Button SourceButton;
+		public readonly Button SidebarTipActionButton;
 
-		public readonly TextBlock LanguageLabel;
+		public readonly TextBlock SidebarTipActionLabel;
 
 		/// <summary>
 		/// The six mode radios are separate fields. Nothing here groups them or makes them
 		/// exclusive. That comes from how the controls themselves are set up.
 		/// </summary>
-		public readonly RadioButton ModeRadioOne;
+		public readonly RadioButton SidebarConnectionRadio;
 
 		public readonly RadioButton ModeRadioTwo;
 
-		public readonly RadioButton ModeRadioThree;
+		public readonly RadioButton JumpTtsButton;
 
 		public readonly RadioButton ModeRadioFour;
 
@@ -72,25 +72,25 @@ namespace App.LiveSession
 
 		public readonly Border PanelThreeBorder;
 
-		public readonly ComboBox PrimaryLanguageCombo;
+		public readonly ComboBox PlayModeCombo;
 
-		public readonly ComboBox SecondaryLanguageCombo;
+		public readonly ComboBox WindowListCombo;
 
-		public readonly Button SwapLanguagesButton;
+		public readonly Button ToggleBorderlessButton;
 
-		public readonly CheckBox AutoDetectCheck;
+		public readonly CheckBox AutoBorderlessCheck;
 
 		public readonly ComboBox EngineCombo;
 
-		public readonly CheckBox FallbackCheck;
+		public readonly CheckBox LiveAudioSpeakCheck;
 
 		public readonly ComboBox ModelBox;
 
-		public readonly CheckBox ShadowCheck;
+		public readonly CheckBox HideDesktopOverlayCheck;
 
-		public readonly CheckBox OutlineCheck;
+		public readonly CheckBox RollingSubCheck;
 
-		public readonly Button ResetStyleButton;
+		public readonly Button ChiakiActionButton;
 
 		public readonly Path ResetStyleIcon;
 
@@ -98,15 +98,15 @@ namespace App.LiveSession
 
 		public readonly TextBlock ShortcutHintLabel;
 
-		public readonly Button ShortcutButton;
+		public readonly Button ChiakiUpdateButton;
 
 		public readonly TextBlock ApiKeyLabel;
 
-		public readonly TextBox ApiKeyBox;
+		public readonly TextBox PsnNumericIdTextBox;
 
-		public readonly TextBox ApiEndpointBox;
+		public readonly TextBox PsnAccountIdTextBox;
 
-		public readonly CheckBox ApiEnabledCheck;
+		public readonly CheckBox OcrBruteForceCheck;
 
 		public readonly Border ApiBorder;
 
@@ -124,25 +124,25 @@ namespace App.LiveSession
 
 		public readonly TextBlock VoiceLabel;
 
-		public readonly ComboBox VoiceCombo;
+		public readonly ComboBox OcrLayoutModeCombo;
 
-		public readonly Slider VolumeSlider;
+		public readonly Slider OcrMinContrastSlider;
 
-		public readonly TextBlock VolumeLabel;
+		public readonly TextBlock OcrMinContrastValueText;
 
-		public readonly Slider SpeedSlider;
+		public readonly Slider OcrDedupSlider;
 
-		public readonly TextBlock SpeedLabel;
+		public readonly TextBlock OcrDedupValueText;
 
-		public readonly CheckBox NotifyCheck;
+		public readonly CheckBox OcrSmartCooldownCheck;
 
-		public readonly CheckBox LogCheck;
+		public readonly CheckBox OcrIgnoreSfxCheck;
 
-		public readonly CheckBox DictionaryCheck;
+		public readonly CheckBox OcrIgnoreOutliersCheck;
 
-		public readonly CheckBox DebugCheck;
+		public readonly CheckBox OcrIgnoreSkewCheck;
 
-		public readonly CheckBox ExperimentalCheck;
+		public readonly CheckBox OcrIgnoreMenuCheck;
 
 		public readonly TextBlock HistoryLabel;
 
@@ -154,7 +154,7 @@ namespace App.LiveSession
 
 		public readonly TextBlock HistoryHintLabel;
 
-		public readonly TextBox HistorySearchBox;
+		public readonly TextBox ManualGameInputBox;
 
 		/// <summary>
 		/// Ascending and descending sort are two independent radio references. This class does not
@@ -164,7 +164,7 @@ namespace App.LiveSession
 
 		public readonly RadioButton SortDescRadio;
 
-		public readonly CheckBox HistoryPinCheck;
+		public readonly CheckBox ShareCommunitySourceLinesCheck;
 
 		public readonly TextBlock PinLabel;
 
@@ -185,41 +185,41 @@ namespace App.LiveSession
 		public readonly TextBlock LogHintLabel;
 
 		/// <summary>
-		/// The six hotkey combos, their label and their button are the trailing optional
-		/// constructor arguments, so any of them may be null.
+		/// The six capture-card combos, their profile label and the apply button are the trailing
+		/// optional constructor arguments, so any of them may be null.
 		/// </summary>
-		public readonly ComboBox HotkeyOneCombo;
+		public readonly ComboBox CaptureCardResolutionCombo;
 
-		public readonly ComboBox HotkeyTwoCombo;
+		public readonly ComboBox CaptureCardFpsCombo;
 
-		public readonly ComboBox HotkeyThreeCombo;
+		public readonly ComboBox CaptureCardPixelFormatCombo;
 
-		public readonly ComboBox HotkeyFourCombo;
+		public readonly ComboBox CaptureCardSharpnessCombo;
 
-		public readonly ComboBox HotkeyFiveCombo;
+		public readonly ComboBox CaptureCardAudioInputCombo;
 
-		public readonly ComboBox HotkeySixCombo;
+		public readonly ComboBox CaptureCardAudioBufferCombo;
 
-		public readonly TextBlock HotkeyLabel;
+		public readonly TextBlock CaptureCardProfileText;
 
-		public readonly Button HotkeyButton;
+		public readonly Button CaptureCardApplyReconnectButton;
 
 		/// <summary>
 		/// Parameters up to logLevelCombo are required by position but are not null-checked.
 		/// Parameters from logBorder onward default to null, so callers may leave them out, and
 		/// readers of those fields must allow for null.
 		/// </summary>
-		public OverlayControls(Ellipse statusDot, TextBlock titleLabel, Button titleButton, Path titleIcon, TextBlock headerLabel, Button headerButton, Button closeButton, Path closeIcon, TextBlock footerLabel, TextBlock subtitleLabel, TextBlock modeLabel, Ellipse modeDot, TextBlock modeHintLabel, Border modeBorder, TextBlock sourceLabel, TextBlock sourceHintLabel, Button sourceButton, TextBlock languageLabel, RadioButton modeRadioOne, RadioButton modeRadioTwo, RadioButton modeRadioThree, RadioButton modeRadioFour, RadioButton modeRadioFive, RadioButton modeRadioSix, Border panelOneBorder, Border panelTwoBorder, Border panelThreeBorder, ComboBox primaryLanguageCombo, ComboBox secondaryLanguageCombo, Button swapLanguagesButton, CheckBox autoDetectCheck, ComboBox engineCombo, CheckBox fallbackCheck, ComboBox modelBox, CheckBox shadowCheck, CheckBox outlineCheck, Button resetStyleButton, Path resetStyleIcon, TextBlock shortcutLabel, TextBlock shortcutHintLabel, Button shortcutButton, TextBlock apiKeyLabel, TextBox apiKeyBox, TextBox apiEndpointBox, CheckBox apiEnabledCheck, Border apiBorder, RadioButton speakOnRadio, RadioButton speakOffRadio, RadioButton speakAutoRadio, Ellipse speakDot, TextBlock voiceLabel, ComboBox voiceCombo, Slider volumeSlider, TextBlock volumeLabel, Slider speedSlider, TextBlock speedLabel, CheckBox notifyCheck, CheckBox logCheck, CheckBox dictionaryCheck, CheckBox debugCheck, CheckBox experimentalCheck, TextBlock historyLabel, ListBox historyList, StackPanel historyPanel, ComboBox historyFilterCombo, TextBlock historyHintLabel, TextBox historySearchBox, RadioButton sortAscRadio, RadioButton sortDescRadio, CheckBox historyPinCheck, TextBlock pinLabel, Path pinIcon, StackPanel logPanel, TextBox logFilterBox, TextBox logSearchBox, ComboBox logLevelCombo, Border logBorder = null, TextBlock logLabel = null, TextBlock logHintLabel = null, ComboBox hotkeyOneCombo = null, ComboBox hotkeyTwoCombo = null, ComboBox hotkeyThreeCombo = null, ComboBox hotkeyFourCombo = null, ComboBox hotkeyFiveCombo = null, ComboBox hotkeySixCombo = null, TextBlock hotkeyLabel = null, Button hotkeyButton = null)
+		public OverlayControls(Ellipse statusDot, TextBlock statusText, Button startStopButton, Path startStopIcon, TextBlock startStopText, Button selectRoiButton, Button translateMenuButton, Path translateMenuIcon, TextBlock menuStatusText, TextBlock subtitleLabel, TextBlock modeLabel, Ellipse modeDot, TextBlock modeHintLabel, Border modeBorder, TextBlock sourceLabel, TextBlock sourceHintLabel, Button sidebarTipActionButton, TextBlock sidebarTipActionLabel, RadioButton sidebarConnectionRadio, RadioButton modeRadioTwo, RadioButton jumpTtsButton, RadioButton modeRadioFour, RadioButton modeRadioFive, RadioButton modeRadioSix, Border panelOneBorder, Border panelTwoBorder, Border panelThreeBorder, ComboBox playModeCombo, ComboBox windowListCombo, Button toggleBorderlessButton, CheckBox autoBorderlessCheck, ComboBox engineCombo, CheckBox liveAudioSpeakCheck, ComboBox modelBox, CheckBox hideDesktopOverlayCheck, CheckBox rollingSubCheck, Button chiakiActionButton, Path resetStyleIcon, TextBlock shortcutLabel, TextBlock shortcutHintLabel, Button chiakiUpdateButton, TextBlock apiKeyLabel, TextBox psnNumericIdTextBox, TextBox psnAccountIdTextBox, CheckBox ocrBruteForceCheck, Border apiBorder, RadioButton speakOnRadio, RadioButton speakOffRadio, RadioButton speakAutoRadio, Ellipse speakDot, TextBlock voiceLabel, ComboBox ocrLayoutModeCombo, Slider ocrMinContrastSlider, TextBlock ocrMinContrastValueText, Slider ocrDedupSlider, TextBlock ocrDedupValueText, CheckBox ocrSmartCooldownCheck, CheckBox ocrIgnoreSfxCheck, CheckBox ocrIgnoreOutliersCheck, CheckBox ocrIgnoreSkewCheck, CheckBox ocrIgnoreMenuCheck, TextBlock historyLabel, ListBox historyList, StackPanel historyPanel, ComboBox historyFilterCombo, TextBlock historyHintLabel, TextBox manualGameInputBox, RadioButton sortAscRadio, RadioButton sortDescRadio, CheckBox shareCommunitySourceLinesCheck, TextBlock pinLabel, Path pinIcon, StackPanel logPanel, TextBox logFilterBox, TextBox logSearchBox, ComboBox logLevelCombo, Border logBorder = null, TextBlock logLabel = null, TextBlock logHintLabel = null, ComboBox captureCardResolutionCombo = null, ComboBox captureCardFpsCombo = null, ComboBox captureCardPixelFormatCombo = null, ComboBox captureCardSharpnessCombo = null, ComboBox captureCardAudioInputCombo = null, ComboBox captureCardAudioBufferCombo = null, TextBlock captureCardProfileText = null, Button captureCardApplyReconnectButton = null)
 		{
 			StatusDot = statusDot;
-			TitleLabel = titleLabel;
-			TitleButton = titleButton;
-			TitleIcon = titleIcon;
-			HeaderLabel = headerLabel;
-			HeaderButton = headerButton;
-			CloseButton = closeButton;
-			CloseIcon = closeIcon;
-			FooterLabel = footerLabel;
+			StatusText = statusText;
+			StartStopButton = startStopButton;
+			StartStopIcon = startStopIcon;
+			StartStopText = startStopText;
+			SelectRoiButton = selectRoiButton;
+			TranslateMenuButton = translateMenuButton;
+			TranslateMenuIcon = translateMenuIcon;
+			MenuStatusText = menuStatusText;
 			SubtitleLabel = subtitleLabel;
 			ModeLabel = modeLabel;
 			ModeDot = modeDot;
@@ -227,60 +227,60 @@ namespace App.LiveSession
 			ModeBorder = modeBorder;
 			SourceLabel = sourceLabel;
 			SourceHintLabel = sourceHintLabel;
-			SourceButton = sourceButton;
-			LanguageLabel = languageLabel;
-			ModeRadioOne = modeRadioOne;
+			SidebarTipActionButton = sidebarTipActionButton;
+			SidebarTipActionLabel = sidebarTipActionLabel;
+			SidebarConnectionRadio = sidebarConnectionRadio;
 			ModeRadioTwo = modeRadioTwo;
-			ModeRadioThree = modeRadioThree;
+			JumpTtsButton = jumpTtsButton;
 			ModeRadioFour = modeRadioFour;
 			ModeRadioFive = modeRadioFive;
 			ModeRadioSix = modeRadioSix;
 			PanelOneBorder = panelOneBorder;
 			PanelTwoBorder = panelTwoBorder;
 			PanelThreeBorder = panelThreeBorder;
-			PrimaryLanguageCombo = primaryLanguageCombo;
-			SecondaryLanguageCombo = secondaryLanguageCombo;
-			SwapLanguagesButton = swapLanguagesButton;
-			AutoDetectCheck = autoDetectCheck;
+			PlayModeCombo = playModeCombo;
+			WindowListCombo = windowListCombo;
+			ToggleBorderlessButton = toggleBorderlessButton;
+			AutoBorderlessCheck = autoBorderlessCheck;
 			EngineCombo = engineCombo;
-			FallbackCheck = fallbackCheck;
+			LiveAudioSpeakCheck = liveAudioSpeakCheck;
 			ModelBox = modelBox;
-			ShadowCheck = shadowCheck;
-			OutlineCheck = outlineCheck;
-			ResetStyleButton = resetStyleButton;
+			HideDesktopOverlayCheck = hideDesktopOverlayCheck;
+			RollingSubCheck = rollingSubCheck;
+			ChiakiActionButton = chiakiActionButton;
 			ResetStyleIcon = resetStyleIcon;
 			ShortcutLabel = shortcutLabel;
 			ShortcutHintLabel = shortcutHintLabel;
-			ShortcutButton = shortcutButton;
+			ChiakiUpdateButton = chiakiUpdateButton;
 			ApiKeyLabel = apiKeyLabel;
-			ApiKeyBox = apiKeyBox;
-			ApiEndpointBox = apiEndpointBox;
-			ApiEnabledCheck = apiEnabledCheck;
+			PsnNumericIdTextBox = psnNumericIdTextBox;
+			PsnAccountIdTextBox = psnAccountIdTextBox;
+			OcrBruteForceCheck = ocrBruteForceCheck;
 			ApiBorder = apiBorder;
 			SpeakOnRadio = speakOnRadio;
 			SpeakOffRadio = speakOffRadio;
 			SpeakAutoRadio = speakAutoRadio;
 			SpeakDot = speakDot;
 			VoiceLabel = voiceLabel;
-			VoiceCombo = voiceCombo;
-			VolumeSlider = volumeSlider;
-			VolumeLabel = volumeLabel;
-			SpeedSlider = speedSlider;
-			SpeedLabel = speedLabel;
-			NotifyCheck = notifyCheck;
-			LogCheck = logCheck;
-			DictionaryCheck = dictionaryCheck;
-			DebugCheck = debugCheck;
-			ExperimentalCheck = experimentalCheck;
+			OcrLayoutModeCombo = ocrLayoutModeCombo;
+			OcrMinContrastSlider = ocrMinContrastSlider;
+			OcrMinContrastValueText = ocrMinContrastValueText;
+			OcrDedupSlider = ocrDedupSlider;
+			OcrDedupValueText = ocrDedupValueText;
+			OcrSmartCooldownCheck = ocrSmartCooldownCheck;
+			OcrIgnoreSfxCheck = ocrIgnoreSfxCheck;
+			OcrIgnoreOutliersCheck = ocrIgnoreOutliersCheck;
+			OcrIgnoreSkewCheck = ocrIgnoreSkewCheck;
+			OcrIgnoreMenuCheck = ocrIgnoreMenuCheck;
 			HistoryLabel = historyLabel;
 			HistoryList = historyList;
 			HistoryPanel = historyPanel;
 			HistoryFilterCombo = historyFilterCombo;
 			HistoryHintLabel = historyHintLabel;
-			HistorySearchBox = historySearchBox;
+			ManualGameInputBox = manualGameInputBox;
 			SortAscRadio = sortAscRadio;
 			SortDescRadio = sortDescRadio;
-			HistoryPinCheck = historyPinCheck;
+			ShareCommunitySourceLinesCheck = shareCommunitySourceLinesCheck;
 			PinLabel = pinLabel;
 			PinIcon = pinIcon;
 			LogPanel = logPanel;
@@ -292,14 +292,14 @@ namespace App.LiveSession
 			LogBorder = logBorder;
 			LogLabel = logLabel;
 			LogHintLabel = logHintLabel;
-			HotkeyOneCombo = hotkeyOneCombo;
-			HotkeyTwoCombo = hotkeyTwoCombo;
-			HotkeyThreeCombo = hotkeyThreeCombo;
-			HotkeyFourCombo = hotkeyFourCombo;
-			HotkeyFiveCombo = hotkeyFiveCombo;
-			HotkeySixCombo = hotkeySixCombo;
-			HotkeyLabel = hotkeyLabel;
-			HotkeyButton = hotkeyButton;
+			CaptureCardResolutionCombo = captureCardResolutionCombo;
+			CaptureCardFpsCombo = captureCardFpsCombo;
+			CaptureCardPixelFormatCombo = captureCardPixelFormatCombo;
+			CaptureCardSharpnessCombo = captureCardSharpnessCombo;
+			CaptureCardAudioInputCombo = captureCardAudioInputCombo;
+			CaptureCardAudioBufferCombo = captureCardAudioBufferCombo;
+			CaptureCardProfileText = captureCardProfileText;
+			CaptureCardApplyReconnectButton = captureCardApplyReconnectButton;
 		}
 	}
 }
