@@ -23,16 +23,16 @@ namespace App.Composition
         public MainView(
             FrameworkElement storyboardHost,
             Grid contentGrid,
-            Image logoImage,
+            Image coverImage,
             Canvas overlayCanvas,
             Image iconImage,
-            Grid mainGrid,
+            Grid previewGrid,
             Image bannerImage,
-            Button primaryButton,
+            Button toggleThemeButton,
             System.Windows.Shapes.Path arrowPath,
             TextBlock titleText,
-            Button secondaryButton,
-            MenuItem settingsMenuItem,
+            Button presetMoreMenuButton,
+            MenuItem deletePresetMenuItem,
             ComboBox languageComboBox,
             StackPanel languagePanel,
             TextBox searchTextBox,
@@ -52,8 +52,8 @@ namespace App.Composition
             StackPanel optionsPanel,
             TextBlock optionLabel,
             ComboBox voiceComboBox,
-            Button browseButton,
-            TextBox pathTextBox,
+            Button clearStylePromptButton,
+            TextBox rulesStylePromptBox,
             TextBlock pathLabel,
             TextBlock hintText,
             StackPanel dictionaryPanel,
@@ -66,23 +66,23 @@ namespace App.Composition
             TextBlock detailTitle,
             TextBlock detailSubtitle,
             StackPanel detailPanel,
-            TextBox detailTextBox,
+            TextBox pronounPairFilterBox,
             TextBlock detailHint,
             ListBox resultsListBox,
             StackPanel resultsPanel,
             TextBlock countText,
-            TextBox filterTextBox,
+            TextBox speakerNameInputBox,
             TextBlock filterLabel,
             ComboBox sourceComboBox,
             ComboBox formatComboBox,
             ComboBox encodingComboBox,
-            TextBox outputTextBox,
+            TextBox speakerAliasesInputBox,
             TextBlock outputLabel,
-            TextBox noteTextBox,
+            TextBox speakerFilterBox,
             TextBlock noteLabel,
             ItemsControl itemsHost,
             StackPanel footerPanel,
-            TextBox footerTextBox,
+            TextBox glossaryFilterBox,
             TextBlock footerText,
             ListBox logListBox,
             TextBlock logLabel,
@@ -90,7 +90,7 @@ namespace App.Composition
             TextBlock progressText,
             TextBlock versionText,
             Run versionRun,
-            CheckBox enableCheckBox,
+            CheckBox autoCheckUpdatesCheck,
             TextBox apiKeyTextBox,
             TextBox proxyTextBox)
         {
@@ -99,16 +99,16 @@ namespace App.Composition
             // owned by the window.
             StoryboardHost = storyboardHost;
             ContentGrid = contentGrid;
-            LogoImage = logoImage;
+            CoverImage = coverImage;
             OverlayCanvas = overlayCanvas;
             IconImage = iconImage;
-            MainGrid = mainGrid;
+            PreviewGrid = previewGrid;
             BannerImage = bannerImage;
-            PrimaryButton = primaryButton;
+            ToggleThemeButton = toggleThemeButton;
             ArrowPath = arrowPath;
             TitleText = titleText;
-            SecondaryButton = secondaryButton;
-            SettingsMenuItem = settingsMenuItem;
+            PresetMoreMenuButton = presetMoreMenuButton;
+            DeletePresetMenuItem = deletePresetMenuItem;
             LanguageComboBox = languageComboBox;
             LanguagePanel = languagePanel;
             SearchTextBox = searchTextBox;
@@ -128,8 +128,8 @@ namespace App.Composition
             OptionsPanel = optionsPanel;
             OptionLabel = optionLabel;
             VoiceComboBox = voiceComboBox;
-            BrowseButton = browseButton;
-            PathTextBox = pathTextBox;
+            ClearStylePromptButton = clearStylePromptButton;
+            RulesStylePromptBox = rulesStylePromptBox;
             PathLabel = pathLabel;
             HintText = hintText;
             DictionaryPanel = dictionaryPanel;
@@ -142,23 +142,23 @@ namespace App.Composition
             DetailTitle = detailTitle;
             DetailSubtitle = detailSubtitle;
             DetailPanel = detailPanel;
-            DetailTextBox = detailTextBox;
+            PronounPairFilterBox = pronounPairFilterBox;
             DetailHint = detailHint;
             ResultsListBox = resultsListBox;
             ResultsPanel = resultsPanel;
             CountText = countText;
-            FilterTextBox = filterTextBox;
+            SpeakerNameInputBox = speakerNameInputBox;
             FilterLabel = filterLabel;
             SourceComboBox = sourceComboBox;
             FormatComboBox = formatComboBox;
             EncodingComboBox = encodingComboBox;
-            OutputTextBox = outputTextBox;
+            SpeakerAliasesInputBox = speakerAliasesInputBox;
             OutputLabel = outputLabel;
-            NoteTextBox = noteTextBox;
+            SpeakerFilterBox = speakerFilterBox;
             NoteLabel = noteLabel;
             ItemsHost = itemsHost;
             FooterPanel = footerPanel;
-            FooterTextBox = footerTextBox;
+            GlossaryFilterBox = glossaryFilterBox;
             FooterText = footerText;
             LogListBox = logListBox;
             LogLabel = logLabel;
@@ -166,7 +166,7 @@ namespace App.Composition
             ProgressText = progressText;
             VersionText = versionText;
             VersionRun = versionRun;
-            EnableCheckBox = enableCheckBox;
+            AutoCheckUpdatesCheck = autoCheckUpdatesCheck;
             ApiKeyTextBox = apiKeyTextBox;
             ProxyTextBox = proxyTextBox;
         }
@@ -175,17 +175,17 @@ namespace App.Composition
 
         public readonly Grid ContentGrid;
 
-        public readonly Image LogoImage;
+        public readonly Image CoverImage;
 
         public readonly Canvas OverlayCanvas;
 
         public readonly Image IconImage;
 
-        public readonly Grid MainGrid;
+        public readonly Grid PreviewGrid;
 
         public readonly Image BannerImage;
 
-        public readonly Button PrimaryButton;
+        public readonly Button ToggleThemeButton;
 
         /// <summary>
         /// Written out in full so the name always binds to the WPF shape type rather than any other
@@ -195,9 +195,9 @@ namespace App.Composition
 
         public readonly TextBlock TitleText;
 
-        public readonly Button SecondaryButton;
+        public readonly Button PresetMoreMenuButton;
 
-        public readonly MenuItem SettingsMenuItem;
+        public readonly MenuItem DeletePresetMenuItem;
 
         public readonly ComboBox LanguageComboBox;
 
@@ -237,9 +237,9 @@ namespace App.Composition
 
         public readonly ComboBox VoiceComboBox;
 
-        public readonly Button BrowseButton;
+        public readonly Button ClearStylePromptButton;
 
-        public readonly TextBox PathTextBox;
+        public readonly TextBox RulesStylePromptBox;
 
         public readonly TextBlock PathLabel;
 
@@ -265,7 +265,7 @@ namespace App.Composition
 
         public readonly StackPanel DetailPanel;
 
-        public readonly TextBox DetailTextBox;
+        public readonly TextBox PronounPairFilterBox;
 
         public readonly TextBlock DetailHint;
 
@@ -275,7 +275,7 @@ namespace App.Composition
 
         public readonly TextBlock CountText;
 
-        public readonly TextBox FilterTextBox;
+        public readonly TextBox SpeakerNameInputBox;
 
         public readonly TextBlock FilterLabel;
 
@@ -285,11 +285,11 @@ namespace App.Composition
 
         public readonly ComboBox EncodingComboBox;
 
-        public readonly TextBox OutputTextBox;
+        public readonly TextBox SpeakerAliasesInputBox;
 
         public readonly TextBlock OutputLabel;
 
-        public readonly TextBox NoteTextBox;
+        public readonly TextBox SpeakerFilterBox;
 
         public readonly TextBlock NoteLabel;
 
@@ -297,7 +297,7 @@ namespace App.Composition
 
         public readonly StackPanel FooterPanel;
 
-        public readonly TextBox FooterTextBox;
+        public readonly TextBox GlossaryFilterBox;
 
         public readonly TextBlock FooterText;
 
@@ -317,7 +317,7 @@ namespace App.Composition
         /// </summary>
         public readonly Run VersionRun;
 
-        public readonly CheckBox EnableCheckBox;
+        public readonly CheckBox AutoCheckUpdatesCheck;
 
         public readonly TextBox ApiKeyTextBox;
 

@@ -175,11 +175,11 @@ public sealed class StudioController
                 // here.
                 presetStore.ActivePresetId = settingsPresetEntry.Id;
             }
-            if (view.SettingsMenuItem != null)
+            if (view.DeletePresetMenuItem != null)
             {
                 // The menu item is enabled only with more than one preset, matching the delete
                 // guard.
-                view.SettingsMenuItem.IsEnabled = presetStore.Presets.Count > 1;
+                view.DeletePresetMenuItem.IsEnabled = presetStore.Presets.Count > 1;
             }
         }
         finally
@@ -190,17 +190,17 @@ public sealed class StudioController
 
     public void UpdateContextMenuState()
     {
-        if (view.SettingsMenuItem != null)
+        if (view.DeletePresetMenuItem != null)
         {
-            view.SettingsMenuItem.IsEnabled = presetStore.Presets.Count > 1;
+            view.DeletePresetMenuItem.IsEnabled = presetStore.Presets.Count > 1;
         }
-        if (view.SecondaryButton?.ContextMenu == null)
+        if (view.PresetMoreMenuButton?.ContextMenu == null)
         {
             return;
         }
-        view.SecondaryButton.ContextMenu.Placement = PlacementMode.Top;
-        view.SecondaryButton.ContextMenu.PlacementTarget = view.SecondaryButton;
-        view.SecondaryButton.ContextMenu.IsOpen = true;
+        view.PresetMoreMenuButton.ContextMenu.Placement = PlacementMode.Top;
+        view.PresetMoreMenuButton.ContextMenu.PlacementTarget = view.PresetMoreMenuButton;
+        view.PresetMoreMenuButton.ContextMenu.IsOpen = true;
     }
 
     public async Task ApplyPresetAsync()
@@ -371,7 +371,7 @@ public sealed class StudioController
     public void ApplyOptionalSettings()
     {
         callbacks.SaveCurrentUiSettings.Invoke();
-        if (view.EnableCheckBox?.IsChecked == true)
+        if (view.AutoCheckUpdatesCheck?.IsChecked == true)
         {
             // SaveCurrentUiSettings always runs first; TriggerBackgroundAutoUpdate is called only
             // when the box is checked.
@@ -538,7 +538,7 @@ public sealed class StudioController
 
     public void ToggleThemeMode()
     {
-        // Custom themes cannot be toggled. RefreshThemeVisuals also disables PrimaryButton for
+        // Custom themes cannot be toggled. RefreshThemeVisuals also disables ToggleThemeButton for
         // them.
         if (ThemeManager.IsCustomTheme)
         {
@@ -573,13 +573,13 @@ public sealed class StudioController
 
     public void RefreshThemeVisuals()
     {
-        if (view.PrimaryButton == null)
+        if (view.ToggleThemeButton == null)
         {
             return;
         }
         bool isCustom = ThemeManager.IsCustomTheme;
         bool isLight = ThemeManager.IsLight;
-        view.PrimaryButton.IsEnabled = !isCustom;
+        view.ToggleThemeButton.IsEnabled = !isCustom;
         // If either element is missing, SyncThemeSelection, onThemeRefreshed, ApplyActiveTheme and
         // RefreshLiveLogsTheme are skipped as well.
         if (view.ArrowPath == null || view.TitleText == null)
@@ -594,7 +594,7 @@ public sealed class StudioController
             {
                 view.ArrowPath.Data = customData;
             }
-            view.PrimaryButton.ToolTip = EmbeddedResourceStore.Lookup(1916, 55231, 66, -252146969) + ThemeManager.ActiveVisualThemeDisplayName + EmbeddedResourceStore.Lookup(1917, 55297, 77, -762094051);
+            view.ToggleThemeButton.ToolTip = EmbeddedResourceStore.Lookup(1916, 55231, 66, -252146969) + ThemeManager.ActiveVisualThemeDisplayName + EmbeddedResourceStore.Lookup(1917, 55297, 77, -762094051);
             view.TitleText.Text = EmbeddedResourceStore.Lookup(1921, 55536, 5, -1494879601);
         }
         else
@@ -604,7 +604,7 @@ public sealed class StudioController
             {
                 view.ArrowPath.Data = data;
             }
-            view.PrimaryButton.ToolTip = (isLight ? EmbeddedResourceStore.Lookup(1919, 55451, 77, -1773857719) : EmbeddedResourceStore.Lookup(1918, 55374, 77, -893382995));
+            view.ToggleThemeButton.ToolTip = (isLight ? EmbeddedResourceStore.Lookup(1919, 55451, 77, -1773857719) : EmbeddedResourceStore.Lookup(1918, 55374, 77, -893382995));
         }
         callbacks.SyncThemeSelection.Invoke();
         onThemeRefreshed.Invoke();
@@ -614,7 +614,7 @@ public sealed class StudioController
 
     public void ApplyActiveTheme()
     {
-        if (view.IconImage == null || view.ContentGrid == null || view.LogoImage == null)
+        if (view.IconImage == null || view.ContentGrid == null || view.CoverImage == null)
         {
             return;
         }
@@ -635,13 +635,13 @@ public sealed class StudioController
 
     private void RenderThemePack(LoadedThemePack pack)
     {
-        view.LogoImage.Source = null;
+        view.CoverImage.Source = null;
         // Only the backdrop bitmap decides whether ContentGrid shows. Watermark, sidebar and
         // vignettes are rendered only when it loads.
         BitmapImage bitmapImage = ((pack != null) ? ThemeManager.LoadBitmapFromBytes(pack.TryGetAssetBytes(pack.BackdropAsset), null) : null);
         if (bitmapImage != null)
         {
-            view.LogoImage.Source = bitmapImage;
+            view.CoverImage.Source = bitmapImage;
             RenderWatermark(pack);
             RenderSidebar(pack);
             ApplyVignette(view.ShadowImage, pack, EmbeddedResourceStore.Lookup(1922, 55541, 9, -1379727697));
@@ -694,7 +694,7 @@ public sealed class StudioController
 
     private void RenderSidebar(LoadedThemePack pack)
     {
-        if (view.MainGrid == null || view.BannerImage == null)
+        if (view.PreviewGrid == null || view.BannerImage == null)
         {
             return;
         }
@@ -702,12 +702,12 @@ public sealed class StudioController
         if (bitmapImage != null)
         {
             view.BannerImage.Source = bitmapImage;
-            view.MainGrid.Visibility = Visibility.Visible;
+            view.PreviewGrid.Visibility = Visibility.Visible;
         }
         else
         {
             view.BannerImage.Source = null;
-            view.MainGrid.Visibility = Visibility.Collapsed;
+            view.PreviewGrid.Visibility = Visibility.Collapsed;
             return;
         }
         // RenderThemePack also makes ContentGrid visible after this call returns. Particles and
@@ -906,7 +906,7 @@ public sealed class StudioController
 
     private void AddBackdropAnimations(Storyboard storyboard, LoadedThemePack pack, IEasingFunction easing)
     {
-        if (pack.BackdropKenBurns && view.LogoImage?.Source != null)
+        if (pack.BackdropKenBurns && view.CoverImage?.Source != null)
         {
             // The Ken Burns scale runs from 1.03 to 1.075 over 28 s and auto-reverses, so one full
             // cycle takes 56 s. The scale never goes below 1.03.
@@ -918,7 +918,7 @@ public sealed class StudioController
             // The frame rate is capped at 24 fps to limit rendering work for slow background
             // motion.
             Timeline.SetDesiredFrameRate(scaleX, 24);
-            Storyboard.SetTarget(scaleX, view.LogoImage);
+            Storyboard.SetTarget(scaleX, view.CoverImage);
             Storyboard.SetTargetProperty(scaleX, new PropertyPath(EmbeddedResourceStore.Lookup(1936, 55709, 80, -590265725)));
             DoubleAnimation scaleY = new DoubleAnimation(1.03, 1.075, TimeSpan.FromSeconds(28.0))
             {
@@ -926,7 +926,7 @@ public sealed class StudioController
                 EasingFunction = easing
             };
             Timeline.SetDesiredFrameRate(scaleY, 24);
-            Storyboard.SetTarget(scaleY, view.LogoImage);
+            Storyboard.SetTarget(scaleY, view.CoverImage);
             Storyboard.SetTargetProperty(scaleY, new PropertyPath(EmbeddedResourceStore.Lookup(1940, 55997, 80, -1000766889)));
             storyboard.Children.Add(scaleX);
             storyboard.Children.Add(scaleY);
@@ -938,7 +938,7 @@ public sealed class StudioController
                 EasingFunction = easing
             };
             Timeline.SetDesiredFrameRate(panX, 24);
-            Storyboard.SetTarget(panX, view.LogoImage);
+            Storyboard.SetTarget(panX, view.CoverImage);
             Storyboard.SetTargetProperty(panX, new PropertyPath(EmbeddedResourceStore.Lookup(1937, 55789, 79, -140502897)));
             DoubleAnimation panY = new DoubleAnimation(4.0, -7.0, TimeSpan.FromSeconds(26.0))
             {
@@ -946,7 +946,7 @@ public sealed class StudioController
                 EasingFunction = easing
             };
             Timeline.SetDesiredFrameRate(panY, 24);
-            Storyboard.SetTarget(panY, view.LogoImage);
+            Storyboard.SetTarget(panY, view.CoverImage);
             Storyboard.SetTargetProperty(panY, new PropertyPath(EmbeddedResourceStore.Lookup(1939, 55918, 79, -1884506145)));
             storyboard.Children.Add(panX);
             storyboard.Children.Add(panY);

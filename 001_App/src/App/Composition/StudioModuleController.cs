@@ -369,10 +369,10 @@ public sealed partial class StudioModuleController
         _suppressStyleEvents = true;
         try
         {
-            if (_ui.PathTextBox != null)
+            if (_ui.RulesStylePromptBox != null)
             {
-                _ui.PathTextBox.Text = text;
-                _ui.PathTextBox.CaretIndex = text.Length;
+                _ui.RulesStylePromptBox.Text = text;
+                _ui.RulesStylePromptBox.CaretIndex = text.Length;
             }
         }
         finally
@@ -413,10 +413,10 @@ public sealed partial class StudioModuleController
 
     public void FlushPendingStyle()
     {
-        if (!_styleDirty || _ui.PathTextBox == null)
+        if (!_styleDirty || _ui.RulesStylePromptBox == null)
             return;
 
-        SaveStyle(_styleGameId, _ui.PathTextBox.Text);
+        SaveStyle(_styleGameId, _ui.RulesStylePromptBox.Text);
     }
 
     /// <summary>
@@ -480,12 +480,12 @@ public sealed partial class StudioModuleController
 
         _guide = _host.PronounResolver.GetGuideSnapshot(_editingGameId);
         _editingConfig = GameDataFiles.LoadStudioConfig(_host.PerGameStudioFolder, _editingGameId);
-        if (_ui.DetailTextBox != null)
-            _ui.DetailTextBox.Text = string.Empty;
-        if (_ui.NoteTextBox != null)
-            _ui.NoteTextBox.Text = string.Empty;
-        if (_ui.FooterTextBox != null)
-            _ui.FooterTextBox.Text = string.Empty;
+        if (_ui.PronounPairFilterBox != null)
+            _ui.PronounPairFilterBox.Text = string.Empty;
+        if (_ui.SpeakerFilterBox != null)
+            _ui.SpeakerFilterBox.Text = string.Empty;
+        if (_ui.GlossaryFilterBox != null)
+            _ui.GlossaryFilterBox.Text = string.Empty;
 
         RefreshSummary();
         UpdatePairHeader();
@@ -557,11 +557,11 @@ public sealed partial class StudioModuleController
     /// </summary>
     private void UpdatePresetState()
     {
-        var state = _moduleUpdate.CreateTextInfo(_ui.PathTextBox?.Text);
+        var state = _moduleUpdate.CreateTextInfo(_ui.RulesStylePromptBox?.Text);
         if (_ui.PathLabel != null)
             _ui.PathLabel.Visibility = state.HasText ? Visibility.Collapsed : Visibility.Visible;
-        if (_ui.BrowseButton != null)
-            _ui.BrowseButton.IsEnabled = state.HasText;
+        if (_ui.ClearStylePromptButton != null)
+            _ui.ClearStylePromptButton.IsEnabled = state.HasText;
 
         if (_ui.VoiceComboBox?.Items is { Count: > 0 })
         {
@@ -618,7 +618,7 @@ public sealed partial class StudioModuleController
     {
         if (_suppressStyleEvents || !_host.IsWindowLoaded())
             return;
-        if (_ui.VoiceComboBox == null || _ui.PathTextBox == null)
+        if (_ui.VoiceComboBox == null || _ui.RulesStylePromptBox == null)
             return;
         if (_ui.VoiceComboBox.SelectedItem is not ComboBoxItem item)
             return;
@@ -663,7 +663,7 @@ public sealed partial class StudioModuleController
 
     public void ResetStyle()
     {
-        if (_ui.PathTextBox == null)
+        if (_ui.RulesStylePromptBox == null)
             return;
 
         SetStyleText(string.Empty);
@@ -671,7 +671,7 @@ public sealed partial class StudioModuleController
         _styleGameId = gid;
         SaveStyle(gid, string.Empty);
         UpdatePresetState();
-        _ui.PathTextBox.Focus();
+        _ui.RulesStylePromptBox.Focus();
         _host.ShowStudioStatus(EmbeddedResourceStore.Lookup(1798, 51519, 99, -1177653743), StudioModuleStatusTone.Info);
     }
 
@@ -859,7 +859,7 @@ public sealed partial class StudioModuleController
 
     private void ApplyPairFilter()
     {
-        var search = _ui.DetailTextBox?.Text?.Trim() ?? string.Empty;
+        var search = _ui.PronounPairFilterBox?.Text?.Trim() ?? string.Empty;
         if (_ui.DetailHint != null)
             _ui.DetailHint.Visibility = string.IsNullOrEmpty(search) ? Visibility.Visible : Visibility.Collapsed;
 
@@ -880,7 +880,7 @@ public sealed partial class StudioModuleController
 
     private void ApplySpeakerFilter()
     {
-        var search = _ui.NoteTextBox?.Text?.Trim() ?? string.Empty;
+        var search = _ui.SpeakerFilterBox?.Text?.Trim() ?? string.Empty;
         if (_ui.NoteLabel != null)
             _ui.NoteLabel.Visibility = string.IsNullOrEmpty(search) ? Visibility.Visible : Visibility.Collapsed;
 
@@ -901,7 +901,7 @@ public sealed partial class StudioModuleController
 
     private void ApplyGlossaryFilter()
     {
-        var search = _ui.FooterTextBox?.Text?.Trim() ?? string.Empty;
+        var search = _ui.GlossaryFilterBox?.Text?.Trim() ?? string.Empty;
         if (_ui.FooterText != null)
             _ui.FooterText.Visibility = string.IsNullOrEmpty(search) ? Visibility.Visible : Visibility.Collapsed;
 
@@ -941,14 +941,14 @@ public sealed partial class StudioModuleController
 
     public void UpdateSpeakerHint()
     {
-        if (_ui.FilterLabel != null && _ui.FilterTextBox != null)
-            _ui.FilterLabel.Visibility = string.IsNullOrEmpty(_ui.FilterTextBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+        if (_ui.FilterLabel != null && _ui.SpeakerNameInputBox != null)
+            _ui.FilterLabel.Visibility = string.IsNullOrEmpty(_ui.SpeakerNameInputBox.Text) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public void UpdateGlossaryHint()
     {
-        if (_ui.OutputLabel != null && _ui.OutputTextBox != null)
-            _ui.OutputLabel.Visibility = string.IsNullOrEmpty(_ui.OutputTextBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+        if (_ui.OutputLabel != null && _ui.SpeakerAliasesInputBox != null)
+            _ui.OutputLabel.Visibility = string.IsNullOrEmpty(_ui.SpeakerAliasesInputBox.Text) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     // ── 称呼对照表 ──
@@ -969,8 +969,8 @@ public sealed partial class StudioModuleController
         _pairBaseline.Insert(0, row);
         // When the search box has text, clearing it takes the place of the direct filter call. The
         // box's change handler then has to re-run the filter, or the new row stays out of view.
-        if (!string.IsNullOrEmpty(_ui.DetailTextBox?.Text))
-            _ui.DetailTextBox.Text = string.Empty;
+        if (!string.IsNullOrEmpty(_ui.PronounPairFilterBox?.Text))
+            _ui.PronounPairFilterBox.Text = string.Empty;
         else
             ApplyPairFilter();
         RefreshSummary();
@@ -1007,8 +1007,8 @@ public sealed partial class StudioModuleController
             ToneIndex = 1,
             SourceKind = EmbeddedResourceStore.Lookup(1083, 32847, 4, -1531503395),
         });
-        if (!string.IsNullOrEmpty(_ui.DetailTextBox?.Text))
-            _ui.DetailTextBox.Text = string.Empty;
+        if (!string.IsNullOrEmpty(_ui.PronounPairFilterBox?.Text))
+            _ui.PronounPairFilterBox.Text = string.Empty;
         else
             ApplyPairFilter();
         RefreshSummary();
@@ -1056,7 +1056,7 @@ public sealed partial class StudioModuleController
 
     public void RefreshVoiceOptions()
     {
-        var name = _ui.FilterTextBox?.Text?.Trim() ?? string.Empty;
+        var name = _ui.SpeakerNameInputBox?.Text?.Trim() ?? string.Empty;
         // Combo index 1 and 2 pick a gender; any other index, including none selected, gives the
         // third value. EditSpeaker maps back with exact string equality.
         var gender = _ui.SourceComboBox?.SelectedIndex switch
@@ -1082,10 +1082,10 @@ public sealed partial class StudioModuleController
         if (sender is not Button { Tag: SpeakerChipItemVm chip })
             return;
 
-        if (_ui.FilterTextBox != null)
-            _ui.FilterTextBox.Text = chip.Name;
-        if (_ui.OutputTextBox != null)
-            _ui.OutputTextBox.Text = string.Join(EmbeddedResourceStore.Lookup(318, 10632, 2, -1717390859), chip.Aliases);
+        if (_ui.SpeakerNameInputBox != null)
+            _ui.SpeakerNameInputBox.Text = chip.Name;
+        if (_ui.SpeakerAliasesInputBox != null)
+            _ui.SpeakerAliasesInputBox.Text = string.Join(EmbeddedResourceStore.Lookup(318, 10632, 2, -1717390859), chip.Aliases);
         if (_ui.SourceComboBox != null)
         {
             var genderIndex = chip.Gender == EmbeddedResourceStore.Lookup(1027, 31453, 4, -77831465)
@@ -1113,7 +1113,7 @@ public sealed partial class StudioModuleController
     public void SaveSpeaker()
     {
         LoadSpeakerRows(true);
-        var name = _ui.FilterTextBox?.Text?.Trim() ?? string.Empty;
+        var name = _ui.SpeakerNameInputBox?.Text?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(name))
         {
             _host.ShowStudioStatus(EmbeddedResourceStore.Lookup(1838, 52715, 48, -273352451), StudioModuleStatusTone.Warning);
@@ -1132,7 +1132,7 @@ public sealed partial class StudioModuleController
             voiceId = null;
         // For example, "Al, al , ,Bob" becomes ["Al", "Bob"]: entries are trimmed, empties
         // dropped, and case-insensitive duplicates keep their first form.
-        var aliases = (_ui.OutputTextBox?.Text ?? string.Empty)
+        var aliases = (_ui.SpeakerAliasesInputBox?.Text ?? string.Empty)
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Where(a => a.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -1163,10 +1163,10 @@ public sealed partial class StudioModuleController
             });
         }
 
-        if (_ui.FilterTextBox != null)
-            _ui.FilterTextBox.Text = string.Empty;
-        if (_ui.OutputTextBox != null)
-            _ui.OutputTextBox.Text = string.Empty;
+        if (_ui.SpeakerNameInputBox != null)
+            _ui.SpeakerNameInputBox.Text = string.Empty;
+        if (_ui.SpeakerAliasesInputBox != null)
+            _ui.SpeakerAliasesInputBox.Text = string.Empty;
         if (_ui.EncodingComboBox != null)
             _ui.EncodingComboBox.SelectedIndex = 0;
 
@@ -1210,8 +1210,8 @@ public sealed partial class StudioModuleController
             Target = string.Empty,
             KeepOriginal = true,
         });
-        if (!string.IsNullOrEmpty(_ui.FooterTextBox?.Text))
-            _ui.FooterTextBox.Text = string.Empty;
+        if (!string.IsNullOrEmpty(_ui.GlossaryFilterBox?.Text))
+            _ui.GlossaryFilterBox.Text = string.Empty;
         else
             ApplyGlossaryFilter();
         RefreshSummary();
