@@ -127,13 +127,13 @@ namespace App.LiveSession
                 && entry.Kind != DictionaryFileKind.Unknown
                 && !string.IsNullOrWhiteSpace(entry.FilePath)
                 && File.Exists(entry.FilePath);
-            if (_view.ThirdButton != null)
+            if (_view.UnloadActiveDictionaryButton != null)
             {
-                _view.ThirdButton.IsEnabled = canDelete;
+                _view.UnloadActiveDictionaryButton.IsEnabled = canDelete;
             }
-            if (_view.FourthButton != null)
+            if (_view.DeleteActiveDictionaryButton != null)
             {
-                _view.FourthButton.Visibility = canDelete ? Visibility.Visible : Visibility.Collapsed;
+                _view.DeleteActiveDictionaryButton.Visibility = canDelete ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
@@ -157,9 +157,9 @@ namespace App.LiveSession
 
         public async Task ResetRemotePlayAsync()
         {
-            if (_view.FirstRadioButton != null)
+            if (_view.SidebarConnectionRadio != null)
             {
-                _view.FirstRadioButton.IsChecked = true;
+                _view.SidebarConnectionRadio.IsChecked = true;
             }
             if (_view.SecondRadioButton != null)
             {
@@ -239,9 +239,9 @@ namespace App.LiveSession
 
         private void SetCatalogLoadingVisual(bool loading)
         {
-            if (_view.FirstButton != null)
+            if (_view.CheckRemoteDictionariesButton != null)
             {
-                _view.FirstButton.IsEnabled = !loading;
+                _view.CheckRemoteDictionariesButton.IsEnabled = !loading;
             }
             if (loading)
             {
@@ -665,7 +665,7 @@ namespace App.LiveSession
                 return;
             }
 
-            var searchBox = _view.FirstTextBox;
+            var searchBox = _view.ManualGameInputBox;
             if (searchBox != null && !searchBox.IsKeyboardFocusWithin && !string.IsNullOrEmpty(searchBox.Text))
             {
                 SetSearchText(true, string.Empty, false);
@@ -777,10 +777,10 @@ namespace App.LiveSession
                             ? EmbeddedResourceStore.Lookup(2663, 84222, 29, -1422611643) + title
                             : EmbeddedResourceStore.Lookup(2662, 84191, 31, -91223397) + title;
             }
-            if (_view.NinthButton != null)
+            if (_view.ClearManualGameButton != null)
             {
-                _view.NinthButton.Visibility = Visibility.Visible;
-                _view.NinthButton.Content = isFromPsn
+                _view.ClearManualGameButton.Visibility = Visibility.Visible;
+                _view.ClearManualGameButton.Content = isFromPsn
                     ? EmbeddedResourceStore.Lookup(2660, 84165, 11, -267812367)
                     : isAutomatic
                         ? EmbeddedResourceStore.Lookup(2659, 84152, 13, -854008953)
@@ -790,13 +790,13 @@ namespace App.LiveSession
 
         private void RefreshDeltaIndicators()
         {
-            if (_view.TenthTextBlock != null && _view.FirstTextBox != null)
+            if (_view.ManualGamePlaceholderText != null && _view.ManualGameInputBox != null)
             {
-                _view.TenthTextBlock.Visibility = string.IsNullOrEmpty(_view.FirstTextBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+                _view.ManualGamePlaceholderText.Visibility = string.IsNullOrEmpty(_view.ManualGameInputBox.Text) ? Visibility.Visible : Visibility.Collapsed;
             }
-            if (_view.FifteenthTextBlock != null && _view.SecondTextBox != null)
+            if (_view.PromptGamePlaceholderText != null && _view.PromptGameInputBox != null)
             {
-                _view.FifteenthTextBlock.Visibility = string.IsNullOrEmpty(_view.SecondTextBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+                _view.PromptGamePlaceholderText.Visibility = string.IsNullOrEmpty(_view.PromptGameInputBox.Text) ? Visibility.Visible : Visibility.Collapsed;
             }
             // With no delta dictionaries, the lamp takes the other brush and the text is left as
             // it was. Otherwise the dictionary count is inserted as is and the entry count uses
@@ -872,18 +872,18 @@ namespace App.LiveSession
         {
             _view.FirstBorder.Visibility = Visibility.Visible;
             _view.SixthEllipse?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-            if (_view.TenthButton != null)
+            if (_view.RejectAutoGameButton != null)
             {
-                _view.TenthButton.Content = EmbeddedResourceStore.Lookup(2671, 84418, 10, -575521711);
-                _view.TenthButton.Visibility = Visibility.Visible;
+                _view.RejectAutoGameButton.Content = EmbeddedResourceStore.Lookup(2671, 84418, 10, -575521711);
+                _view.RejectAutoGameButton.Visibility = Visibility.Visible;
             }
-            if (_view.EleventhButton != null)
+            if (_view.DismissGamePromptButton != null)
             {
-                _view.EleventhButton.Content = EmbeddedResourceStore.Lookup(2673, 84518, 16, -483070143);
+                _view.DismissGamePromptButton.Content = EmbeddedResourceStore.Lookup(2673, 84518, 16, -483070143);
                 var style = _context.ResolveStyle(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759));
                 if (style != null)
                 {
-                    _view.EleventhButton.Style = style;
+                    _view.DismissGamePromptButton.Style = style;
                 }
             }
             if (_view.SecondBorder != null)
@@ -912,18 +912,18 @@ namespace App.LiveSession
         {
             _view.FirstBorder.Visibility = Visibility.Visible;
             _view.SixthEllipse?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-            if (_view.TenthButton != null)
+            if (_view.RejectAutoGameButton != null)
             {
-                _view.TenthButton.Content = EmbeddedResourceStore.Lookup(2659, 84152, 13, -854008953);
-                _view.TenthButton.Visibility = Visibility.Visible;
+                _view.RejectAutoGameButton.Content = EmbeddedResourceStore.Lookup(2659, 84152, 13, -854008953);
+                _view.RejectAutoGameButton.Visibility = Visibility.Visible;
             }
-            if (_view.EleventhButton != null)
+            if (_view.DismissGamePromptButton != null)
             {
-                _view.EleventhButton.Content = EmbeddedResourceStore.Lookup(2673, 84518, 16, -483070143);
+                _view.DismissGamePromptButton.Content = EmbeddedResourceStore.Lookup(2673, 84518, 16, -483070143);
                 var style = _context.ResolveStyle(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759));
                 if (style != null)
                 {
-                    _view.EleventhButton.Style = style;
+                    _view.DismissGamePromptButton.Style = style;
                 }
             }
             if (_view.SecondBorder != null)
@@ -952,13 +952,13 @@ namespace App.LiveSession
         {
             _view.FirstBorder.Visibility = Visibility.Visible;
             _view.SixthEllipse?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(14, 482, 11, -1430735729));
-            if (_view.TenthButton != null)
+            if (_view.RejectAutoGameButton != null)
             {
-                _view.TenthButton.Visibility = Visibility.Collapsed;
+                _view.RejectAutoGameButton.Visibility = Visibility.Collapsed;
             }
-            if (_view.EleventhButton != null)
+            if (_view.DismissGamePromptButton != null)
             {
-                _view.EleventhButton.Style = _context.ResolveStyle(typeof(Button));
+                _view.DismissGamePromptButton.Style = _context.ResolveStyle(typeof(Button));
             }
             if (_view.SecondBorder != null)
             {
@@ -1000,9 +1000,9 @@ namespace App.LiveSession
                 {
                     _view.FourteenthTextBlock.Text = EmbeddedResourceStore.Lookup(2679, 84751, 97, -1318475205);
                 }
-                if (_view.EleventhButton != null)
+                if (_view.DismissGamePromptButton != null)
                 {
-                    _view.EleventhButton.Content = EmbeddedResourceStore.Lookup(209, 6570, 8, -748992537);
+                    _view.DismissGamePromptButton.Content = EmbeddedResourceStore.Lookup(209, 6570, 8, -748992537);
                 }
                 return;
             }
@@ -1025,15 +1025,15 @@ namespace App.LiveSession
                 {
                     _view.FourteenthTextBlock.Text = EmbeddedResourceStore.Lookup(2684, 84890, 115, -1350319793);
                 }
-                if (_view.EleventhButton != null)
+                if (_view.DismissGamePromptButton != null)
                 {
-                    _view.EleventhButton.Content = EmbeddedResourceStore.Lookup(209, 6570, 8, -748992537);
+                    _view.DismissGamePromptButton.Content = EmbeddedResourceStore.Lookup(209, 6570, 8, -748992537);
                 }
-                if (_view.TwelfthButton != null)
+                if (_view.ConfirmPromptGameButton != null)
                 {
-                    // This path returns early, so TwelfthButton gets the default button style here
-                    // instead of the accent one set at the end.
-                    _view.TwelfthButton.Style = _context.ResolveStyle(typeof(Button));
+                    // This path returns early, so ConfirmPromptGameButton gets the default button
+                    // style here instead of the accent one set at the end.
+                    _view.ConfirmPromptGameButton.Style = _context.ResolveStyle(typeof(Button));
                 }
                 return;
             }
@@ -1051,9 +1051,9 @@ namespace App.LiveSession
                 {
                     _view.FourteenthTextBlock.Text = EmbeddedResourceStore.Lookup(2686, 85060, 104, -454727195);
                 }
-                if (_view.EleventhButton != null)
+                if (_view.DismissGamePromptButton != null)
                 {
-                    _view.EleventhButton.Content = EmbeddedResourceStore.Lookup(209, 6570, 8, -748992537);
+                    _view.DismissGamePromptButton.Content = EmbeddedResourceStore.Lookup(209, 6570, 8, -748992537);
                 }
             }
             else if (isOtherReason)
@@ -1066,9 +1066,9 @@ namespace App.LiveSession
                 {
                     _view.FourteenthTextBlock.Text = EmbeddedResourceStore.Lookup(2688, 85205, 98, -1293616027);
                 }
-                if (_view.EleventhButton != null)
+                if (_view.DismissGamePromptButton != null)
                 {
-                    _view.EleventhButton.Content = EmbeddedResourceStore.Lookup(22, 747, 6, -1046221447);
+                    _view.DismissGamePromptButton.Content = EmbeddedResourceStore.Lookup(22, 747, 6, -1046221447);
                 }
             }
             else
@@ -1081,20 +1081,20 @@ namespace App.LiveSession
                 {
                     _view.FourteenthTextBlock.Text = EmbeddedResourceStore.Lookup(348, 11555, 119, -125234171);
                 }
-                if (_view.EleventhButton != null)
+                if (_view.DismissGamePromptButton != null)
                 {
-                    _view.EleventhButton.Content = EmbeddedResourceStore.Lookup(2689, 85303, 20, -514264043);
+                    _view.DismissGamePromptButton.Content = EmbeddedResourceStore.Lookup(2689, 85303, 20, -514264043);
                 }
             }
 
             // Reached only by the no-candidate, other-reason and fallback paths. A null style
             // keeps whatever style the button had.
-            if (_view.TwelfthButton != null)
+            if (_view.ConfirmPromptGameButton != null)
             {
                 var style = _context.ResolveStyle(EmbeddedResourceStore.Lookup(96, 2751, 18, -1302302759));
                 if (style != null)
                 {
-                    _view.TwelfthButton.Style = style;
+                    _view.ConfirmPromptGameButton.Style = style;
                 }
             }
         }
@@ -1287,13 +1287,13 @@ namespace App.LiveSession
             _suppressSearchTextEvents = true;
             try
             {
-                if (setFirst && _view.FirstTextBox != null)
+                if (setFirst && _view.ManualGameInputBox != null)
                 {
-                    _view.FirstTextBox.Text = text;
+                    _view.ManualGameInputBox.Text = text;
                 }
-                if (clearSecond && _view.SecondTextBox != null)
+                if (clearSecond && _view.PromptGameInputBox != null)
                 {
-                    _view.SecondTextBox.Text = string.Empty;
+                    _view.PromptGameInputBox.Text = string.Empty;
                 }
             }
             finally
@@ -1325,13 +1325,13 @@ namespace App.LiveSession
 
         public void CloseGamePopups()
         {
-            if (_view.FirstPopup != null)
+            if (_view.ManualGameAutocompletePopup != null)
             {
-                _view.FirstPopup.IsOpen = false;
+                _view.ManualGameAutocompletePopup.IsOpen = false;
             }
-            if (_view.SecondPopup != null)
+            if (_view.PromptGameAutocompletePopup != null)
             {
-                _view.SecondPopup.IsOpen = false;
+                _view.PromptGameAutocompletePopup.IsOpen = false;
             }
         }
 
@@ -1341,23 +1341,23 @@ namespace App.LiveSession
         /// </summary>
         public void CloseSearchPopupsIfUnfocused()
         {
-            var popup = _view.FirstPopup;
+            var popup = _view.ManualGameAutocompletePopup;
             if (popup != null && popup.IsOpen)
             {
-                var searchBox = _view.FirstTextBox;
+                var searchBox = _view.ManualGameInputBox;
                 if (searchBox != null && !searchBox.IsMouseOver)
                 {
-                    _view.FirstPopup.IsOpen = false;
+                    _view.ManualGameAutocompletePopup.IsOpen = false;
                 }
             }
 
-            popup = _view.SecondPopup;
+            popup = _view.PromptGameAutocompletePopup;
             if (popup != null && popup.IsOpen)
             {
-                var searchBox = _view.SecondTextBox;
+                var searchBox = _view.PromptGameInputBox;
                 if (searchBox != null && !searchBox.IsMouseOver)
                 {
-                    _view.SecondPopup.IsOpen = false;
+                    _view.PromptGameAutocompletePopup.IsOpen = false;
                 }
             }
         }
@@ -1368,23 +1368,23 @@ namespace App.LiveSession
         /// </summary>
         public void CloseSuggestionPopupsIfUnfocused()
         {
-            var popup = _view.FirstPopup;
+            var popup = _view.ManualGameAutocompletePopup;
             if (popup != null && popup.IsOpen)
             {
-                var list = _view.SecondListBox;
+                var list = _view.ManualGameAutocompleteList;
                 if (list != null && !list.IsMouseOver)
                 {
-                    _view.FirstPopup.IsOpen = false;
+                    _view.ManualGameAutocompletePopup.IsOpen = false;
                 }
             }
 
-            popup = _view.SecondPopup;
+            popup = _view.PromptGameAutocompletePopup;
             if (popup != null && popup.IsOpen)
             {
-                var list = _view.ThirdListBox;
+                var list = _view.PromptGameAutocompleteList;
                 if (list != null && !list.IsMouseOver)
                 {
-                    _view.SecondPopup.IsOpen = false;
+                    _view.PromptGameAutocompletePopup.IsOpen = false;
                 }
             }
         }
@@ -1396,7 +1396,7 @@ namespace App.LiveSession
                 return;
             }
 
-            string query = _view.FirstTextBox?.Text?.Trim() ?? string.Empty;
+            string query = _view.ManualGameInputBox?.Text?.Trim() ?? string.Empty;
             var identity = _dictionaries.GameIdentifier.ResolveGameIdentity(_context.ResolveGameId());
             // Queries shorter than two characters are ignored, and the resolved game decides
             // instead. For example, "a" falls back to the current identity's slug, which must
@@ -1414,7 +1414,7 @@ namespace App.LiveSession
                 return;
             }
 
-            string query = _view.SecondTextBox?.Text?.Trim() ?? string.Empty;
+            string query = _view.PromptGameInputBox?.Text?.Trim() ?? string.Empty;
             bool isKnown;
             // Same two-character rule. With a short query, the prompt's first candidate decides,
             // and a null or empty prompt counts as unknown.
@@ -1432,9 +1432,9 @@ namespace App.LiveSession
 
         public void RefreshSearchFocus()
         {
-            if (_view.TenthTextBlock != null && _view.FirstTextBox != null)
+            if (_view.ManualGamePlaceholderText != null && _view.ManualGameInputBox != null)
             {
-                _view.TenthTextBlock.Visibility = string.IsNullOrEmpty(_view.FirstTextBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+                _view.ManualGamePlaceholderText.Visibility = string.IsNullOrEmpty(_view.ManualGameInputBox.Text) ? Visibility.Visible : Visibility.Collapsed;
             }
             UpdateRemotePlayVisibility();
             // Autocomplete opens only for typing by the user: text written from code and a box
@@ -1445,18 +1445,18 @@ namespace App.LiveSession
                 return;
             }
 
-            var searchBox = _view.FirstTextBox;
+            var searchBox = _view.ManualGameInputBox;
             if (searchBox != null && searchBox.IsKeyboardFocusWithin)
             {
-                RefreshAutocomplete(_view.FirstTextBox, _view.FirstPopup, _view.SecondListBox);
+                RefreshAutocomplete(_view.ManualGameInputBox, _view.ManualGameAutocompletePopup, _view.ManualGameAutocompleteList);
             }
         }
 
         public void RefreshPromptFocus()
         {
-            if (_view.FifteenthTextBlock != null && _view.SecondTextBox != null)
+            if (_view.PromptGamePlaceholderText != null && _view.PromptGameInputBox != null)
             {
-                _view.FifteenthTextBlock.Visibility = string.IsNullOrEmpty(_view.SecondTextBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+                _view.PromptGamePlaceholderText.Visibility = string.IsNullOrEmpty(_view.PromptGameInputBox.Text) ? Visibility.Visible : Visibility.Collapsed;
             }
             UpdatePromptVisibility(_dictionaries.GameIdentifier.PendingPrompt);
             if (_context.IsLoadingUiSettings() || _suppressSearchTextEvents)
@@ -1464,10 +1464,10 @@ namespace App.LiveSession
                 return;
             }
 
-            var searchBox = _view.SecondTextBox;
+            var searchBox = _view.PromptGameInputBox;
             if (searchBox != null && searchBox.IsKeyboardFocusWithin)
             {
-                RefreshAutocomplete(_view.SecondTextBox, _view.SecondPopup, _view.ThirdListBox);
+                RefreshAutocomplete(_view.PromptGameInputBox, _view.PromptGameAutocompletePopup, _view.PromptGameAutocompleteList);
             }
         }
 
@@ -1614,20 +1614,20 @@ namespace App.LiveSession
             // Falls back to the first box when the second is missing or hidden.
             if (focusSecondSearch)
             {
-                var secondBox = _view.SecondTextBox;
+                var secondBox = _view.PromptGameInputBox;
                 if (secondBox != null && secondBox.IsVisible)
                 {
-                    _view.SecondTextBox.Focus();
-                    RefreshAutocomplete(_view.SecondTextBox, _view.SecondPopup, _view.ThirdListBox);
+                    _view.PromptGameInputBox.Focus();
+                    RefreshAutocomplete(_view.PromptGameInputBox, _view.PromptGameAutocompletePopup, _view.PromptGameAutocompleteList);
                     return;
                 }
             }
 
-            var firstBox = _view.FirstTextBox;
+            var firstBox = _view.ManualGameInputBox;
             if (firstBox != null && firstBox.IsVisible)
             {
-                _view.FirstTextBox.Focus();
-                RefreshAutocomplete(_view.FirstTextBox, _view.FirstPopup, _view.SecondListBox);
+                _view.ManualGameInputBox.Focus();
+                RefreshAutocomplete(_view.ManualGameInputBox, _view.ManualGameAutocompletePopup, _view.ManualGameAutocompleteList);
             }
         }
 
@@ -1695,9 +1695,9 @@ namespace App.LiveSession
             _suppressAutoSwitchToggle = true;
             try
             {
-                if (_view.FifthCheckBox != null)
+                if (_view.PsnPresenceAutoSwitchCheck != null)
                 {
-                    _view.FifthCheckBox.IsChecked = presenceEnabled;
+                    _view.PsnPresenceAutoSwitchCheck.IsChecked = presenceEnabled;
                 }
             }
             finally
@@ -1744,9 +1744,9 @@ namespace App.LiveSession
 
         public void CheckRemotePlayToggle()
         {
-            if (_view.FirstRadioButton != null)
+            if (_view.SidebarConnectionRadio != null)
             {
-                _view.FirstRadioButton.IsChecked = true;
+                _view.SidebarConnectionRadio.IsChecked = true;
             }
         }
 
@@ -1851,7 +1851,7 @@ namespace App.LiveSession
                 return;
             }
 
-            var checkBox = _view.FifthCheckBox;
+            var checkBox = _view.PsnPresenceAutoSwitchCheck;
             bool enabled = checkBox == null || checkBox.IsChecked != false;
             if (!_context.IsUpdateInstalling())
             {
@@ -1925,10 +1925,10 @@ namespace App.LiveSession
                         ? EmbeddedResourceStore.Lookup(2703, 85757, 19, -1440700609)
                         : EmbeddedResourceStore.Lookup(2702, 85733, 24, -20898725);
             }
-            if (_view.SixteenthButton != null)
+            if (_view.PsnPresenceLogoutButton != null)
             {
                 // Visible in every state except Disconnected.
-                _view.SixteenthButton.Visibility = snapshot.ConnectionState != PsnPresenceConnectionState.Disconnected ? Visibility.Visible : Visibility.Collapsed;
+                _view.PsnPresenceLogoutButton.Visibility = snapshot.ConnectionState != PsnPresenceConnectionState.Disconnected ? Visibility.Visible : Visibility.Collapsed;
             }
             _view.EighthEllipse?.SetResourceReference(Shape.FillProperty, snapshot.StatusBrushKey);
             _view.NinthEllipse?.SetResourceReference(Shape.FillProperty, snapshot.StatusBrushKey);
@@ -1942,9 +1942,9 @@ namespace App.LiveSession
                     ? EmbeddedResourceStore.Lookup(2706, 85815, 52, -884862745)
                     : snapshot.StatusText;
             }
-            if (_view.TwentiethButton != null)
+            if (_view.JumpToDictionaryPsnButton != null)
             {
-                _view.TwentiethButton.Visibility = isActive ? Visibility.Visible : Visibility.Collapsed;
+                _view.JumpToDictionaryPsnButton.Visibility = isActive ? Visibility.Visible : Visibility.Collapsed;
             }
             if (_view.NineteenthButton != null)
             {
@@ -2103,7 +2103,7 @@ namespace App.LiveSession
                 return;
             }
 
-            var checkBox = _view.FourthCheckBox;
+            var checkBox = _view.ShareCommunitySourceLinesCheck;
             // A missing checkbox or a null state counts as enabled.
             bool enabled = checkBox == null || checkBox.IsChecked != false;
             _context.GetTranslationService().EnableCommunitySourceHarvesting = enabled;
@@ -2146,14 +2146,14 @@ namespace App.LiveSession
             }
 
             _isDeltaSyncRunning = true;
-            if (_view.ThirteenthButton != null)
+            if (_view.SyncDeltaPacksButton != null)
             {
-                _view.ThirteenthButton.IsEnabled = false;
+                _view.SyncDeltaPacksButton.IsEnabled = false;
             }
             _context.ShowModuleStatus(EmbeddedResourceStore.Lookup(2723, 86336, 71, -1103924173), ModuleStatusTone.Info);
             try
             {
-                var checkBox = _view.FourthCheckBox;
+                var checkBox = _view.ShareCommunitySourceLinesCheck;
                 bool harvestSources = checkBox == null || checkBox.IsChecked != false;
                 // Pending sources are uploaded first, but only when harvesting is on and at least
                 // one source is pending. A missing or indeterminate checkbox counts as on.
@@ -2174,9 +2174,9 @@ namespace App.LiveSession
             finally
             {
                 _isDeltaSyncRunning = false;
-                if (_view.ThirteenthButton != null)
+                if (_view.SyncDeltaPacksButton != null)
                 {
-                    _view.ThirteenthButton.IsEnabled = true;
+                    _view.SyncDeltaPacksButton.IsEnabled = true;
                 }
             }
         }

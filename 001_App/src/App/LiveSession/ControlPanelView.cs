@@ -15,19 +15,19 @@ namespace App.LiveSession
         /// must go through that control's Dispatcher. Holding these references also keeps the
         /// controls reachable for as long as this object is.
         /// </summary>
-        public readonly RadioButton FirstRadioButton;
+        public readonly RadioButton SidebarConnectionRadio;
         public readonly RadioButton SecondRadioButton;
         public readonly StackPanel FirstStackPanel;
         public readonly TextBlock FirstTextBlock;
         public readonly ListBox FirstListBox;
-        public readonly Button FirstButton;
+        public readonly Button CheckRemoteDictionariesButton;
         public readonly Ellipse FirstEllipse;
         public readonly TextBlock SecondTextBlock;
         public readonly Button SecondButton;
         public readonly TextBlock ThirdTextBlock;
         public readonly ComboBox FirstComboBox;
-        public readonly Button ThirdButton;
-        public readonly Button FourthButton;
+        public readonly Button UnloadActiveDictionaryButton;
+        public readonly Button DeleteActiveDictionaryButton;
         public readonly TextBlock FourthTextBlock;
         public readonly Ellipse SecondEllipse;
         public readonly TextBlock FifthTextBlock;
@@ -35,56 +35,56 @@ namespace App.LiveSession
         public readonly Button FifthButton;
         public readonly Ellipse ThirdEllipse;
         public readonly TextBlock SeventhTextBlock;
-        public readonly Button SixthButton;
+        public readonly Button ViewCurrentChangelogButton;
         public readonly Button SeventhButton;
-        public readonly Button EighthButton;
+        public readonly Button CheckUpdateButton;
         public readonly TextBlock EighthTextBlock;
         public readonly Ellipse FourthEllipse;
         public readonly TextBlock NinthTextBlock;
-        public readonly CheckBox FirstCheckBox;
+        public readonly CheckBox AutoCheckUpdatesCheck;
         public readonly StackPanel SecondStackPanel;
         public readonly StackPanel ThirdStackPanel;
-        public readonly TextBox FirstTextBox;
-        public readonly TextBlock TenthTextBlock;
-        public readonly Popup FirstPopup;
-        public readonly ListBox SecondListBox;
+        public readonly TextBox ManualGameInputBox;
+        public readonly TextBlock ManualGamePlaceholderText;
+        public readonly Popup ManualGameAutocompletePopup;
+        public readonly ListBox ManualGameAutocompleteList;
         public readonly CheckBox SecondCheckBox;
         public readonly TextBlock EleventhTextBlock;
         public readonly StackPanel FourthStackPanel;
         public readonly Ellipse FifthEllipse;
         public readonly TextBlock TwelfthTextBlock;
-        public readonly Button NinthButton;
+        public readonly Button ClearManualGameButton;
         public readonly Border FirstBorder;
-        public readonly Button TenthButton;
-        public readonly Button EleventhButton;
+        public readonly Button RejectAutoGameButton;
+        public readonly Button DismissGamePromptButton;
         public readonly Ellipse SixthEllipse;
         public readonly TextBlock ThirteenthTextBlock;
         public readonly TextBlock FourteenthTextBlock;
         public readonly Border SecondBorder;
         public readonly WrapPanel FirstWrapPanel;
         public readonly WrapPanel SecondWrapPanel;
-        public readonly TextBox SecondTextBox;
-        public readonly TextBlock FifteenthTextBlock;
-        public readonly Popup SecondPopup;
-        public readonly ListBox ThirdListBox;
-        public readonly Button TwelfthButton;
+        public readonly TextBox PromptGameInputBox;
+        public readonly TextBlock PromptGamePlaceholderText;
+        public readonly Popup PromptGameAutocompletePopup;
+        public readonly ListBox PromptGameAutocompleteList;
+        public readonly Button ConfirmPromptGameButton;
         public readonly CheckBox ThirdCheckBox;
-        public readonly Button ThirteenthButton;
+        public readonly Button SyncDeltaPacksButton;
         public readonly Ellipse SeventhEllipse;
         public readonly TextBlock SixteenthTextBlock;
-        public readonly CheckBox FourthCheckBox;
+        public readonly CheckBox ShareCommunitySourceLinesCheck;
         public readonly Ellipse EighthEllipse;
         public readonly TextBlock SeventeenthTextBlock;
         public readonly Button FourteenthButton;
         public readonly Button FifteenthButton;
-        public readonly Button SixteenthButton;
-        public readonly Button SeventeenthButton;
-        public readonly CheckBox FifthCheckBox;
+        public readonly Button PsnPresenceLogoutButton;
+        public readonly Button PsnResetBothButton;
+        public readonly CheckBox PsnPresenceAutoSwitchCheck;
         public readonly Ellipse NinthEllipse;
         public readonly TextBlock EighteenthTextBlock;
         public readonly Button EighteenthButton;
         public readonly Button NineteenthButton;
-        public readonly Button TwentiethButton;
+        public readonly Button JumpToDictionaryPsnButton;
 
         /// <summary>
         /// Arguments are matched by position only, and many neighbours share a type (runs of
@@ -94,19 +94,19 @@ namespace App.LiveSession
         /// the three lists stay aligned.
         /// </summary>
         public ControlPanelView(
-            RadioButton firstRadioButton,
+            RadioButton sidebarConnectionRadio,
             RadioButton secondRadioButton,
             StackPanel firstStackPanel,
             TextBlock firstTextBlock,
             ListBox firstListBox,
-            Button firstButton,
+            Button checkRemoteDictionariesButton,
             Ellipse firstEllipse,
             TextBlock secondTextBlock,
             Button secondButton,
             TextBlock thirdTextBlock,
             ComboBox firstComboBox,
-            Button thirdButton,
-            Button fourthButton,
+            Button unloadActiveDictionaryButton,
+            Button deleteActiveDictionaryButton,
             TextBlock fourthTextBlock,
             Ellipse secondEllipse,
             TextBlock fifthTextBlock,
@@ -114,74 +114,74 @@ namespace App.LiveSession
             Button fifthButton,
             Ellipse thirdEllipse,
             TextBlock seventhTextBlock,
-            Button sixthButton,
+            Button viewCurrentChangelogButton,
             Button seventhButton,
-            Button eighthButton,
+            Button checkUpdateButton,
             TextBlock eighthTextBlock,
             Ellipse fourthEllipse,
             TextBlock ninthTextBlock,
-            CheckBox firstCheckBox,
+            CheckBox autoCheckUpdatesCheck,
             StackPanel secondStackPanel,
             StackPanel thirdStackPanel,
-            TextBox firstTextBox,
-            TextBlock tenthTextBlock,
-            Popup firstPopup,
-            ListBox secondListBox,
+            TextBox manualGameInputBox,
+            TextBlock manualGamePlaceholderText,
+            Popup manualGameAutocompletePopup,
+            ListBox manualGameAutocompleteList,
             CheckBox secondCheckBox,
             TextBlock eleventhTextBlock,
             StackPanel fourthStackPanel,
             Ellipse fifthEllipse,
             TextBlock twelfthTextBlock,
-            Button ninthButton,
+            Button clearManualGameButton,
             Border firstBorder,
-            Button tenthButton,
-            Button eleventhButton,
+            Button rejectAutoGameButton,
+            Button dismissGamePromptButton,
             Ellipse sixthEllipse,
             TextBlock thirteenthTextBlock,
             TextBlock fourteenthTextBlock,
             Border secondBorder,
             WrapPanel firstWrapPanel,
             WrapPanel secondWrapPanel,
-            TextBox secondTextBox,
-            TextBlock fifteenthTextBlock,
-            Popup secondPopup,
-            ListBox thirdListBox,
-            Button twelfthButton,
+            TextBox promptGameInputBox,
+            TextBlock promptGamePlaceholderText,
+            Popup promptGameAutocompletePopup,
+            ListBox promptGameAutocompleteList,
+            Button confirmPromptGameButton,
             CheckBox thirdCheckBox,
-            Button thirteenthButton,
+            Button syncDeltaPacksButton,
             Ellipse seventhEllipse,
             TextBlock sixteenthTextBlock,
-            CheckBox fourthCheckBox,
+            CheckBox shareCommunitySourceLinesCheck,
             Ellipse eighthEllipse,
             TextBlock seventeenthTextBlock,
             Button fourteenthButton,
             Button fifteenthButton,
-            Button sixteenthButton,
-            Button seventeenthButton,
-            CheckBox fifthCheckBox,
+            Button psnPresenceLogoutButton,
+            Button psnResetBothButton,
+            CheckBox psnPresenceAutoSwitchCheck,
             Ellipse ninthEllipse,
             TextBlock eighteenthTextBlock,
             Button eighteenthButton,
             Button nineteenthButton,
-            Button twentiethButton)
+            Button jumpToDictionaryPsnButton)
         {
             // No argument is checked, so a null passed in is stored as is and only fails when a
             // reader dereferences that field. Each assignment copies a reference to the control,
             // not the control itself. The bundle and the panel therefore share the same instances,
             // and a change made through either is seen by both.
-            FirstRadioButton = firstRadioButton;
+            SidebarConnectionRadio = sidebarConnectionRadio;
             SecondRadioButton = secondRadioButton;
             FirstStackPanel = firstStackPanel;
             FirstTextBlock = firstTextBlock;
             FirstListBox = firstListBox;
-            FirstButton = firstButton;
+            CheckRemoteDictionariesButton = checkRemoteDictionariesButton;
             FirstEllipse = firstEllipse;
             SecondTextBlock = secondTextBlock;
             SecondButton = secondButton;
             ThirdTextBlock = thirdTextBlock;
             FirstComboBox = firstComboBox;
-            ThirdButton = thirdButton;
-            FourthButton = fourthButton;
+            UnloadActiveDictionaryButton = unloadActiveDictionaryButton;
+            DeleteActiveDictionaryButton = deleteActiveDictionaryButton;
             FourthTextBlock = fourthTextBlock;
             SecondEllipse = secondEllipse;
             FifthTextBlock = fifthTextBlock;
@@ -189,56 +189,56 @@ namespace App.LiveSession
             FifthButton = fifthButton;
             ThirdEllipse = thirdEllipse;
             SeventhTextBlock = seventhTextBlock;
-            SixthButton = sixthButton;
+            ViewCurrentChangelogButton = viewCurrentChangelogButton;
             SeventhButton = seventhButton;
-            EighthButton = eighthButton;
+            CheckUpdateButton = checkUpdateButton;
             EighthTextBlock = eighthTextBlock;
             FourthEllipse = fourthEllipse;
             NinthTextBlock = ninthTextBlock;
-            FirstCheckBox = firstCheckBox;
+            AutoCheckUpdatesCheck = autoCheckUpdatesCheck;
             SecondStackPanel = secondStackPanel;
             ThirdStackPanel = thirdStackPanel;
-            FirstTextBox = firstTextBox;
-            TenthTextBlock = tenthTextBlock;
-            FirstPopup = firstPopup;
-            SecondListBox = secondListBox;
+            ManualGameInputBox = manualGameInputBox;
+            ManualGamePlaceholderText = manualGamePlaceholderText;
+            ManualGameAutocompletePopup = manualGameAutocompletePopup;
+            ManualGameAutocompleteList = manualGameAutocompleteList;
             SecondCheckBox = secondCheckBox;
             EleventhTextBlock = eleventhTextBlock;
             FourthStackPanel = fourthStackPanel;
             FifthEllipse = fifthEllipse;
             TwelfthTextBlock = twelfthTextBlock;
-            NinthButton = ninthButton;
+            ClearManualGameButton = clearManualGameButton;
             FirstBorder = firstBorder;
-            TenthButton = tenthButton;
-            EleventhButton = eleventhButton;
+            RejectAutoGameButton = rejectAutoGameButton;
+            DismissGamePromptButton = dismissGamePromptButton;
             SixthEllipse = sixthEllipse;
             ThirteenthTextBlock = thirteenthTextBlock;
             FourteenthTextBlock = fourteenthTextBlock;
             SecondBorder = secondBorder;
             FirstWrapPanel = firstWrapPanel;
             SecondWrapPanel = secondWrapPanel;
-            SecondTextBox = secondTextBox;
-            FifteenthTextBlock = fifteenthTextBlock;
-            SecondPopup = secondPopup;
-            ThirdListBox = thirdListBox;
-            TwelfthButton = twelfthButton;
+            PromptGameInputBox = promptGameInputBox;
+            PromptGamePlaceholderText = promptGamePlaceholderText;
+            PromptGameAutocompletePopup = promptGameAutocompletePopup;
+            PromptGameAutocompleteList = promptGameAutocompleteList;
+            ConfirmPromptGameButton = confirmPromptGameButton;
             ThirdCheckBox = thirdCheckBox;
-            ThirteenthButton = thirteenthButton;
+            SyncDeltaPacksButton = syncDeltaPacksButton;
             SeventhEllipse = seventhEllipse;
             SixteenthTextBlock = sixteenthTextBlock;
-            FourthCheckBox = fourthCheckBox;
+            ShareCommunitySourceLinesCheck = shareCommunitySourceLinesCheck;
             EighthEllipse = eighthEllipse;
             SeventeenthTextBlock = seventeenthTextBlock;
             FourteenthButton = fourteenthButton;
             FifteenthButton = fifteenthButton;
-            SixteenthButton = sixteenthButton;
-            SeventeenthButton = seventeenthButton;
-            FifthCheckBox = fifthCheckBox;
+            PsnPresenceLogoutButton = psnPresenceLogoutButton;
+            PsnResetBothButton = psnResetBothButton;
+            PsnPresenceAutoSwitchCheck = psnPresenceAutoSwitchCheck;
             NinthEllipse = ninthEllipse;
             EighteenthTextBlock = eighteenthTextBlock;
             EighteenthButton = eighteenthButton;
             NineteenthButton = nineteenthButton;
-            TwentiethButton = twentiethButton;
+            JumpToDictionaryPsnButton = jumpToDictionaryPsnButton;
         }
     }
 }

@@ -244,7 +244,7 @@ namespace App.LiveSession
         {
             // The button is re-enabled in finally even when the check throws. The exception itself
             // still reaches the caller.
-            if (view.SixthButton != null) view.SixthButton.IsEnabled = false;
+            if (view.ViewCurrentChangelogButton != null) view.ViewCurrentChangelogButton.IsEnabled = false;
             try
             {
                 string version = AppUpdater.GetVersionString();
@@ -257,7 +257,7 @@ namespace App.LiveSession
             }
             finally
             {
-                if (view.SixthButton != null) view.SixthButton.IsEnabled = true;
+                if (view.ViewCurrentChangelogButton != null) view.ViewCurrentChangelogButton.IsEnabled = true;
             }
         }
         public async Task CheckForUpdatesAsync(bool silent, bool autoStage, bool promptWhenReady = false)
@@ -272,7 +272,7 @@ namespace App.LiveSession
         }
         private void SetCheckingState(bool isChecking)
         {
-            if (view.EighthButton != null) view.EighthButton.IsEnabled = !isChecking;
+            if (view.CheckUpdateButton != null) view.CheckUpdateButton.IsEnabled = !isChecking;
             if (view.EighthTextBlock != null)
             {
                 view.EighthTextBlock.Text = isChecking ? EmbeddedResourceStore.Lookup(293, 10064, 19, -820917469) : EmbeddedResourceStore.Lookup(2726, 86561, 23, -202316901);
@@ -516,7 +516,7 @@ namespace App.LiveSession
         }
         private bool IsAutoInstallEnabled()
         {
-            CheckBox? checkBox = view.FirstCheckBox;
+            CheckBox? checkBox = view.AutoCheckUpdatesCheck;
             // A missing checkbox, or one in the indeterminate state, counts as enabled.
             if (checkBox == null) return true; return checkBox.IsChecked != false;
         }
