@@ -18,10 +18,10 @@ public sealed class ConnectionPageControls
     public readonly Ellipse ConsoleStatusDot;
     public readonly TextBlock ConsoleStatusText;
     public readonly Grid ContentGrid;
-    public readonly RadioButton ModeRadioPrimary;
-    public readonly ComboBox ConsoleComboBox;
+    public readonly RadioButton SidebarConnectionRadio;
+    public readonly ComboBox PlayModeCombo;
     public readonly ComboBox AccountComboBox;
-    public readonly Button ConnectButton;
+    public readonly Button ProbePs5NowButton;
     public readonly TextBlock ConnectStatusText;
     public readonly Path ConnectIconPath;
     public readonly Ellipse ConnectStatusDot;
@@ -30,10 +30,10 @@ public sealed class ConnectionPageControls
     public readonly StackPanel ManualPanel;
     public readonly Ellipse ManualStatusDot;
     public readonly TextBlock ManualStatusText;
-    public readonly Button ManualConnectButton;
+    public readonly Button DiscoverPs5LanButton;
     /// <summary>
     /// The three other mode radios sit here, after the manual section, rather than beside
-    /// ModeRadioPrimary. The constructor parameters follow the same order.
+    /// SidebarConnectionRadio. The constructor parameters follow the same order.
     /// </summary>
     public readonly RadioButton ModeRadioSecondary;
     public readonly RadioButton ModeRadioTertiary;
@@ -41,11 +41,11 @@ public sealed class ConnectionPageControls
     public readonly ComboBox RegionComboBox;
     public readonly StackPanel RegionPanel;
     public readonly StackPanel HostPanel;
-    public readonly TextBox HostAddressBox;
+    public readonly TextBox Ps5IpBox;
     public readonly TextBlock HostAddressLabel;
-    public readonly TextBox HostPortBox;
+    public readonly TextBox Ps5ConsolePinBox;
     public readonly TextBlock HostPortLabel;
-    public readonly Button HostSaveButton;
+    public readonly Button DiagnosePs5Button;
     public readonly Border HostErrorBorder;
     public readonly TextBlock HostErrorText;
     public readonly StackPanel PairingPanel;
@@ -62,36 +62,36 @@ public sealed class ConnectionPageControls
     public readonly CheckBox MicCheckBox;
     public readonly ComboBox AudioDeviceComboBox;
     public readonly TextBlock AudioDeviceLabel;
-    public readonly Button AudioRefreshButton;
-    public readonly TextBox AudioNameBox;
+    public readonly Button Ps5StreamApplyReconnectButton;
+    public readonly TextBox Ps5PairIpMirrorBox;
     public readonly TextBlock AudioNameLabel;
     public readonly Ellipse PairingStatusDot;
     public readonly TextBlock PairingStatusText;
-    public readonly Button PairingStartButton;
+    public readonly Button TogglePsnStepBodyButton;
     public readonly TextBlock PairingHintText;
-    public readonly Button PairingCancelButton;
+    public readonly Button ToggleManualPsnIdButton;
     public readonly TextBlock PairingTitleText;
     public readonly Ellipse PairingDot;
     public readonly TextBlock PairingDetailText;
     public readonly StackPanel CredentialsPanel;
-    public readonly TextBox PinBox;
-    public readonly TextBlock PinLabel;
-    public readonly Button PinSubmitButton;
+    public readonly TextBox PsnRedirectTextBox;
+    public readonly TextBlock PsnRedirectHintText;
+    public readonly Button ExchangeSonyOAuthButton;
     public readonly StackPanel ExportPanel;
-    public readonly TextBox ExportPathBox;
-    public readonly TextBlock ExportPathLabel;
-    public readonly TextBox ImportPathBox;
-    public readonly TextBlock ImportPathLabel;
-    public readonly TextBox ImportFileBox;
-    public readonly TextBlock ImportFileLabel;
-    public readonly Button ImportButton;
+    public readonly TextBox PsnNumericIdTextBox;
+    public readonly TextBlock PsnNumericIdHintText;
+    public readonly TextBox PsnAccountIdTextBox;
+    public readonly TextBlock PsnAccountIdHintText;
+    public readonly TextBox Ps5PairPinTextBox;
+    public readonly TextBlock Ps5PairPinHintText;
+    public readonly Button PairPs5PinButton;
 
     /// <summary>
     /// Every parameter is positional and many share a type. Arguments swapped between two
     /// TextBoxes, Ellipses or Buttons still compile and bind the wrong control, so call sites must
     /// keep exactly this order.
     /// </summary>
-    public ConnectionPageControls(StackPanel rootPanel, Grid consoleGrid, Ellipse consoleStatusDot, TextBlock consoleStatusText, Grid contentGrid, RadioButton modeRadioPrimary, ComboBox consoleComboBox, ComboBox accountComboBox, Button connectButton, TextBlock connectStatusText, Path connectIconPath, Ellipse connectStatusDot, TextBlock connectHintText, StackPanel connectPanel, StackPanel manualPanel, Ellipse manualStatusDot, TextBlock manualStatusText, Button manualConnectButton, RadioButton modeRadioSecondary, RadioButton modeRadioTertiary, RadioButton modeRadioQuaternary, ComboBox regionComboBox, StackPanel regionPanel, StackPanel hostPanel, TextBox hostAddressBox, TextBlock hostAddressLabel, TextBox hostPortBox, TextBlock hostPortLabel, Button hostSaveButton, Border hostErrorBorder, TextBlock hostErrorText, StackPanel pairingPanel, StackPanel step3Progress, StackPanel optionsPanel, ComboBox qualityComboBox, ComboBox resolutionComboBox, ComboBox frameRateComboBox, ComboBox codecComboBox, CheckBox hdrCheckBox, Slider bitrateSlider, TextBlock bitrateValueText, CheckBox audioCheckBox, CheckBox micCheckBox, ComboBox audioDeviceComboBox, TextBlock audioDeviceLabel, Button audioRefreshButton, TextBox audioNameBox, TextBlock audioNameLabel, Ellipse pairingStatusDot, TextBlock pairingStatusText, Button pairingStartButton, TextBlock pairingHintText, Button pairingCancelButton, TextBlock pairingTitleText, Ellipse pairingDot, TextBlock pairingDetailText, StackPanel credentialsPanel, TextBox pinBox, TextBlock pinLabel, Button pinSubmitButton, StackPanel exportPanel, TextBox exportPathBox, TextBlock exportPathLabel, TextBox importPathBox, TextBlock importPathLabel, TextBox importFileBox, TextBlock importFileLabel, Button importButton)
+    public ConnectionPageControls(StackPanel rootPanel, Grid consoleGrid, Ellipse consoleStatusDot, TextBlock consoleStatusText, Grid contentGrid, RadioButton sidebarConnectionRadio, ComboBox playModeCombo, ComboBox accountComboBox, Button probePs5NowButton, TextBlock connectStatusText, Path connectIconPath, Ellipse connectStatusDot, TextBlock connectHintText, StackPanel connectPanel, StackPanel manualPanel, Ellipse manualStatusDot, TextBlock manualStatusText, Button discoverPs5LanButton, RadioButton modeRadioSecondary, RadioButton modeRadioTertiary, RadioButton modeRadioQuaternary, ComboBox regionComboBox, StackPanel regionPanel, StackPanel hostPanel, TextBox ps5IpBox, TextBlock hostAddressLabel, TextBox ps5ConsolePinBox, TextBlock hostPortLabel, Button diagnosePs5Button, Border hostErrorBorder, TextBlock hostErrorText, StackPanel pairingPanel, StackPanel step3Progress, StackPanel optionsPanel, ComboBox qualityComboBox, ComboBox resolutionComboBox, ComboBox frameRateComboBox, ComboBox codecComboBox, CheckBox hdrCheckBox, Slider bitrateSlider, TextBlock bitrateValueText, CheckBox audioCheckBox, CheckBox micCheckBox, ComboBox audioDeviceComboBox, TextBlock audioDeviceLabel, Button ps5StreamApplyReconnectButton, TextBox ps5PairIpMirrorBox, TextBlock audioNameLabel, Ellipse pairingStatusDot, TextBlock pairingStatusText, Button togglePsnStepBodyButton, TextBlock pairingHintText, Button toggleManualPsnIdButton, TextBlock pairingTitleText, Ellipse pairingDot, TextBlock pairingDetailText, StackPanel credentialsPanel, TextBox psnRedirectTextBox, TextBlock psnRedirectHintText, Button exchangeSonyOAuthButton, StackPanel exportPanel, TextBox psnNumericIdTextBox, TextBlock psnNumericIdHintText, TextBox psnAccountIdTextBox, TextBlock psnAccountIdHintText, TextBox ps5PairPinTextBox, TextBlock ps5PairPinHintText, Button pairPs5PinButton)
     {
         // No argument is checked for null. A missing control is stored as it is and fails only
         // when a caller first touches it.
@@ -100,10 +100,10 @@ public sealed class ConnectionPageControls
         ConsoleStatusDot = consoleStatusDot;
         ConsoleStatusText = consoleStatusText;
         ContentGrid = contentGrid;
-        ModeRadioPrimary = modeRadioPrimary;
-        ConsoleComboBox = consoleComboBox;
+        SidebarConnectionRadio = sidebarConnectionRadio;
+        PlayModeCombo = playModeCombo;
         AccountComboBox = accountComboBox;
-        ConnectButton = connectButton;
+        ProbePs5NowButton = probePs5NowButton;
         ConnectStatusText = connectStatusText;
         ConnectIconPath = connectIconPath;
         ConnectStatusDot = connectStatusDot;
@@ -112,20 +112,20 @@ public sealed class ConnectionPageControls
         ManualPanel = manualPanel;
         ManualStatusDot = manualStatusDot;
         ManualStatusText = manualStatusText;
-        ManualConnectButton = manualConnectButton;
+        DiscoverPs5LanButton = discoverPs5LanButton;
         ModeRadioSecondary = modeRadioSecondary;
         ModeRadioTertiary = modeRadioTertiary;
         ModeRadioQuaternary = modeRadioQuaternary;
         RegionComboBox = regionComboBox;
         RegionPanel = regionPanel;
         HostPanel = hostPanel;
-        // HostAddressBox and HostPortBox are both TextBox, so the compiler does not catch an
+        // Ps5IpBox and Ps5ConsolePinBox are both TextBox, so the compiler does not catch an
         // exchange between them.
-        HostAddressBox = hostAddressBox;
+        Ps5IpBox = ps5IpBox;
         HostAddressLabel = hostAddressLabel;
-        HostPortBox = hostPortBox;
+        Ps5ConsolePinBox = ps5ConsolePinBox;
         HostPortLabel = hostPortLabel;
-        HostSaveButton = hostSaveButton;
+        DiagnosePs5Button = diagnosePs5Button;
         HostErrorBorder = hostErrorBorder;
         HostErrorText = hostErrorText;
         PairingPanel = pairingPanel;
@@ -144,32 +144,32 @@ public sealed class ConnectionPageControls
         MicCheckBox = micCheckBox;
         AudioDeviceComboBox = audioDeviceComboBox;
         AudioDeviceLabel = audioDeviceLabel;
-        AudioRefreshButton = audioRefreshButton;
-        AudioNameBox = audioNameBox;
+        Ps5StreamApplyReconnectButton = ps5StreamApplyReconnectButton;
+        Ps5PairIpMirrorBox = ps5PairIpMirrorBox;
         AudioNameLabel = audioNameLabel;
         // PairingStatusDot and PairingDot are distinct Ellipse parameters that the type system
         // cannot tell apart at the call site.
         PairingStatusDot = pairingStatusDot;
         PairingStatusText = pairingStatusText;
-        PairingStartButton = pairingStartButton;
+        TogglePsnStepBodyButton = togglePsnStepBodyButton;
         PairingHintText = pairingHintText;
-        PairingCancelButton = pairingCancelButton;
+        ToggleManualPsnIdButton = toggleManualPsnIdButton;
         PairingTitleText = pairingTitleText;
         PairingDot = pairingDot;
         PairingDetailText = pairingDetailText;
         CredentialsPanel = credentialsPanel;
-        PinBox = pinBox;
-        PinLabel = pinLabel;
-        PinSubmitButton = pinSubmitButton;
+        PsnRedirectTextBox = psnRedirectTextBox;
+        PsnRedirectHintText = psnRedirectHintText;
+        ExchangeSonyOAuthButton = exchangeSonyOAuthButton;
         ExportPanel = exportPanel;
-        // ExportPathBox, ImportPathBox and ImportFileBox are three consecutive TextBox parameters,
-        // so their order at the call site decides which box each field names.
-        ExportPathBox = exportPathBox;
-        ExportPathLabel = exportPathLabel;
-        ImportPathBox = importPathBox;
-        ImportPathLabel = importPathLabel;
-        ImportFileBox = importFileBox;
-        ImportFileLabel = importFileLabel;
-        ImportButton = importButton;
+        // PsnNumericIdTextBox, PsnAccountIdTextBox and Ps5PairPinTextBox are three consecutive
+        // TextBox parameters, so their order at the call site decides which box each field names.
+        PsnNumericIdTextBox = psnNumericIdTextBox;
+        PsnNumericIdHintText = psnNumericIdHintText;
+        PsnAccountIdTextBox = psnAccountIdTextBox;
+        PsnAccountIdHintText = psnAccountIdHintText;
+        Ps5PairPinTextBox = ps5PairPinTextBox;
+        Ps5PairPinHintText = ps5PairPinHintText;
+        PairPs5PinButton = pairPs5PinButton;
     }
 }

@@ -55,7 +55,7 @@ public sealed class PairingPanel
     /// </summary>
     private bool _editMode;
     /// <summary>
-    /// Re-entrancy guard for mirroring HostAddressBox and AudioNameBox into each other. Without it,
+    /// Re-entrancy guard for mirroring Ps5IpBox and Ps5PairIpMirrorBox into each other. Without it,
     /// each write would trigger the copy in the other direction.
     /// </summary>
     private bool _syncingHostFields;
@@ -76,12 +76,12 @@ public sealed class PairingPanel
 
     public string ResolveInputHost()
     {
-        return _session.ResolveHostIp(_controls.HostAddressBox?.Text);
+        return _session.ResolveHostIp(_controls.Ps5IpBox?.Text);
     }
 
     public Ps5PairingCredentials ResolveCredentials(string host = null, DiscoveredPsConsole console = null)
     {
-        return _session.FindCredentials(host, _controls.HostAddressBox?.Text, console);
+        return _session.FindCredentials(host, _controls.Ps5IpBox?.Text, console);
     }
 
     public void ClearPendingFlag()
@@ -97,7 +97,7 @@ public sealed class PairingPanel
     public void ApplyPairingResult(string host, DiscoveredPsConsole console = null, bool fillFields = false)
     {
         Ps5PairingCredentials pending = null;
-        var credentials = _session.ResolveCredentials(host, _controls.HostAddressBox?.Text, console, out pending);
+        var credentials = _session.ResolveCredentials(host, _controls.Ps5IpBox?.Text, console, out pending);
         if (pending != null)
         {
             // Fire-and-forget. StoreCredentialsAsync swallows its own exceptions, so the discarded
@@ -110,15 +110,15 @@ public sealed class PairingPanel
             return;
         }
 
-        if (!string.IsNullOrWhiteSpace(credentials.PsnAccountIdBase64) && _controls.ImportPathBox != null)
+        if (!string.IsNullOrWhiteSpace(credentials.PsnAccountIdBase64) && _controls.PsnAccountIdTextBox != null)
         {
-            _controls.ImportPathBox.Text = credentials.PsnAccountIdBase64;
+            _controls.PsnAccountIdTextBox.Text = credentials.PsnAccountIdBase64;
         }
 
-        if (_controls.HostPortBox != null)
+        if (_controls.Ps5ConsolePinBox != null)
         {
             // An empty ConsolePin clears the field rather than leaving an earlier value in it.
-            _controls.HostPortBox.Text = credentials.ConsolePin ?? string.Empty;
+            _controls.Ps5ConsolePinBox.Text = credentials.ConsolePin ?? string.Empty;
         }
     }
 
@@ -284,7 +284,7 @@ public sealed class PairingPanel
     /// </summary>
     public void SyncHostFromInput()
     {
-        string host = _controls.HostAddressBox?.Text?.Trim() ?? string.Empty;
+        string host = _controls.Ps5IpBox?.Text?.Trim() ?? string.Empty;
         _suppressSelectionEvents = true;
         try
         {
@@ -644,8 +644,8 @@ public sealed class PairingPanel
     /// <summary>
     /// Starts pairing for a host. It pins the connect panel open and switches to auto-probe. Both
     /// flags are set before the RefreshAll below, so that refresh does not undo them. Focus moves
-    /// to ImportFileBox, the box ConnectWithPinAsync reads the PIN from, only when an account id is
-    /// already present.
+    /// to Ps5PairPinTextBox, the box ConnectWithPinAsync reads the PIN from, only when an account
+    /// id is already present.
     /// </summary>
     public void BeginPairingFlow(string label, string host, DiscoveredPsConsole discovered)
     {
@@ -655,14 +655,14 @@ public sealed class PairingPanel
         _autoProbeOverridden = true;
         SetAutoProbe(true);
         RefreshAll();
-        bool hasAccount = !string.IsNullOrWhiteSpace(_controls.ImportPathBox?.Text);
+        bool hasAccount = !string.IsNullOrWhiteSpace(_controls.PsnAccountIdTextBox?.Text);
         string message = !hasAccount
             ? $"{Lookup(2057, 58809, 18, -1881608253)}{label}{Lookup(79, 2219, 2, -1620639653)}{host}{Lookup(2058, 58827, 60, -445331537)}"
             : $"{Lookup(2057, 58809, 18, -1881608253)}{label}{Lookup(79, 2219, 2, -1620639653)}{host}{Lookup(2059, 58887, 69, -137337955)}";
         _shell.ShowStatus(message, Ps5ModuleStatusTone.Info);
         if (hasAccount)
         {
-            _controls.ImportFileBox?.Focus();
+            _controls.Ps5PairPinTextBox?.Focus();
         }
     }
 
@@ -673,7 +673,7 @@ public sealed class PairingPanel
     /// </summary>
     public void SetHostText(string host)
     {
-        if (string.IsNullOrWhiteSpace(host) || _controls.HostAddressBox == null)
+        if (string.IsNullOrWhiteSpace(host) || _controls.Ps5IpBox == null)
         {
             return;
         }
@@ -681,14 +681,14 @@ public sealed class PairingPanel
         _suppressSelectionEvents = true;
         try
         {
-            _controls.HostAddressBox.Text = host;
+            _controls.Ps5IpBox.Text = host;
         }
         finally
         {
             _suppressSelectionEvents = false;
         }
 
-        // Mirrors the new text into AudioNameBox.
+        // Mirrors the new text into Ps5PairIpMirrorBox.
         SyncSearchField();
     }
 
@@ -721,9 +721,9 @@ public sealed class PairingPanel
         {
             ApplyCredentials(active);
         }
-        else if (_controls.HostAddressBox != null && string.Equals(_controls.HostAddressBox.Text.Trim(), host, StringComparison.OrdinalIgnoreCase))
+        else if (_controls.Ps5IpBox != null && string.Equals(_controls.Ps5IpBox.Text.Trim(), host, StringComparison.OrdinalIgnoreCase))
         {
-            _controls.HostAddressBox.Text = string.Empty;
+            _controls.Ps5IpBox.Text = string.Empty;
         }
 
         RefreshComboBoxes();
@@ -766,29 +766,29 @@ public sealed class PairingPanel
     /// <summary>
     /// Fills the form from credentials. A blank HostIp leaves the host box as it is. The PIN box is
     /// always overwritten, and left empty when ConsolePin is null. The session's account id is used
-    /// only when ImportPathBox is empty. Otherwise a non-blank PsnAccountIdBase64 replaces whatever
-    /// the box holds.
+    /// only when PsnAccountIdTextBox is empty. Otherwise a non-blank PsnAccountIdBase64 replaces
+    /// whatever the box holds.
     /// </summary>
     public void ApplyCredentials(Ps5PairingCredentials credentials)
     {
-        if (!string.IsNullOrWhiteSpace(credentials.HostIp) && _controls.HostAddressBox != null)
+        if (!string.IsNullOrWhiteSpace(credentials.HostIp) && _controls.Ps5IpBox != null)
         {
-            _controls.HostAddressBox.Text = credentials.HostIp;
+            _controls.Ps5IpBox.Text = credentials.HostIp;
         }
 
-        if (_controls.HostPortBox != null)
+        if (_controls.Ps5ConsolePinBox != null)
         {
-            _controls.HostPortBox.Text = credentials.ConsolePin ?? string.Empty;
+            _controls.Ps5ConsolePinBox.Text = credentials.ConsolePin ?? string.Empty;
         }
 
         string accountId = _session.GetAccountIdOrDefault(credentials);
-        if (!string.IsNullOrWhiteSpace(accountId) && _controls.ImportPathBox != null && string.IsNullOrWhiteSpace(_controls.ImportPathBox.Text))
+        if (!string.IsNullOrWhiteSpace(accountId) && _controls.PsnAccountIdTextBox != null && string.IsNullOrWhiteSpace(_controls.PsnAccountIdTextBox.Text))
         {
-            _controls.ImportPathBox.Text = accountId;
+            _controls.PsnAccountIdTextBox.Text = accountId;
         }
-        else if (!string.IsNullOrWhiteSpace(credentials.PsnAccountIdBase64) && _controls.ImportPathBox != null)
+        else if (!string.IsNullOrWhiteSpace(credentials.PsnAccountIdBase64) && _controls.PsnAccountIdTextBox != null)
         {
-            _controls.ImportPathBox.Text = credentials.PsnAccountIdBase64;
+            _controls.PsnAccountIdTextBox.Text = credentials.PsnAccountIdBase64;
         }
 
         SyncSearchField();
@@ -1085,21 +1085,21 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// The account id comes from the ImportPathBox text. If that is empty, the session's stored id
-    /// is used and written into the box. The result is always pushed to the session, even when
-    /// empty. The credentials panel shows when there is no id or edit mode is on. The start button
-    /// shows only when there is an id.
+    /// The account id comes from the PsnAccountIdTextBox text. If that is empty, the session's
+    /// stored id is used and written into the box. The result is always pushed to the session, even
+    /// when empty. The credentials panel shows when there is no id or edit mode is on. The start
+    /// button shows only when there is an id.
     /// </summary>
     public void RefreshHostStatus()
     {
-        string accountId = _controls.ImportPathBox?.Text?.Trim() ?? string.Empty;
+        string accountId = _controls.PsnAccountIdTextBox?.Text?.Trim() ?? string.Empty;
         bool hasAccount = !string.IsNullOrWhiteSpace(accountId);
         if (!hasAccount)
         {
             string stored = _session.GetFirstAccountId();
-            if (!string.IsNullOrWhiteSpace(stored) && _controls.ImportPathBox != null)
+            if (!string.IsNullOrWhiteSpace(stored) && _controls.PsnAccountIdTextBox != null)
             {
-                _controls.ImportPathBox.Text = stored;
+                _controls.PsnAccountIdTextBox.Text = stored;
                 accountId = stored.Trim();
                 hasAccount = true;
             }
@@ -1118,14 +1118,14 @@ public sealed class PairingPanel
             _controls.CredentialsPanel.Visibility = showCredentials ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        if (_controls.PairingStartButton != null)
+        if (_controls.TogglePsnStepBodyButton != null)
         {
-            _controls.PairingStartButton.Visibility = hasAccount ? Visibility.Visible : Visibility.Collapsed;
+            _controls.TogglePsnStepBodyButton.Visibility = hasAccount ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        if (_controls.PairingCancelButton != null)
+        if (_controls.ToggleManualPsnIdButton != null)
         {
-            _controls.PairingCancelButton.Visibility = showCredentials ? Visibility.Visible : Visibility.Collapsed;
+            _controls.ToggleManualPsnIdButton.Visibility = showCredentials ? Visibility.Visible : Visibility.Collapsed;
         }
 
         if (_controls.PairingDetailText != null)
@@ -1310,15 +1310,15 @@ public sealed class PairingPanel
     /// </summary>
     private void UpdateRefreshButton(BitrateMapper profile)
     {
-        if (_controls.AudioRefreshButton == null)
+        if (_controls.Ps5StreamApplyReconnectButton == null)
         {
             return;
         }
 
         var frameSource = _shell.GetActiveFrameSource() as RemotePlaySession;
         bool live = frameSource != null && frameSource.IsRunning && !frameSource.IsHeadlessTvCompanion;
-        _controls.AudioRefreshButton.Content = live ? Lookup(169, 5415, 30, -2012111113) : Lookup(168, 5399, 16, -840515721);
-        _controls.AudioRefreshButton.ToolTip = live
+        _controls.Ps5StreamApplyReconnectButton.Content = live ? Lookup(169, 5415, 30, -2012111113) : Lookup(168, 5399, 16, -840515721);
+        _controls.Ps5StreamApplyReconnectButton.ToolTip = live
             ? Lookup(2123, 60561, 86, -1402076969)
             : Lookup(2121, 60489, 24, -284176371) + profile.Describe(true) + Lookup(2122, 60513, 48, -1580987453);
     }
@@ -1418,13 +1418,13 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// Copies HostAddressBox into AudioNameBox. Writing only when the text differs avoids a
+    /// Copies Ps5IpBox into Ps5PairIpMirrorBox. Writing only when the text differs avoids a
     /// needless TextChanged round trip. The flag makes PushHostToField return without writing back
     /// while the copy runs.
     /// </summary>
     public void SyncSearchField()
     {
-        if (_syncingHostFields || _controls.AudioNameBox == null || _controls.HostAddressBox == null)
+        if (_syncingHostFields || _controls.Ps5PairIpMirrorBox == null || _controls.Ps5IpBox == null)
         {
             return;
         }
@@ -1432,14 +1432,14 @@ public sealed class PairingPanel
         _syncingHostFields = true;
         try
         {
-            if (!string.Equals(_controls.AudioNameBox.Text, _controls.HostAddressBox.Text, StringComparison.Ordinal))
+            if (!string.Equals(_controls.Ps5PairIpMirrorBox.Text, _controls.Ps5IpBox.Text, StringComparison.Ordinal))
             {
-                _controls.AudioNameBox.Text = _controls.HostAddressBox.Text;
+                _controls.Ps5PairIpMirrorBox.Text = _controls.Ps5IpBox.Text;
             }
 
             if (_controls.AudioNameLabel != null)
             {
-                _controls.AudioNameLabel.Visibility = string.IsNullOrEmpty(_controls.AudioNameBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+                _controls.AudioNameLabel.Visibility = string.IsNullOrEmpty(_controls.Ps5PairIpMirrorBox.Text) ? Visibility.Visible : Visibility.Collapsed;
             }
         }
         finally
@@ -1449,22 +1449,22 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// The reverse direction: copies AudioNameBox into HostAddressBox. The placeholder label is
+    /// The reverse direction: copies Ps5PairIpMirrorBox into Ps5IpBox. The placeholder label is
     /// updated before the guard, so it stays correct even during a sync.
     /// </summary>
     public void PushHostToField()
     {
-        if (_controls.AudioNameBox == null)
+        if (_controls.Ps5PairIpMirrorBox == null)
         {
             return;
         }
 
         if (_controls.AudioNameLabel != null)
         {
-            _controls.AudioNameLabel.Visibility = string.IsNullOrEmpty(_controls.AudioNameBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+            _controls.AudioNameLabel.Visibility = string.IsNullOrEmpty(_controls.Ps5PairIpMirrorBox.Text) ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        if (_syncingHostFields || _controls.HostAddressBox == null)
+        if (_syncingHostFields || _controls.Ps5IpBox == null)
         {
             return;
         }
@@ -1472,7 +1472,7 @@ public sealed class PairingPanel
         _syncingHostFields = true;
         try
         {
-            _controls.HostAddressBox.Text = _controls.AudioNameBox.Text;
+            _controls.Ps5IpBox.Text = _controls.Ps5PairIpMirrorBox.Text;
         }
         finally
         {
@@ -1548,14 +1548,14 @@ public sealed class PairingPanel
     /// </summary>
     public void OnHostTextChanged()
     {
-        if (_controls.HostAddressBox == null)
+        if (_controls.Ps5IpBox == null)
         {
             return;
         }
 
         if (_controls.HostAddressLabel != null)
         {
-            _controls.HostAddressLabel.Visibility = string.IsNullOrEmpty(_controls.HostAddressBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+            _controls.HostAddressLabel.Visibility = string.IsNullOrEmpty(_controls.Ps5IpBox.Text) ? Visibility.Visible : Visibility.Collapsed;
         }
 
         SyncSearchField();
@@ -1565,7 +1565,7 @@ public sealed class PairingPanel
         }
 
         SyncHostFromInput();
-        ApplyPairingResult(_controls.HostAddressBox.Text?.Trim(), null, false);
+        ApplyPairingResult(_controls.Ps5IpBox.Text?.Trim(), null, false);
         RefreshAll();
     }
 
@@ -1582,7 +1582,7 @@ public sealed class PairingPanel
             return;
         }
 
-        int consoleIndex = _controls.ConsoleComboBox?.SelectedIndex ?? 0;
+        int consoleIndex = _controls.PlayModeCombo?.SelectedIndex ?? 0;
         bool consoleMode = consoleIndex == 3 || consoleIndex == 4;
         bool hasSavedPairing = _session.HasAnyValidKeys();
         int connectedDeviceCount = _shell.GetConnectedDeviceCount();
@@ -1667,15 +1667,15 @@ public sealed class PairingPanel
     /// </summary>
     public void OnPinTextChanged()
     {
-        if (_controls.HostPortBox == null)
+        if (_controls.Ps5ConsolePinBox == null)
         {
             return;
         }
 
-        string pin = _controls.HostPortBox.Text.Trim();
+        string pin = _controls.Ps5ConsolePinBox.Text.Trim();
         if (_controls.HostPortLabel != null)
         {
-            _controls.HostPortLabel.Visibility = string.IsNullOrEmpty(_controls.HostPortBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+            _controls.HostPortLabel.Visibility = string.IsNullOrEmpty(_controls.Ps5ConsolePinBox.Text) ? Visibility.Visible : Visibility.Collapsed;
         }
 
         if (pin.Length == 4)
@@ -1711,21 +1711,21 @@ public sealed class PairingPanel
     }
 
     /// <summary>
-    /// Signs in with the code from PinBox. The submit button is disabled for the call and
-    /// re-enabled in the finally. Sign-in errors become an error status.
+    /// Signs in with the code from PsnRedirectTextBox. The submit button is disabled for the call
+    /// and re-enabled in the finally. Sign-in errors become an error status.
     /// </summary>
     public async Task SignInAsync()
     {
-        string code = _controls.PinBox?.Text.Trim() ?? string.Empty;
+        string code = _controls.PsnRedirectTextBox?.Text.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(code))
         {
             _shell.ShowStatus(Lookup(2145, 61579, 84, -776434951), Ps5ModuleStatusTone.Warning);
             return;
         }
 
-        if (_controls.PinSubmitButton != null)
+        if (_controls.ExchangeSonyOAuthButton != null)
         {
-            _controls.PinSubmitButton.IsEnabled = false;
+            _controls.ExchangeSonyOAuthButton.IsEnabled = false;
         }
 
         _shell.ShowStatus(Lookup(2146, 61663, 63, -606190491), Ps5ModuleStatusTone.Info);
@@ -1743,40 +1743,40 @@ public sealed class PairingPanel
         }
         finally
         {
-            if (_controls.PinSubmitButton != null)
+            if (_controls.ExchangeSonyOAuthButton != null)
             {
-                _controls.PinSubmitButton.IsEnabled = true;
+                _controls.ExchangeSonyOAuthButton.IsEnabled = true;
             }
         }
     }
 
     /// <summary>
-    /// ExportPathBox gets the numeric id and ImportPathBox the base64 id. The form and the session
-    /// are updated before the conflict check. A conflict therefore leaves the new id in place and
-    /// only replaces the success message with a warning.
+    /// PsnNumericIdTextBox gets the numeric id and PsnAccountIdTextBox the base64 id. The form and
+    /// the session are updated before the conflict check. A conflict therefore leaves the new id in
+    /// place and only replaces the success message with a warning.
     /// </summary>
     private void ApplySignInResult(PsnOAuthAccountResult account)
     {
-        if (_controls.ExportPathBox != null)
+        if (_controls.PsnNumericIdTextBox != null)
         {
-            _controls.ExportPathBox.Text = account.NumericAccountId.ToString();
+            _controls.PsnNumericIdTextBox.Text = account.NumericAccountId.ToString();
         }
 
-        if (_controls.ImportPathBox != null)
+        if (_controls.PsnAccountIdTextBox != null)
         {
-            _controls.ImportPathBox.Text = account.AccountIdBase64;
+            _controls.PsnAccountIdTextBox.Text = account.AccountIdBase64;
         }
 
         _session.SetTypedIp(account.AccountIdBase64);
-        if (_controls.PinBox != null)
+        if (_controls.PsnRedirectTextBox != null)
         {
-            _controls.PinBox.Text = string.Empty;
+            _controls.PsnRedirectTextBox.Text = string.Empty;
         }
 
         _editMode = false;
         RefreshHostStatus();
         _eventBus.Publish(new PairingInfo(_session.PairedVault.Count, _session.ActiveCredentials?.HostName ?? string.Empty, _session.ActiveCredentials?.HostIp ?? string.Empty));
-        _controls.ImportFileBox?.Focus();
+        _controls.Ps5PairPinTextBox?.Focus();
 
         string accountLabel = !string.IsNullOrWhiteSpace(account.OnlineId)
             ? $"{account.OnlineId}{Lookup(79, 2219, 2, -1620639653)}{account.NumericAccountId}{Lookup(81, 2224, 1, -1878029297)}"
@@ -1798,14 +1798,14 @@ public sealed class PairingPanel
     public async Task SignOutAsync()
     {
         await _session.ClearVaultAsync(default);
-        if (_controls.ExportPathBox != null)
+        if (_controls.PsnNumericIdTextBox != null)
         {
-            _controls.ExportPathBox.Text = string.Empty;
+            _controls.PsnNumericIdTextBox.Text = string.Empty;
         }
 
-        if (_controls.ImportPathBox != null)
+        if (_controls.PsnAccountIdTextBox != null)
         {
-            _controls.ImportPathBox.Text = string.Empty;
+            _controls.PsnAccountIdTextBox.Text = string.Empty;
         }
 
         RefreshAll();
@@ -1820,9 +1820,9 @@ public sealed class PairingPanel
     /// </summary>
     public async Task ConnectWithPinAsync()
     {
-        string host = _controls.HostAddressBox?.Text.Trim() ?? string.Empty;
-        string accountId = _controls.ImportPathBox?.Text.Trim() ?? string.Empty;
-        string pinText = (_controls.ImportFileBox?.Text ?? string.Empty).Trim().Replace(Lookup(332, 11123, 1, -235296251), "");
+        string host = _controls.Ps5IpBox?.Text.Trim() ?? string.Empty;
+        string accountId = _controls.PsnAccountIdTextBox?.Text.Trim() ?? string.Empty;
+        string pinText = (_controls.Ps5PairPinTextBox?.Text ?? string.Empty).Trim().Replace(Lookup(332, 11123, 1, -235296251), "");
         if (!ValidatePairingInput(host, accountId, pinText, out uint pin))
         {
             return;
@@ -1834,9 +1834,9 @@ public sealed class PairingPanel
             return;
         }
 
-        if (_controls.ImportButton != null)
+        if (_controls.PairPs5PinButton != null)
         {
-            _controls.ImportButton.IsEnabled = false;
+            _controls.PairPs5PinButton.IsEnabled = false;
         }
 
         _shell.ShowStatus(string.Concat(Lookup(337, 11343, 34, -327481019), host, Lookup(2179, 63070, 25, -566365237)), Ps5ModuleStatusTone.Info);
@@ -1853,9 +1853,9 @@ public sealed class PairingPanel
         }
         finally
         {
-            if (_controls.ImportButton != null)
+            if (_controls.PairPs5PinButton != null)
             {
-                _controls.ImportButton.IsEnabled = true;
+                _controls.PairPs5PinButton.IsEnabled = true;
             }
         }
     }
@@ -1901,9 +1901,9 @@ public sealed class PairingPanel
         _connectPanelPinned = false;
         _autoProbeOverridden = false;
         await _session.ActivateCredentialsAsync(credentials, default);
-        if (_controls.ImportFileBox != null)
+        if (_controls.Ps5PairPinTextBox != null)
         {
-            _controls.ImportFileBox.Text = string.Empty;
+            _controls.Ps5PairPinTextBox.Text = string.Empty;
         }
 
         SetAutoProbe(false);
@@ -2085,7 +2085,7 @@ public sealed class PairingPanel
         {
         }
 
-        var export = _session.BuildVaultSelection(_controls.HostAddressBox?.Text, _controls.HostPortBox?.Text);
+        var export = _session.BuildVaultSelection(_controls.Ps5IpBox?.Text, _controls.Ps5ConsolePinBox?.Text);
         if (export == null)
         {
             _shell.ShowStatus(Lookup(2148, 61754, 121, -740289297), Ps5ModuleStatusTone.Warning);
@@ -2156,7 +2156,7 @@ public sealed class PairingPanel
             return;
         }
 
-        var active = PairingManager.SelectCredentialByIp(imported, _controls.HostAddressBox?.Text);
+        var active = PairingManager.SelectCredentialByIp(imported, _controls.Ps5IpBox?.Text);
         await _session.SaveVaultAsync(imported, active, default);
         ApplyCredentials(active);
         RefreshComboBoxes();

@@ -46,11 +46,11 @@ public sealed class RemotePlayController
 
 	public async Task RunLockedAsync()
 	{
-		if (controls.ConnectButton != null)
+		if (controls.ProbePs5NowButton != null)
 		{
 			// Stays disabled for the whole forced auto-wake; the finally re-enables it even if the
 			// call throws.
-			controls.ConnectButton.IsEnabled = false;
+			controls.ProbePs5NowButton.IsEnabled = false;
 		}
 		try
 		{
@@ -58,9 +58,9 @@ public sealed class RemotePlayController
 		}
 		finally
 		{
-			if (controls.ConnectButton != null)
+			if (controls.ProbePs5NowButton != null)
 			{
-				controls.ConnectButton.IsEnabled = true;
+				controls.ProbePs5NowButton.IsEnabled = true;
 			}
 		}
 	}
@@ -79,7 +79,7 @@ public sealed class RemotePlayController
 			return;
 		}
 		string host = panel.ResolveInputHost();
-		int consoleIndex = controls.ConsoleComboBox?.SelectedIndex ?? 0;
+		int consoleIndex = controls.PlayModeCombo?.SelectedIndex ?? 0;
 		// When the session refuses to start, only the panel is refreshed and no discovery runs.
 		if (!session.ShouldProbe(DateTimeOffset.UtcNow, forceNewPairing, host, consoleIndex))
 		{
@@ -177,16 +177,16 @@ public sealed class RemotePlayController
 	{
 		// Disabled until discovery finishes or fails; the outer finally re-enables it after any
 		// error status is shown.
-		if (controls.ManualConnectButton != null)
+		if (controls.DiscoverPs5LanButton != null)
 		{
-			controls.ManualConnectButton.IsEnabled = false;
+			controls.DiscoverPs5LanButton.IsEnabled = false;
 		}
 		shell.ShowStatus(EmbeddedResourceStore.Lookup(2206, 64442, 62, -889054113), Ps5ModuleStatusTone.Info);
 		try
 		{
 			try
 			{
-				string forcedHost = controls.HostAddressBox?.Text?.Trim() ?? string.Empty;
+				string forcedHost = controls.Ps5IpBox?.Text?.Trim() ?? string.Empty;
 				List<string> probeHosts = session.GetCandidateIps(forcedHost);
 				IReadOnlyList<DiscoveredPsConsole> approvedConsoles = await RemotePlayDiscovery.DiscoverAsync(2000, probeHosts, default(CancellationToken));
 				ApplyApprovedConsoles(approvedConsoles, forcedHost);
@@ -198,9 +198,9 @@ public sealed class RemotePlayController
 		}
 		finally
 		{
-			if (controls.ManualConnectButton != null)
+			if (controls.DiscoverPs5LanButton != null)
 			{
-				controls.ManualConnectButton.IsEnabled = true;
+				controls.DiscoverPs5LanButton.IsEnabled = true;
 			}
 		}
 	}
@@ -243,7 +243,7 @@ public sealed class RemotePlayController
 			shell.ShowStatus(EmbeddedResourceStore.Lookup(2241, 66295, 32, -434105301) + error, Ps5ModuleStatusTone.Warning);
 			return;
 		}
-		string host = controls.HostAddressBox?.Text.Trim() ?? string.Empty;
+		string host = controls.Ps5IpBox?.Text.Trim() ?? string.Empty;
 		if (string.IsNullOrWhiteSpace(host))
 		{
 			shell.ShowStatus(EmbeddedResourceStore.Lookup(2238, 66119, 82, -1353904665), Ps5ModuleStatusTone.Warning);
@@ -274,9 +274,9 @@ public sealed class RemotePlayController
 
 	public async Task RunConnectFlowAsync()
 	{
-		if (controls.HostSaveButton != null)
+		if (controls.DiagnosePs5Button != null)
 		{
-			controls.HostSaveButton.IsEnabled = false;
+			controls.DiagnosePs5Button.IsEnabled = false;
 		}
 		shell.ShowStatus(EmbeddedResourceStore.Lookup(2214, 64972, 101, -1309411233), Ps5ModuleStatusTone.Info);
 		try
@@ -315,9 +315,9 @@ public sealed class RemotePlayController
 		}
 		finally
 		{
-			if (controls.HostSaveButton != null)
+			if (controls.DiagnosePs5Button != null)
 			{
-				controls.HostSaveButton.IsEnabled = true;
+				controls.DiagnosePs5Button.IsEnabled = true;
 			}
 		}
 	}
@@ -480,7 +480,7 @@ public sealed class RemotePlayController
 		// Steps run in order: runtime, account sign-in, target host, pairing. Each throws
 		// InvalidOperationException on failure, so no session is built from partial state.
 		await session.RefreshVaultAsync(cancellationToken);
-		if (!session.HasPairedAccount(controls.ImportPathBox?.Text))
+		if (!session.HasPairedAccount(controls.PsnAccountIdTextBox?.Text))
 		{
 			panel.SetStatusIcon(true);
 			throw new InvalidOperationException(EmbeddedResourceStore.Lookup(2205, 64279, 163, -1653845331));
@@ -491,7 +491,7 @@ public sealed class RemotePlayController
 		// is typed.
 		session.SetActiveCredentials(credentials);
 		// The stream profile is passed only when SDK probing is off; otherwise null is passed.
-		Ps5SessionOptions options = PairingManager.CreateSessionOptions(host, credentials, controls.HostPortBox?.Text, allowSdkProbe, closeExistingSession, allowSdkProbe ? null : shell.GetStreamProfile());
+		Ps5SessionOptions options = PairingManager.CreateSessionOptions(host, credentials, controls.Ps5ConsolePinBox?.Text, allowSdkProbe, closeExistingSession, allowSdkProbe ? null : shell.GetStreamProfile());
 		// The second argument is closeExistingSession, which AttachClient receives as its
 		// allowSdkProbe parameter. So the fatal-disconnect handler is attached only when an
 		// existing session is being closed.
@@ -500,7 +500,7 @@ public sealed class RemotePlayController
 
 	private async Task<(string Host, Ps5PairingCredentials Creds)> ResolveTargetAsync(CancellationToken cancellationToken)
 	{
-		string host = controls.HostAddressBox?.Text?.Trim() ?? string.Empty;
+		string host = controls.Ps5IpBox?.Text?.Trim() ?? string.Empty;
 		Ps5PairingCredentials credentials = panel.ResolveCredentials(host, null);
 		// With no host typed, stored credentials for the blank host come first, then the active
 		// credentials, then the first paired entry.
@@ -524,9 +524,9 @@ public sealed class RemotePlayController
 			if (console != null && !string.IsNullOrWhiteSpace(console.HostAddr))
 			{
 				host = console.HostAddr;
-				if (controls.HostAddressBox != null)
+				if (controls.Ps5IpBox != null)
 				{
-					controls.HostAddressBox.Text = host;
+					controls.Ps5IpBox.Text = host;
 				}
 				// Keeps the earlier credentials when the discovered console matches nothing in the
 				// vault.
@@ -669,11 +669,11 @@ public sealed class RemotePlayController
 			// port box.
 			panel.SetAutoProbe(false);
 			panel.SetStatusIcon(true);
-			if (fallbackToLocalLogin && controls.ModeRadioPrimary != null)
+			if (fallbackToLocalLogin && controls.SidebarConnectionRadio != null)
 			{
-				controls.ModeRadioPrimary.IsChecked = true;
+				controls.SidebarConnectionRadio.IsChecked = true;
 			}
-			controls.HostPortBox?.Focus();
+			controls.Ps5ConsolePinBox?.Focus();
 		}));
 	}
 }
