@@ -75,7 +75,7 @@ namespace App.Composition
         /// </summary>
         private bool IsSystemFallbackEnabled()
         {
-            return view.DeviceComboBox?.SelectedIndex > 0;
+            return view.TtsRouteCombo?.SelectedIndex > 0;
         }
 
         /// <summary>
@@ -125,12 +125,12 @@ namespace App.Composition
 
         /// <summary>
         /// The tier is never stored. It is read back from the radios, and Turbo requires both the
-        /// feature switch and a checked FemaleVoiceRadio. A null radio or a null IsChecked gives
+        /// feature switch and a checked VieNeuHighTierRadio. A null radio or a null IsChecked gives
         /// Normal.
         /// </summary>
         public VieNeuQualityTier GetQualityTier()
         {
-            if (TurboFeature.IsEnabled && (view.FemaleVoiceRadio?.IsChecked).GetValueOrDefault())
+            if (TurboFeature.IsEnabled && (view.VieNeuHighTierRadio?.IsChecked).GetValueOrDefault())
             {
                 return VieNeuQualityTier.High;
             }
@@ -151,13 +151,13 @@ namespace App.Composition
             suppressTierChange = true;
             try
             {
-                if (view.FemaleVoiceRadio != null)
+                if (view.VieNeuHighTierRadio != null)
                 {
-                    view.FemaleVoiceRadio.IsChecked = vieNeuQualityTier == VieNeuQualityTier.High;
+                    view.VieNeuHighTierRadio.IsChecked = vieNeuQualityTier == VieNeuQualityTier.High;
                 }
-                if (view.MaleVoiceRadio != null)
+                if (view.VieNeuStandardTierRadio != null)
                 {
-                    view.MaleVoiceRadio.IsChecked = vieNeuQualityTier != VieNeuQualityTier.High;
+                    view.VieNeuStandardTierRadio.IsChecked = vieNeuQualityTier != VieNeuQualityTier.High;
                 }
             }
             finally
@@ -316,7 +316,7 @@ namespace App.Composition
         {
             // Entries are matched by their Tag, not by position. A missing selection or a tag that
             // is not an integer gives 0.
-            if (view.LanguageComboBox?.SelectedItem is ComboBoxItem comboBoxItem && int.TryParse(comboBoxItem.Tag?.ToString(), out int value))
+            if (view.TtsEngineCombo?.SelectedItem is ComboBoxItem comboBoxItem && int.TryParse(comboBoxItem.Tag?.ToString(), out int value))
             {
                 return TtsOptionMapper.NormalizeEngineTag(value);
             }
@@ -329,25 +329,25 @@ namespace App.Composition
         /// </summary>
         public void SelectEngineIndex(int tag)
         {
-            if (view.LanguageComboBox == null || view.LanguageComboBox.Items.Count == 0)
+            if (view.TtsEngineCombo == null || view.TtsEngineCombo.Items.Count == 0)
             {
                 return;
             }
             int num = TtsOptionMapper.NormalizeEngineTag(tag);
-            for (int i = 0; i < view.LanguageComboBox.Items.Count; i++)
+            for (int i = 0; i < view.TtsEngineCombo.Items.Count; i++)
             {
-                if (view.LanguageComboBox.Items[i] is ComboBoxItem comboBoxItem && int.TryParse(comboBoxItem.Tag?.ToString(), out int result) && result == num)
+                if (view.TtsEngineCombo.Items[i] is ComboBoxItem comboBoxItem && int.TryParse(comboBoxItem.Tag?.ToString(), out int result) && result == num)
                 {
-                    view.LanguageComboBox.SelectedIndex = i;
+                    view.TtsEngineCombo.SelectedIndex = i;
                     return;
                 }
             }
-            view.LanguageComboBox.SelectedIndex = 0;
+            view.TtsEngineCombo.SelectedIndex = 0;
         }
 
         public void RefreshEngineVisibility()
         {
-            if (view.LanguageComboBox == null || view.PitchRow == null || view.RateRow == null)
+            if (view.TtsEngineCombo == null || view.PitchRow == null || view.RateRow == null)
             {
                 return;
             }
@@ -450,41 +450,42 @@ namespace App.Composition
             }
             // Index 1 is Interrupt and index 2 is Skip. Everything else, including -1 for no
             // selection or a missing combo, is Queue.
-            TtsOverlapMode overlapMode = (view.VoiceStyleComboBox?.SelectedIndex ?? 0) switch
+            TtsOverlapMode overlapMode = (view.TtsOverlapModeCombo?.SelectedIndex ?? 0) switch
             {
                 1 => TtsOverlapMode.Interrupt,
                 2 => TtsOverlapMode.Skip,
                 _ => TtsOverlapMode.Queue,
             };
-            string outputDevice = (view.OutputComboBox?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? EmbeddedResourceStore.Lookup(1024, 31370, 6, -152839411);
+            string outputDevice = (view.TtsVoiceCombo?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? EmbeddedResourceStore.Lookup(1024, 31370, 6, -152839411);
             // The values above are computed first, but nothing is saved unless the language combo
             // and both sliders exist. In that case the previous Options stay in place.
-            if (view.LanguageComboBox == null || view.RateSlider == null || view.PitchSlider == null)
+            if (view.TtsEngineCombo == null || view.TtsSpeechRateSlider == null || view.TtsVolumeSlider == null)
             {
                 return;
             }
             // The options get their own copy of the set, so later toggles change nothing in the
             // saved options until SaveOptions runs again.
             HashSet<string> disabledIds = new HashSet<string>(disabledVoiceIds, StringComparer.OrdinalIgnoreCase);
-            // Pitch is stored as slider / 100, so 150 becomes 1.5. Volume is truncated to an int
-            // and is 10 when there is no slider. SkipEmpty and SpeakOnSelect use != false, so a
-            // null counts as on, while Mute and ShowHints need an explicit true.
-            host.SubtitleSpeaker.Options = new SubtitleTtsOptions(view.MuteCheckBox?.IsChecked == true, engine, outputDevice, view.RateSlider.Value, view.PitchSlider.Value / 100.0, view.ShowHintsCheckBox?.IsChecked == true, overlapMode, (int)(view.VolumeSlider?.Value ?? 10.0), view.SkipEmptyCheckBox?.IsChecked != false, IsSystemFallbackEnabled(), view.SpeakOnSelectCheckBox?.IsChecked != false, host.ResolveGameId(), disabledIds, GetQualityTier());
+            // TtsVolumeSlider is stored as slider / 100, so 150 becomes 1.5. TtsQueueCatchUpSlider
+            // is truncated to an int and is 10 when there is no slider. TtsAutoSpeedLongLinesCheck
+            // and TtsMultiVoiceCheck use != false, so a null counts as on, while TtsEnabledCheck
+            // and TtsSpeakSpeakerCheck need an explicit true.
+            host.SubtitleSpeaker.Options = new SubtitleTtsOptions(view.TtsEnabledCheck?.IsChecked == true, engine, outputDevice, view.TtsSpeechRateSlider.Value, view.TtsVolumeSlider.Value / 100.0, view.TtsSpeakSpeakerCheck?.IsChecked == true, overlapMode, (int)(view.TtsQueueCatchUpSlider?.Value ?? 10.0), view.TtsAutoSpeedLongLinesCheck?.IsChecked != false, IsSystemFallbackEnabled(), view.TtsMultiVoiceCheck?.IsChecked != false, host.ResolveGameId(), disabledIds, GetQualityTier());
         }
 
         public void RefreshSliderLabels()
         {
-            if (view.PitchLabel != null && view.RateSlider != null)
+            if (view.TtsSpeechRateValueText != null && view.TtsSpeechRateSlider != null)
             {
-                view.PitchLabel.Text = view.RateSlider.Value.ToString(EmbeddedResourceStore.Lookup(1677, 46761, 2, -101924071)) + EmbeddedResourceStore.Lookup(789, 25148, 1, -1833897085);
+                view.TtsSpeechRateValueText.Text = view.TtsSpeechRateSlider.Value.ToString(EmbeddedResourceStore.Lookup(1677, 46761, 2, -101924071)) + EmbeddedResourceStore.Lookup(789, 25148, 1, -1833897085);
             }
-            if (view.RateValueText != null && view.PitchSlider != null)
+            if (view.TtsVolumeValueText != null && view.TtsVolumeSlider != null)
             {
-                view.RateValueText.Text = $"{(int)view.PitchSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+                view.TtsVolumeValueText.Text = $"{(int)view.TtsVolumeSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
             }
-            if (view.VolumeLabel != null && view.VolumeSlider != null)
+            if (view.TtsQueueCatchUpValueText != null && view.TtsQueueCatchUpSlider != null)
             {
-                view.VolumeLabel.Text = $"{EmbeddedResourceStore.Lookup(926, 29016, 1, -912324511)}{(int)view.VolumeSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
+                view.TtsQueueCatchUpValueText.Text = $"{EmbeddedResourceStore.Lookup(926, 29016, 1, -912324511)}{(int)view.TtsQueueCatchUpSlider.Value}{EmbeddedResourceStore.Lookup(78, 2218, 1, -738528763)}";
             }
             if (host.IsLoadingUiSettings() || !host.IsWindowLoaded())
             {
@@ -498,21 +499,21 @@ namespace App.Composition
 
         public void UpdateCheckboxStates()
         {
-            // A missing AutoPlayCheckBox or a null IsChecked counts as auto play off.
-            bool autoPlay = view.AutoPlayCheckBox?.IsChecked.GetValueOrDefault() ?? false;
-            bool thirdVoice = (view.VoiceComboBox?.SelectedIndex ?? 0) == 2;
-            // Auto play on voice index 2 forces Repeat on. Auto play on any other voice forces
-            // Mute on further down.
-            if (autoPlay && thirdVoice && view.RepeatCheckBox != null && view.RepeatCheckBox.IsChecked != true)
+            // A missing VoiceOnlyHideSubtitlesCheck or a null IsChecked counts as auto play off.
+            bool autoPlay = view.VoiceOnlyHideSubtitlesCheck?.IsChecked.GetValueOrDefault() ?? false;
+            bool thirdVoice = (view.PlayModeCombo?.SelectedIndex ?? 0) == 2;
+            // Auto play on play mode index 2 forces LiveAudioSpeakCheck on. Auto play on any other
+            // play mode forces TtsEnabledCheck on further down.
+            if (autoPlay && thirdVoice && view.LiveAudioSpeakCheck != null && view.LiveAudioSpeakCheck.IsChecked != true)
             {
-                view.RepeatCheckBox.IsChecked = true;
+                view.LiveAudioSpeakCheck.IsChecked = true;
             }
             host.RefreshDesktopOverlay();
             SaveOptions();
             host.StatusChanged(autoPlay ? EmbeddedResourceStore.Lookup(1732, 48913, 95, -415598399) : EmbeddedResourceStore.Lookup(1731, 48802, 111, -1699794927), TtsModuleStatusTone.Info);
-            if (autoPlay && !thirdVoice && view.MuteCheckBox != null && view.MuteCheckBox.IsChecked != true)
+            if (autoPlay && !thirdVoice && view.TtsEnabledCheck != null && view.TtsEnabledCheck.IsChecked != true)
             {
-                view.MuteCheckBox.IsChecked = true;
+                view.TtsEnabledCheck.IsChecked = true;
                 // This message is issued after the general auto-play message.
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1730, 48709, 93, -1979770331), TtsModuleStatusTone.Info);
             }
@@ -530,37 +531,37 @@ namespace App.Composition
             VieNeuQualityTier vieNeuQualityTier = GetQualityTier();
             // This part needs all four controls. Without them it is skipped, but RefreshTurboState
             // still runs.
-            if (view.HintLabel != null && view.PlayButton != null && view.PlayLabel != null && view.PlayIcon != null)
+            if (view.VieNeuStatusText != null && view.InstallVieNeuButton != null && view.InstallVieNeuLabel != null && view.InstallVieNeuIcon != null)
             {
-                // When installed, the install button is swapped for the stop button, and the
+                // When installed, the install button is swapped for the uninstall button, and the
                 // reverse when not installed.
                 if (host.VoiceRuntimeInstaller.IsInstalled)
                 {
-                    view.HintLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.Standard) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
-                    view.HintLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
-                    view.StopIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-                    view.PlayButton.Visibility = Visibility.Collapsed;
-                    if (view.StopButton != null)
+                    view.VieNeuStatusText.Text = (vieNeuQualityTier == VieNeuQualityTier.Standard) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
+                    view.VieNeuStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
+                    view.VieNeuStatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
+                    view.InstallVieNeuButton.Visibility = Visibility.Collapsed;
+                    if (view.UninstallVieNeuNanoButton != null)
                     {
-                        view.StopButton.Visibility = Visibility.Visible;
+                        view.UninstallVieNeuNanoButton.Visibility = Visibility.Visible;
                     }
                 }
                 else
                 {
-                    view.HintLabel.Text = EmbeddedResourceStore.Lookup(1734, 49114, 22, -1841519377);
-                    view.HintLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
-                    view.StopIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
-                    view.PlayButton.Visibility = Visibility.Visible;
-                    view.PlayLabel.Text = EmbeddedResourceStore.Lookup(1735, 49136, 15, -837727301);
-                    if (view.StopButton != null)
+                    view.VieNeuStatusText.Text = EmbeddedResourceStore.Lookup(1734, 49114, 22, -1841519377);
+                    view.VieNeuStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
+                    view.VieNeuStatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
+                    view.InstallVieNeuButton.Visibility = Visibility.Visible;
+                    view.InstallVieNeuLabel.Text = EmbeddedResourceStore.Lookup(1735, 49136, 15, -837727301);
+                    if (view.UninstallVieNeuNanoButton != null)
                     {
-                        view.StopButton.Visibility = Visibility.Collapsed;
+                        view.UninstallVieNeuNanoButton.Visibility = Visibility.Collapsed;
                     }
                 }
                 Geometry icon = host.ResolveHostResource(EmbeddedResourceStore.Lookup(1736, 49151, 12, -1689251677)) as Geometry;
                 if (icon != null)
                 {
-                    view.PlayIcon.Data = icon;
+                    view.InstallVieNeuIcon.Data = icon;
                 }
             }
             RefreshTurboState();
@@ -569,20 +570,20 @@ namespace App.Composition
         public void RefreshTurboState()
         {
             // Any of the four required controls missing skips the whole refresh.
-            if (view.TestLabel == null || view.PreviewButton == null || view.PreviewLabel == null || view.PreviewIcon == null)
+            if (view.VieNeuTurboStatusText == null || view.InstallVieNeuTurboButton == null || view.InstallVieNeuTurboLabel == null || view.InstallVieNeuTurboIcon == null)
             {
                 return;
             }
             VieNeuQualityTier vieNeuQualityTier = GetQualityTier();
             if (host.VoiceRuntimeInstaller.IsTurboInstalled)
             {
-                view.TestLabel.Text = (vieNeuQualityTier == VieNeuQualityTier.High) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
-                view.TestLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
-                view.TestIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-                view.PreviewButton.Visibility = Visibility.Collapsed;
-                if (view.TestButton != null)
+                view.VieNeuTurboStatusText.Text = (vieNeuQualityTier == VieNeuQualityTier.High) ? EmbeddedResourceStore.Lookup(1738, 49179, 24, -942362461) : EmbeddedResourceStore.Lookup(1737, 49163, 16, -469714041);
+                view.VieNeuTurboStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
+                view.VieNeuTurboStatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
+                view.InstallVieNeuTurboButton.Visibility = Visibility.Collapsed;
+                if (view.UninstallVieNeuTurboButton != null)
                 {
-                    view.TestButton.Visibility = Visibility.Visible;
+                    view.UninstallVieNeuTurboButton.Visibility = Visibility.Visible;
                 }
                 if (view.ContentHost != null)
                 {
@@ -591,13 +592,13 @@ namespace App.Composition
             }
             else
             {
-                view.TestLabel.Text = EmbeddedResourceStore.Lookup(1742, 49305, 22, -1526853379);
-                view.TestLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
-                view.TestIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
-                view.PreviewButton.Visibility = Visibility.Visible;
-                if (view.TestButton != null)
+                view.VieNeuTurboStatusText.Text = EmbeddedResourceStore.Lookup(1742, 49305, 22, -1526853379);
+                view.VieNeuTurboStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
+                view.VieNeuTurboStatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
+                view.InstallVieNeuTurboButton.Visibility = Visibility.Visible;
+                if (view.UninstallVieNeuTurboButton != null)
                 {
-                    view.TestButton.Visibility = Visibility.Collapsed;
+                    view.UninstallVieNeuTurboButton.Visibility = Visibility.Collapsed;
                 }
                 if (view.ContentHost != null)
                 {
@@ -607,19 +608,19 @@ namespace App.Composition
                 {
                     view.StatusBorder.Visibility = Visibility.Collapsed;
                 }
-                // Checking MaleVoiceRadio unchecks FemaleVoiceRadio, so GetQualityTier reports
-                // Normal while Turbo data is absent. Unlike SetQualityTier, this runs without
-                // suppressTierChange.
-                if (view.MaleVoiceRadio != null && !view.MaleVoiceRadio.IsChecked.GetValueOrDefault())
+                // Checking VieNeuStandardTierRadio unchecks VieNeuHighTierRadio, so GetQualityTier
+                // reports Normal while Turbo data is absent. Unlike SetQualityTier, this runs
+                // without suppressTierChange.
+                if (view.VieNeuStandardTierRadio != null && !view.VieNeuStandardTierRadio.IsChecked.GetValueOrDefault())
                 {
-                    view.MaleVoiceRadio.IsChecked = true;
+                    view.VieNeuStandardTierRadio.IsChecked = true;
                 }
             }
-            view.PreviewLabel.Text = EmbeddedResourceStore.Lookup(1740, 49255, 15, -130701037);
+            view.InstallVieNeuTurboLabel.Text = EmbeddedResourceStore.Lookup(1740, 49255, 15, -130701037);
             Geometry data = host.ResolveHostResource(EmbeddedResourceStore.Lookup(1736, 49151, 12, -1689251677)) as Geometry;
             if (data != null)
             {
-                view.PreviewIcon.Data = data;
+                view.InstallVieNeuTurboIcon.Data = data;
             }
             if (TurboFeature.IsEnabled)
             {
@@ -659,9 +660,9 @@ namespace App.Composition
                 return;
             }
             installingTurbo = true;
-            if (view.PreviewButton != null)
+            if (view.InstallVieNeuTurboButton != null)
             {
-                view.PreviewButton.IsEnabled = false;
+                view.InstallVieNeuTurboButton.IsEnabled = false;
             }
             try
             {
@@ -675,9 +676,9 @@ namespace App.Composition
             finally
             {
                 installingTurbo = false;
-                if (view.PreviewButton != null)
+                if (view.InstallVieNeuTurboButton != null)
                 {
-                    view.PreviewButton.IsEnabled = true;
+                    view.InstallVieNeuTurboButton.IsEnabled = true;
                 }
             }
         }
@@ -706,14 +707,14 @@ namespace App.Composition
 
         private void ShowTurboError(string message)
         {
-            if (view.TestLabel != null)
+            if (view.VieNeuTurboStatusText != null)
             {
-                view.TestLabel.Text = EmbeddedResourceStore.Lookup(1743, 49327, 26, -722595987);
-                view.TestLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
+                view.VieNeuTurboStatusText.Text = EmbeddedResourceStore.Lookup(1743, 49327, 26, -722595987);
+                view.VieNeuTurboStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
             }
-            if (view.TestIndicator != null)
+            if (view.VieNeuTurboStatusDot != null)
             {
-                view.TestIndicator.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
+                view.VieNeuTurboStatusDot.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
             }
             host.StatusChanged(EmbeddedResourceStore.Lookup(1744, 49353, 28, -1423802703) + message, TtsModuleStatusTone.Error);
         }
@@ -725,9 +726,9 @@ namespace App.Composition
                 return;
             }
             busy = true;
-            if (view.StopButton != null)
+            if (view.UninstallVieNeuNanoButton != null)
             {
-                view.StopButton.IsEnabled = false;
+                view.UninstallVieNeuNanoButton.IsEnabled = false;
             }
             try
             {
@@ -755,9 +756,9 @@ namespace App.Composition
             finally
             {
                 busy = false;
-                if (view.StopButton != null)
+                if (view.UninstallVieNeuNanoButton != null)
                 {
-                    view.StopButton.IsEnabled = true;
+                    view.UninstallVieNeuNanoButton.IsEnabled = true;
                 }
             }
         }
@@ -769,9 +770,9 @@ namespace App.Composition
                 return;
             }
             busy = true;
-            if (view.TestButton != null)
+            if (view.UninstallVieNeuTurboButton != null)
             {
-                view.TestButton.IsEnabled = false;
+                view.UninstallVieNeuTurboButton.IsEnabled = false;
             }
             try
             {
@@ -802,9 +803,9 @@ namespace App.Composition
             finally
             {
                 busy = false;
-                if (view.TestButton != null)
+                if (view.UninstallVieNeuTurboButton != null)
                 {
-                    view.TestButton.IsEnabled = true;
+                    view.UninstallVieNeuTurboButton.IsEnabled = true;
                 }
             }
         }
@@ -832,9 +833,9 @@ namespace App.Composition
             // The flag is set only on the install path and is cleared in finally even if the
             // install throws.
             updatingEngine = true;
-            if (view.PlayButton != null)
+            if (view.InstallVieNeuButton != null)
             {
-                view.PlayButton.IsEnabled = false;
+                view.InstallVieNeuButton.IsEnabled = false;
             }
             try
             {
@@ -847,9 +848,9 @@ namespace App.Composition
             finally
             {
                 updatingEngine = false;
-                if (view.PlayButton != null)
+                if (view.InstallVieNeuButton != null)
                 {
-                    view.PlayButton.IsEnabled = true;
+                    view.InstallVieNeuButton.IsEnabled = true;
                 }
             }
         }
@@ -873,21 +874,21 @@ namespace App.Composition
 
         private void ShowVoiceError(string message)
         {
-            if (view.HintLabel != null)
+            if (view.VieNeuStatusText != null)
             {
-                view.HintLabel.Text = EmbeddedResourceStore.Lookup(1745, 49381, 29, -816469791);
-                view.HintLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
+                view.VieNeuStatusText.Text = EmbeddedResourceStore.Lookup(1745, 49381, 29, -816469791);
+                view.VieNeuStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
             }
-            if (view.StopIndicator != null)
+            if (view.VieNeuStatusDot != null)
             {
-                view.StopIndicator.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
+                view.VieNeuStatusDot.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
             }
             host.StatusChanged(EmbeddedResourceStore.Lookup(1746, 49410, 31, -135556903) + message, TtsModuleStatusTone.Error);
         }
 
         public void RefreshVoiceDataStatus()
         {
-            if (view.ResetLabel == null || view.SaveButton == null || view.SaveLabel == null || view.SaveIcon == null)
+            if (view.PiperStatusText == null || view.InstallPiperButton == null || view.InstallPiperLabel == null || view.InstallPiperIcon == null)
             {
                 return;
             }
@@ -895,32 +896,32 @@ namespace App.Composition
             // follow host.VoiceRuntimeInstaller.
             if (host.DependencyInstaller.IsInstalled)
             {
-                view.ResetLabel.Text = EmbeddedResourceStore.Lookup(1747, 49441, 32, -2125750123);
-                view.ResetLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
-                view.ResetIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
-                view.SaveButton.Visibility = Visibility.Collapsed;
-                if (view.ResetButton != null)
+                view.PiperStatusText.Text = EmbeddedResourceStore.Lookup(1747, 49441, 32, -2125750123);
+                view.PiperStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(285, 9196, 16, -693042329));
+                view.PiperStatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
+                view.InstallPiperButton.Visibility = Visibility.Collapsed;
+                if (view.UninstallPiperButton != null)
                 {
-                    view.ResetButton.Visibility = Visibility.Visible;
+                    view.UninstallPiperButton.Visibility = Visibility.Visible;
                 }
             }
             else
             {
-                view.ResetLabel.Text = EmbeddedResourceStore.Lookup(1748, 49473, 21, -519385883);
-                view.ResetLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
-                view.ResetIndicator?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
-                view.SaveButton.Visibility = Visibility.Visible;
-                if (view.ResetButton != null)
+                view.PiperStatusText.Text = EmbeddedResourceStore.Lookup(1748, 49473, 21, -519385883);
+                view.PiperStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
+                view.PiperStatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(215, 7002, 12, -1645574057));
+                view.InstallPiperButton.Visibility = Visibility.Visible;
+                if (view.UninstallPiperButton != null)
                 {
-                    view.ResetButton.Visibility = Visibility.Collapsed;
+                    view.UninstallPiperButton.Visibility = Visibility.Collapsed;
                 }
             }
             Geometry icon = host.ResolveHostResource(EmbeddedResourceStore.Lookup(1736, 49151, 12, -1689251677)) as Geometry;
             if (icon != null)
             {
-                view.SaveIcon.Data = icon;
+                view.InstallPiperIcon.Data = icon;
             }
-            view.SaveLabel.Text = EmbeddedResourceStore.Lookup(1749, 49494, 14, -638357995);
+            view.InstallPiperLabel.Text = EmbeddedResourceStore.Lookup(1749, 49494, 14, -638357995);
         }
 
         public async Task LoadEngineAsync()
@@ -930,9 +931,9 @@ namespace App.Composition
                 return;
             }
             busy = true;
-            if (view.ResetButton != null)
+            if (view.UninstallPiperButton != null)
             {
-                view.ResetButton.IsEnabled = false;
+                view.UninstallPiperButton.IsEnabled = false;
             }
             try
             {
@@ -955,9 +956,9 @@ namespace App.Composition
             finally
             {
                 busy = false;
-                if (view.ResetButton != null)
+                if (view.UninstallPiperButton != null)
                 {
-                    view.ResetButton.IsEnabled = true;
+                    view.UninstallPiperButton.IsEnabled = true;
                 }
             }
         }
@@ -971,9 +972,9 @@ namespace App.Composition
                 host.StatusChanged(EmbeddedResourceStore.Lookup(1773, 50676, 31, -1736200099), TtsModuleStatusTone.Info);
                 return;
             }
-            if (view.SaveButton != null)
+            if (view.InstallPiperButton != null)
             {
-                view.SaveButton.IsEnabled = false;
+                view.InstallPiperButton.IsEnabled = false;
             }
             try
             {
@@ -985,9 +986,9 @@ namespace App.Composition
             }
             finally
             {
-                if (view.SaveButton != null)
+                if (view.InstallPiperButton != null)
                 {
-                    view.SaveButton.IsEnabled = true;
+                    view.InstallPiperButton.IsEnabled = true;
                 }
             }
         }
@@ -1009,14 +1010,14 @@ namespace App.Composition
 
         private void ShowEngineError(string message)
         {
-            if (view.ResetLabel != null)
+            if (view.PiperStatusText != null)
             {
-                view.ResetLabel.Text = EmbeddedResourceStore.Lookup(1750, 49508, 24, -280333201);
-                view.ResetLabel.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
+                view.PiperStatusText.Text = EmbeddedResourceStore.Lookup(1750, 49508, 24, -280333201);
+                view.PiperStatusText.SetResourceReference(TextBlock.ForegroundProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
             }
-            if (view.ResetIndicator != null)
+            if (view.PiperStatusDot != null)
             {
-                view.ResetIndicator.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
+                view.PiperStatusDot.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(38, 1115, 11, -1509443303));
             }
             host.StatusChanged(EmbeddedResourceStore.Lookup(1751, 49532, 27, -1604929105) + message, TtsModuleStatusTone.Error);
         }
@@ -1066,7 +1067,7 @@ namespace App.Composition
             // The options are saved first so the engine read next matches the controls.
             SaveOptions();
             TtsEngineMode engine = host.SubtitleSpeaker.Options.Engine;
-            bool flag = view.SpeakOnSelectCheckBox?.IsChecked != false;
+            bool flag = view.TtsMultiVoiceCheck?.IsChecked != false;
             // With SpeakOnSelect on, only the Neural engine needs DependencyInstaller installed.
             // With it off, the VoiceRuntimeInstaller voices must be installed.
             if (flag)
@@ -1091,7 +1092,7 @@ namespace App.Composition
             }
             string voiceId = TtsOptionMapper.GetPreviewVoiceId(flag);
             host.SubtitleSpeaker.Speak(voiceId, true, null, true, false);
-            host.StatusChanged($"{EmbeddedResourceStore.Lookup(1761, 50112, 19, -1300936611)}{(flag ? EmbeddedResourceStore.Lookup(1763, 50145, 28, -1087673035) : EmbeddedResourceStore.Lookup(1762, 50131, 14, -2136293885))}{EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653)}{(view.LanguageComboBox?.SelectedItem as ComboBoxItem)?.Content}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", TtsModuleStatusTone.Info);
+            host.StatusChanged($"{EmbeddedResourceStore.Lookup(1761, 50112, 19, -1300936611)}{(flag ? EmbeddedResourceStore.Lookup(1763, 50145, 28, -1087673035) : EmbeddedResourceStore.Lookup(1762, 50131, 14, -2136293885))}{EmbeddedResourceStore.Lookup(79, 2219, 2, -1620639653)}{(view.TtsEngineCombo?.SelectedItem as ComboBoxItem)?.Content}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", TtsModuleStatusTone.Info);
         }
 
         public void ClearEngineSettings()
@@ -1102,9 +1103,9 @@ namespace App.Composition
 
         private void ReportTurboProgress(string message)
         {
-            if (view.TestLabel != null)
+            if (view.VieNeuTurboStatusText != null)
             {
-                view.TestLabel.Text = message;
+                view.VieNeuTurboStatusText.Text = message;
             }
             host.StatusChanged(message, TtsModuleStatusTone.Info);
         }
@@ -1129,9 +1130,9 @@ namespace App.Composition
 
         private void ReportVoiceProgress(string message)
         {
-            if (view.HintLabel != null)
+            if (view.VieNeuStatusText != null)
             {
-                view.HintLabel.Text = message;
+                view.VieNeuStatusText.Text = message;
             }
             host.StatusChanged(message, TtsModuleStatusTone.Info);
         }
@@ -1146,9 +1147,9 @@ namespace App.Composition
 
         private void ReportEngineProgress(string message)
         {
-            if (view.ResetLabel != null)
+            if (view.PiperStatusText != null)
             {
-                view.ResetLabel.Text = message;
+                view.PiperStatusText.Text = message;
             }
             host.StatusChanged(message, TtsModuleStatusTone.Info);
         }

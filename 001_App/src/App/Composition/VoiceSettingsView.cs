@@ -15,54 +15,54 @@ namespace App.Composition
     /// </summary>
     public sealed class VoiceSettingsView
     {
-        public readonly ComboBox VoiceComboBox;
-        public readonly CheckBox MuteCheckBox;
-        public readonly CheckBox AutoPlayCheckBox;
-        public readonly CheckBox RepeatCheckBox;
-        public readonly ComboBox LanguageComboBox;
+        public readonly ComboBox PlayModeCombo;
+        public readonly CheckBox TtsEnabledCheck;
+        public readonly CheckBox VoiceOnlyHideSubtitlesCheck;
+        public readonly CheckBox LiveAudioSpeakCheck;
+        public readonly ComboBox TtsEngineCombo;
         public readonly StackPanel RateRow;
         public readonly StackPanel PitchRow;
         public readonly TextBlock RateLabel;
-        public readonly TextBlock PitchLabel;
-        public readonly Slider RateSlider;
-        public readonly TextBlock RateValueText;
-        public readonly Slider PitchSlider;
-        public readonly ComboBox DeviceComboBox;
-        public readonly ComboBox OutputComboBox;
-        public readonly CheckBox SpeakOnSelectCheckBox;
-        public readonly CheckBox ShowHintsCheckBox;
-        public readonly CheckBox SkipEmptyCheckBox;
-        public readonly ComboBox VoiceStyleComboBox;
-        public readonly TextBlock VolumeLabel;
-        public readonly Slider VolumeSlider;
+        public readonly TextBlock TtsSpeechRateValueText;
+        public readonly Slider TtsSpeechRateSlider;
+        public readonly TextBlock TtsVolumeValueText;
+        public readonly Slider TtsVolumeSlider;
+        public readonly ComboBox TtsRouteCombo;
+        public readonly ComboBox TtsVoiceCombo;
+        public readonly CheckBox TtsMultiVoiceCheck;
+        public readonly CheckBox TtsSpeakSpeakerCheck;
+        public readonly CheckBox TtsAutoSpeedLongLinesCheck;
+        public readonly ComboBox TtsOverlapModeCombo;
+        public readonly TextBlock TtsQueueCatchUpValueText;
+        public readonly Slider TtsQueueCatchUpSlider;
         public readonly TextBlock VolumeValueText;
         /// <summary>
         /// Typed as FrameworkElement, so any WPF element can serve as the content host.
         /// </summary>
         public readonly WpfFrameworkElement ContentHost;
-        public readonly RadioButton MaleVoiceRadio;
-        public readonly RadioButton FemaleVoiceRadio;
-        public readonly Button PlayButton;
-        public readonly System.Windows.Shapes.Path PlayIcon;
-        public readonly TextBlock PlayLabel;
-        public readonly Button StopButton;
-        public readonly System.Windows.Shapes.Ellipse StopIndicator;
+        public readonly RadioButton VieNeuStandardTierRadio;
+        public readonly RadioButton VieNeuHighTierRadio;
+        public readonly Button InstallVieNeuButton;
+        public readonly System.Windows.Shapes.Path InstallVieNeuIcon;
+        public readonly TextBlock InstallVieNeuLabel;
+        public readonly Button UninstallVieNeuNanoButton;
+        public readonly System.Windows.Shapes.Ellipse VieNeuStatusDot;
         public readonly TextBlock StopLabel;
-        public readonly Button PreviewButton;
-        public readonly System.Windows.Shapes.Path PreviewIcon;
-        public readonly TextBlock PreviewLabel;
-        public readonly Button TestButton;
-        public readonly System.Windows.Shapes.Ellipse TestIndicator;
-        public readonly TextBlock TestLabel;
+        public readonly Button InstallVieNeuTurboButton;
+        public readonly System.Windows.Shapes.Path InstallVieNeuTurboIcon;
+        public readonly TextBlock InstallVieNeuTurboLabel;
+        public readonly Button UninstallVieNeuTurboButton;
+        public readonly System.Windows.Shapes.Ellipse VieNeuTurboStatusDot;
+        public readonly TextBlock VieNeuTurboStatusText;
         public readonly Border StatusBorder;
         public readonly TextBlock StatusLabel;
-        public readonly Button SaveButton;
-        public readonly System.Windows.Shapes.Path SaveIcon;
-        public readonly TextBlock SaveLabel;
-        public readonly Button ResetButton;
-        public readonly System.Windows.Shapes.Ellipse ResetIndicator;
-        public readonly TextBlock ResetLabel;
-        public readonly TextBlock HintLabel;
+        public readonly Button InstallPiperButton;
+        public readonly System.Windows.Shapes.Path InstallPiperIcon;
+        public readonly TextBlock InstallPiperLabel;
+        public readonly Button UninstallPiperButton;
+        public readonly System.Windows.Shapes.Ellipse PiperStatusDot;
+        public readonly TextBlock PiperStatusText;
+        public readonly TextBlock VieNeuStatusText;
         public readonly WrapPanel TagPanel;
         public readonly ItemsControl TagList;
 
@@ -72,99 +72,99 @@ namespace App.Composition
         /// control, so keep call sites in the same order as this list.
         /// </summary>
         public VoiceSettingsView(
-            ComboBox voiceComboBox,
-            CheckBox muteCheckBox,
-            CheckBox autoPlayCheckBox,
-            CheckBox repeatCheckBox,
-            ComboBox languageComboBox,
+            ComboBox playModeCombo,
+            CheckBox ttsEnabledCheck,
+            CheckBox voiceOnlyHideSubtitlesCheck,
+            CheckBox liveAudioSpeakCheck,
+            ComboBox ttsEngineCombo,
             StackPanel rateRow,
             StackPanel pitchRow,
             TextBlock rateLabel,
-            TextBlock pitchLabel,
-            Slider rateSlider,
-            TextBlock rateValueText,
-            Slider pitchSlider,
-            ComboBox deviceComboBox,
-            ComboBox outputComboBox,
-            CheckBox speakOnSelectCheckBox,
-            CheckBox showHintsCheckBox,
-            CheckBox skipEmptyCheckBox,
-            ComboBox voiceStyleComboBox,
-            TextBlock volumeLabel,
-            Slider volumeSlider,
+            TextBlock ttsSpeechRateValueText,
+            Slider ttsSpeechRateSlider,
+            TextBlock ttsVolumeValueText,
+            Slider ttsVolumeSlider,
+            ComboBox ttsRouteCombo,
+            ComboBox ttsVoiceCombo,
+            CheckBox ttsMultiVoiceCheck,
+            CheckBox ttsSpeakSpeakerCheck,
+            CheckBox ttsAutoSpeedLongLinesCheck,
+            ComboBox ttsOverlapModeCombo,
+            TextBlock ttsQueueCatchUpValueText,
+            Slider ttsQueueCatchUpSlider,
             TextBlock volumeValueText,
             WpfFrameworkElement contentHost,
-            RadioButton maleVoiceRadio,
-            RadioButton femaleVoiceRadio,
-            Button playButton,
-            System.Windows.Shapes.Path playIcon,
-            TextBlock playLabel,
-            Button stopButton,
-            System.Windows.Shapes.Ellipse stopIndicator,
+            RadioButton vieNeuStandardTierRadio,
+            RadioButton vieNeuHighTierRadio,
+            Button installVieNeuButton,
+            System.Windows.Shapes.Path installVieNeuIcon,
+            TextBlock installVieNeuLabel,
+            Button uninstallVieNeuNanoButton,
+            System.Windows.Shapes.Ellipse vieNeuStatusDot,
             TextBlock stopLabel,
-            Button previewButton,
-            System.Windows.Shapes.Path previewIcon,
-            TextBlock previewLabel,
-            Button testButton,
-            System.Windows.Shapes.Ellipse testIndicator,
-            TextBlock testLabel,
+            Button installVieNeuTurboButton,
+            System.Windows.Shapes.Path installVieNeuTurboIcon,
+            TextBlock installVieNeuTurboLabel,
+            Button uninstallVieNeuTurboButton,
+            System.Windows.Shapes.Ellipse vieNeuTurboStatusDot,
+            TextBlock vieNeuTurboStatusText,
             Border statusBorder,
             TextBlock statusLabel,
-            Button saveButton,
-            System.Windows.Shapes.Path saveIcon,
-            TextBlock saveLabel,
-            Button resetButton,
-            System.Windows.Shapes.Ellipse resetIndicator,
-            TextBlock resetLabel,
-            TextBlock hintLabel,
+            Button installPiperButton,
+            System.Windows.Shapes.Path installPiperIcon,
+            TextBlock installPiperLabel,
+            Button uninstallPiperButton,
+            System.Windows.Shapes.Ellipse piperStatusDot,
+            TextBlock piperStatusText,
+            TextBlock vieNeuStatusText,
             WrapPanel tagPanel,
             ItemsControl tagList)
         {
-            this.VoiceComboBox = voiceComboBox;
-            this.MuteCheckBox = muteCheckBox;
-            this.AutoPlayCheckBox = autoPlayCheckBox;
-            this.RepeatCheckBox = repeatCheckBox;
-            this.LanguageComboBox = languageComboBox;
+            this.PlayModeCombo = playModeCombo;
+            this.TtsEnabledCheck = ttsEnabledCheck;
+            this.VoiceOnlyHideSubtitlesCheck = voiceOnlyHideSubtitlesCheck;
+            this.LiveAudioSpeakCheck = liveAudioSpeakCheck;
+            this.TtsEngineCombo = ttsEngineCombo;
             this.RateRow = rateRow;
             this.PitchRow = pitchRow;
             this.RateLabel = rateLabel;
-            this.PitchLabel = pitchLabel;
-            this.RateSlider = rateSlider;
-            this.RateValueText = rateValueText;
-            this.PitchSlider = pitchSlider;
-            this.DeviceComboBox = deviceComboBox;
-            this.OutputComboBox = outputComboBox;
-            this.SpeakOnSelectCheckBox = speakOnSelectCheckBox;
-            this.ShowHintsCheckBox = showHintsCheckBox;
-            this.SkipEmptyCheckBox = skipEmptyCheckBox;
-            this.VoiceStyleComboBox = voiceStyleComboBox;
-            this.VolumeLabel = volumeLabel;
-            this.VolumeSlider = volumeSlider;
+            this.TtsSpeechRateValueText = ttsSpeechRateValueText;
+            this.TtsSpeechRateSlider = ttsSpeechRateSlider;
+            this.TtsVolumeValueText = ttsVolumeValueText;
+            this.TtsVolumeSlider = ttsVolumeSlider;
+            this.TtsRouteCombo = ttsRouteCombo;
+            this.TtsVoiceCombo = ttsVoiceCombo;
+            this.TtsMultiVoiceCheck = ttsMultiVoiceCheck;
+            this.TtsSpeakSpeakerCheck = ttsSpeakSpeakerCheck;
+            this.TtsAutoSpeedLongLinesCheck = ttsAutoSpeedLongLinesCheck;
+            this.TtsOverlapModeCombo = ttsOverlapModeCombo;
+            this.TtsQueueCatchUpValueText = ttsQueueCatchUpValueText;
+            this.TtsQueueCatchUpSlider = ttsQueueCatchUpSlider;
             this.VolumeValueText = volumeValueText;
             this.ContentHost = contentHost;
-            this.MaleVoiceRadio = maleVoiceRadio;
-            this.FemaleVoiceRadio = femaleVoiceRadio;
-            this.PlayButton = playButton;
-            this.PlayIcon = playIcon;
-            this.PlayLabel = playLabel;
-            this.StopButton = stopButton;
-            this.StopIndicator = stopIndicator;
+            this.VieNeuStandardTierRadio = vieNeuStandardTierRadio;
+            this.VieNeuHighTierRadio = vieNeuHighTierRadio;
+            this.InstallVieNeuButton = installVieNeuButton;
+            this.InstallVieNeuIcon = installVieNeuIcon;
+            this.InstallVieNeuLabel = installVieNeuLabel;
+            this.UninstallVieNeuNanoButton = uninstallVieNeuNanoButton;
+            this.VieNeuStatusDot = vieNeuStatusDot;
             this.StopLabel = stopLabel;
-            this.PreviewButton = previewButton;
-            this.PreviewIcon = previewIcon;
-            this.PreviewLabel = previewLabel;
-            this.TestButton = testButton;
-            this.TestIndicator = testIndicator;
-            this.TestLabel = testLabel;
+            this.InstallVieNeuTurboButton = installVieNeuTurboButton;
+            this.InstallVieNeuTurboIcon = installVieNeuTurboIcon;
+            this.InstallVieNeuTurboLabel = installVieNeuTurboLabel;
+            this.UninstallVieNeuTurboButton = uninstallVieNeuTurboButton;
+            this.VieNeuTurboStatusDot = vieNeuTurboStatusDot;
+            this.VieNeuTurboStatusText = vieNeuTurboStatusText;
             this.StatusBorder = statusBorder;
             this.StatusLabel = statusLabel;
-            this.SaveButton = saveButton;
-            this.SaveIcon = saveIcon;
-            this.SaveLabel = saveLabel;
-            this.ResetButton = resetButton;
-            this.ResetIndicator = resetIndicator;
-            this.ResetLabel = resetLabel;
-            this.HintLabel = hintLabel;
+            this.InstallPiperButton = installPiperButton;
+            this.InstallPiperIcon = installPiperIcon;
+            this.InstallPiperLabel = installPiperLabel;
+            this.UninstallPiperButton = uninstallPiperButton;
+            this.PiperStatusDot = piperStatusDot;
+            this.PiperStatusText = piperStatusText;
+            this.VieNeuStatusText = vieNeuStatusText;
             this.TagPanel = tagPanel;
             this.TagList = tagList;
         }

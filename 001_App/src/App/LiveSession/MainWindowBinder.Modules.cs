@@ -98,7 +98,7 @@ internal static partial class MainWindowBinder
             window.UpdateTtsContextualVisibility,
             window.UpdateLanPinWatermark);
         window.Catalog.DesktopOverlay.SetAudioOutputMode = mode => bridge.AudioOutputMode = mode;
-        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => CreateVoiceSettingsView(window).DeviceComboBox.SelectedIndex = route ? 1 : 0;
+        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => CreateVoiceSettingsView(window).TtsRouteCombo.SelectedIndex = route ? 1 : 0;
         window.Catalog.RoiAndMenu.GamePlayerCreated = new GamePlayerBindings { Window = window }.SubscribeGamePlayer;
     }
 
@@ -245,7 +245,7 @@ internal static partial class MainWindowBinder
             GetVieNeuQualityTier = () => window.Translator?.Pipeline.GetQualityTierName(),
             SelectVieNeuQualityTier = window.SelectVieNeuQualityTier,
             GetAudioOutputMode = () => bridge.AudioOutputMode,
-            GetRouteAudioToTv = () => CreateVoiceSettingsView(window).DeviceComboBox?.SelectedIndex > 0,
+            GetRouteAudioToTv = () => CreateVoiceSettingsView(window).TtsRouteCombo?.SelectedIndex > 0,
             SelectSidecarProvider = providerId => window.AiService?.SelectProviderItem(providerId),
             GetSidecarProvider = () => window.AiService?.GetSidecarProviderPreference(),
             SaveLanSettings = bridge.SaveLanSettings,
