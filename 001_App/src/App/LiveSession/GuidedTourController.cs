@@ -79,17 +79,17 @@ namespace App.LiveSession
         /// </summary>
         public bool IsMenuTabSelected()
         {
-            return _view.ThemeRadioTwo?.IsChecked == true
-                || _view.LanguageCombo?.SelectedIndex == 4;
+            return _view.SmartTvRadio?.IsChecked == true
+                || _view.PlayModeCombo?.SelectedIndex == 4;
         }
 
         public void OpenTourSection(bool selectTabs, bool includeThemeTab = true)
         {
-            // ThemeRadioTwo is checked before the section is shown and preferences are persisted.
+            // SmartTvRadio is checked before the section is shown and preferences are persisted.
             // ThemeRadioOne is checked only afterwards, so this order is part of the behaviour.
-            if (selectTabs && includeThemeTab && _view.ThemeRadioTwo is not null)
+            if (selectTabs && includeThemeTab && _view.SmartTvRadio is not null)
             {
-                _view.ThemeRadioTwo.IsChecked = true;
+                _view.SmartTvRadio.IsChecked = true;
             }
 
             _showInstalledSection();
@@ -100,11 +100,11 @@ namespace App.LiveSession
                 _view.ThemeRadioOne.IsChecked = true;
             }
 
-            if (_view.LanguageCombo is not null)
+            if (_view.PlayModeCombo is not null)
             {
                 // This is set whether or not selectTabs is true, so IsMenuTabSelected reports true
                 // afterwards whenever the combo exists.
-                _view.LanguageCombo.SelectedIndex = 4;
+                _view.PlayModeCombo.SelectedIndex = 4;
             }
         }
 
@@ -224,7 +224,7 @@ namespace App.LiveSession
             {
                 _hasCompletedAppTour = true;
                 _persistUiPreferences();
-                SelectAndScrollToTop(_view.ModeRadioOne, _view.FirstScrollViewer);
+                SelectAndScrollToTop(_view.SidebarConnectionRadio, _view.FirstScrollViewer);
                 _setUiStatus(EmbeddedResourceStore.Lookup(2481, 75867, 87, -1064401571), LiveSessionStatusTone.Success);
             }
         }
@@ -252,8 +252,8 @@ namespace App.LiveSession
                     EmbeddedResourceStore.Lookup(2483, 75994, 166, -5707911),
                     EmbeddedResourceStore.Lookup(2484, 76160, 108, -2087361427),
                     EmbeddedResourceStore.Lookup(1630, 45172, 8, -1017120481),
-                    () => _view.ApplyButton,
-                    () => SelectAndScrollToTop(_view.ModeRadioOne, _view.FirstScrollViewer),
+                    () => _view.SyncDeltaPacksButton,
+                    () => SelectAndScrollToTop(_view.SidebarConnectionRadio, _view.FirstScrollViewer),
                     EmbeddedResourceStore.Lookup(2485, 76268, 6, -707399305),
                     4,
                     false),
@@ -264,8 +264,8 @@ namespace App.LiveSession
                         : EmbeddedResourceStore.Lookup(2487, 76308, 157, -750146735),
                     EmbeddedResourceStore.Lookup(2489, 76652, 80, -815757805),
                     EmbeddedResourceStore.Lookup(2490, 76732, 8, -301476583),
-                    () => _view.ResetButton,
-                    () => SelectAndScrollToTop(_view.ModeRadioOne, _view.FirstScrollViewer),
+                    () => _view.ClearStylePromptButton,
+                    () => SelectAndScrollToTop(_view.SidebarConnectionRadio, _view.FirstScrollViewer),
                     EmbeddedResourceStore.Lookup(2485, 76268, 6, -707399305),
                     4,
                     false),
@@ -280,8 +280,8 @@ namespace App.LiveSession
                         ? EmbeddedResourceStore.Lookup(2496, 77274, 91, -1575996027)
                         : EmbeddedResourceStore.Lookup(2495, 77194, 80, -626365121),
                     EmbeddedResourceStore.Lookup(2497, 77365, 8, -1355284515),
-                    () => _view.CancelButton,
-                    () => SelectAndScrollToTop(_view.ModeRadioOne, _view.FirstScrollViewer),
+                    () => _view.ToggleDictToolsButton,
+                    () => SelectAndScrollToTop(_view.SidebarConnectionRadio, _view.FirstScrollViewer),
                     EmbeddedResourceStore.Lookup(2485, 76268, 6, -707399305),
                     4,
                     false),
@@ -290,8 +290,8 @@ namespace App.LiveSession
                     EmbeddedResourceStore.Lookup(2499, 77404, 190, -113804935),
                     EmbeddedResourceStore.Lookup(2500, 77594, 137, -193644131),
                     EmbeddedResourceStore.Lookup(2501, 77731, 13, -1888442071),
-                    () => _view.ModeRadioOne,
-                    () => SelectAndScrollToTop(_view.ModeRadioOne, _view.FirstScrollViewer),
+                    () => _view.SidebarConnectionRadio,
+                    () => SelectAndScrollToTop(_view.SidebarConnectionRadio, _view.FirstScrollViewer),
                     EmbeddedResourceStore.Lookup(1154, 33806, 5, -939888887),
                     4,
                     false),
@@ -310,8 +310,8 @@ namespace App.LiveSession
                     EmbeddedResourceStore.Lookup(2507, 78167, 287, -1645608917),
                     EmbeddedResourceStore.Lookup(2508, 78454, 159, -1937212959),
                     EmbeddedResourceStore.Lookup(2509, 78613, 16, -1542612121),
-                    () => _view.ModeRadioThree,
-                    () => SelectAndScrollToTop(_view.ModeRadioThree, _view.FourthScrollViewer),
+                    () => _view.JumpAppearanceButton,
+                    () => SelectAndScrollToTop(_view.JumpAppearanceButton, _view.FourthScrollViewer),
                     EmbeddedResourceStore.Lookup(1154, 33806, 5, -939888887),
                     4,
                     true),
@@ -320,8 +320,8 @@ namespace App.LiveSession
                     EmbeddedResourceStore.Lookup(2511, 78661, 202, -1522494607),
                     EmbeddedResourceStore.Lookup(2512, 78863, 119, -1011739795),
                     EmbeddedResourceStore.Lookup(2513, 78982, 10, -1396510195),
-                    () => _view.ModeRadioFour,
-                    () => SelectAndScrollToTop(_view.ModeRadioFour, _view.FifthScrollViewer),
+                    () => _view.JumpTtsButton,
+                    () => SelectAndScrollToTop(_view.JumpTtsButton, _view.FifthScrollViewer),
                     EmbeddedResourceStore.Lookup(1154, 33806, 5, -939888887),
                     4,
                     false),
@@ -330,8 +330,8 @@ namespace App.LiveSession
                     EmbeddedResourceStore.Lookup(2515, 79014, 178, -2030993875),
                     EmbeddedResourceStore.Lookup(2516, 79192, 152, -2025463335),
                     EmbeddedResourceStore.Lookup(2517, 79344, 9, -1288838389),
-                    () => _view.ModeRadioFive,
-                    () => SelectAndScrollToTop(_view.ModeRadioFive, _view.ThirdScrollViewer),
+                    () => _view.JumpModelsButton,
+                    () => SelectAndScrollToTop(_view.JumpModelsButton, _view.ThirdScrollViewer),
                     EmbeddedResourceStore.Lookup(1154, 33806, 5, -939888887),
                     4,
                     false)
@@ -393,10 +393,10 @@ namespace App.LiveSession
                 }
             }
 
-            if (_view.ClearButton is not null)
+            if (_view.TourPrevButton is not null)
             {
                 // Hidden on the first step, where PreviousStep would do nothing.
-                _view.ClearButton.Visibility = _tourStepIndex > 0 ? Visibility.Visible : Visibility.Collapsed;
+                _view.TourPrevButton.Visibility = _tourStepIndex > 0 ? Visibility.Visible : Visibility.Collapsed;
             }
 
             // The last step changes the status text and hides the trailing icon, since NextStep
@@ -523,7 +523,7 @@ namespace App.LiveSession
                 return;
             }
 
-            if (_view.ContentGrid is null || _view.FirstIconPath is null)
+            if (_view.ContentGrid is null || _view.TourScrimPath is null)
             {
                 return;
             }
@@ -599,7 +599,7 @@ namespace App.LiveSession
                         Math.Max(2, targetRect.Height - 2)),
                     8,
                     8);
-                _view.FirstIconPath.Data = new CombinedGeometry(GeometryCombineMode.Exclude, fullArea, hole);
+                _view.TourScrimPath.Data = new CombinedGeometry(GeometryCombineMode.Exclude, fullArea, hole);
                 Canvas.SetLeft(_view.FirstBorder, targetRect.X);
                 Canvas.SetTop(_view.FirstBorder, targetRect.Y);
                 _view.FirstBorder.Width = targetRect.Width;
@@ -609,7 +609,7 @@ namespace App.LiveSession
             else
             {
                 // With no target the whole layer is shaded and the highlight frame is hidden.
-                _view.FirstIconPath.Data = fullArea;
+                _view.TourScrimPath.Data = fullArea;
                 _view.FirstBorder.Visibility = Visibility.Collapsed;
             }
 

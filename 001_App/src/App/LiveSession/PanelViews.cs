@@ -66,42 +66,42 @@ namespace App.LiveSession {
     /// it stores what it is given and adds no behaviour.
     /// </summary>
     public sealed class ScrollPanelView {
-        public readonly System.Windows.Controls.RadioButton ModeRadioOne, ModeRadioTwo, ModeRadioThree, ModeRadioFour, ModeRadioFive, ThemeRadioOne, ThemeRadioTwo;
-        public readonly System.Windows.Controls.Button ApplyButton, ResetButton, CancelButton, ClearButton;
+        public readonly System.Windows.Controls.RadioButton SidebarConnectionRadio, ModeRadioTwo, JumpAppearanceButton, JumpTtsButton, JumpModelsButton, ThemeRadioOne, SmartTvRadio;
+        public readonly System.Windows.Controls.Button SyncDeltaPacksButton, ClearStylePromptButton, ToggleDictToolsButton, TourPrevButton;
         public readonly System.Windows.Controls.ScrollViewer FirstScrollViewer, SecondScrollViewer, ThirdScrollViewer, FourthScrollViewer, FifthScrollViewer;
-        public readonly System.Windows.Controls.ComboBox LanguageCombo;
+        public readonly System.Windows.Controls.ComboBox PlayModeCombo;
         public readonly System.Windows.Controls.Grid ContentGrid;
-        public readonly System.Windows.Shapes.Path FirstIconPath, SecondIconPath, ThirdIconPath;
+        public readonly System.Windows.Shapes.Path TourScrimPath, SecondIconPath, ThirdIconPath;
         public readonly System.Windows.Controls.Border FirstBorder, SecondBorder;
         public readonly System.Windows.Controls.TextBlock HeadingText, FirstDetailText, SecondDetailText, ThirdDetailText, StatusText;
         public readonly System.Windows.Controls.StackPanel DetailStack;
         /// <summary>
         /// Parameter order differs from field declaration order. The theme radios come after
-        /// languageCombo, clearButton comes after the detail texts, and the three icon paths are
+        /// playModeCombo, tourPrevButton comes after the detail texts, and the three icon paths are
         /// spread across the list. Callers must follow this list. Runs of same-typed parameters,
         /// such as the five radios, the three buttons and the five scroll viewers, can be swapped
         /// without a compile error.
         /// </summary>
-        public ScrollPanelView(System.Windows.Controls.RadioButton modeRadioOne, System.Windows.Controls.RadioButton modeRadioTwo, System.Windows.Controls.RadioButton modeRadioThree, System.Windows.Controls.RadioButton modeRadioFour, System.Windows.Controls.RadioButton modeRadioFive, System.Windows.Controls.Button applyButton, System.Windows.Controls.Button resetButton, System.Windows.Controls.Button cancelButton, System.Windows.Controls.ScrollViewer firstScrollViewer, System.Windows.Controls.ScrollViewer secondScrollViewer, System.Windows.Controls.ScrollViewer thirdScrollViewer, System.Windows.Controls.ScrollViewer fourthScrollViewer, System.Windows.Controls.ScrollViewer fifthScrollViewer, System.Windows.Controls.ComboBox languageCombo, System.Windows.Controls.RadioButton themeRadioOne, System.Windows.Controls.RadioButton themeRadioTwo, System.Windows.Controls.Grid contentGrid, System.Windows.Shapes.Path firstIconPath, System.Windows.Controls.Border firstBorder, System.Windows.Controls.Border secondBorder, System.Windows.Controls.TextBlock headingText, System.Windows.Controls.StackPanel detailStack, System.Windows.Shapes.Path secondIconPath, System.Windows.Controls.TextBlock firstDetailText, System.Windows.Controls.TextBlock secondDetailText, System.Windows.Controls.TextBlock thirdDetailText, System.Windows.Controls.Button clearButton, System.Windows.Controls.TextBlock statusText, System.Windows.Shapes.Path thirdIconPath) {
+        public ScrollPanelView(System.Windows.Controls.RadioButton sidebarConnectionRadio, System.Windows.Controls.RadioButton modeRadioTwo, System.Windows.Controls.RadioButton jumpAppearanceButton, System.Windows.Controls.RadioButton jumpTtsButton, System.Windows.Controls.RadioButton jumpModelsButton, System.Windows.Controls.Button syncDeltaPacksButton, System.Windows.Controls.Button clearStylePromptButton, System.Windows.Controls.Button toggleDictToolsButton, System.Windows.Controls.ScrollViewer firstScrollViewer, System.Windows.Controls.ScrollViewer secondScrollViewer, System.Windows.Controls.ScrollViewer thirdScrollViewer, System.Windows.Controls.ScrollViewer fourthScrollViewer, System.Windows.Controls.ScrollViewer fifthScrollViewer, System.Windows.Controls.ComboBox playModeCombo, System.Windows.Controls.RadioButton themeRadioOne, System.Windows.Controls.RadioButton smartTvRadio, System.Windows.Controls.Grid contentGrid, System.Windows.Shapes.Path tourScrimPath, System.Windows.Controls.Border firstBorder, System.Windows.Controls.Border secondBorder, System.Windows.Controls.TextBlock headingText, System.Windows.Controls.StackPanel detailStack, System.Windows.Shapes.Path secondIconPath, System.Windows.Controls.TextBlock firstDetailText, System.Windows.Controls.TextBlock secondDetailText, System.Windows.Controls.TextBlock thirdDetailText, System.Windows.Controls.Button tourPrevButton, System.Windows.Controls.TextBlock statusText, System.Windows.Shapes.Path thirdIconPath) {
             // Every argument is stored unchecked, so a null control stays null in its field.
-            ModeRadioOne = modeRadioOne;
+            SidebarConnectionRadio = sidebarConnectionRadio;
             ModeRadioTwo = modeRadioTwo;
-            ModeRadioThree = modeRadioThree;
-            ModeRadioFour = modeRadioFour;
-            ModeRadioFive = modeRadioFive;
-            ApplyButton = applyButton;
-            ResetButton = resetButton;
-            CancelButton = cancelButton;
+            JumpAppearanceButton = jumpAppearanceButton;
+            JumpTtsButton = jumpTtsButton;
+            JumpModelsButton = jumpModelsButton;
+            SyncDeltaPacksButton = syncDeltaPacksButton;
+            ClearStylePromptButton = clearStylePromptButton;
+            ToggleDictToolsButton = toggleDictToolsButton;
             FirstScrollViewer = firstScrollViewer;
             SecondScrollViewer = secondScrollViewer;
             ThirdScrollViewer = thirdScrollViewer;
             FourthScrollViewer = fourthScrollViewer;
             FifthScrollViewer = fifthScrollViewer;
-            LanguageCombo = languageCombo;
+            PlayModeCombo = playModeCombo;
             ThemeRadioOne = themeRadioOne;
-            ThemeRadioTwo = themeRadioTwo;
+            SmartTvRadio = smartTvRadio;
             ContentGrid = contentGrid;
-            FirstIconPath = firstIconPath;
+            TourScrimPath = tourScrimPath;
             FirstBorder = firstBorder;
             SecondBorder = secondBorder;
             HeadingText = headingText;
@@ -110,7 +110,7 @@ namespace App.LiveSession {
             FirstDetailText = firstDetailText;
             SecondDetailText = secondDetailText;
             ThirdDetailText = thirdDetailText;
-            ClearButton = clearButton;
+            TourPrevButton = tourPrevButton;
             StatusText = statusText;
             ThirdIconPath = thirdIconPath;
         }
