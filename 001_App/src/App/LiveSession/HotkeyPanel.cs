@@ -143,15 +143,15 @@ namespace App.LiveSession
         /// </summary>
         public void UpdateSlotDisplays(HotkeyRegistrationReport? report)
         {
-            UpdateSlotButton(HotkeyActionSlot.SelectRoi, _selectRoiSpec, _view.FirstButton, _view.SecondButton, _view.FirstButtonLabel, report != null && report.SelectRoiRequested && !report.SelectRoiRegistered);
-            UpdateSlotButton(HotkeyActionSlot.MenuTranslate, _menuTranslateSpec, _view.ThirdButton, _view.FourthButton, _view.ThirdButtonLabel, report != null && report.MenuTranslateRequested && !report.MenuTranslateRegistered);
-            UpdateSlotButton(HotkeyActionSlot.QuickTranslate, _quickTranslateSpec, _view.FifthButton, _view.SixthButton, _view.FifthButtonLabel, report != null && report.QuickTranslateRequested && !report.QuickTranslateRegistered);
-            UpdateBadge(_view.HeaderBorder, _view.HeaderText, _selectRoiSpec, isSettings: false);
-            UpdateBadge(_view.FooterBorder, _view.FooterText, _menuTranslateSpec, isSettings: false);
-            UpdateBadge(_view.BodyBorder, _view.BodyText, _quickTranslateSpec, isSettings: false);
-            SetSpecLabel(_view.CaptionText, _menuTranslateSpec);
-            SetSpecLabel(_view.SixthButtonLabel, _selectRoiSpec);
-            SetSpecLabel(_view.NoteText, _quickTranslateSpec);
+            UpdateSlotButton(HotkeyActionSlot.SelectRoi, _selectRoiSpec, _view.SelectRoiHotkeyButton, _view.SelectRoiHotkeyResetButton, _view.SelectRoiHotkeyStateText, report != null && report.SelectRoiRequested && !report.SelectRoiRegistered);
+            UpdateSlotButton(HotkeyActionSlot.MenuTranslate, _menuTranslateSpec, _view.MenuTranslateHotkeyButton, _view.MenuTranslateHotkeyResetButton, _view.MenuTranslateHotkeyStateText, report != null && report.MenuTranslateRequested && !report.MenuTranslateRegistered);
+            UpdateSlotButton(HotkeyActionSlot.QuickTranslate, _quickTranslateSpec, _view.QuickTranslateHotkeyButton, _view.QuickTranslateHotkeyResetButton, _view.QuickTranslateHotkeyStateText, report != null && report.QuickTranslateRequested && !report.QuickTranslateRegistered);
+            UpdateBadge(_view.SelectRoiHotkeyBadgeBorder, _view.SelectRoiHotkeyBadgeText, _selectRoiSpec, isSettings: false);
+            UpdateBadge(_view.MenuTranslateHotkeyBadgeBorder, _view.MenuTranslateHotkeyBadgeText, _menuTranslateSpec, isSettings: false);
+            UpdateBadge(_view.QuickTranslateHotkeyBadgeBorder, _view.QuickTranslateHotkeyBadgeText, _quickTranslateSpec, isSettings: false);
+            SetSpecLabel(_view.MenuTranslateHotkeyText, _menuTranslateSpec);
+            SetSpecLabel(_view.SelectRoiHotkeyText, _selectRoiSpec);
+            SetSpecLabel(_view.QuickTranslateHotkeyText, _quickTranslateSpec);
             _persistSpecs?.Invoke(_selectRoiSpec, _menuTranslateSpec, _quickTranslateSpec);
         }
 

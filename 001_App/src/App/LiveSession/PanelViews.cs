@@ -10,29 +10,30 @@ namespace App.LiveSession {
         /// be pointed at another control. The controls themselves stay mutable, and any holder of
         /// the view can change their text, visibility or checked state.
         /// </summary>
-        public readonly System.Windows.Controls.Border HeaderBorder, FooterBorder, BodyBorder, ActionBorder, ButtonBorder;
-        public readonly System.Windows.Controls.TextBlock HeaderText, FooterText, BodyText, CaptionText, NoteText;
+        public readonly System.Windows.Controls.Border SelectRoiHotkeyBadgeBorder, MenuTranslateHotkeyBadgeBorder, QuickTranslateHotkeyBadgeBorder, ActionBorder, ButtonBorder;
+        public readonly System.Windows.Controls.TextBlock SelectRoiHotkeyBadgeText, MenuTranslateHotkeyBadgeText, QuickTranslateHotkeyBadgeText, MenuTranslateHotkeyText, QuickTranslateHotkeyText;
         public readonly System.Windows.Controls.RadioButton FirstRadio, SecondRadio, ThirdRadio, FourthRadio, FifthRadio;
         public readonly System.Windows.Controls.StackPanel OptionStack, ButtonStack;
         public readonly System.Windows.Controls.Border OptionBorderOne, OptionBorderTwo;
-        public readonly System.Windows.Controls.Button FirstButton, SecondButton, ThirdButton, FourthButton, FifthButton, SixthButton;
-        public readonly System.Windows.Controls.TextBlock FirstButtonLabel, ThirdButtonLabel, FifthButtonLabel, SixthButtonLabel;
+        public readonly System.Windows.Controls.Button SelectRoiHotkeyButton, SelectRoiHotkeyResetButton, MenuTranslateHotkeyButton, MenuTranslateHotkeyResetButton, QuickTranslateHotkeyButton, QuickTranslateHotkeyResetButton;
+        public readonly System.Windows.Controls.TextBlock SelectRoiHotkeyStateText, MenuTranslateHotkeyStateText, QuickTranslateHotkeyStateText, SelectRoiHotkeyText;
         /// <summary>
-        /// Arguments are taken by position. Their order groups controls by screen area (header,
-        /// footer, body, radios, buttons and their labels), not by the type grouping of the field
+        /// Arguments are taken by position. Their order groups controls by screen area (hotkey
+        /// badges, radios, hotkey buttons and their labels), not by the type grouping of the field
         /// declarations. Callers must follow this parameter list. Adjacent parameters share a type,
-        /// such as firstButton and secondButton or fifthButtonLabel and sixthButtonLabel, so
-        /// swapping two of them compiles without error and silently wires the wrong control.
+        /// such as selectRoiHotkeyButton and selectRoiHotkeyResetButton or
+        /// quickTranslateHotkeyStateText and selectRoiHotkeyText, so swapping two of them compiles
+        /// without error and silently wires the wrong control.
         /// </summary>
-        public ChoicePanelView(System.Windows.Controls.Border headerBorder, System.Windows.Controls.TextBlock headerText, System.Windows.Controls.Border footerBorder, System.Windows.Controls.TextBlock footerText, System.Windows.Controls.Border bodyBorder, System.Windows.Controls.TextBlock bodyText, System.Windows.Controls.RadioButton firstRadio, System.Windows.Controls.RadioButton secondRadio, System.Windows.Controls.RadioButton thirdRadio, System.Windows.Controls.RadioButton fourthRadio, System.Windows.Controls.RadioButton fifthRadio, System.Windows.Controls.StackPanel optionStack, System.Windows.Controls.Border optionBorderOne, System.Windows.Controls.Border optionBorderTwo, System.Windows.Controls.Border actionBorder, System.Windows.Controls.Border buttonBorder, System.Windows.Controls.StackPanel buttonStack, System.Windows.Controls.Button firstButton, System.Windows.Controls.Button secondButton, System.Windows.Controls.TextBlock firstButtonLabel, System.Windows.Controls.Button thirdButton, System.Windows.Controls.Button fourthButton, System.Windows.Controls.TextBlock thirdButtonLabel, System.Windows.Controls.Button fifthButton, System.Windows.Controls.Button sixthButton, System.Windows.Controls.TextBlock fifthButtonLabel, System.Windows.Controls.TextBlock sixthButtonLabel, System.Windows.Controls.TextBlock captionText, System.Windows.Controls.TextBlock noteText) {
+        public ChoicePanelView(System.Windows.Controls.Border selectRoiHotkeyBadgeBorder, System.Windows.Controls.TextBlock selectRoiHotkeyBadgeText, System.Windows.Controls.Border menuTranslateHotkeyBadgeBorder, System.Windows.Controls.TextBlock menuTranslateHotkeyBadgeText, System.Windows.Controls.Border quickTranslateHotkeyBadgeBorder, System.Windows.Controls.TextBlock quickTranslateHotkeyBadgeText, System.Windows.Controls.RadioButton firstRadio, System.Windows.Controls.RadioButton secondRadio, System.Windows.Controls.RadioButton thirdRadio, System.Windows.Controls.RadioButton fourthRadio, System.Windows.Controls.RadioButton fifthRadio, System.Windows.Controls.StackPanel optionStack, System.Windows.Controls.Border optionBorderOne, System.Windows.Controls.Border optionBorderTwo, System.Windows.Controls.Border actionBorder, System.Windows.Controls.Border buttonBorder, System.Windows.Controls.StackPanel buttonStack, System.Windows.Controls.Button selectRoiHotkeyButton, System.Windows.Controls.Button selectRoiHotkeyResetButton, System.Windows.Controls.TextBlock selectRoiHotkeyStateText, System.Windows.Controls.Button menuTranslateHotkeyButton, System.Windows.Controls.Button menuTranslateHotkeyResetButton, System.Windows.Controls.TextBlock menuTranslateHotkeyStateText, System.Windows.Controls.Button quickTranslateHotkeyButton, System.Windows.Controls.Button quickTranslateHotkeyResetButton, System.Windows.Controls.TextBlock quickTranslateHotkeyStateText, System.Windows.Controls.TextBlock selectRoiHotkeyText, System.Windows.Controls.TextBlock menuTranslateHotkeyText, System.Windows.Controls.TextBlock quickTranslateHotkeyText) {
             // Every argument is stored unchecked. A null passed here reaches readers as a null
             // field rather than failing at construction.
-            this.HeaderBorder = headerBorder;
-            HeaderText = headerText;
-            FooterBorder = footerBorder;
-            FooterText = footerText;
-            BodyBorder = bodyBorder;
-            BodyText = bodyText;
+            this.SelectRoiHotkeyBadgeBorder = selectRoiHotkeyBadgeBorder;
+            SelectRoiHotkeyBadgeText = selectRoiHotkeyBadgeText;
+            MenuTranslateHotkeyBadgeBorder = menuTranslateHotkeyBadgeBorder;
+            MenuTranslateHotkeyBadgeText = menuTranslateHotkeyBadgeText;
+            QuickTranslateHotkeyBadgeBorder = quickTranslateHotkeyBadgeBorder;
+            QuickTranslateHotkeyBadgeText = quickTranslateHotkeyBadgeText;
             FirstRadio = firstRadio;
             SecondRadio = secondRadio;
             ThirdRadio = thirdRadio;
@@ -44,21 +45,20 @@ namespace App.LiveSession {
             ActionBorder = actionBorder;
             ButtonBorder = buttonBorder;
             ButtonStack = buttonStack;
-            // Only the first, third, fifth and sixth buttons take a label parameter, and each
-            // label follows the buttons it is grouped with. SecondButton and FourthButton have no
-            // label field.
-            FirstButton = firstButton;
-            SecondButton = secondButton;
-            FirstButtonLabel = firstButtonLabel;
-            ThirdButton = thirdButton;
-            FourthButton = fourthButton;
-            ThirdButtonLabel = thirdButtonLabel;
-            FifthButton = fifthButton;
-            SixthButton = sixthButton;
-            FifthButtonLabel = fifthButtonLabel;
-            SixthButtonLabel = sixthButtonLabel;
-            CaptionText = captionText;
-            NoteText = noteText;
+            // Each hotkey slot passes its hotkey button, its reset button and then its state label.
+            // The reset buttons have no label field.
+            SelectRoiHotkeyButton = selectRoiHotkeyButton;
+            SelectRoiHotkeyResetButton = selectRoiHotkeyResetButton;
+            SelectRoiHotkeyStateText = selectRoiHotkeyStateText;
+            MenuTranslateHotkeyButton = menuTranslateHotkeyButton;
+            MenuTranslateHotkeyResetButton = menuTranslateHotkeyResetButton;
+            MenuTranslateHotkeyStateText = menuTranslateHotkeyStateText;
+            QuickTranslateHotkeyButton = quickTranslateHotkeyButton;
+            QuickTranslateHotkeyResetButton = quickTranslateHotkeyResetButton;
+            QuickTranslateHotkeyStateText = quickTranslateHotkeyStateText;
+            SelectRoiHotkeyText = selectRoiHotkeyText;
+            MenuTranslateHotkeyText = menuTranslateHotkeyText;
+            QuickTranslateHotkeyText = quickTranslateHotkeyText;
         }
     }
     /// <summary>
