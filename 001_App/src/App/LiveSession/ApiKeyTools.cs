@@ -167,17 +167,17 @@ public sealed class ProviderSettingsControls
     public RadioButton RoutePrimaryRadio { get; set; }
     public RadioButton RouteFallbackRadio { get; set; }
     public RadioButton RouteDisabledRadio { get; set; }
-    public ComboBox StrategyComboBox { get; set; }
+    public ComboBox ProviderRoutingCombo { get; set; }
     public ComboBox ModelComboBox { get; set; }
     public ComboBox RegionComboBox { get; set; }
     public ComboBox RouteComboBox { get; set; }
     public ComboBox TertiaryComboBox { get; set; }
-    public ComboBox ProviderComboBox { get; set; }
+    public ComboBox PronounSidecarProviderCombo { get; set; }
     public TextBox ProxyUrlBox { get; set; }
     public TextBox ProxyPortBox { get; set; }
-    public CheckBox AutoRotateCheckBox { get; set; }
-    public CheckBox RetryCheckBox { get; set; }
-    public CheckBox ShowKeysCheckBox { get; set; }
-    public CheckBox MaskKeysCheckBox { get; set; }
+    public CheckBox PronounCheck { get; set; }
+    public CheckBox PronounRewriteCheck { get; set; }
+    public CheckBox ProfanitySoftenCheck { get; set; }
+    public CheckBox PronounAiLearnCheck { get; set; }
     public Panel OptionsPanel { get; set; }
 }

@@ -126,7 +126,7 @@ public sealed partial class ApiKeysPage
 
     public void LaunchRouting()
     {
-        var selectedIndex = _controls.StrategyComboBox?.SelectedIndex ?? 0;
+        var selectedIndex = _controls.ProviderRoutingCombo?.SelectedIndex ?? 0;
         // The strategy index is read on the UI thread before Task.Run, because the pool thread
         // must not touch WPF controls. The routing task is not awaited.
         _ = Task.Run(() => _keyTools.StartRoutingAsync(_context.Http, _context.KeyPool, selectedIndex));
@@ -142,7 +142,7 @@ public sealed partial class ApiKeysPage
         _context.SaveUiSettings();
 
         var selectedProvider =
-            (_controls.StrategyComboBox?.SelectedItem as ComboBoxItem)?.Content?.ToString();
+            (_controls.ProviderRoutingCombo?.SelectedItem as ComboBoxItem)?.Content?.ToString();
 
         RefreshCachedPrimaryKey();
         LaunchRouting();
@@ -212,10 +212,10 @@ public sealed partial class ApiKeysPage
         var strategyText = await _context.SettingsStore.GetAsync(StrategySetting, CancellationToken.None);
         // The stored strategy is applied only when it parses and falls within 0..Items.Count-1.
         // Otherwise the current selection is kept.
-        if (_controls.StrategyComboBox != null && int.TryParse(strategyText, out var strategyIndex) && strategyIndex >= 0)
+        if (_controls.ProviderRoutingCombo != null && int.TryParse(strategyText, out var strategyIndex) && strategyIndex >= 0)
         {
-            if (strategyIndex < _controls.StrategyComboBox.Items.Count)
-                _controls.StrategyComboBox.SelectedIndex = strategyIndex;
+            if (strategyIndex < _controls.ProviderRoutingCombo.Items.Count)
+                _controls.ProviderRoutingCombo.SelectedIndex = strategyIndex;
         }
 
         RefreshCachedPrimaryKey();
@@ -238,7 +238,7 @@ public sealed partial class ApiKeysPage
     private ApiKeysSnapshot CaptureSnapshot()
     {
         return new ApiKeysSnapshot(
-            _controls.StrategyComboBox?.SelectedIndex ?? 0,
+            _controls.ProviderRoutingCombo?.SelectedIndex ?? 0,
             (_controls.ModelComboBox?.Text ?? string.Empty).Trim(),
             (_controls.RegionComboBox?.Text ?? string.Empty).Trim(),
             (_controls.RouteComboBox?.Text ?? string.Empty).Trim(),
@@ -725,7 +725,7 @@ public sealed partial class ApiKeysPage
         await _context.SettingsStore.SetAsync(ProxyUrlSetting, _controls.ProxyUrlBox?.Text ?? string.Empty, CancellationToken.None);
         await _context.SettingsStore.SetAsync(ProxyPortSetting, _controls.ProxyPortBox?.Text ?? string.Empty, CancellationToken.None);
 
-        var strategyIndex = _controls.StrategyComboBox?.SelectedIndex ?? 0;
+        var strategyIndex = _controls.ProviderRoutingCombo?.SelectedIndex ?? 0;
         // SelectedIndex is -1 when nothing is selected. That value is stored as is, and loading
         // skips it because of the non-negative check.
         await _context.SettingsStore.SetAsync(StrategySetting, strategyIndex.ToString(), CancellationToken.None);
@@ -749,7 +749,7 @@ public sealed partial class ApiKeysPage
     {
         // Only an explicit unchecked state disables the options. A missing checkbox or an
         // indeterminate (null) state counts as enabled.
-        var enabled = _controls.AutoRotateCheckBox == null || _controls.AutoRotateCheckBox.IsChecked != false;
+        var enabled = _controls.PronounCheck == null || _controls.PronounCheck.IsChecked != false;
 
         if (_controls.OptionsPanel != null)
         {
@@ -759,25 +759,25 @@ public sealed partial class ApiKeysPage
 
         // The panel state above is always applied, but the pronoun resolver flags are written only
         // when all three checkboxes exist.
-        if (_controls.RetryCheckBox == null || _controls.ShowKeysCheckBox == null || _controls.MaskKeysCheckBox == null)
+        if (_controls.PronounRewriteCheck == null || _controls.ProfanitySoftenCheck == null || _controls.PronounAiLearnCheck == null)
             return;
 
-        var retry = _controls.RetryCheckBox.IsChecked.GetValueOrDefault();
+        var retry = _controls.PronounRewriteCheck.IsChecked.GetValueOrDefault();
         _context.PronounResolver.Enabled = enabled;
         // AI learning and pre-warm need both the master toggle and retry to be on.
         _context.PronounResolver.EnableAiLearning = enabled && retry;
         _context.PronounResolver.EnableGameCastPreWarm = enabled && retry;
-        _context.PronounResolver.EnablePronounRewrite = _controls.ShowKeysCheckBox.IsChecked.GetValueOrDefault();
-        _context.PronounResolver.EnableProfanitySoftening = _controls.MaskKeysCheckBox.IsChecked.GetValueOrDefault();
+        _context.PronounResolver.EnablePronounRewrite = _controls.ProfanitySoftenCheck.IsChecked.GetValueOrDefault();
+        _context.PronounResolver.EnableProfanitySoftening = _controls.PronounAiLearnCheck.IsChecked.GetValueOrDefault();
         _context.PronounResolver.SidecarProviderPreference = GetSidecarProviderPreference();
 
-        if (_controls.ProviderComboBox != null)
-            _controls.ProviderComboBox.IsEnabled = enabled && retry;
+        if (_controls.PronounSidecarProviderCombo != null)
+            _controls.PronounSidecarProviderCombo.IsEnabled = enabled && retry;
     }
 
     public string GetSidecarProviderPreference()
     {
-        if (_controls.ProviderComboBox?.SelectedItem is ComboBoxItem item)
+        if (_controls.PronounSidecarProviderCombo?.SelectedItem is ComboBoxItem item)
         {
             var tag = item.Tag as string;
             // The tag is trimmed and lower-cased so it matches the normalisation
@@ -791,26 +791,26 @@ public sealed partial class ApiKeysPage
 
     public void SelectProviderItem(string providerId)
     {
-        if (_controls.ProviderComboBox == null)
+        if (_controls.PronounSidecarProviderCombo == null)
             return;
 
         var target = string.IsNullOrWhiteSpace(providerId)
             ? DefaultSidecarProvider
             : providerId.Trim().ToLowerInvariant();
 
-        for (var i = 0; i < _controls.ProviderComboBox.Items.Count; i++)
+        for (var i = 0; i < _controls.PronounSidecarProviderCombo.Items.Count; i++)
         {
-            if (_controls.ProviderComboBox.Items[i] is ComboBoxItem item
+            if (_controls.PronounSidecarProviderCombo.Items[i] is ComboBoxItem item
                 && item.Tag is string tag
                 && tag.Equals(target, StringComparison.OrdinalIgnoreCase))
             {
-                _controls.ProviderComboBox.SelectedIndex = i;
+                _controls.PronounSidecarProviderCombo.SelectedIndex = i;
                 return;
             }
         }
 
         // When no item's tag matches, the first item is selected.
-        _controls.ProviderComboBox.SelectedIndex = 0;
+        _controls.PronounSidecarProviderCombo.SelectedIndex = 0;
     }
 
     public void SyncToggleSettings()
