@@ -39,7 +39,7 @@ internal static partial class MainWindowBinder
             GetApiKey = () => window.AiService?.FirstGeminiRawKey,
             IsWindowLoaded = bridge.IsWindowLoaded,
             IsLoadingUiSettings = bridge.IsLoadingSettings,
-            SaveUiSettings = () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            SaveUiSettings = () => window.Overlay?.DesktopOverlay.SaveSettings(),
             ShowStatus = bridge.SetApiKeysStatus,
             KeyPool = window.KeyPool,
         };
@@ -54,7 +54,7 @@ internal static partial class MainWindowBinder
             window.Dispatcher,
             new WindowsOcrService(),
             string.Empty,
-            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            () => window.Overlay?.PipelineAndLogs.ResolveGameId(),
             bindings.LoadGameGlossary,
             bindings.GetActiveFrameSource,
             bindings.GetSelectedDictionaryIndex,
@@ -71,7 +71,7 @@ internal static partial class MainWindowBinder
             bindings.ShowTransientNotice,
             bindings.SetStatusMessage,
             bindings.IsMenuTranslateBusy,
-            message => window.Catalog?.PipelineAndLogs.AppendMessage(message),
+            message => window.Overlay?.PipelineAndLogs.AppendMessage(message),
             bindings.AppendTranslationLog,
             bindings.ShowTvStatus,
             bindings.NotifyFullscreenChanged,
@@ -80,7 +80,7 @@ internal static partial class MainWindowBinder
     }
 
     /// <summary>
-    /// Live session, overlays, hotkeys and the guided tour: window.Catalog (OverlayController),
+    /// Live session, overlays, hotkeys and the guided tour: window.Overlay (OverlayController),
     /// which builds SubtitleOverlayController, LiveSessionController2, LiveSessionController,
     /// HotkeyPanel and GuidedTourController in that order.
     /// </summary>
@@ -88,7 +88,7 @@ internal static partial class MainWindowBinder
     {
         var bridge = new Ps5ModulesBridge { Window = window };
         var context = CreateMainViewContext(window, bridge);
-        window.Catalog = new OverlayController(
+        window.Overlay = new OverlayController(
             window.Localization,
             context,
             CreateOverlayControls(window),
@@ -97,9 +97,9 @@ internal static partial class MainWindowBinder
             CreateScrollPanelView(window),
             window.UpdateTtsContextualVisibility,
             window.UpdateLanPinWatermark);
-        window.Catalog.DesktopOverlay.SetAudioOutputMode = mode => bridge.AudioOutputMode = mode;
-        window.Catalog.DesktopOverlay.SetRouteAudioToTv = route => CreateVoiceSettingsView(window).TtsRouteCombo.SelectedIndex = route ? 1 : 0;
-        window.Catalog.RoiAndMenu.GamePlayerCreated = new GamePlayerBindings { Window = window }.SubscribeGamePlayer;
+        window.Overlay.DesktopOverlay.SetAudioOutputMode = mode => bridge.AudioOutputMode = mode;
+        window.Overlay.DesktopOverlay.SetRouteAudioToTv = route => CreateVoiceSettingsView(window).TtsRouteCombo.SelectedIndex = route ? 1 : 0;
+        window.Overlay.RoiAndMenu.GamePlayerCreated = new GamePlayerBindings { Window = window }.SubscribeGamePlayer;
     }
 
     /// <summary>Speech and voices: window.Translator (ServiceContainer, which builds TtsAndVoicePanel).</summary>
@@ -112,18 +112,18 @@ internal static partial class MainWindowBinder
             window.SubtitleSpeaker,
             window.Notifier,
             window.Locator,
-            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            () => window.Overlay?.PipelineAndLogs.ResolveGameId(),
             bridge.IsWindowLoaded,
             bridge.IsLoadingSettings,
             window.TryFindResource,
             bridge.DesktopOverlayDetach,
             window.SubtitleSpeaker.ResetSynthesis,
             bridge.RefreshSpeakerControls,
-            () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            () => window.Overlay?.DesktopOverlay.SaveSettings(),
             window.SubtitleSpeaker.HandleEngineReset,
             bridge.SetStatus);
         window.Translator = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
-        window.SubtitleSpeaker.OnDiagnostic += message => window.Catalog?.PipelineAndLogs.AppendMessage(message);
+        window.SubtitleSpeaker.OnDiagnostic += message => window.Overlay?.PipelineAndLogs.AppendMessage(message);
     }
 
     /// <summary>
@@ -157,19 +157,19 @@ internal static partial class MainWindowBinder
             window.Locator,
             bridge.GetActivePipeline,
             bridge.GetDictionaryCatalog,
-            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            () => window.Overlay?.PipelineAndLogs.ResolveGameId(),
             bridge.GetSelectedDictionaryPath,
             bridge.IsWindowLoaded,
             () => window.AiService?.IsAiSettingsDirty ?? false,
             bridge.IsWindowLoaded,
             voiceId => window.Translator?.Pipeline.IsDisabledVoice(voiceId) ?? false,
             window.TryFindResource,
-            () => window.Catalog?.DesktopOverlay.BuildPersistedSettings() ?? new PersistedUiSettings(),
+            () => window.Overlay?.DesktopOverlay.BuildPersistedSettings() ?? new PersistedUiSettings(),
             settings => SaveUiSettings(window, settings),
-            () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            () => window.Overlay?.DesktopOverlay.SaveSettings(),
             window.ApplyFullPresetRuntimeRefreshFromHost,
             window.RefreshDictionaryCatalogAndLoadAsync,
-            () => window.Catalog?.PipelineAndLogs.RefreshPipeline(),
+            () => window.Overlay?.PipelineAndLogs.RefreshPipeline(),
             window.TriggerRemoteCatalogLazyLoadFromStudio,
             window.TriggerBackgroundAutoUpdateFromStudio,
             bridge.GetLatestReleaseUrl,
@@ -198,7 +198,7 @@ internal static partial class MainWindowBinder
     /// </summary>
     private static void SaveUiSettings(MainWindow window, PersistedUiSettings settings)
     {
-        var overlay = window.Catalog?.DesktopOverlay;
+        var overlay = window.Overlay?.DesktopOverlay;
         if (overlay == null)
         {
             return;
@@ -252,7 +252,7 @@ internal static partial class MainWindowBinder
             LoadLanSettings = bridge.LoadLanSettings,
             GetTvLayoutForGame = gameId => window.DownloadQueue?.DeviceController.LoadProfile(gameId) ?? new PerGameTvLayoutProfile(),
             RefreshTvOverlay = () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
-            PreviewLayout = () => window.Catalog?.DesktopOverlay.ApplyPreviewLayout(),
+            PreviewLayout = () => window.Overlay?.DesktopOverlay.ApplyPreviewLayout(),
             SaveTtsOptions = () => window.Translator?.Pipeline.SaveOptions(),
             ApplyApiKeyToggleSettings = () => window.AiService?.ApplyToggleSettings(),
             UpdateContextualVisibility = window.UpdateContextualVisibility,
@@ -288,23 +288,23 @@ internal static partial class MainWindowBinder
             GetInstalledSlugs = () => window.Profile?.BuildInstalledSlugSet(),
             IsUpdateAvailable = SharedCallbacks.IsUnlockedAlt,
             InstallUpdate = () => window.Updates?.ApplyDeferredRelease(),
-            GetSourceLabel = () => window.Catalog?.PipelineAndLogs.ActiveFrameSource?.SourceName ?? string.Empty,
+            GetSourceLabel = () => window.Overlay?.PipelineAndLogs.ActiveFrameSource?.SourceName ?? string.Empty,
             PrepareSession = () => window.AiService?.ApplyToggleSettings(),
-            SaveUiSettings = () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            SaveUiSettings = () => window.Overlay?.DesktopOverlay.SaveSettings(),
             MarkGameActive = _ => window.RefreshActiveGameStudioRuntime(),
-            ClearLog = () => window.Catalog?.PipelineAndLogs.ClearLog(),
+            ClearLog = () => window.Overlay?.PipelineAndLogs.ClearLog(),
             RefreshUi = window.UpdateContextualVisibility,
-            RefreshDeviceInfo = () => window.Catalog?.RoiAndMenu.RefreshDeviceInfo(),
-            OnSessionStopping = () => window.Catalog?.RoiAndMenu.CancelFullscreenTranslation(null),
+            RefreshDeviceInfo = () => window.Overlay?.RoiAndMenu.RefreshDeviceInfo(),
+            OnSessionStopping = () => window.Overlay?.RoiAndMenu.CancelFullscreenTranslation(null),
             RefreshEntitlements = () => _ = window.SendUsageHeartbeatSafeAsync(),
             CanStartSession = () => window.Updates?.CheckEntitlementOrPrompt() ?? false,
-            IsOverlaySuppressed = () => window.Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? false,
-            ShowDesktopOverlay = () => window.Catalog?.DesktopOverlay.EnsureOverlayShown(),
+            IsOverlaySuppressed = () => window.Overlay?.DesktopOverlay.IsDesktopOverlayHidden() ?? false,
+            ShowDesktopOverlay = () => window.Overlay?.DesktopOverlay.EnsureOverlayShown(),
             ShowOutdatedTv = device => window.DownloadQueue?.ServerManager.TryConnectTv(device),
             OnDictionarySelecting = window.SyncOverviewStyleEditorToGame,
             CanApplyDictionary = bridge.IsWindowLoaded,
             OnDictionaryApplied = () => window.SyncHostAfterGameContextChanged(false),
-            ImportOtherFile = file => window.Catalog?.PipelineAndLogs.AppendStatusMessage(file),
+            ImportOtherFile = file => window.Overlay?.PipelineAndLogs.AppendStatusMessage(file),
         };
     }
 
@@ -322,29 +322,29 @@ internal static partial class MainWindowBinder
             GetCatalogEntries = bridge.GetDictionaryCatalog,
             ConfigPath = window.ConfigPath,
             GetSelectedDictionaryPath = bridge.GetSelectedDictionaryPath,
-            GetLatestVersion = () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            GetLatestVersion = () => window.Overlay?.PipelineAndLogs.ResolveGameId(),
             IsUpdateInstalling = bridge.IsWindowLoaded,
             IsLoadingUiSettings = bridge.IsLoadingSettings,
             ResolveStyle = bridge.FindStyle,
             ShowModuleStatus = bridge.SetStatus,
-            SaveUiSettings = () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            SaveUiSettings = () => window.Overlay?.DesktopOverlay.SaveSettings(),
             RefreshDictionaryCatalogAndLoadAsync = window.RefreshDictionaryCatalogAndLoadAsync,
             ShowReleaseInfo = bridge.ShowChangelogDialog,
             StageWindowsUpdate = bridge.ShowUpdateDialog,
             VerifyRelease = bridge.ShowMandatoryLockDialog,
             ShowPsnModal = bridge.ShowPsnLogin,
             HasPairedAccount = bridge.OpenFrame,
-            IsRemotePlayActive = () => window.Catalog?.PipelineAndLogs.ActiveFrameSource is global::RemotePlay.Sessions.RemotePlaySession,
+            IsRemotePlayActive = () => window.Overlay?.PipelineAndLogs.ActiveFrameSource is global::RemotePlay.Sessions.RemotePlaySession,
             IsPs5ModeSelected = window.IsPs5ModeSelected,
             RunOnboardingAsync = bridge.RunOnboardingAsync,
-            ResolveGameId = () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
-            GetActiveSourceName = () => window.Catalog?.PipelineAndLogs.ActiveFrameSource?.SourceName,
+            ResolveGameId = () => window.Overlay?.PipelineAndLogs.ResolveGameId(),
+            GetActiveSourceName = () => window.Overlay?.PipelineAndLogs.ActiveFrameSource?.SourceName,
             CanPresentAutoUpdateModal = window.CanShellPresentAutoUpdateModal,
             RefreshCatalogAsync = window.StopAllPipelinesAndClearOverlaysForLockAsync,
             UpdateContextualVisibility = window.UpdateContextualVisibility,
             OpenExternalUrl = window.OpenExternalUrl,
-            SelectCatalogEntry = entry => window.Catalog?.PipelineAndLogs.BindCatalogSelection(entry),
-            ApplyCatalogEntryAsync = (entry, force) => window.Catalog?.PipelineAndLogs.ApplyCatalogEntryAsync(entry, force) ?? Task.CompletedTask,
+            SelectCatalogEntry = entry => window.Overlay?.PipelineAndLogs.BindCatalogSelection(entry),
+            ApplyCatalogEntryAsync = (entry, force) => window.Overlay?.PipelineAndLogs.ApplyCatalogEntryAsync(entry, force) ?? Task.CompletedTask,
             ConfirmDictionaryDelete = bridge.ConfirmVersionChange,
             ConfirmPsnReset = bridge.ConfirmReset,
             SyncOverviewStyle = bridge.SyncOverviewStyle,
@@ -359,14 +359,14 @@ internal static partial class MainWindowBinder
     {
         return new MainWindowCallbacks(
             window.Dispatcher,
-            () => window.Catalog?.PipelineAndLogs.ResolveGameId(),
+            () => window.Overlay?.PipelineAndLogs.ResolveGameId(),
             bridge.IsWindowLoaded,
             bridge.IsWindowVisible,
             bridge.IsLoadingSettings,
-            loading => window.Catalog?.DesktopOverlay.SetLoadingUiSettings(loading),
+            loading => window.Overlay?.DesktopOverlay.SetLoadingUiSettings(loading),
             bridge.IsShutdownPending,
             bridge.GetOverlayStyle,
-            () => window.Catalog?.DesktopOverlay.SubtitleRoi ?? default,
+            () => window.Overlay?.DesktopOverlay.SubtitleRoi ?? default,
             bridge.GetOverlayToggles,
             bridge.IsOverlayEnabled,
             bridge.SetSubtitleRoi,
@@ -383,14 +383,14 @@ internal static partial class MainWindowBinder
             bridge.ShowAndroidPinPairing,
             bridge.ShowLanTvPicker,
             () => window.DownloadQueue?.TvSession.Refresh(),
-            message => window.Catalog?.PipelineAndLogs.AppendStatusMessage(message),
+            message => window.Overlay?.PipelineAndLogs.AppendStatusMessage(message),
             bridge.SetStatus);
     }
 
     /// <summary>A TV remote's start/stop: stops a running session, or starts one.</summary>
     private static async Task<(bool, string)> ToggleTranslationAsync(MainWindow window)
     {
-        var live = window.Catalog?.PipelineAndLogs;
+        var live = window.Overlay?.PipelineAndLogs;
         if (live == null)
         {
             return (false, string.Empty);
@@ -401,7 +401,7 @@ internal static partial class MainWindowBinder
     /// <summary>One menu translation of the whole screen (the TV remote's analyze request).</summary>
     private static Task<(bool, int, string)> ExecuteMenuTranslateAsync(MainWindow window, System.Threading.CancellationToken token)
     {
-        var roiAndMenu = window.Catalog?.RoiAndMenu;
+        var roiAndMenu = window.Overlay?.RoiAndMenu;
         if (roiAndMenu == null)
         {
             return Task.FromResult((false, 0, string.Empty));

@@ -40,7 +40,7 @@ internal static partial class MainWindowBinder
 {
     /// <summary>
     /// Wires every module onto the window in a fixed order. CreatePageCoordinator reads
-    /// window.Catalog and only hooks the overlay's profile saver if Catalog is already set at that
+    /// window.Overlay and only hooks the overlay's profile saver if Overlay is already set at that
     /// point. BindCatalogAndUpdates runs after it, so a move changes which modules exist when each
     /// binder runs.
     /// </summary>
@@ -180,9 +180,9 @@ internal static partial class MainWindowBinder
             bridge.IsWindowLoaded,
             bridge.FindResource,
             bridge.SetStatus,
-            message => window.Catalog?.PipelineAndLogs.AppendStatusMessage(message),
+            message => window.Overlay?.PipelineAndLogs.AppendStatusMessage(message),
             () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
-            () => window.Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync(),
+            () => window.Overlay?.RoiAndMenu.RunFullScreenMenuTranslateAsync(),
             bridge.ConfirmPairing,
             bridge.PickSaveFilePath,
             bridge.PickOpenFilePath,
@@ -192,7 +192,7 @@ internal static partial class MainWindowBinder
             bridge.ResolveSmartTvAccount);
         window.Host = new PageCoordinator(window.Localization, window.ImageCache, callbacks, controls);
 
-        var catalog = window.Catalog;
+        var catalog = window.Overlay;
         // Without a catalog, the page coordinator is still created but the desktop overlay gets no
         // profile saver.
         if (catalog == null)
@@ -219,7 +219,7 @@ internal static partial class MainWindowBinder
             bridge.IsWindowLoaded,
             bridge.IsWindowVisible,
             SharedCallbacks.IsUnlocked,
-            () => window.Catalog?.DesktopOverlay.SaveSettings(),
+            () => window.Overlay?.DesktopOverlay.SaveSettings(),
             bridge.SetStatusText,
             bridge.ShowShowcase,
             bridge.OpenUrl);
@@ -238,7 +238,7 @@ internal static partial class MainWindowBinder
     {
         int mode = window.PlayModeCombo?.SelectedIndex ?? 0;
         bool forceStage = mode == 1 || mode == 3;
-        var player = window.Catalog?.RoiAndMenu.ActiveGamePlayerWindow;
+        var player = window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow;
         if (player != null
             && player.IsLoaded
             && player.IsVisible
@@ -252,7 +252,7 @@ internal static partial class MainWindowBinder
             }
         }
 
-        return window.Catalog?.DesktopOverlay.GetCaptureRegion();
+        return window.Overlay?.DesktopOverlay.GetCaptureRegion();
     }
 
     /// <summary>
@@ -269,7 +269,7 @@ internal static partial class MainWindowBinder
         }
 
         bool usePlayer = mode == 1 || mode == 3;
-        var player = window.Catalog?.RoiAndMenu.ActiveGamePlayerWindow;
+        var player = window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow;
         if (usePlayer && player != null && player.IsLoaded && player.IsVisible)
         {
             return new WindowInteropHelper(player).Handle;
@@ -369,7 +369,7 @@ internal static partial class MainWindowBinder
     /// </summary>
     private static bool IsMenuTranslateBusy(MainWindow window)
     {
-        var player = window.Catalog?.RoiAndMenu.ActiveGamePlayerWindow;
+        var player = window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow;
         if (player != null && player.IsLoaded && player.WindowState == WindowState.Minimized)
         {
             return true;
@@ -386,7 +386,7 @@ internal static partial class MainWindowBinder
             return true;
         }
 
-        return window.Catalog?.RoiAndMenu.IsMenuAnalyzing ?? false;
+        return window.Overlay?.RoiAndMenu.IsMenuAnalyzing ?? false;
     }
 
     /// <summary>
@@ -555,12 +555,12 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
+            return Window.Overlay?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal void SetApiKeysStatus(string message, ApiKeysStatusTone tone)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
     }
 
@@ -584,7 +584,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatusText(string message, int tone)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         internal OverlayDecision ShowShowcase(ShowcaseCampaign campaign, bool autoPlay, string source)
@@ -614,7 +614,7 @@ internal static partial class MainWindowBinder
 
         internal IFrameSource GetActiveFrameSource()
         {
-            return Window.Catalog?.PipelineAndLogs.ActiveFrameSource;
+            return Window.Overlay?.PipelineAndLogs.ActiveFrameSource;
         }
 
         internal int GetSelectedDictionaryIndex()
@@ -624,12 +624,12 @@ internal static partial class MainWindowBinder
 
         internal bool IsDesktopOverlayActive()
         {
-            return Window.Catalog?.DesktopOverlay.ActiveSubtitleOverlay?.IsVisible ?? false;
+            return Window.Overlay?.DesktopOverlay.ActiveSubtitleOverlay?.IsVisible ?? false;
         }
 
         internal PixelRect GetOverlayPixelRect()
         {
-            return Window.Catalog?.DesktopOverlay.GetCaptureRegion() ?? WindowCaptureSource.GetPrimaryScreenBounds();
+            return Window.Overlay?.DesktopOverlay.GetCaptureRegion() ?? WindowCaptureSource.GetPrimaryScreenBounds();
         }
 
         internal PixelRect? GetVideoStageBoundsNullable()
@@ -649,12 +649,12 @@ internal static partial class MainWindowBinder
 
         internal SubtitleNormBoxDto GetActiveSubtitleBox()
         {
-            return Window.Catalog?.PipelineAndLogs.ActivePipeline?.CurrentActiveSubtitleBox;
+            return Window.Overlay?.PipelineAndLogs.ActivePipeline?.CurrentActiveSubtitleBox;
         }
 
         internal void SetSubtitlesEnabled(bool enabled)
         {
-            Window.Catalog?.PipelineAndLogs.ActivePipeline?.SetSubtitlesEnabled(enabled);
+            Window.Overlay?.PipelineAndLogs.ActivePipeline?.SetSubtitlesEnabled(enabled);
         }
 
         internal ClientHub GetActiveLanServer()
@@ -667,17 +667,17 @@ internal static partial class MainWindowBinder
             // Updates the main window's indicators before telling the player, so both show the
             // same mode.
             ApplyScreenArModeVisuals(Window, (int)mode);
-            Window.Catalog?.RoiAndMenu.ActiveGamePlayerWindow?.SyncLiveScreenArMode((int)mode);
+            Window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow?.SyncLiveScreenArMode((int)mode);
         }
 
         internal void ShowTransientNotice(string message, bool isError)
         {
-            Window.Catalog?.RoiAndMenu.ActiveGamePlayerWindow?.ShowTransientStatusNotice(message, isError);
+            Window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow?.ShowTransientStatusNotice(message, isError);
         }
 
         internal void SetStatusMessage(string message)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, LiveSessionStatusTone.Info);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, LiveSessionStatusTone.Info);
         }
 
         /// <summary>
@@ -686,7 +686,7 @@ internal static partial class MainWindowBinder
         /// </summary>
         internal void SetMenuTranslateState2(bool busy, bool available)
         {
-            Window.Catalog?.RoiAndMenu.ActiveGamePlayerWindow?.SetMenuTranslateState(busy, available);
+            Window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow?.SetMenuTranslateState(busy, available);
             if (!busy && !available)
             {
                 var player = Window.Player;
@@ -696,7 +696,7 @@ internal static partial class MainWindowBinder
 
         internal void AppendTranslationLog(TranslationLogEntry entry)
         {
-            Window.Catalog?.PipelineAndLogs.AppendLogEntry(entry);
+            Window.Overlay?.PipelineAndLogs.AppendLogEntry(entry);
         }
 
         internal void ShowTvStatus(string message)
@@ -706,7 +706,7 @@ internal static partial class MainWindowBinder
 
         internal void NotifyFullscreenChanged()
         {
-            Window.Catalog?.DesktopOverlay.RefreshIfRunning();
+            Window.Overlay?.DesktopOverlay.RefreshIfRunning();
         }
 
         /// <summary>
@@ -1005,7 +1005,7 @@ internal static partial class MainWindowBinder
 
         internal IFrameSource GetActiveFrameSource()
         {
-            return Window.Catalog?.PipelineAndLogs.ActiveFrameSource;
+            return Window.Overlay?.PipelineAndLogs.ActiveFrameSource;
         }
 
         internal int GetConnectedDeviceCount()
@@ -1025,7 +1025,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, Ps5ModuleStatusTone tone)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         /// <summary>
@@ -1078,17 +1078,17 @@ internal static partial class MainWindowBinder
 
         internal BitrateMapper GetStreamProfile()
         {
-            return Window.Catalog?.DesktopOverlay.Ps5StreamProfile ?? BitrateMapper.Default;
+            return Window.Overlay?.DesktopOverlay.Ps5StreamProfile ?? BitrateMapper.Default;
         }
 
         internal void ApplyStreamProfile(BitrateMapper profile, bool persist)
         {
-            Window.Catalog?.RoiAndMenu.ApplyStreamProfile(profile, persist);
+            Window.Overlay?.RoiAndMenu.ApplyStreamProfile(profile, persist);
         }
 
         internal Task RunRoiMenuTask()
         {
-            return Window.Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync() ?? Task.CompletedTask;
+            return Window.Overlay?.RoiAndMenu.RunFullScreenMenuTranslateAsync() ?? Task.CompletedTask;
         }
 
         internal (bool, string) ResolveSmartTvAccount(string accountId)
@@ -1118,12 +1118,12 @@ internal static partial class MainWindowBinder
 
         internal IReadOnlyList<DictionaryCatalogEntry> GetDictionaryCatalog()
         {
-            return Window.Catalog?.PipelineAndLogs.DictionaryCatalog ?? new List<DictionaryCatalogEntry>();
+            return Window.Overlay?.PipelineAndLogs.DictionaryCatalog ?? new List<DictionaryCatalogEntry>();
         }
 
         internal string GetSelectedDictionaryPath()
         {
-            return Window.Catalog?.PipelineAndLogs.SelectedDictionaryPath;
+            return Window.Overlay?.PipelineAndLogs.SelectedDictionaryPath;
         }
 
         internal bool IsWindowLoaded()
@@ -1133,7 +1133,7 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
+            return Window.Overlay?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal Style FindStyle(object key)
@@ -1143,17 +1143,17 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, ModuleStatusTone tone)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         internal void ResetPipelineLogs()
         {
-            Window.Catalog?.PipelineAndLogs.ClearLog();
+            Window.Overlay?.PipelineAndLogs.ClearLog();
         }
 
         internal void SyncOverviewStyle()
         {
-            Window.SyncOverviewStyleEditorToGame(Window.Catalog?.PipelineAndLogs.ResolveGameId());
+            Window.SyncOverviewStyleEditorToGame(Window.Overlay?.PipelineAndLogs.ResolveGameId());
         }
 
         internal (bool, StagedWindowsUpdate) ShowUpdateDialog(string currentVersion, AppReleaseInfo release)
@@ -1219,7 +1219,7 @@ internal static partial class MainWindowBinder
         /// </summary>
         internal async Task RunOnboardingAsync()
         {
-            Window.Catalog?.Onboarding.ScheduleStartupCheck();
+            Window.Overlay?.Onboarding.ScheduleStartupCheck();
             if (Window.Host != null)
             {
                 await Window.Host.Discovery.DiscoverConsolesAsync();
@@ -1256,12 +1256,12 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
+            return Window.Overlay?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal void DesktopOverlayDetach()
         {
-            Window.Catalog?.DesktopOverlay.RefreshIfRunning();
+            Window.Overlay?.DesktopOverlay.RefreshIfRunning();
         }
 
         internal void RefreshSpeakerControls()
@@ -1272,7 +1272,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, TtsModuleStatusTone tone)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
     }
 
@@ -1296,18 +1296,18 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
+            return Window.Overlay?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         internal void SetOverlayVisible(bool visible)
         {
             if (visible)
             {
-                Window.Catalog?.DesktopOverlay.EnsureOverlayShown();
+                Window.Overlay?.DesktopOverlay.EnsureOverlayShown();
             }
             else
             {
-                Window.Catalog?.DesktopOverlay.HideOverlayWindow();
+                Window.Overlay?.DesktopOverlay.HideOverlayWindow();
             }
         }
 
@@ -1328,27 +1328,27 @@ internal static partial class MainWindowBinder
         internal (double, double, bool, int) GetOverlayStyle()
         {
             // Fallback style tuple used when there is no catalog.
-            return Window.Catalog?.DesktopOverlay.GetOverlayAppearanceSettings() ?? (0.5, 0.84, false, 12);
+            return Window.Overlay?.DesktopOverlay.GetOverlayAppearanceSettings() ?? (0.5, 0.84, false, 12);
         }
 
         internal (bool, bool, bool) GetOverlayToggles()
         {
-            return Window.Catalog?.GetLiveStatusFlags() ?? (false, false, false);
+            return Window.Overlay?.GetLiveStatusFlags() ?? (false, false, false);
         }
 
         internal bool IsOverlayEnabled()
         {
-            return !(Window.Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? true);
+            return !(Window.Overlay?.DesktopOverlay.IsDesktopOverlayHidden() ?? true);
         }
 
         internal void SetSubtitleRoi(NormalizedRect region)
         {
-            Window.Catalog?.PipelineAndLogs.SetSubtitleRoi(region);
+            Window.Overlay?.PipelineAndLogs.SetSubtitleRoi(region);
         }
 
         internal void SetActiveSource(ClientHub server)
         {
-            Window.Catalog?.SetActiveSource(server);
+            Window.Overlay?.SetActiveSource(server);
         }
 
         internal Task<(bool, int, string)> TranslateMenuAsync(CancellationToken token)
@@ -1358,7 +1358,7 @@ internal static partial class MainWindowBinder
 
         internal void ClearRoiSelection()
         {
-            Window.Catalog?.RoiAndMenu.HideAllOverlays(null);
+            Window.Overlay?.RoiAndMenu.HideAllOverlays(null);
         }
 
         internal void ShowInfo(string message, string detail)
@@ -1409,7 +1409,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, TvModuleStatusTone tone)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
     }
 
@@ -1422,17 +1422,17 @@ internal static partial class MainWindowBinder
 
         internal SubtitlePipeline GetActivePipeline()
         {
-            return Window.Catalog?.PipelineAndLogs.ActivePipeline;
+            return Window.Overlay?.PipelineAndLogs.ActivePipeline;
         }
 
         internal IReadOnlyList<DictionaryCatalogEntry> GetDictionaryCatalog()
         {
-            return Window.Catalog?.PipelineAndLogs.DictionaryCatalog ?? new List<DictionaryCatalogEntry>();
+            return Window.Overlay?.PipelineAndLogs.DictionaryCatalog ?? new List<DictionaryCatalogEntry>();
         }
 
         internal string GetSelectedDictionaryPath()
         {
-            return Window.Catalog?.PipelineAndLogs.SelectedDictionaryPath;
+            return Window.Overlay?.PipelineAndLogs.SelectedDictionaryPath;
         }
 
         internal bool IsWindowLoaded()
@@ -1442,7 +1442,7 @@ internal static partial class MainWindowBinder
 
         internal bool IsLoadingSettings()
         {
-            return Window.Catalog?.DesktopOverlay.IsLoadingUiSettings ?? false;
+            return Window.Overlay?.DesktopOverlay.IsLoadingUiSettings ?? false;
         }
 
         /// <summary>
@@ -1457,7 +1457,7 @@ internal static partial class MainWindowBinder
                 return false;
             }
 
-            var player = Window.Catalog?.RoiAndMenu.ActiveGamePlayerWindow;
+            var player = Window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow;
             if (player != null && player.IsVisible && player.WindowState != WindowState.Minimized)
             {
                 return false;
@@ -1483,7 +1483,7 @@ internal static partial class MainWindowBinder
 
         internal void SetStatus(string message, StudioModuleStatusTone tone)
         {
-            Window.Catalog?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
+            Window.Overlay?.PipelineAndLogs.SetStatus(message, (LiveSessionStatusTone)tone);
         }
 
         internal bool Confirm(string title, string message, string confirmText, string cancelText, string tip)

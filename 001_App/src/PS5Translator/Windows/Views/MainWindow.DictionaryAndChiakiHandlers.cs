@@ -67,11 +67,11 @@ public partial class MainWindow : Window
 
 	private async void OnChiakiStopClick(object sender, RoutedEventArgs e)
 	{
-		if (Catalog == null)
+		if (Overlay == null)
 		{
 			return;
 		}
-		await Catalog.PipelineAndLogs.StopAsync();
+		await Overlay.PipelineAndLogs.StopAsync();
 	}
 
 	private async void OnResumeDownloadsClick(object sender, RoutedEventArgs e)
@@ -85,15 +85,15 @@ public partial class MainWindow : Window
 
 	/// <summary>
 	/// SelectionChanged also fires when the selection is set from code or by binding, so this can
-	/// run before Catalog is assigned.
+	/// run before Overlay is assigned.
 	/// </summary>
 	private async void OnGameDictComboSelectionChanged(object sender, SelectionChangedEventArgs e)
 	{
-		if (Catalog == null)
+		if (Overlay == null)
 		{
 			return;
 		}
-		await Catalog.PipelineAndLogs.ApplySelectedDictionaryAsync();
+		await Overlay.PipelineAndLogs.ApplySelectedDictionaryAsync();
 	}
 
 	private async Task<(bool, string, string?)> ImportChiakiConfigAsync(string key)
@@ -109,20 +109,20 @@ public partial class MainWindow : Window
 
 	private async void OnChiakiReconnectClick(object sender, RoutedEventArgs e)
 	{
-		if (Catalog == null)
+		if (Overlay == null)
 		{
 			return;
 		}
-		await Catalog.RoiAndMenu.ReconnectStreamAsync();
+		await Overlay.RoiAndMenu.ReconnectStreamAsync();
 	}
 
 	private async void OnChiakiResetClick(object sender, RoutedEventArgs e)
 	{
-		if (Catalog == null)
+		if (Overlay == null)
 		{
 			return;
 		}
-		await Catalog.RoiAndMenu.RestartStreamAsync();
+		await Overlay.RoiAndMenu.RestartStreamAsync();
 	}
 
 	private async void OnTranslatorStartClick(object sender, RoutedEventArgs e)
@@ -170,10 +170,10 @@ public partial class MainWindow : Window
 
 	private async void OnLoadDictionaryClick(object sender, RoutedEventArgs e)
 	{
-		if (Catalog == null)
+		if (Overlay == null)
 		{
 			return;
 		}
-		await Catalog.PipelineAndLogs.LoadDictionaryAsync();
+		await Overlay.PipelineAndLogs.LoadDictionaryAsync();
 	}
 }

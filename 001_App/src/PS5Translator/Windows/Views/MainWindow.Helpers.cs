@@ -18,7 +18,7 @@ namespace PS5Translator.Windows.Views
         internal void UpdateContextualVisibility()
         {
             // The overlay re-runs the speech page's refresh (UpdateTtsContextualVisibility).
-            Catalog?.RefreshTtsVisibility();
+            Overlay?.RefreshTtsVisibility();
             Profile?.UpdateRemotePlayVisibility();
             UpdateLanPinWatermark();
         }
@@ -35,13 +35,13 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         internal async Task RefreshDictionaryCatalogAndLoadAsync(string path, bool ensurePeriodicCheck)
         {
-            if (Catalog != null)
+            if (Overlay != null)
             {
                 if (!string.IsNullOrEmpty(path))
                 {
-                    Catalog.PipelineAndLogs.SetDictionaryPath(path);
+                    Overlay.PipelineAndLogs.SetDictionaryPath(path);
                 }
-                await Catalog.PipelineAndLogs.LoadDictionaryAsync();
+                await Overlay.PipelineAndLogs.LoadDictionaryAsync();
             }
             if (ensurePeriodicCheck && Profile != null)
             {

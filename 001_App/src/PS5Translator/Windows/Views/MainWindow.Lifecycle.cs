@@ -30,7 +30,7 @@ namespace PS5Translator.Windows.Views
             Updates?.StopMonitoring();
             Updates?.StopMonitoring();
             Player?.Controller.Stop();
-            Catalog?.StopAllSessions();
+            Overlay?.StopAllSessions();
             try
             {
                 if (Application.Current != null)
@@ -68,7 +68,7 @@ namespace PS5Translator.Windows.Views
 
             // Settings are saved while the window is still shown; everything after this runs with
             // the window hidden.
-            Catalog?.DesktopOverlay.SaveSettings();
+            Overlay?.DesktopOverlay.SaveSettings();
             try
             {
                 Hide();
@@ -107,7 +107,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                Catalog?.PipelineAndLogs.ReleaseResources();
+                Overlay?.PipelineAndLogs.ReleaseResources();
             }
             catch
             {
@@ -211,13 +211,13 @@ namespace PS5Translator.Windows.Views
         {
             ProgressText.Text = global::App.Composition.EmbeddedResourceStore.Lookup(207, 6557, 5, -1640691927) + global::App.Media.SubtitleHelpers.GetDisplayLabel(OcrEngine.Name);
             RefreshNativeBridgeStatus();
-            Catalog?.PipelineAndLogs.RefreshWindowList(true, false);
-            if (Catalog != null)
+            Overlay?.PipelineAndLogs.RefreshWindowList(true, false);
+            if (Overlay != null)
             {
-                await Catalog.PipelineAndLogs.StartSessionAsync(false);
+                await Overlay.PipelineAndLogs.StartSessionAsync(false);
             }
 
-            Catalog?.RoiAndMenu.RefreshDeviceInfo();
+            Overlay?.RoiAndMenu.RefreshDeviceInfo();
             Translator?.Pipeline.RefreshVoiceDataStatus();
             Translator?.Pipeline.RefreshQualityState();
             PopulateSpeakerVoiceCombo();
@@ -226,13 +226,13 @@ namespace PS5Translator.Windows.Views
             // load.
             await global::App.EntitlementManager.ApplyLeaseBytesAsync(global::PronounGuides.LicenseUnlockClient.DefaultEd25519PublicKey, default(CancellationToken));
             Updates?.StartMonitoring();
-            LoadOrInitializePresets(!(Catalog?.ApplyWatermarkState() ?? false));
+            LoadOrInitializePresets(!(Overlay?.ApplyWatermarkState() ?? false));
             Translator?.Pipeline.RebuildVoiceList();
             await LoadOrAutoImportPs5CredentialsAsync();
             global::App.Composition.AppUpdater.DeleteLeftoverBackups();
             InitializeHelpAndAboutHeader();
             UpdateContextualVisibility();
-            Catalog?.DesktopOverlay.ApplyPreviewLayout();
+            Overlay?.DesktopOverlay.ApplyPreviewLayout();
             Translator?.Pipeline.SaveOptions();
             AiService?.ApplyToggleSettings();
 
@@ -249,20 +249,20 @@ namespace PS5Translator.Windows.Views
                 }
             }
 
-            await RefreshDictionaryCatalogAndLoadAsync(Catalog?.PipelineAndLogs.SelectedDictionaryPath, ensurePeriodicCheck: true);
+            await RefreshDictionaryCatalogAndLoadAsync(Overlay?.PipelineAndLogs.SelectedDictionaryPath, ensurePeriodicCheck: true);
             if (AiService != null) await AiService.InitializeAsync();
             // Controller and hotkey handlers are attached only after dictionaries and saved AI
             // keys have loaded.
             HotkeyService.OnSelectRoiPressed += StartSubtitleRoiSelection;
             HotkeyService.OnQuickRoiTranslatePressed += StartQuickRoiTranslate;
             HotkeyService.OnMenuTranslatePressed += StartFullScreenMenuTranslate;
-            Catalog?.Hotkeys.RegisterHotkeys(this);
+            Overlay?.Hotkeys.RegisterHotkeys(this);
             gamepad.OnL3R3ComboPressed += StartFullScreenMenuTranslateAgain;
             gamepad.OnControllerStateChanged += ForwardStateToGamePlayer;
             gamepad.StartPolling(this);
             // The LAN server counts as enabled when DownloadQueue is null.
             bool flag2 = DownloadQueue?.SharedState.LanServerEnabled ?? true;
-            if (flag2 || (Catalog?.DesktopOverlay.IsDesktopOverlayHidden() ?? false))
+            if (flag2 || (Overlay?.DesktopOverlay.IsDesktopOverlayHidden() ?? false))
             {
                 DownloadQueue?.SharedState.SetLanServerEnabled(true);
                 // A port that is not a positive integer falls back to 8787. For example, "0" or
@@ -293,13 +293,13 @@ namespace PS5Translator.Windows.Views
                 CheckForUpdatesSilentlyOnStartupAsync();
             }
 
-            Catalog?.RoiAndMenu.PollInputsAsync();
+            Overlay?.RoiAndMenu.PollInputsAsync();
             Profile?.SyncDeltaQuietlyAsync();
-            Catalog?.PipelineAndLogs.StartWindowPollTimer();
+            Overlay?.PipelineAndLogs.StartWindowPollTimer();
             ProbeActivePs5StatusAsync(true, false);
             Updates?.StartMonitoring();
             DownloadQueue?.ServerManager.RefreshConnectionStatus();
-            Catalog?.PipelineAndLogs.StartRotationTimer();
+            Overlay?.PipelineAndLogs.StartRotationTimer();
             ScheduleFirstRunOnboardingCheck();
         }
 

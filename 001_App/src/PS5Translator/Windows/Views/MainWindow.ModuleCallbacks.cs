@@ -32,8 +32,8 @@ namespace PS5Translator.Windows.Views
             // Safe to call from any thread: posts to the UI thread without waiting.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                Catalog?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
-                Catalog?.PipelineAndLogs.AppendStatusMessage(msg);
+                Overlay?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
+                Overlay?.PipelineAndLogs.AppendStatusMessage(msg);
             }));
         }
 
@@ -62,8 +62,8 @@ namespace PS5Translator.Windows.Views
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                Catalog?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
-                Catalog?.PipelineAndLogs.AppendStatusMessage(msg);
+                Overlay?.PipelineAndLogs.SetStatus(msg, LiveSessionStatusTone.Neutral);
+                Overlay?.PipelineAndLogs.AppendStatusMessage(msg);
             }));
         }
 
@@ -85,29 +85,29 @@ namespace PS5Translator.Windows.Views
 
         private void StartSubtitleRoiSelection()
         {
-            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.SelectSubtitleRoi()));
+            Dispatcher.BeginInvoke(new Action(() => Overlay?.RoiAndMenu.SelectSubtitleRoi()));
         }
 
         private void StartQuickRoiTranslate()
         {
-            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.RunOcrTranslationAsync()));
+            Dispatcher.BeginInvoke(new Action(() => Overlay?.RoiAndMenu.RunOcrTranslationAsync()));
         }
 
         private void StartFullScreenMenuTranslate()
         {
-            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync()));
+            Dispatcher.BeginInvoke(new Action(() => Overlay?.RoiAndMenu.RunFullScreenMenuTranslateAsync()));
         }
 
         private void StartFullScreenMenuTranslateAgain()
         {
-            Dispatcher.BeginInvoke(new Action(() => Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync()));
+            Dispatcher.BeginInvoke(new Action(() => Overlay?.RoiAndMenu.RunFullScreenMenuTranslateAsync()));
         }
 
         private void ForwardStateToGamePlayer(GamepadState state)
         {
             // Forwards only while a non-headless frame source is active and the player view is
-            // visible; a null Catalog skips it.
-            if (Catalog?.PipelineAndLogs.ActiveFrameSource is RemotePlaySession { IsHeadlessTvCompanion: false } frameSource && Catalog.RoiAndMenu.IsGamePlayerVisible)
+            // visible; a null Overlay skips it.
+            if (Overlay?.PipelineAndLogs.ActiveFrameSource is RemotePlaySession { IsHeadlessTvCompanion: false } frameSource && Overlay.RoiAndMenu.IsGamePlayerVisible)
             {
                 frameSource.PublishState(in state, false);
             }
@@ -119,13 +119,13 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         private async Task RunStartupChecksAsync()
         {
-            if (Catalog != null)
+            if (Overlay != null)
             {
                 try
                 {
                     // ConfigureAwait(false) means code after this may run off the UI thread, so
                     // nothing below may touch UI elements.
-                    await Catalog.PipelineAndLogs.StopAsync().ConfigureAwait(false);
+                    await Overlay.PipelineAndLogs.StopAsync().ConfigureAwait(false);
                 }
                 catch
                 {

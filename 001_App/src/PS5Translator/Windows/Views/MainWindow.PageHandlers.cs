@@ -62,110 +62,110 @@ public partial class MainWindow : Window
     {
         // Direction -1 steps back and 1 steps forward; manual marks the change as coming from the
         // user.
-        Catalog?.PipelineAndLogs.AdvanceRotation(-1, true);
+        Overlay?.PipelineAndLogs.AdvanceRotation(-1, true);
     }
 
     private void SidebarTipNext_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.AdvanceRotation(1, true);
+        Overlay?.PipelineAndLogs.AdvanceRotation(1, true);
     }
 
     private void SidebarQuickTipCard_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
     {
         // Hover state is passed on so the tip controller knows while the pointer rests on the
         // card.
-        Catalog?.PipelineAndLogs.SetAutoSwitch(true);
+        Overlay?.PipelineAndLogs.SetAutoSwitch(true);
     }
 
     private void SidebarQuickTipCard_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
     {
-        Catalog?.PipelineAndLogs.SetAutoSwitch(false);
+        Overlay?.PipelineAndLogs.SetAutoSwitch(false);
     }
 
     private void SidebarTipAction_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.TryRefreshLiveState();
+        Overlay?.PipelineAndLogs.TryRefreshLiveState();
     }
 
     private void HomeSubTab_Checked(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.UpdatePanelVisibility();
+        Overlay?.PipelineAndLogs.UpdatePanelVisibility();
     }
 
     private void SourceModeCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        Catalog?.DesktopOverlay.HandleSourceChanged();
+        Overlay?.DesktopOverlay.HandleSourceChanged();
     }
 
     private void PrimaryPlayMode_Checked(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.RestoreLastPcSource();
+        Overlay?.DesktopOverlay.RestoreLastPcSource();
     }
 
     private void PcMethodRadio_Checked(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.SyncSourceSelectionFromRadios();
+        Overlay?.DesktopOverlay.SyncSourceSelectionFromRadios();
     }
 
     private void HideDesktopOverlay_Changed(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.ApplySourceSelection();
+        Overlay?.DesktopOverlay.ApplySourceSelection();
     }
 
     private void GeneralSettings_Changed(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.SaveSettings();
+        Overlay?.DesktopOverlay.SaveSettings();
     }
 
     private void WindowListCombo_DropDownOpened(object sender, EventArgs e)
     {
-        Catalog?.PipelineAndLogs.RefreshWindowsQuietly();
+        Overlay?.PipelineAndLogs.RefreshWindowsQuietly();
     }
 
     private void WindowListCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.OnWindowSelectionChanged();
+        Overlay?.PipelineAndLogs.OnWindowSelectionChanged();
     }
 
     private void RefreshWindows_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.ResetAndRefreshWindows(true, true);
+        Overlay?.PipelineAndLogs.ResetAndRefreshWindows(true, true);
     }
 
     private async void RefreshCaptureCards_Click(object sender, RoutedEventArgs e)
     {
         // The live-session controller enumerates the capture cards again and fills its device
         // list.
-        if (Catalog != null)
+        if (Overlay != null)
         {
-            await Catalog.PipelineAndLogs.StartSessionAsync(true);
+            await Overlay.PipelineAndLogs.StartSessionAsync(true);
         }
         UpdateContextualVisibility();
     }
 
     private void ToggleBorderless_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.CloseOtherWindows(PlayModeCombo.SelectedIndex);
+        Overlay?.PipelineAndLogs.CloseOtherWindows(PlayModeCombo.SelectedIndex);
     }
 
     private void LiveAudioSpeak_Changed(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.ApplyAudioOptions();
+        Overlay?.PipelineAndLogs.ApplyAudioOptions();
     }
 
     private async void StartStop_Click(object sender, RoutedEventArgs e)
     {
-        if (Catalog == null)
+        if (Overlay == null)
         {
             return;
         }
 
         // Settings are written first, so a start reads the current choices.
-        Catalog.DesktopOverlay.SaveSettings();
+        Overlay.DesktopOverlay.SaveSettings();
         // The live-session controller starts the chosen source (game window, monitor, capture
         // card, Remote Play or TV) with its overlay, or stops what runs; a failed start leaves the
         // window idle and shows its error.
-        await Catalog.PipelineAndLogs.StopAndReportAsync();
+        await Overlay.PipelineAndLogs.StopAndReportAsync();
         UpdateContextualVisibility();
     }
 
@@ -173,94 +173,94 @@ public partial class MainWindow : Window
     {
         // Ignores selections made while the UI settings are being loaded, so programmatic
         // changes do not reload the dictionary.
-        if (Catalog == null || !IsLoaded || Catalog.DesktopOverlay.IsLoadingUiSettings) return;
+        if (Overlay == null || !IsLoaded || Overlay.DesktopOverlay.IsLoadingUiSettings) return;
 
         // The controller applies the selected dictionary entry (nothing for an unknown kind).
-        await Catalog.PipelineAndLogs.ApplySelectedDictionaryAsync();
+        await Overlay.PipelineAndLogs.ApplySelectedDictionaryAsync();
     }
 
     private async void ScanDictionaries_Click(object sender, RoutedEventArgs e)
     {
         // The dictionary folders are scanned again and the count of entries is reported.
-        if (Catalog != null)
+        if (Overlay != null)
         {
-            await Catalog.PipelineAndLogs.LoadDictionaryAsync();
+            await Overlay.PipelineAndLogs.LoadDictionaryAsync();
         }
     }
 
     private void ToggleDictTools_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.ToggleDictTools();
+        Overlay?.PipelineAndLogs.ToggleDictTools();
     }
 
     private async void LoadDictionary_Click(object sender, RoutedEventArgs e)
     {
         // An explicit reload applies the selected entry again (nothing is loaded when no entry is
         // selected).
-        if (Catalog != null)
+        if (Overlay != null)
         {
-            await Catalog.PipelineAndLogs.ApplySelectedDictionaryAsync();
+            await Overlay.PipelineAndLogs.ApplySelectedDictionaryAsync();
         }
     }
 
     private void ValidateDictionary_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.BrowseAndValidateDictionary();
+        Overlay?.PipelineAndLogs.BrowseAndValidateDictionary();
     }
 
     private void TestDictLookup_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.RunDictionaryLookup();
+        Overlay?.PipelineAndLogs.RunDictionaryLookup();
     }
 
     private void OcrLayoutMode_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.ApplySettings();
+        Overlay?.PipelineAndLogs.ApplySettings();
     }
 
     private void SwitchInstantPacing_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.StopSession();
+        Overlay?.PipelineAndLogs.StopSession();
     }
 
     private void DismissTypewriterNotice_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.HideOverlay();
+        Overlay?.PipelineAndLogs.HideOverlay();
     }
 
     private void OcrFilterSettings_Changed(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.RefreshFilterUi();
+        Overlay?.PipelineAndLogs.RefreshFilterUi();
     }
 
     private void OcrBruteForce_Changed(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.ApplyFiltersAndSettings();
+        Overlay?.PipelineAndLogs.ApplyFiltersAndSettings();
     }
 
     private void OcrBruteForceStep_Changed(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.ApplyFiltersAndSettings();
+        Overlay?.PipelineAndLogs.ApplyFiltersAndSettings();
     }
 
     private void CopyLogItem_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.OnCopyButtonClick(sender);
+        Overlay?.PipelineAndLogs.OnCopyButtonClick(sender);
     }
 
     private void OpenLogFolder_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.OpenOutputFolder();
+        Overlay?.PipelineAndLogs.OpenOutputFolder();
     }
 
     private void ClearLiveLog_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.ClearLog();
+        Overlay?.PipelineAndLogs.ClearLog();
     }
 
     private void ClearTmCache_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.PipelineAndLogs.StartSession();
+        Overlay?.PipelineAndLogs.StartSession();
     }
 
     private async void ChiakiAction_Click(object sender, RoutedEventArgs e)
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            Catalog?.PipelineAndLogs.SetStatus(LocalizedText($"Lỗi khi khởi động Remote Play: {ex.Message}", $"Failed to start Remote Play: {ex.Message}"), LiveSessionStatusTone.Error);
+            Overlay?.PipelineAndLogs.SetStatus(LocalizedText($"Lỗi khi khởi động Remote Play: {ex.Message}", $"Failed to start Remote Play: {ex.Message}"), LiveSessionStatusTone.Error);
         }
         finally
         {
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            Catalog?.PipelineAndLogs.SetStatus(LocalizedText($"Lỗi Update Chiaki: {ex.Message}", $"Chiaki update failed: {ex.Message}"), LiveSessionStatusTone.Error);
+            Overlay?.PipelineAndLogs.SetStatus(LocalizedText($"Lỗi Update Chiaki: {ex.Message}", $"Chiaki update failed: {ex.Message}"), LiveSessionStatusTone.Error);
         }
         finally
         {
@@ -319,22 +319,22 @@ public partial class MainWindow : Window
 
     private void OpenChiakiGithub_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.RoiAndMenu.OpenExternalLink();
+        Overlay?.RoiAndMenu.OpenExternalLink();
     }
 
     private void ConvertPsnId_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.RoiAndMenu.ApplyBitrateInput();
+        Overlay?.RoiAndMenu.ApplyBitrateInput();
     }
 
     private void SelectRoi_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.RoiAndMenu.SelectSubtitleRoi();
+        Overlay?.RoiAndMenu.SelectSubtitleRoi();
     }
 
     private void QuickTranslate_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.RoiAndMenu.RunOcrTranslationAsync();
+        Overlay?.RoiAndMenu.RunOcrTranslationAsync();
     }
 
     private void TranslateMenu_Click(object sender, RoutedEventArgs e)
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
         // translates at once instead of opening the mode popup.
         if (header == LocalizedText("Đa vùng", "Multi ROI") || header == LocalizedText("Multi", "Multi"))
         {
-            _ = Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync();
+            _ = Overlay?.RoiAndMenu.RunFullScreenMenuTranslateAsync();
             return;
         }
         if (ArModePopup != null)
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
     private void MainRunMenuTranslateNow_Click(object sender, RoutedEventArgs e)
     {
         if (ArModePopup != null) ArModePopup.IsOpen = false;
-        _ = Catalog?.RoiAndMenu.RunFullScreenMenuTranslateAsync();
+        _ = Overlay?.RoiAndMenu.RunFullScreenMenuTranslateAsync();
     }
 
     private void MainScreenArModePopup_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -388,22 +388,22 @@ public partial class MainWindow : Window
 
     private void OpenGamePlayer_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.RoiAndMenu.ShowGamePlayer(GamePlayerMode.Windowed, true);
+        Overlay?.RoiAndMenu.ShowGamePlayer(GamePlayerMode.Windowed, true);
     }
 
     private void OpenCapturePlayer_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.RoiAndMenu.ShowPlayerForCaptureCard();
+        Overlay?.RoiAndMenu.ShowPlayerForCaptureCard();
     }
 
     private void CaptureCardSetting_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        Catalog?.RoiAndMenu.ReadCaptureCardProfileFromUi();
+        Overlay?.RoiAndMenu.ReadCaptureCardProfileFromUi();
     }
 
     private void CaptureCardReset_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.RoiAndMenu.ResetCaptureCardToDefaults();
+        Overlay?.RoiAndMenu.ResetCaptureCardToDefaults();
     }
 
     private async void CaptureCardApplyReconnect_Click(object sender, RoutedEventArgs e)
@@ -413,9 +413,9 @@ public partial class MainWindow : Window
         {
             // The capture-card profile is saved; a running capture card is handed over again with
             // it (the controller stops the old stream before the new one opens the device).
-            if (Catalog != null)
+            if (Overlay != null)
             {
-                await Catalog.RoiAndMenu.ReconnectStreamAsync();
+                await Overlay.RoiAndMenu.ReconnectStreamAsync();
             }
         }
         finally
@@ -427,7 +427,7 @@ public partial class MainWindow : Window
 
     private void LivePreviewStage_SizeChanged(object sender, SizeChangedEventArgs e)
     {
-        Catalog?.DesktopOverlay.RefreshIfRunning();
+        Overlay?.DesktopOverlay.RefreshIfRunning();
     }
 
     private void TvLivePreviewStage_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -437,57 +437,57 @@ public partial class MainWindow : Window
 
     private void OverlayModeCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        Catalog?.DesktopOverlay.ApplyHistorySettings(UpdateContextualVisibility);
+        Overlay?.DesktopOverlay.ApplyHistorySettings(UpdateContextualVisibility);
     }
 
     private void OverlaySettings_Changed(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.RefreshSliderLabels(UpdateContextualVisibility);
+        Overlay?.DesktopOverlay.RefreshSliderLabels(UpdateContextualVisibility);
     }
 
     private void CalibrateCaptureViewport_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.SelectRoi();
+        Overlay?.DesktopOverlay.SelectRoi();
     }
 
     private void TestOverlay_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.ToggleSampleSubtitle();
+        Overlay?.DesktopOverlay.ToggleSampleSubtitle();
     }
 
     private void ToggleMoveOverlay_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.ToggleSampleMode();
+        Overlay?.DesktopOverlay.ToggleSampleMode();
     }
 
     private void ToggleAutoAlignOverlay_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.ToggleAutoAlign();
+        Overlay?.DesktopOverlay.ToggleAutoAlign();
     }
 
     private void OverlayBottomMarginBox_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
     {
-        Catalog?.DesktopOverlay.FilterDigitsInput(e);
+        Overlay?.DesktopOverlay.FilterDigitsInput(e);
     }
 
     private void OverlayBottomMarginBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        Catalog?.DesktopOverlay.CommitBottomMargin();
+        Overlay?.DesktopOverlay.CommitBottomMargin();
     }
 
     private void OverlayBottomMarginBox_LostFocus(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.RestoreBottomMarginText();
+        Overlay?.DesktopOverlay.RestoreBottomMarginText();
     }
 
     private void OverlayBottomMarginBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        Catalog?.DesktopOverlay.HandleBottomMarginKey(e);
+        Overlay?.DesktopOverlay.HandleBottomMarginKey(e);
     }
 
     private void ResetOverlayPos_Click(object sender, RoutedEventArgs e)
     {
-        Catalog?.DesktopOverlay.ResetOverlayDefaults();
+        Overlay?.DesktopOverlay.ResetOverlayDefaults();
     }
 
     private void PrimaryProvider_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -596,7 +596,7 @@ public partial class MainWindow : Window
     private void VoiceOnlyHideSubtitles_Changed(object sender, RoutedEventArgs e)
     {
         Translator?.Pipeline.UpdateCheckboxStates();
-        Catalog?.DesktopOverlay.ResetOverlayState();
+        Overlay?.DesktopOverlay.ResetOverlayState();
     }
 
     private async void InstallVieNeu_Click(object sender, RoutedEventArgs e)

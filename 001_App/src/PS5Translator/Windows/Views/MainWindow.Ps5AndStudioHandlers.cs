@@ -33,24 +33,24 @@ namespace PS5Translator.Windows.Views;
 
 public partial class MainWindow : Window
 {
-    private void ApplyAndRefreshWindowsHotkeys(bool persist, bool announceConflict = false) => Catalog?.Hotkeys.RegisterAndReport(persist, announceConflict);
+    private void ApplyAndRefreshWindowsHotkeys(bool persist, bool announceConflict = false) => Overlay?.Hotkeys.RegisterAndReport(persist, announceConflict);
 
-    private void CancelHotkeyRecording(bool resumeHotkeys = true) => Catalog?.Hotkeys.CancelRecording(resumeHotkeys);
+    private void CancelHotkeyRecording(bool resumeHotkeys = true) => Overlay?.Hotkeys.CancelRecording(resumeHotkeys);
 
-    private void ModelsSubTab_Checked(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.RefreshSectionVisibility();
+    private void ModelsSubTab_Checked(object sender, RoutedEventArgs e) => Overlay?.Hotkeys.RefreshSectionVisibility();
 
-    private void HotkeyRecordBtn_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.OnRecordButtonClick(sender);
+    private void HotkeyRecordBtn_Click(object sender, RoutedEventArgs e) => Overlay?.Hotkeys.OnRecordButtonClick(sender);
 
-    private void HotkeyClearBtn_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.OnResetButtonClick(sender);
+    private void HotkeyClearBtn_Click(object sender, RoutedEventArgs e) => Overlay?.Hotkeys.OnResetButtonClick(sender);
 
-    private void ResetHotkeys_Click(object sender, RoutedEventArgs e) => Catalog?.Hotkeys.ResetToDefaults();
+    private void ResetHotkeys_Click(object sender, RoutedEventArgs e) => Overlay?.Hotkeys.ResetToDefaults();
 
-    private void ScheduleFirstRunOnboardingCheck() => Catalog?.Onboarding.ScheduleStartupCheck();
+    private void ScheduleFirstRunOnboardingCheck() => Overlay?.Onboarding.ScheduleStartupCheck();
 
     /// <summary>
-    /// When Catalog is absent, Smart TV mode falls back to the radio button or combo index 4.
+    /// When Overlay is absent, Smart TV mode falls back to the radio button or combo index 4.
     /// </summary>
-    internal bool IsSmartTvModeSelected() => Catalog?.Onboarding.IsMenuTabSelected() ?? (SmartTvRadio?.IsChecked==true || PlayModeCombo?.SelectedIndex==4);
+    internal bool IsSmartTvModeSelected() => Overlay?.Onboarding.IsMenuTabSelected() ?? (SmartTvRadio?.IsChecked==true || PlayModeCombo?.SelectedIndex==4);
 
     internal bool IsPs5ModeSelected()
     {
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         return PlayModeCombo?.SelectedIndex is 1 or 3;
     }
 
-    internal void ApplyPlayModeFromWizard(bool isPs5Flow, bool displayOnSmartTv = true) => Catalog?.Onboarding.OpenTourSection(isPs5Flow, displayOnSmartTv);
+    internal void ApplyPlayModeFromWizard(bool isPs5Flow, bool displayOnSmartTv = true) => Overlay?.Onboarding.OpenTourSection(isPs5Flow, displayOnSmartTv);
 
     internal bool IsPsnPresenceConnected() => Profile?.Presence.GetSnapshot().IsConnected ?? false;
 
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
             // The credentials are saved before the summary refresh and native bridge status, so
             // both read the newly stored pairing.
             UpdatePs5PairingSummaryUi();
-            Catalog?.DesktopOverlay.SaveSettings();
+            Overlay?.DesktopOverlay.SaveSettings();
             RefreshNativeBridgeStatus();
 
             // When the selected credential has no IP, a placeholder is shown in place of the host.
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         if (!outcome.Item1)
             return (false, outcome.Item2);
         UpdatePs5PairingSummaryUi();
-        Catalog?.DesktopOverlay.SaveSettings();
+        Overlay?.DesktopOverlay.SaveSettings();
         RefreshNativeBridgeStatus();
         string line = $"✅ Pair PS5 thành công cho {Host.FrameHost.ActiveCredentials?.HostIp}";
         return (true, line);
@@ -185,20 +185,20 @@ public partial class MainWindow : Window
     }
 
 #region Tour, Help & About
-    private void OpenStartupFaq_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.ToggleHideStartupFaq();
+    private void OpenStartupFaq_Click(object sender, RoutedEventArgs e) => Overlay?.Onboarding.ToggleHideStartupFaq();
 
     private void OpenFeatureShowcase_Click(object sender, RoutedEventArgs e)
         => _ = FeatureTour?.Controller.TryActivateAsync();
 
-    private void OpenQuickSetup_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.CompleteSetup();
+    private void OpenQuickSetup_Click(object sender, RoutedEventArgs e) => Overlay?.Onboarding.CompleteSetup();
 
-    private void StartAppTour_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.StartTour(0);
+    private void StartAppTour_Click(object sender, RoutedEventArgs e) => Overlay?.Onboarding.StartTour(0);
 
-    private void TourPrev_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.PreviousStep();
+    private void TourPrev_Click(object sender, RoutedEventArgs e) => Overlay?.Onboarding.PreviousStep();
 
-    private void TourNext_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.NextStep();
+    private void TourNext_Click(object sender, RoutedEventArgs e) => Overlay?.Onboarding.NextStep();
 
-    private void TourSkip_Click(object sender, RoutedEventArgs e) => Catalog?.Onboarding.CompleteTour();
+    private void TourSkip_Click(object sender, RoutedEventArgs e) => Overlay?.Onboarding.CompleteTour();
 
     /// <summary>
     /// Marking the click handled stops clicks on the tour scrim from reaching the controls beneath
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void TourScrim_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => e.Handled = true;
 
-    private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e) => Catalog?.Onboarding.HandleTourKey(e);
+    private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e) => Overlay?.Onboarding.HandleTourKey(e);
     private static void SetRichTextSegments(TextBlock target, params (string Text, string Colour, bool Bold)[] segments)
         => global::App.LiveSession.InlineSegmentWriter.WriteSegments(target, segments);
 
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
         // An empty IP box stops the wake before any library setup or network call.
         if (string.IsNullOrWhiteSpace(Ps5IpBox.Text))
         {
-            Catalog?.PipelineAndLogs.SetStatus("Nhập IP PS5 trước khi Wake.");
+            Overlay?.PipelineAndLogs.SetStatus("Nhập IP PS5 trước khi Wake.");
             return;
         }
         // The remote play module wakes the console paired for the typed IP and reports the
@@ -345,7 +345,7 @@ public partial class MainWindow : Window
             string psnPairInput = PsnRedirectTextBox.Text.Trim();
 
             PsnRedirectHintText.Text = "Đang đổi OAuth code bằng PKCE...";
-            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] → đổi code lấy tokens…");
+            Overlay?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] → đổi code lấy tokens…");
             // The PSN sign-in service exchanges the pasted redirect for the account ids. A failed
             // exchange throws and is reported by the catch below.
             var (numId, b64, _) = await global::App.LiveSession.PsnOAuthService.ExchangeRedirectForAccountAsync(psnPairInput, ApiClient);
@@ -355,12 +355,12 @@ public partial class MainWindow : Window
             PsnRedirectHintText.Text = "✅ Tokens ready — account_id đã điền";
             // Only the first 24 characters of the account id are logged. Shorter ids, such as a
             // 12-character one, are logged in full.
-            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] thành công → num_id {numId}, account_id b64 {b64[..Math.Min(24, b64.Length)]}…");
+            Overlay?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] thành công → num_id {numId}, account_id b64 {b64[..Math.Min(24, b64.Length)]}…");
         }
         catch (Exception ex)
         {
-            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] thất bại: {ex.Message}");
-            Catalog?.PipelineAndLogs.SetStatus($"PSN OAuth thất bại: {ex.Message}");
+            Overlay?.PipelineAndLogs.AppendStatusMessage($"[PSN OAuth] thất bại: {ex.Message}");
+            Overlay?.PipelineAndLogs.SetStatus($"PSN OAuth thất bại: {ex.Message}");
         }
     }
 
@@ -386,9 +386,9 @@ public partial class MainWindow : Window
         {
             Ps5LastPairStatusText = "Chưa có credential pair — kiểm tra register_host.bin Chiaki";
             _ = RefreshPs5WizardHeaderAsync();
-            Catalog?.PipelineAndLogs.AppendStatusMessage($"[PS5 pair] {iStatus}");
-            Catalog?.PipelineAndLogs.SetStatus(iStatus);
-            Catalog?.DesktopOverlay.SaveSettings();
+            Overlay?.PipelineAndLogs.AppendStatusMessage($"[PS5 pair] {iStatus}");
+            Overlay?.PipelineAndLogs.SetStatus(iStatus);
+            Overlay?.DesktopOverlay.SaveSettings();
             RefreshNativeBridgeStatus();
             return;
         }
@@ -397,8 +397,8 @@ public partial class MainWindow : Window
         // On failure the status line itself is shown in the header.
         Ps5LastPairStatusText = pOk ? "Pair OK" : pStatusLine;
         _ = RefreshPs5WizardHeaderAsync();
-        Catalog?.PipelineAndLogs.AppendStatusMessage(pStatusLine);
-        Catalog?.PipelineAndLogs.SetStatus(pStatusLine);
+        Overlay?.PipelineAndLogs.AppendStatusMessage(pStatusLine);
+        Overlay?.PipelineAndLogs.SetStatus(pStatusLine);
     }
 
     private void Ps5ConsolePinBox_TextChanged(object sender, TextChangedEventArgs e) => Host?.Discovery.OnPinTextChanged();
@@ -445,7 +445,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await (Catalog?.RoiAndMenu.RestartStreamAsync() ?? Task.CompletedTask);
+        await (Overlay?.RoiAndMenu.RestartStreamAsync() ?? Task.CompletedTask);
     }
 #endregion
 #region Current Delegation Methods
@@ -455,8 +455,8 @@ public partial class MainWindow : Window
         // overlay and SSE state are pushed to the LAN server last.
         ApplyAndRefreshWindowsHotkeys(false);
         UpdateContextualVisibility();
-        Catalog?.DesktopOverlay.ApplyPreviewLayout();
-        Catalog?.DesktopOverlay.RefreshOverlay(true);
+        Overlay?.DesktopOverlay.ApplyPreviewLayout();
+        Overlay?.DesktopOverlay.RefreshOverlay(true);
         Translator?.Pipeline.SaveOptions();
         Translator?.Pipeline.RefreshQualityState();
         AiService?.ApplyToggleSettings();
@@ -482,7 +482,7 @@ public partial class MainWindow : Window
     }
     internal void RefreshLiveLogsThemeFromHost()
     {
-        Catalog?.PipelineAndLogs.RefreshBrushes();
+        Overlay?.PipelineAndLogs.RefreshBrushes();
     }
     private void LoadOrInitializePresets(bool applyActivePresetIfUiSettingsMissing = false)
     {
@@ -762,8 +762,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            Catalog?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
-            Catalog?.PipelineAndLogs.AppendStatusMessage($"[VieNeu] {ex}");
+            Overlay?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
+            Overlay?.PipelineAndLogs.AppendStatusMessage($"[VieNeu] {ex}");
         }
     }
 
@@ -786,8 +786,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            Catalog?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
-            Catalog?.PipelineAndLogs.AppendStatusMessage($"[VieNeu] {ex}");
+            Overlay?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
+            Overlay?.PipelineAndLogs.AppendStatusMessage($"[VieNeu] {ex}");
         }
     }
 
@@ -807,8 +807,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            Catalog?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
-            Catalog?.PipelineAndLogs.AppendStatusMessage($"[Piper] {ex}");
+            Overlay?.PipelineAndLogs.SetStatus($"Gỡ lỗi: {ex.Message}");
+            Overlay?.PipelineAndLogs.AppendStatusMessage($"[Piper] {ex}");
         }
     }
 
@@ -824,26 +824,26 @@ public partial class MainWindow : Window
         // The speech module hides the Turbo alert and switches the runtime back to the Nano
         // tier. Nothing is uninstalled here; missing Nano voices are installed.
         await (Translator?.Pipeline.EnsureInstalledAsync() ?? Task.CompletedTask);
-        Catalog?.PipelineAndLogs.SetStatus("✅ Đã chuyển cấu hình runtime sang bản nhẹ (Nano).");
+        Overlay?.PipelineAndLogs.SetStatus("✅ Đã chuyển cấu hình runtime sang bản nhẹ (Nano).");
     }
 
     private void DismissTurboAlert_Click(object sender, RoutedEventArgs e)
         => Translator?.Pipeline.ResetInstallState();
 
     internal Task StopAllPipelinesAndClearOverlaysForLockAsync()
-        => Catalog?.ResetTransientUiAsync() ?? Task.CompletedTask;
+        => Overlay?.ResetTransientUiAsync() ?? Task.CompletedTask;
 
     internal void SyncHostAfterGameContextChanged(bool applyStyleEditorAndTts)
     {
         // The pipeline game and ROI are synced first so the studio runtime refresh sees the new
         // game.
-        Catalog?.PipelineAndLogs.RefreshPipeline();
+        Overlay?.PipelineAndLogs.RefreshPipeline();
         RefreshActiveGameStudioRuntime();
         // With the style editor and TTS applied, the TV align UI always refreshes and the method
         // returns early. Otherwise the TV align UI refreshes only once the window is loaded.
         if (applyStyleEditorAndTts)
         {
-            SyncOverviewStyleEditorToGame(Catalog?.PipelineAndLogs.ResolveGameId());
+            SyncOverviewStyleEditorToGame(Overlay?.PipelineAndLogs.ResolveGameId());
             Translator?.Pipeline.SaveOptions();
             DownloadQueue?.DeviceController.UpdateLabels();
             return;
@@ -859,7 +859,7 @@ public partial class MainWindow : Window
             return false;
         if (isAutoUpdateModalOpen || (DownloadQueue?.ServerManager.IsOutdatedTvModalOpen ?? false))
             return false;
-        return Catalog?.IsBlockedByOpenWindows(OwnedWindows) ?? false;
+        return Overlay?.IsBlockedByOpenWindows(OwnedWindows) ?? false;
     }
 #endregion
 }

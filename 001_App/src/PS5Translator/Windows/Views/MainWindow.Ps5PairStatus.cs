@@ -18,7 +18,7 @@ public partial class MainWindow
     private Task RefreshPs5WizardHeaderAsync()
     {
         Host?.Discovery.RefreshAll();
-        Catalog?.PipelineAndLogs.SetStatus(Ps5LastPairStatusText);
+        Overlay?.PipelineAndLogs.SetStatus(Ps5LastPairStatusText);
         return Task.CompletedTask;
     }
 }

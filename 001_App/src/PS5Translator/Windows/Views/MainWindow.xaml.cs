@@ -36,7 +36,7 @@ namespace PS5Translator.Windows.Views
         internal readonly EventBus Localization;
         internal CatalogPresenter Profile;
         internal UpdateManager Updates;
-        internal OverlayController Catalog;
+        internal OverlayController Overlay;
         internal ApiKeysPage AiService;
         internal ServiceContainer Translator;
         internal VoiceModelService Updater;
