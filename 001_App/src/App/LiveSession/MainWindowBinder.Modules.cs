@@ -180,11 +180,11 @@ internal static partial class MainWindowBinder
         window.PrimaryView = new ModuleComposer(window.Localization, callbacks, CreateMainView(window));
     }
 
-    /// <summary>TV companion and LAN server: window.DownloadQueue (CompositionRoot).</summary>
+    /// <summary>TV companion and LAN server: window.TvCompanion (CompositionRoot).</summary>
     private static void BindTvCompanion(MainWindow window)
     {
         var bridge = new TvDialogBridge { Window = window };
-        window.DownloadQueue = new CompositionRoot(
+        window.TvCompanion = new CompositionRoot(
             window.Localization,
             window.ImageCache,
             window.ApiClient,
@@ -250,18 +250,18 @@ internal static partial class MainWindowBinder
             GetSidecarProvider = () => window.AiService?.GetSidecarProviderPreference(),
             SaveLanSettings = bridge.SaveLanSettings,
             LoadLanSettings = bridge.LoadLanSettings,
-            GetTvLayoutForGame = gameId => window.DownloadQueue?.DeviceController.LoadProfile(gameId) ?? new PerGameTvLayoutProfile(),
-            RefreshTvOverlay = () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
+            GetTvLayoutForGame = gameId => window.TvCompanion?.DeviceController.LoadProfile(gameId) ?? new PerGameTvLayoutProfile(),
+            RefreshTvOverlay = () => window.TvCompanion?.DeviceController.RefreshOverlay(),
             PreviewLayout = () => window.Overlay?.DesktopOverlay.ApplyPreviewLayout(),
             SaveTtsOptions = () => window.Translator?.Pipeline.SaveOptions(),
             ApplyApiKeyToggleSettings = () => window.AiService?.ApplyToggleSettings(),
             UpdateContextualVisibility = window.UpdateContextualVisibility,
             RefreshContextualVisibility = window.UpdateContextualVisibility,
-            UpdateTvLabels = () => window.DownloadQueue?.DeviceController.UpdateLabels(),
+            UpdateTvLabels = () => window.TvCompanion?.DeviceController.UpdateLabels(),
             UpdatePageVisibility = window.UpdateContextualVisibility,
-            RefreshTvLabels = () => window.DownloadQueue?.DeviceController.UpdateLabels(),
-            UpdateSubtitleBox = (gameId, box) => window.DownloadQueue?.DeviceController.ApplyNormBox(gameId, box),
-            ConnectTv = () => window.DownloadQueue?.TvSession.ReconnectLastAsync(),
+            RefreshTvLabels = () => window.TvCompanion?.DeviceController.UpdateLabels(),
+            UpdateSubtitleBox = (gameId, box) => window.TvCompanion?.DeviceController.ApplyNormBox(gameId, box),
+            ConnectTv = () => window.TvCompanion?.TvSession.ReconnectLastAsync(),
             FindDictionaryEntry = bridge.FindDictionaryEntry,
             SetDictionaryPath = bridge.SelectDictionary,
             ReloadDictionaries = bridge.ReloadDictionaries,
@@ -300,7 +300,7 @@ internal static partial class MainWindowBinder
             CanStartSession = () => window.Updates?.CheckEntitlementOrPrompt() ?? false,
             IsOverlaySuppressed = () => window.Overlay?.DesktopOverlay.IsDesktopOverlayHidden() ?? false,
             ShowDesktopOverlay = () => window.Overlay?.DesktopOverlay.EnsureOverlayShown(),
-            ShowOutdatedTv = device => window.DownloadQueue?.ServerManager.TryConnectTv(device),
+            ShowOutdatedTv = device => window.TvCompanion?.ServerManager.TryConnectTv(device),
             OnDictionarySelecting = window.SyncOverviewStyleEditorToGame,
             CanApplyDictionary = bridge.IsWindowLoaded,
             OnDictionaryApplied = () => window.SyncHostAfterGameContextChanged(false),
@@ -374,7 +374,7 @@ internal static partial class MainWindowBinder
             () => ToggleTranslationAsync(window),
             bridge.TranslateMenuAsync,
             bridge.ClearRoiSelection,
-            () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
+            () => window.TvCompanion?.DeviceController.RefreshOverlay(),
             window.TryFindResource,
             SharedCallbacks.ResolveSpeakerBrush,
             bridge.ShowInfo,
@@ -382,7 +382,7 @@ internal static partial class MainWindowBinder
             bridge.ShowInstaller,
             bridge.ShowAndroidPinPairing,
             bridge.ShowLanTvPicker,
-            () => window.DownloadQueue?.TvSession.Refresh(),
+            () => window.TvCompanion?.TvSession.Refresh(),
             message => window.Overlay?.PipelineAndLogs.AppendStatusMessage(message),
             bridge.SetStatus);
     }

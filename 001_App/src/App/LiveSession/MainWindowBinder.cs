@@ -181,7 +181,7 @@ internal static partial class MainWindowBinder
             bridge.FindResource,
             bridge.SetStatus,
             message => window.Overlay?.PipelineAndLogs.AppendStatusMessage(message),
-            () => window.DownloadQueue?.DeviceController.RefreshOverlay(),
+            () => window.TvCompanion?.DeviceController.RefreshOverlay(),
             () => window.Overlay?.RoiAndMenu.RunFullScreenMenuTranslateAsync(),
             bridge.ConfirmPairing,
             bridge.PickSaveFilePath,
@@ -659,7 +659,7 @@ internal static partial class MainWindowBinder
 
         internal ClientHub GetActiveLanServer()
         {
-            return Window.DownloadQueue?.ServerManager.ActiveServer;
+            return Window.TvCompanion?.ServerManager.ActiveServer;
         }
 
         internal void ApplyScreenArMode(ScreenArOperationMode mode)
@@ -701,7 +701,7 @@ internal static partial class MainWindowBinder
 
         internal void ShowTvStatus(string message)
         {
-            Window.DownloadQueue?.TvSession.ReportStatus(message);
+            Window.TvCompanion?.TvSession.ReportStatus(message);
         }
 
         internal void NotifyFullscreenChanged()
@@ -807,7 +807,7 @@ internal static partial class MainWindowBinder
 
         internal ClientHub GetActiveLanServer()
         {
-            return Window.DownloadQueue?.ServerManager.ActiveServer;
+            return Window.TvCompanion?.ServerManager.ActiveServer;
         }
 
         internal GameSessionTracker GetGameIdentifier()
@@ -862,24 +862,24 @@ internal static partial class MainWindowBinder
         }
 
         /// <summary>
-        /// Applied only when DownloadQueue exists. Without it, the settings are dropped. The TV
+        /// Applied only when TvCompanion exists. Without it, the settings are dropped. The TV
         /// settings are in memory; the window's own settings file keeps them.
         /// </summary>
         internal void SaveLanSettings(bool enabled, string lastTvIp, string ackVersion, Dictionary<string, PerGameTvLayoutProfile> layouts)
         {
-            Window.DownloadQueue?.SharedState.ApplySettings(enabled, lastTvIp, ackVersion, layouts);
+            Window.TvCompanion?.SharedState.ApplySettings(enabled, lastTvIp, ackVersion, layouts);
         }
 
         internal (bool, string, string, Dictionary<string, PerGameTvLayoutProfile>) LoadLanSettings()
         {
-            // Defaults without a download queue: LAN server on, no last TV IP, no acknowledged
+            // Defaults without a TV companion: LAN server on, no last TV IP, no acknowledged
             // version, and an empty layout map keyed case-insensitively like the stored one.
-            if (Window.DownloadQueue == null)
+            if (Window.TvCompanion == null)
             {
                 return (true, string.Empty, null, new Dictionary<string, PerGameTvLayoutProfile>(StringComparer.OrdinalIgnoreCase));
             }
 
-            var lan = Window.DownloadQueue.SharedState;
+            var lan = Window.TvCompanion.SharedState;
             return (lan.LanServerEnabled, lan.LastTvIp, lan.TvReinstallNoticeAckVersion, lan.GetLayoutProfiles());
         }
 
@@ -1010,7 +1010,7 @@ internal static partial class MainWindowBinder
 
         internal int GetConnectedDeviceCount()
         {
-            return Window.DownloadQueue?.ServerManager.ConnectedDeviceCount ?? 0;
+            return Window.TvCompanion?.ServerManager.ConnectedDeviceCount ?? 0;
         }
 
         internal bool IsWindowLoaded()

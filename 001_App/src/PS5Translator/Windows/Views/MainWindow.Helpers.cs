@@ -27,7 +27,7 @@ namespace PS5Translator.Windows.Views
         internal void UpdateTtsContextualVisibility() => Translator?.Pipeline.RefreshEngineVisibility();
 
         /// <summary>The LAN PIN box's placeholder shows while the box is empty.</summary>
-        internal void UpdateLanPinWatermark() => DownloadQueue?.ServerManager.UpdateHelpTextVisibility();
+        internal void UpdateLanPinWatermark() => TvCompanion?.ServerManager.UpdateHelpTextVisibility();
 
         /// <summary>
         /// The dictionary list is scanned again and the given dictionary (or the one already

@@ -260,26 +260,26 @@ namespace PS5Translator.Windows.Views
             gamepad.OnL3R3ComboPressed += StartFullScreenMenuTranslateAgain;
             gamepad.OnControllerStateChanged += ForwardStateToGamePlayer;
             gamepad.StartPolling(this);
-            // The LAN server counts as enabled when DownloadQueue is null.
-            bool flag2 = DownloadQueue?.SharedState.LanServerEnabled ?? true;
+            // The LAN server counts as enabled when TvCompanion is null.
+            bool flag2 = TvCompanion?.SharedState.LanServerEnabled ?? true;
             if (flag2 || (Overlay?.DesktopOverlay.IsDesktopOverlayHidden() ?? false))
             {
-                DownloadQueue?.SharedState.SetLanServerEnabled(true);
+                TvCompanion?.SharedState.SetLanServerEnabled(true);
                 // A port that is not a positive integer falls back to 8787. For example, "0" or
                 // "abc" gives 8787, and "9000" gives 9000.
                 int num2 = ((!int.TryParse(LanPortBox.Text, out var result) || result <= 0) ? global::App.SeedBundleBuilder.DefaultPort : result);
                 // A blank pairing value becomes null; any other value is trimmed.
                 string pairing = (string.IsNullOrWhiteSpace(LanPinBox.Text) ? null : LanPinBox.Text.Trim());
-                DownloadQueue?.ServerManager.StartServer(num2, pairing);
-                DownloadQueue?.TvSession.StartDiscovery();
+                TvCompanion?.ServerManager.StartServer(num2, pairing);
+                TvCompanion?.TvSession.StartDiscovery();
             }
             else
             {
-                DownloadQueue?.ServerManager.RefreshConnectionStatus();
+                TvCompanion?.ServerManager.RefreshConnectionStatus();
             }
 
-            DownloadQueue?.DeviceController.UpdateLabels();
-            DownloadQueue?.DeviceController.RefreshOverlay();
+            TvCompanion?.DeviceController.UpdateLabels();
+            TvCompanion?.DeviceController.RefreshOverlay();
             if (entitledRuntimeActive)
             {
                 // When already unlocked, the sync runs without being awaited and its dialog is
@@ -298,7 +298,7 @@ namespace PS5Translator.Windows.Views
             Overlay?.PipelineAndLogs.StartWindowPollTimer();
             ProbeActivePs5StatusAsync(true, false);
             Updates?.StartMonitoring();
-            DownloadQueue?.ServerManager.RefreshConnectionStatus();
+            TvCompanion?.ServerManager.RefreshConnectionStatus();
             Overlay?.PipelineAndLogs.StartRotationTimer();
             ScheduleFirstRunOnboardingCheck();
         }

@@ -50,7 +50,7 @@ namespace PS5Translator.Windows.Views
 
         private ClientHub GetActiveLanServer()
         {
-            return DownloadQueue?.ServerManager.ActiveServer;
+            return TvCompanion?.ServerManager.ActiveServer;
         }
 
         private PronounResolver GetLocalizer()
@@ -162,9 +162,9 @@ namespace PS5Translator.Windows.Views
                 }
             }
 
-            if (DownloadQueue != null)
+            if (TvCompanion != null)
             {
-                await DownloadQueue.ServerManager.StopServerAsync().ConfigureAwait(false);
+                await TvCompanion.ServerManager.StopServerAsync().ConfigureAwait(false);
             }
         }
     }

@@ -432,7 +432,7 @@ public partial class MainWindow : Window
 
     private void TvLivePreviewStage_SizeChanged(object sender, SizeChangedEventArgs e)
     {
-        DownloadQueue?.DeviceController.RefreshIfAllowed();
+        TvCompanion?.DeviceController.RefreshIfAllowed();
     }
 
     private void OverlayModeCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -642,34 +642,34 @@ public partial class MainWindow : Window
 
     private void TvSettings_Changed(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.DeviceController.UpdateSliderLabels();
+        TvCompanion?.DeviceController.UpdateSliderLabels();
     }
 
     private void TvLayoutSlider_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
-        DownloadQueue?.DeviceController.SaveCurrentProfile();
+        TvCompanion?.DeviceController.SaveCurrentProfile();
     }
 
     private void ResetTvGameAlign_Click(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.DeviceController.ReportProfileStatus();
+        TvCompanion?.DeviceController.ReportProfileStatus();
     }
 
     private void ResetTvRoi_Click(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.DeviceController.ResetRoi();
+        TvCompanion?.DeviceController.ResetRoi();
     }
 
     private void OpenTvInstaller_Click(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.ServerManager.ConnectToTv(null, null, null);
+        TvCompanion?.ServerManager.ConnectToTv(null, null, null);
     }
 
     private async void LaunchTvApp_Click(object sender, RoutedEventArgs e)
     {
-        if (DownloadQueue != null)
+        if (TvCompanion != null)
         {
-            await DownloadQueue.TvSession.ReconnectLastAsync();
+            await TvCompanion.TvSession.ReconnectLastAsync();
         }
     }
 
@@ -677,38 +677,38 @@ public partial class MainWindow : Window
     {
         // The TV controller shows the LAN picker (discovered and saved TVs), selects the chosen TV
         // and pairs it, reporting each step in the TV status line.
-        if (DownloadQueue != null)
+        if (TvCompanion != null)
         {
-            await DownloadQueue.TvSession.ScanForTvsAsync();
+            await TvCompanion.TvSession.ScanForTvsAsync();
         }
     }
 
     private void TvSavedDeviceCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        DownloadQueue?.TvSession.OnSelectedTvChanged();
+        TvCompanion?.TvSession.OnSelectedTvChanged();
     }
 
     private void TvAutoLaunchOnStart_Changed(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.TvSession.OnAutoLaunchToggled();
+        TvCompanion?.TvSession.OnAutoLaunchToggled();
     }
 
     private void ToggleTvOnboardingGuide_Click(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.TvSession.RecordPanelVisibility();
+        TvCompanion?.TvSession.RecordPanelVisibility();
     }
 
     private async void LanConfig_LostFocus(object sender, RoutedEventArgs e)
     {
-        if (DownloadQueue != null)
+        if (TvCompanion != null)
         {
-            await DownloadQueue.ServerManager.ApplyPinChangeAsync();
+            await TvCompanion.ServerManager.ApplyPinChangeAsync();
         }
     }
 
     private void LanPinBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        DownloadQueue?.ServerManager.UpdateHelpTextVisibility();
+        TvCompanion?.ServerManager.UpdateHelpTextVisibility();
     }
 
     private async void ToggleLanServer_Click(object sender, RoutedEventArgs e)
@@ -717,9 +717,9 @@ public partial class MainWindow : Window
         {
             // The LAN panel stops a running server or starts it with the port and PIN of its
             // fields, then refreshes the client count.
-            if (DownloadQueue != null)
+            if (TvCompanion != null)
             {
-                await DownloadQueue.ServerManager.ShutdownServerAsync();
+                await TvCompanion.ServerManager.ShutdownServerAsync();
             }
         }
         catch (Exception ex)
@@ -740,9 +740,9 @@ public partial class MainWindow : Window
         button.IsEnabled = false;
         try
         {
-            if (DownloadQueue != null)
+            if (TvCompanion != null)
             {
-                await DownloadQueue.ServerManager.VerifyConnectionAsync();
+                await TvCompanion.ServerManager.VerifyConnectionAsync();
             }
         }
         catch (Exception ex)
@@ -757,21 +757,21 @@ public partial class MainWindow : Window
 
     private void CopyLanUrl_Click(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.ServerManager.ValidateManualIp();
+        TvCompanion?.ServerManager.ValidateManualIp();
     }
 
     private void CopyObsUrl_Click(object sender, RoutedEventArgs e)
     {
-        DownloadQueue?.ServerManager.ValidatePinField();
+        TvCompanion?.ServerManager.ValidatePinField();
     }
 
     private async void SendLanTestSubtitle_Click(object sender, RoutedEventArgs e)
     {
         // The LAN panel starts the server when needed and sends the sample subtitles to the
         // connected clients (or prompts an outdated TV to update).
-        if (DownloadQueue != null)
+        if (TvCompanion != null)
         {
-            await DownloadQueue.ServerManager.BroadcastSubtitlesAsync();
+            await TvCompanion.ServerManager.BroadcastSubtitlesAsync();
         }
     }
 }

@@ -181,7 +181,7 @@ public partial class MainWindow : Window
 
     internal void OpenTvInstallerFromWizard(Window ownerWindow)
     {
-        DownloadQueue?.ServerManager.ConnectToTv(null, null, ownerWindow);
+        TvCompanion?.ServerManager.ConnectToTv(null, null, ownerWindow);
     }
 
 #region Tour, Help & About
@@ -460,8 +460,8 @@ public partial class MainWindow : Window
         Translator?.Pipeline.SaveOptions();
         Translator?.Pipeline.RefreshQualityState();
         AiService?.ApplyToggleSettings();
-        DownloadQueue?.DeviceController.PushOverlayStyle();
-        DownloadQueue?.DeviceController.RefreshOverlay();
+        TvCompanion?.DeviceController.PushOverlayStyle();
+        TvCompanion?.DeviceController.RefreshOverlay();
     }
     internal void TriggerRemoteCatalogLazyLoadFromStudio()
     {
@@ -845,10 +845,10 @@ public partial class MainWindow : Window
         {
             SyncOverviewStyleEditorToGame(Overlay?.PipelineAndLogs.ResolveGameId());
             Translator?.Pipeline.SaveOptions();
-            DownloadQueue?.DeviceController.UpdateLabels();
+            TvCompanion?.DeviceController.UpdateLabels();
             return;
         }
-        if (IsLoaded) DownloadQueue?.DeviceController.UpdateLabels();
+        if (IsLoaded) TvCompanion?.DeviceController.UpdateLabels();
     }
 
     internal bool CanShellPresentAutoUpdateModal()
@@ -857,7 +857,7 @@ public partial class MainWindow : Window
         // or while another update modal or the outdated-TV modal is open.
         if (!IsLoaded || !IsVisible || WindowState == WindowState.Minimized)
             return false;
-        if (isAutoUpdateModalOpen || (DownloadQueue?.ServerManager.IsOutdatedTvModalOpen ?? false))
+        if (isAutoUpdateModalOpen || (TvCompanion?.ServerManager.IsOutdatedTvModalOpen ?? false))
             return false;
         return Overlay?.IsBlockedByOpenWindows(OwnedWindows) ?? false;
     }

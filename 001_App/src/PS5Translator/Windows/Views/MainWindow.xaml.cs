@@ -40,7 +40,7 @@ namespace PS5Translator.Windows.Views
         internal ApiKeysPage AiService;
         internal ServiceContainer Translator;
         internal VoiceModelService Updater;
-        internal CompositionRoot DownloadQueue;
+        internal CompositionRoot TvCompanion;
         /// <summary>
         /// Both App.LiveSession and App.Composition are imported above, and each declares a
         /// ControllerHost. An unqualified ControllerHost would not compile because the name is
