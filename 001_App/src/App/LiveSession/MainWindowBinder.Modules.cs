@@ -102,7 +102,7 @@ internal static partial class MainWindowBinder
         window.Overlay.RoiAndMenu.GamePlayerCreated = new GamePlayerBindings { Window = window }.SubscribeGamePlayer;
     }
 
-    /// <summary>Speech and voices: window.Translator (ServiceContainer, which builds TtsAndVoicePanel).</summary>
+    /// <summary>Speech and voices: window.Speech (ServiceContainer, which builds TtsAndVoicePanel).</summary>
     private static void BindTtsAndVoice(MainWindow window)
     {
         var bridge = new SpeakerVoiceBridge { Window = window };
@@ -122,7 +122,7 @@ internal static partial class MainWindowBinder
             () => window.Overlay?.DesktopOverlay.SaveSettings(),
             window.SubtitleSpeaker.HandleEngineReset,
             bridge.SetStatus);
-        window.Translator = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
+        window.Speech = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
         window.SubtitleSpeaker.OnDiagnostic += message => window.Overlay?.PipelineAndLogs.AppendMessage(message);
     }
 
@@ -162,7 +162,7 @@ internal static partial class MainWindowBinder
             bridge.IsWindowLoaded,
             () => window.AiService?.IsAiSettingsDirty ?? false,
             bridge.IsWindowLoaded,
-            voiceId => window.Translator?.Pipeline.IsDisabledVoice(voiceId) ?? false,
+            voiceId => window.Speech?.Pipeline.IsDisabledVoice(voiceId) ?? false,
             window.TryFindResource,
             () => window.Overlay?.DesktopOverlay.BuildPersistedSettings() ?? new PersistedUiSettings(),
             settings => SaveUiSettings(window, settings),
@@ -240,9 +240,9 @@ internal static partial class MainWindowBinder
             LoadDefaultGlossary = bridge.LoadGameGlossaryForTv,
             SetDisabledVoiceIds = bridge.SetDisabledVoiceIds,
             GetDisabledVoiceIds = bridge.GetDisabledVoiceIds,
-            GetSelectedEngineIndex = () => window.Translator?.Pipeline.GetSelectedEngineIndex() ?? 0,
-            SelectEngineIndex = index => window.Translator?.Pipeline.SelectEngineIndex(index),
-            GetVieNeuQualityTier = () => window.Translator?.Pipeline.GetQualityTierName(),
+            GetSelectedEngineIndex = () => window.Speech?.Pipeline.GetSelectedEngineIndex() ?? 0,
+            SelectEngineIndex = index => window.Speech?.Pipeline.SelectEngineIndex(index),
+            GetVieNeuQualityTier = () => window.Speech?.Pipeline.GetQualityTierName(),
             SelectVieNeuQualityTier = window.SelectVieNeuQualityTier,
             GetAudioOutputMode = () => bridge.AudioOutputMode,
             GetRouteAudioToTv = () => CreateVoiceSettingsView(window).TtsRouteCombo?.SelectedIndex > 0,
@@ -253,7 +253,7 @@ internal static partial class MainWindowBinder
             GetTvLayoutForGame = gameId => window.TvCompanion?.DeviceController.LoadProfile(gameId) ?? new PerGameTvLayoutProfile(),
             RefreshTvOverlay = () => window.TvCompanion?.DeviceController.RefreshOverlay(),
             PreviewLayout = () => window.Overlay?.DesktopOverlay.ApplyPreviewLayout(),
-            SaveTtsOptions = () => window.Translator?.Pipeline.SaveOptions(),
+            SaveTtsOptions = () => window.Speech?.Pipeline.SaveOptions(),
             ApplyApiKeyToggleSettings = () => window.AiService?.ApplyToggleSettings(),
             UpdateContextualVisibility = window.UpdateContextualVisibility,
             RefreshContextualVisibility = window.UpdateContextualVisibility,

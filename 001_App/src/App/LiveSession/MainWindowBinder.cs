@@ -62,7 +62,7 @@ internal static partial class MainWindowBinder
         }
 
         // Subscribed after all modules are bound, so the first progress event already finds
-        // Translator set if a binder assigned it.
+        // Speech set if a binder assigned it.
         refreshState.Window.Localization.Publish<InstallCheck>(refreshState.OnDownloadProgress);
         BindStudioAndPresets(refreshState.Window, startupArgument);
         BindTvCompanion(refreshState.Window);
@@ -535,7 +535,7 @@ internal static partial class MainWindowBinder
 
         internal void RefreshModules()
         {
-            Window.Translator?.Pipeline.RefreshQualityState();
+            Window.Speech?.Pipeline.RefreshQualityState();
         }
     }
 
@@ -853,12 +853,12 @@ internal static partial class MainWindowBinder
 
         internal void SetDisabledVoiceIds(IReadOnlyList<string> ids)
         {
-            Window.Translator?.Pipeline.LoadDisabledVoiceIds(ids);
+            Window.Speech?.Pipeline.LoadDisabledVoiceIds(ids);
         }
 
         internal List<string> GetDisabledVoiceIds()
         {
-            return Window.Translator?.Pipeline.GetDisabledVoiceIds() ?? new List<string>();
+            return Window.Speech?.Pipeline.GetDisabledVoiceIds() ?? new List<string>();
         }
 
         /// <summary>
@@ -991,7 +991,7 @@ internal static partial class MainWindowBinder
 
         internal void ReportControllerState()
         {
-            Window.Translator?.Pipeline.RefreshEngineVisibility();
+            Window.Speech?.Pipeline.RefreshEngineVisibility();
         }
     }
 

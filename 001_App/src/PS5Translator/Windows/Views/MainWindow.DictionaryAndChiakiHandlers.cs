@@ -127,16 +127,16 @@ public partial class MainWindow : Window
 
 	private async void OnTranslatorStartClick(object sender, RoutedEventArgs e)
 	{
-		if (Translator == null)
+		if (Speech == null)
 		{
 			return;
 		}
-		await Translator.Pipeline.LoadEngineAsync();
+		await Speech.Pipeline.LoadEngineAsync();
 	}
 
 	private async void OnTranslatorStopClick(object sender, RoutedEventArgs e)
 	{
-		if (Translator == null)
+		if (Speech == null)
 		{
 			return;
 		}
@@ -145,12 +145,12 @@ public partial class MainWindow : Window
 
 	private async void OnTranslatorRestartClick(object sender, RoutedEventArgs e)
 	{
-		if (Translator == null)
+		if (Speech == null)
 		{
 			return;
 		}
 		await Task.Run(SubtitleSpeaker.StopServerProcessSafely);
-		await Translator.Pipeline.LoadEngineAsync();
+		await Speech.Pipeline.LoadEngineAsync();
 	}
 
 	private async void OnPauseDownloadsClick(object sender, RoutedEventArgs e)

@@ -218,8 +218,8 @@ namespace PS5Translator.Windows.Views
             }
 
             Overlay?.RoiAndMenu.RefreshDeviceInfo();
-            Translator?.Pipeline.RefreshVoiceDataStatus();
-            Translator?.Pipeline.RefreshQualityState();
+            Speech?.Pipeline.RefreshVoiceDataStatus();
+            Speech?.Pipeline.RefreshQualityState();
             PopulateSpeakerVoiceCombo();
             global::App.EntitlementManager.Activate(ImageCache, null);
             // The license is evaluated before the lease watchdog is attached and before presets
@@ -227,13 +227,13 @@ namespace PS5Translator.Windows.Views
             await global::App.EntitlementManager.ApplyLeaseBytesAsync(global::PronounGuides.LicenseUnlockClient.DefaultEd25519PublicKey, default(CancellationToken));
             Updates?.StartMonitoring();
             LoadOrInitializePresets(!(Overlay?.ApplyWatermarkState() ?? false));
-            Translator?.Pipeline.RebuildVoiceList();
+            Speech?.Pipeline.RebuildVoiceList();
             await LoadOrAutoImportPs5CredentialsAsync();
             global::App.Composition.AppUpdater.DeleteLeftoverBackups();
             InitializeHelpAndAboutHeader();
             UpdateContextualVisibility();
             Overlay?.DesktopOverlay.ApplyPreviewLayout();
-            Translator?.Pipeline.SaveOptions();
+            Speech?.Pipeline.SaveOptions();
             AiService?.ApplyToggleSettings();
 
             // When locked, the entitlement sync is awaited. It may start a self-update shutdown,

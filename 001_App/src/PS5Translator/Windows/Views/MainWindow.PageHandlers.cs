@@ -585,17 +585,17 @@ public partial class MainWindow : Window
 
     private void TtsSettings_Changed(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.RefreshSliderLabels();
+        Speech?.Pipeline.RefreshSliderLabels();
     }
 
     private void TtsRouteTv_Changed(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.RefreshSliderLabels();
+        Speech?.Pipeline.RefreshSliderLabels();
     }
 
     private void VoiceOnlyHideSubtitles_Changed(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.UpdateCheckboxStates();
+        Speech?.Pipeline.UpdateCheckboxStates();
         Overlay?.DesktopOverlay.ResetOverlayState();
     }
 
@@ -603,9 +603,9 @@ public partial class MainWindow : Window
     {
         // The speech panel installs the VieNeu voices (Offline engine, Normal tier); it reports
         // progress and failures in its status line and reloads the voice list afterwards.
-        if (Translator != null)
+        if (Speech != null)
         {
-            await Translator.Pipeline.UpdateEngineAsync();
+            await Speech.Pipeline.UpdateEngineAsync();
         }
         UpdateTtsContextualVisibility();
     }
@@ -613,31 +613,31 @@ public partial class MainWindow : Window
     private async void InstallPiper_Click(object sender, RoutedEventArgs e)
     {
         // The same for the Piper engine (the panel's Neural engine).
-        if (Translator != null)
+        if (Speech != null)
         {
-            await Translator.Pipeline.RunInstallAsync();
+            await Speech.Pipeline.RunInstallAsync();
         }
         UpdateTtsContextualVisibility();
     }
 
     private void PreviewSpecificVoice_Click(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.ApplyChanges();
+        Speech?.Pipeline.ApplyChanges();
     }
 
     private void VoiceEnableToggle_Changed(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.OnVoiceToggled(sender);
+        Speech?.Pipeline.OnVoiceToggled(sender);
     }
 
     private void TestTts_Click(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.ApplyChanges();
+        Speech?.Pipeline.ApplyChanges();
     }
 
     private void StopTts_Click(object sender, RoutedEventArgs e)
     {
-        Translator?.Pipeline.ClearEngineSettings();
+        Speech?.Pipeline.ClearEngineSettings();
     }
 
     private void TvSettings_Changed(object sender, RoutedEventArgs e)

@@ -38,7 +38,7 @@ namespace PS5Translator.Windows.Views
         internal UpdateManager Updates;
         internal OverlayController Overlay;
         internal ApiKeysPage AiService;
-        internal ServiceContainer Translator;
+        internal ServiceContainer Speech;
         internal VoiceModelService Updater;
         internal CompositionRoot TvCompanion;
         /// <summary>
