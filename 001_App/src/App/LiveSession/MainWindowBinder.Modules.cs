@@ -127,7 +127,7 @@ internal static partial class MainWindowBinder
     }
 
     /// <summary>
-    /// Dictionary catalog, game identification, PSN presence and self-update: window.Profile
+    /// Dictionary catalog, game identification, PSN presence and self-update: window.CatalogPresenter
     /// (CatalogPresenter) and window.Updates (UpdateManager) over one CatalogViewContext.
     /// </summary>
     private static void BindCatalogAndUpdates(MainWindow window)
@@ -137,9 +137,9 @@ internal static partial class MainWindowBinder
         var view = CreateControlPanelView(window);
         var dictionaries = new GameSyncCoordinator(window.ApiClient);
         var presence = new PresenceManager(window.ImageCache, dictionaries.GameIdentifier, window.ApiClient, window.ApiClient);
-        window.Profile = new CatalogPresenter(window.Localization, dictionaries, presence, context, view);
+        window.CatalogPresenter = new CatalogPresenter(window.Localization, dictionaries, presence, context, view);
         // After an update check the presence indicator is redrawn (the argument is unused there).
-        window.Updates = new UpdateManager(window.Localization, new UpdateCheckState(null), context, view, _ => window.Profile.ShowPresenceIndicatorAsync());
+        window.Updates = new UpdateManager(window.Localization, new UpdateCheckState(null), context, view, _ => window.CatalogPresenter.ShowPresenceIndicatorAsync());
         window.StateChanged += bridge.OnWindowStateChanged;
         window.Closed += bridge.OnWindowClosed;
     }
@@ -285,7 +285,7 @@ internal static partial class MainWindowBinder
             GetTranslationService = window.GetTranslationService,
             DictionaryFolders = new DictionaryFolderSet(),
             SettingsProvider = () => window.Database,
-            GetInstalledSlugs = () => window.Profile?.BuildInstalledSlugSet(),
+            GetInstalledSlugs = () => window.CatalogPresenter?.BuildInstalledSlugSet(),
             IsUpdateAvailable = SharedCallbacks.IsUnlockedAlt,
             InstallUpdate = () => window.Updates?.ApplyDeferredRelease(),
             GetSourceLabel = () => window.Overlay?.PipelineAndLogs.ActiveFrameSource?.SourceName ?? string.Empty,

@@ -545,7 +545,7 @@ internal static partial class MainWindowBinder
 
         internal GameSessionTracker GetGameIdentifier()
         {
-            return Window.Profile?.Dictionaries.GameIdentifier;
+            return Window.CatalogPresenter?.Dictionaries.GameIdentifier;
         }
 
         internal bool IsWindowLoaded()
@@ -812,12 +812,12 @@ internal static partial class MainWindowBinder
 
         internal GameSessionTracker GetGameIdentifier()
         {
-            return Window.Profile?.Dictionaries.GameIdentifier;
+            return Window.CatalogPresenter?.Dictionaries.GameIdentifier;
         }
 
         internal DeltaSyncClient GetDeltaSyncService()
         {
-            return Window.Profile?.Dictionaries.DeltaSyncService;
+            return Window.CatalogPresenter?.Dictionaries.DeltaSyncService;
         }
 
         internal bool IsWindowLoaded()
@@ -885,38 +885,38 @@ internal static partial class MainWindowBinder
 
         internal void ReloadDictionaries()
         {
-            Window.Profile?.ReloadCatalog();
+            Window.CatalogPresenter?.ReloadCatalog();
         }
 
         internal void ResetPsnState()
         {
-            Window.Profile?.Presence.ClearAll();
+            Window.CatalogPresenter?.Presence.ClearAll();
         }
 
         internal void SetPsnAccount(string accountId)
         {
-            _ = Window.Profile?.Presence.UpdateFromAccountAsync(accountId);
+            _ = Window.CatalogPresenter?.Presence.UpdateFromAccountAsync(accountId);
         }
 
         internal DictionaryCatalogEntry FindDictionaryEntry(string gameId, IReadOnlyList<DictionaryCatalogEntry> catalog)
         {
-            return Window.Profile?.Dictionaries.ResolveInstalledDictionary(gameId, Lookup(202, 6478, 7, -1809615039), catalog, null);
+            return Window.CatalogPresenter?.Dictionaries.ResolveInstalledDictionary(gameId, Lookup(202, 6478, 7, -1809615039), catalog, null);
         }
 
         internal void SelectDictionary(string path)
         {
-            Window.Profile?.ReloadAndRefresh();
+            Window.CatalogPresenter?.ReloadAndRefresh();
         }
 
         internal void SetPsnPreferences(bool autoSwitch, bool dismissedForever)
         {
-            Window.Profile?.SetPromptDismissed(autoSwitch, dismissedForever);
+            Window.CatalogPresenter?.SetPromptDismissed(autoSwitch, dismissedForever);
         }
 
         internal (bool, bool) GetPsnPreferences()
         {
             // Without a profile, auto-switch defaults to on and the prompt to not dismissed.
-            return (Window.Profile?.PsnAutoSwitchEnabled ?? true, Window.Profile?.PsnPromptDismissedForever ?? false);
+            return (Window.CatalogPresenter?.PsnAutoSwitchEnabled ?? true, Window.CatalogPresenter?.PsnPromptDismissedForever ?? false);
         }
 
         internal void MarkVersionNotified(string version)
@@ -1228,7 +1228,7 @@ internal static partial class MainWindowBinder
 
         internal void NotifyGameIdentifierChanged()
         {
-            Window.Dispatcher.BeginInvoke(new Action(() => Window.Profile?.ApplyGameIdentification()));
+            Window.Dispatcher.BeginInvoke(new Action(() => Window.CatalogPresenter?.ApplyGameIdentification()));
         }
 
         /// <summary>
@@ -1236,12 +1236,12 @@ internal static partial class MainWindowBinder
         /// </summary>
         internal void OnWindowStateChanged(object sender, EventArgs args)
         {
-            Window.Profile?.Presence.SetForeground(Window.WindowState != WindowState.Minimized);
+            Window.CatalogPresenter?.Presence.SetForeground(Window.WindowState != WindowState.Minimized);
         }
 
         internal void OnWindowClosed(object sender, EventArgs args)
         {
-            Window.Profile?.Presence.CancelRefresh();
+            Window.CatalogPresenter?.Presence.CancelRefresh();
         }
     }
 

@@ -14,7 +14,7 @@ public partial class MainWindow : Window
 	private async void OnDeleteRemoteDictRowClick(object sender, RoutedEventArgs e)
 	{
 		// While this module is null the click does nothing, with no message to the user.
-		if (Profile == null)
+		if (CatalogPresenter == null)
 		{
 			return;
 		}
@@ -22,7 +22,7 @@ public partial class MainWindow : Window
 		// ignored.
 		if (sender is FrameworkElement element && element.DataContext is RemoteDictPackRowVm row)
 		{
-			await Profile.DeletePackFileAsync(row);
+			await CatalogPresenter.DeletePackFileAsync(row);
 		}
 	}
 
@@ -46,13 +46,13 @@ public partial class MainWindow : Window
 
 	private async void OnDownloadRemoteDictClick(object sender, RoutedEventArgs e)
 	{
-		if (Profile == null)
+		if (CatalogPresenter == null)
 		{
 			return;
 		}
 		if (sender is FrameworkElement element && element.DataContext is RemoteDictPackRowVm row)
 		{
-			await Profile.DownloadPackAsync(row);
+			await CatalogPresenter.DownloadPackAsync(row);
 		}
 	}
 

@@ -19,7 +19,7 @@ namespace PS5Translator.Windows.Views
         {
             // The overlay re-runs the speech page's refresh (UpdateTtsContextualVisibility).
             Overlay?.RefreshTtsVisibility();
-            Profile?.UpdateRemotePlayVisibility();
+            CatalogPresenter?.UpdateRemotePlayVisibility();
             UpdateLanPinWatermark();
         }
 
@@ -43,9 +43,9 @@ namespace PS5Translator.Windows.Views
                 }
                 await Overlay.PipelineAndLogs.LoadDictionaryAsync();
             }
-            if (ensurePeriodicCheck && Profile != null)
+            if (ensurePeriodicCheck && CatalogPresenter != null)
             {
-                await Profile.LoadRemoteCatalogAsync(true);
+                await CatalogPresenter.LoadRemoteCatalogAsync(true);
             }
         }
 

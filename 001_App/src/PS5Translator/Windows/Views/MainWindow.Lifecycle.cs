@@ -294,7 +294,7 @@ namespace PS5Translator.Windows.Views
             }
 
             Overlay?.RoiAndMenu.PollInputsAsync();
-            Profile?.SyncDeltaQuietlyAsync();
+            CatalogPresenter?.SyncDeltaQuietlyAsync();
             Overlay?.PipelineAndLogs.StartWindowPollTimer();
             ProbeActivePs5StatusAsync(true, false);
             Updates?.StartMonitoring();

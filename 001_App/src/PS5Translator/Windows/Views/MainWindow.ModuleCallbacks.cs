@@ -18,13 +18,13 @@ namespace PS5Translator.Windows.Views
     {
         private void OnWindowDeactivated(object sender, EventArgs e)
         {
-            Profile?.CloseGamePopups();
+            CatalogPresenter?.CloseGamePopups();
             CancelHotkeyRecording(true);
         }
 
         private void OnPopupsCloseRequested(object sender, EventArgs e)
         {
-            Profile?.CloseGamePopups();
+            CatalogPresenter?.CloseGamePopups();
         }
 
         private void SetStatusAndLog(string msg)

@@ -62,20 +62,20 @@ public partial class MainWindow : Window
 
     internal void ApplyPlayModeFromWizard(bool isPs5Flow, bool displayOnSmartTv = true) => Overlay?.Onboarding.OpenTourSection(isPs5Flow, displayOnSmartTv);
 
-    internal bool IsPsnPresenceConnected() => Profile?.Presence.GetSnapshot().IsConnected ?? false;
+    internal bool IsPsnPresenceConnected() => CatalogPresenter?.Presence.GetSnapshot().IsConnected ?? false;
 
-    internal string GetPsnPresenceOnlineId() => Profile?.Presence.GetSnapshot().OnlineId ?? string.Empty;
+    internal string GetPsnPresenceOnlineId() => CatalogPresenter?.Presence.GetSnapshot().OnlineId ?? string.Empty;
 
     internal bool IsRemotePlayAccountSameAsMainPsn(string accountIdBase64, out string mainOnlineId)
     {
-        // The out value must be assigned even when Profile is null and the call is skipped, so it
+        // The out value must be assigned even when CatalogPresenter is null and the call is skipped, so it
         // starts as empty and keeps that value in that case.
         mainOnlineId = string.Empty;
-        return Profile?.Presence.TryGetOnlineId(accountIdBase64, out mainOnlineId) ?? false;
+        return CatalogPresenter?.Presence.TryGetOnlineId(accountIdBase64, out mainOnlineId) ?? false;
     }
 
     internal bool ShowPsnPresenceFromWizard(Window wizardOwner, bool showAsNudge)
-        => Profile?.ShowPsnModal(wizardOwner, showAsNudge) ?? false;
+        => CatalogPresenter?.ShowPsnModal(wizardOwner, showAsNudge) ?? false;
 
     internal int GetProviderKeyCount(string providerId) => AiService?.CountKeys(providerId) ?? 0;
 
@@ -467,9 +467,9 @@ public partial class MainWindow : Window
     {
         // The remote catalog loads lazily, at most until the first load completes, and never while
         // a load is running. The call is not awaited.
-        if (Profile != null && !Profile.HasLoadedRemoteCatalogOnce && !Profile.IsRemoteCatalogLoading)
+        if (CatalogPresenter != null && !CatalogPresenter.HasLoadedRemoteCatalogOnce && !CatalogPresenter.IsRemoteCatalogLoading)
         {
-            _ = Profile.LoadRemoteCatalogAsync(true);
+            _ = CatalogPresenter.LoadRemoteCatalogAsync(true);
         }
     }
     internal void TriggerBackgroundAutoUpdateFromStudio()

@@ -84,99 +84,99 @@ namespace PS5Translator.Windows.Views
         private void AppearanceSubTab_Checked(object sender, RoutedEventArgs e) => UpdateContextualVisibility();
 
         // Game identification (manual search and the auto-detect prompt): CatalogPresenter.
-        private void ActiveGameHeader_Click(object sender, RoutedEventArgs e) => Profile?.RefreshIdentityPanel();
+        private void ActiveGameHeader_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.RefreshIdentityPanel();
 
-        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(ManualGameInputBox.Text);
+        private void ApplyManualGame_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.SelectGame(ManualGameInputBox.Text);
 
-        private void ClearManualGame_Click(object sender, RoutedEventArgs e) => Profile?.ResetGameSelection();
+        private void ClearManualGame_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.ResetGameSelection();
 
-        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => Profile?.SelectGame(PromptGameInputBox.Text);
+        private void ConfirmPromptGame_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.SelectGame(PromptGameInputBox.Text);
 
-        private void RejectAutoGame_Click(object sender, RoutedEventArgs e) => Profile?.RunCatalogUpdate(true);
+        private void RejectAutoGame_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.RunCatalogUpdate(true);
 
-        private void DismissGamePrompt_Click(object sender, RoutedEventArgs e) => Profile?.ReevaluatePrompt();
+        private void DismissGamePrompt_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.ReevaluatePrompt();
 
-        private void AutoStyleByGameCheck_Changed(object sender, RoutedEventArgs e) => Profile?.OnPresenceToggleChanged(sender);
+        private void AutoStyleByGameCheck_Changed(object sender, RoutedEventArgs e) => CatalogPresenter?.OnPresenceToggleChanged(sender);
 
         private void ManualGameInputBox_TextChanged(object sender, TextChangedEventArgs e)
-            => Profile?.RefreshAutocomplete((TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
+            => CatalogPresenter?.RefreshAutocomplete((TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
 
         private void ManualGameInputBox_PreviewKeyDown(object sender, KeyEventArgs e)
-            => Profile?.OnSearchKeyDown(e, (TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
+            => CatalogPresenter?.OnSearchKeyDown(e, (TextBox)sender, ThemesToolbarPopup, ThemesToolbarPopupList);
 
-        private void ManualGameInputBox_GotFocus(object sender, RoutedEventArgs e) => Profile?.RefreshSearchFocus();
+        private void ManualGameInputBox_GotFocus(object sender, RoutedEventArgs e) => CatalogPresenter?.RefreshSearchFocus();
 
-        private void ManualGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.RefreshSearchFocus();
+        private void ManualGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => CatalogPresenter?.RefreshSearchFocus();
 
-        private void ManualGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => Profile?.CloseSearchPopupsIfUnfocused();
+        private void ManualGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => CatalogPresenter?.CloseSearchPopupsIfUnfocused();
 
-        private void ManualGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.OnSuggestionMouseDown(e);
+        private void ManualGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => CatalogPresenter?.OnSuggestionMouseDown(e);
 
         private void PromptGameInputBox_TextChanged(object sender, TextChangedEventArgs e)
-            => Profile?.RefreshAutocomplete((TextBox)sender, FilterPopup, FilterList);
+            => CatalogPresenter?.RefreshAutocomplete((TextBox)sender, FilterPopup, FilterList);
 
         private void PromptGameInputBox_PreviewKeyDown(object sender, KeyEventArgs e)
-            => Profile?.OnSearchKeyDown(e, (TextBox)sender, FilterPopup, FilterList);
+            => CatalogPresenter?.OnSearchKeyDown(e, (TextBox)sender, FilterPopup, FilterList);
 
-        private void PromptGameInputBox_GotFocus(object sender, RoutedEventArgs e) => Profile?.RefreshPromptFocus();
+        private void PromptGameInputBox_GotFocus(object sender, RoutedEventArgs e) => CatalogPresenter?.RefreshPromptFocus();
 
-        private void PromptGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.RefreshPromptFocus();
+        private void PromptGameInputBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => CatalogPresenter?.RefreshPromptFocus();
 
-        private void PromptGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => Profile?.CloseSuggestionPopupsIfUnfocused();
+        private void PromptGameInputBox_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => CatalogPresenter?.CloseSuggestionPopupsIfUnfocused();
 
-        private void PromptGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Profile?.OnSuggestionMouseDown(e);
+        private void PromptGameAcList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => CatalogPresenter?.OnSuggestionMouseDown(e);
 
         // Dictionaries (local and remote packs): CatalogPresenter.
         private async void CheckRemoteDictionaries_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.LoadRemoteCatalogAsync(false);
+            if (CatalogPresenter != null) await CatalogPresenter.LoadRemoteCatalogAsync(false);
         }
 
         private async void OpenRemoteDictStoreFromPill_Click(object sender, RoutedEventArgs e)
         {
             SidebarConnectionRadio.IsChecked = true;
-            if (Profile != null) await Profile.LoadRemoteCatalogAsync(true);
+            if (CatalogPresenter != null) await CatalogPresenter.LoadRemoteCatalogAsync(true);
         }
 
         private void JumpToDictionaryPsn_Click(object sender, RoutedEventArgs e) => SidebarConnectionRadio.IsChecked = true;
 
         private async void DeleteActiveDictionary_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.DeleteSelectedDictionaryAsync();
+            if (CatalogPresenter != null) await CatalogPresenter.DeleteSelectedDictionaryAsync();
         }
 
         private async void UnloadActiveDictionary_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.ClearSelectionAsync();
+            if (CatalogPresenter != null) await CatalogPresenter.ClearSelectionAsync();
         }
 
-        private void OpenUserDictionariesFolder_Click(object sender, RoutedEventArgs e) => Profile?.OpenDictionaryFolder();
+        private void OpenUserDictionariesFolder_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.OpenDictionaryFolder();
 
         private async void SyncDeltaPacks_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.RunDeltaSyncAsync();
+            if (CatalogPresenter != null) await CatalogPresenter.RunDeltaSyncAsync();
         }
 
-        private void ShareCommunitySource_Changed(object sender, RoutedEventArgs e) => Profile?.OnCommunitySourcesToggled();
+        private void ShareCommunitySource_Changed(object sender, RoutedEventArgs e) => CatalogPresenter?.OnCommunitySourcesToggled();
 
         // PSN presence: CatalogPresenter.
-        private void PsnPresenceAutoSwitch_Changed(object sender, RoutedEventArgs e) => Profile?.OnRemotePlayToggled();
+        private void PsnPresenceAutoSwitch_Changed(object sender, RoutedEventArgs e) => CatalogPresenter?.OnRemotePlayToggled();
 
-        private void PsnPresenceLogin_Click(object sender, RoutedEventArgs e) => Profile?.ShowPsnSignInModal();
+        private void PsnPresenceLogin_Click(object sender, RoutedEventArgs e) => CatalogPresenter?.ShowPsnSignInModal();
 
         private async void PsnPresenceCheckNow_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.ConnectPresenceAsync();
+            if (CatalogPresenter != null) await CatalogPresenter.ConnectPresenceAsync();
         }
 
         private async void PsnPresenceLogout_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.ReconnectPresenceAsync();
+            if (CatalogPresenter != null) await CatalogPresenter.ReconnectPresenceAsync();
         }
 
         private async void PsnResetBoth_Click(object sender, RoutedEventArgs e)
         {
-            if (Profile != null) await Profile.SyncPsnAccountAsync();
+            if (CatalogPresenter != null) await CatalogPresenter.SyncPsnAccountAsync();
         }
 
         // Self-update: UpdateManager.

@@ -34,7 +34,7 @@ namespace PS5Translator.Windows.Views
         /// state. Readonly fields can only be set in a constructor or field initializer.
         /// </summary>
         internal readonly EventBus Localization;
-        internal CatalogPresenter Profile;
+        internal CatalogPresenter CatalogPresenter;
         internal UpdateManager Updates;
         internal OverlayController Overlay;
         internal ApiKeysPage AiService;
