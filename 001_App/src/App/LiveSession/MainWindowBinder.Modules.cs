@@ -21,7 +21,7 @@ namespace App.LiveSession;
 /// </summary>
 internal static partial class MainWindowBinder
 {
-    /// <summary>API keys and provider settings: window.AiService (ApiKeysPage).</summary>
+    /// <summary>API keys and provider settings: window.ApiKeys (ApiKeysPage).</summary>
     private static void BindApiKeysModule(MainWindow window)
     {
         var bridge = new GameIdentifierBridge { Window = window };
@@ -36,14 +36,14 @@ internal static partial class MainWindowBinder
             TranslationMemory = window.TranslationMemory,
             PronounResolver = window.PronounResolver,
             GetGameIdentifier = bridge.GetGameIdentifier,
-            GetApiKey = () => window.AiService?.FirstGeminiRawKey,
+            GetApiKey = () => window.ApiKeys?.FirstGeminiRawKey,
             IsWindowLoaded = bridge.IsWindowLoaded,
             IsLoadingUiSettings = bridge.IsLoadingSettings,
             SaveUiSettings = () => window.Overlay?.DesktopOverlay.SaveSettings(),
             ShowStatus = bridge.SetApiKeysStatus,
             KeyPool = window.KeyPool,
         };
-        window.AiService = new ApiKeysPage(window.Localization, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
+        window.ApiKeys = new ApiKeysPage(window.Localization, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
     }
 
     /// <summary>Screen-text overlay and game player: window.Player (App.Composition.ControllerHost).</summary>
@@ -160,7 +160,7 @@ internal static partial class MainWindowBinder
             () => window.Overlay?.PipelineAndLogs.ResolveGameId(),
             bridge.GetSelectedDictionaryPath,
             bridge.IsWindowLoaded,
-            () => window.AiService?.IsAiSettingsDirty ?? false,
+            () => window.ApiKeys?.IsAiSettingsDirty ?? false,
             bridge.IsWindowLoaded,
             voiceId => window.Speech?.Pipeline.IsDisabledVoice(voiceId) ?? false,
             window.TryFindResource,
@@ -246,15 +246,15 @@ internal static partial class MainWindowBinder
             SelectVieNeuQualityTier = window.SelectVieNeuQualityTier,
             GetAudioOutputMode = () => bridge.AudioOutputMode,
             GetRouteAudioToTv = () => CreateVoiceSettingsView(window).TtsRouteCombo?.SelectedIndex > 0,
-            SelectSidecarProvider = providerId => window.AiService?.SelectProviderItem(providerId),
-            GetSidecarProvider = () => window.AiService?.GetSidecarProviderPreference(),
+            SelectSidecarProvider = providerId => window.ApiKeys?.SelectProviderItem(providerId),
+            GetSidecarProvider = () => window.ApiKeys?.GetSidecarProviderPreference(),
             SaveLanSettings = bridge.SaveLanSettings,
             LoadLanSettings = bridge.LoadLanSettings,
             GetTvLayoutForGame = gameId => window.TvCompanion?.DeviceController.LoadProfile(gameId) ?? new PerGameTvLayoutProfile(),
             RefreshTvOverlay = () => window.TvCompanion?.DeviceController.RefreshOverlay(),
             PreviewLayout = () => window.Overlay?.DesktopOverlay.ApplyPreviewLayout(),
             SaveTtsOptions = () => window.Speech?.Pipeline.SaveOptions(),
-            ApplyApiKeyToggleSettings = () => window.AiService?.ApplyToggleSettings(),
+            ApplyApiKeyToggleSettings = () => window.ApiKeys?.ApplyToggleSettings(),
             UpdateContextualVisibility = window.UpdateContextualVisibility,
             RefreshContextualVisibility = window.UpdateContextualVisibility,
             UpdateTvLabels = () => window.TvCompanion?.DeviceController.UpdateLabels(),
@@ -289,7 +289,7 @@ internal static partial class MainWindowBinder
             IsUpdateAvailable = SharedCallbacks.IsUnlockedAlt,
             InstallUpdate = () => window.Updates?.ApplyDeferredRelease(),
             GetSourceLabel = () => window.Overlay?.PipelineAndLogs.ActiveFrameSource?.SourceName ?? string.Empty,
-            PrepareSession = () => window.AiService?.ApplyToggleSettings(),
+            PrepareSession = () => window.ApiKeys?.ApplyToggleSettings(),
             SaveUiSettings = () => window.Overlay?.DesktopOverlay.SaveSettings(),
             MarkGameActive = _ => window.RefreshActiveGameStudioRuntime(),
             ClearLog = () => window.Overlay?.PipelineAndLogs.ClearLog(),

@@ -837,12 +837,12 @@ internal static partial class MainWindowBinder
 
         internal bool HasAnyCloudApiKey()
         {
-            return Window.AiService?.HasAnyCloudApiKey ?? false;
+            return Window.ApiKeys?.HasAnyCloudApiKey ?? false;
         }
 
         internal string GetFirstGeminiKey()
         {
-            return Window.AiService?.FirstGeminiRawKey;
+            return Window.ApiKeys?.FirstGeminiRawKey;
         }
 
         internal GameGlossary LoadGameGlossaryForTv(string gameId)

@@ -69,7 +69,7 @@ namespace PS5Translator.Windows.Views
 
         /// <summary>Checks one API key for the setup wizard through the API keys module.</summary>
         internal System.Threading.Tasks.Task<PS5Translator.Core.Translation.ApiKeyValidationResult> ValidateApiKeyAsync(string providerId, string key)
-            => AiService.ValidateKeyAsync(providerId, key);
+            => ApiKeys.ValidateKeyAsync(providerId, key);
 
         /// <summary>The gamepad service, for the live-session context (the field stays private).</summary>
         internal global::App.LiveSession.GameRegistry GetGamepad() => gamepad;

@@ -234,7 +234,7 @@ namespace PS5Translator.Windows.Views
             UpdateContextualVisibility();
             Overlay?.DesktopOverlay.ApplyPreviewLayout();
             Speech?.Pipeline.SaveOptions();
-            AiService?.ApplyToggleSettings();
+            ApiKeys?.ApplyToggleSettings();
 
             // When locked, the entitlement sync is awaited. It may start a self-update shutdown,
             // and then the rest of startup is skipped.
@@ -250,7 +250,7 @@ namespace PS5Translator.Windows.Views
             }
 
             await RefreshDictionaryCatalogAndLoadAsync(Overlay?.PipelineAndLogs.SelectedDictionaryPath, ensurePeriodicCheck: true);
-            if (AiService != null) await AiService.InitializeAsync();
+            if (ApiKeys != null) await ApiKeys.InitializeAsync();
             // Controller and hotkey handlers are attached only after dictionaries and saved AI
             // keys have loaded.
             HotkeyService.OnSelectRoiPressed += StartSubtitleRoiSelection;
@@ -305,9 +305,9 @@ namespace PS5Translator.Windows.Views
 
         private async void OnPreviewPaste(object sender, DataObjectPastingEventArgs e)
         {
-            if (AiService != null)
+            if (ApiKeys != null)
             {
-                await AiService.OnPasteAsync(sender, e);
+                await ApiKeys.OnPasteAsync(sender, e);
             }
         }
 

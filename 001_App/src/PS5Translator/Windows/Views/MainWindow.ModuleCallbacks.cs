@@ -44,8 +44,8 @@ namespace PS5Translator.Windows.Views
 
         private string GetGeminiApiKey()
         {
-            // Returns null when AiService is null.
-            return AiService?.CachedPrimaryGeminiKey;
+            // Returns null when ApiKeys is null.
+            return ApiKeys?.CachedPrimaryGeminiKey;
         }
 
         private ClientHub GetActiveLanServer()
@@ -132,11 +132,11 @@ namespace PS5Translator.Windows.Views
                 }
             }
 
-            if (AiService?.IsAiSettingsDirty == true)
+            if (ApiKeys?.IsAiSettingsDirty == true)
             {
                 try
                 {
-                    await AiService.ApplyAllSettingsAsync().ConfigureAwait(false);
+                    await ApiKeys.ApplyAllSettingsAsync().ConfigureAwait(false);
                 }
                 catch
                 {

@@ -492,28 +492,28 @@ public partial class MainWindow : Window
 
     private void PrimaryProvider_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        AiService?.HandleProviderChanged();
+        ApiKeys?.HandleProviderChanged();
     }
 
     private void AiField_Changed(object sender, RoutedEventArgs e)
     {
-        AiService?.RefreshIfReady();
+        ApiKeys?.RefreshIfReady();
     }
 
     private async void AddApiKey_Click(object sender, RoutedEventArgs e)
     {
-        if (AiService != null)
+        if (ApiKeys != null)
         {
-            await AiService.OnActionClickAsync(sender);
+            await ApiKeys.OnActionClickAsync(sender);
         }
     }
 
     private async void AddApiKeyBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         // Enter in a key box submits its text for the provider named by the box's tag.
-        if (AiService != null)
+        if (ApiKeys != null)
         {
-            await AiService.OnKeyDownAsync(sender, e);
+            await ApiKeys.OnKeyDownAsync(sender, e);
         }
     }
 
@@ -554,33 +554,33 @@ public partial class MainWindow : Window
 
     private void AddApiKeyBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        AiService?.UpdatePlaceholder(sender);
+        ApiKeys?.UpdatePlaceholder(sender);
     }
 
     private async void RemoveApiKey_Click(object sender, RoutedEventArgs e)
     {
-        if (AiService != null)
+        if (ApiKeys != null)
         {
-            await AiService.OnRemoveClickAsync(sender);
+            await ApiKeys.OnRemoveClickAsync(sender);
         }
     }
 
     private async void SaveAiKeys_Click(object sender, RoutedEventArgs e)
     {
-        if (AiService != null)
+        if (ApiKeys != null)
         {
-            await AiService.ReloadAndReportAsync();
+            await ApiKeys.ReloadAndReportAsync();
         }
     }
 
     private void PronounSettings_Changed(object sender, RoutedEventArgs e)
     {
-        AiService?.SyncToggleSettings();
+        ApiKeys?.SyncToggleSettings();
     }
 
     private void OpenLearnedPronounsFolder_Click(object sender, RoutedEventArgs e)
     {
-        AiService?.OpenKeysFolder();
+        ApiKeys?.OpenKeysFolder();
     }
 
     private void TtsSettings_Changed(object sender, RoutedEventArgs e)

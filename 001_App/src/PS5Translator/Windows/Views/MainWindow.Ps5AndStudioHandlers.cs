@@ -77,16 +77,16 @@ public partial class MainWindow : Window
     internal bool ShowPsnPresenceFromWizard(Window wizardOwner, bool showAsNudge)
         => CatalogPresenter?.ShowPsnModal(wizardOwner, showAsNudge) ?? false;
 
-    internal int GetProviderKeyCount(string providerId) => AiService?.CountKeys(providerId) ?? 0;
+    internal int GetProviderKeyCount(string providerId) => ApiKeys?.CountKeys(providerId) ?? 0;
 
     internal System.Collections.ObjectModel.ObservableCollection<PS5Translator.Windows.Modules.ApiKeysAndRouting.ApiKeyItemVm> GetWizardKeyItems(string providerId)
-        => AiService!.GetKeysForProvider(providerId);
+        => ApiKeys!.GetKeysForProvider(providerId);
 
     internal Task<int> RemoveApiKeyFromWizardAsync(PS5Translator.Windows.Modules.ApiKeysAndRouting.ApiKeyItemVm item)
-        => AiService is null ? Task.FromResult(0) : AiService.DeleteKeyAsync(item);
+        => ApiKeys is null ? Task.FromResult(0) : ApiKeys.DeleteKeyAsync(item);
 
     internal Task<(int Added, int Total)> AddAndSaveApiKeysFromWizardAsync(string providerId, string rawText)
-        => AiService is null ? Task.FromResult((0, 0)) : AiService.AddAndCountKeysAsync(providerId, rawText);
+        => ApiKeys is null ? Task.FromResult((0, 0)) : ApiKeys.AddAndCountKeysAsync(providerId, rawText);
 
     internal string GetCurrentPs5Ip() => Ps5IpBox?.Text.Trim() ?? string.Empty;
 
@@ -459,7 +459,7 @@ public partial class MainWindow : Window
         Overlay?.DesktopOverlay.RefreshOverlay(true);
         Speech?.Pipeline.SaveOptions();
         Speech?.Pipeline.RefreshQualityState();
-        AiService?.ApplyToggleSettings();
+        ApiKeys?.ApplyToggleSettings();
         TvCompanion?.DeviceController.PushOverlayStyle();
         TvCompanion?.DeviceController.RefreshOverlay();
     }

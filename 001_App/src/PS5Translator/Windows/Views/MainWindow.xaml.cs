@@ -37,7 +37,7 @@ namespace PS5Translator.Windows.Views
         internal CatalogPresenter CatalogPresenter;
         internal UpdateManager Updates;
         internal OverlayController Overlay;
-        internal ApiKeysPage AiService;
+        internal ApiKeysPage ApiKeys;
         internal ServiceContainer Speech;
         internal VoiceModelService Updater;
         internal CompositionRoot TvCompanion;
