@@ -43,7 +43,7 @@ internal static partial class MainWindowBinder
             ShowStatus = bridge.SetApiKeysStatus,
             KeyPool = window.KeyPool,
         };
-        window.ApiKeys = new ApiKeysPage(window.Localization, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
+        window.ApiKeys = new ApiKeysPage(window.EventBus, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
     }
 
     /// <summary>Screen-text overlay and game player: window.Player (App.Composition.ControllerHost).</summary>
@@ -76,7 +76,7 @@ internal static partial class MainWindowBinder
             bindings.ShowTvStatus,
             bindings.NotifyFullscreenChanged,
             window.GetTranslationService);
-        window.Player = new global::App.Composition.ControllerHost(window.Localization, hub);
+        window.Player = new global::App.Composition.ControllerHost(window.EventBus, hub);
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ internal static partial class MainWindowBinder
         var bridge = new Ps5ModulesBridge { Window = window };
         var context = CreateMainViewContext(window, bridge);
         window.Overlay = new OverlayController(
-            window.Localization,
+            window.EventBus,
             context,
             CreateOverlayControls(window),
             CreateOptionsPageView(window),
@@ -122,7 +122,7 @@ internal static partial class MainWindowBinder
             () => window.Overlay?.DesktopOverlay.SaveSettings(),
             window.SubtitleSpeaker.HandleEngineReset,
             bridge.SetStatus);
-        window.Speech = new ServiceContainer(window.Localization, moduleHost, CreateVoiceSettingsView(window));
+        window.Speech = new ServiceContainer(window.EventBus, moduleHost, CreateVoiceSettingsView(window));
         window.SubtitleSpeaker.OnDiagnostic += message => window.Overlay?.PipelineAndLogs.AppendMessage(message);
     }
 
@@ -137,9 +137,9 @@ internal static partial class MainWindowBinder
         var view = CreateControlPanelView(window);
         var dictionaries = new GameSyncCoordinator(window.ApiClient);
         var presence = new PresenceManager(window.ImageCache, dictionaries.GameIdentifier, window.ApiClient, window.ApiClient);
-        window.CatalogPresenter = new CatalogPresenter(window.Localization, dictionaries, presence, context, view);
+        window.CatalogPresenter = new CatalogPresenter(window.EventBus, dictionaries, presence, context, view);
         // After an update check the presence indicator is redrawn (the argument is unused there).
-        window.Updates = new UpdateManager(window.Localization, new UpdateCheckState(null), context, view, _ => window.CatalogPresenter.ShowPresenceIndicatorAsync());
+        window.Updates = new UpdateManager(window.EventBus, new UpdateCheckState(null), context, view, _ => window.CatalogPresenter.ShowPresenceIndicatorAsync());
         window.StateChanged += bridge.OnWindowStateChanged;
         window.Closed += bridge.OnWindowClosed;
     }
@@ -177,7 +177,7 @@ internal static partial class MainWindowBinder
             bridge.SyncSelection,
             bridge.SetStatus,
             bridge.Confirm);
-        window.PrimaryView = new ModuleComposer(window.Localization, callbacks, CreateMainView(window));
+        window.PrimaryView = new ModuleComposer(window.EventBus, callbacks, CreateMainView(window));
     }
 
     /// <summary>TV companion and LAN server: window.TvCompanion (CompositionRoot).</summary>
@@ -185,7 +185,7 @@ internal static partial class MainWindowBinder
     {
         var bridge = new TvDialogBridge { Window = window };
         window.TvCompanion = new CompositionRoot(
-            window.Localization,
+            window.EventBus,
             window.ImageCache,
             window.ApiClient,
             CreateMainWindowCallbacks(window, bridge),

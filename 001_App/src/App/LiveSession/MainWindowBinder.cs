@@ -63,14 +63,14 @@ internal static partial class MainWindowBinder
 
         // Subscribed after all modules are bound, so the first progress event already finds
         // Speech set if a binder assigned it.
-        refreshState.Window.Localization.Publish<InstallCheck>(refreshState.OnDownloadProgress);
+        refreshState.Window.EventBus.Publish<InstallCheck>(refreshState.OnDownloadProgress);
         BindStudioAndPresets(refreshState.Window, startupArgument);
         BindTvCompanion(refreshState.Window);
     }
 
     private static void CreateVoiceModelService(MainWindow window)
     {
-        var service = new VoiceModelService(window.Locator.InstallDirectory, window.Locator.GetModelPath, window.Localization);
+        var service = new VoiceModelService(window.Locator.InstallDirectory, window.Locator.GetModelPath, window.EventBus);
         window.Updater = service;
         window.Locator.RegisterInstaller(service.Installer, service.DownloadModelAsync);
         window.SubtitleSpeaker.AttachEngine(service.Runtime);
@@ -190,7 +190,7 @@ internal static partial class MainWindowBinder
             bridge.ApplyStreamProfile,
             () => window.Host?.Pairing.RefreshDiscoveryAsync() ?? Task.CompletedTask,
             bridge.ResolveSmartTvAccount);
-        window.Host = new PageCoordinator(window.Localization, window.ImageCache, callbacks, controls);
+        window.Host = new PageCoordinator(window.EventBus, window.ImageCache, callbacks, controls);
 
         var catalog = window.Overlay;
         // Without a catalog, the page coordinator is still created but the desktop overlay gets no
@@ -223,7 +223,7 @@ internal static partial class MainWindowBinder
             bridge.SetStatusText,
             bridge.ShowShowcase,
             bridge.OpenUrl);
-        window.FeatureTour = new ControllerHost(window.Localization, dependencies);
+        window.FeatureTour = new ControllerHost(window.EventBus, dependencies);
         // Loaded straight away so the controller has its state before any module binds against it.
         window.FeatureTour.Controller.EnsureLoaded();
     }

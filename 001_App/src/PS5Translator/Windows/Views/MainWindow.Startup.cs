@@ -28,7 +28,7 @@ namespace PS5Translator.Windows.Views
 
         public MainWindow(string startupArgument)
         {
-            Localization = new EventBus();
+            EventBus = new EventBus();
             ImageCache = new JsonFileStore();
             ApiClient = new HttpClient();
             DownloadClient = new HttpClient();
@@ -41,7 +41,7 @@ namespace PS5Translator.Windows.Views
             gamepad = new GameRegistry();
             Database = new SettingsStore(Path.Combine(ConfigPath, "dictionary_settings.json"));
             Notifier = new DependencyInstaller();
-            Locator = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, "voice_runtime"), null, Localization);
+            Locator = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, "voice_runtime"), null, EventBus);
             SubtitleSpeaker = new SubtitleSpeaker(ApiClient, Notifier, Locator, GetGeminiApiKey, GetActiveLanServer, GetLocalizer);
             InitializeComponent();
             Loaded += MainWindow_Loaded;

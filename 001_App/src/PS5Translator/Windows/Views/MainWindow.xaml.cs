@@ -33,7 +33,7 @@ namespace PS5Translator.Windows.Views
         /// that object, so the event bus and the other readonly services can still change their own
         /// state. Readonly fields can only be set in a constructor or field initializer.
         /// </summary>
-        internal readonly EventBus Localization;
+        internal readonly EventBus EventBus;
         internal CatalogPresenter CatalogPresenter;
         internal UpdateManager Updates;
         internal OverlayController Overlay;
