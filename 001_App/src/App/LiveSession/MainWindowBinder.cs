@@ -55,7 +55,7 @@ internal static partial class MainWindowBinder
         CreatePageCoordinator(refreshState.Window);
         BindCatalogAndUpdates(refreshState.Window);
         // VoiceModelService is only built when the Turbo feature is enabled. Otherwise window.Updater,
-        // the locator's installer and the validator runtime are not set by this method.
+        // the VoiceRuntimeInstaller's installer and the validator runtime are not set by this method.
         if (TurboFeature.IsEnabled)
         {
             CreateVoiceModelService(refreshState.Window);
@@ -70,9 +70,9 @@ internal static partial class MainWindowBinder
 
     private static void CreateVoiceModelService(MainWindow window)
     {
-        var service = new VoiceModelService(window.Locator.InstallDirectory, window.Locator.GetModelPath, window.EventBus);
+        var service = new VoiceModelService(window.VoiceRuntimeInstaller.InstallDirectory, window.VoiceRuntimeInstaller.GetModelPath, window.EventBus);
         window.Updater = service;
-        window.Locator.RegisterInstaller(service.Installer, service.DownloadModelAsync);
+        window.VoiceRuntimeInstaller.RegisterInstaller(service.Installer, service.DownloadModelAsync);
         window.SubtitleSpeaker.AttachEngine(service.Runtime);
     }
 

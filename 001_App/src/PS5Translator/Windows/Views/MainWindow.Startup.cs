@@ -40,9 +40,9 @@ namespace PS5Translator.Windows.Views
             HotkeyService = new ConversionService();
             gamepad = new GameRegistry();
             Database = new SettingsStore(Path.Combine(ConfigPath, "dictionary_settings.json"));
-            Notifier = new DependencyInstaller();
-            Locator = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, "voice_runtime"), null, EventBus);
-            SubtitleSpeaker = new SubtitleSpeaker(ApiClient, Notifier, Locator, GetGeminiApiKey, GetActiveLanServer, GetLocalizer);
+            DependencyInstaller = new DependencyInstaller();
+            VoiceRuntimeInstaller = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, "voice_runtime"), null, EventBus);
+            SubtitleSpeaker = new SubtitleSpeaker(ApiClient, DependencyInstaller, VoiceRuntimeInstaller, GetGeminiApiKey, GetActiveLanServer, GetLocalizer);
             InitializeComponent();
             Loaded += MainWindow_Loaded;
             Closing += OnClosing;

@@ -72,8 +72,8 @@ namespace PS5Translator.Windows.Views
         /// </summary>
         private readonly GameRegistry gamepad;
         internal readonly SettingsStore Database;
-        internal readonly DependencyInstaller Notifier;
-        internal readonly VoiceRuntimeInstaller Locator;
+        internal readonly DependencyInstaller DependencyInstaller;
+        internal readonly VoiceRuntimeInstaller VoiceRuntimeInstaller;
         internal readonly SubtitleSpeaker SubtitleSpeaker;
         /// <summary>
         /// These three strings are readonly, so the endpoints and config location are fixed when
