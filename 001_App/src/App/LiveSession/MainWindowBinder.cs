@@ -54,7 +54,7 @@ internal static partial class MainWindowBinder
         BindTtsAndVoice(refreshState.Window);
         CreatePageCoordinator(refreshState.Window);
         BindCatalogAndUpdates(refreshState.Window);
-        // VoiceModelService is only built when the Turbo feature is enabled. Otherwise window.Updater,
+        // VoiceModelService is only built when the Turbo feature is enabled. Otherwise window.VoiceModels,
         // the VoiceRuntimeInstaller's installer and the validator runtime are not set by this method.
         if (TurboFeature.IsEnabled)
         {
@@ -71,7 +71,7 @@ internal static partial class MainWindowBinder
     private static void CreateVoiceModelService(MainWindow window)
     {
         var service = new VoiceModelService(window.VoiceRuntimeInstaller.InstallDirectory, window.VoiceRuntimeInstaller.GetModelPath, window.EventBus);
-        window.Updater = service;
+        window.VoiceModels = service;
         window.VoiceRuntimeInstaller.RegisterInstaller(service.Installer, service.DownloadModelAsync);
         window.SubtitleSpeaker.AttachEngine(service.Runtime);
     }

@@ -123,7 +123,7 @@ namespace PS5Translator.Windows.Views
 
             try
             {
-                Updater?.Dispose();
+                VoiceModels?.Dispose();
             }
             catch
             {

@@ -39,7 +39,7 @@ namespace PS5Translator.Windows.Views
         internal OverlayController Overlay;
         internal ApiKeysPage ApiKeys;
         internal ServiceContainer Speech;
-        internal VoiceModelService Updater;
+        internal VoiceModelService VoiceModels;
         internal CompositionRoot TvCompanion;
         /// <summary>
         /// Both App.LiveSession and App.Composition are imported above, and each declares a
