@@ -284,7 +284,7 @@ internal static partial class MainWindowBinder
             GetDefaultApiKey = bridge.GetFirstGeminiKey,
             GetTranslationService = window.GetTranslationService,
             DictionaryFolders = new DictionaryFolderSet(),
-            SettingsProvider = () => window.Database,
+            SettingsProvider = () => window.DictionarySettings,
             GetInstalledSlugs = () => window.CatalogPresenter?.BuildInstalledSlugSet(),
             IsUpdateAvailable = SharedCallbacks.IsUnlockedAlt,
             InstallUpdate = () => window.Updates?.ApplyDeferredRelease(),

@@ -39,7 +39,7 @@ namespace PS5Translator.Windows.Views
             TranslationMemory = new TranslationMemoryStore(Path.Combine(ConfigPath, "translation_memory.db"));
             HotkeyService = new ConversionService();
             gamepad = new GameRegistry();
-            Database = new SettingsStore(Path.Combine(ConfigPath, "dictionary_settings.json"));
+            DictionarySettings = new SettingsStore(Path.Combine(ConfigPath, "dictionary_settings.json"));
             DependencyInstaller = new DependencyInstaller();
             VoiceRuntimeInstaller = new VoiceRuntimeInstaller(Path.Combine(ConfigPath, "voice_runtime"), null, EventBus);
             SubtitleSpeaker = new SubtitleSpeaker(ApiClient, DependencyInstaller, VoiceRuntimeInstaller, GetGeminiApiKey, GetActiveLanServer, GetLocalizer);

@@ -71,7 +71,7 @@ namespace PS5Translator.Windows.Views
         /// cannot reach the gamepad through the window.
         /// </summary>
         private readonly GameRegistry gamepad;
-        internal readonly SettingsStore Database;
+        internal readonly SettingsStore DictionarySettings;
         internal readonly DependencyInstaller DependencyInstaller;
         internal readonly VoiceRuntimeInstaller VoiceRuntimeInstaller;
         internal readonly SubtitleSpeaker SubtitleSpeaker;
