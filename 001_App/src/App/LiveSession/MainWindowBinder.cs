@@ -192,15 +192,15 @@ internal static partial class MainWindowBinder
             bridge.ResolveSmartTvAccount);
         window.Host = new PageCoordinator(window.EventBus, window.ImageCache, callbacks, controls);
 
-        var catalog = window.Overlay;
-        // Without a catalog, the page coordinator is still created but the desktop overlay gets no
+        var overlay = window.Overlay;
+        // Without an overlay, the page coordinator is still created but the desktop overlay gets no
         // profile saver.
-        if (catalog == null)
+        if (overlay == null)
         {
             return;
         }
 
-        catalog.DesktopOverlay.SetStreamProfileChangedCallback(bridge.SaveStreamProfile);
+        overlay.DesktopOverlay.SetStreamProfileChangedCallback(bridge.SaveStreamProfile);
     }
 
     private static void CreateFeatureTour(MainWindow window)
@@ -232,7 +232,7 @@ internal static partial class MainWindowBinder
     /// Prefers the game player's video stage when the player is loaded, visible and not minimized.
     /// Modes 1 and 3 take the stage even when the player reports it as not visible. If the player
     /// yields no bounds, this falls back to the desktop overlay, and to null when there is no
-    /// catalog.
+    /// overlay.
     /// </summary>
     private static PixelRect? GetVideoStageBounds(MainWindow window)
     {
@@ -364,7 +364,7 @@ internal static partial class MainWindowBinder
 
     /// <summary>
     /// Menu translation counts as busy while a loaded player is minimized, its quality popup is
-    /// open, the AR mode popup is open, or the catalog is analysing a menu. With no catalog and
+    /// open, the AR mode popup is open, or the overlay is analysing a menu. With no overlay and
     /// none of these, it is not busy.
     /// </summary>
     private static bool IsMenuTranslateBusy(MainWindow window)
@@ -915,7 +915,7 @@ internal static partial class MainWindowBinder
 
         internal (bool, bool) GetPsnPreferences()
         {
-            // Without a profile, auto-switch defaults to on and the prompt to not dismissed.
+            // Without a catalog presenter, auto-switch defaults to on and the prompt to not dismissed.
             return (Window.CatalogPresenter?.PsnAutoSwitchEnabled ?? true, Window.CatalogPresenter?.PsnPromptDismissedForever ?? false);
         }
 
@@ -1313,7 +1313,7 @@ internal static partial class MainWindowBinder
 
         /// <summary>
         /// Pending while the mandatory-lock modal is open, or while the app is shutting down for a
-        /// self-update. It is false when there is no profile.
+        /// self-update. It is false when there is no update manager.
         /// </summary>
         internal bool IsShutdownPending()
         {
@@ -1327,7 +1327,7 @@ internal static partial class MainWindowBinder
 
         internal (double, double, bool, int) GetOverlayStyle()
         {
-            // Fallback style tuple used when there is no catalog.
+            // Fallback style tuple used when there is no overlay.
             return Window.Overlay?.DesktopOverlay.GetOverlayAppearanceSettings() ?? (0.5, 0.84, false, 12);
         }
 
