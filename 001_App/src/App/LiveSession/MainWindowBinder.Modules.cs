@@ -144,7 +144,7 @@ internal static partial class MainWindowBinder
         window.Closed += bridge.OnWindowClosed;
     }
 
-    /// <summary>Per-game studio, presets, themes and help links: window.PrimaryView (ModuleComposer).</summary>
+    /// <summary>Per-game studio, presets, themes and help links: window.Studio (ModuleComposer).</summary>
     private static void BindStudioAndPresets(MainWindow window, string startupArgument)
     {
         var bridge = new PipelineBridge { Window = window };
@@ -177,7 +177,7 @@ internal static partial class MainWindowBinder
             bridge.SyncSelection,
             bridge.SetStatus,
             bridge.Confirm);
-        window.PrimaryView = new ModuleComposer(window.EventBus, callbacks, CreateMainView(window));
+        window.Studio = new ModuleComposer(window.EventBus, callbacks, CreateMainView(window));
     }
 
     /// <summary>TV companion and LAN server: window.TvCompanion (CompositionRoot).</summary>

@@ -594,7 +594,7 @@ internal static partial class MainWindowBinder
 
         internal void OnShowcaseClosed()
         {
-            Window.PrimaryView?.Controller.RefreshThemeVisuals();
+            Window.Studio?.Controller.RefreshThemeVisuals();
         }
 
         internal void OpenUrl(string link)
@@ -752,7 +752,7 @@ internal static partial class MainWindowBinder
 
         internal void RefreshLayout()
         {
-            Window.PrimaryView?.Controller.RefreshThemeVisuals();
+            Window.Studio?.Controller.RefreshThemeVisuals();
         }
 
         internal void OnPlayerLoaded(object sender, RoutedEventArgs args)
@@ -848,7 +848,7 @@ internal static partial class MainWindowBinder
         internal GameGlossary LoadGameGlossaryForTv(string gameId)
         {
             // The studio loads the game's glossary; without the primary view the glossary is empty.
-            return Window.PrimaryView?.Coordinator.LoadGlossary(gameId) ?? GameGlossary.Empty(gameId);
+            return Window.Studio?.Coordinator.LoadGlossary(gameId) ?? GameGlossary.Empty(gameId);
         }
 
         internal void SetDisabledVoiceIds(IReadOnlyList<string> ids)

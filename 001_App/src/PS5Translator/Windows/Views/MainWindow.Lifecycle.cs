@@ -354,9 +354,9 @@ namespace PS5Translator.Windows.Views
 
         private async void OpenSettingsAfterUnlockAsync()
         {
-            if (PrimaryView != null)
+            if (Studio != null)
             {
-                await PrimaryView.Controller.ApplyPresetAsync();
+                await Studio.Controller.ApplyPresetAsync();
             }
         }
 

@@ -486,255 +486,255 @@ public partial class MainWindow : Window
     }
     private void LoadOrInitializePresets(bool applyActivePresetIfUiSettingsMissing = false)
     {
-        PrimaryView?.Controller.InitializePresets(applyActivePresetIfUiSettingsMissing);
+        Studio?.Controller.InitializePresets(applyActivePresetIfUiSettingsMissing);
     }
     internal GameGlossary LoadGameGlossarySafe(string gameId)
     {
         // When the view is absent, an empty glossary for the same game id is returned so callers
         // never receive null.
-        return PrimaryView?.Coordinator.ResolveGlossary(gameId) ?? GameGlossary.Empty(gameId);
+        return Studio?.Coordinator.ResolveGlossary(gameId) ?? GameGlossary.Empty(gameId);
     }
     internal void RefreshActiveGameStudioRuntime()
     {
-        PrimaryView?.Coordinator.ApplyActiveGame();
+        Studio?.Coordinator.ApplyActiveGame();
     }
     private void OnPronounGuideLearnedInBackground(string gid)
     {
-        PrimaryView?.Coordinator.SwitchGame(gid);
+        Studio?.Coordinator.SwitchGame(gid);
     }
     internal void RefreshGameRulesPageCatalog(bool syncToActiveGame)
     {
-        PrimaryView?.Coordinator.RebuildGameRules(syncToActiveGame);
+        Studio?.Coordinator.RebuildGameRules(syncToActiveGame);
     }
     internal void SyncOverviewStyleEditorToGame(string gameId)
     {
-        PrimaryView?.Coordinator.LoadGame(gameId);
+        Studio?.Coordinator.LoadGame(gameId);
     }
     internal void RefreshSpeakerChipLabels()
     {
-        PrimaryView?.Coordinator.RefreshSpeakerChips();
+        Studio?.Coordinator.RefreshSpeakerChips();
     }
     internal void PopulateSpeakerVoiceCombo()
     {
-        PrimaryView?.Coordinator.PopulateSpeakerVoiceCombo();
+        Studio?.Coordinator.PopulateSpeakerVoiceCombo();
     }
     private void InitializeHelpAndAboutHeader()
     {
-        PrimaryView?.Controller.UpdateSystemInfoLabels();
+        Studio?.Controller.UpdateSystemInfoLabels();
     }
     private void EnsureAboutLicensesLoaded()
     {
-        PrimaryView?.Controller.LoadFooterTexts();
+        Studio?.Controller.LoadFooterTexts();
     }
     internal void OpenExternalUrl(string url)
     {
-        PrimaryView?.Controller.LaunchUrl(url);
+        Studio?.Controller.LaunchUrl(url);
     }
     internal void UpdateThemeToggleUi()
     {
-        PrimaryView?.Controller.RefreshThemeVisuals();
+        Studio?.Controller.RefreshThemeVisuals();
     }
     private void UpdateThemeBackdropAnimationState()
     {
-        PrimaryView?.Controller.UpdateBackdropAnimation();
+        Studio?.Controller.UpdateBackdropAnimation();
     }
     private void PageThemes_VisualThemeSelected(string visualThemeId)
     {
-        PrimaryView?.Controller.ApplyThemeById(visualThemeId);
+        Studio?.Controller.ApplyThemeById(visualThemeId);
     }
     private void PageThemes_ThemePackStatusReported(string message, bool isError)
     {
-        PrimaryView?.Controller.ShowStatus(message, isError);
+        Studio?.Controller.ShowStatus(message, isError);
     }
     private void PresetMoreMenu_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.UpdateContextMenuState();
+        => Studio?.Controller.UpdateContextMenuState();
 
     private async void PresetCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (PrimaryView != null) await PrimaryView.Controller.ApplyPresetAsync();
+        if (Studio != null) await Studio.Controller.ApplyPresetAsync();
     }
     private void OpenNewPresetBox_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.BeginNewPreset();
+        => Studio?.Controller.BeginNewPreset();
 
     private void CancelNewPreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.HideNewPresetBox();
+        => Studio?.Controller.HideNewPresetBox();
 
     private void NewPresetNameBox_KeyDown(object sender, KeyEventArgs e)
-        => PrimaryView?.Controller.HandleNameBoxKeyDown(e);
+        => Studio?.Controller.HandleNameBoxKeyDown(e);
 
     private void ConfirmSaveNewPreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.CommitNewPreset();
+        => Studio?.Controller.CommitNewPreset();
 
     private void OverwritePreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OverwriteSelectedPreset();
+        => Studio?.Controller.OverwriteSelectedPreset();
 
     private void DeletePreset_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.DeleteSelectedPreset();
+        => Studio?.Controller.DeleteSelectedPreset();
 
     private void OpenGameRulesPage_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.SelectDefaultTabs();
+        Studio?.Coordinator.SelectDefaultTabs();
     }
     private void RulesGameCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.ApplySelectedGameRule();
+        Studio?.Coordinator.ApplySelectedGameRule();
     }
     private void GameRulesSubTab_Checked(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.UpdatePanelVisibility();
+        Studio?.Coordinator.UpdatePanelVisibility();
     }
     private void RulesStylePresetCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnPresetChanged();
+        Studio?.Coordinator.OnPresetChanged();
     }
     private void RulesStylePromptBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.OnStyleEdited();
+        Studio?.Coordinator.OnStyleEdited();
     }
     private void RulesStylePromptBox_LostFocus(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.FlushPendingStyle();
+        Studio?.Coordinator.FlushPendingStyle();
     }
     private void ClearStylePrompt_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ResetStyle();
+        Studio?.Coordinator.ResetStyle();
     }
     private void LoadPronounPairsTable_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ShowPairEditor();
+        Studio?.Coordinator.ShowPairEditor();
     }
     private void CollapsePronounPairsTable_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.UpdateEditorVisibility();
+        Studio?.Coordinator.UpdateEditorVisibility();
     }
     private void PronounPairFilterBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.RefreshPairFilter();
+        Studio?.Coordinator.RefreshPairFilter();
     }
     private void SpeakerFilterBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.RefreshSpeakerFilter();
+        Studio?.Coordinator.RefreshSpeakerFilter();
     }
     private void GlossaryFilterBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.RefreshGlossaryFilter();
+        Studio?.Coordinator.RefreshGlossaryFilter();
     }
     private void SpeakerNameInputBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.UpdateSpeakerHint();
+        Studio?.Coordinator.UpdateSpeakerHint();
     }
     private void SpeakerAliasesInputBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        PrimaryView?.Coordinator.UpdateGlossaryHint();
+        Studio?.Coordinator.UpdateGlossaryHint();
     }
     private void AddPronounPair_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.AddPairRow();
+        Studio?.Coordinator.AddPairRow();
     }
     private void AddBidirectionalPronounPair_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.AddDefaultPairs();
+        Studio?.Coordinator.AddDefaultPairs();
     }
     private void RemovePronounPairRow_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.RemovePairRow(sender);
+        Studio?.Coordinator.RemovePairRow(sender);
     }
     private void ClearLearnedPairs_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.RemoveDefaultPairs();
+        Studio?.Coordinator.RemoveDefaultPairs();
     }
     private void PreviewSelectedSpeakerVoice_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.RefreshVoiceOptions();
+        Studio?.Coordinator.RefreshVoiceOptions();
     }
     private void PreviewSpeakerChipVoice_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.PreviewSpeakerVoice(sender);
+        Studio?.Coordinator.PreviewSpeakerVoice(sender);
     }
     private void SelectSpeakerChip_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.EditSpeaker(sender);
+        Studio?.Coordinator.EditSpeaker(sender);
     }
     private void AddOrUpdateSpeaker_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.SaveSpeaker();
+        Studio?.Coordinator.SaveSpeaker();
     }
     private void RemoveSpeakerChip_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.DeleteSpeaker(sender);
+        Studio?.Coordinator.DeleteSpeaker(sender);
     }
     private void ClearLearnedSpeakers_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.RemoveDefaultSpeakers();
+        Studio?.Coordinator.RemoveDefaultSpeakers();
     }
     private void AddGlossaryRow_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.AddGlossaryRow();
+        Studio?.Coordinator.AddGlossaryRow();
     }
     private void RemoveGlossaryRow_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.RemoveGlossaryRow(sender);
+        Studio?.Coordinator.RemoveGlossaryRow(sender);
     }
     private void ClearGlossaryRows_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ClearGlossaryRows();
+        Studio?.Coordinator.ClearGlossaryRows();
     }
     private void ImportGlossaryCsv_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ImportGlossary();
+        Studio?.Coordinator.ImportGlossary();
     }
     private void ExportGlossaryCsv_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ExportGlossary();
+        Studio?.Coordinator.ExportGlossary();
     }
     private void SaveGameRules_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.SaveStudio();
+        Studio?.Coordinator.SaveStudio();
     }
     private void ExportGameRulesBundle_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ExportGuide();
+        Studio?.Coordinator.ExportGuide();
     }
     private void ImportGameRulesBundle_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ImportGuide();
+        Studio?.Coordinator.ImportGuide();
     }
     private void ResetGameRulesToTemplate_Click(object sender, RoutedEventArgs e)
     {
-        PrimaryView?.Coordinator.ResetGameGuide();
+        Studio?.Coordinator.ResetGameGuide();
     }
     private void AutoUpdateCheck_Changed(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.ApplyOptionalSettings();
+        => Studio?.Controller.ApplyOptionalSettings();
 
     private void OpenReleasePage_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenHelpLink();
+        => Studio?.Controller.OpenHelpLink();
 
     private void OpenOfficialWebsite_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenDocsLink();
+        => Studio?.Controller.OpenDocsLink();
 
     private void OpenWebGuides_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenSupportLink();
+        => Studio?.Controller.OpenSupportLink();
 
     private void OpenCommunityLink_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenLinkFromSender(sender);
+        => Studio?.Controller.OpenLinkFromSender(sender);
 
     private void CopyCommunityLink_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenLink(sender);
+        => Studio?.Controller.OpenLink(sender);
 
     private void OpenContactEmail_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenReleaseNotesLink();
+        => Studio?.Controller.OpenReleaseNotesLink();
 
     private void CopyContactEmail_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.CheckToolAvailability();
+        => Studio?.Controller.CheckToolAvailability();
 
     private void OpenProjectGithub_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenLicenseLink();
+        => Studio?.Controller.OpenLicenseLink();
 
     private void OpenAiProviderPortal_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.OpenLinkFromTag(sender);
+        => Studio?.Controller.OpenLinkFromTag(sender);
 
     private void ToggleTheme_Click(object sender, RoutedEventArgs e)
-        => PrimaryView?.Controller.ToggleThemeMode();
+        => Studio?.Controller.ToggleThemeMode();
 #endregion
 #region VieNeu TTS Tiers
     /// <summary>

@@ -76,7 +76,7 @@ namespace PS5Translator.Windows.Views
             DragMove();
         }
 
-        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e) => PrimaryView?.Controller.RefreshThemeVisuals();
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e) => Studio?.Controller.RefreshThemeVisuals();
 
         // Navigation: the pages follow the checked radio.
         private void Nav_Checked(object sender, RoutedEventArgs e) => UpdateContextualVisibility();

@@ -27,7 +27,7 @@ namespace PS5Translator.Windows.Views
         /// that holds the window.
         /// </summary>
         internal PageCoordinator Host;
-        internal ModuleComposer PrimaryView;
+        internal ModuleComposer Studio;
         /// <summary>
         /// Readonly fixes which object the field refers to after construction. It does not freeze
         /// that object, so the event bus and the other readonly services can still change their own
