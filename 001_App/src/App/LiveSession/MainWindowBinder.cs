@@ -188,9 +188,9 @@ internal static partial class MainWindowBinder
             bridge.PickOpenFilePath,
             bridge.GetStreamProfile,
             bridge.ApplyStreamProfile,
-            () => window.Host?.Pairing.RefreshDiscoveryAsync() ?? Task.CompletedTask,
+            () => window.ConnectionPage?.Pairing.RefreshDiscoveryAsync() ?? Task.CompletedTask,
             bridge.ResolveSmartTvAccount);
-        window.Host = new PageCoordinator(window.EventBus, window.ImageCache, callbacks, controls);
+        window.ConnectionPage = new PageCoordinator(window.EventBus, window.ImageCache, callbacks, controls);
 
         var overlay = window.Overlay;
         // Without an overlay, the page coordinator is still created but the desktop overlay gets no
@@ -1105,7 +1105,7 @@ internal static partial class MainWindowBinder
 
         internal void SaveStreamProfile(BitrateMapper profile)
         {
-            Window.Host?.Discovery.ApplyStreamSettings(profile);
+            Window.ConnectionPage?.Discovery.ApplyStreamSettings(profile);
         }
     }
 
@@ -1199,7 +1199,7 @@ internal static partial class MainWindowBinder
 
         internal bool OpenFrame(string target)
         {
-            return Window.Host?.FrameHost.HasPairedAccount(target) ?? false;
+            return Window.ConnectionPage?.FrameHost.HasPairedAccount(target) ?? false;
         }
 
         internal bool ConfirmReset()
@@ -1220,9 +1220,9 @@ internal static partial class MainWindowBinder
         internal async Task RunOnboardingAsync()
         {
             Window.Overlay?.Onboarding.ScheduleStartupCheck();
-            if (Window.Host != null)
+            if (Window.ConnectionPage != null)
             {
-                await Window.Host.Discovery.DiscoverConsolesAsync();
+                await Window.ConnectionPage.Discovery.DiscoverConsolesAsync();
             }
         }
 

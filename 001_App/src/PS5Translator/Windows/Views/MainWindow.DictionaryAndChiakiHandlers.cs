@@ -28,20 +28,20 @@ public partial class MainWindow : Window
 
 	private async void OnDiagnosePs5Click(object sender, RoutedEventArgs e)
 	{
-		if (Host == null)
+		if (ConnectionPage == null)
 		{
 			return;
 		}
-		await Host.Pairing.RefreshDiscoveryAsync();
+		await ConnectionPage.Pairing.RefreshDiscoveryAsync();
 	}
 
 	private async void OnDiscoverPs5LanClick(object sender, RoutedEventArgs e)
 	{
-		if (Host == null)
+		if (ConnectionPage == null)
 		{
 			return;
 		}
-		await Host.Discovery.DiscoverConsolesAsync();
+		await ConnectionPage.Discovery.DiscoverConsolesAsync();
 	}
 
 	private async void OnDownloadRemoteDictClick(object sender, RoutedEventArgs e)
@@ -58,11 +58,11 @@ public partial class MainWindow : Window
 
 	private async void OnChiakiLaunchClick(object sender, RoutedEventArgs e)
 	{
-		if (Host == null)
+		if (ConnectionPage == null)
 		{
 			return;
 		}
-		await Host.Pairing.RunConnectFlowAsync();
+		await ConnectionPage.Pairing.RunConnectFlowAsync();
 	}
 
 	private async void OnChiakiStopClick(object sender, RoutedEventArgs e)
@@ -98,13 +98,13 @@ public partial class MainWindow : Window
 
 	private async Task<(bool, string, string?)> ImportChiakiConfigAsync(string key)
 	{
-		if (Host == null)
+		if (ConnectionPage == null)
 		{
 			// Returns a failure result with a message and a null third item instead of throwing,
-			// so callers handle a missing Host like any failed import.
+			// so callers handle a missing ConnectionPage like any failed import.
 			return (false, global::App.Composition.EmbeddedResourceStore.Lookup(206, 6518, 39, -864587021), null);
 		}
-		return await Host.Discovery.RegisterFirstAsync(key);
+		return await ConnectionPage.Discovery.RegisterFirstAsync(key);
 	}
 
 	private async void OnChiakiReconnectClick(object sender, RoutedEventArgs e)

@@ -265,7 +265,7 @@ public partial class MainWindow : Window
 
     private async void ChiakiAction_Click(object sender, RoutedEventArgs e)
     {
-        if (Host == null)
+        if (ConnectionPage == null)
         {
             return;
         }
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
         {
             // Wakes the paired PS5 and opens the Remote Play session; the pairing controller shows
             // its progress in the PS5 status line.
-            await Host.Pairing.AutoWakeAsync();
+            await ConnectionPage.Pairing.AutoWakeAsync();
         }
         catch (Exception ex)
         {
@@ -301,9 +301,9 @@ public partial class MainWindow : Window
         {
             // The consoles registered in the Chiaki client's settings are imported again; they
             // replace the saved pairings.
-            if (Host != null)
+            if (ConnectionPage != null)
             {
-                await Host.Discovery.LoadRegisteredConsolesAsync();
+                await ConnectionPage.Discovery.LoadRegisteredConsolesAsync();
             }
         }
         catch (Exception ex)

@@ -17,7 +17,7 @@ public partial class MainWindow
     /// </summary>
     private Task RefreshPs5WizardHeaderAsync()
     {
-        Host?.Discovery.RefreshAll();
+        ConnectionPage?.Discovery.RefreshAll();
         Overlay?.PipelineAndLogs.SetStatus(Ps5LastPairStatusText);
         return Task.CompletedTask;
     }

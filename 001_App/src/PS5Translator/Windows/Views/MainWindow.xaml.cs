@@ -26,7 +26,7 @@ namespace PS5Translator.Windows.Views
         /// instance after a swap. Being internal, they are reachable from any type in the assembly
         /// that holds the window.
         /// </summary>
-        internal PageCoordinator Host;
+        internal PageCoordinator ConnectionPage;
         internal ModuleComposer Studio;
         /// <summary>
         /// Readonly fixes which object the field refers to after construction. It does not freeze
