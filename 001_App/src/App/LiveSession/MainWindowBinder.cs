@@ -188,7 +188,7 @@ internal static partial class MainWindowBinder
             bridge.PickOpenFilePath,
             bridge.GetStreamProfile,
             bridge.ApplyStreamProfile,
-            () => window.ConnectionPage?.Pairing.RefreshDiscoveryAsync() ?? Task.CompletedTask,
+            () => window.ConnectionPage?.RemotePlay.RefreshDiscoveryAsync() ?? Task.CompletedTask,
             bridge.ResolveSmartTvAccount);
         window.ConnectionPage = new PageCoordinator(window.EventBus, window.ImageCache, callbacks, controls);
 
@@ -1105,7 +1105,7 @@ internal static partial class MainWindowBinder
 
         internal void SaveStreamProfile(BitrateMapper profile)
         {
-            Window.ConnectionPage?.Discovery.ApplyStreamSettings(profile);
+            Window.ConnectionPage?.PairingPanel.ApplyStreamSettings(profile);
         }
     }
 
@@ -1199,7 +1199,7 @@ internal static partial class MainWindowBinder
 
         internal bool OpenFrame(string target)
         {
-            return Window.ConnectionPage?.FrameHost.HasPairedAccount(target) ?? false;
+            return Window.ConnectionPage?.PairingManager.HasPairedAccount(target) ?? false;
         }
 
         internal bool ConfirmReset()
@@ -1222,7 +1222,7 @@ internal static partial class MainWindowBinder
             Window.Overlay?.Onboarding.ScheduleStartupCheck();
             if (Window.ConnectionPage != null)
             {
-                await Window.ConnectionPage.Discovery.DiscoverConsolesAsync();
+                await Window.ConnectionPage.PairingPanel.DiscoverConsolesAsync();
             }
         }
 

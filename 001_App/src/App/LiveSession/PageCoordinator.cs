@@ -5,18 +5,18 @@ namespace App.LiveSession;
 /// </summary>
 public sealed class PageCoordinator
 {
-    public readonly global::Messaging.EventBus Context;
-    public readonly global::App.Media.PairingManager FrameHost;
-    public readonly PairingPanel Discovery;
-    public readonly RemotePlayController Pairing;
+    public readonly global::Messaging.EventBus EventBus;
+    public readonly global::App.Media.PairingManager PairingManager;
+    public readonly PairingPanel PairingPanel;
+    public readonly RemotePlayController RemotePlay;
 
     public PageCoordinator(global::Messaging.EventBus eventBus, global::DictionaryCatalog.ITranslationClient dialogOwner, ShellCallbacks callbacks, ConnectionPageControls controls)
     {
-        Context = eventBus;
-        FrameHost = new global::App.Media.PairingManager(dialogOwner);
-        // Discovery is built before Pairing because the controller takes it as an argument. All
+        EventBus = eventBus;
+        PairingManager = new global::App.Media.PairingManager(dialogOwner);
+        // PairingPanel is built before RemotePlay because the controller takes it as an argument. All
         // three share one PairingManager and the same event bus.
-        Discovery = new PairingPanel(eventBus, FrameHost, callbacks, controls);
-        Pairing = new RemotePlayController(eventBus, FrameHost, Discovery, callbacks, controls);
+        PairingPanel = new PairingPanel(eventBus, PairingManager, callbacks, controls);
+        RemotePlay = new RemotePlayController(eventBus, PairingManager, PairingPanel, callbacks, controls);
     }
 }

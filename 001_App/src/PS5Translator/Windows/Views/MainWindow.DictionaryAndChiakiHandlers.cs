@@ -32,7 +32,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await ConnectionPage.Pairing.RefreshDiscoveryAsync();
+		await ConnectionPage.RemotePlay.RefreshDiscoveryAsync();
 	}
 
 	private async void OnDiscoverPs5LanClick(object sender, RoutedEventArgs e)
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await ConnectionPage.Discovery.DiscoverConsolesAsync();
+		await ConnectionPage.PairingPanel.DiscoverConsolesAsync();
 	}
 
 	private async void OnDownloadRemoteDictClick(object sender, RoutedEventArgs e)
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await ConnectionPage.Pairing.RunConnectFlowAsync();
+		await ConnectionPage.RemotePlay.RunConnectFlowAsync();
 	}
 
 	private async void OnChiakiStopClick(object sender, RoutedEventArgs e)
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
 			// so callers handle a missing ConnectionPage like any failed import.
 			return (false, global::App.Composition.EmbeddedResourceStore.Lookup(206, 6518, 39, -864587021), null);
 		}
-		return await ConnectionPage.Discovery.RegisterFirstAsync(key);
+		return await ConnectionPage.PairingPanel.RegisterFirstAsync(key);
 	}
 
 	private async void OnChiakiReconnectClick(object sender, RoutedEventArgs e)

@@ -277,7 +277,7 @@ public partial class MainWindow : Window
         {
             // Wakes the paired PS5 and opens the Remote Play session; the pairing controller shows
             // its progress in the PS5 status line.
-            await ConnectionPage.Pairing.AutoWakeAsync();
+            await ConnectionPage.RemotePlay.AutoWakeAsync();
         }
         catch (Exception ex)
         {
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
             // replace the saved pairings.
             if (ConnectionPage != null)
             {
-                await ConnectionPage.Discovery.LoadRegisteredConsolesAsync();
+                await ConnectionPage.PairingPanel.LoadRegisteredConsolesAsync();
             }
         }
         catch (Exception ex)

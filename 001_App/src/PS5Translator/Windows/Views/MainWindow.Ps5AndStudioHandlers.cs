@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         // The summary is built from the IP text as typed, which can be null when the box does not
         // exist.
         if (ConnectionPage != null)
-            return ConnectionPage.FrameHost.TryGetDisplayLabel(Ps5IpBox?.Text, out summary);
+            return ConnectionPage.PairingManager.TryGetDisplayLabel(Ps5IpBox?.Text, out summary);
 
         summary = string.Empty;
         return false;
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
             // saves it as the active pairing; a failed import lands in the catch below.
             var (imported, importMessage, _) = await ImportChiakiConfigAsync(preferredIp);
             if (!imported) throw new InvalidOperationException(importMessage);
-            Ps5PairingCredentials creds = ConnectionPage!.FrameHost.ActiveCredentials!;
+            Ps5PairingCredentials creds = ConnectionPage!.PairingManager.ActiveCredentials!;
 
             // The credentials are saved before the summary refresh and native bridge status, so
             // both read the newly stored pairing.
@@ -166,7 +166,7 @@ public partial class MainWindow : Window
             return (false, "SettingsController not initialized");
         // The pairing module registers with the console's PIN and stores the new pairing as the
         // active one; a refused pairing comes back as (false, message).
-        var outcome = await ConnectionPage.Discovery.RegisterConsoleAsync(
+        var outcome = await ConnectionPage.PairingPanel.RegisterConsoleAsync(
             hostIp,
             accountB64,
             (uint)Math.Clamp((int)pin, 0, 99999999));
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         UpdatePs5PairingSummaryUi();
         Overlay?.DesktopOverlay.SaveSettings();
         RefreshNativeBridgeStatus();
-        string line = $"✅ Pair PS5 thành công cho {ConnectionPage.FrameHost.ActiveCredentials?.HostIp}";
+        string line = $"✅ Pair PS5 thành công cho {ConnectionPage.PairingManager.ActiveCredentials?.HostIp}";
         return (true, line);
     }
 
@@ -210,21 +210,21 @@ public partial class MainWindow : Window
     private static void SetRichTextSegments(TextBlock target, params (string Text, string Colour, bool Bold)[] segments)
         => global::App.LiveSession.InlineSegmentWriter.WriteSegments(target, segments);
 
-    private void RefreshNativeBridgeStatus() => ConnectionPage?.Discovery.RefreshStatusView();
+    private void RefreshNativeBridgeStatus() => ConnectionPage?.PairingPanel.RefreshStatusView();
 
-    private Task LoadOrAutoImportPs5CredentialsAsync() => ConnectionPage?.Discovery.RefreshVaultAsync() ?? Task.CompletedTask;
+    private Task LoadOrAutoImportPs5CredentialsAsync() => ConnectionPage?.PairingPanel.RefreshVaultAsync() ?? Task.CompletedTask;
 
-    private string GetEffectivePs5TargetIp() => ConnectionPage?.Discovery.ResolveInputHost() ?? string.Empty;
+    private string GetEffectivePs5TargetIp() => ConnectionPage?.PairingPanel.ResolveInputHost() ?? string.Empty;
 
     private DiscoveredPsConsole? ResolveKnownConsoleForIp(string ip)
-        => ConnectionPage?.FrameHost.FindDiscoveredConsole(ip);
+        => ConnectionPage?.PairingManager.FindDiscoveredConsole(ip);
 
     internal Task ProbeActivePs5StatusAsync(bool force = false, bool announceToStatusBar = false)
-        => ConnectionPage?.Pairing.AutoWakeAsync(force, announceToStatusBar) ?? Task.CompletedTask;
+        => ConnectionPage?.RemotePlay.AutoWakeAsync(force, announceToStatusBar) ?? Task.CompletedTask;
 
-    internal void UpdatePs5PairingSummaryUi() => ConnectionPage?.Discovery.RefreshAll();
+    internal void UpdatePs5PairingSummaryUi() => ConnectionPage?.PairingPanel.RefreshAll();
 
-    internal void RefreshSidebarConnectionVisibility() => ConnectionPage?.Discovery.UpdateButtonVisibility();
+    internal void RefreshSidebarConnectionVisibility() => ConnectionPage?.PairingPanel.UpdateButtonVisibility();
 
     internal Task<global::RemotePlay.Sessions.RemotePlaySession> CreatePs5RemotePlayFrameSourceAsync(bool headlessTvCompanion, bool autoReconnect = true, CancellationToken ct = default)
     {
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
         // callers see the error only when they await.
         if (ConnectionPage == null)
             return Task.FromException<global::RemotePlay.Sessions.RemotePlaySession>(new InvalidOperationException("SettingsController not initialized"));
-        return ConnectionPage.Pairing.ConnectAsync(headlessTvCompanion, autoReconnect, ct);
+        return ConnectionPage.RemotePlay.ConnectAsync(headlessTvCompanion, autoReconnect, ct);
     }
 
     private void SidebarConnectionPanel_MouseLeftButtonUp(object? sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -245,17 +245,17 @@ public partial class MainWindow : Window
         await ProbeActivePs5StatusAsync(force: true, announceToStatusBar: true);
     }
 
-    private void Ps5WizardSubTab_Checked(object sender, RoutedEventArgs e) => ConnectionPage?.Discovery.ApplyToggleSelections();
+    private void Ps5WizardSubTab_Checked(object sender, RoutedEventArgs e) => ConnectionPage?.PairingPanel.ApplyToggleSelections();
 
-    private void TogglePsnStepBody_Click(object sender, RoutedEventArgs e) => ConnectionPage?.Discovery.UpdateSecondaryPanel();
+    private void TogglePsnStepBody_Click(object sender, RoutedEventArgs e) => ConnectionPage?.PairingPanel.UpdateSecondaryPanel();
 
-    private void Ps5PairIpMirrorBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.Discovery.PushHostToField();
+    private void Ps5PairIpMirrorBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.PairingPanel.PushHostToField();
 
-    private void Ps5HeaderQuickCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => ConnectionPage?.Discovery.OnComboSelectionChanged();
+    private void Ps5HeaderQuickCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => ConnectionPage?.PairingPanel.OnComboSelectionChanged();
 
-    private void TogglePs5Wizard_Click(object sender, RoutedEventArgs e) => ConnectionPage?.Discovery.ToggleStatusPanel();
+    private void TogglePs5Wizard_Click(object sender, RoutedEventArgs e) => ConnectionPage?.PairingPanel.ToggleStatusPanel();
 
-    private void ToggleManualPsnId_Click(object sender, RoutedEventArgs e) => ConnectionPage?.Discovery.ToggleEditMode();
+    private void ToggleManualPsnId_Click(object sender, RoutedEventArgs e) => ConnectionPage?.PairingPanel.ToggleEditMode();
 
     private async void ImportChiakiConfig_Click(object sender, RoutedEventArgs e)
     {
@@ -276,12 +276,12 @@ public partial class MainWindow : Window
         // Each pairing action first passes the access check and returns silently when it is
         // refused.
         if (Updates?.CheckEntitlementOrPrompt() != true) return;
-        await (ConnectionPage?.Discovery.DiscoverConsolesAsync() ?? Task.CompletedTask);
+        await (ConnectionPage?.PairingPanel.DiscoverConsolesAsync() ?? Task.CompletedTask);
     }
 
-    private void Ps5DiscoveredCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => ConnectionPage?.Discovery.OnPairedListSelectionChanged();
+    private void Ps5DiscoveredCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => ConnectionPage?.PairingPanel.OnPairedListSelectionChanged();
 
-    private void Ps5IpBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.Discovery.OnHostTextChanged();
+    private void Ps5IpBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.PairingPanel.OnHostTextChanged();
 
     private async void ExportPs5Pairing_Click(object sender, RoutedEventArgs e)
     {
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         try
         {
             // The pairing module writes the paired consoles (the vault) to the file the user picks.
-            await (ConnectionPage?.Discovery.SaveVaultFileAsync() ?? Task.CompletedTask);
+            await (ConnectionPage?.PairingPanel.SaveVaultFileAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         try
         {
             // The pairing module reads the chosen vault file and replaces the stored pairings.
-            await (ConnectionPage?.Discovery.ReadVaultJsonAsync() ?? Task.CompletedTask);
+            await (ConnectionPage?.PairingPanel.ReadVaultJsonAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -314,10 +314,10 @@ public partial class MainWindow : Window
     private async void DiagnosePs5_Click(object sender, RoutedEventArgs e)
     {
         if (Updates?.CheckEntitlementOrPrompt() != true) return;
-        await (ConnectionPage?.Pairing.RunConnectFlowAsync() ?? Task.CompletedTask);
+        await (ConnectionPage?.RemotePlay.RunConnectFlowAsync() ?? Task.CompletedTask);
     }
 
-    private void ClosePs5Diagnostic_Click(object sender, RoutedEventArgs e) => ConnectionPage?.Pairing.HideStatusRows();
+    private void ClosePs5Diagnostic_Click(object sender, RoutedEventArgs e) => ConnectionPage?.RemotePlay.HideStatusRows();
 
     private async void WakePs5_Click(object sender, RoutedEventArgs e)
     {
@@ -331,11 +331,11 @@ public partial class MainWindow : Window
         // The remote play module wakes the console paired for the typed IP and reports the
         // result on the status line; a forced probe then reads the console's new state.
         if (ConnectionPage == null) return;
-        await ConnectionPage.Pairing.RegisterConsoleAsync();
+        await ConnectionPage.RemotePlay.RegisterConsoleAsync();
         await ProbeActivePs5StatusAsync(force: true, announceToStatusBar: true);
     }
 
-    private void OpenSonyOAuth_Click(object sender, RoutedEventArgs e) => ConnectionPage?.Discovery.OpenExternalLink();
+    private void OpenSonyOAuth_Click(object sender, RoutedEventArgs e) => ConnectionPage?.PairingPanel.OpenExternalLink();
 
     private async void ExchangeSonyOAuth_Click(object sender, RoutedEventArgs e)
     {
@@ -401,37 +401,37 @@ public partial class MainWindow : Window
         Overlay?.PipelineAndLogs.SetStatus(pStatusLine);
     }
 
-    private void Ps5ConsolePinBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.Discovery.OnPinTextChanged();
+    private void Ps5ConsolePinBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.PairingPanel.OnPinTextChanged();
 
-    private void PsnOAuthRedirectBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.Discovery.UpdatePlaceholder(PsnRedirectTextBox, PsnRedirectHintText, refreshStatus: false);
+    private void PsnOAuthRedirectBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.PairingPanel.UpdatePlaceholder(PsnRedirectTextBox, PsnRedirectHintText, refreshStatus: false);
 
-    private void PsnNumericIdBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.Discovery.UpdatePlaceholder(PsnNumericIdTextBox, PsnNumericIdHintText, refreshStatus: false);
+    private void PsnNumericIdBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.PairingPanel.UpdatePlaceholder(PsnNumericIdTextBox, PsnNumericIdHintText, refreshStatus: false);
 
-    private void PsnAccountIdBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.Discovery.UpdatePlaceholder(PsnAccountIdTextBox, PsnAccountIdHintText, refreshStatus: true);
+    private void PsnAccountIdBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.PairingPanel.UpdatePlaceholder(PsnAccountIdTextBox, PsnAccountIdHintText, refreshStatus: true);
 
-    private void Ps5PairPinBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.Discovery.UpdatePlaceholder(Ps5PairPinTextBox, Ps5PairPinHintText, refreshStatus: false);
+    private void Ps5PairPinBox_TextChanged(object sender, TextChangedEventArgs e) => ConnectionPage?.PairingPanel.UpdatePlaceholder(Ps5PairPinTextBox, Ps5PairPinHintText, refreshStatus: false);
 
-    private void Ps5StreamSetting_Changed(object sender, RoutedEventArgs e) => ConnectionPage?.Discovery.SaveStreamSettings(true);
+    private void Ps5StreamSetting_Changed(object sender, RoutedEventArgs e) => ConnectionPage?.PairingPanel.SaveStreamSettings(true);
 
     /// <summary>
     /// Live slider moves pass false and drag completion passes true, so the final value of a drag
     /// is handled like a toggle change.
     /// </summary>
     private void Ps5StreamBitrateSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
-        => ConnectionPage?.Discovery.SaveStreamSettings(false);
+        => ConnectionPage?.PairingPanel.SaveStreamSettings(false);
 
     private void Ps5StreamBitrateSlider_DragCompleted(object sender, RoutedEventArgs e)
-        => ConnectionPage?.Discovery.SaveStreamSettings(true);
+        => ConnectionPage?.PairingPanel.SaveStreamSettings(true);
 
     private void Ps5StreamBitratePreset_Click(object sender, RoutedEventArgs e)
     {
         // Preset buttons carry their bitrate in Tag. A Tag that does not parse as an int is
         // ignored.
         if (sender is FrameworkElement element && int.TryParse(element.Tag?.ToString(), out int kbps))
-            ConnectionPage?.Discovery.SetBitrate(kbps);
+            ConnectionPage?.PairingPanel.SetBitrate(kbps);
     }
 
-    private void Ps5StreamReset_Click(object sender, RoutedEventArgs e) => ConnectionPage?.Discovery.ResetStreamSettings();
+    private void Ps5StreamReset_Click(object sender, RoutedEventArgs e) => ConnectionPage?.PairingPanel.ResetStreamSettings();
 
     private async void Ps5StreamApplyReconnect_Click(object sender, RoutedEventArgs e)
     {

@@ -17,7 +17,7 @@ public partial class MainWindow
     /// </summary>
     private Task RefreshPs5WizardHeaderAsync()
     {
-        ConnectionPage?.Discovery.RefreshAll();
+        ConnectionPage?.PairingPanel.RefreshAll();
         Overlay?.PipelineAndLogs.SetStatus(Ps5LastPairStatusText);
         return Task.CompletedTask;
     }
