@@ -2,17 +2,17 @@ namespace App.Composition
 {
     public sealed class ServiceContainer
     {
-        public readonly global::Messaging.EventBus Host;
-        public readonly TtsOptionMapper Registry;
-        public readonly TtsAndVoicePanel Pipeline;
+        public readonly global::Messaging.EventBus EventBus;
+        public readonly TtsOptionMapper OptionMapper;
+        public readonly TtsAndVoicePanel Panel;
 
         public ServiceContainer(global::Messaging.EventBus eventBus, TtsModuleHost moduleHost, VoiceSettingsView settingsView)
         {
-            Host = eventBus;
-            // The registry is created here, so each container owns its own instance and hands that
+            EventBus = eventBus;
+            // The option mapper is created here, so each container owns its own instance and hands that
             // same one to the panel.
-            Registry = new TtsOptionMapper();
-            Pipeline = new TtsAndVoicePanel(eventBus, Registry, moduleHost, settingsView);
+            OptionMapper = new TtsOptionMapper();
+            Panel = new TtsAndVoicePanel(eventBus, OptionMapper, moduleHost, settingsView);
         }
     }
 }

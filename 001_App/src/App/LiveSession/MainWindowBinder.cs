@@ -535,7 +535,7 @@ internal static partial class MainWindowBinder
 
         internal void RefreshModules()
         {
-            Window.Speech?.Pipeline.RefreshQualityState();
+            Window.Speech?.Panel.RefreshQualityState();
         }
     }
 
@@ -853,12 +853,12 @@ internal static partial class MainWindowBinder
 
         internal void SetDisabledVoiceIds(IReadOnlyList<string> ids)
         {
-            Window.Speech?.Pipeline.LoadDisabledVoiceIds(ids);
+            Window.Speech?.Panel.LoadDisabledVoiceIds(ids);
         }
 
         internal List<string> GetDisabledVoiceIds()
         {
-            return Window.Speech?.Pipeline.GetDisabledVoiceIds() ?? new List<string>();
+            return Window.Speech?.Panel.GetDisabledVoiceIds() ?? new List<string>();
         }
 
         /// <summary>
@@ -991,7 +991,7 @@ internal static partial class MainWindowBinder
 
         internal void ReportControllerState()
         {
-            Window.Speech?.Pipeline.RefreshEngineVisibility();
+            Window.Speech?.Panel.RefreshEngineVisibility();
         }
     }
 

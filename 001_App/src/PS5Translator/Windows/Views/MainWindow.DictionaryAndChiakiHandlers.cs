@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		await Speech.Pipeline.LoadEngineAsync();
+		await Speech.Panel.LoadEngineAsync();
 	}
 
 	private async void OnTranslatorStopClick(object sender, RoutedEventArgs e)
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
 			return;
 		}
 		await Task.Run(SubtitleSpeaker.StopServerProcessSafely);
-		await Speech.Pipeline.LoadEngineAsync();
+		await Speech.Panel.LoadEngineAsync();
 	}
 
 	private async void OnPauseDownloadsClick(object sender, RoutedEventArgs e)

@@ -24,7 +24,7 @@ namespace PS5Translator.Windows.Views
         }
 
         /// <summary>The speech page shows the rate and pitch rows that the chosen engine has.</summary>
-        internal void UpdateTtsContextualVisibility() => Speech?.Pipeline.RefreshEngineVisibility();
+        internal void UpdateTtsContextualVisibility() => Speech?.Panel.RefreshEngineVisibility();
 
         /// <summary>The LAN PIN box's placeholder shows while the box is empty.</summary>
         internal void UpdateLanPinWatermark() => TvCompanion?.ServerManager.UpdateHelpTextVisibility();

@@ -218,8 +218,8 @@ namespace PS5Translator.Windows.Views
             }
 
             Overlay?.RoiAndMenu.RefreshDeviceInfo();
-            Speech?.Pipeline.RefreshVoiceDataStatus();
-            Speech?.Pipeline.RefreshQualityState();
+            Speech?.Panel.RefreshVoiceDataStatus();
+            Speech?.Panel.RefreshQualityState();
             PopulateSpeakerVoiceCombo();
             global::App.EntitlementManager.Activate(ImageCache, null);
             // The license is evaluated before the lease watchdog is attached and before presets
@@ -227,13 +227,13 @@ namespace PS5Translator.Windows.Views
             await global::App.EntitlementManager.ApplyLeaseBytesAsync(global::PronounGuides.LicenseUnlockClient.DefaultEd25519PublicKey, default(CancellationToken));
             Updates?.StartMonitoring();
             LoadOrInitializePresets(!(Overlay?.ApplyWatermarkState() ?? false));
-            Speech?.Pipeline.RebuildVoiceList();
+            Speech?.Panel.RebuildVoiceList();
             await LoadOrAutoImportPs5CredentialsAsync();
             global::App.Composition.AppUpdater.DeleteLeftoverBackups();
             InitializeHelpAndAboutHeader();
             UpdateContextualVisibility();
             Overlay?.DesktopOverlay.ApplyPreviewLayout();
-            Speech?.Pipeline.SaveOptions();
+            Speech?.Panel.SaveOptions();
             ApiKeys?.ApplyToggleSettings();
 
             // When locked, the entitlement sync is awaited. It may start a self-update shutdown,

@@ -585,17 +585,17 @@ public partial class MainWindow : Window
 
     private void TtsSettings_Changed(object sender, RoutedEventArgs e)
     {
-        Speech?.Pipeline.RefreshSliderLabels();
+        Speech?.Panel.RefreshSliderLabels();
     }
 
     private void TtsRouteTv_Changed(object sender, RoutedEventArgs e)
     {
-        Speech?.Pipeline.RefreshSliderLabels();
+        Speech?.Panel.RefreshSliderLabels();
     }
 
     private void VoiceOnlyHideSubtitles_Changed(object sender, RoutedEventArgs e)
     {
-        Speech?.Pipeline.UpdateCheckboxStates();
+        Speech?.Panel.UpdateCheckboxStates();
         Overlay?.DesktopOverlay.ResetOverlayState();
     }
 
@@ -605,7 +605,7 @@ public partial class MainWindow : Window
         // progress and failures in its status line and reloads the voice list afterwards.
         if (Speech != null)
         {
-            await Speech.Pipeline.UpdateEngineAsync();
+            await Speech.Panel.UpdateEngineAsync();
         }
         UpdateTtsContextualVisibility();
     }
@@ -615,29 +615,29 @@ public partial class MainWindow : Window
         // The same for the Piper engine (the panel's Neural engine).
         if (Speech != null)
         {
-            await Speech.Pipeline.RunInstallAsync();
+            await Speech.Panel.RunInstallAsync();
         }
         UpdateTtsContextualVisibility();
     }
 
     private void PreviewSpecificVoice_Click(object sender, RoutedEventArgs e)
     {
-        Speech?.Pipeline.ApplyChanges();
+        Speech?.Panel.ApplyChanges();
     }
 
     private void VoiceEnableToggle_Changed(object sender, RoutedEventArgs e)
     {
-        Speech?.Pipeline.OnVoiceToggled(sender);
+        Speech?.Panel.OnVoiceToggled(sender);
     }
 
     private void TestTts_Click(object sender, RoutedEventArgs e)
     {
-        Speech?.Pipeline.ApplyChanges();
+        Speech?.Panel.ApplyChanges();
     }
 
     private void StopTts_Click(object sender, RoutedEventArgs e)
     {
-        Speech?.Pipeline.ClearEngineSettings();
+        Speech?.Panel.ClearEngineSettings();
     }
 
     private void TvSettings_Changed(object sender, RoutedEventArgs e)

@@ -457,8 +457,8 @@ public partial class MainWindow : Window
         UpdateContextualVisibility();
         Overlay?.DesktopOverlay.ApplyPreviewLayout();
         Overlay?.DesktopOverlay.RefreshOverlay(true);
-        Speech?.Pipeline.SaveOptions();
-        Speech?.Pipeline.RefreshQualityState();
+        Speech?.Panel.SaveOptions();
+        Speech?.Panel.RefreshQualityState();
         ApiKeys?.ApplyToggleSettings();
         TvCompanion?.DeviceController.PushOverlayStyle();
         TvCompanion?.DeviceController.RefreshOverlay();
@@ -740,10 +740,10 @@ public partial class MainWindow : Window
     /// <summary>
     /// Without Speech, the tier key falls back to "medium".
     /// </summary>
-    internal string GetSelectedVieNeuQualityTierKey() => Speech?.Pipeline.GetQualityTierName() ?? "medium";
-    internal void SelectVieNeuQualityTier(string? rawTier) => Speech?.Pipeline.SetQualityTier(rawTier);
+    internal string GetSelectedVieNeuQualityTierKey() => Speech?.Panel.GetQualityTierName() ?? "medium";
+    internal void SelectVieNeuQualityTier(string? rawTier) => Speech?.Panel.SetQualityTier(rawTier);
 
-    private void VieNeuTier_Changed(object sender, RoutedEventArgs e) => Speech?.Pipeline.OnEngineChanged();
+    private void VieNeuTier_Changed(object sender, RoutedEventArgs e) => Speech?.Panel.OnEngineChanged();
 
     private async void UninstallVieNeuNano_Click(object sender, RoutedEventArgs e)
     {
@@ -758,7 +758,7 @@ public partial class MainWindow : Window
         {
             // The speech module stops the engine and synthesis before it deletes the Nano voice
             // data on a worker thread, then refreshes the tier and voice list.
-            await (Speech?.Pipeline.RemoveVoiceDataAsync() ?? Task.CompletedTask);
+            await (Speech?.Panel.RemoveVoiceDataAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -768,7 +768,7 @@ public partial class MainWindow : Window
     }
 
     private async void InstallVieNeuTurbo_Click(object sender, RoutedEventArgs e)
-        => await (Speech?.Pipeline.InstallTurboAsync() ?? Task.CompletedTask);
+        => await (Speech?.Panel.InstallTurboAsync() ?? Task.CompletedTask);
 
     private async void UninstallVieNeuTurbo_Click(object sender, RoutedEventArgs e)
     {
@@ -782,7 +782,7 @@ public partial class MainWindow : Window
         try
         {
             // The speech module moves off the Turbo tier, stops the engine and deletes the Turbo data.
-            await (Speech?.Pipeline.RepairInstallAsync() ?? Task.CompletedTask);
+            await (Speech?.Panel.RepairInstallAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -803,7 +803,7 @@ public partial class MainWindow : Window
         try
         {
             // The speech module stops the engine and its server process, then uninstalls Piper.
-            await (Speech?.Pipeline.LoadEngineAsync() ?? Task.CompletedTask);
+            await (Speech?.Panel.LoadEngineAsync() ?? Task.CompletedTask);
         }
         catch (Exception ex)
         {
@@ -823,12 +823,12 @@ public partial class MainWindow : Window
 
         // The speech module hides the Turbo alert and switches the runtime back to the Nano
         // tier. Nothing is uninstalled here; missing Nano voices are installed.
-        await (Speech?.Pipeline.EnsureInstalledAsync() ?? Task.CompletedTask);
+        await (Speech?.Panel.EnsureInstalledAsync() ?? Task.CompletedTask);
         Overlay?.PipelineAndLogs.SetStatus("✅ Đã chuyển cấu hình runtime sang bản nhẹ (Nano).");
     }
 
     private void DismissTurboAlert_Click(object sender, RoutedEventArgs e)
-        => Speech?.Pipeline.ResetInstallState();
+        => Speech?.Panel.ResetInstallState();
 
     internal Task StopAllPipelinesAndClearOverlaysForLockAsync()
         => Overlay?.ResetTransientUiAsync() ?? Task.CompletedTask;
@@ -844,7 +844,7 @@ public partial class MainWindow : Window
         if (applyStyleEditorAndTts)
         {
             SyncOverviewStyleEditorToGame(Overlay?.PipelineAndLogs.ResolveGameId());
-            Speech?.Pipeline.SaveOptions();
+            Speech?.Panel.SaveOptions();
             TvCompanion?.DeviceController.UpdateLabels();
             return;
         }
