@@ -420,7 +420,7 @@ public sealed partial class LiveSessionController
 					}
 					// Cancellation during the 260 ms wait, or the game player being hidden after
 					// it, ends the call without starting or stopping capture.
-					if (!stopped && (CancellationToken.IsCancellationRequested || !owner.frameSink.IsGamePlayerVisible))
+					if (!stopped && (CancellationToken.IsCancellationRequested || !owner.roiAndMenu.IsGamePlayerVisible))
 					{
 						stopped = true;
 					}
@@ -435,11 +435,11 @@ public sealed partial class LiveSessionController
 						if (state != 3)
 						{
 							// The language combo is put back to the requested index through the
-							// recorder queue only when its index differs from it. A null combo
+							// desktop overlay only when its index differs from it. A null combo
 							// skips this step.
 							if (owner.controls.PlayModeCombo != null && owner.controls.PlayModeCombo.SelectedIndex != selectionState.Index)
 							{
-								owner.recorder.RunSuppressed(selectionState.ApplySelectedIndex);
+								owner.desktopOverlay.RunSuppressed(selectionState.ApplySelectedIndex);
 							}
 							stopAwaiter = owner.StopAndReportAsync().GetAwaiter();
 							if (!stopAwaiter.IsCompleted)
@@ -465,7 +465,7 @@ public sealed partial class LiveSessionController
 						TaskAwaiter<(bool Success, string Error)> startAwaiter;
 						if (state != 4)
 						{
-							owner.frameSink.ResetOverlays();
+							owner.roiAndMenu.ResetOverlays();
 							startAwaiter = owner.TryStartCaptureAsync(selectionState.Index, CancellationToken).GetAwaiter();
 							if (!startAwaiter.IsCompleted)
 							{
@@ -509,7 +509,7 @@ public sealed partial class LiveSessionController
 	}
 
 	/// <summary>
-	/// Stops the frame sink, fetches the capture-card devices and repopulates the list, guarded by
+	/// Refreshes roiAndMenu's audio inputs, fetches the capture-card devices and repopulates the list, guarded by
 	/// isStopping against overlapping runs.
 	/// </summary>
 	[StructLayout(LayoutKind.Auto)]
@@ -653,7 +653,7 @@ public sealed partial class LiveSessionController
 									step = 1500556857;
 									continue;
 								case 15:
-									stopAwaiter = owner.frameSink.RefreshAudioInputsAsync().GetAwaiter();
+									stopAwaiter = owner.roiAndMenu.RefreshAudioInputsAsync().GetAwaiter();
 									step = -240014987;
 									continue;
 								case 16:

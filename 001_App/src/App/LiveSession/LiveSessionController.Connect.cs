@@ -48,7 +48,7 @@ public sealed partial class LiveSessionController
         SetStatus(EmbeddedResourceStore.Lookup(2374, 71210, 34, -160156127), LiveSessionStatusTone.Info);
         services.OnSessionStopping();
         services.SubtitleSpeaker.ResetSynthesis();
-        frameSink.HideAllOverlays(null);
+        roiAndMenu.HideAllOverlays(null);
 
         var oldPipeline = pipeline;
         // The field is cleared before awaiting so nothing later reaches the pipeline being
@@ -84,13 +84,13 @@ public sealed partial class LiveSessionController
         bool Aa = mode == 1 || mode == 3 || mode == 4;
         eventBus.Publish(new SessionModeChanged(false, B, Aa));
 
-        recorder.UpdateIndicators(false);
+        desktopOverlay.UpdateIndicators(false);
         services.RefreshUi();
 
         ScheduleRefreshIfNeeded();
         SetStatus(EmbeddedResourceStore.Lookup(2375, 71244, 84, -647644521), LiveSessionStatusTone.Neutral);
 
-        SubtitleOverlayWindow? subtitle = recorder.ActiveSubtitleOverlay;
+        SubtitleOverlayWindow? subtitle = desktopOverlay.ActiveSubtitleOverlay;
         if (subtitle is not null)
         {
             subtitle.ClearSubtitle();
@@ -111,7 +111,7 @@ public sealed partial class LiveSessionController
         {
             controls.StartStopButton!.IsEnabled = false;
         }
-        frameSink.SetPipelineBusy(true);
+        roiAndMenu.SetPipelineBusy(true);
 
         try
         {
@@ -148,7 +148,7 @@ public sealed partial class LiveSessionController
                 var server = services.LanServerProvider();
                 if (server != null && server.IsRunning)
                 {
-                    server.SetSubtitleActive(recorder.IsVoiceOnlyChecked, default(CancellationToken));
+                    server.SetSubtitleActive(desktopOverlay.IsVoiceOnlyChecked, default(CancellationToken));
                 }
 
                 if (selectedMode == 4)
@@ -175,14 +175,14 @@ public sealed partial class LiveSessionController
 
                 if (SubtitleHelpers.IsTargetMode(selectedMode) && !MatchesSelectedDevice(selectedMode))
                 {
-                    if (!frameSink.IsGamePlayerVisible)
+                    if (!roiAndMenu.IsGamePlayerVisible)
                     {
-                        frameSink.ShowGamePlayer((selectedMode == 1) ? GamePlayerMode.Fullscreen : GamePlayerMode.Windowed, false);
+                        roiAndMenu.ShowGamePlayer((selectedMode == 1) ? GamePlayerMode.Fullscreen : GamePlayerMode.Windowed, false);
                     }
-                    frameSink.ShowConnectingState2();
+                    roiAndMenu.ShowConnectingState2();
                 }
 
-                recorder.ApplySourceSelection();
+                desktopOverlay.ApplySourceSelection();
 
                 if (selectedMode == 2)
                 {
@@ -204,7 +204,7 @@ public sealed partial class LiveSessionController
             {
                 controls.StartStopButton!.IsEnabled = true;
             }
-            frameSink.SetPipelineBusy(false);
+            roiAndMenu.SetPipelineBusy(false);
             operationGate.Release();
         }
     }

@@ -103,9 +103,9 @@ public sealed partial class LiveSessionController
     {
         services.UiDispatcher.BeginInvoke(() =>
         {
-            if (!recorder.IsDesktopOverlayHidden())
+            if (!desktopOverlay.IsDesktopOverlayHidden())
             {
-                recorder.ActiveSubtitleOverlay?.ShowSubtitle(message);
+                desktopOverlay.ActiveSubtitleOverlay?.ShowSubtitle(message);
             }
         });
     }
@@ -128,9 +128,9 @@ public sealed partial class LiveSessionController
     {
         services.UiDispatcher.BeginInvoke(() =>
         {
-            if (!recorder.IsDesktopOverlayHidden())
+            if (!desktopOverlay.IsDesktopOverlayHidden())
             {
-                recorder.ActiveSubtitleOverlay?.ShowSubtitle(message);
+                desktopOverlay.ActiveSubtitleOverlay?.ShowSubtitle(message);
             }
         });
     }

@@ -103,11 +103,11 @@ public sealed partial class LiveSessionController
         {
             pipeline.Options.Filters = BuildFilterOptions();
         }
-        if (recorder.IsLoadingUiSettings || !services.IsWindowLoaded())
+        if (desktopOverlay.IsLoadingUiSettings || !services.IsWindowLoaded())
         {
             return;
         }
-        recorder.SaveSettings();
+        desktopOverlay.SaveSettings();
     }
 
     public void ApplyFiltersAndSettings()
@@ -115,7 +115,7 @@ public sealed partial class LiveSessionController
         UpdateStatusIndicator();
         // Unlike RefreshFilterUi, this does not push filters to the pipeline while settings are
         // loading.
-        if (recorder.IsLoadingUiSettings)
+        if (desktopOverlay.IsLoadingUiSettings)
         {
             return;
         }
@@ -127,7 +127,7 @@ public sealed partial class LiveSessionController
         {
             return;
         }
-        recorder.SaveSettings();
+        desktopOverlay.SaveSettings();
     }
 
     public int ReadPacingSelection()

@@ -235,7 +235,7 @@ public sealed partial class LiveSessionController
 						// sink.
 						if (e.captureState is RemotePlaySession frameSource && !frameSource.IsHeadlessTvCompanion)
 						{
-							e.frameSink.AttachStreamSession(frameSource);
+							e.roiAndMenu.AttachStreamSession(frameSource);
 						}
 					}
 					e.services.PrepareSession();
@@ -255,11 +255,11 @@ public sealed partial class LiveSessionController
 					gameId = e.ResolveGameId();
 					GameGlossary glossary = e.services.LoadGlossary(gameId);
 					// Capture-card modes take the ROI from the game profile; other modes use the
-					// recorder's current ROI.
+					// desktop overlay's current ROI.
 					LivePipelineOptions options = new LivePipelineOptions
 					{
 						GameId = gameId,
-						SubtitleRoi = SubtitleHelpers.IsTargetModeWide(Mode) ? e.services.GetTvLayoutForGame(gameId).GetEffectiveRoi() : e.recorder.SubtitleRoi,
+						SubtitleRoi = SubtitleHelpers.IsTargetModeWide(Mode) ? e.services.GetTvLayoutForGame(gameId).GetEffectiveRoi() : e.desktopOverlay.SubtitleRoi,
 						EnableRollingSubtitleMode = (e.controls.RollingSubCheck?.IsChecked ?? false),
 						Filters = e.BuildFilterOptions(),
 						Glossary = glossary,
@@ -298,7 +298,7 @@ public sealed partial class LiveSessionController
 				stepAwaiter.GetResult();
 				e.SyncSourceFromState();
 				e.ApplyAwakeLevel();
-				e.recorder.RefreshIfRunning();
+				e.desktopOverlay.RefreshIfRunning();
 				e.SetPlaceholderVisual(true);
 				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(27, 825, 12, -1435930291));
 				if (e.controls.StatusText != null)
@@ -367,7 +367,7 @@ public sealed partial class LiveSessionController
 				if (z < 0)
 				{
 					e.services.OnSessionStopping();
-					e.frameSink.HideAllOverlays(null);
+					e.roiAndMenu.HideAllOverlays(null);
 					e.services.SubtitleSpeaker.ResetSynthesis();
 					cur = e.pipeline;
 					e.pipeline = null;
@@ -678,7 +678,7 @@ public sealed partial class LiveSessionController
 				if (z != 0)
 				{
 					e.SetStatus(EmbeddedResourceStore.Lookup(2372, 71153, 30, -216739485), LiveSessionStatusTone.Info);
-					e.frameSink.HideAllOverlays(null);
+					e.roiAndMenu.HideAllOverlays(null);
 					// StopAsync completes before any indicator or overlay is reset.
 					stepAwaiter = e.StopAsync().GetAwaiter();
 					if (!stepAwaiter.IsCompleted)
@@ -700,7 +700,7 @@ public sealed partial class LiveSessionController
 				{
 					e.services.RefreshEntitlements();
 				}
-				e.recorder.ActiveSubtitleOverlay?.ClearSubtitle();
+				e.desktopOverlay.ActiveSubtitleOverlay?.ClearSubtitle();
 				e.controls.StatusDot?.SetResourceReference(Shape.FillProperty, EmbeddedResourceStore.Lookup(267, 8647, 15, -1681169539));
 				if (e.controls.StatusText != null)
 				{
@@ -708,7 +708,7 @@ public sealed partial class LiveSessionController
 				}
 				e.SetPlaceholderVisual(false);
 				e.ClearOverlayHold(true);
-				e.recorder.UpdateIndicators(false);
+				e.desktopOverlay.UpdateIndicators(false);
 				e.services.RefreshUi();
 				// A null statusText falls back to a stored default message.
 				e.SetStatus(statusText ?? EmbeddedResourceStore.Lookup(2373, 71183, 27, -251756627), LiveSessionStatusTone.Neutral);

@@ -33,7 +33,7 @@ namespace App.LiveSession
                     }
                     captureCardDeviceInfo = readOnlyList[0];
                 }
-                result = new CaptureCardSource(captureCardDeviceInfo.DeviceId, captureCardDeviceInfo.Name, this.recorder.CaptureCardProfile);
+                result = new CaptureCardSource(captureCardDeviceInfo.DeviceId, captureCardDeviceInfo.Name, this.desktopOverlay.CaptureCardProfile);
             }
             else if (mode == 3 || mode == 4)
             {
@@ -82,7 +82,7 @@ namespace App.LiveSession
             IFrameSource source = this.captureState;
             if (source != null)
             {
-                this.frameSink.ShutdownSession();
+                this.roiAndMenu.ShutdownSession();
                 // Cleared before the await so ApplyAwakeLevel sees no active capture and a second
                 // stop call finds nothing to dispose twice.
                 this.captureState = null;
@@ -127,7 +127,7 @@ namespace App.LiveSession
             }
             this.services.OnSessionStopping();
             this.services.SubtitleSpeaker.ResetSynthesis();
-            this.frameSink.HandleFatalDisconnect(message);
+            this.roiAndMenu.HandleFatalDisconnect(message);
             // The field is cleared before awaiting so that a re-entrant call finds no pipeline and
             // a pipeline created during the wait is left untouched.
             var activePipeline = this.pipeline;
@@ -150,14 +150,14 @@ namespace App.LiveSession
             {
                 return;
             }
-            this.recorder.UpdateIndicators(false);
+            this.desktopOverlay.UpdateIndicators(false);
             this.services.RefreshDeviceInfo();
             this.ApplyAwakeLevel();
             if (LicenseUnlockClient.CanRefreshLease())
             {
                 this.services.RefreshEntitlements();
             }
-            this.recorder.ActiveSubtitleOverlay?.ClearSubtitle();
+            this.desktopOverlay.ActiveSubtitleOverlay?.ClearSubtitle();
             this.SetPlaceholderVisual(false);
             this.ClearOverlayHold(true);
             Ellipse indicator = this.controls.StatusDot;

@@ -74,18 +74,18 @@ public sealed partial class LiveSessionController
 		liveAudio.Options.EnableAudioPlayback = playbackEnabled;
 		// Status, overlay reset and save are skipped while UI settings are loading or before the
 		// window has loaded.
-		if (!recorder.IsLoadingUiSettings && services.IsWindowLoaded())
+		if (!desktopOverlay.IsLoadingUiSettings && services.IsWindowLoaded())
 		{
-			SetStatus(playbackEnabled ? "回放器音录制解码已开启" : (recorder.IsVoiceOnlyChecked ? "选音轨播放器安全模式（已开启）" : "正在收听"), LiveSessionStatusTone.Info);
-			recorder.ResetOverlayState();
-			recorder.SaveSettings();
+			SetStatus(playbackEnabled ? "回放器音录制解码已开启" : (desktopOverlay.IsVoiceOnlyChecked ? "选音轨播放器安全模式（已开启）" : "正在收听"), LiveSessionStatusTone.Info);
+			desktopOverlay.ResetOverlayState();
+			desktopOverlay.SaveSettings();
 		}
 	}
 	public void SetPlaceholderVisual(bool isRunning)
 	{
 		// The pipeline state is updated before the control check, so it changes even when the
 		// header controls are absent.
-		frameSink.SetPipelineRunning(isRunning);
+		roiAndMenu.SetPipelineRunning(isRunning);
 		if (controls.StartStopButton == null || controls.StartStopText == null || controls.StartStopIcon == null)
 		{
 			return;
@@ -163,7 +163,7 @@ public sealed partial class LiveSessionController
 	}
 	private bool IsGamePlayerVisibleFor(int sourceIndex)
 	{
-		return SubtitleHelpers.IsPlaybackActive(sourceIndex, frameSink.IsGamePlayerVisible, captureState, captureState is CaptureCardSource);
+		return SubtitleHelpers.IsPlaybackActive(sourceIndex, roiAndMenu.IsGamePlayerVisible, captureState, captureState is CaptureCardSource);
 	}
 	private void ResetPlaceholders()
 	{
@@ -178,12 +178,12 @@ public sealed partial class LiveSessionController
 	{
 		if (captureState is RemotePlaySession frameSource)
 		{
-			frameSink.ReattachSession(frameSource);
+			roiAndMenu.ReattachSession(frameSource);
 			return;
 		}
 		if (captureState is CaptureCardSource captureCard)
 		{
-			frameSink.AttachCaptureCardSession(captureCard);
+			roiAndMenu.AttachCaptureCardSession(captureCard);
 		}
 	}
 	internal void CloseOtherWindows(int sourceIndex)
@@ -255,7 +255,7 @@ public sealed partial class LiveSessionController
 		pipeline?.StopSession();
 		ApplyAwakeLevel();
 		ClearOverlayHold(true);
-		recorder.ApplyOverlayBounds();
+		desktopOverlay.ApplyOverlayBounds();
 		SetStatus("已选择捕获窗口：" + window.Title, LiveSessionStatusTone.Success);
 	}
 	public void ApplySettings()
@@ -270,9 +270,9 @@ public sealed partial class LiveSessionController
 		{
 			isApplyingFilters = false;
 		}
-		if (!recorder.IsLoadingUiSettings && services.IsWindowLoaded())
+		if (!desktopOverlay.IsLoadingUiSettings && services.IsWindowLoaded())
 		{
-			recorder.SaveSettings();
+			desktopOverlay.SaveSettings();
 		}
 	}
 }

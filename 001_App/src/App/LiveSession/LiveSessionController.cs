@@ -27,8 +27,8 @@ public sealed partial class LiveSessionController
     private readonly EventBus bus;
     private readonly MainViewContext services;
     private readonly OverlayControls controls;
-    private readonly SubtitleOverlayController recorder;
-    private readonly LiveSessionController2 frameSink;
+    private readonly SubtitleOverlayController desktopOverlay;
+    private readonly LiveSessionController2 roiAndMenu;
     private readonly RollingFileLogger frameBuffer;
     private readonly DisplayAwakeKeeper resources;
     private readonly DisplayAwakeController awakeLevelSink;
@@ -63,14 +63,14 @@ public sealed partial class LiveSessionController
         EventBus bus,
         MainViewContext services,
         OverlayControls controls,
-        SubtitleOverlayController recorder,
-        LiveSessionController2 frameSink)
+        SubtitleOverlayController desktopOverlay,
+        LiveSessionController2 roiAndMenu)
     {
         this.bus = bus;
         this.services = services;
         this.controls = controls;
-        this.recorder = recorder;
-        this.frameSink = frameSink;
+        this.desktopOverlay = desktopOverlay;
+        this.roiAndMenu = roiAndMenu;
 
         frameBuffer = new RollingFileLogger(services.SessionLogPath, 2097152L, 20000, 16384);
         resources = new DisplayAwakeKeeper(services.UiDispatcher);
@@ -139,7 +139,7 @@ public sealed partial class LiveSessionController
     {
         pipeline?.SetSubtitleBroadcaster(settings);
         liveAudio?.SetSubtitleBroadcaster(settings);
-        frameSink.PushMenuFrame(settings);
+        roiAndMenu.PushMenuFrame(settings);
     }
 
     public void StopAll()
@@ -546,7 +546,7 @@ public sealed partial class LiveSessionController
     public void OnWindowSelectionChanged()
     {
         // Skips changes made while UI settings load or while RefreshWindowList rebuilds the list.
-        if (!services.IsWindowLoaded() || recorder.IsLoadingUiSettings || isRefreshingWindows)
+        if (!services.IsWindowLoaded() || desktopOverlay.IsLoadingUiSettings || isRefreshingWindows)
         {
             return;
         }
@@ -561,7 +561,7 @@ public sealed partial class LiveSessionController
             ApplyCaptureTarget(selected, true);
         }
 
-        recorder.ApplyOverlayBounds();
+        desktopOverlay.ApplyOverlayBounds();
         RefreshWindowPreview();
     }
 }
