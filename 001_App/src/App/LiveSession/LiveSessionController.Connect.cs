@@ -25,7 +25,7 @@ public sealed partial class LiveSessionController
         try
         {
             // Skip the report if a capture is running or still held in state.
-            if (HasActiveCapture() || captureState != null)
+            if (HasActiveCapture() || activeFrameSource != null)
             {
                 return;
             }

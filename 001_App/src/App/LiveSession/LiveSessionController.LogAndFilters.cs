@@ -275,7 +275,7 @@ public sealed partial class LiveSessionController
                     && (modeText.StartsWith(EmbeddedResourceStore.Lookup(2296, 67550, 20, -1137969191), StringComparison.OrdinalIgnoreCase)
                         || modeText.StartsWith(EmbeddedResourceStore.Lookup(2297, 67570, 18, -1954241593), StringComparison.OrdinalIgnoreCase)))
                 {
-                    string sourceName = captureState?.SourceName ?? EmbeddedResourceStore.Lookup(2298, 67588, 4, -1906884561);
+                    string sourceName = activeFrameSource?.SourceName ?? EmbeddedResourceStore.Lookup(2298, 67588, 4, -1906884561);
                     string message = EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)
                         + sourceName
                         + EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)
@@ -342,14 +342,14 @@ public sealed partial class LiveSessionController
 
     private void WriteToLog(string line)
     {
-        frameBuffer.WriteLine(line);
+        sessionLog.WriteLine(line);
     }
 
     public void ReleaseResources()
     {
         awakeLevelSink.Dispose();
-        resources.Dispose();
-        frameBuffer.Dispose();
+        awakeKeeper.Dispose();
+        sessionLog.Dispose();
     }
 
     private void AddLogItem(LiveLogItemVm item)
@@ -416,7 +416,7 @@ public sealed partial class LiveSessionController
         {
             // Flushing first makes the folder's files include lines still held in the buffer; a
             // failure in the flush or the launch lands in the catch.
-            frameBuffer.Flush();
+            sessionLog.Flush();
             Process.Start(new ProcessStartInfo(
                 EmbeddedResourceStore.Lookup(2305, 67789, 12, -290705495),
                 EmbeddedResourceStore.Lookup(2306, 67801, 9, -1536385291) + services.SessionLogPath + EmbeddedResourceStore.Lookup(653, 20536, 1, -236936535))

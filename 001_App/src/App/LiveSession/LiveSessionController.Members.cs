@@ -99,8 +99,8 @@ public sealed partial class LiveSessionController
                             return;
                         }
                     }
-                    e.captureState = sourceAwaiter.GetResult();
-                    stepAwaiter = e.captureState.StartAsync(Token).GetAwaiter();
+                    e.activeFrameSource = sourceAwaiter.GetResult();
+                    stepAwaiter = e.activeFrameSource.StartAsync(Token).GetAwaiter();
                     if (!stepAwaiter.IsCompleted)
                     {
                         State = 2;
@@ -283,7 +283,7 @@ public sealed partial class LiveSessionController
             services.GameIdentifierProvider?.Invoke()?.ApplyKnownGame(window.ProcessName, window.RawTitle.Length > 0 ? window.RawTitle : window.Title);
         }
         ApplyAwakeLevel();
-        if (captureState is WindowCaptureSource && pipeline != null && pipeline.IsRunning)
+        if (activeFrameSource is WindowCaptureSource && pipeline != null && pipeline.IsRunning)
         {
             _ = RetargetWindowCaptureAsync(window, announce);
         }

@@ -53,8 +53,8 @@ public sealed partial class LiveSessionController
 					}
 					e.activeCapture = new LoopbackRecorder();
 					e.activeCapture.OnDiagnostic += e.DispatchMessage;
-					e.audioRouter = new GameAudioPlayer();
-					e.audioRouter.OnDiagnostic += e.DispatchNotice;
+					e.audioPlayer = new GameAudioPlayer();
+					e.audioPlayer.OnDiagnostic += e.DispatchNotice;
 					GeminiLiveAudioOptions geminiLiveAudioOptions = new GeminiLiveAudioOptions
 					{
 						Model = text2,
@@ -65,7 +65,7 @@ public sealed partial class LiveSessionController
 					// Audio sessions never target a window, only the source label.
 					e.services.GameIdentifierProvider()?.ApplyKnownGame(null, e.services.GetSourceLabel());
 					apiKey = e.ResolveGameId();
-					e.liveAudio = new GeminiLiveClient(e.activeCapture, text3, geminiLiveAudioOptions, e.services.LanServerProvider(), e.services.TranslationMemory, apiKey, e.audioRouter);
+					e.liveAudio = new GeminiLiveClient(e.activeCapture, text3, geminiLiveAudioOptions, e.services.LanServerProvider(), e.services.TranslationMemory, apiKey, e.audioPlayer);
 					// Subscribed before StartAsync so startup status and subtitles reach the UI.
 					e.liveAudio.OnSubtitleReady += e.ShowSubtitleOnUi;
 					e.liveAudio.OnTranslationLogged += e.DispatchLogEntry;
@@ -198,7 +198,7 @@ public sealed partial class LiveSessionController
 						else
 						{
 							e.keepAwakeSetting = Mode;
-							// When the selected device matches, the existing captureState is
+							// When the selected device matches, the existing activeFrameSource is
 							// reused: no StopAsync and no new source load.
 							reuseSource = e.MatchesSelectedDevice(Mode);
 							if (!reuseSource)
@@ -230,10 +230,10 @@ public sealed partial class LiveSessionController
 					}
 					if (!reuseSource)
 					{
-						e.captureState = sourceAwaiter.GetResult();
+						e.activeFrameSource = sourceAwaiter.GetResult();
 						// Only a RemotePlaySession that is not a headless TV companion feeds the frame
 						// sink.
-						if (e.captureState is RemotePlaySession frameSource && !frameSource.IsHeadlessTvCompanion)
+						if (e.activeFrameSource is RemotePlaySession frameSource && !frameSource.IsHeadlessTvCompanion)
 						{
 							e.roiAndMenu.AttachStreamSession(frameSource);
 						}
@@ -267,7 +267,7 @@ public sealed partial class LiveSessionController
 					};
 					e.services.MarkGameActive(gameId);
 					e.ClearOverlayHold(true);
-					e.pipeline = new SubtitlePipeline(e.captureState, e.services.OcrEngine, e.services.LanServerProvider(), options, e.services.GetTranslationService());
+					e.pipeline = new SubtitlePipeline(e.activeFrameSource, e.services.OcrEngine, e.services.LanServerProvider(), options, e.services.GetTranslationService());
 					// Handlers are attached before StartAsync so events raised during startup are
 					// not lost.
 					e.pipeline.OnSubtitleReady += e.DispatchSubtitleOverlay;
@@ -293,7 +293,7 @@ public sealed partial class LiveSessionController
 					awaiter = default(TaskAwaiter);
 					State = -1;
 				}
-				// If StartAsync throws, e.pipeline and e.captureState stay assigned; only gameId
+				// If StartAsync throws, e.pipeline and e.activeFrameSource stay assigned; only gameId
 				// is cleared below.
 				stepAwaiter.GetResult();
 				e.SyncSourceFromState();
@@ -306,7 +306,7 @@ public sealed partial class LiveSessionController
 					e.controls.StatusText.Text = EmbeddedResourceStore.Lookup(2369, 70961, 26, -1361159549);
 				}
 				e.services.RefreshUi();
-				e.SetStatus($"{EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)}{e.captureState.SourceName}{EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)}{SubtitleHelpers.GetDisplayLabel(e.services.OcrEngine.Name)}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", LiveSessionStatusTone.Success);
+				e.SetStatus($"{EmbeddedResourceStore.Lookup(2299, 67592, 33, -2071256653)}{e.activeFrameSource.SourceName}{EmbeddedResourceStore.Lookup(31, 859, 5, -1713792143)}{SubtitleHelpers.GetDisplayLabel(e.services.OcrEngine.Name)}{EmbeddedResourceStore.Lookup(590, 18179, 2, -331990979)}", LiveSessionStatusTone.Success);
 				e.bus.Publish(new SessionStatusEvent(true, Mode, gameId));
 				EventBus bus = e.bus;
 				bool visibility = !PronounLabelResolver.IsGenericGame(gameId);
@@ -478,8 +478,8 @@ public sealed partial class LiveSessionController
 				int timeout = 1500;
 				if (z < 0)
 				{
-					GameAudioPlayer player = e.audioRouter;
-					e.audioRouter = null;
+					GameAudioPlayer player = e.audioPlayer;
+					e.audioPlayer = null;
 					if (player != null)
 					{
 						try
@@ -490,8 +490,8 @@ public sealed partial class LiveSessionController
 						{
 						}
 					}
-					hlsl = e.captureState;
-					e.captureState = null;
+					hlsl = e.activeFrameSource;
+					e.activeFrameSource = null;
 					// The awake level is reset before the source is disposed, so it no longer
 					// depends on the departing source.
 					e.keepAwakeSetting = -1;

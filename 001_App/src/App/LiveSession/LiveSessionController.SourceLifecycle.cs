@@ -79,13 +79,13 @@ namespace App.LiveSession
 
         private async Task StopCaptureAsync()
         {
-            IFrameSource source = this.captureState;
+            IFrameSource source = this.activeFrameSource;
             if (source != null)
             {
                 this.roiAndMenu.ShutdownSession();
                 // Cleared before the await so ApplyAwakeLevel sees no active capture and a second
                 // stop call finds nothing to dispose twice.
-                this.captureState = null;
+                this.activeFrameSource = null;
                 this.ApplyAwakeLevel();
                 await DisposeSessionAsync(source);
             }
@@ -118,7 +118,7 @@ namespace App.LiveSession
 
         private async Task ReportErrorAsync(string message)
         {
-            RemotePlaySession fatalConnection = this.captureState as RemotePlaySession;
+            RemotePlaySession fatalConnection = this.activeFrameSource as RemotePlaySession;
             // Only a RemotePlaySession reporting a fatal disconnect triggers the wind-down; any other
             // error leaves the session running.
             if (fatalConnection == null || !fatalConnection.IsFatalDisconnected)
@@ -146,7 +146,7 @@ namespace App.LiveSession
             }
             // The await above yields, so capture may have been stopped or restarted meanwhile; the
             // UI is reset only if the same fatal source is still current.
-            if (this.captureState != fatalConnection)
+            if (this.activeFrameSource != fatalConnection)
             {
                 return;
             }

@@ -65,7 +65,7 @@ public sealed partial class LiveSessionController
 		// The router stops even when there is no live audio session to update.
 		if (!playbackEnabled)
 		{
-			audioRouter?.ClearAndStop();
+			audioPlayer?.ClearAndStop();
 		}
 		if (liveAudio == null)
 		{
@@ -141,29 +141,29 @@ public sealed partial class LiveSessionController
 	}
 	private void ApplyAwakeLevel()
 	{
-		DisplayAwakeLevel level = DisplayAwakeController.ResolveLevelForSession(captureState, captureState is CaptureCardSource, HasActiveCapture(), keepAwakeSetting, captureProcessName);
+		DisplayAwakeLevel level = DisplayAwakeController.ResolveLevelForSession(activeFrameSource, activeFrameSource is CaptureCardSource, HasActiveCapture(), keepAwakeSetting, captureProcessName);
 		awakeLevelSink.SetLevel(level);
 	}
 	private bool ShouldSkipPlayback()
 	{
 		// A capture card always skips playback. A frame source skips unless it is a headless TV
 		// companion or fatally disconnected. Any other state, including null, plays.
-		if (captureState is CaptureCardSource)
+		if (activeFrameSource is CaptureCardSource)
 		{
 			return true;
 		}
-		return captureState is RemotePlaySession frameSource && !frameSource.IsHeadlessTvCompanion && !frameSource.IsFatalDisconnected;
+		return activeFrameSource is RemotePlaySession frameSource && !frameSource.IsHeadlessTvCompanion && !frameSource.IsFatalDisconnected;
 	}
 	private bool MatchesSelectedDevice(int sourceIndex)
 	{
-		bool isCaptureCard = captureState is CaptureCardSource;
-		string activeDeviceId = (captureState as CaptureCardSource)?.DeviceId;
+		bool isCaptureCard = activeFrameSource is CaptureCardSource;
+		string activeDeviceId = (activeFrameSource as CaptureCardSource)?.DeviceId;
 		string selectedDeviceId = (controls.EngineCombo?.SelectedItem as CaptureCardDeviceInfo)?.DeviceId;
-		return SubtitleHelpers.IsSessionUsable(sourceIndex, captureState, isCaptureCard, activeDeviceId, selectedDeviceId);
+		return SubtitleHelpers.IsSessionUsable(sourceIndex, activeFrameSource, isCaptureCard, activeDeviceId, selectedDeviceId);
 	}
 	private bool IsGamePlayerVisibleFor(int sourceIndex)
 	{
-		return SubtitleHelpers.IsPlaybackActive(sourceIndex, roiAndMenu.IsGamePlayerVisible, captureState, captureState is CaptureCardSource);
+		return SubtitleHelpers.IsPlaybackActive(sourceIndex, roiAndMenu.IsGamePlayerVisible, activeFrameSource, activeFrameSource is CaptureCardSource);
 	}
 	private void ResetPlaceholders()
 	{
@@ -176,12 +176,12 @@ public sealed partial class LiveSessionController
 	}
 	private void SyncSourceFromState()
 	{
-		if (captureState is RemotePlaySession frameSource)
+		if (activeFrameSource is RemotePlaySession frameSource)
 		{
 			roiAndMenu.ReattachSession(frameSource);
 			return;
 		}
-		if (captureState is CaptureCardSource captureCard)
+		if (activeFrameSource is CaptureCardSource captureCard)
 		{
 			roiAndMenu.AttachCaptureCardSession(captureCard);
 		}

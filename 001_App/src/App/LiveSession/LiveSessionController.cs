@@ -29,15 +29,15 @@ public sealed partial class LiveSessionController
     private readonly OverlayControls controls;
     private readonly SubtitleOverlayController desktopOverlay;
     private readonly LiveSessionController2 roiAndMenu;
-    private readonly RollingFileLogger frameBuffer;
-    private readonly DisplayAwakeKeeper resources;
+    private readonly RollingFileLogger sessionLog;
+    private readonly DisplayAwakeKeeper awakeKeeper;
     private readonly DisplayAwakeController awakeLevelSink;
 
     private SubtitlePipeline? pipeline;
     private GeminiLiveClient? liveAudio;
     private IAudioSource? activeCapture;
-    private GameAudioPlayer? audioRouter;
-    private IFrameSource? captureState;
+    private GameAudioPlayer? audioPlayer;
+    private IFrameSource? activeFrameSource;
 
     private DispatcherTimer? windowPollTimer;
     private DispatcherTimer? rotationTimer;
@@ -72,9 +72,9 @@ public sealed partial class LiveSessionController
         this.desktopOverlay = desktopOverlay;
         this.roiAndMenu = roiAndMenu;
 
-        frameBuffer = new RollingFileLogger(services.SessionLogPath, 2097152L, 20000, 16384);
-        resources = new DisplayAwakeKeeper(services.UiDispatcher);
-        awakeLevelSink = new DisplayAwakeController(resources.Apply);
+        sessionLog = new RollingFileLogger(services.SessionLogPath, 2097152L, 20000, 16384);
+        awakeKeeper = new DisplayAwakeKeeper(services.UiDispatcher);
+        awakeLevelSink = new DisplayAwakeController(awakeKeeper.Apply);
         if (controls.HistoryList is not null)
         {
             controls.HistoryList.ItemsSource = liveLogItems;
@@ -93,7 +93,7 @@ public sealed partial class LiveSessionController
 
     public SubtitlePipeline? ActivePipeline => pipeline;
     public GeminiLiveClient? ActiveLiveAudio => liveAudio;
-    public IFrameSource? ActiveFrameSource => captureState;
+    public IFrameSource? ActiveFrameSource => activeFrameSource;
     public List<DictionaryCatalogEntry> DictionaryCatalog => catalogEntries;
     public string? SelectedDictionaryPath => dictionaryPath;
     public void SetDictionaryPath(string path) => dictionaryPath = path;
@@ -426,7 +426,7 @@ public sealed partial class LiveSessionController
         if (switchedToGame && selected.Handle != previousHandle)
         {
             ApplyCaptureTarget(selected, announce);
-            if (announce && captureState is not WindowCaptureSource)
+            if (announce && activeFrameSource is not WindowCaptureSource)
             {
                 SetStatus(EmbeddedResourceStore.Lookup(2251, 66409, 37, -337409455) + selected.Title, LiveSessionStatusTone.Info);
             }
