@@ -23,7 +23,7 @@ namespace App.Composition;
 public sealed class TvCompanionController
 {
     private readonly EventBus _eventBus;
-    private readonly TvSettingsStore _remoteManager;
+    private readonly TvSettingsStore _settings;
     private readonly MainWindowCallbacks _callbacks;
     private readonly MainWindowControls _view;
     private readonly Func<ClientHub?> _getLanServer;
@@ -40,14 +40,14 @@ public sealed class TvCompanionController
         EventBus eventBus,
         ITranslationClient dialogOwner,
         HttpClient httpClient,
-        TvSettingsStore remoteManager,
+        TvSettingsStore settings,
         MainWindowCallbacks callbacks,
         MainWindowControls view,
         Func<ClientHub?> getLanServer,
         Action ensureRemoteListenerStarted)
     {
         _eventBus = eventBus;
-        _remoteManager = remoteManager;
+        _settings = settings;
         _callbacks = callbacks;
         _view = view;
         _getLanServer = getLanServer;
@@ -122,7 +122,7 @@ public sealed class TvCompanionController
             return;
         }
 
-        string? lastIp = _remoteManager.LastTvIp;
+        string? lastIp = _settings.LastTvIp;
         if (string.IsNullOrWhiteSpace(lastIp))
         {
             return;
