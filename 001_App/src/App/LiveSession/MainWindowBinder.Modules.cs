@@ -46,7 +46,7 @@ internal static partial class MainWindowBinder
         window.ApiKeys = new ApiKeysPage(window.EventBus, new ApiKeyTools(window.ImageCache, window.ApiClient), context, CreateProviderSettingsControls(window));
     }
 
-    /// <summary>Screen-text overlay and game player: window.Player (App.Composition.ControllerHost).</summary>
+    /// <summary>Screen-text overlay and game player: window.ScreenText (App.Composition.ControllerHost).</summary>
     private static void BindGamePlayerModule(MainWindow window)
     {
         var bindings = new GamePlayerBindings { Window = window };
@@ -76,7 +76,7 @@ internal static partial class MainWindowBinder
             bindings.ShowTvStatus,
             bindings.NotifyFullscreenChanged,
             window.GetTranslationService);
-        window.Player = new global::App.Composition.ControllerHost(window.EventBus, hub);
+        window.ScreenText = new global::App.Composition.ControllerHost(window.EventBus, hub);
     }
 
     /// <summary>

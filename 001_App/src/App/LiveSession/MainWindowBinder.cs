@@ -682,15 +682,15 @@ internal static partial class MainWindowBinder
 
         /// <summary>
         /// When menu translation is neither busy nor available, the mode visuals are redrawn from
-        /// the controller's current mode, or mode 0 when there is no Player.
+        /// the controller's current mode, or mode 0 when there is no ScreenText.
         /// </summary>
         internal void SetMenuTranslateState2(bool busy, bool available)
         {
             Window.Overlay?.RoiAndMenu.ActiveGamePlayerWindow?.SetMenuTranslateState(busy, available);
             if (!busy && !available)
             {
-                var player = Window.Player;
-                ApplyScreenArModeVisuals(Window, player == null ? 0 : (int)player.Controller.CurrentMode);
+                var screenText = Window.ScreenText;
+                ApplyScreenArModeVisuals(Window, screenText == null ? 0 : (int)screenText.Controller.CurrentMode);
             }
         }
 
@@ -712,7 +712,7 @@ internal static partial class MainWindowBinder
         /// <summary>
         /// Handlers are attached but never detached in this class. Subscribing the same player
         /// twice runs each handler twice. The player then starts in the host's current mode, or
-        /// mode 0 when there is no Player.
+        /// mode 0 when there is no ScreenText.
         /// </summary>
         internal void SubscribeGamePlayer(GamePlayerWindow player)
         {
@@ -724,7 +724,7 @@ internal static partial class MainWindowBinder
             player.IsVisibleChanged += OnPlayerVisibleChanged;
             player.StateChanged += OnPlayerStateChanged;
             player.Closed += OnPlayerClosed;
-            var host = Window.Player;
+            var host = Window.ScreenText;
             player.SyncLiveScreenArMode(host == null ? 0 : (int)host.Controller.CurrentMode);
         }
 
@@ -732,22 +732,22 @@ internal static partial class MainWindowBinder
         {
             // The looked-up string tags where the mode change came from; the true flag is passed
             // on to SetMode unchanged.
-            Window.Player?.Controller.SetMode((ScreenArOperationMode)mode, true, Lookup(2757, 87342, 6, -2138774467));
+            Window.ScreenText?.Controller.SetMode((ScreenArOperationMode)mode, true, Lookup(2757, 87342, 6, -2138774467));
         }
 
         internal bool InterceptMenuTranslate()
         {
-            return Window.Player?.Controller.TryInterceptMenuTranslate() ?? false;
+            return Window.ScreenText?.Controller.TryInterceptMenuTranslate() ?? false;
         }
 
         internal void OnVideoBoundsChanged(Rect? bounds)
         {
-            Window.Player?.Controller.RefreshVideoBounds();
+            Window.ScreenText?.Controller.RefreshVideoBounds();
         }
 
         internal void OnFullscreenTransitioning()
         {
-            Window.Player?.Controller.HandleFullscreenTransition();
+            Window.ScreenText?.Controller.HandleFullscreenTransition();
         }
 
         internal void RefreshLayout()
@@ -966,7 +966,7 @@ internal static partial class MainWindowBinder
 
         internal void HandleFullscreenTransition()
         {
-            Window.Player?.Controller.HandleFullscreenTransition();
+            Window.ScreenText?.Controller.HandleFullscreenTransition();
         }
 
         internal void SetDismissedShowcaseIds(IReadOnlyList<string> ids)

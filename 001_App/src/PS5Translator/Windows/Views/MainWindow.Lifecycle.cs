@@ -29,7 +29,7 @@ namespace PS5Translator.Windows.Views
             bool clearDataOnExit = AutoCheckUpdatesCheck?.IsChecked != false;
             Updates?.StopMonitoring();
             Updates?.StopMonitoring();
-            Player?.Controller.Stop();
+            ScreenText?.Controller.Stop();
             Overlay?.StopAllSessions();
             try
             {

@@ -381,7 +381,7 @@ public partial class MainWindow : Window
             // check, and tags that are not numeric do nothing.
             if (!string.IsNullOrEmpty(tagStr) && int.TryParse(tagStr, out int modeInt))
             {
-                Player?.Controller.SetMode((PS5Translator.Core.Modules.ScreenAr.ScreenArOperationMode)modeInt, true, "main_topbar");
+                ScreenText?.Controller.SetMode((PS5Translator.Core.Modules.ScreenAr.ScreenArOperationMode)modeInt, true, "main_topbar");
             }
         }
     }

@@ -52,7 +52,7 @@ namespace PS5Translator.Windows.Views
         /// Same type name as FeatureTour's, but from App.Composition. The two fields are different
         /// types and cannot be assigned to each other.
         /// </summary>
-        internal global::App.Composition.ControllerHost Player;
+        internal global::App.Composition.ControllerHost ScreenText;
         internal readonly JsonFileStore ImageCache;
         internal readonly NativeOcrEngine OcrEngine;
         internal readonly CompositeDictionary LocalDictionary;
