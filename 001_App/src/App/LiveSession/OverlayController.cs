@@ -22,7 +22,7 @@ namespace App.LiveSession
 
 		private readonly Action updateLanPinWatermark;
 
-		private readonly global::App.Media.SubtitleHelpers coordinator;
+		private readonly global::App.Media.SubtitleHelpers subtitleHelpers;
 
 		private readonly SubtitleOverlayController desktopOverlay;
 
@@ -38,7 +38,7 @@ namespace App.LiveSession
 
 		private Action UpdateLanPinWatermark => updateLanPinWatermark;
 
-		public global::App.Media.SubtitleHelpers Coordinator => coordinator;
+		public global::App.Media.SubtitleHelpers SubtitleHelpers => subtitleHelpers;
 
 		public SubtitleOverlayController DesktopOverlay => desktopOverlay;
 
@@ -63,7 +63,7 @@ namespace App.LiveSession
 			StatusForwarder forwarder = new StatusForwarder();
 			this.updateTtsContextualVisibility = updateTtsContextualVisibility;
 			this.updateLanPinWatermark = updateLanPinWatermark;
-			coordinator = new global::App.Media.SubtitleHelpers();
+			subtitleHelpers = new global::App.Media.SubtitleHelpers();
 			forwarder.pipeline = null;
 			// Until the forwarder's pipeline is set, status messages are silently dropped. This
 			// includes any messages raised while the overlay and ROI controllers are being
