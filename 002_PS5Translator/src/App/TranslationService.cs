@@ -627,6 +627,13 @@ public sealed class TranslationService
             cancellationToken.ThrowIfCancellationRequested();
             var stopwatch = Stopwatch.StartNew();
             IReadOnlyList<string>? translations = null;
+            // A short reply cannot be lined up with the misses, so it counts as a failed call.
+            async Task<IReadOnlyList<string>> TranslateWholeBatchAsync(ITranslationProvider provider, string apiKey, string model, CancellationToken token)
+            {
+                var batch = await provider.TranslateBatchAsync(missTexts, glossary, targetLanguage, apiKey, model, token);
+                if (batch.Count < missTexts.Count) throw new FormatException($"Batch returned {batch.Count} of {missTexts.Count} lines.");
+                return batch;
+            }
             string usedProvider = AiLabel;
             string? usedModel = null;
             foreach (var provider in aiProviders)
@@ -644,10 +651,7 @@ public sealed class TranslationService
                     {
                         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                         cts.CancelAfter(batchCallTimeout);
-                        var batch = await provider.TranslateBatchAsync(missTexts, glossary, targetLanguage, string.Empty, model, cts.Token);
-                        // A short reply cannot be lined up with the misses, so it counts as a failed call.
-                        if (batch.Count < missTexts.Count) throw new FormatException($"Batch returned {batch.Count} of {missTexts.Count} lines.");
-                        translations = batch;
+                        translations = await TranslateWholeBatchAsync(provider, string.Empty, model, cts.Token);
                         usedProvider = provider.ProviderId;
                         usedModel = model;
                         break;
@@ -686,10 +690,7 @@ public sealed class TranslationService
                     {
                         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                         cts.CancelAfter(batchCallTimeout);
-                        var batch = await provider.TranslateBatchAsync(missTexts, glossary, targetLanguage, lease.ApiKey, lease.Model, cts.Token);
-                        // A short reply cannot be lined up with the misses, so it counts as a failed call.
-                        if (batch.Count < missTexts.Count) throw new FormatException($"Batch returned {batch.Count} of {missTexts.Count} lines.");
-                        translations = batch;
+                        translations = await TranslateWholeBatchAsync(provider, lease.ApiKey, lease.Model, cts.Token);
                         usedProvider = provider.ProviderId;
                         usedModel = lease.Model;
                         break;
