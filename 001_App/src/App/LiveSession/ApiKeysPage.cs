@@ -762,13 +762,13 @@ public sealed partial class ApiKeysPage
         if (_controls.PronounRewriteCheck == null || _controls.ProfanitySoftenCheck == null || _controls.PronounAiLearnCheck == null)
             return;
 
-        var retry = _controls.PronounRewriteCheck.IsChecked.GetValueOrDefault();
+        var retry = _controls.PronounAiLearnCheck.IsChecked.GetValueOrDefault();
         _context.PronounResolver.Enabled = enabled;
         // AI learning and pre-warm need both the master toggle and retry to be on.
         _context.PronounResolver.EnableAiLearning = enabled && retry;
         _context.PronounResolver.EnableGameCastPreWarm = enabled && retry;
-        _context.PronounResolver.EnablePronounRewrite = _controls.ProfanitySoftenCheck.IsChecked.GetValueOrDefault();
-        _context.PronounResolver.EnableProfanitySoftening = _controls.PronounAiLearnCheck.IsChecked.GetValueOrDefault();
+        _context.PronounResolver.EnablePronounRewrite = _controls.PronounRewriteCheck.IsChecked.GetValueOrDefault();
+        _context.PronounResolver.EnableProfanitySoftening = _controls.ProfanitySoftenCheck.IsChecked.GetValueOrDefault();
         _context.PronounResolver.SidecarProviderPreference = GetSidecarProviderPreference();
 
         if (_controls.PronounSidecarProviderCombo != null)
