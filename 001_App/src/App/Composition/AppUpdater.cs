@@ -318,7 +318,7 @@ namespace App.Composition
 
         /// <summary>
         /// Copies every staged file into the install folder. On any exception it deletes the files
-        /// it newly created, then restores the renamed originals, so the folder returns to its
+        /// it newly created, then restores the backed-up originals, so the folder returns to its
         /// earlier state as far as the deletes and moves succeed.
         /// </summary>
         internal static bool TryCopyPayload(StagedWindowsUpdate update, out string? error)
@@ -366,14 +366,17 @@ namespace App.Composition
                         continue;
                     }
                     bool copiedInPlace = false;
-                    // Other files are first overwritten in place. If that fails, e.g. because the
-                    // file is locked, the code falls through to the rename-then-copy path.
+                    // Other files are first backed up by copy and overwritten in place. If that
+                    // fails, e.g. because the file is locked, the code falls through to the
+                    // rename-then-copy path.
                     if (!sourceFile.EndsWith("/PS5Translator.App.exe", StringComparison.OrdinalIgnoreCase) && !sourceFile.EndsWith("/PS5Translator.GUI.exe", StringComparison.OrdinalIgnoreCase))
                     {
                         try
                         {
+                            string copyBackupPath = GetBackupPath(targetFile);
+                            File.Copy(targetFile, copyBackupPath, overwrite: true);
+                            backups.Add((targetFile, copyBackupPath));
                             File.Copy(sourceFile, targetFile, overwrite: true);
-                            DeleteBackupFile(targetFile);
                             copiedInPlace = true;
                         }
                         catch

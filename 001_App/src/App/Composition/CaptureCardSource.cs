@@ -265,7 +265,7 @@ public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
             {
                 fixed (byte* native = data)
                 {
-                    DeliverNativeFrame(CaptureRawPixelLayout.Unknown, native, stride, width, height, sequence);
+                    DeliverNativeFrame(CaptureRawPixelLayout.Unknown, native, byteCount, width, height, sequence);
                 }
             }
             else
@@ -342,7 +342,7 @@ public sealed partial class CaptureCardSource : IFrameSource, IAsyncDisposable
             _latestSoftwareFrame?.TrySetResult(packedFrame);
             if (Volatile.Read(ref _nativeView) != IntPtr.Zero)
             {
-                DeliverNativeFrame(effectiveLayout, target, stride, width, height, sequence);
+                DeliverNativeFrame(effectiveLayout, target, packedByteCount, width, height, sequence);
             }
             else
             {

@@ -112,11 +112,6 @@ public static class Clipboard2
 					CloseClipboard();
 				}
 			}
-			// Error 5 (access denied) will not clear by waiting, so stop; other failures retry.
-			if (Marshal.GetLastWin32Error() == 5)
-			{
-				return false;
-			}
 			System.Threading.Thread.Sleep(8);
 		}
 		return false;
@@ -172,10 +167,6 @@ public static class Clipboard2
 					}
 					CloseClipboard();
 				}
-			}
-			if (Marshal.GetLastWin32Error() == 5)
-			{
-				return false;
 			}
 			System.Threading.Thread.Sleep(8);
 		}
