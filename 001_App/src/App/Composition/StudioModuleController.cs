@@ -167,7 +167,7 @@ public sealed partial class StudioModuleController
                         && string.Equals(r.Listener.Trim(), pair.Listener, StringComparison.OrdinalIgnoreCase)))
                     continue;
 
-                _pairBaseline.Add(new EditablePronounPairRowVm
+                var row = new EditablePronounPairRowVm
                 {
                     Speaker = pair.Speaker,
                     Listener = pair.Listener,
@@ -176,7 +176,11 @@ public sealed partial class StudioModuleController
                     SelfPlural = pair.SelfPlural ?? string.Empty,
                     ToneIndex = GlossaryResolver.ParseKindCode(pair.Tone),
                     SourceKind = pair.Source,
-                });
+                };
+                // Merged rows get the same baseline and save hook as the rows LoadPairRows builds.
+                row.FreezeBaseline();
+                row.OnUserEdited = ScheduleGuideSave;
+                _pairBaseline.Add(row);
                 added = true;
             }
 
