@@ -15,10 +15,10 @@ public sealed class CompositeDictionary : IDictionaryIndex, IDisposable
     private readonly List<SqliteDictionary> _sqliteDictionaries = new();
     private readonly List<SqliteDictionary> _deltaDictionaries = new();
     /// <summary>
-    /// Guards both lists and _disposed. Lookups copy the lists under this lock and then query the
-    /// copies outside it, so loading or replacing a database never waits for a lookup.
+    /// Guards both lists and _disposed. Lookups hold this lock until they return, so no database
+    /// they query is disposed by a reopen, a clear or Dispose while they run.
     /// </summary>
-    private readonly object _sync = new();
+    private readonly Lock _sync = new();
 
     private bool _disposed;
 
@@ -266,11 +266,9 @@ public sealed class CompositeDictionary : IDictionaryIndex, IDisposable
 
         SqliteDictionary[] array;
         SqliteDictionary[] array2;
-        lock (_sync)
-        {
-            array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
-            array2 = ((_deltaDictionaries.Count != 0) ? _deltaDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
-        }
+        using var held = _sync.EnterScope();
+        array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
+        array2 = ((_deltaDictionaries.Count != 0) ? _deltaDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
 
         var text = KnownGameCatalog.IsIgnoredTitle(gameId) ? null : gameId.Trim();
         // Primaries for another game are skipped here, while LookupAll still searches them
@@ -347,10 +345,8 @@ public sealed class CompositeDictionary : IDictionaryIndex, IDisposable
         }
 
         SqliteDictionary[] array;
-        lock (_sync)
-        {
-            array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
-        }
+        using var held = _sync.EnterScope();
+        array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
 
         var text = KnownGameCatalog.IsIgnoredTitle(gameId) ? null : gameId.Trim();
         for (var j = 0; j < array.Length; j++)
@@ -394,10 +390,8 @@ public sealed class CompositeDictionary : IDictionaryIndex, IDisposable
         }
 
         SqliteDictionary[] array;
-        lock (_sync)
-        {
-            array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
-        }
+        using var held = _sync.EnterScope();
+        array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
 
         var text = KnownGameCatalog.IsIgnoredTitle(gameId) ? null : gameId.Trim();
         for (var j = 0; j < array.Length; j++)
@@ -437,11 +431,9 @@ public sealed class CompositeDictionary : IDictionaryIndex, IDisposable
         DictionaryLookupResult dictionaryLookupResult = null;
         SqliteDictionary[] array;
         SqliteDictionary[] array2;
-        lock (_sync)
-        {
-            array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
-            array2 = ((_deltaDictionaries.Count != 0) ? _deltaDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
-        }
+        using var held = _sync.EnterScope();
+        array = ((_sqliteDictionaries.Count != 0) ? _sqliteDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
+        array2 = ((_deltaDictionaries.Count != 0) ? _deltaDictionaries.ToArray() : Array.Empty<SqliteDictionary>());
 
         var text = (KnownGameCatalog.IsIgnoredTitle(gameId) ? null : gameId.Trim());
         for (var j = 0; j < array.Length; j++)
