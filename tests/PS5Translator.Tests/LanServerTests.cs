@@ -343,4 +343,42 @@ public class LanServerTests
         var unsigned = bundle with { AuthorCert = publicOnly };
         Assert.Throws<InvalidOperationException>(() => TizenPackageSigner.SignForDevice(device, 42, unsigned));
     }
+
+    // Signs one file with the default algorithm and returns the author signature's text.
+    private static string SignOneFile(X509Certificate2 author, byte[] file)
+    {
+        using var distributor = MakeCert("distributor");
+        var package = TizenPackageSigner.BuildSignedArchive(new Dictionary<string, byte[]> { ["config.xml"] = file }, author, new[] { author }, distributor, new[] { distributor });
+        using var zip = new ZipArchive(new MemoryStream(package), ZipArchiveMode.Read);
+        return new StreamReader(zip.Entries[0].Open()).ReadToEnd();
+    }
+
+    [Fact]
+    public void TizenPackageSigner_DefaultDigestsAreSha256()
+    {
+        using var author = MakeCert("author");
+        var file = Encoding.UTF8.GetBytes("<widget/>");
+        Assert.Contains(Convert.ToBase64String(SHA256.HashData(file)), SignOneFile(author, file));
+    }
+
+    [Fact]
+    public void TizenPackageSigner_DefaultSignatureIsSha256()
+    {
+        using var author = MakeCert("author");
+        var sig = SignOneFile(author, Encoding.UTF8.GetBytes("<widget/>"));
+        // The signed info runs from its opening to its closing hidden string; the value follows it.
+        string close = HashHelper.LookupString(945, 30114, 13, -448674381), valueOpen = HashHelper.LookupString(960, 30624, 16, -1480664599);
+        int start = sig.IndexOf(HashHelper.LookupString(944, 30095, 19, -1826642333)), end = sig.IndexOf(close) + close.Length;
+        int valueStart = sig.IndexOf(valueOpen) + valueOpen.Length;
+        var value = Convert.FromBase64String(sig[valueStart..sig.IndexOf(HashHelper.LookupString(961, 30640, 17, -758374357))]);
+        using var rsa = author.GetRSAPublicKey();
+        Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes(sig[start..end]), value, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+    }
+
+    [Fact]
+    public void TvSettingsStore_DisplaySettingsWithoutProfileUseDefaults()
+    {
+        var tv = TvSettingsStore.BuildDisplaySettings(null, 0, 0, 65, 0, 0, 0, 0, 0, 10, 20, false, 0);
+        Assert.Equal((70, 0.74), (tv.SubY, tv.FontScale));
+    }
 }

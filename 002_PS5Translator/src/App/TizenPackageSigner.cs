@@ -170,7 +170,7 @@ namespace App {
                     }
                     string canonicalData = CanonicalizeSignedInfo(si);
                     byte[] sig = Convert.FromBase64String(TrimContent(sv.Value));
-                    HashAlgorithmName hashAlgorithmName = signatureAlgorithm == TizenSignatureAlgorithm.Sha512 ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA512;
+                    HashAlgorithmName hashAlgorithmName = signatureAlgorithm == TizenSignatureAlgorithm.Sha512 ? HashAlgorithmName.SHA512 : HashAlgorithmName.SHA256;
                     bool vRes = rsa.VerifyData(Encoding.UTF8.GetBytes(canonicalData), sig, hashAlgorithmName, RSASignaturePadding.Pkcs1);
                     if (!vRes) {
                         error = HashHelper.LookupString(917, 29375, 4, -436429987) + hashAlgorithmName.Name + HashHelper.LookupString(918, 29379, 34, -2032068121) + sigUri;
@@ -216,15 +216,15 @@ namespace App {
         
         private static byte[] HashBytes(byte[] data, TizenSignatureAlgorithm alg) {
             if (alg != TizenSignatureAlgorithm.Sha512) {
-                return SHA512.HashData(data);
+                return SHA256.HashData(data);
             }
-            return SHA256.HashData(data);
+            return SHA512.HashData(data);
         }
         
         private static string ComputeSignatureXmlContent(IReadOnlyList<KeyValuePair<string, byte[]>> files, X509Certificate2 signerCert, IReadOnlyList<X509Certificate2> extraCerts, string signatureId, string roleUri, TizenSignatureAlgorithm alg) {
             string digestMethod = alg == TizenSignatureAlgorithm.Sha512 ? HashHelper.LookupString(936, 29910, 39, -2084239973) : HashHelper.LookupString(935, 29871, 39, -2035122707);
             string signatureMethod = alg == TizenSignatureAlgorithm.Sha512 ? HashHelper.LookupString(900, 29075, 49, -627648523) : HashHelper.LookupString(937, 29949, 49, -2097552141);
-            HashAlgorithmName hashName = alg == TizenSignatureAlgorithm.Sha512 ? HashAlgorithmName.SHA256 : HashAlgorithmName.SHA512;
+            HashAlgorithmName hashName = alg == TizenSignatureAlgorithm.Sha512 ? HashAlgorithmName.SHA512 : HashAlgorithmName.SHA256;
             string properties = BuildSignatureProperties(signatureId, roleUri);
             string propertiesDigest = Convert.ToBase64String(HashBytes(Encoding.UTF8.GetBytes(properties), alg));
             StringBuilder refs = new StringBuilder();
