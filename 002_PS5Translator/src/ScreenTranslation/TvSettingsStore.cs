@@ -198,7 +198,7 @@ public sealed class TvSettingsStore
 		int num6 = Math.Clamp(lineCountMode, 0, 2);
 		// Two or more lines sets the multi-line flag. Math.Round rounds halves to even, so 12.5
 		// becomes 12 and 13.5 becomes 14.
-	// Without a profile the defaults are SubY 70 and FontScale 0.74, as in GetOrCreateLayoutProfile.
+		// Without a profile the defaults are SubY 70 and FontScale 0.74, as in GetOrCreateLayoutProfile.
 		return new TvDisplaySettingsDto(text, text2, lineSpacingPercent, num6 >= 1, showOriginalText, HoldPrev: true, textLang, num5, displayDelayMs, profile?.SubY ?? 70, profile?.FontScale ?? 0.74, num6 + 1, num, num2, num4, SubtitleScaling.ClampFontStepPercent((int)Math.Round(fontStepPercent)), SubtitleScaling.ClampLineStepPercent((int)Math.Round(lineStepPercent)), isPreview);
 	}
 
